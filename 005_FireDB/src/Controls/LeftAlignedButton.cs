@@ -1,0 +1,10 @@
+using Microsoft.Maui.Controls;
+
+namespace FireDB.Controls;
+
+public sealed class LeftAlignedButton : Button
+{
+  public LeftAlignedButton()
+  {
+  }
+}

@@ -1,0 +1,6 @@
+namespace FireDB
+{
+    public partial class MainPage : ContentPage
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace FireDB.Models.AtemschutzModels
+{
+    /// <summary>
+    /// Update uses the create shape unchanged, ID included.
+    /// </summary>
+    public class FlaschenUpdateDto : FlaschenCreateDto
+    {
+
+    }
+}

@@ -1,0 +1,10 @@
+namespace FireDB.Models.AtemschutzModels
+{
+    /// <summary>
+    /// Same fields as create, ID included.
+    /// </summary>
+    public class LungenautomatenUpdateDto : LungenautomatenCreateDto
+    {
+
+    }
+}

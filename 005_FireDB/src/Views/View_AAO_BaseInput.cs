@@ -1,0 +1,34 @@
+using FELIS.ViewModels;
+using FELIS.Models;
+using FELIS.ViewModels.AAOInput;
+using FELIS.Services;
+using FireDB.ViewModels;
+using FELIS;
+using FELIS.Components;
+using FireDB.Client;
+using FireDB.Client.Models;
+using System.Text.Json;
+using FireDB.Shared;
+using FireDB.Components;
+
+namespace FireDB.Views
+{
+    public partial class View_AAO : ContentView
+    {
+        /// <summary>
+        /// Bindable so the label can be set from XAML; defaults to "Aussage" when no value is
+        /// given.
+        /// </summary>
+        public static readonly BindableProperty EditorElementLabelProperty = BindableProperty.Create(
+        propertyName: nameof(EditorElementLabel),
+        returnType: typeof(string),
+        declaringType: typeof(View_AAO),
+        defaultValue: "Aussage");
+
+        public string EditorElementLabel
+        {
+            get => (string)GetValue(EditorElementLabelProperty);
+            set => SetValue(EditorElementLabelProperty, value);
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using FireDB.Converters;
+using FireDB.Models;
+using FireDB.Services;
+using FireDB.Views.Popups;
+using FireDB.VM;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+
+namespace FireDB.Views
+{
+    public partial class View_AusruestungZuweisung : ContentView
+    {
+    }
+}

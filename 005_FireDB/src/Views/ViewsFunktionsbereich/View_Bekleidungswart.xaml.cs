@@ -1,0 +1,28 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using FireDB.Client.Funktionen;
+using FireDB.Client.ViewModels;
+using FireDB.Shared.Models;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Storage;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Text.Json;
+
+namespace FireDB.Views.ViewsFunktionsbereich;
+
+public partial class View_Bekleidungswart : ContentView
+{
+    /// <summary>
+    /// Main page reference kept so this view can open further screens through its navigation.
+    /// </summary>
+    private readonly MainPage _mainPage;
+    public View_Bekleidungswart(MainPage mainPage)
+    {
+        // Builds the controls declared in the matching XAML file; this must run before any of them
+        // are used.
+        InitializeComponent();
+        _mainPage = mainPage;
+    }
+}
