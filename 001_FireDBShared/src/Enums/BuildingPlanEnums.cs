@@ -27,3 +27,10 @@ public enum BuildingPlanType
     Laufkarte = 2,
     Sonstige = 3
 }
+
+public enum BuildingPlanSensitivityLevel
+{
+    Public = 0,
+    Internal = 1,
+    Confidential = 2
+}

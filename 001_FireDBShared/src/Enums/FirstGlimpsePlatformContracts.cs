@@ -9,7 +9,8 @@ public enum SyncState
     InProgress = 1,
     Synced = 2,
     Failed = 3,
-    Blocked = 4
+    Blocked = 4,
+    LocalPending = 5
 }
 
 public enum PlatformMessageType

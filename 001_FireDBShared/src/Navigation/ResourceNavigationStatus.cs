@@ -6,7 +6,7 @@ namespace FireDB.Shared.Navigation;
 public enum ResourceNavigationStatus
 {
     /// <summary>
-    /// Opened and Activated are the success results; every other member begins with "Rejected".
+    /// Opened, Activated, Navigated, Focused and Noop report success; the rest report why nothing was opened.
     /// </summary>
     Opened,
     Activated,
@@ -15,5 +15,13 @@ public enum ResourceNavigationStatus
     RejectedUnknownModule,
     RejectedUnknownResource,
     RejectedInvalidResourceId,
-    RejectedStaleSession
+    RejectedStaleSession,
+    Navigated,
+    Focused,
+    Noop,
+    NoChange,
+    InvalidIdentifier,
+    UnsupportedResourceType,
+    DeniedAccess,
+    DeniedUnauthenticated
 }

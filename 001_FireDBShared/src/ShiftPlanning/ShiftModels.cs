@@ -47,10 +47,18 @@ public sealed record ShiftOccurrenceDetail(
         AssignmentCount,
         VehicleId,
         VehicleDisplayName,
-        StaffingState,
-        SeriesId,
-        SeriesName,
-        IsSeriesException);
+        StaffingState: StaffingState,
+        SeriesId: SeriesId,
+        SeriesName: SeriesName,
+        IsSeriesException: IsSeriesException);
+
+/// <summary>One entry of an occurrence's event history.</summary>
+public sealed record ShiftEventSummary(
+    [property: JsonPropertyName("event_id")] Guid EventId,
+    [property: JsonPropertyName("event_type")] string EventType,
+    [property: JsonPropertyName("occurred_at")] DateTimeOffset OccurredAt,
+    [property: JsonPropertyName("actor_display_name")] string? ActorDisplayName = null,
+    [property: JsonPropertyName("details")] string? Details = null);
 
 public sealed record MyShiftSummary(
     Guid OccurrenceId,

@@ -6,7 +6,9 @@ namespace FireDB.Shared.ShiftPlanning;
 /// Only DisplayName carries an explicit JSON name ("display_name"); Code serializes under the
 /// serializer's default naming, so renaming a positional parameter changes the wire format.
 /// </summary>
+#if SECOND_COPY // second copy: callers use the Guid Id of ShiftQualificationRequirement.cs
 public sealed record ShiftQualificationCatalogItem(string Code, [property: JsonPropertyName("display_name")] string DisplayName);
+#endif
 public sealed record ShiftCapabilityCatalogItem(string Code, [property: JsonPropertyName("display_name")] string DisplayName);
 /// <summary>
 /// Functions reuse the qualification item type, so both lists share one JSON shape.

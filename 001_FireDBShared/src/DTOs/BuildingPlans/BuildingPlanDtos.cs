@@ -27,6 +27,7 @@ public sealed record BuildingPlanListRequestDto
     public int Take { get; init; } = 50;
 }
 
+#if SECOND_COPY // second copy: callers use BuildingPlanSummaryDto.cs
 /// <summary>
 /// Left unsealed so BuildingPlanDto can derive from it; the full plan adds only the version list.
 /// </summary>
@@ -99,6 +100,8 @@ public record BuildingPlanCreateDto
 
     public string? ChangeNote { get; init; }
 }
+
+#endif
 
 /// <summary>
 /// Update carries exactly the create fields, so any field added to create also becomes updatable.

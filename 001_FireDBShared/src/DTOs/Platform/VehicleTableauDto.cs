@@ -69,6 +69,9 @@ public sealed record VehicleTableauDto
     [JsonPropertyName("app_version")]
     public string AppVersion { get; init; } = string.Empty;
 
+    /// <summary>The payload version this client writes.</summary>
+    public const int PayloadVersionCurrent = 1;
+
     [JsonPropertyName("payload_version")]
     public int PayloadVersion { get; init; }
 

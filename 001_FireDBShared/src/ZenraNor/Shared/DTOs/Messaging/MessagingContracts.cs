@@ -1,7 +1,7 @@
 using System.ComponentModel.DataAnnotations;
-using ZenraNor.Shared.Enums;
+using FireDB.Shared.Enums;
 
-namespace ZenraNor.Shared.DTOs.Messaging;
+namespace FireDB.Shared.DTOs.Messaging;
 
 /// <summary>
 /// One delivery record per recipient of a message; every timestamp and acknowledgement field is

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-namespace ZenraNor.Shared.DTOs.Platform;
+namespace FireDB.Shared.DTOs.Platform;
 
 /// <summary>
 /// Values holds raw JsonElement entries so the policy shape can vary per key; it may be null when

@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace ZenraNor.Shared.DTOs.Platform;
+namespace FireDB.Shared.DTOs.Platform;
 
 /// <summary>
 /// RetentionValue and the boolean flags are non-nullable, so fields missing from JSON deserialize

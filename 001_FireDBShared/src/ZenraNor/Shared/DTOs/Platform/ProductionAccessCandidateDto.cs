@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-namespace ZenraNor.Shared.DTOs.Platform;
+namespace FireDB.Shared.DTOs.Platform;
 
 /// <summary>
 /// Wire names are fixed by JsonPropertyName, so renaming properties is safe but changing these

@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace ZenraNor.Shared.DTOs.Platform;
+namespace FireDB.Shared.DTOs.Platform;
 
 /// <summary>
 /// Each gate is one readiness check; Blocking marks it as preventing production, and

@@ -1,4 +1,4 @@
-namespace ZenraNor.Shared.DTOs.Procurement;
+namespace FireDB.Shared.DTOs.Procurement;
 
 /// <summary>
 /// ExpectedRevision is the revision the caller last saw, carried so the selection can be checked

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
-namespace ZenraNor.Shared.DTOs.Procurement;
+namespace FireDB.Shared.DTOs.Procurement;
 
 /// <summary>
 /// EffectiveTo is nullable, so a rule may have no end date; Scope and Values hold untyped entries

@@ -1,6 +1,6 @@
 using System.Text.Json;
 
-namespace ZenraNor.Shared.DTOs.Procurement;
+namespace FireDB.Shared.DTOs.Procurement;
 
 /// <summary>
 /// Base for the bid detail shapes. Being abstract, it is only ever produced as a derived record,

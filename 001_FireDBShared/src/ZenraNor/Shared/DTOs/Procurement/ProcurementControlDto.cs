@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 
-namespace ZenraNor.Shared.DTOs.Procurement;
+namespace FireDB.Shared.DTOs.Procurement;
 
 /// <summary>
 /// Frontend projection of one backend-evaluated procurement control requirement.
