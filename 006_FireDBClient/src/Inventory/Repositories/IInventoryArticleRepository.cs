@@ -27,4 +27,6 @@ public interface IInventoryAssetRepository { Task<InventoryPageDto<InventoryAsse
     /// By default saving is not supported; implementations must override it to allow writes.
     /// </summary>
     Task<InventoryMetadataSectionDto?> SaveMetadataAsync(Guid id,InventoryMetadataSectionDto section,IReadOnlyDictionary<string,object?> data,CancellationToken ct=default)=>throw new NotSupportedException(); }
+#if SECOND_COPY
 public interface IInventoryArticleRepository { Task<InventoryPageDto<InventoryArticleSummaryDto>> GetAsync(InventoryArticleQuery query,CancellationToken ct=default);Task<InventoryArticleDetailDto?> GetByIdAsync(Guid id,CancellationToken ct=default);Task<IReadOnlyList<InventoryCategoryTreeNodeDto>> GetCategoryTreeAsync(CancellationToken ct=default); }
+#endif

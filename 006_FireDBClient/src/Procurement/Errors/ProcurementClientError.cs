@@ -10,7 +10,7 @@ public sealed record ProcurementClientError(ProcurementClientErrorKind Kind, str
 /// Keeps the structured error next to the standard exception message so handlers can branch on
 /// Kind.
 /// </summary>
-public sealed class ProcurementClientException(ProcurementClientError error) : Exception(error.Message)
+public sealed class ProcurementClientException(ProcurementClientError error, Exception? innerException = null) : Exception(error.Message, innerException)
 {
     public ProcurementClientError Error { get; } = error;
 }

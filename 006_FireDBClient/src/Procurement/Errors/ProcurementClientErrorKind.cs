@@ -20,6 +20,11 @@ namespace FireDB.Client.Procurement.Errors
         DocumentSecurityUnavailable,
         Network,
         TimeoutOrCancellation,
-        Unknown
+        Unknown,
+        ServerTemporaryFailure,
+        // Names the procurement views use for the kinds above.
+        Authorization = Forbidden,
+        Transport = Network,
+        BusinessRuleViolation = Conflict
     }
 }

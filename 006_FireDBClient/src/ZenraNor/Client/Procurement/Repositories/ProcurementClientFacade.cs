@@ -1,8 +1,8 @@
-using ZenraNor.Client.Procurement.Api;
-using ZenraNor.Client.Procurement.Caching;
-using ZenraNor.Client.Procurement.Errors;
+using FireDB.Client.Procurement.Api;
+using FireDB.Client.Procurement.Caching;
+using FireDB.Client.Procurement.Errors;
 
-namespace ZenraNor.Client.Procurement.Repositories;
+namespace FireDB.Client.Procurement.Repositories;
 
 /// <summary>
 /// Builds every repository once, when the facade is constructed, and exposes each through a

@@ -1,7 +1,7 @@
-using ZenraNor.Client.Procurement.Repositories;
-using ZenraNor.Shared.DTOs.Procurement;
+using FireDB.Client.Procurement.Repositories;
+using FireDB.Shared.DTOs.Procurement;
 
-namespace ZenraNor.Client.Procurement.ViewModels;
+namespace FireDB.Client.Procurement.ViewModels;
 
 /// <summary>
 /// Editor for operational requirements. It holds no loaded record of its own, so it never reports
@@ -115,6 +115,7 @@ public sealed class ProcurementRegulatoryDecisionViewModel : ProcurementDetailVi
 {
     private readonly IProcurementClientFacade facade;
     private RegulatoryExplainabilityDto? explanation;
+    public ProcurementRegulatoryDecisionViewModel(IProcurementClientFacade f) : base(f.RegulatoryDecisions) => facade = f;
     public RegulatoryExplainabilityDto? Explanation { get => explanation; private set => Set(ref explanation, value); }
     /// <summary>
     /// With no loaded Resource this returns a completed task and makes no request, so calling it
