@@ -7,5 +7,7 @@ public enum AssistantMode
 {
     Disabled = 0,
     LocalOnly = 1,
-    LocalWithServerReadTools = 2
+    LocalWithServerReadTools = 2,
+    Text = 3,
+    Hybrid = 4
 }

@@ -10,5 +10,9 @@ public enum AssistantState
     Listening = 2,
     Thinking = 3,
     Speaking = 4,
-    Error = 5
+    Error = 5,
+    ContextLoaded = 6,
+    Off = Offline,
+    Ready = Idle,
+    Warning = Error
 }
