@@ -1,0 +1,107 @@
+// Stand-in for the FireDB server: platform settings, branding assets and the licence routes
+// (api/v1/platform). The licence routes always refuse: an installed licence is never valid.
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using FireDB.Shared.DTOs.Platform;
+
+namespace FireDB.Server;
+
+public static class PlatformRoutes
+{
+    private static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
+    private const string Base = "/api/v1/platform";
+
+    public static void MapPlatform(this IEndpointRouteBuilder api, ServerState state)
+    {
+        api.MapGet(Base + "/settings", () => Results.Json(Settings(state)));
+        api.MapPut(Base + "/settings", async (HttpRequest r) =>
+        {
+            if (Refusal(state, r) is { } refused) return refused;
+            var update = await r.ReadFromJsonAsync<PlatformSettingsUpdateDto>(Web);
+            lock (state.Gate)
+            {
+                var current = Settings(state);
+                if (update is null || update.ExpectedRevision != current.SettingsRevision)
+                    return Results.Json(new { detail = "Die Einstellungen wurden zwischenzeitlich geändert. Bitte neu laden." }, statusCode: 409);
+                state.PlatformSettings = JsonSerializer.SerializeToNode(current with
+                {
+                    General = update.General, PlatformAddress = update.PlatformAddress, Documents = update.Documents, Appearance = update.Appearance,
+                    Mail = update.Mail with { HasPassword = current.Mail.HasPassword, CredentialUpdatedAtUtc = current.Mail.CredentialUpdatedAtUtc },
+                    SettingsRevision = current.SettingsRevision + 1, UpdatedAtUtc = DateTimeOffset.UtcNow,
+                    UpdatedBy = ShellRoutes.DisplayName(ShellRoutes.CurrentUser(state, r)!),
+                }, Web)!.AsObject();
+                return Results.Json(Settings(state));
+            }
+        });
+        api.MapGet(Base + "/settings/support-info", () =>
+        {
+            var s = Settings(state);
+            return Results.Json(new PlatformSupportInformationDto("FireDB", "", "1.0.0", state.ServerId, s.PlatformAddress.PublicBaseUrl ?? "",
+                s.General.OrganizationDisplayName ?? "", s.SettingsRevision, 1, "Invalid"));
+        });
+
+        api.MapGet(Base + "/branding/assets/{type}", (string type, HttpRequest r) =>
+        {
+            if (!state.BrandingAssets.TryGetValue(type, out var asset)) return Results.NotFound();
+            var etag = $"\"{Json.Text(asset.Info["sha256"])}\"";
+            if (r.Headers.IfNoneMatch.ToString() == etag) return Results.StatusCode(304);
+            r.HttpContext.Response.Headers.ETag = etag;
+            return Results.Bytes(asset.Content, Json.Text(asset.Info["contentType"]));
+        });
+        api.MapPut(Base + "/branding/assets/{type}", async (string type, HttpRequest r) =>
+        {
+            if (Refusal(state, r) is { } refused) return refused;
+            var file = r.HasFormContentType ? (await r.ReadFormAsync()).Files.GetFile("file") : null;
+            if (file is null) return Results.Json(new { detail = "Keine Datei übermittelt." }, statusCode: 400);
+            using var buffer = new MemoryStream();
+            await file.CopyToAsync(buffer);
+            var bytes = buffer.ToArray();
+            var now = DateTimeOffset.UtcNow;
+            var revision = state.BrandingAssets.TryGetValue(type, out var old) ? (long)old.Info["revision"]! + 1 : 1;
+            var info = JsonSerializer.SerializeToNode(new PlatformAssetDto(Guid.NewGuid().ToString("D"), type, file.FileName, file.ContentType, bytes.Length, 0, 0,
+                Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(), revision, now, now,
+                ShellRoutes.DisplayName(ShellRoutes.CurrentUser(state, r)!), $"api/v1/platform/branding/assets/{Uri.EscapeDataString(type)}"), Web)!.AsObject();
+            state.BrandingAssets[type] = (bytes, info);
+            return Results.Json(info);
+        });
+        api.MapDelete(Base + "/branding/assets/{type}", (string type, HttpRequest r) =>
+            Refusal(state, r) ?? (state.BrandingAssets.TryRemove(type, out _) ? Results.NoContent() : Results.NotFound()));
+
+        // Licence: nothing installed is ever valid, so every install or change is refused.
+        api.MapGet(Base + "/license/status", () => Results.Json(LicenseStatus(state)));
+        api.MapPut(Base + "/license", () => RefuseLicence());
+        api.MapPut(Base + "/license/enforcement", () => RefuseLicence());
+        api.MapPut(Base + "/settings/license-key", () => RefuseLicence());
+        api.MapDelete(Base + "/license", () => Results.Json(new { detail = "Es ist keine Lizenz installiert." }, statusCode: 404));
+        api.MapDelete(Base + "/settings/license-key", () => Results.Json(new { detail = "Es ist kein Lizenzschlüssel hinterlegt." }, statusCode: 404));
+    }
+
+    /// <summary>401 without a session, 403 for a user who is no administrator, else null.</summary>
+    private static IResult? Refusal(ServerState state, HttpRequest r)
+        => ShellRoutes.CurrentUser(state, r) is not { } user ? Results.Unauthorized()
+            : ShellRoutes.IsAdmin(state, user) ? null : Results.StatusCode(403);
+
+    private static IResult RefuseLicence()
+        => Results.Json(new { detail = "Die Lizenz ist ungültig und wurde nicht übernommen." }, statusCode: 422);
+
+    private static PlatformSettingsDto Settings(ServerState state)
+    {
+        lock (state.Gate)
+        {
+            var settings = state.PlatformSettings?.Deserialize<PlatformSettingsDto>(Web) ?? new PlatformSettingsDto(
+                new PlatformGeneralSettingsDto(null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null, null),
+                new PlatformAddressDto(null, "Europe/Berlin"),
+                new PlatformMailSettingsDto(null, null, null, null, null, null, null, null, null, false, null),
+                new PlatformLicenseSettingsDto(false, "", null),
+                new PlatformDocumentSettingsDto(false, false, "", "", false, false, false, false),
+                new PlatformAppearanceSettingsDto("#B71C1C", "#000000"),
+                [], 1, DateTimeOffset.UtcNow, "");
+            return settings with { BrandingAssets = state.BrandingAssets.Values.Select(a => a.Info.Deserialize<PlatformAssetDto>(Web)!).ToList() };
+        }
+    }
+
+    private static PlatformLicenseStatusDto LicenseStatus(ServerState state)
+        => new(state.ServerId, "Enforced", "Enforced", false, "NotConfigured", false, null, null, null, null, null, null, null,
+            [], null, null, false, null, null, null, null, 1, "Es ist keine gültige Lizenz installiert.");
+}

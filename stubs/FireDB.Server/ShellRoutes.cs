@@ -1,0 +1,286 @@
+// Stand-in for the FireDB server: the API routes (port 8000) that compute something: discovery,
+// device authorization, bootstrap (refuses every product key), health, login and tokens, access,
+// current incident and duty, department info, app info, barcode look-ups, next ids, map points.
+using System.Security.Cryptography;
+using System.Text.Json.Nodes;
+using FireDB.Shared.Constants;
+
+namespace FireDB.Server;
+
+public static class ShellRoutes
+{
+    public static void MapShell(this IEndpointRouteBuilder api, ServerState state)
+    {
+        api.MapGet("/.well-known/firedb", () => Results.Json(new JsonObject
+        {
+            ["product"] = "FireDB",
+            ["discovery_schema"] = 1,
+            ["server_id"] = state.ServerId,
+            ["display_name"] = "FireDB-Server",
+            ["server_version"] = "1.0.0",
+            ["api_contract_version"] = "1",
+            ["api_base"] = "/",
+            ["bootstrap_state"] = state.Settings.Initialized ? "INITIALIZED" : "UNINITIALIZED",
+            ["bootstrap_api_version"] = "1",
+            ["min_supported_client_version"] = "1.0",
+            ["max_supported_client_version"] = "1.x",
+        }));
+
+        // Only the device code from the settings is accepted; without one no device is authorized.
+        api.MapPost("/device-authorization/validate", async (HttpRequest r) =>
+        {
+            var code = Json.Text((await Json.ReadObjectAsync(r))["deviceCode"]);
+            return !string.IsNullOrEmpty(state.Settings.DeviceCode) && code == state.Settings.DeviceCode
+                ? Results.NoContent()
+                : Results.Json(new { detail = new { code = "INVALID_DEVICE_CODE" } }, statusCode: 403);
+        });
+
+        // The licensing service that would confirm a product key cannot be had, so every key is refused.
+        api.MapPost("/bootstrap/initialize", () => state.Settings.Initialized
+            ? Results.Json(new { detail = new { code = "SERVER_ALREADY_INITIALIZED" } }, statusCode: 409)
+            : Results.Json(new { detail = new { code = "LICENSING_SERVICE_UNAVAILABLE" } }, statusCode: 503));
+
+        api.MapGet("/health", () => Results.Json(new { status = "ok" }));
+
+        api.MapPost("/auth/login", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var username = Json.Text(body["username"]);
+            var password = Json.Text(body["pass"]) ?? Json.Text(body["password"]);
+            var user = string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password) ? null : state.Users().FirstOrDefault(u =>
+                u == state.Admin
+                    ? string.Equals(username, state.Settings.AdminUser, StringComparison.OrdinalIgnoreCase) && password == state.Settings.AdminPassword
+                    : string.Equals(username, Json.Field(u, "APP_USERNAME"), StringComparison.OrdinalIgnoreCase) && password == Json.Field(u, "APP_PASSWORT"));
+            return user is null ? Results.Json(new { detail = "Benutzername oder Passwort falsch." }, statusCode: 401) : Login(state, user);
+        });
+
+        api.MapPost("/auth/login/rfid", async (HttpRequest r) =>
+        {
+            var uid = Json.Text((await Json.ReadObjectAsync(r))["uid"]);
+            var user = string.IsNullOrWhiteSpace(uid) ? null
+                : state.Users().FirstOrDefault(u => string.Equals(Json.Field(u, "RFID_UID"), uid, StringComparison.OrdinalIgnoreCase));
+            return user is null ? Results.Json(new { detail = "RFID unbekannt." }, statusCode: 401) : Login(state, user);
+        });
+
+        api.MapGet("/api/v1/access/me", (HttpRequest r) =>
+        {
+            if (CurrentUser(state, r) is not { } user) return Results.Unauthorized();
+            var admin = IsAdmin(state, user);
+            return Results.Json(new
+            {
+                memberId = Json.Field(user, "mitglied_id"),
+                displayName = DisplayName(user),
+                roles = admin ? new[] { "system.admin" } : new[] { "member" },
+                allowedTargets = Catalog.Select(t => t.TargetId).Where(t => admin || !IsAdminTarget(t)).ToArray(),
+                authRevision = 1,
+                accessPolicyRevision = 1,
+                enforcementMode = "Enforced",
+                scopeReadiness = "Ready",
+            });
+        });
+        api.MapGet("/api/v1/access/catalog", () => Results.Json(Catalog));
+
+        api.MapGet("/einsatz/aktuell", () => Json.Body(Latest(state, "einsatz", "einsatzstartdatum")));
+        api.MapGet("/dienst/aktuell", () => Json.Body(Latest(state, "dienst", "dienststartdatum")));
+
+        // Department info: the active rules of the role whose trigger matches a row of their table.
+        api.MapGet("/abteilunginfo/evaluate", (string? role) =>
+        {
+            List<JsonObject> rules;
+            lock (state.Gate) rules = state.Collection("abteilunginfo/rules").ToList();
+            var messages = rules
+                .Where(rule => Json.Text(rule["active"]) != "false" && string.Equals(Json.Text(rule["mitgliedrolle"]), role, StringComparison.OrdinalIgnoreCase))
+                .Where(rule => RuleMatches(state, rule))
+                .Select(rule => Json.Text(rule["nachricht"]) ?? "")
+                .ToList();
+            return Results.Json(new { messages });
+        });
+        api.MapGet("/abteilunginfo/tables", () => Results.Json(Collections.Table.Select(t => new { name = t.Route })));
+        api.MapGet("/abteilunginfo/tables/{table}/columns", (string table) =>
+        {
+            lock (state.Gate)
+                return Results.Json(state.Collection(table).SelectMany(o => o.Select(p => p.Key)).Distinct()
+                    .Select(name => new { name, type = "text" }).ToList());
+        });
+
+        // App info: key/value pairs, read by key prefix.
+        api.MapGet("/app-info", (string? prefix) =>
+        {
+            lock (state.Gate)
+                return Results.Json(state.Collection("app-info")
+                    .Where(o => (Json.Text(o["key"]) ?? "").StartsWith(prefix ?? "", StringComparison.Ordinal))
+                    .ToDictionary(o => Json.Text(o["key"])!, o => Json.Text(o["value"]) ?? ""));
+        });
+        api.MapPut("/app-info/{key}", async (string key, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var entry = new JsonObject { ["key"] = key, ["value"] = Json.Text(body["value"]) ?? "", ["updated_at"] = DateTime.UtcNow, ["updated_by"] = Json.Text(body["updated_by"]), ["source"] = Json.Text(body["source"]) };
+            lock (state.Gate)
+            {
+                var list = state.Collection("app-info");
+                list.RemoveAll(o => Json.Text(o["key"]) == key);
+                list.Add(entry);
+            }
+            return Results.Json(entry);
+        });
+        api.MapDelete("/app-info/{key}", (string key) =>
+        {
+            lock (state.Gate) return state.Collection("app-info").RemoveAll(o => Json.Text(o["key"]) == key) > 0 ? Results.NoContent() : Results.NotFound();
+        });
+
+        // Breathing apparatus: look-up by barcode and the next free number.
+        foreach (var route in new[] { "flasche", "pa_geraet", "pamaske", "lungenautomat", "grundgeraet" })
+        {
+            var c = Collections.Info(route);
+            api.MapGet($"/{route}/barcode/{{code}}", (string code) =>
+            {
+                lock (state.Gate)
+                    return state.Collection(route).FirstOrDefault(o => string.Equals(Json.Text(o["barcode"]), code, StringComparison.OrdinalIgnoreCase)) is { } o
+                        ? Results.Json(o) : Results.NotFound();
+            });
+            api.MapGet($"/{route}/next_id", () => { lock (state.Gate) return Results.Json(Collections.NextNumber(c, state.Collection(route))); });
+        }
+
+        api.MapDelete("/waschmaschine/by_barcode/{barcode}", (string barcode) =>
+        {
+            lock (state.Gate)
+                return state.Collection("waschmaschine").RemoveAll(o => string.Equals(Json.Text(o["barcode"]), barcode, StringComparison.OrdinalIgnoreCase)) > 0
+                    ? Results.NoContent() : Results.NotFound();
+        });
+
+        api.MapGet("/mitglied-quavivel/summary", () =>
+        {
+            lock (state.Gate)
+                return Results.Json(state.Collection("mitglied-quavivel").Select(m => new
+                {
+                    mitglied_id = Json.Field(m, "mitglied_id"),
+                    display_name = DisplayName(m),
+                    vorname = Json.Field(m, "VORNAME") ?? Json.Field(m, "vorname"),
+                    nachname = Json.Field(m, "NACHNAME") ?? Json.Field(m, "nachname"),
+                    aktiv = true,
+                }).ToList());
+        });
+        api.MapGet("/mitglied-quavivel/map-points", () => MapPoints(state, "mitglied-quavivel"));
+        api.MapGet("/ortswehr/map_points", () => MapPoints(state, "ortswehr"));
+    }
+
+    public static JsonObject? CurrentUser(ServerState state, HttpRequest r)
+    {
+        var header = r.Headers.Authorization.ToString();
+        return header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
+               && state.Sessions.TryGetValue(header["Bearer ".Length..].Trim(), out var user) ? user : null;
+    }
+
+    public static bool IsAdmin(ServerState state, JsonObject user)
+        => user == state.Admin || string.Equals(Json.Field(user, "APP_ROLLE"), "Admin", StringComparison.OrdinalIgnoreCase);
+
+    public static string DisplayName(JsonObject user)
+    {
+        var name = Json.Field(user, "display_name")
+                   ?? $"{Json.Field(user, "VORNAME") ?? Json.Field(user, "vorname")} {Json.Field(user, "NACHNAME") ?? Json.Field(user, "nachname")}".Trim();
+        return name.Length > 0 ? name : Json.Field(user, "mitglied_id") ?? "";
+    }
+
+    /// <summary>The access targets the client knows (001's AccessTargets), each configurable.</summary>
+    public static readonly List<Target> Catalog = BuildCatalog();
+
+    public sealed record Target(string TargetId, string DisplayName, string Application, string Domain, string TargetType,
+        string? ParentId, bool Configurable, IReadOnlyList<string> AllowedScopes, bool SystemCritical);
+
+    private static List<Target> BuildCatalog()
+    {
+        var fields = typeof(AccessTargets).GetFields().Where(f => f.IsLiteral).ToList();
+        var ids = fields.Select(f => (string)f.GetRawConstantValue()!).ToHashSet();
+        return fields.Select(f =>
+        {
+            var id = (string)f.GetRawConstantValue()!;
+            var parent = ids.Where(p => id.StartsWith(p + ".", StringComparison.Ordinal)).MaxBy(p => p.Length);
+            return new Target(id, f.Name, "FireDB", id.Split('.').ElementAtOrDefault(1) ?? "firedb", parent is null ? "Module" : "Action",
+                parent, true, ["Global"], IsAdminTarget(id));
+        }).ToList();
+    }
+
+    private static bool IsAdminTarget(string id)
+        => id.StartsWith(AccessTargets.Admin, StringComparison.Ordinal) || id.StartsWith("firedb.system.", StringComparison.Ordinal)
+           || id.StartsWith("firedb.view.admin.", StringComparison.Ordinal);
+
+    private static IResult Login(ServerState state, JsonObject user)
+    {
+        var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+        state.Sessions[token] = user;
+        var id = Json.Field(user, "mitglied_id");
+        var role = user == state.Admin ? "Admin" : Json.Field(user, "APP_ROLLE") ?? "Mitglied";
+        var name = DisplayName(user);
+        return Results.Json(new
+        {
+            access_token = token,
+            token_type = "bearer",
+            mitglied_id = id,
+            display_name = name,
+            role,
+            username = Json.Field(user, "username") ?? Json.Field(user, "APP_USERNAME"),
+            user = new
+            {
+                userId = id,
+                mitglied_id = id,
+                displayName = name,
+                display_name = name,
+                role,
+                vorname = Json.Field(user, "VORNAME"),
+                nachname = Json.Field(user, "NACHNAME"),
+                ortskommando_funktion = Json.Field(user, "ORTSKOMMANDO_FUNKTION"),
+                sonderfunktion = Json.Field(user, "SONDERFUNKTION"),
+                dienstgrad = Json.Field(user, "DNST_GR") ?? Json.Field(user, "dienstgrad"),
+                abteilung = Json.Field(user, "ABTEILUNG") ?? Json.Field(user, "abteilung"),
+            },
+        });
+    }
+
+    /// <summary>The object with the latest start date (then the last created) of the collection.</summary>
+    private static JsonObject? Latest(ServerState state, string route, string dateField)
+    {
+        lock (state.Gate)
+            return (JsonObject?)state.Collection(route)
+                .Select((o, i) => (o, i))
+                .OrderBy(x => DateTime.TryParse(Json.Text(x.o[dateField]), out var d) ? d : DateTime.MinValue)
+                .ThenBy(x => x.i)
+                .LastOrDefault().o?.DeepClone();
+    }
+
+    /// <summary>
+    /// A rule fires when a row of its trigger table has the trigger attribute: "exists" (or no mode)
+    /// needs a value, "equals" needs the trigger value, "contains" needs it as a part.
+    /// </summary>
+    private static bool RuleMatches(ServerState state, JsonObject rule)
+    {
+        var table = Json.Text(rule["trigger_tabelle"]);
+        var attribute = Json.Text(rule["trigger_attribut"]);
+        if (string.IsNullOrWhiteSpace(table) || string.IsNullOrWhiteSpace(attribute)) return true;
+        var expected = Json.Text(rule["trigger_value"]) ?? "";
+        return state.Collection(table).Any(row => Json.Text(row[attribute]) is { } value && (Json.Text(rule["trigger_mode"])?.ToLowerInvariant() switch
+        {
+            "equals" => string.Equals(value, expected, StringComparison.OrdinalIgnoreCase),
+            "contains" => value.Contains(expected, StringComparison.OrdinalIgnoreCase),
+            _ => !string.IsNullOrWhiteSpace(value),
+        }));
+    }
+
+    /// <summary>Map points: the objects of the collection that carry coordinates (lat/lon as numbers).</summary>
+    private static IResult MapPoints(ServerState state, string route)
+    {
+        var points = new List<JsonObject>();
+        lock (state.Gate)
+            foreach (var o in state.Collection(route))
+                if (double.TryParse(Json.Field(o, "lat") ?? Json.Field(o, "latitude"), System.Globalization.CultureInfo.InvariantCulture, out var lat)
+                    && double.TryParse(Json.Field(o, "lon") ?? Json.Field(o, "longitude"), System.Globalization.CultureInfo.InvariantCulture, out var lon))
+                {
+                    var point = (JsonObject)o.DeepClone();
+                    point["lat"] = lat;
+                    point["lon"] = lon;
+                    point["vorname"] ??= Json.Field(o, "VORNAME");
+                    point["nachname"] ??= Json.Field(o, "NACHNAME");
+                    points.Add(point);
+                }
+        return Results.Json(points);
+    }
+}
