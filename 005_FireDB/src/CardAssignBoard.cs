@@ -83,7 +83,7 @@ internal sealed class CardAssignBoard
         };
         for (int i = 0; i < _slots.Length; i++)
         {
-            var frame = CardUi.BuildSlotFrame(CardUi.BuildEmptySlotContent("frei"), enabled: true);
+            var frame = CardUi.BuildSlotFrame(CardUi.BuildEmptySlotContent("frei"), isEmpty: true);
             _slotFrames.Add(frame);
             // Copies the loop variable so each tap handler keeps its own slot index instead of the
             // final value of i.

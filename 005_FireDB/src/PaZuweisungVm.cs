@@ -192,8 +192,8 @@ private View BuildVehicleContent(
     };
 
     // Anzahlen ermitteln – Geräte-Anzahl NUR aus den beiden vorhandenen Feldern
-    var pGsb = f.pa_geraete_kabine_plaetze;   // object?
-    var pGres = f.pa_geraete_reserve_plaetze; // object?
+    object? pGsb = f.pa_geraete_kabine_plaetze;   // object?
+    object? pGres = f.pa_geraete_reserve_plaetze; // object?
     var pMasken = f.pa_masken_plaetze;        // object?
     var pFlaschen = f.pa_flaschen_plaetze;    // object?
 

@@ -63,13 +63,13 @@ public static class QuavivelMemberMetadata
     /// params array, so it cannot be left out.
     /// </summary>
     private static QuavivelMemberField E(string h, string l, bool req, params string[] values)
-        => new(h, l, QuavivelFieldKind.Enum, null, req, values: values);
+        => new(h, l, QuavivelFieldKind.Enum, null, req, AllowedValues: values);
     /// <summary>
     /// Text field with suggestions: the listed values are offered as choices, but the kind stays
     /// Text and the maximum length still applies, so other values remain possible.
     /// </summary>
     private static QuavivelMemberField C(string h, string l, int max, bool req, params string[] values)
-        => new(h, l, QuavivelFieldKind.Text, max, req, suggestions: values);
+        => new(h, l, QuavivelFieldKind.Text, max, req, CheckboxValues: values);
 
     /// <summary>
     /// The full member record schema, built once per process. Each section lists its display name,

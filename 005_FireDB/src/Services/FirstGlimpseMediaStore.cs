@@ -1,4 +1,5 @@
 using FireDB.Models;
+using FireDB.Shared.DTOs.Media;
 using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -66,9 +67,9 @@ public sealed class FirstGlimpseMediaStore
     {
         // A server-supplied download_url is used as is after its leading '/' is removed, so it
         // resolves under the base address path instead of the host root.
-        var relative = string.IsNullOrWhiteSpace(item.download_url)
-            ? BasePath + "/" + Uri.EscapeDataString(item.media_id) + "/download"
-            : item.download_url.TrimStart('/');
+        var relative = string.IsNullOrWhiteSpace(item.DownloadUrl)
+            ? BasePath + "/" + Uri.EscapeDataString(item.MediaId) + "/download"
+            : item.DownloadUrl.TrimStart('/');
 
         // This throws if the HttpClient has no BaseAddress.
         return new Uri(_api.BaseAddress!, relative);
@@ -82,13 +83,13 @@ public sealed class FirstGlimpseMediaStore
         using var response = await _api.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead);
         await EnsureSuccessAsync(response);
 
-        var fileName = MakeSafeFileName(string.IsNullOrWhiteSpace(item.original_filename)
-            ? item.stored_filename
-            : item.original_filename);
+        var fileName = MakeSafeFileName(string.IsNullOrWhiteSpace(item.OriginalFilename)
+            ? item.StoredFilename
+            : item.OriginalFilename);
 
         // The media_id prefix keeps cached files with the same name from different items apart;
         // the same item overwrites its earlier cache file.
-        var target = Path.Combine(FileSystem.CacheDirectory, "first_glimpse_" + item.media_id + "_" + fileName);
+        var target = Path.Combine(FileSystem.CacheDirectory, "first_glimpse_" + item.MediaId + "_" + fileName);
         await using var input = await response.Content.ReadAsStreamAsync();
         await using var output = File.Create(target);
         await input.CopyToAsync(output);
@@ -102,9 +103,9 @@ public sealed class FirstGlimpseMediaStore
         var target = Path.Combine(documentsFolder, "FireDB", "Medien");
         Directory.CreateDirectory(target);
 
-        var fileName = MakeSafeFileName(string.IsNullOrWhiteSpace(item.original_filename)
-            ? item.stored_filename
-            : item.original_filename);
+        var fileName = MakeSafeFileName(string.IsNullOrWhiteSpace(item.OriginalFilename)
+            ? item.StoredFilename
+            : item.OriginalFilename);
 
         var destination = Path.Combine(target, fileName);
         // On a name clash a local timestamp suffix is added, e.g. "foto_20240101_120000.jpg"; two

@@ -1,7 +1,7 @@
 using FireDB.Models;
 using FireDB.Services;
 using FireDB.Services.ShiftPlanning;
-using FireDB.Shared.DTOs.ShiftPlanning;
+using FireDB.Shared.ShiftPlanning;
 
 namespace FireDB.ViewModels;
 

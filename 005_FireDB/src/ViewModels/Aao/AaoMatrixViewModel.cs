@@ -144,7 +144,7 @@ public sealed class AaoMatrixViewModel : INotifyPropertyChanged
             // The mode follows the chosen version: drafts are shown as a plan matrix, anything
             // else is resolved operationally. Setting Mode here overrides any mode the user had
             // picked before.
-            Mode = SelectedVersion.Status == "Draft" ? AaoViewMode.Plan : AaoViewMode.Operational;
+            Mode = SelectedVersion.Status == "Draft" ? AaoViewMode.Plan : AaoViewMode.CurrentEffective;
             if (Mode == AaoViewMode.Plan) await LoadPlanMatrixAsync(ct);
             else await ResolveAsync(ct);
         }
