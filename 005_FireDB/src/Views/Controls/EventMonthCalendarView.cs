@@ -8,6 +8,8 @@ using System;
 
 namespace FireDB.Views.Controls;
 
+public enum CalendarEventBand { None, Service, Event, Course }
+
 public sealed record CalendarEventItem(
     string Id,
     DateTime Date,

@@ -85,7 +85,7 @@ public sealed class VehicleTableauRow : INotifyPropertyChanged
             Tableau = tableau,
             StatusCode = status,
             MarkerText = tableau?.FmsStatus is >= 1 and <= 9
-                ? tableau.FmsStatus.Value.ToString(CultureInfo.InvariantCulture)
+                ? tableau.FmsStatus.ToString(CultureInfo.InvariantCulture)
                 : StatusMarker(status, tableau?.IsStale == true),
             MarkerColor = StatusColor(status, tableau?.IsStale == true),
             StatusLine = string.IsNullOrWhiteSpace(tableau?.Einsatzabschnitt)
