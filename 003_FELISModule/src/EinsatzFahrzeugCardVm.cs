@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using FireDB.Shared.DTOs.Alarmierung;
 
 namespace FELIS.Module;
 

@@ -488,13 +488,13 @@ namespace FELIS.Module
 
 		private async void VmOnPropertyChanged(object? sender, PropertyChangedEventArgs e)
 		{
-			if (e.PropertyName == nameof(MainPageVm.Einsatznummer))
+			if (e.PropertyName == nameof(FelisMainViewModel.Einsatznummer))
 			{
 				await ResetMapsForNewEinsatzAsync();
 				return;
 			}
 
-			if (e.PropertyName == nameof(MainPageVm.MapRefreshToken))
+			if (e.PropertyName == nameof(FelisMainViewModel.MapRefreshToken))
 			{
 				await RefreshMapAsync(MapTarget.Small);
 
@@ -510,7 +510,7 @@ namespace FELIS.Module
 
 		private async void VmOnOverlayChanged(object? sender, PropertyChangedEventArgs e)
 		{
-			if (e.PropertyName != nameof(MainPageVm.IsMapOverlayVisible))
+			if (e.PropertyName != nameof(FelisMainViewModel.IsMapOverlayVisible))
 				return;
 
 			if (_vm.IsMapOverlayVisible)

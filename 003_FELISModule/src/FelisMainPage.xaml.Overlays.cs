@@ -18,14 +18,14 @@ public partial class FelisMainPage
         PropertyNameCaseInsensitive = true
     };
 
-    private async Task LoadAndApplyOverlaysAsync(bool applyToSmallToo)
+    private async Task LoadAndApplyOverlaysAsync(bool applyToSmallToo = true, bool forceReload = false)
     {
         try
         {
             var einsatznummer = (_vm.Einsatznummer ?? "").Trim();
             if (einsatznummer.Length == 0) return;
 
-            if (_overlaysLoadedForCurrentEinsatz &&
+            if (!forceReload && _overlaysLoadedForCurrentEinsatz &&
                 string.Equals(_overlaysEinsatzKey, einsatznummer, StringComparison.OrdinalIgnoreCase))
                 return;
 
@@ -242,6 +242,8 @@ public partial class FelisMainPage
         if (!swallow)
             throw last ?? new InvalidOperationException("EvaluateJavaScriptAsync fehlgeschlagen");
     }
+
+    private Task EvalJsAsync(WebView wv, string script, int tries) => EvalJsAsync(wv, script, tries, swallow: true);
 
     private async Task<string?> EvalJsReturnAsync(WebView wv, string script)
     {
@@ -481,7 +483,7 @@ public partial class FelisMainPage
         }
     }
 
-    private static void StyleCategoryButton(Button b, bool on)
+    private static void SetCatButtonStyle(Button b, bool on)
     {
         if (b == null) return;
 

@@ -1,7 +1,6 @@
 using FELIS.Module.Popups;
 using FELIS.Module.Services;
 using FireDB.Client.Api;
-using FireDB.Shared.DTOs.Incidents;
 using FireDB.Shared.Services.Pdf;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Platform;
@@ -88,6 +87,7 @@ public partial class FelisMainPage : ContentPage
         _incidentSectionsApiClient = incidentSectionsApiClient;
         _pdfDocumentService = pdfDocumentService;
         BindingContext = vm;
+        CvJournal.ItemTemplate = CreateJournalEventTemplate();
 
         NavigationPage.SetHasNavigationBar(this, false);
 
@@ -401,6 +401,7 @@ public partial class FelisMainPage : ContentPage
         if (Window is null || Window.Handler is null || Window.Page is null || Handler is null)
             return false;
 
+#if WINDOWS
         if (Handler.PlatformView is Microsoft.UI.Xaml.FrameworkElement frameworkElement && frameworkElement.XamlRoot is null)
             return false;
 
@@ -410,6 +411,7 @@ public partial class FelisMainPage : ContentPage
         {
             return false;
         }
+#endif
 
         return true;
     }
@@ -477,7 +479,7 @@ public partial class FelisMainPage : ContentPage
             {
                 AcknowledgementType = string.IsNullOrWhiteSpace(replyText)
                     ? FireDB.Shared.Enums.PlatformAcknowledgementType.Verstanden
-                    : FireDB.Shared.Enums.PlatformAcknowledgementType.VerstandenUndAntworten,
+                    : FireDB.Shared.Enums.PlatformAcknowledgementType.VerstandenUndAntwort,
                 ReplyText = replyText,
                 AcknowledgedAtUtc = DateTimeOffset.UtcNow
             });

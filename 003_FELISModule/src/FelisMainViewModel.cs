@@ -13,9 +13,11 @@ using System.Linq;
 using System.Net.Http.Json;
 using System.Threading;
 using System.Threading.Tasks;
+#if WINDOWS
 using WinRT.Interop;
 using Windows.Storage;
 using Windows.Storage.Pickers;
+#endif
 
 using FireDB.Client.Api;
 using FireDB.Shared.DTOs.Platform;
@@ -1049,14 +1051,14 @@ public partial class FelisMainViewModel : ObservableObject
                             existing.FmsStatus = newStatus;
                             await TryLogEventAsync(new FelisEinsatzFahrzeugEventCreateDto
                             {
-                                einsatznummer = Einsatznummer!,
-                                fahrzeug_id = fahrzeug.FahrzeugId,
-                                fahrzeug_kennung = fahrzeug.FahrzeugKennung,
-                                fahrzeug_typ = fahrzeug.FahrzeugTyp,
-                                fms_status = newStatus,
-                                event_utc = DateTimeOffset.UtcNow,
-                                event_type = "status_change",
-                                meta_json = null
+                                Einsatznummer = Einsatznummer!,
+                                FahrzeugId = fahrzeug.FahrzeugId,
+                                FahrzeugKennung = fahrzeug.FahrzeugKennung,
+                                FahrzeugTyp = fahrzeug.FahrzeugTyp,
+                                FmsStatus = newStatus,
+                                EventUtc = DateTimeOffset.UtcNow,
+                                EventType = "status_change",
+                                MetaJson = null
                             });
 
                             EinsatzFahrzeuge.Remove(existing);
@@ -1099,14 +1101,14 @@ public partial class FelisMainViewModel : ObservableObject
 
                             await TryLogEventAsync(new FelisEinsatzFahrzeugEventCreateDto
                             {
-                                einsatznummer = Einsatznummer!,
-                                fahrzeug_id = fahrzeug.FahrzeugId,
-                                fahrzeug_kennung = kennung,
-                                fahrzeug_typ = typ,
-                                fms_status = newStatus,
-                                event_utc = card.BoundAtUtc ?? DateTimeOffset.UtcNow,
-                                event_type = "bound_to_einsatz",
-                                meta_json = null
+                                Einsatznummer = Einsatznummer!,
+                                FahrzeugId = fahrzeug.FahrzeugId,
+                                FahrzeugKennung = kennung,
+                                FahrzeugTyp = typ,
+                                FmsStatus = newStatus,
+                                EventUtc = card.BoundAtUtc ?? DateTimeOffset.UtcNow,
+                                EventType = "bound_to_einsatz",
+                                MetaJson = null
                             });
                         }
                         else
@@ -1116,14 +1118,14 @@ public partial class FelisMainViewModel : ObservableObject
 
                         await TryLogEventAsync(new FelisEinsatzFahrzeugEventCreateDto
                         {
-                            einsatznummer = Einsatznummer!,
-                            fahrzeug_id = fahrzeug.FahrzeugId,
-                            fahrzeug_kennung = fahrzeug.FahrzeugKennung,
-                            fahrzeug_typ = fahrzeug.FahrzeugTyp,
-                            fms_status = newStatus,
-                            event_utc = DateTimeOffset.UtcNow,
-                            event_type = "status_change",
-                            meta_json = null
+                            Einsatznummer = Einsatznummer!,
+                            FahrzeugId = fahrzeug.FahrzeugId,
+                            FahrzeugKennung = fahrzeug.FahrzeugKennung,
+                            FahrzeugTyp = fahrzeug.FahrzeugTyp,
+                            FmsStatus = newStatus,
+                            EventUtc = DateTimeOffset.UtcNow,
+                            EventType = "status_change",
+                            MetaJson = null
                         });
 
                         await TryLoadJournalAsync();
@@ -1411,6 +1413,7 @@ public partial class FelisMainViewModel : ObservableObject
         }
     }
 
+#if WINDOWS
     /// <summary>
     /// Uses the first MAUI window. Before its handler is created there is no native view, and Zero
     /// is returned.
@@ -1426,6 +1429,7 @@ public partial class FelisMainViewModel : ObservableObject
         // MAUI/WinUI: HWND ziehen
         return WinRT.Interop.WindowNative.GetWindowHandle(nativeWindow);
     }
+#endif
 
     /// <summary>
     /// A WinUI picker needs the native window handle before it is shown. Without
@@ -1433,6 +1437,7 @@ public partial class FelisMainViewModel : ObservableObject
     /// </summary>
     private async Task SavePdfWithDialogWindowsAsync(byte[] bytes, string filename)
     {
+#if WINDOWS
         var picker = new Windows.Storage.Pickers.FileSavePicker
         {
             SuggestedStartLocation = PickerLocationId.DocumentsLibrary,
@@ -1458,6 +1463,12 @@ public partial class FelisMainViewModel : ObservableObject
         await Windows.Storage.FileIO.WriteBytesAsync(file, bytes);
 
         await _host.ShowToastAsync("PDF gespeichert:\n" + file.Path);
+#else
+        // Off Windows the file is saved through the toolkit's file saver.
+        var result = await CommunityToolkit.Maui.Storage.FileSaver.Default.SaveAsync(filename, new MemoryStream(bytes));
+        result.EnsureSuccess();
+        await _host.ShowToastAsync("PDF gespeichert:\n" + result.FilePath);
+#endif
     }
 
 

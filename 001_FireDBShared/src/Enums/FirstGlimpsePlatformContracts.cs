@@ -79,7 +79,15 @@ public enum PlatformMessageOutboxState
     InProgress = 1,
     Failed = 2,
     Completed = 3,
-    Blocked = 4
+    Blocked = 4,
+    /// <summary>
+    /// Waits for a FireDB login; retried only on an explicit retry.
+    /// </summary>
+    NeedsLogin = 5,
+    /// <summary>
+    /// Rejected by the server as final (bad request, not found, conflict); never retried.
+    /// </summary>
+    DeliveryFailed = 6
 }
 
 /// <summary>
@@ -106,5 +114,10 @@ public enum PlatformMessagingRealtimeEventType
     ParticipantAvailabilityChanged = 5,
     ConnectionAccepted = 6,
     Heartbeat = 7,
-    ServerShutdown = 8
+    ServerShutdown = 8,
+    /// <summary>
+    /// The client should run its outbox and check for new messages.
+    /// </summary>
+    SyncRequired = 9,
+    Expired = 10
 }

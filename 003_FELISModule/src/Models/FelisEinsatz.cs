@@ -99,6 +99,7 @@ public sealed class FelisEinsatzFahrzeugDetailsUpsertDto
     public int pa_traeger { get; set; }
 }
 
+#if SECOND_COPY
 public sealed class FelisEinsatzFahrzeugEventCreateDto
 {
     public string einsatznummer { get; set; } = "";
@@ -119,6 +120,7 @@ public sealed class FelisEinsatzFahrzeugEventCreateDto
     /// </summary>
     public string? meta_json { get; set; }
 }
+#endif
 
 public sealed class FelisEinsatzBoundVehicleReadDto
 {

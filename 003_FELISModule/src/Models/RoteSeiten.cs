@@ -65,6 +65,14 @@ public class RoteSeitenKontaktReadDto
 
     public string? informationen { get; set; }
 
+    /// <summary>
+    /// A contact taken from another source is identified by source_type and source_id and is
+    /// read-only; contacts created locally default to "rote_seiten".
+    /// </summary>
+    public string? source_id { get; set; }
+    public string source_type { get; set; } = "rote_seiten";
+    public bool is_readonly { get; set; }
+
     public DateTime? created_at { get; set; }
     public DateTime? updated_at { get; set; }
 

@@ -578,7 +578,7 @@ public sealed class FelisGebaeudeplaeneOverlayPopup : ContentView
 
         var request = new PlatformMessageCreateDto
         {
-            MessageType = PlatformMessageType.BuildingPlanShare,
+            MessageType = PlatformMessageType.BuildingPlanReference,
             Einsatznummer = _einsatznummerProvider(),
             Subject = "Gebaeudeplan",
             BodyText = $"Gebaeudeplan: {_currentPlan.Title}, Seite {pageNumber}",

@@ -224,9 +224,9 @@ public sealed class FelisNachrichtenOverlayPopup : ContentView
                 "Nachrichten: Reconnect",
             PlatformMessagingRealtimeConnectionState.AuthenticationRequired =>
                 "Nachrichten: FireDB-Anmeldung erforderlich",
-            PlatformMessagingRealtimeConnectionState.RegistrationRejected =>
+            PlatformMessagingRealtimeConnectionState.RegistrationInvalid =>
                 "Nachrichten: FELIS-Registrierung ungueltig",
-            PlatformMessagingRealtimeConnectionState.Disabled =>
+            PlatformMessagingRealtimeConnectionState.Offline =>
                 "Nachrichten: Offline",
             _ =>
                 "Nachrichten: Polling aktiv"
@@ -858,7 +858,7 @@ public sealed class FelisNachrichtenOverlayPopup : ContentView
         {
             var create = new PlatformMessageCreateDto
             {
-                MessageType = PlatformMessageType.FreeText,
+                MessageType = PlatformMessageType.Information,
                 Einsatznummer = CurrentEinsatznummer(),
                 BodyText = body,
                 RecipientIds = recipients.Select(x => x.ParticipantId).ToArray(),
@@ -1076,7 +1076,7 @@ public sealed class FelisNachrichtenOverlayPopup : ContentView
         // The first image is taken, matched either by attachment type or by an image/ content
         // type. Further images are not shown.
         var attachment = message.Attachments.FirstOrDefault(x =>
-            x.AttachmentType == PlatformAttachmentType.Picture
+            x.AttachmentType == PlatformAttachmentType.Photo
             || x.ContentType.StartsWith("image/", StringComparison.OrdinalIgnoreCase));
         if (attachment is null)
         {
@@ -1204,8 +1204,8 @@ public sealed class FelisNachrichtenOverlayPopup : ContentView
                 new PlatformMessageAcknowledgementDto
                 {
                     AcknowledgementType = string.IsNullOrWhiteSpace(replyText)
-                        ? PlatformAcknowledgementType.Understood
-                        : PlatformAcknowledgementType.Reply,
+                        ? PlatformAcknowledgementType.Verstanden
+                        : PlatformAcknowledgementType.VerstandenUndAntwort,
                     ReplyText = replyText,
                     AcknowledgedAtUtc = DateTimeOffset.UtcNow
                 });
@@ -1311,6 +1311,7 @@ public sealed class FelisNachrichtenOverlayPopup : ContentView
             return false;
         }
 
+#if WINDOWS
         if (page.Handler.PlatformView is Microsoft.UI.Xaml.FrameworkElement pageElement
             && pageElement.XamlRoot is null)
         {
@@ -1323,6 +1324,7 @@ public sealed class FelisNachrichtenOverlayPopup : ContentView
         {
             return false;
         }
+#endif
 
         return true;
     }

@@ -34,7 +34,7 @@ public sealed class FelisMessageListItem
     /// answered recipients need no acknowledgement.
     /// </summary>
     public bool RequiresAcknowledgement =>
-        Message.Recipients.Any(x => x.DeliveryStatus is PlatformDeliveryStatus.Pending or PlatformDeliveryStatus.Delivered or PlatformDeliveryStatus.Displayed);
+        Message.Recipients.Any(x => x.DeliveryStatus is PlatformDeliveryStatus.Created or PlatformDeliveryStatus.Queued or PlatformDeliveryStatus.Delivered or PlatformDeliveryStatus.Displayed);
 
     public string DirectionText => IsIncoming ? "Eingang" : "Ausgang";
 
@@ -105,11 +105,11 @@ public sealed class FelisMessageListItem
     {
         return status switch
         {
-            PlatformDeliveryStatus.AnsweredAndAcknowledged => 5,
+            PlatformDeliveryStatus.AcknowledgedWithReply => 5,
             PlatformDeliveryStatus.Acknowledged => 4,
             PlatformDeliveryStatus.Displayed => 3,
             PlatformDeliveryStatus.Delivered => 2,
-            PlatformDeliveryStatus.Pending => 1,
+            PlatformDeliveryStatus.Created or PlatformDeliveryStatus.Queued => 1,
             PlatformDeliveryStatus.Failed => 0,
             _ => 0
         };
@@ -120,10 +120,10 @@ public sealed class FelisMessageListItem
         return status switch
         {
             PlatformDeliveryStatus.Acknowledged => "Quittiert",
-            PlatformDeliveryStatus.AnsweredAndAcknowledged => "Quittiert mit Antwort",
+            PlatformDeliveryStatus.AcknowledgedWithReply => "Quittiert mit Antwort",
             PlatformDeliveryStatus.Displayed => "Angezeigt",
             PlatformDeliveryStatus.Delivered => "Zugestellt",
-            PlatformDeliveryStatus.Pending => "Ausstehend",
+            PlatformDeliveryStatus.Created or PlatformDeliveryStatus.Queued => "Ausstehend",
             PlatformDeliveryStatus.Failed => "Fehlgeschlagen",
             _ => status.ToString()
         };
@@ -161,11 +161,11 @@ public sealed class FelisOutboxListItem
 
     private string OperationText => _item.OperationType switch
     {
-        PlatformMessageOutboxOperationType.Send => "Nachricht",
-        PlatformMessageOutboxOperationType.SendWithPhoto => "Nachricht mit Foto",
+        PlatformMessageOutboxOperationType.SendMessage => "Nachricht",
+        PlatformMessageOutboxOperationType.SendMessageWithPhoto => "Nachricht mit Foto",
         PlatformMessageOutboxOperationType.MarkDisplayed => "Angezeigt",
         PlatformMessageOutboxOperationType.Acknowledge => "Quittierung",
-        PlatformMessageOutboxOperationType.Answer => "Antwort",
+        PlatformMessageOutboxOperationType.AcknowledgeWithReply => "Antwort",
         _ => _item.OperationType.ToString()
     };
 }

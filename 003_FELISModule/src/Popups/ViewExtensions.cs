@@ -2,7 +2,7 @@ using Microsoft.Maui.Controls;
 
 namespace FELIS.Module.Popups;
 
-internal static class ViewExtensions
+public static class ViewExtensions
 {
     /// <summary>
     /// Returns the same view so row and column can be chained while building a Grid inline; the row

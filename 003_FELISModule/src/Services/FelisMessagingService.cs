@@ -178,8 +178,8 @@ public sealed class FelisMessagingService : IFelisMessagingService
         PlatformMessageAcknowledgementDto acknowledgement,
         CancellationToken cancellationToken = default)
     {
-        var operationType = acknowledgement.AcknowledgementType == PlatformAcknowledgementType.Reply
-            ? PlatformMessageOutboxOperationType.Reply
+        var operationType = acknowledgement.AcknowledgementType == PlatformAcknowledgementType.VerstandenUndAntwort
+            ? PlatformMessageOutboxOperationType.AcknowledgeWithReply
             : PlatformMessageOutboxOperationType.Acknowledge;
         var item = new PlatformMessageOutboxItemDto
         {
@@ -250,7 +250,7 @@ public sealed class FelisMessagingService : IFelisMessagingService
             var changedRecipients = sentMessages
                 .Where(IsOwnMessage)
                 .SelectMany(x => x.Recipients)
-                .Where(x => x.DeliveryStatus is PlatformDeliveryStatus.Acknowledged or PlatformDeliveryStatus.Replied)
+                .Where(x => x.DeliveryStatus is PlatformDeliveryStatus.Acknowledged or PlatformDeliveryStatus.AcknowledgedWithReply)
                 .OrderBy(x => x.AcknowledgedAtUtc ?? DateTimeOffset.MinValue);
             foreach (var recipient in changedRecipients)
             {
@@ -282,7 +282,7 @@ public sealed class FelisMessagingService : IFelisMessagingService
     {
         return Task.FromResult<IReadOnlyList<PlatformMessageOutboxItemDto>>(
             ReadOutboxItems()
-                .Where(x => x.State != PlatformMessageOutboxState.Sent)
+                .Where(x => x.State != PlatformMessageOutboxState.Completed)
                 .OrderBy(x => x.CreatedAtUtc)
                 .ToList());
     }
@@ -327,8 +327,8 @@ public sealed class FelisMessagingService : IFelisMessagingService
         {
             OutboxId = outboxId,
             OperationType = localAttachmentPath is null
-                ? PlatformMessageOutboxOperationType.Send
-                : PlatformMessageOutboxOperationType.SendWithAttachment,
+                ? PlatformMessageOutboxOperationType.SendMessage
+                : PlatformMessageOutboxOperationType.SendMessageWithPhoto,
             ClientMessageId = preparedMessage.ClientMessageId,
             RecipientIds = preparedMessage.RecipientIds,
             RecipientDisplayText = recipientDisplayText,
@@ -367,7 +367,7 @@ public sealed class FelisMessagingService : IFelisMessagingService
         // ProcessOutboxAsync, which selects only Pending, Failed and, when forced, NeedsLogin.
         var inProgress = item with
         {
-            State = PlatformMessageOutboxState.Sending,
+            State = PlatformMessageOutboxState.InProgress,
             LastAttemptAtUtc = DateTimeOffset.UtcNow,
             RetryCount = item.RetryCount + 1
         };
@@ -378,11 +378,11 @@ public sealed class FelisMessagingService : IFelisMessagingService
             PlatformMessageDto? result = null;
             switch (inProgress.OperationType)
             {
-                case PlatformMessageOutboxOperationType.Send:
+                case PlatformMessageOutboxOperationType.SendMessage:
                     result = await _apiClient.SendMessageAsync(inProgress.Message!, cancellationToken: cancellationToken)
                         .ConfigureAwait(false);
                     break;
-                case PlatformMessageOutboxOperationType.SendWithAttachment:
+                case PlatformMessageOutboxOperationType.SendMessageWithPhoto:
                     await using (var stream = File.OpenRead(inProgress.AttachmentLocalPath!))
                     {
                         result = await _apiClient.SendMessageAsync(
@@ -400,7 +400,7 @@ public sealed class FelisMessagingService : IFelisMessagingService
                         cancellationToken).ConfigureAwait(false);
                     break;
                 case PlatformMessageOutboxOperationType.Acknowledge:
-                case PlatformMessageOutboxOperationType.Reply:
+                case PlatformMessageOutboxOperationType.AcknowledgeWithReply:
                     await _apiClient.AcknowledgeAsync(
                         inProgress.MessageId!,
                         inProgress.Acknowledgement!,
@@ -705,8 +705,8 @@ public sealed class FelisMessagingService : IFelisMessagingService
                 return;
             }
 
-            if (realtimeEvent.EventType is PlatformMessagingRealtimeEventType.Acknowledged
-                or PlatformMessagingRealtimeEventType.ReplyReceived
+            if (realtimeEvent.EventType is PlatformMessagingRealtimeEventType.MessageAcknowledged
+                or PlatformMessagingRealtimeEventType.MessageReplyAdded
                 or PlatformMessagingRealtimeEventType.Expired)
             {
                 await CheckIncomingAsync(cancellationToken: CancellationToken.None).ConfigureAwait(false);
@@ -782,7 +782,7 @@ public sealed class FelisMessagingService : IFelisMessagingService
         var own = participants.FirstOrDefault(x =>
                 x.ParticipantId.Equals(OwnParticipantId, StringComparison.OrdinalIgnoreCase))
             ?? participants.FirstOrDefault(x =>
-                x.ParticipantType == PlatformParticipantType.Felis
+                x.ParticipantType == PlatformParticipantType.FELIS
                 && (x.IsOnline || string.IsNullOrWhiteSpace(OwnParticipantId)));
         if (own is null)
         {
@@ -845,7 +845,7 @@ public sealed class FelisMessagingService : IFelisMessagingService
     /// </summary>
     private void RememberOwnParticipant(IEnumerable<PlatformMessageDto> messages)
     {
-        var own = messages.FirstOrDefault(x => x.SenderType == PlatformParticipantType.Felis);
+        var own = messages.FirstOrDefault(x => x.SenderType == PlatformParticipantType.FELIS);
         if (own is null)
         {
             return;

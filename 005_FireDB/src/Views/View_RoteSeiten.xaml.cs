@@ -1,5 +1,6 @@
 using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Maui.Views;
+using FELIS.Module.Models;
 using FireDB.Helpers;
 using FireDB.Models;
 using FireDB.Services;

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using FELIS.Module.Popups;
 using FireDB.Helpers;
 using FireDB.Models.Telefonie;
 using FireDB.Services.Telefonie;
