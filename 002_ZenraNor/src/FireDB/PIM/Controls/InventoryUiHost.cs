@@ -106,7 +106,7 @@ public sealed class InventoryFieldDisplay : Grid
         Add(new Label { Text = label, FontSize = 12, TextColor = InventoryVisual.Color("PimTextSecondary", "#6B7280") });
         // A null or whitespace value is shown as a dash instead of an empty cell.
         var v = new Label { Text = string.IsNullOrWhiteSpace(value) ? "–" : value, FontSize = 13, FontAttributes = FontAttributes.Bold, TextColor = InventoryVisual.Color("PimTextPrimary", "#111827") };
-        SetColumn(v, 1);
+        Grid.SetColumn(v, 1);
         Children.Add(v);
     }
 }

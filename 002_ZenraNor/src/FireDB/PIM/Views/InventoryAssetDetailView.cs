@@ -350,7 +350,7 @@ public sealed class InventoryAssetDetailView : InventoryViewBase<AssetDetailView
                 Date = parsed,
                 BackgroundColor = Microsoft.Maui.Graphics.Colors.White
             };
-            picker.DateSelected += (_, e) => values[field.Key] = e.NewDate.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+            picker.DateSelected += (_, e) => values[field.Key] = e.NewDate?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
             return picker;
         }
 
@@ -431,7 +431,7 @@ public sealed class InventoryAssetDetailView : InventoryViewBase<AssetDetailView
             if (picker.SelectedItem is string label)
             {
                 // A new filter always restarts at the first page.
-                await ViewModel.LoadTimelineAsync(filters[label], skip: 0);
+                await ViewModel.LoadTimelineAsync(filters[label], offset: 0);
                 Render();
             }
         };

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using FireDB.Client.Configuration;
 using FireDB.Client.Procurement.Repositories;
 using FireDB.PIM.Controls;
 using FireDB.Shared.DTOs.Procurement;

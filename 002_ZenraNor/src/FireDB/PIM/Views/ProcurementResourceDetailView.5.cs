@@ -3,7 +3,6 @@ using FireDB.Client.Procurement.Repositories;
 using FireDB.Client.Procurement.ViewModels;
 using FireDB.PIM.Controls;
 using FireDB.PIM.Hosting;
-using FireDB.PIM.Services;
 using FireDB.Shared.DTOs.Procurement;
 using Microsoft.Extensions.DependencyInjection;
 using System.Globalization;

@@ -1,12 +1,7 @@
 using System.Text.Json;
-using FireDB.Client.Procurement.DocumentSecurity;
 using FireDB.Client.Procurement.Api;
-using FireDB.Client.Procurement.Contracts;
-using FireDB.Shared.Authorization;
 using FireDB.Shared.DTOs.Procurement;
 using FireDB.Client.Procurement.Repositories;
-using FireDB.PIM.Procurement;
-using FireDB.PIM.Services;
 namespace FireDB.PIM.Views;
 
 public sealed partial class ProcurementResourceDetailView : ProcurementViewBase

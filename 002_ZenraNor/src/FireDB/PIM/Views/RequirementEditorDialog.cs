@@ -520,7 +520,7 @@ internal sealed class RequirementEditorDialog : ContentPage
             var requestedLines = lines.Select((x, i) => new OperationalRequirementLineDto(x.Article?.Id, x.Title, x.Description, x.Quantity, x.Unit, i == 0 ? estimated : null)).ToArray();
             ProcurementResourceDto saved;
             if (existing is null)
-                saved = await viewModel.CreateAsync(new OperationalRequirementCreateDto(entity.Id, station?.Id, title.Text.Trim(), reason.Text.Trim(), useDesiredDate.IsChecked ? DateOnly.FromDateTime(desiredDate.Date) : null, requestedLines, contactMember?.Id, approvalMode, approvalRole?.Id, approvalMember?.Id), Guid.NewGuid());
+                saved = await viewModel.CreateAsync(new OperationalRequirementCreateDto(entity.Id, station?.Id, title.Text.Trim(), reason.Text.Trim(), useDesiredDate.IsChecked ? DateOnly.FromDateTime(desiredDate.Date.Value) : null, requestedLines, contactMember?.Id, approvalMode, approvalRole?.Id, approvalMember?.Id), Guid.NewGuid());
             else
             {
                 // Updates need the row version the requirement was loaded with. Without one, no
@@ -528,7 +528,7 @@ internal sealed class RequirementEditorDialog : ContentPage
                 var version = existing.RowVersion ?? throw new InvalidOperationException("Die Version des Bedarfs fehlt.");
                 // The header update runs first. Each later line call takes the RowVersion from the
                 // previous response, so these calls must stay sequential and in this order.
-                saved = await viewModel.UpdateAsync(existing.ResourceId, new OperationalRequirementUpdateDto(entity.Id, station?.Id, title.Text.Trim(), reason.Text.Trim(), useDesiredDate.IsChecked ? DateOnly.FromDateTime(desiredDate.Date) : null, requestedLines, version, contactMember?.Id, approvalMode, approvalRole?.Id, approvalMember?.Id), Guid.NewGuid());
+                saved = await viewModel.UpdateAsync(existing.ResourceId, new OperationalRequirementUpdateDto(entity.Id, station?.Id, title.Text.Trim(), reason.Text.Trim(), useDesiredDate.IsChecked ? DateOnly.FromDateTime(desiredDate.Date.Value) : null, requestedLines, version, contactMember?.Id, approvalMode, approvalRole?.Id, approvalMember?.Id), Guid.NewGuid());
                 // These are the line ids the server had when the dialog opened. Lines without a
                 // "requirementLineId" are ignored here, so they can never be removed through this
                 // path.
@@ -601,7 +601,7 @@ internal sealed class RequirementEditorDialog : ContentPage
     /// The MIME type is chosen only from the lowercased file extension. Unknown extensions are sent
     /// as application/octet-stream.
     /// </summary>
-    private static string Mime(string name) => Path.GetExtension(name).ToLowerInvariant() switch
+    private static string Mime(string name) => System.IO.Path.GetExtension(name).ToLowerInvariant() switch
     {
         ".pdf" => "application/pdf",
         ".png" => "image/png",

@@ -261,7 +261,7 @@ internal sealed class SolicitationDeadlineDialog : ContentPage
     // The date part plus the picked time, marked Unspecified so GetUtcOffset below treats it as a
     // local wall-clock time.
     var local = DateTime.SpecifyKind(
-      date.Date.Date + time.Time,
+      date.Date!.Value.Date + time.Time!.Value,
       DateTimeKind.Unspecified);
 
     // Compares against the local clock, so a deadline even a minute in the past is rejected.

@@ -3,7 +3,7 @@ using System.Linq;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 
-namespace ZenraNor.PIM.Controls;
+namespace FireDB.PIM.Controls;
 
 public static class InventoryVisual
 {
@@ -105,8 +105,8 @@ public static View WithScrollHint(View scrollable)
     };
     // Children added by the initializer all default to row 0, so the middle and bottom labels must
     // be placed explicitly.
-    Grid.SetRow(((Grid)rail.Content).Children[1], 1);
-    Grid.SetRow(((Grid)rail.Content).Children[2], 2);
+    ((Grid)rail.Content).SetRow(((Grid)rail.Content).Children[1], 1);
+    ((Grid)rail.Content).SetRow(((Grid)rail.Content).Children[2], 2);
     var host = new Grid
     {
         ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) },

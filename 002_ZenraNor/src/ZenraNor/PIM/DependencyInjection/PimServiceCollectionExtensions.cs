@@ -1,11 +1,11 @@
-using ZenraNor.PIM.Hosting;
-using ZenraNor.PIM.Navigation;
-using ZenraNor.PIM.Tasks;
-using ZenraNor.Shared.Navigation;
+using FireDB.PIM.Hosting;
+using FireDB.PIM.Navigation;
+using FireDB.PIM.Tasks;
+using FireDB.Shared.Navigation;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 
-namespace ZenraNor.PIM.DependencyInjection;
+namespace FireDB.PIM.DependencyInjection;
 
 public static class PimServiceCollectionExtensions
 {

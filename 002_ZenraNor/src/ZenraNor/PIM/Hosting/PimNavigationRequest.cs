@@ -1,4 +1,4 @@
-namespace ZenraNor.PIM.Hosting;
+namespace FireDB.PIM.Hosting;
 
 /// <summary>
 /// ResourceId and ResourceKind are required only by the targets that need them; Navigate checks

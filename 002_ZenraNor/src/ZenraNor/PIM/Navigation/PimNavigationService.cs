@@ -1,11 +1,11 @@
-using ZenraNor.PIM.Hosting;
-using ZenraNor.PIM.Tasks;
-using ZenraNor.PIM.Views;
-using ZenraNor.PIM.Workspace;
+using FireDB.PIM.Hosting;
+using FireDB.PIM.Tasks;
+using FireDB.PIM.Views;
+using FireDB.PIM.Workspace;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 
-namespace ZenraNor.PIM.Navigation;
+namespace FireDB.PIM.Navigation;
 /// <summary>
 /// Each call builds a new navigation service with its own workspace layout and view, so sessions
 /// share no navigation state.

@@ -1,4 +1,4 @@
-namespace ZenraNor.PIM.Navigation;
+namespace FireDB.PIM.Navigation;
 
 public sealed class PimNavigationTreeState
 {

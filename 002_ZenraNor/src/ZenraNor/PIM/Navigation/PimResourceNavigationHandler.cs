@@ -1,7 +1,7 @@
-using ZenraNor.PIM.Hosting;
-using ZenraNor.Shared.Navigation;
+using FireDB.PIM.Hosting;
+using FireDB.Shared.Navigation;
 
-namespace ZenraNor.PIM.Navigation;
+namespace FireDB.PIM.Navigation;
 
 public sealed class PimResourceNavigationHandler(IPimWindowService windowService)
     : IResourceNavigationHandler
@@ -103,7 +103,7 @@ public sealed class PimResourceNavigationHandler(IPimWindowService windowService
 
         // For example, "procurement-bids" gives kind "bids".
         var kind = resourceType["procurement-".Length..];
-        if (!ZenraNor.Client.Procurement.Api.ProcurementRoutes.ResourceKinds.Contains(kind)) return false;
+        if (!FireDB.Client.Procurement.Api.ProcurementRoutes.ResourceKinds.Contains(kind)) return false;
 
         // No ID opens the list; an ID that is not a GUID leaves navigation null and the request
         // unsupported.

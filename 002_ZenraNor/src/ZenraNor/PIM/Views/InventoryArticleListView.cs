@@ -4,15 +4,14 @@ using System.Threading.Tasks;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using ZenraNor.Client.Inventory.ViewModels;
-using ZenraNor.PIM.Controls;
-using ZenraNor.PIM.Navigation;
-using ZenraNor.PIM.ViewModels;
-using ZenraNor.Shared.DTOs.Inventory;
+using FireDB.Client.Inventory.ViewModels;
+using FireDB.PIM.Controls;
+using FireDB.PIM.Navigation;
+using FireDB.Shared.DTOs.Inventory;
 using Button = Microsoft.Maui.Controls.Button;
 using Entry = Microsoft.Maui.Controls.Entry;
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 /// <summary>Inventarverwaltung Teil 2: Artikelliste.</summary>
 public sealed class InventoryArticleListView : InventoryViewBase<ArticleListViewModel>
@@ -41,7 +40,7 @@ public sealed class InventoryArticleListView : InventoryViewBase<ArticleListView
     /// The page size of 50 here must match the step in AddPager and its enable check. If one
     /// changes without the others, pages overlap or rows are skipped.
     /// </summary>
-    protected override Task LoadAsync(CancellationToken ct) => ViewModel.LoadAsync(new(search.Text, categoryId, Sort: "name", SortDir: "asc", Offset: offset, Limit: 50), ct);
+    protected override Task LoadAsync(CancellationToken ct) => ViewModel.LoadAsync(new(search.Text, categoryId, SortBy: "name", Direction: "asc", Offset: offset, Limit: 50), ct);
     /// <summary>
     /// A null page is not counted as empty. Only a loaded page with zero items is.
     /// </summary>
@@ -155,7 +154,7 @@ public sealed class InventoryAssetListView : InventoryViewBase<AssetListViewMode
     /// status. Sort index 2 ("Status") has no case of its own, so it falls back to
     /// "inventoryNumber" just like index 0. Index 1 ("Artikel") sends "name".
     /// </summary>
-    protected override Task LoadAsync(CancellationToken ct) => ViewModel.LoadAsync(new(search.Text, categoryId, status.SelectedIndex > 0 ? status.SelectedItem?.ToString() : null, Sort: sort.SelectedIndex switch { 1 => "name", 3 => "updatedAt", _ => "inventoryNumber" }, SortDir: "asc", Offset: offset, Limit: 50), ct);
+    protected override Task LoadAsync(CancellationToken ct) => ViewModel.LoadAsync(new(search.Text, categoryId, status.SelectedIndex > 0 ? status.SelectedItem?.ToString() : null, SortBy: sort.SelectedIndex switch { 1 => "name", 3 => "updatedAt", _ => "inventoryNumber" }, Direction: "asc", Offset: offset, Limit: 50), ct);
     protected override bool IsEmpty() => ViewModel.Page?.Items is { Count: 0 };
     protected override void Render()
     {

@@ -1,13 +1,13 @@
-using ZenraNor.PIM.Controls;
+using FireDB.PIM.Controls;
 using Microsoft.Maui;
 using Microsoft.Maui.Graphics;
 using MC = Microsoft.Maui.Controls;
 using SC = Microsoft.Maui.Controls.Shapes;
-using ZenraNor.Client.Inventory.ViewModels;
-using ZenraNor.Client.Procurement.Repositories;
-using ZenraNor.PIM.Navigation;
+using FireDB.Client.Inventory.ViewModels;
+using FireDB.Client.Procurement.Repositories;
+using FireDB.PIM.Navigation;
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 /// <summary>
 /// Home screen combining inventory counts from the view model with the personal procurement
@@ -18,7 +18,7 @@ public sealed class InventoryDashboardView : InventoryViewBase<InventoryDashboar
     private readonly IProcurementDashboardRepository procurement;
     private readonly IProcurementOperationalRepository operations;
     private readonly IProcurementDocumentWorkspaceRepository documents;
-    private ZenraNor.Shared.DTOs.Procurement.PimPersonalDashboardDto? personal;
+    private FireDB.Shared.DTOs.Procurement.PimPersonalDashboardDto? personal;
     public InventoryDashboardView(InventoryDashboardViewModel vm,IProcurementClientFacade facade,IPimNavigationService nav):base(vm,nav,"Dashboard")
     {
         procurement=facade.Dashboard; operations=facade.Operations; documents=facade.DocumentWorkspace;
@@ -46,12 +46,12 @@ public sealed class InventoryDashboardView : InventoryViewBase<InventoryDashboar
         // can exceed the cards shown; with no dashboard it shows 0.
         var tasks=new InventorySection($"Meine Aufgaben ({personal?.Tasks.OpenCount??0})","Dieselbe serverautoritativ gefilterte Projektion wie die Glocke.");
         // A resource id that is not a valid GUID makes the task button do nothing when clicked.
-        foreach(var task in personal?.Tasks.Items.Take(8)??Array.Empty<ZenraNor.Shared.DTOs.Platform.UserTaskDto>())
+        foreach(var task in personal?.Tasks.Items.Take(8)??Array.Empty<FireDB.Shared.DTOs.Platform.UserTaskDto>())
         { var b=InventoryVisual.Action(task.Title,false,false); b.Clicked+=(_,_)=>{ if(Guid.TryParse(task.ResourceId,out var id))Navigation.OpenProcurementDetail(task.ResourceKind,id,task.ActionKey);};
             tasks.Fields.Add(Card(new MC.VerticalStackLayout{Spacing=3,Children={b,Text(task.Summary,false),Text(task.RequiredRoleDisplayName??"",false)}})); }
         if(tasks.Fields.Count==0)tasks.Fields.Add(new InventoryEmptyState("Keine offenen Aufgaben","Aktuell sind keine persönlichen Aufgaben offen."));
         var cases=new InventorySection("Vorgänge mit meiner Beteiligung","Aktive Vorgänge mit konkreter fachlicher Beziehung.");
-        foreach(var item in personal?.InvolvedCases??Array.Empty<ZenraNor.Shared.DTOs.Procurement.PimInvolvedCaseDto>())
+        foreach(var item in personal?.InvolvedCases??Array.Empty<FireDB.Shared.DTOs.Procurement.PimInvolvedCaseDto>())
         { var title=InventoryVisual.Action(item.CaseNumber+" · "+item.Title,false,false);title.Clicked+=(_,_)=>Navigation.OpenProcurementDetail("cases",item.CaseId,null);
             cases.Fields.Add(Card(new MC.VerticalStackLayout{Spacing=3,Children={title,Text(ProcurementUi.DisplayValue(item.Status)+" · "+item.CurrentStep,false),Text(string.Join(", ",item.InvolvementReasons),false)}}));}
         if(cases.Fields.Count==0)cases.Fields.Add(new InventoryEmptyState("Keine laufenden Vorgänge","Aktuell gibt es keine laufenden Beschaffungsvorgänge mit Ihrer Beteiligung."));

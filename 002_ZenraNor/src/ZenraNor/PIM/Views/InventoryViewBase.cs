@@ -1,12 +1,12 @@
-using ZenraNor.PIM.Controls;
+using FireDB.PIM.Controls;
 using Microsoft.Maui;
 using Microsoft.Maui.Graphics;
 using MC = Microsoft.Maui.Controls;
 using SC = Microsoft.Maui.Controls.Shapes;
-using ZenraNor.Client.Inventory.ViewModels;
-using ZenraNor.PIM.Navigation;
+using FireDB.Client.Inventory.ViewModels;
+using FireDB.PIM.Navigation;
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 /// <summary>
 /// Shared shell for inventory views: a state label above a scrollable body, with loads that cancel
@@ -20,7 +20,7 @@ public abstract class InventoryViewBase<TViewModel> : MC.ContentView,
     protected readonly IPimNavigationService Navigation;
     protected readonly MC.VerticalStackLayout Body=new(){Spacing=10};
     protected readonly MC.Label StateLabel=new(){FontSize=13};
-    protected readonly ZenraNor.PIM.Workspace.InventoryWorkspaceLayout Workspace;
+    protected readonly FireDB.PIM.Workspace.InventoryWorkspaceLayout Workspace;
     private System.Threading.CancellationTokenSource? loadCts;
 
     protected abstract Task LoadAsync(CancellationToken ct);
@@ -95,9 +95,9 @@ public abstract class InventoryViewBase<TViewModel> : MC.ContentView,
     }
     protected static MC.Label Text(string value,bool heading=false)=>new(){Text=value,FontSize=heading?16:13,FontAttributes=heading?MC.FontAttributes.Bold:MC.FontAttributes.None,TextColor=InventoryVisual.Color(heading?"PimTextPrimary":"PimTextHint",heading?"#111827":"#374151")};
     protected static MC.Border Card(MC.View content)=>new(){Content=content,Padding=12,Margin=new Thickness(0,3),BackgroundColor=InventoryVisual.Color("PimInputBackground","#FFFFFF"),Stroke=InventoryVisual.Color("PimBorderLight","#E5E7EB"),StrokeShape=new SC.RoundRectangle{CornerRadius=8}};
-    protected void ShowCategoryTree(string section,IReadOnlyList<ZenraNor.Shared.DTOs.Inventory.InventoryCategoryTreeNodeDto> categories,Guid? selectedCategory,Action<Guid?> selectCategory)=>Workspace.ShowCategoryTree(section,categories,selectedCategory,selectCategory);
+    protected void ShowCategoryTree(string section,IReadOnlyList<FireDB.Shared.DTOs.Inventory.InventoryCategoryTreeNodeDto> categories,Guid? selectedCategory,Action<Guid?> selectCategory)=>Workspace.ShowCategoryTree(section,categories,selectedCategory,selectCategory);
     protected MC.Button RefreshAction(string title="Aktualisieren"){var b=InventoryVisual.HeaderAction(title,false);b.Clicked+=async(_,_)=>await ReloadAsync();return b;}
-    protected static void AddTimeline(MC.VerticalStackLayout body,ZenraNor.Shared.DTOs.Inventory.InventoryTimelinePageDto page)
+    protected static void AddTimeline(MC.VerticalStackLayout body,FireDB.Shared.DTOs.Inventory.InventoryTimelinePageDto page)
     {
         if(page.Items.Count==0){body.Add(new InventoryEmptyState("Keine Ereignisse","Für den gewählten Bereich liegen keine historischen Ereignisse vor."));return;}
         foreach(var e in page.Items)

@@ -1,12 +1,12 @@
-using ZenraNor.Client.Inventory.ViewModels;
-using ZenraNor.PIM.Controls;
-using ZenraNor.PIM.Navigation;
+using FireDB.Client.Inventory.ViewModels;
+using FireDB.PIM.Controls;
+using FireDB.PIM.Navigation;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 using Colors=Microsoft.Maui.Graphics.Colors;
-using ZenraNor.Shared.DTOs.Inventory;
+using FireDB.Shared.DTOs.Inventory;
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 public sealed class InventoryStockView : InventoryViewBase<StockViewModel>{
  Guid? stockId; readonly Entry search; public InventoryStockView(StockViewModel vm,IPimNavigationService nav):base(vm,nav,"Bestand"){search=new Entry{Placeholder="Artikel oder Kategorie suchen",MinimumHeightRequest=44,BackgroundColor=Colors.White};}

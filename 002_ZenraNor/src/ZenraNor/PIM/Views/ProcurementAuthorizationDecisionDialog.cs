@@ -1,8 +1,8 @@
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
-using ZenraNor.Client.Procurement.Repositories;
-using ZenraNor.PIM.Controls;
-using ZenraNor.Shared.DTOs.Procurement;
+using FireDB.Client.Procurement.Repositories;
+using FireDB.PIM.Controls;
+using FireDB.Shared.DTOs.Procurement;
 
 internal sealed class ProcurementAuthorizationDecisionDialog : ContentPage
 {

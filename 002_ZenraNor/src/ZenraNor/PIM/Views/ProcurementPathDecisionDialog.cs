@@ -1,7 +1,7 @@
-namespace ZenraNor.PIM.Views;
-using ZenraNor.Client.Procurement.Repositories;
-using ZenraNor.PIM.Controls;
-using ZenraNor.Shared.DTOs.Procurement;
+namespace FireDB.PIM.Views;
+using FireDB.Client.Procurement.Repositories;
+using FireDB.PIM.Controls;
+using FireDB.Shared.DTOs.Procurement;
 
 internal sealed class ProcurementPathDecisionDialog : ContentPage
 {

@@ -1,8 +1,8 @@
-using ZenraNor.Client.Procurement.ViewModels;
-using ZenraNor.Client.Procurement.Repositories;
-using ZenraNor.PIM.Controls;
-using ZenraNor.PIM.Hosting;
-using ZenraNor.Shared.DTOs.Procurement;
+using FireDB.Client.Procurement.ViewModels;
+using FireDB.Client.Procurement.Repositories;
+using FireDB.PIM.Controls;
+using FireDB.PIM.Hosting;
+using FireDB.Shared.DTOs.Procurement;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
@@ -13,7 +13,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using View = Microsoft.Maui.Controls.View;
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
 {

@@ -1,12 +1,11 @@
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 using System.Text.Json;
 using Microsoft.Maui.Controls.Shapes;
-using ZenraNor.Client.Procurement.Repositories;
-using ZenraNor.Client.Procurement.Models;
-using ZenraNor.Client.Procurement.ViewModels;
-using ZenraNor.PIM.Controls;
-using ZenraNor.Shared.DTOs.Procurement;
+using FireDB.Client.Procurement.Repositories;
+using FireDB.Client.Procurement.ViewModels;
+using FireDB.PIM.Controls;
+using FireDB.Shared.DTOs.Procurement;
 
 /// <summary>Detail view for fachliche Beschaffungsdatensätze.</summary>
 public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
@@ -220,7 +219,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         {
             // Client exceptions surface the server reason code, with a generic text when it is
             // null; other exceptions show their own message.
-            await Owner().DisplayAlert("Ausschreibung konnte nicht vorbereitet werden", ex is ZenraNor.Client.Procurement.Errors.ProcurementClientException e ? e.Error.ReasonCode ?? "Serverseitige Prüfung fehlgeschlagen." : ex.Message, "OK");
+            await Owner().DisplayAlert("Ausschreibung konnte nicht vorbereitet werden", ex is FireDB.Client.Procurement.Errors.ProcurementClientException e ? e.Error.ReasonCode ?? "Serverseitige Prüfung fehlgeschlagen." : ex.Message, "OK");
         }
         finally { if (source is not null) source.IsEnabled = true; }
     }

@@ -1,9 +1,9 @@
 using System.Text.Json;
-using ZenraNor.PIM.Controls;
-using ZenraNor.Shared.DTOs.Procurement;
+using FireDB.PIM.Controls;
+using FireDB.Shared.DTOs.Procurement;
 using Microsoft.Maui.Layouts;
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
 {

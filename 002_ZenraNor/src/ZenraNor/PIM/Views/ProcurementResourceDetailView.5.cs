@@ -1,17 +1,16 @@
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using ZenraNor.PIM.Controls;
-using ZenraNor.PIM.Services;
-using ZenraNor.Client.Procurement.Repositories;
-using ZenraNor.Shared.DTOs.Procurement;
+using FireDB.PIM.Controls;
+using FireDB.Client.Procurement.Repositories;
+using FireDB.Shared.DTOs.Procurement;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.Communication;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
 {
@@ -191,7 +190,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
             var reason = await Owner().DisplayPromptAsync("Neue Fassung", "Änderungsgrund:");
             if (string.IsNullOrWhiteSpace(reason)) return;
             try { await operations.CreateSolicitationVersionAsync(id, new SolicitationAmendmentDto(reason.Trim()), Guid.NewGuid()); await ReloadAsync(); }
-            catch (Exception exception) { await Owner().DisplayAlert("Neue Fassung konnte nicht erstellt werden", (exception as ZenraNor.Client.Procurement.Errors.ProcurementClientException)?.Error.ReasonCode ?? exception.Message, "OK"); }
+            catch (Exception exception) { await Owner().DisplayAlert("Neue Fassung konnte nicht erstellt werden", (exception as FireDB.Client.Procurement.Errors.ProcurementClientException)?.Error.ReasonCode ?? exception.Message, "OK"); }
         };
         Body.Add(amend);
     }
@@ -232,7 +231,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         catch (Exception exception)
         {
             // A client exception without a reason code shows a generic server-check message.
-            await Owner().DisplayAlert("Angebot konnte nicht erfasst werden", exception is ZenraNor.Client.Procurement.Errors.ProcurementClientException procurementException ? procurementException.Error.ReasonCode ?? "Serverseitige Prüfung fehlgeschlagen." : exception.Message, "OK");
+            await Owner().DisplayAlert("Angebot konnte nicht erfasst werden", exception is FireDB.Client.Procurement.Errors.ProcurementClientException procurementException ? procurementException.Error.ReasonCode ?? "Serverseitige Prüfung fehlgeschlagen." : exception.Message, "OK");
         }
     }
 

@@ -1,11 +1,11 @@
-using ZenraNor.Client.Procurement.Repositories;
-using ZenraNor.PIM.Controls;
-using ZenraNor.PIM.Navigation;
-using ZenraNor.Shared.DTOs.Procurement;
+using FireDB.Client.Procurement.Repositories;
+using FireDB.PIM.Controls;
+using FireDB.PIM.Navigation;
+using FireDB.Shared.DTOs.Procurement;
 using Microsoft.Maui.Controls;
 using System.Text.Json;
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
 {

@@ -1,12 +1,11 @@
 using System;
 using System.Linq;
 using System.Text.Json;
-using ZenraNor.Client.Procurement.Errors;
-using ZenraNor.PIM.Procurement;
-using ZenraNor.Shared.DTOs.Procurement;
+using FireDB.Client.Procurement.Errors;
+using FireDB.Shared.DTOs.Procurement;
 using Microsoft.Maui.Controls;
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
 {

@@ -1,7 +1,7 @@
-using ZenraNor.Shared.DTOs.Procurement;
+using FireDB.Shared.DTOs.Procurement;
 using System.Text.Json;
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
 {

@@ -1,11 +1,13 @@
-using ZenraNor.Client.Procurement.Errors;
-using ZenraNor.Shared.DTOs.Procurement;
+using FireDB.Client.Procurement.Errors;
+using FireDB.Shared.DTOs.Procurement;
 using System.IO;
+#if WINDOWS
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using WinRT.Interop;
+#endif
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
 {
@@ -98,6 +100,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         }
     }
 
+#if SECOND_COPY // a second OpenResourceDocument (save a copy); its callers open the file: the copy in FireDB/PIM/Views/ProcurementResourceDetailView.3.cs is built
     private async Task OpenResourceDocument(ProcurementDocumentVersionDto version)
     {
         try
@@ -127,4 +130,5 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
                 "OK");
         }
     }
+#endif
 }

@@ -1,14 +1,13 @@
-using ZenraNor.Client.Procurement.Errors;
-using ZenraNor.Client.Procurement.Models;
-using ZenraNor.Client.Procurement.Repositories;
-using ZenraNor.Client.Procurement.ViewModels;
-using ZenraNor.PIM.Controls;
-using ZenraNor.PIM.Views;
-using ZenraNor.Shared.DTOs.Procurement;
+using FireDB.Client.Procurement.Errors;
+using FireDB.Client.Procurement.Repositories;
+using FireDB.Client.Procurement.ViewModels;
+using FireDB.PIM.Controls;
+using FireDB.PIM.Views;
+using FireDB.Shared.DTOs.Procurement;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
 {
@@ -18,7 +17,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         // A missing target type counts as a procurement case, so the back link still works when
         // only the id is present.
         var targetType = StringValue(requirement, "target_type") ?? "ProcurementCase";
-        var back = ZenraNor.PIM.Controls.InventoryVisual.HeaderAction("Zurück zur Beschaffungsakte", false);
+        var back = FireDB.PIM.Controls.InventoryVisual.HeaderAction("Zurück zur Beschaffungsakte", false);
         // The pattern binds as targetType is ("ProcurementCase" or "Case"). The back button only
         // works for a case target that has an id, and the handler is attached only then, so
         // target!.Value cannot be null.
@@ -53,14 +52,14 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
             section.Fields.Add(new InventoryFieldDisplay("Hinterlegtes Dokument", document.OriginalFilename));
             section.Fields.Add(new InventoryFieldDisplay("Bearbeitungsstand", DocumentState(document.WorkflowState)));
             var actions = new HorizontalStackLayout { Spacing = 8 };
-            var open = ZenraNor.PIM.Controls.InventoryVisual.Action("Dokument öffnen", false, false);
+            var open = FireDB.PIM.Controls.InventoryVisual.Action("Dokument öffnen", false, false);
             open.Clicked += async (_, _) => await OpenResourceDocument(document);
             actions.Children.Add(open);
             // The available actions come from the workflow state. Submit, review and approve are
             // shown as primary buttons, while return and reject are secondary.
             foreach (var action in DocumentActions(document.WorkflowState))
             {
-                var button = ZenraNor.PIM.Controls.InventoryVisual.Action(DocumentActionLabel(action), action is "submit" or "review" or "approve", false);
+                var button = FireDB.PIM.Controls.InventoryVisual.Action(DocumentActionLabel(action), action is "submit" or "review" or "approve", false);
                 button.Clicked += async (_, _) => await ExecuteRequirementDocumentAction(document, action);
                 actions.Children.Add(button);
             }
@@ -80,7 +79,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
                 foreach (var item in availableDocuments)
                 {
                     var candidate = item.Version!;
-                    var use = ZenraNor.PIM.Controls.InventoryVisual.Action(item.Family.Title + " · " + candidate.OriginalFilename, true, false);
+                    var use = FireDB.PIM.Controls.InventoryVisual.Action(item.Family.Title + " · " + candidate.OriginalFilename, true, false);
                     use.Clicked += async (_, _) => await SelectExistingRequirementDocument(candidate);
                     existingSection.Fields.Add(use);
                     existingSection.Fields.Add(new InventoryFieldDisplay("Bearbeitungsstand", DocumentState(candidate.WorkflowState)));
@@ -92,7 +91,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
                 var structuredSection = new InventorySection("Vorbereitete Spezifikation verwenden", "Eine veröffentlichte strukturierte Spezifikation kann verbindlich als Mindest-Spezifikation für diesen Vorgang festgelegt werden.");
                 foreach (var candidate in structuredSpecificationCandidates)
                 {
-                    var use = ZenraNor.PIM.Controls.InventoryVisual.Action($"{candidate.Title} · Version {candidate.VersionNumber}", true, false);
+                    var use = FireDB.PIM.Controls.InventoryVisual.Action($"{candidate.Title} · Version {candidate.VersionNumber}", true, false);
                     use.Clicked += async (_, _) => await SelectStructuredSpecification(candidate);
                     structuredSection.Fields.Add(use);
                     structuredSection.Fields.Add(new InventoryFieldDisplay("Inhalt", candidate.Purpose));
@@ -100,10 +99,10 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
                 section.Fields.Add(structuredSection);
             }
             var actions = new HorizontalStackLayout { Spacing = 10 };
-            var upload = ZenraNor.PIM.Controls.InventoryVisual.Action("Mindest-Spezifikation hinterlegen", true, false);
+            var upload = FireDB.PIM.Controls.InventoryVisual.Action("Mindest-Spezifikation hinterlegen", true, false);
             upload.Clicked += async (_, _) => await UploadRequirementDocument(requirement);
             actions.Children.Add(upload);
-            var notRequired = ZenraNor.PIM.Controls.InventoryVisual.Action("Keine Spezifikation erforderlich", false, false);
+            var notRequired = FireDB.PIM.Controls.InventoryVisual.Action("Keine Spezifikation erforderlich", false, false);
             notRequired.Clicked += async (_, _) => await MarkRequirementNotRequired();
             actions.Children.Add(notRequired);
             section.Fields.Add(actions);

@@ -1,15 +1,15 @@
 using System.Text.Json;
 using System.IO;
-using ZenraNor.Client.Http;
-using ZenraNor.Client.Procurement.Api;
-using ZenraNor.Client.Procurement.Repositories;
-using ZenraNor.PIM.Controls;
-using ZenraNor.PIM.Navigation;
-using ZenraNor.Shared.DTOs.Procurement;
+using FireDB.Client.Http;
+using FireDB.Client.Procurement.Api;
+using FireDB.Client.Procurement.Repositories;
+using FireDB.PIM.Controls;
+using FireDB.PIM.Navigation;
+using FireDB.Shared.DTOs.Procurement;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 public sealed class ProcurementTemplateView : ProcurementViewBase
 {
     private readonly string mode;

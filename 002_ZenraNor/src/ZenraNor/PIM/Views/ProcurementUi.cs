@@ -1,12 +1,12 @@
 using System.Text.Json;
-using ZenraNor.Client.Procurement.Repositories;
-using ZenraNor.Client.Procurement.ViewModels;
-using ZenraNor.PIM.Controls;
-using ZenraNor.PIM.Navigation;
+using FireDB.Client.Procurement.Repositories;
+using FireDB.Client.Procurement.ViewModels;
+using FireDB.PIM.Controls;
+using FireDB.PIM.Navigation;
 using Microsoft.Maui.Controls.Shapes;
-using Errors = ZenraNor.Client.Procurement.Errors;
+using Errors = FireDB.Client.Procurement.Errors;
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 internal static class ProcurementUi {
     public static readonly IReadOnlyDictionary<string, string> Labels =

@@ -1,4 +1,4 @@
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 /// <summary>
 /// Layout-Bausteine für die Bedarfsdialoge: Grid mit explizitem Zeilen- und Spaltenindex.
@@ -67,7 +67,7 @@ internal sealed class SearchSelectionPage<T> : ContentPage where T : class
         // delay.
         search.TextChanged += (_, _) => Render();
 
-        var clear = ZenraNor.PIM.Controls.InventoryVisual.Action(
+        var clear = FireDB.PIM.Controls.InventoryVisual.Action(
             optional ? "Nicht festlegen" : "Abbrechen", false, false);
         // With optional set, this completes with null as a deliberate "no value" choice; otherwise
         // null means the user cancelled.
@@ -121,7 +121,7 @@ internal sealed class SearchSelectionPage<T> : ContentPage where T : class
             .Where(x => query.Length == 0 || label(x).Contains(query, StringComparison.CurrentCultureIgnoreCase))
             .Take(50))
         {
-            var button = ZenraNor.PIM.Controls.InventoryVisual.Action(label(item), false, false);
+            var button = FireDB.PIM.Controls.InventoryVisual.Action(label(item), false, false);
             button.HorizontalOptions = LayoutOptions.Fill;
             button.Clicked += async (_, _) => await Finish(item);
             results.Add(button);

@@ -1,8 +1,8 @@
-using ZenraNor.Client.Procurement.ViewModels;
-using ZenraNor.PIM.Controls;
-using ZenraNor.Shared.DTOs.Procurement;
+using FireDB.Client.Procurement.ViewModels;
+using FireDB.PIM.Controls;
+using FireDB.Shared.DTOs.Procurement;
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 /// <summary>
 /// Non-generic companion of SearchSelectionPage&lt;T&gt;; holds the article search, which queries

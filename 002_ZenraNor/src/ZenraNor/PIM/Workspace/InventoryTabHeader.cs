@@ -1,9 +1,9 @@
-using ZenraNor.PIM.Controls;
+using FireDB.PIM.Controls;
 using Microsoft.Maui;
 using Microsoft.Maui.Graphics;
 using MC = Microsoft.Maui.Controls;
 
-namespace ZenraNor.PIM.Workspace;
+namespace FireDB.PIM.Workspace;
 
 /// <summary>
 /// Horizontal strip of tab buttons, one auto-sized column per tab in input order; each tab has a

@@ -3,16 +3,16 @@ using System.Threading.Tasks;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ZenraNor.PIM.Controls;
-using ZenraNor.PIM.Navigation;
-using ZenraNor.Shared.DTOs.Inventory;
+using FireDB.PIM.Controls;
+using FireDB.PIM.Navigation;
+using FireDB.Shared.DTOs.Inventory;
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using Inventory = ZenraNor.PIM.Controls.InventoryVisual;
+using Inventory = FireDB.PIM.Controls.InventoryVisual;
 
-namespace ZenraNor.PIM.Workspace;
+namespace FireDB.PIM.Workspace;
 
 public sealed class InventoryWorkspaceLayout : Grid
 {
@@ -24,7 +24,7 @@ public sealed class InventoryWorkspaceLayout : Grid
     private readonly ContentView headerHost = new();
     private readonly ContentView contentHost = new();
     private readonly ImageButton taskButton;
-    private readonly global::ZenraNor.PIM.Tasks.PlatformUserTaskController tasks;
+    private readonly global::FireDB.PIM.Tasks.PlatformUserTaskController tasks;
     private readonly Border taskFlyout;
     private readonly VerticalStackLayout tree = new()
     {
@@ -48,7 +48,7 @@ public sealed class InventoryWorkspaceLayout : Grid
     public int FullTreeBuildCount => state.FullTreeBuildCount;
     public Guid TreeInstanceId { get; } = Guid.NewGuid();
 
-    public InventoryWorkspaceLayout(IPimNavigationService navigation, global::ZenraNor.PIM.Tasks.PlatformUserTaskController? tasks = null)
+    public InventoryWorkspaceLayout(IPimNavigationService navigation, global::FireDB.PIM.Tasks.PlatformUserTaskController? tasks = null)
     {
         this.navigation = navigation;
         // Every use of tasks checks for null first, so the layout also works without a task
@@ -112,7 +112,7 @@ public sealed class InventoryWorkspaceLayout : Grid
         headerHost.MinimumHeightRequest = 92;
         headerHost.MaximumHeightRequest = 92;
         headerHost.AutomationId = "PimStableHeaderHost";
-        SetColumnSpan(headerHost, 2);
+        Grid.SetColumnSpan(headerHost, 2);
         Children.Add(headerHost);
 
         treeScroll = new ScrollView
@@ -123,16 +123,16 @@ public sealed class InventoryWorkspaceLayout : Grid
         // The offset is stored on every scroll so that a later rebuild can restore it.
         treeScroll.Scrolled += (_, e) => state.ScrollY = e.ScrollY;
         var treeFrame = new Border{Style=Inventory.Resource<Style>("PimWorkspaceBorder"),Padding=10,Content=Inventory.WithScrollHint(treeScroll)};
-        SetRow(treeFrame, 1);
+        Grid.SetRow(treeFrame, 1);
         Children.Add(treeFrame);
 
         var contentFrame = new Border{Style=Inventory.Resource<Style>("PimWorkspaceBorder"),Padding=12,Content=contentHost};
-        SetRow(contentFrame, 1);
-        SetColumn(contentFrame, 1);
+        Grid.SetRow(contentFrame, 1);
+        Grid.SetColumn(contentFrame, 1);
         Children.Add(contentFrame);
         // The flyout spans both rows of the content column. Together with its ZIndex, this lets it
         // float above the header and the content.
-        SetColumn(taskFlyout,1); SetRowSpan(taskFlyout,2);
+        Grid.SetColumn(taskFlyout,1); Grid.SetRowSpan(taskFlyout,2);
         Children.Add(taskFlyout);
 
         // The static tree is built once here. Later category changes replace only the two category
@@ -193,7 +193,7 @@ public sealed class InventoryWorkspaceLayout : Grid
         ShowTaskFlyout(tasks.Current.Items);
     }
 
-    private void ShowTaskFlyout(IReadOnlyList<ZenraNor.Shared.DTOs.Platform.UserTaskDto> items)
+    private void ShowTaskFlyout(IReadOnlyList<FireDB.Shared.DTOs.Platform.UserTaskDto> items)
     {
         var content=new VerticalStackLayout{Spacing=8};
         var close=new Button{Text="×",FontSize=20,WidthRequest=38,HeightRequest=34,Padding=0,HorizontalOptions=LayoutOptions.End,BackgroundColor=Colors.Transparent,TextColor=Color.FromArgb("#111827"),AutomationId="PimTaskFlyoutClose"};
@@ -221,13 +221,13 @@ public sealed class InventoryWorkspaceLayout : Grid
         taskFlyout.Content=content;taskFlyout.IsVisible=true;
     }
 
-    private async Task NavigateTaskAsync(ZenraNor.Shared.DTOs.Platform.UserTaskDto task)
+    private async Task NavigateTaskAsync(FireDB.Shared.DTOs.Platform.UserTaskDto task)
     {
         if(tasks is null) return;
         var result=await tasks.NavigateAsync(task);
         // Navigated and Focused both count as success. Every other status is reported to the user
         // along with its name.
-        if(result.Status is ZenraNor.Shared.Navigation.ResourceNavigationStatus.Navigated or ZenraNor.Shared.Navigation.ResourceNavigationStatus.Focused) return;
+        if(result.Status is FireDB.Shared.Navigation.ResourceNavigationStatus.Navigated or FireDB.Shared.Navigation.ResourceNavigationStatus.Focused) return;
         if(Window?.Page is {} page)await page.DisplayAlert("Aufgabe konnte nicht geöffnet werden",$"Das Navigationsziel wurde abgewiesen ({result.Status}).","OK");
     }
 

@@ -1,6 +1,6 @@
 using Microsoft.Maui.Controls;
 
-namespace ZenraNor.PIM.Resources.Styles;
+namespace FireDB.PIM.Resources.Styles;
 
 public partial class PimStyles : ResourceDictionary
 {

@@ -123,3 +123,63 @@ public sealed class ProcurementRegulatoryDecisionViewModel : ProcurementDetailVi
     /// </summary>
     public Task ExplainAsync(CancellationToken ct = default) => Resource is null ? Task.CompletedTask : RunLatestAsync(async token => Explanation = await facade.RegulatoryDecisions.ExplainAsync(Resource.ResourceId, token).ConfigureAwait(false), true, ct);
 }
+
+public sealed class ProcurementCaseListViewModel : ProcurementListViewModel { public ProcurementCaseListViewModel(IProcurementClientFacade f) : base(f.Cases) { } }
+public sealed class ProcurementRequirementListViewModel : ProcurementListViewModel { public ProcurementRequirementListViewModel(IProcurementClientFacade f) : base(f.Requirements) { } }
+public sealed class ProcurementRequirementDetailViewModel : ProcurementDetailViewModel { public ProcurementRequirementDetailViewModel(IProcurementClientFacade f) : base(f.Requirements) { } }
+
+/// <summary>
+/// A procurement case with its process overview and its document workspace. Uploads and document
+/// steps run one at a time (IsBusy) and read the case's document families again afterwards.
+/// </summary>
+public sealed class ProcurementCaseDetailViewModel : ProcurementDetailViewModel
+{
+    private readonly IProcurementClientFacade facade;
+    private ProcurementCaseProcessDto? process;
+    private ProcurementDocumentFamilyPageDto? documentFamilies;
+    public ProcurementCaseDetailViewModel(IProcurementClientFacade f) : base(f.Cases) => facade = f;
+    public ProcurementCaseProcessDto? Process { get => process; private set => Set(ref process, value); }
+    public ProcurementDocumentFamilyPageDto? DocumentFamilies { get => documentFamilies; private set => Set(ref documentFamilies, value); }
+    /// <summary>Without a loaded case there is nothing to ask for, and no request is made.</summary>
+    public Task LoadProcessAsync(Guid caseId, CancellationToken ct = default) => Resource is null ? Task.CompletedTask : RunLatestAsync(async token => Process = await facade.CaseProcess.GetAsync(caseId, token).ConfigureAwait(false), true, ct);
+    /// <summary>A failed upload is thrown to the caller.</summary>
+    public Task UploadAsync(ProcurementDocumentUploadDto upload, CancellationToken ct = default) => RunBusyAsync(async () => { await facade.DocumentWorkspace.UploadAsync(upload, Guid.NewGuid(), ct).ConfigureAwait(false); await ReloadFamiliesAsync(ct).ConfigureAwait(false); });
+    public Task<ProcurementDocumentDownloadDto> DownloadAsync(Guid documentId, CancellationToken ct = default) => facade.DocumentWorkspace.DownloadAsync(documentId, ct);
+    /// <summary>
+    /// submit sends the version to review; review and return decide the review (Accepted,
+    /// ReturnedForRevision); approve and reject decide the approval (Approved, Rejected). A failure
+    /// becomes Error.
+    /// </summary>
+    public Task DocumentActionAsync(Guid documentId, string action, string? reason, CancellationToken ct = default) => RunBusyAsync(() => RunLatestAsync(async token =>
+    {
+        var documents = facade.DocumentWorkspace;
+        if (action == "submit") await documents.SubmitReviewAsync(documentId, token).ConfigureAwait(false);
+        else if (action is "review" or "return") await documents.ReviewAsync(documentId, action == "review" ? "Accepted" : "ReturnedForRevision", reason ?? string.Empty, Guid.NewGuid(), token).ConfigureAwait(false);
+        else await documents.ApproveAsync(documentId, action == "approve" ? "Approved" : "Rejected", reason ?? string.Empty, Guid.NewGuid(), token).ConfigureAwait(false);
+        await ReloadFamiliesAsync(token).ConfigureAwait(false);
+    }, true, ct));
+    private async Task ReloadFamiliesAsync(CancellationToken ct) { if (Resource is { } current) DocumentFamilies = await facade.DocumentWorkspace.ForCaseAsync(current.ResourceId, ct).ConfigureAwait(false); }
+}
+
+/// <summary>Full-text search across all procurement resources, one page at a time.</summary>
+public sealed class ProcurementSearchViewModel : ProcurementViewModelBase
+{
+    private readonly IProcurementClientFacade facade;
+    private ProcurementPageDto<ProcurementSearchResultDto>? page;
+    public ProcurementSearchViewModel(IProcurementClientFacade facade) => this.facade = facade;
+    public string Query { get; set; } = string.Empty;
+    public ProcurementPageDto<ProcurementSearchResultDto>? Page { get => page; private set { if (Set(ref page, value)) DataChanged(); } }
+    public override bool IsEmpty => Page is null || Page.Items.Count == 0;
+    public Task SearchAsync(int offset = 0, int limit = 50, CancellationToken ct = default) => RunLatestAsync(async token => Page = await facade.Dashboard.SearchAsync(Query, offset, limit, token).ConfigureAwait(false), false, ct);
+}
+
+/// <summary>The procurement dashboard's counts per resource kind.</summary>
+public sealed class ProcurementDashboardViewModel : ProcurementViewModelBase
+{
+    private readonly IProcurementClientFacade facade;
+    private ProcurementDashboardDto? dashboard;
+    public ProcurementDashboardViewModel(IProcurementClientFacade facade) => this.facade = facade;
+    public ProcurementDashboardDto? Dashboard { get => dashboard; private set { if (Set(ref dashboard, value)) DataChanged(); } }
+    public override bool IsEmpty => Dashboard is null;
+    public Task LoadAsync(bool refreshing = false, CancellationToken ct = default) => RunLatestAsync(async token => Dashboard = await facade.Dashboard.GetAsync(token).ConfigureAwait(false), refreshing, ct);
+}
