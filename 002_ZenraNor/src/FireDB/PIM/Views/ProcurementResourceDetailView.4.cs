@@ -47,6 +47,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
     }
     private void RenderCaseOverview(ProcurementResourceDto x)
     {
+        string Value(string key) => ProcurementResourceDetailView.Value(x, key);
         var section = new InventorySection("Beschaffungsvorgang", "Koordinationswurzel für Bedarfe, Spezifikation, Dokumente und die spätere Wahl des Beschaffungswegs.");
         section.Fields.Add(new InventoryFieldDisplay("Vorgangsnummer", x.Number));
         section.Fields.Add(new InventoryFieldDisplay("Bezeichnung", x.Title));
@@ -63,7 +64,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         Body.Add(section);
         var edit = InventoryVisual.Action("Vorgang bearbeiten", true, false);
         // The page reloads only when EditCase reports a change.
-        edit.Clicked += async (_, _) => { if (await EditCase(x)) { await ReloadAsync(); } };
+        edit.Clicked += EditCaseEvent(x, key => Value(key));
         Body.Add(edit);
         var control = InventoryVisual.Action("Auftragsart, Wert und Finanzierung bearbeiten", true, false);
         control.Clicked += async (_, _) => await EditCaseControls(x);
@@ -180,6 +181,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         var section = new InventorySection("Geltende Vorgaben", "Angewandte, versionierte Regeln des unveränderlichen Decision Snapshots – keine Regelwerksadministration.");
         var process = (vm as ProcurementCaseDetailViewModel)?.Process;
         var summary = process?.RegulatorySummary;
+        string Value(string key) => ProcurementResourceDetailView.Value(summary.GetValueOrDefault(), key);
         // Rules and sources are shown only once a snapshot id exists. A missing summary, a
         // non-object summary or a null snapshotId all lead to the empty state.
         if (summary is null || summary.Value.ValueKind != JsonValueKind.Object || !summary.Value.TryGetProperty("snapshotId", out var snapshot) || snapshot.ValueKind == JsonValueKind.Null)

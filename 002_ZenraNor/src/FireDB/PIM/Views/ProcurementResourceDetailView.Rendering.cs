@@ -93,14 +93,14 @@ public sealed partial class ProcurementResourceDetailView
                         && promotedTender.TryGetProperty("regulatoryPromotion", out _);
                     // The row version is read again from the captured workspace, which equals
                     // solicitationRowVersion.
-                    await OpenRequirementsEditorAsync(promoted ? ProcurementRequirementContext.FormalTender : ProcurementRequirementContext.Solicitation, resource.Id, I(workspace, "rowVersion"));
+                    if (promoted) { tab = "Mindestanforderungen"; formalSection = "Frist & Kontakt"; Render(); } else await EditSolicitationDraft(workspace);
                 };
                 Body.Add(editRequirements);
                 var issue = InventoryVisual.Action(formal ? "Ausschreibung verbindlich ausgeben" : "Angebotsanfrage ausgeben", true);
                 // A row version of 0 (missing) also disables issuing, even when the server reports
                 // the request as ready.
                 issue.IsEnabled = ready && solicitationRowVersion > 0;
-                issue.Clicked += async (_, _) => { try { await RunSolicitationActionAsync(() => requirements.IssueAsync(resource.Id, new() { ExpectedRowVersion = solicitationRowVersion }), "Angebotsanfrage wurde ausgegeben."); } catch (Exception ex) { await ShowErrorAsync(ex); } };
+                issue.Clicked += async (_, _) => { try { await RunSolicitationActionAsync(() => operations.IssueSolicitationAsync(resource.ResourceId, solicitationRowVersion, Guid.NewGuid()), "Angebotsanfrage wurde ausgegeben."); } catch (Exception ex) { await ShowErrorAsync(ex); } };
                 Body.Add(issue);
                 // Blockers are listed only while the request is not ready; a null entry gets a
                 // generic text.
@@ -145,12 +145,7 @@ public sealed partial class ProcurementResourceDetailView
                         {
                             try
                             {
-                                var detail = await Api.GetProcurementBidDetailAsync(bidId);
-                                // The detail response is round-tripped through JSON so the bid
-                                // view receives a JsonElement. Clone detaches the element from the
-                                // document, which is never disposed here.
-                                var document = JsonDocument.Parse(JsonSerializer.Serialize(detail.Response));
-                                await Navigation.PushAsync(new ProcurementBidDetailView(Api, plan, document.RootElement.Clone(), resource.Id, "Ausschreibungsvorgang"));
+                                Navigation.OpenProcurementDetail("bids", bidId);
                             }
                             catch (Exception ex) { await ShowErrorAsync(ex); }
                         };
@@ -161,12 +156,12 @@ public sealed partial class ProcurementResourceDetailView
                         if (!distributed)
                         {
                             var emailButton = InventoryVisual.Action("E-Mail vorbereiten");
-                            emailButton.Clicked += async (_, _) => { try { await OpenSupplierEmailAsync(resource.Id, participantId); } catch (Exception ex) { await ShowErrorAsync(ex); } };
+                            emailButton.Clicked += async (_, _) => { try { await PrepareSolicitationEmail(workspace, participantId, name, email ?? ""); } catch (Exception ex) { await ShowErrorAsync(ex); } };
                             stack.Add(emailButton);
                             var sent = InventoryVisual.Action("Als versendet markieren");
                             sent.Clicked += async (_, _) =>
                             {
-                                try { await RunSolicitationActionAsync(() => requirements.MarkParticipantSentAsync(resource.Id, participantId, new Shared.DTOs.Procurement.Requirements.MarkProcurementSupplierEmailSentDto()), "Versand wurde dokumentiert."); }
+                                try { await RunSolicitationActionAsync(() => operations.MarkSolicitationDistributedAsync(resource.ResourceId, new SolicitationDistributionDto(participantId, "Email", null, null), Guid.NewGuid()), "Versand wurde dokumentiert."); }
                                 catch (Exception ex) { await ShowErrorAsync(ex); }
                             };
                             stack.Add(sent);
@@ -176,9 +171,8 @@ public sealed partial class ProcurementResourceDetailView
                             var capture = InventoryVisual.Action("Angebot erfassen", true);
                             capture.Clicked += async (_, _) =>
                             {
-                                // No try/catch, unlike the other handlers; an exception from
-                                // PushModalAsync is not routed to ShowErrorAsync.
-                                await Navigation.PushModalAsync(new ProcurementBidEditorView(Api, plan, null, null, resource.Id, participantId));
+                                // ReceiveSolicitationBid shows its own alert on failure.
+                                await ReceiveSolicitationBid(resource, participantId, name);
                             };
                             stack.Add(capture);
                         }
@@ -194,10 +188,10 @@ public sealed partial class ProcurementResourceDetailView
             if (status.Equals("Draft", StringComparison.OrdinalIgnoreCase))
             {
                 var add = InventoryVisual.Action("Vorhandenen Lieferanten hinzufügen", true);
-                add.Clicked += async (_, _) => await AddParticipantAsync();
+                add.Clicked += new ResourceDetailPage { view = this, workspace = workspace, formal = formal, resource = resource }.AddSupplier;
                 Body.Add(add);
                 var external = InventoryVisual.Action("Weiteren Anbieter erfassen", true);
-                external.Clicked += async (_, _) => await AddExternalParticipantAsync();
+                external.Clicked += new ResourceDetailPage { view = this, workspace = workspace, formal = formal, resource = resource }.AddSearchSupplier;
                 Body.Add(external);
             }
             return;
@@ -325,7 +319,7 @@ public sealed partial class ProcurementResourceDetailView
                     var register = InventoryVisual.Action("Angebot von " + name + " erfassen", true);
                     register.Clicked += async (_, _) =>
                     {
-                        await Navigation.PushModalAsync(new ProcurementBidEditorView(Api, plan, null, null, resource.Id, participantId));
+                        await ReceiveSolicitationBid(resource, participantId, name);
                     };
                     documents.Fields.Add(register);
                 }

@@ -85,7 +85,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
                 apply.IsEnabled = a.Available;
                 apply.Clicked += async (_, _) =>
                 {
-                    await ProcurementOperationalWizard.ApplyRegulatoryRequirementsAsync(Owner(), operations, this.Navigation, id);
+                    await RunCommandAsync("Pflichtdokumente konnten nicht vervollständigt werden", () => caseProcess.ApplyRegulatoryRequirementsAsync(id, Guid.NewGuid()));
                     await ReloadAsync();
                     await Navigation.Workspace.RefreshTasksAsync();
                 };
@@ -96,7 +96,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
             else if (a.ActionKey == "decide-procurement-authorization")
             { var button = InventoryVisual.Action(a.Label, true, false); button.IsEnabled = a.Available; button.Clicked += async (_, _) => await DecideProcurementAuthorization(); actions.Fields.Add(button); }
             else if (a.ActionKey == "evaluate-regulatory")
-            { var button = InventoryVisual.Action(a.Label, true, false); button.IsEnabled = a.Available; button.Clicked += async (_, _) => await ProcurementOperationalWizard.EvaluateCurrentRequirementsAsync(Owner(), operations, id); actions.Fields.Add(button); }
+            { var button = InventoryVisual.Action(a.Label, true, false); button.IsEnabled = a.Available; button.Clicked += async (_, _) => { if (await RunCommandAsync("Regelwerk konnte nicht ausgewertet werden", () => caseProcess.EvaluateRegulatoryAsync(id, Guid.NewGuid()))) await ReloadAsync(); }; actions.Fields.Add(button); }
             else if (a.ActionKey == "decide-finance")
             { var button = InventoryVisual.Action(a.Label, true, false); button.IsEnabled = a.Available; button.Clicked += async (_, _) => await DecideFinance(); actions.Fields.Add(button); }
             else if (a.ActionKey == "decide-exception")

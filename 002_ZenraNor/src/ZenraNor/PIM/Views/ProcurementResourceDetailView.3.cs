@@ -121,6 +121,12 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
 
     private void RenderProcedureWorkspace(ProcurementResourceDto resource, string selected)
     {
+        string Get(string key) => Value(resource, key);
+        IEnumerable<JsonElement> Array(string key) => ListItems(resource, key);
+        JsonElement? Optional(string key) => Field(resource, key);
+        void RenderLifecycle() => BuildPrerequisiteChecklist(resource);
+        void RenderProcedureSolicitations() => BuildTenderRounds(resource);
+        void RenderProcedureEvaluations() => BuildTenderPreparation(resource);
         if (selected == "Übersicht")
         {
             var summary = new InventorySection("Vergabeverfahren", "Übergeordneter formaler Vorgang; Ausschreibungen werden als eigenständige Runden geführt.");
@@ -140,7 +146,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
             // whitespace reason aborts before the confirmation; the reason is trimmed before
             // sending. After the command the view model is refreshed and the whole workspace
             // rebuilt so status and actions reflect the server state.
-            if (resource.Status != "Cancelled" && resource.RowVersion.HasValue) { var version = resource.RowVersion.GetValueOrDefault(); var cancel = InventoryVisual.Action("Verfahren abbrechen", danger: false, primary: false); cancel.Clicked += async (_, _) => { var reason = await Owner().DisplayPromptAsync("Verfahren abbrechen", "Abbruchsgrund"); if (string.IsNullOrWhiteSpace(reason)) return; if (!await Owner().DisplayAlert("Verfahren abbrechen", "Das Verfahren bleibt nachvollziehbar gespeichert. Fortfahren?", "Abbrechen", "Zurück")) return; await RunAsync((idempotencyKey, ifMatch) => operations.CancelProcedureAsync(id, new CancelProcedureCommand(reason.Trim(), CorrelationId, idempotencyKey, ifMatch)), resource); await vm.RefreshAsync(); BuildWorkspace(); }; Body.Add(cancel); }
+            if (resource.Status != "Cancelled" && resource.RowVersion.HasValue) { var version = resource.RowVersion.GetValueOrDefault(); var cancel = InventoryVisual.Action("Verfahren abbrechen", destructive: false, primary: false); cancel.Clicked += async (_, _) => { var reason = await Owner().DisplayPromptAsync("Verfahren abbrechen", "Abbruchsgrund"); if (string.IsNullOrWhiteSpace(reason)) return; if (!await Owner().DisplayAlert("Verfahren abbrechen", "Das Verfahren bleibt nachvollziehbar gespeichert. Fortfahren?", "Abbrechen", "Zurück")) return; if (await RunCommandAsync("Verfahren konnte nicht abgebrochen werden", () => operations.CancelProcedureAsync(id, new ProcedureCancelDto(version, reason.Trim()), Guid.NewGuid()))) await ReloadAsync(); }; Body.Add(cancel); }
             return;
         }
         if (selected == "Verfahrensgrundlagen")

@@ -189,7 +189,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         picker.SelectedIndexChanged += delegate { formalDirty = true; };
         pendingFormalUpdate = () =>
         {
-            var nativeDate = DateOnly.FromDateTime(date.Date.Date);
+            var nativeDate = DateOnly.FromDateTime(date.Date!.Value.Date);
             // A picker with no selection counts as 0, so a cleared hour or minute saves a deadline
             // at hh:00 or 00:mm rather than failing.
             var nativeTime = new TimeOnly(hour.SelectedIndex < 0 ? 0 : Convert.ToInt32(hour.SelectedItem), minute.SelectedIndex < 0 ? 0 : Convert.ToInt32(minute.SelectedItem));

@@ -92,10 +92,10 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         // be added here or it overwrites the contract terms.
         var update = key switch
         {
-            "eligibilityItems" => FormalUpdate(workspace, state, eligibilityItems: array),
-            "exclusionItems" => FormalUpdate(workspace, state, exclusionItems: array),
-            "awardCriteriaItems" => FormalUpdate(workspace, state, awardCriteriaItems: array),
-            _ => FormalUpdate(workspace, state, formalTerms: array)
+            "eligibilityItems" => FormalUpdate(workspace, state, eligibility: array),
+            "exclusionItems" => FormalUpdate(workspace, state, exclusions: array),
+            "awardCriteriaItems" => FormalUpdate(workspace, state, awards: array),
+            _ => FormalUpdate(workspace, state, terms: array)
         };
         return SaveFormal(workspace, update);
     }
@@ -147,9 +147,8 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
             // null, which is saved as null instead of ending the edit.
             additional = await Owner().DisplayPromptAsync("Weitere Hinweise", "Zusätzliche Verfahrens- oder Bieterinformationen (optional):", "Speichern", "Ohne Angabe");
         }
-        // desiredDeliveryTime is not edited here; its current value is read back and sent
-        // unchanged so the update does not clear it.
-        if (await RunCommandAsync("Ausschreibungsentwurf konnte nicht gespeichert werden", () => operations.UpdateSolicitationDraftAsync(id, new SolicitationDraftUpdateDto(title.Trim(), description.Trim(), deadline, contactId, submission?.Trim(), publication?.Trim(), eligibility?.Trim(), award?.Trim(), terms?.Trim(), standardTexts?.Trim(), additional?.Trim(), FormalState(workspace, default, "desiredDeliveryTime", ""), null)))) await ReloadAsync();
+        // The row version the workspace was loaded with goes with the update.
+        if (await RunCommandAsync("Ausschreibungsentwurf konnte nicht gespeichert werden", () => operations.UpdateSolicitationDraftAsync(id, new SolicitationDraftUpdateDto(I(workspace, "rowVersion"), title.Trim(), description.Trim(), deadline, contactId?.Name, null, contactId?.Id, contactId?.Phone, contactId?.Email, submission?.Trim(), publication?.Trim(), eligibility?.Trim(), award?.Trim(), terms?.Trim(), standardTexts?.Trim(), additional?.Trim()), Guid.NewGuid()))) await ReloadAsync();
     }
     private void RenderFormalPublicationActions(JsonElement workspace)
     {

@@ -9,6 +9,7 @@ namespace FireDB.PIM.Views;
 
 public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
 {
+#if SECOND_COPY // a second procedure cancel: the button in RenderProcedureWorkspace (ProcurementResourceDetailView.3.cs) is wired to its own handler
     private sealed partial class ProcedureCancelAction
     {
         public async void Cancel(object? sender, EventArgs eventArguments)
@@ -25,6 +26,8 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
                 await page.view.ReloadAsync();
         }
     }
+
+#endif
 
     private sealed class ResourceDetailPage
     {
@@ -107,9 +110,9 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
             // A null or whitespace answer is sent as no email rather than an empty string.
             var email = await view.Owner().DisplayPromptAsync("Kontaktdaten", "E-Mail-Adresse (optional):");
             if (await view.RunCommandAsync("Anbieter konnte nicht hinzugefügt werden",
-                () => view.operations.AddSupplierAsync(view.id,
-                    new AddSupplierDto(supplier.LegalEntityId, null, null, null, null,
-                        string.IsNullOrWhiteSpace(email) ? null : email.Trim()),
+                () => view.operations.AddSolicitationParticipantAsync(view.id,
+                    new SolicitationParticipantCreateDto(supplier.Name, null,
+                        string.IsNullOrWhiteSpace(email) ? null : email.Trim(), null, supplier.Id),
                     Guid.NewGuid(), default)))
                 await view.ReloadAsync();
         }
@@ -124,14 +127,15 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
             var email = await view.Owner().DisplayPromptAsync("Anbieter erfassen", "E-Mail-Adresse (optional):");
             var address = await view.Owner().DisplayPromptAsync("Anbieter erfassen", "Anschrift (optional):");
             if (await view.RunCommandAsync("Anbieter konnte nicht erfasst werden",
-                () => view.operations.AddSupplierAsync(view.id,
-                    new AddSupplierDto(null, name.Trim(), null, organization?.Trim(), address?.Trim(),
-                        string.IsNullOrWhiteSpace(email) ? null : email.Trim()),
+                () => view.operations.AddSolicitationParticipantAsync(view.id,
+                    new SolicitationParticipantCreateDto(name.Trim(), organization?.Trim(),
+                        string.IsNullOrWhiteSpace(email) ? null : email.Trim(), address?.Trim()),
                     Guid.NewGuid(), default)))
                 await view.ReloadAsync();
         }
     }
 
+#if SECOND_COPY // a second issue action: the issue button in RenderSolicitationWorkspace (ProcurementResourceDetailView.Rendering.cs) is wired to its own handler
     private sealed class SolicitationIssueAction
     {
         /// <summary>
@@ -161,6 +165,8 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
             }
         }
     }
+
+#endif
 
     private sealed partial class ParticipantAction
     {

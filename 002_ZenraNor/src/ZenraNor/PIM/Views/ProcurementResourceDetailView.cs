@@ -100,7 +100,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
             }
             var actions = new HorizontalStackLayout { Spacing = 10 };
             var upload = FireDB.PIM.Controls.InventoryVisual.Action("Mindest-Spezifikation hinterlegen", true, false);
-            upload.Clicked += async (_, _) => await UploadRequirementDocument(requirement);
+            upload.Clicked += async (_, _) => await UploadMinimumSpecificationAsync(requirement);
             actions.Children.Add(upload);
             var notRequired = FireDB.PIM.Controls.InventoryVisual.Action("Keine Spezifikation erforderlich", false, false);
             notRequired.Clicked += async (_, _) => await MarkRequirementNotRequired();
