@@ -20,7 +20,8 @@ public enum PlatformMessageType
     Question = 2,
     Reply = 3,
     Acknowledgement = 4,
-    BuildingPlanReference = 5
+    BuildingPlanReference = 5,
+    GroupMessage = 6
 }
 
 public enum PlatformAcknowledgementType

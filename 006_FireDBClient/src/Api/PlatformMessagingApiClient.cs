@@ -70,6 +70,19 @@ public sealed class PlatformMessagingApiClient
         return await ReadAsync<List<PlatformMessageParticipantDto>>(response, cancellationToken).ConfigureAwait(false);
     }
 
+    public async Task<IReadOnlyList<PlatformFunctionGroupDto>> GetFunctionGroupsAsync(CancellationToken cancellationToken = default)
+    {
+        using var response = await httpClient.GetAsync(uriResolver.Resolve(Base + "/function-groups"), cancellationToken).ConfigureAwait(false);
+        return await ReadAsync<List<PlatformFunctionGroupDto>>(response, cancellationToken).ConfigureAwait(false);
+    }
+
+    public async Task<PlatformFunctionGroupDto> ResolveFunctionGroupAsync(string groupId, CancellationToken cancellationToken = default)
+    {
+        var route = Base + "/function-groups/" + Uri.EscapeDataString(groupId.Trim()) + "/resolve";
+        using var response = await httpClient.GetAsync(uriResolver.Resolve(route), cancellationToken).ConfigureAwait(false);
+        return await ReadAsync<PlatformFunctionGroupDto>(response, cancellationToken).ConfigureAwait(false);
+    }
+
     public async Task<IReadOnlyList<PlatformMessageDto>> GetMessagesAsync(
         string? einsatznummer = null,
         bool unreadOnly = false,

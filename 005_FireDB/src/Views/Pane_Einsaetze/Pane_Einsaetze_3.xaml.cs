@@ -60,7 +60,7 @@ public partial class Pane_Einsaetze_3 : ContentView
             var ioSvc = ServiceHelper.GetRequiredService<IDataStoreStringId<EinsatzReadDto, EinsatzCreateDto, EinsatzUpdateDto>>();
             // Every call-out is loaded before the popup opens, so the search works on this
             // snapshot only.
-            IReadOnlyList<EinsatzReadDto> items = await ioSvc.GetAllAsync();
+            IReadOnlyList<EinsatzReadDto> items = (await ioSvc.GetAllAsync()).ToList();
 
             // 2) Popup Übersicht mit Suche
             var popup = new EinsatzSuchePopup(items);

@@ -193,10 +193,10 @@ namespace FireDB.Views.Pane_Fahrzeuge
                 // linked Einsatz.
                 var popup = new Popup_FahrtenbuchEintrag(
                     fahrzeugId: vm.FahrzeugId,
-                    aktuellerKmStand: defaults?.latest_kilometer_ende ?? 0,
-                    defaultsFahrtziel: defaults?.fahrtziel ?? "",
-                    defaultsEinsatzId: defaults?.einsatz_id,
-                    defaultsEinsatzSnapshot: defaults?.einsatz_snapshot
+                    defaultKmBeginn: defaults?.latest_kilometer_ende ?? 0,
+                    defaultFahrtziel: defaults?.fahrtziel ?? "",
+                    defaultEinsatzId: defaults?.einsatz_id,
+                    defaultEinsatzSnapshot: defaults?.einsatz_snapshot
                 );
 
                 var popupResult = await page.ShowPopupAsync<FahrtenbuchCreateDto>(popup);
@@ -331,9 +331,9 @@ namespace FireDB.Views.Pane_Fahrzeuge
                     var defaults = await store.GetDefaultsAsync(selected.fahrzeug_id);
 
                     var popup = new Popup_FahrtenbuchKorrektur(
-                        existing: selected,
-                        defaultsEinsatzId: defaults?.einsatz_id,
-                        defaultsEinsatzSnapshot: defaults?.einsatz_snapshot);
+                        source: selected,
+                        defaultEinsatzId: defaults?.einsatz_id,
+                        defaultEinsatzSnapshot: defaults?.einsatz_snapshot);
 
                     var popupResult = await page.ShowPopupAsync<FahrtenbuchKorrekturDto>(popup);
                     if (popupResult.WasDismissedByTappingOutsideOfPopup || popupResult.Result is null)

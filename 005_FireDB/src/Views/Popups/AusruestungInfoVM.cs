@@ -1,5 +1,4 @@
 using CommunityToolkit.Maui.Views;
-using FireDB.Messages;
 using FireDB.Services;
 using Microsoft.Maui.Layouts;
 

@@ -224,7 +224,7 @@ public partial class EinsatzberichtSuchePopup : CommunityToolkit.Maui.Views.Popu
     }
 
     private Page? GetHostingPage()
-        => FireDB.Helpers.UiHost.GetHostPage(this);
+        => UiHost.GetHostPage(this);
 
     private async Task ShowAlertAsync(string title, string message, string accept = "OK")
     {

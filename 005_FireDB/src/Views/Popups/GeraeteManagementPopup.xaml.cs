@@ -1,5 +1,4 @@
 using CommunityToolkit.Maui.Views;
-using FireDB.Helpers.Persistence;
 using FireDB.Services;
 using FireDB.Views.Popups;
 
@@ -9,3 +8,5 @@ namespace FireDB.Views.Popups;
 /// Pairs an equipment key with the action chosen for it.
 /// </summary>
 public sealed record AusruestungActionResult(string Key, AusruestungAktion Aktion);
+
+public enum AusruestungAktion { None, Waesche, Defekt }

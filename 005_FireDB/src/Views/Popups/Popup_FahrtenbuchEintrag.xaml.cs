@@ -232,8 +232,8 @@ namespace FireDB.Views.Popups
                 return;
             }
 
-            TimeSpan startTime = TpStartzeit.Time;
-            TimeSpan endTime = TpEndzeit.Time;
+            TimeSpan startTime = TpStartzeit.Time.Value;
+            TimeSpan endTime = TpEndzeit.Time.Value;
 
             // The date and start time combine into one timestamp, e.g. 12.03. plus 14:05 gives
             // 12.03. 14:05. The end time is stored only as "HH:mm", and nothing checks that it
@@ -241,7 +241,7 @@ namespace FireDB.Views.Popups
             var dto = new FahrtenbuchCreateDto
             {
                 fahrzeug_id = _fahrzeugId,
-                datum_uhrzeit = DpDatum.Date.Date + startTime,
+                datum_uhrzeit = DpDatum.Date.Value.Date + startTime,
                 uhrzeit_start = $"{startTime.Hours:D2}:{startTime.Minutes:D2}",
                 uhrzeit_ende = $"{endTime.Hours:D2}:{endTime.Minutes:D2}",
                 kilometer_beginn = kmBeginn,

@@ -138,9 +138,9 @@ public partial class Popup_FahrtenbuchKorrektur : Popup<FahrtenbuchKorrekturDto>
             return;
         }
 
-        var tripDate = DpDatum.Date.Date;
-        var timeStart = TpStartzeit.Time;
-        var timeEnd = TpEndzeit.Time;
+        var tripDate = DpDatum.Date.Value.Date;
+        var timeStart = TpStartzeit.Time.Value;
+        var timeEnd = TpEndzeit.Time.Value;
 
         var dto = new FahrtenbuchKorrekturDto
         {

@@ -138,13 +138,13 @@ public partial class Popup_FahrtenbuchMaschinist : Popup<FahrtenbuchCreateDto>
             return;
         }
 
-        TimeSpan startTime = TpStartzeit.Time;
-        TimeSpan endTime = TpEndzeit.Time;
+        TimeSpan startTime = TpStartzeit.Time.Value;
+        TimeSpan endTime = TpEndzeit.Time.Value;
 
         var dto = new FahrtenbuchCreateDto
         {
             fahrzeug_id = _fahrzeugId,
-            datum_uhrzeit = DpDatum.Date.Date + startTime,
+            datum_uhrzeit = DpDatum.Date.Value.Date + startTime,
             uhrzeit_start = $"{startTime.Hours:D2}:{startTime.Minutes:D2}",
             uhrzeit_ende = $"{endTime.Hours:D2}:{endTime.Minutes:D2}",
             kilometer_beginn = kmBeginn,

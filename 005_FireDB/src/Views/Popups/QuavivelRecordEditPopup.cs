@@ -190,7 +190,7 @@ namespace FireDB.Views.Popups
                     Placeholder = field.Label,
                     Text = Current(field),
                     MaxLength = field.MaxLength ?? int.MaxValue,
-                    Keyboard = field.Kind is QuavivelFieldKind.Integer or QuavivelFieldKind.Decimal
+                    Keyboard = field.Kind is QuavivelFieldKind.Number or QuavivelFieldKind.Double
                         ? Keyboard.Numeric
                         : Keyboard.Default
                 };

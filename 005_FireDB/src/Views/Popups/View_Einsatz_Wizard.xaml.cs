@@ -1,5 +1,4 @@
 using CommunityToolkit.Maui.Views;
-using FireDB.Module.Ingame;
 using FireDB.ViewModels.Wizard;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
