@@ -388,7 +388,7 @@ public partial class Popup_Einstellungen : Popup<bool>
         if (!readiness.Candidates.TryGetValue(key, out var candidate)) return;
         // The owner must confirm before anything is sent. Cancelling returns without making a
         // request.
-        var answer = await DisplayAlert("Fachliche Freigabe", "Darf der aktuell von der DEV-Maschine geprüfte Stand für die Produktivsetzung freigegeben werden?", "Ja, Prüfstand freigeben", "Abbrechen");
+        var answer = await UiHost.DisplayAlertAsync("Fachliche Freigabe", "Darf der aktuell von der DEV-Maschine geprüfte Stand für die Produktivsetzung freigegeben werden?", "Ja, Prüfstand freigeben", "Abbrechen");
         if (!answer) return;
         try { readiness = await apiClient.RecordProductionReadinessDecisionAsync(new ProductionReadinessDecisionInputDto(key, candidate.Revision, candidate.Sha256, "OwnerApproved", "Fachliche Prüfung abgeschlossen und für die Produktivsetzung freigegeben.")); PopulateReadiness(); SetBusy(false, "Die fachliche Freigabe wurde gespeichert. Production bleibt unverändert."); }
         catch (Exception exc) { SetBusy(false, "Freigabe fehlgeschlagen: " + exc.Message); }
@@ -399,7 +399,7 @@ public partial class Popup_Einstellungen : Popup<bool>
         string key = (string)((Button)sender).CommandParameter!;
         if (!readiness.Candidates.TryGetValue(key, out var candidate)) return;
         // When the prompt is cancelled, the reason becomes an empty string.
-        var reason = await DisplayPromptAsync("Zur Überarbeitung", "Bitte kurz angeben, was nachgebessert werden muss.", initialValue: "Prüfung wird nachgebessert und danach erneut bewertet.") ?? string.Empty;
+        var reason = await UiHost.GetHostPage(this)!.DisplayPromptAsync("Zur Überarbeitung", "Bitte kurz angeben, was nachgebessert werden muss.", initialValue: "Prüfung wird nachgebessert und danach erneut bewertet.") ?? string.Empty;
         try { readiness = await apiClient.RecordProductionReadinessDecisionAsync(new ProductionReadinessDecisionInputDto(key, candidate.Revision, candidate.Sha256, "ReturnedForRework", reason)); PopulateReadiness(); SetBusy(false, "Die Prüfung ist einschließlich der Begründung zur Überarbeitung markiert worden."); }
         catch (Exception exc) { SetBusy(false, "Rückmeldung konnte nicht gespeichert werden: " + exc.Message); }
     }

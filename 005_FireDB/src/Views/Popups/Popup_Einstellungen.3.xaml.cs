@@ -186,7 +186,7 @@ public partial class Popup_Einstellungen : Popup<bool>
                 Text = assigned is null ? "Mitglied auswählen" : "Ändern",
                 CommandParameter = role.RoleId
             };
-            select.Clicked += SelectResponsibilityClicked;
+            select.Clicked += SelectLogo_Clicked;
             var remove = new Microsoft.Maui.Controls.Button
             {
                 Text = "Entfernen", CommandParameter = role.RoleId, IsVisible = assigned is not null,
@@ -217,6 +217,7 @@ public partial class Popup_Einstellungen : Popup<bool>
         }
     }
 
+#if SECOND_COPY
     private async void SelectResponsibilityClicked(object? sender, EventArgs e)
     {
         if (sender is not Microsoft.Maui.Controls.Button { CommandParameter: string roleType } || organization is null) return;
@@ -244,6 +245,8 @@ public partial class Popup_Einstellungen : Popup<bool>
             StatusLabel.Text = ex.Message;
         }
     }
+
+#endif
 
     private async void RemoveResponsibilityClicked(object? sender, EventArgs e)
     {
@@ -301,10 +304,10 @@ public partial class Popup_Einstellungen : Popup<bool>
             MailDisplayNameEntry.Text,
             MailUsernameEntry.Text,
             SmtpHostEntry.Text,
-            ParsePort(SmtpPortEntry.Text),
+            ParseNullableInt(SmtpPortEntry.Text),
             SmtpSecurityPicker.SelectedItem?.ToString(),
             ImapHostEntry.Text,
-            ParsePort(ImapPortEntry.Text),
+            ParseNullableInt(ImapPortEntry.Text),
             ImapSecurityPicker.SelectedItem?.ToString(),
             settings.Mail.HasPassword,
             settings.Mail.CredentialUpdatedAtUtc);
@@ -331,11 +334,11 @@ public partial class Popup_Einstellungen : Popup<bool>
         var errors = new List<string>();
         // All checks run and collect messages, so the user sees every problem at once rather than
         // the first only.
-        if (!IsValidEmail(OrganizationEmailEntry.Text)) errors.Add("Die Organisations-E-Mail-Adresse ist ungültig.");
-        if (!IsValidEmail(ResponsibleEmailEntry.Text)) errors.Add("Die Kontakt-E-Mail-Adresse ist ungültig.");
-        if (!IsOptionalAbsoluteUri(OrganizationWebsiteEntry.Text)) errors.Add("Die Website benötigt eine absolute HTTP- oder HTTPS-Adresse.");
-        if (!IsOptionalAbsoluteUri(PublicBaseUrlEntry.Text)) errors.Add("Die Plattformadresse benötigt eine absolute HTTP- oder HTTPS-Adresse.");
-        if (!IsOptionalColor(PrimaryAccentEntry.Text) || !IsOptionalColor(SecondaryAccentEntry.Text))
+        if (!IsValidOptionalEmail(OrganizationEmailEntry.Text)) errors.Add("Die Organisations-E-Mail-Adresse ist ungültig.");
+        if (!IsValidOptionalEmail(ResponsibleEmailEntry.Text)) errors.Add("Die Kontakt-E-Mail-Adresse ist ungültig.");
+        if (!IsValidOptionalHttpUrl(OrganizationWebsiteEntry.Text)) errors.Add("Die Website benötigt eine absolute HTTP- oder HTTPS-Adresse.");
+        if (!IsValidOptionalHttpUrl(PublicBaseUrlEntry.Text)) errors.Add("Die Plattformadresse benötigt eine absolute HTTP- oder HTTPS-Adresse.");
+        if (!IsValidOptionalHexColor(PrimaryAccentEntry.Text) || !IsValidOptionalHexColor(SecondaryAccentEntry.Text))
             errors.Add("Akzentfarben müssen als #RRGGBB angegeben werden.");
         // A null footer counts as length zero and passes.
         if ((DocumentFooterEditor.Text?.Length ?? 0) > 500) errors.Add("Die Dokumentfußzeile darf höchstens 500 Zeichen enthalten.");
@@ -391,8 +394,7 @@ public partial class Popup_Einstellungen : Popup<bool>
     {
         try
         {
-            preview.Source = await brandingService.CreateImageSourceAsync(type);
-            SetMetadata(type, metadataLabel);
+            await LoadAssetAsync(type, preview, metadataLabel);
         }
         catch { metadataLabel.Text = "Branding konnte nicht geladen werden."; }
     }

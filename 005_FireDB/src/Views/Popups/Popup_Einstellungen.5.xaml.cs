@@ -16,7 +16,7 @@ public partial class Popup_Einstellungen : Popup<bool>
 
         // First throws if no role matches the button's CommandParameter, so every logo button must
         // carry a known role code.
-        var role = organization.AvailableCityRoles.First(candidate => candidate.Code == type);
+        var role = organization.AvailableCityRoles.First(candidate => candidate.RoleId == type);
         var page = Window?.Page ?? Application.Current?.Windows.FirstOrDefault()?.Page;
         if (page is null)
             return;
@@ -30,7 +30,7 @@ public partial class Popup_Einstellungen : Popup<bool>
 
         try
         {
-            var existing = organization.Responsibilities.FirstOrDefault(responsibility => responsibility.RoleCode == type);
+            var existing = organization.Responsibilities.FirstOrDefault(responsibility => responsibility.ResponsibilityType == type);
             // Passing the existing responsibility's revision lets the server treat this as an
             // update; null means no assignment exists yet for this role.
             await organizationApiClient.SetResponsibilityAsync(type, member.MemberId, existing?.Revision);
@@ -49,7 +49,7 @@ public partial class Popup_Einstellungen : Popup<bool>
 
     private async Task LoadAssetAsync(string type, Image preview, Label metadataLabel)
     {
-        var asset = settings?.BrandingAssets.FirstOrDefault(candidate => candidate.Type == type);
+        var asset = settings?.BrandingAssets.FirstOrDefault(candidate => candidate.AssetType == type);
         if (asset is null)
         {
             // A missing print logo falls back to whatever the main logo preview currently shows,

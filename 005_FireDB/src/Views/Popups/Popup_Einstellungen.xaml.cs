@@ -11,6 +11,17 @@ namespace FireDB.Views.Popups;
 public partial class Popup_Einstellungen : Popup<bool>
 {
   private IReadOnlyList<PrivacyRetentionPolicyDto> privacyPolicies = Array.Empty<PrivacyRetentionPolicyDto>();
+    private readonly IPlatformBrandingService brandingService;
+    private readonly PlatformSettingsApiClient apiClient;
+    private readonly PlatformOrganizationApiClient organizationApiClient;
+    private readonly Func<Task>? openApiServerSettingsAsync;
+    private PlatformSettingsDto? settings;
+    private PlatformLicenseStatusDto? licenseStatus;
+    private PlatformSupportInformationDto? supportInformation;
+    private OrganizationHierarchyDto? organization;
+    private RemoteOperationsDto? remoteOperations;
+    private ProductionReadinessSummaryDto? readiness;
+    private bool loading;
     public Popup_Einstellungen(
         IPlatformBrandingService brandingService,
         PlatformSettingsApiClient apiClient,
@@ -217,8 +228,8 @@ public partial class Popup_Einstellungen : Popup<bool>
     {
       // Backup passes null for the e-mail entry because only the monitoring endpoint has an alert
       // address.
-      Apply(remoteOperations?.Monitoring, MonitoringHostEntry, MonitoringPortEntry, MonitoringUserEntry, MonitoringAuthPicker, MonitoringEmailEntry, MonitoringStateLabel, MonitoringFingerprintLabel);
-      Apply(remoteOperations?.Backup, BackupHostEntry, BackupPortEntry, BackupUserEntry, BackupAuthPicker, null, BackupStateLabel, BackupFingerprintLabel);
+      ApplyRemoteOperationsEndpoint(remoteOperations?.Monitoring, MonitoringHostEntry, MonitoringPortEntry, MonitoringUserEntry, MonitoringAuthPicker, MonitoringEmailEntry, MonitoringStateLabel, MonitoringFingerprintLabel);
+      ApplyRemoteOperationsEndpoint(remoteOperations?.Backup, BackupHostEntry, BackupPortEntry, BackupUserEntry, BackupAuthPicker, null, BackupStateLabel, BackupFingerprintLabel);
     }
 
     private RemoteOperationsUpdateDto RemoteValue(string role, string? fingerprint = null)
