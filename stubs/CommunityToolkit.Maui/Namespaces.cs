@@ -3,3 +3,5 @@
 namespace CommunityToolkit.Maui.Markup { internal static class NamespaceMarker { } }
 namespace CommunityToolkit.Maui.Animations { internal static class NamespaceMarker { } }
 namespace CommunityToolkit.Maui.Core.Extensions { internal static class NamespaceMarker { } }
+namespace CommunityToolkit.Maui.Core.Views { internal static class NamespaceMarker { } }
+namespace CommunityToolkit.Maui.Core.Platform { internal static class NamespaceMarker { } }

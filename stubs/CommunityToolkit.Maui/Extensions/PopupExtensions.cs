@@ -8,10 +8,18 @@ namespace CommunityToolkit.Maui.Extensions;
 public static class PopupExtensions
 {
     /// <summary>
-    /// Shows the popup without waiting for it to close.
+    /// Shows the popup without waiting for it to close, on the page that holds the element (the
+    /// first window's page when the element is not on one).
     /// </summary>
-    public static void ShowPopup(this Page page, View view, PopupOptions? options = null)
-        => _ = page.ShowPopupAsync(view, options);
+    public static void ShowPopup(this Element element, View view, PopupOptions? options = null)
+    {
+        var page = element as Page;
+        for (var e = element.Parent; page is null && e is not null; e = e.Parent)
+            page = e as Page;
+        page ??= Application.Current?.Windows.FirstOrDefault()?.Page
+                 ?? throw new InvalidOperationException("No page to show the popup on.");
+        _ = page.ShowPopupAsync(view, options);
+    }
 
     public static Task<IPopupResult> ShowPopupAsync(this Page page, View view, PopupOptions? options = null, CancellationToken token = default)
         => page.Navigation.ShowPopupAsync(view, options, token);
