@@ -20,14 +20,14 @@ namespace FireDB.Views
             BindableProperty.Create(nameof(ImageSource), typeof(ImageSource), typeof(InfoCardZuweisung), propertyChanged: OnImageSourceChanged);
 
         public static readonly BindableProperty ItemsProperty =
-            BindableProperty.Create(nameof(Items), typeof(ObservableCollection<InfoZuweisungRow>), typeof(InfoCardZuweisung), new ObservableCollection<InfoZuweisungRow>());
+            BindableProperty.Create(nameof(Items), typeof(ObservableCollection<InfoRow>), typeof(InfoCardZuweisung), new ObservableCollection<InfoRow>());
 
         public InfoCardZuweisung()
         {
             InitializeComponent();
             // Replaces the shared default collection from ItemsProperty, which would otherwise be
             // one instance across every card, so rows added to one card would appear on all.
-            Items = new ObservableCollection<InfoZuweisungRow>();
+            Items = new ObservableCollection<InfoRow>();
         }
 
         public string Title
@@ -61,9 +61,9 @@ namespace FireDB.Views
         /// </summary>
         public bool HasImage => ImageSource != null;
 
-        public ObservableCollection<InfoZuweisungRow> Items
+        public ObservableCollection<InfoRow> Items
         {
-            get => (ObservableCollection<InfoZuweisungRow>)GetValue(ItemsProperty);
+            get => (ObservableCollection<InfoRow>)GetValue(ItemsProperty);
             set => SetValue(ItemsProperty, value);
         }
     }
