@@ -4,7 +4,9 @@ using Microsoft.Maui.Graphics;
 using System;
 using System.Linq;
 using System.Net.Http.Json;
+#if WINDOWS
 using Windows.UI;
+#endif
 
 namespace FireDB.Views;
 

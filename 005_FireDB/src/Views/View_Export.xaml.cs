@@ -1,4 +1,3 @@
-using FELIS.Module.Common;
 using FireDB.Views.Popups;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;

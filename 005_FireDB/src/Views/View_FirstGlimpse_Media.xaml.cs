@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using FireDB.Models;
 using FireDB.Services;
+using FireDB.Shared.DTOs.Media;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Controls;
@@ -328,12 +329,12 @@ public partial class View_FirstGlimpse_Media : ContentView
         if (list.Count == 0)
             return "Keine Treffer fuer die aktuellen Filter.";
 
-        var photos = list.Count(row => string.Equals(row.Item.media_type, "photo", StringComparison.OrdinalIgnoreCase));
-        var videos = list.Count(row => string.Equals(row.Item.media_type, "video", StringComparison.OrdinalIgnoreCase));
-        var audio = list.Count(row => string.Equals(row.Item.media_type, "audio", StringComparison.OrdinalIgnoreCase));
+        var photos = list.Count(row => string.Equals(row.Item.MediaType.ToString(), "photo", StringComparison.OrdinalIgnoreCase));
+        var videos = list.Count(row => string.Equals(row.Item.MediaType.ToString(), "video", StringComparison.OrdinalIgnoreCase));
+        var audio = list.Count(row => string.Equals(row.Item.MediaType.ToString(), "audio", StringComparison.OrdinalIgnoreCase));
         var firebuddy = list.Count(row => row.IsFireBuddySource);
         var firstGlimpse = list.Count(row => row.IsFirstGlimpseSource);
-        var noDriver = list.Count(row => string.IsNullOrWhiteSpace(row.Item.fahrzeugfuehrer_name));
+        var noDriver = list.Count(row => string.IsNullOrWhiteSpace(row.Item.FahrzeugfuehrerName));
         var noGps = list.Count(row => !row.HasValidCoordinates);
 
         return $"Foto {photos} | Video {videos} | Audio {audio} | FireBuddy {firebuddy} | First Glimpse {firstGlimpse} | ohne Fuehrer {noDriver} | ohne GPS {noGps}";
@@ -487,21 +488,21 @@ public partial class View_FirstGlimpse_Media : ContentView
 
         public FirstGlimpseMediaReadDto Item { get; }
 
-        public string MediaId => Item.media_id;
-        public string ClientMediaId => Item.client_media_id;
+        public string MediaId => Item.MediaId;
+        public string ClientMediaId => Item.ClientMediaId;
 
-        public string Einsatznummer => EmptyAsDash(Item.einsatznummer);
-        public string MediaType => EmptyAsDash(Item.media_type);
+        public string Einsatznummer => EmptyAsDash(Item.Einsatznummer);
+        public string MediaType => EmptyAsDash(Item.MediaType.ToString());
 
-        public string MediaTypeDisplay => Item.media_type?.ToLowerInvariant() switch
+        public string MediaTypeDisplay => Item.MediaType.ToString().ToLowerInvariant() switch
         {
             "photo" => "Foto",
             "video" => "Video",
             "audio" => "Audio",
-            _       => EmptyAsDash(Item.media_type),
+            _       => EmptyAsDash(Item.MediaType.ToString()),
         };
 
-        public string MediaTypeIcon => Item.media_type?.ToLowerInvariant() switch
+        public string MediaTypeIcon => Item.MediaType.ToString().ToLowerInvariant() switch
         {
             "photo" => "F",
             "video" => "V",
@@ -510,9 +511,9 @@ public partial class View_FirstGlimpse_Media : ContentView
         };
 
         public string Title =>
-            string.IsNullOrWhiteSpace(Item.original_filename)
+            string.IsNullOrWhiteSpace(Item.OriginalFilename)
                 ? $"{MediaTypeDisplay} {ShortDeviceId}"
-                : Item.original_filename;
+                : Item.OriginalFilename;
 
         public string DetailSubtitle =>
             $"{Einsatznummer} | {SourceDisplay} | {UploadedAtDisplay}";
@@ -524,8 +525,8 @@ public partial class View_FirstGlimpse_Media : ContentView
         {
             get
             {
-                if (!string.IsNullOrWhiteSpace(Item.fahrzeug_id))
-                    return $"{VehicleFilterLabel} | Fuehrer: {EmptyAsDash(Item.fahrzeugfuehrer_name)}";
+                if (!string.IsNullOrWhiteSpace(Item.FahrzeugId))
+                    return $"{VehicleFilterLabel} | Fuehrer: {EmptyAsDash(Item.FahrzeugfuehrerName)}";
 
                 return "Ohne Fahrzeugzuordnung";
             }
@@ -537,41 +538,41 @@ public partial class View_FirstGlimpse_Media : ContentView
             {
                 var parts = new[]
                     {
-                        Item.fahrzeug_kennung,
-                        Item.fahrzeug_name,
+                        Item.FahrzeugKennung,
+                        Item.FahrzeugName,
                     }
                     .Where(value => !string.IsNullOrWhiteSpace(value))
                     .ToList();
 
                 return parts.Count > 0
                     ? string.Join(" ", parts)
-                    : EmptyAsDash(Item.fahrzeug_id);
+                    : EmptyAsDash(Item.FahrzeugId);
             }
         }
 
-        public string ContentType => EmptyAsDash(Item.content_type);
-        public string OriginalFilename => EmptyAsDash(Item.original_filename);
-        public string StoredFilename => EmptyAsDash(Item.stored_filename);
-        public string SizeDisplay => FormatBytes(Item.size_bytes);
-        public string Sha256 => EmptyAsDash(Item.sha256);
+        public string ContentType => EmptyAsDash(Item.ContentType);
+        public string OriginalFilename => EmptyAsDash(Item.OriginalFilename);
+        public string StoredFilename => EmptyAsDash(Item.StoredFilename);
+        public string SizeDisplay => FormatBytes(Item.SizeBytes);
+        public string Sha256 => EmptyAsDash(Item.Sha256);
 
-        public string CapturedAtDisplay => FormatUtc(Item.captured_at_utc);
-        public string UploadedAtDisplay => FormatUtc(Item.uploaded_at_utc);
+        public string CapturedAtDisplay => FormatUtc(Item.CapturedAtUtc);
+        public string UploadedAtDisplay => FormatUtc(Item.UploadedAtUtc);
 
-        public string DeviceId => EmptyAsDash(Item.device_id);
+        public string DeviceId => EmptyAsDash(Item.DeviceId);
 
         /// <summary>
         /// Device ids longer than 18 chars are cut to 18 plus "...". A 36-char id becomes its first
         /// 18 chars followed by "...".
         /// </summary>
         public string ShortDeviceId =>
-            string.IsNullOrWhiteSpace(Item.device_id)
+            string.IsNullOrWhiteSpace(Item.DeviceId)
                 ? "-"
-                : Item.device_id.Length <= 18
-                    ? Item.device_id
-                    : Item.device_id[..18] + "...";
+                : Item.DeviceId.Length <= 18
+                    ? Item.DeviceId
+                    : Item.DeviceId[..18] + "...";
 
-        public string CreatedBy => EmptyAsDash(Item.created_by);
+        public string CreatedBy => EmptyAsDash(Item.CreatedBy);
         public string SourceDisplay => SourceFilterValue.ToLowerInvariant() switch
         {
             "firebuddy-tablet" => "FireBuddy",
@@ -586,7 +587,7 @@ public partial class View_FirstGlimpse_Media : ContentView
             {
                 // source_app wins over client_id. Whitespace-only source_app is trimmed to empty,
                 // and it does not fall back to client_id.
-                var source = (Item.source_app ?? Item.client_id ?? string.Empty).Trim();
+                var source = (Item.SourceApp ?? Item.ClientId ?? string.Empty).Trim();
                 return string.IsNullOrWhiteSpace(source) ? NoVehicleFilterValue : source;
             }
         }
@@ -596,35 +597,35 @@ public partial class View_FirstGlimpse_Media : ContentView
         /// SourceDisplay shows source_app.
         /// </summary>
         public bool IsFireBuddySource =>
-            string.Equals(Item.source_app, "firebuddy-tablet", StringComparison.OrdinalIgnoreCase) ||
-            string.Equals(Item.client_id, "firebuddy-tablet", StringComparison.OrdinalIgnoreCase);
+            string.Equals(Item.SourceApp, "firebuddy-tablet", StringComparison.OrdinalIgnoreCase) ||
+            string.Equals(Item.ClientId, "firebuddy-tablet", StringComparison.OrdinalIgnoreCase);
 
         public bool IsFirstGlimpseSource =>
-            string.Equals(Item.source_app, "first-glimpse", StringComparison.OrdinalIgnoreCase) ||
-            string.Equals(Item.client_id, "first-glimpse", StringComparison.OrdinalIgnoreCase);
+            string.Equals(Item.SourceApp, "first-glimpse", StringComparison.OrdinalIgnoreCase) ||
+            string.Equals(Item.ClientId, "first-glimpse", StringComparison.OrdinalIgnoreCase);
 
-        public string ClientId => EmptyAsDash(Item.client_id);
+        public string ClientId => EmptyAsDash(Item.ClientId);
 
-        public string FahrzeugId => EmptyAsDash(Item.fahrzeug_id);
-        public string FahrzeugKennung => EmptyAsDash(Item.fahrzeug_kennung);
-        public string FahrzeugName => EmptyAsDash(Item.fahrzeug_name);
-        public string FahrzeugfuehrerMitgliedId => EmptyAsDash(Item.fahrzeugfuehrer_mitglied_id);
-        public string FahrzeugfuehrerName => EmptyAsDash(Item.fahrzeugfuehrer_name);
+        public string FahrzeugId => EmptyAsDash(Item.FahrzeugId);
+        public string FahrzeugKennung => EmptyAsDash(Item.FahrzeugKennung);
+        public string FahrzeugName => EmptyAsDash(Item.FahrzeugName);
+        public string FahrzeugfuehrerMitgliedId => EmptyAsDash(Item.FahrzeugfuehrerMitgliedId);
+        public string FahrzeugfuehrerName => EmptyAsDash(Item.FahrzeugfuehrerName);
 
-        public string SyncState => EmptyAsDash(Item.sync_state);
-        public string DownloadUrl => EmptyAsDash(Item.download_url);
+        public string SyncState => EmptyAsDash(Item.SyncState);
+        public string DownloadUrl => EmptyAsDash(Item.DownloadUrl);
         public bool IsPreviewImage =>
-            string.Equals(Item.media_type, "photo", StringComparison.OrdinalIgnoreCase) ||
-            string.Equals(Item.content_type, "image/jpeg", StringComparison.OrdinalIgnoreCase) ||
-            string.Equals(Item.content_type, "image/png", StringComparison.OrdinalIgnoreCase);
+            string.Equals(Item.MediaType.ToString(), "photo", StringComparison.OrdinalIgnoreCase) ||
+            string.Equals(Item.ContentType, "image/jpeg", StringComparison.OrdinalIgnoreCase) ||
+            string.Equals(Item.ContentType, "image/png", StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
         /// A null latitude or longitude fails the pattern, so missing coordinates count as invalid.
         /// A point at 0,0 passes.
         /// </summary>
         public bool HasValidCoordinates =>
-            Item.latitude is >= -90 and <= 90 &&
-            Item.longitude is >= -180 and <= 180;
+            Item.Latitude is >= -90 and <= 90 &&
+            Item.Longitude is >= -180 and <= 180;
 
         public string GpsStatus
         {
@@ -635,7 +636,7 @@ public partial class View_FirstGlimpse_Media : ContentView
 
                 // A null accuracy_meters compares false, so an unknown accuracy reports a plain
                 // "Position vorhanden".
-                return Item.accuracy_meters > 100
+                return Item.AccuracyMeters > 100
                     ? "Position vorhanden - geringe Genauigkeit"
                     : "Position vorhanden";
             }
@@ -646,16 +647,16 @@ public partial class View_FirstGlimpse_Media : ContentView
         /// stays parseable in German locales. Formatting shows up to 7 decimals.
         /// </summary>
         public string LatitudeDisplay =>
-            HasValidCoordinates ? Item.latitude!.Value.ToString("0.#######", System.Globalization.CultureInfo.InvariantCulture) : "-";
+            HasValidCoordinates ? Item.Latitude!.Value.ToString("0.#######", System.Globalization.CultureInfo.InvariantCulture) : "-";
 
         public string LongitudeDisplay =>
-            HasValidCoordinates ? Item.longitude!.Value.ToString("0.#######", System.Globalization.CultureInfo.InvariantCulture) : "-";
+            HasValidCoordinates ? Item.Longitude!.Value.ToString("0.#######", System.Globalization.CultureInfo.InvariantCulture) : "-";
 
         public string AccuracyDisplay =>
-            Item.accuracy_meters is null ? "-" : $"+/- {Item.accuracy_meters.Value:0.##} m";
+            Item.AccuracyMeters is null ? "-" : $"+/- {Item.AccuracyMeters.Value:0.##} m";
 
         public string LocationTimestampDisplay =>
-            Item.location_timestamp_utc is null ? "-" : FormatUtc(Item.location_timestamp_utc.Value);
+            Item.LocationTimestampUtc is null ? "-" : FormatUtc(Item.LocationTimestampUtc.Value);
 
         public string CoordinatesDisplay =>
             HasValidCoordinates ? $"{LatitudeDisplay}, {LongitudeDisplay}" : string.Empty;

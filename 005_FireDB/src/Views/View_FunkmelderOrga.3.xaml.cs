@@ -10,6 +10,7 @@ public partial class View_FunkmelderOrga : ContentView, IOverlayAware
         public string ortswehr_name { get; set; }
     }
 
+#if SECOND_COPY
     public sealed class FunkmelderRowVm
     {
         public string funkmelder_id { get; init; } = "";
@@ -17,6 +18,7 @@ public partial class View_FunkmelderOrga : ContentView, IOverlayAware
         public string ortswehr_name { get; init; } = "";
         public string display_person { get; init; } = "";
     }
+#endif
 
     public sealed class AssignMemberRow
     {

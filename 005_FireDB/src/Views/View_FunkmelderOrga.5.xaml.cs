@@ -8,7 +8,6 @@ using Microsoft.Maui.Controls;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using FireDB.Models;
-using FireDB.State;
 using FireDB.Client;
 using FireDB.Shared;
 using System.Collections.Generic;
@@ -24,7 +23,6 @@ using System.Collections.ObjectModel;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
-using FireDB.State;
 namespace FireDB.Views;
 
 public partial class View_FunkmelderOrga : ContentView, IOverlayAware

@@ -1,22 +1,17 @@
 using System.Text.Json;
 using FireDB.Client;
 using FireDB.Services;
-using FireDB.Shared.Funkmelder;
-using FireDB.Shared.OrgaTeams;
 using Microsoft.Maui.Controls;
 
 using System.ComponentModel;
 using System.Net.Http.Json;
 using FireDB.Shared;
-using FireDB.Phonebook.Model;
-using FireDB.Phonebook.Services;
-using static FireDB.Globals;
-using FELIS_Types;
 
 namespace FireDB.Views;
 
 public partial class View_FunkmelderOrga : ContentView, IOverlayAware
 {
+#if SECOND_COPY
     /// <summary>
     /// Row model holding only display strings. Its properties raise no change notifications, so
     /// rows must be replaced, not edited, to refresh the list.
@@ -28,6 +23,7 @@ public partial class View_FunkmelderOrga : ContentView, IOverlayAware
         public string Dienstgrad { get; set; } = "";
         public string ortswehr_name { get; set; } = "";
     }
+#endif
 
     /// <summary>
     /// Builds each row of the member-assignment list as three stacked labels: name, rank and

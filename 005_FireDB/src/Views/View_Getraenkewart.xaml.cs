@@ -1,7 +1,5 @@
 using CommunityToolkit.Maui.Extensions;
 using FireDB.Helpers;
-using FireDB.Microsoft.Extensions.DependencyInjection;
-using FireDB.Mobile.Services;
 using FireDB.Models.GetraenkeModels;
 using FireDB.Services;
 using FireDB.Services.GetraenkeStore;

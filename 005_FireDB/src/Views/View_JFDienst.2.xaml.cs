@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FireDB.ApiClients;
 using FireDB.Helpers;
 using FireDB.Models;
 using FireDB.PIM;
-using FireDB.PIM.Calendar;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;

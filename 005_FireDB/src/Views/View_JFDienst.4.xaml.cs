@@ -2,11 +2,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 using FireDB.Helpers;
-using FireDB.IO;
-using FireDB.JF;
-using FireDB.Menu;
 using FireDB.Models;
-using FireDB.Popups;
 
 namespace FireDB.Views;
 

@@ -134,11 +134,13 @@ public partial class View_JFDienst : ContentView
         public Color CardStroke { get; }
     }
 
+#if SECOND_COPY
     private void InitializeComponent()
     {
         RootGrid = new Grid();
         Content = RootGrid;
     }
+#endif
 
     /// <summary>
     /// Places the label above the editor in one cell, spanning columnSpan columns of the given

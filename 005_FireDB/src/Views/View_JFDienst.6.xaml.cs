@@ -1,7 +1,5 @@
 using FireDB.Models;
 using System.Collections.ObjectModel;
-using FireDB.Core.Http;
-using FireDB.KIAvatar.Controls;
 using Microsoft.Maui.Controls.Shapes;
 
 namespace FireDB.Views;
@@ -143,6 +141,7 @@ public partial class View_JFDienst : ContentView
             await Owner.ShowMaterialOverlayAsync(JfPlanungsart.Lehrgang);
     }
 
+#if SECOND_COPY
     private async Task ShowMaterialOverlayAsync(JfPlanungsart planungsart)
     {
         using CancellationTokenSource cts = new(TimeSpan.FromSeconds(2));
@@ -563,4 +562,5 @@ public partial class View_JFDienst : ContentView
             },
             buttonText: "Schließen");
     }
+#endif
 }

@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
-using FireDB.Converter;
 using FireDB.Models;
 using FireDB.Services;
 using Microsoft.Maui.Networking;

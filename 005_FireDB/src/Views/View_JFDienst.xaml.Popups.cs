@@ -9,7 +9,6 @@ using FireDB;
 using FireDB.Controls;
 using FireDB.Models;
 using FireDB.Shared;
-using FireDB.Util;
 using FireDB.Services;
 
 

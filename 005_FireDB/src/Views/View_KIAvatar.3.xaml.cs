@@ -4,13 +4,7 @@ using Microsoft.Maui.Graphics;
 using FireDB.KIAvatar.Abstractions;
 using FireDB.KIAvatar.Actions;
 using FireDB.KIAvatar.Config;
-using FireDB.KIAvatar.Runtime;
 using FireDB.KIAvatar.Tools;
-using FireDB.KIAvatar.Voice.Abstractions;
-using FireDB.KIAvatar.Voice.Internal;
-using FireDB.KIAvatar.Voice.Modules;
-using FireDB.KIAvatar.Avatar;
-using FireDB.KIAvatar.Avatar.Abstractions;
 using FireDB.Services.KIAvatar;
 
 namespace FireDB.Views;

@@ -1,12 +1,5 @@
 using CommunityToolkit.Maui.Extensions;
-using FireDB.KIAvatar.Endpoints;
-using FireDB.KIAvatar.Fsm;
-using FireDB.KIAvatar.Rag;
 using FireDB.Views.Popups;
-using KIAvatar.Config;
-using KIAvatar.Endpoints;
-using KIAvatar.Fsm;
-using KIAvatar.Rag;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using System;
@@ -18,7 +11,6 @@ using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 using FireDB.KIAvatar.Models;
 using FireDB.KIAvatar.Config;
-using KIAvatar.Models;
 
 namespace FireDB.Views;
 

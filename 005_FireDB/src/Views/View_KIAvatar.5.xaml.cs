@@ -13,7 +13,6 @@ using FireDB.KIAvatar.Context;
 using FireDB.Models;
 using FireDB.Services.KIAvatar;
 using FireDB.Views.Popups;
-using FireDB.Shared.Dtos.Automation;
 using CommunityToolkit.Maui.Extensions;
 using FireDB.KIAvatar.Models;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,4 +1,3 @@
-using FireDB.KIAvatar.Agents;
 using FireDB.KIAvatar.Config;
 using FireDB.KIAvatar.Models;
 using FireDB.KIAvatar.Services;

@@ -281,6 +281,7 @@ namespace FireDB.Views
             public string? details { get; set; }
         }
 
+#if SECOND_COPY
         /// <summary>
         /// Anzeige-Modell für ein Runtime-Asset.
         /// </summary>
@@ -298,6 +299,7 @@ namespace FireDB.Views
 
             public string ResolvedPathText { get; set; } = string.Empty;
         }
+#endif
 
         /// <summary>
         /// DTO für Python-Dependency-Info.

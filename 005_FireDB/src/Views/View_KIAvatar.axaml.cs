@@ -14,6 +14,9 @@ namespace FireDB.Views
     {
         private sealed partial class RuntimeAssetDisplay : INotifyPropertyChanged
         {
+            public event PropertyChangedEventHandler PropertyChanged;
+            private void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+
             /// <summary>
             /// The other text fields start empty, not null, so bindings never receive null before
             /// the first assignment.
