@@ -30,10 +30,10 @@ public partial class View_Einsatz_Anlegen : ContentView
             return;
         }
 
-        DateTime start = EinsatzStartDatum_field.Date;
-        DateTime end = EinsatzEndDatum_field.Date;
-        TimeSpan tStart = EinsatzStartUhrzeit_field.Time;
-        TimeSpan tEnd = EinsatzEndUhrzeit_field.Time;
+        DateTime start = EinsatzStartDatum_field.Date ?? DateTime.Today;
+        DateTime end = EinsatzEndDatum_field.Date ?? DateTime.Today;
+        TimeSpan tStart = EinsatzStartUhrzeit_field.Time ?? TimeSpan.Zero;
+        TimeSpan tEnd = EinsatzEndUhrzeit_field.Time ?? TimeSpan.Zero;
         // Only the date part of the picker value is kept and the picked time added, e.g.
         // 2024-05-03 plus 14:30 gives 14:30 that day.
         DateTime startFull = start.Date + tStart;

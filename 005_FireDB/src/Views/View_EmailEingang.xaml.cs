@@ -94,8 +94,8 @@ public partial class View_EmailEingang : ContentView
 
             await _assistantContextHost.PublishViewAsync(
                 viewKey: "email.eingang",
-                title: "E-Mail Eingang",
-                availableActions: new[]
+                viewTitle: "E-Mail Eingang",
+                visibleActions: new[]
                 {
                     "email.refresh",
                     "email.run_once",
@@ -103,12 +103,12 @@ public partial class View_EmailEingang : ContentView
                     "email.import_to_einsatz",
                     "email.delete_all"
                 },
-                selectionType: "email_filter",
-                selectionId: normalizedStatus,
-                selectionLabel: normalizedStatus == "(alle)" ? "Alle Status" : normalizedStatus,
+                selectedEntityType: "email_filter",
+                selectedEntityId: normalizedStatus,
+                selectedEntityLabel: normalizedStatus == "(alle)" ? "Alle Status" : normalizedStatus,
                 openPopups: openPopups ?? Array.Empty<string>(),
-                viewState: viewState,
-                extraNotes: new[]
+                formState: viewState,
+                contextNotes: new[]
                 {
                     "Ansicht für eingehende E-Mails aus dem Monitor.",
                     "Erkannte Depeschen können serverseitig geparst und in Einsätze übernommen werden."
@@ -211,7 +211,7 @@ public partial class View_EmailEingang : ContentView
             if (sender is Button b) b.IsEnabled = false;
             // Only entries with status "parsed" are imported; the reload afterwards shows their
             // changed status.
-            var inserted = await _svc.ImportEmailsToEinsatzAsync(onlyStatus: "parsed");
+            var inserted = await _svc.ImportEmailsToEinsatzAsync(status: "parsed");
             await _mainPage.DisplayAlert("E-Mail Monitor", $"{inserted} Einträge nach 'einsatz' übernommen.", "OK");
             await LoadAsync();
             await PublishContextAsync();

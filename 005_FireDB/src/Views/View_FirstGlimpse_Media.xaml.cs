@@ -212,7 +212,7 @@ public partial class View_FirstGlimpse_Media : ContentView
             // The offset comes from the local zone on that date, so the day starts at local
             // midnight rather than UTC midnight.
             var capturedFrom = DateFromEnabledCheckBox.IsChecked
-                ? new DateTimeOffset(DateFromPicker.Date.Date, TimeZoneInfo.Local.GetUtcOffset(DateFromPicker.Date.Date))
+                ? new DateTimeOffset((DateFromPicker.Date ?? DateTime.Today).Date, TimeZoneInfo.Local.GetUtcOffset((DateFromPicker.Date ?? DateTime.Today).Date))
                 : (DateTimeOffset?)null;
 
             // End of the "to" day is inclusive: the next midnight minus one tick. A 2024-05-10
@@ -220,7 +220,7 @@ public partial class View_FirstGlimpse_Media : ContentView
             // on a daylight-saving change day it is the offset at that day's start, not at its
             // end.
             var capturedTo = DateToEnabledCheckBox.IsChecked
-                ? new DateTimeOffset(DateToPicker.Date.Date.AddDays(1).AddTicks(-1), TimeZoneInfo.Local.GetUtcOffset(DateToPicker.Date.Date))
+                ? new DateTimeOffset((DateToPicker.Date ?? DateTime.Today).Date.AddDays(1).AddTicks(-1), TimeZoneInfo.Local.GetUtcOffset((DateToPicker.Date ?? DateTime.Today).Date))
                 : (DateTimeOffset?)null;
 
             // Fetches at most 1000 items from offset 0, with no paging. A null filter value means

@@ -450,8 +450,8 @@ public partial class View_Flaschen : ContentView
                 var create = new FlaschenCreateDto
                 {
                     flaschebarcode = barcode,
-                    flasche_lastcheck = DpLastCheck.Date,
-                    flasche_nextcheck = DpNextCheck.Date,
+                    flasche_lastcheck = DpLastCheck.Date ?? DateTime.Today,
+                    flasche_nextcheck = DpNextCheck.Date ?? DateTime.Today,
                     flasche_lastchecker = NullIfEmpty(EntryLastChecker.Text),
                     flasche_pruefdruck = NullIfEmpty(EntryPruefdruck.Text),
                     flasche_fuelldruck = NullIfEmpty(EntryFuelldruck.Text),

@@ -352,7 +352,7 @@ public sealed class View_GebaeudeplaeneOrga : ContentView
         await using var stream = await _apiClient.DownloadPdfAsync(_selected.BuildingPlanId);
         // The cache file name depends only on the plan id, so opening the same plan again
         // overwrites the earlier copy instead of filling the cache.
-        var path = Path.Combine(FileSystem.CacheDirectory, $"admin-gebaeudeplan-{_selected.BuildingPlanId}.pdf");
+        var path = System.IO.Path.Combine(FileSystem.CacheDirectory, $"admin-gebaeudeplan-{_selected.BuildingPlanId}.pdf");
 
         // The output file must be disposed before the launcher opens it, so the inner using block
         // closes the file first and the viewer gets the complete PDF.

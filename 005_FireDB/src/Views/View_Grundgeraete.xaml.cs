@@ -423,8 +423,8 @@ private async Task LoadByBarcodeAsync(string barcode)
                 var create = new GrundgeraeteCreateDto
                 {
                     grundgeraetbarcode = barcode,
-                    grundgeraet_lastcheck = DpLastCheck.Date,
-                    grundgeraet_nextcheck = DpNextCheck.Date,
+                    grundgeraet_lastcheck = DpLastCheck.Date ?? DateTime.Today,
+                    grundgeraet_nextcheck = DpNextCheck.Date ?? DateTime.Today,
                     grundgeraet_lastchecker = NullIfEmpty(EntryLastChecker.Text),
                     grundgeraet_pruefdruck = NullIfEmpty(EntryPruefdruck.Text),
                     grundgeraet_zustand = NullIfEmpty(EntryZustand.Text),
