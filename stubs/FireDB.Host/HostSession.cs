@@ -67,6 +67,7 @@ public sealed class HostSession : IDisposable
         catch (Exception e)
         {
             output.WriteLine("! the app did not start: " + Describe(e));
+            Console.Error.WriteLine(e);
             return 1;
         }
         using (session)
@@ -257,7 +258,9 @@ public sealed class HostSession : IDisposable
     {
         var window = _windows.LastOrDefault() ?? throw new HostException("the app has no window open");
         var top = window.Navigation.ModalStack.LastOrDefault() ?? window.Page;
-        if (top == null || !top.SendBackButtonPressed()) Note("nothing to go back to");
+        if (top != null && top.SendBackButtonPressed()) return;
+        if (_windows.Count > 1) _application!.CloseWindow(window);   // the user closes the extra window
+        else Note("nothing to go back to");
     }
 
     private void Quit()
