@@ -1,6 +1,6 @@
 // Stand-in for the Windows host's element handlers: minimal handlers with a MauiContext for the
-// application, its windows and pages (nothing is drawn). They answer the commands MAUI sends to a
-// platform (stack navigation, open/close/activate window, quit); the services they hand out carry
+// application, its windows, pages and views (nothing is drawn). They answer the commands MAUI sends to a
+// platform (stack navigation, scrolling, open/close/activate window, quit); the services they hand out carry
 // the host's keyed dialog delegates.
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Handlers;
@@ -14,9 +14,9 @@ internal sealed class HostElementHandler(CommandMapper<IElement, HostElementHand
     protected override object CreatePlatformElement() => new();
 }
 
-/// <summary>Handler of a page; a navigation page's requests are carried out at once.</summary>
-internal sealed class HostPageHandler(CommandMapper<IView, HostPageHandler> commands)
-    : ViewHandler<IView, object>(new PropertyMapper<IView, HostPageHandler>(), commands)
+/// <summary>Handler of a page or view; the commands that wait for the platform are answered at once.</summary>
+internal sealed class HostViewHandler(CommandMapper<IView, HostViewHandler> commands)
+    : ViewHandler<IView, object>(new PropertyMapper<IView, HostViewHandler>(), commands)
 {
     protected override object CreatePlatformView() => new();
 }
@@ -39,4 +39,11 @@ internal sealed class HostServices(IServiceProvider app, IServiceProvider host)
     public object GetRequiredKeyedService(Type serviceType, object? serviceKey) =>
         GetKeyedService(serviceType, serviceKey)
         ?? throw new InvalidOperationException($"No service for type '{serviceType}' with key '{serviceKey}'.");
+}
+
+/// <summary>The platform application MAUI code reaches through IPlatformApplication.Current.</summary>
+internal sealed class HostPlatformApplication(IServiceProvider services) : IPlatformApplication
+{
+    public IServiceProvider Services { get; } = services;
+    public IApplication Application { get; set; } = null!;
 }

@@ -30,6 +30,7 @@ public sealed class HostSession : IDisposable
     private MauiApp? _app;
     private IApplication? _application;
     private IServiceProvider? _hostServices;
+    private CommandMapper<IView, HostViewHandler>? _viewCommands;
 
     static HostSession()
     {
@@ -167,7 +168,9 @@ public sealed class HostSession : IDisposable
         own.AddKeyedSingleton<Func<Page, PromptArguments, Task<string>>>("Microsoft.Maui.Controls.DisplayPrompt", (_, _) => OnPrompt);
         _hostServices = own.BuildServiceProvider();
 
-        _application = _app.Services.GetRequiredService<IApplication>();
+        var platformApplication = new HostPlatformApplication(new HostServices(_app.Services, _hostServices));
+        IPlatformApplication.Current = platformApplication;
+        _application = platformApplication.Application = _app.Services.GetRequiredService<IApplication>();
         var appCommands = new CommandMapper<IElement, HostElementHandler>
         {
             ["OpenWindow"] = (_, _, args) => OpenWindow((args as OpenWindowRequest)?.State),
@@ -175,7 +178,7 @@ public sealed class HostSession : IDisposable
             ["ActivateWindow"] = (_, _, args) => { if (_windows.Remove((Window)args!)) _windows.Add((Window)args!); },
             ["Terminate"] = (_, _, _) => Quit(),
         };
-        Attach(_application, new HostElementHandler(appCommands), new MauiContext(new HostServices(_app.Services, _hostServices)));
+        Attach(_application, new HostElementHandler(appCommands), new MauiContext(platformApplication.Services));
         OpenWindow(null);
     }
 
@@ -188,9 +191,9 @@ public sealed class HostSession : IDisposable
         var window = (Window)_application!.CreateWindow(state == null ? new ActivationState(context) : new ActivationState(context, state));
         Attach(window, new HostElementHandler(new CommandMapper<IElement, HostElementHandler>()), context);
         _windows.Add(window);
-        window.ModalPushing += (_, e) => AttachPage(e.Modal, context);
-        window.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Window.Page)) AttachPages(window, context); };
-        AttachPages(window, context);
+        // As WinUI realizes each element shown, every view that enters the window gets its handler.
+        window.DescendantAdded += (_, e) => AttachTree(e.Element, context);
+        AttachTree(window, context);
         ((IWindow)window).Created();
         ((IWindow)window).Activated();
     }
@@ -208,36 +211,29 @@ public sealed class HostSession : IDisposable
         element.Handler = handler;
     }
 
-    private void AttachPages(Element owner, IMauiContext context)
+    private void AttachTree(Element element, IMauiContext context)
     {
-        foreach (var page in ((IElementController)owner).LogicalChildren.OfType<Page>())
-        {
-            AttachPage(page, context);
-            AttachPages(page, context);
-        }
+        if (element is VisualElement { Handler: null } view) Attach(view, new HostViewHandler(ViewCommands(context)), context);
+        foreach (var child in ((IElementController)element).LogicalChildren) AttachTree(child, context);
     }
 
-    private void AttachPage(Page page, IMauiContext context)
+    private CommandMapper<IView, HostViewHandler> ViewCommands(IMauiContext context) => _viewCommands ??= new()
     {
-        if (page.Handler != null) return;
-        var commands = new CommandMapper<IView, HostPageHandler>
+        // The platform shows the requested stack and reports it shown (as WinUI's navigation does, once the UI is free).
+        ["RequestNavigation"] = (_, view, args) =>
         {
-            // The platform shows the requested stack and reports it shown (as WinUI's navigation does, once the UI is free).
-            ["RequestNavigation"] = (handler, view, args) =>
-            {
-                var request = (NavigationRequest)args!;
-                foreach (var p in request.NavigationStack.OfType<Page>()) AttachPage(p, context);
-                _ui.Post(_ => ((IStackNavigation)view).NavigationFinished(request.NavigationStack), null);
-            },
-        };
-        Attach(page, new HostPageHandler(commands), context);
-    }
+            var request = (NavigationRequest)args!;
+            foreach (var page in request.NavigationStack.OfType<Element>()) AttachTree(page, context);
+            _ui.Post(_ => ((IStackNavigation)view).NavigationFinished(request.NavigationStack), null);
+        },
+        // Nothing is drawn: a scroll is done at once, a script finds no page to run in.
+        ["RequestScrollTo"] = (_, view, _) => ((IScrollView)view).ScrollFinished(),
+        ["EvaluateJavaScriptAsync"] = (_, _, args) => (args as EvaluateJavaScriptAsyncRequest)?.TrySetResult(null!),
+    };
 
     private Screen CurrentScreen()
     {
         var window = _windows.LastOrDefault() ?? throw new HostException("the app has no window open");
-        var context = window.Handler!.MauiContext!;
-        AttachPages(window, context);
         var modal = window.Navigation.ModalStack.LastOrDefault();
         var page = Innermost(modal ?? window.Page ?? throw new HostException("the window shows no page"));
         string where = (modal != null ? "popup" : "page") + (_windows.Count > 1 ? $", window {_windows.Count} of {_windows.Count}" : "");
