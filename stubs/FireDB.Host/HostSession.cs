@@ -213,17 +213,17 @@ public sealed class HostSession : IDisposable
 
     private void AttachTree(Element element, IMauiContext context)
     {
-        if (element is VisualElement { Handler: null } view) Attach(view, new HostViewHandler(ViewCommands(context)), context);
+        if (element is VisualElement { Handler: null } view) Attach(view, new HostViewHandler(ViewCommands()), context);
         foreach (var child in ((IElementController)element).LogicalChildren) AttachTree(child, context);
     }
 
-    private CommandMapper<IView, HostViewHandler> ViewCommands(IMauiContext context) => _viewCommands ??= new()
+    private CommandMapper<IView, HostViewHandler> ViewCommands() => _viewCommands ??= new()
     {
         // The platform shows the requested stack and reports it shown (as WinUI's navigation does, once the UI is free).
-        ["RequestNavigation"] = (_, view, args) =>
+        ["RequestNavigation"] = (handler, view, args) =>
         {
             var request = (NavigationRequest)args!;
-            foreach (var page in request.NavigationStack.OfType<Element>()) AttachTree(page, context);
+            foreach (var page in request.NavigationStack.OfType<Element>()) AttachTree(page, handler.MauiContext!);
             _ui.Post(_ => ((IStackNavigation)view).NavigationFinished(request.NavigationStack), null);
         },
         // Nothing is drawn: a scroll is done at once, a script finds no page to run in.

@@ -27,7 +27,7 @@ internal sealed class HttpWatch : IObserver<DiagnosticListener>, IObserver<KeyVa
     public void OnNext(KeyValuePair<string, object?> e)
     {
         if (e.Key == RequestEvent) Interlocked.Increment(ref s_inFlight);
-        else if (e.Key == ResponseEvent) Interlocked.Decrement(ref s_inFlight);
+        else if (e.Key == ResponseEvent && Interlocked.Decrement(ref s_inFlight) < 0) Interlocked.Exchange(ref s_inFlight, 0);
         Interlocked.Exchange(ref s_lastActivity, Environment.TickCount64);
     }
 
