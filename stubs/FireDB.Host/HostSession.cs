@@ -68,7 +68,7 @@ public sealed class HostSession : IDisposable
         catch (Exception e)
         {
             output.WriteLine("! the app did not start: " + Describe(e));
-            Console.Error.WriteLine(e);
+            if (e is not HostException) Console.Error.WriteLine(e);
             return 1;
         }
         using (session)
