@@ -140,6 +140,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
     private static string BidRow(string key, JsonElement row) =>
         !row.TryGetProperty(key, out var v) ? "–" : ProcurementUi.Value(v);
 
+#if SECOND_COPY // second copies of publication evidence and new version: RenderFormalPublicationActions (ZenraNor/PIM/Views/ProcurementResourceDetailView.5.cs) wires its own handlers
     /// <summary>
     /// Records proof of publication in three steps: channel, then a required reference, then an
     /// optional comment. Cancelling the sheet or leaving the reference blank ends the flow without
@@ -191,6 +192,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
                     ? p.Error.ReasonCode ?? p.Message : exception.Message, "OK");
         }
     }
+#endif
 
     private static string ProcurementItemColumn(string key, JsonElement line) =>
         !line.TryGetProperty(key, out var v) ? "–" : ProcurementUi.Value(v);
