@@ -1,17 +1,16 @@
 using System.Globalization;
 using System.Text;
 using System.Text.Json;
-using ZenraNor.PIM.Controls;
-using ZenraNor.PIM.Services;
-using ZenraNor.Client.Procurement.Repositories;
-using ZenraNor.Shared.DTOs.Procurement;
+using FireDB.PIM.Controls;
+using FireDB.Client.Procurement.Repositories;
+using FireDB.Shared.DTOs.Procurement;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.Communication;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
 {
@@ -93,10 +92,10 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         // be added here or it overwrites the contract terms.
         var update = key switch
         {
-            "eligibilityItems" => FormalUpdate(workspace, state, eligibilityItems: array),
-            "exclusionItems" => FormalUpdate(workspace, state, exclusionItems: array),
-            "awardCriteriaItems" => FormalUpdate(workspace, state, awardCriteriaItems: array),
-            _ => FormalUpdate(workspace, state, formalTerms: array)
+            "eligibilityItems" => FormalUpdate(workspace, state, eligibility: array),
+            "exclusionItems" => FormalUpdate(workspace, state, exclusions: array),
+            "awardCriteriaItems" => FormalUpdate(workspace, state, awards: array),
+            _ => FormalUpdate(workspace, state, terms: array)
         };
         return SaveFormal(workspace, update);
     }
@@ -148,9 +147,8 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
             // null, which is saved as null instead of ending the edit.
             additional = await Owner().DisplayPromptAsync("Weitere Hinweise", "Zusätzliche Verfahrens- oder Bieterinformationen (optional):", "Speichern", "Ohne Angabe");
         }
-        // desiredDeliveryTime is not edited here; its current value is read back and sent
-        // unchanged so the update does not clear it.
-        if (await RunCommandAsync("Ausschreibungsentwurf konnte nicht gespeichert werden", () => operations.UpdateSolicitationDraftAsync(id, new SolicitationDraftUpdateDto(title.Trim(), description.Trim(), deadline, contactId, submission?.Trim(), publication?.Trim(), eligibility?.Trim(), award?.Trim(), terms?.Trim(), standardTexts?.Trim(), additional?.Trim(), FormalState(workspace, default, "desiredDeliveryTime", ""), null)))) await ReloadAsync();
+        // The row version the workspace was loaded with goes with the update.
+        if (await RunCommandAsync("Ausschreibungsentwurf konnte nicht gespeichert werden", () => operations.UpdateSolicitationDraftAsync(id, new SolicitationDraftUpdateDto(I(workspace, "rowVersion"), title.Trim(), description.Trim(), deadline, contactId?.Name, null, contactId?.Id, contactId?.Phone, contactId?.Email, submission?.Trim(), publication?.Trim(), eligibility?.Trim(), award?.Trim(), terms?.Trim(), standardTexts?.Trim(), additional?.Trim()), Guid.NewGuid()))) await ReloadAsync();
     }
     private void RenderFormalPublicationActions(JsonElement workspace)
     {
@@ -191,7 +189,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
             var reason = await Owner().DisplayPromptAsync("Neue Fassung", "Änderungsgrund:");
             if (string.IsNullOrWhiteSpace(reason)) return;
             try { await operations.CreateSolicitationVersionAsync(id, new SolicitationAmendmentDto(reason.Trim()), Guid.NewGuid()); await ReloadAsync(); }
-            catch (Exception exception) { await Owner().DisplayAlert("Neue Fassung konnte nicht erstellt werden", (exception as ZenraNor.Client.Procurement.Errors.ProcurementClientException)?.Error.ReasonCode ?? exception.Message, "OK"); }
+            catch (Exception exception) { await Owner().DisplayAlert("Neue Fassung konnte nicht erstellt werden", (exception as FireDB.Client.Procurement.Errors.ProcurementClientException)?.Error.ReasonCode ?? exception.Message, "OK"); }
         };
         Body.Add(amend);
     }
@@ -232,7 +230,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         catch (Exception exception)
         {
             // A client exception without a reason code shows a generic server-check message.
-            await Owner().DisplayAlert("Angebot konnte nicht erfasst werden", exception is ZenraNor.Client.Procurement.Errors.ProcurementClientException procurementException ? procurementException.Error.ReasonCode ?? "Serverseitige Prüfung fehlgeschlagen." : exception.Message, "OK");
+            await Owner().DisplayAlert("Angebot konnte nicht erfasst werden", exception is FireDB.Client.Procurement.Errors.ProcurementClientException procurementException ? procurementException.Error.ReasonCode ?? "Serverseitige Prüfung fehlgeschlagen." : exception.Message, "OK");
         }
     }
 
