@@ -19,7 +19,11 @@ public sealed record ShiftChangePage(
 public sealed record ShiftChangeHint(
     [property: JsonPropertyName("calendar_id")] Guid? CalendarId,
     [property: JsonPropertyName("occurrence_id")] Guid? OccurrenceId,
-    [property: JsonPropertyName("read_models")] IReadOnlyList<string> ReadModels);
+    [property: JsonPropertyName("read_models")] IReadOnlyList<string> ReadModels,
+    [property: JsonPropertyName("aggregate_type")] string? AggregateType = null,
+    [property: JsonPropertyName("aggregate_id")] Guid? AggregateId = null,
+    [property: JsonPropertyName("target_start")] DateTimeOffset? TargetStart = null,
+    [property: JsonPropertyName("target_end")] DateTimeOffset? TargetEnd = null);
 
 public sealed record ShiftNotification(
     [property: JsonPropertyName("notification_id")] Guid NotificationId,

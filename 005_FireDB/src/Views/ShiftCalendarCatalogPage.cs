@@ -1,7 +1,6 @@
 using FireDB.Services;
 using FireDB.Services.ShiftPlanning;
 using FireDB.Shared.ShiftPlanning;
-using FireDB.Views.ShiftPlanning;
 using FireDB.ViewModels;
 namespace FireDB.Views;
 

@@ -371,7 +371,7 @@ public sealed class ShiftExchangePage : ContentPage
             // Declining is limited to the target or accepted member, and not to the creator, who
             // withdraws instead. The prompt view has its own decline button, which avoids adding
             // it twice.
-            if (!decisionPrompt && Guid.TryParse(AuthSession.CurrentMemberId, out var member) &&
+            if (!decisionPrompt && Guid.TryParse(SessionState.UserUuid, out var member) &&
                 !row.IsMine && (row.TargetMemberId == member || row.AcceptedMemberId == member))
                 layout.Add(Action("Ablehnen", "Decline", () => Transition("decline")));
             if (access.CanAccess("firedb.shiftplanning.exchange.approve") &&
@@ -510,9 +510,9 @@ public sealed class ShiftExchangePage : ContentPage
                 // The picker values are read as local time and sent as UTC; an end at or before
                 // the start is rejected before any call is made.
                 createStart = new DateTimeOffset(DateTime.SpecifyKind(
-                    startDate.Date + startTime.Time, DateTimeKind.Local)).ToUniversalTime();
+                    (startDate.Date + startTime.Time).Value, DateTimeKind.Local)).ToUniversalTime();
                 createEnd = new DateTimeOffset(DateTime.SpecifyKind(
-                    endDate.Date + endTime.Time, DateTimeKind.Local)).ToUniversalTime();
+                    (endDate.Date + endTime.Time).Value, DateTimeKind.Local)).ToUniversalTime();
                 if (createEnd <= createStart)
                 {
                     message.Text = "Der Vertretungszeitraum muss positiv sein.";

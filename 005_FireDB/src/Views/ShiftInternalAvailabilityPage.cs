@@ -111,7 +111,7 @@ public sealed class ShiftInternalAvailabilityPage : ContentPage
         // Dates are resolved as local midnight in the page's zone. The end is exclusive and at
         // most 366 days long; for example, 01.01 to 01.01 of the next year is 365 or 366 days and
         // passes.
-        form.Add(new Label{Text="Beginn einschließlich / Ende ausschließlich · maximal 366 Tage"});form.Add(left);form.Add(right);form.Add(Action("Zeitraum laden","ApplyRange",async()=>{var a=ShiftParticipation.ResolveLocal(left.Date,zone.Id);var b=ShiftParticipation.ResolveLocal(right.Date,zone.Id);if(b<=a||b-a>TimeSpan.FromDays(366))throw new ArgumentException("Zeitraum muss positiv und höchstens 366 Tage lang sein.");start=a;end=b;offset=0;await List();}));form.Add(Action("Bisherige Liste","CancelRange",List));Show(form);return Task.CompletedTask;
+        form.Add(new Label{Text="Beginn einschließlich / Ende ausschließlich · maximal 366 Tage"});form.Add(left);form.Add(right);form.Add(Action("Zeitraum laden","ApplyRange",async()=>{var a=ShiftParticipation.ResolveLocal(left.Date.Value,zone.Id);var b=ShiftParticipation.ResolveLocal(right.Date.Value,zone.Id);if(b<=a||b-a>TimeSpan.FromDays(366))throw new ArgumentException("Zeitraum muss positiv und höchstens 366 Tage lang sein.");start=a;end=b;offset=0;await List();}));form.Add(Action("Bisherige Liste","CancelRange",List));Show(form);return Task.CompletedTask;
     }
     private Task Edit(ShiftInternalAvailability? row=null)
     {
@@ -132,7 +132,7 @@ public sealed class ShiftInternalAvailabilityPage : ContentPage
             var valueStatus = own && state.SelectedIndex==0 ? "available" : "unavailable";
             // Start and end are resolved in the page zone. The shown notice says a repeated local
             // time maps to the earlier instant.
-            var value=new ShiftInternalAvailabilityWrite(id,valueStatus,ShiftParticipation.ResolveLocal(dayA.Date+timeA.Time,zone.Id),ShiftParticipation.ResolveLocal(dayB.Date+timeB.Time,zone.Id),m);
+            var value=new ShiftInternalAvailabilityWrite(id,valueStatus,ShiftParticipation.ResolveLocal((dayA.Date+timeA.Time).Value,zone.Id),ShiftParticipation.ResolveLocal((dayB.Date+timeB.Time).Value,zone.Id),m);
             if(valueStatus=="unavailable"&&!await DisplayAlert("Abwesenheit speichern","Bestehende Schichten bleiben zugewiesen. Bei Überschneidung wird Ersatzbedarf angezeigt; eine Vertretung muss separat freigegeben werden.","Speichern","Zurück"))return;
             lifetime.Token.ThrowIfCancellationRequested();
             // Version 0 marks a new entry. After saving, the range is narrowed to the saved entry

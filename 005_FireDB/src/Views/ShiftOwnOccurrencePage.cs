@@ -25,7 +25,7 @@ public sealed class ShiftOwnOccurrencePage : ContentPage
         SetDynamicResource(VisualElement.BackgroundColorProperty, "FullscreenWindowBackground");
         // Close is also handed to the chrome, so its close control shares the same single-pop
         // guard.
-        Content = ShiftPlanningChrome.Wrap(Build(), removeTabletInset: true, Close);
+        Content = ShiftPlanningChrome.Wrap(Build(), true, Close);
     }
 
     private View Build()

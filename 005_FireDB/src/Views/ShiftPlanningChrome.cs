@@ -144,9 +144,9 @@ public static class ShiftPlanningChrome
         bar.Add(ThemeSettingsButton(), 5, 0);
 
         // Blank or whitespace display names and roles fall back to fixed placeholder texts.
-        var account = new Label { Text = string.IsNullOrWhiteSpace(AuthSession.DisplayName) ? "Angemeldeter Benutzer" : AuthSession.DisplayName, FontAttributes = FontAttributes.Bold, FontSize = 13 };
+        var account = new Label { Text = string.IsNullOrWhiteSpace(SessionState.DisplayName) ? "Angemeldeter Benutzer" : SessionState.DisplayName, FontAttributes = FontAttributes.Bold, FontSize = 13 };
         account.SetDynamicResource(Label.TextColorProperty, "FullscreenHeaderForeground");
-        var role = new Label { Text = string.IsNullOrWhiteSpace(AuthSession.Role) ? "FireDB" : AuthSession.Role, FontSize = 11 };
+        var role = new Label { Text = string.IsNullOrWhiteSpace(SessionState.Role) ? "FireDB" : SessionState.Role, FontSize = 11 };
         role.SetDynamicResource(Label.TextColorProperty, "FullscreenHeaderForeground");
         var profile = new VerticalStackLayout { Spacing = 0, VerticalOptions = LayoutOptions.Center, Children = { account, role } };
         bar.Add(profile, 6, 0);
@@ -231,8 +231,7 @@ public static class ShiftPlanningChrome
                 var settingsPage = new FullscreenThemeSettingsPage(
                     themeProvider,
                     apiClient,
-                    closeHostOnSave: false,
-                    showAdminActions: true);
+                    selectShiftPlanning: true);
 
                 // The settings page is wrapped in a NavigationPage so that it has its own
                 // navigation stack inside the modal.

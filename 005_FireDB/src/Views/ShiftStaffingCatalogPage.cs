@@ -3,6 +3,7 @@ using FireDB.Services;
 using FireDB.Services.ShiftPlanning;
 using FireDB.Shared.DTOs.Fahrzeug;
 using FireDB.Shared.ShiftPlanning;
+using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Graphics;
 
 namespace FireDB.Views;
@@ -734,6 +735,7 @@ private View PositionList()
     protected override void OnHandlerChanged()
     {
         base.OnHandlerChanged();
+#if WINDOWS
         // The accelerators are added once, and only on WinUI, where the handler's native view is a
         // UIElement.
         if (keyboardInstalled || Handler?.PlatformView is not Microsoft.UI.Xaml.UIElement element) return;
@@ -759,6 +761,7 @@ private View PositionList()
             _ = Run(profileDirty ? (saveProfileAction ?? SaveProfileAsync) : (savePositionAction ?? SavePositionAsync));
         };
         element.KeyboardAccelerators.Add(save);
+#endif
     }
     protected override void OnDisappearing()
     {

@@ -1,5 +1,4 @@
 using CommunityToolkit.Maui.Views;
-using FireDB.Shared.AvailabilityPlanning;
 using FireDB.Shared.ShiftPlanning;
 using Microsoft.Maui.Layouts;
 using System.Net.Http.Json;

@@ -95,7 +95,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
         ShiftVehicleProfileSummary? current = draft.ProfileId is { } profileId ? profiles.FirstOrDefault(p => p.ProfileId == profileId) : null;
         // Declining the prompt returns before the saving flag is set, so nothing is sent and the
         // editor stays open.
-        if (desired.Keys.Any(k => k.positionId != Guid.Empty) && !await DisplayAlert("Fahrzeugfunktionen ändern", "Nicht mehr vorhandene Fahrzeugplätze werden aus dem lokalen Besetzungsentwurf entfernt.", "Ändern", "Abbrechen")) return;
+        if (desired.Keys.Any(k => k.PositionId != Guid.Empty) && !await DisplayAlert("Fahrzeugfunktionen ändern", "Nicht mehr vorhandene Fahrzeugplätze werden aus dem lokalen Besetzungsentwurf entfernt.", "Ändern", "Abbrechen")) return;
 
         // The flag and the disabled page are both reset in the finally block, whatever the
         // outcome.

@@ -71,7 +71,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
                 if (editingVehicleId == vehicleId) editingVehicleId = null;
                 // Keys are copied first because removing entries while enumerating the dictionary
                 // would throw.
-                foreach (var key in desired.Keys.Where(k => k.OccurrenceVehicleId == vehicleId).ToArray()) desired.Remove(key);
+                foreach (var key in desired.Keys.Where(k => k.VehicleId == vehicleId).ToArray()) desired.Remove(key);
                 RenderPositions();
             };
             stack.Add(new FlexLayout { Wrap = FlexWrap.Wrap, Children = { selectProfile, editFunctions, remove } });

@@ -81,6 +81,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
             positions.FirstOrDefault(p => p.PositionId == r.PositionId)?.DisplayName ?? r.PositionId.ToString(), n, r.SortOrder,
             false, "unfilled", null, null));
 
+#if WINDOWS
     private void OnCloseAcceleratorInvoked(Microsoft.UI.Xaml.Input.KeyboardAccelerator sender,
         Microsoft.UI.Xaml.Input.KeyboardAcceleratorInvokedEventArgs e)
     {
@@ -94,4 +95,5 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
         e.Handled = true;
         if (!saving && !closing) SaveAsync();
     }
+#endif
 }

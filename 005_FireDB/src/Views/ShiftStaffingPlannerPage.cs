@@ -2,6 +2,7 @@ using FireDB.Client.Api;
 using FireDB.Services;
 using FireDB.Services.ShiftPlanning;
 using FireDB.Shared.ShiftPlanning;
+using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Controls;
 
 namespace FireDB.Views;
@@ -16,7 +17,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
     /// Each slot key holds at most one write, so writing the same plan, position, function and
     /// member again replaces the earlier entry. Null parts still count toward the key.
     /// </summary>
-    private readonly Dictionary<(Guid? Plan, Guid Position, int? Function, Guid? Member), ShiftStaffingSlotWrite> desired = [];
+    private readonly Dictionary<(Guid? VehicleId, Guid PositionId, int? SlotNumber, Guid? MemberId), ShiftStaffingSlotWrite> desired = [];
     private readonly VerticalStackLayout positionList = new() { Spacing = 10 };
     private readonly Dictionary<Guid, ShiftStaffingVehicleWrite> draftVehicles = [];
     private readonly Dictionary<Guid, List<ShiftPositionSlot>> draftSlots = [];
@@ -24,7 +25,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
     /// Each image entry keeps its own cancellation source, so one pending download can be cancelled
     /// without touching the others.
     /// </summary>
-    private readonly Dictionary<Guid, (string State, CancellationTokenSource Cancel, Task<byte[]> Work)> imageCache = [];
+    private readonly Dictionary<Guid, (string Reference, CancellationTokenSource Cancellation, Task<byte[]> Task)> imageCache = [];
     private long imageGeneration;
     private IReadOnlyList<ShiftVehicleProfileSummary> profiles = Array.Empty<ShiftVehicleProfileSummary>();
     private IReadOnlyList<ShiftPositionSummary> positions = Array.Empty<ShiftPositionSummary>();
@@ -49,7 +50,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
     private readonly Dictionary<(Guid? Plan, Guid Position, int? Function, Guid? Member, DateTimeOffset Start, DateTimeOffset End), Label> participationLabels = [];
     private readonly Dictionary<(Guid? Plan, Guid Position, int? Function, Guid? Member), Label> qualificationLabels = [];
     private readonly Dictionary<Guid, string> candidateNames = [];
-    private (Guid Plan, Guid Position, int Function)? candidateSlot;
+    private (Guid vehicle, Guid position, int slot)? candidateSlot;
     /// <summary>
     /// Both parts are nullable, so a general target can exist without a plan or without a target
     /// number.

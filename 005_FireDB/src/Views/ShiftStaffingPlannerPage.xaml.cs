@@ -1,4 +1,3 @@
-using FireDB.Services.FeatureAccess;
 using FireDB.Services.ShiftPlanning;
 using FireDB.Shared.DTOs.Fahrzeug;
 using FireDB.Shared.ShiftPlanning;
@@ -155,6 +154,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
     }
     private void ConfigureKeyboard()
     {
+#if WINDOWS
         // Accelerators are added only once; a repeated handler attach would otherwise register
         // Escape and Ctrl+S twice.
         if (Handler?.PlatformView is not Microsoft.UI.Xaml.UIElement element || element.KeyboardAccelerators.Count != 0) return;
@@ -165,6 +165,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
         // Ctrl+S is ignored while a save is running or the page is closing.
         save.Invoked += (_, e) => { e.Handled = true; if (!saving && !closing) _ = SaveAsync(); };
         element.KeyboardAccelerators.Add(save);
+#endif
     }
     private async Task CloseAsync()
     {

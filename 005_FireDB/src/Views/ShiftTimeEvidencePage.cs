@@ -238,8 +238,8 @@ public sealed class ShiftTimeEvidencePage : ContentPage
         if (!own) layout.Add(person);
         layout.Add(Action("Anwenden", "ApplyFilters", async () =>
         {
-            var a = ShiftParticipation.ResolveLocal(first.Date, zone.Id);
-            var b = ShiftParticipation.ResolveLocal(last.Date, zone.Id);
+            var a = ShiftParticipation.ResolveLocal(first.Date.Value, zone.Id);
+            var b = ShiftParticipation.ResolveLocal(last.Date.Value, zone.Id);
             // The end date is exclusive, so equal dates are refused. For example, 01.01 to 02.01
             // covers exactly one local day; spans over 366 days are refused.
             if (b <= a || b - a > TimeSpan.FromDays(366)) throw new ArgumentException("Gültigen Zeitraum bis 366 Tage wählen.");
@@ -338,8 +338,8 @@ public sealed class ShiftTimeEvidencePage : ContentPage
         note.TextChanged += (_, _) => dirty = true;
         layout.Add(Action("Entwurf speichern", "Save", async () =>
         {
-            var a = ShiftParticipation.ResolveLocal(date1.Date + time1.Time, zone.Id);
-            var b = ShiftParticipation.ResolveLocal(date2.Date + time2.Time, zone.Id);
+            var a = ShiftParticipation.ResolveLocal((date1.Date + time1.Time).Value, zone.Id);
+            var b = ShiftParticipation.ResolveLocal((date2.Date + time2.Time).Value, zone.Id);
             // Zero-length or reversed spans are refused before any request.
             if (b <= a) throw new ArgumentException("Das Ende muss nach dem Beginn liegen.");
             if (row is null)

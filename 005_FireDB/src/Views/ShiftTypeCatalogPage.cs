@@ -630,3 +630,17 @@ public sealed class ShiftTypeCatalogPage : ContentPage
         public override string ToString() => Name;
     }
 }
+
+/// <summary>
+/// User-facing error text without internal details: the server's reason code for API errors, a
+/// network hint when the server is unreachable, else a generic text.
+/// </summary>
+internal static class SafeErrors
+{
+    public static string Message(Exception ex) => ex switch
+    {
+        ShiftPlanningApiException api => "Fehler: " + api.ReasonCode,
+        HttpRequestException => "Netzwerk nicht erreichbar. Erneut versuchen.",
+        _ => "Die Aktion konnte nicht ausgeführt werden."
+    };
+}

@@ -1,5 +1,3 @@
-using FireDB_App;
-using FireDB_App.Services;
 using FireDB.Models;
 using FireDB.Shared;
 using System;
@@ -25,6 +23,9 @@ public partial class View_Ortswehren : ContentView
     /// </summary>
     public int? WithoutFahrzeugeCount => _all?.Count(x => x.fahrzeuge is null || x.fahrzeuge.Count == 0);
 
+    private List<OrtswehrReadDto>? _all => _items.Select(x => x.Data).ToList();
+
+#if SECOND_COPY
     public partial class OrtswehrListItemVm : ObservableObject
     {
         public string? ortswehr_id { get; set; }
@@ -57,4 +58,5 @@ public partial class View_Ortswehren : ContentView
         [ObservableProperty]
         bool isSelected;
     }
+#endif
 }

@@ -3,8 +3,6 @@ using FireDB.Models;
 using FireDB.Models.AtemschutzModels;
 using Microsoft.Maui.Controls;
 using FireDB.KIAvatar;
-using FireDB.Shared.Security.Models;
-using FireDB.MainPage; 
 using CommunityToolkit.Maui.Storage; 
 using System.Globalization;
 

@@ -2,7 +2,6 @@ using Microsoft.Maui.Controls;
 using System.Net.Http.Json;
 using System.Text.Json;
 using FireDB.Models.AtemschutzModels;
-using FireDB.Models.Common;
 #if WINDOWS
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;

@@ -1,10 +1,6 @@
-using FireDB.Logik;
-using FireDB.Pages;
 using FireDB.Services;
-using FireDB.ViewModels.PAModelView;
 using FireDB.Views.Controls;
 using FireDB.Views.Popups;
-using FireDB.Views.Tabs;
 using System.Collections.Concurrent;
 using System.Text.Json;
 using static FireDB.Views.Tabs.Tab_Einsatzplanung;

@@ -2,10 +2,8 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using FireDB.Parallel;
 using FireDB.Shared;
 using FireDB.Views.Popups;
-using FireDB.Views.Properties;
 
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;

@@ -1,25 +1,17 @@
 using System.Text.Json;
 using CommunityToolkit.Mvvm.Input;
-using FELIS.Shared.DTO.Models;
-using FireDB.Client.Adapters;
 using FireDB.Models;
-using FireDB.Models.DTO;
 using FireDB.Services;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using Shared.Models;
-using Shared.Models.DTO;
 using Svg.Skia;
 using System.Linq.Expressions;
 using FireDB.Client.Services;
-using FireDB.Client.Utils;
 using Point = Microsoft.Maui.Graphics.Point;
 using SkiaSharp;
 using Color = Microsoft.Maui.Graphics.Color;
-using Matrix = Microsoft.Maui.Graphics.Matrix;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Storage;
-using Path = Shared.Models.DTO.Path;
 
 
 namespace FireDB.Views;
@@ -32,6 +24,7 @@ public partial class View_PAGeraet_bauen : ContentView, IOverlayAware
     /// One row of search results. It starts with an empty text status in red and the assignment
     /// label hidden until the fields are filled in.
     /// </summary>
+#if SECOND_COPY
     private sealed class PaSearchVm
     {
         public int Einsatzabrechnung_ID { get; set; }
@@ -58,6 +51,7 @@ public partial class View_PAGeraet_bauen : ContentView, IOverlayAware
         public object? BodyHeight { get; set; }
         public object? HandHeight { get; set; }
     }
+#endif
 }
 /// <summary>
 /// Sends a PATCH with a JSON body. Serialization uses the System.Text.Json defaults, so property

@@ -1,5 +1,4 @@
 using FireDB.Models.AtemschutzModels;
-using FireDB.Models.BasisModels;
 using FireDB.Services;
 using Microsoft.Maui.Controls;
 using System;

@@ -30,7 +30,7 @@ public partial class View_SchutzkleidungOrga : ContentView
     private static readonly Dictionary<string, string> ApiToDisplay =
         DisplayToApi.ToDictionary(k => k.Value, v => v.Key, StringComparer.OrdinalIgnoreCase);
 
-    private string GetZuweisungsText(SchutzReadBase? item)
+    private string GetZuweisungsText(SchutzkleidungReadBase? item)
     {
         var zugewiesenAnText = item?.ZugewiesenAnText;
         if (!string.IsNullOrWhiteSpace(zugewiesenAnText))
@@ -50,7 +50,7 @@ public partial class View_SchutzkleidungOrga : ContentView
         return member?.FullName ?? raw;
     }
 
-    private async Task<(SchutzReadBase?, string?)> TryFindExistingAsync(string barcode)
+    private async Task<(SchutzkleidungReadBase?, string?)> TryFindExistingAsync(string barcode)
     {
         var api = _mainPage.CreateApiClient();
 
@@ -61,7 +61,7 @@ public partial class View_SchutzkleidungOrga : ContentView
             try
             {
                 var url = $"schutz/{apiTyp}/barcode/{Uri.EscapeDataString(barcode)}";
-                // GET-Dto für alle Typen ist schutz_helm_read_dto (Felder passen für alle SchutzReadBase-abgeleiteten)
+                // GET-Dto für alle Typen ist schutz_helm_read_dto (Felder passen für alle SchutzkleidungReadBase-abgeleiteten)
                 var dto = await api.GetFromJsonAsync<SchutzHelmReadDto>(url);
                 // A null body or any exception (404, network, JSON) moves on to the next type. If
                 // every type fails, the result is (null, null), the same as "not found".

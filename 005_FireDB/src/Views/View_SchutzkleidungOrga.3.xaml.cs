@@ -2,16 +2,14 @@ using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
-using FireDB.Clients;
-using FireDB.Module;
-using FireDB.Shared.Fahrzeug;
-using FireDB.Shared.Material;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 
 namespace FireDB.Views;
 
+#if SECOND_COPY
 record BestandRow(string Typ, string Modell, string Groesse, string DataGridKey, string PoolText, string PoolKey);
+#endif
 
 record MaterialCatalogItem(string Key, string Typ, string Modell);
 record SizeCatalogItem(string Key, string Size);

@@ -11,11 +11,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using FireDB.Client;
 using Microsoft.Maui.Controls;
 
-[ObservableObject]
 public partial class View_SchutzkleidungOrga : ContentView
 {
-    [ObservableProperty]
     private List<FilterItem> _filterMarken = new();
+    public List<FilterItem> FilterMarken { get => _filterMarken; set { _filterMarken = value; OnPropertyChanged(); } }
+    public sealed class FilterItem { public string Text { get; set; } = string.Empty; }
 
     /// <summary>
     /// Add mutates the List in place and raises no notification, so bound views may not show the

@@ -1,8 +1,6 @@
 using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Maui.Views;
-using FireDB.Data.DTO;
 using FireDB.Models;
-using FireDB.Popups;
 using FireDB.Services;
 using FireDB.ViewModels;
 using SkiaSharp;
@@ -12,6 +10,7 @@ namespace FireDB.Views;
 
 public partial class View_SchutzkleidungOrga : ContentView
 {
+#if SECOND_COPY
 /// <summary>
 /// Parameterless constructor; the view's layout and bindings come entirely from the XAML.
 /// </summary>
@@ -20,4 +19,5 @@ public View_SchutzkleidungOrga()
     // Must run before any named XAML element is accessed in this view.
     InitializeComponent();
 }
+#endif
 }

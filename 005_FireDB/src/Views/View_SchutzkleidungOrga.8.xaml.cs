@@ -15,10 +15,12 @@ public partial class View_SchutzkleidungOrga : ContentView
         View_Group.IsVisible = !View_Group.IsVisible;
     }
 
+#if SECOND_COPY
     public View_SchutzkleidungOrga()
     {
         InitializeComponent();
     }
+#endif
 
     private sealed partial class MemberNameTemplate
     {

@@ -1,9 +1,5 @@
-using FELIS.Services.Interfaces;
-using FireDB.Api;
-using FireDB.Exceptions;
 using FireDB.Helpers;
 using FireDB.KIAvatar;
-using FireDB.Views.Mitglieder.Orga;
 using Microsoft.Maui.Controls;
 
 namespace FireDB.Views;

@@ -1,30 +1,16 @@
 using FELIS.Module;
-using FireDB.Apps.Schutzkleidung.Models.Dtos;
-using FireDB.Apps.Schutzkleidung.Services;
-using FireDB.Clients;
-using FireDB.Controllers;
 using FireDB.Helpers;
-using FireDB.Helpers.WorkflowInfoNotifier.API;
 using FireDB.Models;
-using FireDB.Models.Authentication;
-using FireDB.Models.Dummies;
-using FireDB.Models.DynamicFilter;
 using FireDB.Models.SchutzkleidungModels;
-using FireDB.Popups;
-using FireDB.QuickReports;
-using FireDB.QuickReports.Models;
-using FireDB.ViewControllers;
 using FireDB.Views.Popups;
 
 using Microsoft.Maui.Controls.Xaml;
 
-using Svg.Model.Drawables.Elements;
 
 using System;
 using System.Linq;
 using System.Text.Json;
 
-using static FireDB.Views.View_Schutzkleidung;
 
 namespace FireDB.Views;
 
@@ -34,7 +20,7 @@ public partial class View_SchutzkleidungOrga : ContentView
     /// Builds one table row from an inventory record; all text fields except the size fall back to
     /// an empty string when missing.
     /// </summary>
-    private static BestandRow MapRow(SchutzReadBase x)
+    private static BestandRow MapRow(SchutzkleidungReadBase x)
     {
         // Klartext-Typ
         var typ = Convert.ToString(x?.kleidung_typ ?? x?.typ) ?? string.Empty;

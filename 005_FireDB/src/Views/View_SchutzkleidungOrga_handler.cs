@@ -1,5 +1,4 @@
 using FireDB.Models.SchutzkleidungModels;
-using FireDB.Models.PersonModels;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using System;
@@ -781,7 +780,7 @@ namespace FireDB.Views
 
         #region Helper
 
-        private static bool IsInPool(SchutzReadBase item)
+        private static bool IsInPool(SchutzkleidungReadBase item)
         {
             // zugewiesen_zu is read through dynamic from the runtime type of the item, which
             // relies on Microsoft.CSharp. A null item or a null or whitespace value counts as

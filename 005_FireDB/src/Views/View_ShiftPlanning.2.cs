@@ -5,7 +5,6 @@ using FireDB.Shared;
 using FireDB.Shared.ShiftPlanning;
 using FireDB.ViewModels;
 using System.Collections;
-using static FireDB.Helpers.AppContextMenu;
 public sealed partial class View_ShiftPlanning : ContentView, IDisposable
 {
  void Wire(){

@@ -10,7 +10,7 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
     /// <summary>
     /// Cancelling or entering an invalid value at any prompt ends the flow without saving.
     /// </summary>
-    private async void Series(ShiftCalendarSummary calendar, ShiftSeriesSummary? current = null)
+    private async Task EditSeriesAsync(ShiftCalendarSummary calendar, ShiftSeriesSummary? current = null)
     {
         string? name=await Prompt("Wiederkehrende Schicht", "Bezeichnung", current?.Name ?? string.Empty); if(string.IsNullOrWhiteSpace(name))return;
         var typeName=await ActionSheet("Schichttyp","Abbrechen",types.Select(x=>x.Name).ToArray()); if(typeName is null)return;

@@ -1,5 +1,4 @@
 using System.Net.Http;
-using FireDB.Model;
 using FireDB.Services;
 using FireDB.Services.ShiftPlanning;
 using FireDB.Shared.ShiftPlanning;
@@ -50,7 +49,7 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
             var page = new ShiftExchangePage(
                 api,
                 access,
-                () => RefreshVisibleCalendarsAsync(),
+                () => RefreshVisibleAsync(),
                 null,
                 "replacement",
                 hint.AggregateId.Value,
@@ -103,7 +102,7 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
         }
     }
 
-    private async Task OpenEmergencyStaffingPlannerAsync(ShiftOccurrenceDetail item)
+    private async Task OpenStaffingPlannerAsync(ShiftOccurrenceDetail item)
     {
         // The flag blocks a second planner while one is open; it is reset only on failure here.
         if (staffingOpen || Page is null)
@@ -135,10 +134,10 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
                 vehicleApi,
                 item,
                 ortswehrId,
-                () => LoadStaffingCalendarAsync(item));
+                async () => { await LoadAsync(); await ShowDetailAsync(item.OccurrenceId); });
             // Refreshing the calendars after close is fire-and-forget, so its errors are not
             // observed here.
-            page.Closed += (_, _) => _ = RefreshVisibleCalendarsAsync();
+            page.Closed += (_, _) => _ = RefreshVisibleAsync();
             await Page.Navigation.PushModalAsync(page);
         }
         catch (OperationCanceledException)

@@ -113,7 +113,7 @@ public sealed partial class View_ShiftPlanning:ContentView,IDisposable
   button.SetDynamicResource(Microsoft.Maui.Controls.Button.BorderColorProperty,"FullscreenSecondaryActionBorder");
   return button;
  }
- private static Label Text(string value,bool strong)
+ private static Label Text(string value,bool strong=false)
  {
   Label label=new(){Text=value,FontAttributes=strong?FontAttributes.Bold:FontAttributes.None,Padding=4};
   label.SetDynamicResource(Label.TextColorProperty,strong?"TxtPrimary":"TxtSecondary");
@@ -259,7 +259,7 @@ public sealed partial class View_ShiftPlanning:ContentView,IDisposable
   notificationOpen=true;
   try
   {
-   var page=new ShiftNotificationsPage(api,access,OpenNotificationTargetAsync);
+   var page=new ShiftNotificationsPage(api,access,RefreshChangeHintAsync);
    // The flag is reset when the page closes or the push fails, so only one notifications page can
    // be open at a time.
    page.Closed+=(_,_)=>notificationOpen=false;

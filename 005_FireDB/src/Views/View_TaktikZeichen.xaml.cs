@@ -757,11 +757,17 @@ public partial class View_TaktikZeichen : ContentView
             var pngBytes = await GetOrGeneratePngBytesAsync();
 
             var suggested = BuildSuggestedPngFileName();
+#if WINDOWS
             var file = await PickSaveFileWindowsAsync(suggested);
             if (file == null) return; // abgebrochen
 
             await SaveBytesToStorageFileAsync(file, pngBytes);
             await _mainPage.DisplayAlert("OK", $"PNG gespeichert:\n{file.Path}", "OK");
+#else
+            var file = await CommunityToolkit.Maui.Storage.FileSaver.Default.SaveAsync(suggested, new MemoryStream(pngBytes));
+            file.EnsureSuccess();
+            await _mainPage.DisplayAlert("OK", $"PNG gespeichert:\n{file.FilePath}", "OK");
+#endif
         }
         catch (Exception ex)
         {
@@ -984,6 +990,7 @@ public partial class View_TaktikZeichen : ContentView
         return s;
     }
 
+#if WINDOWS
     // ---------------------------
     // Windows: SaveFileDialog + Save
     // ---------------------------
@@ -1029,4 +1036,5 @@ public partial class View_TaktikZeichen : ContentView
         await s.WriteAsync(bytes, 0, bytes.Length);
         await s.FlushAsync();
     }
+#endif
 }

@@ -1,7 +1,6 @@
 using FireDB.Models;
 using FireDB.Models.AtemschutzModels;
 using FireDB.Services;
-using FireDB.Utils;
 using Microsoft.Maui.Controls;
 using System.Windows.Input;
 

@@ -4,8 +4,6 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.Maui.Controls;
-using FireDB.Logic;
-using FireDB.Shared.Models;
 
 namespace FireDB.Views
 {

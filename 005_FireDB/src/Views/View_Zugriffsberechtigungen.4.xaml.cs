@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FireDB.Shared.DTOs.Platform;
-using FireDB.Shared.Platform;
 using Microsoft.Maui.Controls;
 
 namespace FireDB.Views;

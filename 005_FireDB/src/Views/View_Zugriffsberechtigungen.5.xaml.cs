@@ -7,7 +7,6 @@ using CommunityToolkit.Maui.Alerts;
 using Microsoft.Maui.Media;
 using FireDB.Client;
 using FireDB.Shared;
-using FireDB.Shared.Classes;
 using System.ComponentModel.Design;
 using static FireDB.App;
 using System.Security.Claims;

@@ -1,4 +1,3 @@
-using FireDB.Shared.Models.User;
 
 namespace FireDB.Views;
 

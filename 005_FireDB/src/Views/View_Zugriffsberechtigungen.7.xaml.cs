@@ -6,9 +6,10 @@ using FireDB.PIM;
 using FireDB.Shared;
 using Microsoft.Maui.Graphics.Platform;
 using System.Runtime.CompilerServices;
+#if WINDOWS
 using Windows.Networking.Connectivity;
 using Windows.Security.Authentication.Web.Core;
-using CarApp;
+#endif
 
 namespace FireDB.Views;
 

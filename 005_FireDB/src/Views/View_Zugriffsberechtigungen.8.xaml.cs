@@ -1,4 +1,3 @@
-using FireDB.Shared.JSON;
 using System.Collections.Concurrent;
 
 namespace FireDB.Views;

@@ -19,6 +19,8 @@ public abstract class SchutzkleidungReadBase
     public string? mitglied_id { get; set; }
     public string? mitgliedvorname { get; set; }
     public string? mitgliednachname { get; set; }
+    public string? typ { get; set; }
+    [JsonIgnore] public string ZugewiesenAnText => $"{mitgliedvorname} {mitgliednachname}".Trim();
 }
 
 public abstract class SchutzkleidungCreateBase

@@ -4,10 +4,18 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 
-namespace ZenraNor.Views;
+namespace FireDB.Views;
 
 partial class View_Ortswehren : ContentView
 {
+	private WebView MapWebView, MapWebViewFullscreen;
+	private Label LblCount;
+	private RefreshView RefreshOrtswehr;
+	private CollectionView ListOrtswehr;
+	private Grid CreateOverlay, EditOverlay, MapFullscreenOverlay, BusyOverlay;
+	private Entry EntryCreateName, EntryCreateStrasse, EntryCreatePlz, EntryCreateOrt, EntryEditStrasse, EntryEditPlz, EntryEditOrt;
+	private Button BtnAbbrechen;
+
 	[global::System.Diagnostics.CodeAnalysis.MemberNotNull("MapWebView")]
 	[global::System.Diagnostics.CodeAnalysis.MemberNotNull("LblCount")]
 	[global::System.Diagnostics.CodeAnalysis.MemberNotNull("RefreshOrtswehr")]
@@ -242,14 +250,7 @@ partial class View_Ortswehren : ContentView
 		};
 		var listFrame = PaneFrame(listGrid, 1);
 
-		var itemTemplate = new DataTemplate();
-		var itemTemplateLoader = new ItemTemplateLoader
-		{
-			root = this,
-			parentValues = new object[] { itemTemplate, ListOrtswehr, RefreshOrtswehr, listGrid, listFrame, rootGrid, this }
-		};
-		itemTemplate.LoadTemplate = itemTemplateLoader.LoadDataTemplate;
-		ListOrtswehr.ItemTemplate = itemTemplate;
+		ListOrtswehr.ItemTemplate = BuildDataTemplate();
 		rootGrid.Children.Add(listFrame);
 
 		// Create overlay

@@ -1,11 +1,11 @@
-namespace ZenraNor.Views;
+namespace FireDB.Views;
 
 using System.Globalization;
 using System.Net;
-using ZenraNor.Services;
-using ZenraNor.Services.ShiftPlanning;
-using ZenraNor.Shared.ShiftPlanning;
-using ZenraNor.ViewModels;
+using FireDB.Services;
+using FireDB.Services.ShiftPlanning;
+using FireDB.Shared.ShiftPlanning;
+using FireDB.ViewModels;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
@@ -38,7 +38,7 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
                 : "\n" + month.StaffingCounts.GetValueOrDefault("complete") + " vollständig · " +
                   month.StaffingCounts.GetValueOrDefault("partial") + " teilweise · " +
                   month.StaffingCounts.GetValueOrDefault("unfilled") + " unbesetzt";
-            var button = this.Button(
+            var button = Button(
                 CultureInfo.CurrentCulture.DateTimeFormat.GetMonthName(month.Month) + "\n" +
                 month.OccurrenceCount + " Schichten\n" +
                 month.CancelledCount + " storniert" + summaryText,
@@ -77,11 +77,11 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
             ? "\nMeine Funktion: " + item.OwnAssignmentRoleName : string.Empty;
         var series = item.SeriesId is null ? string.Empty
             : "\n↻ " + item.SeriesName + (item.IsSeriesException ? " · Ausnahme" : string.Empty);
-        var button = this.Button(
+        var button = Button(
             this.CalendarLocal(item.StartsAtUtc).ToString("HH:mm") + "–" +
             this.CalendarLocal(item.EndsAtUtc).ToString("HH:mm") + "\n" +
             item.Title + "\n" + item.ShiftTypeName + vehicle + ownRole + series + "\n" +
-            this.StaffingText(item),
+            StaffingText(item),
             "ShiftPlanning_Event_" + item.OccurrenceId);
         ApplyShiftTypeColor(button, item.ShiftTypeColor);
         button.HeightRequest = -1;
@@ -140,50 +140,50 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
             // cancellation or disposal discards this result without clearing what is shown.
             if (this.disposed || generation != this.detailGeneration || detailToken.IsCancellationRequested) return false;
             this.rail.Clear();
-            this.rail.Add(this.Text("Schichtdetail", true));
-            this.rail.Add(this.Text(item.Title, true));
-            this.rail.Add(this.Text(this.CalendarLocal(item.StartsAtUtc).ToString("f") + " – " +
+            this.rail.Add(Text("Schichtdetail", true));
+            this.rail.Add(Text(item.Title, true));
+            this.rail.Add(Text(this.CalendarLocal(item.StartsAtUtc).ToString("f") + " – " +
                                     this.CalendarLocal(item.EndsAtUtc).ToString("t")));
-            this.rail.Add(this.Text("Status: " + item.Status));
-            if (item.Status == "draft" && this.access.CanAccess("zenranor.shiftplanning.manage"))
+            this.rail.Add(Text("Status: " + item.Status));
+            if (item.Status == "draft" && this.access.CanAccess("firedb.shiftplanning.manage"))
             {
-                var publish = this.Button("Schicht veröffentlichen", "ShiftPlanning_Publish");
+                var publish = Button("Schicht veröffentlichen", "ShiftPlanning_Publish");
                 publish.Clicked += async (_, _) => await this.PublishOccurrenceAsync(item);
                 this.rail.Add(publish);
             }
             if (item.TimeEvidenceCount > 0)
             {
-                this.rail.Add(this.Text("Dienstzeitnachweise: " + item.TimeEvidenceCount, true));
+                this.rail.Add(Text("Dienstzeitnachweise: " + item.TimeEvidenceCount, true));
             }
             if (item.ReplacementNeededCount > 0)
             {
-                this.rail.Add(this.Text("Abwesenheitskonflikt · Ersatzbedarf: " + item.ReplacementNeededCount, true));
-                var conflicts = this.Button("Konflikte / Vertretung anfragen", "ShiftPlanning_AbsenceConflicts");
+                this.rail.Add(Text("Abwesenheitskonflikt · Ersatzbedarf: " + item.ReplacementNeededCount, true));
+                var conflicts = Button("Konflikte / Vertretung anfragen", "ShiftPlanning_AbsenceConflicts");
                 conflicts.Clicked += async (_, _) => await this.OpenInternalAvailabilityAsync(this.own, item);
                 this.rail.Add(conflicts);
             }
             if (item.ExchangeCounts.Count > 0)
             {
-                this.rail.Add(this.Text("Anfragen: " + string.Join(" · ", item.ExchangeCounts.Select(x => x.Key + ": " + x.Value))));
+                this.rail.Add(Text("Anfragen: " + string.Join(" · ", item.ExchangeCounts.Select(x => x.Key + ": " + x.Value))));
             }
             if (item.SeriesId is { } seriesId)
             {
-                this.rail.Add(this.Text("Serie: " + (item.SeriesName ?? seriesId.ToString()) +
+                this.rail.Add(Text("Serie: " + (item.SeriesName ?? seriesId.ToString()) +
                                          (item.IsSeriesException ? " · individuelle Ausnahme" : string.Empty)));
             }
-            this.rail.Add(this.Text("Kalender: " + item.CalendarName + "\nTyp: " + item.ShiftTypeName + "\nFahrzeug: " + (item.VehicleDisplayName ?? "–")));
+            this.rail.Add(Text("Kalender: " + item.CalendarName + "\nTyp: " + item.ShiftTypeName + "\nFahrzeug: " + (item.VehicleDisplayName ?? "–")));
             var assignments = item.Assignments ?? [];
             var roles = item.AssignmentRoles ?? [];
             var history = item.History ?? [];
             // Copy with null collections replaced by empty lists; handlers that open further
             // dialogs receive this copy so they never see null lists.
             var safeItem = item with { Assignments = assignments, AssignmentRoles = roles, History = history };
-            this.rail.Add(this.Text(this.StaffingText(item), true));
-            this.rail.Add(this.Text(ShiftQualificationPresentation.StatusText(item.QualificationStatus)));
-            this.rail.Add(this.Text("Externe Verfügbarkeit ist nur eine Zusatzinformation und ändert keine Besetzung."));
+            this.rail.Add(Text(StaffingText(item), true));
+            this.rail.Add(Text(ShiftQualificationPresentation.StatusText(item.QualificationStatus)));
+            this.rail.Add(Text("Externe Verfügbarkeit ist nur eine Zusatzinformation und ändert keine Besetzung."));
             foreach (var vehicle in item.Vehicles)
             {
-                this.rail.Add(this.Text(vehicle.VehicleDisplayName + ": " + (vehicle.ProfileId is null
+                this.rail.Add(Text(vehicle.VehicleDisplayName + ": " + (vehicle.ProfileId is null
                     ? "kein Besetzungsprofil"
                     : vehicle.FilledSlots + "/" + vehicle.RequiredSlots + " Slots besetzt · " +
                       vehicle.OpenSlots + " offen")));
@@ -193,17 +193,17 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
             var ownAssignments = assignments.Where(a => a.IsOwn && a.Status == "assigned").ToList();
             if (ownAssignments.Count > 0 && item.Status != "cancelled")
             {
-                this.rail.Add(this.Text("Meine Schichtaktionen", true));
-                var openOwnShift = this.Button("Eigene Schicht öffnen", "ShiftPlanning_OpenOwnShift");
+                this.rail.Add(Text("Meine Schichtaktionen", true));
+                var openOwnShift = Button("Eigene Schicht öffnen", "ShiftPlanning_OpenOwnShift");
                 openOwnShift.Clicked += async (_, _) => await this.OpenOwnShiftAsync(safeItem);
                 this.rail.Add(openOwnShift);
-                if (this.access.CanAccess("zenranor.shiftplanning.availability.own.manage"))
+                if (this.access.CanAccess("firedb.shiftplanning.availability.own.manage"))
                 {
-                    var ownAbsence = this.Button("Abwesenheit eintragen", "ShiftPlanning_AddOwnAbsence");
+                    var ownAbsence = Button("Abwesenheit eintragen", "ShiftPlanning_AddOwnAbsence");
                     ownAbsence.Clicked += async (_, _) => await this.OpenInternalAvailabilityAsync(true, item);
                     this.rail.Add(ownAbsence);
                 }
-                if (this.access.CanAccess("zenranor.shiftplanning.exchange.request"))
+                if (this.access.CanAccess("firedb.shiftplanning.exchange.request"))
                 {
                     foreach (var ownAssignment in ownAssignments)
                     {
@@ -212,13 +212,13 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
                         var label = ownAssignments.Count == 1
                             ? "Vertretung auswählen"
                             : "Vertretung auswählen · " + ownAssignment.RoleDisplayName;
-                        var button = this.Button(label, "ShiftPlanning_SelectReplacement_" + ownAssignment.AssignmentId);
+                        var button = Button(label, "ShiftPlanning_SelectReplacement_" + ownAssignment.AssignmentId);
                         button.Clicked += async (_, _) => await this.OpenOwnReplacementAsync(item, ownAssignment);
                         this.rail.Add(button);
                     }
                 }
             }
-            this.rail.Add(this.Text("Besetzung und Verfügbarkeit", true));
+            this.rail.Add(Text("Besetzung und Verfügbarkeit", true));
             foreach (var assignment in assignments)
             {
                 var availability = assignment.InternalAvailability switch
@@ -229,26 +229,26 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
                     ? " · " + this.CalendarLocal(a).ToString("HH:mm") + "–" +
                       this.CalendarLocal(b).ToString("HH:mm")
                     : string.Empty;
-                var button = this.Button(
+                var button = Button(
                     (assignment.MemberDisplayName ?? assignment.MemberId.ToString()) + " · " +
                     assignment.RoleDisplayName + (assignment.VehicleDisplayName is null ? string.Empty : " · " + assignment.VehicleDisplayName) +
                     " · " + availability + range,
                     "ShiftPlanning_Assignment_" + assignment.AssignmentId);
                 // Assignment rows are always listed but only clickable for planners.
-                button.IsEnabled = this.access.CanAccess("zenranor.shiftplanning.manage");
+                button.IsEnabled = this.access.CanAccess("firedb.shiftplanning.manage");
                 button.Clicked += async (_, _) => await this.EditAssignmentAsync(safeItem, assignment);
                 this.rail.Add(button);
                 if (hints.FirstOrDefault(a => a.MemberId == assignment.MemberId) is { } hint)
-                    this.rail.Add(this.Text(hint.Hint));
+                    this.rail.Add(Text(hint.Hint));
                 // The availability window line is shown only when a status was declared and both
                 // bounds exist.
                 if (assignment.InternalAvailability != "not_declared" && assignment.AvailabilityStartUtc is { } start &&
                     assignment.AvailabilityEndUtc is { } end)
-                    this.rail.Add(this.Text(availability + ": " + this.CalendarLocal(start).ToString("dd.MM. HH:mm") +
+                    this.rail.Add(Text(availability + ": " + this.CalendarLocal(start).ToString("dd.MM. HH:mm") +
                         "–" + this.CalendarLocal(end).ToString("dd.MM. HH:mm")));
                 if (assignment.ReplacementMemberId is not null && assignment.ReplacementStartUtc is { } replacementStart &&
                     assignment.ReplacementEndUtc is { } replacementEnd)
-                    this.rail.Add(this.Text("Bestätigte Vertretung: " +
+                    this.rail.Add(Text("Bestätigte Vertretung: " +
                         (assignment.ReplacementMemberDisplayName ?? "Mitglied") + " · " +
                         this.CalendarLocal(replacementStart).ToString("dd.MM. HH:mm") + "–" +
                         this.CalendarLocal(replacementEnd).ToString("dd.MM. HH:mm") + " · " +
@@ -256,40 +256,40 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
                 // Swap requests need an own, assigned, future shift that is not cancelled plus the
                 // exchange permission; replacements go through the separate action above.
                 if (assignment.Status == "assigned" && item.Status != "cancelled" && item.StartsAtUtc > DateTimeOffset.UtcNow &&
-                    this.access.CanAccess("zenranor.shiftplanning.exchange.request") && assignment.IsOwn)
+                    this.access.CanAccess("firedb.shiftplanning.exchange.request") && assignment.IsOwn)
                 {
-                    var swap = this.Button("Tausch anfragen", "ShiftPlanning_Swap_" + assignment.AssignmentId);
+                    var swap = Button("Tausch anfragen", "ShiftPlanning_Swap_" + assignment.AssignmentId);
                     swap.Clicked += async (_, _) => await this.OpenExchangeAsync(assignment.AssignmentId, "swap");
                     this.rail.Add(swap);
                 }
             }
-            this.rail.Add(this.Text("Verlauf", true));
+            this.rail.Add(Text("Verlauf", true));
             // Only the first ten history entries are shown, in the order the server returned them.
             foreach (var entry in history.Take(10))
-                this.rail.Add(this.Text(this.CalendarLocal(entry.OccurredAtUtc).ToString("g") + " · " + entry.EventType));
-            if (this.access.CanAccess("zenranor.shiftplanning.manage"))
+                this.rail.Add(Text(this.CalendarLocal(entry.OccurredAt).ToString("g") + " · " + entry.EventType));
+            if (this.access.CanAccess("firedb.shiftplanning.manage"))
             {
                 // For series members the label makes clear that this edit affects only the single
                 // occurrence; series-wide actions follow separately.
-                var edit = this.Button(item.SeriesId is null ? "Bearbeiten" : "Nur diese Schicht bearbeiten", "ShiftPlanning_Edit");
+                var edit = Button(item.SeriesId is null ? "Bearbeiten" : "Nur diese Schicht bearbeiten", "ShiftPlanning_Edit");
                 edit.Clicked += async (_, _) => await this.EditOccurrenceAsync(safeItem);
                 this.rail.Add(edit);
                 if (item.SeriesId is { } editableSeriesId)
                 {
-                    var seriesEdit = this.Button("Serie bearbeiten", "ShiftPlanning_EditSeries");
+                    var seriesEdit = Button("Serie bearbeiten", "ShiftPlanning_EditSeries");
                     seriesEdit.Clicked += async (_, _) => await this.EditSeriesByIdAsync(editableSeriesId);
                     this.rail.Add(seriesEdit);
-                    var extend = this.Button("Serie erweitern", "ShiftPlanning_ExtendSeries");
+                    var extend = Button("Serie erweitern", "ShiftPlanning_ExtendSeries");
                     extend.Clicked += async (_, _) => await this.ExtendSeriesAsync(editableSeriesId);
                     this.rail.Add(extend);
-                    var deactivate = this.Button("Serie deaktivieren", "ShiftPlanning_DeactivateSeries");
+                    var deactivate = Button("Serie deaktivieren", "ShiftPlanning_DeactivateSeries");
                     deactivate.Clicked += async (_, _) => await this.DeactivateSeriesAsync(editableSeriesId);
                     this.rail.Add(deactivate);
                 }
-                var assignmentsButton = this.Button("Besetzung anpassen", "ShiftPlanning_EditAssignments");
+                var assignmentsButton = Button("Besetzung anpassen", "ShiftPlanning_EditAssignments");
                 assignmentsButton.Clicked += async (_, _) => await this.OpenStaffingPlannerAsync(safeItem);
                 this.rail.Add(assignmentsButton);
-                var cancel = this.Button("Stornieren", "ShiftPlanning_Cancel");
+                var cancel = Button("Stornieren", "ShiftPlanning_Cancel");
                 cancel.Clicked += async (_, _) => await this.CancelOccurrenceAsync(safeItem);
                 this.rail.Add(cancel);
             }
@@ -307,7 +307,7 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
             this.rail.Clear();
             // 404 covers both deleted shifts and shifts hidden from this user, so the message does
             // not distinguish them.
-            this.rail.Add(this.Text(exception.StatusCode == HttpStatusCode.NotFound
+            this.rail.Add(Text(exception.StatusCode == HttpStatusCode.NotFound
                 ? "Schicht nicht gefunden oder nicht sichtbar."
                 : "Detail konnte nicht geladen werden."));
             return false;
@@ -319,8 +319,8 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
                 return false;
             }
             this.rail.Clear();
-            this.rail.Add(this.Text("Schichtdetail", true));
-            this.rail.Add(this.Text("Das Schichtdetail konnte nicht dargestellt werden."));
+            this.rail.Add(Text("Schichtdetail", true));
+            this.rail.Add(Text("Das Schichtdetail konnte nicht dargestellt werden."));
             return false;
         }
     }
