@@ -2,7 +2,6 @@ using CommunityToolkit.Maui.Views;
 using FireDB.Helpers;
 using FireDB.Models;
 using FireDB.Services;
-using FireDB.Services.FireDB.Services;
 using Microsoft.Maui.Controls;
 using System;
 using System.Collections;

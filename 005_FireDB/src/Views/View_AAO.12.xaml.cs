@@ -1,8 +1,8 @@
-using FireDB.Module.BMA_AAO;
-using FireDB.Module.BMA_AAO.Abfrage;
 using FireDB.ViewModels.Aao;
 using Microsoft.Maui.Controls;
+#if WINDOWS
 using WinRT;
+#endif
 
 namespace FireDB.Views;
 

@@ -1,6 +1,4 @@
-using FireDB.IslandBridge;
 using FireDB.Services;
-using FireDB.Services.Lists;
 using FireDB.ViewModels.Aao;
 using Microsoft.Maui.Controls.Internals;
 

@@ -1,8 +1,6 @@
 using FireDB.Helpers;
 using FireDB.Shared;
-using FireDB.Shared.Models;
 using FireDB.ViewModels.Aao;
-using FireDB.ViewModels.FzLandeskonzept;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Graphics;
@@ -13,9 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using FireDB.ViewModels.FzLandeskonzept.Operationen;
-using FireDB.ViewModels.Atemschutz.EAT;
-using FireDB.ViewModels.VehicleTypes;
 using System.Diagnostics;
 using System.Text.Json;
 

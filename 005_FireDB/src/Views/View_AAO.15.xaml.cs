@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Input;
-using FireDB.ViewModels.Popups;
 using FireDB.ViewModels.Aao;
 
 #pragma warning disable XAML0008
@@ -15,14 +14,6 @@ namespace FireDB.Views;
 [XamlFilePath("Views\\View_AAO.xaml")]
 public partial class View_AAO : ContentView
 {
-    /// <summary>
-    /// Erstellt die isolierte AAO-Matrix-Ansicht.
-    /// </summary>
-    public View_AAO()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Erstellt die Vorlage fuer eine Zeile der AAO-Matrix.
     /// </summary>

@@ -1,10 +1,8 @@
 using CommunityToolkit.Maui.Storage;
-using FireDB.Export;
 using FireDB.Helpers;
 using FireDB.ViewModels.Aao;
 using FireDB.Shared.DTOs.Aao;
 using FireDB.Shared.DTOs.Vehicle;
-using FireDB.Shared.DTOs.Vehicle.Availability;
 using FireDB.Models;
 using Microsoft.Maui.Controls;
 

@@ -6,7 +6,7 @@ public partial class View_AAO : ContentView
     /// Shared click handler for the catalogue buttons; the button's CommandParameter selects which
     /// catalogue editor opens.
     /// </summary>
-    private async void OnCatalogEditClicked(object? sender, EventArgs e)
+    private async void Catalog_Clicked(object? sender, EventArgs e)
     {
         var area = (sender as Button)?.CommandParameter?.ToString() ?? "Katalog";
         // Maps the displayed catalogue name to its resource key; any unlisted name, including the

@@ -1,9 +1,5 @@
 using FireDB.Helpers;
 using FireDB.KIAvatar;
-using FireDB.KIAvatar.DTOs.Einsatz;
-using FireDB.KIAvatar.DTOs.Meldung;
-using FireDB.Module;
-using FireDB.Services.Abstractions;
 using FireDB.Views.Popups;
 using Microsoft.Maui.Controls;
 using System;
@@ -23,7 +19,7 @@ namespace FireDB.Views;
 
 public partial class View_AAO : ContentView
 {
-    async Task OpenOrEditAsync(string resource, AaoEntityDto? source)
+    async Task EditCatalogAsync(string resource, AaoEntityDto? source = null)
     {
         if (resource is "zeitraeume")
         {

@@ -7,6 +7,8 @@ namespace FireDB.Views;
 
 public partial class View_AAO : ContentView
 {
+    private void Settings_Clicked(object sender, EventArgs e) => OpenFullscreenSettingsAsync();
+
     async void OpenFullscreenSettingsAsync()
     {
         // The permission check runs before any page or API client is built.

@@ -1,15 +1,8 @@
-using FELIS.ViewModels;
-using FELIS.Models;
-using FELIS.ViewModels.AAOInput;
-using FELIS.Services;
 using FireDB.ViewModels;
 using FELIS;
-using FELIS.Components;
 using FireDB.Client;
-using FireDB.Client.Models;
 using System.Text.Json;
 using FireDB.Shared;
-using FireDB.Components;
 
 namespace FireDB.Views
 {

@@ -1,14 +1,7 @@
-using FELIS.Standards.Module.PIM.PIM.Sys;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Maui.Views;
-using FELIS.Standards.Module.PIM.PIM.Helper;
-using FELIS.Standards.Module.PIM.PIM.Sys.Helper;
-using FELIS.Standards.Module.PIM.PIM.Datamanagement;
-using FELIS.Standards.Module.PIM.PIM;
 using FireDB.Views.Popups;
-using FireDB.Data;
-using FireDB.KIAvatar.Helper;
 using Svg.Model.Drawables;
 using Microsoft.Maui.Controls;
 

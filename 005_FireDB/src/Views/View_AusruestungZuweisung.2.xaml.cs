@@ -54,7 +54,7 @@ public partial class View_AusruestungZuweisung : ContentView
     /// <summary>
     /// Id and display name of a member the item can be assigned to.
     /// </summary>
-    private sealed record MitgliedListItem // Liste zur Item-Zuweisung
+    internal sealed record MitgliedListItem // Liste zur Item-Zuweisung
     {
         public string Id { get; init; } = "";
         public string Name { get; init; } = "";

@@ -1,10 +1,6 @@
 using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Maui.Markup;
 using CommunityToolkit.Maui.Views;
-using FireDB.Misc;
-using FireDB.Misc.Forge;
-using FireDB.Projections;
-using FireDB.Projections.User;
 using Microsoft.Maui.Handlers;
 using static Microsoft.Maui.Controls.Grid;
 

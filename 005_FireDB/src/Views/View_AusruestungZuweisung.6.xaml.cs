@@ -1,6 +1,5 @@
 using CommunityToolkit.Maui.Alerts;
 using System.Runtime.CompilerServices;
-using AWP;
 
 namespace FireDB.Views;
 

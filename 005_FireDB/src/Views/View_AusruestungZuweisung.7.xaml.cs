@@ -2,7 +2,6 @@ using FireDB.Converters;
 using FireDB.Models;
 using FireDB.Services;
 using FireDB.Views.Popups;
-using FireDB.VM;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 

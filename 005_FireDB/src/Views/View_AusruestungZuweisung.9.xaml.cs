@@ -1,6 +1,4 @@
 using FELIS.Module;
-using FireDB.Client.Shared;
-using FireDB.DATA.Tables;
 using FireDB.Services;
 using FireDB.Views.Popups;
 
@@ -12,6 +10,7 @@ public partial class View_AusruestungZuweisung : ContentView
     /// One overlay row per equipment entry; string fields default to empty so bindings never see
     /// null.
     /// </summary>
+#if SECOND_COPY
     private sealed class OverlayItemRow
     {
         public string typ { get; set; } = "";
@@ -23,5 +22,6 @@ public partial class View_AusruestungZuweisung : ContentView
         /// </summary>
         public int menge { get; set; }
     }
+#endif
 
 }

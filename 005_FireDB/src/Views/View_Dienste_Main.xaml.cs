@@ -1,4 +1,3 @@
-using FireDB.Extensions;
 using FireDB.Models;
 using FireDB.Services;
 using FireDB.ViewModels;

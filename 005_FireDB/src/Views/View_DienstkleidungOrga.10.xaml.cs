@@ -1,10 +1,7 @@
-using FireDB.Client.ClassHelper;
-using FireDB.Models.DTO.ZG32;
 using FireDB.Shared;
 using Microsoft.Maui.Controls;
 using System.Net.Http.Json;
 using System.Runtime.CompilerServices;
-using FireDB.Client.ClassHelpers;
 using FireDB.Client.Services;
 using FireDB.Services;
 

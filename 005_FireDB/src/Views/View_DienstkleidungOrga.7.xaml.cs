@@ -6,7 +6,6 @@ using CommunityToolkit.Maui.Storage;
 using FireDB.KIAvatar;
 using FireDB.Models;
 using Microsoft.Maui.Graphics;
-using DataHandling.FEL;
 namespace FireDB.Views;
 
 
@@ -20,6 +19,7 @@ public partial class View_DienstkleidungOrga : ContentView
     // ViewModel-Klassen
     // ====================================================================
 
+#if SECOND_COPY
     public class KatalogRow
     {
         public string Hersteller { get; set; } = "";
@@ -31,6 +31,7 @@ public partial class View_DienstkleidungOrga : ContentView
         /// </summary>
         public override string ToString() => $"{Hersteller} – {Modell}";
     }
+#endif
 
     public class EntitaetRow
     {

@@ -3,7 +3,6 @@ using System.Text.Json;
 using Microsoft.Maui.Controls.Shapes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using FireDB.Models.Dtos.Uniform;
 
 
 namespace FireDB.Views;
