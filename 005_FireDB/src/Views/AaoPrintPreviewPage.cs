@@ -154,7 +154,7 @@ public sealed class AaoPrintPreviewPage : ContentPage
     /// timestamp on the other side of a daylight-saving change gets that date's offset. Outside
     /// historical mode the current local time is sent.
     /// </summary>
-    private DateTimeOffset Timestamp => mode.SelectedIndex == 2 ? new DateTimeOffset(date.Date.Add(time.Time), TimeZoneInfo.Local.GetUtcOffset(date.Date.Add(time.Time))) : DateTimeOffset.Now;
+    private DateTimeOffset Timestamp => mode.SelectedIndex == 2 ? new DateTimeOffset(date.Date!.Value.Add(time.Time!.Value), TimeZoneInfo.Local.GetUtcOffset(date.Date!.Value.Add(time.Time!.Value))) : DateTimeOffset.Now;
 
 
     private async Task RefreshAsync(bool pdf)
@@ -360,7 +360,7 @@ public sealed class AaoPrintPreviewPage : ContentPage
         }
         // lastFile is set whenever lastPdf is, and CreatePdfAsync has just run if lastPdf was
         // null.
-        await Microsoft.Maui.ApplicationModel.Launcher.Default.OpenAsync(new(){Title="AAO",File=new Microsoft.Maui.Storage.ReadOnlyFile(lastFile!)});
+        await Microsoft.Maui.ApplicationModel.Launcher.Default.OpenAsync(new OpenFileRequest{Title="AAO",File=new Microsoft.Maui.Storage.ReadOnlyFile(lastFile!)});
     }
 
     private async Task SaveAsync()

@@ -167,8 +167,8 @@ internal sealed class AaoTimeProfileEditorPage : ContentPage
 
         await CloseAsync(new AaoTimeProfileEditorResult(
             name,
-            startPicker.Time,
-            endPicker.Time,
+            startPicker.Time!.Value,
+            endPicker.Time!.Value,
             mask,
             holidayMode));
     }

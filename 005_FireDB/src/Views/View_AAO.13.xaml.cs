@@ -5,7 +5,9 @@ using Microsoft.Maui.Controls.Internals;
 namespace FireDB.Views;
 
 [XamlCompilation(XamlCompilationOptions.Compile)]
+#if WINDOWS
 [WinRT.GeneratedBindableCustomProperty]
+#endif
 public partial class View_AAO : ContentView
 {
     private sealed partial class NameScopeHolder

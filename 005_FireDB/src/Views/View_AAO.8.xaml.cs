@@ -12,8 +12,6 @@ using CommunityToolkit.Maui.Converters;
 using FireDB.PIM;
 using FireDB.Shared.DTOs.Aao;
 using FireDB.ViewModels.Aao;
-using AaoEntityVisual = FireDB.ViewModels.Aao.AaoEntityVisualPresentation;
-using AaoResourceDefinition = FireDB.ViewModels.Aao.AaoResourceDefinition;
 
 namespace FireDB.Views;
 
