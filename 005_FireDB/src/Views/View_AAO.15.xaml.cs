@@ -17,6 +17,8 @@ public partial class View_AAO : ContentView
     /// <summary>
     /// Erstellt die Vorlage fuer eine Zeile der AAO-Matrix.
     /// </summary>
+    private static DataTemplate CreateMatrixCellTemplate() => new(new NameScopeHolder.DataTemplateFactory().LoadDataTemplate);
+
     private static DataTemplate CreateMatrixRowTemplate()
     {
         // The factory runs once per row, so each row gets its own grid and labels, bound to that

@@ -96,7 +96,7 @@ public partial class View_AAO : ContentView
 
         if (action == "Position hinzufügen")
         {
-            await AddPositionToRuleAsync(row);
+            await ApplySelectedPositionActionAsync(row);
             continue;
         }
 

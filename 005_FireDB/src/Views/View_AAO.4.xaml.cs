@@ -65,7 +65,7 @@ public partial class View_AAO : ContentView
         var plan = new AaoOperationalPlanDto(
             viewModel.SelectedAao.AaoId, from, viewModel.SelectedDamageType.Id, vehicle, organization,
             from, until, state, reason, replacements, suppressed, false,
-            TimeProfileId: timeQualifier?.Id, ScopeId: scope?.Id);
+            ZeitraumId: timeQualifier?.Id, ScopeId: scope?.Id);
         await RunAsync(async () =>
         {
             var preview = await viewModel.PreviewOperationalPlanAsync(plan);

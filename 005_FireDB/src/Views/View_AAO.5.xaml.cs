@@ -14,7 +14,7 @@ public partial class View_AAO : ContentView
 
     private void Trace(string viewModelMethod, string action, string message = null)
     {
-        ViewModel?.WriteViewTrace("View_AAO", viewModelMethod, action, message);
+        viewModel?.WriteViewTrace("View_AAO", viewModelMethod, action, message);
     }
 
     protected override void OnParentSet()
@@ -409,6 +409,7 @@ public partial class View_AAO : ContentView
         Grid.SetRow(standardScroll, 2);
         var standardRows = new VerticalStackLayout();
         standardRows.SetBinding(BindableLayout.ItemsSourceProperty, "StandardRows");
+        BindableLayout.SetItemTemplate(standardRows, new DataTemplate(new NameScopeHolder().LoadDataTemplate));
         standardScroll.Content = standardRows;
         standardGrid.Children.Add(standardScroll);
 
@@ -438,6 +439,7 @@ public partial class View_AAO : ContentView
         Grid.SetRow(specialScroll, 1);
         var specialRows = new VerticalStackLayout();
         specialRows.SetBinding(BindableLayout.ItemsSourceProperty, "SpecialRows");
+        BindableLayout.SetItemTemplate(specialRows, new DataTemplate(new NameScopeHolder().LoadDataTemplate));
         specialScroll.Content = specialRows;
         specialGrid.Children.Add(specialScroll);
 

@@ -12,6 +12,23 @@ public sealed record AaoCreateResultDto(
     [property: JsonPropertyName("current_active_version_id")] Guid? CurrentActiveVersionId,
     [property: JsonPropertyName("initial_version")] AaoVersionDto InitialVersion);
 
+/// <summary>A new AAO with its first draft version (View_AAO's "Neue AAO").</summary>
+public sealed record AaoCreateDto(
+    string Name,
+    string? Description,
+    [property: JsonPropertyName("valid_from")] DateTimeOffset ValidFrom,
+    [property: JsonPropertyName("change_reason")] string ChangeReason,
+    [property: JsonPropertyName("change_summary")] string? ChangeSummary);
+
+/// <summary>A new rule of a draft version: damage type, time profile and scope with its merge strategy.</summary>
+public sealed record AaoRuleCreateDto(
+    [property: JsonPropertyName("schadenart_id")] Guid SchadenartId,
+    [property: JsonPropertyName("aao_zeitraum_id")] Guid ZeitraumId,
+    [property: JsonPropertyName("aao_geltungsbereich_id")] Guid ScopeId,
+    [property: JsonPropertyName("merge_strategy")] string MergeStrategy,
+    int Priority,
+    string? Note);
+
 /// <summary>
 /// Errors and Warnings are separate lists so a caller can tell blocking issues from advisory ones.
 /// </summary>

@@ -269,6 +269,7 @@ public sealed class AaoMatrixViewModel : INotifyPropertyChanged
         if (EqualityComparer<T>.Default.Equals(field, value)) return false;
         field = value; OnPropertyChanged(name); return true;
     }
+    public void WriteViewTrace(string view, string method, string action, string? message = null) => System.Diagnostics.Debug.WriteLine($"[{view}] {method}: {action} {message}");
     private void OnPropertyChanged([CallerMemberName] string? name = null) => PropertyChanged?.Invoke(this, new(name));
     public event PropertyChangedEventHandler? PropertyChanged;
 }
