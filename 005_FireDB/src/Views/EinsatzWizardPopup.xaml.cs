@@ -136,7 +136,7 @@ namespace FireDB.Views
                 return;
             }
 
-            var rows = await _items.GetItemsAsync(search: code) ?? new List<ItemDto>();
+            var rows = await _items.GetItemsAsync(barcode: code) ?? new List<ItemDto>();
 
             _barcodeItems.Clear();
 
@@ -205,7 +205,7 @@ namespace FireDB.Views
 
         private async Task ShowBarcodeOwnersOverlayAsync(string barcode)
         {
-            var rows = await _items.GetItemsAsync(search: barcode) ?? new List<ItemDto>();
+            var rows = await _items.GetItemsAsync(barcode: barcode) ?? new List<ItemDto>();
 
             // Only placed items count as held: rows without a location_type, rows in "pool" and
             // rows without a location_id are dropped before grouping.
@@ -254,7 +254,7 @@ namespace FireDB.Views
                              StringComparer.CurrentCultureIgnoreCase))
                 {
                     var name = lookup.TryGetValue(g.Id, out var n) ? n : g.Id;
-                    _barcodeOwners.Add(new OwnerRow(name, g.Count, g.Id));
+                    _barcodeOwners.Add(new OwnerRow { Name = name, Count = g.Count, MitgliedId = g.Id });
                 }
 
                 OverlayBarcodeOwners.IsVisible = true;
@@ -335,9 +335,9 @@ namespace FireDB.Views
         // -------------------------
         private async Task LoadMitgliederCachesAsync()
         {
-            // forceReload refreshes the shared summary cache on load, so later searches and the
+            // forceRefresh refreshes the shared summary cache on load, so later searches and the
             // owner lookup use fresh data.
-            var mitglieder = await GetMemberSummariesAsync(forceReload: true);
+            var mitglieder = await GetMemberSummariesAsync(forceRefresh: true);
 
             var all = mitglieder
                 .Where(m => !string.IsNullOrWhiteSpace(m.MitgliedId))
@@ -386,7 +386,7 @@ namespace FireDB.Views
         {
             // Items held by a member are found by the location reference "mitglied:{id}", the same
             // form ExtractMitgliedId accepts.
-            var rows = await _items.GetItemsAsync(locationRef: $"mitglied:{mitgliedId}") ?? new List<ItemDto>();
+            var rows = await _items.GetItemsAsync(location: $"mitglied:{mitgliedId}") ?? new List<ItemDto>();
             CvOverlayItems.ItemsSource = rows;
 
             LblOverlayTitle.Text = $"Zuweisungen – {name}";

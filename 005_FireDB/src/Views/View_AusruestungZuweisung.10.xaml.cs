@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Maui.Views;
 using FireDB.Views.Popups;
-using Svg.Model.Drawables;
 using Microsoft.Maui.Controls;
 
 namespace FireDB.Views;

@@ -10,6 +10,26 @@ using Microsoft.Maui.Graphics;
 
 public partial class View_AusruestungZuweisung : global::Microsoft.Maui.Controls.ContentView
 {
+    private AbsoluteLayout RootHost;
+    private ImageButton BtnBarcodeSwitch;
+    private Entry EntBarcode, FltPoolTyp, FltPoolModell, FltPoolGroesse, EntMitgliedQuery;
+    private SearchBar SbPoolSearch, SbMemberPickSearch;
+    private Label LblPoolCount, LblOverlayTitle, LblMemberPickCount, LblOwnersTitle;
+    private CollectionView CvPool, CvBarcodeResult, CvMitgliederLive, CvOverlayItems, CvMemberPick, CvBarcodeOwners;
+    private Picker PkMitglieder;
+    private Grid OverlayHost, OverlayMemberPick, OverlayBarcodeOwners;
+
+    // Item templates of the lists, built by the row template classes of the other pieces.
+    private object LoadDataTemplate() => new BindingScopeState { root = this }.LoadDataTemplate();
+    private object LoadDataTemplate_1() => new ItemGridTemplate { root = this }.LoadDataTemplate();
+    private object LoadDataTemplate_2() => new GridItemTemplateBuilder().LoadDataTemplate();
+    private object LoadDataTemplate_3() => new OverlayRowTemplate { root = this }.LoadDataTemplate();
+    private object LoadDataTemplate_4() => new MemberRowTemplate().LoadDataTemplate();
+    private object LoadDataTemplate_5() => new RowTemplateFactory().LoadDataTemplate();
+    private sealed partial class BindingScopeState { internal View_AusruestungZuweisung root; }
+    private sealed partial class ItemGridTemplate { internal View_AusruestungZuweisung root; }
+    private sealed partial class OverlayRowTemplate { internal View_AusruestungZuweisung root; }
+
     [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Maui.Controls.SourceGen", "1.0.0.0")]
     [global::System.Diagnostics.CodeAnalysis.MemberNotNull("RootHost")]
     [global::System.Diagnostics.CodeAnalysis.MemberNotNull("BtnBarcodeSwitch")]
