@@ -100,7 +100,7 @@ namespace FireDB.Views
             // The barcode used is stored so that saving later uses exactly the value that was
             // checked here.
             _enteredBarcode = bc;
-            OpenCreateOverlay(isEdit: false, selected: null);
+            OpenCreateOverlay(editMode: false, oldContext: null);
         }
 
         /// <summary>
@@ -278,7 +278,7 @@ namespace FireDB.Views
                 hersteller = hersteller,
                 modell = modell,
                 groesse = PkGroesse.SelectedItem as string,
-                beschaffungsjahr = DpBeschaffung.Date.Year,
+                beschaffungsjahr = DpBeschaffung.Date!.Value.Year,
                 barcode = barcode,
                 count = count,
                 initial_location = new Dictionary<string, string> { ["type"] = "pool" }

@@ -5,7 +5,6 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using FireDB.Services;
 using FireDB.ViewModels;
 using Microsoft.Maui.Controls;
-using GlobalServices = FireDB.Services.Services;
 using Sharing = global::Microsoft.Maui.ApplicationModel.DataTransfer;
 
 namespace FireDB.Views

@@ -57,6 +57,7 @@ public partial class View_DienstkleidungOrga : ContentView
 
 
         CvBestand.ItemsSource = _aggView;
+        CvBestand.ItemTemplate = new DataTemplate(new PoolAggregateRowTemplate { root = this }.LoadDataTemplate);
         CvKatalog.ItemsSource = _katalogView;
         PkKatalogTyp.ItemsSource = new[] { "Mütze", "Dienstgrad", "Jacke", "Hemd", "Handschuhe", "Hose", "Schuhe" };
         var cat = PkKatalogTyp.ItemsSource as System.Collections.IList;
@@ -433,7 +434,7 @@ public partial class View_DienstkleidungOrga : ContentView
                     // Every key of the selected row, barcode included, is passed along, so only
                     // the matching pooled items are meant to be deleted.
                     var deleted = await _items.DeleteItemsAsync(
-                        status: "pool",
+                        location: "pool",
                         gruppe: sel.gruppe,
                         typ: sel.typ,
                         hersteller: sel.hersteller,

@@ -8,6 +8,8 @@ namespace FireDB.Views
     {
         private sealed partial class PoolAggregateRowTemplate
         {
+            internal View_DienstkleidungOrga root;
+
             internal object LoadDataTemplate()
             {
                 // Row 1 is fixed at one unit for the separator. The star columns split the width
