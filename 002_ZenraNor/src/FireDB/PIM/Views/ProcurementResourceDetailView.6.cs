@@ -1,12 +1,7 @@
 using System.Text.Json;
-using FireDB.Client.Procurement.DocumentSecurity;
 using FireDB.Client.Procurement.Api;
-using FireDB.Client.Procurement.Contracts;
-using FireDB.Shared.Authorization;
 using FireDB.Shared.DTOs.Procurement;
 using FireDB.Client.Procurement.Repositories;
-using FireDB.PIM.Procurement;
-using FireDB.PIM.Services;
 namespace FireDB.PIM.Views;
 
 public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
@@ -145,6 +140,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
     private static string BidRow(string key, JsonElement row) =>
         !row.TryGetProperty(key, out var v) ? "–" : ProcurementUi.Value(v);
 
+#if SECOND_COPY // second copies of publication evidence and new version: RenderFormalPublicationActions (ZenraNor/PIM/Views/ProcurementResourceDetailView.5.cs) wires its own handlers
     /// <summary>
     /// Records proof of publication in three steps: channel, then a required reference, then an
     /// optional comment. Cancelling the sheet or leaving the reference blank ends the flow without
@@ -196,6 +192,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
                     ? p.Error.ReasonCode ?? p.Message : exception.Message, "OK");
         }
     }
+#endif
 
     private static string ProcurementItemColumn(string key, JsonElement line) =>
         !line.TryGetProperty(key, out var v) ? "–" : ProcurementUi.Value(v);

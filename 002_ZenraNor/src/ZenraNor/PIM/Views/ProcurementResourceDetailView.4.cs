@@ -1,9 +1,9 @@
 using System.Text.Json;
-using ZenraNor.PIM.Controls;
-using ZenraNor.Shared.DTOs.Procurement;
+using FireDB.PIM.Controls;
+using FireDB.Shared.DTOs.Procurement;
 using Microsoft.Maui.Layouts;
 
-namespace ZenraNor.PIM.Views;
+namespace FireDB.PIM.Views;
 
 public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
 {
@@ -189,7 +189,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         picker.SelectedIndexChanged += delegate { formalDirty = true; };
         pendingFormalUpdate = () =>
         {
-            var nativeDate = DateOnly.FromDateTime(date.Date.Date);
+            var nativeDate = DateOnly.FromDateTime(date.Date!.Value.Date);
             // A picker with no selection counts as 0, so a cleared hour or minute saves a deadline
             // at hh:00 or 00:mm rather than failing.
             var nativeTime = new TimeOnly(hour.SelectedIndex < 0 ? 0 : Convert.ToInt32(hour.SelectedItem), minute.SelectedIndex < 0 ? 0 : Convert.ToInt32(minute.SelectedItem));
