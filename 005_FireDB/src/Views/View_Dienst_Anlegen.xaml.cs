@@ -33,10 +33,10 @@ public partial class View_Dienst_Anlegen : ContentView
             return;
         }
 
-        DateTime start = DienstStartDatum_field.Date;
-        DateTime end = DienstEndDatum_field.Date;
-        TimeSpan startT = DienstStartUhrzeit_field.Time;
-        TimeSpan endT = DienstEndUhrzeit_field.Time;
+        DateTime start = DienstStartDatum_field.Date!.Value;
+        DateTime end = DienstEndDatum_field.Date!.Value;
+        TimeSpan startT = DienstStartUhrzeit_field.Time!.Value;
+        TimeSpan endT = DienstEndUhrzeit_field.Time!.Value;
 
         // Date and time are combined only for the order check; the DTO stores them as separate
         // values. Example: start 10.05. 22:00, end 11.05. 02:00 passes, while the same dates with

@@ -292,8 +292,8 @@ namespace FireDB.Views
                 var final = await _storeDokumente.WaitForAnfrageAsync(
                     created.id,
                     timeout: TimeSpan.FromSeconds(90),
-                    pollMin: TimeSpan.FromMilliseconds(800),
-                    pollMax: TimeSpan.FromSeconds(2));
+                    firstDelay: TimeSpan.FromMilliseconds(800),
+                    interval: TimeSpan.FromSeconds(2));
 
                 if (final.status == "rendered")
                 {
