@@ -29,4 +29,6 @@ public interface IPlatformBrandingService
         CancellationToken cancellationToken = default);
 
     Task RemoveLogoAsync(CancellationToken cancellationToken = default);
+
+    Task<Microsoft.Maui.Controls.ImageSource?> CreateImageSourceAsync(string assetType, CancellationToken cancellationToken = default);
 }
