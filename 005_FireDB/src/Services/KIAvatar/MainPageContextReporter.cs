@@ -25,15 +25,15 @@ public sealed class MainPageContextReporter
     {
         return _assistantContextHost.PublishViewAsync(
             viewKey: "main",
-            displayName: "Hauptansicht",
-            availableActionNames: new[]
+            viewTitle: "Hauptansicht",
+            visibleActions: new[]
             {
                 "navigate.open_view",
                 "navigate.go_home",
                 "open.admin",
                 "open.kiavatar"
             },
-            notes: new[]
+            contextNotes: new[]
             {
                 "Globale Navigationsansicht des FireDB-Clients.",
                 "Dient als Host-Ebene für das Öffnen fachlicher Views."
