@@ -17,6 +17,7 @@ public static class Collections
         new("dienst", "dienst_id", IdKind.Uuid),
         new("fahrzeug", "fahrzeug_id", IdKind.Uuid),
         new("einsatzbericht", "einsatzbericht_id", IdKind.Uuid),
+        new("einsatzberichttext", "einsatzberichttext_id", IdKind.Uuid),
         new("mitglied-quavivel", "mitglied_id", IdKind.Uuid),
         new("mitglied_gruppen", "gruppe_id", IdKind.Text),
         new("ortswehr", "ortswehr_id", IdKind.Int),

@@ -190,4 +190,58 @@ public sealed class Part005LayerTests
             ShiftRefreshSession.Attached = false;
         }
     }
+    // --- Drinks: checkout, server error texts, report rows ---
+    private sealed class Answer(HttpStatusCode status, string body) : HttpMessageHandler
+    {
+        public List<string> Paths { get; } = new();
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            Paths.Add(request.RequestUri!.AbsolutePath);
+            return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json") });
+        }
+    }
+
+    [Fact]
+    public async Task GetraenkeCheckout_RefusesEmptySale_AndDatesTheSaleToday()
+    {
+        var answer = new Answer(HttpStatusCode.OK, "{\"verkauf_id\":\"v1\",\"total_eur\":2.5}");
+        var store = new FireDB.Services.GetraenkeStore.GetraenkeCheckoutStore(Client(answer), null!);
+        var sale = new FireDB.Models.GetraenkeModels.GetraenkeCheckoutCreateDto { MitgliedId = "m1" };
+        await Assert.ThrowsAsync<ArgumentException>(() => store.CheckoutAsync(sale));
+        Assert.Empty(answer.Paths);
+
+        sale.Positionen.Add(new() { ArtikelId = "a1", Menge = 2 });
+        var result = await store.CheckoutAsync(sale);
+        Assert.Equal(("v1", 2.5m), (result.VerkaufId, result.TotalEur));
+        Assert.Equal(DateOnly.FromDateTime(DateTime.Now), sale.VerkaufDatum);
+        Assert.Equal("/getraenke/checkout", answer.Paths.Single());
+    }
+
+    [Theory]
+    [InlineData("{\"detail\":[{\"loc\":[\"body\",\"positionen\",0,\"menge\"],\"msg\":\"field required\"}]}", "Serverfehler (422): body.positionen[0].menge: field required")]
+    [InlineData("{\"detail\":\"Bestellung gesperrt\"}", "Serverfehler (422): Bestellung gesperrt")]
+    [InlineData("<html>kaputt</html>", "Serverfehler (422): <html>kaputt</html>")]
+    public async Task GetraenkeBestellung_ServerErrorText_IsReadFromFastApiDetail(string body, string expected)
+    {
+        var store = new FireDB.Services.GetraenkeStore.GetraenkeBestellungenStore(Client(new Answer(HttpStatusCode.UnprocessableEntity, body)));
+        var ex = await Assert.ThrowsAsync<Exception>(() => store.DeleteBestellungAsync("b1"));
+        Assert.Equal(expected, ex.Message);
+    }
+
+    [Fact]
+    public async Task GetraenkeBilanz_JournalRowsShowMoney_TransactionNotesLeadWithNoSale()
+    {
+        var rows = "{\"rows\":[{\"bewegung_typ\":\"zugang\",\"getraenke_marke\":\"Brau\",\"getraenke_name\":\"Pils\",\"menge\":12," +
+                   "\"no_sale\":true,\"rechnungsnummer\":\"R1\",\"rechnung_position\":2,\"kaeufer_name\":\"Anna\",\"amount_eur\":-4.5}]}";
+        var vm = new FireDB.ViewModels.GetraenkeBilanzViewModel(
+            new FireDB.Services.GetraenkeStore.GetraenkeBilanzStore(Client(new Answer(HttpStatusCode.OK, rows))))
+        { ReportType = "lager_transaktion" };
+        await vm.LoadAsync();
+        var row = vm.Rows.Single();
+        Assert.Equal(("zugang", "Brau Pils", "No Sale • Rechnung R1 • Pos 2 • Anna", "12"), (row.Title, row.Sub, row.Note, row.MengeText));
+
+        vm.ReportType = "kasse_journal";
+        await vm.LoadAsync();
+        Assert.Equal((true, -4.5m), (vm.Rows.Single().IsCurrency, vm.Rows.Single().Menge));
+    }
 }
