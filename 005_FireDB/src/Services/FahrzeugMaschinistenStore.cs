@@ -29,7 +29,7 @@ public sealed class FahrzeugMaschinistenStore
 
     public async Task<List<string>> ReplaceAsync(string fahrzeugId, IEnumerable<string> mitgliedIds)
     {
-        var ids = (mitgliedIds ?? Enumerable.Empty<string>()).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct().ToList();
+        var ids = mitgliedIds?.ToList() ?? new List<string>();
         using var resp = await _api.PutAsJsonAsync(PathOf(fahrzeugId), ids, _json);
         resp.EnsureSuccessStatusCode();
         return await resp.Content.ReadFromJsonAsync<List<string>>(_json) ?? new List<string>();
