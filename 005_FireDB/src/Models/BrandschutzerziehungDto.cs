@@ -107,6 +107,17 @@ namespace FireDB.Models
     {
     }
 
+    /// <summary>A teaching material in stock (anzahl is the current stock).</summary>
+    public class BrandschutzerziehungUnterlageReadDto
+    {
+        public string unterlage_id { get; set; } = "";
+        public string typ { get; set; } = "";
+        public string name { get; set; } = "";
+        public string hersteller { get; set; }
+        public int anzahl { get; set; }
+        public string beschreibung { get; set; }
+    }
+
     public class BrandschutzerziehungUnterlageBewegungCreateDto
     {
         public string unterlage_id { get; set; } = "";
