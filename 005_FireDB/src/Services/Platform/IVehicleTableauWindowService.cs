@@ -1,6 +1,5 @@
 using FireDB.Models;
 using FireDB.ViewModels.Aao;
-using FireDB.Views.Aao;
 using FireDB.Views.Platform;
 using Microsoft.Maui.Graphics;
 
