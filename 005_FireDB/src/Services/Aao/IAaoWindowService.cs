@@ -18,26 +18,31 @@ public interface IAaoWindowService
 }
 
 /// <summary>
-/// Opens the AAO (View_AAO) in its own window, or brings it forward; false without the right to
-/// read the AAO.
+/// Opens the AAO (View_AAO) in its own window, at most one at a time; a second request activates
+/// the open window. Without the right to read the AAO nothing opens and false is returned.
 /// </summary>
 public sealed class AaoWindowService(IAccessContextService access) : IAaoWindowService
 {
-    private readonly FireDB.Services.Platform.SecondaryWindow _window = new();
+    private Microsoft.Maui.Controls.Window? window;
 
     public Task<bool> OpenOrActivateAsync(MainPage mainPage)
     {
-        if (!access.CanAccess(FireDB.Shared.Constants.AccessTargets.AaoRead))
-            return Task.FromResult(false);
-        _window.OpenOrActivate(
-            () => new Microsoft.Maui.Controls.ContentPage { Title = "Alarm- und Ausrückeordnung", Content = new FireDB.Views.View_AAO(mainPage) },
-            "Alarm- und Ausrückeordnung");
+        if (!access.CanAccess(FireDB.Shared.Constants.AccessTargets.AaoRead)) return Task.FromResult(false);
+        var app = Microsoft.Maui.Controls.Application.Current;
+        if (app is null) return Task.FromResult(false);
+        if (window is not null && app.Windows.Contains(window)) { app.ActivateWindow(window); return Task.FromResult(true); }
+        var title = "Alarm- und Ausrückeordnung";
+        var opened = new Microsoft.Maui.Controls.Window(new Microsoft.Maui.Controls.ContentPage { Title = title, Content = new FireDB.Views.View_AAO(mainPage) }) { Title = title };
+        opened.Destroying += (_, _) => { if (window == opened) window = null; };
+        window = opened;
+        app.OpenWindow(opened);
         return Task.FromResult(true);
     }
 
     public Task CloseAsync()
     {
-        _window.Close();
+        if (window is not null) Microsoft.Maui.Controls.Application.Current?.CloseWindow(window);
+        window = null;
         return Task.CompletedTask;
     }
 }

@@ -1,13 +1,24 @@
 using FireDB.Views.Platform;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Controls;
 
 namespace FireDB.Services.Platform;
 
-/// <summary>Opens the vehicle tableau in its own window, or brings it forward.</summary>
+/// <summary>
+/// Opens the vehicle tableau (VehicleTableauPage) in its own window, at most one at a time; a
+/// second request activates the open window.
+/// </summary>
 public sealed class VehicleTableauWindowService(IServiceProvider services) : IVehicleTableauWindowService
 {
-    private readonly SecondaryWindow _window = new();
+    private Window? window;
 
     public void OpenOrActivate()
-        => _window.OpenOrActivate(() => ActivatorUtilities.CreateInstance<VehicleTableauPage>(services), "Fahrzeugtableau");
+    {
+        var app = Application.Current ?? throw new InvalidOperationException("Keine MAUI-Anwendung aktiv.");
+        if (window is not null && app.Windows.Contains(window)) { app.ActivateWindow(window); return; }
+        var opened = new Window(ActivatorUtilities.CreateInstance<VehicleTableauPage>(services)) { Title = "Fahrzeugtableau" };
+        opened.Destroying += (_, _) => { if (window == opened) window = null; };
+        window = opened;
+        app.OpenWindow(opened);
+    }
 }
