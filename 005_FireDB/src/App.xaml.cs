@@ -3,7 +3,6 @@ using System.Linq;
 using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using FELIS.Module;
-using FELIS.Module.Hosting;
 using FELIS.Module.Services;
 using FireDB.Config;
 using FireDB.Models;
@@ -80,7 +79,9 @@ public partial class App : Microsoft.Maui.Controls.Application
         // window is attached.
         window.HandlerChanged += (_, __) =>
         {
+#if WINDOWS
             Platforms.Windows.WindowTweaks.ApplyFullScreenNoResize(window);
+#endif
         };
 
         return window;

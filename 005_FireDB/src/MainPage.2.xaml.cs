@@ -10,14 +10,8 @@ using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using FireDB.KIAvatar.Actions;
-using FireDB.KIAvatar.Audio;
 using FireDB.KIAvatar.Context;
-using FireDB.KIAvatar.Dictation;
-using FireDB.KIAvatar.Ears;
-using FireDB.KIAvatar.Mouth;
 using FireDB.KIAvatar.Tools;
-using FireDB.KIAvatar.Voice;
-using FireDB.KIAvatar.Wakeword;
 
 namespace FireDB;
 

@@ -1,9 +1,7 @@
 #nullable enable
 using FireDB.Config;
 using FireDB.KIAvatar;
-using FireDB.KIAvatar.Contracts;
 using FireDB.KIAvatar.Models;
-using FireDB.Modules;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Collections.Concurrent;
 using System.Net;
@@ -13,9 +11,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
-using FELIS.Module.Providers;
 using FireDB;
-using FireDB.Features.Assistant;
 using FireDB.Models;
 using FireDB.Services;
 using FireDB.Views;

@@ -3,19 +3,21 @@ using System.Runtime.InteropServices;
 using CommunityToolkit.Maui;
 
 using FireDB.Config;
-using FireDB.Platforms.Windows;
 using FireDB.Services;
 
+using SkiaSharp.Views.Maui.Controls.Hosting;
+
+#if WINDOWS
+using FireDB.Platforms.Windows;
 using Microsoft.UI.Composition;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.Windows.AppLifecycle;
 
-using SkiaSharp.Views.Maui.Controls.Hosting;
-
 using WinRT;
 
 using static Microsoft.Windows.AppLifecycle.AppInstance;
+#endif
 
 namespace FireDB {
     public static class MauiProgram {
@@ -35,6 +37,7 @@ namespace FireDB {
             b.Services.AddTransient<Views.FirstRunPage>();
             b.Services.AddSingleton<Services.ClientUpdateCoordinator>();
 
+#if WINDOWS
             #region Global Button Handler
             // This mapping runs for every Button the app creates. Only LeftAlignedButton is
             // changed, and the cast assumes the WinUI Button that backs buttons on Windows.
@@ -46,6 +49,7 @@ namespace FireDB {
                 }
             });
             #endregion Global Button Handler
+#endif
 
 
             // --- Hauptseite ---
