@@ -344,9 +344,8 @@ public partial class MainPage : ContentPage
             }
 
             SupportOverlay.IsVisible = true;
-            // Fills the support name with the current user when one is known; otherwise the typed
-            // name is kept.
-            SupportName_entry.Text = _ModalCurrentUser ?? SupportName_entry.Text;
+            // Shows the current user in the support form.
+            SupportUserLabel.Text = "User: " + GetLoggedInUserDisplay();
 
             if (Frame_Inhalt.Content is ContentView currentView)
             {
@@ -363,7 +362,7 @@ public partial class MainPage : ContentPage
                 "Support-Overlay erfolgreich geöffnet.");
 
             result.Data["supportOverlayVisible"] = SupportOverlay.IsVisible;
-            result.Data["supportName"] = SupportName_entry.Text;
+            result.Data["supportName"] = GetLoggedInUserDisplay();
 
             return result;
         });
@@ -422,7 +421,7 @@ public partial class MainPage : ContentPage
         {
             cancellationToken.ThrowIfCancellationRequested();
             var result = await SendSupportMessageAsync(
-                name: SupportName_entry?.Text ?? _ModalCurrentUser,
+                name: GetLoggedInUserDisplay(),
                 category: category,
                 telefon: null,
                 emailFrom: null,
@@ -431,7 +430,7 @@ public partial class MainPage : ContentPage
                 toSupport: true,
                 plattform: "Assistant",
                 sysinfo: System.Net.Dns.GetHostName(),
-                appVersion: FireDB.Client.App.Version?.ToString(),
+                appVersion: AppInfo.Current.Version?.ToString(),
                 currentView: ResolveAssistantViewKey(Frame_Inhalt.Content as ContentView ?? new ContentView()),
                 useRichHtml: true,
                 sendDgvObvivel: true,
@@ -442,7 +441,7 @@ public partial class MainPage : ContentPage
             result.Data["supportCategory"] = category;
             // Only the length of the message goes into the result data, never the text.
             result.Data["supportMessageLength"] = message?.Length ?? 0;
-            result.Data["supportName"] = SupportName_entry?.Text;
+            result.Data["supportName"] = GetLoggedInUserDisplay();
             return result;
         });
     }
