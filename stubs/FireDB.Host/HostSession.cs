@@ -41,6 +41,7 @@ public sealed class HostSession : IDisposable
     private HostSession()
     {
         _ui.Unhandled = e => { Note("unhandled exception: " + Describe(e)); Console.Error.WriteLine(e); };
+        HostEssentials.Install(_ui);
     }
 
     /// <summary>The longest the host waits for the app to settle after a command.</summary>

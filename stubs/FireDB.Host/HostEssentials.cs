@@ -1,0 +1,132 @@
+// Stand-in for the Windows host's platform services that MAUI Essentials leaves unimplemented on plain
+// net10.0 (its members throw NotImplementedInReferenceAssemblyException): AppInfo, MainThread,
+// Preferences and FileSystem, installed through Essentials' own (internal) setters, as a platform
+// build installs its implementations.
+using System.Globalization;
+using System.Reflection;
+using System.Text.Json;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Storage;
+
+namespace FireDB.Host;
+
+internal static class HostEssentials
+{
+    public static void Install(UiThread ui)
+    {
+        // Windows always has the user's local application data folder; here it is made if missing,
+        // as .NET names no folder that does not exist (the app keeps its configuration there too).
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+        var fileSystem = new HostFileSystem();
+        Set(typeof(AppInfo), "SetCurrent", new HostAppInfo());
+        Set(typeof(FileSystem), "SetCurrent", fileSystem);
+        Set(typeof(Preferences), "SetDefault", new HostPreferences(Path.Combine(fileSystem.AppDataDirectory, "preferences.json")));
+        Set(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => ui.IsCurrent), (Action<Action>)(a => ui.Post(_ => a(), null)));
+    }
+
+    private static void Set(Type type, string setter, params object[] args)
+        => (type.GetMethod(setter, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+            ?? throw new HostException($"MAUI Essentials has no {type.Name}.{setter}")).Invoke(null, args);
+}
+
+/// <summary>The app's name and version as its assembly states them (Windows reads them from the package).</summary>
+internal sealed class HostAppInfo : IAppInfo
+{
+    private static readonly AssemblyName App = (Type.GetType(HostSession.AppStart)?.Assembly ?? typeof(HostAppInfo).Assembly).GetName();
+
+    public string PackageName => App.Name ?? "FireDB";
+    public string Name => App.Name ?? "FireDB";
+    public Version Version => App.Version ?? new Version(1, 0);
+    public string VersionString => Version.ToString(3);
+    public string BuildString => Version.Revision.ToString(CultureInfo.InvariantCulture);
+    public AppTheme RequestedTheme => AppTheme.Light;
+    public AppPackagingModel PackagingModel => AppPackagingModel.Unpackaged;
+    public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
+    public void ShowSettingsUI() { }
+}
+
+/// <summary>The app's folders under the user's local application data, as for an unpackaged Windows app.</summary>
+internal sealed class HostFileSystem : IFileSystem
+{
+    private static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "FireDB");
+
+    public string AppDataDirectory => Directory.CreateDirectory(Path.Combine(Root, "Data")).FullName;
+    public string CacheDirectory => Directory.CreateDirectory(Path.Combine(Root, "Cache")).FullName;
+
+    /// <summary>App package files are the files shipped beside the program.</summary>
+    public Task<Stream> OpenAppPackageFileAsync(string filename)
+        => Task.FromResult<Stream>(File.OpenRead(Path.Combine(AppContext.BaseDirectory, filename)));
+
+    public Task<bool> AppPackageFileExistsAsync(string filename)
+        => Task.FromResult(File.Exists(Path.Combine(AppContext.BaseDirectory, filename)));
+}
+
+/// <summary>Preferences kept in one JSON file (shared name → key → value as invariant text).</summary>
+internal sealed class HostPreferences(string path) : IPreferences
+{
+    private readonly object _gate = new();
+    private Dictionary<string, Dictionary<string, string>>? _data;
+
+    public bool ContainsKey(string key, string? sharedName = null)
+    {
+        lock (_gate) return Shared(sharedName).ContainsKey(key);
+    }
+
+    public void Remove(string key, string? sharedName = null)
+    {
+        lock (_gate) { if (Shared(sharedName).Remove(key)) Save(); }
+    }
+
+    public void Clear(string? sharedName = null)
+    {
+        lock (_gate) { Shared(sharedName).Clear(); Save(); }
+    }
+
+    public void Set<T>(string key, T value, string? sharedName = null)
+    {
+        lock (_gate)
+        {
+            if (value is null) Shared(sharedName).Remove(key);
+            else Shared(sharedName)[key] = value switch
+            {
+                DateTime d => d.ToString("O", CultureInfo.InvariantCulture),
+                DateTimeOffset d => d.ToString("O", CultureInfo.InvariantCulture),
+                IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
+                _ => value.ToString() ?? "",
+            };
+            Save();
+        }
+    }
+
+    public T Get<T>(string key, T defaultValue, string? sharedName = null)
+    {
+        lock (_gate)
+        {
+            if (!Shared(sharedName).TryGetValue(key, out var text)) return defaultValue;
+            var type = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+            try
+            {
+                object value = type == typeof(DateTime) ? DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
+                    : type == typeof(DateTimeOffset) ? DateTimeOffset.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind)
+                    : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+                return (T)value;
+            }
+            catch (FormatException) { return defaultValue; }
+        }
+    }
+
+    private Dictionary<string, string> Shared(string? sharedName)
+    {
+        _data ??= File.Exists(path)
+            ? JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, string>>>(File.ReadAllText(path)) ?? new()
+            : new();
+        var name = sharedName ?? "";
+        return _data.TryGetValue(name, out var values) ? values : _data[name] = new();
+    }
+
+    private void Save()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, JsonSerializer.Serialize(_data));
+    }
+}
