@@ -1,13 +1,13 @@
-using FireDB.IslandBridge;
 using FireDB.Services;
-using FireDB.Services.Lists;
 using FireDB.ViewModels.Aao;
 using Microsoft.Maui.Controls.Internals;
 
 namespace FireDB.Views;
 
 [XamlCompilation(XamlCompilationOptions.Compile)]
+#if WINDOWS
 [WinRT.GeneratedBindableCustomProperty]
+#endif
 public partial class View_AAO : ContentView
 {
     private sealed partial class NameScopeHolder
