@@ -141,3 +141,46 @@ public sealed class MainPageActionBus
             .ToList();
     }
 }
+
+/// <summary>
+/// The host's execution context: the request with the live MainPage, the context store and the
+/// access policy the handlers and automation targets of this client need.
+/// </summary>
+public sealed class ClientActionExecutionContext : IClientActionExecutionContext
+{
+    public ClientActionRequest Request { get; init; } = new();
+    public MainPage? MainPage { get; init; }
+    public IAssistantContextStore? ContextStore { get; init; }
+    public AssistantClientAccessPolicy? Policy { get; init; }
+    public IServiceProvider? Services { get; init; }
+    public CancellationToken CancellationToken { get; init; }
+
+    public IReadOnlyDictionary<string, object?> Parameters => Request.Parameters;
+
+    public bool HasParameter(string key) => Request.Parameters.ContainsKey(key);
+
+    /// <summary>
+    /// The parameter as trimmed text; null when it is missing, null or blank.
+    /// </summary>
+    public string? GetString(string key)
+        => Request.Parameters.TryGetValue(key, out var value) && value?.ToString()?.Trim() is { Length: > 0 } text ? text : null;
+
+    /// <summary>
+    /// The last published client context, or an empty one when no store is attached.
+    /// </summary>
+    public FireDB.KIAvatar.Context.ClientContextSnapshot GetCurrentContext()
+        => ContextStore?.GetCurrent() ?? new FireDB.KIAvatar.Context.ClientContextSnapshot();
+}
+
+/// <summary>
+/// The action catalog of the main window: the handlers this client registers for its host actions.
+/// </summary>
+public static class ClientActionCatalogBuilder
+{
+    public static ClientActionRegistry BuildDefault()
+    {
+        var registry = new ClientActionRegistry();
+        registry.RegisterHandler(new NavigationClientActionHandler());
+        return registry;
+    }
+}

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using FireDB.KIAvatar.Actions;
 using FireDB.KIAvatar.Context;
+using ClientActionNames = FireDB.KIAvatar.Actions.AssistantActionNames;
 using Microsoft.Maui.ApplicationModel;
 
 namespace FireDB.Services.KIAvatar;
