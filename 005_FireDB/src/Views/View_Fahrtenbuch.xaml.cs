@@ -157,10 +157,10 @@ public partial class View_Fahrtenbuch : ContentView
             // Without earlier entries the popup starts from odometer 0 and an empty destination.
             var popup = new Popup_FahrtenbuchMaschinist(
                 fahrzeugId: _selectedFahrzeug.fahrzeug_id,
-                latestKmEnde: defaults?.latest_kilometer_ende ?? 0,
-                latestFahrtziel: defaults?.fahrtziel ?? "",
-                einsatzId: defaults?.einsatz_id,
-                einsatzSnapshot: defaults?.einsatz_snapshot);
+                defaultKmBeginn: defaults?.latest_kilometer_ende ?? 0,
+                defaultFahrtziel: defaults?.fahrtziel ?? "",
+                defaultEinsatzId: defaults?.einsatz_id,
+                defaultEinsatzSnapshot: defaults?.einsatz_snapshot);
 
             var result = await page.ShowPopupAsync<FahrtenbuchCreateDto>(popup);
             // Nothing is saved unless the popup returns a create DTO; dismissing it is not an

@@ -65,7 +65,7 @@ public partial class View_JFDienst : ContentView
         };
         // The status uses the conflict border colour as its text colour, so it always reads as a
         // warning regardless of content.
-        statusLabel.SetBinding(Label.TextProperty, nameof(JfDienstFahrzeugPlanungDto.StatusText));
+        statusLabel.SetBinding(Label.TextProperty, nameof(JfDienstFahrzeugPlanItem.StatusText));
 
         var card = new Border
         {
@@ -87,8 +87,8 @@ public partial class View_JFDienst : ContentView
 
         // Background and stroke come from the item, so each vehicle's status colouring is decided
         // in the DTO rather than here.
-        card.SetBinding(Border.BackgroundColorProperty, nameof(JfDienstFahrzeugPlanungDto.CardBackground));
-	    card.SetBinding(Border.StrokeProperty, nameof(JfDienstFahrzeugPlanungDto.CardStroke));
+        card.SetBinding(Border.BackgroundColorProperty, nameof(JfDienstFahrzeugPlanItem.CardBackground));
+	    card.SetBinding(Border.StrokeProperty, nameof(JfDienstFahrzeugPlanItem.CardStroke));
 
         // The group must be named "CommonStates" and contain a "Selected" state, because a
         // CollectionView switches each item's root element into that state on selection. The
@@ -156,7 +156,7 @@ public partial class View_JFDienst : ContentView
             TextColor = MutedText,
             LineBreakMode = LineBreakMode.TailTruncation
         };
-        besitzer.SetBinding(Label.TextProperty, new Binding(nameof(JfDienstMaterialPlanungDto.BesitzerText), stringFormat: "Besitzer: {0}"));
+        besitzer.SetBinding(Label.TextProperty, new Binding(nameof(MaterialVerleihGegenstandReadDto.BesitzerText), stringFormat: "Besitzer: {0}"));
 
         var card = new Border
         {
@@ -448,7 +448,7 @@ public partial class View_JFDienst : ContentView
 
         // Three property names are passed so the title row can bind the vehicle marker, the
         // supervisor marker and the supervisor display text separately.
-        var markerRow = BuildDienstTitleRow(subj, nameof(JfDienstVeranstaltungReadDto.HatFahrzeugreservierung), nameof(JfDienstVeranstaltungReadDto.HatBetreuerZuordnung), nameof(JfDienstVeranstaltungReadDto.BetreuerAnzeige));
+        var markerRow = BuildDienstTitleRow(subj, nameof(JfDienstDienstReadDto.HatFahrzeugreservierung), nameof(JfDienstDienstReadDto.HatBetreuerZuordnung), nameof(JfDienstDienstReadDto.BetreuerAnzeige));
 
         var detail = new Label { FontSize = 11, TextColor = MutedText, LineBreakMode = LineBreakMode.TailTruncation };
         detail.SetBinding(Label.TextProperty, nameof(JfDienstVeranstaltungReadDto.AnzeigeDetails));

@@ -106,7 +106,7 @@ public partial class View_JFDienst : ContentView
         void ShowSelectedDetails()
         {
             detailsHost.Children.Clear();
-            if (_selectedDienstteilnahme is { id: > 0 })
+            if (_selectedDienstteilnahme is { dienst_id.Length: > 0 })
                 detailsHost.Children.Add(BuildDienstteilnahmeDetails(_selectedDienstteilnahme));
         }
 
@@ -126,6 +126,19 @@ public partial class View_JFDienst : ContentView
         ShowSelectedDetails();
         return root;
     }
+
+    /// <summary>Details of one service: its date and details line, then its supervisors and youth members.</summary>
+    private static View BuildDienstteilnahmeDetails(JfDienstTeilnahmeDienstDto item) => Card(new VerticalStackLayout
+    {
+        Spacing = 10,
+        Children =
+        {
+            SectionTitle(item.betreff),
+            new Label { Text = $"{item.AnzeigeDatum}  |  {item.AnzeigeDetails}", FontSize = 12, TextColor = MutedText },
+            BuildTeilnahmePersonSection("Betreuer", item.betreuer),
+            BuildTeilnahmePersonSection("JF-Mitglieder", item.jf_mitglieder)
+        }
+    }, 12);
 
     /// <summary>
     /// Shows a titled list of participants as two-column photo cards. The title is put into both
@@ -263,17 +276,18 @@ public partial class View_JFDienst : ContentView
             betreff.Text = item?.betreff;
             // Any group type other than Kinderfeuerwehr, including a null item, shows as
             // Jugendfeuerwehr, matching the picker's default index.
-            gruppenart.SelectedItem = item?.gruppenart is JugendfeuerwehrGroupType.Kinderfeuerwehr ? "Kinderfeuerwehr" : "Jugendfeuerwehr";
-            anzahl.Text = item?.anzahl_teilnehmenden?.ToString();
+            gruppenart.SelectedItem = string.Equals(item?.gruppenart, "Kinderfeuerwehr", StringComparison.OrdinalIgnoreCase) ? "Kinderfeuerwehr" : "Jugendfeuerwehr";
+            anzahl.Text = item?.anzahl_teilnehmer?.ToString();
             // Without an item the form starts at the current time and ends two hours later. Both
             // times go only into the time pickers; the date picker takes its day from start, so an
             // end that crosses midnight keeps only its clock time.
-            var start = item?.start_datetime ?? DateTime.Now;
-            var end = item?.end_datetime ?? DateTime.Now.AddHours(2);
+            var day = TryParseDate(item?.datum, out var parsed) ? parsed : DateTime.Today;
+            var start = item is null ? DateTime.Now : day + (TimeSpan.TryParse(item.start_time, out var ts) ? ts : TimeSpan.Zero);
+            var end = item is null ? DateTime.Now.AddHours(2) : day + (TimeSpan.TryParse(item.end_time, out var te) ? te : TimeSpan.Zero);
             datum.Date = start.Date;
             startZeit.Time = start.TimeOfDay;
             endZeit.Time = end.TimeOfDay;
-            ort.SelectedItem = item?.ort == JugendfeuerwehrVeranstaltungOrt.Extern ? "Extern" : "Wache";
+            ort.SelectedItem = string.Equals(item?.ort, "Extern", StringComparison.OrdinalIgnoreCase) ? "Extern" : "Wache";
             _selectedVeranstaltung = item;
         }
 
@@ -304,44 +318,39 @@ public partial class View_JFDienst : ContentView
         var save = new Button { Text = "Speichern", Style = TryGetStyle(StyleActionPrimary), HorizontalOptions = LayoutOptions.Fill, HeightRequest = 44 };
         save.Clicked += async (_, _) =>
         {
-            var dto = new CreateVeranstaltungDto
+            var selectedOrt = string.Equals(ort.SelectedItem?.ToString(), "Extern", StringComparison.OrdinalIgnoreCase) ? "Extern" : "Wache";
+            var dto = new JfDienstVeranstaltungUpdateDto
             {
                 gruppenart = string.Equals(gruppenart.SelectedItem?.ToString(), "Kinderfeuerwehr", StringComparison.OrdinalIgnoreCase)
-                    ? JugendfeuerwehrGroupType.Kinderfeuerwehr
-                    : JugendfeuerwehrGroupType.Jugendfeuerwehr,
+                    ? "Kinderfeuerwehr"
+                    : "Jugendfeuerwehr",
                 betreff = betreff.Text?.Trim() ?? "",
-                anzahl_teilnehmenden = int.TryParse(anzahl.Text, out var count) ? count : null,
-                start_datetime = datum.Date.Date + startZeit.Time,
-                end_datetime = datum.Date.Date + endZeit.Time,
-                ort = string.Equals(ort.SelectedItem?.ToString(), "Extern", StringComparison.OrdinalIgnoreCase)
-                    ? JugendfeuerwehrVeranstaltungOrt.Extern
-                    : JugendfeuerwehrVeranstaltungOrt.Wache
+                anzahl_teilnehmer = int.TryParse(anzahl.Text, out var count) ? count : null,
+                datum = (datum.Date ?? DateTime.Today).ToString("yyyy-MM-dd"),
+                start_time = startZeit.Time?.ToString(@"hh\:mm\:ss"),
+                end_time = endZeit.Time?.ToString(@"hh\:mm\:ss"),
+                ort = selectedOrt,
+                adresse = selectedOrt == "Wache" ? null : _selectedVeranstaltung?.adresse
             };
             // Create or update is decided by whether an event is currently loaded in the form.
             // After Neu, _selectedVeranstaltung is null, so the next save always posts a new event
-            // even if the list still shows one highlighted.
-            var error = _selectedVeranstaltung is null
-                ? await App.ApiClient.CreateVeranstaltungAsync(dto)
-                : await App.ApiClient.UpdateVeranstaltungAsync(_selectedVeranstaltung.id, new UpdateVeranstaltungDto
-                {
-                    gruppenart = dto.gruppenart,
-                    betreff = dto.betreff,
-                    anzahl_teilnehmenden = dto.anzahl_teilnehmenden,
-                    start_datetime = dto.start_datetime,
-                    end_datetime = dto.end_datetime,
-                    ort = dto.ort
-                });
-            // An empty or whitespace error string means success. Only then is everything reloaded;
-            // on failure the form keeps the user's input.
-            if (!string.IsNullOrWhiteSpace(error))
-                await Shell.Current.DisplayAlert("Fehler", error, "OK");
-            else
-                await LoadAllAsync();
+            // even if the list still shows one highlighted. On failure the form keeps the user's input.
+            try
+            {
+                _selectedVeranstaltung = _selectedVeranstaltung is null
+                    ? await _store.CreateVeranstaltungAsync(dto)
+                    : await _store.UpdateVeranstaltungAsync(_selectedVeranstaltung.veranstaltung_id, dto);
+                await LoadAsync();
+            }
+            catch (Exception ex)
+            {
+                await _mainPage.DisplayAlert("Fehler", ex.Message, "OK");
+            }
         };
         var fahrzeug = CreateActionButton("Fahrzeug planen");
-        fahrzeug.Clicked += (_, _) => ShowVehiclePlanning();
+        fahrzeug.Clicked += async (_, _) => await ShowFahrzeugOverlayAsync();
         var material = CreateActionButton("Material planen");
-        material.Clicked += (_, _) => ShowMaterialPlanning();
+        material.Clicked += async (_, _) => await ShowMaterialOverlayAsync();
 
         var form = new Grid
         {

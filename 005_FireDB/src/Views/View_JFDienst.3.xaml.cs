@@ -30,7 +30,8 @@ public partial class View_JFDienst : ContentView
 		};
 
 		// === Felder für markierten Dienst befüllen ===
-		FillDienst(_selectedDienst);
+		var form = new DienstForm { Owner = this, betreff = betreff, gruppenart = gruppenart, anzahl = anzahl, datum = datum, startZeit = startZeit, endZeit = endZeit, ort = ort };
+		form.Fill(_selectedDienst);
 
 		// === Aktions-Buttons ===
 		var save = new Button { Text = "Speichern", Style = TryGetStyle(StyleActionPrimary), HorizontalOptions = LayoutOptions.Fill, HeightRequest = 44 };
@@ -87,17 +88,18 @@ public partial class View_JFDienst : ContentView
 		};
 
 		// === Events ===
-		serviceList.SelectionChanged += OnServiceSelectionChanged;
+		form.serviceList = serviceList;
+		serviceList.SelectionChanged += form.OnServiceSelectionChanged;
 		// These handlers are attached to new controls each time this section is built.
-		neu.Clicked += OnServiceNew;
-		save.Clicked += OnServiceSave;
+		neu.Clicked += form.OnNewClicked;
+		save.Clicked += form.OnSaveClicked;
 
 		// === Zusätzliche Aktionen ===
 		var fzPlan = CreateActionButton("Fahrzeug planen");
 		// The vehicle and material planning handlers are the same ones the course section uses.
-		fzPlan.Clicked += OnFzPlan;
+		fzPlan.Clicked += form.OnFahrzeugOverlayClicked;
 		var matPlan = CreateActionButton("Material planen");
-		matPlan.Clicked += OnMatPlan;
+		matPlan.Clicked += form.OnMaterialOverlayClicked;
 
 		// === Buttons unten rechts ===
 		var buttonsStack = new VerticalStackLayout { Spacing = 10 };
@@ -165,8 +167,6 @@ public partial class View_JFDienst : ContentView
 			SelectedIndex = 0
 		};
 
-		// === Felder für markierten Lehrgang befüllen ===
-		FillLehrgang(_selectedLehrgang);
 
 		// === Aktions-Buttons ===
 		var save = new Button { Text = "Speichern", Style = TryGetStyle(StyleActionPrimary), HorizontalOptions = LayoutOptions.Fill, HeightRequest = 44 };
@@ -219,18 +219,21 @@ public partial class View_JFDienst : ContentView
 		};
 
 		// === Events ===
-		courseList.SelectionChanged += OnCourseSelectionChanged;
+		var form = new LehrgangForm { Owner = this, betreff = betreff, gruppenart = gruppenart, anzahl = anzahl, datum = datum, startZeit = startZeit, endZeit = endZeit, ort = ort, courseList = courseList };
+		// === Felder für markierten Lehrgang befüllen ===
+		form.Fill(_selectedLehrgang);
+		courseList.SelectionChanged += form.OnCourseSelectionChanged;
 		// The course handlers are wired separately from the duty handlers, so each section saves
 		// its own list.
-		neu.Clicked += OnCourseNew;
-		save.Clicked += OnCourseSave;
+		neu.Clicked += form.OnNewClicked;
+		save.Clicked += form.OnSaveClicked;
 
 		// === Zusätzliche Aktionen ===
 		var fzPlan = CreateActionButton("Fahrzeug planen");
 		// These planning handlers are shared with the duty section.
-		fzPlan.Clicked += OnFzPlan;
+		fzPlan.Clicked += form.OnFahrzeugOverlayClicked;
 		var matPlan = CreateActionButton("Material planen");
-		matPlan.Clicked += OnMatPlan;
+		matPlan.Clicked += form.OnMaterialOverlayClicked;
 
 		// === Buttons unten rechts ===
 		var buttonsStack = new VerticalStackLayout { Spacing = 10 };

@@ -16,18 +16,18 @@ public partial class View_JFDienst : ContentView
             FontAttributes = FontAttributes.Bold,
             TextColor = PrimaryText
         };
-        title.SetBinding(Label.TextProperty, nameof(JfLehrgangDienstDto.betreff));
+        title.SetBinding(Label.TextProperty, nameof(JfDienstLehrgangReadDto.betreff));
 
         // Only the vehicle marker is shown on course cards; the dienst title row with a supervisor
         // marker is built separately.
-        var titleRow = BuildFahrzeugTitleRow(title, nameof(JfLehrgangDienstDto.HatFahrzeugreservierung));
+        var titleRow = BuildFahrzeugTitleRow(title, nameof(JfDienstLehrgangReadDto.HatFahrzeugreservierung));
 
         var dateLabel = new Label
         {
             FontSize = 11,
             TextColor = MutedText
         };
-        dateLabel.SetBinding(Label.TextProperty, nameof(JfLehrgangDienstDto.AnzeigeDatum));
+        dateLabel.SetBinding(Label.TextProperty, nameof(JfDienstLehrgangReadDto.AnzeigeDatum));
 
         var detailsLabel = new Label
         {
@@ -35,7 +35,7 @@ public partial class View_JFDienst : ContentView
             TextColor = MutedText,
             LineBreakMode = LineBreakMode.TailTruncation
         };
-        detailsLabel.SetBinding(Label.TextProperty, nameof(JfLehrgangDienstDto.AnzeigeDetails));
+        detailsLabel.SetBinding(Label.TextProperty, nameof(JfDienstLehrgangReadDto.AnzeigeDetails));
 
         var card = new Border
         {

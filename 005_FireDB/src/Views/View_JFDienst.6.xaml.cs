@@ -16,6 +16,32 @@ public partial class View_JFDienst : ContentView
         public required TimePicker startZeit { get; init; }
         public required TimePicker endZeit { get; init; }
         public required Picker ort { get; init; }
+        public CollectionView? serviceList { get; set; }
+
+        // Fills the form the same way LehrgangForm.Fill does for courses.
+        public void Fill(JfDienstDienstReadDto? item)
+        {
+            betreff.Text = item?.betreff ?? "";
+            gruppenart.SelectedIndex = string.Equals(item?.gruppenart, "Kinderfeuerwehr", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+            anzahl.Text = item?.anzahl_teilnehmer?.ToString() ?? "";
+            datum.Date = TryParseDate(item?.datum, out DateTime parsedDate) ? parsedDate : DateTime.Today;
+            startZeit.Time = TimeSpan.TryParse(item?.start_time, out TimeSpan ts) ? ts : new TimeSpan(0, 1, 0);
+            endZeit.Time = TimeSpan.TryParse(item?.end_time, out TimeSpan te) ? te : new TimeSpan(23, 59, 0);
+            ort.SelectedIndex = string.Equals(item?.ort, "Extern", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+        }
+
+        public void OnServiceSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            Owner._selectedDienst = e.CurrentSelection.OfType<JfDienstDienstReadDto>().FirstOrDefault();
+            Fill(Owner._selectedDienst);
+        }
+
+        public void OnNewClicked(object sender, EventArgs e)
+        {
+            Owner._selectedDienst = null;
+            if (serviceList != null) serviceList.SelectedItem = null;
+            Fill(null);
+        }
 
         public async void OnSaveClicked(object sender, EventArgs e)
         {
@@ -30,9 +56,9 @@ public partial class View_JFDienst : ContentView
 
             JfDienstDienstUpdateDto dto = new() {
                 betreff = betreff.Text.Trim(),
-                datum = datum.Date.ToString("yyyy-MM-dd"),
-                start_time = startZeit.Time.ToString(@"hh\:mm\:ss"),
-                end_time = endZeit.Time.ToString(@"hh\:mm\:ss"),
+                datum = datum.Date?.ToString("yyyy-MM-dd"),
+                start_time = startZeit.Time?.ToString(@"hh\:mm\:ss"),
+                end_time = endZeit.Time?.ToString(@"hh\:mm\:ss"),
                 gruppenart = gruppenart.SelectedItem?.ToString() ?? "Jugendfeuerwehr",
                 anzahl_teilnehmer = int.TryParse(anzahl.Text, out int n) ? n : null,
                 ort = selectedOrt,
@@ -114,9 +140,9 @@ public partial class View_JFDienst : ContentView
 
             JfDienstLehrgangUpdateDto dto = new() {
                 betreff = betreff.Text.Trim(),
-                datum = datum.Date.ToString("yyyy-MM-dd"),
-                start_time = startZeit.Time.ToString(@"hh\:mm\:ss"),
-                end_time = endZeit.Time.ToString(@"hh\:mm\:ss"),
+                datum = datum.Date?.ToString("yyyy-MM-dd"),
+                start_time = startZeit.Time?.ToString(@"hh\:mm\:ss"),
+                end_time = endZeit.Time?.ToString(@"hh\:mm\:ss"),
                 gruppenart = gruppenart.SelectedItem?.ToString() ?? "Jugendfeuerwehr",
                 anzahl_teilnehmer = int.TryParse(anzahl.Text, out int n) ? n : null,
                 ort = selectedOrt,
@@ -193,7 +219,7 @@ public partial class View_JFDienst : ContentView
 
             // Equal start and end instants count as valid, so a zero-length booking can still be
             // saved; only an end strictly before the start disables saving.
-            bool isStartBeforeEnd = endDate.Date.Add(endTime.Time) >= startDate.Date.Add(startTime.Time);
+            bool isStartBeforeEnd = endDate.Date?.Add(endTime.Time ?? TimeSpan.Zero) >= startDate.Date?.Add(startTime.Time ?? TimeSpan.Zero);
 
             // The date, time and amount inputs only unlock once both an item with stock above zero
             // and an appointment are chosen. Until then save stays disabled whatever the other

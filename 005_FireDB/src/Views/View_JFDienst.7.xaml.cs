@@ -13,6 +13,16 @@ namespace FireDB.Views
     {
         private sealed partial class bec
         {
+            public View_JFDienst qar;
+            public View_JFDienst.JfPlanungsart planungsart;
+            public MaterialVerleihGegenstandReadDto selectedItem;
+            public View_JFDienst.JfPlanungTermin selectedEvent;
+            public Microsoft.Maui.Controls.Entry anzahl;
+            public Microsoft.Maui.Controls.DatePicker startDate;
+            public Microsoft.Maui.Controls.TimePicker startTime;
+            public Microsoft.Maui.Controls.DatePicker endDate;
+            public Microsoft.Maui.Controls.TimePicker endTime;
+
             internal async void OnSaveClicked(object sender, EventArgs e)
             {
                 // Without both an item and an event there is nothing to book, so the save is
@@ -42,10 +52,10 @@ namespace FireDB.Views
                         {
                             gegenstand_id = this.selectedItem.gegenstand_id,
                             dienst_id = this.selectedEvent.id,
-                            lend_start_date = this.startDate.Date.ToString("yyyy-MM-dd"),
-                            lend_start_time = this.startTime.Time.ToString(@"hh\:mm\:ss"),
-                            lend_end_date = this.endDate.Date.ToString("yyyy-MM-dd"),
-                            lend_end_time = this.endTime.Time.ToString(@"hh\:mm\:ss"),
+                            lend_start_date = this.startDate.Date?.ToString("yyyy-MM-dd"),
+                            lend_start_time = this.startTime.Time?.ToString(@"hh\:mm\:ss"),
+                            lend_end_date = this.endDate.Date?.ToString("yyyy-MM-dd"),
+                            lend_end_time = this.endTime.Time?.ToString(@"hh\:mm\:ss"),
                             anzahl_lend = count
                         });
                     }
@@ -55,10 +65,10 @@ namespace FireDB.Views
                         {
                             gegenstand_id = this.selectedItem.gegenstand_id,
                             lehrgang_id = this.selectedEvent.id,
-                            lend_start_date = this.startDate.Date.ToString("yyyy-MM-dd"),
-                            lend_start_time = this.startTime.Time.ToString(@"hh\:mm\:ss"),
-                            lend_end_date = this.endDate.Date.ToString("yyyy-MM-dd"),
-                            lend_end_time = this.endTime.Time.ToString(@"hh\:mm\:ss"),
+                            lend_start_date = this.startDate.Date?.ToString("yyyy-MM-dd"),
+                            lend_start_time = this.startTime.Time?.ToString(@"hh\:mm\:ss"),
+                            lend_end_date = this.endDate.Date?.ToString("yyyy-MM-dd"),
+                            lend_end_time = this.endTime.Time?.ToString(@"hh\:mm\:ss"),
                             anzahl_lend = count
                         });
                     }
@@ -68,10 +78,10 @@ namespace FireDB.Views
                         {
                             gegenstand_id = this.selectedItem.gegenstand_id,
                             veranstaltung_id = this.selectedEvent.id,
-                            lend_start_date = this.startDate.Date.ToString("yyyy-MM-dd"),
-                            lend_start_time = this.startTime.Time.ToString(@"hh\:mm\:ss"),
-                            lend_end_date = this.endDate.Date.ToString("yyyy-MM-dd"),
-                            lend_end_time = this.endTime.Time.ToString(@"hh\:mm\:ss"),
+                            lend_start_date = this.startDate.Date?.ToString("yyyy-MM-dd"),
+                            lend_start_time = this.startTime.Time?.ToString(@"hh\:mm\:ss"),
+                            lend_end_date = this.endDate.Date?.ToString("yyyy-MM-dd"),
+                            lend_end_time = this.endTime.Time?.ToString(@"hh\:mm\:ss"),
                             anzahl_lend = count
                         });
                     }
@@ -147,7 +157,7 @@ namespace FireDB.Views
             {
                 // Saving needs an event, an available vehicle and an end no earlier than the
                 // start. An end equal to the start counts as valid.
-                bool flag = this.endDate.Date.Add(this.endTime.Time) >= this.startDate.Date.Add(this.startTime.Time);
+                bool flag = this.endDate.Date?.Add(this.endTime.Time ?? TimeSpan.Zero) >= this.startDate.Date?.Add(this.startTime.Time ?? TimeSpan.Zero);
                 this.save.IsEnabled = ((this.selectedEvent != null) && ((this.selectedVehicle != null && this.selectedVehicle.IsAvailable))) && flag;
             }
 
@@ -169,7 +179,7 @@ namespace FireDB.Views
                 int currentVersion = availabilityVersion;
                 // An end before the start is not sent to the server. The vehicle selection is
                 // cleared and saving stays disabled until the span is valid again.
-                if (this.endDate.Date.Add(this.endTime.Time) < this.startDate.Date.Add(this.startTime.Time))
+                if (this.endDate.Date?.Add(this.endTime.Time ?? TimeSpan.Zero) < this.startDate.Date?.Add(this.startTime.Time ?? TimeSpan.Zero))
                 {
                     this.selectedVehicle = null;
                     if (this.vehicleList != null)
@@ -181,7 +191,7 @@ namespace FireDB.Views
                 }
                 try
                 {
-                    List<JfDienstFahrzeugKonfliktDto> conflicts = await this.view._store.GetFahrzeugKonflikteAsync(this.startDate.Date, this.startTime.Time, this.endDate.Date, this.endTime.Time);
+                    List<JfDienstFahrzeugKonfliktDto> conflicts = await this.view._store.GetFahrzeugKonflikteAsync(this.startDate.Date ?? DateTime.Today, this.startTime.Time ?? TimeSpan.Zero, this.endDate.Date ?? DateTime.Today, this.endTime.Time ?? TimeSpan.Zero);
                     // A newer refresh started while this query was running, so its result wins.
                     // Applying this older conflict list would mark vehicles for a time span that
                     // is no longer selected.

@@ -13,8 +13,10 @@ public partial class View_JFDienst : ContentView
     /// than Dienst or Lehrgang is booked as a Veranstaltung.
     /// </summary>
     private enum JfPlanungsart { Veranstaltung, Dienst, Lehrgang }
-    
-    private async void ConfirmReservation_Clicked(object sender, EventArgs e)
+
+    private sealed partial class bef
+    {
+    internal async void ConfirmReservation_Clicked(object sender, EventArgs e)
     {
         // Without a vehicle that is still available, or without an event, the click does nothing
         // and the overlay stays open.
@@ -30,54 +32,55 @@ public partial class View_JFDienst : ContentView
             // "hh:mm:ss", e.g. 2025-03-01 and 18:30:00.
             if (planungsart == JfPlanungsart.Dienst)
             {
-                await _store.CreateDienstFahrzeugReservierungAsync(new JfDienstDienstFahrzeugReservierungCreateDto
+                await view._store.CreateDienstFahrzeugReservierungAsync(new JfDienstDienstFahrzeugReservierungCreateDto
                 {
                     fahrzeug_id = selectedVehicle.fahrzeug_id,
                     dienst_id = selectedEvent.id,
-                    start_date = startDate.Date.ToString("yyyy-MM-dd"),
-                    start_time = startTime.Time.ToString(@"hh\:mm\:ss"),
-                    end_date = endDate.Date.ToString("yyyy-MM-dd"),
-                    end_time = endTime.Time.ToString(@"hh\:mm\:ss"),
+                    start_date = startDate.Date?.ToString("yyyy-MM-dd"),
+                    start_time = startTime.Time?.ToString(@"hh\:mm\:ss"),
+                    end_date = endDate.Date?.ToString("yyyy-MM-dd"),
+                    end_time = endTime.Time?.ToString(@"hh\:mm\:ss"),
                 });
             }
             else if (planungsart == JfPlanungsart.Lehrgang)
             {
-                await _store.CreateLehrgangFahrzeugReservierungAsync(new JfDienstLehrgangFahrzeugReservierungCreateDto
+                await view._store.CreateLehrgangFahrzeugReservierungAsync(new JfDienstLehrgangFahrzeugReservierungCreateDto
                 {
                     fahrzeug_id = selectedVehicle.fahrzeug_id,
                     lehrgang_id = selectedEvent.id,
-                    start_date = startDate.Date.ToString("yyyy-MM-dd"),
-                    start_time = startTime.Time.ToString(@"hh\:mm\:ss"),
-                    end_date = endDate.Date.ToString("yyyy-MM-dd"),
-                    end_time = endTime.Time.ToString(@"hh\:mm\:ss"),
+                    start_date = startDate.Date?.ToString("yyyy-MM-dd"),
+                    start_time = startTime.Time?.ToString(@"hh\:mm\:ss"),
+                    end_date = endDate.Date?.ToString("yyyy-MM-dd"),
+                    end_time = endTime.Time?.ToString(@"hh\:mm\:ss"),
                 });
             }
             else
             {
-                await _store.CreateFahrzeugReservierungAsync(new JfDienstFahrzeugReservierungCreateDto
+                await view._store.CreateFahrzeugReservierungAsync(new JfDienstFahrzeugReservierungCreateDto
                 {
                     fahrzeug_id = selectedVehicle.fahrzeug_id,
                     veranstaltung_id = selectedEvent.id,
-                    start_date = startDate.Date.ToString("yyyy-MM-dd"),
-                    start_time = startTime.Time.ToString(@"hh\:mm\:ss"),
-                    end_date = endDate.Date.ToString("yyyy-MM-dd"),
-                    end_time = endTime.Time.ToString(@"hh\:mm\:ss"),
+                    start_date = startDate.Date?.ToString("yyyy-MM-dd"),
+                    start_time = startTime.Time?.ToString(@"hh\:mm\:ss"),
+                    end_date = endDate.Date?.ToString("yyyy-MM-dd"),
+                    end_time = endTime.Time?.ToString(@"hh\:mm\:ss"),
                 });
             }
 
 			// The overlay closes before the reload, so the success alert appears over the
 			// refreshed view.
-			CloseOverlay();
-			await LoadAsync();
+			view.CloseOverlay();
+			await view.LoadAsync();
 			// kurze Rückmeldung
-			await _mainPage.DisplayAlert("Fahrzeug", "Fahrzeug wurde reserviert.", "OK");
+			await view._mainPage.DisplayAlert("Fahrzeug", "Fahrzeug wurde reserviert.", "OK");
         }
         catch (Exception ex)
         {
             // On any failure the exception message is shown as is and the overlay is then closed,
             // so the user has to reopen it to try again.
-            await _mainPage.DisplayAlert("Fahrzeug", ex.Message, "OK");
-            await CloseReservationOverlayAsync();
+            await view._mainPage.DisplayAlert("Fahrzeug", ex.Message, "OK");
+            view.CloseOverlay();
         }
+}
 }
 }

@@ -61,7 +61,7 @@ public partial class View_JFDienst
         // Preselects the term that matches the one currently selected on the page, falling back to
         // the earliest term. It stays null only when no term survived the filter, and the save
         // handler must then reject the booking.
-        var selectedEvent = allTerms.FirstOrDefault(x => x.laufendeId == selectedTermId) ?? allTerms.FirstOrDefault();
+        var selectedEvent = allTerms.FirstOrDefault(x => x.id == selectedTermId) ?? allTerms.FirstOrDefault();
         var filteredItems = new ObservableCollection<MaterialVerleihGegenstandReadDto>(allItems);
         var events = new ObservableCollection<JfPlanungTermin>(allTerms);
 
@@ -80,6 +80,31 @@ public partial class View_JFDienst
         anzahl.IsEnabled = false;
         var save = new Button { Text = "Speichern", Style = TryGetStyle(StylePopupPrimary), IsEnabled = false };
         CollectionView? materialList = null;
+        var booking = new bec { qar = this, planungsart = planungsart, anzahl = anzahl, startDate = startDate, startTime = startTime, endDate = endDate, endTime = endTime };
+
+        void ApplyFilter()
+        {
+            var term = (search.Text ?? "").Trim();
+            filteredItems.Clear();
+            foreach (var x in allItems.Where(x => term.Length == 0 || (x.bezeichnung?.Contains(term, StringComparison.OrdinalIgnoreCase) ?? false)))
+                filteredItems.Add(x);
+        }
+
+        // The booking form opens once an item and a term are chosen; saving needs a count of at least 1.
+        void ValidateForm()
+        {
+            booking.selectedItem = selectedItem;
+            booking.selectedEvent = selectedEvent;
+            anzahl.IsEnabled = selectedItem != null && selectedEvent != null;
+            save.IsEnabled = anzahl.IsEnabled && int.TryParse(anzahl.Text?.Trim(), out var n) && n > 0;
+        }
+
+        void EventSelected(JfPlanungTermin? item)
+        {
+            if (item != null)
+                startDate.Date = endDate.Date = DateTime.TryParse(item.datum, out var d) ? d : DateTime.Today;
+            ValidateForm();
+        }
 
         search.TextChanged += (_, _) => ApplyFilter();
         anzahl.TextChanged += (_, _) => ValidateForm();
@@ -166,6 +191,8 @@ public partial class View_JFDienst
         AddFormField(form, "Rückgabedatum", endDate, 1, 0);
         AddFormField(form, "Rückgabezeit", endTime, 1, 1);
 
+        save.Clicked += booking.OnSaveClicked;
+#if SECOND_COPY
         save.Clicked += async (_, _) =>
         {
             if (selectedItem == null)
@@ -234,6 +261,7 @@ public partial class View_JFDienst
             }
         };
 
+#endif
         // Runs once before the overlay is shown, so the preselected term fills the form the same
         // way a manual selection would.
         EventSelected(selectedEvent);
@@ -289,7 +317,7 @@ public partial class View_JFDienst
         };
         // Uses the same preselection rule as the material overlay: the matching page selection,
         // else the first term, else null.
-        var selectedEvent = allTerms.FirstOrDefault(x => x.laufendeId == selectedTermId) ?? allTerms.FirstOrDefault();
+        var selectedEvent = allTerms.FirstOrDefault(x => x.id == selectedTermId) ?? allTerms.FirstOrDefault();
         var vehicleItems = new List<JfDienstFahrzeugPlanItem>();
         var filteredVehicles = new ObservableCollection<JfDienstFahrzeugPlanItem>();
         var events = new ObservableCollection<JfPlanungTermin>(allTerms);
@@ -304,8 +332,10 @@ public partial class View_JFDienst
         var endTime = new TimePicker { Time = new TimeSpan(23, 59, 0), Format = "HH:mm", IsEnabled = false };
         var save = new Button { Text = "Speichern", Style = TryGetStyle(StylePopupPrimary), IsEnabled = false };
         CollectionView? vehicleList = null;
+        var reservation = new bef { view = this, planungsart = planungsart, allVehicles = allVehicles, selectedTermId = selectedTermId, vehicleItems = vehicleItems, filteredVehicles = filteredVehicles,
+            search = search, startDate = startDate, startTime = startTime, endDate = endDate, endTime = endTime, save = save };
 
-        search.TextChanged += (_, _) => ApplyFahrzeugFilter();
+        search.TextChanged += reservation.OnSearchTextChanged;
 
         vehicleList = new CollectionView
         {
@@ -315,11 +345,15 @@ public partial class View_JFDienst
             EmptyView = new Label { Text = "Keine Fahrzeuge gefunden.", TextColor = MutedText },
             ItemTemplate = new DataTemplate(BuildFahrzeugPlanCard)
         };
+        reservation.vehicleList = vehicleList;
+        vehicleList.SelectionChanged += reservation.OnVehicleSelectionChanged;
+#if SECOND_COPY
         vehicleList.SelectionChanged += (_, e) =>
         {
             selectedVehicle = e.CurrentSelection.FirstOrDefault() as FahrzeugReadDto;
             ValidateForm();
         };
+#endif
 
         var eventList = new CollectionView
         {
@@ -330,6 +364,12 @@ public partial class View_JFDienst
             EmptyView = new Label { Text = "Keine " + PlanungsartMehrzahl(planungsart) + " gefunden.", TextColor = MutedText },
             ItemTemplate = new DataTemplate(BuildPlanungTerminSelectionCard)
         };
+        eventList.SelectionChanged += reservation.OnEventSelectionChanged;
+        startDate.DateSelected += reservation.OnStartDateChanged;
+        endDate.DateSelected += reservation.OnEndDateChanged;
+        startTime.PropertyChanged += reservation.OnStartTimePropertyChanged;
+        endTime.PropertyChanged += reservation.OnEndTimePropertyChanged;
+#if SECOND_COPY
         // Availability is refreshed before validation, so the form is checked against the new
         // term's dates.
         eventList.SelectionChanged += async (_, e) =>
@@ -358,6 +398,7 @@ public partial class View_JFDienst
             if (e.PropertyName == "Time")
                 await RefreshAvailabilityAsync();
         };
+#endif
 
         var left = new VerticalStackLayout
         {
@@ -399,6 +440,8 @@ public partial class View_JFDienst
         AddFormField(form, "End-Datum", endDate, 0, 2);
         AddFormField(form, "End-Uhrzeit", endTime, 0, 3);
 
+        save.Clicked += reservation.ConfirmReservation_Clicked;
+#if SECOND_COPY
         save.Clicked += async (_, _) =>
         {
             if (selectedVehicle == null)
@@ -461,6 +504,7 @@ public partial class View_JFDienst
                 await _mainPage.DisplayAlert("Fahrzeug", ex.Message, "OK");
             }
         };
+#endif
         var content = new VerticalStackLayout
         {
             Spacing = 12,
@@ -468,7 +512,7 @@ public partial class View_JFDienst
         };
         // Awaited before the overlay opens, so the initial term's dates and availability are in
         // place when it becomes visible.
-        await EventSelectedAsync(selectedEvent);
+        await reservation.SelectEventAsync(selectedEvent);
         ShowOverlay("Fahrzeug für " + PlanungsartTitel(planungsart) + " reservieren", content, 1080, 680, save);
     }
 
