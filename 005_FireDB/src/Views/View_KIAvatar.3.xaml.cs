@@ -333,13 +333,13 @@ public partial class View_KIAvatar : ContentView
             await _assistantContextHost.PublishViewAsync(
                 viewKey: "admin.kiavatar",
                 viewTitle: "KI-Avatar Verwaltung",
-                availableActions: tools,
-                selectedModuleKey: selectedModuleKey,
-                selectedHostElementName: selectedHostElementName,
-                selectedHostElementTitle: selectedHostElementTitle,
-                availableHostElements: Array.Empty<string>(),
-                formValues: formValues,
-                executiveSummary: executiveSummary);
+                visibleActions: tools,
+                selectedEntityType: selectedModuleKey,
+                selectedEntityId: selectedHostElementName,
+                selectedEntityLabel: selectedHostElementTitle,
+                openPopups: Array.Empty<string>(),
+                formState: formValues,
+                contextNotes: executiveSummary);
         }
         catch (Exception ex)
         {
@@ -605,14 +605,7 @@ public partial class View_KIAvatar : ContentView
         await LoadVoiceTuningFromAssistantConfigAsync();
 
         await RefreshAssistantStateAsync();
-        await RefreshKiAvatarDashboardAsync(
-            includeModels: true,
-            includeHealth: true,
-            includeCatalog: true,
-            includeExecutionHistory: true,
-            includeServiceAudit: true,
-            includeAutomationAudit: true,
-            verbose: false);
+        await RefreshKiAvatarDashboardAsync(refreshAudit: true);
 
         await RefreshFastPathRulesAsync();
 

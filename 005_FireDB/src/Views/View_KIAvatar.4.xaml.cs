@@ -242,14 +242,7 @@ public partial class View_KIAvatar : ContentView
             var popup = new Popup_KIAvatarVoiceProviderSettings(GetAssistantBaseUrlOrThrow());
             await _mainPage.ShowPopupAsync(popup);
 
-            await RefreshKiAvatarDashboardAsync(
-                includeDiagnostics: false,
-                includeActions: true,
-                includeSemantic: false,
-                includeMemory: false,
-                includeVoice: true,
-                includeFsm: true,
-                includeVoiceSettings: true);
+            await RefreshKiAvatarDashboardAsync(refreshVoiceRuntimeConfig: true);
 
             WriteDiagnostics("STT-/Voice-Provider-Einstellungen geöffnet.");
             LblFooter.Text = "STT-/Voice-Provider aktualisiert.";
@@ -693,7 +686,7 @@ public partial class View_KIAvatar : ContentView
             _lastShownVoiceKnowledgePopupKey = dedupeKey;
 
             var popup = new Popup_KIAvatarAnswer(
-                spokenAnswer: spokenAnswer,
+                shortAnswer: spokenAnswer,
                 detailedAnswer: detailedAnswer,
                 sourceDocument: status.last_voice_source_document,
                 sourceLabel: status.last_voice_source_label,

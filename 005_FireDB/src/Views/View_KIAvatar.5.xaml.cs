@@ -7,7 +7,6 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 #if WINDOWS || MACCATALYST
-using FireDB.KIAvatarClient;
 #endif
 using FireDB.KIAvatar.Context;
 using FireDB.Models;
@@ -44,7 +43,7 @@ namespace FireDB.Views
                 var previousVoicePopupTimestampUtc = voicePopupStatusBeforeTurn?.last_voice_popup_timestamp_utc;
                 var client = GetAssistantBaseUrlOrThrow();
 
-                var turnTask = FireDB.KIAvatarClient.VoiceClient.ManualTurnAsync<VoiceTestResponseDto>(client, text, CancellationToken.None);
+                var turnTask = VoiceClient.ManualTurnAsync<VoiceTestResponseDto>(client, text, CancellationToken.None);
                 var popupTask = PollAndShowVoiceKnowledgePopupDuringTurnAsync(turnTask, previousVoicePopupTimestampUtc);
 
                 var dto = await turnTask;
@@ -88,7 +87,7 @@ namespace FireDB.Views
                 var previousVoicePopupTimestampUtc = voicePopupStatusBeforeTurn?.last_voice_popup_timestamp_utc;
                 var client = GetAssistantBaseUrlOrThrow();
 
-                var turnTask = FireDB.KIAvatarClient.VoiceClient.RecordedTurnAsync<VoiceTestResponseDto>(client, CancellationToken.None);
+                var turnTask = VoiceClient.RecordedTurnAsync<VoiceTestResponseDto>(client, CancellationToken.None);
                 var popupTask = PollAndShowVoiceKnowledgePopupDuringTurnAsync(turnTask, previousVoicePopupTimestampUtc);
 
                 var dto = await turnTask;
@@ -667,7 +666,7 @@ namespace FireDB.Views
                 });
             }
 
-            await PublishKiAvatarContextAsync(forceRepublishSame: true);
+            await PublishKiAvatarContextAsync();
 
             WriteDiagnostics("Demo-Kontext für KI-Avatar gesetzt.");
             LblFooter.Text = "Kontext publiziert.";

@@ -14,8 +14,6 @@ namespace FireDB.Views
     using System.Threading.Tasks;
     using FireDB.KIAvatar.Services;
     using SkiaSharp;
-    using SkiaSharp.Views.Maui;
-    using SkiaSharp.Views.Maui.Controls;
     using Svg.Skia;
     using Microsoft.Maui.Controls;
     using Microsoft.Maui.Graphics;

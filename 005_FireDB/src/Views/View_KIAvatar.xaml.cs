@@ -17,6 +17,60 @@ namespace FireDB.Views;
 
 public partial class View_KIAvatar : ContentView
 {
+    // Defaults the settings fall back to when the assistant service reports no value.
+    private const string DefaultOllamaModel = "llama3.2";
+    private const string DefaultVoicePreferredModel = DefaultOllamaModel;
+    private const int DefaultVoiceTimeoutSeconds = 30;
+    private const int DefaultVoiceMaxChars = 400;
+    private const int DefaultVoiceSentencePauseMs = 250;
+    private const double DefaultTtsSpeakingRate = 1.0;
+
+    private readonly MainPage _mainPage;
+    private AssistantContextHost? _assistantContextHost;
+    // Resolved from the app's services when the view loads; each stays null when not registered.
+    private FireDB.KIAvatar.Config.AssistantOptions? _assistantOptions;
+    private IAssistantRuntime? _assistantRuntime;
+    private IAssistantToolCatalog? _toolCatalog;
+    private IAssistantContextStore? _contextStore;
+    private IAssistantActionRegistry? _actionRegistry;
+    private KIAvatarSettingsStore? _settingsStore;
+    private KIAvatarLocalRuntimeManager? _localRuntimeManager;
+    private KIAvatarLocalProcessService? _localProcessService;
+    private KIAvatarRuntimeProbe? _runtimeProbe;
+    private KIAvatarLocalRuntimeSettingsStore? _localRuntimeSettingsStore;
+    private KIAvatarVoiceClient? _voiceClient;
+    private KIAvatarFastPathClient? _fastPathClient;
+    private KIAvatarAssistantHttpClient? _assistantHttp;
+    private string? _ollamaExePath;
+    private string? _lastRuntimeAssetsRootDir;
+    private string? _lastShownVoiceKnowledgePopupKey;
+    private bool _avatarDemoStateActive;
+    private string? _avatarDemoStateTitle;
+    private string? _avatarDemoStateSubtitle;
+    private string? _avatarStateSourceOverride;
+
+    /// <summary>"name 1.2.3", "name: fehlt" or "name: Fehler (...)" for one Python package of the voice runtime.</summary>
+    private static string BuildDependencyStatusText(PythonDependencyInfoDto? dependency, string name)
+    {
+        if (dependency is null || !dependency.installed)
+            return string.IsNullOrWhiteSpace(dependency?.error) ? $"{name}: fehlt" : $"{name}: Fehler ({dependency.error})";
+        return string.IsNullOrWhiteSpace(dependency.version) ? $"{name}: installiert" : $"{name} {dependency.version}";
+    }
+
+    /// <summary>A setting whose running value differs from the configured one is listed and asks for a restart (AddJsonDiffString's rule).</summary>
+    private static void AddDiff(string label, string? runtimeValue, string? configValue, ref bool restartRequired, List<string> diffs)
+    {
+        var result = new RuntimeConfigAuditResult { restartRequired = restartRequired, diffs = diffs };
+        AddJsonDiffString(label, runtimeValue, configValue, ref result);
+        restartRequired = result.restartRequired;
+    }
+
+    private struct RuntimeConfigAuditResult
+    {
+        public bool restartRequired;
+        public List<string> diffs;
+    }
+
     private readonly List<FastPathRuleEditorItem> _fastPathRules = [];
     private KIAvatarFastPathClient FastPathClient => _fastPathClient ?? throw new InvalidOperationException("KIAvatarFastPathClient ist nicht verfügbar.");
     private KIAvatarVoiceClient VoiceClient => _voiceClient ?? throw new InvalidOperationException("KIAvatarVoiceClient ist nicht verfügbar.");
@@ -541,7 +595,7 @@ public partial class View_KIAvatar : ContentView
     /// Replaces a property that holds anything other than an object, such as a string or array,
     /// with a new empty object, and its old value is lost.
     /// </summary>
-    private static JsonNode EnsureObjectNode(JsonObject parent, string propertyName)
+    private static JsonObject EnsureObjectNode(JsonObject parent, string propertyName)
     {
         if (parent[propertyName] is JsonObject existing)
             return existing;

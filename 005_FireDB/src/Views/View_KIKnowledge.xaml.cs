@@ -222,7 +222,7 @@ public partial class View_KIKnowledge : ContentView
             await _assistantContextHost.PublishViewAsync(
                 viewKey: ViewKey,
                 viewTitle: "KI-Wissenssystem",
-                allowedCommands: new[]
+                visibleActions: new[]
                 {
                     "knowledge.refresh",
                     "knowledge.test_query",
@@ -230,11 +230,9 @@ public partial class View_KIKnowledge : ContentView
                     "knowledge.internal.delete",
                     "knowledge.internal.reindex"
                 },
-                domain: "knowledge",
-                moduleCurrent: "roadmap-7-5",
-                moduleTitle: "KI-Wissenssystem",
-                disabledCommands: Array.Empty<string>(),
-                values: new System.Collections.Generic.Dictionary<string, string?>
+                selectedEntityType: "knowledge",
+                selectedEntityId: "roadmap-7-5",
+                formState: new System.Collections.Generic.Dictionary<string, string?>
                 {
                     ["knowledge.internal_sources"] = "upload_delete_enabled",
                     ["knowledge.external_sources"] = "prepared",
@@ -242,7 +240,7 @@ public partial class View_KIKnowledge : ContentView
                     ["knowledge.answer_behavior"] = PickerAnswerLength.SelectedItem?.ToString(),
                     ["knowledge.test_query"] = EditorTestQuestion.Text?.Trim()
                 },
-                policyHints: new[]
+                contextNotes: new[]
                 {
                     "Roadmap 7.5 Wissensverwaltung ist geöffnet.",
                     "Interne Wissensquellen können hochgeladen, angezeigt und gelöscht werden.",
