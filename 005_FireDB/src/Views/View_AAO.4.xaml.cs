@@ -1,10 +1,8 @@
 using CommunityToolkit.Maui.Storage;
-using FireDB.Export;
 using FireDB.Helpers;
 using FireDB.ViewModels.Aao;
 using FireDB.Shared.DTOs.Aao;
 using FireDB.Shared.DTOs.Vehicle;
-using FireDB.Shared.DTOs.Vehicle.Availability;
 using FireDB.Models;
 using Microsoft.Maui.Controls;
 
@@ -67,7 +65,7 @@ public partial class View_AAO : ContentView
         var plan = new AaoOperationalPlanDto(
             viewModel.SelectedAao.AaoId, from, viewModel.SelectedDamageType.Id, vehicle, organization,
             from, until, state, reason, replacements, suppressed, false,
-            TimeProfileId: timeQualifier?.Id, ScopeId: scope?.Id);
+            ZeitraumId: timeQualifier?.Id, ScopeId: scope?.Id);
         await RunAsync(async () =>
         {
             var preview = await viewModel.PreviewOperationalPlanAsync(plan);

@@ -1,9 +1,5 @@
 using FireDB.Helpers;
 using FireDB.KIAvatar;
-using FireDB.KIAvatar.DTOs.Einsatz;
-using FireDB.KIAvatar.DTOs.Meldung;
-using FireDB.Module;
-using FireDB.Services.Abstractions;
 using FireDB.Views.Popups;
 using Microsoft.Maui.Controls;
 using System;
@@ -16,14 +12,12 @@ using CommunityToolkit.Maui.Converters;
 using FireDB.PIM;
 using FireDB.Shared.DTOs.Aao;
 using FireDB.ViewModels.Aao;
-using AaoEntityVisual = FireDB.ViewModels.Aao.AaoEntityVisualPresentation;
-using AaoResourceDefinition = FireDB.ViewModels.Aao.AaoResourceDefinition;
 
 namespace FireDB.Views;
 
 public partial class View_AAO : ContentView
 {
-    async Task OpenOrEditAsync(string resource, AaoEntityDto? source)
+    async Task EditCatalogAsync(string resource, AaoEntityDto? source = null)
     {
         if (resource is "zeitraeume")
         {
