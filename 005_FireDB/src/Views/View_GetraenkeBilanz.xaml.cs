@@ -161,8 +161,8 @@ public partial class View_GetraenkeBilanz : ContentView, INotifyPropertyChanged
 
     private GetraenkeBilanzRequestDto BuildBilanzRequest()
     {
-        var from = DateOnly.FromDateTime(DpFrom.Date);
-        var to = DateOnly.FromDateTime(DpTo.Date);
+        var from = DateOnly.FromDateTime(DpFrom.Date ?? DateTime.Today);
+        var to = DateOnly.FromDateTime(DpTo.Date ?? DateTime.Today);
 
         // A stock-on-date report sends only the "Bis" date as Stichtag and ignores the "Von"
         // picker. All other reports send both dates unchecked, so From may be later than To.
@@ -177,8 +177,8 @@ public partial class View_GetraenkeBilanz : ContentView, INotifyPropertyChanged
 
     private BilanzPdfRequestDto BuildPdfRequest()
     {
-        var from = DateOnly.FromDateTime(DpFrom.Date);
-        var to = DateOnly.FromDateTime(DpTo.Date);
+        var from = DateOnly.FromDateTime(DpFrom.Date ?? DateTime.Today);
+        var to = DateOnly.FromDateTime(DpTo.Date ?? DateTime.Today);
 
         var req = new BilanzPdfRequestDto
         {

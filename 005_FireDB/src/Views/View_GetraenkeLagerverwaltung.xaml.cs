@@ -27,7 +27,7 @@ public partial class View_GetraenkeLagerverwaltung : ContentView
         _ = LoadAsync();
     }
 
-    private static Page? GetHostPage() => FireDB.Views.UiHost.GetHostPage();
+    private static Page? GetHostPage() => FireDB.UiHost.GetHostPage();
 
     private static async Task ShowAlertAsync(string title, string message)
     {

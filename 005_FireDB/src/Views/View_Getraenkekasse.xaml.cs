@@ -443,7 +443,7 @@ public partial class View_Getraenkekasse : ContentView
             await _kasseStore.EinzahlungAufKontoAsync(
                 mitgliedId: SelectedOverlayMitglied.MitgliedId,
                 betragEur: betrag,
-                beschreibung: OverlayBetreff
+                betreff: OverlayBetreff
             );
 
             // The overlay closes only after the store call succeeded. On an error it stays open
@@ -490,7 +490,7 @@ public partial class View_Getraenkekasse : ContentView
             await _kasseStore.GuthabenAnMitgliedAsync(
                 mitgliedId: SelectedOverlayMitglied.MitgliedId,
                 betragEur: betrag,
-                beschreibung: OverlayBetreff
+                betreff: OverlayBetreff
             );
 
             IsGuthabenAnMitgliedOpen = false;
