@@ -1,5 +1,4 @@
 using FireDB.Client.Procurement.Caching;
-using FireDB.Shared.Procurement.Access;
 
 namespace FireDB.Services.Pim;
 
