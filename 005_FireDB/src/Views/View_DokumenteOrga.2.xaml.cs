@@ -10,6 +10,7 @@ namespace FireDB.Views;
 
 public partial class View_DokumenteOrga : ContentView
 {
+#if SECOND_COPY // a second set of this view's handlers on another product's server API (Server.*, PopUp_Handler, PimOrderTemplate*); the view uses those in View_DokumenteOrga.cs/.xaml.cs
     private List<PimOrderTemplateFolder> _activeTemplateFolders = new();
     private List<PimOrderTemplateFolder> _serverTemplateFolders = new();
     private List<PimOrderTemplateFolder> _folderOverviewTemplates = new();
@@ -594,6 +595,7 @@ public partial class View_DokumenteOrga : ContentView
         return "{{" + value + "}}";
     }
 
+#endif
     private Picker PickerTyp;
     private Button BtnSuchen;
     private CollectionView CvVorlagen;

@@ -44,5 +44,8 @@ public partial class View_DokumenteOrga : ContentView
 			border.SetDynamicResource(Border.StrokeProperty, "Gray200");
 			return border;
 		});
+		CvVorlagen.ItemTemplate = vorlagenTemplate;
+		CvVorlagenOv.ItemTemplate = new DataTemplate(() => new VorlageRowAccessors { root = this }.LoadDataTemplate());
+		CvMappingRules.ItemTemplate = new DataTemplate(() => new MappingRuleRowTemplate { root = this }.LoadDataTemplate());
 	}
 }

@@ -4,6 +4,8 @@ public partial class View_DokumenteOrga : ContentView
 {
     private sealed partial class VorlageRowAccessors
     {
+        internal View_DokumenteOrga root = null!;
+
         internal object LoadDataTemplate()
         {
             // Grid

@@ -8,6 +8,8 @@ namespace FireDB.Views
 	{
 		private sealed partial class MappingRuleRowTemplate
 		{
+			internal View_DokumenteOrga root = null!;
+
 			internal object LoadDataTemplate()
 			{
 				// The star column takes the leftover width, so long text truncates instead of

@@ -29,10 +29,8 @@ public partial class View_DokumenteOrga : ContentView
     public View_DokumenteOrga(
         MainPage mainPage,
         DokumenteStore storeDokumente,
-        FireDB.Services.Pim.PimOrderTemplateAdministrationBridge pimTemplates)
+        FireDB.Services.Pim.PimOrderTemplateAdministrationBridge pimTemplates) : this()
     {
-        InitializeComponent();
-
         _mainPage = mainPage;
         _storeDokumente = storeDokumente;
         _pimTemplates = pimTemplates;
