@@ -103,6 +103,16 @@ namespace FireDB.Models
         public string beschreibung { get; set; }
     }
 
+    public class BrandschutzerziehungUnterlageReadDto
+    {
+        public string unterlage_id { get; set; } = "";
+        public string typ { get; set; } = "";
+        public string name { get; set; } = "";
+        public string hersteller { get; set; }
+        public int bestand { get; set; }
+        public string beschreibung { get; set; }
+    }
+
     public class BrandschutzerziehungUnterlageUpdateDto : BrandschutzerziehungUnterlageCreateDto
     {
     }
