@@ -1,4 +1,5 @@
 using CommunityToolkit.Maui.Extensions;
+using CommunityToolkit.Mvvm.Messaging;
 using FireDB.Models.SchutzkleidungModels;
 using FireDB.Views.Popups;
 using Microsoft.Maui;
