@@ -81,9 +81,9 @@ public partial class Popup_EmailEinstellungen : Popup
             // The state holds only non-secret fields and the parser field count; passwords and
             // port values are never handed to the assistant.
             await _assistantContextHost.PublishViewAsync(
-                viewId: "email.eingang",
-                title: "E-Mail Eingang",
-                availableOperations: new[]
+                viewKey: "email.eingang",
+                viewTitle: "E-Mail Eingang",
+                visibleActions: new[]
                 {
                     "email.settings.save",
                     "email.settings.cancel",
@@ -91,19 +91,19 @@ public partial class Popup_EmailEinstellungen : Popup
                     "email.settings.add_parser_field",
                     "email.settings.remove_parser_field"
                 },
-                view: "email_settings",
-                mode: "monitor",
-                entityLabel: "E-Mail Einstellungen",
-                tags: new[] { "email.settings" },
-                state: new Dictionary<string, string?>
+                selectedEntityLabel: "E-Mail Einstellungen",
+                openPopups: new[] { "email.settings" },
+                formState: new Dictionary<string, string?>
                 {
+                    ["view"] = "email_settings",
+                    ["mode"] = "monitor",
                     ["inbox_email"] = InboxEmailEntry.Text,
                     ["imap_host"] = ImapHostEntry.Text,
                     ["smtp_host"] = SmtpHostEntry.Text,
                     ["depesche_sender"] = DepescheSenderEntry.Text,
                     ["parser_field_count"] = ParserFields.Count.ToString()
                 },
-                summaries: new[] { "Popup zur Pflege von IMAP-, SMTP- und Parser-Einstellungen.", "Parser-Bausteine definieren die Zuordnung erkannter Felder aus Einsatzdepeschen." });
+                contextNotes: new[] { "Popup zur Pflege von IMAP-, SMTP- und Parser-Einstellungen.", "Parser-Bausteine definieren die Zuordnung erkannter Felder aus Einsatzdepeschen." });
         }
         catch
         {

@@ -81,8 +81,8 @@ public partial class View_Beladung : ContentView
         var host = GetHostPage();
 
         var popup = new Views.Popups.BeladungPlanPopup(
-            parent: _mainPage,
-            root: host,
+            mainPage: _mainPage,
+            hostPage: host,
             store: _storeBeladung,
             fahrzeug: f,
             poolId: poolId

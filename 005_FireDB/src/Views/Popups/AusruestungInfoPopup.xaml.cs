@@ -31,7 +31,7 @@ namespace FireDB.Views.Popups
 
         private Page? GetHostingPage()
         {
-            return Views.UiHost.GetHostPage(this);
+            return UiHost.GetHostPage(this);
         }
 
         private async void OnWaescheClicked(object? sender, EventArgs e)
@@ -42,7 +42,7 @@ namespace FireDB.Views.Popups
 
             if (BindingContext is AusruestungInfoVM vmCheck && vmCheck.IsInWaesche)
             {
-                await Views.UiHost.DisplayAlertAsync("Wäsche", "Dieses Teil ist bereits in der Wäsche.", "OK");
+                await UiHost.DisplayAlertAsync("Wäsche", "Dieses Teil ist bereits in der Wäsche.", "OK");
                 return;
             }
 
@@ -51,7 +51,7 @@ namespace FireDB.Views.Popups
                 var ctx = BindingContext;
                 if (ctx is not AusruestungInfoVM vm)
                 {
-                    await Views.UiHost.DisplayAlertAsync("Fehler", "Kein Datensatz im Kontext.", "OK");
+                    await UiHost.DisplayAlertAsync("Fehler", "Kein Datensatz im Kontext.", "OK");
                     return;
                 }
 
@@ -59,14 +59,14 @@ namespace FireDB.Views.Popups
                 // just like null or whitespace.
                 if (string.IsNullOrWhiteSpace(vm.Barcode) || vm.Barcode == "—")
                 {
-                    await Views.UiHost.DisplayAlertAsync("Wäsche", "Kein Barcode vorhanden – Übergabe an die Wäscherei nicht möglich.", "OK");
+                    await UiHost.DisplayAlertAsync("Wäsche", "Kein Barcode vorhanden – Übergabe an die Wäscherei nicht möglich.", "OK");
                     return;
                 }
 
                 var stores = ServiceHelper.GetService<FireDB.Services.StoresHub>();
                 if (stores?.Waschmaschine == null)
                 {
-                    await Views.UiHost.DisplayAlertAsync("Fehler", "Wäscherei-Store nicht verfügbar.", "OK");
+                    await UiHost.DisplayAlertAsync("Fehler", "Wäscherei-Store nicht verfügbar.", "OK");
                     return;
                 }
 
@@ -90,13 +90,13 @@ namespace FireDB.Views.Popups
                 };
 
                 var dto = new FireDB.Services.WaschmaschineStore.WaescheCreateDto(
-                    ItemType: itemType,
-                    Barcode: vm.Barcode,
-                    Hersteller: vm.Hersteller == "—" ? null : vm.Hersteller,
-                    Modell: vm.Modell == "—" ? null : vm.Modell,
-                    Vorname: vorname,
-                    Nachname: nachname,
-                    UserId: userId
+                    kleidung_typ: itemType,
+                    barcode: vm.Barcode,
+                    hersteller: vm.Hersteller == "—" ? null : vm.Hersteller,
+                    modell: vm.Modell == "—" ? null : vm.Modell,
+                    mitgliedvorname: vorname,
+                    mitgliednachname: nachname,
+                    mitglied_id: userId
                 );
 
                 try
@@ -105,7 +105,7 @@ namespace FireDB.Views.Popups
                 }
                 catch (HttpRequestException hre) when (hre.StatusCode == HttpStatusCode.Conflict)
                 {
-                    await Views.UiHost.DisplayAlertAsync("Wäsche", $"Das Teil ({vm.Barcode}) befindet sich bereits in der Wäscherei.", "OK");
+                    await UiHost.DisplayAlertAsync("Wäsche", $"Das Teil ({vm.Barcode}) befindet sich bereits in der Wäscherei.", "OK");
                     vm.IsInWaesche = true;
                     BtnWaesche.IsEnabled = false;
                     BtnWaesche.Opacity = 0.4;
@@ -115,7 +115,7 @@ namespace FireDB.Views.Popups
                     return;
                 }
 
-                await Views.UiHost.DisplayAlertAsync("OK", "Teil wurde in die Wäscherei gegeben.", "OK");
+                await UiHost.DisplayAlertAsync("OK", "Teil wurde in die Wäscherei gegeben.", "OK");
                 
                 vm.IsInWaesche = true;
                 BtnWaesche.IsEnabled = false;
@@ -132,7 +132,7 @@ namespace FireDB.Views.Popups
             }
             catch (Exception ex)
             {
-                await Views.UiHost.DisplayAlertAsync("Fehler", ex.Message, "OK");
+                await UiHost.DisplayAlertAsync("Fehler", ex.Message, "OK");
             }
         }
 
@@ -171,7 +171,7 @@ namespace FireDB.Views.Popups
 		    {
 		        if (BindingContext is not AusruestungInfoVM ctx)
 		        {
-		            await Views.UiHost.DisplayAlertAsync("Fehler", "Kein Datensatz im Kontext.", "OK");
+		            await UiHost.DisplayAlertAsync("Fehler", "Kein Datensatz im Kontext.", "OK");
 		            return;
 		        }
 		
@@ -188,7 +188,7 @@ namespace FireDB.Views.Popups
 		    }
 		    catch (Exception ex)
 		    {
-		        await Views.UiHost.DisplayAlertAsync("Fehler", ex.Message, "OK");
+		        await UiHost.DisplayAlertAsync("Fehler", ex.Message, "OK");
 		    }
 		}
     }

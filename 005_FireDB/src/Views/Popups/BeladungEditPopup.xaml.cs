@@ -1,5 +1,6 @@
 using CommunityToolkit.Maui.Views;
 using FireDB.Models;
+using FireDB.Services;
 using System.Globalization;
 using System.Linq;
 

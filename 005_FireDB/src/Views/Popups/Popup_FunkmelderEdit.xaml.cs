@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Net.Http.Json;
+using CommunityToolkit.Mvvm.Messaging;
 using FireDB.Helpers;
 using FireDB.Models;
 
@@ -208,7 +209,7 @@ public partial class Popup_FunkmelderEdit : CommunityToolkit.Maui.Views.Popup
         };
 
         var resp = await api.PutAsJsonAsync($"funkmelder/{funkmelderId}/gruppen", update);
-        await resp.EnsureSuccessWithMessageAsync();
+        await ApiErrorHelper.EnsureSuccessWithMessageAsync(resp);
     }
 
     private void OnAlarmGroupTileTapped(object? sender, TappedEventArgs e)
@@ -270,7 +271,7 @@ public partial class Popup_FunkmelderEdit : CommunityToolkit.Maui.Views.Popup
             // The radio record is written before the group selection. If the second PUT fails, the
             // first has already been applied and the popup stays open showing the error.
             var resp = await api.PutAsJsonAsync($"funkmelder/{_dto.funkmelder_id}", update);
-            await resp.EnsureSuccessWithMessageAsync();
+            await ApiErrorHelper.EnsureSuccessWithMessageAsync(resp);
 
             await SaveGroupSelectionAsync(_dto.funkmelder_id);
 

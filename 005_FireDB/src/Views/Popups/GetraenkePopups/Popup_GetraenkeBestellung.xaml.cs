@@ -295,7 +295,7 @@ namespace FireDB.Views.Popups.GetraenkePopups
                 // finishes last sets the text.
                 BestellnummerText = "…";
 
-                var next = await _bestellungenStore.GetNextBestellnummerAsync(DpDatum.Date);
+                var next = await _bestellungenStore.GetNextBestellnummerAsync(DpDatum.Date!.Value);
                 BestellnummerText = string.IsNullOrWhiteSpace(next) ? "—" : next!;
             }
             catch
@@ -348,7 +348,7 @@ namespace FireDB.Views.Popups.GetraenkePopups
                 {
                     BestellerId = selectedBesteller.Id,
                     BestellerName = selectedBesteller.DisplayName,
-                    BestellDatum = DpDatum.Date,
+                    BestellDatum = DpDatum.Date!.Value,
                     Positionen = positions
                 };
 
