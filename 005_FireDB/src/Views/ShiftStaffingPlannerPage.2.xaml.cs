@@ -19,7 +19,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
     {
         // Preselects the first uncovered window of the slot; when nothing is uncovered (complete
         // or overlapping) it falls back to the whole shift.
-        var current=ShiftParticipation.Coverage(Segments(vid,pid,number).Select(x => ParticipationWindow(x.Value)),occurrence.StartsAtUtc,occurrence.EndsAtUtc).UnfilledWindows.FirstOrDefault()
+        var current=ShiftParticipation.Coverage(Segments(vid,pid,number).Select(x => ParticipationWindow(x.Value)),occurrence.StartsAtUtc,occurrence.EndsAtUtc).Gaps.FirstOrDefault()
             ?? new ShiftTimeSegment(occurrence.StartsAtUtc,occurrence.EndsAtUtc);
         candidateStart=current.Start;candidateEnd=current.End;
     }
@@ -73,7 +73,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
         section.Add(ParticipationLabel(coverage.State=="complete"?"Zeitlich vollständig besetzt":coverage.State=="unfilled"?"Vollständig unbesetzt":coverage.State=="partial"?"Teilweise besetzt":"Zeitliche Überschneidung – bitte korrigieren",$"Participation_State_{vid}_{pid}_{number}"));
         int g=0;
         // The gap index keeps AutomationIds unique when a seat has several gaps.
-        foreach(var gap in coverage.UnfilledWindows) section.Add(ParticipationLabel("Lücke: "+TimeText(gap),$"Participation_Gap_{vid}_{pid}_{number}_{g++}"));
+        foreach(var gap in coverage.Gaps) section.Add(ParticipationLabel("Lücke: "+TimeText(gap),$"Participation_Gap_{vid}_{pid}_{number}_{g++}"));
         foreach(var row in firefighter)
         {
             var key=row.Key;var value=row.Value;

@@ -75,7 +75,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
         // removes the function from the profile. Order matches the editor rows: SortOrder, then
         // DisplayName.
         var requirements = positions.Where(p => p.IsActive && editingFunctionCounts.GetValueOrDefault(p.PositionId) > 0).OrderBy(p => p.SortOrder).ThenBy(p => p.DisplayName)
-            .Select(p => new ShiftProfileRequirement(p.PositionId, editingFunctionCounts.GetValueOrDefault(p.PositionId)))
+            .Select(p => new ShiftProfileRequirement(p.PositionId, editingFunctionCounts.GetValueOrDefault(p.PositionId), p.SortOrder, editingInstructionRequirements.GetValueOrDefault(p.PositionId)))
             .ToList();
         if (requirements.Count == 0)
         {
@@ -84,7 +84,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
         }
         // Each stepper allows up to 200, but the cap applies to the total. For example, 150 + 60 =
         // 210 is rejected.
-        if (requirements.Sum(r => r.MinCount) > 200)
+        if (requirements.Sum(r => r.RequiredCount) > 200)
         {
             await DisplayAlert("Fahrzeugfunktionen", "Insgesamt sind höchstens 200 Fahrzeugplätze zulässig.", "OK");
             return;

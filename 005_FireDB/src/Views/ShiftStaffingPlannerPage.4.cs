@@ -37,7 +37,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
         var index = 0; foreach (var draft in draftVehicles.Values.OrderBy(v => v.SortOrder).ThenBy(v => v.VehicleId))
         {
             var vehicleId = draft.VehicleId;
-            var vehicle = vehicles.FirstOrDefault(v => v.Id == vehicleId);
+            var vehicle = vehicles.FirstOrDefault(v => v.FahrzeugId == vehicleId.ToString());
             // Name falls back from the vehicle's Kennung, to the occurrence's display name, to the
             // raw id, so a vehicle missing from the loaded list still gets a label.
             var name = vehicle?.Kennung ?? occurrence.Vehicles.FirstOrDefault(v => v.VehicleId == vehicleId)?.VehicleDisplayName ?? vehicleId.ToString();
@@ -55,7 +55,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
             stack.Add(new Label { Text = draft.ProfileId is null ? "Kein Besetzungsprofil" : $"{assignedSlots} / {slots.Count} Slots im Entwurf besetzt · {slots.Count - assignedSlots} offen" });
             var selectProfile = SmallButton("Profil wählen", "primary");
             selectProfile.AutomationId = $"Staffing_Profile_{vehicleId}";
-            selectProfile.Clicked += async (_, _) => await ChooseVehicleProfileAsync(vehicleId);
+            selectProfile.Clicked += async (_, _) => await ChooseProfile(vehicleId);
             var editFunctions = SmallButton(draft.ProfileId is null ? "Funktionen festlegen" : "Funktionen bearbeiten", "primary");
             editFunctions.AutomationId = $"Staffing_EditVehicleFunctions_{vehicleId}";
             editFunctions.Clicked += (_, _) => { editingVehicleId = vehicleId; RenderPositions(); };
@@ -87,7 +87,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
                 // return to it after the rebuild.
                 if (slotButton.AutomationId == restoreFocusId) focusTarget = slotButton;
                 SemanticProperties.SetHint(slotButton, "Passende und unbekannte Kandidaten laden oder im Entfernen-Modus leeren");
-                slotButton.Clicked += async (_, _) => await ChooseCandidateAsync(vehicleId, slot.DisplayName, slot.DisplayName, RequirementFor(vehicleId, slot));
+                slotButton.Clicked += async (_, _) => await ChooseCandidateAsync(vehicleId, slot, RequirementFor(vehicleId, slot));
                 stack.Add(slotButton); RenderParticipation(stack, vehicleId, slot.PositionId, slot.SlotNumber);
             }
             // Two cards per row: a new Auto row is added on even indexes, so cards 0 and 1 share
@@ -95,9 +95,9 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
             if (index % 2 == 0 && vehicleGrid is not null) vehicleGrid.RowDefinitions.Add(new(GridLength.Auto));
             vehicleGrid?.Add(SurfaceCard(stack, "#EFF6FF", "#7FB3DE"), index % 2, index / 2); index++;
         }
-        foreach (var entry in desired.Where(pair => ordinaryPositions.All(position => position.Id != pair.Key.PositionId)).ToList())
+        foreach (var entry in desired.Where(pair => pair.Value.PositionId is null && ordinaryPositions.All(position => position.Id != pair.Key.PositionId)).ToList())
         {
-            var name = occurrence.Assignments.FirstOrDefault(a => a.AssignmentRoleId == entry.Key.AssignmentRoleId)?.RoleDisplayName ?? "Nicht mehr erforderliche Funktion";
+            var name = occurrence.Assignments.FirstOrDefault(a => a.AssignmentRoleId == entry.Value.AssignmentRoleId)?.RoleDisplayName ?? "Nicht mehr erforderliche Funktion";
             var drop = SmallButton(name + " · " + MemberName(entry.Value.MemberId) + " · bestehende Zuweisung entfernen", "secondary");
             drop.AutomationId = $"Staffing_Legacy_{entry.Value.MemberId}_{entry.Value.AssignmentRoleId}";
             drop.Clicked += async (_, _) =>
@@ -120,7 +120,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
             positionList.Add(qualification);
             RenderLegacyParticipation(entry.Key, entry.Value);
         }
-        foreach (var entry in desired.Where(pair => ordinaryPositions.All(position => position.Id != pair.Key.PositionId)).ToList())
+        foreach (var entry in desired.Where(pair => pair.Value.PositionId is not null && ordinaryPositions.All(position => position.Id != pair.Key.PositionId)).ToList())
         {
             var drop = SmallButton($"Entwurf prüfen: Slot nicht mehr vorhanden · {MemberName(entry.Value.MemberId)} · Zuweisung entfernen", "secondary");
             drop.AutomationId = $"Staffing_Orphan_{entry.Value.MemberId}_{entry.Value.PositionId}";

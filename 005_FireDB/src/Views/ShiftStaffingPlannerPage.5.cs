@@ -64,7 +64,7 @@ public sealed partial class ShiftStaffingPlannerPage:ContentPage
    foreach(var candidate in page.Items)
    {
     candidateNames[candidate.MemberId]=candidate.DisplayName;
-    var assignedVehicle=desired.Values.FirstOrDefault(x=>MemberId(x)==candidate.MemberId)?.VehicleId;
+    var assignedVehicle=desired.Values.FirstOrDefault(x=>x.MemberId==candidate.MemberId)?.VehicleId;
     // Membership on another vehicle disables the button; membership on this vehicle does not,
     // since members may only be assigned to one vehicle.
     var assigned=assignedVehicle is not null&&assignedVehicle!=slot.vehicle;

@@ -81,6 +81,105 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
             positions.FirstOrDefault(p => p.PositionId == r.PositionId)?.DisplayName ?? r.PositionId.ToString(), n, r.SortOrder,
             false, "unfilled", null, null));
 
+    /// <summary>
+    /// Keys the plan renders in place: the minimum functions, optional members (Guid.Empty) and the
+    /// positions of the draft's vehicle slots; other draft entries are listed for removal.
+    /// </summary>
+    private IEnumerable<(Guid Id, string Name)> ordinaryPositions =>
+        occurrence.RequiredRoles.Select(r => (r.AssignmentRoleId, r.DisplayName)).Append((Guid.Empty, ""))
+            .Concat(draftSlots.Values.SelectMany(s => s).Select(s => (s.PositionId, s.DisplayName)));
+
+    private ShiftProfileRequirement? RequirementFor(Guid vehicleId, ShiftPositionSlot slot) =>
+        profiles.FirstOrDefault(p => p.ProfileId == draftVehicles[vehicleId].ProfileId)?.Requirements.FirstOrDefault(r => r.PositionId == slot.PositionId);
+
+    /// <summary>
+    /// In remove mode the slot's entries are cleared; otherwise the slot becomes the target of the
+    /// candidate list, starting with its first uncovered participation window.
+    /// </summary>
+    private async Task ChooseCandidateAsync(Guid vehicleId, ShiftPositionSlot slot, ShiftProfileRequirement? requirement)
+    {
+        restoreFocusId = $"Staffing_Slot_{vehicleId}_{slot.PositionId}_{slot.SlotNumber}";
+        if (removeMode)
+        {
+            foreach (var key in Segments(vehicleId, slot.PositionId, slot.SlotNumber).Select(x => x.Key).ToList()) desired.Remove(key);
+            dirty = true; InvalidateVehicleAssessment(); RenderPositions();
+            return;
+        }
+        generalTarget = null; candidateOffset = 0;
+        candidateSlot = (vehicleId, slot.PositionId, slot.SlotNumber);
+        SelectParticipationWindow(vehicleId, slot.PositionId, slot.SlotNumber);
+        selectedLabel.Text = $"{VehicleName(vehicleId)} · {slot.DisplayName} {slot.SlotNumber}" + (requirement?.VehicleInstructionRequired == true ? " · Fahrzeugeinweisung erforderlich" : "");
+        await LoadCandidatesAsync();
+    }
+
+    private async Task ShowParticipationWindowCatalog(ShiftTimeSegment current, Func<ShiftTimeSegment, Task> apply, Func<string> currentText, Func<Task> cancel)
+    {
+        var selected = await ChooseParticipationAsync(current);
+        if (selected is null) { await cancel(); return; }
+        await apply(selected);
+        selectedLabel.Text = "Teilnahme: " + currentText();
+    }
+
+    private void ApplyParticipationWindow(ShiftTimeSegment value)
+    {
+        candidateStart = value.Start; candidateEnd = value.End;
+        _ = LoadCandidatesAsync();
+    }
+
+    /// <summary>Cancelling keeps the window that was shown when the choice opened.</summary>
+    private Task PresentParticipationCancelOptions(ShiftTimeSegment window)
+    {
+        if (CandidateWindow() != window) ApplyParticipationWindow(window);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// Puts the candidate into the slot for the chosen participation window; a window covering the
+    /// whole shift is stored as full-shift participation (no times).
+    /// </summary>
+    private async void PresentCandidatePopup(Guid memberId, string displayName, (Guid vehicle, Guid position, int slot) target)
+    {
+        var window = CandidateWindow();
+        if (saving || lifetime.IsCancellationRequested || !await DisplayAlert("Kandidat zuweisen", $"{displayName} · {TimeText(window)}", "Zuweisen", "Abbrechen")) return;
+        if (lifetime.IsCancellationRequested || !SlotExists(target)) return;
+        var full = window.Start == occurrence.StartsAtUtc && window.End == occurrence.EndsAtUtc;
+        desired[(target.vehicle, target.position, target.slot, memberId)] = new ShiftStaffingSlotWrite(memberId, null, target.vehicle, null, target.position, target.slot, full ? null : window.Start, full ? null : window.End);
+        candidateNames[memberId] = displayName;
+        dirty = true; InvalidateVehicleAssessment(); RenderPositions();
+    }
+
+    private async Task SaveAsync()
+    {
+        if (await SavePlanAsync(null, null)) await DismissAsync();
+    }
+
+    /// <summary>
+    /// Writes the whole draft (PUT occurrences/{id}/staffing) against the expected version; open
+    /// qualification questions are confirmed first. A version conflict reloads the current state
+    /// and keeps the draft.
+    /// </summary>
+    private async Task<bool> SavePlanAsync(Guid? removedMember, string? removedName)
+    {
+        if (saving || closing || lifetime.IsCancellationRequested || !ShiftRefreshSession.Writable) return false;
+        saving = true; FreshnessChanged();
+        try
+        {
+            var write = new ShiftStaffingWrite(desired.Values.ToList(), expectedVersion, draftVehicles.Values.ToList());
+            var preview = await api.PreviewQualificationsAsync(occurrence.OccurrenceId, write, lifetime.Token);
+            if (preview.UnknownCount > 0 && !await DisplayAlert("Qualifikation ungeklärt", $"{preview.UnknownCount} Zuweisung(en) ohne positiven Nachweis. Trotzdem speichern?", "Speichern", "Abbrechen")) return false;
+            occurrence = await api.ReplaceStaffingAsync(occurrence.OccurrenceId, write with { WarningsConfirmed = preview.UnknownCount > 0, QualificationFingerprint = preview.QualificationFingerprint }, expectedVersion, lifetime.Token);
+            expectedVersion = occurrence.Version; dirty = false;
+            selectedLabel.Text = removedName is null ? "Besetzung gespeichert." : $"Zuweisung von {removedName} aufgehoben.";
+            await saved();
+            return true;
+        }
+        catch (ShiftPlanningApiException ex) when (ex.StatusCode == System.Net.HttpStatusCode.Conflict) { await ReloadQualificationConflictAsync(); }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
+        catch (Exception ex) { await DisplayAlert("Besetzung", "Speichern fehlgeschlagen: " + ex.Message, "OK"); }
+        finally { saving = false; FreshnessChanged(); }
+        return false;
+    }
+
 #if WINDOWS
     private void OnCloseAcceleratorInvoked(Microsoft.UI.Xaml.Input.KeyboardAccelerator sender,
         Microsoft.UI.Xaml.Input.KeyboardAcceleratorInvokedEventArgs e)

@@ -67,7 +67,7 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
     {
         // Assignments bound to a position, or any vehicle slot that has a position, are edited in
         // the staffing planner instead of this simple role and vehicle dialog.
-        if (assignment.PositionId is not null || occurrence.Vehicles.Any(static x => x.PositionId is not null))
+        if (assignment.PositionId is not null || occurrence.Vehicles.Any(static x => x.Slots?.Count > 0))
         {
             await OpenStaffingPlannerAsync(occurrence);
             return;

@@ -1,6 +1,4 @@
 using System.Threading.Tasks;
-using FireDB.ViewModels.ShiftPlanning;
-using FireDB.Views.ShiftPlanning;
 using Microsoft.Maui.Storage;
 
 namespace FireDB.Services.ShiftPlanning;
