@@ -476,8 +476,8 @@ public partial class View_Lungenautomaten : MAUI.ContentView
                 var dtoIn = new LungenautomatenCreateDto
                 {
                     lungenautomatbarcode = barcode!,
-                    lungenautomat_lastcheck = DpLastCheck.Date,
-                    lungenautomat_nextcheck = DpNextCheck.Date,
+                    lungenautomat_lastcheck = DpLastCheck.Date ?? DateTime.Today,
+                    lungenautomat_nextcheck = DpNextCheck.Date ?? DateTime.Today,
                     lungenautomat_lastchecker = NullIfEmpty(EntryLastChecker.Text),
                     lungenautomat_pruefdruck = NullIfEmpty(EntryPruefdruck.Text),
                     lungenautomat_zustand = NullIfEmpty(EntryZustand.Text),

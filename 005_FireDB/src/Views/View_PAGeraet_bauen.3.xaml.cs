@@ -297,7 +297,7 @@ namespace FireDB.Views
                 }
 
                 _metaLastChecker = EntryMetaLastChecker.Text?.Trim() ?? _metaLastChecker;
-                _metaNextCheck = DpMetaNextCheck.Date;
+                _metaNextCheck = DpMetaNextCheck.Date ?? DateTime.Today;
 
                 var http = _mainPage.CreateApiClient();
                 var dto = new Dictionary<string, object?>

@@ -520,8 +520,8 @@ namespace FireDB.Views
                         return;
                     }
 
-                    var lastcheck = DpLastCheck.Date;
-                    var nextcheck = DpNextCheck.Date;
+                    var lastcheck = DpLastCheck.Date ?? DateTime.Today;
+                    var nextcheck = DpNextCheck.Date ?? DateTime.Today;
                     var lastchecker = NullIfEmpty(EntryLastChecker.Text);
                     var pruefdruck = NullIfEmpty(EntryPruefdruck.Text);
                     var zustand = NullIfEmpty(EntryZustand.Text);

@@ -637,7 +637,7 @@ namespace FireDB.Views
             var hersteller = PkHersteller.SelectedItem as string;
             var modell = PkModell.SelectedItem as string;
             // Only the year is taken from the picked date, e.g. any day in 2023 gives 2023.
-            int year = DpBeschaffung.Date.Year;
+            int year = (DpBeschaffung.Date ?? DateTime.Today).Year;
 
             if (string.IsNullOrWhiteSpace(hersteller) || string.IsNullOrWhiteSpace(modell))
             {
