@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Input;
-using FireDB.ViewModels.Popups;
 using FireDB.ViewModels.Aao;
 
 #pragma warning disable XAML0008
@@ -16,16 +15,10 @@ namespace FireDB.Views;
 public partial class View_AAO : ContentView
 {
     /// <summary>
-    /// Erstellt die isolierte AAO-Matrix-Ansicht.
-    /// </summary>
-    public View_AAO()
-    {
-        InitializeComponent();
-    }
-
-    /// <summary>
     /// Erstellt die Vorlage fuer eine Zeile der AAO-Matrix.
     /// </summary>
+    private static DataTemplate CreateMatrixCellTemplate() => new(new NameScopeHolder.DataTemplateFactory().LoadDataTemplate);
+
     private static DataTemplate CreateMatrixRowTemplate()
     {
         // The factory runs once per row, so each row gets its own grid and labels, bound to that
