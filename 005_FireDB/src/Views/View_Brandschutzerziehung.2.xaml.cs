@@ -390,9 +390,9 @@ public partial class View_Brandschutzerziehung : ContentView
             {
                 betreff = betreff.Text.Trim(),
                 gruppenart = string.IsNullOrWhiteSpace(gruppenart.Text) ? null : gruppenart.Text.Trim(),
-                datum = datum.Date.ToString("yyyy-MM-dd"),
-                start_time = startZeit.Time.ToString(@"hh\:mm\:ss"),
-                end_time = endZeit.Time.ToString(@"hh\:mm\:ss"),
+                datum = datum.Date!.Value.ToString("yyyy-MM-dd"),
+                start_time = startZeit.Time!.Value.ToString(@"hh\:mm\:ss"),
+                end_time = endZeit.Time!.Value.ToString(@"hh\:mm\:ss"),
                 anzahl_teilnehmer = int.TryParse(anzahl.Text, out var count) ? count : null,
                 ort = ort,
                 adresse = string.Equals(ort, "Wache", StringComparison.OrdinalIgnoreCase) ? null : (string.IsNullOrWhiteSpace(adresse.Text) ? null : adresse.Text.Trim()),
@@ -411,7 +411,7 @@ public partial class View_Brandschutzerziehung : ContentView
             CloseOverlay();
             // Jumps the calendar to the first day of the saved event's month, so after the reload
             // the event is visible even when its date was moved to another month.
-            _currentMonth = new DateTime(datum.Date.Year, datum.Date.Month, 1);
+            _currentMonth = new DateTime(datum.Date!.Value.Year, datum.Date.Value.Month, 1);
             await LoadVeranstaltungenAsync();
         };
 

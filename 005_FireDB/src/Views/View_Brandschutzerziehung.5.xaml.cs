@@ -10,6 +10,8 @@ public partial class View_Brandschutzerziehung : ContentView
     /// <summary>
     /// Only an empty root grid is created here; all further content is added to RootGrid in code.
     /// </summary>
+    private Grid RootGrid = null!;
+
     private void InitializeComponent()
     {
         RootGrid = new Grid();
@@ -290,10 +292,10 @@ public partial class View_Brandschutzerziehung : ContentView
                 {
                     gegenstand_id = selectedItem.gegenstand_id,
                     lend_to = "Brandschutzerzieher",
-                    lend_start_date = startDate.Date.ToString("yyyy-MM-dd"),
-                    lend_start_time = startTime.Time.ToString(@"hh\:mm\:ss"),
-                    lend_end_date = endDate.Date.ToString("yyyy-MM-dd"),
-                    lend_end_time = endTime.Time.ToString(@"hh\:mm\:ss"),
+                    lend_start_date = startDate.Date!.Value.ToString("yyyy-MM-dd"),
+                    lend_start_time = startTime.Time!.Value.ToString(@"hh\:mm\:ss"),
+                    lend_end_date = endDate.Date!.Value.ToString("yyyy-MM-dd"),
+                    lend_end_time = endTime.Time!.Value.ToString(@"hh\:mm\:ss"),
                     anzahl_lend = count,
                     brandschutzerziehung_veranstaltung_id = selectedEvent.veranstaltung_id,
                 });
@@ -347,7 +349,7 @@ public partial class View_Brandschutzerziehung : ContentView
             // Saving needs an available vehicle, a chosen event, and an end that is not before the
             // start; an end equal to the start still counts as valid.
             save.IsEnabled = selectedVehicle?.IsAvailable == true
-                             && hasEvent && endDate.Date.Add(endTime.Time) >= startDate.Date.Add(startTime.Time);
+                             && hasEvent && endDate.Date!.Value.Add(endTime.Time!.Value) >= startDate.Date!.Value.Add(startTime.Time!.Value);
         }
 
         public void ApplyFilter()

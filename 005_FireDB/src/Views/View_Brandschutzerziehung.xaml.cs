@@ -407,7 +407,7 @@ public partial class View_Brandschutzerziehung : ContentView
         }
 
         // No primary action; the overlay only offers cancel next to the rows.
-        ShowOverlay("Veranstaltungen auswählen", content, primary: null, secondary: null, width: 520, minHeight: 360, secondaryText: "Abbrechen");
+        ShowOverlay("Veranstaltungen auswählen", content, primaryAction: null, leadingAction: null, width: 520, height: 360, closeText: "Abbrechen");
     }
 
     /// <summary>
@@ -433,7 +433,7 @@ public partial class View_Brandschutzerziehung : ContentView
                 return card;
             })
         });
-        ShowOverlay("Erzieher", content, primary: null, secondary: null, width: MemberCardPopupWidth, secondaryText: "Abbrechen");
+        ShowOverlay("Erzieher", content, primaryAction: null, leadingAction: null, width: MemberCardPopupWidth, closeText: "Abbrechen");
     }
 
     /// <summary>
