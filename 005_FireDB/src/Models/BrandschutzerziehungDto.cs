@@ -109,8 +109,9 @@ namespace FireDB.Models
         public string typ { get; set; } = "";
         public string name { get; set; } = "";
         public string hersteller { get; set; }
-        public int bestand { get; set; }
+        public int anzahl { get; set; }
         public string beschreibung { get; set; }
+        public string AnzeigeText => $"{this.typ}: {this.name} ({this.anzahl})";
     }
 
     public class BrandschutzerziehungUnterlageUpdateDto : BrandschutzerziehungUnterlageCreateDto

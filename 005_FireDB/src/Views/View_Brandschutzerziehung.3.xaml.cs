@@ -98,13 +98,13 @@ public partial class View_Brandschutzerziehung : ContentView
             TextColor = PrimaryText,
             LineBreakMode = LineBreakMode.TailTruncation
         };
-        title.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungEventMaterialLoanDto.AnzeigeText));
+        title.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungMaterialAusleiheDto.AnzeigeText));
 
         var start = new Label { FontSize = 11, TextColor = MutedText, LineBreakMode = LineBreakMode.TailTruncation };
-        start.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungEventMaterialLoanDto.AnzeigeStartDatum), stringFormat: "Ausleihe: {0}");
+        start.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungMaterialAusleiheDto.AnzeigeStartDatum), stringFormat: "Ausleihe: {0}");
 
         var end = new Label { FontSize = 11, TextColor = MutedText, LineBreakMode = LineBreakMode.TailTruncation };
-        end.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungEventMaterialLoanDto.AnzeigeEndDatum), stringFormat: "Rückgabe: {0}");
+        end.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungMaterialAusleiheDto.AnzeigeEndDatum), stringFormat: "Rückgabe: {0}");
 
         return SelectableCard(new VerticalStackLayout { Spacing = 2, Children = { title, start, end } });
     }
@@ -118,13 +118,13 @@ public partial class View_Brandschutzerziehung : ContentView
             TextColor = PrimaryText,
             LineBreakMode = LineBreakMode.TailTruncation
         };
-        title.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungEventUnterlageDto.AnzeigeText));
+        title.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungUnterlageVeranstaltungDto.AnzeigeText));
 
         var manufacturer = new Label { FontSize = 11, TextColor = MutedText, LineBreakMode = LineBreakMode.TailTruncation };
-        // Bound to a StandardunterlageDto member name, while the card displays event handout
+        // Bound to a BrandschutzerziehungUnterlageVeranstaltungDto member name, while the card displays event handout
         // items. This only resolves if the item in the binding context has a property called
         // hersteller.
-        manufacturer.SetBinding(Label.TextProperty, nameof(StandardunterlageDto.hersteller), stringFormat: "Hersteller: {0}");
+        manufacturer.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungUnterlageVeranstaltungDto.hersteller), stringFormat: "Hersteller: {0}");
 
         return SelectableCard(new VerticalStackLayout { Spacing = 2, Children = { title, manufacturer } });
     }
@@ -142,13 +142,13 @@ public partial class View_Brandschutzerziehung : ContentView
             TextColor = PrimaryText,
             LineBreakMode = LineBreakMode.TailTruncation
         };
-        title.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungEventFahrzeugReservationDto.AnzeigeText));
+        title.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungFahrzeugReservierungDto.AnzeigeText));
 
         var start = new Label { FontSize = 11, TextColor = MutedText, LineBreakMode = LineBreakMode.TailTruncation };
-        start.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungEventFahrzeugReservationDto.AnzeigeStartDatum), stringFormat: "Start: {0}");
+        start.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungFahrzeugReservierungDto.AnzeigeStartDatum), stringFormat: "Start: {0}");
 
         var end = new Label { FontSize = 11, TextColor = MutedText, LineBreakMode = LineBreakMode.TailTruncation };
-        end.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungEventFahrzeugReservationDto.AnzeigeEndDatum), stringFormat: "Ende: {0}");
+        end.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungFahrzeugReservierungDto.AnzeigeEndDatum), stringFormat: "Ende: {0}");
 
         return SelectableCard(new VerticalStackLayout { Spacing = 2, Children = { title, start, end } });
     }
@@ -162,18 +162,18 @@ public partial class View_Brandschutzerziehung : ContentView
             TextColor = PrimaryText,
             LineBreakMode = LineBreakMode.TailTruncation
         };
-        title.SetBinding(Label.TextProperty, nameof(StandardmaterialDto.bezeichnung));
+        title.SetBinding(Label.TextProperty, nameof(MaterialVerleihGegenstandReadDto.bezeichnung));
 
         var article = new Label { FontSize = 11, TextColor = MutedText, LineBreakMode = LineBreakMode.TailTruncation };
-        article.SetBinding(Label.TextProperty, nameof(StandardmaterialDto.artikelnummer), stringFormat: "Artikelnummer: {0}");
+        article.SetBinding(Label.TextProperty, nameof(MaterialVerleihGegenstandReadDto.artikelnummer), stringFormat: "Artikelnummer: {0}");
 
         var quantity = new Label { FontSize = 11, TextColor = MutedText, LineBreakMode = LineBreakMode.TailTruncation };
-        quantity.SetBinding(Label.TextProperty, nameof(StandardmaterialDto.anzahl), stringFormat: "Verfügbar: {0}");
+        quantity.SetBinding(Label.TextProperty, nameof(MaterialVerleihGegenstandReadDto.anzahl), stringFormat: "Verfügbar: {0}");
 
         var owner = new Label { FontSize = 11, TextColor = MutedText, LineBreakMode = LineBreakMode.TailTruncation };
-        // BesitzerText belongs to BrandschutzerziehungMaterialAuswahlDto, while the other labels
-        // on this card use StandardmaterialDto names. The item needs to carry all of them.
-        owner.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungMaterialAuswahlDto.BesitzerText), stringFormat: "Besitzer: {0}");
+        // BesitzerText belongs to MaterialVerleihGegenstandReadDto, while the other labels
+        // on this card use MaterialVerleihGegenstandReadDto names. The item needs to carry all of them.
+        owner.SetBinding(Label.TextProperty, nameof(MaterialVerleihGegenstandReadDto.BesitzerText), stringFormat: "Besitzer: {0}");
 
         var content = new VerticalStackLayout { Spacing = 2, Children = { title, article, quantity, owner } };
         var card = SelectableCard(content);
@@ -182,7 +182,7 @@ public partial class View_Brandschutzerziehung : ContentView
         // integer type.
         card.Triggers.Add(new DataTrigger(typeof(Border))
         {
-            Binding = new Binding(nameof(StandardmaterialDto.anzahl)),
+            Binding = new Binding(nameof(MaterialVerleihGegenstandReadDto.anzahl)),
             Value = 0,
             Setters =
             {
@@ -214,14 +214,14 @@ public partial class View_Brandschutzerziehung : ContentView
         // The status text always uses the conflict colour, so a vehicle without a conflict is
         // expected to supply an empty StatusText.
         var status = new Label { FontSize = 11, TextColor = ConflictBorder, LineBreakMode = LineBreakMode.TailTruncation };
-        status.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungFahrzeugAuswahlDto.StatusText));
+        status.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungFahrzeugPlanItem.StatusText));
 
         var card = SelectableCard(new VerticalStackLayout { Spacing = 2, Children = { title, kenn, status } });
         // Background and stroke come from the item itself, so the conflict colour for a busy
         // vehicle is decided in the DTO. These local bindings replace the white background and
         // BorderColor set in SelectableCard.
-        card.SetBinding(VisualElement.BackgroundColorProperty, nameof(BrandschutzerziehungFahrzeugAuswahlDto.CardBackground));
-        card.SetBinding(Border.StrokeProperty, nameof(BrandschutzerziehungFahrzeugAuswahlDto.CardStroke));
+        card.SetBinding(VisualElement.BackgroundColorProperty, nameof(BrandschutzerziehungFahrzeugPlanItem.CardBackground));
+        card.SetBinding(Border.StrokeProperty, nameof(BrandschutzerziehungFahrzeugPlanItem.CardStroke));
         return card;
     }
 
@@ -231,7 +231,7 @@ public partial class View_Brandschutzerziehung : ContentView
     private View BuildEventSelectionCard()
     {
         var date = new Label { FontSize = 11, TextColor = MutedText, LineBreakMode = LineBreakMode.TailTruncation };
-        date.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungEventAuswahlDto.AnzeigeDatum));
+        date.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungVeranstaltungReadDto.AnzeigeDatum));
 
         var title = new Label
         {
@@ -240,10 +240,10 @@ public partial class View_Brandschutzerziehung : ContentView
             TextColor = PrimaryText,
             LineBreakMode = LineBreakMode.TailTruncation
         };
-        title.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungEventAuswahlDto.betreff));
+        title.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungVeranstaltungReadDto.betreff));
 
         var location = new Label { FontSize = 11, TextColor = MutedText, LineBreakMode = LineBreakMode.TailTruncation };
-        location.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungEventAuswahlDto.ort), stringFormat: "Ort: {0}");
+        location.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungVeranstaltungReadDto.ort), stringFormat: "Ort: {0}");
 
         return SelectableCard(new VerticalStackLayout { Spacing = 2, Children = { date, title, location } });
     }
@@ -257,13 +257,13 @@ public partial class View_Brandschutzerziehung : ContentView
             TextColor = PrimaryText,
             LineBreakMode = LineBreakMode.TailTruncation
         };
-        title.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungUnterlageAuswahlDto.AnzeigeText));
+        title.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungUnterlageReadDto.AnzeigeText));
 
         var manufacturer = new Label { FontSize = 11, TextColor = MutedText, LineBreakMode = LineBreakMode.TailTruncation };
-        manufacturer.SetBinding(Label.TextProperty, nameof(StandardunterlageDto.hersteller), stringFormat: "Hersteller: {0}");
+        manufacturer.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungUnterlageReadDto.hersteller), stringFormat: "Hersteller: {0}");
 
         var description = new Label { FontSize = 11, TextColor = MutedText, LineBreakMode = LineBreakMode.TailTruncation };
-        description.SetBinding(Label.TextProperty, nameof(StandardunterlageDto.beschreibung));
+        description.SetBinding(Label.TextProperty, nameof(BrandschutzerziehungUnterlageReadDto.beschreibung));
 
         return SelectableCard(new VerticalStackLayout { Spacing = 2, Children = { title, manufacturer, description } });
     }
