@@ -103,6 +103,17 @@ namespace FireDB.Models
         public string beschreibung { get; set; }
     }
 
+    public class BrandschutzerziehungUnterlageReadDto
+    {
+        public string unterlage_id { get; set; } = "";
+        public string typ { get; set; } = "";
+        public string name { get; set; } = "";
+        public string hersteller { get; set; }
+        public int anzahl { get; set; }
+        public string beschreibung { get; set; }
+        public string AnzeigeText => $"{this.typ}: {this.name} ({this.anzahl})";
+    }
+
     public class BrandschutzerziehungUnterlageUpdateDto : BrandschutzerziehungUnterlageCreateDto
     {
     }
