@@ -196,7 +196,7 @@ public sealed class Part005LayerTests
         public List<string> Paths { get; } = new();
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
-            Paths.Add(request.RequestUri!.AbsolutePath);
+            Paths.Add(request.RequestUri!.PathAndQuery);
             return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json") });
         }
     }
@@ -243,5 +243,42 @@ public sealed class Part005LayerTests
         vm.ReportType = "kasse_journal";
         await vm.LoadAsync();
         Assert.Equal((true, -4.5m), (vm.Rows.Single().IsCurrency, vm.Rows.Single().Menge));
+    }
+
+    // --- Logbook PDF export: both caller forms of the storno flag; the file name serves when no link comes ---
+    private sealed class Export(string exportBody) : HttpMessageHandler
+    {
+        public List<string> Uris { get; } = new();
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            Uris.Add(request.RequestUri!.PathAndQuery);
+            var body = request.Method == HttpMethod.Post ? new StringContent(exportBody) : new ByteArrayContent([37, 80, 68, 70]);
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = body });
+        }
+    }
+
+    [Theory]
+    [InlineData(true, "{\"filename\":\"fb.pdf\"}", "include_storno=true", "/fahrtenbuch/export/fb.pdf")]
+    [InlineData(false, "{\"filename\":\"fb.pdf\",\"download_url\":\"files/x.pdf\"}", "include_storno=false", "/files/x.pdf")]
+    public async Task FahrtenbuchExport_StornoFlag_AndDownloadLink(bool nurAktivForm, string exportBody, string query, string download)
+    {
+        var http = new Export(exportBody);
+        var store = new FireDB.Services.FahrtenbuchStore(Client(http), new System.Text.Json.JsonSerializerOptions());
+        var (bytes, name) = nurAktivForm
+            ? await store.DownloadExportPdfAsync("f1", nurAktiv: false)
+            : await store.DownloadExportPdfAsync("f1", includeStorno: false);
+        Assert.Equal(("fb.pdf", 4), (name, bytes.Length));
+        Assert.Equal(["/fahrtenbuch/fahrzeug/f1/export/pdf?" + query, download], http.Uris);
+    }
+
+    [Theory]
+    [InlineData(null, "/rote-seiten/kontakte")]
+    [InlineData("b 1", "/rote-seiten/kontakte?bereich_id=b%201")]
+    public async Task RoteSeitenKontakte_AllWithoutArea_ElseOneArea(string? bereich, string expected)
+    {
+        var answer = new Answer(HttpStatusCode.OK, "[]");
+        var store = new FireDB.Services.RoteSeitenStore(Client(answer), new System.Text.Json.JsonSerializerOptions());
+        Assert.Empty(await store.GetKontakteAsync(bereich));
+        Assert.Equal(expected, answer.Paths.Single());
     }
 }
