@@ -962,7 +962,7 @@ public partial class View_MaterialVerleih : ContentView
         {
             // Stored as "yyyy-MM-dd" so the date string sorts and parses the same way in any
             // culture.
-            return _fields.TryGetValue(key, out var view) && view is DatePicker picker ? picker.Date.ToString("yyyy-MM-dd") : null;
+            return _fields.TryGetValue(key, out var view) && view is DatePicker picker ? picker.Date?.ToString("yyyy-MM-dd") : null;
         }
 
         private int? Int(string key)
@@ -1098,10 +1098,10 @@ public partial class View_MaterialVerleih : ContentView
             {
                 gegenstand_id = _item.gegenstand_id,
                 lend_to = lendTo,
-                lend_start_date = _startDate.Date.ToString("yyyy-MM-dd"),
-                lend_start_time = _startTime.Time.ToString(@"hh\:mm\:ss"),
-                lend_end_date = _endDate.Date.ToString("yyyy-MM-dd"),
-                lend_end_time = _endTime.Time.ToString(@"hh\:mm\:ss")
+                lend_start_date = _startDate.Date?.ToString("yyyy-MM-dd"),
+                lend_start_time = _startTime.Time?.ToString(@"hh\:mm\:ss"),
+                lend_end_date = _endDate.Date?.ToString("yyyy-MM-dd"),
+                lend_end_time = _endTime.Time?.ToString(@"hh\:mm\:ss")
             }));
         }
     }

@@ -10,6 +10,7 @@ using FireDB.Models;
 using FireDB.Services;
 using FireDB.Shared.DTOs.Platform;
 using Microsoft.Maui.Media;
+using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Storage;
 
 namespace FireDB.Views;
@@ -1914,7 +1915,7 @@ public partial class View_Mitglieder_Main : ContentView
             MaxLength = field.MaxLength ?? int.MaxValue
         };
 
-        entry.Keyboard = field.Kind is QuavivelFieldKind.Integer or QuavivelFieldKind.Decimal
+        entry.Keyboard = field.Kind is QuavivelFieldKind.Number or QuavivelFieldKind.Double
             ? Keyboard.Numeric
             : Keyboard.Default;
 

@@ -45,13 +45,13 @@ public partial class View_Mv_Main : ContentView
     /// </summary>
     void Mv_Dokumente_Clicked(object sender, EventArgs e)
     {
-        View view = new View_Dokumente(_mainPage, _storeDokumente);
+        ContentView view = new View_Dokumente(_mainPage, _storeDokumente);
         _mainPage.PushView(view);
     }
 
     void Mv_Maschinisten_Clicked(object sender, EventArgs e)
     {
-        View view = new View_Maschinisten(_mainPage, _storeFahrzeug, _fahrtenbuchStore);
+        ContentView view = new View_Maschinisten(_mainPage, _storeFahrzeug, _fahrtenbuchStore);
         _mainPage.PushView(view);
     }
 
@@ -61,7 +61,7 @@ public partial class View_Mv_Main : ContentView
     /// </summary>
     void Mv_Getraenke_Clicked(object sender, EventArgs e)
     {
-        View view = new View_GetraenkeKonto(_mainPage, _lagerStore, _checkoutStore, _kasseStore);
+        ContentView view = new View_GetraenkeKonto(_mainPage, _lagerStore, _checkoutStore, _kasseStore);
         _mainPage.PushView(view);
     }
 
@@ -70,13 +70,13 @@ public partial class View_Mv_Main : ContentView
     /// </summary>
     void Mv_Ausbildung_Clicked(object sender, EventArgs e)
     {
-        View view = new View_Ausbildung(_mainPage);
+        ContentView view = new View_Ausbildung(_mainPage);
         _mainPage.PushView(view);
     }
 
     void Mv_KoAtExDoku_Clicked(object sender, EventArgs e)
     {
-        View view = new View_KoAtExDoku(_mainPage, _storeEinsatz, _storeKoAtEx);
+        ContentView view = new View_KoAtExDoku(_mainPage, _storeEinsatz, _storeKoAtEx);
         _mainPage.PushView(view);
     }
 

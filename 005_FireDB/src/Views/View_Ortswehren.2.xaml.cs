@@ -25,7 +25,7 @@ public partial class View_Ortswehren : ContentView
             };
             // Dynamic resources follow theme changes at runtime, and the selection setters below
             // use them too, so the highlight also follows the theme.
-            rootBorder.SetDynamicResource(Frame.BorderColorProperty, "Gray200");
+            rootBorder.SetDynamicResource(Microsoft.Maui.Controls.Frame.BorderColorProperty, "Gray200");
             rootBorder.SetDynamicResource(VisualElement.BackgroundColorProperty, "CardBackgroundColor");
 
             // Trigger: wenn IsSelected=true → Hervorhebung
@@ -36,7 +36,7 @@ public partial class View_Ortswehren : ContentView
                 Setters =
         {
             new Setter { Property = VisualElement.BackgroundColorProperty, Value = new DynamicResource("SecondaryColor") },
-            new Setter { Property = Frame.BorderColorProperty,             Value = new DynamicResource("PrimaryColor") }
+            new Setter { Property = Microsoft.Maui.Controls.Frame.BorderColorProperty,             Value = new DynamicResource("PrimaryColor") }
         }
             });
 
@@ -114,7 +114,7 @@ public partial class View_Ortswehren : ContentView
             fzList.ItemTemplate = new DataTemplate(() =>
             {
                 var vLabel = new Label();
-                vLabel.SetBinding(Label.TextProperty, new Binding(nameof(OrtswehrVehicleDto.name)));
+                vLabel.SetBinding(Label.TextProperty, new Binding(nameof(OrtswehrVehicleDto.fahrzeug_kennung)));
 
                 return vLabel;
             });

@@ -278,10 +278,10 @@ namespace FireDB.Views
 
             PickerMetaOrtswehr.ItemsSource = _ortswehren;
             PickerMetaOrtswehr.SelectedItem = _metaSelectedOrtswehr;
-            DpMetaLastCheck.Date = DateTime.Today;
+            _metaLastCheck = DateTime.Today;
+            LblMetaLastCheck.Text = _metaLastCheck.ToString("dd.MM.yyyy");
             DpMetaNextCheck.Date = DateTime.Today.AddYears(2);
             EntryMetaLastChecker.Text = _metaLastChecker;
-            ScanMetaTuev.Text = string.Empty;
 
             FinalizePanel.IsVisible = true;
         }

@@ -77,7 +77,7 @@ public partial class View_PAGeraet_bauen : ContentView, IOverlayAware
             return;
         }
 
-        var updated = await ApiMountAsync(flaschenId: flaschenId, grundgeraetId: null, lungenautomatId: null);
+        var updated = await ApiMountAsync(flascheId: flaschenId, grundgeraetId: null, lungenautomatId: null);
         // A null result means the mount did not succeed, so the current configuration and the
         // screen are left unchanged.
         if (updated is null) return;
@@ -108,7 +108,7 @@ public partial class View_PAGeraet_bauen : ContentView, IOverlayAware
             return;
         }
 
-        var updated = await ApiMountAsync(flaschenId: null, grundgeraetId: grundgeraetId, lungenautomatId: null);
+        var updated = await ApiMountAsync(flascheId: null, grundgeraetId: grundgeraetId, lungenautomatId: null);
         if (updated is null) return;
 
         _config = updated;
@@ -135,7 +135,7 @@ public partial class View_PAGeraet_bauen : ContentView, IOverlayAware
             return;
         }
 
-        var updated = await ApiMountAsync(flaschenId: null, grundgeraetId: null, lungenautomatId: lungenautomatId);
+        var updated = await ApiMountAsync(flascheId: null, grundgeraetId: null, lungenautomatId: lungenautomatId);
         if (updated is null) return;
 
         _config = updated;

@@ -3,7 +3,6 @@ using FireDB.Views.Controls;
 using FireDB.Views.Popups;
 using System.Collections.Concurrent;
 using System.Text.Json;
-using static FireDB.Views.Tabs.Tab_Einsatzplanung;
 
 namespace FireDB.Views
 {

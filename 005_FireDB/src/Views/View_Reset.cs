@@ -182,7 +182,7 @@ public partial class View_Reset : ContentView
             // The first call runs with preview enabled and passes the literal phrase so the server
             // can compute affected rows. The destructive call happens only after the user retypes
             // the same phrase below.
-            var preview = await _api.FullResetAsync("FIREDB RESET", reason, preview: true);
+            var preview = await _api.FullResetAsync("FIREDB RESET", reason, dryRun: true);
             // The total sums row counts across tables, e.g. {a: 3, b: 7} gives 10 in 2 tables.
             var total = preview.AffectedRows.Values.Sum();
             var proceed = await _mainPage.DisplayAlert(
@@ -194,7 +194,7 @@ public partial class View_Reset : ContentView
                 await _mainPage.DisplayAlert("Abgebrochen", "Bestätigung stimmt nicht überein.", "OK");
                 return;
             }
-            var result = await _api.FullResetAsync(confirmation, reason!);
+            var result = await _api.FullResetAsync(confirmation, reason!, dryRun: false);
             await ShowResultAsync(result);
             await LoadCatalogAsync();
         }
