@@ -1,24 +1,24 @@
 using FireDB.Helpers;
 using FireDB.Services;
 using FireDB.Shared.Constants;
-using Microsoft.Maui.ApplicationModel;
-using Microsoft.Maui.Controls;
 
 namespace FireDB.Views;
 
 /// <summary>
-/// The respiratory protection views (PA devices, masks, lung demand valves) take input only from
-/// users who may create or edit respiratory records; for others the view stays readable but
-/// disabled. The rights are checked again whenever the access context changes.
+/// Applies the member's respiratory-protection rights to an equipment view (bottles, masks, lung
+/// demand valves, base units): without the create or edit target the view shows its data but takes
+/// no input. It follows later changes of the access context (login, logout, policy reload).
 /// </summary>
-internal static class RespiratoryAccessUi
+public static class RespiratoryAccessUi
 {
-    public static void Apply(VisualElement view)
+    public static void Apply(View view)
     {
         var access = ServiceHelper.GetService<IAccessContextService>();
         if (access is null) return;
-        void Update() => view.IsEnabled = access.CanAccess(AccessTargets.RespiratoryCreate) || access.CanAccess(AccessTargets.RespiratoryEdit);
+        void Update() => view.IsEnabled = access.IsSystemAdmin
+            || access.CanAccess(AccessTargets.RespiratoryCreate)
+            || access.CanAccess(AccessTargets.RespiratoryEdit);
         Update();
-        access.Changed += (_, _) => MainThread.BeginInvokeOnMainThread(Update);
+        access.Changed += (_, _) => view.Dispatcher.Dispatch(Update);
     }
 }
