@@ -70,6 +70,7 @@ public static class Collections
         new("material-verleih/ausleihen", "ausleihe_id", IdKind.Text),
         new("abteilunginfo/rules", "id", IdKind.Int),
         new("journal/entries", "journal_id", IdKind.Uuid),
+        new("api/v1/platform/messaging/function-groups", "groupId", IdKind.Text),
     ];
 
     /// <summary>Query fields that page a list instead of filtering it.</summary>
