@@ -103,11 +103,6 @@ namespace FireDB.Models
         public string beschreibung { get; set; }
     }
 
-    public class BrandschutzerziehungUnterlageUpdateDto : BrandschutzerziehungUnterlageCreateDto
-    {
-    }
-
-    /// <summary>A teaching material in stock (anzahl is the current stock).</summary>
     public class BrandschutzerziehungUnterlageReadDto
     {
         public string unterlage_id { get; set; } = "";
@@ -116,6 +111,11 @@ namespace FireDB.Models
         public string hersteller { get; set; }
         public int anzahl { get; set; }
         public string beschreibung { get; set; }
+        public string AnzeigeText => $"{this.typ}: {this.name} ({this.anzahl})";
+    }
+
+    public class BrandschutzerziehungUnterlageUpdateDto : BrandschutzerziehungUnterlageCreateDto
+    {
     }
 
     public class BrandschutzerziehungUnterlageBewegungCreateDto

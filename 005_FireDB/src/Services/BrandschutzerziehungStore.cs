@@ -5,8 +5,9 @@ using FireDB.Models;
 namespace FireDB.Services;
 
 /// <summary>
-/// Fire safety education under "brandschutzerziehung": educators, events, vehicle reservations,
-/// teaching materials and their movements. Every call throws on a non-success status.
+/// Fire-safety education endpoints under "brandschutzerziehung": educators, events (per month or
+/// all), vehicle reservations, teaching materials (Unterlagen) and their stock movements.
+/// Failures throw HttpRequestException with the server's "detail" text when it sends one.
 /// </summary>
 public class BrandschutzerziehungStore
 {
@@ -23,7 +24,6 @@ public class BrandschutzerziehungStore
     public Task<List<BrandschutzerziehungErzieherDto>> GetErzieherAsync()
         => GetListAsync<BrandschutzerziehungErzieherDto>($"{BasePath}/erzieher");
 
-    /// <summary>The events of one calendar month.</summary>
     public Task<List<BrandschutzerziehungVeranstaltungReadDto>> GetVeranstaltungenAsync(int jahr, int monat)
         => GetListAsync<BrandschutzerziehungVeranstaltungReadDto>($"{BasePath}/veranstaltungen?jahr={jahr}&monat={monat}");
 
@@ -40,12 +40,12 @@ public class BrandschutzerziehungStore
         => DeleteAsync($"{BasePath}/veranstaltungen/{Uri.EscapeDataString(veranstaltungId)}");
 
     /// <summary>
-    /// Vehicles already booked in the window; the same conflict route the youth brigade planning
-    /// uses (dates as yyyy-MM-dd, times as hh:mm:ss).
+    /// Vehicle bookings overlapping the window, from the shared reservation route (as the youth
+    /// brigade store asks it).
     /// </summary>
     public Task<List<JfDienstFahrzeugKonfliktDto>> GetFahrzeugKonflikteAsync(DateTime startDate, TimeSpan startTime, DateTime endDate, TimeSpan endTime)
         => GetListAsync<JfDienstFahrzeugKonfliktDto>(
-            $"fahrzeug-reservierungen/konflikte" +
+            "fahrzeug-reservierungen/konflikte" +
             $"?start_date={startDate:yyyy-MM-dd}" +
             $"&start_time={Uri.EscapeDataString(startTime.ToString(@"hh\:mm\:ss"))}" +
             $"&end_date={endDate:yyyy-MM-dd}" +
@@ -72,30 +72,53 @@ public class BrandschutzerziehungStore
     public Task<BrandschutzerziehungUnterlageBewegungReadDto> CreateUnterlageBewegungAsync(BrandschutzerziehungUnterlageBewegungCreateDto dto)
         => SendAsync<BrandschutzerziehungUnterlageBewegungReadDto>(HttpMethod.Post, $"{BasePath}/unterlagen-bewegungen", dto);
 
-    /// <summary>Confirms how much of a movement was actually used up.</summary>
+    /// <summary>
+    /// Reports the quantity actually used for a movement that was planned for an event.
+    /// </summary>
     public Task<BrandschutzerziehungUnterlageBewegungReadDto> ConfirmUnterlageVerbrauchAsync(string bewegungId, BrandschutzerziehungUnterlageVerbrauchConfirmDto dto)
-        => SendAsync<BrandschutzerziehungUnterlageBewegungReadDto>(HttpMethod.Post, $"{BasePath}/unterlagen-bewegungen/{Uri.EscapeDataString(bewegungId)}/verbrauch", dto);
+        => SendAsync<BrandschutzerziehungUnterlageBewegungReadDto>(HttpMethod.Patch, $"{BasePath}/unterlagen-bewegungen/{Uri.EscapeDataString(bewegungId)}", dto);
 
     public Task DeleteUnterlageBewegungAsync(string bewegungId)
         => DeleteAsync($"{BasePath}/unterlagen-bewegungen/{Uri.EscapeDataString(bewegungId)}");
 
     private async Task<List<T>> GetListAsync<T>(string path)
     {
-        var resp = await _api.GetAsync(path);
-        resp.EnsureSuccessStatusCode();
+        using var resp = await _api.GetAsync(path);
+        await EnsureSuccessAsync(resp);
         return await resp.Content.ReadFromJsonAsync<List<T>>(_json) ?? new();
     }
 
     private async Task<T> SendAsync<T>(HttpMethod method, string path, object dto)
     {
-        var resp = await _api.SendAsync(new HttpRequestMessage(method, path) { Content = JsonContent.Create(dto, dto.GetType(), options: _json) });
-        resp.EnsureSuccessStatusCode();
+        using var req = new HttpRequestMessage(method, path) { Content = JsonContent.Create(dto, dto.GetType(), options: _json) };
+        using var resp = await _api.SendAsync(req);
+        await EnsureSuccessAsync(resp);
         return (await resp.Content.ReadFromJsonAsync<T>(_json))!;
     }
 
     private async Task DeleteAsync(string path)
     {
-        var resp = await _api.DeleteAsync(path);
-        resp.EnsureSuccessStatusCode();
+        using var resp = await _api.DeleteAsync(path);
+        await EnsureSuccessAsync(resp);
+    }
+
+    private static async Task EnsureSuccessAsync(HttpResponseMessage resp)
+    {
+        if (resp.IsSuccessStatusCode) return;
+        var body = await resp.Content.ReadAsStringAsync();
+        try
+        {
+            using var doc = JsonDocument.Parse(body);
+            if (doc.RootElement.ValueKind == JsonValueKind.Object
+                && doc.RootElement.TryGetProperty("detail", out var d)
+                && d.ValueKind == JsonValueKind.String)
+                body = d.GetString() ?? body;
+        }
+        catch (JsonException)
+        {
+        }
+        throw new HttpRequestException(string.IsNullOrWhiteSpace(body)
+            ? $"Serverfehler: {(int)resp.StatusCode} {resp.ReasonPhrase}"
+            : body);
     }
 }
