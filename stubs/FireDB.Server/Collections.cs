@@ -70,6 +70,13 @@ public static class Collections
         new("material-verleih/ausleihen", "ausleihe_id", IdKind.Text),
         new("abteilunginfo/rules", "id", IdKind.Int),
         new("journal/entries", "journal_id", IdKind.Uuid),
+        new("rote-seiten/bereiche", "bereich_id", IdKind.Uuid),
+        new("rote-seiten/kontakte", "kontakt_id", IdKind.Uuid),
+        new("brandschutzerziehung/erzieher", "mitglied_id", IdKind.Uuid),
+        new("brandschutzerziehung/veranstaltungen", "veranstaltung_id", IdKind.Uuid),
+        new("brandschutzerziehung/unterlagen", "unterlage_id", IdKind.Uuid),
+        new("brandschutzerziehung/unterlagen-bewegungen", "bewegung_id", IdKind.Uuid),
+        new("brandschutzerziehung/fahrzeug-reservierungen", "reservierung_id", IdKind.Uuid),
         new("api/v1/platform/messaging/function-groups", "groupId", IdKind.Text),
     ];
 
