@@ -148,6 +148,96 @@ public partial class View_Brandschutzerziehung : ContentView
 
     #region MaterialOverlay
 
+    /// <summary>
+    /// Opens the lending dialog on a MaterialOverlayState: pick an item and an event, set the window
+    /// and the quantity, then plan one loan.
+    /// </summary>
+    private async void ShowMaterialOverlay()
+    {
+        var state = new MaterialOverlayState { owner = this };
+        List<BrandschutzerziehungVeranstaltungReadDto> allEvents;
+        try
+        {
+            state.allItems = await _materialStore.GetAllAsync();
+            allEvents = await _store.GetAlleVeranstaltungenAsync();
+        }
+        catch (Exception ex)
+        {
+            await _mainPage.DisplayAlert("Material", ex.Message, "OK");
+            return;
+        }
+
+        state.search = EntryField();
+        state.search.Placeholder = "Material suchen";
+        state.search.TextChanged += state.OnSearchTextChanged;
+        state.startDate = new DatePicker { Date = DateTime.Today, Format = "dd.MM.yy" };
+        state.startTime = new TimePicker { Time = new TimeSpan(0, 1, 0), Format = "HH:mm" };
+        state.endDate = new DatePicker { Date = DateTime.Today, Format = "dd.MM.yy" };
+        state.endTime = new TimePicker { Time = new TimeSpan(23, 59, 0), Format = "HH:mm" };
+        state.anzahl = EntryField();
+        state.anzahl.Placeholder = "Anzahl";
+        state.anzahl.Keyboard = Keyboard.Numeric;
+        state.save = new Button { Text = "Speichern", Style = TryGetStyle(StylePopupPrimary) };
+        state.save.Clicked += state.OnSaveClicked;
+        state.filteredItems = new ObservableCollection<MaterialVerleihGegenstandReadDto>();
+        state.ApplyFilter();
+        state.materialList = SelectionList(state.filteredItems, "Keine Gegenstände gefunden.", state.BuildMaterialCard, 320);
+        state.materialList.SelectionChanged += state.OnMaterialSelectionChanged;
+        var eventList = SelectionList(OrderedEvents(allEvents), "Keine Veranstaltungen gefunden.", state.BuildEventCard, 365);
+        eventList.SelectionChanged += state.OnEventSelectionChanged;
+        state.UpdateInputState();
+
+        var form = new Grid
+        {
+            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star) },
+            RowDefinitions = { new RowDefinition(GridLength.Auto), new RowDefinition(GridLength.Auto) },
+            ColumnSpacing = 12,
+            RowSpacing = 8
+        };
+        AddFormField(form, "Ausleihdatum", state.startDate, 0, 0);
+        AddFormField(form, "Ausleihzeit", state.startTime, 0, 1);
+        AddFormField(form, "Anzahl", state.anzahl, 0, 2);
+        AddFormField(form, "Rückgabedatum", state.endDate, 1, 0);
+        AddFormField(form, "Rückgabezeit", state.endTime, 1, 1);
+
+        ShowOverlay("Material ausleihen", new VerticalStackLayout
+        {
+            Spacing = 12,
+            Children = { SelectionColumns("Material", state.search, state.materialList, eventList), SectionTitle("Ausleihe planen"), form }
+        }, state.save, null, 1080, 720, closeText: "Abbrechen");
+    }
+
+    /// <summary>
+    /// A single-selection list with its empty text and item template, as the overlays' pickers use it.
+    /// </summary>
+    private static CollectionView SelectionList(System.Collections.IEnumerable items, string emptyText, Func<object> template, double height)
+        => new CollectionView
+        {
+            ItemsSource = items,
+            SelectionMode = SelectionMode.Single,
+            HeightRequest = height,
+            EmptyView = EmptyLabel(emptyText),
+            ItemTemplate = new DataTemplate(template)
+        };
+
+    private static ObservableCollection<BrandschutzerziehungVeranstaltungReadDto> OrderedEvents(IEnumerable<BrandschutzerziehungVeranstaltungReadDto> events)
+        => new(events.OrderBy(x => x.datum).ThenBy(x => x.betreff));
+
+    /// <summary>
+    /// The item column (title, search, list) beside the event column.
+    /// </summary>
+    private static Grid SelectionColumns(string title, Entry search, View list, View eventList)
+    {
+        var eventSection = new VerticalStackLayout { Spacing = 8, Children = { SectionTitle("Veranstaltung"), eventList } };
+        Grid.SetColumn(eventSection, 1);
+        return new Grid
+        {
+            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star) },
+            ColumnSpacing = 12,
+            Children = { new VerticalStackLayout { Spacing = 8, Children = { SectionTitle(title), search, list } }, eventSection }
+        };
+    }
+
     private sealed class MaterialOverlayState
     {
         public View_Brandschutzerziehung owner;
@@ -317,7 +407,68 @@ public partial class View_Brandschutzerziehung : ContentView
 
     #region VehicleOverlay
 
-    private sealed class VehicleOverlayState
+    /// <summary>
+    /// Opens the vehicle booking dialog on a VehicleOverlayState: pick an event (which sets the
+    /// window and loads the conflicts), then an available vehicle, and reserve it.
+    /// </summary>
+    private async void ShowFahrzeugOverlay()
+    {
+        var state = new VehicleOverlayState { owner = this };
+        List<BrandschutzerziehungVeranstaltungReadDto> allEvents;
+        try
+        {
+            // Only active vehicles can be booked.
+            state.allItems = (await _fahrzeugStore.GetAllAsync()).Where(x => x.fahrzeug_aktiv).ToList();
+            allEvents = await _store.GetAlleVeranstaltungenAsync();
+        }
+        catch (Exception ex)
+        {
+            await _mainPage.DisplayAlert("Fahrzeug", ex.Message, "OK");
+            return;
+        }
+
+        state.vehicleItems = state.allItems.Select(x => new BrandschutzerziehungFahrzeugPlanItem(x, null)).ToList();
+        state.filteredVehicles = new ObservableCollection<BrandschutzerziehungFahrzeugPlanItem>();
+        state.search = EntryField();
+        state.search.Placeholder = "Fahrzeug suchen";
+        state.search.TextChanged += state.OnSearchTextChanged;
+        state.ApplyFilter();
+        state.startDate = new DatePicker { Date = DateTime.Today, Format = "dd.MM.yy" };
+        state.startTime = new TimePicker { Time = new TimeSpan(0, 1, 0), Format = "HH:mm" };
+        state.endDate = new DatePicker { Date = DateTime.Today, Format = "dd.MM.yy" };
+        state.endTime = new TimePicker { Time = new TimeSpan(23, 59, 0), Format = "HH:mm" };
+        state.startDate.DateSelected += state.OnStartDateChanged;
+        state.endDate.DateSelected += state.OnEndDateChanged;
+        state.startTime.PropertyChanged += state.OnStartTimePropertyChanged;
+        state.endTime.PropertyChanged += state.OnEndTimePropertyChanged;
+        state.save = new Button { Text = "Speichern", Style = TryGetStyle(StylePopupPrimary) };
+        state.save.Clicked += state.OnReserveClicked;
+        state.vehicleList = SelectionList(state.filteredVehicles, "Keine Fahrzeuge gefunden.", state.CreateVehicleTemplate, 320);
+        state.vehicleList.SelectionChanged += state.OnVehicleSelectionChanged;
+        var eventList = SelectionList(OrderedEvents(allEvents), "Keine Veranstaltungen gefunden.", state.CreateEventTemplate, 365);
+        eventList.SelectionChanged += state.OnEventSelectionChanged;
+        state.UpdateInputState();
+
+        var form = new Grid
+        {
+            ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Star) },
+            RowDefinitions = { new RowDefinition(GridLength.Auto) },
+            ColumnSpacing = 12,
+            RowSpacing = 8
+        };
+        AddFormField(form, "Start-Datum", state.startDate, 0, 0);
+        AddFormField(form, "Start-Uhrzeit", state.startTime, 0, 1);
+        AddFormField(form, "End-Datum", state.endDate, 0, 2);
+        AddFormField(form, "End-Uhrzeit", state.endTime, 0, 3);
+
+        ShowOverlay("Fahrzeug reservieren", new VerticalStackLayout
+        {
+            Spacing = 12,
+            Children = { SelectionColumns("Fahrzeug", state.search, state.vehicleList, eventList), SectionTitle("Reservierung planen"), form }
+        }, state.save, null, 1080, 680, closeText: "Abbrechen");
+    }
+
+    private sealed partial class VehicleOverlayState
     {
         public View_Brandschutzerziehung owner;
         public BrandschutzerziehungVeranstaltungReadDto? selectedEvent;

@@ -7,8 +7,13 @@ namespace FireDB.Views;
 
 public partial class View_Brandschutzerziehung : ContentView
 {
-    private sealed partial class aph
+    private sealed partial class VehicleOverlayState
     {
+        // The view, the input-state update and the list rebuild under the names this part uses.
+        private View_Brandschutzerziehung mbx => owner;
+        private void mby() => UpdateInputState();
+        private void mbz() => ApplyFilter();
+
         /// <summary>
         /// Reloads vehicle conflicts for the chosen window and rebuilds the vehicle list. Several
         /// pickers can fire this in quick succession, so only the most recent call may apply its
@@ -28,7 +33,7 @@ public partial class View_Brandschutzerziehung : ContentView
             int version = ++availabilityVersion;
             // An end before the start is not queried. The selection is cleared instead, so an
             // inverted window can never be reserved. Equal start and end still passes.
-            if (endDate.Date.Add(endTime.Time) < startDate.Date.Add(startTime.Time))
+            if (endDate.Date!.Value.Add(endTime.Time!.Value) < startDate.Date!.Value.Add(startTime.Time!.Value))
             {
                 selectedVehicle = null;
                 if (vehicleList is not null)
@@ -45,7 +50,7 @@ public partial class View_Brandschutzerziehung : ContentView
             {
                 // The counter check must follow this await. Any picker change made meanwhile
                 // raises the counter.
-                availability = await mbx._store.GetFahrzeugKonflikteAsync(startDate.Date, startTime.Time, endDate.Date, endTime.Time);
+                availability = await mbx._store.GetFahrzeugKonflikteAsync(startDate.Date!.Value, startTime.Time!.Value, endDate.Date!.Value, endTime.Time!.Value);
                 if (version != availabilityVersion)
                 {
                     return;
@@ -196,10 +201,10 @@ public partial class View_Brandschutzerziehung : ContentView
                 {
                     fahrzeug_id = selectedVehicle.fahrzeug_id,
                     veranstaltung_id = selectedEvent.veranstaltung_id,
-                    start_date = startDate.Date.ToString("yyyy-MM-dd"),
-                    start_time = startTime.Time.ToString("hh\\:mm\\:ss"),
-                    end_date = endDate.Date.ToString("yyyy-MM-dd"),
-                    end_time = endTime.Time.ToString("hh\\:mm\\:ss")
+                    start_date = startDate.Date!.Value.ToString("yyyy-MM-dd"),
+                    start_time = startTime.Time!.Value.ToString("hh\\:mm\\:ss"),
+                    end_date = endDate.Date!.Value.ToString("yyyy-MM-dd"),
+                    end_time = endTime.Time!.Value.ToString("hh\\:mm\\:ss")
                 });
                 // On success the overlay closes and events are reloaded so the new reservation
                 // shows up.
@@ -215,6 +220,16 @@ public partial class View_Brandschutzerziehung : ContentView
                 await RefreshAvailabilityAsync();
             }
         }
+    }
+
+    /// <summary>
+    /// Per-row holder of a movement's undo and confirm buttons (see aps.CreateMovementTemplate).
+    /// </summary>
+    private sealed class aqe
+    {
+        public aps mgy;
+        public Microsoft.Maui.Controls.Button undo;
+        public Microsoft.Maui.Controls.Button confirm;
     }
 
     private sealed partial class aps
@@ -240,6 +255,16 @@ public partial class View_Brandschutzerziehung : ContentView
         public Microsoft.Maui.Controls.Entry zuordnungAnzahl;
         public Microsoft.Maui.Controls.Entry bestandsAnzahl;
         public System.Func<object> movementTemplate;
+
+        // The view's members and this state's loaders under the names the handlers in .7 and .8 use.
+        private MainPage _mainPage => view._mainPage;
+        private FireDB.Services.BrandschutzerziehungStore _store => view._store;
+        private System.Threading.Tasks.Task LoadVeranstaltungenAsync() => view.LoadVeranstaltungenAsync();
+        private System.Threading.Tasks.Task LoadDataAsync() => LoadItemsAsync();
+        private System.Threading.Tasks.Task LoadUnterlagenBestandAsync() => LoadItemsAsync();
+        private System.Threading.Tasks.Task LoadMovementHistoryAsync() => LoadEventsAsync();
+        private System.Threading.Tasks.Task LoadUnterlagenBewegungenAsync() => LoadEventsAsync();
+        private void ClearForm() => ClearDetails();
 
         /// <summary>
         /// The stock field shows "0" rather than an empty text. All actions are disabled because
@@ -400,7 +425,9 @@ public partial class View_Brandschutzerziehung : ContentView
                 TextColor = Colors.White,
                 BackgroundColor = Color.FromArgb("#B91C1C")
             };
+#if SECOND_COPY
             handlers.undo.Clicked += handlers.mgz;
+#endif
             handlers.confirm = new Microsoft.Maui.Controls.Button()
             {
                 Text = "✓",
@@ -412,7 +439,11 @@ public partial class View_Brandschutzerziehung : ContentView
                 TextColor = Colors.White,
                 BackgroundColor = Color.FromArgb("#15803D")
             };
+#if SECOND_COPY
             handlers.confirm.Clicked += handlers.mha;
+#else
+            WireUnterlageBewegungButtons(handlers.undo, handlers.confirm);
+#endif
             var grid = new Microsoft.Maui.Controls.Grid
             {
                 ColumnDefinitions =

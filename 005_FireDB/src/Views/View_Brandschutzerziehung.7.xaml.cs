@@ -4,7 +4,10 @@ namespace FireDB.Views;
 
 public partial class View_Brandschutzerziehung : ContentView
 {
-    private async void OnCreateOrUpdate(object? sender, EventArgs e)
+// The Unterlagen overlay's handlers: they work on that overlay's state (aps, in .6).
+private sealed partial class aps
+{
+    internal async void OnCreateOrUpdate(object? sender, EventArgs e)
     {
         if (string.IsNullOrWhiteSpace(typ.Text) || string.IsNullOrWhiteSpace(name.Text))
         {
@@ -56,7 +59,7 @@ public partial class View_Brandschutzerziehung : ContentView
         }
     }
 
-    private async void OnDelete(object? sender, EventArgs e)
+    internal async void OnDelete(object? sender, EventArgs e)
     {
         if (selectedItem is null)
         {
@@ -84,17 +87,17 @@ public partial class View_Brandschutzerziehung : ContentView
         }
     }
 
-    private async void OnAssignToEvent(object? sender, EventArgs e)
+    internal async void OnAssignToEvent(object? sender, EventArgs e)
     {
         await CreateMovementAsync("Veranstaltung", zuordnungAnzahl);
     }
 
-    private async void OnMarkConsumed(object? sender, EventArgs e)
+    internal async void OnMarkConsumed(object? sender, EventArgs e)
     {
         await CreateMovementAsync("Eigenverbrauch", bestandsAnzahl);
     }
 
-    private async void OnRefill(object? sender, EventArgs e)
+    internal async void OnRefill(object? sender, EventArgs e)
     {
         await CreateMovementAsync("Auffuellen", bestandsAnzahl);
     }
@@ -146,7 +149,7 @@ public partial class View_Brandschutzerziehung : ContentView
         }
     }
 
-    private void OnVeranstaltungSelectionChanged(object? sender, SelectionChangedEventArgs e)
+    internal void OnVeranstaltungSelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
         // An empty selection yields null, which disables the assign button again.
         selectedEvent = e.CurrentSelection.OfType<BrandschutzerziehungVeranstaltungReadDto>().FirstOrDefault();
@@ -155,16 +158,19 @@ public partial class View_Brandschutzerziehung : ContentView
         assign.IsEnabled = selectedItem is not null && selectedEvent is not null;
     }
 
+#if SECOND_COPY
     private void OnAttendanceChanged(object? sender, TextChangedEventArgs e)
     {
         UpdateAttendanceSummary();
     }
+#endif
 
-    private void OnNew(object? sender, EventArgs e)
+    internal void OnNew(object? sender, EventArgs e)
     {
         // Clearing the list selection before the form makes the next save create a new entry
         // instead of updating the old one.
         itemList.SelectedItem = null;
         ClearForm();
     }
+}
 }

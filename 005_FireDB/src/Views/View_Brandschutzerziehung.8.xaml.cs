@@ -9,6 +9,9 @@ namespace FireDB.Views;
 
 public partial class View_Brandschutzerziehung : ContentView
 {
+// The Unterlagen overlay's handlers: they work on that overlay's state (aps, in .6).
+private sealed partial class aps
+{
     private void WireUnterlageBewegungButtons(Button undo, Button confirm)
     {
         // Handlers read the button's BindingContext at click time, so a recycled button acts on
@@ -93,4 +96,5 @@ public partial class View_Brandschutzerziehung : ContentView
             await _mainPage.DisplayAlert("Unterlagen", ex.Message, "OK");
         }
     }
+}
 }

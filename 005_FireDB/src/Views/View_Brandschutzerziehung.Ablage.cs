@@ -31,8 +31,10 @@ public partial class View_Brandschutzerziehung
         return;
     }
 
+#if SECOND_COPY
     BrandschutzerziehungUnterlageReadDto? selectedItem = null;
     BrandschutzerziehungVeranstaltungReadDto? selectedEvent = null;
+#endif
     // The list shows filteredItems, sorted by typ and then name. allItems stays the full set that
     // the search filter rebuilds from, so the two must not be swapped.
     var filteredItems = new System.Collections.ObjectModel.ObservableCollection<BrandschutzerziehungUnterlageReadDto>(
@@ -84,6 +86,7 @@ public partial class View_Brandschutzerziehung
     var consume = new Button { Text = "Eigenverbrauch", Style = TryGetStyle(StylePopupSecondary), IsEnabled = false };
     var refill = new Button { Text = "Auffüllen", Style = TryGetStyle(StylePopupSecondary), IsEnabled = false };
 
+#if SECOND_COPY
     var itemList = new CollectionView
     {
         ItemsSource = filteredItems,
@@ -238,6 +241,42 @@ public partial class View_Brandschutzerziehung
     assign.Clicked += async (_, _) => await AssignMaterialToEvent(() => selectedItem, () => selectedEvent, zuordnungAnzahl, allItems, allEvents, filteredItems, orderedEvents);
     consume.Clicked += async (_, _) => await AdjustMaterialStock(() => selectedItem, bestandsAnzahl, hersteller, name, typ, bestand, true, allItems, filteredItems);
     refill.Clicked += async (_, _)  => await AdjustMaterialStock(() => selectedItem, bestandsAnzahl, hersteller, name, typ, bestand, false, allItems, filteredItems);
+#else
+    // The list, its handlers and the actions work on the overlay's state (aps, in .6; handlers in .7/.8).
+    var state = new aps
+    {
+        view = this, search = search, typ = typ, name = name, hersteller = hersteller, bestand = bestand, beschreibung = beschreibung,
+        deleteItem = deleteItem, assign = assign, consume = consume, refill = refill, zuordnungAnzahl = zuordnungAnzahl, bestandsAnzahl = bestandsAnzahl,
+        allItems = allItems, filteredItems = filteredItems, allEvents = allEvents, orderedEvents = orderedEvents
+    };
+    var itemList = new CollectionView
+    {
+        ItemsSource = filteredItems,
+        SelectionMode = SelectionMode.Single,
+        HeightRequest = 250,
+        EmptyView = EmptyLabel("Keine Unterlagen gefunden."),
+        ItemTemplate = new DataTemplate(state.CreateUnterlageTemplate)
+    };
+    state.itemList = itemList;
+    itemList.SelectionChanged += state.OnItemSelectionChanged;
+    var eventList = new CollectionView
+    {
+        ItemsSource = orderedEvents,
+        SelectionMode = SelectionMode.Single,
+        HeightRequest = 250,
+        EmptyView = EmptyLabel("Keine Veranstaltungen gefunden."),
+        ItemTemplate = new DataTemplate(state.CreateEventMovementsTemplate)
+    };
+    eventList.SelectionChanged += state.OnVeranstaltungSelectionChanged;
+    search.TextChanged += (_, _) => state.ApplyFilter();
+    create.Clicked += state.OnNew;
+    save.Clicked += state.OnCreateOrUpdate;
+    deleteItem.Clicked += state.OnDelete;
+    assign.Clicked += state.OnAssignToEvent;
+    consume.Clicked += state.OnMarkConsumed;
+    refill.Clicked += state.OnRefill;
+    state.ClearDetails();
+#endif
 
     var grid = new Grid
     {
@@ -365,7 +404,9 @@ public partial class View_Brandschutzerziehung
 
     // The form starts enabled before any selection. After that, each selection change sets it from
     // whether an item is selected.
+#if SECOND_COPY
     SetFormEnabled(true);
+#endif
 
     // Scrolling is turned off because both lists have a fixed height of 250 and scroll on their
     // own. The create, save and delete buttons go into the left part of the footer.
@@ -615,4 +656,16 @@ public partial class View_Brandschutzerziehung
     _overlayHost = null;
 	}
 
+}
+
+static class ViewApplyExtensions
+{
+    /// <summary>
+    /// Runs the action on the view and returns it, so a view can be set up inline while a layout is built.
+    /// </summary>
+    public static T Apply<T>(this T target, Action<T> action)
+    {
+        action(target);
+        return target;
+    }
 }
