@@ -402,9 +402,9 @@ public partial class View_Brandschutzerziehung
         }
     };
 
+#if SECOND_COPY
     // The form starts enabled before any selection. After that, each selection change sets it from
     // whether an item is selected.
-#if SECOND_COPY
     SetFormEnabled(true);
 #endif
 
