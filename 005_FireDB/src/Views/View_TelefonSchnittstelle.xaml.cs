@@ -736,3 +736,15 @@ public partial class View_TelefonSchnittstelle : ContentView
         return null;
     }
 }
+
+/// <summary>
+/// Shows a string list as one line behind the label the converter parameter gives ("Protokolle: a, b").
+/// </summary>
+internal sealed class TelefonStringArrayJoinConverter : IValueConverter
+{
+    public object Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
+        => (parameter as string ?? string.Empty) + (value is IEnumerable<string> items ? string.Join(", ", items.Where(x => !string.IsNullOrWhiteSpace(x))) : value?.ToString() ?? string.Empty);
+
+    public object ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture)
+        => throw new NotSupportedException();
+}
