@@ -1,0 +1,46 @@
+using FireDB.Host;
+using FireDB.Server;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FireDB.Tests;
+
+/// <summary>
+/// A job's setting: the server stand-in in this process on its fixed ports, a fresh app data folder,
+/// and the program started through the host stand-in as the start command does.
+/// </summary>
+public sealed class Shell : IAsyncDisposable
+{
+    public const string AdminUser = "admin", AdminPassword = "geheim", AdminRfid = "04A1B2C3", DeviceCode = "DEV-1234";
+    public const string ServerAddress = "https://localhost:8000/";
+
+    private Shell(FireDbServer server, HostSession host) { Server = server; Host = host; }
+
+    public FireDbServer Server { get; }
+    public HostSession Host { get; }
+
+    /// <summary>Starts both; <paramref name="configured"/> stores the server address first, as a finished first run does.</summary>
+    public static async Task<Shell> StartAsync(bool configured = true, ServerSettings? settings = null)
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("firedb-test-").FullName);
+        var server = await FireDbServer.StartAsync(settings ?? new ServerSettings(AdminUser, AdminPassword, AdminRfid, DeviceCode));
+        if (configured)
+            new FireDB.Config.ClientConfigurationStore().Save(new Uri(ServerAddress), new Uri(ServerAddress), "test-server", "FireDB-Server");
+        return new Shell(server, HostSession.Start());
+    }
+
+    /// <summary>Runs the lines one after another and returns what the host printed after the last.</summary>
+    public string Run(params string[] lines)
+    {
+        var page = Host.Show();
+        foreach (var line in lines)
+            page = Host.Execute(line);
+        return page;
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        Host.Dispose();
+        await Server.DisposeAsync();
+    }
+}
