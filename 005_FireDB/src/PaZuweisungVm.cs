@@ -12,6 +12,8 @@ using Microsoft.Maui.Graphics;
 using Microsoft.Maui.ApplicationModel;
 using FireDB.Models;
 
+namespace FireDB;
+
 
 public class FzgZuweisungVm : INotifyPropertyChanged
     {
