@@ -62,9 +62,9 @@ public sealed class UiThread : SynchronizationContext, IDisposable
 
     internal void Hold() => Interlocked.Increment(ref _pending);
 
-    internal void Release()
+    internal void Release(bool active = true)
     {
-        Interlocked.Exchange(ref _lastActivity, Environment.TickCount64);
+        if (active) Interlocked.Exchange(ref _lastActivity, Environment.TickCount64);
         Interlocked.Decrement(ref _pending);
     }
 
@@ -75,9 +75,10 @@ public sealed class UiThread : SynchronizationContext, IDisposable
         foreach (var (callback, state, counted) in _queue.GetConsumingEnumerable())
         {
             if (!counted) Interlocked.Increment(ref _pending);
+            PeriodicWork.TakeRan();
             try { callback(state); }
             catch (Exception e) { Unhandled?.Invoke(e); }
-            finally { Release(); }
+            finally { Release(active: !PeriodicWork.TakeRan()); }   // a timer's work leaves the UI quiet
         }
     }
 
@@ -115,7 +116,7 @@ internal sealed class UiDispatcher(UiThread ui) : IDispatcher
     public IDispatcherTimer CreateTimer() => new UiTimer(ui);
 }
 
-/// <summary>A dispatcher timer whose ticks run on the UI thread; ticks don't count as pending work.</summary>
+/// <summary>A dispatcher timer whose ticks run on the UI thread; ticks and their work don't count as pending work.</summary>
 internal sealed class UiTimer(UiThread ui) : IDispatcherTimer
 {
     private Timer? _timer;
@@ -143,7 +144,36 @@ internal sealed class UiTimer(UiThread ui) : IDispatcherTimer
     {
         if (_timer == null) return;
         if (!IsRepeating) Stop();
-        Tick?.Invoke(this, EventArgs.Empty);
+        PeriodicWork.Run(() => Tick?.Invoke(this, EventArgs.Empty));
+    }
+}
+
+/// <summary>
+/// Marks the work a dispatcher timer starts: its tick and, through the execution context, what the tick
+/// awaits and the requests it sends. Such periodic work (a clock, a status poll, a pulse animation)
+/// never ends, so the host doesn't wait for it.
+/// </summary>
+internal static class PeriodicWork
+{
+    private static readonly AsyncLocal<bool> s_current = new(e => { if (e.CurrentValue) t_ran = true; });
+    [ThreadStatic] private static bool t_ran;
+
+    /// <summary>True in code that a timer's tick started.</summary>
+    public static bool Current => s_current.Value;
+
+    public static void Run(Action tick)
+    {
+        var context = ExecutionContext.Capture();
+        if (context == null) { tick(); return; }
+        ExecutionContext.Run(context, _ => { s_current.Value = true; tick(); }, null);
+    }
+
+    /// <summary>True when periodic work ran on this thread since the last call.</summary>
+    public static bool TakeRan()
+    {
+        bool ran = t_ran;
+        t_ran = false;
+        return ran;
     }
 }
 

@@ -14,7 +14,7 @@ public static class RfidRoutes
     {
         var sockets = new ConcurrentDictionary<WebSocket, string>();
 
-        api.Map("/rfid/ws", async (HttpContext context) =>
+        api.Map("/rfid/ws", async (HttpContext context, IHostApplicationLifetime lifetime) =>
         {
             if (!context.WebSockets.IsWebSocketRequest)
             {
@@ -24,10 +24,12 @@ public static class RfidRoutes
             using var socket = await context.WebSockets.AcceptWebSocketAsync();
             sockets[socket] = context.Request.Query["workstation"].ToString();
             var buffer = new byte[1024];
+            // The socket ends with the client or with the server's stop.
+            using var ended = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted, lifetime.ApplicationStopping);
             try
             {
                 while (socket.State == WebSocketState.Open)
-                    if ((await socket.ReceiveAsync(buffer, context.RequestAborted)).MessageType == WebSocketMessageType.Close)
+                    if ((await socket.ReceiveAsync(buffer, ended.Token)).MessageType == WebSocketMessageType.Close)
                         await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "bye", CancellationToken.None);
             }
             catch (Exception e) when (e is WebSocketException or OperationCanceledException) { }
