@@ -19,7 +19,7 @@ public sealed class HostSession : IDisposable
     public const string AppStart = "FireDB.MauiProgram, FireDB";
 
     public const string Commands =
-        "show, click <name|text>, type <name> <text>, pick <name> <item>, check <name>, select <list> <index>, back, quit";
+        "show, click <name|text>, type <name|placeholder> <text>, pick <name> <item>, check <name>, select <list> <index>, back, quit";
 
     private sealed record Dialog(string Text, Func<string, bool> TryAnswer);
 
@@ -136,7 +136,7 @@ public sealed class HostSession : IDisposable
             switch (verb)
             {
                 case "click": screen.Click(rest); break;
-                case "type": screen.Type(first, second); break;
+                case "type": screen.Type(rest); break;
                 case "pick": screen.Pick(first, second); break;
                 case "check": screen.Check(rest); break;
                 case "select": screen.Select(first, second); break;

@@ -15,7 +15,7 @@ internal sealed class HostException(string message) : Exception(message);
 
 internal sealed class Screen
 {
-    private sealed record Node(Element Element, string? Name, string? Text);
+    private sealed record Node(Element Element, string? Name, string? Text, string Kind);
     private sealed record ItemRef(Element List, int Index, object? Item);
 
     // Views rendered for list items, kept per list so an item keeps its view between commands.
@@ -64,10 +64,10 @@ internal sealed class Screen
                 Add(rb, indent, "RadioButton", rb.Content?.ToString(), (rb.IsChecked ? "(o) " : "( ) ") + rb.Content, off);
                 return;
             case Entry en:
-                Add(en, indent, "Entry", null, Quote(en.IsPassword ? new string('*', en.Text?.Length ?? 0) : en.Text, en.Placeholder), off);
+                Add(en, indent, "Entry", en.Placeholder, Quote(en.IsPassword ? new string('*', en.Text?.Length ?? 0) : en.Text, en.Placeholder), off);
                 return;
             case InputView iv:   // Editor, SearchBar
-                Add(iv, indent, iv is SearchBar ? "SearchBar" : "Editor", null, Quote(iv.Text, iv.Placeholder), off);
+                Add(iv, indent, iv is SearchBar ? "SearchBar" : "Editor", iv.Placeholder, Quote(iv.Text, iv.Placeholder), off);
                 return;
             case Picker p:
                 string items = string.Join(" | ", p.Items);
@@ -235,7 +235,7 @@ internal sealed class Screen
     private void Add(Element e, int indent, string kind, string? text, string? value = null, string flags = "")
     {
         string? name = Name(e);
-        _nodes.Add(new Node(e, name, text));
+        _nodes.Add(new Node(e, name, text, kind));
         _text.Append(' ', indent).Append(kind);
         if (name != null) _text.Append(' ').Append(name);
         string shown = value ?? text ?? "";
@@ -263,12 +263,23 @@ internal sealed class Screen
 
     // ---- actions ----
 
-    public Element Find(string key)
+    /// <summary>
+    /// The control by its x:Name, else by its text (an entry's placeholder), else the one unnamed
+    /// control of that kind ("CheckBox"); among those <paramref name="accept"/> takes, when given.
+    /// </summary>
+    public Element Find(string key, Func<Element, bool>? accept = null) =>
+        TryFind(key, accept) ?? throw new HostException($"no control '{key.Trim()}' on this page");
+
+    private Element? TryFind(string key, Func<Element, bool>? accept = null)
     {
         key = key.Trim();
-        var node = _nodes.FirstOrDefault(n => string.Equals(n.Name, key, StringComparison.OrdinalIgnoreCase))
-            ?? _nodes.FirstOrDefault(n => string.Equals(n.Text?.Trim(), key, StringComparison.OrdinalIgnoreCase));
-        return node?.Element ?? throw new HostException($"no control '{key}' on this page");
+        var nodes = _nodes.Where(n => accept == null || accept(n.Element)).ToList();
+        var node = nodes.FirstOrDefault(n => string.Equals(n.Name, key, StringComparison.OrdinalIgnoreCase))
+            ?? nodes.FirstOrDefault(n => string.Equals(n.Text?.Trim(), key, StringComparison.OrdinalIgnoreCase));
+        if (node != null) return node.Element;
+        var ofKind = nodes.Where(n => n.Name == null && string.Equals(n.Kind, key, StringComparison.OrdinalIgnoreCase)).ToList();
+        if (ofKind.Count > 1) throw new HostException($"{ofKind.Count} unnamed controls '{key}' on this page: name one by its text");
+        return ofKind.FirstOrDefault()?.Element;
     }
 
     public void Click(string key)
@@ -301,9 +312,22 @@ internal sealed class Screen
         throw new HostException($"'{key}' can't be clicked");
     }
 
-    public void Type(string key, string text)
+    /// <summary>Types into the control named by the longest leading words of <paramref name="line"/> (a placeholder may have spaces) the rest.</summary>
+    public void Type(string line)
     {
-        var target = Find(key);
+        var words = line.Split(' ');
+        for (int n = words.Length; n > 0; n--)
+        {
+            string key = string.Join(' ', words[..n]);
+            if (TryFind(key, TakesText) is { } target) { Type(target, key, string.Join(' ', words[n..])); return; }
+        }
+        throw new HostException($"no control '{words[0]}' on this page");
+    }
+
+    private static bool TakesText(Element e) => e is InputView or DatePicker or TimePicker or Slider or Stepper or Picker;
+
+    private static void Type(Element target, string key, string text)
+    {
         if (target is VisualElement { IsEnabled: false }) throw new HostException($"'{key}' is disabled");
         switch (target)
         {
@@ -313,7 +337,7 @@ internal sealed class Screen
             case TimePicker tp: tp.Time = TimeSpan.Parse(text, CultureInfo.InvariantCulture); return;
             case Slider sl: sl.Value = double.Parse(text, CultureInfo.InvariantCulture); return;
             case Stepper st: st.Value = double.Parse(text, CultureInfo.InvariantCulture); return;
-            case Picker: Pick(key, text); return;
+            case Picker: Pick(target, key, text); return;
         }
         throw new HostException($"'{key}' takes no text");
     }
@@ -322,9 +346,11 @@ internal sealed class Screen
         DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d
         : DateTime.Parse(text, CultureInfo.GetCultureInfo("de-DE"));
 
-    public void Pick(string key, string item)
+    public void Pick(string key, string item) => Pick(Find(key), key, item);
+
+    private static void Pick(Element target, string key, string item)
     {
-        if (Find(key) is not Picker picker) throw new HostException($"'{key}' is no picker");
+        if (target is not Picker picker) throw new HostException($"'{key}' is no picker");
         if (!picker.IsEnabled) throw new HostException($"'{key}' is disabled");
         int index = picker.Items.ToList().FindIndex(i => string.Equals(i?.Trim(), item.Trim(), StringComparison.OrdinalIgnoreCase));
         if (index < 0) throw new HostException($"'{key}' has no item '{item}'; items: {string.Join(" | ", picker.Items)}");
@@ -378,7 +404,7 @@ internal sealed class Screen
         {
             var name = $"#item{r.Index}";
             var nodes = new Screen();
-            nodes._nodes.Add(new Node(v, name, null));
+            nodes._nodes.Add(new Node(v, name, null, "Item"));
             nodes.Click(name);
             return;
         }
