@@ -1,0 +1,57 @@
+using System.Net.Http.Json;
+using Xunit;
+
+namespace FireDB.Tests;
+
+/// <summary>The shell's login jobs, run from the start through the host: user name and password, a wrong password, logout, RFID card.</summary>
+public class ShellLoginTests
+{
+    private static readonly string[] LoginAsAdmin =
+        ["click Btn_Login", $"type Username_entry {Shell.AdminUser}", $"type rfid_entry {Shell.AdminPassword}", "click Login_Main"];
+
+    [Fact]
+    public async Task LogsInWithUserNameAndPassword()
+    {
+        await using var shell = await Shell.StartAsync(configured: true);
+        var page = shell.Run(LoginAsAdmin);
+        Assert.Contains("LoginStatusLabel: Willkommen, admin (Admin)!", page);
+        Assert.Contains("Btn_Login: btn_logout.png", page);
+        Assert.Single(shell.Server.State.Sessions);
+    }
+
+    [Fact]
+    public async Task WrongPasswordIsRefused()
+    {
+        await using var shell = await Shell.StartAsync(configured: true);
+        var page = shell.Run("click Btn_Login", $"type Username_entry {Shell.AdminUser}", "type rfid_entry falsch", "click Login_Main");
+        Assert.Contains("LoginStatusLabel: Login fehlgeschlagen. Bitte überprüfe deine Eingaben.", page);
+        Assert.Contains("Btn_Login: btn_login.png", page);
+        Assert.Empty(shell.Server.State.Sessions);
+    }
+
+    [Fact]
+    public async Task LogsOut()
+    {
+        await using var shell = await Shell.StartAsync(configured: true);
+        shell.Run(LoginAsAdmin);
+        Assert.Contains("ALERT: Logout", shell.Run("click Btn_Login"));
+        var page = shell.Run("Ja");
+        Assert.Contains("LoginStatusLabel: Warte auf RFID…", page);
+        Assert.Contains("Btn_Login: btn_login.png", page);
+        Assert.DoesNotContain("BtnAdmin", page);
+    }
+
+    [Fact]
+    public async Task LogsInWithRfidCardAtTheReader()
+    {
+        await using var shell = await Shell.StartAsync(configured: true);
+        using var reader = new HttpClient { BaseAddress = new Uri(Shell.ServerAddress) };
+        // The card is presented once the app's rfid/ws socket listens (the reader reports where it delivered the scan).
+        for (int i = 0; i < 50; i++, await Task.Delay(200))
+            if ((await (await reader.PostAsJsonAsync("rfid/reader/scan", new { uid = Shell.AdminRfid })).Content.ReadAsStringAsync()).Contains("\"delivered\":1"))
+                break;
+        var page = shell.Run("show");
+        Assert.Contains("LoginStatusLabel: Willkommen, admin (Admin)!", page);
+        Assert.Single(shell.Server.State.Sessions);
+    }
+}
