@@ -230,6 +230,8 @@ public sealed class HostSession : IDisposable
         // Nothing is drawn: a scroll is done at once, a script finds no page to run in.
         ["RequestScrollTo"] = (_, view, _) => ((IScrollView)view).ScrollFinished(),
         ["EvaluateJavaScriptAsync"] = (_, _, args) => (args as EvaluateJavaScriptAsyncRequest)?.TrySetResult(null!),
+        // A focus request is granted: there is no keyboard focus to move.
+        ["Focus"] = (_, _, args) => (args as FocusRequest)?.TrySetResult(true),
     };
 
     private Screen CurrentScreen()
