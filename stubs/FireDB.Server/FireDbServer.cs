@@ -32,6 +32,7 @@ public sealed class FireDbServer : IAsyncDisposable
         var api = app.MapGroup("").RequireHost($"*:{apiPort}");
         api.MapShell(state);
         api.MapPlatform(state);
+        api.MapPim(state);
         api.MapRfid();
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);

@@ -79,6 +79,23 @@ public static class ShellRoutes
             });
         });
         api.MapGet("/api/v1/access/catalog", () => Results.Json(Catalog));
+        // The function areas assigned to the user's role (kept as function-area/roles objects: roleId, items, functionAreaRevision).
+        api.MapGet("/api/v1/access/function-area/me", (HttpRequest r) =>
+        {
+            if (CurrentUser(state, r) is not { } user) return Results.Unauthorized();
+            var role = RoleOf(state, user);
+            JsonObject? assigned;
+            lock (state.Gate)
+                assigned = (JsonObject?)state.Collection("function-area/roles")
+                    .FirstOrDefault(o => string.Equals(Json.Text(o["roleId"]), role, StringComparison.OrdinalIgnoreCase))?.DeepClone();
+            return Results.Json(new JsonObject
+            {
+                ["role"] = role,
+                ["items"] = assigned?["items"]?.DeepClone() ?? new JsonArray(),
+                ["policyRevision"] = 1,
+                ["functionAreaRevision"] = assigned?["functionAreaRevision"]?.DeepClone() ?? 1,
+            });
+        });
 
         api.MapGet("/einsatz/aktuell", () => Json.Body(Latest(state, "einsatz", "einsatzstartdatum")));
         api.MapGet("/dienst/aktuell", () => Json.Body(Latest(state, "dienst", "dienststartdatum")));
@@ -174,6 +191,8 @@ public static class ShellRoutes
     public static bool IsAdmin(ServerState state, JsonObject user)
         => user == state.Admin || string.Equals(Json.Field(user, "APP_ROLLE"), "Admin", StringComparison.OrdinalIgnoreCase);
 
+    public static string RoleOf(ServerState state, JsonObject user) => user == state.Admin ? "Admin" : Json.Field(user, "APP_ROLLE") ?? "Mitglied";
+
     public static string DisplayName(JsonObject user)
     {
         var name = Json.Field(user, "display_name")
@@ -209,7 +228,7 @@ public static class ShellRoutes
         var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
         state.Sessions[token] = user;
         var id = Json.Field(user, "mitglied_id");
-        var role = user == state.Admin ? "Admin" : Json.Field(user, "APP_ROLLE") ?? "Mitglied";
+        var role = RoleOf(state, user);
         var name = DisplayName(user);
         return Results.Json(new
         {

@@ -23,6 +23,7 @@ public sealed class Shell : IAsyncDisposable
     public static async Task<Shell> StartAsync(bool configured = true, ServerSettings? settings = null)
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("firedb-test-").FullName);
+        FireDB.SessionState.ClearAuth();   // a new program starts with no one logged in, as the last test's may have left one
         var server = await FireDbServer.StartAsync(settings ?? new ServerSettings(AdminUser, AdminPassword, AdminRfid, DeviceCode));
         if (configured)
             new FireDB.Config.ClientConfigurationStore().Save(new Uri(ServerAddress), new Uri(ServerAddress), "test-server", "FireDB-Server");
