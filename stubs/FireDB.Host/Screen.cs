@@ -58,7 +58,7 @@ internal sealed class Screen
                 Add(b, indent, "Button", b.Text, null, off);
                 return;
             case ImageButton ib:
-                Add(ib, indent, "ImageButton", null, (ib.Source as FileImageSource)?.File, off);
+                Add(ib, indent, "ImageButton", (ib.Source as FileImageSource)?.File, null, off); // found by its image file
                 return;
             case RadioButton rb:
                 Add(rb, indent, "RadioButton", rb.Content?.ToString(), (rb.IsChecked ? "(o) " : "( ) ") + rb.Content, off);

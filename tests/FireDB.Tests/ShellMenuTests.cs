@@ -11,8 +11,8 @@ public class ShellMenuTests
         ["click Btn_Login", $"type Username_entry {user}", $"type rfid_entry {password}", "click Login_Main"];
 
     // Admin shows only to the admin, Funktionsbereich only to a member without admin rights; the view's
-    // mark is one of its controls (the PIM window's once its dashboard loaded). The support overlay has
-    // no named close button the host can click, so it is only opened.
+    // mark is one of its controls (the PIM window's once its dashboard loaded); the support overlay
+    // closes with its close button.
     [Theory]
     [InlineData("BtnMitgliederverwaltung", "Mv_Dokumente", "click btn_back", false)]
     [InlineData("BtnBeteiligung", "Btn_Einsatzbeteiligung", "click btn_home", false)]
@@ -21,8 +21,8 @@ public class ShellMenuTests
     [InlineData("BtnAdmin", "Admin_AAO_Open", "click btn_back", false)]
     [InlineData("BtnFunktionsbereich", "verfügbare Funktionen · Mitglied", "click btn_home", true)]
     [InlineData("BtnInventory", "Meine Aufgaben (0)", "back", false)]
-    [InlineData("BtnSupport", "SupportMessageEditor", null, false)]
-    public async Task EachMenuButtonOpensItsViewAndBackOrHomeReturns(string button, string mark, string? back, bool member)
+    [InlineData("BtnSupport", "SupportMessageEditor", "click icon_no.png", false)]
+    public async Task EachMenuButtonOpensItsViewAndBackOrHomeReturns(string button, string mark, string back, bool member)
     {
         await using var shell = await Shell.StartAsync();
         lock (shell.Server.State.Gate)
@@ -35,7 +35,6 @@ public class ShellMenuTests
         var page = shell.Run("click " + button);
         Assert.Contains(mark, page);
         Assert.DoesNotContain("unhandled exception", page);
-        if (back is null) return;
 
         page = shell.Run(back);
         Assert.DoesNotContain(mark, page);
