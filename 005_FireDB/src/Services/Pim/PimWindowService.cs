@@ -7,9 +7,10 @@ namespace FireDB.Services.Pim;
 /// <summary>
 /// Opens procurement and inventory (the PIM workspace) in its own window, at most one at a time; a
 /// second request activates the open window and navigates it. Without a login or without inventory
-/// access nothing opens.
+/// access nothing opens. The app creates it at its start, before a first run has stored the server
+/// address, so it resolves the access context and the workspaces only when it opens.
 /// </summary>
-public sealed class PimWindowService(IPimWorkspaceFactory workspaces, IAccessContextService access) : IPimWindowService
+public sealed class PimWindowService(IServiceProvider services) : IPimWindowService
 {
     private Window? window;
     private IPimWorkspaceSession? session;
@@ -20,6 +21,7 @@ public sealed class PimWindowService(IPimWorkspaceFactory workspaces, IAccessCon
     {
         if (!SessionState.IsAuthenticated)
             return Task.FromResult(PimWindowOpenResult.DeniedUnauthenticated);
+        var access = services.GetRequiredService<IAccessContextService>();
         if (!access.IsSystemAdmin && !access.CanAccess(AccessTargets.Inventory))
             return Task.FromResult(PimWindowOpenResult.DeniedAccess);
 
@@ -31,7 +33,7 @@ public sealed class PimWindowService(IPimWorkspaceFactory workspaces, IAccessCon
             return Task.FromResult(PimWindowOpenResult.Activated);
         }
 
-        var opened = workspaces.Create();
+        var opened = services.GetRequiredService<IPimWorkspaceFactory>().Create();
         if (request is not null) opened.Navigate(request);
         else opened.OpenDashboard();
         var newWindow = new Window(new ContentPage { Title = "Beschaffung & Inventar", Content = opened.WorkspaceView }) { Title = "Beschaffung & Inventar" };
