@@ -30,6 +30,10 @@ public sealed class Shell : IAsyncDisposable
         return new Shell(server, HostSession.Start());
     }
 
+    /// <summary>The lines that log a user in at the start page with user name and password.</summary>
+    public static string[] Login(string user = AdminUser, string password = AdminPassword) =>
+        ["click Btn_Login", $"type Username_entry {user}", $"type rfid_entry {password}", "click Login_Main"];
+
     /// <summary>Runs the lines one after another and returns what the host printed after the last.</summary>
     public string Run(params string[] lines)
     {

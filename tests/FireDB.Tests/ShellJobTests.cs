@@ -26,7 +26,7 @@ public class ShellJobTests
         Assert.Equal(shell.Server.State.ServerId, stored.Current?.ServerId);
 
         // The session that began before the address was stored reaches the server too: an admin's access opens a view.
-        page = shell.Run("click Btn_Login", $"type Username_entry {Shell.AdminUser}", $"type rfid_entry {Shell.AdminPassword}", "click Login_Main", "click BtnAtemschutz");
+        page = shell.Run([.. Shell.Login(), "click BtnAtemschutz"]);
         Assert.Contains("Btn_PAGzuweisenEinsatz", page);
     }
 

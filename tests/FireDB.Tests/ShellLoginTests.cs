@@ -6,14 +6,11 @@ namespace FireDB.Tests;
 /// <summary>The shell's login jobs, run from the start through the host: user name and password, a wrong password, logout, RFID card.</summary>
 public class ShellLoginTests
 {
-    private static readonly string[] LoginAsAdmin =
-        ["click Btn_Login", $"type Username_entry {Shell.AdminUser}", $"type rfid_entry {Shell.AdminPassword}", "click Login_Main"];
-
     [Fact]
     public async Task LogsInWithUserNameAndPassword()
     {
         await using var shell = await Shell.StartAsync(configured: true);
-        var page = shell.Run(LoginAsAdmin);
+        var page = shell.Run(Shell.Login());
         Assert.Contains("LoginStatusLabel: Willkommen, admin (Admin)!", page);
         Assert.Contains("Btn_Login: btn_logout.png", page);
         Assert.Single(shell.Server.State.Sessions);
@@ -23,7 +20,7 @@ public class ShellLoginTests
     public async Task WrongPasswordIsRefused()
     {
         await using var shell = await Shell.StartAsync(configured: true);
-        var page = shell.Run("click Btn_Login", $"type Username_entry {Shell.AdminUser}", "type rfid_entry falsch", "click Login_Main");
+        var page = shell.Run(Shell.Login(Shell.AdminUser, "falsch"));
         Assert.Contains("LoginStatusLabel: Login fehlgeschlagen. Bitte überprüfe deine Eingaben.", page);
         Assert.Contains("Btn_Login: btn_login.png", page);
         Assert.Empty(shell.Server.State.Sessions);
@@ -33,7 +30,7 @@ public class ShellLoginTests
     public async Task LogsOut()
     {
         await using var shell = await Shell.StartAsync(configured: true);
-        shell.Run(LoginAsAdmin);
+        shell.Run(Shell.Login());
         Assert.Contains("ALERT: Logout", shell.Run("click Btn_Login"));
         var page = shell.Run("Ja");
         Assert.Contains("LoginStatusLabel: Warte auf RFID…", page);

@@ -7,9 +7,6 @@ public class ShellMenuTests
 {
     private const string Member = "max", MemberPassword = "pw";
 
-    private static string[] Login(string user, string password) =>
-        ["click Btn_Login", $"type Username_entry {user}", $"type rfid_entry {password}", "click Login_Main"];
-
     // Admin shows only to the admin, Funktionsbereich only to a member without admin rights; the view's
     // mark is one of its controls (the PIM window's once its dashboard loaded); the support overlay
     // closes with its close button.
@@ -30,7 +27,7 @@ public class ShellMenuTests
             {
                 ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["APP_USERNAME"] = Member, ["APP_PASSWORT"] = MemberPassword, ["VORNAME"] = "Max",
             });
-        shell.Run(member ? Login(Member, MemberPassword) : Login(Shell.AdminUser, Shell.AdminPassword));
+        shell.Run(member ? Shell.Login(Member, MemberPassword) : Shell.Login());
 
         var page = shell.Run("click " + button);
         Assert.Contains(mark, page);
@@ -57,7 +54,7 @@ public class ShellMenuTests
             });
         }
 
-        var page = shell.Run(Login(Shell.AdminUser, Shell.AdminPassword));
+        var page = shell.Run(Shell.Login());
 
         Assert.Contains("AktuellerEinsatzLabel: #2026000042 / 05.03.2026 - Brand", page);
         Assert.Contains("AktuellerDienstLabel: #D-7 /  06.03.2026 - Atemschutz", page);

@@ -9,7 +9,7 @@ public class ShellMessageTests
     private static async Task<Shell> StartLoggedInAsync()
     {
         var shell = await Shell.StartAsync();
-        var page = shell.Run("click Btn_Login", $"type Username_entry {Shell.AdminUser}", $"type rfid_entry {Shell.AdminPassword}", "click Login_Main");
+        var page = shell.Run(Shell.Login());
         Assert.Contains("Willkommen, admin", page);
         return shell;
     }
