@@ -19,13 +19,13 @@ public sealed class Part005LayerCollection { }
 [Collection("Part005Layer")]
 public sealed class Part005LayerTests
 {
-    private sealed class Recorder(Func<HttpRequestMessage, HttpStatusCode> status) : HttpMessageHandler
+    private sealed class Recorder(Func<HttpRequestMessage, HttpStatusCode> status, string body = "{}") : HttpMessageHandler
     {
         public List<HttpRequestMessage> Requests { get; } = new();
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
         {
             Requests.Add(request);
-            return Task.FromResult(new HttpResponseMessage(status(request)) { Content = new StringContent("{}") });
+            return Task.FromResult(new HttpResponseMessage(status(request)) { Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json") });
         }
     }
 
@@ -191,30 +191,20 @@ public sealed class Part005LayerTests
         }
     }
     // --- Drinks: checkout, server error texts, report rows ---
-    private sealed class Answer(HttpStatusCode status, string body) : HttpMessageHandler
-    {
-        public List<string> Paths { get; } = new();
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            Paths.Add(request.RequestUri!.PathAndQuery);
-            return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent(body, System.Text.Encoding.UTF8, "application/json") });
-        }
-    }
-
     [Fact]
     public async Task GetraenkeCheckout_RefusesEmptySale_AndDatesTheSaleToday()
     {
-        var answer = new Answer(HttpStatusCode.OK, "{\"verkauf_id\":\"v1\",\"total_eur\":2.5}");
+        var answer = new Recorder(_ => HttpStatusCode.OK, "{\"verkauf_id\":\"v1\",\"total_eur\":2.5}");
         var store = new FireDB.Services.GetraenkeStore.GetraenkeCheckoutStore(Client(answer), null!);
         var sale = new FireDB.Models.GetraenkeModels.GetraenkeCheckoutCreateDto { MitgliedId = "m1" };
         await Assert.ThrowsAsync<ArgumentException>(() => store.CheckoutAsync(sale));
-        Assert.Empty(answer.Paths);
+        Assert.Empty(answer.Requests);
 
         sale.Positionen.Add(new() { ArtikelId = "a1", Menge = 2 });
         var result = await store.CheckoutAsync(sale);
         Assert.Equal(("v1", 2.5m), (result.VerkaufId, result.TotalEur));
         Assert.Equal(DateOnly.FromDateTime(DateTime.Now), sale.VerkaufDatum);
-        Assert.Equal("/getraenke/checkout", answer.Paths.Single());
+        Assert.Equal("/getraenke/checkout", answer.Requests.Single().RequestUri!.PathAndQuery);
     }
 
     [Theory]
@@ -223,7 +213,7 @@ public sealed class Part005LayerTests
     [InlineData("<html>kaputt</html>", "Serverfehler (422): <html>kaputt</html>")]
     public async Task GetraenkeBestellung_ServerErrorText_IsReadFromFastApiDetail(string body, string expected)
     {
-        var store = new FireDB.Services.GetraenkeStore.GetraenkeBestellungenStore(Client(new Answer(HttpStatusCode.UnprocessableEntity, body)));
+        var store = new FireDB.Services.GetraenkeStore.GetraenkeBestellungenStore(Client(new Recorder(_ => HttpStatusCode.UnprocessableEntity, body)));
         var ex = await Assert.ThrowsAsync<Exception>(() => store.DeleteBestellungAsync("b1"));
         Assert.Equal(expected, ex.Message);
     }
@@ -234,7 +224,7 @@ public sealed class Part005LayerTests
         var rows = "{\"rows\":[{\"bewegung_typ\":\"zugang\",\"getraenke_marke\":\"Brau\",\"getraenke_name\":\"Pils\",\"menge\":12," +
                    "\"no_sale\":true,\"rechnungsnummer\":\"R1\",\"rechnung_position\":2,\"kaeufer_name\":\"Anna\",\"amount_eur\":-4.5}]}";
         var vm = new FireDB.ViewModels.GetraenkeBilanzViewModel(
-            new FireDB.Services.GetraenkeStore.GetraenkeBilanzStore(Client(new Answer(HttpStatusCode.OK, rows))))
+            new FireDB.Services.GetraenkeStore.GetraenkeBilanzStore(Client(new Recorder(_ => HttpStatusCode.OK, rows))))
         { ReportType = "lager_transaktion" };
         await vm.LoadAsync();
         var row = vm.Rows.Single();
@@ -276,9 +266,9 @@ public sealed class Part005LayerTests
     [InlineData("b 1", "/rote-seiten/kontakte?bereich_id=b%201")]
     public async Task RoteSeitenKontakte_AllWithoutArea_ElseOneArea(string? bereich, string expected)
     {
-        var answer = new Answer(HttpStatusCode.OK, "[]");
+        var answer = new Recorder(_ => HttpStatusCode.OK, "[]");
         var store = new FireDB.Services.RoteSeitenStore(Client(answer), new System.Text.Json.JsonSerializerOptions());
         Assert.Empty(await store.GetKontakteAsync(bereich));
-        Assert.Equal(expected, answer.Paths.Single());
+        Assert.Equal(expected, answer.Requests.Single().RequestUri!.PathAndQuery);
     }
 }
