@@ -229,13 +229,7 @@ namespace FireDB
 
                 // Example: category "Allgemeine Frage" gives the subject "FireDB Support -
                 // Allgemeine Frage".
-                var subject = $"FireDB Support - {category}";
-                var body =
-                    GetLoggedInUserLine() + "\n" +
-                    $"Kategorie: {category}\n\n" +
-                    $"Nachricht:\n{message}\n";
-
-                await SendSupportEmailAsync(subject, body);
+                await ExecuteSupportSendInternalAsync(category, message);
 
                 await DisplayAlert("Gesendet", "Dein Support-Ticket wurde per E-Mail versendet.", "OK");
             }
