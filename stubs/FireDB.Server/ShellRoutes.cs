@@ -1,6 +1,7 @@
 // Stand-in for the FireDB server: the API routes (port 8000) that compute something: discovery,
 // device authorization, bootstrap (refuses every product key), health, login and tokens, access,
-// current incident and duty, department info, app info, barcode look-ups, next ids, map points.
+// current incident and duty, department info, app info, barcode look-ups, next ids, map points,
+// catalogue makers, the item pool's counts.
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using FireDB.Shared.Constants;
@@ -179,6 +180,30 @@ public static class ShellRoutes
         });
         api.MapGet("/mitglied-quavivel/map-points", () => MapPoints(state, "mitglied-quavivel"));
         api.MapGet("/ortswehr/map_points", () => MapPoints(state, "ortswehr"));
+        // The makers named in a catalogue, each once, sorted.
+        foreach (var katalog in new[] { "schutz/katalog", "ausruestung/katalog" })
+            api.MapGet($"/{katalog}/hersteller", () =>
+            {
+                lock (state.Gate)
+                    return Results.Json(state.Collection(katalog).Select(o => Json.Field(o, "hersteller")).OfType<string>()
+                        .Distinct(StringComparer.OrdinalIgnoreCase).Order().ToList());
+            });
+        // The items in the pool counted per kind (gruppe, typ, hersteller, modell, groesse, barcode), optionally of one gruppe.
+        api.MapGet("/items/pool_agg", (string? gruppe) =>
+        {
+            string[] keys = ["gruppe", "typ", "hersteller", "modell", "groesse", "barcode"];
+            lock (state.Gate)
+                return Results.Json(state.Collection("items")
+                    .Where(o => Json.Field(o, "location_type") == "pool" && (gruppe == null || Json.Field(o, "gruppe") == gruppe))
+                    .GroupBy(o => string.Join("\u001f", keys.Select(k => Json.Field(o, k))))
+                    .Select(g =>
+                    {
+                        var row = new JsonObject();
+                        foreach (var k in keys) row[k] = Json.Field(g.First(), k);
+                        row["anzahl"] = g.Count();
+                        return row;
+                    }).ToList());
+        });
     }
 
     public static JsonObject? CurrentUser(ServerState state, HttpRequest r)

@@ -1,0 +1,30 @@
+using Xunit;
+
+namespace FireDB.Tests;
+
+public class ShellAdminTests
+{
+    // Each tile of the admin grid opens its view with what it loads from the server (no failed-load
+    // alert, no unhandled exception); btn_back returns to the admin grid.
+    [Theory]
+    [InlineData("Schutzkleidung", "LblBestandCount: (0 Items)")]
+    [InlineData("Dienstkleidung", "SbBestandSearch")]
+    [InlineData("Kleidung Zuweisen", "Pool – Ausrüstung / Dienstkleidung / Uniform")]
+    [InlineData("Verbrauch", "CvArtikel: 0 items")]
+    [InlineData("Mitgliedergruppen", "Verteilergruppen verwalten")]
+    [InlineData("PA-Flaschen", "EntryScan")]
+    public async Task EachAdminTileOpensItsViewAndBackReturnsToTheGrid(string tile, string mark)
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Run("click Btn_Login", $"type Username_entry {Shell.AdminUser}", $"type rfid_entry {Shell.AdminPassword}", "click Login_Main", "click BtnAdmin");
+
+        var page = shell.Run("click " + tile);
+        Assert.Contains(mark, page);
+        Assert.DoesNotContain("unhandled exception", page);
+        Assert.DoesNotContain("ALERT", page);
+
+        page = shell.Run("click btn_back");
+        Assert.DoesNotContain(mark, page);
+        Assert.Contains("Admin_AAO_Open", page);
+    }
+}
