@@ -187,6 +187,24 @@ public sealed class Part001And006Tests
         Assert.Equal(Parse(gaps), result.Gaps);
     }
 
+    [Fact]
+    public async Task ShiftRefreshLoop_waits_a_growing_backoff_after_each_failed_refresh()
+    {
+        var waits = new List<TimeSpan>();
+        var done = new TaskCompletionSource();
+        await using var loop = new ShiftRefreshLoop(async _ => { await Task.Yield(); throw new HttpRequestException("404"); }, _ => { }, (time, ct) =>
+        {
+            waits.Add(time);
+            if (waits.Count == 3) done.TrySetResult();
+            return waits.Count >= 3 ? Task.Delay(Timeout.Infinite, ct) : Task.CompletedTask;
+        });
+        await loop.SetActiveAsync(true);
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(3, loop.FailureCount);
+        Assert.InRange(waits[0].TotalSeconds, 27, 33);
+        Assert.InRange(waits[2].TotalSeconds, 108, 120);
+    }
+
     [Theory]
     [InlineData("valid")]
     [InlineData("unknown-key")]

@@ -117,7 +117,14 @@ namespace FireDB.Shared.ShiftPlanning
             {
                 try
                 {
-                    await RefreshAsync(ct).ConfigureAwait(false);
+                    try
+                    {
+                        await RefreshAsync(ct).ConfigureAwait(false);
+                    }
+                    catch (Exception error) when (error is not OperationCanceledException || !ct.IsCancellationRequested)
+                    {
+                        // RefreshAsync has already exposed the failure; the wait below backs off.
+                    }
                     if (ct.IsCancellationRequested)
                         break;
                     // Example with defaults: two failures give 15 * 2^2 = 60 s; four or more reach
