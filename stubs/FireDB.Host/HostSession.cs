@@ -214,7 +214,14 @@ public sealed class HostSession : IDisposable
 
     private void AttachTree(Element element, IMauiContext context)
     {
-        if (element is VisualElement { Handler: null } view) Attach(view, new HostViewHandler(ViewCommands()), context);
+        if (element is VisualElement { Handler: null } view)
+        {
+            Attach(view, new HostViewHandler(ViewCommands()), context);
+            // As WinUI does, new content gets its handler before its Loaded: MAUI sends Loaded while parenting it,
+            // after this event and before the window's DescendantAdded.
+            if (view is IContentView holder)
+                view.PropertyChanged += (_, e) => { if (e.PropertyName == "Content" && holder.Content is Element content) AttachTree(content, context); };
+        }
         foreach (var child in ((IElementController)element).LogicalChildren) AttachTree(child, context);
     }
 
