@@ -80,10 +80,14 @@ public static class Collections
         new("brandschutzerziehung/unterlagen-bewegungen", "bewegung_id", IdKind.Uuid),
         new("brandschutzerziehung/fahrzeug-reservierungen", "reservierung_id", IdKind.Uuid),
         new("api/v1/platform/messaging/function-groups", "groupId", IdKind.Text),
+        new("api/v1/mobile/firebuddy/device/pending", "deviceId", IdKind.Text),
+        new("api/v1/mobile/media", "mediaId", IdKind.Uuid),
+        new("api/v1/media-portal/publications", "id", IdKind.Uuid),
+        new("api/v1/platform/building-plans", "buildingPlanId", IdKind.Uuid),
     ];
 
-    /// <summary>Query fields that page a list instead of filtering it.</summary>
-    private static readonly HashSet<string> PagingFields = new(StringComparer.OrdinalIgnoreCase) { "limit", "offset" };
+    /// <summary>Query fields that page a list instead of filtering it; active_only=true keeps the objects not archived.</summary>
+    private static readonly HashSet<string> PagingFields = new(StringComparer.OrdinalIgnoreCase) { "limit", "offset", "active_only" };
 
     public static void MapCollections(this IEndpointRouteBuilder api, ServerState state)
     {
@@ -105,6 +109,7 @@ public static class Collections
         lock (state.Gate) items = state.Collection(c.Route).Select(o => (JsonObject)o.DeepClone()).ToList();
         foreach (var (field, value) in query.Where(q => !PagingFields.Contains(q.Key)))
             items = items.Where(o => string.Equals(Json.Text(o[field]), value.ToString(), StringComparison.OrdinalIgnoreCase));
+        if (query["active_only"] == "true") items = items.Where(o => Json.Text(o["isArchived"]) != "true");
         if (int.TryParse(query["offset"], out var offset)) items = items.Skip(offset);
         if (int.TryParse(query["limit"], out var limit)) items = items.Take(limit);
         return items.ToList();

@@ -33,6 +33,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapShell(state);
         api.MapPlatform(state);
         api.MapPim(state);
+        api.MapAdmin(state);
         api.MapRfid();
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);

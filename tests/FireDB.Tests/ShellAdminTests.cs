@@ -13,6 +13,13 @@ public class ShellAdminTests
     [InlineData("Verbrauch", "CvArtikel: 0 items")]
     [InlineData("Mitgliedergruppen", "Verteilergruppen verwalten")]
     [InlineData("PA-Flaschen", "EntryScan")]
+    [InlineData("Fahrzeuge", "FireBuddy_PendingDevices_Picker")]
+    [InlineData("KoAtEx per Einsatz", "LblStatus: 0 Einsätze")]
+    [InlineData("Getraenkewart", "CvOpenOrders: 0 items")]
+    [InlineData("Einsatzmedien", "StatusLabel: 0 Medien geladen.")]
+    [InlineData("Presseberichte", "StatusLabel: 0 Presseberichte gefunden.")]
+    [InlineData("Gebäudepläne", "0 Gebaeudeplaene geladen.")]
+    [InlineData("Taktik-Zeichen Editor", "CvSaved: 0 items")]
     public async Task EachAdminTileOpensItsViewAndBackReturnsToTheGrid(string tile, string mark)
     {
         await using var shell = await Shell.StartAsync();
