@@ -84,6 +84,11 @@ public static class Collections
         new("api/v1/mobile/media", "mediaId", IdKind.Uuid),
         new("api/v1/media-portal/publications", "id", IdKind.Uuid),
         new("api/v1/platform/building-plans", "buildingPlanId", IdKind.Uuid),
+        new("api/v1/access/roles", "roleId", IdKind.Text),
+        new("api/v1/access/policies", "targetId", IdKind.Text),
+        new("api/v1/access/audit", "eventId", IdKind.Uuid),
+        new("api/v1/access/function-area/catalog", "navigationId", IdKind.Text),
+        new("api/v1/access/function-area/roles", "roleId", IdKind.Text),
     ];
 
     /// <summary>Query fields that page a list instead of filtering it; active_only=true keeps the objects not archived.</summary>

@@ -80,14 +80,14 @@ public static class ShellRoutes
             });
         });
         api.MapGet("/api/v1/access/catalog", () => Results.Json(Catalog));
-        // The function areas assigned to the user's role (kept as function-area/roles objects: roleId, items, functionAreaRevision).
+        // The function areas assigned to the user's role (kept as api/v1/access/function-area/roles objects: roleId, items, functionAreaRevision).
         api.MapGet("/api/v1/access/function-area/me", (HttpRequest r) =>
         {
             if (CurrentUser(state, r) is not { } user) return Results.Unauthorized();
             var role = RoleOf(state, user);
             JsonObject? assigned;
             lock (state.Gate)
-                assigned = (JsonObject?)state.Collection("function-area/roles")
+                assigned = (JsonObject?)state.Collection("api/v1/access/function-area/roles")
                     .FirstOrDefault(o => string.Equals(Json.Text(o["roleId"]), role, StringComparison.OrdinalIgnoreCase))?.DeepClone();
             return Results.Json(new JsonObject
             {

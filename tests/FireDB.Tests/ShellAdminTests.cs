@@ -20,6 +20,7 @@ public class ShellAdminTests
     [InlineData("Presseberichte", "StatusLabel: 0 Presseberichte gefunden.")]
     [InlineData("Gebäudepläne", "0 Gebaeudeplaene geladen.")]
     [InlineData("Taktik-Zeichen Editor", "CvSaved: 0 items")]
+    [InlineData("Zugriffsberechtigungen", "QUAVIVEL Scope-Modus: Disabled")]
     public async Task EachAdminTileOpensItsViewAndBackReturnsToTheGrid(string tile, string mark)
     {
         await using var shell = await Shell.StartAsync();
