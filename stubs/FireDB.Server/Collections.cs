@@ -89,10 +89,12 @@ public static class Collections
         new("api/v1/access/audit", "eventId", IdKind.Uuid),
         new("api/v1/access/function-area/catalog", "navigationId", IdKind.Text),
         new("api/v1/access/function-area/roles", "roleId", IdKind.Text),
+        new("api/v1/shiftplanning/calendars", "calendar_id", IdKind.Uuid),
+        new("api/v1/aao", "aao_id", IdKind.Uuid),
     ];
 
-    /// <summary>Query fields that page a list instead of filtering it; active_only=true keeps the objects not archived.</summary>
-    private static readonly HashSet<string> PagingFields = new(StringComparer.OrdinalIgnoreCase) { "limit", "offset", "active_only" };
+    /// <summary>Query fields that page a list instead of filtering it; active_only=true keeps the objects not archived; own (the caller's own shift calendars) keeps all here.</summary>
+    private static readonly HashSet<string> PagingFields = new(StringComparer.OrdinalIgnoreCase) { "limit", "offset", "active_only", "own" };
 
     public static void MapCollections(this IEndpointRouteBuilder api, ServerState state)
     {

@@ -34,6 +34,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapPlatform(state);
         api.MapPim(state);
         api.MapAdmin(state);
+        api.MapShiftPlanning(state);
         api.MapRfid();
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);

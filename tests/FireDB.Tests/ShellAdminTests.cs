@@ -5,7 +5,7 @@ namespace FireDB.Tests;
 public class ShellAdminTests
 {
     // Each tile of the admin grid opens its view with what it loads from the server (no failed-load
-    // alert, no unhandled exception); btn_back returns to the admin grid.
+    // alert, no unhandled exception); btn_back (the host's back for a second window) returns to the admin grid.
     [Theory]
     [InlineData("Schutzkleidung", "LblBestandCount: (0 Items)")]
     [InlineData("Dienstkleidung", "SbBestandSearch")]
@@ -21,7 +21,9 @@ public class ShellAdminTests
     [InlineData("Gebäudepläne", "0 Gebaeudeplaene geladen.")]
     [InlineData("Taktik-Zeichen Editor", "CvSaved: 0 items")]
     [InlineData("Zugriffsberechtigungen", "QUAVIVEL Scope-Modus: Disabled")]
-    public async Task EachAdminTileOpensItsViewAndBackReturnsToTheGrid(string tile, string mark)
+    [InlineData("Schichtplan", "ShiftPlanning_Status: Noch kein Kalender vorhanden.", "back")]
+    [InlineData("Alarm- und Ausrückeordnung", "Picker AAO_Selector: (none)", "back")]
+    public async Task EachAdminTileOpensItsViewAndBackReturnsToTheGrid(string tile, string mark, string close = "click btn_back")
     {
         await using var shell = await Shell.StartAsync();
         shell.Run("click Btn_Login", $"type Username_entry {Shell.AdminUser}", $"type rfid_entry {Shell.AdminPassword}", "click Login_Main", "click BtnAdmin");
@@ -31,7 +33,7 @@ public class ShellAdminTests
         Assert.DoesNotContain("unhandled exception", page);
         Assert.DoesNotContain("ALERT", page);
 
-        page = shell.Run("click btn_back");
+        page = shell.Run(close);
         Assert.DoesNotContain(mark, page);
         Assert.Contains("Admin_AAO_Open", page);
     }
