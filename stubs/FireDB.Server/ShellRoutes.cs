@@ -175,6 +175,9 @@ public static class ShellRoutes
                     display_name = DisplayName(m),
                     vorname = Json.Field(m, "VORNAME") ?? Json.Field(m, "vorname"),
                     nachname = Json.Field(m, "NACHNAME") ?? Json.Field(m, "nachname"),
+                    personalnummer = Json.Field(m, "PERS_NR"),
+                    abteilung = Json.Field(m, "ABTEILUNG"),
+                    dienstgrad = Json.Field(m, "DNST_GR"),
                     aktiv = true,
                 }).ToList());
         });

@@ -2132,7 +2132,7 @@ public partial class View_Mitglieder_Main : ContentView
                 ? allMembers
                 : FilterMemberSummaries(allMembers, query).ToList();
 
-            var popup = new QuavivelMemberSearchFooterPopup(matches
+            var popup = new Popups.QuavivelMemberSearchPopup(_quavivelMemberStore, matches
                 .OrderBy(m => m.Nachname)
                 .ThenBy(m => m.Vorname));
 
