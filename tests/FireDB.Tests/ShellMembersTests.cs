@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using FireDB.Server;
 using Xunit;
@@ -43,5 +44,33 @@ public class ShellMembersTests
         var left = Assert.Single(Stored(shell, "mitglied-quavivel"));
         Assert.Equal("Annika", Json.Field(left, "VORNAME"));
         Assert.Equal("4711", Json.Field(left, "PERS_NR"));
+    }
+
+    [Fact]
+    public async Task EnrolsACardAtTheReaderAndTheMemberLogsInWithIt()
+    {
+        await using var shell = await OpenAsync("Mitglieder");
+        shell.Run("click Neues Mitglied", "type Nachname Meier", "type Vorname Anna", "click FireDB", "click RFID einlesen");
+        var page = await ScanUntilAsync(shell, "04aa55ee", "RFID empfangen: 04AA55EE");
+        Assert.Contains("Entry: \"04AA55EE\" (RFID-Tag UID)", page);
+        shell.Run("click Speichern", "OK");
+        Assert.Equal("04AA55EE", Json.Field(Assert.Single(Stored(shell, "mitglied-quavivel")), "RFID_UID"));
+
+        Assert.Contains("Warte auf RFID", shell.Run("click Btn_Login", "Ja"));
+        await ScanUntilAsync(shell, "04AA55EE", "LoginStatusLabel: Willkommen, Anna Meier (Mitglied)!");
+    }
+
+    /// <summary>Presents the card at the reader stand-in until the page shows <paramref name="mark"/> (the app's socket may still connect).</summary>
+    private static async Task<string> ScanUntilAsync(Shell shell, string uid, string mark)
+    {
+        using var reader = new HttpClient { BaseAddress = new Uri(Shell.ServerAddress) };
+        var page = "";
+        for (int i = 0; i < 50 && !page.Contains(mark); i++, await Task.Delay(200))
+        {
+            await reader.PostAsJsonAsync("rfid/reader/scan", new { uid });
+            page = shell.Run("show");
+        }
+        Assert.Contains(mark, page);
+        return page;
     }
 }
