@@ -1,5 +1,7 @@
 // Stand-in for the FireDB server: the members' routes that check or compute: a member (mitglied-quavivel)
-// is stored only with a name (NACHNAME and VORNAME of its Personenstammdaten); otherwise the plain collection.
+// is stored only with a name (NACHNAME and VORNAME of its Personenstammdaten); a vehicle's Maschinisten
+// (kept as the fahrzeug's "maschinisten" ids) and a member's briefings read from them; role assignments
+// (kept in api/v1/access/role-assignments) with their scopes, readiness and end.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -20,6 +22,95 @@ public static class MemberRoutes
             var body = await Json.ReadObjectAsync(r);
             return MissingName(body) ?? Collections.Update(state, members, id, body, replace: true);
         }).WithOrder(-1);
+
+        // A vehicle's Maschinisten: the member ids kept on the fahrzeug; a member's briefings: one per vehicle.
+        api.MapGet("/fahrzeug/{id}/maschinisten", (string id) => Collections.Find(state, Collections.Info("fahrzeug"), id) is { } f
+            ? Results.Json(Ids(f["maschinisten"])) : Results.NotFound());
+        api.MapPut("/fahrzeug/{id}/maschinisten", async (string id, HttpRequest r) =>
+        {
+            var ids = Ids(await JsonNode.ParseAsync(r.Body)).Distinct().ToList();
+            var result = Collections.Update(state, Collections.Info("fahrzeug"), id, new JsonObject { ["maschinisten"] = new JsonArray([.. ids.Select(i => JsonValue.Create(i))]) }, replace: false);
+            return result is IStatusCodeHttpResult { StatusCode: 404 } ? result : Results.Json(ids);
+        });
+        api.MapGet("/mitglied-quavivel/{id}/fahrzeug_einweisungen", (string id) =>
+        {
+            lock (state.Gate)
+                return Results.Json(state.Collection("fahrzeug").Select(f => new JsonObject
+                {
+                    ["fahrzeug_id"] = Json.Text(f["fahrzeug_id"]),
+                    ["fahrzeug_typ"] = Json.Text(f["fahrzeug_typ"]) ?? "",
+                    ["fahrzeug_kennung"] = Json.Text(f["fahrzeug_kennung"]) ?? "",
+                    ["fahrzeug_klarname"] = Json.Text(f["fahrzeug_klarname"]),
+                    ["eingewiesen"] = Ids(f["maschinisten"]).Contains(id, StringComparer.OrdinalIgnoreCase),
+                }).ToList());
+        });
+        api.MapGet("/mitglied-quavivel/{id}/maschinisten_fahrzeuge", (string id) =>
+        {
+            lock (state.Gate)
+                return Results.Json(new { fahrzeug_ids = state.Collection("fahrzeug").Where(f => Ids(f["maschinisten"]).Contains(id, StringComparer.OrdinalIgnoreCase)).Select(f => Json.Text(f["fahrzeug_id"])).ToList() });
+        });
+
+        // Role assignments: a role given to a member within a scope, from/to; an active equal one is refused (409).
+        var assignments = Collections.Info("api/v1/access/role-assignments");
+        api.MapGet("/api/v1/access/role-assignment-scopes", (string scopeType) =>
+        {
+            lock (state.Gate)
+                return Results.Json(scopeType == "Global" ? [new { scopeType, scopeReference = "global", displayName = "Global" }]
+                    : scopeType == "Station" ? state.Collection("ortswehr").Select(o => new { scopeType, scopeReference = Json.Text(o["ortswehr_id"]) ?? "", displayName = Json.Text(o["ortswehr_name"]) ?? "" }).ToList()
+                    : []);
+        });
+        api.MapGet("/api/v1/access/members/{id}/role-assignments", (string id) => Results.Json(Assignments(state, "memberId", id)));
+        api.MapGet("/api/v1/access/roles/{roleId}/assignments", (string roleId) => Results.Json(Assignments(state, "roleId", roleId)));
+        api.MapPost("/api/v1/access/roles/{roleId}/assignments", async (string roleId, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var (memberId, scopeType, scopeReference) = (Json.Text(body["memberId"]), Json.Text(body["scopeType"]), Json.Text(body["scopeReference"]));
+            var role = Collections.Find(state, Collections.Info("api/v1/access/roles"), roleId);
+            var member = state.FindUserById(memberId);
+            if (role is null || member is null) return Results.NotFound();
+            if (Assignments(state, "memberId", memberId!).Any(a => Json.Text(a["roleId"]) == roleId && Json.Text(a["scopeType"]) == scopeType && Json.Text(a["scopeReference"]) == scopeReference && Json.Text(a["active"]) == "true"))
+                return Results.Conflict();
+            string? scopeName;
+            lock (state.Gate)
+                scopeName = scopeType == "Station" ? Json.Text(state.Collection("ortswehr").FirstOrDefault(o => Json.Text(o["ortswehr_id"]) == scopeReference)?["ortswehr_name"]) : scopeType;
+            Collections.Create(state, assignments, new JsonObject
+            {
+                ["memberId"] = memberId, ["memberDisplayName"] = ShellRoutes.DisplayName(member),
+                ["roleId"] = roleId, ["roleDisplayName"] = Json.Text(role["displayName"]) ?? roleId, ["roleType"] = Json.Text(role["roleType"]) ?? "Standard",
+                ["scopeType"] = scopeType, ["scopeReference"] = scopeReference, ["scopeDisplayName"] = scopeName ?? scopeReference,
+                ["effectiveFrom"] = body["effectiveFrom"]?.DeepClone() ?? DateTimeOffset.UtcNow, ["effectiveTo"] = body["effectiveTo"]?.DeepClone(),
+                ["active"] = true, ["missingCapabilities"] = new JsonArray(), ["revision"] = 1,
+            });
+            return Results.StatusCode(201);
+        });
+        // Ends an assignment at the given time, when the caller's revision is still the current one.
+        api.MapPut("/api/v1/access/role-assignments/{id}/end", async (string id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            if (Collections.Find(state, assignments, id) is not { } a) return Results.NotFound();
+            if (Json.Text(a["revision"]) != Json.Text(body["expectedRevision"])) return Results.Conflict();
+            return Collections.Update(state, assignments, id, new JsonObject
+            {
+                ["active"] = false, ["effectiveTo"] = body["effectiveTo"]?.DeepClone() ?? DateTimeOffset.UtcNow, ["revision"] = long.Parse(Json.Text(a["revision"])!) + 1,
+            }, replace: false);
+        });
+    }
+
+    private static List<string> Ids(JsonNode? node) => node is JsonArray a ? a.Select(Json.Text).OfType<string>().ToList() : [];
+
+    /// <summary>The assignments whose <paramref name="field"/> is <paramref name="value"/>, each with its readiness as of now.</summary>
+    private static List<JsonObject> Assignments(ServerState state, string field, string value)
+    {
+        var now = DateTimeOffset.UtcNow;
+        lock (state.Gate)
+            return state.Collection("api/v1/access/role-assignments").Where(a => string.Equals(Json.Text(a[field]), value, StringComparison.OrdinalIgnoreCase)).Select(a =>
+            {
+                var copy = (JsonObject)a.DeepClone();
+                copy["readiness"] = Json.Text(a["active"]) != "true" ? "Inactive"
+                    : DateTimeOffset.TryParse(Json.Text(a["effectiveFrom"]), out var from) && from > now ? "NotYetValid"
+                    : DateTimeOffset.TryParse(Json.Text(a["effectiveTo"]), out var to) && to < now ? "Expired" : "Ready";
+                return copy;
+            }).ToList();
     }
 
     /// <summary>422 naming the first of NACHNAME, VORNAME that the member's Personenstammdaten leave blank.</summary>

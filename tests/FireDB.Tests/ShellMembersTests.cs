@@ -60,6 +60,37 @@ public class ShellMembersTests
         await ScanUntilAsync(shell, "04AA55EE", "LoginStatusLabel: Willkommen, Anna Meier (Mitglied)!");
     }
 
+    [Fact]
+    public async Task MemberListsKeepRecordsShowBriefingsAndAssignRoles()
+    {
+        await using var shell = await OpenAsync("Mitglieder");
+        var page = shell.Run("click Neues Mitglied", "type Nachname Meier", "type Vorname Anna", "click Abteilungen", "click Datensatz anlegen",
+            "type Bezeichnung der Abteilung Einsatzabteilung", "type Eintrittsdatum in die Abteilung 2020-01-01", "click Übernehmen", "click Speichern", "OK");
+        Assert.Contains("ABTEILUNG: Einsatzabteilung · VON: 2020-01-01", page);
+        var member = Assert.Single(Stored(shell, "mitglied-quavivel"));
+        Assert.Equal("Einsatzabteilung", Json.Field(member["records"]?["Abteilungen"], "ABTEILUNG"));
+
+        // The vehicles from the vehicle management, Anna briefed on the HLF; a role to give.
+        lock (shell.Server.State.Gate)
+        {
+            shell.Server.State.Collection("fahrzeug").Add(new JsonObject { ["fahrzeug_id"] = "f1", ["fahrzeug_typ"] = "HLF 20", ["maschinisten"] = new JsonArray(Json.Text(member["mitglied_id"])) });
+            shell.Server.State.Collection("fahrzeug").Add(new JsonObject { ["fahrzeug_id"] = "f2", ["fahrzeug_typ"] = "TLF 3000" });
+            shell.Server.State.Collection("api/v1/access/roles").Add(new JsonObject { ["roleId"] = "lager", ["displayName"] = "Lagerwart", ["allowedScopeTypes"] = new JsonArray("Global") });
+        }
+        page = shell.Run("click Fahrzeuge");
+        Assert.Contains("Label: HLF 20", page);
+        Assert.Contains("Label: TLF 3000", page);
+
+        string[] assign = ["click + Rolle zuweisen", "Lagerwart · Standard", "Global", "Global", "2026-01-01", "Weiter", "Zuweisen"];
+        page = shell.Run(["click PIM", .. assign]);
+        Assert.Contains("Label: Lagerwart", page);
+        Assert.Contains("Label: Bereit", page);
+        Assert.Contains("Diese Rollenzuordnung besteht bereits.", shell.Run(assign));
+        page = shell.Run("OK", "click Zuweisung beenden", "Beenden");
+        Assert.Contains("Label: Inaktiv", page);
+        Assert.Equal("false", Json.Text(Assert.Single(Stored(shell, "api/v1/access/role-assignments"))["active"]));
+    }
+
     /// <summary>Presents the card at the reader stand-in until the page shows <paramref name="mark"/> (the app's socket may still connect).</summary>
     private static async Task<string> ScanUntilAsync(Shell shell, string uid, string mark)
     {
