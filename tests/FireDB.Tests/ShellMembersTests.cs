@@ -91,6 +91,40 @@ public class ShellMembersTests
         Assert.Equal("false", Json.Text(Assert.Single(Stored(shell, "api/v1/access/role-assignments"))["active"]));
     }
 
+    [Fact]
+    public async Task MemberGroupIsCreatedFilledEmptiedAndDeleted()
+    {
+        await using var shell = await Shell.StartAsync();
+        var (anna, bernd) = (AddMember(shell, "Anna", "Meier"), AddMember(shell, "Bernd", "Schulz"));
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Mitgliedergruppen"]);
+
+        Assert.Contains("Bitte einen Gruppennamen eingeben.", shell.Run("select CvLeft 0", "click Gruppe speichern"));
+        var page = shell.Run("OK", "select CvLeft 0", "type EntGroupName Atemschutz", "click Gruppe speichern", "OK");
+        Assert.Contains("Picker PickerGruppe: Atemschutz", page);
+        var group = Assert.Single(Stored(shell, "mitglied_gruppen"));
+        Assert.Equal([anna, bernd], group["mitglied_ids"]!.AsArray().Select(Json.Text));
+
+        page = shell.Run("select CvRight 0", "click Gruppe speichern", "OK");
+        Assert.Contains("CvRight: 1 items", page);
+        Assert.Equal([bernd], Assert.Single(Stored(shell, "mitglied_gruppen"))["mitglied_ids"]!.AsArray().Select(Json.Text));
+
+        shell.Run("click Gruppe löschen", "Ja", "OK");
+        Assert.Empty(Stored(shell, "mitglied_gruppen"));
+    }
+
+    /// <summary>A member as the member form stores it, for the views that list members.</summary>
+    private static string AddMember(Shell shell, string vorname, string nachname)
+    {
+        var id = Guid.NewGuid().ToString("D");
+        lock (shell.Server.State.Gate)
+            shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject
+            {
+                ["mitglied_id"] = id,
+                ["records"] = new JsonObject { ["Personenstammdaten"] = new JsonArray(new JsonObject { ["data_json"] = new JsonObject { ["VORNAME"] = vorname, ["NACHNAME"] = nachname } }) },
+            });
+        return id;
+    }
+
     /// <summary>Presents the card at the reader stand-in until the page shows <paramref name="mark"/> (the app's socket may still connect).</summary>
     private static async Task<string> ScanUntilAsync(Shell shell, string uid, string mark)
     {
