@@ -79,7 +79,6 @@ public static class Collections
         new("brandschutzerziehung/unterlagen", "unterlage_id", IdKind.Uuid),
         new("brandschutzerziehung/unterlagen-bewegungen", "bewegung_id", IdKind.Uuid),
         new("brandschutzerziehung/fahrzeug-reservierungen", "reservierung_id", IdKind.Uuid),
-        new("api/v1/platform/messaging/function-groups", "groupId", IdKind.Text),
         new("api/v1/mobile/firebuddy/device/pending", "deviceId", IdKind.Text),
         new("api/v1/mobile/media", "mediaId", IdKind.Uuid),
         new("api/v1/media-portal/publications", "id", IdKind.Uuid),

@@ -18,28 +18,9 @@ public static class MessageRoutes
             if (!Guid.TryParse(Json.Text(body["sender_uuid"]), out _) || string.IsNullOrEmpty(subject) || string.IsNullOrEmpty(text)
                 || (recipient is null && Json.Text(body["recipient_id_int"]) is null && !Guid.TryParse(Json.Text(body["recipient_uuid"]), out _)))
                 return Results.Json(new { detail = "Absender, Empfänger, Betreff und Text sind erforderlich." }, statusCode: 422);
-            lock (state.Gate)
-            {
-                var message = new JsonObject
-                {
-                    ["message_id"] = state.Messages.Count + 1L,
-                    ["subject"] = subject,
-                    ["body"] = text,
-                    ["sender_uuid"] = Json.Text(body["sender_uuid"]),
-                    ["sender_name"] = sender is null ? null : ShellRoutes.DisplayName(sender),
-                    ["recipient_uuid"] = Json.Text(body["recipient_uuid"]),
-                    ["recipient_id_int"] = body["recipient_id_int"]?.DeepClone(),
-                    ["recipient_name"] = recipient is null ? null : ShellRoutes.DisplayName(recipient),
-                    ["created_at"] = DateTime.UtcNow,
-                    ["is_read"] = false,
-                    ["read_at"] = null,
-                    ["read_by"] = null,
-                    ["deleted"] = false,
-                    ["receipt_cleared"] = false,
-                };
-                state.Messages.Add(message);
-                return Results.Json(message.DeepClone(), statusCode: 201);
-            }
+            var message = Add(state, subject, text, sender, Json.Text(body["sender_uuid"]), recipient, Json.Text(body["recipient_uuid"]));
+            lock (state.Gate) message["recipient_id_int"] = body["recipient_id_int"]?.DeepClone();
+            return Results.Json(message.DeepClone(), statusCode: 201);
         });
 
         msg.MapGet("/inbox/{me}", (string me) => Results.Json(Inbox(state, me).Select(m => m.DeepClone()).ToList()));
@@ -93,6 +74,33 @@ public static class MessageRoutes
                     m["receipt_cleared"] = true;
             return Results.NoContent();
         });
+    }
+
+    /// <summary>Keeps a new message from the sender to the recipient, unread.</summary>
+    public static JsonObject Add(ServerState state, string subject, string text, JsonObject? sender, string? senderId, JsonObject? recipient, string? recipientId)
+    {
+        lock (state.Gate)
+        {
+            var message = new JsonObject
+            {
+                ["message_id"] = state.Messages.Count + 1L,
+                ["subject"] = subject,
+                ["body"] = text,
+                ["sender_uuid"] = senderId,
+                ["sender_name"] = sender is null ? null : ShellRoutes.DisplayName(sender),
+                ["recipient_uuid"] = recipientId,
+                ["recipient_id_int"] = null,
+                ["recipient_name"] = recipient is null ? null : ShellRoutes.DisplayName(recipient),
+                ["created_at"] = DateTime.UtcNow,
+                ["is_read"] = false,
+                ["read_at"] = null,
+                ["read_by"] = null,
+                ["deleted"] = false,
+                ["receipt_cleared"] = false,
+            };
+            state.Messages.Add(message);
+            return message;
+        }
     }
 
     private static List<JsonObject> Inbox(ServerState state, string me)
