@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -80,5 +81,41 @@ public class ShellCommunicationTests
         page = shell.Run(["click Btn_Login", "Ja", .. Shell.Login(), .. OpenMessages]);
         Assert.Contains("List ReceiptList: 2 items", page);
         Assert.Contains("List ReceiptList: 0 items", shell.Run("click Alle löschen", "Ja"));
+    }
+
+    // Job 3: the admin sets the mail settings (defaults, with the Leitstelle as depesche sender); two
+    // mails arrive at the mailbox, one alarm mail and one other; the poll lists both, the alarm mail
+    // parsed; the filter shows the parsed one; import makes it an incident; delete all empties the inbox.
+    [Fact]
+    public async Task MailSettingsPollFilterImportAndDeleteAll()
+    {
+        await using var shell = await Shell.StartAsync();
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click Email-Dienst", "click Einstellungen", "click Standard laden", "Ja", "type DepescheSenderEntry leitstelle@kreis.example"]);
+        Assert.Contains("List FieldsList: 9 items", page);
+        Assert.Contains("Einstellungen gespeichert.", shell.Run("click Speichern"));
+        shell.Run("OK");
+        Assert.Equal("leitstelle@kreis.example", (string?)shell.Server.State.MailIngestSettings!["depesche_sender"]);
+
+        using var http = new HttpClient();
+        foreach (var (sender, subject, body) in new[]
+        {
+            ("leitstelle@kreis.example", "Depesche 4711", "Einsatznummer: 2026004711\nEinsatzdatum: 13.12.2026\nEinsatzuhrzeit: 19:30\nStrasse: Hauptstr. 5\nPLZ 12345\nOrt: Musterdorf\nStichwort: B2 Wohnung"),
+            ("leitstelle@kreis.example", "Depesche Probealarm", "Probealarm ohne Nummer"),
+            ("info@verein.example", "Sommerfest", "Einladung"),
+        })
+            (await http.PostAsJsonAsync("https://localhost:8021/email-monitor/mailbox", new { sender, subject, body })).EnsureSuccessStatusCode();
+        page = shell.Run("click Poll jetzt");
+        Assert.Contains("List EmailList: 3 items", page);
+        Assert.Contains("Keine Einsatznummer erkannt.", page);
+        page = shell.Run("pick StatusPicker parsed");
+        Assert.Matches(@"List EmailList: 1 items\n.*\n\s+Label: Depesche 4711\n\s+Label: parsed", page);
+
+        Assert.Contains("1 Einträge nach 'einsatz' übernommen.", shell.Run("click In Einsätze übernehmen"));
+        var einsatz = Assert.Single(shell.Server.State.Collection("einsatz"));
+        Assert.Equal(("2026004711", "Musterdorf", "B2 Wohnung", 12345), ((string?)einsatz["einsatznummer"], (string?)einsatz["einsatzort"], (string?)einsatz["einsatzschadenart"], (int?)einsatz["einsatzpostleitzahl"]));
+        Assert.Contains("List EmailList: 0 items", shell.Run("OK"));
+
+        Assert.Contains("3 E-Mail(s) gelöscht.", shell.Run("pick StatusPicker imported", "click Alle löschen", "Ja, löschen"));
+        Assert.Empty(shell.Server.State.IngestedMails);
     }
 }
