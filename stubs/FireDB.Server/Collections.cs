@@ -92,8 +92,8 @@ public static class Collections
         new("api/v1/aao", "aao_id", IdKind.Uuid),
     ];
 
-    /// <summary>Query fields that page a list instead of filtering it; active_only=true keeps the objects not archived; own (the caller's own shift calendars) keeps all here.</summary>
-    private static readonly HashSet<string> PagingFields = new(StringComparer.OrdinalIgnoreCase) { "limit", "offset", "active_only", "own" };
+    /// <summary>Query fields that page a list instead of filtering it; active_only=true keeps the objects not archived; own (the caller's own shift calendars) keeps all here; q keeps the objects holding each of its words.</summary>
+    private static readonly HashSet<string> PagingFields = new(StringComparer.OrdinalIgnoreCase) { "limit", "offset", "active_only", "own", "q" };
 
     public static void MapCollections(this IEndpointRouteBuilder api, ServerState state)
     {
@@ -116,6 +116,8 @@ public static class Collections
         foreach (var (field, value) in query.Where(q => !PagingFields.Contains(q.Key)))
             items = items.Where(o => string.Equals(Json.Text(o[field]), value.ToString(), StringComparison.OrdinalIgnoreCase));
         if (query["active_only"] == "true") items = items.Where(o => Json.Text(o["isArchived"]) != "true");
+        foreach (var word in query["q"].ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            items = items.Where(o => o.Any(p => Json.Text(p.Value)?.Contains(word, StringComparison.OrdinalIgnoreCase) == true));
         if (int.TryParse(query["offset"], out var offset)) items = items.Skip(offset);
         if (int.TryParse(query["limit"], out var limit)) items = items.Take(limit);
         return items.ToList();

@@ -118,4 +118,29 @@ public class ShellCommunicationTests
         Assert.Contains("3 E-Mail(s) gelöscht.", shell.Run("pick StatusPicker imported", "click Alle löschen", "Ja, löschen"));
         Assert.Empty(shell.Server.State.IngestedMails);
     }
+
+    // Job 4: the press reports the media portal published are listed, found by their words, and one opens.
+    [Fact]
+    public async Task PressReportsAreListedSearchedAndOpened()
+    {
+        await using var shell = await Shell.StartAsync();
+        lock (shell.Server.State.Gate)
+            foreach (var (title, body) in new[] { ("Wohnungsbrand in der Hauptstraße", "Zwei Personen gerettet."), ("Tag der offenen Tür", "Besuch der Kita am Gerätehaus.") })
+                shell.Server.State.Collection("api/v1/media-portal/publications").Add(new JsonObject
+                {
+                    ["id"] = Guid.NewGuid().ToString("D"), ["title"] = title, ["author"] = "Pressewart", ["teaser"] = body, ["body"] = body, ["contact"] = "presse@wehr.example",
+                });
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click Presseberichte"]);
+        Assert.Contains("StatusLabel: 2 Presseberichte gefunden.", page);
+        page = shell.Run("type SearchBox Tür Kita", "click SearchBox");
+        Assert.Contains("StatusLabel: 1 Pressebericht gefunden.", page);
+        Assert.Contains("Label: Tag der offenen Tür", page);
+        Assert.DoesNotContain("Wohnungsbrand", page);
+
+        page = shell.Run("select PublicationList 0");
+        Assert.Contains("DetailTitle: Tag der offenen Tür", page);
+        Assert.Contains("DetailBody: Besuch der Kita am Gerätehaus.", page);
+        Assert.Contains("DetailContact: Pressekontakt: presse@wehr.example", page);
+        Assert.Contains("StatusLabel: 0 Presseberichte gefunden.", shell.Run("type SearchBox Hochwasser", "click SearchBox"));
+    }
 }
