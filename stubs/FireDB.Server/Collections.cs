@@ -80,7 +80,6 @@ public static class Collections
         new("brandschutzerziehung/unterlagen-bewegungen", "bewegung_id", IdKind.Uuid),
         new("brandschutzerziehung/fahrzeug-reservierungen", "reservierung_id", IdKind.Uuid),
         new("api/v1/mobile/firebuddy/device/pending", "deviceId", IdKind.Text),
-        new("api/v1/mobile/media", "mediaId", IdKind.Uuid),
         new("api/v1/media-portal/publications", "id", IdKind.Uuid),
         new("api/v1/platform/building-plans", "buildingPlanId", IdKind.Uuid),
         new("api/v1/access/roles", "roleId", IdKind.Text),

@@ -1,6 +1,9 @@
 // Stand-in for the FireDB server: messaging to groups (api/v1/platform/messaging). The function
 // groups a message can go to are the member groups (mitglied_gruppen) with their members; a group
 // message is delivered into the message service's inbox (8011) of each member of its groups.
+// Incident media (api/v1/mobile/media): the mobile side's uploads (multipart: metadata and file) are
+// kept with their bytes, size and SHA-256, listed by the view's filters and downloaded.
+using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -43,6 +46,58 @@ public static class CommunicationRoutes
             body["status"] = "delivered";
             body["recipients"] = new JsonArray();
             return Results.Json(body, statusCode: 201);
+        });
+    }
+
+    private const string Media = "/api/v1/mobile/media";
+    private static readonly string[] MediaTypes = ["photo", "video", "audio"];
+
+    public static void MapIncidentMedia(this IEndpointRouteBuilder api, ServerState state)
+    {
+        api.MapPost(Media, async (HttpRequest r) =>
+        {
+            var form = await r.ReadFormAsync();
+            var meta = JsonNode.Parse(form["metadata"].ToString() is { Length: > 0 } m ? m : "{}") as JsonObject ?? new JsonObject();
+            if (form.Files["file"] is not { Length: > 0 } file || string.IsNullOrWhiteSpace(Json.Text(meta["einsatznummer"])))
+                return Results.Json(new { detail = "Einsatznummer und Datei sind erforderlich." }, statusCode: 422);
+            using var content = new MemoryStream();
+            await file.CopyToAsync(content);
+            var id = Guid.NewGuid().ToString("D");
+            var type = Json.Text(meta["mediaType"]) ?? "0";
+            meta["mediaId"] = id;
+            meta["mediaType"] = int.TryParse(type, out var n) ? n : Array.IndexOf(MediaTypes, type.ToLowerInvariant());
+            meta["sizeBytes"] = content.Length;
+            meta["sha256"] = Convert.ToHexStringLower(SHA256.HashData(content.ToArray()));
+            meta["storedFilename"] = id + Path.GetExtension(file.FileName);
+            meta["uploadedAtUtc"] = DateTimeOffset.UtcNow;
+            meta["syncState"] = "synced";
+            meta["downloadUrl"] = $"api/v1/mobile/media/{id}/download";
+            lock (state.Gate)
+            {
+                state.Collection("api/v1/mobile/media").Add(meta);
+                state.Collection("api/v1/mobile/media/files").Add(new JsonObject { ["mediaId"] = id, ["content"] = Convert.ToBase64String(content.ToArray()) });
+            }
+            return Results.Json(new { mediaId = id, clientMediaId = Json.Text(meta["clientMediaId"]), einsatznummer = Json.Text(meta["einsatznummer"]), status = "synced", uploadedAtUtc = meta["uploadedAtUtc"]!.DeepClone() }, statusCode: 201);
+        });
+        // The media newest first, of an einsatz, a source (source app or client), a media type, a vehicle (__none__: none) and a capture span.
+        api.MapGet(Media, (string? einsatznummer, string? source_app, string? media_type, string? fahrzeug_id, DateTimeOffset? date_from, DateTimeOffset? date_to, int? limit, int? offset) =>
+        {
+            bool Is(string? value, string? wanted) => wanted is null || string.Equals(value ?? "__none__", wanted, StringComparison.OrdinalIgnoreCase);
+            lock (state.Gate)
+                return Results.Json(state.Collection("api/v1/mobile/media")
+                    .Where(m => Is(Json.Text(m["einsatznummer"]), einsatznummer) && Is(Json.Text(m["sourceApp"]) ?? Json.Text(m["clientId"]), source_app)
+                        && Is(MediaTypes.ElementAtOrDefault((int)m["mediaType"]!), media_type) && Is(Json.Text(m["fahrzeugId"]), fahrzeug_id))
+                    .Select(m => (Media: m, Captured: DateTimeOffset.TryParse(Json.Text(m["capturedAtUtc"]), out var c) ? c : DateTimeOffset.MinValue))
+                    .Where(m => (date_from is null || m.Captured >= date_from) && (date_to is null || m.Captured <= date_to))
+                    .OrderByDescending(m => m.Captured).Skip(offset ?? 0).Take(limit ?? int.MaxValue).Select(m => m.Media.DeepClone()).ToList());
+        });
+        api.MapGet(Media + "/{id}/download", (string id) =>
+        {
+            lock (state.Gate)
+                return state.Collection("api/v1/mobile/media/files").FirstOrDefault(f => Json.Text(f["mediaId"]) == id) is { } f
+                    && state.Collection("api/v1/mobile/media").First(m => Json.Text(m["mediaId"]) == id) is var m
+                    ? Results.File(Convert.FromBase64String(Json.Text(f["content"])!), Json.Text(m["contentType"]) ?? "application/octet-stream", Json.Text(m["originalFilename"]))
+                    : Results.NotFound();
         });
     }
 

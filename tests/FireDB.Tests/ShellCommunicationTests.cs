@@ -143,4 +143,37 @@ public class ShellCommunicationTests
         Assert.Contains("DetailContact: Pressekontakt: presse@wehr.example", page);
         Assert.Contains("StatusLabel: 0 Presseberichte gefunden.", shell.Run("type SearchBox Hochwasser", "click SearchBox"));
     }
+
+    // Job 5: media the mobile side uploaded are listed; the filters narrow them; one opens with its
+    // details; the export writes its bytes to the documents folder.
+    [Fact]
+    public async Task IncidentMediaAreListedFilteredOpenedAndExported()
+    {
+        await using var shell = await Shell.StartAsync();
+        var mobile = new FireDB.Client.Api.MediaApiClient(new HttpClient { BaseAddress = new Uri(Shell.ServerAddress) });
+        foreach (var (nummer, type, name, captured) in new[] { ("2026000001", FireDB.Shared.Enums.FirstGlimpseMediaType.Photo, "lage.jpg", 10), ("2026000002", FireDB.Shared.Enums.FirstGlimpseMediaType.Video, "anfahrt.mp4", 11) })
+            await mobile.UploadAsync(new FireDB.Shared.DTOs.Media.FirstGlimpseMediaMetadataDto
+            {
+                ClientId = "first-glimpse", ClientMediaId = name, Einsatznummer = nummer, MediaType = type, OriginalFilename = name, DeviceId = "tablet-1",
+                ContentType = type == FireDB.Shared.Enums.FirstGlimpseMediaType.Photo ? "image/jpeg" : "video/mp4", CapturedAtUtc = new DateTimeOffset(2026, 12, 1, captured, 0, 0, TimeSpan.Zero),
+            }, new MemoryStream(System.Text.Encoding.UTF8.GetBytes("Inhalt " + name)));
+
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click Einsatzmedien"]);
+        Assert.Contains("List MediaCollection: 2 items", page);
+        Assert.Contains("DiagnosticsLabel: Foto 1 | Video 1 | Audio 0 | FireBuddy 0 | First Glimpse 2", page);
+        page = shell.Run("type EinsatznummerEntry 2026000001", "click EinsatznummerEntry");
+        Assert.Contains("List MediaCollection: 1 items", page);
+        Assert.Contains("Label: lage.jpg", page);
+        Assert.Contains("PreviewHintLabel: Vorschau geladen.", page);
+        Assert.Contains("DiagnosticsLabel: Keine Treffer fuer die aktuellen Filter.", shell.Run("pick MediaTypePicker Video"));
+
+        page = shell.Run("click Filter zuruecksetzen", "pick MediaTypePicker Video");
+        Assert.Contains("List MediaCollection: 1 items", page);
+        Assert.Contains("Label: anfahrt.mp4", page);
+        page = shell.Run("click Exportieren");
+        var lines = page.Split('\n').Select(l => l.Trim()).ToList();
+        var path = Path.GetFullPath(lines[lines.IndexOf("Datei wurde gespeichert:") + 1]);
+        Assert.Equal("Inhalt anfahrt.mp4", File.ReadAllText(path));
+        File.Delete(path);
+    }
 }
