@@ -41,6 +41,7 @@ public partial class Pane_Einsaetze_1 : ContentView
             EinsatzortStrasse_field.SetBinding(Entry.TextProperty, "Einsatzstrasse", BindingMode.TwoWay);
             EinsatzortPLZ_field.SetBinding(Entry.TextProperty, "Einsatzpostleitzahl", BindingMode.TwoWay);
             EinsatzortOrt_field.SetBinding(Entry.TextProperty, "Einsatzort", BindingMode.TwoWay);
+            Einsatzleiter_field.SetBinding(Entry.TextProperty, "Einsatzleiter", BindingMode.TwoWay);
 
             Alarmierungsart_field.SetBinding(Picker.SelectedItemProperty, "Einsatzalarmart", BindingMode.TwoWay);
 
