@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace FireDB.Tests;
@@ -11,6 +12,18 @@ public class ShellIncidentsTests
         lock (shell.Server.State.Gate)
             return string.Join(",", shell.Server.State.Collection(route).Select(o => o[field]?.ToString()));
     }
+
+    private static void Seed(Shell shell, string route, params JsonObject[] items)
+    {
+        lock (shell.Server.State.Gate)
+            shell.Server.State.Collection(route).AddRange(items);
+    }
+
+    private static JsonObject Einsatz(string nummer, string schadenart) => new()
+    {
+        ["einsatz_id"] = Guid.NewGuid().ToString(), ["einsatznummer"] = nummer, ["einsatzschadenart"] = schadenart,
+        ["einsatzstartdatum"] = "2026-12-01T00:00:00", ["einsatzleiter"] = "Meier",
+    };
 
     // Admin "Einsätze": the form refuses a missing commander, then creates two incidents, finds the
     // first through the search, changes and saves it, and deletes it there.
@@ -42,5 +55,41 @@ public class ShellIncidentsTests
         Assert.Contains("Einsatz gelöscht.", page);
         Assert.Contains("CollectionView_EinsatzSuche: 1 items", shell.Run("OK"));
         Assert.Equal("E-2", Stored(shell, "einsatz", "einsatznummer"));
+    }
+
+    // Admin "Einsatzbericht": an incident is chosen through the search; the report text and the
+    // vehicles are saved with the breathing apparatus its PA documentation holds, and read back.
+    [Fact]
+    public async Task IncidentReportIsWrittenWithVehiclesAndBreathingApparatusAndReadBack()
+    {
+        await using var shell = await Shell.StartAsync();
+        Seed(shell, "einsatz", Einsatz("101", "Brand"), Einsatz("102", "THL"));
+        Seed(shell, "fahrzeug",
+            new JsonObject { ["fahrzeug_id"] = "f1", ["fahrzeug_typ"] = "HLF", ["fahrzeug_kennung"] = "1-46-1", ["fahrzeug_aktiv"] = true },
+            new JsonObject { ["fahrzeug_id"] = "f2", ["fahrzeug_typ"] = "TLF", ["fahrzeug_kennung"] = "1-23-1", ["fahrzeug_aktiv"] = true });
+        Seed(shell, "nutzung_pa_geraet", [.. new[] { ("Anna", 7), ("Ben", 8) }.Select(p => new JsonObject
+        {
+            ["nutzung_pa_geraet_id"] = p.Item2, ["einsatznummer"] = "101", ["mitglied_id"] = Guid.NewGuid().ToString(),
+            ["mitgliedvorname"] = p.Item1, ["mitgliednachname"] = "X", ["pageraet_id"] = p.Item2, ["pa_maske_id"] = p.Item2 + 10, ["created_at"] = "2026-12-01T10:00:00",
+        })]);
+        shell.Run(Open("Einsatzbericht"));
+        var page = shell.Run("click BtnEinsatzberichtSuchePopup", "select CollectionView_EinsatzSuche 0", "Bearbeiten", "click Tab3", "click BtnEinsatzbericht_Anlegen_inDB");
+        Assert.Contains("Der Einsatzbericht-Text darf nicht leer sein.", page);
+        page = shell.Run("OK", "click Tab2", "type EinsatzberichtText_field Feuer gelöscht.", "select List 0", "select List 1", "click pageraetfzgzuweisung.png");
+        Assert.Contains("Anna", page);
+        Assert.Contains("Ben", page);
+        page = shell.Run("click Schließen", "click Tab3", "click BtnEinsatzbericht_Anlegen_inDB");
+        Assert.Contains("Einsatzbericht angelegt für Einsatz 101.", page);
+        Assert.Equal("Feuer gelöscht.", Stored(shell, "einsatzbericht", "einsatzberichttext"));
+        Assert.Equal("[\"f1\",\"f2\"]", Stored(shell, "einsatzbericht", "fahrzeuge_snapshot").Replace("\n", "").Replace(" ", ""));
+        Assert.Equal("Feuer gelöscht.", Stored(shell, "einsatzberichttext", "bericht_text"));
+
+        page = shell.Run("OK", "click BtnEinsatzbericht_FelderLeeren", "click BtnEinsatzberichtSuchePopup", "select CollectionView_EinsatzSuche 0", "Bearbeiten", "click Tab2");
+        Assert.Contains("EinsatzberichtText_field: \"Feuer gelöscht.\"", page);
+        Assert.Contains("PA-Geräte: 2", page);
+        Assert.Equal(2, page.Split("CheckBox: [x]").Length - 1);
+        page = shell.Run("type EinsatzberichtText_field Feuer aus.", "click Tab3", "click BtnEinsatzbericht_Anlegen_inDB");
+        Assert.Contains("Einsatzbericht aktualisiert für Einsatz 101.", page);
+        Assert.Equal("Feuer aus.", Stored(shell, "einsatzbericht", "einsatzberichttext"));
     }
 }
