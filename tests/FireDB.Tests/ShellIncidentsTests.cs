@@ -22,7 +22,7 @@ public class ShellIncidentsTests
     private static JsonObject Einsatz(string nummer, string schadenart) => new()
     {
         ["einsatz_id"] = Guid.NewGuid().ToString(), ["einsatznummer"] = nummer, ["einsatzschadenart"] = schadenart,
-        ["einsatzstartdatum"] = "2026-12-01T00:00:00", ["einsatzleiter"] = "Meier",
+        ["einsatzstartdatum"] = DateTime.Today.ToString("s"), ["einsatzleiter"] = "Meier",
     };
 
     // Admin "Einsätze": the form refuses a missing commander, then creates two incidents, finds the
@@ -91,5 +91,35 @@ public class ShellIncidentsTests
         page = shell.Run("type EinsatzberichtText_field Feuer aus.", "click Tab3", "click BtnEinsatzbericht_Anlegen_inDB");
         Assert.Contains("Einsatzbericht aktualisiert für Einsatz 101.", page);
         Assert.Equal("Feuer aus.", Stored(shell, "einsatzbericht", "einsatzberichttext"));
+    }
+
+    // Dienstverwaltung "Einsatzbeteiligung": the logged-in member takes part in a listed incident
+    // through the wizard (vehicle, function, breathing apparatus), and again in the start page's
+    // current incident; the search's participant list reads both back.
+    [Fact]
+    public async Task MemberTakesPartThroughTheWizardAndFromTheStartPage()
+    {
+        await using var shell = await Shell.StartAsync();
+        Seed(shell, "einsatz", Einsatz("2026000001", "Brand"), Einsatz("2026000002", "THL"));
+        Seed(shell, "fahrzeug", new JsonObject { ["fahrzeug_id"] = "f1", ["fahrzeug_typ"] = "HLF", ["fahrzeug_kennung"] = "1-46-1", ["fahrzeug_kennzeichen"] = "XX-1" });
+        var page = shell.Run([.. Shell.Login(), "click BtnBeteiligung", "click Btn_Einsatzbeteiligung"]);
+        Assert.Contains("LblAnzahl: Alle: 2 | Meine: 0", page);
+        page = shell.Run("select CollectionView_Einsaetze 0", "pick FahrzeugPicker HLF • 1-46-1 (XX-1)", "click BtnNext", "click BtnNext");
+        Assert.Contains("ErrorLabel: Bitte eine Funktion auswählen.", page);
+        page = shell.Run("check RbMaschinist", "click BtnNext", "check RbPaJa", "click BtnNext");
+        Assert.Contains("Teilnahme gespeichert.", page);
+        Assert.Contains("LblAnzahl: Alle: 2 | Meine: 1", shell.Run("OK"));
+
+        page = shell.Run("click btn_home", "click Btn_Aktueller_Einsatz_Teilnahme", "click BtnNext", "check RbMannschaft", "click BtnNext", "check RbPaNein", "click BtnNext");
+        Assert.Contains("Teilnahme gespeichert.", page);
+        Assert.Equal("2026000001,2026000002", Stored(shell, "einsatzteilnahmen", "einsatznummer"));
+        Assert.Equal("1-46-1,", Stored(shell, "einsatzteilnahmen", "fahrzeug_kennung"));
+
+        page = shell.Run("OK", "click BtnBeteiligung", "click Btn_Einsatzbeteiligung");
+        Assert.Contains("LblAnzahl: Alle: 2 | Meine: 2", page);
+        page = shell.Run("click Einsatz suchen", "select CollectionView_EinsatzSuche 0", "Teilnehmer");
+        Assert.Contains("Teilnehmer – #2026000001", page);
+        Assert.Contains("Maschinist", page);
+        Assert.Contains("PA: True", page);
     }
 }

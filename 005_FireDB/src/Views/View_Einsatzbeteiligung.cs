@@ -32,6 +32,8 @@ public partial class View_Einsatzbeteiligung : ContentView
         // ItemsSource values with plain lists.
         CollectionView_Einsaetze.ItemsSource = Einsaetze;
         CollectionView_MeineEinsaetze.ItemsSource = MeineEinsaetze;
+        // Both lists hold EinsatzReadDto, which the card template binds; the markup's template binds another model.
+        CollectionView_Einsaetze.ItemTemplate = CollectionView_MeineEinsaetze.ItemTemplate = new DataTemplate(new EinsatzCardTemplate().LoadDataTemplate);
 
         // Fire-and-forget: the constructor cannot await, and LoadAllAsync reports its own errors
         // by alert.
