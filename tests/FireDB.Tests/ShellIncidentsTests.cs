@@ -1,0 +1,125 @@
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace FireDB.Tests;
+
+public class ShellIncidentsTests
+{
+    private static string[] Open(params string[] tiles) => [.. Shell.Login(), "click BtnAdmin", .. tiles.Select(t => "click " + t)];
+
+    private static string Stored(Shell shell, string route, string field)
+    {
+        lock (shell.Server.State.Gate)
+            return string.Join(",", shell.Server.State.Collection(route).Select(o => o[field]?.ToString()));
+    }
+
+    private static void Seed(Shell shell, string route, params JsonObject[] items)
+    {
+        lock (shell.Server.State.Gate)
+            shell.Server.State.Collection(route).AddRange(items);
+    }
+
+    private static JsonObject Einsatz(string nummer, string schadenart) => new()
+    {
+        ["einsatz_id"] = Guid.NewGuid().ToString(), ["einsatznummer"] = nummer, ["einsatzschadenart"] = schadenart,
+        ["einsatzstartdatum"] = DateTime.Today.ToString("s"), ["einsatzleiter"] = "Meier",
+    };
+
+    // Admin "Einsätze": the form refuses a missing commander, then creates two incidents, finds the
+    // first through the search, changes and saves it, and deletes it there.
+    [Fact]
+    public async Task IncidentIsCreatedFoundChangedAndDeleted()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Run(Open("Einsätze"));
+        var page = shell.Run("type Einsatznummer_field E-1", "type EinsatzStartDatum_field 2026-12-01", "type EinsatzStartUhrzeit_field 10:15",
+            "type Schadenart_field Brand", "type EinsatzortStrasse_field Hauptstr. 1", "type EinsatzortPLZ_field 12345",
+            "type EinsatzortOrt_field Musterstadt", "pick Alarmierungsart_field Vollalarm", "click Tab3", "click BtnEinsatz_Anlegen_inDB");
+        Assert.Contains("Einsatznummer und Einsatzleiter sind Pflichtfelder.", page);
+        page = shell.Run("OK", "click Tab1", "type Einsatzleiter_field Meier", "click Tab3", "click BtnEinsatz_Anlegen_inDB");
+        Assert.Contains("Angelegt: Einsatznummer E-1 Brand", page);
+        shell.Run("OK", "click BtnEinsatz_FelderLeeren", "click Tab1", "type Einsatznummer_field E-2", "type Schadenart_field THL",
+            "type Einsatzleiter_field Schulz", "click Tab3", "click BtnEinsatz_Anlegen_inDB", "OK");
+        Assert.Equal("E-1,E-2", Stored(shell, "einsatz", "einsatznummer"));
+        Assert.Equal("12345", Stored(shell, "einsatz", "einsatzpostleitzahl").Split(',')[0]);
+
+        page = shell.Run("click BtnEinsatzSuchePopup");
+        Assert.Contains("CollectionView_EinsatzSuche: 2 items", page);
+        page = shell.Run("select CollectionView_EinsatzSuche 0", "Bearbeiten", "click Tab1");
+        Assert.Contains("Einsatzleiter_field: \"Meier\"", page);
+        page = shell.Run("type Schadenart_field Grossbrand", "click Tab3", "click BtnEinsatz_Anlegen_inDB");
+        Assert.Contains("Geändert: Einsatznummer E-1 Grossbrand", page);
+        Assert.Equal("Grossbrand,THL", Stored(shell, "einsatz", "einsatzschadenart"));
+
+        page = shell.Run("OK", "click BtnEinsatzSuchePopup", "select CollectionView_EinsatzSuche 0", "Löschen", "Ja");
+        Assert.Contains("Einsatz gelöscht.", page);
+        Assert.Contains("CollectionView_EinsatzSuche: 1 items", shell.Run("OK"));
+        Assert.Equal("E-2", Stored(shell, "einsatz", "einsatznummer"));
+    }
+
+    // Admin "Einsatzbericht": an incident is chosen through the search; the report text and the
+    // vehicles are saved with the breathing apparatus its PA documentation holds, and read back.
+    [Fact]
+    public async Task IncidentReportIsWrittenWithVehiclesAndBreathingApparatusAndReadBack()
+    {
+        await using var shell = await Shell.StartAsync();
+        Seed(shell, "einsatz", Einsatz("101", "Brand"), Einsatz("102", "THL"));
+        Seed(shell, "fahrzeug",
+            new JsonObject { ["fahrzeug_id"] = "f1", ["fahrzeug_typ"] = "HLF", ["fahrzeug_kennung"] = "1-46-1", ["fahrzeug_aktiv"] = true },
+            new JsonObject { ["fahrzeug_id"] = "f2", ["fahrzeug_typ"] = "TLF", ["fahrzeug_kennung"] = "1-23-1", ["fahrzeug_aktiv"] = true });
+        Seed(shell, "nutzung_pa_geraet", [.. new[] { ("Anna", 7), ("Ben", 8) }.Select(p => new JsonObject
+        {
+            ["nutzung_pa_geraet_id"] = p.Item2, ["einsatznummer"] = "101", ["mitglied_id"] = Guid.NewGuid().ToString(),
+            ["mitgliedvorname"] = p.Item1, ["mitgliednachname"] = "X", ["pageraet_id"] = p.Item2, ["pa_maske_id"] = p.Item2 + 10, ["created_at"] = "2026-12-01T10:00:00",
+        })]);
+        shell.Run(Open("Einsatzbericht"));
+        var page = shell.Run("click BtnEinsatzberichtSuchePopup", "select CollectionView_EinsatzSuche 0", "Bearbeiten", "click Tab3", "click BtnEinsatzbericht_Anlegen_inDB");
+        Assert.Contains("Der Einsatzbericht-Text darf nicht leer sein.", page);
+        page = shell.Run("OK", "click Tab2", "type EinsatzberichtText_field Feuer gelöscht.", "select List 0", "select List 1", "click pageraetfzgzuweisung.png");
+        Assert.Contains("Anna", page);
+        Assert.Contains("Ben", page);
+        page = shell.Run("click Schließen", "click Tab3", "click BtnEinsatzbericht_Anlegen_inDB");
+        Assert.Contains("Einsatzbericht angelegt für Einsatz 101.", page);
+        Assert.Equal("Feuer gelöscht.", Stored(shell, "einsatzbericht", "einsatzberichttext"));
+        Assert.Equal("[\"f1\",\"f2\"]", Stored(shell, "einsatzbericht", "fahrzeuge_snapshot").Replace("\n", "").Replace(" ", ""));
+        Assert.Equal("Feuer gelöscht.", Stored(shell, "einsatzberichttext", "bericht_text"));
+
+        page = shell.Run("OK", "click BtnEinsatzbericht_FelderLeeren", "click BtnEinsatzberichtSuchePopup", "select CollectionView_EinsatzSuche 0", "Bearbeiten", "click Tab2");
+        Assert.Contains("EinsatzberichtText_field: \"Feuer gelöscht.\"", page);
+        Assert.Contains("PA-Geräte: 2", page);
+        Assert.Equal(2, page.Split("CheckBox: [x]").Length - 1);
+        page = shell.Run("type EinsatzberichtText_field Feuer aus.", "click Tab3", "click BtnEinsatzbericht_Anlegen_inDB");
+        Assert.Contains("Einsatzbericht aktualisiert für Einsatz 101.", page);
+        Assert.Equal("Feuer aus.", Stored(shell, "einsatzbericht", "einsatzberichttext"));
+    }
+
+    // Dienstverwaltung "Einsatzbeteiligung": the logged-in member takes part in a listed incident
+    // through the wizard (vehicle, function, breathing apparatus), and again in the start page's
+    // current incident; the search's participant list reads both back.
+    [Fact]
+    public async Task MemberTakesPartThroughTheWizardAndFromTheStartPage()
+    {
+        await using var shell = await Shell.StartAsync();
+        Seed(shell, "einsatz", Einsatz("2026000001", "Brand"), Einsatz("2026000002", "THL"));
+        Seed(shell, "fahrzeug", new JsonObject { ["fahrzeug_id"] = "f1", ["fahrzeug_typ"] = "HLF", ["fahrzeug_kennung"] = "1-46-1", ["fahrzeug_kennzeichen"] = "XX-1" });
+        var page = shell.Run([.. Shell.Login(), "click BtnBeteiligung", "click Btn_Einsatzbeteiligung"]);
+        Assert.Contains("LblAnzahl: Alle: 2 | Meine: 0", page);
+        page = shell.Run("select CollectionView_Einsaetze 0", "pick FahrzeugPicker HLF • 1-46-1 (XX-1)", "click BtnNext", "click BtnNext");
+        Assert.Contains("ErrorLabel: Bitte eine Funktion auswählen.", page);
+        page = shell.Run("check RbMaschinist", "click BtnNext", "check RbPaJa", "click BtnNext");
+        Assert.Contains("Teilnahme gespeichert.", page);
+        Assert.Contains("LblAnzahl: Alle: 2 | Meine: 1", shell.Run("OK"));
+
+        page = shell.Run("click btn_home", "click Btn_Aktueller_Einsatz_Teilnahme", "click BtnNext", "check RbMannschaft", "click BtnNext", "check RbPaNein", "click BtnNext");
+        Assert.Contains("Teilnahme gespeichert.", page);
+        Assert.Equal("2026000001,2026000002", Stored(shell, "einsatzteilnahmen", "einsatznummer"));
+        Assert.Equal("1-46-1,", Stored(shell, "einsatzteilnahmen", "fahrzeug_kennung"));
+
+        page = shell.Run("OK", "click BtnBeteiligung", "click Btn_Einsatzbeteiligung");
+        Assert.Contains("LblAnzahl: Alle: 2 | Meine: 2", page);
+        page = shell.Run("click Einsatz suchen", "select CollectionView_EinsatzSuche 0", "Teilnehmer");
+        Assert.Contains("Teilnehmer – #2026000001", page);
+        Assert.Contains("Maschinist", page);
+        Assert.Contains("PA: True", page);
+    }
+}
