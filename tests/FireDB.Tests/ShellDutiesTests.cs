@@ -1,0 +1,56 @@
+using FireDB.Server;
+using Xunit;
+
+namespace FireDB.Tests;
+
+public class ShellDutiesTests
+{
+    private static string[] NewDuty(string nummer, string thema, string leiter) =>
+        ["click Tab1", $"type Dienstnummer_field {nummer}", "type DienstStartDatum_field 2026-12-20", $"type DienstThema_field {thema}",
+         $"type Dienstleiter_field {leiter}", "click Tab3", "click BtnDienst_Anlegen_inDB"];
+
+    // Admin tile "Dienste": a duty without leader is refused; two are created, one found through the search and changed, the other deleted.
+    [Fact]
+    public async Task DutiesAreCreatedFoundChangedAndDeleted()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Dienste"]);
+        var duties = shell.Server.State.Collection("dienst");
+
+        Assert.Contains("Dienstthema und Dienstleiter sind Pflichtfelder.", shell.Run(NewDuty("101", "Atemschutz", "")));
+        Assert.Empty(duties);
+        Assert.Contains("Angelegt: Thema Atemschutz am 20.12.2026", shell.Run(["OK", .. NewDuty("101", "Atemschutz", "Meier")]));
+        shell.Run("OK", "click BtnDienst_FelderLeeren");
+        shell.Run([.. NewDuty("102", "Maschinisten", "Schulz"), "OK"]);
+        Assert.Equal(2, duties.Count);
+
+        var page = shell.Run("click BtnDienstSuchePopup", "select CollectionView_EinsatzSuche 0", "Bearbeiten", "click Tab1");
+        Assert.Contains("Dienstleiter_field: \"Meier\"", page);
+        page = shell.Run("type DienstThema_field Atemschutz Praxis", "click Tab3", "click BtnDienst_Anlegen_inDB");
+        Assert.Contains("Geändert: Thema Atemschutz Praxis am 20.12.2026", page);
+
+        page = shell.Run("OK", "click BtnDienstSuchePopup", "select CollectionView_EinsatzSuche 1", "Löschen", "Ja", "OK");
+        Assert.Contains("CollectionView_EinsatzSuche: 1 items", page);
+        Assert.Contains("Atemschutz Praxis", page);
+        Assert.Equal("Atemschutz Praxis", Json.Text(Assert.Single(duties)["dienstthema"]));
+    }
+
+    // Start page "Teilnehmen" on the current duty records the member once; Dienstbeteiligung's search shows who took part.
+    [Fact]
+    public async Task AMemberTakesPartInTheCurrentDutyFromTheStartPage()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Dienste", .. NewDuty("101", "Atemschutz", "Meier"), "OK", "click btn_home"]);
+
+        Assert.Contains("Teilnahme wurde eingetragen.", shell.Run("click Btn_Aktueller_Dienst_Teilnahme"));
+        Assert.Contains("Du warst für diesen Dienst bereits eingetragen.", shell.Run("OK", "click Btn_Aktueller_Dienst_Teilnahme"));
+        var row = Assert.Single(shell.Server.State.Collection("dienstteilnahmen"));
+        Assert.Equal(Json.Text(shell.Server.State.Admin!["mitglied_id"]), Json.Text(row["mitglied_id"]));
+
+        var page = shell.Run("OK", "click BtnBeteiligung", "click Btn_Dienstbeteiligung", "click Dienst suchen",
+            "select CollectionView_EinsatzSuche 0", "Teilnehmer");
+        Assert.Contains("Teilnehmer – #101", page);
+        Assert.Contains("CollectionView_Teilnehmer: 1 items", page);
+        Assert.Contains("Label: admin", page);
+    }
+}
