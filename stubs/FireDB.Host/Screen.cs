@@ -277,6 +277,9 @@ internal sealed class Screen
         var node = nodes.FirstOrDefault(n => string.Equals(n.Name, key, StringComparison.OrdinalIgnoreCase))
             ?? nodes.FirstOrDefault(n => string.Equals(n.Text?.Trim(), key, StringComparison.OrdinalIgnoreCase));
         if (node != null) return node.Element;
+        // A control without name or placeholder, by the label just before it (its caption).
+        int caption = _nodes.FindIndex(n => n.Element is Label && string.Equals(n.Text?.Trim(), key, StringComparison.OrdinalIgnoreCase));
+        if (caption >= 0 && caption + 1 < _nodes.Count && _nodes[caption + 1] is { Name: null } next && nodes.Contains(next)) return next.Element;
         var ofKind = nodes.Where(n => n.Name == null && string.Equals(n.Kind, key, StringComparison.OrdinalIgnoreCase)).ToList();
         if (ofKind.Count > 1) throw new HostException($"{ofKind.Count} unnamed controls '{key}' on this page: name one by its text");
         return ofKind.FirstOrDefault()?.Element;
@@ -346,7 +349,7 @@ internal sealed class Screen
         DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d
         : DateTime.Parse(text, CultureInfo.GetCultureInfo("de-DE"));
 
-    public void Pick(string key, string item) => Pick(Find(key), key, item);
+    public void Pick(string key, string item) => Pick(Find(key, e => e is Picker), key, item);
 
     private static void Pick(Element target, string key, string item)
     {

@@ -1,6 +1,7 @@
 // Stand-in for the FireDB server: the duties' routes that compute from the plain collections:
 // who took part in a duty (dienstteilnahmen: one row per duty and member, by number or id, with the
-// member's names).
+// member's names), and the youth brigade's (jf-dienst): its members, the calendar of a month over its
+// events, duties and courses, and who is assigned to which duty.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -47,5 +48,78 @@ public static class DutyRoutes
                 };
             }).ToList());
         });
+
+        api.MapGet("/jf-dienst/mitglieder", () => Results.Json(Members(state).Select(m => JfMember(m, m)).ToList()));
+
+        // The events, duties and courses whose date lies in the month, each with its kind.
+        api.MapGet("/jf-dienst/kalender", (int jahr, int monat) =>
+        {
+            var month = $"{jahr:D4}-{monat:D2}";
+            lock (state.Gate)
+                return Results.Json(new[] { ("veranstaltungen", "veranstaltung_id", "Veranstaltung"), ("dienste", "dienst_id", "Dienst"), ("lehrgaenge", "lehrgang_id", "Lehrgang") }
+                    .SelectMany(k => state.Collection("jf-dienst/" + k.Item1).Where(o => (Json.Text(o["datum"]) ?? "").StartsWith(month)).Select(o =>
+                    {
+                        var entry = (JsonObject)o.DeepClone();
+                        entry["eintrag_id"] = Json.Text(o[k.Item2]);
+                        entry["eintrag_typ"] = k.Item3;
+                        return entry;
+                    })).ToList());
+        });
+
+        // Each duty with its assigned supervisors and youth members.
+        api.MapGet("/jf-dienst/dienstteilnahmen", () =>
+        {
+            List<JsonObject> duties, rows;
+            lock (state.Gate) (duties, rows) = (state.Collection("jf-dienst/dienste").ToList(), state.Collection("jf-dienst/teilnahmen").ToList());
+            return Results.Json(duties.Select(d =>
+            {
+                var entry = (JsonObject)d.DeepClone();
+                var own = rows.Where(t => Json.Text(t["dienst_id"]) == Json.Text(d["dienst_id"])).ToList();
+                entry["betreuer"] = new JsonArray(own.Where(t => Json.Text(t["rolle"]) == "Betreuer").Select(t => (JsonNode)JfMember(state.FindUserById(Json.Text(t["mitglied_id"])), t)).ToArray());
+                entry["jf_mitglieder"] = new JsonArray(own.Where(t => Json.Text(t["rolle"]) != "Betreuer").Select(t => (JsonNode)JfMember(state.FindUserById(Json.Text(t["mitglied_id"])), t)).ToArray());
+                return entry;
+            }).ToList());
+        });
+        api.MapGet("/jf-dienst/dienstteilnahmen/mitglied/{id}", (string id) =>
+        {
+            lock (state.Gate)
+                return Results.Json(state.Collection("jf-dienst/teilnahmen").Where(t => Json.Text(t["mitglied_id"]) == id).Select(t => Json.Text(t["dienst_id"])).ToList());
+        });
+        // Replaces the member's duties; a duty the member is responsible for names the member as its supervisor.
+        api.MapPut("/jf-dienst/dienstteilnahmen/mitglied/{id}", async (string id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var responsible = (body["verantwortlicher_dienst_ids"] as JsonArray ?? []).Select(Json.Text).ToHashSet();
+            lock (state.Gate)
+            {
+                var rows = state.Collection("jf-dienst/teilnahmen");
+                rows.RemoveAll(t => Json.Text(t["mitglied_id"]) == id);
+                foreach (var dienstId in (body["dienst_ids"] as JsonArray ?? []).Select(Json.Text))
+                    rows.Add(new JsonObject
+                    {
+                        ["teilnahme_id"] = Guid.NewGuid().ToString("D"), ["dienst_id"] = dienstId, ["mitglied_id"] = id,
+                        ["rolle"] = body["rolle"]?.DeepClone(), ["status"] = body["status"]?.DeepClone(), ["ist_verantwortlich"] = responsible.Contains(dienstId),
+                    });
+                foreach (var dienst in state.Collection("jf-dienst/dienste"))
+                    dienst["betreuer_zuordnungen"] = new JsonArray(rows
+                        .Where(t => Json.Text(t["dienst_id"]) == Json.Text(dienst["dienst_id"]) && Json.Text(t["ist_verantwortlich"]) == "true")
+                        .Select(t => (JsonNode)JfMember(state.FindUserById(Json.Text(t["mitglied_id"])), t)).ToArray());
+            }
+            return Results.NoContent();
+        });
+    }
+
+    private static List<JsonObject> Members(ServerState state)
+    {
+        lock (state.Gate) return state.Collection("mitglied-quavivel").ToList();
+    }
+
+    /// <summary>The member's fields under the youth brigade's names, with the fields of <paramref name="row"/> (an assignment) beside them.</summary>
+    private static JsonObject JfMember(JsonObject? member, JsonObject row)
+    {
+        var entry = (JsonObject)row.DeepClone();
+        foreach (var name in new[] { "mitglied_id", "vorname", "nachname", "geburt", "abteilung", "funktion" })
+            entry[name] ??= member is null ? null : Json.Field(member, name);
+        return entry;
     }
 }

@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using FireDB.Server;
 using Xunit;
 
@@ -52,5 +53,35 @@ public class ShellDutiesTests
         Assert.Contains("Teilnehmer – #101", page);
         Assert.Contains("CollectionView_Teilnehmer: 1 items", page);
         Assert.Contains("Label: admin", page);
+    }
+    // Dienstverwaltung "JF Dienst": a duty without subject is refused; duties, an event and a course are saved and shown in the
+    // month's calendar; a youth member and a supervisor assigned to a duty show under Dienstteilnahmen.
+    [Fact]
+    public async Task YouthBrigadeDutiesEventsCoursesAndParticipationsAreSavedAndShown()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Server.State.Collection("mitglied-quavivel").AddRange([
+            new JsonObject { ["mitglied_id"] = "m1", ["vorname"] = "Tom", ["nachname"] = "Adler", ["abteilung"] = "Jugendfeuerwehr" },
+            new JsonObject { ["mitglied_id"] = "m2", ["vorname"] = "Uwe", ["nachname"] = "Kraft", ["funktion"] = "JF-Betreuer" }]);
+        var month = DateTime.Today.ToString("yyyy-MM-");
+        var page = shell.Run([.. Shell.Login(), "click BtnBeteiligung", "click Btn_JFDienst", "click Dienste", "click Speichern"]);
+        Assert.Contains("Bitte einen Betreff eingeben.", page);
+        shell.Run("OK", "type Betreff Knoten und Stiche", $"type Datum {month}18", "type Anzahl Teilnehmer 12", "click Speichern",
+            "click Neu", "type Betreff Schlauchkunde", $"type Datum {month}04", "click Speichern",
+            "click Veranstaltungen", "type Betreff Weihnachtsfeier", $"type Datum {month}19", "click Speichern",
+            "click Lehrgänge", "type Betreff Truppmann JF", $"type Datum {month}12", "click Speichern");
+        Assert.Equal(2, shell.Server.State.Collection("jf-dienst/dienste").Count);
+        Assert.Equal("12", Json.Text(shell.Server.State.Collection("jf-dienst/dienste")[0]["anzahl_teilnehmer"]));
+
+        page = shell.Run("click Kalender");
+        Assert.Contains("List: 4 items", page);
+        Assert.True(page.IndexOf("Truppmann JF") < page.IndexOf("Weihnachtsfeier"));
+
+        page = shell.Run("click JF-Mitglieder", "click Dienst zuweisen", "click Knoten und Stiche", "click Speichern",
+            "click Betreuer", "click Dienst zuweisen", "click Knoten und Stiche", "click Speichern", "click Dienstteilnahmen");
+        Assert.Contains("Betreuer (1)", page);
+        Assert.Contains("Label: Uwe Kraft", page);
+        Assert.Contains("JF-Mitglieder (1)", page);
+        Assert.Contains("Label: Tom Adler", page);
     }
 }
