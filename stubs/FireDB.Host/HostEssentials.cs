@@ -4,6 +4,7 @@
 // build installs its implementations.
 using System.Globalization;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;
@@ -128,5 +129,38 @@ internal sealed class HostPreferences(string path) : IPreferences
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, JsonSerializer.Serialize(_data));
+    }
+}
+
+/// <summary>
+/// A picked file that opens its stream as WinUI's does (MAUI's portable Essentials opens none: its
+/// internal PlatformOpenReadAsync is overridden in a type made at run time).
+/// </summary>
+public static class HostFiles
+{
+    private static readonly Type s_type = Build();
+
+    public static FileResult Open(string path)
+    {
+        var file = (FileResult)Activator.CreateInstance(s_type, path)!;
+        file.ContentType = "application/octet-stream";
+        return file;
+    }
+
+    public static Task<Stream> Read(FileBase file) => Task.FromResult<Stream>(File.OpenRead(file.FullPath));
+
+    private static Type Build()
+    {
+        var asm = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("HostFiles"), AssemblyBuilderAccess.Run);
+        asm.SetCustomAttribute(new CustomAttributeBuilder(typeof(System.Runtime.CompilerServices.IgnoresAccessChecksToAttribute).GetConstructors()[0], ["Microsoft.Maui.Essentials"]));
+        var type = asm.DefineDynamicModule("HostFiles").DefineType("HostFileResult", TypeAttributes.Public, typeof(FileResult));
+        var ctor = type.DefineConstructor(MethodAttributes.Public, CallingConventions.Standard, [typeof(string)]).GetILGenerator();
+        ctor.Emit(OpCodes.Ldarg_0); ctor.Emit(OpCodes.Ldarg_1); ctor.Emit(OpCodes.Call, typeof(FileResult).GetConstructor([typeof(string)])!); ctor.Emit(OpCodes.Ret);
+        var baseOpen = typeof(FileBase).GetMethod("PlatformOpenReadAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        var open = type.DefineMethod(baseOpen.Name, MethodAttributes.Assembly | MethodAttributes.Virtual | MethodAttributes.HideBySig, typeof(Task<Stream>), Type.EmptyTypes);
+        var il = open.GetILGenerator();
+        il.Emit(OpCodes.Ldarg_0); il.Emit(OpCodes.Call, typeof(HostFiles).GetMethod(nameof(Read))!); il.Emit(OpCodes.Ret);
+        type.DefineMethodOverride(open, baseOpen);
+        return type.CreateType();
     }
 }

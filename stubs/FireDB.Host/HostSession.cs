@@ -10,6 +10,7 @@ using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Handlers;
 using Microsoft.Maui.Hosting;
+using Microsoft.Maui.Storage;
 
 namespace FireDB.Host;
 
@@ -42,6 +43,22 @@ public sealed class HostSession : IDisposable
     {
         _ui.Unhandled = e => { Note("unhandled exception: " + Describe(e)); Console.Error.WriteLine(e); };
         HostEssentials.Install(_ui);
+        typeof(FilePicker).GetMethod("SetDefault", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [new HostFilePicker(this)]);
+    }
+
+    /// <summary>The file picker Windows shows: the user answers with the file's path ("cancel" picks none).</summary>
+    private sealed class HostFilePicker(HostSession host) : IFilePicker
+    {
+        public Task<FileResult?> PickAsync(PickOptions? options = null)
+        {
+            var result = new TaskCompletionSource<FileResult?>(TaskCreationOptions.RunContinuationsAsynchronously);
+            host.Open("FILE PICKER", options?.PickerTitle, null, "answer with a file's path; \"cancel\" picks none", answer =>
+                IsNo(answer) ? result.TrySetResult(null)
+                : File.Exists(answer.Trim()) && result.TrySetResult(HostFiles.Open(Path.GetFullPath(answer.Trim()))));
+            return result.Task;
+        }
+
+        public async Task<IEnumerable<FileResult?>> PickMultipleAsync(PickOptions? options = null) => [await PickAsync(options)];
     }
 
     /// <summary>The longest the host waits for the app to settle after a command.</summary>

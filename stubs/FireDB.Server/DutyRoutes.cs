@@ -1,7 +1,8 @@
 // Stand-in for the FireDB server: the duties' routes that compute from the plain collections:
 // who took part in a duty (dienstteilnahmen: one row per duty and member, by number or id, with the
 // member's names), and the youth brigade's (jf-dienst): its members, the calendar of a month over its
-// events, duties and courses, and who is assigned to which duty.
+// events, duties and courses, and who is assigned to which duty; the training library (ausbildung):
+// a folder's content with its path, new folders, uploaded files kept in memory and their download.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -10,6 +11,7 @@ public static class DutyRoutes
 {
     public static void MapDuties(this IEndpointRouteBuilder api, ServerState state)
     {
+        api.MapTrainingLibrary(state);
         // Adds the member to the duty with that number; answers how many rows were added (0: already there).
         api.MapPost("/dienstteilnahmen", async (HttpRequest r) =>
         {
@@ -107,6 +109,62 @@ public static class DutyRoutes
             }
             return Results.NoContent();
         });
+    }
+
+    private static void MapTrainingLibrary(this IEndpointRouteBuilder api, ServerState state)
+    {
+        var files = new System.Collections.Concurrent.ConcurrentDictionary<string, byte[]>();
+        api.MapGet("/ausbildung/inhalt", (string? ordner_id) =>
+        {
+            lock (state.Gate)
+            {
+                List<JsonObject> folders = state.Collection("ausbildung/ordner"), dateien = state.Collection("ausbildung/dateien");
+                var current = folders.FirstOrDefault(o => Json.Text(o["ordner_id"]) == ordner_id);
+                var path = new List<JsonNode>();
+                for (var f = current; f is not null; f = folders.FirstOrDefault(o => Json.Text(o["ordner_id"]) == Json.Text(f["parent_id"])))
+                    path.Insert(0, f.DeepClone());
+                var id = Json.Text(current?["ordner_id"]);
+                return Results.Json(new JsonObject
+                {
+                    ["current_ordner"] = current?.DeepClone(),
+                    ["breadcrumbs"] = new JsonArray(path.ToArray()),
+                    ["ordner"] = new JsonArray(folders.Where(o => Json.Text(o["parent_id"]) == id).Select(o =>
+                    {
+                        var entry = (JsonObject)o.DeepClone();
+                        entry["ordner_count"] = folders.Count(c => Json.Text(c["parent_id"]) == Json.Text(o["ordner_id"]));
+                        entry["datei_count"] = dateien.Count(c => Json.Text(c["ordner_id"]) == Json.Text(o["ordner_id"]));
+                        return (JsonNode)entry;
+                    }).ToArray()),
+                    ["dateien"] = new JsonArray(dateien.Where(o => Json.Text(o["ordner_id"]) == id).Select(o => o.DeepClone()).ToArray()),
+                });
+            }
+        });
+        api.MapPost("/ausbildung/ordner", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            body["ordner_id"] = Guid.NewGuid().ToString("D");
+            lock (state.Gate) state.Collection("ausbildung/ordner").Add(body);
+            return Results.Json(body.DeepClone(), statusCode: 201);
+        });
+        api.MapPost("/ausbildung/dateien", async (HttpRequest r) =>
+        {
+            var form = await r.ReadFormAsync();
+            if (form.Files["file"] is not { } file) return Results.BadRequest(new { detail = "Keine Datei." });
+            using var content = new MemoryStream();
+            await file.CopyToAsync(content);
+            var id = Guid.NewGuid().ToString("D");
+            files[id] = content.ToArray();
+            var datei = new JsonObject
+            {
+                ["datei_id"] = id, ["name"] = Path.GetFileNameWithoutExtension(file.FileName), ["original_filename"] = file.FileName,
+                ["ordner_id"] = string.IsNullOrEmpty(form["ordner_id"]) ? null : form["ordner_id"].ToString(),
+                ["content_type"] = file.ContentType, ["size_bytes"] = content.Length, ["created_at"] = DateTime.UtcNow,
+            };
+            lock (state.Gate) state.Collection("ausbildung/dateien").Add(datei);
+            return Results.Json(datei.DeepClone(), statusCode: 201);
+        });
+        api.MapGet("/ausbildung/dateien/{id}/download", (string id) =>
+            files.TryGetValue(id, out var bytes) ? Results.File(bytes, "application/octet-stream") : Results.NotFound());
     }
 
     private static List<JsonObject> Members(ServerState state)

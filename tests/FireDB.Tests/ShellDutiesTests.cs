@@ -84,4 +84,26 @@ public class ShellDutiesTests
         Assert.Contains("JF-Mitglieder (1)", page);
         Assert.Contains("Label: Tom Adler", page);
     }
+    // Mitgliederverwaltung "Ausbildung": two folders (a blank name makes none), a file uploaded into one, opened from the list.
+    [Fact]
+    public async Task TrainingLibraryKeepsFoldersAndOpensAnUploadedFile()
+    {
+        await using var shell = await Shell.StartAsync();
+        var upload = Path.Combine(Directory.CreateTempSubdirectory().FullName, "knoten.docx");
+        File.WriteAllText(upload, "Knotenkunde");
+        var page = shell.Run([.. Shell.Login(), "click BtnMitgliederverwaltung", "click Mv_Ausbildung",
+            "click Ordner erstellen", "Speichern", "click Ordner erstellen", "Lehrunterlagen", "click Ordner erstellen", "Videos"]);
+        Assert.Contains("2 Ordner · 0 Dateien", page);
+
+        page = shell.Run("click Lehrunterlagen", "click Datei hochladen", upload);
+        Assert.Contains("Start / Lehrunterlagen", page);
+        Assert.Contains("DOCX · 11 B", page);
+        var datei = Assert.Single(shell.Server.State.Collection("ausbildung/dateien"));
+        Assert.Equal(Json.Text(shell.Server.State.Collection("ausbildung/ordner")[0]["ordner_id"]), Json.Text(datei["ordner_id"]));
+
+        page = shell.Run("click knoten");
+        Assert.Contains("Diese Datei wurde geladen", page);
+        var copy = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, $"ausbildung_{Json.Text(datei["datei_id"])}_knoten.docx");
+        Assert.Equal("Knotenkunde", File.ReadAllText(copy));
+    }
 }
