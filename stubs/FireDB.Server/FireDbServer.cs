@@ -40,6 +40,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapMembers(state);
         api.MapCommunication(state);
         api.MapIncidentMedia(state);
+        api.MapDuties(state);
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);
         app.MapGroup("").RequireHost($"*:{mailPort}").MapMail(state);

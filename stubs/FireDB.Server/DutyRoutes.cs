@@ -1,0 +1,183 @@
+// Stand-in for the FireDB server: the duties' routes that compute from the plain collections:
+// who took part in a duty (dienstteilnahmen: one row per duty and member, by number or id, with the
+// member's names), and the youth brigade's (jf-dienst): its members, the calendar of a month over its
+// events, duties and courses, and who is assigned to which duty; the training library (ausbildung):
+// a folder's content with its path, new folders, uploaded files kept in memory and their download.
+using System.Text.Json.Nodes;
+
+namespace FireDB.Server;
+
+public static class DutyRoutes
+{
+    public static void MapDuties(this IEndpointRouteBuilder api, ServerState state)
+    {
+        api.MapTrainingLibrary(state);
+        // Adds the member to the duty with that number; answers how many rows were added (0: already there).
+        api.MapPost("/dienstteilnahmen", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            string? nummer = Json.Text(body["dienstnummer"]), mitglied = Json.Text(body["mitglied_id"]);
+            lock (state.Gate)
+            {
+                var dienst = state.Collection("dienst").FirstOrDefault(d => Json.Text(d["dienstnummer"]) == nummer);
+                if (dienst is null || string.IsNullOrWhiteSpace(mitglied))
+                    return Results.Json(new { detail = $"Dienst {nummer} nicht gefunden." }, statusCode: 404);
+                var rows = state.Collection("dienstteilnahmen");
+                var dienstId = Json.Text(dienst["dienst_id"]);
+                if (rows.Any(t => Json.Text(t["dienst_id"]) == dienstId && Json.Text(t["mitglied_id"]) == mitglied))
+                    return Results.Json(0);
+                rows.Add(new JsonObject { ["dienst_id"] = dienstId, ["dienstnummer"] = nummer, ["mitglied_id"] = mitglied });
+                return Results.Json(1);
+            }
+        });
+
+        api.MapGet("/dienstteilnahmen", (string? dienstnummer, string? dienst_id) =>
+        {
+            List<JsonObject> rows;
+            lock (state.Gate)
+                rows = state.Collection("dienstteilnahmen")
+                    .Where(t => (dienstnummer is null || Json.Text(t["dienstnummer"]) == dienstnummer) && (dienst_id is null || Json.Text(t["dienst_id"]) == dienst_id))
+                    .ToList();
+            return Results.Json(rows.Select(t =>
+            {
+                var user = state.FindUserById(Json.Text(t["mitglied_id"]));
+                return new
+                {
+                    dienst_id = Json.Text(t["dienst_id"]),
+                    mitglied_id = Json.Text(t["mitglied_id"]),
+                    mitgliedvorname = user is null ? "" : Json.Field(user, "VORNAME") ?? Json.Field(user, "vorname") ?? ShellRoutes.DisplayName(user),
+                    mitgliednachname = user is null ? "" : Json.Field(user, "NACHNAME") ?? Json.Field(user, "nachname") ?? "",
+                };
+            }).ToList());
+        });
+
+        api.MapGet("/jf-dienst/mitglieder", () => Results.Json(Members(state).Select(m => JfMember(m, m)).ToList()));
+
+        // The events, duties and courses whose date lies in the month, each with its kind.
+        api.MapGet("/jf-dienst/kalender", (int jahr, int monat) =>
+        {
+            var month = $"{jahr:D4}-{monat:D2}";
+            lock (state.Gate)
+                return Results.Json(new[] { ("veranstaltungen", "veranstaltung_id", "Veranstaltung"), ("dienste", "dienst_id", "Dienst"), ("lehrgaenge", "lehrgang_id", "Lehrgang") }
+                    .SelectMany(k => state.Collection("jf-dienst/" + k.Item1).Where(o => (Json.Text(o["datum"]) ?? "").StartsWith(month)).Select(o =>
+                    {
+                        var entry = (JsonObject)o.DeepClone();
+                        entry["eintrag_id"] = Json.Text(o[k.Item2]);
+                        entry["eintrag_typ"] = k.Item3;
+                        return entry;
+                    })).ToList());
+        });
+
+        // Each duty with its assigned supervisors and youth members.
+        api.MapGet("/jf-dienst/dienstteilnahmen", () =>
+        {
+            List<JsonObject> duties, rows;
+            lock (state.Gate) (duties, rows) = (state.Collection("jf-dienst/dienste").ToList(), state.Collection("jf-dienst/teilnahmen").ToList());
+            return Results.Json(duties.Select(d =>
+            {
+                var entry = (JsonObject)d.DeepClone();
+                var own = rows.Where(t => Json.Text(t["dienst_id"]) == Json.Text(d["dienst_id"])).ToList();
+                entry["betreuer"] = new JsonArray(own.Where(t => Json.Text(t["rolle"]) == "Betreuer").Select(t => (JsonNode)JfMember(state.FindUserById(Json.Text(t["mitglied_id"])), t)).ToArray());
+                entry["jf_mitglieder"] = new JsonArray(own.Where(t => Json.Text(t["rolle"]) != "Betreuer").Select(t => (JsonNode)JfMember(state.FindUserById(Json.Text(t["mitglied_id"])), t)).ToArray());
+                return entry;
+            }).ToList());
+        });
+        api.MapGet("/jf-dienst/dienstteilnahmen/mitglied/{id}", (string id) =>
+        {
+            lock (state.Gate)
+                return Results.Json(state.Collection("jf-dienst/teilnahmen").Where(t => Json.Text(t["mitglied_id"]) == id).Select(t => Json.Text(t["dienst_id"])).ToList());
+        });
+        // Replaces the member's duties; a duty the member is responsible for names the member as its supervisor.
+        api.MapPut("/jf-dienst/dienstteilnahmen/mitglied/{id}", async (string id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var responsible = (body["verantwortlicher_dienst_ids"] as JsonArray ?? []).Select(Json.Text).ToHashSet();
+            lock (state.Gate)
+            {
+                var rows = state.Collection("jf-dienst/teilnahmen");
+                rows.RemoveAll(t => Json.Text(t["mitglied_id"]) == id);
+                foreach (var dienstId in (body["dienst_ids"] as JsonArray ?? []).Select(Json.Text))
+                    rows.Add(new JsonObject
+                    {
+                        ["teilnahme_id"] = Guid.NewGuid().ToString("D"), ["dienst_id"] = dienstId, ["mitglied_id"] = id,
+                        ["rolle"] = body["rolle"]?.DeepClone(), ["status"] = body["status"]?.DeepClone(), ["ist_verantwortlich"] = responsible.Contains(dienstId),
+                    });
+                foreach (var dienst in state.Collection("jf-dienst/dienste"))
+                    dienst["betreuer_zuordnungen"] = new JsonArray(rows
+                        .Where(t => Json.Text(t["dienst_id"]) == Json.Text(dienst["dienst_id"]) && Json.Text(t["ist_verantwortlich"]) == "true")
+                        .Select(t => (JsonNode)JfMember(state.FindUserById(Json.Text(t["mitglied_id"])), t)).ToArray());
+            }
+            return Results.NoContent();
+        });
+    }
+
+    private static void MapTrainingLibrary(this IEndpointRouteBuilder api, ServerState state)
+    {
+        var files = new System.Collections.Concurrent.ConcurrentDictionary<string, byte[]>();
+        api.MapGet("/ausbildung/inhalt", (string? ordner_id) =>
+        {
+            lock (state.Gate)
+            {
+                List<JsonObject> folders = state.Collection("ausbildung/ordner"), dateien = state.Collection("ausbildung/dateien");
+                var current = folders.FirstOrDefault(o => Json.Text(o["ordner_id"]) == ordner_id);
+                var path = new List<JsonNode>();
+                for (var f = current; f is not null; f = folders.FirstOrDefault(o => Json.Text(o["ordner_id"]) == Json.Text(f["parent_id"])))
+                    path.Insert(0, f.DeepClone());
+                var id = Json.Text(current?["ordner_id"]);
+                return Results.Json(new JsonObject
+                {
+                    ["current_ordner"] = current?.DeepClone(),
+                    ["breadcrumbs"] = new JsonArray(path.ToArray()),
+                    ["ordner"] = new JsonArray(folders.Where(o => Json.Text(o["parent_id"]) == id).Select(o =>
+                    {
+                        var entry = (JsonObject)o.DeepClone();
+                        entry["ordner_count"] = folders.Count(c => Json.Text(c["parent_id"]) == Json.Text(o["ordner_id"]));
+                        entry["datei_count"] = dateien.Count(c => Json.Text(c["ordner_id"]) == Json.Text(o["ordner_id"]));
+                        return (JsonNode)entry;
+                    }).ToArray()),
+                    ["dateien"] = new JsonArray(dateien.Where(o => Json.Text(o["ordner_id"]) == id).Select(o => o.DeepClone()).ToArray()),
+                });
+            }
+        });
+        api.MapPost("/ausbildung/ordner", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            body["ordner_id"] = Guid.NewGuid().ToString("D");
+            lock (state.Gate) state.Collection("ausbildung/ordner").Add(body);
+            return Results.Json(body.DeepClone(), statusCode: 201);
+        });
+        api.MapPost("/ausbildung/dateien", async (HttpRequest r) =>
+        {
+            var form = await r.ReadFormAsync();
+            if (form.Files["file"] is not { } file) return Results.BadRequest(new { detail = "Keine Datei." });
+            using var content = new MemoryStream();
+            await file.CopyToAsync(content);
+            var id = Guid.NewGuid().ToString("D");
+            files[id] = content.ToArray();
+            var datei = new JsonObject
+            {
+                ["datei_id"] = id, ["name"] = Path.GetFileNameWithoutExtension(file.FileName), ["original_filename"] = file.FileName,
+                ["ordner_id"] = string.IsNullOrEmpty(form["ordner_id"]) ? null : form["ordner_id"].ToString(),
+                ["content_type"] = file.ContentType, ["size_bytes"] = content.Length, ["created_at"] = DateTime.UtcNow,
+            };
+            lock (state.Gate) state.Collection("ausbildung/dateien").Add(datei);
+            return Results.Json(datei.DeepClone(), statusCode: 201);
+        });
+        api.MapGet("/ausbildung/dateien/{id}/download", (string id) =>
+            files.TryGetValue(id, out var bytes) ? Results.File(bytes, "application/octet-stream") : Results.NotFound());
+    }
+
+    private static List<JsonObject> Members(ServerState state)
+    {
+        lock (state.Gate) return state.Collection("mitglied-quavivel").ToList();
+    }
+
+    /// <summary>The member's fields under the youth brigade's names, with the fields of <paramref name="row"/> (an assignment) beside them.</summary>
+    private static JsonObject JfMember(JsonObject? member, JsonObject row)
+    {
+        var entry = (JsonObject)row.DeepClone();
+        foreach (var name in new[] { "mitglied_id", "vorname", "nachname", "geburt", "abteilung", "funktion" })
+            entry[name] ??= member is null ? null : Json.Field(member, name);
+        return entry;
+    }
+}

@@ -1,0 +1,109 @@
+using System.Text.Json.Nodes;
+using FireDB.Server;
+using Xunit;
+
+namespace FireDB.Tests;
+
+public class ShellDutiesTests
+{
+    private static string[] NewDuty(string nummer, string thema, string leiter) =>
+        ["click Tab1", $"type Dienstnummer_field {nummer}", "type DienstStartDatum_field 2026-12-20", $"type DienstThema_field {thema}",
+         $"type Dienstleiter_field {leiter}", "click Tab3", "click BtnDienst_Anlegen_inDB"];
+
+    // Admin tile "Dienste": a duty without leader is refused; two are created, one found through the search and changed, the other deleted.
+    [Fact]
+    public async Task DutiesAreCreatedFoundChangedAndDeleted()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Dienste"]);
+        var duties = shell.Server.State.Collection("dienst");
+
+        Assert.Contains("Dienstthema und Dienstleiter sind Pflichtfelder.", shell.Run(NewDuty("101", "Atemschutz", "")));
+        Assert.Empty(duties);
+        Assert.Contains("Angelegt: Thema Atemschutz am 20.12.2026", shell.Run(["OK", .. NewDuty("101", "Atemschutz", "Meier")]));
+        shell.Run("OK", "click BtnDienst_FelderLeeren");
+        shell.Run([.. NewDuty("102", "Maschinisten", "Schulz"), "OK"]);
+        Assert.Equal(2, duties.Count);
+
+        var page = shell.Run("click BtnDienstSuchePopup", "select CollectionView_EinsatzSuche 0", "Bearbeiten", "click Tab1");
+        Assert.Contains("Dienstleiter_field: \"Meier\"", page);
+        page = shell.Run("type DienstThema_field Atemschutz Praxis", "click Tab3", "click BtnDienst_Anlegen_inDB");
+        Assert.Contains("Geändert: Thema Atemschutz Praxis am 20.12.2026", page);
+
+        page = shell.Run("OK", "click BtnDienstSuchePopup", "select CollectionView_EinsatzSuche 1", "Löschen", "Ja", "OK");
+        Assert.Contains("CollectionView_EinsatzSuche: 1 items", page);
+        Assert.Contains("Atemschutz Praxis", page);
+        Assert.Equal("Atemschutz Praxis", Json.Text(Assert.Single(duties)["dienstthema"]));
+    }
+
+    // Start page "Teilnehmen" on the current duty records the member once; Dienstbeteiligung's search shows who took part.
+    [Fact]
+    public async Task AMemberTakesPartInTheCurrentDutyFromTheStartPage()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Dienste", .. NewDuty("101", "Atemschutz", "Meier"), "OK", "click btn_home"]);
+
+        Assert.Contains("Teilnahme wurde eingetragen.", shell.Run("click Btn_Aktueller_Dienst_Teilnahme"));
+        Assert.Contains("Du warst für diesen Dienst bereits eingetragen.", shell.Run("OK", "click Btn_Aktueller_Dienst_Teilnahme"));
+        var row = Assert.Single(shell.Server.State.Collection("dienstteilnahmen"));
+        Assert.Equal(Json.Text(shell.Server.State.Admin!["mitglied_id"]), Json.Text(row["mitglied_id"]));
+
+        var page = shell.Run("OK", "click BtnBeteiligung", "click Btn_Dienstbeteiligung", "click Dienst suchen",
+            "select CollectionView_EinsatzSuche 0", "Teilnehmer");
+        Assert.Contains("Teilnehmer – #101", page);
+        Assert.Contains("CollectionView_Teilnehmer: 1 items", page);
+        Assert.Contains("Label: admin", page);
+    }
+    // Dienstverwaltung "JF Dienst": a duty without subject is refused; duties, an event and a course are saved and shown in the
+    // month's calendar; a youth member and a supervisor assigned to a duty show under Dienstteilnahmen.
+    [Fact]
+    public async Task YouthBrigadeDutiesEventsCoursesAndParticipationsAreSavedAndShown()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Server.State.Collection("mitglied-quavivel").AddRange([
+            new JsonObject { ["mitglied_id"] = "m1", ["vorname"] = "Tom", ["nachname"] = "Adler", ["abteilung"] = "Jugendfeuerwehr" },
+            new JsonObject { ["mitglied_id"] = "m2", ["vorname"] = "Uwe", ["nachname"] = "Kraft", ["funktion"] = "JF-Betreuer" }]);
+        var month = DateTime.Today.ToString("yyyy-MM-");
+        var page = shell.Run([.. Shell.Login(), "click BtnBeteiligung", "click Btn_JFDienst", "click Dienste", "click Speichern"]);
+        Assert.Contains("Bitte einen Betreff eingeben.", page);
+        shell.Run("OK", "type Betreff Knoten und Stiche", $"type Datum {month}18", "type Anzahl Teilnehmer 12", "click Speichern",
+            "click Neu", "type Betreff Schlauchkunde", $"type Datum {month}04", "click Speichern",
+            "click Veranstaltungen", "type Betreff Weihnachtsfeier", $"type Datum {month}19", "click Speichern",
+            "click Lehrgänge", "type Betreff Truppmann JF", $"type Datum {month}12", "click Speichern");
+        Assert.Equal(2, shell.Server.State.Collection("jf-dienst/dienste").Count);
+        Assert.Equal("12", Json.Text(shell.Server.State.Collection("jf-dienst/dienste")[0]["anzahl_teilnehmer"]));
+
+        page = shell.Run("click Kalender");
+        Assert.Contains("List: 4 items", page);
+        Assert.True(page.IndexOf("Truppmann JF") < page.IndexOf("Weihnachtsfeier"));
+
+        page = shell.Run("click JF-Mitglieder", "click Dienst zuweisen", "click Knoten und Stiche", "click Speichern",
+            "click Betreuer", "click Dienst zuweisen", "click Knoten und Stiche", "click Speichern", "click Dienstteilnahmen");
+        Assert.Contains("Betreuer (1)", page);
+        Assert.Contains("Label: Uwe Kraft", page);
+        Assert.Contains("JF-Mitglieder (1)", page);
+        Assert.Contains("Label: Tom Adler", page);
+    }
+    // Mitgliederverwaltung "Ausbildung": two folders (a blank name makes none), a file uploaded into one, opened from the list.
+    [Fact]
+    public async Task TrainingLibraryKeepsFoldersAndOpensAnUploadedFile()
+    {
+        await using var shell = await Shell.StartAsync();
+        var upload = Path.Combine(Directory.CreateTempSubdirectory().FullName, "knoten.docx");
+        File.WriteAllText(upload, "Knotenkunde");
+        var page = shell.Run([.. Shell.Login(), "click BtnMitgliederverwaltung", "click Mv_Ausbildung",
+            "click Ordner erstellen", "Speichern", "click Ordner erstellen", "Lehrunterlagen", "click Ordner erstellen", "Videos"]);
+        Assert.Contains("2 Ordner · 0 Dateien", page);
+
+        page = shell.Run("click Lehrunterlagen", "click Datei hochladen", upload);
+        Assert.Contains("Start / Lehrunterlagen", page);
+        Assert.Contains("DOCX · 11 B", page);
+        var datei = Assert.Single(shell.Server.State.Collection("ausbildung/dateien"));
+        Assert.Equal(Json.Text(shell.Server.State.Collection("ausbildung/ordner")[0]["ordner_id"]), Json.Text(datei["ordner_id"]));
+
+        page = shell.Run("click knoten");
+        Assert.Contains("Diese Datei wurde geladen", page);
+        var copy = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, $"ausbildung_{Json.Text(datei["datei_id"])}_knoten.docx");
+        Assert.Equal("Knotenkunde", File.ReadAllText(copy));
+    }
+}
