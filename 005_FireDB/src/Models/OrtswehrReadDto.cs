@@ -6,6 +6,7 @@ namespace FireDB.Models
     /// </summary>
     public class OrtswehrReadDto
     {
+        [System.Text.Json.Serialization.JsonConverter(typeof(AtemschutzModels.FlexibleStringConverter))]
         public string ortswehr_id { get; set; } = "";
 
         public string? ortswehr_name { get; set; }

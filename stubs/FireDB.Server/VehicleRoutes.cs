@@ -1,0 +1,181 @@
+// Stand-in for the FireDB server: the vehicle routes that compute from what is stored: a vehicle's
+// three image slots and its station, and the logbook (Fahrtenbuch): entries per vehicle, prefill
+// defaults, the drivers, new entries, cancellation (Storno), correction and the PDF export.
+using System.Globalization;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace FireDB.Server;
+
+public static class VehicleRoutes
+{
+    private static readonly CollectionInfo Bilder = new("fahrzeug-bilder", "bild_id", IdKind.Text);
+    private static readonly CollectionInfo Fahrtenbuch = new("fahrtenbuch", "eintrag_id", IdKind.Uuid);
+
+    public static void MapVehicles(this IEndpointRouteBuilder api, ServerState state)
+    {
+        var fahrzeug = Collections.Info("fahrzeug");
+        // An update keeps what its DTO does not carry (the station, which organization sets); the
+        // constrained id takes this route before the plain collection's replacing PUT.
+        api.MapPut("/fahrzeug/{id:guid}", async (string id, HttpRequest r) => Collections.Update(state, fahrzeug, id, await Json.ReadObjectAsync(r), replace: false));
+        api.MapPut("/fahrzeug/{id}/organization", async (string id, HttpRequest r) =>
+            Collections.Update(state, fahrzeug, id, new JsonObject { ["ortswehr_id"] = (await Json.ReadObjectAsync(r))["ortswehr_id"]?.DeepClone() }, replace: false));
+
+        // Image slots 1 to 3: the status, an upload (multipart field "file") and a delete.
+        api.MapGet("/fahrzeug/{id}/bilder", (string id) =>
+        {
+            var status = new JsonObject();
+            foreach (var slot in new[] { 1, 2, 3 })
+            {
+                var bild = Find(state, Bilder, b => Json.Text(b["fahrzeug_id"]) == id && Json.Text(b["slot"]) == slot.ToString());
+                status[$"slot{slot}"] = bild is not null;
+                status[$"path{slot}"] = bild is null ? null : $"fahrzeug/{id}/bilder/{slot}";
+            }
+            return Results.Json(status);
+        });
+        api.MapPost("/fahrzeug/{id}/bilder/{slot:int}", async (string id, int slot, HttpRequest r) =>
+        {
+            if (Collections.Find(state, fahrzeug, id) is null || slot is < 1 or > 3) return Results.NotFound();
+            var file = (await r.ReadFormAsync()).Files["file"];
+            if (file is null) return Results.BadRequest();
+            using var content = new MemoryStream();
+            await file.CopyToAsync(content);
+            lock (state.Gate) state.Collection(Bilder.Route).RemoveAll(b => Json.Text(b["fahrzeug_id"]) == id && Json.Text(b["slot"]) == slot.ToString());
+            return Results.Json(Collections.Create(state, Bilder, new JsonObject
+            {
+                ["fahrzeug_id"] = id, ["slot"] = slot, ["file_name"] = file.FileName, ["content_type"] = file.ContentType,
+                ["content"] = Convert.ToBase64String(content.ToArray()),
+            }), statusCode: 201);
+        });
+        api.MapDelete("/fahrzeug/{id}/bilder/{slot:int}", (string id, int slot) =>
+        {
+            lock (state.Gate)
+                return state.Collection(Bilder.Route).RemoveAll(b => Json.Text(b["fahrzeug_id"]) == id && Json.Text(b["slot"]) == slot.ToString()) > 0
+                    ? Results.NoContent() : Results.NotFound();
+        });
+
+        // The logbook: nur_aktiv=true leaves out cancelled entries; the newest come first.
+        api.MapGet("/fahrtenbuch/fahrzeug/{id}", (string id, bool? nur_aktiv) => Results.Json(Entries(state, id, includeStorno: nur_aktiv != true)));
+        // A new entry starts where the newest active one ended, with its destination.
+        api.MapGet("/fahrtenbuch/fahrzeug/{id}/defaults", (string id) =>
+        {
+            var latest = Entries(state, id, includeStorno: false).FirstOrDefault();
+            return Results.Json(new JsonObject
+            {
+                ["latest_kilometer_ende"] = latest?["kilometer_ende"]?.DeepClone() ?? 0,
+                ["fahrtziel"] = latest?["fahrtziel"]?.DeepClone() ?? "",
+                ["einsatz_id"] = latest?["einsatz_id"]?.DeepClone(),
+                ["einsatz_snapshot"] = latest?["einsatz_snapshot"]?.DeepClone(),
+            });
+        });
+        // Drivers: the members whose driving licence holds class C.
+        api.MapGet("/fahrtenbuch/maschinisten", () => Results.Json(state.Users()
+            .Where(m => (Json.Field(m, "fuehrerschein") ?? "").Contains('C', StringComparison.OrdinalIgnoreCase))
+            .Select(m => new JsonObject
+            {
+                ["mitglied_id"] = Json.Field(m, "mitglied_id"),
+                ["anzeigename"] = $"{Json.Field(m, "vorname")} {Json.Field(m, "nachname")}".Trim(),
+                ["fuehrerschein"] = Json.Field(m, "fuehrerschein"),
+            }).ToList()));
+        api.MapPost("/fahrtenbuch", async (HttpRequest r) => Results.Json(CreateEntry(state, await Json.ReadObjectAsync(r), null), statusCode: 201));
+        api.MapPost("/fahrtenbuch/{id}/storno", async (string id, HttpRequest r) =>
+            Storno(state, id, await Json.ReadObjectAsync(r)) is { } entry ? Results.Json(entry) : Results.Conflict(new { detail = "Eintrag nicht gefunden oder bereits storniert." }));
+        // A correction cancels the entry and records the corrected values as a new entry pointing back to it.
+        api.MapPost("/fahrtenbuch/{id}/korrektur", async (string id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            body["storno_grund"] ??= "Korrektur";
+            if (Storno(state, id, body) is not { } old) return Results.Conflict(new { detail = "Eintrag nicht gefunden oder bereits storniert." });
+            foreach (var field in new[] { "storno_grund", "storniert_by" }) body.Remove(field);
+            body["fahrzeug_id"] = old["fahrzeug_id"]?.DeepClone();
+            return Results.Json(CreateEntry(state, body, id), statusCode: 201);
+        });
+
+        // The export is kept under its file name until the client downloads it.
+        var exports = new Dictionary<string, byte[]>();
+        api.MapPost("/fahrtenbuch/fahrzeug/{id}/export/pdf", (string id, bool? include_storno) =>
+        {
+            var vehicle = Collections.Find(state, fahrzeug, id);
+            var lines = new List<string> { $"Fahrtenbuch {Json.Text(vehicle?["fahrzeug_typ"])} {Json.Text(vehicle?["fahrzeug_kennung"])} ({Json.Text(vehicle?["fahrzeug_kennzeichen"])})", "" };
+            foreach (var e in Entries(state, id, include_storno == true).AsEnumerable().Reverse())
+                lines.Add(string.Join("  ", DateTime.TryParse(Json.Text(e["datum_uhrzeit"]), CultureInfo.InvariantCulture, out var d) ? d.ToString("dd.MM.yyyy") : "",
+                    Json.Text(e["uhrzeit_start"]), Json.Text(e["kilometer_beginn"]) + "-" + Json.Text(e["kilometer_ende"]) + " km", Json.Text(e["gefahrene_kilometer"]) + " km",
+                    Json.Text(e["zweck"]), Json.Text(e["fahrtziel"]), Json.Text(e["fahrer_name_snapshot"]), Json.Text(e["is_storniert"]) == "true" ? "STORNIERT: " + Json.Text(e["storno_grund"]) : ""));
+            var name = $"Fahrtenbuch_{Json.Text(vehicle?["fahrzeug_kennung"]) ?? id}_{DateTime.Now:yyyyMMddHHmmss}.pdf".Replace('/', '-').Replace(' ', '_');
+            lock (exports) exports[name] = Pdf(lines);
+            return vehicle is null ? Results.NotFound() : Results.Json(new JsonObject { ["filename"] = name, ["download_url"] = null });
+        });
+        api.MapGet("/fahrtenbuch/export/{name}", (string name) =>
+        {
+            lock (exports) return exports.TryGetValue(name, out var pdf) ? Results.File(pdf, "application/pdf", name) : Results.NotFound();
+        });
+    }
+
+    private static JsonObject? Find(ServerState state, CollectionInfo c, Func<JsonObject, bool> match)
+    {
+        lock (state.Gate) return (JsonObject?)state.Collection(c.Route).FirstOrDefault(match)?.DeepClone();
+    }
+
+    private static List<JsonObject> Entries(ServerState state, string fahrzeugId, bool includeStorno)
+    {
+        lock (state.Gate)
+            return state.Collection(Fahrtenbuch.Route)
+                .Where(e => Json.Text(e["fahrzeug_id"]) == fahrzeugId && (includeStorno || Json.Text(e["is_storniert"]) != "true"))
+                .OrderByDescending(e => Json.Text(e["datum_uhrzeit"])).ThenByDescending(e => Json.Text(e["uhrzeit_start"])).ThenByDescending(e => Json.Text(e["created_at"]))
+                .Select(e => (JsonObject)e.DeepClone()).ToList();
+    }
+
+    private static JsonObject CreateEntry(ServerState state, JsonObject body, string? korrekturVon)
+    {
+        body["eintrag_id"] = null;
+        body["gefahrene_kilometer"] = Math.Max(0, (int?)body["kilometer_ende"] - (int?)body["kilometer_beginn"] ?? 0);
+        body["is_storniert"] = false;
+        body["korrektur_von_eintrag_id"] = korrekturVon;
+        body["created_at"] = DateTime.UtcNow.ToString("O");
+        return Collections.Create(state, Fahrtenbuch, body);
+    }
+
+    private static JsonObject? Storno(ServerState state, string id, JsonObject body)
+    {
+        lock (state.Gate)
+        {
+            var entry = state.Collection(Fahrtenbuch.Route).FirstOrDefault(e => Json.Text(e["eintrag_id"]) == id);
+            if (entry is null || Json.Text(entry["is_storniert"]) == "true") return null;
+            entry["is_storniert"] = true;
+            entry["storniert_at"] = DateTime.UtcNow.ToString("O");
+            entry["storniert_by"] = body["storniert_by"]?.DeepClone();
+            entry["storno_grund"] = body["storno_grund"]?.DeepClone();
+            return (JsonObject)entry.DeepClone();
+        }
+    }
+
+    /// <summary>A one-page PDF with the lines as text (Helvetica, WinAnsi), as the export's file.</summary>
+    private static byte[] Pdf(List<string> lines)
+    {
+        var text = new StringBuilder("BT /F1 9 Tf 11 TL 40 800 Td\n");
+        foreach (var line in lines)
+            text.Append('(').Append(line.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)")).Append(") '\n");
+        text.Append("ET");
+        var latin1 = Encoding.Latin1;
+        var objects = new[]
+        {
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
+            $"<< /Length {latin1.GetByteCount(text.ToString())} >>\nstream\n{text}\nendstream",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
+        };
+        var pdf = new StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (var i = 0; i < objects.Length; i++)
+        {
+            offsets.Add(latin1.GetByteCount(pdf.ToString()));
+            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+        }
+        var xref = latin1.GetByteCount(pdf.ToString());
+        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+        foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
+        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return latin1.GetBytes(pdf.ToString());
+    }
+}

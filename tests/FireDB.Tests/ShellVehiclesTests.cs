@@ -1,0 +1,91 @@
+using System.Text.Json.Nodes;
+using FireDB.Server;
+using Xunit;
+
+namespace FireDB.Tests;
+
+public class ShellVehiclesTests
+{
+    /// <summary>Starts with two stations on the server, logs in and opens the admin tile "Fahrzeuge".</summary>
+    private static async Task<Shell> OpenVehiclesAsync()
+    {
+        var shell = await Shell.StartAsync();
+        foreach (var name in new[] { "Nord", "Sued" })
+            Collections.Create(shell.Server.State, Collections.Info("ortswehr"), new JsonObject { ["ortswehr_name"] = name });
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Fahrzeuge"]);
+        return shell;
+    }
+
+    private static string[] CreateVehicle(string typ, string kennung, string station) =>
+        ["click Tab1", $"type Fahrzeug_Typ_field {typ}", $"type Fahrzeug_Kennung_field {kennung}", $"pick Fahrzeug_Ortswehr_field {station}",
+         "click Tab3", "click BtnFahrzeug_Anlegen_inDB"];
+
+    private static List<JsonObject> Held(Shell shell, string route) => shell.Server.State.Collection(route);
+
+    [Fact]
+    public async Task AVehicleIsCreatedFoundChangedDeactivatedAndDeleted()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        var page = shell.Run("type Fahrzeug_Kennung_field 1-46-1", "click Tab3", "click BtnFahrzeug_Anlegen_inDB");
+        Assert.Contains("Typ und Kennung sind Pflichtfelder.", page);
+        shell.Run("OK", "click Tab1", "type Fahrzeug_Kennzeichen_field AB-C-112");
+
+        Assert.Contains("Angelegt: HLF20 1-46-1", shell.Run(CreateVehicle("HLF20", "1-46-1", "Nord")));
+        shell.Run("OK", "click BtnFahrzeug_FelderLeeren");
+        Assert.Contains("Angelegt: TLF3000 1-23-1", shell.Run(CreateVehicle("TLF3000", "1-23-1", "Sued")));
+        Assert.Equal(2, Held(shell, "fahrzeug").Count);
+
+        page = shell.Run("OK", "click BtnFahrzeugSuchePopup");
+        Assert.Contains("List CollectionView_FahrzeugSuche: 2 items", page);
+        shell.Run("select CollectionView_FahrzeugSuche 0", "Bearbeiten", "click Tab1");
+        page = shell.Run("type Fahrzeug_Kennzeichen_field AB-C-113", "pick Fahrzeug_Ortswehr_field Sued", "check Fahrzeug_Aktiv_switch",
+            "click Tab3", "click BtnFahrzeug_Anlegen_inDB");
+        Assert.Contains("Geändert: HLF20 1-46-1", page);
+        var hlf = Held(shell, "fahrzeug").Single(f => Json.Text(f["fahrzeug_kennung"]) == "1-46-1");
+        Assert.Equal(("AB-C-113", "2", "false"), (Json.Text(hlf["fahrzeug_kennzeichen"]), Json.Text(hlf["ortswehr_id"]), Json.Text(hlf["fahrzeug_aktiv"])));
+
+        page = shell.Run("OK", "click BtnFahrzeugSuchePopup", "select CollectionView_FahrzeugSuche 1", "Löschen", "yes");
+        Assert.Contains("Fahrzeug gelöscht.", page);
+        page = shell.Run("OK");
+        Assert.Contains("List CollectionView_FahrzeugSuche: 1 items", page);
+        Assert.Equal("1-46-1", Json.Text(Held(shell, "fahrzeug").Single()["fahrzeug_kennung"]));
+    }
+
+    [Fact]
+    public async Task TheLogbookTakesTripsCancelsAndCorrectsThemAndExportsThePdf()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        shell.Run([.. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK", "click Tab2"]);
+
+        shell.Run("click BtnFahrtenbuchNeu", "check CbExternerFahrer", "type EntFahrer Max Muster", "type EntKmBeginn 100", "type EntKmEnde 120",
+            "pick PkZweck Werkstattfahrt", "type EntFahrtziel Werkstatt Nord", "click Speichern", "OK");
+        // The next trip starts where the last one ended; an end below the start is refused.
+        var page = shell.Run("click BtnFahrtenbuchNeu");
+        Assert.Contains("Entry EntKmBeginn: \"120\"", page);
+        page = shell.Run("check CbExternerFahrer", "type EntFahrer Erika Muster", "type EntKmEnde 90", "click Speichern");
+        Assert.Contains("Kilometerstand Fahrtende darf nicht kleiner als Fahrtbeginn sein.", page);
+        page = shell.Run("OK", "type EntKmEnde 155", "click Speichern", "OK");
+        Assert.Contains("LblJournalStatus: 2 Einträge", page);
+        Assert.Equal([20, 35], Held(shell, "fahrtenbuch").Select(e => (int)e["gefahrene_kilometer"]!));
+
+        // Cancel the older trip: it leaves the list, and stays on the server as cancelled.
+        page = shell.Run("select CvJournal 1", "Stornieren", "Tippfehler");
+        Assert.Contains("LblJournalStatus: 1 Einträge", page);
+        Assert.Equal("Tippfehler", Json.Text(Held(shell, "fahrtenbuch").Single(e => Json.Text(e["is_storniert"]) == "true")["storno_grund"]));
+
+        // Correct the other: the entry is replaced by a new one pointing back to it.
+        page = shell.Run("select CvJournal 0", "Korrigieren", "type EntKmEnde 150", "click Korrektur speichern");
+        Assert.Contains("LblJournalStatus: 1 Einträge", page);
+        var entries = Held(shell, "fahrtenbuch");
+        var corrected = entries.Single(e => Json.Text(e["korrektur_von_eintrag_id"]) is not null);
+        Assert.Equal((30, "true"), ((int)corrected["gefahrene_kilometer"]!, Json.Text(entries.Single(e => Json.Text(e["eintrag_id"]) == Json.Text(corrected["korrektur_von_eintrag_id"]))["is_storniert"])));
+
+        page = shell.Run("click BtnFahrtenbuchExport");
+        var path = page.Split('\n').Select(l => l.Trim()).First(l => l.EndsWith(".pdf"));
+        var pdf = System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(path));
+        Assert.StartsWith("%PDF", pdf);
+        Assert.Contains("Erika Muster", pdf);
+        Assert.DoesNotContain("Tippfehler", pdf);
+        File.Delete(path);
+    }
+}
