@@ -1,5 +1,5 @@
 // Stand-in for the FireDB server: the vehicle routes that compute from what is stored: a vehicle's
-// three image slots and its station, and the logbook (Fahrtenbuch): entries per vehicle, prefill
+// three image slots, its station and its drivers (Maschinisten), and the logbook (Fahrtenbuch): entries per vehicle, prefill
 // defaults, the drivers, new entries, cancellation (Storno), correction and the PDF export.
 using System.Globalization;
 using System.Text;
@@ -52,6 +52,20 @@ public static class VehicleRoutes
             lock (state.Gate)
                 return state.Collection(Bilder.Route).RemoveAll(b => Json.Text(b["fahrzeug_id"]) == id && Json.Text(b["slot"]) == slot.ToString()) > 0
                     ? Results.NoContent() : Results.NotFound();
+        });
+
+        // The members who may drive the vehicle (Maschinisten): read and replaced as a whole; ids of no member are dropped.
+        api.MapGet("/fahrzeug/{id}/maschinisten", (string id) => Results.Json(Drivers(state, id)));
+        api.MapPut("/fahrzeug/{id}/maschinisten", async (string id, HttpRequest r) =>
+        {
+            var ids = (await JsonNode.ParseAsync(r.Body) as JsonArray ?? []).Select(Json.Text).Where(m => state.FindUserById(m) is not null).Distinct().ToList();
+            lock (state.Gate)
+            {
+                var list = state.Collection("fahrzeug-maschinisten");
+                list.RemoveAll(d => Json.Text(d["fahrzeug_id"]) == id);
+                list.AddRange(ids.Select(m => new JsonObject { ["fahrzeug_id"] = id, ["mitglied_id"] = m }));
+            }
+            return Results.Json(Drivers(state, id));
         });
 
         // The logbook: nur_aktiv=true leaves out cancelled entries; the newest come first.
@@ -114,6 +128,12 @@ public static class VehicleRoutes
     private static JsonObject? Find(ServerState state, CollectionInfo c, Func<JsonObject, bool> match)
     {
         lock (state.Gate) return (JsonObject?)state.Collection(c.Route).FirstOrDefault(match)?.DeepClone();
+    }
+
+    private static List<string?> Drivers(ServerState state, string fahrzeugId)
+    {
+        lock (state.Gate)
+            return state.Collection("fahrzeug-maschinisten").Where(d => Json.Text(d["fahrzeug_id"]) == fahrzeugId).Select(d => Json.Text(d["mitglied_id"])).ToList();
     }
 
     private static List<JsonObject> Entries(ServerState state, string fahrzeugId, bool includeStorno)

@@ -88,4 +88,26 @@ public class ShellVehiclesTests
         Assert.DoesNotContain("Tippfehler", pdf);
         File.Delete(path);
     }
+
+    [Fact]
+    public async Task DrivingPermissionsAreGrantedAndWithdrawnPerVehicle()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        var members = new[] { "Anna Becker", "Bernd Adler", "Carla Zander" }.Select(n => Collections.Create(shell.Server.State, Collections.Info("mitglied-quavivel"),
+            new JsonObject { ["vorname"] = n.Split(' ')[0], ["nachname"] = n.Split(' ')[1] })).ToList();
+        Assert.Contains("Bitte zuerst ein Fahrzeug auswählen oder speichern.", shell.Run("click Tab3", "click Maschinisten einweisen"));
+        shell.Run(["OK", .. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK"]);
+
+        var page = shell.Run("click Maschinisten einweisen", "select CvLeft 0", "select CvLeft 0", "click Speichern");
+        Assert.Contains("Maschinisten eingewiesen: 2", page);
+        var vehicleId = Json.Text(Held(shell, "fahrzeug").Single()["fahrzeug_id"]);
+        string?[] Drivers() => Held(shell, "fahrzeug-maschinisten").Where(d => Json.Text(d["fahrzeug_id"]) == vehicleId).Select(d => Json.Text(d["mitglied_id"])).ToArray();
+        Assert.Equal(new[] { members[1], members[0] }.Select(m => Json.Text(m["mitglied_id"])), Drivers());
+
+        page = shell.Run("OK", "click Maschinisten einweisen");
+        Assert.Contains("List CvRight: 2 items", page);
+        page = shell.Run("select CvRight 0", "click Speichern");
+        Assert.Contains("Maschinisten eingewiesen: 1", page);
+        Assert.Equal([Json.Text(members[0]["mitglied_id"])], Drivers());
+    }
 }
