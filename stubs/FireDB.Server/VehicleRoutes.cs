@@ -1,5 +1,5 @@
 // Stand-in for the FireDB server: the vehicle routes that compute from what is stored: a vehicle's
-// three image slots, its station and its drivers (Maschinisten), and the logbook (Fahrtenbuch): entries per vehicle, prefill
+// three image slots, its station, its drivers (Maschinisten) and its FireBuddy device, and the logbook (Fahrtenbuch): entries per vehicle, prefill
 // defaults, the drivers, new entries, cancellation (Storno), correction and the PDF export.
 using System.Globalization;
 using System.Text;
@@ -68,6 +68,29 @@ public static class VehicleRoutes
             return Results.Json(Drivers(state, id));
         });
 
+        // FireBuddy devices (kept under device/pending, whatever their state): one device per vehicle;
+        // assigning takes the vehicle from any other device, releasing sets the vehicle's device waiting again.
+        const string devices = "api/v1/mobile/firebuddy/device/pending";
+        api.MapPost("/api/v1/mobile/firebuddy/device/{deviceId}/assign-vehicle", async (string deviceId, HttpRequest r) =>
+        {
+            var vehicleId = Json.Text((await Json.ReadObjectAsync(r))["fahrzeugId"]);
+            if (vehicleId is null || Collections.Find(state, fahrzeug, vehicleId) is null) return Results.NotFound();
+            lock (state.Gate)
+            {
+                var device = state.Collection(devices).FirstOrDefault(d => Json.Text(d["deviceId"]) == deviceId);
+                if (device is null) return Results.NotFound();
+                Release(state, vehicleId);
+                (device["status"], device["fahrzeugId"], device["confirmedAtUtc"]) = ("assigned", vehicleId, DateTime.UtcNow.ToString("O"));
+                var status = (JsonObject)device.DeepClone();
+                (status["assigned"], status["registered"]) = (true, true);
+                return Results.Json(status);
+            }
+        });
+        api.MapDelete("/api/v1/mobile/firebuddy/device/vehicles/{vehicleId}/assignment", (string vehicleId) =>
+        {
+            lock (state.Gate) return Release(state, vehicleId) ? Results.NoContent() : Results.NotFound();
+        });
+
         // The logbook: nur_aktiv=true leaves out cancelled entries; the newest come first.
         api.MapGet("/fahrtenbuch/fahrzeug/{id}", (string id, bool? nur_aktiv) => Results.Json(Entries(state, id, includeStorno: nur_aktiv != true)));
         // A new entry starts where the newest active one ended, with its destination.
@@ -128,6 +151,14 @@ public static class VehicleRoutes
     private static JsonObject? Find(ServerState state, CollectionInfo c, Func<JsonObject, bool> match)
     {
         lock (state.Gate) return (JsonObject?)state.Collection(c.Route).FirstOrDefault(match)?.DeepClone();
+    }
+
+    private static bool Release(ServerState state, string vehicleId)
+    {
+        var held = state.Collection("api/v1/mobile/firebuddy/device/pending").Where(d => Json.Text(d["fahrzeugId"]) == vehicleId).ToList();
+        foreach (var device in held)
+            (device["status"], device["fahrzeugId"], device["confirmedAtUtc"]) = ("pending", null, null);
+        return held.Count > 0;
     }
 
     private static List<string?> Drivers(ServerState state, string fahrzeugId)

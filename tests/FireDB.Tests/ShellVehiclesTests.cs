@@ -110,4 +110,32 @@ public class ShellVehiclesTests
         Assert.Contains("Maschinisten eingewiesen: 1", page);
         Assert.Equal([Json.Text(members[0]["mitglied_id"])], Drivers());
     }
+
+    [Fact]
+    public async Task AWaitingFireBuddyDeviceIsAssignedReplacedAndReleased()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        foreach (var (device, client) in new[] { ("FB-1", "handy-a"), ("FB-2", "handy-b") })
+            Collections.Create(shell.Server.State, Collections.Info("api/v1/mobile/firebuddy/device/pending"), new JsonObject { ["deviceId"] = device, ["clientId"] = client, ["status"] = "pending" });
+        Assert.Contains("Bitte zuerst ein Fahrzeug auswaehlen oder speichern.", shell.Run("click BtnFireBuddyRegistrieren"));
+        shell.Run(["OK", .. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK", "click Tab1"]);
+
+        var page = shell.Run("click BtnFireBuddyAktualisieren", "click BtnFireBuddyRegistrieren");
+        Assert.Contains("Bitte ein wartendes FireBuddy-Device auswaehlen.", page);
+        page = shell.Run("OK", "pick FireBuddy_PendingDevices_Picker FB-1 · handy-a · kein Kontakt", "click BtnFireBuddyRegistrieren", "OK");
+        Assert.Contains("FireBuddy_CurrentDevice_Label: FB-1", page);
+        Assert.Contains("items: FB-2 · handy-b · kein Kontakt", page);
+
+        page = shell.Run("pick FireBuddy_PendingDevices_Picker FB-2 · handy-b · kein Kontakt", "click BtnFireBuddyRegistrieren");
+        Assert.Contains("Fahrzeug ist bereits mit FB-1 verbunden.", page);
+        page = shell.Run("Ersetzen", "OK");
+        Assert.Contains("FireBuddy_CurrentDevice_Label: FB-2", page);
+        string?[] States() => Held(shell, "api/v1/mobile/firebuddy/device/pending").Select(d => Json.Text(d["status"]) + ":" + Json.Text(d["fahrzeugId"])).ToArray();
+        var vehicleId = Json.Text(Held(shell, "fahrzeug").Single()["fahrzeug_id"]);
+        Assert.Equal(["pending:", "assigned:" + vehicleId], States());
+
+        page = shell.Run("click BtnFireBuddyLoesen", "Loesen", "OK");
+        Assert.Contains("FireBuddy_CurrentDevice_Label: Kein FireBuddy registriert", page);
+        Assert.Equal(["pending:", "pending:"], States());
+    }
 }
