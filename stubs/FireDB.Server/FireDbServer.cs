@@ -41,6 +41,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapCommunication(state);
         api.MapIncidentMedia(state);
         api.MapDuties(state);
+        api.MapVehicles(state);
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);
         app.MapGroup("").RequireHost($"*:{mailPort}").MapMail(state);
