@@ -153,7 +153,7 @@ public static class ShellRoutes
             api.MapGet($"/{route}/barcode/{{code}}", (string code) =>
             {
                 lock (state.Gate)
-                    return state.Collection(route).FirstOrDefault(o => string.Equals(Json.Text(o["barcode"]), code, StringComparison.OrdinalIgnoreCase)) is { } o
+                    return state.Collection(route).FirstOrDefault(o => string.Equals(Json.Text(o[BreathingProtectionRoutes.Barcodes[route]]), code, StringComparison.OrdinalIgnoreCase)) is { } o
                         ? Results.Json(o) : Results.NotFound();
             });
             api.MapGet($"/{route}/next_id", () => { lock (state.Gate) return Results.Json(Collections.NextNumber(c, state.Collection(route))); });

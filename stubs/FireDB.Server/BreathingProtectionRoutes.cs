@@ -1,0 +1,41 @@
+// Stand-in for the FireDB server: the breathing protection routes that compute from the plain
+// collections: creation of a component that refuses a barcode already held, and the move to the pool
+// (each view sends it in its own field). The look-up by barcode and the next id are in ShellRoutes.
+namespace FireDB.Server;
+
+public static class BreathingProtectionRoutes
+{
+    /// <summary>Each component's collection and the field its barcode stands in.</summary>
+    public static readonly Dictionary<string, string> Barcodes = new()
+    {
+        ["flasche"] = "flaschebarcode", ["grundgeraet"] = "grundgeraetbarcode", ["lungenautomat"] = "lungenautomatbarcode",
+        ["pamaske"] = "pa_maskebarcode", ["pa_geraet"] = "pageraetbarcode",
+    };
+
+    public static void MapBreathingProtection(this IEndpointRouteBuilder api, ServerState state)
+    {
+        foreach (var (route, barcodeField) in Barcodes)
+        {
+            var c = Collections.Info(route);
+            api.MapPost("/" + route, async (HttpRequest r) =>
+            {
+                var body = await Json.ReadObjectAsync(r);
+                lock (state.Gate)
+                    if (Json.Text(body[barcodeField]) is { Length: > 0 } code
+                        && state.Collection(route).Any(o => string.Equals(Json.Text(o[barcodeField]), code, StringComparison.OrdinalIgnoreCase)))
+                        return Results.Json(new { detail = $"Barcode {code} ist bereits vergeben." }, statusCode: 409);
+                body["aktiv"] ??= true;
+                return Results.Json(Collections.Create(state, c, body), statusCode: 201);
+            }).WithOrder(-1);
+            // "übernehmen": "pool" (cylinders) and "status": "pool" (demand valves) move to the pool as "zugewiesen_zu" does.
+            api.MapPatch($"/{route}/{{id}}", async (string id, HttpRequest r) =>
+            {
+                var body = await Json.ReadObjectAsync(r);
+                if (Json.Text(body["übernehmen"] ?? body["status"]) is "pool") body["zugewiesen_zu"] = "pool";
+                body.Remove("übernehmen");
+                body.Remove("status");
+                return Collections.Update(state, c, id, body, replace: false);
+            }).WithOrder(-1);
+        }
+    }
+}
