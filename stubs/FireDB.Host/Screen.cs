@@ -277,6 +277,9 @@ internal sealed class Screen
         var node = nodes.FirstOrDefault(n => string.Equals(n.Name, key, StringComparison.OrdinalIgnoreCase))
             ?? nodes.FirstOrDefault(n => string.Equals(n.Text?.Trim(), key, StringComparison.OrdinalIgnoreCase));
         if (node != null) return node.Element;
+        // "Montieren#2": the second control of that text, where several share it.
+        if (key.LastIndexOf('#') is > 0 and var hash && int.TryParse(key[(hash + 1)..], out var nth) && nth > 0)
+            return nodes.Where(n => string.Equals(n.Text?.Trim(), key[..hash].Trim(), StringComparison.OrdinalIgnoreCase)).ElementAtOrDefault(nth - 1)?.Element;
         var ofKind = nodes.Where(n => n.Name == null && string.Equals(n.Kind, key, StringComparison.OrdinalIgnoreCase)).ToList();
         if (ofKind.Count > 1) throw new HostException($"{ofKind.Count} unnamed controls '{key}' on this page: name one by its text");
         return ofKind.FirstOrDefault()?.Element;

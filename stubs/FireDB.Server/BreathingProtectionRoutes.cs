@@ -1,6 +1,8 @@
 // Stand-in for the FireDB server: the breathing protection routes that compute from the plain
 // collections: creation of a component that refuses a barcode already held, and the move to the pool
-// (each view sends it in its own field). The look-up by barcode and the next id are in ShellRoutes.
+// (each view sends it in its own field), and mounting and unmounting a set's components. The look-up by barcode and the next id are in ShellRoutes.
+using System.Text.Json.Nodes;
+
 namespace FireDB.Server;
 
 public static class BreathingProtectionRoutes
@@ -37,5 +39,24 @@ public static class BreathingProtectionRoutes
                 return Collections.Update(state, c, id, body, replace: false);
             }).WithOrder(-1);
         }
+
+        // A set's components: mount sets the ids (and the set's fields) sent, unmount clears one component or "all".
+        var sets = Collections.Info("pa_geraet");
+        api.MapPost("/pa_geraet/{id}/mount", async (string id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            foreach (var (key, value) in body.ToList())
+                if (value is null) body.Remove(key);
+            return Collections.Update(state, sets, id, body, replace: false);
+        });
+        api.MapPost("/pa_geraet/{id}/unmount", async (string id, HttpRequest r) =>
+        {
+            var component = Json.Text((await Json.ReadObjectAsync(r))["component"]);
+            var cleared = new JsonObject();
+            foreach (var name in new[] { "flasche", "grundgeraet", "lungenautomat" }.Where(n => component is "all" || component == n))
+                cleared[name + "_id"] = null;
+            return cleared.Count == 0 ? Results.Json(new { detail = $"Unbekannter Bestandteil {component}." }, statusCode: 400)
+                : Collections.Update(state, sets, id, cleared, replace: false);
+        });
     }
 }

@@ -1,3 +1,4 @@
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace FireDB.Tests;
@@ -9,6 +10,14 @@ public class ShellBreathingProtectionTests
         var shell = await Shell.StartAsync();
         shell.Run([.. Shell.Login(), "click BtnAdmin", "click " + tile]);
         return shell;
+    }
+
+    /// <summary>Components already recorded (their own job is above): each barcode with the next id of its kind.</summary>
+    private static void Seed(Shell shell, string route, params string[] barcodes)
+    {
+        foreach (var code in barcodes)
+            FireDB.Server.Collections.Create(shell.Server.State, FireDB.Server.Collections.Info(route),
+                new JsonObject { [FireDB.Server.BreathingProtectionRoutes.Barcodes[route]] = code, ["aktiv"] = true });
     }
 
     // Cylinders, base units, demand valves and masks: a scanned barcode takes the next id and is saved,
@@ -45,5 +54,33 @@ public class ShellBreathingProtectionTests
         page = shell.Run("OK", "click BtnDelete", "Ja, löschen");
         Assert.Contains("gelöscht", page);
         Assert.Equal(["B-200"], shell.Server.State.Collection(route).Select(o => (string?)o[barcodeField]));
+    }
+
+    // PA Bauen: a new set takes its barcode; cylinder, base unit and demand valve are scanned and mounted,
+    // the cylinder unmounted and another mounted; the set is finalized with its check data and active.
+    // Mounting with no cylinder chosen is refused.
+    [Fact]
+    public async Task BreathingSetIsAssembledUnmountedAndFinalized()
+    {
+        await using var shell = await Shell.StartAsync();
+        Seed(shell, "flasche", "F-1", "F-2");
+        Seed(shell, "grundgeraet", "G-1");
+        Seed(shell, "lungenautomat", "L-1");
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click PA Bauen", "type PA- oder Komponenten-Barcode scannen PA-1", "click Gerät montieren"]);
+        Assert.Contains("Bitte eine Flasche wählen.", shell.Run("click Montieren#1"));
+
+        string[] Mount(string kind, string code, int slot) =>
+            ["OK", $"type {kind}-Barcode scannen/eingeben {code}", $"click {kind}-Barcode scannen/eingeben", $"click Montieren#{slot}"];
+        var page = shell.Run([.. Mount("Flaschen", "F-1", 1), .. Mount("Grundgerät", "G-1", 2), .. Mount("Lungenautomat", "L-1", 3)]);
+        Assert.Contains("Lungenautomat vorgemerkt", page);
+        var set = shell.Server.State.Collection("pa_geraet").Single();
+        Assert.Equal(("PA-1", "1", "1", "1"), ((string?)set["pageraetbarcode"], (string?)set["flasche_id"], (string?)set["grundgeraet_id"], (string?)set["lungenautomat_id"]));
+
+        Assert.Contains("Flasche demontiert.", shell.Run("OK", "click Demontieren#1"));
+        Assert.Null((string?)shell.Server.State.Collection("pa_geraet").Single()["flasche_id"]);
+        page = shell.Run([.. Mount("Flaschen", "F-2", 1), "OK", "click Speichern", "click Bestätigen"]);
+        Assert.Contains("PA-Konfiguration wurde gespeichert.", page);
+        set = shell.Server.State.Collection("pa_geraet").Single();
+        Assert.Equal(("2", "1", "1", "admin", "true"), ((string?)set["flasche_id"], (string?)set["grundgeraet_id"], (string?)set["lungenautomat_id"], (string?)set["pag_lastchecker"], set["aktiv"]?.ToJsonString()));
     }
 }

@@ -244,6 +244,10 @@ namespace FireDB.Views
             }
         }
 
+        /// <summary>A mounted part read fresh from the server; a slot with no part shows empty.</summary>
+        private static async Task<T> GetPartAsync<T>(string route, string? id) where T : new()
+            => string.IsNullOrWhiteSpace(id) ? new T() : await new HttpClient().GetFromJsonAsync<T>($"{FdbHttp.BaseUrl}/{route}/{id}") ?? new T();
+
         // ===================== Events =====================
         public void BtnFinalizeCancel_Clicked(object sender, EventArgs e)
         {
@@ -361,9 +365,9 @@ namespace FireDB.Views
             _config = flaschen;
 
             _pendingFinalizeFlasche = _config.flasche_id;
-            FillFlasche(await new HttpClient().GetFromJsonAsync<FlaschenReadDto>($"{FdbHttp.BaseUrl}/flasche/{_config.flasche_id}") ?? new FlaschenReadDto());
-            FillGrundgeraet(await new HttpClient().GetFromJsonAsync<GrundgeraeteReadDto>($"{FdbHttp.BaseUrl}/grundgeraet/{_config.grundgeraet_id}") ?? new GrundgeraeteReadDto());
-            FillLungenautomat(await new HttpClient().GetFromJsonAsync<LungenautomatenReadDto>($"{FdbHttp.BaseUrl}/lungenautomat/{_config.lungenautomat_id}") ?? new LungenautomatenReadDto());
+            FillFlasche(await GetPartAsync<FlaschenReadDto>("flasche", _config.flasche_id));
+            FillGrundgeraet(await GetPartAsync<GrundgeraeteReadDto>("grundgeraet", _config.grundgeraet_id));
+            FillLungenautomat(await GetPartAsync<LungenautomatenReadDto>("lungenautomat", _config.lungenautomat_id));
 
             await RefreshPickersFilterAsync();
             UpdateStatusBadges();
@@ -407,14 +411,11 @@ namespace FireDB.Views
 
             _pendingFinalizeGrundgeraet = _config.grundgeraet_id;
 
-            FillFlasche(await new HttpClient().GetFromJsonAsync<FlaschenReadDto>(
-                $"{FdbHttp.BaseUrl}/flasche/{_config.flasche_id}") ?? new FlaschenReadDto());
+            FillFlasche(await GetPartAsync<FlaschenReadDto>("flasche", _config.flasche_id));
 
-            FillGrundgeraet(await new HttpClient().GetFromJsonAsync<GrundgeraeteReadDto>(
-                $"{FdbHttp.BaseUrl}/grundgeraet/{_config.grundgeraet_id}") ?? new GrundgeraeteReadDto());
+            FillGrundgeraet(await GetPartAsync<GrundgeraeteReadDto>("grundgeraet", _config.grundgeraet_id));
 
-            FillLungenautomat(await new HttpClient().GetFromJsonAsync<LungenautomatenReadDto>(
-                $"{FdbHttp.BaseUrl}/lungenautomat/{_config.lungenautomat_id}") ?? new LungenautomatenReadDto());
+            FillLungenautomat(await GetPartAsync<LungenautomatenReadDto>("lungenautomat", _config.lungenautomat_id));
             await RefreshPickersFilterAsync();
             UpdateStatusBadges();
             UpdateFinalizeButton();
@@ -457,14 +458,11 @@ namespace FireDB.Views
 
             _pendingFinalizeLungenautomat = _config.lungenautomat_id;
 
-            FillFlasche(await new HttpClient().GetFromJsonAsync<FlaschenReadDto>(
-                $"{FdbHttp.BaseUrl}/flasche/{_config.flasche_id}") ?? new FlaschenReadDto());
+            FillFlasche(await GetPartAsync<FlaschenReadDto>("flasche", _config.flasche_id));
 
-            FillGrundgeraet(await new HttpClient().GetFromJsonAsync<GrundgeraeteReadDto>(
-                $"{FdbHttp.BaseUrl}/grundgeraet/{_config.grundgeraet_id}") ?? new GrundgeraeteReadDto());
+            FillGrundgeraet(await GetPartAsync<GrundgeraeteReadDto>("grundgeraet", _config.grundgeraet_id));
 
-            FillLungenautomat(await new HttpClient().GetFromJsonAsync<LungenautomatenReadDto>(
-                $"{FdbHttp.BaseUrl}/lungenautomat/{_config.lungenautomat_id}") ?? new LungenautomatenReadDto());
+            FillLungenautomat(await GetPartAsync<LungenautomatenReadDto>("lungenautomat", _config.lungenautomat_id));
             await RefreshPickersFilterAsync();
             UpdateStatusBadges();
             UpdateFinalizeButton();
