@@ -1,6 +1,6 @@
 // Stand-in for the FireDB server: the breathing protection routes that compute from the plain
 // collections: creation of a component that refuses a barcode already held, and the move to the pool
-// (each view sends it in its own field), and mounting and unmounting a set's components. The look-up by barcode and the next id are in ShellRoutes.
+// and to a vehicle (each view sends it in its own field), and mounting and unmounting a set's components. The look-up by barcode and the next id are in ShellRoutes.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -27,15 +27,16 @@ public static class BreathingProtectionRoutes
                         && state.Collection(route).Any(o => string.Equals(Json.Text(o[barcodeField]), code, StringComparison.OrdinalIgnoreCase)))
                         return Results.Json(new { detail = $"Barcode {code} ist bereits vergeben." }, statusCode: 409);
                 body["aktiv"] ??= true;
+                body["zugewiesen_zu"] ??= "pool";
                 return Results.Json(Collections.Create(state, c, body), statusCode: 201);
             }).WithOrder(-1);
-            // "übernehmen": "pool" (cylinders) and "status": "pool" (demand valves) move to the pool as "zugewiesen_zu" does.
+            // "übernehmen": "pool" (cylinders) and "status": "pool" (demand valves) move to the pool as "zugewiesen_zu" does;
+            // "fahrzeug" (the vehicle assignment's cards) assigns to that vehicle or the pool.
             api.MapPatch($"/{route}/{{id}}", async (string id, HttpRequest r) =>
             {
                 var body = await Json.ReadObjectAsync(r);
-                if (Json.Text(body["übernehmen"] ?? body["status"]) is "pool") body["zugewiesen_zu"] = "pool";
-                body.Remove("übernehmen");
-                body.Remove("status");
+                if ((Json.Text(body["übernehmen"] ?? body["status"]) is "pool" ? "pool" : Json.Text(body["fahrzeug"])) is { } to) body["zugewiesen_zu"] = to;
+                foreach (var field in new[] { "übernehmen", "status", "fahrzeug" }) body.Remove(field);
                 return Collections.Update(state, c, id, body, replace: false);
             }).WithOrder(-1);
         }

@@ -17,7 +17,7 @@ public class ShellBreathingProtectionTests
     {
         foreach (var code in barcodes)
             FireDB.Server.Collections.Create(shell.Server.State, FireDB.Server.Collections.Info(route),
-                new JsonObject { [FireDB.Server.BreathingProtectionRoutes.Barcodes[route]] = code, ["aktiv"] = true });
+                new JsonObject { [FireDB.Server.BreathingProtectionRoutes.Barcodes[route]] = code, ["aktiv"] = true, ["zugewiesen_zu"] = "pool" });
     }
 
     // Cylinders, base units, demand valves and masks: a scanned barcode takes the next id and is saved,
@@ -82,5 +82,28 @@ public class ShellBreathingProtectionTests
         Assert.Contains("PA-Konfiguration wurde gespeichert.", page);
         set = shell.Server.State.Collection("pa_geraet").Single();
         Assert.Equal(("2", "1", "1", "admin", "true"), ((string?)set["flasche_id"], (string?)set["grundgeraet_id"], (string?)set["lungenautomat_id"], (string?)set["pag_lastchecker"], set["aktiv"]?.ToJsonString()));
+    }
+
+    // Fahrzeug-Zuweisung: sets and masks in the pool are tapped onto the vehicle's places, one set
+    // goes back to the pool; opened again, the vehicle shows what it holds.
+    [Fact]
+    public async Task SetsAndMasksAreAssignedToAVehicleAndShownPerVehicle()
+    {
+        await using var shell = await Shell.StartAsync();
+        var vehicle = FireDB.Server.Collections.Create(shell.Server.State, FireDB.Server.Collections.Info("fahrzeug"), new JsonObject
+        {
+            ["fahrzeug_typ"] = "HLF 20", ["fahrzeug_kennung"] = "1-46-1", ["pa_geraete_kabine_plaetze"] = 2, ["pa_geraete_reserve_plaetze"] = 1, ["pa_masken_plaetze"] = 1,
+        });
+        Seed(shell, "pa_geraet", "PA-1", "PA-2", "PA-3");
+        Seed(shell, "pamaske", "M-1");
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Fahrzeug-Zuweisung", "click PA-2", "click PA-3", "click PA-1", "click PA-3", "click PA-Masken", "click M-1"]);
+        string?[] Held(string route) => [.. shell.Server.State.Collection(route).Select(o => (string?)o["zugewiesen_zu"] == (string?)vehicle["fahrzeug_id"] ? (string?)o[FireDB.Server.BreathingProtectionRoutes.Barcodes[route]] : null).OfType<string>()];
+        Assert.Equal(["PA-1", "PA-2"], Held("pa_geraet"));
+        Assert.Equal(["M-1"], Held("pamaske"));
+        Assert.Equal("pool", (string?)shell.Server.State.Collection("pa_geraet")[2]["zugewiesen_zu"]);
+
+        var page = shell.Run("click btn_back", "click Fahrzeug-Zuweisung");
+        Assert.Contains("Label: HLF 20\nLabel: PA-1\nLabel: PA-2\nLabel: frei\n", page);
+        Assert.Contains("Label: PA-3", page[page.IndexOf("Verfügbar")..]);
     }
 }
