@@ -42,6 +42,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapIncidentMedia(state);
         api.MapDuties(state);
         api.MapVehicles(state);
+        api.MapBreathingProtection(state);
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);
         app.MapGroup("").RequireHost($"*:{mailPort}").MapMail(state);

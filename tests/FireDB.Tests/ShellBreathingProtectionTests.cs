@@ -1,0 +1,109 @@
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace FireDB.Tests;
+
+public class ShellBreathingProtectionTests
+{
+    private static async Task<Shell> AdminAsync(string tile)
+    {
+        var shell = await Shell.StartAsync();
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click " + tile]);
+        return shell;
+    }
+
+    /// <summary>Components already recorded (their own job is above): each barcode with the next id of its kind.</summary>
+    private static void Seed(Shell shell, string route, params string[] barcodes)
+    {
+        foreach (var code in barcodes)
+            FireDB.Server.Collections.Create(shell.Server.State, FireDB.Server.Collections.Info(route),
+                new JsonObject { [FireDB.Server.BreathingProtectionRoutes.Barcodes[route]] = code, ["aktiv"] = true, ["zugewiesen_zu"] = "pool" });
+    }
+
+    // Cylinders, base units, demand valves and masks: a scanned barcode takes the next id and is saved,
+    // a second component likewise; the same barcode again and an unknown one are refused; one is changed,
+    // moved to the pool and deleted.
+    [Theory]
+    [InlineData("PA-Flaschen", "flasche", "flaschebarcode", "flasche_zustand", "BtnSetActive")]
+    [InlineData("PA-Grundgeräte", "grundgeraet", "grundgeraetbarcode", "grundgeraet_zustand", "BtnSetActive")]
+    [InlineData("Lungenautomaten", "lungenautomat", "lungenautomatbarcode", "lungenautomat_zustand", "BtnSetActive")]
+    [InlineData("PA Masken", "pamaske", "pa_maskebarcode", "pa_maske_zustand", "BtnPool")]
+    public async Task ComponentIsScannedSavedChangedPooledAndDeleted(string tile, string route, string barcodeField, string stateField, string pool)
+    {
+        await using var shell = await AdminAsync(tile);
+        string[] New(string code, string zustand) => ["type EntryScan " + code, "click BtnNew", "type EntryZustand " + zustand, "click BtnEditSave"];
+        var page = shell.Run([.. New("B-100", "gut"), "OK", .. New("B-200", "neu"), "OK"]);
+        Assert.Contains("EntryId: \"2\"", page);
+        var items = shell.Server.State.Collection(route);
+        Assert.Equal(["B-100", "B-200"], items.Select(o => (string?)o[barcodeField]));
+
+        page = shell.Run(New("B-100", "doppelt"));
+        Assert.Contains("ALERT", page);
+        Assert.Contains("409", page);
+        shell.Run("OK");
+        page = shell.Run("type EntryScan X-999", "click EntryScan");
+        Assert.Contains("Nicht gefunden", page);
+
+        shell.Run("OK", "type EntryScan B-100", "click EntryScan", "click BtnEditSave", "type EntryZustand Riss", "click BtnEditSave", "OK");
+        Assert.Equal("Riss", (string?)items.Single(o => (string?)o[barcodeField] == "B-100")[stateField]);
+        items[0]["zugewiesen_zu"] = "HLF 20";
+        page = shell.Run("type EntryScan B-100", "click EntryScan", "click " + pool);
+        Assert.Contains("in den Pool verschoben", page);
+        Assert.Equal("pool", (string?)items[0]["zugewiesen_zu"]);
+
+        page = shell.Run("OK", "click BtnDelete", "Ja, löschen");
+        Assert.Contains("gelöscht", page);
+        Assert.Equal(["B-200"], shell.Server.State.Collection(route).Select(o => (string?)o[barcodeField]));
+    }
+
+    // PA Bauen: a new set takes its barcode; cylinder, base unit and demand valve are scanned and mounted,
+    // the cylinder unmounted and another mounted; the set is finalized with its check data and active.
+    // Mounting with no cylinder chosen is refused.
+    [Fact]
+    public async Task BreathingSetIsAssembledUnmountedAndFinalized()
+    {
+        await using var shell = await Shell.StartAsync();
+        Seed(shell, "flasche", "F-1", "F-2");
+        Seed(shell, "grundgeraet", "G-1");
+        Seed(shell, "lungenautomat", "L-1");
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click PA Bauen", "type PA- oder Komponenten-Barcode scannen PA-1", "click Gerät montieren"]);
+        Assert.Contains("Bitte eine Flasche wählen.", shell.Run("click Montieren#1"));
+
+        string[] Mount(string kind, string code, int slot) =>
+            ["OK", $"type {kind}-Barcode scannen/eingeben {code}", $"click {kind}-Barcode scannen/eingeben", $"click Montieren#{slot}"];
+        var page = shell.Run([.. Mount("Flaschen", "F-1", 1), .. Mount("Grundgerät", "G-1", 2), .. Mount("Lungenautomat", "L-1", 3)]);
+        Assert.Contains("Lungenautomat vorgemerkt", page);
+        var set = shell.Server.State.Collection("pa_geraet").Single();
+        Assert.Equal(("PA-1", "1", "1", "1"), ((string?)set["pageraetbarcode"], (string?)set["flasche_id"], (string?)set["grundgeraet_id"], (string?)set["lungenautomat_id"]));
+
+        Assert.Contains("Flasche demontiert.", shell.Run("OK", "click Demontieren#1"));
+        Assert.Null((string?)shell.Server.State.Collection("pa_geraet").Single()["flasche_id"]);
+        page = shell.Run([.. Mount("Flaschen", "F-2", 1), "OK", "click Speichern", "click Bestätigen"]);
+        Assert.Contains("PA-Konfiguration wurde gespeichert.", page);
+        set = shell.Server.State.Collection("pa_geraet").Single();
+        Assert.Equal(("2", "1", "1", "admin", "true"), ((string?)set["flasche_id"], (string?)set["grundgeraet_id"], (string?)set["lungenautomat_id"], (string?)set["pag_lastchecker"], set["aktiv"]?.ToJsonString()));
+    }
+
+    // Fahrzeug-Zuweisung: sets and masks in the pool are tapped onto the vehicle's places, one set
+    // goes back to the pool; opened again, the vehicle shows what it holds.
+    [Fact]
+    public async Task SetsAndMasksAreAssignedToAVehicleAndShownPerVehicle()
+    {
+        await using var shell = await Shell.StartAsync();
+        var vehicle = FireDB.Server.Collections.Create(shell.Server.State, FireDB.Server.Collections.Info("fahrzeug"), new JsonObject
+        {
+            ["fahrzeug_typ"] = "HLF 20", ["fahrzeug_kennung"] = "1-46-1", ["pa_geraete_kabine_plaetze"] = 2, ["pa_geraete_reserve_plaetze"] = 1, ["pa_masken_plaetze"] = 1,
+        });
+        Seed(shell, "pa_geraet", "PA-1", "PA-2", "PA-3");
+        Seed(shell, "pamaske", "M-1");
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Fahrzeug-Zuweisung", "click PA-2", "click PA-3", "click PA-1", "click PA-3", "click PA-Masken", "click M-1"]);
+        string?[] Held(string route) => [.. shell.Server.State.Collection(route).Select(o => (string?)o["zugewiesen_zu"] == (string?)vehicle["fahrzeug_id"] ? (string?)o[FireDB.Server.BreathingProtectionRoutes.Barcodes[route]] : null).OfType<string>()];
+        Assert.Equal(["PA-1", "PA-2"], Held("pa_geraet"));
+        Assert.Equal(["M-1"], Held("pamaske"));
+        Assert.Equal("pool", (string?)shell.Server.State.Collection("pa_geraet")[2]["zugewiesen_zu"]);
+
+        var page = shell.Run("click btn_back", "click Fahrzeug-Zuweisung");
+        Assert.Contains("Label: HLF 20\nLabel: PA-1\nLabel: PA-2\nLabel: frei\n", page);
+        Assert.Contains("Label: PA-3", page[page.IndexOf("Verfügbar")..]);
+    }
+}
