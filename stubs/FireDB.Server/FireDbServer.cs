@@ -35,6 +35,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapPim(state);
         api.MapAdmin(state);
         api.MapShiftPlanning(state);
+        api.MapEquipment(state);
         api.MapRfid();
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);

@@ -537,6 +537,7 @@ namespace FireDB.Views
 
                 await UiHost.DisplayAlertAsync("OK", "Eintrag gelöscht.", "OK");
                 CloseOverlay();
+                await ReloadBestandAsync();
             }
             catch (Exception ex)
             {

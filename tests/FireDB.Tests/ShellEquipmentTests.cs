@@ -1,0 +1,61 @@
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace FireDB.Tests;
+
+public class ShellEquipmentTests
+{
+    private static async Task<Shell> StartAsAdminAsync(params string[] tile)
+    {
+        var shell = await Shell.StartAsync();
+        lock (shell.Server.State.Gate)
+            foreach (var (vorname, nachname) in new[] { ("Max", "Muster"), ("Erika", "Berg") })
+                shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject
+                {
+                    ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["VORNAME"] = vorname, ["NACHNAME"] = nachname,
+                });
+        shell.Run([.. Shell.Login(), "click BtnAdmin", .. tile]);
+        return shell;
+    }
+
+    private static List<JsonObject> Held(Shell shell, string route)
+    {
+        lock (shell.Server.State.Gate) return shell.Server.State.Collection(route).ToList();
+    }
+
+    // Schutzkleidung: two catalogue entries, a helmet into the pool and a jacket to a member by barcode,
+    // the helmet assigned to a member, then deleted as defective; a missing barcode is refused.
+    [Fact]
+    public async Task ProtectiveClothingIsCreatedByBarcodeAssignedAndDeleted()
+    {
+        await using var shell = await StartAsAdminAsync("click Schutzkleidung");
+        shell.Run("click Katalogeintrag anlegen", "type EntHersteller Dräger", "type EntModell HPS 7000", "pick PkKatalogTyp Helm", "click Speichern",
+            "click Katalogeintrag anlegen", "type EntHersteller Rosenbauer", "type EntModell Fire Max", "pick PkKatalogTyp Jacke", "click Speichern");
+        Assert.Equal(2, Held(shell, "schutz/katalog").Count);
+
+        var page = shell.Run("type ScanBarcodeEntry H-001", "click Suchen");
+        Assert.Contains("Schutzkleidung – nicht vorhanden", page);
+        page = shell.Run("click BtnNeuAnlegen", "click BtnTypHelm", "pick PkHersteller Dräger", "click Anlegen");
+        Assert.Contains("Datensatz angelegt.", page);
+        shell.Run("OK", "type ScanBarcodeEntry J-002", "click Suchen", "click BtnNeuAnlegen", "click BtnTypJacke",
+            "pick PkHersteller Rosenbauer", "check CbPool", "pick PkMitglied Erika Berg", "click Anlegen");
+        page = shell.Run("OK");
+        Assert.Contains("LblBestandCount: (2 Items)", page);
+        var erika = Held(shell, "mitglied-quavivel").Single(m => Field(m, "VORNAME") == "Erika");
+        Assert.Equal(Field(erika, "mitglied_id"), Field(Held(shell, "schutz/jacke").Single(), "zugewiesen_zu"));
+        Assert.Equal(("pool", "HPS 7000"), (Field(Held(shell, "schutz/helm").Single(), "zugewiesen_zu"), Field(Held(shell, "schutz/helm").Single(), "modell")));
+
+        page = shell.Run("type ScanBarcodeEntry H-001", "click Suchen", "click BtnZuweisen", "select CvAssignMitglieder 1");
+        Assert.Contains("LblZugewiesen: Max Muster", page);
+        page = shell.Run("click BtnDefekt", "click Löschen", "Ja");
+        Assert.Contains("Eintrag gelöscht.", page);
+        page = shell.Run("OK");
+        Assert.Contains("LblBestandCount: (1 Items)", page);
+        Assert.Empty(Held(shell, "schutz/helm"));
+
+        page = shell.Run("type ScanBarcodeEntry", "click Suchen");
+        Assert.Contains("Bitte zuerst einen Barcode eingeben.", page);
+    }
+
+    private static string? Field(JsonObject o, string field) => FireDB.Server.Json.Field(o, field);
+}
