@@ -25,14 +25,73 @@ public static class EquipmentRoutes
             }).WithOrder(-1);
         }
 
-        // The models the catalogue names for one maker, each once, sorted.
-        api.MapGet("/schutz/katalog/modelle", (string? hersteller) =>
+        // The models a catalogue names for one maker, each once, sorted.
+        foreach (var katalog in new[] { "schutz/katalog", "ausruestung/katalog" })
+            api.MapGet($"/{katalog}/modelle", (string? hersteller) =>
+            {
+                lock (state.Gate)
+                    return Results.Json(state.Collection(katalog)
+                        .Where(o => string.Equals(Json.Field(o, "hersteller"), hersteller, StringComparison.OrdinalIgnoreCase))
+                        .Select(o => Json.Field(o, "modell")).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase).Order().ToList());
+            });
+
+        // Service clothing and equipment items: each item has a placement, the pool or a member ("mitglied", the member's id);
+        // location filters as "pool" or "mitglied:<id>", the other query fields as given.
+        var items = Collections.Info("items");
+        api.MapGet("/items", (HttpRequest r) =>
         {
-            lock (state.Gate)
-                return Results.Json(state.Collection("schutz/katalog")
-                    .Where(o => string.Equals(Json.Field(o, "hersteller"), hersteller, StringComparison.OrdinalIgnoreCase))
-                    .Select(o => Json.Field(o, "modell")).OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase).Order().ToList());
+            var query = new QueryCollection(r.Query.Where(q => q.Key != "location").ToDictionary(q => q.Key, q => q.Value));
+            return Results.Json(Collections.List(state, items, query).Where(o => r.Query["location"].ToString() is not { Length: > 0 } at || Location(o) == at).ToList());
+        }).WithOrder(-1);
+        // count items alike, placed at initial_location (type, id); answers their ids.
+        api.MapPost("/items/batch", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var ids = new List<string>();
+            for (var i = 0; i < Math.Max(1, int.TryParse(Json.Text(body["count"]), out var n) ? n : 1); i++)
+            {
+                var item = (JsonObject)body.DeepClone();
+                item.Remove("count"); item.Remove("initial_location");
+                item["item_id"] = Guid.NewGuid().ToString("D");
+                Place(item, Json.Field(body["initial_location"], "type") ?? "pool", Json.Field(body["initial_location"], "id"));
+                ids.Add(Json.Text(Collections.Create(state, items, item)["item_id"])!);
+            }
+            return Results.Json(ids);
         });
+        // The first pool item matching the given fields goes to the member; 404 when the pool holds none.
+        api.MapPost("/items/assign_from_pool", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                var item = state.Collection("items").FirstOrDefault(o => Location(o) == "pool"
+                    && new[] { "gruppe", "typ", "hersteller", "modell", "groesse", "barcode" }.All(k => Json.Field(body, k) is not { Length: > 0 } v || Json.Field(o, k) == v));
+                if (item is null) return Results.NotFound(new { detail = "Kein passendes Item im Pool." });
+                Place(item, "mitglied", Json.Field(body, "mitglied_id"));
+                return Results.Json(new { item_id = Json.Text(item["item_id"]) });
+            }
+        });
+        api.MapPost("/items/return_to_pool", async (HttpRequest r) =>
+        {
+            var id = Json.Field(await Json.ReadObjectAsync(r), "item_id");
+            lock (state.Gate)
+            {
+                if (state.Collection("items").FirstOrDefault(o => Json.Text(o["item_id"]) == id) is not { } item) return Results.NotFound();
+                Place(item, "pool", null);
+                return Results.Json(new { item_id = id });
+            }
+        });
+    }
+
+    private static string? Location(JsonObject item)
+        => Json.Field(item, "location_id") is { } id ? $"{Json.Field(item, "location_type")}:{id}" : Json.Field(item, "location_type");
+
+    private static void Place(JsonObject item, string type, string? id)
+    {
+        item["location_type"] = type;
+        item["location_id"] = id;
+        item["updated_at"] = DateTime.UtcNow;
+        item["placement"] = new JsonObject { ["item_id"] = item["item_id"]?.DeepClone(), ["location_type"] = type, ["location_id"] = id, ["updated_at"] = DateTime.UtcNow };
     }
 
     /// <summary>The item of a collection with this barcode, or 404.</summary>

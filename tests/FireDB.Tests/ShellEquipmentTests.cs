@@ -57,5 +57,33 @@ public class ShellEquipmentTests
         Assert.Contains("Bitte zuerst einen Barcode eingeben.", page);
     }
 
+    // Dienstkleidung: two catalogue entries, two pool batches by barcode (3 shirts, 2 jackets), the shirts' count
+    // changed to 1 (a non-number refused), the jackets' group deleted.
+    [Fact]
+    public async Task ServiceClothingBatchesAndCatalogueAreKept()
+    {
+        await using var shell = await StartAsAdminAsync("click Dienstkleidung");
+        shell.Run("click Katalog", "pick PkKatalogTyp Hemd", "type EntHersteller Alpha", "type EntModell Hemd Blau", "click Katalogeintrag anlegen",
+            "click Katalog", "pick PkKatalogTyp Jacke", "type EntHersteller Beta", "type EntModell Jacke Nord", "click Katalogeintrag anlegen");
+        shell.Run("type EntBarcodeSearch DK-100", "click Suchen", "pick PkDienst Dienst-Hemd", "pick PkHersteller Alpha", "type TxtMengeAnlegen 3", "click BtnAnlegen");
+        var page = shell.Run("OK", "type EntBarcodeSearch DK-200", "click Suchen", "pick PkDienst Dienst-Jacke", "pick PkHersteller Beta", "type TxtMengeAnlegen 2", "click BtnAnlegen");
+        Assert.Contains("Angelegt: 2 Stück", page);
+        page = shell.Run("OK");
+        Assert.Contains("LblBestandCount: (2 Gruppen)", page);
+        Assert.Equal(5, Held(shell, "items").Count(i => Field(i, "location_type") == "pool"));
+
+        page = shell.Run("select CvBestand 0", "Bearbeiten", "type TxtMenge x", "click Menge ändern");
+        Assert.Contains("Bitte eine gültige Zielmenge (>= 0) eingeben.", page);
+        page = shell.Run("OK", "type TxtMenge 1", "click Menge ändern");
+        Assert.Contains("Entfernt: 2 Stück", page);
+        page = shell.Run("OK", "click X", "select CvBestand 1", "Löschen", "Ja");
+        Assert.Contains("Gelöscht: 2 Eintrag/Einträge.", page);
+        Assert.Equal(["DK-100"], Held(shell, "items").Select(i => Field(i, "barcode")));
+
+        page = shell.Run("OK", "click Katalog");
+        Assert.Contains("LblKatalogCount: (2 Items)", page);
+        Assert.Contains("Jacke Nord", page);
+    }
+
     private static string? Field(JsonObject o, string field) => FireDB.Server.Json.Field(o, field);
 }

@@ -59,6 +59,7 @@ public partial class View_DienstkleidungOrga : ContentView
         CvBestand.ItemsSource = _aggView;
         CvBestand.ItemTemplate = new DataTemplate(new PoolAggregateRowTemplate { root = this }.LoadDataTemplate);
         CvKatalog.ItemsSource = _katalogView;
+        CvKatalog.ItemTemplate = new DataTemplate(new BindingScopeState().LoadDataTemplate);
         PkKatalogTyp.ItemsSource = new[] { "Mütze", "Dienstgrad", "Jacke", "Hemd", "Handschuhe", "Hose", "Schuhe" };
         var cat = PkKatalogTyp.ItemsSource as System.Collections.IList;
         if (cat != null && cat.Count > 0) PkKatalogTyp.SelectedItem = cat[0];
