@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Xunit;
 
@@ -83,6 +84,36 @@ public class ShellEquipmentTests
         page = shell.Run("OK", "click Katalog");
         Assert.Contains("LblKatalogCount: (2 Items)", page);
         Assert.Contains("Jacke Nord", page);
+    }
+
+    // Kleidung Zuweisen: a jacket and a shirt go from the pool to two members; the shirt goes back to the pool;
+    // a barcode search shows the jacket, an unknown barcode nothing.
+    [Fact]
+    public async Task ClothingIsAssignedFromThePoolAndReturned()
+    {
+        await using var shell = await StartAsAdminAsync();
+        using (var http = new HttpClient { BaseAddress = new Uri(Shell.ServerAddress) })
+        {
+            await http.PostAsJsonAsync("items/batch", new { gruppe = "dienstkleidung", typ = "hemd", hersteller = "Alpha", modell = "Hemd Blau", groesse = "44", barcode = "DK-100", count = 2 });
+            await http.PostAsJsonAsync("items/batch", new { gruppe = "uniform", typ = "jacke", hersteller = "Beta", modell = "Jacke Nord", groesse = "52", barcode = "U-7", count = 1 });
+        }
+        var page = shell.Run("click Kleidung Zuweisen", "type FltPoolTyp Jacke", "click body_psa_full.png", "select CvMemberPick 0");
+        Assert.Contains("LblOverlayTitle: Zuweisungen – Erika Berg", page);
+        Assert.Contains("Aktuell keine Teile im Pool.", page);
+        var erika = Field(Held(shell, "mitglied-quavivel").Single(m => Field(m, "VORNAME") == "Erika"), "mitglied_id");
+        Assert.Equal("mitglied:" + erika, Held(shell, "items").Where(i => Field(i, "barcode") == "U-7").Select(i => $"{Field(i, "location_type")}:{Field(i, "location_id")}").Single());
+
+        page = shell.Run("click X", "type FltPoolTyp", "click body_psa_full.png", "select CvMemberPick 1");
+        Assert.Contains("LblOverlayTitle: Zuweisungen – Max Muster", page);
+        Assert.Equal(1, Held(shell, "items").Count(i => Field(i, "location_type") == "mitglied" && Field(i, "barcode") == "DK-100"));
+        page = shell.Run("click ←");
+        Assert.Contains("Keine Zuweisungen.", page);
+        Assert.Equal(2, Held(shell, "items").Count(i => Field(i, "location_type") == "pool"));
+
+        page = shell.Run("type EntBarcode U-7", "click Suchen");
+        Assert.Contains("CvBarcodeResult: 1 items", page);
+        page = shell.Run("type EntBarcode NIX-1", "click Suchen");
+        Assert.Contains("CvBarcodeResult: 0 items", page);
     }
 
     private static string? Field(JsonObject o, string field) => FireDB.Server.Json.Field(o, field);
