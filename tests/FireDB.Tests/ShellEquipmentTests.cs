@@ -116,5 +116,36 @@ public class ShellEquipmentTests
         Assert.Contains("CvBarcodeResult: 0 items", page);
     }
 
+    // Ausrüstung: a member sees the helmet and jacket assigned to them, opens the helmet's info and orders a
+    // replacement from the Kleiderwart (a quantity of 0 refused); the order is a message to the Kleiderwart.
+    [Fact]
+    public async Task AMemberSeesTheirItemsAndOrdersAReplacement()
+    {
+        await using var shell = await Shell.StartAsync();
+        var max = Guid.NewGuid().ToString("D");
+        lock (shell.Server.State.Gate)
+        {
+            shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject { ["mitglied_id"] = max, ["VORNAME"] = "Max", ["APP_USERNAME"] = "max", ["APP_PASSWORT"] = "pw" });
+            shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject { ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["VORNAME"] = "Kurt", ["NACHNAME"] = "Kleiderwart" });
+            shell.Server.State.Collection("schutz/helm").Add(new JsonObject { ["schutz_id"] = "1", ["barcode"] = "H-001", ["hersteller"] = "Dräger", ["modell"] = "HPS 7000", ["groesse"] = "M", ["zugewiesen_zu"] = max });
+            shell.Server.State.Collection("schutz/jacke").Add(new JsonObject { ["schutz_id"] = "1", ["barcode"] = "J-002", ["zugewiesen_zu"] = max });
+            shell.Server.State.Collection("schutz/hose").Add(new JsonObject { ["schutz_id"] = "1", ["barcode"] = "X-009", ["zugewiesen_zu"] = "pool" });
+        }
+        var page = shell.Run([.. Shell.Login("max", "pw"), "click BtnAusruestung"]);
+        Assert.Contains("LblHelm: H-001", page);
+        Assert.Contains("LblJacke: J-002", page);
+        Assert.Contains("LblHose: —", page);
+
+        page = shell.Run("click FrmHelm");
+        Assert.Contains("Label: HPS 7000", page);
+        page = shell.Run("click Bestellen", "type EntMenge 0", "click An Kleiderwart");
+        Assert.Contains("Bitte eine gültige Menge angeben (= 1).", page);
+        page = shell.Run("type EntMenge 2", "type EntWunschGroesse L", "click An Kleiderwart");
+        Assert.Contains("Bestellwunsch an den Kleiderwart gesendet.", page);
+        var message = Assert.Single(shell.Server.State.Messages);
+        Assert.Equal(("Bestellwunsch: Helm (M)", "Kurt Kleiderwart"), (Field(message, "subject"), Field(message, "recipient_name")));
+        Assert.Contains("Menge:             2", Field(message, "body"));
+    }
+
     private static string? Field(JsonObject o, string field) => FireDB.Server.Json.Field(o, field);
 }
