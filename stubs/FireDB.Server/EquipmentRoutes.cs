@@ -81,6 +81,19 @@ public static class EquipmentRoutes
                 return Results.Json(new { item_id = id });
             }
         });
+
+        // Laundry: the items in the wash; mitglied filters by a part of the member's name; an item already in the wash is refused (409).
+        var wash = Collections.Info("waschmaschine");
+        api.MapGet("/waschmaschine", (string? mitglied) => Results.Json(Collections.List(state, wash, new QueryCollection())
+            .Where(o => string.IsNullOrWhiteSpace(mitglied) || $"{Json.Field(o, "mitgliedvorname")} {Json.Field(o, "mitgliednachname")}".Contains(mitglied.Trim(), StringComparison.OrdinalIgnoreCase)).ToList())).WithOrder(-1);
+        api.MapPost("/waschmaschine", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+                return state.Collection(wash.Route).Any(o => string.Equals(Json.Field(o, "barcode"), Json.Field(body, "barcode"), StringComparison.OrdinalIgnoreCase))
+                    ? Results.Conflict(new { detail = "Das Teil ist bereits in der Wäscherei." })
+                    : Results.Json(Collections.Create(state, wash, body), statusCode: 201);
+        }).WithOrder(-1);
     }
 
     private static string? Location(JsonObject item)

@@ -19,6 +19,23 @@ public class ShellEquipmentTests
         return shell;
     }
 
+    /// <summary>Max (logged in) holds a helmet and a jacket, a pair of trousers is in the pool; Kurt is the Kleiderwart.</summary>
+    private static async Task<Shell> StartAsMemberWithClothingAsync()
+    {
+        var shell = await Shell.StartAsync();
+        var max = Guid.NewGuid().ToString("D");
+        lock (shell.Server.State.Gate)
+        {
+            shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject { ["mitglied_id"] = max, ["VORNAME"] = "Max", ["NACHNAME"] = "Muster", ["APP_USERNAME"] = "max", ["APP_PASSWORT"] = "pw" });
+            shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject { ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["VORNAME"] = "Kurt", ["NACHNAME"] = "Kleiderwart" });
+            shell.Server.State.Collection("schutz/helm").Add(new JsonObject { ["schutz_id"] = "1", ["barcode"] = "H-001", ["hersteller"] = "Dräger", ["modell"] = "HPS 7000", ["groesse"] = "M", ["zugewiesen_zu"] = max });
+            shell.Server.State.Collection("schutz/jacke").Add(new JsonObject { ["schutz_id"] = "1", ["barcode"] = "J-002", ["zugewiesen_zu"] = max });
+            shell.Server.State.Collection("schutz/hose").Add(new JsonObject { ["schutz_id"] = "1", ["barcode"] = "X-009", ["zugewiesen_zu"] = "pool" });
+        }
+        shell.Run(Shell.Login("max", "pw"));
+        return shell;
+    }
+
     private static List<JsonObject> Held(Shell shell, string route)
     {
         lock (shell.Server.State.Gate) return shell.Server.State.Collection(route).ToList();
@@ -121,17 +138,8 @@ public class ShellEquipmentTests
     [Fact]
     public async Task AMemberSeesTheirItemsAndOrdersAReplacement()
     {
-        await using var shell = await Shell.StartAsync();
-        var max = Guid.NewGuid().ToString("D");
-        lock (shell.Server.State.Gate)
-        {
-            shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject { ["mitglied_id"] = max, ["VORNAME"] = "Max", ["APP_USERNAME"] = "max", ["APP_PASSWORT"] = "pw" });
-            shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject { ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["VORNAME"] = "Kurt", ["NACHNAME"] = "Kleiderwart" });
-            shell.Server.State.Collection("schutz/helm").Add(new JsonObject { ["schutz_id"] = "1", ["barcode"] = "H-001", ["hersteller"] = "Dräger", ["modell"] = "HPS 7000", ["groesse"] = "M", ["zugewiesen_zu"] = max });
-            shell.Server.State.Collection("schutz/jacke").Add(new JsonObject { ["schutz_id"] = "1", ["barcode"] = "J-002", ["zugewiesen_zu"] = max });
-            shell.Server.State.Collection("schutz/hose").Add(new JsonObject { ["schutz_id"] = "1", ["barcode"] = "X-009", ["zugewiesen_zu"] = "pool" });
-        }
-        var page = shell.Run([.. Shell.Login("max", "pw"), "click BtnAusruestung"]);
+        await using var shell = await StartAsMemberWithClothingAsync();
+        var page = shell.Run("click BtnAusruestung");
         Assert.Contains("LblHelm: H-001", page);
         Assert.Contains("LblJacke: J-002", page);
         Assert.Contains("LblHose: —", page);
@@ -145,6 +153,29 @@ public class ShellEquipmentTests
         var message = Assert.Single(shell.Server.State.Messages);
         Assert.Equal(("Bestellwunsch: Helm (M)", "Kurt Kleiderwart"), (Field(message, "subject"), Field(message, "recipient_name")));
         Assert.Contains("Menge:             2", Field(message, "body"));
+    }
+
+    // Wäscherei: the member gives helmet and jacket into the wash (an empty slot without a barcode refused); the admin
+    // sees both in the Wäscherei, filters them by the member's name and takes the helmet back.
+    [Fact]
+    public async Task LaundryTakesItemsInAndGivesThemBack()
+    {
+        await using var shell = await StartAsMemberWithClothingAsync();
+        var page = shell.Run("click BtnAusruestung", "click FrmHelm", "click BtnWaesche");
+        Assert.Contains("Teil wurde in die Wäscherei gegeben.", page);
+        page = shell.Run("OK", "click FrmJacke", "click BtnWaesche", "OK");
+        Assert.Contains("PngJacke: waschmaschine.png", page);
+        page = shell.Run("click FrmHose", "click BtnWaesche");
+        Assert.Contains("Kein Barcode vorhanden – Übergabe an die Wäscherei nicht möglich.", page);
+        Assert.Equal(["H-001", "J-002"], Held(shell, "waschmaschine").Select(w => Field(w, "barcode")));
+
+        page = shell.Run([.. new[] { "OK", "click ✕", "click Btn_Login", "Ja" }, .. Shell.Login(), "click BtnAdmin", "click Wäscherei"]);
+        Assert.Contains("CvWaesche: 2 items", page);
+        Assert.Contains("CvWaesche: 0 items", shell.Run("type SbMitglied Erika"));
+        Assert.Contains("CvWaesche: 2 items", shell.Run("type SbMitglied muster"));
+        page = shell.Run("select CvWaesche 0", "Als zurückgekommen markieren", "Ja");
+        Assert.Contains("CvWaesche: 1 items", page);
+        Assert.Equal(["J-002"], Held(shell, "waschmaschine").Select(w => Field(w, "barcode")));
     }
 
     private static string? Field(JsonObject o, string field) => FireDB.Server.Json.Field(o, field);
