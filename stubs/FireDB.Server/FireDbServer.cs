@@ -36,6 +36,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapAdmin(state);
         api.MapShiftPlanning(state);
         api.MapIncidents(state);
+        api.MapEquipment(state);
         api.MapRfid();
         api.MapMembers(state);
         api.MapCommunication(state);

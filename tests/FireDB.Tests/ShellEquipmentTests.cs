@@ -1,0 +1,182 @@
+using System.Net.Http.Json;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace FireDB.Tests;
+
+public class ShellEquipmentTests
+{
+    private static async Task<Shell> StartAsAdminAsync(params string[] tile)
+    {
+        var shell = await Shell.StartAsync();
+        lock (shell.Server.State.Gate)
+            foreach (var (vorname, nachname) in new[] { ("Max", "Muster"), ("Erika", "Berg") })
+                shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject
+                {
+                    ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["VORNAME"] = vorname, ["NACHNAME"] = nachname,
+                });
+        shell.Run([.. Shell.Login(), "click BtnAdmin", .. tile]);
+        return shell;
+    }
+
+    /// <summary>Max (logged in) holds a helmet and a jacket, a pair of trousers is in the pool; Kurt is the Kleiderwart.</summary>
+    private static async Task<Shell> StartAsMemberWithClothingAsync()
+    {
+        var shell = await Shell.StartAsync();
+        var max = Guid.NewGuid().ToString("D");
+        lock (shell.Server.State.Gate)
+        {
+            shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject { ["mitglied_id"] = max, ["VORNAME"] = "Max", ["NACHNAME"] = "Muster", ["APP_USERNAME"] = "max", ["APP_PASSWORT"] = "pw" });
+            shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject { ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["VORNAME"] = "Kurt", ["NACHNAME"] = "Kleiderwart" });
+            shell.Server.State.Collection("schutz/helm").Add(new JsonObject { ["schutz_id"] = "1", ["barcode"] = "H-001", ["hersteller"] = "Dräger", ["modell"] = "HPS 7000", ["groesse"] = "M", ["zugewiesen_zu"] = max });
+            shell.Server.State.Collection("schutz/jacke").Add(new JsonObject { ["schutz_id"] = "1", ["barcode"] = "J-002", ["zugewiesen_zu"] = max });
+            shell.Server.State.Collection("schutz/hose").Add(new JsonObject { ["schutz_id"] = "1", ["barcode"] = "X-009", ["zugewiesen_zu"] = "pool" });
+        }
+        shell.Run(Shell.Login("max", "pw"));
+        return shell;
+    }
+
+    private static List<JsonObject> Held(Shell shell, string route)
+    {
+        lock (shell.Server.State.Gate) return shell.Server.State.Collection(route).ToList();
+    }
+
+    // Schutzkleidung: two catalogue entries, a helmet into the pool and a jacket to a member by barcode,
+    // the helmet assigned to a member, then deleted as defective; a missing barcode is refused.
+    [Fact]
+    public async Task ProtectiveClothingIsCreatedByBarcodeAssignedAndDeleted()
+    {
+        await using var shell = await StartAsAdminAsync("click Schutzkleidung");
+        shell.Run("click Katalogeintrag anlegen", "type EntHersteller Dräger", "type EntModell HPS 7000", "pick PkKatalogTyp Helm", "click Speichern",
+            "click Katalogeintrag anlegen", "type EntHersteller Rosenbauer", "type EntModell Fire Max", "pick PkKatalogTyp Jacke", "click Speichern");
+        Assert.Equal(2, Held(shell, "schutz/katalog").Count);
+
+        var page = shell.Run("type ScanBarcodeEntry H-001", "click Suchen");
+        Assert.Contains("Schutzkleidung – nicht vorhanden", page);
+        page = shell.Run("click BtnNeuAnlegen", "click BtnTypHelm", "pick PkHersteller Dräger", "click Anlegen");
+        Assert.Contains("Datensatz angelegt.", page);
+        shell.Run("OK", "type ScanBarcodeEntry J-002", "click Suchen", "click BtnNeuAnlegen", "click BtnTypJacke",
+            "pick PkHersteller Rosenbauer", "check CbPool", "pick PkMitglied Erika Berg", "click Anlegen");
+        page = shell.Run("OK");
+        Assert.Contains("LblBestandCount: (2 Items)", page);
+        var erika = Held(shell, "mitglied-quavivel").Single(m => Field(m, "VORNAME") == "Erika");
+        Assert.Equal(Field(erika, "mitglied_id"), Field(Held(shell, "schutz/jacke").Single(), "zugewiesen_zu"));
+        Assert.Equal(("pool", "HPS 7000"), (Field(Held(shell, "schutz/helm").Single(), "zugewiesen_zu"), Field(Held(shell, "schutz/helm").Single(), "modell")));
+
+        page = shell.Run("type ScanBarcodeEntry H-001", "click Suchen", "click BtnZuweisen", "select CvAssignMitglieder 1");
+        Assert.Contains("LblZugewiesen: Max Muster", page);
+        page = shell.Run("click BtnDefekt", "click Löschen", "Ja");
+        Assert.Contains("Eintrag gelöscht.", page);
+        page = shell.Run("OK");
+        Assert.Contains("LblBestandCount: (1 Items)", page);
+        Assert.Empty(Held(shell, "schutz/helm"));
+
+        page = shell.Run("type ScanBarcodeEntry", "click Suchen");
+        Assert.Contains("Bitte zuerst einen Barcode eingeben.", page);
+    }
+
+    // Dienstkleidung: two catalogue entries, two pool batches by barcode (3 shirts, 2 jackets), the shirts' count
+    // changed to 1 (a non-number refused), the jackets' group deleted.
+    [Fact]
+    public async Task ServiceClothingBatchesAndCatalogueAreKept()
+    {
+        await using var shell = await StartAsAdminAsync("click Dienstkleidung");
+        shell.Run("click Katalog", "pick PkKatalogTyp Hemd", "type EntHersteller Alpha", "type EntModell Hemd Blau", "click Katalogeintrag anlegen",
+            "click Katalog", "pick PkKatalogTyp Jacke", "type EntHersteller Beta", "type EntModell Jacke Nord", "click Katalogeintrag anlegen");
+        shell.Run("type EntBarcodeSearch DK-100", "click Suchen", "pick PkDienst Dienst-Hemd", "pick PkHersteller Alpha", "type TxtMengeAnlegen 3", "click BtnAnlegen");
+        var page = shell.Run("OK", "type EntBarcodeSearch DK-200", "click Suchen", "pick PkDienst Dienst-Jacke", "pick PkHersteller Beta", "type TxtMengeAnlegen 2", "click BtnAnlegen");
+        Assert.Contains("Angelegt: 2 Stück", page);
+        page = shell.Run("OK");
+        Assert.Contains("LblBestandCount: (2 Gruppen)", page);
+        Assert.Equal(5, Held(shell, "items").Count(i => Field(i, "location_type") == "pool"));
+
+        page = shell.Run("select CvBestand 0", "Bearbeiten", "type TxtMenge x", "click Menge ändern");
+        Assert.Contains("Bitte eine gültige Zielmenge (>= 0) eingeben.", page);
+        page = shell.Run("OK", "type TxtMenge 1", "click Menge ändern");
+        Assert.Contains("Entfernt: 2 Stück", page);
+        page = shell.Run("OK", "click X", "select CvBestand 1", "Löschen", "Ja");
+        Assert.Contains("Gelöscht: 2 Eintrag/Einträge.", page);
+        Assert.Equal(["DK-100"], Held(shell, "items").Select(i => Field(i, "barcode")));
+
+        page = shell.Run("OK", "click Katalog");
+        Assert.Contains("LblKatalogCount: (2 Items)", page);
+        Assert.Contains("Jacke Nord", page);
+    }
+
+    // Kleidung Zuweisen: a jacket and a shirt go from the pool to two members; the shirt goes back to the pool;
+    // a barcode search shows the jacket, an unknown barcode nothing.
+    [Fact]
+    public async Task ClothingIsAssignedFromThePoolAndReturned()
+    {
+        await using var shell = await StartAsAdminAsync();
+        using (var http = new HttpClient { BaseAddress = new Uri(Shell.ServerAddress) })
+        {
+            await http.PostAsJsonAsync("items/batch", new { gruppe = "dienstkleidung", typ = "hemd", hersteller = "Alpha", modell = "Hemd Blau", groesse = "44", barcode = "DK-100", count = 2 });
+            await http.PostAsJsonAsync("items/batch", new { gruppe = "uniform", typ = "jacke", hersteller = "Beta", modell = "Jacke Nord", groesse = "52", barcode = "U-7", count = 1 });
+        }
+        var page = shell.Run("click Kleidung Zuweisen", "type FltPoolTyp Jacke", "click body_psa_full.png", "select CvMemberPick 0");
+        Assert.Contains("LblOverlayTitle: Zuweisungen – Erika Berg", page);
+        Assert.Contains("Aktuell keine Teile im Pool.", page);
+        var erika = Field(Held(shell, "mitglied-quavivel").Single(m => Field(m, "VORNAME") == "Erika"), "mitglied_id");
+        Assert.Equal("mitglied:" + erika, Held(shell, "items").Where(i => Field(i, "barcode") == "U-7").Select(i => $"{Field(i, "location_type")}:{Field(i, "location_id")}").Single());
+
+        page = shell.Run("click X", "type FltPoolTyp", "click body_psa_full.png", "select CvMemberPick 1");
+        Assert.Contains("LblOverlayTitle: Zuweisungen – Max Muster", page);
+        Assert.Equal(1, Held(shell, "items").Count(i => Field(i, "location_type") == "mitglied" && Field(i, "barcode") == "DK-100"));
+        page = shell.Run("click ←");
+        Assert.Contains("Keine Zuweisungen.", page);
+        Assert.Equal(2, Held(shell, "items").Count(i => Field(i, "location_type") == "pool"));
+
+        page = shell.Run("type EntBarcode U-7", "click Suchen");
+        Assert.Contains("CvBarcodeResult: 1 items", page);
+        page = shell.Run("type EntBarcode NIX-1", "click Suchen");
+        Assert.Contains("CvBarcodeResult: 0 items", page);
+    }
+
+    // Ausrüstung: a member sees the helmet and jacket assigned to them, opens the helmet's info and orders a
+    // replacement from the Kleiderwart (a quantity of 0 refused); the order is a message to the Kleiderwart.
+    [Fact]
+    public async Task AMemberSeesTheirItemsAndOrdersAReplacement()
+    {
+        await using var shell = await StartAsMemberWithClothingAsync();
+        var page = shell.Run("click BtnAusruestung");
+        Assert.Contains("LblHelm: H-001", page);
+        Assert.Contains("LblJacke: J-002", page);
+        Assert.Contains("LblHose: —", page);
+
+        page = shell.Run("click FrmHelm");
+        Assert.Contains("Label: HPS 7000", page);
+        page = shell.Run("click Bestellen", "type EntMenge 0", "click An Kleiderwart");
+        Assert.Contains("Bitte eine gültige Menge angeben (= 1).", page);
+        page = shell.Run("type EntMenge 2", "type EntWunschGroesse L", "click An Kleiderwart");
+        Assert.Contains("Bestellwunsch an den Kleiderwart gesendet.", page);
+        var message = Assert.Single(shell.Server.State.Messages);
+        Assert.Equal(("Bestellwunsch: Helm (M)", "Kurt Kleiderwart"), (Field(message, "subject"), Field(message, "recipient_name")));
+        Assert.Contains("Menge:             2", Field(message, "body"));
+    }
+
+    // Wäscherei: the member gives helmet and jacket into the wash (an empty slot without a barcode refused); the admin
+    // sees both in the Wäscherei, filters them by the member's name and takes the helmet back.
+    [Fact]
+    public async Task LaundryTakesItemsInAndGivesThemBack()
+    {
+        await using var shell = await StartAsMemberWithClothingAsync();
+        var page = shell.Run("click BtnAusruestung", "click FrmHelm", "click BtnWaesche");
+        Assert.Contains("Teil wurde in die Wäscherei gegeben.", page);
+        page = shell.Run("OK", "click FrmJacke", "click BtnWaesche", "OK");
+        Assert.Contains("PngJacke: waschmaschine.png", page);
+        page = shell.Run("click FrmHose", "click BtnWaesche");
+        Assert.Contains("Kein Barcode vorhanden – Übergabe an die Wäscherei nicht möglich.", page);
+        Assert.Equal(["H-001", "J-002"], Held(shell, "waschmaschine").Select(w => Field(w, "barcode")));
+
+        page = shell.Run([.. new[] { "OK", "click ✕", "click Btn_Login", "Ja" }, .. Shell.Login(), "click BtnAdmin", "click Wäscherei"]);
+        Assert.Contains("CvWaesche: 2 items", page);
+        Assert.Contains("CvWaesche: 0 items", shell.Run("type SbMitglied Erika"));
+        Assert.Contains("CvWaesche: 2 items", shell.Run("type SbMitglied muster"));
+        page = shell.Run("select CvWaesche 0", "Als zurückgekommen markieren", "Ja");
+        Assert.Contains("CvWaesche: 1 items", page);
+        Assert.Equal(["J-002"], Held(shell, "waschmaschine").Select(w => Field(w, "barcode")));
+    }
+
+    private static string? Field(JsonObject o, string field) => FireDB.Server.Json.Field(o, field);
+}
