@@ -61,7 +61,6 @@ public static class Collections
         new("getraenke/lieferanten", "getraenke_lieferid", IdKind.Text),
         new("getraenke/bestellungen", "bestellung_id", IdKind.Text),
         new("getraenke/rechnungen", "rechnung_id", IdKind.Text),
-        new("getraenke/lager/artikel", "getraenke_artikel_id", IdKind.Text),
         new("dokumente", "dokument_id", IdKind.Text),
         new("dokumente/typen", "typ_id", IdKind.Text),
         new("dokumente/vorlagen", "vorlage_id", IdKind.Text),

@@ -36,6 +36,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapAdmin(state);
         api.MapShiftPlanning(state);
         api.MapRfid();
+        api.MapDrinks(state);
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);
         app.MapGroup("").RequireHost($"*:{mailPort}").MapMail(state);

@@ -35,4 +35,63 @@ public class ShellDrinksTests
         var lieferant = Assert.Single(shell.Server.State.Collection("getraenke/lieferanten"));
         Assert.Equal("Hamburg", lieferant["getraenke_lieferort"]!.ToString());
     }
+
+    // A sale at the cash desk: the empty cart is refused; two Pils and a water are charged to the member's account with their computed sum.
+    [Fact]
+    public async Task ASaleChargesTheMembersAccountWithTheComputedSum()
+    {
+        await using var shell = await OpenGetraenkewartAsync();
+        shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1.50"), .. Article("4002", "Quelle", "Wasser", "0.80"), "click Schließen",
+            "click btn_home", "click BtnMitgliederverwaltung", "click Mv_Getraenke"]);
+        Assert.Contains("Warenkorb ist leer.", shell.Run("click Zahlen"));
+        var page = shell.Run("ok", "click +", "click +", "type Suchen… Wasser", "click +", "click Zahlen");
+        Assert.Contains("Summe: 3.80 €", page);
+        page = shell.Run("Ja");
+        Assert.Contains("Summe: 3.80 €", page);
+        page = shell.Run("ok");
+        Assert.Contains("Saldo: -3.80 €", page);
+        Assert.Contains("Bestand: -1", page);
+        var charged = shell.Server.State.Collection("getraenke/buchhaltung/buchungen").Where(b => b["typ"]!.ToString() == "verbrauch").Select(b => b["amount_eur"]!.ToJsonString());
+        Assert.Equal(["-3.80", "3.80"], charged);
+    }
+
+    private static async Task<Shell> OpenKasseAsync()
+    {
+        var shell = await Shell.StartAsync();
+        // The admin is a member too, and a second member beside: the member picker lists both.
+        var admin = shell.Server.State.Admin!["mitglied_id"]!.ToString();
+        shell.Server.State.Collection("mitglied-quavivel").Add(new() { ["mitglied_id"] = admin, ["VORNAME"] = "Ada", ["NACHNAME"] = "Admin" });
+        shell.Server.State.Collection("mitglied-quavivel").Add(new() { ["mitglied_id"] = Guid.NewGuid().ToString(), ["VORNAME"] = "Bea", ["NACHNAME"] = "Berg" });
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Getraenkewart", "click BtnGetraenkekasse"]);
+        return shell;
+    }
+
+    // The cash box: a deposit and a withdrawal, a zero amount refused; its balance follows.
+    [Fact]
+    public async Task TheCashBoxTakesDepositsAndWithdrawalsAndShowsItsBalance()
+    {
+        await using var shell = await OpenKasseAsync();
+        shell.Run("click Einzahlung", "type EnAmount 50", "type EnBem Wechselgeld", "click Speichern", "ok", "click Entnahme");
+        Assert.Contains("Bitte einen gültigen Betrag > 0 eingeben", shell.Run("type EnAmount 0", "click Speichern"));
+        var page = shell.Run("OK", "type EnAmount 12,50", "click Speichern", "ok");
+        Assert.Contains("37,50 €", page);
+        Assert.Contains("Wechselgeld", page);
+        Assert.Contains("Entnahme", page);
+    }
+
+    // The member's account: a credit paid in at the cash box shows as its balance and booking; a missing amount is refused.
+    [Fact]
+    public async Task ACreditPaidInShowsOnTheMembersAccount()
+    {
+        await using var shell = await OpenKasseAsync();
+        shell.Run("click Einzahlung auf Konto", "pick Picker Admin", "type Betreff Vorkasse");
+        Assert.Contains("Bitte gültigen Einzahlungsbetrag eingeben.", shell.Run("click Einzahlen"));
+        var page = shell.Run("ok", "type Betrag 20", "click Einzahlen");
+        Assert.Contains("Einzahlung auf Konto", page);
+        page = shell.Run("click btn_home", "click BtnMitgliederverwaltung", "click Mv_Getraenke");
+        Assert.Contains("Saldo: 20.00 €", page);
+        page = shell.Run("click Journal");
+        Assert.Contains("Einträge: 1", page);
+        Assert.Contains("Vorkasse", page);
+    }
 }
