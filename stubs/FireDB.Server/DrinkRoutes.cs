@@ -127,6 +127,54 @@ public static class DrinkRoutes
         });
         api.MapDelete("/getraenke/artikel/{id}/icon", (string id) => SetIcon(state, id, new JsonObject { ["icon_dateiname"] = null, ["icon_png"] = null }));
 
+        // Orders: the document templates are the active ones held under dokumente/vorlagen; the next number counts the orders of that day.
+        api.MapGet("/getraenke/bestellungen/template_types", () =>
+        {
+            lock (state.Gate)
+                return Results.Json(state.Collection("dokumente/vorlagen").Where(v => Json.Text(v["active"]) == "true")
+                    .Select(v => new { typ = Json.Text(v["typ"]), version = Dec(v["version"]), active = true, filename = Json.Text(v["filename"]), path = Json.Text(v["path"]) }).ToList());
+        });
+        api.MapGet("/getraenke/bestellungen/next_bestellnummer", (DateTime bestell_datum) => { lock (state.Gate) return Results.Json(new { bestellnummer = NextBestellnummer(state, bestell_datum) }); });
+        // A new order gets the next number and its document, filled from the template of the chosen type.
+        api.MapPost("/getraenke/bestellungen", async (string? template_typ, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            if (body["positionen"] is not JsonArray { Count: > 0 } positionen) return Detail(400, "Die Bestellung hat keine Positionen.");
+            lock (state.Gate)
+            {
+                var vorlage = state.Collection("dokumente/vorlagen").FirstOrDefault(v => Json.Text(v["active"]) == "true" && string.Equals(Json.Text(v["typ"]), template_typ, StringComparison.OrdinalIgnoreCase));
+                if (vorlage is null) return Detail(404, $"Keine aktive Vorlage für den Typ '{template_typ}'.");
+                var datum = DateTime.TryParse(Json.Text(body["bestell_datum"]), CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d : DateTime.Today;
+                var nummer = NextBestellnummer(state, datum);
+                int pos = 0;
+                foreach (var p in positionen.OfType<JsonObject>()) p["pos_id"] = ++pos;
+                var dokument = $"{Json.Text(vorlage["filename"])}: Bestellung {nummer} vom {datum:dd.MM.yyyy}, Besteller {Json.Text(body["besteller_name"])}\n"
+                    + string.Join("\n", positionen.OfType<JsonObject>().Select(p => $"{Json.Text(p["menge"])} x {Json.Text(p["getraenke_marke"])} {Json.Text(p["getraenke_name"])} {Json.Text(p["getraenke_groesse"])}"));
+                (body["bestellnummer"], body["bestell_datum"], body["status"], body["pdf_path"], body["dokument"]) = (nummer, datum.ToString("yyyy-MM-dd"), "bestellt", $"getraenke/bestellungen/{nummer}.pdf", dokument);
+                var created = Collections.Create(state, Collections.Info("getraenke/bestellungen"), body);
+                return Results.Json(new { bestellung_id = Json.Text(created["bestellung_id"]), bestellnummer = nummer, pdf_ok = true });
+            }
+        }).WithOrder(-1);
+        // An invoice's positions prefilled from its order, at the articles' purchase prices.
+        api.MapGet("/getraenke/rechnungen/prefill/{bestellungId}", (string bestellungId) =>
+        {
+            lock (state.Gate)
+            {
+                var bestellung = Find(state, "getraenke/bestellungen", "bestellung_id", bestellungId);
+                if (bestellung is null) return Detail(404, "Bestellung nicht gefunden.");
+                int pos = 0;
+                return Results.Json(new JsonObject
+                {
+                    ["getraenke_lieferid"] = Json.Text(bestellung["getraenke_lieferid"]),
+                    ["positionen"] = new JsonArray([.. (bestellung["positionen"] as JsonArray ?? []).OfType<JsonObject>().Select(p => new JsonObject
+                    {
+                        ["pos_nr"] = ++pos, ["getraenke_artikel_id"] = Json.Text(p["getraenke_artikel_id"]), ["menge"] = Dec(p["menge"]),
+                        ["ek_preis_cent"] = (int)(Dec(Find(state, Artikel, "getraenke_artikel_id", Json.Text(p["getraenke_artikel_id"]))?["getraenke_ekpreis"]) * 100),
+                    })]),
+                });
+            }
+        });
+
         api.MapPost("/getraenke/wartung/reset_bestellungen_rechnungen", () =>
         {
             lock (state.Gate) { state.Collection("getraenke/bestellungen").Clear(); state.Collection("getraenke/rechnungen").Clear(); }
@@ -162,6 +210,9 @@ public static class DrinkRoutes
         var missing = lines.Where(l => Find(state, Artikel, "getraenke_artikel_id", l.Id) is null).Select(l => l.Id ?? "").FirstOrDefault();
         return missing is null ? null : Detail(404, $"Artikel {missing} nicht gefunden.");
     }
+
+    private static string NextBestellnummer(ServerState state, DateTime datum) =>
+        $"{datum:yyyyMMdd}-{state.Collection("getraenke/bestellungen").Count(b => Json.Text(b["bestellnummer"])?.StartsWith($"{datum:yyyyMMdd}-") == true) + 1:00}";
 
     private static JsonObject StockRow(ServerState state, JsonObject a)
     {

@@ -11,8 +11,8 @@ public class ShellDrinksTests
         return shell;
     }
 
-    private static string[] Article(string barcode, string marke, string name, string vk) =>
-        [$"type EntBarcode {barcode}", $"type EntMarke {marke}", $"type EntName {name}", "type EntGroesse 0.5", $"type EntVk {vk}", "click Speichern"];
+    private static string[] Article(string barcode, string marke, string name, string vk, string ek = "") =>
+        [$"type EntBarcode {barcode}", $"type EntMarke {marke}", $"type EntName {name}", "type EntGroesse 0.5", $"type EntVk {vk}", $"type EntEk {ek}", "click Speichern"];
 
     // Articles and suppliers: two of each are created, a missing required field is refused, one is changed, one deleted.
     [Fact]
@@ -55,16 +55,46 @@ public class ShellDrinksTests
         Assert.Equal(["-3.80", "3.80"], charged);
     }
 
-    private static async Task<Shell> OpenKasseAsync()
+    /// <summary>The admin is a member too, with a second member beside (the member pickers list both); an order template is held.</summary>
+    private static async Task<Shell> OpenWithMembersAsync(params string[] lines)
     {
         var shell = await Shell.StartAsync();
-        // The admin is a member too, and a second member beside: the member picker lists both.
         var admin = shell.Server.State.Admin!["mitglied_id"]!.ToString();
         shell.Server.State.Collection("mitglied-quavivel").Add(new() { ["mitglied_id"] = admin, ["VORNAME"] = "Ada", ["NACHNAME"] = "Admin" });
         shell.Server.State.Collection("mitglied-quavivel").Add(new() { ["mitglied_id"] = Guid.NewGuid().ToString(), ["VORNAME"] = "Bea", ["NACHNAME"] = "Berg" });
-        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Getraenkewart", "click BtnGetraenkekasse"]);
+        shell.Server.State.Collection("dokumente/vorlagen").Add(new() { ["id"] = "v1", ["typ"] = "getraenke_bestellung", ["version"] = 1, ["active"] = true, ["filename"] = "bestellung.docx" });
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Getraenkewart", .. lines]);
         return shell;
     }
+
+    private static Task<Shell> OpenKasseAsync() => OpenWithMembersAsync("click BtnGetraenkekasse");
+
+    /// <summary>Two articles, then an order of 24 Pils and 12 water from its template.</summary>
+    private static readonly string[] Order =
+    [
+        "click BtnArtikel", .. Article("4001", "Brau", "Pils", "1.50", "0.90"), .. Article("4002", "Quelle", "Wasser", "0.80", "0.40"), "click Schließen",
+        "click BtnBestellungAnlegen", "select CvLeft 0", "select CvLeft 0",
+        "type Bestellung durchsuchen… Pils", "type Menge 24", "type Bestellung durchsuchen… Wasser", "type Menge 12",
+    ];
+
+    // An order to a supplier: its next number, the order with two articles from the template; a missing orderer is refused.
+    [Fact]
+    public async Task AnOrderGetsTheNextNumberAndItsDocumentFromTheTemplate()
+    {
+        await using var shell = await OpenWithMembersAsync(Order);
+        var nummer = $"{DateTime.Today:yyyyMMdd}-01";
+        Assert.Contains(nummer, shell.Run("show"));
+        Assert.Contains("Bitte einen Besteller auswählen.", shell.Run("click Bestellung erstellen"));
+        var page = shell.Run("ok", "pick PkBesteller Ada Admin", "click Bestellung erstellen", "pick PkTemplateTyp getraenke_bestellung v1 (aktiv)", "click Erstellen");
+        Assert.Contains("PDF wurde erstellt.", page);
+        Assert.Contains("Bestellnummer: " + nummer, page);
+        page = shell.Run("ok");
+        Assert.Contains(nummer, page);
+        var bestellung = Assert.Single(shell.Server.State.Collection("getraenke/bestellungen"));
+        Assert.Contains("24 x Brau Pils", bestellung["dokument"]!.ToString());
+        Assert.Contains("12 x Quelle Wasser", bestellung["dokument"]!.ToString());
+    }
+
 
     // The cash box: a deposit and a withdrawal, a zero amount refused; its balance follows.
     [Fact]
@@ -84,7 +114,7 @@ public class ShellDrinksTests
     public async Task ACreditPaidInShowsOnTheMembersAccount()
     {
         await using var shell = await OpenKasseAsync();
-        shell.Run("click Einzahlung auf Konto", "pick Picker Admin", "type Betreff Vorkasse");
+        shell.Run("click Einzahlung auf Konto", "pick Picker Ada Admin", "type Betreff Vorkasse");
         Assert.Contains("Bitte gültigen Einzahlungsbetrag eingeben.", shell.Run("click Einzahlen"));
         var page = shell.Run("ok", "type Betrag 20", "click Einzahlen");
         Assert.Contains("Einzahlung auf Konto", page);
