@@ -124,4 +124,48 @@ public class ShellDrinksTests
         Assert.Contains("Einträge: 1", page);
         Assert.Contains("Vorkasse", page);
     }
+
+    /// <summary>The order placed, then its invoice: prefilled from the order, recorded and booked.</summary>
+    private static string[] Invoice() =>
+    [
+        .. Order, "pick PkBesteller Ada Admin", "click Bestellung erstellen", "pick PkTemplateTyp getraenke_bestellung v1 (aktiv)", "click Erstellen", "ok",
+        "click BtnRechnungErstellen", "check SwBestellung",
+    ];
+
+    private static readonly string PickOrder = $"pick PkBestellung {DateTime.Today:yyyyMMdd}-01 • {DateTime.Today:dd.MM.yyyy}";
+
+    // An invoice prefilled from its order (positions at the purchase prices, sum with cents), recorded and booked: the cash box pays it.
+    [Fact]
+    public async Task AnInvoicePrefilledFromItsOrderIsBookedFromTheCashBox()
+    {
+        await using var shell = await OpenWithMembersAsync();
+        shell.Run([.. Invoice()]);
+        Assert.Contains("Bitte eine Bestellung auswählen.", shell.Run("click Rechnung erfassen"));
+        var page = shell.Run("ok", PickOrder);
+        Assert.Contains("\"26,40\"", page);
+        page = shell.Run("click Rechnung erfassen");
+        Assert.Contains($"Rechnung 'R{DateTime.Today:yyyyMMdd}-01' wurde angelegt.", page);
+        page = shell.Run("ok", "click Rechnung buchen", "Ja, buchen");
+        Assert.Contains("wurde gebucht.", page);
+        page = shell.Run("ok", "click BtnGetraenkekasse");
+        Assert.Contains($"Rechnung R{DateTime.Today:yyyyMMdd}-01", page);
+        Assert.Contains("-26,40 €", page);
+        Assert.Contains("CvOpenOrders: 0 items", shell.Run("click btn_back"));
+    }
+
+    // The stock follows the booked receipt, a consumption (a zero quantity refused) and a sale.
+    [Fact]
+    public async Task TheStockFollowsReceiptsConsumptionAndSales()
+    {
+        await using var shell = await OpenWithMembersAsync();
+        shell.Run([.. Invoice(), PickOrder, "click Rechnung erfassen", "ok", "click Rechnung buchen", "Ja, buchen", "ok", "click btn_back", "click Verbrauch"]);
+        var page = shell.Run("click Pils 0.5", "Dienstverbrauch", "type EnMenge 0", "click Speichern");
+        Assert.Contains("Bitte eine gültige Menge > 0 eingeben.", page);
+        page = shell.Run("ok", "type EnMenge 4", "type EnQuelleLabel Dienst 01/2026", "click Speichern");
+        Assert.Contains("Label: 20", page);
+        page = shell.Run("click btn_home", "click BtnMitgliederverwaltung", "click Mv_Getraenke", "click +", "click Zahlen", "Ja", "ok");
+        Assert.Contains("Bestand: 19", page);
+        Assert.Contains("Bestand: 12", page);
+        Assert.Single(shell.Server.State.Collection("getraenke/verbrauch"));
+    }
 }

@@ -424,16 +424,15 @@ public partial class Popup_GetraenkeRechnung : Popup
                 totalCent += (long)menge * ekCent;
         }
 
-        // Integer division drops the cents: 1234 + 567 = 1801 cent gives "18", so the invoice
-        // total field only ever holds whole euros even though line items carry cents.
-        var totalEuro = totalCent / 100L;
+        // The total keeps its cents, written as ParseEuroToCent reads it first (de-DE).
+        var totalEuro = totalCent / 100m;
 
         // Writing the total field re-enters any text-change handling; the flag keeps a
         // recalculation from running on its own output.
         _suppressAutoSum = true;
         try
         {
-            EnRechnungsbetrag.Text = totalEuro.ToString(CultureInfo.InvariantCulture);
+            EnRechnungsbetrag.Text = totalEuro.ToString("0.00", CultureInfo.GetCultureInfo("de-DE"));
         }
         finally
         {
