@@ -44,6 +44,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapDuties(state);
         api.MapVehicles(state);
         api.MapBreathingProtection(state);
+        api.MapDrinks(state);
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);
         app.MapGroup("").RequireHost($"*:{mailPort}").MapMail(state);

@@ -1,0 +1,171 @@
+using Xunit;
+
+namespace FireDB.Tests;
+
+public class ShellDrinksTests
+{
+    private static async Task<Shell> OpenGetraenkewartAsync()
+    {
+        var shell = await Shell.StartAsync();
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Getraenkewart"]);
+        return shell;
+    }
+
+    private static string[] Article(string barcode, string marke, string name, string vk, string ek = "") =>
+        [$"type EntBarcode {barcode}", $"type EntMarke {marke}", $"type EntName {name}", "type EntGroesse 0.5", $"type EntVk {vk}", $"type EntEk {ek}", "click Speichern"];
+
+    // Articles and suppliers: two of each are created, a missing required field is refused, one is changed, one deleted.
+    [Fact]
+    public async Task ArticlesAndSuppliersAreCreatedChangedAndDeleted()
+    {
+        await using var shell = await OpenGetraenkewartAsync();
+        shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1.50"), "type EntBarcode 4002", "type EntMarke Quelle", "type EntName Wasser", "type EntVk 0.80"]);
+        var page = shell.Run("click Speichern");
+        Assert.Contains("Bitte Barcode/Marke/Name/Größe ausfüllen.", page);
+        page = shell.Run("ok", "type EntGroesse 0.7", "click Speichern", "select Cv 0", "type EntVk 1.70", "click Speichern", "select Cv 1", "click Löschen", "Löschen");
+        Assert.Contains("List Cv: 1 items", page);
+        var artikel = Assert.Single(shell.Server.State.Collection("getraenke/artikel"));
+        Assert.Equal(("Pils", "1.70"), (artikel["getraenke_name"]!.ToString(), artikel["getraenke_vkpreis"]!.ToJsonString()));
+
+        page = shell.Run("click Schließen", "click BtnLieferanten", "type EntLieferName Getränke Nord", "click Speichern");
+        Assert.Contains("Ort ist Pflicht.", page);
+        page = shell.Run("ok", "type EntOrt Kiel", "click Speichern", "type EntLieferName Brauhaus", "type EntOrt Lübeck", "click Speichern",
+            "select CvLieferanten 0", "type EntOrt Hamburg", "click Speichern", "select CvLieferanten 1", "click Löschen", "Löschen");
+        Assert.Contains("List CvLieferanten: 1 items", page);
+        var lieferant = Assert.Single(shell.Server.State.Collection("getraenke/lieferanten"));
+        Assert.Equal("Hamburg", lieferant["getraenke_lieferort"]!.ToString());
+    }
+
+    // A sale at the cash desk: the empty cart is refused; two Pils and a water are charged to the member's account with their computed sum.
+    [Fact]
+    public async Task ASaleChargesTheMembersAccountWithTheComputedSum()
+    {
+        await using var shell = await OpenGetraenkewartAsync();
+        shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1.50"), .. Article("4002", "Quelle", "Wasser", "0.80"), "click Schließen",
+            "click btn_home", "click BtnMitgliederverwaltung", "click Mv_Getraenke"]);
+        Assert.Contains("Warenkorb ist leer.", shell.Run("click Zahlen"));
+        var page = shell.Run("ok", "click +", "click +", "type Suchen… Wasser", "click +", "click Zahlen");
+        Assert.Contains("Summe: 3.80 €", page);
+        page = shell.Run("Ja");
+        Assert.Contains("Summe: 3.80 €", page);
+        page = shell.Run("ok");
+        Assert.Contains("Saldo: -3.80 €", page);
+        Assert.Contains("Bestand: -1", page);
+        var charged = shell.Server.State.Collection("getraenke/buchhaltung/buchungen").Where(b => b["typ"]!.ToString() == "verbrauch").Select(b => b["amount_eur"]!.ToJsonString());
+        Assert.Equal(["-3.80", "3.80"], charged);
+    }
+
+    /// <summary>The admin is a member too, with a second member beside (the member pickers list both); an order template is held.</summary>
+    private static async Task<Shell> OpenWithMembersAsync(params string[] lines)
+    {
+        var shell = await Shell.StartAsync();
+        var admin = shell.Server.State.Admin!["mitglied_id"]!.ToString();
+        shell.Server.State.Collection("mitglied-quavivel").Add(new() { ["mitglied_id"] = admin, ["VORNAME"] = "Ada", ["NACHNAME"] = "Admin" });
+        shell.Server.State.Collection("mitglied-quavivel").Add(new() { ["mitglied_id"] = Guid.NewGuid().ToString(), ["VORNAME"] = "Bea", ["NACHNAME"] = "Berg" });
+        shell.Server.State.Collection("dokumente/vorlagen").Add(new() { ["id"] = "v1", ["typ"] = "getraenke_bestellung", ["version"] = 1, ["active"] = true, ["filename"] = "bestellung.docx" });
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Getraenkewart", .. lines]);
+        return shell;
+    }
+
+    private static Task<Shell> OpenKasseAsync() => OpenWithMembersAsync("click BtnGetraenkekasse");
+
+    /// <summary>Two articles, then an order of 24 Pils and 12 water from its template.</summary>
+    private static readonly string[] Order =
+    [
+        "click BtnArtikel", .. Article("4001", "Brau", "Pils", "1.50", "0.90"), .. Article("4002", "Quelle", "Wasser", "0.80", "0.40"), "click Schließen",
+        "click BtnBestellungAnlegen", "select CvLeft 0", "select CvLeft 0",
+        "type Bestellung durchsuchen… Pils", "type Menge 24", "type Bestellung durchsuchen… Wasser", "type Menge 12",
+    ];
+
+    // An order to a supplier: its next number, the order with two articles from the template; a missing orderer is refused.
+    [Fact]
+    public async Task AnOrderGetsTheNextNumberAndItsDocumentFromTheTemplate()
+    {
+        await using var shell = await OpenWithMembersAsync(Order);
+        var nummer = $"{DateTime.Today:yyyyMMdd}-01";
+        Assert.Contains(nummer, shell.Run("show"));
+        Assert.Contains("Bitte einen Besteller auswählen.", shell.Run("click Bestellung erstellen"));
+        var page = shell.Run("ok", "pick PkBesteller Ada Admin", "click Bestellung erstellen", "pick PkTemplateTyp getraenke_bestellung v1 (aktiv)", "click Erstellen");
+        Assert.Contains("PDF wurde erstellt.", page);
+        Assert.Contains("Bestellnummer: " + nummer, page);
+        page = shell.Run("ok");
+        Assert.Contains(nummer, page);
+        var bestellung = Assert.Single(shell.Server.State.Collection("getraenke/bestellungen"));
+        Assert.Contains("24 x Brau Pils", bestellung["dokument"]!.ToString());
+        Assert.Contains("12 x Quelle Wasser", bestellung["dokument"]!.ToString());
+    }
+
+
+    // The cash box: a deposit and a withdrawal, a zero amount refused; its balance follows.
+    [Fact]
+    public async Task TheCashBoxTakesDepositsAndWithdrawalsAndShowsItsBalance()
+    {
+        await using var shell = await OpenKasseAsync();
+        shell.Run("click Einzahlung", "type EnAmount 50", "type EnBem Wechselgeld", "click Speichern", "ok", "click Entnahme");
+        Assert.Contains("Bitte einen gültigen Betrag > 0 eingeben", shell.Run("type EnAmount 0", "click Speichern"));
+        var page = shell.Run("OK", "type EnAmount 12,50", "click Speichern", "ok");
+        Assert.Contains("37,50 €", page);
+        Assert.Contains("Wechselgeld", page);
+        Assert.Contains("Entnahme", page);
+    }
+
+    // The member's account: a credit paid in at the cash box shows as its balance and booking; a missing amount is refused.
+    [Fact]
+    public async Task ACreditPaidInShowsOnTheMembersAccount()
+    {
+        await using var shell = await OpenKasseAsync();
+        shell.Run("click Einzahlung auf Konto", "pick Picker Ada Admin", "type Betreff Vorkasse");
+        Assert.Contains("Bitte gültigen Einzahlungsbetrag eingeben.", shell.Run("click Einzahlen"));
+        var page = shell.Run("ok", "type Betrag 20", "click Einzahlen");
+        Assert.Contains("Einzahlung auf Konto", page);
+        page = shell.Run("click btn_home", "click BtnMitgliederverwaltung", "click Mv_Getraenke");
+        Assert.Contains("Saldo: 20.00 €", page);
+        page = shell.Run("click Journal");
+        Assert.Contains("Einträge: 1", page);
+        Assert.Contains("Vorkasse", page);
+    }
+
+    /// <summary>The order placed, then its invoice: prefilled from the order, recorded and booked.</summary>
+    private static string[] Invoice() =>
+    [
+        .. Order, "pick PkBesteller Ada Admin", "click Bestellung erstellen", "pick PkTemplateTyp getraenke_bestellung v1 (aktiv)", "click Erstellen", "ok",
+        "click BtnRechnungErstellen", "check SwBestellung",
+    ];
+
+    private static readonly string PickOrder = $"pick PkBestellung {DateTime.Today:yyyyMMdd}-01 • {DateTime.Today:dd.MM.yyyy}";
+
+    // An invoice prefilled from its order (positions at the purchase prices, sum with cents), recorded and booked: the cash box pays it.
+    [Fact]
+    public async Task AnInvoicePrefilledFromItsOrderIsBookedFromTheCashBox()
+    {
+        await using var shell = await OpenWithMembersAsync();
+        shell.Run([.. Invoice()]);
+        Assert.Contains("Bitte eine Bestellung auswählen.", shell.Run("click Rechnung erfassen"));
+        var page = shell.Run("ok", PickOrder);
+        Assert.Contains("\"26,40\"", page);
+        page = shell.Run("click Rechnung erfassen");
+        Assert.Contains($"Rechnung 'R{DateTime.Today:yyyyMMdd}-01' wurde angelegt.", page);
+        page = shell.Run("ok", "click Rechnung buchen", "Ja, buchen");
+        Assert.Contains("wurde gebucht.", page);
+        page = shell.Run("ok", "click BtnGetraenkekasse");
+        Assert.Contains($"Rechnung R{DateTime.Today:yyyyMMdd}-01", page);
+        Assert.Contains("-26,40 €", page);
+        Assert.Contains("CvOpenOrders: 0 items", shell.Run("click btn_back"));
+    }
+
+    // The stock follows the booked receipt, a consumption (a zero quantity refused) and a sale.
+    [Fact]
+    public async Task TheStockFollowsReceiptsConsumptionAndSales()
+    {
+        await using var shell = await OpenWithMembersAsync();
+        shell.Run([.. Invoice(), PickOrder, "click Rechnung erfassen", "ok", "click Rechnung buchen", "Ja, buchen", "ok", "click btn_back", "click Verbrauch"]);
+        var page = shell.Run("click Pils 0.5", "Dienstverbrauch", "type EnMenge 0", "click Speichern");
+        Assert.Contains("Bitte eine gültige Menge > 0 eingeben.", page);
+        page = shell.Run("ok", "type EnMenge 4", "type EnQuelleLabel Dienst 01/2026", "click Speichern");
+        Assert.Contains("Label: 20", page);
+        page = shell.Run("click btn_home", "click BtnMitgliederverwaltung", "click Mv_Getraenke", "click +", "click Zahlen", "Ja", "ok");
+        Assert.Contains("Bestand: 19", page);
+        Assert.Contains("Bestand: 12", page);
+        Assert.Single(shell.Server.State.Collection("getraenke/verbrauch"));
+    }
+}
