@@ -1,6 +1,6 @@
 // Stand-in for the FireDB server: the members' routes that check or compute: a member (mitglied-quavivel)
-// is stored only with a name (NACHNAME and VORNAME of its Personenstammdaten); a vehicle's Maschinisten
-// (kept as the fahrzeug's "maschinisten" ids) and a member's briefings read from them; role assignments
+// is stored only with a name (NACHNAME and VORNAME of its Personenstammdaten); a member's briefings read
+// from the vehicles' Maschinisten (VehicleRoutes); role assignments
 // (kept in api/v1/access/role-assignments) with their scopes, readiness and end.
 using System.Text.Json.Nodes;
 
@@ -23,15 +23,7 @@ public static class MemberRoutes
             return MissingName(body) ?? Collections.Update(state, members, id, body, replace: true);
         }).WithOrder(-1);
 
-        // A vehicle's Maschinisten: the member ids kept on the fahrzeug; a member's briefings: one per vehicle.
-        api.MapGet("/fahrzeug/{id}/maschinisten", (string id) => Collections.Find(state, Collections.Info("fahrzeug"), id) is { } f
-            ? Results.Json(Ids(f["maschinisten"])) : Results.NotFound());
-        api.MapPut("/fahrzeug/{id}/maschinisten", async (string id, HttpRequest r) =>
-        {
-            var ids = Ids(await JsonNode.ParseAsync(r.Body)).Distinct().ToList();
-            var result = Collections.Update(state, Collections.Info("fahrzeug"), id, new JsonObject { ["maschinisten"] = new JsonArray([.. ids.Select(i => JsonValue.Create(i))]) }, replace: false);
-            return result is IStatusCodeHttpResult { StatusCode: 404 } ? result : Results.Json(ids);
-        });
+        // A member's briefings: one per vehicle, from the vehicle's Maschinisten (VehicleRoutes).
         api.MapGet("/mitglied-quavivel/{id}/fahrzeug_einweisungen", (string id) =>
         {
             lock (state.Gate)
@@ -41,13 +33,13 @@ public static class MemberRoutes
                     ["fahrzeug_typ"] = Json.Text(f["fahrzeug_typ"]) ?? "",
                     ["fahrzeug_kennung"] = Json.Text(f["fahrzeug_kennung"]) ?? "",
                     ["fahrzeug_klarname"] = Json.Text(f["fahrzeug_klarname"]),
-                    ["eingewiesen"] = Ids(f["maschinisten"]).Contains(id, StringComparer.OrdinalIgnoreCase),
+                    ["eingewiesen"] = VehicleRoutes.Drivers(state, Json.Text(f["fahrzeug_id"])!).Contains(id, StringComparer.OrdinalIgnoreCase),
                 }).ToList());
         });
         api.MapGet("/mitglied-quavivel/{id}/maschinisten_fahrzeuge", (string id) =>
         {
             lock (state.Gate)
-                return Results.Json(new { fahrzeug_ids = state.Collection("fahrzeug").Where(f => Ids(f["maschinisten"]).Contains(id, StringComparer.OrdinalIgnoreCase)).Select(f => Json.Text(f["fahrzeug_id"])).ToList() });
+                return Results.Json(new { fahrzeug_ids = state.Collection("fahrzeug").Where(f => VehicleRoutes.Drivers(state, Json.Text(f["fahrzeug_id"])!).Contains(id, StringComparer.OrdinalIgnoreCase)).Select(f => Json.Text(f["fahrzeug_id"])).ToList() });
         });
 
         // Role assignments: a role given to a member within a scope, from/to; an active equal one is refused (409).
@@ -96,7 +88,6 @@ public static class MemberRoutes
         });
     }
 
-    private static List<string> Ids(JsonNode? node) => node is JsonArray a ? a.Select(Json.Text).OfType<string>().ToList() : [];
 
     /// <summary>The assignments whose <paramref name="field"/> is <paramref name="value"/>, each with its readiness as of now.</summary>
     private static List<JsonObject> Assignments(ServerState state, string field, string value)

@@ -161,7 +161,7 @@ public static class VehicleRoutes
         return held.Count > 0;
     }
 
-    private static List<string?> Drivers(ServerState state, string fahrzeugId)
+    internal static List<string?> Drivers(ServerState state, string fahrzeugId)
     {
         lock (state.Gate)
             return state.Collection("fahrzeug-maschinisten").Where(d => Json.Text(d["fahrzeug_id"]) == fahrzeugId).Select(d => Json.Text(d["mitglied_id"])).ToList();
