@@ -1,11 +1,12 @@
 // Stand-in for the Windows host's platform services that MAUI Essentials leaves unimplemented on plain
 // net10.0 (its members throw NotImplementedInReferenceAssemblyException): AppInfo, MainThread,
-// Preferences and FileSystem, installed through Essentials' own (internal) setters, as a platform
-// build installs its implementations.
+// Preferences, FileSystem, Launcher and Clipboard, installed through Essentials' own (internal)
+// setters, as a platform build installs its implementations.
 using System.Globalization;
 using System.Reflection;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Storage;
 
 namespace FireDB.Host;
@@ -21,12 +22,46 @@ internal static class HostEssentials
         Set(typeof(AppInfo), "SetCurrent", new HostAppInfo());
         Set(typeof(FileSystem), "SetCurrent", fileSystem);
         Set(typeof(Preferences), "SetDefault", new HostPreferences(Path.Combine(fileSystem.AppDataDirectory, "preferences.json")));
+        Set(typeof(Launcher), "SetDefault", new HostLauncher());
+        Set(typeof(Clipboard), "SetDefault", new HostClipboard());
         Set(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => ui.IsCurrent), (Action<Action>)(a => ui.Post(_ => a(), null)));
     }
 
     private static void Set(Type type, string setter, params object[] args)
         => (type.GetMethod(setter, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
             ?? throw new HostException($"MAUI Essentials has no {type.Name}.{setter}")).Invoke(null, args);
+}
+
+/// <summary>What Windows hands to the file's or address's own program is printed as one line: "Opened: ...".</summary>
+internal sealed class HostLauncher : ILauncher
+{
+    public Task<bool> CanOpenAsync(Uri uri) => Task.FromResult(true);
+    public Task<bool> OpenAsync(Uri uri) => Opened(uri.ToString());
+    public Task<bool> OpenAsync(OpenFileRequest request) => Opened(request.File.FullPath);
+    public Task<bool> TryOpenAsync(Uri uri) => Opened(uri.ToString());
+
+    private static Task<bool> Opened(string what)
+    {
+        Console.Out.WriteLine("Opened: " + what);
+        return Task.FromResult(true);
+    }
+}
+
+/// <summary>The clipboard's text, held in this process.</summary>
+internal sealed class HostClipboard : IClipboard
+{
+    private string? text;
+
+    public bool HasText => !string.IsNullOrEmpty(text);
+    public event EventHandler<EventArgs>? ClipboardContentChanged;
+    public Task<string?> GetTextAsync() => Task.FromResult(text);
+
+    public Task SetTextAsync(string? value)
+    {
+        text = value;
+        ClipboardContentChanged?.Invoke(this, EventArgs.Empty);
+        return Task.CompletedTask;
+    }
 }
 
 /// <summary>The app's name and version as its assembly states them (Windows reads them from the package).</summary>

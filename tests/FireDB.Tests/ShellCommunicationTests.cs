@@ -144,8 +144,8 @@ public class ShellCommunicationTests
         Assert.Contains("StatusLabel: 0 Presseberichte gefunden.", shell.Run("type SearchBox Hochwasser", "click SearchBox"));
     }
 
-    // Job 5: media the mobile side uploaded are listed; the filters narrow them; one opens with its
-    // details; the export writes its bytes to the documents folder.
+    // Job 5: media the mobile side uploaded are listed; the filters narrow them; one shows its details
+    // and preview, opens (handed to the host) and copies its coordinates; the export writes its bytes.
     [Fact]
     public async Task IncidentMediaAreListedFilteredOpenedAndExported()
     {
@@ -155,7 +155,7 @@ public class ShellCommunicationTests
             await mobile.UploadAsync(new FireDB.Shared.DTOs.Media.FirstGlimpseMediaMetadataDto
             {
                 ClientId = "first-glimpse", ClientMediaId = name, Einsatznummer = nummer, MediaType = type, OriginalFilename = name, DeviceId = "tablet-1",
-                ContentType = type == FireDB.Shared.Enums.FirstGlimpseMediaType.Photo ? "image/jpeg" : "video/mp4", CapturedAtUtc = new DateTimeOffset(2026, 12, 1, captured, 0, 0, TimeSpan.Zero),
+                ContentType = type == FireDB.Shared.Enums.FirstGlimpseMediaType.Photo ? "image/jpeg" : "video/mp4", CapturedAtUtc = new DateTimeOffset(2026, 12, 1, captured, 0, 0, TimeSpan.Zero), Latitude = 52.5, Longitude = 9.75,
             }, new MemoryStream(System.Text.Encoding.UTF8.GetBytes("Inhalt " + name)));
 
         var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click Einsatzmedien"]);
@@ -165,6 +165,9 @@ public class ShellCommunicationTests
         Assert.Contains("List MediaCollection: 1 items", page);
         Assert.Contains("Label: lage.jpg", page);
         Assert.Contains("PreviewHintLabel: Vorschau geladen.", page);
+        Assert.Contains("StatusLabel: Datei geoeffnet.", shell.Run("click Oeffnen"));
+        Assert.Contains("StatusLabel: Koordinaten kopiert.", shell.Run("click Koordinaten kopieren"));
+        Assert.Equal("52.5, 9.75", await Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard.Default.GetTextAsync());
         Assert.Contains("DiagnosticsLabel: Keine Treffer fuer die aktuellen Filter.", shell.Run("pick MediaTypePicker Video"));
 
         page = shell.Run("click Filter zuruecksetzen", "pick MediaTypePicker Video");
