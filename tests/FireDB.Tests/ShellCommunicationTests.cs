@@ -59,6 +59,25 @@ public class ShellCommunicationTests
         Assert.Contains(shell.Server.State.Messages, m => (string?)m["recipient_uuid"] == Erika && (string?)m["subject"] == "Geräteprüfung");
     }
 
+    // The popup's recipient rules: a group without members is not offered, a message needs a
+    // recipient, and a group emptied after the popup loaded is refused at send time.
+    [Fact]
+    public async Task NewMessageRefusesAMissingRecipientAndAGroupEmptiedSinceLoading()
+    {
+        await using var shell = await StartWithMembersAsync();
+        lock (shell.Server.State.Gate)
+            shell.Server.State.Collection("mitglied_gruppen").Add(new JsonObject { ["gruppe_id"] = "2", ["name"] = "Leer", ["mitglied_ids"] = new JsonArray() });
+        var page = shell.Run([.. Shell.Login(), .. OpenMessages, "click BtnNeueNachricht", "type SubjectEntry Test", "type BodyEditor Text", "click Senden"]);
+        Assert.Contains("ErrorLabel: Bitte einen Empfänger wählen.", page);
+        page = shell.Run("check GroupRadio", "pick GroupPicker Atemschutz");
+        Assert.Contains("Picker GroupPicker: Atemschutz  items: Atemschutz\n", page);
+
+        lock (shell.Server.State.Gate)
+            shell.Server.State.Collection("mitglied_gruppen")[0]["mitglied_ids"] = new JsonArray();
+        Assert.Contains("ErrorLabel: Der Funktionsgruppe 'Atemschutz' sind aktuell keine aktiven Mitglieder zugeordnet.", shell.Run("click Senden"));
+        Assert.Empty(shell.Server.State.Messages);
+    }
+
     // Job 2: Max deletes the newest unread message; inbox and the last unread header follow. The
     // admin clears the read receipts.
     [Fact]
