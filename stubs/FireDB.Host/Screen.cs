@@ -319,7 +319,8 @@ internal sealed class Screen
         for (int n = words.Length; n > 0; n--)
         {
             string key = string.Join(' ', words[..n]);
-            if (TryFind(key, TakesText) is { } target) { Type(target, key, string.Join(' ', words[n..])); return; }
+            // Of several fields with one placeholder (a list's rows), the first empty one takes the text, as a user types into the blank row.
+            if ((TryFind(key, e => e is InputView { Text: null or "" }) ?? TryFind(key, TakesText)) is { } target) { Type(target, key, string.Join(' ', words[n..])); return; }
         }
         throw new HostException($"no control '{words[0]}' on this page");
     }

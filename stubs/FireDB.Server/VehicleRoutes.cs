@@ -1,5 +1,5 @@
 // Stand-in for the FireDB server: the vehicle routes that compute from what is stored: a vehicle's
-// three image slots, its station, its drivers (Maschinisten) and its FireBuddy device, and the logbook (Fahrtenbuch): entries per vehicle, prefill
+// three image slots, its station, its drivers (Maschinisten) and its FireBuddy device, loading-plan moves, and the logbook (Fahrtenbuch): entries per vehicle, prefill
 // defaults, the drivers, new entries, cancellation (Storno), correction and the PDF export.
 using System.Globalization;
 using System.Text;
@@ -15,8 +15,8 @@ public static class VehicleRoutes
     public static void MapVehicles(this IEndpointRouteBuilder api, ServerState state)
     {
         var fahrzeug = Collections.Info("fahrzeug");
-        // An update keeps what its DTO does not carry (the station, which organization sets); the
-        // constrained id takes this route before the plain collection's replacing PUT.
+        // An update keeps what its DTO does not carry (a vehicle's station, which organization sets; an
+        // item's vehicle); the constrained id takes these routes before the plain collection's replacing PUT.
         api.MapPut("/fahrzeug/{id:guid}", async (string id, HttpRequest r) => Collections.Update(state, fahrzeug, id, await Json.ReadObjectAsync(r), replace: false));
         api.MapPut("/fahrzeug/{id}/organization", async (string id, HttpRequest r) =>
             Collections.Update(state, fahrzeug, id, new JsonObject { ["ortswehr_id"] = (await Json.ReadObjectAsync(r))["ortswehr_id"]?.DeepClone() }, replace: false));
@@ -89,6 +89,23 @@ public static class VehicleRoutes
         api.MapDelete("/api/v1/mobile/firebuddy/device/vehicles/{vehicleId}/assignment", (string vehicleId) =>
         {
             lock (state.Gate) return Release(state, vehicleId) ? Results.NoContent() : Results.NotFound();
+        });
+
+        // Loading plan: an item moves to another vehicle or into the pool the client names, which is
+        // kept as a vehicle of its own (type "Pool") so that it can be opened like one.
+        var items = Collections.Info("beladung/items");
+        api.MapPut("/beladung/items/{id:guid}", async (string id, HttpRequest r) => Collections.Update(state, items, id, await Json.ReadObjectAsync(r), replace: false));
+        api.MapPost("/beladung/items/{id}/move_to_pool", (string id, string pool_id) =>
+        {
+            if (Collections.Find(state, fahrzeug, pool_id) is null)
+                Collections.Create(state, fahrzeug, new JsonObject { ["fahrzeug_id"] = pool_id, ["fahrzeug_typ"] = "Pool", ["fahrzeug_kennung"] = "Pool", ["fahrzeug_aktiv"] = true });
+            return Collections.Update(state, items, id, new JsonObject { ["fahrzeug_id"] = pool_id }, replace: false);
+        });
+        api.MapPost("/beladung/items/{id}/move", async (string id, HttpRequest r) =>
+        {
+            var target = Json.Text((await Json.ReadObjectAsync(r))["ziel_fahrzeug_id"]);
+            return target is null || Collections.Find(state, fahrzeug, target) is null ? Results.NotFound()
+                : Collections.Update(state, items, id, new JsonObject { ["fahrzeug_id"] = target }, replace: false);
         });
 
         // The logbook: nur_aktiv=true leaves out cancelled entries; the newest come first.

@@ -138,4 +138,33 @@ public class ShellVehiclesTests
         Assert.Contains("FireBuddy_CurrentDevice_Label: Kein FireBuddy registriert", page);
         Assert.Equal(["pending:", "pending:"], States());
     }
+
+    [Fact]
+    public async Task TheLoadingPlanHoldsItemsInCompartmentsAndMovesThemThroughThePool()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        shell.Run([.. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK", "click Gerätefächer bearbeiten", "click Hinzufügen", "type Name (z. B. G1) G1",
+            "click Hinzufügen", "type Name (z. B. G1) G2", "click Speichern", "OK", "click BtnFahrzeug_FelderLeeren", .. CreateVehicle("TLF3000", "1-23-1", "Nord"), "OK"]);
+        Assert.Equal("[\"G1\",\"G2\"]", Json.Text(Held(shell, "fahrzeug").First()["geraetefaecher_json"]));
+
+        var page = shell.Run("click btn_back", "click Beladung", "select CvFahrzeuge 0", "click Neu anlegen", "click Speichern");
+        Assert.Contains("Name ist Pflicht.", page);
+        shell.Run("OK", "type EntName Schlauch B", "type EntAnzahl 4", "pick PickerEntFach G1", "click Speichern");
+        page = shell.Run("click Neu anlegen", "type EntName Hohlstrahlrohr", "pick PickerEntFach G2", "click Speichern");
+        Assert.Contains("List CvItems: 2 items", page);
+        page = shell.Run("pick PickerGeraetefach G2");
+        Assert.Contains("List CvItems: 1 items", page);
+        Assert.Contains("Hohlstrahlrohr", page);
+
+        // The item goes into the pool, and from there onto the other vehicle.
+        page = shell.Run("select CvItems 0", "Pool");
+        Assert.Contains("List CvItems: 0 items", page);
+        page = shell.Run("click Schließen", "click btn_back", "click Beladung");
+        Assert.Contains("Label: Pool", page);
+        var tlf = Json.Text(Held(shell, "fahrzeug").Single(f => Json.Text(f["fahrzeug_typ"]) == "TLF3000")["fahrzeug_id"]);
+        page = shell.Run("select CvFahrzeuge 1", "select CvItems 0", "Auf Fahrzeug...", $"TLF3000 [{tlf}]");
+        Assert.Contains("List CvItems: 0 items", page);
+        var item = Held(shell, "beladung/items").Single(i => Json.Text(i["beladung_name"]) == "Hohlstrahlrohr");
+        Assert.Equal((tlf, "G2"), (Json.Text(item["fahrzeug_id"]), Json.Text(item["beladung_geraetefach"])));
+    }
 }
