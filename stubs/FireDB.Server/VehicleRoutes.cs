@@ -1,5 +1,5 @@
 // Stand-in for the FireDB server: the vehicle routes that compute from what is stored: a vehicle's
-// three image slots, its station, its drivers (Maschinisten) and its FireBuddy device, loading-plan moves, and the logbook (Fahrtenbuch): entries per vehicle, prefill
+// three image slots, its station, its drivers (Maschinisten) and its FireBuddy device, loading-plan moves, the vehicle tableau, and the logbook (Fahrtenbuch): entries per vehicle, prefill
 // defaults, the drivers, new entries, cancellation (Storno), correction and the PDF export.
 using System.Globalization;
 using System.Text;
@@ -106,6 +106,14 @@ public static class VehicleRoutes
             var target = Json.Text((await Json.ReadObjectAsync(r))["ziel_fahrzeug_id"]);
             return target is null || Collections.Find(state, fahrzeug, target) is null ? Results.NotFound()
                 : Collections.Update(state, items, id, new JsonObject { ["fahrzeug_id"] = target }, replace: false);
+        });
+
+        // The vehicle tableau: the last state each vehicle's FireBuddy device reported, filtered by the query's fields.
+        var tableau = new CollectionInfo("api/v1/vehicle-tableau", "vehicle_id", IdKind.Text);
+        api.MapGet("/api/v1/vehicle-tableau", (HttpRequest r) =>
+        {
+            var rows = Collections.List(state, tableau, r.Query);
+            return Results.Json(new JsonObject { ["items"] = new JsonArray([.. rows]), ["count"] = rows.Count });
         });
 
         // The logbook: nur_aktiv=true leaves out cancelled entries; the newest come first.

@@ -167,4 +167,29 @@ public class ShellVehiclesTests
         var item = Held(shell, "beladung/items").Single(i => Json.Text(i["beladung_name"]) == "Hohlstrahlrohr");
         Assert.Equal((tlf, "G2"), (Json.Text(item["fahrzeug_id"]), Json.Text(item["beladung_geraetefach"])));
     }
+
+    [Fact]
+    public async Task TheTableauShowsTheVehiclesWithADeviceAndTheirReportedState()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        Collections.Create(shell.Server.State, Collections.Info("api/v1/mobile/firebuddy/device/pending"), new JsonObject { ["deviceId"] = "FB-1", ["clientId"] = "handy-a", ["status"] = "pending" });
+        shell.Run([.. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK", "click BtnFahrzeug_FelderLeeren", .. CreateVehicle("TLF3000", "1-23-1", "Nord"), "OK",
+            "click Tab1", "click BtnFireBuddyAktualisieren", "pick FireBuddy_PendingDevices_Picker FB-1 · handy-a · kein Kontakt", "click BtnFireBuddyRegistrieren", "OK"]);
+
+        var page = shell.Run("click btn_back", "click Fahrzeug-Tableau");
+        Assert.Contains("1 Fahrzeuge", page);
+        Assert.Contains("TLF3000 1-23-1", page);
+        Assert.Contains("Noch keine FireBuddy-Meldung empfangen", page);
+
+        // The device reports its vehicle's state (as the FireBuddy app does); the reopened tableau shows it.
+        var vehicleId = Json.Text(Held(shell, "fahrzeug").Single(f => Json.Text(f["fahrzeug_typ"]) == "TLF3000")["fahrzeug_id"]);
+        Collections.Create(shell.Server.State, new CollectionInfo("api/v1/vehicle-tableau", "vehicle_id", IdKind.Text), new JsonObject
+        {
+            ["id"] = Guid.NewGuid(), ["vehicle_id"] = vehicleId, ["firebuddy_device_id"] = "FB-1", ["status_code"] = "auf_anfahrt", ["fms_status"] = 3,
+            ["fahrzeugfuehrer"] = "Max Muster", ["fuehrungskraefte"] = 1, ["mannschaft_staerke"] = 5, ["last_seen_at_utc"] = DateTimeOffset.UtcNow,
+        });
+        page = shell.Run("back", "click Fahrzeug-Tableau");
+        Assert.Contains("Fahrzeugführer: Max Muster", page);
+        Assert.Contains("Stärke: 1/5", page);
+    }
 }
