@@ -31,7 +31,7 @@ public static class Collections
         new("funkmelder", "funkmelder_id", IdKind.Text),
         new("beladung/items", "beladung_id", IdKind.Uuid),
         new("waschmaschine", "waesche_id", IdKind.Text),
-        new("taktikzeichen", "zeichen_id", IdKind.Text),
+        new("taktikzeichen", "taktik_zeichen_id", IdKind.Uuid),
         new("telefonie/devices", "id", IdKind.Text),
         new("items", "item_id", IdKind.Text),
         new("ausruestung", "ausruestung_id", IdKind.Text),
