@@ -87,6 +87,13 @@ public class ShellVehiclesTests
         Assert.Contains("Erika Muster", pdf);
         Assert.DoesNotContain("Tippfehler", pdf);
         File.Delete(path);
+
+        // The drivers' hub opens the same logbook; its export keeps the cancelled entries.
+        page = shell.Run("OK", "click BtnMitgliederverwaltung", "click Mv_Maschinisten", "click BtnFahrtenbuch", "click BtnFahrzeugAuswaehlen",
+            "select CollectionView_FahrzeugSuche 0", "Bearbeiten", "click BtnExportPdf");
+        path = page.Split('\n').Select(l => l.Trim()).First(l => l.EndsWith(".pdf"));
+        Assert.Contains("STORNIERT: Tippfehler", System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(path)));
+        File.Delete(path);
     }
 
     [Fact]
