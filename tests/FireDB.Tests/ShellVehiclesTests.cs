@@ -222,4 +222,19 @@ public class ShellVehiclesTests
         Assert.Contains("List CvSaved: 1 items", page);
         Assert.Equal("HLF 1", Json.Text(Held(shell, "taktikzeichen").Single()["name"]));
     }
+
+    // Saving needs a station; a new form whose call sign is already held (any case) updates that vehicle instead of making a second.
+    [Fact]
+    public async Task SavingRefusesAMissingStationAndUpdatesTheVehicleOfAKnownCallSign()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        var page = shell.Run("type Fahrzeug_Typ_field HLF20", "type Fahrzeug_Kennung_field HLF-1", "click Tab3", "click BtnFahrzeug_Anlegen_inDB");
+        Assert.Contains("Eine Ortsfeuerwehr muss ausgewählt werden.", page);
+        Assert.Empty(Held(shell, "fahrzeug"));
+
+        shell.Run(["OK", .. CreateVehicle("HLF20", "HLF-1", "Nord"), "OK", "click BtnFahrzeug_FelderLeeren"]);
+        page = shell.Run(CreateVehicle("HLF10", "hlf-1", "Nord"));
+        Assert.Contains("Geändert: HLF10 hlf-1", page);
+        Assert.Equal("HLF10", Json.Text(Held(shell, "fahrzeug").Single()["fahrzeug_typ"]));
+    }
 }
