@@ -130,14 +130,15 @@ public static class VehicleRoutes
                 ["einsatz_snapshot"] = latest?["einsatz_snapshot"]?.DeepClone(),
             });
         });
-        // Drivers: the members whose driving licence holds class C.
+        // Drivers: the members with a driving licence of class C (FSCHEIN in their licence records).
         api.MapGet("/fahrtenbuch/maschinisten", () => Results.Json(state.Users()
-            .Where(m => (Json.Field(m, "fuehrerschein") ?? "").Contains('C', StringComparison.OrdinalIgnoreCase))
-            .Select(m => new JsonObject
+            .Select(m => (Member: m, Klasse: Values(m, "FSCHEIN").FirstOrDefault(k => k.Contains('C'))))
+            .Where(d => d.Klasse is not null)
+            .Select(d => new JsonObject
             {
-                ["mitglied_id"] = Json.Field(m, "mitglied_id"),
-                ["anzeigename"] = $"{Json.Field(m, "vorname")} {Json.Field(m, "nachname")}".Trim(),
-                ["fuehrerschein"] = Json.Field(m, "fuehrerschein"),
+                ["mitglied_id"] = Json.Field(d.Member, "mitglied_id"),
+                ["anzeigename"] = $"{Json.Field(d.Member, "VORNAME") ?? Json.Field(d.Member, "vorname")} {Json.Field(d.Member, "NACHNAME") ?? Json.Field(d.Member, "nachname")}".Trim(),
+                ["fuehrerschein"] = d.Klasse,
             }).ToList()));
         api.MapPost("/fahrtenbuch", async (HttpRequest r) => Results.Json(CreateEntry(state, await Json.ReadObjectAsync(r), null), statusCode: 201));
         api.MapPost("/fahrtenbuch/{id}/storno", async (string id, HttpRequest r) =>
@@ -177,6 +178,14 @@ public static class VehicleRoutes
     {
         lock (state.Gate) return (JsonObject?)state.Collection(c.Route).FirstOrDefault(match)?.DeepClone();
     }
+
+    /// <summary>Every value named <paramref name="name"/> (any case) anywhere in the object, as text.</summary>
+    private static IEnumerable<string> Values(JsonNode? node, string name) => node switch
+    {
+        JsonObject o => o.SelectMany(p => string.Equals(p.Key, name, StringComparison.OrdinalIgnoreCase) && Json.Text(p.Value) is { } text ? [text] : Values(p.Value, name)),
+        JsonArray a => a.SelectMany(item => Values(item, name)),
+        _ => [],
+    };
 
     private static bool Release(ServerState state, string vehicleId)
     {

@@ -237,4 +237,26 @@ public class ShellVehiclesTests
         Assert.Contains("Geändert: HLF10 hlf-1", page);
         Assert.Equal("HLF10", Json.Text(Held(shell, "fahrzeug").Single()["fahrzeug_typ"]));
     }
+
+    // A trip's driver comes from the members holding a class C licence; without one picked, the entry is refused.
+    [Fact]
+    public async Task TheLogbookOffersTheMembersWithALicenceOfClassCAsDrivers()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        var anna = Collections.Create(shell.Server.State, Collections.Info("mitglied-quavivel"), new JsonObject
+        {
+            ["VORNAME"] = "Anna", ["NACHNAME"] = "Becker", ["PV_FSCHE"] = new JsonArray(new JsonObject { ["FSCHEIN"] = "B" }, new JsonObject { ["FSCHEIN"] = "CE" }),
+        });
+        Collections.Create(shell.Server.State, Collections.Info("mitglied-quavivel"), new JsonObject
+        {
+            ["VORNAME"] = "Bernd", ["NACHNAME"] = "Adler", ["PV_FSCHE"] = new JsonArray(new JsonObject { ["FSCHEIN"] = "B" }),
+        });
+        var page = shell.Run([.. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK", "click Tab2", "click BtnFahrtenbuchNeu"]);
+        Assert.Contains("items: Anna Becker (CE)\n", page);
+        Assert.Contains("Bitte einen Fahrer aus der Maschinistenliste auswählen", shell.Run("type EntKmEnde 12", "click Speichern"));
+
+        shell.Run("OK", "pick PkFahrer Anna Becker (CE)", "click Speichern", "OK");
+        var entry = Held(shell, "fahrtenbuch").Single();
+        Assert.Equal((Json.Text(anna["mitglied_id"]), "Anna Becker"), (Json.Text(entry["fahrer_mitglied_id"]), Json.Text(entry["fahrer_name_snapshot"])));
+    }
 }
