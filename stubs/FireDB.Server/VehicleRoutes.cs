@@ -1,5 +1,5 @@
 // Stand-in for the FireDB server: the vehicle routes that compute from what is stored: a vehicle's
-// three image slots, its station, its drivers (Maschinisten) and its FireBuddy device, and the logbook (Fahrtenbuch): entries per vehicle, prefill
+// three image slots, its station, its drivers (Maschinisten) and its FireBuddy device, loading-plan moves, the vehicle tableau, and the logbook (Fahrtenbuch): entries per vehicle, prefill
 // defaults, the drivers, new entries, cancellation (Storno), correction and the PDF export.
 using System.Globalization;
 using System.Text;
@@ -15,8 +15,8 @@ public static class VehicleRoutes
     public static void MapVehicles(this IEndpointRouteBuilder api, ServerState state)
     {
         var fahrzeug = Collections.Info("fahrzeug");
-        // An update keeps what its DTO does not carry (the station, which organization sets); the
-        // constrained id takes this route before the plain collection's replacing PUT.
+        // An update keeps what its DTO does not carry (a vehicle's station, which organization sets; an
+        // item's vehicle); the constrained id takes these routes before the plain collection's replacing PUT.
         api.MapPut("/fahrzeug/{id:guid}", async (string id, HttpRequest r) => Collections.Update(state, fahrzeug, id, await Json.ReadObjectAsync(r), replace: false));
         api.MapPut("/fahrzeug/{id}/organization", async (string id, HttpRequest r) =>
             Collections.Update(state, fahrzeug, id, new JsonObject { ["ortswehr_id"] = (await Json.ReadObjectAsync(r))["ortswehr_id"]?.DeepClone() }, replace: false));
@@ -91,6 +91,31 @@ public static class VehicleRoutes
             lock (state.Gate) return Release(state, vehicleId) ? Results.NoContent() : Results.NotFound();
         });
 
+        // Loading plan: an item moves to another vehicle or into the pool the client names, which is
+        // kept as a vehicle of its own (type "Pool") so that it can be opened like one.
+        var items = Collections.Info("beladung/items");
+        api.MapPut("/beladung/items/{id:guid}", async (string id, HttpRequest r) => Collections.Update(state, items, id, await Json.ReadObjectAsync(r), replace: false));
+        api.MapPost("/beladung/items/{id}/move_to_pool", (string id, string pool_id) =>
+        {
+            if (Collections.Find(state, fahrzeug, pool_id) is null)
+                Collections.Create(state, fahrzeug, new JsonObject { ["fahrzeug_id"] = pool_id, ["fahrzeug_typ"] = "Pool", ["fahrzeug_kennung"] = "Pool", ["fahrzeug_aktiv"] = true });
+            return Collections.Update(state, items, id, new JsonObject { ["fahrzeug_id"] = pool_id }, replace: false);
+        });
+        api.MapPost("/beladung/items/{id}/move", async (string id, HttpRequest r) =>
+        {
+            var target = Json.Text((await Json.ReadObjectAsync(r))["ziel_fahrzeug_id"]);
+            return target is null || Collections.Find(state, fahrzeug, target) is null ? Results.NotFound()
+                : Collections.Update(state, items, id, new JsonObject { ["fahrzeug_id"] = target }, replace: false);
+        });
+
+        // The vehicle tableau: the last state each vehicle's FireBuddy device reported, filtered by the query's fields.
+        var tableau = new CollectionInfo("api/v1/vehicle-tableau", "vehicle_id", IdKind.Text);
+        api.MapGet("/api/v1/vehicle-tableau", (HttpRequest r) =>
+        {
+            var rows = Collections.List(state, tableau, r.Query);
+            return Results.Json(new JsonObject { ["items"] = new JsonArray([.. rows]), ["count"] = rows.Count });
+        });
+
         // The logbook: nur_aktiv=true leaves out cancelled entries; the newest come first.
         api.MapGet("/fahrtenbuch/fahrzeug/{id}", (string id, bool? nur_aktiv) => Results.Json(Entries(state, id, includeStorno: nur_aktiv != true)));
         // A new entry starts where the newest active one ended, with its destination.
@@ -105,14 +130,15 @@ public static class VehicleRoutes
                 ["einsatz_snapshot"] = latest?["einsatz_snapshot"]?.DeepClone(),
             });
         });
-        // Drivers: the members whose driving licence holds class C.
+        // Drivers: the members with a driving licence of class C (FSCHEIN in their licence records).
         api.MapGet("/fahrtenbuch/maschinisten", () => Results.Json(state.Users()
-            .Where(m => (Json.Field(m, "fuehrerschein") ?? "").Contains('C', StringComparison.OrdinalIgnoreCase))
-            .Select(m => new JsonObject
+            .Select(m => (Member: m, Klasse: Values(m, "FSCHEIN").FirstOrDefault(k => k.Contains('C'))))
+            .Where(d => d.Klasse is not null)
+            .Select(d => new JsonObject
             {
-                ["mitglied_id"] = Json.Field(m, "mitglied_id"),
-                ["anzeigename"] = $"{Json.Field(m, "vorname")} {Json.Field(m, "nachname")}".Trim(),
-                ["fuehrerschein"] = Json.Field(m, "fuehrerschein"),
+                ["mitglied_id"] = Json.Field(d.Member, "mitglied_id"),
+                ["anzeigename"] = $"{Json.Field(d.Member, "VORNAME") ?? Json.Field(d.Member, "vorname")} {Json.Field(d.Member, "NACHNAME") ?? Json.Field(d.Member, "nachname")}".Trim(),
+                ["fuehrerschein"] = d.Klasse,
             }).ToList()));
         api.MapPost("/fahrtenbuch", async (HttpRequest r) => Results.Json(CreateEntry(state, await Json.ReadObjectAsync(r), null), statusCode: 201));
         api.MapPost("/fahrtenbuch/{id}/storno", async (string id, HttpRequest r) =>
@@ -152,6 +178,14 @@ public static class VehicleRoutes
     {
         lock (state.Gate) return (JsonObject?)state.Collection(c.Route).FirstOrDefault(match)?.DeepClone();
     }
+
+    /// <summary>Every value named <paramref name="name"/> (any case) anywhere in the object, as text.</summary>
+    private static IEnumerable<string> Values(JsonNode? node, string name) => node switch
+    {
+        JsonObject o => o.SelectMany(p => string.Equals(p.Key, name, StringComparison.OrdinalIgnoreCase) && Json.Text(p.Value) is { } text ? [text] : Values(p.Value, name)),
+        JsonArray a => a.SelectMany(item => Values(item, name)),
+        _ => [],
+    };
 
     private static bool Release(ServerState state, string vehicleId)
     {

@@ -87,6 +87,13 @@ public class ShellVehiclesTests
         Assert.Contains("Erika Muster", pdf);
         Assert.DoesNotContain("Tippfehler", pdf);
         File.Delete(path);
+
+        // The drivers' hub opens the same logbook; its export keeps the cancelled entries.
+        page = shell.Run("OK", "click BtnMitgliederverwaltung", "click Mv_Maschinisten", "click BtnFahrtenbuch", "click BtnFahrzeugAuswaehlen",
+            "select CollectionView_FahrzeugSuche 0", "Bearbeiten", "click BtnExportPdf");
+        path = page.Split('\n').Select(l => l.Trim()).First(l => l.EndsWith(".pdf"));
+        Assert.Contains("STORNIERT: Tippfehler", System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(path)));
+        File.Delete(path);
     }
 
     [Fact]
@@ -137,5 +144,119 @@ public class ShellVehiclesTests
         page = shell.Run("click BtnFireBuddyLoesen", "Loesen", "OK");
         Assert.Contains("FireBuddy_CurrentDevice_Label: Kein FireBuddy registriert", page);
         Assert.Equal(["pending:", "pending:"], States());
+    }
+
+    [Fact]
+    public async Task TheLoadingPlanHoldsItemsInCompartmentsAndMovesThemThroughThePool()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        shell.Run([.. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK", "click Gerätefächer bearbeiten", "click Hinzufügen", "type Name (z. B. G1) G1",
+            "click Hinzufügen", "type Name (z. B. G1) G2", "click Speichern", "OK", "click BtnFahrzeug_FelderLeeren", .. CreateVehicle("TLF3000", "1-23-1", "Nord"), "OK"]);
+        Assert.Equal("[\"G1\",\"G2\"]", Json.Text(Held(shell, "fahrzeug").First()["geraetefaecher_json"]));
+
+        var page = shell.Run("click btn_back", "click Beladung", "select CvFahrzeuge 0", "click Neu anlegen", "click Speichern");
+        Assert.Contains("Name ist Pflicht.", page);
+        shell.Run("OK", "type EntName Schlauch B", "type EntAnzahl 4", "pick PickerEntFach G1", "click Speichern");
+        page = shell.Run("click Neu anlegen", "type EntName Hohlstrahlrohr", "pick PickerEntFach G2", "click Speichern");
+        Assert.Contains("List CvItems: 2 items", page);
+        page = shell.Run("pick PickerGeraetefach G2");
+        Assert.Contains("List CvItems: 1 items", page);
+        Assert.Contains("Hohlstrahlrohr", page);
+
+        // The item goes into the pool, and from there onto the other vehicle.
+        page = shell.Run("select CvItems 0", "Pool");
+        Assert.Contains("List CvItems: 0 items", page);
+        page = shell.Run("click Schließen", "click btn_back", "click Beladung");
+        Assert.Contains("Label: Pool", page);
+        var tlf = Json.Text(Held(shell, "fahrzeug").Single(f => Json.Text(f["fahrzeug_typ"]) == "TLF3000")["fahrzeug_id"]);
+        page = shell.Run("select CvFahrzeuge 1", "select CvItems 0", "Auf Fahrzeug...", $"TLF3000 [{tlf}]");
+        Assert.Contains("List CvItems: 0 items", page);
+        var item = Held(shell, "beladung/items").Single(i => Json.Text(i["beladung_name"]) == "Hohlstrahlrohr");
+        Assert.Equal((tlf, "G2"), (Json.Text(item["fahrzeug_id"]), Json.Text(item["beladung_geraetefach"])));
+    }
+
+    [Fact]
+    public async Task TheTableauShowsTheVehiclesWithADeviceAndTheirReportedState()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        Collections.Create(shell.Server.State, Collections.Info("api/v1/mobile/firebuddy/device/pending"), new JsonObject { ["deviceId"] = "FB-1", ["clientId"] = "handy-a", ["status"] = "pending" });
+        shell.Run([.. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK", "click BtnFahrzeug_FelderLeeren", .. CreateVehicle("TLF3000", "1-23-1", "Nord"), "OK",
+            "click Tab1", "click BtnFireBuddyAktualisieren", "pick FireBuddy_PendingDevices_Picker FB-1 · handy-a · kein Kontakt", "click BtnFireBuddyRegistrieren", "OK"]);
+
+        var page = shell.Run("click btn_back", "click Fahrzeug-Tableau");
+        Assert.Contains("1 Fahrzeuge", page);
+        Assert.Contains("TLF3000 1-23-1", page);
+        Assert.Contains("Noch keine FireBuddy-Meldung empfangen", page);
+
+        // The device reports its vehicle's state (as the FireBuddy app does); the reopened tableau shows it.
+        var vehicleId = Json.Text(Held(shell, "fahrzeug").Single(f => Json.Text(f["fahrzeug_typ"]) == "TLF3000")["fahrzeug_id"]);
+        Collections.Create(shell.Server.State, new CollectionInfo("api/v1/vehicle-tableau", "vehicle_id", IdKind.Text), new JsonObject
+        {
+            ["id"] = Guid.NewGuid(), ["vehicle_id"] = vehicleId, ["firebuddy_device_id"] = "FB-1", ["status_code"] = "auf_anfahrt", ["fms_status"] = 3,
+            ["fahrzeugfuehrer"] = "Max Muster", ["fuehrungskraefte"] = 1, ["mannschaft_staerke"] = 5, ["last_seen_at_utc"] = DateTimeOffset.UtcNow,
+        });
+        page = shell.Run("back", "click Fahrzeug-Tableau");
+        Assert.Contains("Fahrzeugführer: Max Muster", page);
+        Assert.Contains("Stärke: 1/5", page);
+    }
+
+    [Fact]
+    public async Task TacticalSignsAreMadeSavedOpenedAndDeleted()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        shell.Run([.. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK", "click btn_back", "click Taktik-Zeichen Editor"]);
+        Assert.Contains("Bitte einen Namen eingeben.", shell.Run("click BtnSave"));
+
+        var page = shell.Run("OK", "type EntName HLF 1", "type EntZusatztext 1-46-1", "pick PkFahrzeug HLF20  1-46-1", "click BtnSave");
+        Assert.Contains("Gespeichert.", page);
+        page = shell.Run("OK", "click BtnNeu", "type EntName ELW", "click BtnSave", "OK");
+        Assert.Contains("List CvSaved: 2 items", page);
+        var hlf = Held(shell, "taktikzeichen").Single(z => Json.Text(z["name"]) == "HLF 1");
+        Assert.Equal(Json.Text(Held(shell, "fahrzeug").Single()["fahrzeug_id"]), Json.Text(hlf["fahrzeug_id"]));
+        Assert.Contains("\"zusatztext\":\"1-46-1\"", Json.Text(hlf["state_json"]));
+
+        page = shell.Run("select CvSaved 0", "Öffnen");
+        Assert.Contains("Entry EntName: \"HLF 1\"", page);
+        Assert.Contains("Picker PkFahrzeug: HLF20  1-46-1", page);
+        page = shell.Run("select CvSaved 1", "Löschen", "yes");
+        Assert.Contains("List CvSaved: 1 items", page);
+        Assert.Equal("HLF 1", Json.Text(Held(shell, "taktikzeichen").Single()["name"]));
+    }
+
+    // Saving needs a station; a new form whose call sign is already held (any case) updates that vehicle instead of making a second.
+    [Fact]
+    public async Task SavingRefusesAMissingStationAndUpdatesTheVehicleOfAKnownCallSign()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        var page = shell.Run("type Fahrzeug_Typ_field HLF20", "type Fahrzeug_Kennung_field HLF-1", "click Tab3", "click BtnFahrzeug_Anlegen_inDB");
+        Assert.Contains("Eine Ortsfeuerwehr muss ausgewählt werden.", page);
+        Assert.Empty(Held(shell, "fahrzeug"));
+
+        shell.Run(["OK", .. CreateVehicle("HLF20", "HLF-1", "Nord"), "OK", "click BtnFahrzeug_FelderLeeren"]);
+        page = shell.Run(CreateVehicle("HLF10", "hlf-1", "Nord"));
+        Assert.Contains("Geändert: HLF10 hlf-1", page);
+        Assert.Equal("HLF10", Json.Text(Held(shell, "fahrzeug").Single()["fahrzeug_typ"]));
+    }
+
+    // A trip's driver comes from the members holding a class C licence; without one picked, the entry is refused.
+    [Fact]
+    public async Task TheLogbookOffersTheMembersWithALicenceOfClassCAsDrivers()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        var anna = Collections.Create(shell.Server.State, Collections.Info("mitglied-quavivel"), new JsonObject
+        {
+            ["VORNAME"] = "Anna", ["NACHNAME"] = "Becker", ["PV_FSCHE"] = new JsonArray(new JsonObject { ["FSCHEIN"] = "B" }, new JsonObject { ["FSCHEIN"] = "CE" }),
+        });
+        Collections.Create(shell.Server.State, Collections.Info("mitglied-quavivel"), new JsonObject
+        {
+            ["VORNAME"] = "Bernd", ["NACHNAME"] = "Adler", ["PV_FSCHE"] = new JsonArray(new JsonObject { ["FSCHEIN"] = "B" }),
+        });
+        var page = shell.Run([.. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK", "click Tab2", "click BtnFahrtenbuchNeu"]);
+        Assert.Contains("items: Anna Becker (CE)\n", page);
+        Assert.Contains("Bitte einen Fahrer aus der Maschinistenliste auswählen", shell.Run("type EntKmEnde 12", "click Speichern"));
+
+        shell.Run("OK", "pick PkFahrer Anna Becker (CE)", "click Speichern", "OK");
+        var entry = Held(shell, "fahrtenbuch").Single();
+        Assert.Equal((Json.Text(anna["mitglied_id"]), "Anna Becker"), (Json.Text(entry["fahrer_mitglied_id"]), Json.Text(entry["fahrer_name_snapshot"])));
     }
 }
