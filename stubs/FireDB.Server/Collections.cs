@@ -91,6 +91,7 @@ public static class Collections
         new("api/v1/access/function-area/roles", "roleId", IdKind.Text),
         new("api/v1/shiftplanning/calendars", "calendar_id", IdKind.Uuid),
         new("api/v1/aao", "aao_id", IdKind.Uuid),
+        new("funkmelder-gruppen", "gruppe_id", IdKind.Uuid),
     ];
 
     /// <summary>Query fields that page a list instead of filtering it; active_only=true keeps the objects not archived; own (the caller's own shift calendars) keeps all here.</summary>

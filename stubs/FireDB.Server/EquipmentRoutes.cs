@@ -94,6 +94,24 @@ public static class EquipmentRoutes
                     ? Results.Conflict(new { detail = "Das Teil ist bereits in der Wäscherei." })
                     : Results.Json(Collections.Create(state, wash, body), statusCode: 201);
         }).WithOrder(-1);
+
+        // Pagers: the client names the id, a taken one is refused (409); an update keeps what it leaves out (the assignment);
+        // the groups a pager is programmed with are kept on the pager.
+        var pager = Collections.Info("funkmelder");
+        api.MapPost("/funkmelder", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+                return string.IsNullOrWhiteSpace(Json.Field(body, "funkmelder_id")) || Collections.Find(state, pager, Json.Field(body, "funkmelder_id")!) is not null
+                    ? Results.Conflict(new { detail = $"Funkmelder-ID '{Json.Field(body, "funkmelder_id")}' ist leer oder bereits vergeben." })
+                    : Results.Json(Collections.Create(state, pager, body), statusCode: 201);
+        }).WithOrder(-1);
+        api.MapPut("/funkmelder/{id}", async (string id, HttpRequest r) => Collections.Update(state, pager, id, await Json.ReadObjectAsync(r), replace: false)).WithOrder(-1);
+        api.MapGet("/funkmelder/{id}/gruppen", (string id) => Collections.Find(state, pager, id) is { } o
+            ? Results.Json(o["gruppen"] ?? new JsonObject { ["alarmierungsgruppe_ids"] = new JsonArray(), ["bereitschaftsgruppe_ids"] = new JsonArray() })
+            : Results.NotFound());
+        api.MapPut("/funkmelder/{id}/gruppen", async (string id, HttpRequest r) =>
+            Collections.Update(state, pager, id, new JsonObject { ["gruppen"] = await Json.ReadObjectAsync(r) }, replace: false));
     }
 
     private static string? Location(JsonObject item)

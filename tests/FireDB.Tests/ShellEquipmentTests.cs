@@ -13,7 +13,7 @@ public class ShellEquipmentTests
             foreach (var (vorname, nachname) in new[] { ("Max", "Muster"), ("Erika", "Berg") })
                 shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject
                 {
-                    ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["VORNAME"] = vorname, ["NACHNAME"] = nachname,
+                    ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["VORNAME"] = vorname, ["NACHNAME"] = nachname, ["APP_USERNAME"] = vorname.ToLowerInvariant(), ["APP_PASSWORT"] = "pw",
                 });
         shell.Run([.. Shell.Login(), "click BtnAdmin", .. tile]);
         return shell;
@@ -176,6 +176,33 @@ public class ShellEquipmentTests
         page = shell.Run("select CvWaesche 0", "Als zurückgekommen markieren", "Ja");
         Assert.Contains("CvWaesche: 1 items", page);
         Assert.Equal(["J-002"], Held(shell, "waschmaschine").Select(w => Field(w, "barcode")));
+    }
+
+    // DME Orga: two alarm groups, two pagers (a taken id refused), one edited with a group tile and given to Max,
+    // the other deleted; Max then sees his pager and its groups under "DME Programmierung".
+    [Fact]
+    public async Task PagersAndGroupsAreKeptAndAMemberSeesTheirPager()
+    {
+        await using var shell = await StartAsAdminAsync();
+        shell.Run("click DME Orga", "click Alarmierungsgruppen", "type EntNewAlarmGroup Tauchergruppe", "click Neu", "type EntNewAlarmGroup Versorgergruppe", "click Neu", "click Schließen",
+            "click Neuer Melder", "type EntNewId DME-01", "type EntNewTyp Swissphone", "click Speichern",
+            "click Neuer Melder", "type EntNewId DME-02", "type EntNewTyp Motorola", "click Speichern");
+        var page = shell.Run("click Neuer Melder", "type EntNewId DME-01", "click Speichern");
+        Assert.Contains("Funkmelder-ID 'DME-01' ist leer oder bereits vergeben.", page);
+        page = shell.Run("OK", "click Abbrechen");
+        Assert.Contains("LblListStatus: 2 Funkmelder", page);
+
+        shell.Run("select CvFunkmelder 0", "Bearbeiten", "select CvEditAlarmGroups 0", "type EntEditTyp Swissphone s.QUAD", "click Speichern");
+        page = shell.Run("select CvFunkmelder 0", "Zuweisen", "select CvMitglieder 1", "select CvFunkmelder 1", "Löschen", "Ja, löschen");
+        Assert.Contains("LblListStatus: 1 Funkmelder", page);
+        var pager = Assert.Single(Held(shell, "funkmelder"));
+        var taucher = Held(shell, "funkmelder-gruppen").Single(g => Field(g, "gruppe_name") == "Tauchergruppe");
+        Assert.Equal(("Swissphone s.QUAD", "true", Field(taucher, "gruppe_id")), (Field(pager, "funkmelder_typ"), Field(pager, "taucheralarmierung"), pager["gruppen"]?["alarmierungsgruppe_ids"]?[0]?.ToString()));
+
+        page = shell.Run([.. new[] { "click Btn_Login", "Ja" }, .. Shell.Login("max", "pw"), "click BtnAusruestung", "click BtnFunkmelder"]);
+        Assert.Contains("EntFunkmelderId: \"DME-01\"", page);
+        Assert.Contains("EntZugewiesen: \"Max Muster\"", page);
+        Assert.Contains("Label: ✓\n    Label: Tauchergruppe", page.ReplaceLineEndings("\n"));
     }
 
     private static string? Field(JsonObject o, string field) => FireDB.Server.Json.Field(o, field);
