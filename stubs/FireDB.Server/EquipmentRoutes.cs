@@ -112,7 +112,39 @@ public static class EquipmentRoutes
             : Results.NotFound());
         api.MapPut("/funkmelder/{id}/gruppen", async (string id, HttpRequest r) =>
             Collections.Update(state, pager, id, new JsonObject { ["gruppen"] = await Json.ReadObjectAsync(r) }, replace: false));
+
+        // Lending: the items with their loans; a loan that would lend more than the item's count in an overlapping period is refused (409).
+        var things = Collections.Info("material-verleih/gegenstaende");
+        var loans = Collections.Info("material-verleih/ausleihen");
+        JsonObject WithLoans(JsonObject item)
+        {
+            item["ausleihen"] = new JsonArray(Collections.List(state, loans, ByItem(Json.Text(item["gegenstand_id"]))).ToArray<JsonNode>());
+            return item;
+        }
+        api.MapGet("/material-verleih/gegenstaende", () => Results.Json(Collections.List(state, things, new QueryCollection()).Select(WithLoans).ToList())).WithOrder(-1);
+        api.MapGet("/material-verleih/gegenstaende/{id}", (string id) => Collections.Find(state, things, id) is { } o ? Results.Json(WithLoans(o)) : Results.NotFound()).WithOrder(-1);
+        api.MapGet("/material-verleih/gegenstaende/{id}/ausleihen", (string id) => Results.Json(Collections.List(state, loans, ByItem(id))));
+        api.MapPost("/material-verleih/ausleihen", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            static string From(JsonObject o) => $"{Json.Field(o, "lend_start_date")}T{Json.Field(o, "lend_start_time")}";
+            static string To(JsonObject o) => $"{Json.Field(o, "lend_end_date")}T{Json.Field(o, "lend_end_time")}";
+            lock (state.Gate)
+            {
+                if (Collections.Find(state, things, Json.Field(body, "gegenstand_id") ?? "") is not { } item)
+                    return Results.NotFound(new { detail = "Gegenstand nicht gefunden." });
+                var lent = state.Collection(loans.Route).Where(l => Json.Field(l, "gegenstand_id") == Json.Field(item, "gegenstand_id")
+                    && string.CompareOrdinal(From(l), To(body)) < 0 && string.CompareOrdinal(From(body), To(l)) < 0).Sum(l => int.Parse(Json.Field(l, "anzahl_lend") ?? "1"));
+                var count = int.Parse(Json.Field(item, "anzahl") ?? "0");
+                var wanted = int.Parse(Json.Field(body, "anzahl_lend") ?? "1");
+                return lent + wanted > count
+                    ? Results.Conflict(new { detail = $"Nicht genug verfuegbar: {count - lent} von {count} im Zeitraum frei." })
+                    : Results.Json(Collections.Create(state, loans, body), statusCode: 201);
+            }
+        }).WithOrder(-1);
     }
+
+    private static QueryCollection ByItem(string? id) => new(new Dictionary<string, Microsoft.Extensions.Primitives.StringValues> { ["gegenstand_id"] = id });
 
     private static string? Location(JsonObject item)
         => Json.Field(item, "location_id") is { } id ? $"{Json.Field(item, "location_type")}:{id}" : Json.Field(item, "location_type");

@@ -205,5 +205,27 @@ public class ShellEquipmentTests
         Assert.Contains("Label: ✓\n    Label: Tauchergruppe", page.ReplaceLineEndings("\n"));
     }
 
+    // Materialverleih: two items, both beamers lent for a period (a further loan in it refused), the loan taken back;
+    // the journal shows the items created and the loan with its borrower.
+    [Fact]
+    public async Task LendingLendsAndTakesBackAndTheJournalShowsIt()
+    {
+        await using var shell = await StartAsAdminAsync("click Materialverleih");
+        shell.Run("click Gegenstand anlegen", "type Bezeichnung * Beamer", "type Anzahl 2", "click Speichern",
+            "click Gegenstand anlegen", "type Bezeichnung * Zelt", "type Anzahl 1", "click Speichern", "select List 0");
+        var page = shell.Run("click Ausleihe planen", "type Ausleiher Jugendfeuerwehr", "type Anzahl 2", "click Planen");
+        Assert.Contains("| Anzahl: 2", page);
+        Assert.Equal(("Jugendfeuerwehr", "2"), Held(shell, "material-verleih/ausleihen").Select(l => (Field(l, "lend_to"), Field(l, "anzahl_lend"))).Single());
+        page = shell.Run("click Ausleihe planen", "type Ausleiher Max Muster", "click Planen");
+        Assert.Contains("Nicht genug verfuegbar: 0 von 2 im Zeitraum frei.", page);
+
+        page = shell.Run("OK", "click journal.png");
+        Assert.Contains("StatusLabel: 3 Einträge", page);
+        Assert.Contains("Label: Jugendfeuerwehr", page);
+        page = shell.Run("back", "click X", "Loeschen");
+        Assert.Contains("Keine geplanten Ausleihen.", page);
+        Assert.Empty(Held(shell, "material-verleih/ausleihen"));
+    }
+
     private static string? Field(JsonObject o, string field) => FireDB.Server.Json.Field(o, field);
 }

@@ -1098,6 +1098,7 @@ public partial class View_MaterialVerleih : ContentView
             {
                 gegenstand_id = _item.gegenstand_id,
                 lend_to = lendTo,
+                anzahl_lend = int.TryParse(_anzahlLend.Text, out var anzahl) ? anzahl : 1,
                 lend_start_date = _startDate.Date?.ToString("yyyy-MM-dd"),
                 lend_start_time = _startTime.Time?.ToString(@"hh\:mm\:ss"),
                 lend_end_date = _endDate.Date?.ToString("yyyy-MM-dd"),
