@@ -227,5 +227,27 @@ public class ShellEquipmentTests
         Assert.Empty(Held(shell, "material-verleih/ausleihen"));
     }
 
+    // The stock filters of Schutzkleidung: the search matches type or model, each field filter its own column,
+    // all ignoring case and combined; the reset shows all again.
+    [Theory]
+    [InlineData("type SbBestandSearch fire", 1)]
+    [InlineData("type FltBestandTyp JAC", 1)]
+    [InlineData("type FltBestandModell hps", 2)]
+    [InlineData("type FltBestandTyp helm", 2)]
+    public async Task ProtectiveClothingStockFiltersNarrowTheList(string filter, int shown)
+    {
+        await using var shell = await StartAsAdminAsync();
+        lock (shell.Server.State.Gate)
+        {
+            shell.Server.State.Collection("schutz/helm").Add(new JsonObject { ["schutz_id"] = "1", ["kleidung_typ"] = "helm", ["barcode"] = "H-1", ["modell"] = "HPS 7000" });
+            shell.Server.State.Collection("schutz/helm").Add(new JsonObject { ["schutz_id"] = "2", ["kleidung_typ"] = "helm", ["barcode"] = "H-2", ["modell"] = "HPS 4500" });
+            shell.Server.State.Collection("schutz/jacke").Add(new JsonObject { ["schutz_id"] = "1", ["kleidung_typ"] = "jacke", ["barcode"] = "J-1", ["modell"] = "Fire Max" });
+        }
+        Assert.Contains("LblBestandCount: (3 Items)", shell.Run("click Schutzkleidung"));
+        Assert.Contains($"LblBestandCount: ({shown} Items)", shell.Run(filter));
+        Assert.Contains("LblBestandCount: (0 Items)", shell.Run("type FltBestandModell xyz"));
+        Assert.Contains("LblBestandCount: (3 Items)", shell.Run("click Filter zurücksetzen"));
+    }
+
     private static string? Field(JsonObject o, string field) => FireDB.Server.Json.Field(o, field);
 }
