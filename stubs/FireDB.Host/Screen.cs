@@ -20,6 +20,7 @@ internal sealed class Screen
 
     // Views rendered for list items, kept per list so an item keeps its view between commands.
     private static readonly ConditionalWeakTable<Element, Dictionary<object, Element>> s_itemViews = new();
+    private static readonly ConditionalWeakTable<object, Element> s_watchedSources = new();
     private static readonly MethodInfo? s_sendTapped =
         typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic);
 
@@ -177,6 +178,17 @@ internal sealed class Screen
             grouped = iv is GroupableItemsView { IsGrouped: true };
             if (grouped) groupTemplate = ((GroupableItemsView)iv).GroupHeaderTemplate;
             if (iv is StructuredItemsView sv) (header, footer) = (sv.Header, sv.Footer);
+        }
+        // A reset (cleared) item source gets new item views, bound afresh, as the platform's list makes them.
+        if (source is System.Collections.Specialized.INotifyCollectionChanged changes && !s_watchedSources.TryGetValue(changes, out _))
+        {
+            s_watchedSources.Add(changes, list);
+            changes.CollectionChanged += (_, e) =>
+            {
+                if (e.Action != System.Collections.Specialized.NotifyCollectionChangedAction.Reset || !s_itemViews.TryGetValue(list, out var views)) return;
+                foreach (var view in views.Values) view.Parent = null;
+                s_itemViews.Remove(list);
+            };
         }
         var old = s_itemViews.TryGetValue(list, out var cached) ? cached : new Dictionary<object, Element>();
         var kept = new Dictionary<object, Element>();

@@ -41,7 +41,7 @@ public class ShellEquipmentTests
         lock (shell.Server.State.Gate) return shell.Server.State.Collection(route).ToList();
     }
 
-    // Schutzkleidung: two catalogue entries, a helmet into the pool and a jacket to a member by barcode,
+    // Schutzkleidung: two catalogue entries (one edited), a helmet into the pool and a jacket to a member by barcode,
     // the helmet assigned to a member, then deleted as defective; a missing barcode is refused.
     [Fact]
     public async Task ProtectiveClothingIsCreatedByBarcodeAssignedAndDeleted()
@@ -50,6 +50,8 @@ public class ShellEquipmentTests
         shell.Run("click Katalogeintrag anlegen", "type EntHersteller Dräger", "type EntModell HPS 7000", "pick PkKatalogTyp Helm", "click Speichern",
             "click Katalogeintrag anlegen", "type EntHersteller Rosenbauer", "type EntModell Fire Max", "pick PkKatalogTyp Jacke", "click Speichern");
         Assert.Equal(2, Held(shell, "schutz/katalog").Count);
+        Assert.Contains("Label: Fire Max 2", shell.Run("select CvKatalog 1", "Bearbeiten", "type EntEditModell Fire Max 2", "click Speichern"));
+        Assert.Equal("Fire Max 2", Field(Held(shell, "schutz/katalog").Single(k => Field(k, "hersteller") == "Rosenbauer"), "modell"));
 
         var page = shell.Run("type ScanBarcodeEntry H-001", "click Suchen");
         Assert.Contains("Schutzkleidung – nicht vorhanden", page);
