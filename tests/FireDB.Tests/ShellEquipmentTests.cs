@@ -13,7 +13,7 @@ public class ShellEquipmentTests
             foreach (var (vorname, nachname) in new[] { ("Max", "Muster"), ("Erika", "Berg") })
                 shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject
                 {
-                    ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["VORNAME"] = vorname, ["NACHNAME"] = nachname,
+                    ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["VORNAME"] = vorname, ["NACHNAME"] = nachname, ["APP_USERNAME"] = vorname.ToLowerInvariant(), ["APP_PASSWORT"] = "pw",
                 });
         shell.Run([.. Shell.Login(), "click BtnAdmin", .. tile]);
         return shell;
@@ -41,7 +41,7 @@ public class ShellEquipmentTests
         lock (shell.Server.State.Gate) return shell.Server.State.Collection(route).ToList();
     }
 
-    // Schutzkleidung: two catalogue entries, a helmet into the pool and a jacket to a member by barcode,
+    // Schutzkleidung: two catalogue entries (one edited), a helmet into the pool and a jacket to a member by barcode,
     // the helmet assigned to a member, then deleted as defective; a missing barcode is refused.
     [Fact]
     public async Task ProtectiveClothingIsCreatedByBarcodeAssignedAndDeleted()
@@ -50,6 +50,8 @@ public class ShellEquipmentTests
         shell.Run("click Katalogeintrag anlegen", "type EntHersteller Dräger", "type EntModell HPS 7000", "pick PkKatalogTyp Helm", "click Speichern",
             "click Katalogeintrag anlegen", "type EntHersteller Rosenbauer", "type EntModell Fire Max", "pick PkKatalogTyp Jacke", "click Speichern");
         Assert.Equal(2, Held(shell, "schutz/katalog").Count);
+        Assert.Contains("Label: Fire Max 2", shell.Run("select CvKatalog 1", "Bearbeiten", "type EntEditModell Fire Max 2", "click Speichern"));
+        Assert.Equal("Fire Max 2", Field(Held(shell, "schutz/katalog").Single(k => Field(k, "hersteller") == "Rosenbauer"), "modell"));
 
         var page = shell.Run("type ScanBarcodeEntry H-001", "click Suchen");
         Assert.Contains("Schutzkleidung – nicht vorhanden", page);
@@ -176,6 +178,77 @@ public class ShellEquipmentTests
         page = shell.Run("select CvWaesche 0", "Als zurückgekommen markieren", "Ja");
         Assert.Contains("CvWaesche: 1 items", page);
         Assert.Equal(["J-002"], Held(shell, "waschmaschine").Select(w => Field(w, "barcode")));
+    }
+
+    // DME Orga: two alarm groups, two pagers (a taken id refused), one edited with a group tile and given to Max,
+    // the other deleted; Max then sees his pager and its groups under "DME Programmierung".
+    [Fact]
+    public async Task PagersAndGroupsAreKeptAndAMemberSeesTheirPager()
+    {
+        await using var shell = await StartAsAdminAsync();
+        shell.Run("click DME Orga", "click Alarmierungsgruppen", "type EntNewAlarmGroup Tauchergruppe", "click Neu", "type EntNewAlarmGroup Versorgergruppe", "click Neu", "click Schließen",
+            "click Neuer Melder", "type EntNewId DME-01", "type EntNewTyp Swissphone", "click Speichern",
+            "click Neuer Melder", "type EntNewId DME-02", "type EntNewTyp Motorola", "click Speichern");
+        var page = shell.Run("click Neuer Melder", "type EntNewId DME-01", "click Speichern");
+        Assert.Contains("Funkmelder-ID 'DME-01' ist leer oder bereits vergeben.", page);
+        page = shell.Run("OK", "click Abbrechen");
+        Assert.Contains("LblListStatus: 2 Funkmelder", page);
+
+        shell.Run("select CvFunkmelder 0", "Bearbeiten", "select CvEditAlarmGroups 0", "type EntEditTyp Swissphone s.QUAD", "click Speichern");
+        page = shell.Run("select CvFunkmelder 0", "Zuweisen", "select CvMitglieder 1", "select CvFunkmelder 1", "Löschen", "Ja, löschen");
+        Assert.Contains("LblListStatus: 1 Funkmelder", page);
+        var pager = Assert.Single(Held(shell, "funkmelder"));
+        var taucher = Held(shell, "funkmelder-gruppen").Single(g => Field(g, "gruppe_name") == "Tauchergruppe");
+        Assert.Equal(("Swissphone s.QUAD", "true", Field(taucher, "gruppe_id")), (Field(pager, "funkmelder_typ"), Field(pager, "taucheralarmierung"), pager["gruppen"]?["alarmierungsgruppe_ids"]?[0]?.ToString()));
+
+        page = shell.Run([.. new[] { "click Btn_Login", "Ja" }, .. Shell.Login("max", "pw"), "click BtnAusruestung", "click BtnFunkmelder"]);
+        Assert.Contains("EntFunkmelderId: \"DME-01\"", page);
+        Assert.Contains("EntZugewiesen: \"Max Muster\"", page);
+        Assert.Contains("Label: ✓\n    Label: Tauchergruppe", page.ReplaceLineEndings("\n"));
+    }
+
+    // Materialverleih: two items, both beamers lent for a period (a further loan in it refused), the loan taken back;
+    // the journal shows the items created and the loan with its borrower.
+    [Fact]
+    public async Task LendingLendsAndTakesBackAndTheJournalShowsIt()
+    {
+        await using var shell = await StartAsAdminAsync("click Materialverleih");
+        shell.Run("click Gegenstand anlegen", "type Bezeichnung * Beamer", "type Anzahl 2", "click Speichern",
+            "click Gegenstand anlegen", "type Bezeichnung * Zelt", "type Anzahl 1", "click Speichern", "select List 0");
+        var page = shell.Run("click Ausleihe planen", "type Ausleiher Jugendfeuerwehr", "type Anzahl 2", "click Planen");
+        Assert.Contains("| Anzahl: 2", page);
+        Assert.Equal(("Jugendfeuerwehr", "2"), Held(shell, "material-verleih/ausleihen").Select(l => (Field(l, "lend_to"), Field(l, "anzahl_lend"))).Single());
+        page = shell.Run("click Ausleihe planen", "type Ausleiher Max Muster", "click Planen");
+        Assert.Contains("Nicht genug verfuegbar: 0 von 2 im Zeitraum frei.", page);
+
+        page = shell.Run("OK", "click journal.png");
+        Assert.Contains("StatusLabel: 3 Einträge", page);
+        Assert.Contains("Label: Jugendfeuerwehr", page);
+        page = shell.Run("back", "click X", "Loeschen");
+        Assert.Contains("Keine geplanten Ausleihen.", page);
+        Assert.Empty(Held(shell, "material-verleih/ausleihen"));
+    }
+
+    // The stock filters of Schutzkleidung: the search matches type or model, each field filter its own column,
+    // all ignoring case and combined; the reset shows all again.
+    [Theory]
+    [InlineData("type SbBestandSearch fire", 1)]
+    [InlineData("type FltBestandTyp JAC", 1)]
+    [InlineData("type FltBestandModell hps", 2)]
+    [InlineData("type FltBestandTyp helm", 2)]
+    public async Task ProtectiveClothingStockFiltersNarrowTheList(string filter, int shown)
+    {
+        await using var shell = await StartAsAdminAsync();
+        lock (shell.Server.State.Gate)
+        {
+            shell.Server.State.Collection("schutz/helm").Add(new JsonObject { ["schutz_id"] = "1", ["kleidung_typ"] = "helm", ["barcode"] = "H-1", ["modell"] = "HPS 7000" });
+            shell.Server.State.Collection("schutz/helm").Add(new JsonObject { ["schutz_id"] = "2", ["kleidung_typ"] = "helm", ["barcode"] = "H-2", ["modell"] = "HPS 4500" });
+            shell.Server.State.Collection("schutz/jacke").Add(new JsonObject { ["schutz_id"] = "1", ["kleidung_typ"] = "jacke", ["barcode"] = "J-1", ["modell"] = "Fire Max" });
+        }
+        Assert.Contains("LblBestandCount: (3 Items)", shell.Run("click Schutzkleidung"));
+        Assert.Contains($"LblBestandCount: ({shown} Items)", shell.Run(filter));
+        Assert.Contains("LblBestandCount: (0 Items)", shell.Run("type FltBestandModell xyz"));
+        Assert.Contains("LblBestandCount: (3 Items)", shell.Run("click Filter zurücksetzen"));
     }
 
     private static string? Field(JsonObject o, string field) => FireDB.Server.Json.Field(o, field);
