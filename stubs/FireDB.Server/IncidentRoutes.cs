@@ -1,13 +1,19 @@
 // Stand-in for the FireDB server: the incident area's routes that compute from what is stored:
 // the participations in incidents (einsatzteilnahmen) with the member's name and the vehicle's type,
-// kept one per member and incident (upsert), and the incidents a member took part in.
+// kept one per member and incident (upsert), and the incidents a member took part in; a member's
+// KoAtEx records exported (CSV or XLSX, one row each) and deleted.
+using System.IO.Compression;
+using System.Text;
 using System.Text.Json.Nodes;
+using System.Xml.Linq;
 
 namespace FireDB.Server;
 
 public static class IncidentRoutes
 {
     private const string Teilnahmen = "einsatzteilnahmen";
+    private static readonly string[] KoAtExColumns = ["einsatznummer", "mitgliedvorname", "mitgliednachname", "expositionsszenarien", "einsatzarten",
+        "expositionsarten", "pa_getragen", "dekontaminiert", "expodauer_minuten", "gefahrstoff", "bemerkung", "created_at"];
 
     public static void MapIncidents(this IEndpointRouteBuilder api, ServerState state)
     {
@@ -38,6 +44,70 @@ public static class IncidentRoutes
                 return Results.Json(state.Collection("einsatz").Where(e => nummern.Contains(Json.Text(e["einsatznummer"]))).Select(e => e.DeepClone()).ToList());
             }
         });
+
+        api.MapGet("/koatex_doku/export", (string? format, string? mitglied_id) =>
+        {
+            lock (state.Gate)
+                return Export("KoAtEx_Dokumentation", format, KoAtExColumns, OfMember(state, mitglied_id).Select(d => KoAtExColumns.Select(c => Cell(d[c])).ToArray()).ToList());
+        });
+        api.MapDelete("/koatex_doku/by_member/{mitgliedId}", (string mitgliedId) =>
+        {
+            lock (state.Gate)
+            {
+                var mine = OfMember(state, mitgliedId).ToHashSet();
+                return Results.Json(state.Collection("koatex_doku").RemoveAll(mine.Contains));
+            }
+        });
+    }
+
+    private static IEnumerable<JsonObject> OfMember(ServerState state, string? mitgliedId) =>
+        state.Collection("koatex_doku").Where(d => mitgliedId is null || string.Equals(Json.Text(d["mitglied_id"]), mitgliedId, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>A cell's text: lists joined with commas, other values as text (a time the server set as its JSON text).</summary>
+    private static string Cell(JsonNode? node) => node switch
+    {
+        JsonArray a => string.Join(", ", a.Select(Cell)),
+        JsonValue v => v.TryGetValue<string>(out var text) ? text : v.ToJsonString().Trim('"'),
+        _ => "",
+    };
+
+    /// <summary>The rows as a file: XLSX for "xlsx", else CSV (semicolons, quoted where needed).</summary>
+    public static IResult Export(string name, string? format, string[] columns, IEnumerable<string[]> rows)
+    {
+        if (format == "xlsx")
+            return Results.File(Xlsx([columns, .. rows]), "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", name + ".xlsx");
+        static string Quote(string v) => v.IndexOfAny([';', '"', '\n']) < 0 ? v : "\"" + v.Replace("\"", "\"\"") + "\"";
+        var csv = string.Join("\n", new[] { columns }.Concat(rows).Select(r => string.Join(";", r.Select(Quote))));
+        return Results.File(Encoding.UTF8.GetBytes(csv), "text/csv", name + ".csv");
+    }
+
+    /// <summary>A one-sheet workbook with the rows as inline strings, the first row the header.</summary>
+    public static byte[] Xlsx(IEnumerable<string[]> rows)
+    {
+        const string Rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+        XNamespace ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main", ct = "http://schemas.openxmlformats.org/package/2006/content-types",
+            pr = "http://schemas.openxmlformats.org/package/2006/relationships";
+        XElement Rels(string type, string target) => new(pr + "Relationships", new XElement(pr + "Relationship", new XAttribute("Id", "rId1"), new XAttribute("Type", Rel + "/" + type), new XAttribute("Target", target)));
+        var parts = new Dictionary<string, XElement>
+        {
+            ["[Content_Types].xml"] = new(ct + "Types",
+                new XElement(ct + "Default", new XAttribute("Extension", "rels"), new XAttribute("ContentType", "application/vnd.openxmlformats-package.relationships+xml")),
+                new XElement(ct + "Default", new XAttribute("Extension", "xml"), new XAttribute("ContentType", "application/xml")),
+                new XElement(ct + "Override", new XAttribute("PartName", "/xl/workbook.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml")),
+                new XElement(ct + "Override", new XAttribute("PartName", "/xl/worksheets/sheet1.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml"))),
+            ["_rels/.rels"] = Rels("officeDocument", "xl/workbook.xml"),
+            ["xl/_rels/workbook.xml.rels"] = Rels("worksheet", "worksheets/sheet1.xml"),
+            ["xl/workbook.xml"] = new(ns + "workbook", new XAttribute(XNamespace.Xmlns + "r", Rel),
+                new XElement(ns + "sheets", new XElement(ns + "sheet", new XAttribute("name", "Export"), new XAttribute("sheetId", 1), new XAttribute(XNamespace.Get(Rel) + "id", "rId1")))),
+            ["xl/worksheets/sheet1.xml"] = new(ns + "worksheet", new XElement(ns + "sheetData", rows.Select(r => new XElement(ns + "row",
+                r.Select(v => new XElement(ns + "c", new XAttribute("t", "inlineStr"), new XElement(ns + "is", new XElement(ns + "t", v)))))))),
+        };
+        using var buffer = new MemoryStream();
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create))
+            foreach (var (name, xml) in parts)
+                using (var entry = zip.CreateEntry(name).Open())
+                    xml.Save(entry);
+        return buffer.ToArray();
     }
 
     /// <summary>The participations of one incident, each with the member's names and the vehicle's type.</summary>

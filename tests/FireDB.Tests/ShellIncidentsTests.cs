@@ -1,4 +1,7 @@
 using System.Text.Json.Nodes;
+using DocumentFormat.OpenXml.Packaging;
+using Row = DocumentFormat.OpenXml.Spreadsheet.Row;
+using Cell = DocumentFormat.OpenXml.Spreadsheet.Cell;
 using Xunit;
 
 namespace FireDB.Tests;
@@ -121,5 +124,40 @@ public class ShellIncidentsTests
         Assert.Contains("Teilnehmer – #2026000001", page);
         Assert.Contains("Maschinist", page);
         Assert.Contains("PA: True", page);
+    }
+
+    // Mitgliederverwaltung "KoAtEx-Doku": the member records exposures for two incidents (none
+    // without an incident), exports them as the view offers and deletes them.
+    [Fact]
+    public async Task MemberRecordsExposuresPerIncidentExportsAndDeletesThem()
+    {
+        await using var shell = await Shell.StartAsync();
+        Seed(shell, "einsatz", Einsatz("2026000001", "Brand"), Einsatz("2026000002", "THL"));
+        var page = shell.Run([.. Shell.Login(), "click BtnMitgliederverwaltung", "click Mv_KoAtExDoku", "click Neuen Eintrag"]);
+        Assert.Contains("Bitte Einsatz auswählen.", page);
+        page = shell.Run("OK", "pick PickerEinsatz 2026000001 • Brand", "click Neuen Eintrag", "check koatex_es_brand", "check koatex_ea_bbk", "check CbRauchgas",
+            "check CbPpe", "type EntryDauer 45", "type EntryGefahrstoff Rauch", "click Senden");
+        Assert.Contains("Eintrag wurde angelegt.", page);
+        page = shell.Run("OK", "pick PickerEinsatz 2026000002 • THL", "click Neuen Eintrag", "check koatex_ea_th", "check CbAsbest", "click Senden", "OK");
+        Assert.Contains("ListEintraege: 2 items", page);
+        Assert.Contains("Expositionen: Asbestverdacht", page);
+        Assert.Equal("2026000001,2026000002", Stored(shell, "koatex_doku", "einsatznummer"));
+
+        page = shell.Run("pick PickerFormat xlsx", "click Export");
+        var path = page.Split('\n').Single(l => l.Contains("KoAtEx_Dokumentation.xlsx")).Trim();
+        shell.Run("OK");   // the view writes the file until its alert is answered
+        try
+        {
+            using var xlsx = SpreadsheetDocument.Open(path, false);
+            var rows = xlsx.WorkbookPart!.WorksheetParts.Single().Worksheet.Descendants<Row>().Select(r => string.Join("|", r.Elements<Cell>().Select(c => c.InnerText))).ToList();
+            Assert.Equal(3, rows.Count);
+            Assert.StartsWith("2026000001|", rows[1]);
+            Assert.Contains("|Brand im Wohngebäude|Brandbekämpfung|Rauchgase|true|false|45|Rauch|", rows[1]);
+        }
+        finally { File.Delete(path); }
+
+        page = shell.Run("click Meine Einträge löschen", "Ja, löschen");
+        Assert.Contains("2 Einträge gelöscht.", page);
+        Assert.Equal("", Stored(shell, "koatex_doku", "einsatznummer"));
     }
 }
