@@ -1,7 +1,9 @@
 // Stand-in for the FireDB server: the incident area's routes that compute from what is stored:
 // the participations in incidents (einsatzteilnahmen) with the member's name and the vehicle's type,
 // kept one per member and incident (upsert), and the incidents a member took part in; a member's
-// KoAtEx records exported (CSV or XLSX, one row each) and deleted.
+// KoAtEx records exported (CSV or XLSX, one row each) and deleted; the incidents' documentation
+// entries that devices write, listed per incident (filters, order, pages by cursor) and deleted
+// (kept with the deletion marked, as an audit trail).
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -17,6 +19,7 @@ public static class IncidentRoutes
 
     public static void MapIncidents(this IEndpointRouteBuilder api, ServerState state)
     {
+        MapDocumentation(api, state);
         api.MapGet("/einsatzteilnahmen", (string? einsatznummer) => Results.Json(Rows(state, einsatznummer)));
 
         // One participation per member and incident: a new one or a changed one counts 1, the same again 0.
@@ -62,6 +65,58 @@ public static class IncidentRoutes
 
     private static IEnumerable<JsonObject> OfMember(ServerState state, string? mitgliedId) =>
         state.Collection("koatex_doku").Where(d => mitgliedId is null || string.Equals(Json.Text(d["mitglied_id"]), mitgliedId, StringComparison.OrdinalIgnoreCase));
+
+    private static readonly string[] DocumentationFilters = ["event_type", "event_category", "source_app", "vehicle_id", "member_id"];
+
+    private static void MapDocumentation(IEndpointRouteBuilder api, ServerState state)
+    {
+        const string Route = "/api/v1/incidents/{incidentId}/documentation", Docs = "incident-documentation";
+        api.MapPost(Route, async (string incidentId, HttpRequest r) =>
+        {
+            var entry = await Json.ReadObjectAsync(r);
+            entry["id"] = Guid.NewGuid().ToString("D");
+            entry["incident_id"] = incidentId;
+            var now = DateTime.UtcNow.ToString("O");
+            entry["server_received_at_utc"] = now;
+            entry["created_at"] = now;
+            lock (state.Gate)
+            {
+                entry["incident_number_snapshot"] = Json.Text(state.Collection("einsatz").FirstOrDefault(e => Json.Text(e["einsatz_id"]) == incidentId)?["einsatznummer"]);
+                state.Collection(Docs).Add(entry);
+            }
+            return Results.Json(new JsonObject { ["created"] = true, ["entry"] = entry.DeepClone() }, statusCode: 201);
+        });
+        api.MapGet(Route, (string incidentId, HttpRequest r) =>
+        {
+            var q = r.Query;
+            List<JsonObject> items;
+            lock (state.Gate)
+                items = state.Collection(Docs).Where(d => Json.Text(d["incident_id"]) == incidentId && (q["include_deleted"] == "true" || d["deleted_at_utc"] is null)
+                    && DocumentationFilters.All(f => string.IsNullOrEmpty(q[f]) || string.Equals(Json.Text(d[f]), q[f], StringComparison.OrdinalIgnoreCase))
+                    && (q["has_media"] != "true" || d["media_refs_json"] is JsonArray { Count: > 0 })).Select(d => (JsonObject)d.DeepClone()).ToList();
+            items = [.. items.OrderBy(d => Json.Text(d["occurred_at_utc"]), StringComparer.Ordinal)];
+            if (q["sort"] == "desc") items.Reverse();
+            int.TryParse(q["cursor"], out var offset);
+            var limit = int.TryParse(q["limit"], out var l) ? l : 100;
+            var page = items.Skip(offset).Take(limit).ToList();
+            return Results.Json(new JsonObject
+            {
+                ["items"] = new JsonArray([.. page]), ["count"] = page.Count,
+                ["next_cursor"] = offset + limit < items.Count ? (offset + limit).ToString() : null,
+            });
+        });
+        api.MapDelete(Route + "/{entryId}", (string incidentId, string entryId, string? reason) =>
+        {
+            lock (state.Gate)
+            {
+                var entry = state.Collection(Docs).FirstOrDefault(d => Json.Text(d["incident_id"]) == incidentId && Json.Text(d["id"]) == entryId && d["deleted_at_utc"] is null);
+                if (entry is null) return Results.NotFound();
+                entry["deleted_at_utc"] = DateTime.UtcNow.ToString("O");
+                entry["delete_reason"] = reason;
+                return Results.Json(new JsonObject { ["deleted"] = true, ["entry"] = entry.DeepClone() });
+            }
+        });
+    }
 
     /// <summary>A cell's text: lists joined with commas, other values as text (a time the server set as its JSON text).</summary>
     private static string Cell(JsonNode? node) => node switch

@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using DocumentFormat.OpenXml.Packaging;
 using Row = DocumentFormat.OpenXml.Spreadsheet.Row;
@@ -159,5 +160,32 @@ public class ShellIncidentsTests
         page = shell.Run("click Meine Einträge löschen", "Ja, löschen");
         Assert.Contains("2 Einträge gelöscht.", page);
         Assert.Equal("", Stored(shell, "koatex_doku", "einsatznummer"));
+    }
+
+    // Admin "Einsatzdokumentation": the entries devices wrote for an incident are read back, filtered
+    // by type, shown in detail, and one is deleted (kept on the server with its deletion marked).
+    [Fact]
+    public async Task IncidentDocumentationIsReadBackFilteredAndAnEntryDeleted()
+    {
+        await using var shell = await Shell.StartAsync();
+        var einsatz = Einsatz("2026000001", "Brand");
+        Seed(shell, "einsatz", einsatz);
+        using var device = new HttpClient { BaseAddress = new Uri(Shell.ServerAddress) };
+        foreach (var (type, text) in new[] { ("note", "Lage erkundet"), ("message", "Nachalarmierung") })
+            (await device.PostAsJsonAsync($"api/v1/incidents/{einsatz["einsatz_id"]}/documentation", new
+            {
+                event_type = type, event_category = "documentation", source_app = "firebuddy", free_text = text, occurred_at_utc = DateTime.UtcNow,
+            })).EnsureSuccessStatusCode();
+
+        var page = shell.Run([.. Open("Einsatzdokumentation"), "click Aktualisieren"]);
+        Assert.Contains("2 Einträge geladen.", page);
+        Assert.Contains("Lage erkundet | GPS: not_required", page);
+        Assert.Contains("Bitte zuerst einen Eintrag auswählen.", shell.Run("click Eintrag löschen"));
+        page = shell.Run("OK", "select List 0");
+        Assert.Contains("Label: Lage erkundet", page);
+        page = shell.Run("click Eintrag löschen", "Löschen");
+        Assert.Contains("1 Einträge geladen.", page);
+        Assert.DoesNotContain("Lage erkundet", page);
+        Assert.Equal("admin_deleted_from_firedb_ui,", Stored(shell, "incident-documentation", "delete_reason"));
     }
 }
