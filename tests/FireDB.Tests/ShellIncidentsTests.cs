@@ -188,4 +188,41 @@ public class ShellIncidentsTests
         Assert.DoesNotContain("Lage erkundet", page);
         Assert.Equal("admin_deleted_from_firedb_ui,", Stored(shell, "incident-documentation", "delete_reason"));
     }
+
+    // The station commander's and the incident commander's views (admin tiles) and the admin
+    // footer show the stored incidents and duties and export their participations as XLSX; an
+    // export with none chosen is refused.
+    [Theory]
+    [InlineData(null, "Picker#2", "Button#2", "Picker#1", "Button#1")]
+    [InlineData("Ortsbrandmeister", "EinsatzPicker", "Btn_Einsatzbeteiligung_Export", "DienstPicker", "Btn_Dienstbeteiligung_Export")]
+    [InlineData("Einsatzleiter", "EinsatzPicker", "Einsatzbeteiligung exportieren", "DienstPicker", "Dienstbeteiligung exportieren")]
+    public async Task CommandersViewsShowIncidentsAndDutiesAndExportTheirParticipations(string? tile, string einsatzPicker, string einsatzExport, string dienstPicker, string dienstExport)
+    {
+        await using var shell = await Shell.StartAsync();
+        Seed(shell, "einsatz", Einsatz("2026000001", "Brand"), Einsatz("2026000002", "THL"));
+        Seed(shell, "dienst", new JsonObject { ["dienst_id"] = Guid.NewGuid().ToString(), ["dienstnummer"] = "D-7", ["dienststartdatum"] = "2026-03-06T19:00:00" });
+        var admin = shell.Server.State.Admin!["mitglied_id"]!.ToString();
+        Seed(shell, "einsatzteilnahmen", [.. new[] { "Maschinist", "Mannschaft" }.Select(f => new JsonObject { ["einsatznummer"] = "2026000001", ["mitglied_id"] = admin, ["funktion"] = f })]);
+        Seed(shell, "dienstteilnahmen", new JsonObject { ["dienstnummer"] = "D-7", ["mitglied_id"] = admin });
+        var page = shell.Run(tile is null ? Open() : Open(tile));
+        File.WriteAllText("/tmp/i15/page.txt", page);
+        Assert.Contains("items: 2026000001 | 2026000002", page);
+        Assert.Contains("items: D-7", page);
+        Assert.Contains("Bitte zuerst einen Einsatz wählen.", shell.Run("click " + einsatzExport));
+
+        foreach (var (picker, item, button, rows) in new[] { (einsatzPicker, "2026000001", einsatzExport, 3), (dienstPicker, "D-7", dienstExport, 2) })
+        {
+            page = shell.Run("OK", $"pick {picker} {item}", "click " + button);
+            var path = page.Split('\n').Single(l => l.Contains("Gespeichert: ")).Split("Gespeichert: ")[1].Trim();
+            shell.Run("OK");
+            try
+            {
+                using var xlsx = SpreadsheetDocument.Open(path, false);
+                var cells = xlsx.WorkbookPart!.WorksheetParts.Single().Worksheet.Descendants<Row>().Select(r => string.Join("|", r.Elements<Cell>().Select(c => c.InnerText))).ToList();
+                Assert.Equal(rows, cells.Count);
+                Assert.StartsWith(item + "|admin|", cells[1]);
+            }
+            finally { File.Delete(path); }
+        }
+    }
 }

@@ -440,6 +440,8 @@ public partial class View_Admin : MauiControl.ContentView
             new AdminMenuItem("Einsätze", "btn_einsatz_anlegen.png", () => BtnEinsatz_anlegen_Clicked(this, EventArgs.Empty), null),
             new AdminMenuItem("KoAtEx per Einsatz", "btn_koatexdoku.png", () => BtnKoAtEx_perEinsatz_Clicked(this, EventArgs.Empty), null),
             new AdminMenuItem("Dienste", "btn_dienst_anlegen.png", () => BtnDienst_anlegen_Clicked(this, EventArgs.Empty), null),
+            new AdminMenuItem("Ortsbrandmeister", "btn_ortsbrandmeister.png", () => _mainPage.PushView(new View_Ortsbrandmeister(_mainPage, _storeFahrzeug, _storeEinsatz, _storeDienst, _maschiAnzeigeStore)), null),
+            new AdminMenuItem("Einsatzleiter", "btn_einsatzleiter.png", () => _mainPage.PushView(new View_Einsatzleiter(_mainPage, _storeFahrzeug, _storeEinsatz, _storeDienst)), null),
             new AdminMenuItem("Ortswehren", "btn_ortswehr.png", () => Btn_ortswehren_Clicked(this, EventArgs.Empty), null),
             new AdminMenuItem("PA Doku", "btn_pa_doku.png", () => BtnPADoku_Clicked(this, EventArgs.Empty), null),
             new AdminMenuItem("PA-Flaschen", "btn_paflasche.png", () => BtnPAFlasche_Clicked(this, EventArgs.Empty), null),
