@@ -157,7 +157,13 @@ public class ShellIncidentsTests
         }
         finally { File.Delete(path); }
 
-        page = shell.Run("click Meine Einträge löschen", "Ja, löschen");
+        page = shell.Run("click btn_home", "click BtnAdmin", "click KoAtEx per Einsatz");   // the records per incident
+        Assert.Contains("LblStatus: 2 Einsätze", page);
+        page = shell.Run("select CvEinsaetze 0");
+        Assert.Contains("CvTeilnehmer: 1 items", page);
+        Assert.Contains("Rauchgase", page);
+
+        page = shell.Run("click icon_no.png", "click btn_home", "click BtnMitgliederverwaltung", "click Mv_KoAtExDoku", "click Meine Einträge löschen", "Ja, löschen");
         Assert.Contains("2 Einträge gelöscht.", page);
         Assert.Equal("", Stored(shell, "koatex_doku", "einsatznummer"));
     }
@@ -205,7 +211,6 @@ public class ShellIncidentsTests
         Seed(shell, "einsatzteilnahmen", [.. new[] { "Maschinist", "Mannschaft" }.Select(f => new JsonObject { ["einsatznummer"] = "2026000001", ["mitglied_id"] = admin, ["funktion"] = f })]);
         Seed(shell, "dienstteilnahmen", new JsonObject { ["dienstnummer"] = "D-7", ["mitglied_id"] = admin });
         var page = shell.Run(tile is null ? Open() : Open(tile));
-        File.WriteAllText("/tmp/i15/page.txt", page);
         Assert.Contains("items: 2026000001 | 2026000002", page);
         Assert.Contains("items: D-7", page);
         Assert.Contains("Bitte zuerst einen Einsatz wählen.", shell.Run("click " + einsatzExport));
