@@ -2,7 +2,7 @@
 // the participations in incidents (einsatzteilnahmen) with the member's name and the vehicle's type,
 // kept one per member and incident (upsert), and the incidents a member took part in; the duties'
 // participations (one per member and duty); both exported as XLSX, one row a participant; a member's
-// KoAtEx records exported (CSV or XLSX, one row each) and deleted; the incidents' documentation
+// KoAtEx records exported (CSV or XLSX, one row each; per incident as a PDF) and deleted; the incidents' documentation
 // entries that devices write, listed per incident (filters, order, pages by cursor) and deleted
 // (kept with the deletion marked, as an audit trail).
 using System.IO.Compression;
@@ -72,6 +72,18 @@ public static class IncidentRoutes
         {
             lock (state.Gate)
                 return Export("KoAtEx_Dokumentation", format, KoAtExColumns, OfMember(state, mitglied_id).Select(d => KoAtExColumns.Select(c => Cell(d[c])).ToArray()).ToList());
+        });
+        api.MapGet("/koatex_doku/export/pdf/by_einsatz", (string? einsatz_id) =>
+        {
+            lock (state.Gate)
+            {
+                var einsatz = state.Collection("einsatz").FirstOrDefault(e => Json.Text(e["einsatz_id"]) == einsatz_id);
+                if (einsatz is null) return Results.NotFound();
+                var lines = new[] { $"KoAtEx Einsatz {Cell(einsatz["einsatznummer"])} - {Cell(einsatz["einsatzschadenart"])}", "" }
+                    .Concat(state.Collection("koatex_doku").Where(d => Json.Text(d["einsatz_id"]) == einsatz_id)
+                        .Select(d => string.Join(" | ", KoAtExColumns.Skip(1).Select(c => Cell(d[c]))))).ToList();
+                return Results.File(Pdf(lines), "application/pdf", $"KoAtEx_Einsatz_{Cell(einsatz["einsatznummer"])}.pdf");
+            }
         });
         api.MapDelete("/koatex_doku/by_member/{mitgliedId}", (string mitgliedId) =>
         {
@@ -201,6 +213,33 @@ public static class IncidentRoutes
                 using (var entry = zip.CreateEntry(name).Open())
                     xml.Save(entry);
         return buffer.ToArray();
+    }
+
+    /// <summary>A one-page PDF with one line of text (Helvetica, Latin-1) each.</summary>
+    public static byte[] Pdf(IEnumerable<string> lines)
+    {
+        static string Escape(string s) => s.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
+        var text = "BT /F1 10 Tf 40 800 Td 14 TL " + string.Concat(lines.Select(l => $"({Escape(l)}) Tj T* ")) + "ET";
+        string[] objects =
+        [
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
+            $"<< /Length {text.Length} >>\nstream\n{text}\nendstream",
+        ];
+        var pdf = new StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (int i = 0; i < objects.Length; i++)
+        {
+            offsets.Add(pdf.Length);   // Latin-1: one byte a character
+            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+        }
+        var xref = pdf.Length;
+        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+        foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
+        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return Encoding.Latin1.GetBytes(pdf.ToString());
     }
 
     /// <summary>The participations of one incident, each with the member's names and the vehicle's type.</summary>

@@ -162,6 +162,11 @@ public class ShellIncidentsTests
         page = shell.Run("select CvEinsaetze 0");
         Assert.Contains("CvTeilnehmer: 1 items", page);
         Assert.Contains("Rauchgase", page);
+        page = shell.Run("click Export");   // the incident's records as PDF
+        var pdf = page.Split('\n').Single(l => l.Contains("KoAtEx_Einsatz_2026000001.pdf")).Trim();
+        shell.Run("OK");
+        try { Assert.Matches("^%PDF-1.4(.|\n)*Brand im Wohngeb.ude \\| Brandbek.mpfung \\| Rauchgase \\| true", File.ReadAllText(pdf, System.Text.Encoding.Latin1)); }
+        finally { File.Delete(pdf); }
 
         page = shell.Run("click icon_no.png", "click btn_home", "click BtnMitgliederverwaltung", "click Mv_KoAtExDoku", "click Meine Einträge löschen", "Ja, löschen");
         Assert.Contains("2 Einträge gelöscht.", page);
