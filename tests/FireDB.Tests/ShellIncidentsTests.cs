@@ -235,4 +235,27 @@ public class ShellIncidentsTests
             finally { File.Delete(path); }
         }
     }
+
+    // A new form whose number an incident already has (in another case) updates that incident
+    // rather than storing a second one.
+    [Fact]
+    public async Task SavingAnExistingIncidentNumberUpdatesInsteadOfDuplicating()
+    {
+        await using var shell = await Shell.StartAsync();
+        Seed(shell, "einsatz", Einsatz("E-1", "Brand"));
+        var page = shell.Run([.. Open("Einsätze"), "type Einsatznummer_field e-1", "type Schadenart_field THL", "type Einsatzleiter_field Schulz", "click Tab3", "click BtnEinsatz_Anlegen_inDB"]);
+        Assert.Contains("Geändert: Einsatznummer e-1 THL", page);
+        Assert.Equal("Schulz", Stored(shell, "einsatz", "einsatzleiter"));
+    }
+
+    // Taking part needs a ten-digit incident number: another one is refused before the wizard opens.
+    [Fact]
+    public async Task TakingPartInAnIncidentWithoutATenDigitNumberIsRefused()
+    {
+        await using var shell = await Shell.StartAsync();
+        Seed(shell, "einsatz", Einsatz("2026-01", "Brand"));
+        var page = shell.Run([.. Shell.Login(), "click BtnBeteiligung", "click Btn_Einsatzbeteiligung", "select CollectionView_Einsaetze 0"]);
+        Assert.Contains("Ungültige Einsatznummer.", page);
+        Assert.DoesNotContain("FahrzeugPicker", shell.Run("OK"));
+    }
 }
