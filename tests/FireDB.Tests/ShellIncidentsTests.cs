@@ -76,10 +76,13 @@ public class ShellIncidentsTests
             ["nutzung_pa_geraet_id"] = p.Item2, ["einsatznummer"] = "101", ["mitglied_id"] = Guid.NewGuid().ToString(),
             ["mitgliedvorname"] = p.Item1, ["mitgliednachname"] = "X", ["pageraet_id"] = p.Item2, ["pa_maske_id"] = p.Item2 + 10, ["created_at"] = "2026-12-01T10:00:00",
         })]);
+        Seed(shell, "einsatzteilnahmen", new JsonObject { ["einsatznummer"] = "101", ["mitglied_id"] = shell.Server.State.Admin!["mitglied_id"]!.ToString(), ["funktion"] = "Maschinist", ["fahrzeug_kennung"] = "1-46-1" });
         shell.Run(Open("Einsatzbericht"));
         var page = shell.Run("click BtnEinsatzberichtSuchePopup", "select CollectionView_EinsatzSuche 0", "Bearbeiten", "click Tab3", "click BtnEinsatzbericht_Anlegen_inDB");
         Assert.Contains("Der Einsatzbericht-Text darf nicht leer sein.", page);
-        page = shell.Run("OK", "click Tab2", "type EinsatzberichtText_field Feuer gelöscht.", "select List 0", "select List 1", "click pageraetfzgzuweisung.png");
+        page = shell.Run("OK", "click Tab2", "click BtnEinsatzteilnehmerOverlay");   // who took part, from Einsatzbeteiligung
+        Assert.Contains("Maschinist", page);
+        page = shell.Run("click Schließen", "type EinsatzberichtText_field Feuer gelöscht.", "select List 0", "select List 1", "click pageraetfzgzuweisung.png");
         Assert.Contains("Anna", page);
         Assert.Contains("Ben", page);
         page = shell.Run("click Schließen", "click Tab3", "click BtnEinsatzbericht_Anlegen_inDB");
@@ -87,6 +90,7 @@ public class ShellIncidentsTests
         Assert.Equal("Feuer gelöscht.", Stored(shell, "einsatzbericht", "einsatzberichttext"));
         Assert.Equal("[\"f1\",\"f2\"]", Stored(shell, "einsatzbericht", "fahrzeuge_snapshot").Replace("\n", "").Replace(" ", ""));
         Assert.Equal("Feuer gelöscht.", Stored(shell, "einsatzberichttext", "bericht_text"));
+        Assert.Contains("\"funktion\": \"Maschinist\"", Stored(shell, "einsatzbericht", "teilnehmer_snapshot"));
 
         page = shell.Run("OK", "click BtnEinsatzbericht_FelderLeeren", "click BtnEinsatzberichtSuchePopup", "select CollectionView_EinsatzSuche 0", "Bearbeiten", "click Tab2");
         Assert.Contains("EinsatzberichtText_field: \"Feuer gelöscht.\"", page);
