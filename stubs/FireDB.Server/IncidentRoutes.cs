@@ -1,7 +1,7 @@
 // Stand-in for the FireDB server: the incident area's routes that compute from what is stored:
 // the participations in incidents (einsatzteilnahmen) with the member's name and the vehicle's type,
-// kept one per member and incident (upsert), and the incidents a member took part in; the duties'
-// participations (one per member and duty); both exported as XLSX, one row a participant; a member's
+// kept one per member and incident (upsert), and the incidents a member took part in; the incidents'
+// and the duties' participations exported as XLSX, one row a participant; a member's
 // KoAtEx records exported (CSV or XLSX, one row each; per incident as a PDF) and deleted; the incidents' documentation
 // entries that devices write, listed per incident (filters, order, pages by cursor) and deleted
 // (kept with the deletion marked, as an audit trail).
@@ -52,19 +52,6 @@ public static class IncidentRoutes
         api.MapGet("/einsatzteilnahmen/export", (string? einsatznummer) => Export($"Einsatz_{einsatznummer}_Teilnahmen", "xlsx", TeilnahmeColumns,
             Rows(state, einsatznummer).Select(t => TeilnahmeColumns.Select(c => Cell(t[c])).ToArray())));
 
-        api.MapGet("/dienstteilnahmen", (string? dienstnummer) => Results.Json(DienstRows(state, dienstnummer)));
-        api.MapPost("/dienstteilnahmen", async (HttpRequest r) =>
-        {
-            var body = await Json.ReadObjectAsync(r);
-            lock (state.Gate)
-            {
-                var list = state.Collection("dienstteilnahmen");
-                if (list.Any(t => Json.Text(t["dienstnummer"]) == Json.Text(body["dienstnummer"]) && string.Equals(Json.Text(t["mitglied_id"]), Json.Text(body["mitglied_id"]), StringComparison.OrdinalIgnoreCase)))
-                    return Results.Json(0);
-                list.Add(body);
-                return Results.Json(1);
-            }
-        });
         api.MapGet("/dienstteilnahmen/export", (string? dienstnummer) => Export($"Dienst_{dienstnummer}_Teilnahmen", "xlsx", DienstColumns,
             DienstRows(state, dienstnummer).Select(t => DienstColumns.Select(c => Cell(t[c])).ToArray())));
 
@@ -101,7 +88,7 @@ public static class IncidentRoutes
     private static readonly string[] TeilnahmeColumns = ["einsatznummer", "mitglied_vorname", "mitglied_nachname", "fahrzeug_kennung", "fahrzeug_typ", "funktion", "pa_getragen"];
     private static readonly string[] DienstColumns = ["dienstnummer", "mitgliedvorname", "mitgliednachname"];
 
-    /// <summary>The participations of one duty, each with its duty's id and the member's names.</summary>
+    /// <summary>The participations of one duty (kept by the duties' routes), each with the member's names.</summary>
     private static List<JsonObject> DienstRows(ServerState state, string? dienstnummer)
     {
         lock (state.Gate)
@@ -109,7 +96,6 @@ public static class IncidentRoutes
             {
                 var member = state.FindUserById(Json.Text(t["mitglied_id"]));
                 var row = (JsonObject)t.DeepClone();
-                row["dienst_id"] = Json.Text(state.Collection("dienst").FirstOrDefault(d => Json.Text(d["dienstnummer"]) == dienstnummer)?["dienst_id"]) ?? Guid.Empty.ToString();
                 row["mitgliedvorname"] = Json.Field(member, "VORNAME") ?? Json.Field(member, "display_name");
                 row["mitgliednachname"] = Json.Field(member, "NACHNAME") ?? "";
                 return row;
