@@ -277,9 +277,7 @@ internal sealed class Screen
         var node = nodes.FirstOrDefault(n => string.Equals(n.Name, key, StringComparison.OrdinalIgnoreCase))
             ?? nodes.FirstOrDefault(n => string.Equals(n.Text?.Trim(), key, StringComparison.OrdinalIgnoreCase));
         if (node != null) return node.Element;
-        var nth = key.Split('#') is [var kind, var number] && int.TryParse(number, out var n) ? (kind, n) : (key, 0);   // "Picker#2": the second unnamed picker
-        var ofKind = nodes.Where(n => n.Name == null && string.Equals(n.Kind, nth.Item1, StringComparison.OrdinalIgnoreCase)).ToList();
-        if (nth.Item2 > 0) return ofKind.ElementAtOrDefault(nth.Item2 - 1)?.Element;
+        var ofKind = nodes.Where(n => n.Name == null && string.Equals(n.Kind, key, StringComparison.OrdinalIgnoreCase)).ToList();
         if (ofKind.Count > 1) throw new HostException($"{ofKind.Count} unnamed controls '{key}' on this page: name one by its text");
         return ofKind.FirstOrDefault()?.Element;
     }

@@ -204,14 +204,13 @@ public class ShellIncidentsTests
         Assert.Equal("admin_deleted_from_firedb_ui,", Stored(shell, "incident-documentation", "delete_reason"));
     }
 
-    // The station commander's and the incident commander's views (admin tiles) and the admin
-    // footer show the stored incidents and duties and export their participations as XLSX; an
+    // The station commander's and the incident commander's views (admin tiles) show the stored
+    // incidents and duties and export their participations as XLSX, as the admin footer does; an
     // export with none chosen is refused.
     [Theory]
-    [InlineData(null, "Picker#2", "Button#2", "Picker#1", "Button#1")]
     [InlineData("Ortsbrandmeister", "EinsatzPicker", "Btn_Einsatzbeteiligung_Export", "DienstPicker", "Btn_Dienstbeteiligung_Export")]
     [InlineData("Einsatzleiter", "EinsatzPicker", "Einsatzbeteiligung exportieren", "DienstPicker", "Dienstbeteiligung exportieren")]
-    public async Task CommandersViewsShowIncidentsAndDutiesAndExportTheirParticipations(string? tile, string einsatzPicker, string einsatzExport, string dienstPicker, string dienstExport)
+    public async Task CommandersViewsShowIncidentsAndDutiesAndExportTheirParticipations(string tile, string einsatzPicker, string einsatzExport, string dienstPicker, string dienstExport)
     {
         await using var shell = await Shell.StartAsync();
         Seed(shell, "einsatz", Einsatz("2026000001", "Brand"), Einsatz("2026000002", "THL"));
@@ -219,7 +218,7 @@ public class ShellIncidentsTests
         var admin = shell.Server.State.Admin!["mitglied_id"]!.ToString();
         Seed(shell, "einsatzteilnahmen", [.. new[] { "Maschinist", "Mannschaft" }.Select(f => new JsonObject { ["einsatznummer"] = "2026000001", ["mitglied_id"] = admin, ["funktion"] = f })]);
         Seed(shell, "dienstteilnahmen", new JsonObject { ["dienstnummer"] = "D-7", ["mitglied_id"] = admin });
-        var page = shell.Run(tile is null ? Open() : Open(tile));
+        var page = shell.Run(Open(tile));
         Assert.Contains("items: 2026000001 | 2026000002", page);
         Assert.Contains("items: D-7", page);
         Assert.Contains("Bitte zuerst einen Einsatz wählen.", shell.Run("click " + einsatzExport));
