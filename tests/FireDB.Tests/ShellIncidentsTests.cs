@@ -1,4 +1,8 @@
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using DocumentFormat.OpenXml.Packaging;
+using Row = DocumentFormat.OpenXml.Spreadsheet.Row;
+using Cell = DocumentFormat.OpenXml.Spreadsheet.Cell;
 using Xunit;
 
 namespace FireDB.Tests;
@@ -72,10 +76,13 @@ public class ShellIncidentsTests
             ["nutzung_pa_geraet_id"] = p.Item2, ["einsatznummer"] = "101", ["mitglied_id"] = Guid.NewGuid().ToString(),
             ["mitgliedvorname"] = p.Item1, ["mitgliednachname"] = "X", ["pageraet_id"] = p.Item2, ["pa_maske_id"] = p.Item2 + 10, ["created_at"] = "2026-12-01T10:00:00",
         })]);
+        Seed(shell, "einsatzteilnahmen", new JsonObject { ["einsatznummer"] = "101", ["mitglied_id"] = shell.Server.State.Admin!["mitglied_id"]!.ToString(), ["funktion"] = "Maschinist", ["fahrzeug_kennung"] = "1-46-1" });
         shell.Run(Open("Einsatzbericht"));
         var page = shell.Run("click BtnEinsatzberichtSuchePopup", "select CollectionView_EinsatzSuche 0", "Bearbeiten", "click Tab3", "click BtnEinsatzbericht_Anlegen_inDB");
         Assert.Contains("Der Einsatzbericht-Text darf nicht leer sein.", page);
-        page = shell.Run("OK", "click Tab2", "type EinsatzberichtText_field Feuer gelöscht.", "select List 0", "select List 1", "click pageraetfzgzuweisung.png");
+        page = shell.Run("OK", "click Tab2", "click BtnEinsatzteilnehmerOverlay");   // who took part, from Einsatzbeteiligung
+        Assert.Contains("Maschinist", page);
+        page = shell.Run("click Schließen", "type EinsatzberichtText_field Feuer gelöscht.", "select List 0", "select List 1", "click pageraetfzgzuweisung.png");
         Assert.Contains("Anna", page);
         Assert.Contains("Ben", page);
         page = shell.Run("click Schließen", "click Tab3", "click BtnEinsatzbericht_Anlegen_inDB");
@@ -83,6 +90,7 @@ public class ShellIncidentsTests
         Assert.Equal("Feuer gelöscht.", Stored(shell, "einsatzbericht", "einsatzberichttext"));
         Assert.Equal("[\"f1\",\"f2\"]", Stored(shell, "einsatzbericht", "fahrzeuge_snapshot").Replace("\n", "").Replace(" ", ""));
         Assert.Equal("Feuer gelöscht.", Stored(shell, "einsatzberichttext", "bericht_text"));
+        Assert.Contains("\"funktion\": \"Maschinist\"", Stored(shell, "einsatzbericht", "teilnehmer_snapshot"));
 
         page = shell.Run("OK", "click BtnEinsatzbericht_FelderLeeren", "click BtnEinsatzberichtSuchePopup", "select CollectionView_EinsatzSuche 0", "Bearbeiten", "click Tab2");
         Assert.Contains("EinsatzberichtText_field: \"Feuer gelöscht.\"", page);
@@ -121,5 +129,136 @@ public class ShellIncidentsTests
         Assert.Contains("Teilnehmer – #2026000001", page);
         Assert.Contains("Maschinist", page);
         Assert.Contains("PA: True", page);
+    }
+
+    // Mitgliederverwaltung "KoAtEx-Doku": the member records exposures for two incidents (none
+    // without an incident), exports them as the view offers and deletes them.
+    [Fact]
+    public async Task MemberRecordsExposuresPerIncidentExportsAndDeletesThem()
+    {
+        await using var shell = await Shell.StartAsync();
+        Seed(shell, "einsatz", Einsatz("2026000001", "Brand"), Einsatz("2026000002", "THL"));
+        var page = shell.Run([.. Shell.Login(), "click BtnMitgliederverwaltung", "click Mv_KoAtExDoku", "click Neuen Eintrag"]);
+        Assert.Contains("Bitte Einsatz auswählen.", page);
+        page = shell.Run("OK", "pick PickerEinsatz 2026000001 • Brand", "click Neuen Eintrag", "check koatex_es_brand", "check koatex_ea_bbk", "check CbRauchgas",
+            "check CbPpe", "type EntryDauer 45", "type EntryGefahrstoff Rauch", "click Senden");
+        Assert.Contains("Eintrag wurde angelegt.", page);
+        page = shell.Run("OK", "pick PickerEinsatz 2026000002 • THL", "click Neuen Eintrag", "check koatex_ea_th", "check CbAsbest", "click Senden", "OK");
+        Assert.Contains("ListEintraege: 2 items", page);
+        Assert.Contains("Expositionen: Asbestverdacht", page);
+        Assert.Equal("2026000001,2026000002", Stored(shell, "koatex_doku", "einsatznummer"));
+
+        page = shell.Run("pick PickerFormat xlsx", "click Export");
+        var path = page.Split('\n').Single(l => l.Contains("KoAtEx_Dokumentation.xlsx")).Trim();
+        shell.Run("OK");   // the view writes the file until its alert is answered
+        try
+        {
+            using var xlsx = SpreadsheetDocument.Open(path, false);
+            var rows = xlsx.WorkbookPart!.WorksheetParts.Single().Worksheet.Descendants<Row>().Select(r => string.Join("|", r.Elements<Cell>().Select(c => c.InnerText))).ToList();
+            Assert.Equal(3, rows.Count);
+            Assert.StartsWith("2026000001|", rows[1]);
+            Assert.Contains("|Brand im Wohngebäude|Brandbekämpfung|Rauchgase|true|false|45|Rauch|", rows[1]);
+        }
+        finally { File.Delete(path); }
+
+        page = shell.Run("click btn_home", "click BtnAdmin", "click KoAtEx per Einsatz");   // the records per incident
+        Assert.Contains("LblStatus: 2 Einsätze", page);
+        page = shell.Run("select CvEinsaetze 0");
+        Assert.Contains("CvTeilnehmer: 1 items", page);
+        Assert.Contains("Rauchgase", page);
+        page = shell.Run("click Export");   // the incident's records as PDF
+        var pdf = page.Split('\n').Single(l => l.Contains("KoAtEx_Einsatz_2026000001.pdf")).Trim();
+        shell.Run("OK");
+        try { Assert.Matches("^%PDF-1.4(.|\n)*Brand im Wohngeb.ude \\| Brandbek.mpfung \\| Rauchgase \\| true", File.ReadAllText(pdf, System.Text.Encoding.Latin1)); }
+        finally { File.Delete(pdf); }
+
+        page = shell.Run("click icon_no.png", "click btn_home", "click BtnMitgliederverwaltung", "click Mv_KoAtExDoku", "click Meine Einträge löschen", "Ja, löschen");
+        Assert.Contains("2 Einträge gelöscht.", page);
+        Assert.Equal("", Stored(shell, "koatex_doku", "einsatznummer"));
+    }
+
+    // Admin "Einsatzdokumentation": the entries devices wrote for an incident are read back, filtered
+    // by type, shown in detail, and one is deleted (kept on the server with its deletion marked).
+    [Fact]
+    public async Task IncidentDocumentationIsReadBackFilteredAndAnEntryDeleted()
+    {
+        await using var shell = await Shell.StartAsync();
+        var einsatz = Einsatz("2026000001", "Brand");
+        Seed(shell, "einsatz", einsatz);
+        using var device = new HttpClient { BaseAddress = new Uri(Shell.ServerAddress) };
+        foreach (var (type, text) in new[] { ("note", "Lage erkundet"), ("message", "Nachalarmierung") })
+            (await device.PostAsJsonAsync($"api/v1/incidents/{einsatz["einsatz_id"]}/documentation", new
+            {
+                event_type = type, event_category = "documentation", source_app = "firebuddy", free_text = text, occurred_at_utc = DateTime.UtcNow,
+            })).EnsureSuccessStatusCode();
+
+        var page = shell.Run([.. Open("Einsatzdokumentation"), "click Aktualisieren"]);
+        Assert.Contains("2 Einträge geladen.", page);
+        Assert.Contains("Lage erkundet | GPS: not_required", page);
+        Assert.Contains("Bitte zuerst einen Eintrag auswählen.", shell.Run("click Eintrag löschen"));
+        page = shell.Run("OK", "select List 0");
+        Assert.Contains("Label: Lage erkundet", page);
+        page = shell.Run("click Eintrag löschen", "Löschen");
+        Assert.Contains("1 Einträge geladen.", page);
+        Assert.DoesNotContain("Lage erkundet", page);
+        Assert.Equal("admin_deleted_from_firedb_ui,", Stored(shell, "incident-documentation", "delete_reason"));
+    }
+
+    // The station commander's and the incident commander's views (admin tiles) show the stored
+    // incidents and duties and export their participations as XLSX, as the admin footer does; an
+    // export with none chosen is refused.
+    [Theory]
+    [InlineData("Ortsbrandmeister", "EinsatzPicker", "Btn_Einsatzbeteiligung_Export", "DienstPicker", "Btn_Dienstbeteiligung_Export")]
+    [InlineData("Einsatzleiter", "EinsatzPicker", "Einsatzbeteiligung exportieren", "DienstPicker", "Dienstbeteiligung exportieren")]
+    public async Task CommandersViewsShowIncidentsAndDutiesAndExportTheirParticipations(string tile, string einsatzPicker, string einsatzExport, string dienstPicker, string dienstExport)
+    {
+        await using var shell = await Shell.StartAsync();
+        Seed(shell, "einsatz", Einsatz("2026000001", "Brand"), Einsatz("2026000002", "THL"));
+        Seed(shell, "dienst", new JsonObject { ["dienst_id"] = Guid.NewGuid().ToString(), ["dienstnummer"] = "D-7", ["dienststartdatum"] = "2026-03-06T19:00:00" });
+        var admin = shell.Server.State.Admin!["mitglied_id"]!.ToString();
+        Seed(shell, "einsatzteilnahmen", [.. new[] { "Maschinist", "Mannschaft" }.Select(f => new JsonObject { ["einsatznummer"] = "2026000001", ["mitglied_id"] = admin, ["funktion"] = f })]);
+        Seed(shell, "dienstteilnahmen", new JsonObject { ["dienstnummer"] = "D-7", ["mitglied_id"] = admin });
+        var page = shell.Run(Open(tile));
+        Assert.Contains("items: 2026000001 | 2026000002", page);
+        Assert.Contains("items: D-7", page);
+        Assert.Contains("Bitte zuerst einen Einsatz wählen.", shell.Run("click " + einsatzExport));
+
+        foreach (var (picker, item, button, rows) in new[] { (einsatzPicker, "2026000001", einsatzExport, 3), (dienstPicker, "D-7", dienstExport, 2) })
+        {
+            page = shell.Run("OK", $"pick {picker} {item}", "click " + button);
+            var path = page.Split('\n').Single(l => l.Contains("Gespeichert: ")).Split("Gespeichert: ")[1].Trim();
+            shell.Run("OK");
+            try
+            {
+                using var xlsx = SpreadsheetDocument.Open(path, false);
+                var cells = xlsx.WorkbookPart!.WorksheetParts.Single().Worksheet.Descendants<Row>().Select(r => string.Join("|", r.Elements<Cell>().Select(c => c.InnerText))).ToList();
+                Assert.Equal(rows, cells.Count);
+                Assert.StartsWith(item + "|admin|", cells[1]);
+            }
+            finally { File.Delete(path); }
+        }
+    }
+
+    // A new form whose number an incident already has (in another case) updates that incident
+    // rather than storing a second one.
+    [Fact]
+    public async Task SavingAnExistingIncidentNumberUpdatesInsteadOfDuplicating()
+    {
+        await using var shell = await Shell.StartAsync();
+        Seed(shell, "einsatz", Einsatz("E-1", "Brand"));
+        var page = shell.Run([.. Open("Einsätze"), "type Einsatznummer_field e-1", "type Schadenart_field THL", "type Einsatzleiter_field Schulz", "click Tab3", "click BtnEinsatz_Anlegen_inDB"]);
+        Assert.Contains("Geändert: Einsatznummer e-1 THL", page);
+        Assert.Equal("Schulz", Stored(shell, "einsatz", "einsatzleiter"));
+    }
+
+    // Taking part needs a ten-digit incident number: another one is refused before the wizard opens.
+    [Fact]
+    public async Task TakingPartInAnIncidentWithoutATenDigitNumberIsRefused()
+    {
+        await using var shell = await Shell.StartAsync();
+        Seed(shell, "einsatz", Einsatz("2026-01", "Brand"));
+        var page = shell.Run([.. Shell.Login(), "click BtnBeteiligung", "click Btn_Einsatzbeteiligung", "select CollectionView_Einsaetze 0"]);
+        Assert.Contains("Ungültige Einsatznummer.", page);
+        Assert.DoesNotContain("FahrzeugPicker", shell.Run("OK"));
     }
 }
