@@ -3,6 +3,7 @@
 // cash-desk checkout, the accounts (cash box, one per member) with their bookings, balances and
 // journals, invoice booking and cancellation, article icons and the maintenance reset.
 using System.Globalization;
+using System.Text;
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -32,7 +33,7 @@ public static class DrinkRoutes
                 if (Refusal(state, lines) is { } refused) return refused;
                 body["verbrauch_id"] = Guid.NewGuid().ToString("D");
                 state.Collection("getraenke/verbrauch").Add(body);
-                foreach (var (id, menge) in lines) Move(state, id!, -menge, "verbrauch:" + Json.Text(body["verbrauchTyp"]));
+                foreach (var (id, menge) in lines) Move(state, id!, -menge, "verbrauch:" + Json.Text(body["verbrauchTyp"]), new JsonObject { ["bemerkung"] = Json.Text(body["quelleLabel"]) ?? Json.Text(body["bemerkung"]) });
                 return Results.Json(body.DeepClone(), statusCode: 201);
             }
         });
@@ -48,7 +49,7 @@ public static class DrinkRoutes
                 if (string.IsNullOrWhiteSpace(mitgliedId)) return Detail(400, "mitglied_id fehlt.");
                 if (Refusal(state, lines) is { } refused) return refused;
                 decimal total = lines.Sum(l => l.Menge * Dec(Find(state, Artikel, "getraenke_artikel_id", l.Id)!["getraenke_vkpreis"]));
-                foreach (var (id, menge) in lines) Move(state, id!, -menge, "verkauf");
+                foreach (var (id, menge) in lines) Move(state, id!, -menge, "verkauf", new JsonObject { ["kaeufer_name"] = Json.Text(body["mitglied_name"]) });
                 var meta = new JsonObject { ["kind"] = "verbrauch", ["mitglied_id"] = mitgliedId, ["mitglied_name"] = Json.Text(body["mitglied_name"]) };
                 var konto = EnsureKonto(state, "mitglied", mitgliedId, Json.Text(body["mitglied_name"]));
                 var journalId = Book(state, Json.Text(body["beschreibung"]) ?? "Verkauf", meta, (konto, -total, "verbrauch"), (EnsureKonto(state, "kasse", null, "Kasse"), total, "verbrauch"));
@@ -97,7 +98,7 @@ public static class DrinkRoutes
                 if (rechnung is null) return Detail(404, "Rechnung nicht gefunden.");
                 if (!string.IsNullOrEmpty(Json.Text(rechnung["journal_id"]))) return Detail(409, "Rechnung ist bereits gebucht.");
                 foreach (var p in (rechnung["positionen"] as JsonArray ?? []).OfType<JsonObject>().Where(p => Json.Text(p["getraenke_artikel_id"]) is { Length: > 0 }))
-                    Move(state, Json.Text(p["getraenke_artikel_id"])!, Dec(p["menge"]), "zugang");
+                    Move(state, Json.Text(p["getraenke_artikel_id"])!, Dec(p["menge"]), "zugang", new JsonObject { ["rechnungsnummer"] = Json.Text(rechnung["rechnungsnummer"]), ["rechnung_position"] = p["pos_nr"]?.DeepClone() });
                 var meta = new JsonObject { ["kind"] = "rechnung", ["rechnung_id"] = rechnungId, ["beschreibung"] = Json.Text(rechnung["rechnungsnummer"]) };
                 var journalId = Book(state, "Rechnung " + Json.Text(rechnung["rechnungsnummer"]), meta, (EnsureKonto(state, "kasse", null, "Kasse"), -Dec(rechnung["rechnungsbetrag_cent"]) / 100m, "rechnung"));
                 rechnung["journal_id"] = journalId;
@@ -175,6 +176,16 @@ public static class DrinkRoutes
             }
         });
 
+        // The balance sheet: stock movements of a period, the stock at a day, the cash box's or the members' journal, the top outflows/inflows; and as PDF.
+        api.MapPost("/getraenke/buchhaltung/bilanz", async (HttpRequest r) => Results.Json(new { rows = Bilanz(state, await Json.ReadObjectAsync(r)) }));
+        api.MapPost("/getraenke/buchhaltung/bilanz/pdf", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var lines = Bilanz(state, body).Select(row => string.Join("  ", new[] { "created_at", "bewegung_typ", "getraenke_marke", "getraenke_name", "getraenke_groesse", "beschreibung", "menge", "amount_eur" }
+                .Select(f => Json.Text(row[f])).Where(v => !string.IsNullOrWhiteSpace(v))));
+            return Results.File(Pdf([Json.Text(body["title"]) ?? "Bilanz", .. lines]), "application/pdf");
+        });
+
         api.MapPost("/getraenke/wartung/reset_bestellungen_rechnungen", () =>
         {
             lock (state.Gate) { state.Collection("getraenke/bestellungen").Clear(); state.Collection("getraenke/rechnungen").Clear(); }
@@ -230,8 +241,71 @@ public static class DrinkRoutes
         };
     }
 
-    private static void Move(ServerState state, string artikelId, decimal menge, string typ) =>
-        state.Collection(Bewegungen).Add(new JsonObject { ["getraenke_artikel_id"] = artikelId, ["menge"] = menge, ["bewegung_typ"] = typ, ["created_at"] = DateTime.Now.ToString("s") });
+    private static void Move(ServerState state, string artikelId, decimal menge, string typ, JsonObject? details = null)
+    {
+        var move = details ?? new JsonObject();
+        (move["getraenke_artikel_id"], move["menge"], move["bewegung_typ"], move["created_at"]) = (artikelId, menge, typ, DateTime.Now.ToString("s"));
+        state.Collection(Bewegungen).Add(move);
+    }
+
+    private static List<JsonObject> Bilanz(ServerState state, JsonObject req)
+    {
+        // The PDF request may carry its fields under their C# names (reportType, dateFrom, dateTo) only.
+        var typ = Json.Text(req["report_type"]) ?? Json.Text(req["reportType"]) ?? "lager_zeitraum";
+        DateTime from = DateTime.TryParse(Json.Text(req["date_from"]) ?? Json.Text(req["dateFrom"]), out var f) ? f : DateTime.MinValue;
+        DateTime to = (DateTime.TryParse(Json.Text(req["stichtag"]) ?? Json.Text(req["date_to"]) ?? Json.Text(req["dateTo"]), out var t) ? t : DateTime.Today).AddDays(1);
+        var artikelId = Json.Text(req["artikel_id"]);
+        lock (state.Gate)
+        {
+            JsonObject WithArtikel(JsonObject row, string? id)
+            {
+                var a = Find(state, Artikel, "getraenke_artikel_id", id);
+                foreach (var field in new[] { "getraenke_marke", "getraenke_name", "getraenke_variante", "getraenke_groesse", "no_sale" }) row[field] = a?[field]?.DeepClone();
+                return row;
+            }
+            if (typ is "kasse_journal" or "mitglied_journal")
+            {
+                var konten = state.Collection(Konten).Where(k => Json.Text(k["typ"]) == (typ == "kasse_journal" ? "kasse" : "mitglied")).Select(k => Json.Text(k["konto_id"])).ToHashSet();
+                return state.Collection(Buchungen).Where(b => konten.Contains(Json.Text(b["konto_id"])) && Date(b) >= from && Date(b) < to).OrderBy(Date)
+                    .Select(b => new JsonObject { ["created_at"] = Json.Text(b["created_at"]), ["bewegung_typ"] = Json.Text(b["typ"]), ["beschreibung"] = Json.Text(b["beschreibung"]), ["amount_eur"] = Dec(b["amount_eur"]) }).ToList();
+            }
+            var moves = state.Collection(Bewegungen).Where(b => (artikelId is null || Json.Text(b["getraenke_artikel_id"]) == artikelId) && Date(b) < to).ToList();
+            if (typ == "lager_stichtag")
+                return state.Collection(Artikel).Where(a => artikelId is null || Json.Text(a["getraenke_artikel_id"]) == artikelId).Select(a => WithArtikel(new JsonObject
+                    { ["menge"] = moves.Where(b => Json.Text(b["getraenke_artikel_id"]) == Json.Text(a["getraenke_artikel_id"])).Sum(b => Dec(b["menge"])) }, Json.Text(a["getraenke_artikel_id"]))).ToList();
+            moves = moves.Where(b => Date(b) >= from).ToList();
+            if (typ is "lager_top_abgaenge" or "lager_top_zugaenge")
+                return moves.Where(b => typ == "lager_top_zugaenge" ? Dec(b["menge"]) > 0 : Dec(b["menge"]) < 0).GroupBy(b => Json.Text(b["getraenke_artikel_id"]))
+                    .Select(g => WithArtikel(new JsonObject { ["menge"] = Math.Abs(g.Sum(b => Dec(b["menge"]))) }, g.Key)).OrderByDescending(row => Dec(row["menge"])).ToList();
+            return moves.OrderBy(Date).Select(b => WithArtikel((JsonObject)b.DeepClone(), Json.Text(b["getraenke_artikel_id"]))).ToList();
+        }
+    }
+
+    /// <summary>A one-page PDF with the lines as text (Helvetica, WinAnsi).</summary>
+    private static byte[] Pdf(List<string> lines)
+    {
+        var text = new StringBuilder("BT /F1 9 Tf 11 TL 40 800 Td\n");
+        foreach (var line in lines) text.Append('(').Append(line.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)")).Append(") '\n");
+        text.Append("ET");
+        string[] objects =
+        [
+            "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
+            $"<< /Length {Encoding.Latin1.GetByteCount(text.ToString())} >>\nstream\n{text}\nendstream",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
+        ];
+        var pdf = new StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (var i = 0; i < objects.Length; i++)
+        {
+            offsets.Add(Encoding.Latin1.GetByteCount(pdf.ToString()));
+            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+        }
+        var xref = Encoding.Latin1.GetByteCount(pdf.ToString());
+        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n").Append(string.Concat(offsets.Select(o => $"{o:D10} 00000 n \n")));
+        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        return Encoding.Latin1.GetBytes(pdf.ToString());
+    }
 
     /// <summary>The account of the cash box, or of one member, made on first use.</summary>
     private static string EnsureKonto(ServerState state, string typ, string? mitgliedId, string? name)

@@ -168,4 +168,22 @@ public class ShellDrinksTests
         Assert.Contains("Bestand: 12", page);
         Assert.Single(shell.Server.State.Collection("getraenke/verbrauch"));
     }
+
+    // The balance sheet: an empty period is reported, the cash box's journal lists the deposit and withdrawal, its PDF is saved with them.
+    [Fact]
+    public async Task TheBalanceSheetListsTheCashJournalAndSavesItsPdf()
+    {
+        await using var shell = await OpenKasseAsync();
+        shell.Run("click Einzahlung", "type EnAmount 50", "type EnBem Wechselgeld", "click Speichern", "ok", "click Entnahme", "type EnAmount 12,50", "type EnBem Pfand", "click Speichern", "ok",
+            "click btn_back", "click BtnGetraenkeBilanz");
+        Assert.Contains("Keine Einträge gefunden.", shell.Run("click Laden"));
+        var page = shell.Run("ok", "pick PkReport Kasse – Journal Zeitraum (kasse_journal)", "click Laden");
+        Assert.Contains("Einträge: 2", page);
+        Assert.Contains("-12.50 €", page);
+        Assert.Contains("PDF gespeichert.", shell.Run("click PDF Export"));
+        var pdf = File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), $"Getraenke_Bericht_kasse_journal_{DateTime.Now:ddMMyyyy}.pdf"));
+        Assert.StartsWith("%PDF", pdf);
+        Assert.Contains("Wechselgeld", pdf);
+        Assert.Contains("Pfand  -12.50", pdf);
+    }
 }
