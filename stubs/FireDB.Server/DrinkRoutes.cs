@@ -113,7 +113,11 @@ public static class DrinkRoutes
                 var rechnung = state.Collection("getraenke/rechnungen").FirstOrDefault(x => Json.Text(x["rechnung_id"]) == rechnungId);
                 if (rechnung is null) return Detail(404, "Rechnung nicht gefunden.");
                 if (Json.Text(rechnung["is_storniert"]) == "true") return Detail(409, "Rechnung ist bereits storniert.");
+                if (string.IsNullOrEmpty(Json.Text(rechnung["journal_id"]))) return Detail(409, "Nur gebuchte Rechnungen können storniert werden.");
                 (rechnung["is_storniert"], rechnung["storno_datum"], rechnung["storno_bemerkung"]) = (true, DateTime.UtcNow, Json.Text(body["bemerkung"]));
+                // The cancellation takes the invoice's receipt back out of stock.
+                foreach (var p in (rechnung["positionen"] as JsonArray ?? []).OfType<JsonObject>().Where(p => Json.Text(p["getraenke_artikel_id"]) is { Length: > 0 }))
+                    Move(state, Json.Text(p["getraenke_artikel_id"])!, -Dec(p["menge"]), "storno", new JsonObject { ["rechnungsnummer"] = Json.Text(rechnung["rechnungsnummer"]), ["bemerkung"] = Json.Text(body["bemerkung"]) });
                 return Results.NoContent();
             }
         });

@@ -93,6 +93,9 @@ public class ShellDrinksTests
         var bestellung = Assert.Single(shell.Server.State.Collection("getraenke/bestellungen"));
         Assert.Contains("24 x Brau Pils", bestellung["dokument"]!.ToString());
         Assert.Contains("12 x Quelle Wasser", bestellung["dokument"]!.ToString());
+        // Managing the orders: the order is deleted.
+        Assert.Contains("Bestellung gelöscht.", shell.Run("click BtnBestellungenVerwalten", "select CvBestellungen 0", "Löschen", "Ja"));
+        Assert.Empty(shell.Server.State.Collection("getraenke/bestellungen"));
     }
 
 
@@ -151,6 +154,10 @@ public class ShellDrinksTests
         Assert.Contains($"Rechnung R{DateTime.Today:yyyyMMdd}-01", page);
         Assert.Contains("-26,40 €", page);
         Assert.Contains("CvOpenOrders: 0 items", shell.Run("click btn_back"));
+        // Managing the invoices: the booked invoice is cancelled, which takes its receipt back out of stock.
+        page = shell.Run("click BtnRechnungenVerwalten", "select CvRechnungen 0", "Storno", "Doppelrechnung", "Ja");
+        Assert.Contains("Rechnung wurde storniert.", page);
+        Assert.Equal(0m, shell.Server.State.Collection("getraenke/lager/bewegungen").Sum(b => (decimal)b["menge"]!));
     }
 
     // The stock follows the booked receipt, a consumption (a zero quantity refused) and a sale.
