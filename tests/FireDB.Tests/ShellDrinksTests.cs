@@ -22,12 +22,16 @@ public class ShellDrinksTests
         shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1.50"), "type EntBarcode 4002", "type EntMarke Quelle", "type EntName Wasser", "type EntVk 0.80"]);
         var page = shell.Run("click Speichern");
         Assert.Contains("Bitte Barcode/Marke/Name/Größe ausfüllen.", page);
-        page = shell.Run("ok", "type EntGroesse 0.7", "click Speichern", "select Cv 0", "type EntVk 1.70", "click Speichern", "select Cv 1", "click Löschen", "Löschen");
+        page = shell.Run("ok", "type EntGroesse 0.7", "click Speichern", "select Cv 0", "type EntVk 1.70", "type EntMinimum 10", "click Speichern", "select Cv 1", "click Löschen", "Löschen");
         Assert.Contains("List Cv: 1 items", page);
         var artikel = Assert.Single(shell.Server.State.Collection("getraenke/artikel"));
         Assert.Equal(("Pils", "1.70"), (artikel["getraenke_name"]!.ToString(), artikel["getraenke_vkpreis"]!.ToJsonString()));
 
-        page = shell.Run("click Schließen", "click BtnLieferanten", "type EntLieferName Getränke Nord", "click Speichern");
+        // Below its minimum stock, the article is among the stock warnings.
+        page = shell.Run("click Schließen");
+        Assert.Contains("CvStockWarning: 1 items", page);
+        Assert.Contains("Minimum: 10", page);
+        page = shell.Run("click BtnLieferanten", "type EntLieferName Getränke Nord", "click Speichern");
         Assert.Contains("Ort ist Pflicht.", page);
         page = shell.Run("ok", "type EntOrt Kiel", "click Speichern", "type EntLieferName Brauhaus", "type EntOrt Lübeck", "click Speichern",
             "select CvLieferanten 0", "type EntOrt Hamburg", "click Speichern", "select CvLieferanten 1", "click Löschen", "Löschen");
@@ -121,10 +125,14 @@ public class ShellDrinksTests
         Assert.Contains("Bitte gültigen Einzahlungsbetrag eingeben.", shell.Run("click Einzahlen"));
         var page = shell.Run("ok", "type Betrag 20", "click Einzahlen");
         Assert.Contains("Einzahlung auf Konto", page);
+        // Part of the credit is paid out again.
+        page = shell.Run("click Guthaben an Mitglied", "pick Picker Ada Admin", "type Betrag 5", "click Auszahlen", "Ja");
+        Assert.Contains("Guthaben an Mitglied", page);
+        Assert.Contains("15,00 €", page);
         page = shell.Run("click btn_home", "click BtnMitgliederverwaltung", "click Mv_Getraenke");
-        Assert.Contains("Saldo: 20.00 €", page);
+        Assert.Contains("Saldo: 15.00 €", page);
         page = shell.Run("click Journal");
-        Assert.Contains("Einträge: 1", page);
+        Assert.Contains("Einträge: 2", page);
         Assert.Contains("Vorkasse", page);
     }
 
