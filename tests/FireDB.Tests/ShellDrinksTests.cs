@@ -201,4 +201,17 @@ public class ShellDrinksTests
         Assert.Contains("Wechselgeld", pdf);
         Assert.Contains("Pfand  -12.50", pdf);
     }
+
+    // The maintenance reset (Getraenkewart Verwaltung): a wrong confirmation word is refused, RESET empties orders and invoices.
+    [Fact]
+    public async Task TheMaintenanceResetEmptiesOrdersAndInvoices()
+    {
+        await using var shell = await OpenWithMembersAsync(Order);
+        shell.Run("pick PkBesteller Ada Admin", "click Bestellung erstellen", "pick PkTemplateTyp getraenke_bestellung v1 (aktiv)", "click Erstellen", "ok", "click btn_back", "click Getraenkewart Verwaltung");
+        string[] reset = ["click Hard-Reset: Bestellungen und Rechnungen leeren", "Weiter", "Ja, ich will das"];
+        Assert.Contains("Falsche Eingabe. Reset wurde nicht ausgeführt.", shell.Run([.. reset, "RESTE"]));
+        Assert.Single(shell.Server.State.Collection("getraenke/bestellungen"));
+        Assert.Contains("Reset durchgeführt.", shell.Run(["ok", .. reset, "RESET"]));
+        Assert.Empty(shell.Server.State.Collection("getraenke/bestellungen"));
+    }
 }

@@ -461,6 +461,7 @@ public partial class View_Admin : MauiControl.ContentView
             new AdminMenuItem("Verbrauch", "btn_verbrauch.png", () => BtnVerbrauch_Clicked(this, EventArgs.Empty), null),
             new AdminMenuItem("Mitglieder Karte", "btn_mitgliederkarte.png", () => BtnMitgliederKarte_Clicked(this, EventArgs.Empty), null),
             new AdminMenuItem("Getraenkewart", "btn_getraenkewart.png", () => BtnGetraenkewart_Clicked(this, EventArgs.Empty), null),
+            new AdminMenuItem("Getraenkewart Verwaltung", "btn_getraenkewart.png", () => _mainPage.PushView(new View_Getraenkewart(_storeGetraenkeArtikel, _storeGetraenkeLieferant, _storeGetraenkeBestellungen, _storeGetraenkeRechnungen, _lagerStore, _verbrauchStore, _wartungStore)), null),
             new AdminMenuItem("KI-Avatar", "btn_kiavatar.png", () => BtnKIAvatar_Clicked(this, EventArgs.Empty), null),
             new AdminMenuItem("Einsatzmedien", "btn_dokumenteorga.png", () => Btn_FirstGlimpseMedia_Clicked(this, EventArgs.Empty), null),
             new AdminMenuItem("Presseberichte", "btn_pressesprecher.png", () => Btn_Presse_Clicked(this, EventArgs.Empty), null),
