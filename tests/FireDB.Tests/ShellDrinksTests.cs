@@ -48,7 +48,8 @@ public class ShellDrinksTests
         shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1.50"), .. Article("4002", "Quelle", "Wasser", "0.80"), "click Schließen",
             "click btn_home", "click BtnMitgliederverwaltung", "click Mv_Getraenke"]);
         Assert.Contains("Warenkorb ist leer.", shell.Run("click Zahlen"));
-        var page = shell.Run("ok", "click +", "click +", "type Suchen… Wasser", "click +", "click Zahlen");
+        // Three Pils, one taken back out of the cart, and a water.
+        var page = shell.Run("ok", "click +", "click +", "click +", "click −", "type Suchen… Wasser", "click +", "click Zahlen");
         Assert.Contains("Summe: 3.80 €", page);
         page = shell.Run("Ja");
         Assert.Contains("Summe: 3.80 €", page);
@@ -97,7 +98,9 @@ public class ShellDrinksTests
         var bestellung = Assert.Single(shell.Server.State.Collection("getraenke/bestellungen"));
         Assert.Contains("24 x Brau Pils", bestellung["dokument"]!.ToString());
         Assert.Contains("12 x Quelle Wasser", bestellung["dokument"]!.ToString());
-        // Managing the orders: the order is deleted.
+        // The open order's preview, then managing the orders: the order is deleted.
+        Assert.Contains("x24", shell.Run("select CvOpenOrders 0"));
+        shell.Run("back");
         Assert.Contains("Bestellung gelöscht.", shell.Run("click BtnBestellungenVerwalten", "select CvBestellungen 0", "Löschen", "Ja"));
         Assert.Empty(shell.Server.State.Collection("getraenke/bestellungen"));
     }
