@@ -185,6 +185,10 @@ public class ShellDrinksTests
         Assert.Contains("Bestand: 19", page);
         Assert.Contains("Bestand: 12", page);
         Assert.Single(shell.Server.State.Collection("getraenke/verbrauch"));
+        // The balance sheet's outflows: the consumption and the sale of Pils.
+        page = shell.Run("click btn_home", "click BtnAdmin", "click Getraenkewart", "click BtnGetraenkeBilanz", "pick PkReport Lager – Top Abgänge (lager_top_abgaenge)", "click Laden");
+        Assert.Contains("Einträge: 1", page);
+        Assert.Contains("Label: 5\n", page);
     }
 
     // The balance sheet: an empty period is reported, the cash box's journal lists the deposit and withdrawal, its PDF is saved with them.
