@@ -58,6 +58,10 @@ public class ShellDrinksTests
         Assert.Contains("Bestand: -1", page);
         var charged = shell.Server.State.Collection("getraenke/buchhaltung/buchungen").Where(b => b["typ"]!.ToString() == "verbrauch").Select(b => b["amount_eur"]!.ToJsonString());
         Assert.Equal(["-3.80", "3.80"], charged);
+        // The cash box lists the sale with its buyer.
+        page = shell.Run("click btn_home", "click BtnAdmin", "click Getraenkewart", "click BtnGetraenkekasse");
+        Assert.Contains("Label: Verkauf\n", page);
+        Assert.Contains("3,80 €", page);
     }
 
     /// <summary>The admin is a member too, with a second member beside (the member pickers list both); an order template is held.</summary>
