@@ -19,7 +19,9 @@ public class ShellDrinksTests
     public async Task ArticlesAndSuppliersAreCreatedChangedAndDeleted()
     {
         await using var shell = await OpenGetraenkewartAsync();
-        shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1.50"), "type EntBarcode 4002", "type EntMarke Quelle", "type EntName Wasser", "type EntVk 0.80"]);
+        // A price typed the German way ("1,50") is 1.50.
+        Assert.Contains("Label: 1.50\n", shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1,50")]));
+        shell.Run(["type EntBarcode 4002", "type EntMarke Quelle", "type EntName Wasser", "type EntVk 0.80"]);
         var page = shell.Run("click Speichern");
         Assert.Contains("Bitte Barcode/Marke/Name/Größe ausfüllen.", page);
         page = shell.Run("ok", "type EntGroesse 0.7", "click Speichern", "select Cv 0", "type EntVk 1.70", "type EntMinimum 10", "click Speichern", "select Cv 1", "click Löschen", "Löschen");

@@ -298,9 +298,9 @@ public partial class Popup_GetraenkeArtikel : Popup
         if (string.IsNullOrWhiteSpace(text))
             return null;
 
-        // The invariant culture is tried first and de-DE only as a fallback, so text that both
-        // accept takes the invariant reading. For example, "2.50" gives 2.50.
-        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var value))
+        // The invariant culture (without thousands separators) is tried first and de-DE only as a
+        // fallback: "2.50" gives 2.50, and "1,50" is read by de-DE as 1.50 (not 150).
+        if (decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value))
             return value;
 
         var de = CultureInfo.GetCultureInfo("de-DE");
@@ -318,7 +318,7 @@ public partial class Popup_GetraenkeArtikel : Popup
     {
         var text = (raw ?? "").Trim();
 
-        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var value))
+        if (decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value))
             return value;
 
         var de = CultureInfo.GetCultureInfo("de-DE");
@@ -339,7 +339,7 @@ public partial class Popup_GetraenkeArtikel : Popup
             return 0m;
 
         decimal value;
-        if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out value))
+        if (decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
         {
             if (value < 0m)
                 throw new InvalidOperationException("Mindestbestand darf nicht negativ sein.");
