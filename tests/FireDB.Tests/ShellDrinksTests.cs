@@ -19,15 +19,21 @@ public class ShellDrinksTests
     public async Task ArticlesAndSuppliersAreCreatedChangedAndDeleted()
     {
         await using var shell = await OpenGetraenkewartAsync();
-        shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1.50"), "type EntBarcode 4002", "type EntMarke Quelle", "type EntName Wasser", "type EntVk 0.80"]);
+        // A price typed the German way ("1,50") is 1.50.
+        Assert.Contains("Label: 1.50\n", shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1,50")]));
+        shell.Run(["type EntBarcode 4002", "type EntMarke Quelle", "type EntName Wasser", "type EntVk 0.80"]);
         var page = shell.Run("click Speichern");
         Assert.Contains("Bitte Barcode/Marke/Name/Größe ausfüllen.", page);
-        page = shell.Run("ok", "type EntGroesse 0.7", "click Speichern", "select Cv 0", "type EntVk 1.70", "click Speichern", "select Cv 1", "click Löschen", "Löschen");
+        page = shell.Run("ok", "type EntGroesse 0.7", "click Speichern", "select Cv 0", "type EntVk 1.70", "type EntMinimum 10", "click Speichern", "select Cv 1", "click Löschen", "Löschen");
         Assert.Contains("List Cv: 1 items", page);
         var artikel = Assert.Single(shell.Server.State.Collection("getraenke/artikel"));
         Assert.Equal(("Pils", "1.70"), (artikel["getraenke_name"]!.ToString(), artikel["getraenke_vkpreis"]!.ToJsonString()));
 
-        page = shell.Run("click Schließen", "click BtnLieferanten", "type EntLieferName Getränke Nord", "click Speichern");
+        // Below its minimum stock, the article is among the stock warnings.
+        page = shell.Run("click Schließen");
+        Assert.Contains("CvStockWarning: 1 items", page);
+        Assert.Contains("Minimum: 10", page);
+        page = shell.Run("click BtnLieferanten", "type EntLieferName Getränke Nord", "click Speichern");
         Assert.Contains("Ort ist Pflicht.", page);
         page = shell.Run("ok", "type EntOrt Kiel", "click Speichern", "type EntLieferName Brauhaus", "type EntOrt Lübeck", "click Speichern",
             "select CvLieferanten 0", "type EntOrt Hamburg", "click Speichern", "select CvLieferanten 1", "click Löschen", "Löschen");
@@ -44,7 +50,8 @@ public class ShellDrinksTests
         shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1.50"), .. Article("4002", "Quelle", "Wasser", "0.80"), "click Schließen",
             "click btn_home", "click BtnMitgliederverwaltung", "click Mv_Getraenke"]);
         Assert.Contains("Warenkorb ist leer.", shell.Run("click Zahlen"));
-        var page = shell.Run("ok", "click +", "click +", "type Suchen… Wasser", "click +", "click Zahlen");
+        // Three Pils, one taken back out of the cart, and a water.
+        var page = shell.Run("ok", "click +", "click +", "click +", "click −", "type Suchen… Wasser", "click +", "click Zahlen");
         Assert.Contains("Summe: 3.80 €", page);
         page = shell.Run("Ja");
         Assert.Contains("Summe: 3.80 €", page);
@@ -53,6 +60,10 @@ public class ShellDrinksTests
         Assert.Contains("Bestand: -1", page);
         var charged = shell.Server.State.Collection("getraenke/buchhaltung/buchungen").Where(b => b["typ"]!.ToString() == "verbrauch").Select(b => b["amount_eur"]!.ToJsonString());
         Assert.Equal(["-3.80", "3.80"], charged);
+        // The cash box lists the sale with its buyer.
+        page = shell.Run("click btn_home", "click BtnAdmin", "click Getraenkewart", "click BtnGetraenkekasse");
+        Assert.Contains("Label: Verkauf\n", page);
+        Assert.Contains("3,80 €", page);
     }
 
     /// <summary>The admin is a member too, with a second member beside (the member pickers list both); an order template is held.</summary>
@@ -93,6 +104,11 @@ public class ShellDrinksTests
         var bestellung = Assert.Single(shell.Server.State.Collection("getraenke/bestellungen"));
         Assert.Contains("24 x Brau Pils", bestellung["dokument"]!.ToString());
         Assert.Contains("12 x Quelle Wasser", bestellung["dokument"]!.ToString());
+        // The open order's preview, then managing the orders: the order is deleted.
+        Assert.Contains("x24", shell.Run("select CvOpenOrders 0"));
+        shell.Run("back");
+        Assert.Contains("Bestellung gelöscht.", shell.Run("click BtnBestellungenVerwalten", "select CvBestellungen 0", "Löschen", "Ja"));
+        Assert.Empty(shell.Server.State.Collection("getraenke/bestellungen"));
     }
 
 
@@ -118,10 +134,14 @@ public class ShellDrinksTests
         Assert.Contains("Bitte gültigen Einzahlungsbetrag eingeben.", shell.Run("click Einzahlen"));
         var page = shell.Run("ok", "type Betrag 20", "click Einzahlen");
         Assert.Contains("Einzahlung auf Konto", page);
+        // Part of the credit is paid out again.
+        page = shell.Run("click Guthaben an Mitglied", "pick Picker Ada Admin", "type Betrag 5", "click Auszahlen", "Ja");
+        Assert.Contains("Guthaben an Mitglied", page);
+        Assert.Contains("15,00 €", page);
         page = shell.Run("click btn_home", "click BtnMitgliederverwaltung", "click Mv_Getraenke");
-        Assert.Contains("Saldo: 20.00 €", page);
+        Assert.Contains("Saldo: 15.00 €", page);
         page = shell.Run("click Journal");
-        Assert.Contains("Einträge: 1", page);
+        Assert.Contains("Einträge: 2", page);
         Assert.Contains("Vorkasse", page);
     }
 
@@ -151,6 +171,10 @@ public class ShellDrinksTests
         Assert.Contains($"Rechnung R{DateTime.Today:yyyyMMdd}-01", page);
         Assert.Contains("-26,40 €", page);
         Assert.Contains("CvOpenOrders: 0 items", shell.Run("click btn_back"));
+        // Managing the invoices: the booked invoice is cancelled, which takes its receipt back out of stock.
+        page = shell.Run("click BtnRechnungenVerwalten", "select CvRechnungen 0", "Storno", "Doppelrechnung", "Ja");
+        Assert.Contains("Rechnung wurde storniert.", page);
+        Assert.Equal(0m, shell.Server.State.Collection("getraenke/lager/bewegungen").Sum(b => (decimal)b["menge"]!));
     }
 
     // The stock follows the booked receipt, a consumption (a zero quantity refused) and a sale.
@@ -167,5 +191,40 @@ public class ShellDrinksTests
         Assert.Contains("Bestand: 19", page);
         Assert.Contains("Bestand: 12", page);
         Assert.Single(shell.Server.State.Collection("getraenke/verbrauch"));
+        // The balance sheet's outflows: the consumption and the sale of Pils.
+        page = shell.Run("click btn_home", "click BtnAdmin", "click Getraenkewart", "click BtnGetraenkeBilanz", "pick PkReport Lager – Top Abgänge (lager_top_abgaenge)", "click Laden");
+        Assert.Contains("Einträge: 1", page);
+        Assert.Contains("Label: 5\n", page);
+    }
+
+    // The balance sheet: an empty period is reported, the cash box's journal lists the deposit and withdrawal, its PDF is saved with them.
+    [Fact]
+    public async Task TheBalanceSheetListsTheCashJournalAndSavesItsPdf()
+    {
+        await using var shell = await OpenKasseAsync();
+        shell.Run("click Einzahlung", "type EnAmount 50", "type EnBem Wechselgeld", "click Speichern", "ok", "click Entnahme", "type EnAmount 12,50", "type EnBem Pfand", "click Speichern", "ok",
+            "click btn_back", "click BtnGetraenkeBilanz");
+        Assert.Contains("Keine Einträge gefunden.", shell.Run("click Laden"));
+        var page = shell.Run("ok", "pick PkReport Kasse – Journal Zeitraum (kasse_journal)", "click Laden");
+        Assert.Contains("Einträge: 2", page);
+        Assert.Contains("-12.50 €", page);
+        Assert.Contains("PDF gespeichert.", shell.Run("click PDF Export"));
+        var pdf = File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), $"Getraenke_Bericht_kasse_journal_{DateTime.Now:ddMMyyyy}.pdf"));
+        Assert.StartsWith("%PDF", pdf);
+        Assert.Contains("Wechselgeld", pdf);
+        Assert.Contains("Pfand  -12.50", pdf);
+    }
+
+    // The maintenance reset (Getraenkewart Verwaltung): a wrong confirmation word is refused, RESET empties orders and invoices.
+    [Fact]
+    public async Task TheMaintenanceResetEmptiesOrdersAndInvoices()
+    {
+        await using var shell = await OpenWithMembersAsync(Order);
+        shell.Run("pick PkBesteller Ada Admin", "click Bestellung erstellen", "pick PkTemplateTyp getraenke_bestellung v1 (aktiv)", "click Erstellen", "ok", "click btn_back", "click Getraenkewart Verwaltung");
+        string[] reset = ["click Hard-Reset: Bestellungen und Rechnungen leeren", "Weiter", "Ja, ich will das"];
+        Assert.Contains("Falsche Eingabe. Reset wurde nicht ausgeführt.", shell.Run([.. reset, "RESTE"]));
+        Assert.Single(shell.Server.State.Collection("getraenke/bestellungen"));
+        Assert.Contains("Reset durchgeführt.", shell.Run(["ok", .. reset, "RESET"]));
+        Assert.Empty(shell.Server.State.Collection("getraenke/bestellungen"));
     }
 }
