@@ -187,7 +187,7 @@ public static class DrinkRoutes
             var body = await Json.ReadObjectAsync(r);
             var lines = Bilanz(state, body).Select(row => string.Join("  ", new[] { "created_at", "bewegung_typ", "getraenke_marke", "getraenke_name", "getraenke_groesse", "beschreibung", "menge", "amount_eur" }
                 .Select(f => Json.Text(row[f])).Where(v => !string.IsNullOrWhiteSpace(v))));
-            return Results.File(Pdf([Json.Text(body["title"]) ?? "Bilanz", .. lines]), "application/pdf");
+            return Results.File(IncidentRoutes.Pdf([Json.Text(body["title"]) ?? "Bilanz", .. lines]), "application/pdf");
         });
 
         api.MapPost("/getraenke/wartung/reset_bestellungen_rechnungen", () =>
@@ -285,31 +285,6 @@ public static class DrinkRoutes
         }
     }
 
-    /// <summary>A one-page PDF with the lines as text (Helvetica, WinAnsi).</summary>
-    private static byte[] Pdf(List<string> lines)
-    {
-        var text = new StringBuilder("BT /F1 9 Tf 11 TL 40 800 Td\n");
-        foreach (var line in lines) text.Append('(').Append(line.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)")).Append(") '\n");
-        text.Append("ET");
-        string[] objects =
-        [
-            "<< /Type /Catalog /Pages 2 0 R >>", "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
-            $"<< /Length {Encoding.Latin1.GetByteCount(text.ToString())} >>\nstream\n{text}\nendstream",
-            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
-        ];
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (var i = 0; i < objects.Length; i++)
-        {
-            offsets.Add(Encoding.Latin1.GetByteCount(pdf.ToString()));
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        var xref = Encoding.Latin1.GetByteCount(pdf.ToString());
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n").Append(string.Concat(offsets.Select(o => $"{o:D10} 00000 n \n")));
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return Encoding.Latin1.GetBytes(pdf.ToString());
-    }
 
     /// <summary>The account of the cash box, or of one member, made on first use.</summary>
     private static string EnsureKonto(ServerState state, string typ, string? mitgliedId, string? name)

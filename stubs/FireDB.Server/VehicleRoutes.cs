@@ -165,7 +165,7 @@ public static class VehicleRoutes
                     Json.Text(e["uhrzeit_start"]), Json.Text(e["kilometer_beginn"]) + "-" + Json.Text(e["kilometer_ende"]) + " km", Json.Text(e["gefahrene_kilometer"]) + " km",
                     Json.Text(e["zweck"]), Json.Text(e["fahrtziel"]), Json.Text(e["fahrer_name_snapshot"]), Json.Text(e["is_storniert"]) == "true" ? "STORNIERT: " + Json.Text(e["storno_grund"]) : ""));
             var name = $"Fahrtenbuch_{Json.Text(vehicle?["fahrzeug_kennung"]) ?? id}_{DateTime.Now:yyyyMMddHHmmss}.pdf".Replace('/', '-').Replace(' ', '_');
-            lock (exports) exports[name] = Pdf(lines);
+            lock (exports) exports[name] = IncidentRoutes.Pdf(lines);
             return vehicle is null ? Results.NotFound() : Results.Json(new JsonObject { ["filename"] = name, ["download_url"] = null });
         });
         api.MapGet("/fahrtenbuch/export/{name}", (string name) =>
@@ -234,33 +234,4 @@ public static class VehicleRoutes
         }
     }
 
-    /// <summary>A one-page PDF with the lines as text (Helvetica, WinAnsi), as the export's file.</summary>
-    private static byte[] Pdf(List<string> lines)
-    {
-        var text = new StringBuilder("BT /F1 9 Tf 11 TL 40 800 Td\n");
-        foreach (var line in lines)
-            text.Append('(').Append(line.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)")).Append(") '\n");
-        text.Append("ET");
-        var latin1 = Encoding.Latin1;
-        var objects = new[]
-        {
-            "<< /Type /Catalog /Pages 2 0 R >>",
-            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
-            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Contents 4 0 R /Resources << /Font << /F1 5 0 R >> >> >>",
-            $"<< /Length {latin1.GetByteCount(text.ToString())} >>\nstream\n{text}\nendstream",
-            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
-        };
-        var pdf = new StringBuilder("%PDF-1.4\n");
-        var offsets = new List<int>();
-        for (var i = 0; i < objects.Length; i++)
-        {
-            offsets.Add(latin1.GetByteCount(pdf.ToString()));
-            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
-        }
-        var xref = latin1.GetByteCount(pdf.ToString());
-        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
-        foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
-        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        return latin1.GetBytes(pdf.ToString());
-    }
 }
