@@ -59,5 +59,69 @@ public static class BreathingProtectionRoutes
             return cleared.Count == 0 ? Results.Json(new { detail = $"Unbekannter Bestandteil {component}." }, statusCode: 400)
                 : Collections.Update(state, sets, id, cleared, replace: false);
         });
+
+        // Usage at an incident or duty: the record names the incident's or duty's number, the wearer's
+        // name and the parts the set holds now; the history lists the newest first; the export is an XLSX.
+        var uses = Collections.Info("nutzung_pa_geraet");
+        api.MapPost("/nutzung_pa_geraet", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            JsonObject? Find(string route, string? id) =>
+                id is null ? null : state.Collection(route).FirstOrDefault(o => Json.Text(o[Collections.Info(route).IdField]) == id);
+            int? Int(JsonNode? node) => int.TryParse(Json.Text(node), out var n) ? n : null;
+            lock (state.Gate)
+            {
+                var einsatz = Find("einsatz", Json.Text(body["einsatz_id"]));
+                var dienst = Find("dienst", Json.Text(body["dienst_id"]));
+                var set = Find("pa_geraet", Json.Text(body["pageraet_id"]));
+                var wearer = state.FindUserById(Json.Text(body["mitgliedUuid"]));
+                return Results.Json(Collections.Create(state, uses, new JsonObject
+                {
+                    ["einsatz_id"] = body["einsatz_id"]?.DeepClone(), ["einsatznummer"] = Json.Text(einsatz?["einsatznummer"]) ?? Json.Text(body["einsatzstring"]),
+                    ["dienst_id"] = body["dienst_id"]?.DeepClone(), ["dienstnummer"] = Json.Text(dienst?["dienstnummer"]) ?? Json.Text(body["dienststring"]),
+                    ["mitglied_id"] = body["mitgliedUuid"]?.DeepClone(),
+                    ["mitgliedvorname"] = Json.Field(wearer, "mitgliedvorname"), ["mitgliednachname"] = Json.Field(wearer, "mitgliednachname") ?? Json.Field(wearer, "display_name"),
+                    ["pageraet_id"] = Int(body["pageraet_id"]), ["pa_maske_id"] = Int(body["pamaske_id"]),
+                    ["flaschen_id"] = Int(set?["flasche_id"]), ["lungenautomat_id"] = Int(set?["lungenautomat_id"]), ["grundgeraet_id"] = Int(set?["grundgeraet_id"]),
+                    ["created_at"] = DateTime.UtcNow,
+                }), statusCode: 201);
+            }
+        }).WithOrder(-1);
+        api.MapGet("/nutzung_pa_geraet", (HttpRequest r) => Results.Json(History(state, uses, r.Query))).WithOrder(-1);
+        api.MapGet("/nutzung_pa_geraet/export.xlsx", (HttpRequest r) =>
+        {
+            string[] columns = ["nutzung_pa_geraet_id", "created_at", "einsatznummer", "dienstnummer", "mitgliednachname", "mitgliedvorname", "pageraet_id", "pa_maske_id", "flaschen_id", "lungenautomat_id", "grundgeraet_id"];
+            var rows = History(state, uses, r.Query).Select(o => columns.Select(c => Json.Text(o[c]) ?? ""));
+            return Results.File(Xlsx([columns, .. rows]), "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "nutzung_pa_geraet.xlsx");
+        });
+    }
+
+    /// <summary>The usage records that match the query's fields, newest first, at most limit of them.</summary>
+    private static IEnumerable<JsonObject> History(ServerState state, CollectionInfo uses, IQueryCollection query) =>
+        Collections.List(state, uses, new QueryCollection(query.Where(q => q.Key != "limit").ToDictionary(q => q.Key, q => q.Value)))
+            .OrderByDescending(o => Json.Text(o["created_at"])).ThenByDescending(o => (int?)o["nutzung_pa_geraet_id"])
+            .Take(int.TryParse(query["limit"], out var limit) ? limit : int.MaxValue);
+
+    /// <summary>A workbook of one sheet holding the rows as inline strings (the smallest valid SpreadsheetML package).</summary>
+    private static byte[] Xlsx(IEnumerable<IEnumerable<string>> rows)
+    {
+        string Part(string xml) => "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" + xml;
+        const string Rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships", Pkg = "http://schemas.openxmlformats.org/package/2006/relationships";
+        var sheet = string.Concat(rows.Select(row => "<row>" + string.Concat(row.Select(v => $"<c t=\"inlineStr\"><is><t>{System.Security.SecurityElement.Escape(v)}</t></is></c>")) + "</row>"));
+        var parts = new Dictionary<string, string>
+        {
+            ["[Content_Types].xml"] = Part("<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/>"
+                + "<Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/><Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\"/></Types>"),
+            ["_rels/.rels"] = Part($"<Relationships xmlns=\"{Pkg}\"><Relationship Id=\"rId1\" Type=\"{Rel}/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>"),
+            ["xl/workbook.xml"] = Part($"<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"{Rel}\"><sheets><sheet name=\"Nutzung\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>"),
+            ["xl/_rels/workbook.xml.rels"] = Part($"<Relationships xmlns=\"{Pkg}\"><Relationship Id=\"rId1\" Type=\"{Rel}/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>"),
+            ["xl/worksheets/sheet1.xml"] = Part($"<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>{sheet}</sheetData></worksheet>"),
+        };
+        using var stream = new MemoryStream();
+        using (var zip = new System.IO.Compression.ZipArchive(stream, System.IO.Compression.ZipArchiveMode.Create))
+            foreach (var (name, xml) in parts)
+                using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
+                    writer.Write(xml);
+        return stream.ToArray();
     }
 }

@@ -26,7 +26,7 @@ public static class Collections
         new("pamaske", "pa_maske_id", IdKind.Text),
         new("lungenautomat", "lungenautomat_id", IdKind.Text),
         new("grundgeraet", "grundgeraet_id", IdKind.Text),
-        new("nutzung_pa_geraet", "nutzung_id", IdKind.Text),
+        new("nutzung_pa_geraet", "nutzung_pa_geraet_id", IdKind.Int),
         new("koatex_doku", "koatex_id", IdKind.Text),
         new("funkmelder", "funkmelder_id", IdKind.Text),
         new("beladung/items", "beladung_id", IdKind.Uuid),

@@ -106,4 +106,28 @@ public class ShellBreathingProtectionTests
         Assert.Contains("Label: HLF 20\nLabel: PA-1\nLabel: PA-2\nLabel: frei\n", page);
         Assert.Contains("Label: PA-3", page[page.IndexOf("Verfügbar")..]);
     }
+
+    // Atemschutz: with none chosen the view refuses; the incident or duty is found, a set and a mask are
+    // picked (once forgotten, which the popup refuses) and the use is recorded for the wearer with the
+    // found number and the parts the set holds.
+    [Theory]
+    [InlineData("Einsatz suchen", "Btn_PAGzuweisenEinsatz", "einsatz", "einsatznummer", "einsatzstartdatum", "Kein Einsatz ausgewählt.")]
+    [InlineData("Dienst suchen", "Btn_PAzuweisen_Dienst", "dienst", "dienstnummer", "dienststartdatum", "Kein Dienst ausgewählt.")]
+    public async Task UseIsRecordedForTheFoundIncidentOrDuty(string search, string assign, string route, string numberField, string dateField, string refusal)
+    {
+        await using var shell = await Shell.StartAsync();
+        Assert.Contains(refusal, shell.Run([.. Shell.Login(), "click BtnAtemschutz", "click " + assign]));
+        foreach (var (number, day) in new[] { ("N-001", "2026-12-01T10:00:00"), ("N-002", "2026-12-10T10:00:00") })
+            FireDB.Server.Collections.Create(shell.Server.State, FireDB.Server.Collections.Info(route), new JsonObject { [numberField] = number, [dateField] = day });
+        Seed(shell, "pa_geraet", "PA-1", "PA-2");
+        shell.Server.State.Collection("pa_geraet")[1]["flasche_id"] = "7";
+        Seed(shell, "pamaske", "M-1");
+
+        var page = shell.Run("OK", "click " + search, "select CollectionView_EinsatzSuche 1", "click " + assign, "pick PickerGeraet 2 • PA-2", "click BtnOk");
+        Assert.Contains("Bitte Gerät und Maske wählen.", page);
+        page = shell.Run("OK", "pick PickerMaske 1 • M-1", "click BtnOk");
+        Assert.Contains("Nutzung gespeichert.", page);
+        var use = shell.Server.State.Collection("nutzung_pa_geraet").Single();
+        Assert.Equal(("N-001", 2, 1, 7, "admin"), ((string?)use[numberField], (int?)use["pageraet_id"], (int?)use["pa_maske_id"], (int?)use["flaschen_id"], (string?)use["mitgliednachname"]));
+    }
 }

@@ -68,6 +68,7 @@ public partial class View_Atemschutz : ContentView
             {
                 // A null pick is ignored and the label keeps its previous text.
                 if (picked == null) return;
+                _aktuellerEinsatz = new EinsatzDto { einsatz_id = picked.einsatz_id, einsatznummer = picked.einsatznummer, einsatzstartdatum = picked.einsatzstartdatum, einsatzschadenart = picked.einsatzschadenart };
 
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
@@ -112,6 +113,7 @@ public partial class View_Atemschutz : ContentView
             popup.Picked += (_, picked) =>
             {
                 if (picked == null) return;
+                _aktuellerDienst = new DienstDto { dienst_id = picked.dienst_id, dienstnummer = picked.dienstnummer, dienstdatum = picked.dienststartdatum, dienstthema = picked.dienstthema };
 
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
@@ -339,8 +341,7 @@ public partial class View_Atemschutz : ContentView
     // ============================
     private async void Btn_PAGzuweisenEinsatz_Clicked(object sender, EventArgs e)
     {
-        // The guard checks the field set by LoadAktuellenEinsatzAsync, not the label text a search
-        // pick writes.
+        // The guard checks the field set by LoadAktuellenEinsatzAsync or a search pick.
         if (_aktuellerEinsatz == null)
         {
             await _mainPage.DisplayAlert("Hinweis", "Kein Einsatz ausgewählt.", "OK");
@@ -360,8 +361,7 @@ public partial class View_Atemschutz : ContentView
     // ============================
     private async void Btn_PAzuweisen_Dienst_Clicked(object sender, EventArgs e)
     {
-        // The guard checks the field set by LoadAktuellenDienstAsync, not the label text a search
-        // pick writes.
+        // The guard checks the field set by LoadAktuellenDienstAsync or a search pick.
         if (_aktuellerDienst == null)
         {
             await _mainPage.DisplayAlert("Hinweis", "Kein Dienst ausgewählt.", "OK");
