@@ -91,7 +91,7 @@ public static class BreathingProtectionRoutes
         api.MapGet("/nutzung_pa_geraet/export.xlsx", (HttpRequest r) =>
         {
             string[] columns = ["nutzung_pa_geraet_id", "created_at", "einsatznummer", "dienstnummer", "mitgliednachname", "mitgliedvorname", "pageraet_id", "pa_maske_id", "flaschen_id", "lungenautomat_id", "grundgeraet_id"];
-            var rows = History(state, uses, r.Query).Select(o => columns.Select(c => Json.Text(o[c]) ?? ""));
+            var rows = History(state, uses, r.Query).Select(o => columns.Select(c => o[c] is JsonValue v && v.TryGetValue<DateTime>(out var at) ? at.ToString("dd.MM.yyyy HH:mm") : Json.Text(o[c]) ?? ""));
             return Results.File(Xlsx([columns, .. rows]), "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "nutzung_pa_geraet.xlsx");
         });
     }
@@ -99,7 +99,7 @@ public static class BreathingProtectionRoutes
     /// <summary>The usage records that match the query's fields, newest first, at most limit of them.</summary>
     private static IEnumerable<JsonObject> History(ServerState state, CollectionInfo uses, IQueryCollection query) =>
         Collections.List(state, uses, new QueryCollection(query.Where(q => q.Key != "limit").ToDictionary(q => q.Key, q => q.Value)))
-            .OrderByDescending(o => Json.Text(o["created_at"])).ThenByDescending(o => (int?)o["nutzung_pa_geraet_id"])
+            .OrderByDescending(o => o["created_at"]?.ToJsonString()).ThenByDescending(o => (int?)o["nutzung_pa_geraet_id"])
             .Take(int.TryParse(query["limit"], out var limit) ? limit : int.MaxValue);
 
     /// <summary>A workbook of one sheet holding the rows as inline strings (the smallest valid SpreadsheetML package).</summary>

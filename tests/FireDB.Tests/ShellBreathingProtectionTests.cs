@@ -130,4 +130,32 @@ public class ShellBreathingProtectionTests
         var use = shell.Server.State.Collection("nutzung_pa_geraet").Single();
         Assert.Equal(("N-001", 2, 1, 7, "admin"), ((string?)use[numberField], (int?)use["pageraet_id"], (int?)use["pa_maske_id"], (int?)use["flaschen_id"], (string?)use["mitgliednachname"]));
     }
+
+    // PA Doku: the usage history shows the newest uses up to the chosen count, and the export writes
+    // them into an XLSX file.
+    [Fact]
+    public async Task UsageHistoryIsLimitedAndExportedAsXlsx()
+    {
+        await using var shell = await Shell.StartAsync();
+        for (int i = 1; i <= 6; i++)
+            FireDB.Server.Collections.Create(shell.Server.State, FireDB.Server.Collections.Info("nutzung_pa_geraet"), new JsonObject
+            {
+                ["einsatznummer"] = $"E-{i}", ["mitgliednachname"] = "Muster", ["mitgliedvorname"] = "Anna", ["pageraet_id"] = i, ["pa_maske_id"] = 1, ["created_at"] = new DateTime(2026, 12, i, 8, 0, 0, DateTimeKind.Utc),
+            });
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click PA Doku"]);
+        Assert.Contains("letzte 5 Nutzungen", page);
+        Assert.Contains("#6 • 06.12.2026", page);
+        Assert.Contains("Mitglied: Muster, Anna", page);
+        Assert.DoesNotContain("#1 •", page);
+        Assert.Contains("Einsatz: E-1", shell.Run("pick PickerHistoryLimit 10"));
+
+        page = shell.Run("click Export (Excel)");
+        Assert.Contains("Export erfolgreich", page);
+        var file = page.Split('\n').Select(l => l.Trim()).Single(l => l.EndsWith(".xlsx"));
+        shell.Run("Schließen");
+        using var xlsx = System.IO.Compression.ZipFile.OpenRead(file);
+        var sheet = new StreamReader(xlsx.GetEntry("xl/worksheets/sheet1.xml")!.Open()).ReadToEnd();
+        Assert.Equal(6, System.Text.RegularExpressions.Regex.Matches(sheet, "<t>Muster</t>").Count);
+        Assert.Contains("<t>E-6</t>", sheet);
+    }
 }
