@@ -158,4 +158,24 @@ public class ShellBreathingProtectionTests
         Assert.Equal(6, System.Text.RegularExpressions.Regex.Matches(sheet, "<t>Muster</t>").Count);
         Assert.Contains("<t>E-6</t>", sheet);
     }
+
+    // PA Bauen's search: the sets are listed with their state; one on a vehicle goes back to the
+    // pool and another is deleted.
+    [Fact]
+    public async Task SetsAreFoundMovedToThePoolAndDeleted()
+    {
+        await using var shell = await Shell.StartAsync();
+        var vehicle = FireDB.Server.Collections.Create(shell.Server.State, FireDB.Server.Collections.Info("fahrzeug"), new JsonObject { ["fahrzeug_typ"] = "HLF 20" });
+        Seed(shell, "pa_geraet", "PA-1", "PA-2");
+        var sets = shell.Server.State.Collection("pa_geraet");
+        sets[0]["zugewiesen_zu"] = (string?)vehicle["fahrzeug_id"];
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click PA Bauen", "click Suchen"]);
+        Assert.Contains("Label: PA-2\n    Label:   •  Nächster Check:   •  Standort: \n    Label: Unvollständig", page);
+
+        Assert.Contains("PA-Gerät 1 wurde dem Pool zugewiesen.", shell.Run("click Pool#1"));
+        Assert.Equal("pool", (string?)sets[0]["zugewiesen_zu"]);
+        page = shell.Run("OK", "click Löschen#2", "Ja, löschen");
+        Assert.DoesNotContain("PA-2", page);
+        Assert.Equal(["PA-1"], shell.Server.State.Collection("pa_geraet").Select(o => (string?)o["pageraetbarcode"]));
+    }
 }

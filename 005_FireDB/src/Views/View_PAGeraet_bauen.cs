@@ -486,7 +486,8 @@ namespace FireDB.Views
             {
                 SelectionMode = SelectionMode.Single,
                 HeightRequest = 320,
-                EmptyView = LblSearchEmpty
+                EmptyView = LblSearchEmpty,
+                ItemTemplate = new DataTemplate(new PaDeviceRowTemplate(this).LoadDataTemplate)
             };
             ListPaResults.SelectionChanged += ListPaResults_SelectionChanged;
 
