@@ -5,14 +5,7 @@ namespace FireDB.Tests;
 
 public class ShellBreathingProtectionTests
 {
-    private static async Task<Shell> AdminAsync(string tile)
-    {
-        var shell = await Shell.StartAsync();
-        shell.Run([.. Shell.Login(), "click BtnAdmin", "click " + tile]);
-        return shell;
-    }
-
-    /// <summary>Components already recorded (their own job is above): each barcode with the next id of its kind.</summary>
+    /// <summary>Components already recorded (recording them is the first test's job): each barcode with the next id of its kind.</summary>
     private static void Seed(Shell shell, string route, params string[] barcodes)
     {
         foreach (var code in barcodes)
@@ -20,7 +13,7 @@ public class ShellBreathingProtectionTests
                 new JsonObject { [FireDB.Server.BreathingProtectionRoutes.Barcodes[route]] = code, ["aktiv"] = true, ["zugewiesen_zu"] = "pool" });
     }
 
-    // Cylinders, base units, demand valves and masks: a scanned barcode takes the next id and is saved,
+    // Cylinders, base units, demand valves and masks: a scanned barcode takes the next id and is saved with its station,
     // a second component likewise; the same barcode again and an unknown one are refused; one is changed,
     // moved to the pool and deleted.
     [Theory]
@@ -30,12 +23,15 @@ public class ShellBreathingProtectionTests
     [InlineData("PA Masken", "pamaske", "pa_maskebarcode", "pa_maske_zustand", "BtnPool")]
     public async Task ComponentIsScannedSavedChangedPooledAndDeleted(string tile, string route, string barcodeField, string stateField, string pool)
     {
-        await using var shell = await AdminAsync(tile);
-        string[] New(string code, string zustand) => ["type EntryScan " + code, "click BtnNew", "type EntryZustand " + zustand, "click BtnEditSave"];
+        await using var shell = await Shell.StartAsync();
+        FireDB.Server.Collections.Create(shell.Server.State, FireDB.Server.Collections.Info("ortswehr"), new JsonObject { ["ortswehr_name"] = "Mitte" });
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click " + tile]);
+        string[] New(string code, string zustand) => ["type EntryScan " + code, "click BtnNew", "type EntryZustand " + zustand, "pick PickerOrtswehr Mitte", "click BtnEditSave"];
         var page = shell.Run([.. New("B-100", "gut"), "OK", .. New("B-200", "neu"), "OK"]);
         Assert.Contains("EntryId: \"2\"", page);
         var items = shell.Server.State.Collection(route);
         Assert.Equal(["B-100", "B-200"], items.Select(o => (string?)o[barcodeField]));
+        Assert.All(items, o => Assert.Equal(("Mitte", "1"), ((string?)o["ortswehr_name"], o["ortswehr_id"]?.ToString())));
 
         page = shell.Run(New("B-100", "doppelt"));
         Assert.Contains("ALERT", page);

@@ -34,6 +34,7 @@ public partial class View_Flaschen : ContentView
 
     public sealed class OrtswehrReadDto
     {
+        [System.Text.Json.Serialization.JsonConverter(typeof(FireDB.Models.AtemschutzModels.FlexibleStringConverter))]
         public string? ortswehr_id { get; set; }
         public string? ortswehr_name { get; set; }
     }

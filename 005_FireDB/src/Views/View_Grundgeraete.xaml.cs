@@ -619,6 +619,7 @@ public sealed class GrundVm
 // leichte Ortswehr-DTO (kompatibel zu deiner API-Antwort)
 public sealed class OrtswehrReadDto
 {
+    [System.Text.Json.Serialization.JsonConverter(typeof(FireDB.Models.AtemschutzModels.FlexibleStringConverter))]
     public string? ortswehr_id { get; set; }
     public string? ortswehr_name { get; set; }
 }

@@ -74,6 +74,7 @@ public partial class View_Lungenautomaten : MAUI.ContentView
 
     public sealed class OrtswehrReadDto
     {
+        [System.Text.Json.Serialization.JsonConverter(typeof(FireDB.Models.AtemschutzModels.FlexibleStringConverter))]
         public string? ortswehr_id { get; set; }
         public string? ortswehr_name { get; set; }
     }

@@ -14,6 +14,7 @@ public partial class View_PAGeraet_bauen : ContentView, IOverlayAware
 {
     public sealed class OrtswehrReadDto
     {
+        [System.Text.Json.Serialization.JsonConverter(typeof(FireDB.Models.AtemschutzModels.FlexibleStringConverter))]
         public string ortswehr_id { get; set; } = default!;
         public string ortswehr_name { get; set; } = default!;
     }

@@ -74,6 +74,7 @@ namespace FireDB.Views
 
         public sealed class OrtswehrReadDto
         {
+            [System.Text.Json.Serialization.JsonConverter(typeof(FireDB.Models.AtemschutzModels.FlexibleStringConverter))]
             public string ortswehr_id { get; set; }
             public string ortswehr_name { get; set; }
         }
