@@ -30,6 +30,13 @@ public static class BreathingProtectionRoutes
                 body["zugewiesen_zu"] ??= "pool";
                 return Results.Json(Collections.Create(state, c, body), statusCode: 201);
             }).WithOrder(-1);
+            // PUT keeps what the update DTO does not carry (aktiv) or leaves empty (a mask's assignment).
+            api.MapPut($"/{route}/{{id}}", async (string id, HttpRequest r) =>
+            {
+                var body = await Json.ReadObjectAsync(r);
+                if (body["zugewiesen_zu"] is null) body.Remove("zugewiesen_zu");
+                return Collections.Update(state, c, id, body, replace: false);
+            }).WithOrder(-1);
             // "übernehmen": "pool" (cylinders) and "status": "pool" (demand valves) move to the pool as "zugewiesen_zu" does;
             // "fahrzeug" (the vehicle assignment's cards) assigns to that vehicle or the pool.
             api.MapPatch($"/{route}/{{id}}", async (string id, HttpRequest r) =>
@@ -40,6 +47,18 @@ public static class BreathingProtectionRoutes
                 return Collections.Update(state, c, id, body, replace: false);
             }).WithOrder(-1);
         }
+
+        // A mask that a recorded use names is not deleted but marked used up (aktiv false), as the mask view reads it.
+        api.MapDelete("/pamaske/{id}", (string id) =>
+        {
+            lock (state.Gate)
+            {
+                if (!state.Collection("nutzung_pa_geraet").Any(u => Json.Text(u["pa_maske_id"]) == id))
+                    return Collections.Delete(state, Collections.Info("pamaske"), id) ? Results.NoContent() : Results.NotFound();
+                Collections.Update(state, Collections.Info("pamaske"), id, new JsonObject { ["aktiv"] = false }, replace: false);
+                return Results.Json(new { detail = $"PA-Maske {id} ist in Nutzungen referenziert und wurde deaktiviert." });
+            }
+        }).WithOrder(-1);
 
         // A set's components: mount sets the ids (and the set's fields) sent, unmount clears one component or "all".
         var sets = Collections.Info("pa_geraet");

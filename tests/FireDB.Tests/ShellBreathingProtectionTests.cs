@@ -174,4 +174,22 @@ public class ShellBreathingProtectionTests
         Assert.DoesNotContain("PA-2", page);
         Assert.Equal(["PA-1"], shell.Server.State.Collection("pa_geraet").Select(o => (string?)o["pageraetbarcode"]));
     }
+
+    // PA Masken: a mask that a recorded use names is marked used up instead of deleted; saved again it is
+    // active and keeps its place.
+    [Fact]
+    public async Task UsedMaskIsMarkedUsedUpAndActivatedAgain()
+    {
+        await using var shell = await Shell.StartAsync();
+        Seed(shell, "pamaske", "M-1");
+        FireDB.Server.Collections.Create(shell.Server.State, FireDB.Server.Collections.Info("nutzung_pa_geraet"), new JsonObject { ["pageraet_id"] = 1, ["pa_maske_id"] = 1 });
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click PA Masken", "type EntryScan M-1", "click EntryScan", "click BtnDelete", "Ja, löschen"]);
+        Assert.Contains("als verbraucht markiert", page);
+        var mask = shell.Server.State.Collection("pamaske").Single();
+        Assert.Equal("false", mask["aktiv"]?.ToJsonString());
+
+        page = shell.Run("OK", "type EntryScan M-1", "click EntryScan", "click BtnEditSave", "click BtnEditSave");
+        Assert.Contains("PA-Maskendaten wurden gespeichert.", page);
+        Assert.Equal(("true", "pool"), (shell.Server.State.Collection("pamaske").Single()["aktiv"]?.ToJsonString(), (string?)shell.Server.State.Collection("pamaske").Single()["zugewiesen_zu"]));
+    }
 }
