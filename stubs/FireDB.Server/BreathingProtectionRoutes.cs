@@ -30,6 +30,13 @@ public static class BreathingProtectionRoutes
                 body["zugewiesen_zu"] ??= "pool";
                 return Results.Json(Collections.Create(state, c, body), statusCode: 201);
             }).WithOrder(-1);
+            // PUT keeps what the update DTO does not carry (aktiv) or leaves empty (a mask's assignment).
+            api.MapPut($"/{route}/{{id}}", async (string id, HttpRequest r) =>
+            {
+                var body = await Json.ReadObjectAsync(r);
+                if (body["zugewiesen_zu"] is null) body.Remove("zugewiesen_zu");
+                return Collections.Update(state, c, id, body, replace: false);
+            }).WithOrder(-1);
             // "übernehmen": "pool" (cylinders) and "status": "pool" (demand valves) move to the pool as "zugewiesen_zu" does;
             // "fahrzeug" (the vehicle assignment's cards) assigns to that vehicle or the pool.
             api.MapPatch($"/{route}/{{id}}", async (string id, HttpRequest r) =>
@@ -40,6 +47,18 @@ public static class BreathingProtectionRoutes
                 return Collections.Update(state, c, id, body, replace: false);
             }).WithOrder(-1);
         }
+
+        // A mask that a recorded use names is not deleted but marked used up (aktiv false), as the mask view reads it.
+        api.MapDelete("/pamaske/{id}", (string id) =>
+        {
+            lock (state.Gate)
+            {
+                if (!state.Collection("nutzung_pa_geraet").Any(u => Json.Text(u["pa_maske_id"]) == id))
+                    return Collections.Delete(state, Collections.Info("pamaske"), id) ? Results.NoContent() : Results.NotFound();
+                Collections.Update(state, Collections.Info("pamaske"), id, new JsonObject { ["aktiv"] = false }, replace: false);
+                return Results.Json(new { detail = $"PA-Maske {id} ist in Nutzungen referenziert und wurde deaktiviert." });
+            }
+        }).WithOrder(-1);
 
         // A set's components: mount sets the ids (and the set's fields) sent, unmount clears one component or "all".
         var sets = Collections.Info("pa_geraet");
@@ -59,5 +78,69 @@ public static class BreathingProtectionRoutes
             return cleared.Count == 0 ? Results.Json(new { detail = $"Unbekannter Bestandteil {component}." }, statusCode: 400)
                 : Collections.Update(state, sets, id, cleared, replace: false);
         });
+
+        // Usage at an incident or duty: the record names the incident's or duty's number, the wearer's
+        // name and the parts the set holds now; the history lists the newest first; the export is an XLSX.
+        var uses = Collections.Info("nutzung_pa_geraet");
+        api.MapPost("/nutzung_pa_geraet", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            JsonObject? Find(string route, string? id) =>
+                id is null ? null : state.Collection(route).FirstOrDefault(o => Json.Text(o[Collections.Info(route).IdField]) == id);
+            int? Int(JsonNode? node) => int.TryParse(Json.Text(node), out var n) ? n : null;
+            lock (state.Gate)
+            {
+                var einsatz = Find("einsatz", Json.Text(body["einsatz_id"]));
+                var dienst = Find("dienst", Json.Text(body["dienst_id"]));
+                var set = Find("pa_geraet", Json.Text(body["pageraet_id"]));
+                var wearer = state.FindUserById(Json.Text(body["mitgliedUuid"]));
+                return Results.Json(Collections.Create(state, uses, new JsonObject
+                {
+                    ["einsatz_id"] = body["einsatz_id"]?.DeepClone(), ["einsatznummer"] = Json.Text(einsatz?["einsatznummer"]) ?? Json.Text(body["einsatzstring"]),
+                    ["dienst_id"] = body["dienst_id"]?.DeepClone(), ["dienstnummer"] = Json.Text(dienst?["dienstnummer"]) ?? Json.Text(body["dienststring"]),
+                    ["mitglied_id"] = body["mitgliedUuid"]?.DeepClone(),
+                    ["mitgliedvorname"] = Json.Field(wearer, "mitgliedvorname"), ["mitgliednachname"] = Json.Field(wearer, "mitgliednachname") ?? Json.Field(wearer, "display_name"),
+                    ["pageraet_id"] = Int(body["pageraet_id"]), ["pa_maske_id"] = Int(body["pamaske_id"]),
+                    ["flaschen_id"] = Int(set?["flasche_id"]), ["lungenautomat_id"] = Int(set?["lungenautomat_id"]), ["grundgeraet_id"] = Int(set?["grundgeraet_id"]),
+                    ["created_at"] = DateTime.UtcNow,
+                }), statusCode: 201);
+            }
+        }).WithOrder(-1);
+        api.MapGet("/nutzung_pa_geraet", (HttpRequest r) => Results.Json(History(state, uses, r.Query))).WithOrder(-1);
+        api.MapGet("/nutzung_pa_geraet/export.xlsx", (HttpRequest r) =>
+        {
+            string[] columns = ["nutzung_pa_geraet_id", "created_at", "einsatznummer", "dienstnummer", "mitgliednachname", "mitgliedvorname", "pageraet_id", "pa_maske_id", "flaschen_id", "lungenautomat_id", "grundgeraet_id"];
+            var rows = History(state, uses, r.Query).Select(o => columns.Select(c => o[c] is JsonValue v && v.TryGetValue<DateTime>(out var at) ? at.ToString("dd.MM.yyyy HH:mm") : Json.Text(o[c]) ?? ""));
+            return Results.File(Xlsx([columns, .. rows]), "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "nutzung_pa_geraet.xlsx");
+        });
+    }
+
+    /// <summary>The usage records that match the query's fields, newest first, at most limit of them.</summary>
+    private static IEnumerable<JsonObject> History(ServerState state, CollectionInfo uses, IQueryCollection query) =>
+        Collections.List(state, uses, new QueryCollection(query.Where(q => q.Key != "limit").ToDictionary(q => q.Key, q => q.Value)))
+            .OrderByDescending(o => o["created_at"]?.ToJsonString()).ThenByDescending(o => (int?)o["nutzung_pa_geraet_id"])
+            .Take(int.TryParse(query["limit"], out var limit) ? limit : int.MaxValue);
+
+    /// <summary>A workbook of one sheet holding the rows as inline strings (the smallest valid SpreadsheetML package).</summary>
+    private static byte[] Xlsx(IEnumerable<IEnumerable<string>> rows)
+    {
+        string Part(string xml) => "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" + xml;
+        const string Rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships", Pkg = "http://schemas.openxmlformats.org/package/2006/relationships";
+        var sheet = string.Concat(rows.Select(row => "<row>" + string.Concat(row.Select(v => $"<c t=\"inlineStr\"><is><t>{System.Security.SecurityElement.Escape(v)}</t></is></c>")) + "</row>"));
+        var parts = new Dictionary<string, string>
+        {
+            ["[Content_Types].xml"] = Part("<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/>"
+                + "<Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/><Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\"/></Types>"),
+            ["_rels/.rels"] = Part($"<Relationships xmlns=\"{Pkg}\"><Relationship Id=\"rId1\" Type=\"{Rel}/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>"),
+            ["xl/workbook.xml"] = Part($"<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"{Rel}\"><sheets><sheet name=\"Nutzung\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>"),
+            ["xl/_rels/workbook.xml.rels"] = Part($"<Relationships xmlns=\"{Pkg}\"><Relationship Id=\"rId1\" Type=\"{Rel}/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>"),
+            ["xl/worksheets/sheet1.xml"] = Part($"<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>{sheet}</sheetData></worksheet>"),
+        };
+        using var stream = new MemoryStream();
+        using (var zip = new System.IO.Compression.ZipArchive(stream, System.IO.Compression.ZipArchiveMode.Create))
+            foreach (var (name, xml) in parts)
+                using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
+                    writer.Write(xml);
+        return stream.ToArray();
     }
 }

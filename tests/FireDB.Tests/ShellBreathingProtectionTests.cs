@@ -5,14 +5,7 @@ namespace FireDB.Tests;
 
 public class ShellBreathingProtectionTests
 {
-    private static async Task<Shell> AdminAsync(string tile)
-    {
-        var shell = await Shell.StartAsync();
-        shell.Run([.. Shell.Login(), "click BtnAdmin", "click " + tile]);
-        return shell;
-    }
-
-    /// <summary>Components already recorded (their own job is above): each barcode with the next id of its kind.</summary>
+    /// <summary>Components already recorded (recording them is the first test's job): each barcode with the next id of its kind.</summary>
     private static void Seed(Shell shell, string route, params string[] barcodes)
     {
         foreach (var code in barcodes)
@@ -20,7 +13,7 @@ public class ShellBreathingProtectionTests
                 new JsonObject { [FireDB.Server.BreathingProtectionRoutes.Barcodes[route]] = code, ["aktiv"] = true, ["zugewiesen_zu"] = "pool" });
     }
 
-    // Cylinders, base units, demand valves and masks: a scanned barcode takes the next id and is saved,
+    // Cylinders, base units, demand valves and masks: a scanned barcode takes the next id and is saved with its station,
     // a second component likewise; the same barcode again and an unknown one are refused; one is changed,
     // moved to the pool and deleted.
     [Theory]
@@ -30,12 +23,15 @@ public class ShellBreathingProtectionTests
     [InlineData("PA Masken", "pamaske", "pa_maskebarcode", "pa_maske_zustand", "BtnPool")]
     public async Task ComponentIsScannedSavedChangedPooledAndDeleted(string tile, string route, string barcodeField, string stateField, string pool)
     {
-        await using var shell = await AdminAsync(tile);
-        string[] New(string code, string zustand) => ["type EntryScan " + code, "click BtnNew", "type EntryZustand " + zustand, "click BtnEditSave"];
+        await using var shell = await Shell.StartAsync();
+        FireDB.Server.Collections.Create(shell.Server.State, FireDB.Server.Collections.Info("ortswehr"), new JsonObject { ["ortswehr_name"] = "Mitte" });
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click " + tile]);
+        string[] New(string code, string zustand) => ["type EntryScan " + code, "click BtnNew", "type EntryZustand " + zustand, "pick PickerOrtswehr Mitte", "click BtnEditSave"];
         var page = shell.Run([.. New("B-100", "gut"), "OK", .. New("B-200", "neu"), "OK"]);
         Assert.Contains("EntryId: \"2\"", page);
         var items = shell.Server.State.Collection(route);
         Assert.Equal(["B-100", "B-200"], items.Select(o => (string?)o[barcodeField]));
+        Assert.All(items, o => Assert.Equal(("Mitte", "1"), ((string?)o["ortswehr_name"], o["ortswehr_id"]?.ToString())));
 
         page = shell.Run(New("B-100", "doppelt"));
         Assert.Contains("ALERT", page);
@@ -105,5 +101,95 @@ public class ShellBreathingProtectionTests
         var page = shell.Run("click btn_back", "click Fahrzeug-Zuweisung");
         Assert.Contains("Label: HLF 20\nLabel: PA-1\nLabel: PA-2\nLabel: frei\n", page);
         Assert.Contains("Label: PA-3", page[page.IndexOf("Verfügbar")..]);
+    }
+
+    // Atemschutz: with none chosen the view refuses; the incident or duty is found, a set and a mask are
+    // picked (once forgotten, which the popup refuses) and the use is recorded for the wearer with the
+    // found number and the parts the set holds.
+    [Theory]
+    [InlineData("Einsatz suchen", "Btn_PAGzuweisenEinsatz", "einsatz", "einsatznummer", "einsatzstartdatum", "Kein Einsatz ausgewählt.")]
+    [InlineData("Dienst suchen", "Btn_PAzuweisen_Dienst", "dienst", "dienstnummer", "dienststartdatum", "Kein Dienst ausgewählt.")]
+    public async Task UseIsRecordedForTheFoundIncidentOrDuty(string search, string assign, string route, string numberField, string dateField, string refusal)
+    {
+        await using var shell = await Shell.StartAsync();
+        Assert.Contains(refusal, shell.Run([.. Shell.Login(), "click BtnAtemschutz", "click " + assign]));
+        foreach (var (number, day) in new[] { ("N-001", "2026-12-01T10:00:00"), ("N-002", "2026-12-10T10:00:00") })
+            FireDB.Server.Collections.Create(shell.Server.State, FireDB.Server.Collections.Info(route), new JsonObject { [numberField] = number, [dateField] = day });
+        Seed(shell, "pa_geraet", "PA-1", "PA-2");
+        shell.Server.State.Collection("pa_geraet")[1]["flasche_id"] = "7";
+        Seed(shell, "pamaske", "M-1");
+
+        var page = shell.Run("OK", "click " + search, "select CollectionView_EinsatzSuche 1", "click " + assign, "pick PickerGeraet 2 • PA-2", "click BtnOk");
+        Assert.Contains("Bitte Gerät und Maske wählen.", page);
+        page = shell.Run("OK", "pick PickerMaske 1 • M-1", "click BtnOk");
+        Assert.Contains("Nutzung gespeichert.", page);
+        var use = shell.Server.State.Collection("nutzung_pa_geraet").Single();
+        Assert.Equal(("N-001", 2, 1, 7, "admin"), ((string?)use[numberField], (int?)use["pageraet_id"], (int?)use["pa_maske_id"], (int?)use["flaschen_id"], (string?)use["mitgliednachname"]));
+    }
+
+    // PA Doku: the usage history shows the newest uses up to the chosen count, and the export writes
+    // them into an XLSX file.
+    [Fact]
+    public async Task UsageHistoryIsLimitedAndExportedAsXlsx()
+    {
+        await using var shell = await Shell.StartAsync();
+        for (int i = 1; i <= 6; i++)
+            FireDB.Server.Collections.Create(shell.Server.State, FireDB.Server.Collections.Info("nutzung_pa_geraet"), new JsonObject
+            {
+                ["einsatznummer"] = $"E-{i}", ["mitgliednachname"] = "Muster", ["mitgliedvorname"] = "Anna", ["pageraet_id"] = i, ["pa_maske_id"] = 1, ["created_at"] = new DateTime(2026, 12, i, 8, 0, 0, DateTimeKind.Utc),
+            });
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click PA Doku"]);
+        Assert.Contains("letzte 5 Nutzungen", page);
+        Assert.Contains("#6 • 06.12.2026", page);
+        Assert.Contains("Mitglied: Muster, Anna", page);
+        Assert.DoesNotContain("#1 •", page);
+        Assert.Contains("Einsatz: E-1", shell.Run("pick PickerHistoryLimit 10"));
+
+        page = shell.Run("click Export (Excel)");
+        Assert.Contains("Export erfolgreich", page);
+        var file = page.Split('\n').Select(l => l.Trim()).Single(l => l.EndsWith(".xlsx"));
+        shell.Run("Schließen");
+        using var xlsx = System.IO.Compression.ZipFile.OpenRead(file);
+        var sheet = new StreamReader(xlsx.GetEntry("xl/worksheets/sheet1.xml")!.Open()).ReadToEnd();
+        Assert.Equal(6, System.Text.RegularExpressions.Regex.Matches(sheet, "<t>Muster</t>").Count);
+        Assert.Contains("<t>E-6</t>", sheet);
+    }
+
+    // PA Bauen's search: the sets are listed with their state; one on a vehicle goes back to the
+    // pool and another is deleted.
+    [Fact]
+    public async Task SetsAreFoundMovedToThePoolAndDeleted()
+    {
+        await using var shell = await Shell.StartAsync();
+        var vehicle = FireDB.Server.Collections.Create(shell.Server.State, FireDB.Server.Collections.Info("fahrzeug"), new JsonObject { ["fahrzeug_typ"] = "HLF 20" });
+        Seed(shell, "pa_geraet", "PA-1", "PA-2");
+        var sets = shell.Server.State.Collection("pa_geraet");
+        sets[0]["zugewiesen_zu"] = (string?)vehicle["fahrzeug_id"];
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click PA Bauen", "click Suchen"]);
+        Assert.Contains("Label: PA-2\n    Label:   •  Nächster Check:   •  Standort: \n    Label: Unvollständig", page);
+
+        Assert.Contains("PA-Gerät 1 wurde dem Pool zugewiesen.", shell.Run("click Pool#1"));
+        Assert.Equal("pool", (string?)sets[0]["zugewiesen_zu"]);
+        page = shell.Run("OK", "click Löschen#2", "Ja, löschen");
+        Assert.DoesNotContain("PA-2", page);
+        Assert.Equal(["PA-1"], shell.Server.State.Collection("pa_geraet").Select(o => (string?)o["pageraetbarcode"]));
+    }
+
+    // PA Masken: a mask that a recorded use names is marked used up instead of deleted; saved again it is
+    // active and keeps its place.
+    [Fact]
+    public async Task UsedMaskIsMarkedUsedUpAndActivatedAgain()
+    {
+        await using var shell = await Shell.StartAsync();
+        Seed(shell, "pamaske", "M-1");
+        FireDB.Server.Collections.Create(shell.Server.State, FireDB.Server.Collections.Info("nutzung_pa_geraet"), new JsonObject { ["pageraet_id"] = 1, ["pa_maske_id"] = 1 });
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click PA Masken", "type EntryScan M-1", "click EntryScan", "click BtnDelete", "Ja, löschen"]);
+        Assert.Contains("als verbraucht markiert", page);
+        var mask = shell.Server.State.Collection("pamaske").Single();
+        Assert.Equal("false", mask["aktiv"]?.ToJsonString());
+
+        page = shell.Run("OK", "type EntryScan M-1", "click EntryScan", "click BtnEditSave", "click BtnEditSave");
+        Assert.Contains("PA-Maskendaten wurden gespeichert.", page);
+        Assert.Equal(("true", "pool"), (shell.Server.State.Collection("pamaske").Single()["aktiv"]?.ToJsonString(), (string?)shell.Server.State.Collection("pamaske").Single()["zugewiesen_zu"]));
     }
 }
