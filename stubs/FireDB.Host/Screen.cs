@@ -275,7 +275,7 @@ internal sealed class Screen
         key = key.Trim();
         var nodes = _nodes.Where(n => accept == null || accept(n.Element)).ToList();
         var node = nodes.FirstOrDefault(n => string.Equals(n.Name, key, StringComparison.OrdinalIgnoreCase))
-            ?? nodes.FirstOrDefault(n => string.Equals(n.Text?.Trim(), key, StringComparison.OrdinalIgnoreCase));
+            ?? nodes.LastOrDefault(n => string.Equals(n.Text?.Trim(), key, StringComparison.OrdinalIgnoreCase));   // of several, the one drawn on top
         if (node != null) return node.Element;
         // A control without name or placeholder, by the label just before it (its caption).
         int caption = _nodes.FindIndex(n => n.Element is Label && string.Equals(n.Text?.Trim(), key, StringComparison.OrdinalIgnoreCase));

@@ -91,6 +91,12 @@ public static class Collections
         new("api/v1/access/function-area/roles", "roleId", IdKind.Text),
         new("api/v1/shiftplanning/calendars", "calendar_id", IdKind.Uuid),
         new("api/v1/aao", "aao_id", IdKind.Uuid),
+        new("jf-dienst/material-ausleihen", "ausleihe_id", IdKind.Uuid),
+        new("jf-dienst/dienst-material-ausleihen", "ausleihe_id", IdKind.Uuid),
+        new("jf-dienst/lehrgang-material-ausleihen", "ausleihe_id", IdKind.Uuid),
+        new("jf-dienst/fahrzeug-reservierungen", "reservierung_id", IdKind.Uuid),
+        new("jf-dienst/dienst-fahrzeug-reservierungen", "reservierung_id", IdKind.Uuid),
+        new("jf-dienst/lehrgang-fahrzeug-reservierungen", "reservierung_id", IdKind.Uuid),
     ];
 
     /// <summary>Query fields that page a list instead of filtering it; active_only=true keeps the objects not archived; own (the caller's own shift calendars) keeps all here.</summary>

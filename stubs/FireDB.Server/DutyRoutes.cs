@@ -1,7 +1,8 @@
 // Stand-in for the FireDB server: the duties' routes that compute from the plain collections:
 // who took part in a duty (dienstteilnahmen: one row per duty and member, by number or id, with the
 // member's names), and the youth brigade's (jf-dienst): its members, the calendar of a month over its
-// events, duties and courses, and who is assigned to which duty; the training library (ausbildung):
+// events, duties and courses with their material loans and vehicles, the vehicles' conflicting
+// reservations, and who is assigned to which duty; the training library (ausbildung):
 // a folder's content with its path, new folders, uploaded files kept in memory and their download.
 using System.Text.Json.Nodes;
 
@@ -53,18 +54,41 @@ public static class DutyRoutes
 
         api.MapGet("/jf-dienst/mitglieder", () => Results.Json(Members(state).Select(m => JfMember(m, m)).ToList()));
 
-        // The events, duties and courses whose date lies in the month, each with its kind.
+        // The events, duties and courses whose date lies in the month, each with its kind, material loans and vehicles.
         api.MapGet("/jf-dienst/kalender", (int jahr, int monat) =>
         {
             var month = $"{jahr:D4}-{monat:D2}";
             lock (state.Gate)
-                return Results.Json(new[] { ("veranstaltungen", "veranstaltung_id", "Veranstaltung"), ("dienste", "dienst_id", "Dienst"), ("lehrgaenge", "lehrgang_id", "Lehrgang") }
-                    .SelectMany(k => state.Collection("jf-dienst/" + k.Item1).Where(o => (Json.Text(o["datum"]) ?? "").StartsWith(month)).Select(o =>
+                return Results.Json(Kinds.SelectMany(k => state.Collection("jf-dienst/" + k.Route).Where(o => (Json.Text(o["datum"]) ?? "").StartsWith(month)).Select(o =>
+                {
+                    var entry = (JsonObject)o.DeepClone();
+                    var id = entry["eintrag_id"] = Json.Text(o[k.IdField]);
+                    entry["eintrag_typ"] = k.Name;
+                    entry["material"] = new JsonArray(state.Collection($"jf-dienst/{k.Prefix}material-ausleihen").Where(a => Json.Text(a[k.IdField]) == Json.Text(id)).Select(a =>
                     {
-                        var entry = (JsonObject)o.DeepClone();
-                        entry["eintrag_id"] = Json.Text(o[k.Item2]);
-                        entry["eintrag_typ"] = k.Item3;
-                        return entry;
+                        var loan = (JsonObject)a.DeepClone();
+                        var item = state.Collection("material-verleih/gegenstaende").FirstOrDefault(g => Json.Text(g["gegenstand_id"]) == Json.Text(a["gegenstand_id"]));
+                        loan["bezeichnung"] = item?["bezeichnung"]?.DeepClone();
+                        loan["artikelnummer"] = item?["artikelnummer"]?.DeepClone();
+                        return (JsonNode)loan;
+                    }).ToArray());
+                    entry["fahrzeuge"] = new JsonArray(Reservations(state, k).Where(r => Json.Text(r[k.IdField]) == Json.Text(id)).Select(r => (JsonNode)r).ToArray());
+                    return entry;
+                })).ToList());
+        });
+
+        // The youth brigade's vehicle reservations that overlap the given time, with what they are for.
+        api.MapGet("/fahrzeug-reservierungen/konflikte", (string start_date, string start_time, string end_date, string end_time) =>
+        {
+            var (from, to) = (At(start_date, start_time), At(end_date, end_time));
+            lock (state.Gate)
+                return Results.Json(Kinds.SelectMany(k => Reservations(state, k)
+                    .Where(r => At(Json.Text(r["start_date"]), Json.Text(r["start_time"])) < to && from < At(Json.Text(r["end_date"]), Json.Text(r["end_time"])))
+                    .Select(r => new
+                    {
+                        fahrzeug_id = Json.Text(r["fahrzeug_id"]), bereich = k.Name, referenz_id = Json.Text(r[k.IdField]),
+                        betreff = Json.Text(state.Collection("jf-dienst/" + k.Route).FirstOrDefault(o => Json.Text(o[k.IdField]) == Json.Text(r[k.IdField]))?["betreff"]),
+                        start_date = Json.Text(r["start_date"]), start_time = Json.Text(r["start_time"]), end_date = Json.Text(r["end_date"]), end_time = Json.Text(r["end_time"]),
                     })).ToList());
         });
 
@@ -166,6 +190,24 @@ public static class DutyRoutes
         api.MapGet("/ausbildung/dateien/{id}/download", (string id) =>
             files.TryGetValue(id, out var bytes) ? Results.File(bytes, "application/octet-stream") : Results.NotFound());
     }
+
+    private sealed record Kind(string Route, string IdField, string Name, string Prefix);
+
+    private static readonly Kind[] Kinds = [new("veranstaltungen", "veranstaltung_id", "Veranstaltung", ""), new("dienste", "dienst_id", "Dienst", "dienst-"), new("lehrgaenge", "lehrgang_id", "Lehrgang", "lehrgang-")];
+
+    /// <summary>The kind's vehicle reservations, each with the vehicle's type and call sign.</summary>
+    private static IEnumerable<JsonObject> Reservations(ServerState state, Kind kind) =>
+        state.Collection($"jf-dienst/{kind.Prefix}fahrzeug-reservierungen").Select(r =>
+        {
+            var entry = (JsonObject)r.DeepClone();
+            var vehicle = state.Collection("fahrzeug").FirstOrDefault(f => Json.Text(f["fahrzeug_id"]) == Json.Text(r["fahrzeug_id"]));
+            entry["fahrzeug_typ"] = vehicle?["fahrzeug_typ"]?.DeepClone();
+            entry["fahrzeug_kennung"] = vehicle?["fahrzeug_kennung"]?.DeepClone();
+            return entry;
+        });
+
+    private static DateTime At(string? date, string? time) =>
+        DateTime.TryParse(date, out var day) ? day.Date + (TimeSpan.TryParse(time, out var t) ? t : TimeSpan.Zero) : DateTime.MinValue;
 
     private static List<JsonObject> Members(ServerState state)
     {

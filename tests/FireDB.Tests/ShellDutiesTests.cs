@@ -84,6 +84,30 @@ public class ShellDutiesTests
         Assert.Contains("JF-Mitglieder (1)", page);
         Assert.Contains("Label: Tom Adler", page);
     }
+
+    // JF Dienst, a duty's "Material planen" (more than the stock is refused) and "Fahrzeug planen": both show in the
+    // calendar, and the reserved vehicle shows its conflict when the duty's time is planned again.
+    [Fact]
+    public async Task YouthBrigadeDutyPlansMaterialAndAVehicle()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Server.State.Collection("material-verleih/gegenstaende").AddRange([
+            new JsonObject { ["gegenstand_id"] = "g1", ["bezeichnung"] = "Pylonen", ["anzahl"] = 10 },
+            new JsonObject { ["gegenstand_id"] = "g2", ["bezeichnung"] = "Funkgeraet", ["anzahl"] = 4 }]);
+        shell.Server.State.Collection("fahrzeug").Add(new JsonObject { ["fahrzeug_id"] = "f1", ["fahrzeug_typ"] = "MTW", ["fahrzeug_kennung"] = "Florian 1-19-1", ["fahrzeug_aktiv"] = true });
+        shell.Run([.. Shell.Login(), "click BtnBeteiligung", "click Btn_JFDienst", "click Dienste", "type Betreff Knoten und Stiche",
+            $"type Datum {DateTime.Today:yyyy-MM-}18", "click Speichern"]);
+
+        var page = shell.Run("click Material planen", "click Pylonen", "type Anzahl 12", "click Speichern");
+        Assert.Contains("Bitte eine Anzahl zwischen 1 und 10 eingeben.", page);
+        Assert.Contains("Ausleihe wurde geplant.", shell.Run("OK", "type Anzahl 3", "click Speichern"));
+        Assert.Contains("Fahrzeug wurde reserviert.", shell.Run("OK", "click Fahrzeug planen", "click MTW", "click Speichern"));
+
+        page = shell.Run("OK", "click Kalender");
+        Assert.Contains("Material: Pylonen (3x)", page);
+        Assert.Contains("Fahrzeug: MTW - Florian 1-19-1", page);
+        Assert.Contains("Dienst: Knoten und Stiche (", shell.Run("click Dienste", "click Fahrzeug planen"));
+    }
     // Mitgliederverwaltung "Ausbildung": two folders (a blank name makes none), a file uploaded into one, opened from the list.
     [Fact]
     public async Task TrainingLibraryKeepsFoldersAndOpensAnUploadedFile()
