@@ -2,7 +2,7 @@
 // who took part in a duty (dienstteilnahmen: one row per duty and member, by number or id, with the
 // member's names), and the youth brigade's (jf-dienst): its members, the calendar of a month over its
 // events, duties and courses with their material loans and vehicles, the vehicles' conflicting
-// reservations, and who is assigned to which duty; the training library (ausbildung):
+// reservations, and who is assigned to which duty; fire-safety education's events of a month; the training library (ausbildung):
 // a folder's content with its path, new folders, uploaded files kept in memory and their download.
 using System.Text.Json.Nodes;
 
@@ -52,6 +52,21 @@ public static class DutyRoutes
             }).ToList());
         });
 
+        // Fire-safety education: the events (of a month, when asked), each with its educators and vehicles; before the plain collection's list.
+        api.MapGet("/brandschutzerziehung/veranstaltungen", (int? jahr, int? monat) =>
+        {
+            var month = jahr is null || monat is null ? "" : $"{jahr:D4}-{monat:D2}";
+            lock (state.Gate)
+                return Results.Json(state.Collection(Kinds[3].Route).Where(o => (Json.Text(o["datum"]) ?? "").StartsWith(month)).Select(o =>
+                {
+                    var entry = (JsonObject)o.DeepClone();
+                    var ids = (o["erzieher_ids"] as JsonArray ?? []).Select(Json.Text).ToHashSet();
+                    entry["erzieher"] = new JsonArray(state.Collection("brandschutzerziehung/erzieher").Where(e => ids.Contains(Json.Text(e["mitglied_id"]))).Select(e => e.DeepClone()).ToArray());
+                    entry["fahrzeug_reservierungen"] = new JsonArray(Reservations(state, Kinds[3]).Where(r => Json.Text(r["veranstaltung_id"]) == Json.Text(o["veranstaltung_id"])).Select(r => (JsonNode)r).ToArray());
+                    return entry;
+                }).ToList());
+        }).WithOrder(-1);
+
         api.MapGet("/jf-dienst/mitglieder", () => Results.Json(Members(state).Select(m => JfMember(m, m)).ToList()));
 
         // The events, duties and courses whose date lies in the month, each with its kind, material loans and vehicles.
@@ -59,12 +74,12 @@ public static class DutyRoutes
         {
             var month = $"{jahr:D4}-{monat:D2}";
             lock (state.Gate)
-                return Results.Json(Kinds.SelectMany(k => state.Collection("jf-dienst/" + k.Route).Where(o => (Json.Text(o["datum"]) ?? "").StartsWith(month)).Select(o =>
+                return Results.Json(Kinds[..3].SelectMany(k => state.Collection(k.Route).Where(o => (Json.Text(o["datum"]) ?? "").StartsWith(month)).Select(o =>
                 {
                     var entry = (JsonObject)o.DeepClone();
                     var id = entry["eintrag_id"] = Json.Text(o[k.IdField]);
                     entry["eintrag_typ"] = k.Name;
-                    entry["material"] = new JsonArray(state.Collection($"jf-dienst/{k.Prefix}material-ausleihen").Where(a => Json.Text(a[k.IdField]) == Json.Text(id)).Select(a =>
+                    entry["material"] = new JsonArray(state.Collection(k.Loans).Where(a => Json.Text(a[k.IdField]) == Json.Text(id)).Select(a =>
                     {
                         var loan = (JsonObject)a.DeepClone();
                         var item = state.Collection("material-verleih/gegenstaende").FirstOrDefault(g => Json.Text(g["gegenstand_id"]) == Json.Text(a["gegenstand_id"]));
@@ -77,7 +92,7 @@ public static class DutyRoutes
                 })).ToList());
         });
 
-        // The youth brigade's vehicle reservations that overlap the given time, with what they are for.
+        // The youth brigade's and fire-safety education's vehicle reservations that overlap the given time, with what they are for.
         api.MapGet("/fahrzeug-reservierungen/konflikte", (string start_date, string start_time, string end_date, string end_time) =>
         {
             var (from, to) = (At(start_date, start_time), At(end_date, end_time));
@@ -87,7 +102,7 @@ public static class DutyRoutes
                     .Select(r => new
                     {
                         fahrzeug_id = Json.Text(r["fahrzeug_id"]), bereich = k.Name, referenz_id = Json.Text(r[k.IdField]),
-                        betreff = Json.Text(state.Collection("jf-dienst/" + k.Route).FirstOrDefault(o => Json.Text(o[k.IdField]) == Json.Text(r[k.IdField]))?["betreff"]),
+                        betreff = Json.Text(state.Collection(k.Route).FirstOrDefault(o => Json.Text(o[k.IdField]) == Json.Text(r[k.IdField]))?["betreff"]),
                         start_date = Json.Text(r["start_date"]), start_time = Json.Text(r["start_time"]), end_date = Json.Text(r["end_date"]), end_time = Json.Text(r["end_time"]),
                     })).ToList());
         });
@@ -191,13 +206,19 @@ public static class DutyRoutes
             files.TryGetValue(id, out var bytes) ? Results.File(bytes, "application/octet-stream") : Results.NotFound());
     }
 
-    private sealed record Kind(string Route, string IdField, string Name, string Prefix);
+    private sealed record Kind(string Route, string IdField, string Name, string Loans, string Reservations);
 
-    private static readonly Kind[] Kinds = [new("veranstaltungen", "veranstaltung_id", "Veranstaltung", ""), new("dienste", "dienst_id", "Dienst", "dienst-"), new("lehrgaenge", "lehrgang_id", "Lehrgang", "lehrgang-")];
+    private static readonly Kind[] Kinds =
+    [
+        new("jf-dienst/veranstaltungen", "veranstaltung_id", "Veranstaltung", "jf-dienst/material-ausleihen", "jf-dienst/fahrzeug-reservierungen"),
+        new("jf-dienst/dienste", "dienst_id", "Dienst", "jf-dienst/dienst-material-ausleihen", "jf-dienst/dienst-fahrzeug-reservierungen"),
+        new("jf-dienst/lehrgaenge", "lehrgang_id", "Lehrgang", "jf-dienst/lehrgang-material-ausleihen", "jf-dienst/lehrgang-fahrzeug-reservierungen"),
+        new("brandschutzerziehung/veranstaltungen", "veranstaltung_id", "Brandschutzerziehung", "", "brandschutzerziehung/fahrzeug-reservierungen"),
+    ];
 
     /// <summary>The kind's vehicle reservations, each with the vehicle's type and call sign.</summary>
     private static IEnumerable<JsonObject> Reservations(ServerState state, Kind kind) =>
-        state.Collection($"jf-dienst/{kind.Prefix}fahrzeug-reservierungen").Select(r =>
+        state.Collection(kind.Reservations).Select(r =>
         {
             var entry = (JsonObject)r.DeepClone();
             var vehicle = state.Collection("fahrzeug").FirstOrDefault(f => Json.Text(f["fahrzeug_id"]) == Json.Text(r["fahrzeug_id"]));

@@ -130,4 +130,29 @@ public class ShellDutiesTests
         var copy = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, $"ausbildung_{Json.Text(datei["datei_id"])}_knoten.docx");
         Assert.Equal("Knotenkunde", File.ReadAllText(copy));
     }
+    // Dienstverwaltung "Brandschutzerziehung": an event without subject is refused; two events of the month, one with an
+    // educator, show in the calendar's list; a vehicle reserved for one shows under it.
+    [Fact]
+    public async Task FireSafetyEducationEventsWithEducatorsAndAVehicle()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Server.State.Collection("brandschutzerziehung/erzieher").AddRange([
+            new JsonObject { ["mitglied_id"] = "e1", ["vorname"] = "Anna", ["nachname"] = "Roth" },
+            new JsonObject { ["mitglied_id"] = "e2", ["vorname"] = "Ben", ["nachname"] = "Vogt" }]);
+        shell.Server.State.Collection("fahrzeug").Add(new JsonObject { ["fahrzeug_id"] = "f1", ["fahrzeug_typ"] = "MTW", ["fahrzeug_kennung"] = "Florian 1-19-1", ["fahrzeug_aktiv"] = true });
+        var month = DateTime.Today.ToString("yyyy-MM-");
+        var page = shell.Run([.. Shell.Login(), "click BtnBeteiligung", "click Btn_Brandschutzerziehung", "click Veranstaltungen", "click Speichern"]);
+        Assert.Contains("Bitte einen Betreff eingeben.", page);
+        shell.Run("OK", "type Betreff Kita Sonnenschein", $"type Datum {month}16", "type Gruppenart Kita", "click Anna Roth", "click Speichern",
+            "click Veranstaltungen", "type Betreff Grundschule Nord", $"type Datum {month}09", "click Speichern");
+        var events = shell.Server.State.Collection("brandschutzerziehung/veranstaltungen");
+        Assert.Equal(2, events.Count);
+        Assert.Equal("e1", Json.Text(Assert.Single(events[0]["erzieher_ids"]!.AsArray())));
+
+        Assert.Contains("Fahrzeug wurde reserviert.", shell.Run("click Fahrzeug", "click Ort: Wache", "click MTW", "click Speichern"));
+        page = shell.Run("OK");
+        Assert.Contains("List: 2 items", page);
+        Assert.Contains("- MTW Florian 1-19-1", page);
+        Assert.Equal("f1", Json.Text(Assert.Single(shell.Server.State.Collection("brandschutzerziehung/fahrzeug-reservierungen"))["fahrzeug_id"]));
+    }
 }
