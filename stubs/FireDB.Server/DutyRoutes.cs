@@ -52,7 +52,7 @@ public static class DutyRoutes
             }).ToList());
         });
 
-        // Fire-safety education: the events (of a month, when asked), each with its educators and vehicles; before the plain collection's list.
+        // Fire-safety education: the events (of a month, when asked), each with its educators, material loans and vehicles; before the plain collection's list.
         api.MapGet("/brandschutzerziehung/veranstaltungen", (int? jahr, int? monat) =>
         {
             var month = jahr is null || monat is null ? "" : $"{jahr:D4}-{monat:D2}";
@@ -62,6 +62,7 @@ public static class DutyRoutes
                     var entry = (JsonObject)o.DeepClone();
                     var ids = (o["erzieher_ids"] as JsonArray ?? []).Select(Json.Text).ToHashSet();
                     entry["erzieher"] = new JsonArray(state.Collection("brandschutzerziehung/erzieher").Where(e => ids.Contains(Json.Text(e["mitglied_id"]))).Select(e => e.DeepClone()).ToArray());
+                    entry["material_ausleihen"] = Loans(state, "material-verleih/ausleihen", "brandschutzerziehung_veranstaltung_id", Json.Text(o["veranstaltung_id"]));
                     entry["fahrzeug_reservierungen"] = new JsonArray(Reservations(state, Kinds[3]).Where(r => Json.Text(r["veranstaltung_id"]) == Json.Text(o["veranstaltung_id"])).Select(r => (JsonNode)r).ToArray());
                     return entry;
                 }).ToList());
@@ -79,14 +80,7 @@ public static class DutyRoutes
                     var entry = (JsonObject)o.DeepClone();
                     var id = entry["eintrag_id"] = Json.Text(o[k.IdField]);
                     entry["eintrag_typ"] = k.Name;
-                    entry["material"] = new JsonArray(state.Collection(k.Loans).Where(a => Json.Text(a[k.IdField]) == Json.Text(id)).Select(a =>
-                    {
-                        var loan = (JsonObject)a.DeepClone();
-                        var item = state.Collection("material-verleih/gegenstaende").FirstOrDefault(g => Json.Text(g["gegenstand_id"]) == Json.Text(a["gegenstand_id"]));
-                        loan["bezeichnung"] = item?["bezeichnung"]?.DeepClone();
-                        loan["artikelnummer"] = item?["artikelnummer"]?.DeepClone();
-                        return (JsonNode)loan;
-                    }).ToArray());
+                    entry["material"] = Loans(state, k.Loans, k.IdField, Json.Text(id));
                     entry["fahrzeuge"] = new JsonArray(Reservations(state, k).Where(r => Json.Text(r[k.IdField]) == Json.Text(id)).Select(r => (JsonNode)r).ToArray());
                     return entry;
                 })).ToList());
@@ -226,6 +220,17 @@ public static class DutyRoutes
             entry["fahrzeug_kennung"] = vehicle?["fahrzeug_kennung"]?.DeepClone();
             return entry;
         });
+
+    /// <summary>The loans of <paramref name="route"/> for the given event, each with the item's name and number.</summary>
+    private static JsonArray Loans(ServerState state, string route, string idField, string? id) =>
+        new(state.Collection(route).Where(a => Json.Text(a[idField]) == id).Select(a =>
+        {
+            var loan = (JsonObject)a.DeepClone();
+            var item = state.Collection("material-verleih/gegenstaende").FirstOrDefault(g => Json.Text(g["gegenstand_id"]) == Json.Text(a["gegenstand_id"]));
+            loan["bezeichnung"] = item?["bezeichnung"]?.DeepClone();
+            loan["artikelnummer"] = item?["artikelnummer"]?.DeepClone();
+            return (JsonNode)loan;
+        }).ToArray());
 
     private static DateTime At(string? date, string? time) =>
         DateTime.TryParse(date, out var day) ? day.Date + (TimeSpan.TryParse(time, out var t) ? t : TimeSpan.Zero) : DateTime.MinValue;

@@ -131,7 +131,7 @@ public class ShellDutiesTests
         Assert.Equal("Knotenkunde", File.ReadAllText(copy));
     }
     // Dienstverwaltung "Brandschutzerziehung": an event without subject is refused; two events of the month, one with an
-    // educator, show in the calendar's list; a vehicle reserved for one shows under it.
+    // educator, show in the calendar's list; material lent (a count of 0 refused) and a vehicle reserved for one show under it.
     [Fact]
     public async Task FireSafetyEducationEventsWithEducatorsAndAVehicle()
     {
@@ -149,9 +149,14 @@ public class ShellDutiesTests
         Assert.Equal(2, events.Count);
         Assert.Equal("e1", Json.Text(Assert.Single(events[0]["erzieher_ids"]!.AsArray())));
 
-        Assert.Contains("Fahrzeug wurde reserviert.", shell.Run("click Fahrzeug", "click Ort: Wache", "click MTW", "click Speichern"));
+        shell.Server.State.Collection("material-verleih/gegenstaende").Add(new JsonObject { ["gegenstand_id"] = "g1", ["bezeichnung"] = "Rauchhaus", ["anzahl"] = 1 });
+        page = shell.Run("click Material", "click Kita Sonnenschein", "click Rauchhaus", "type Anzahl 0", "click Speichern");
+        Assert.Contains("Bitte eine gültige Anzahl eingeben.", page);
+        Assert.Contains("Ausleihe wurde geplant.", shell.Run("OK", "type Anzahl 1", "click Speichern"));
+        Assert.Contains("Fahrzeug wurde reserviert.", shell.Run("OK", "click Fahrzeug", "click Ort: Wache", "click MTW", "click Speichern"));
         page = shell.Run("OK");
         Assert.Contains("List: 2 items", page);
+        Assert.Contains("- Rauchhaus (1)", page);
         Assert.Contains("- MTW Florian 1-19-1", page);
         Assert.Equal("f1", Json.Text(Assert.Single(shell.Server.State.Collection("brandschutzerziehung/fahrzeug-reservierungen"))["fahrzeug_id"]));
     }
