@@ -3,7 +3,8 @@
 // member's names), and the youth brigade's (jf-dienst): its members, the calendar of a month over its
 // events, duties and courses with their material loans and vehicles, the vehicles' conflicting
 // reservations, and who is assigned to which duty; fire-safety education's events of a month; the training library (ausbildung):
-// a folder's content with its path, new folders, uploaded files kept in memory and their download.
+// a folder's content with its path, new folders, uploaded files kept in memory and their download;
+// the document types (key made from the name, a second of the same key refused, one with templates kept).
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -66,6 +67,34 @@ public static class DutyRoutes
                     entry["fahrzeug_reservierungen"] = new JsonArray(Reservations(state, Kinds[3]).Where(r => Json.Text(r["veranstaltung_id"]) == Json.Text(o["veranstaltung_id"])).Select(r => (JsonNode)r).ToArray());
                     return entry;
                 }).ToList());
+        }).WithOrder(-1);
+
+        // Document types, before the plain collection's routes.
+        api.MapGet("/dokumente/typen", () =>
+        {
+            lock (state.Gate) return Results.Json(state.Collection("dokumente/typen").Select(t => t.DeepClone()).ToList());
+        }).WithOrder(-1);
+        api.MapPost("/dokumente/typen", async (HttpRequest r) =>
+        {
+            var name = (Json.Text((await Json.ReadObjectAsync(r))["name"]) ?? "").Trim();
+            var typ = string.Concat(name.ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) ? c : '_'));
+            lock (state.Gate)
+            {
+                var typen = state.Collection("dokumente/typen");
+                if (typ.Length == 0 || typen.Any(t => Json.Text(t["typ"]) == typ))
+                    return Results.Json(new { detail = $"Dokumenttyp '{typ}' existiert bereits." }, statusCode: 409);
+                typen.Add(new JsonObject { ["typ"] = typ, ["label"] = name, ["required_fields"] = new JsonArray() });
+            }
+            return Results.Json(new { success = true, typ });
+        }).WithOrder(-1);
+        api.MapDelete("/dokumente/typen/{typ}", (string typ) =>
+        {
+            lock (state.Gate)
+            {
+                if (state.Collection("dokumente/vorlagen").Any(v => Json.Text(v["typ"]) == typ))
+                    return Results.Json(new { detail = "Für diesen Typ gibt es noch Vorlagen." }, statusCode: 409);
+                return state.Collection("dokumente/typen").RemoveAll(t => Json.Text(t["typ"]) == typ) > 0 ? Results.Json(new { success = true }) : Results.NotFound();
+            }
         }).WithOrder(-1);
 
         api.MapGet("/jf-dienst/mitglieder", () => Results.Json(Members(state).Select(m => JfMember(m, m)).ToList()));

@@ -160,4 +160,23 @@ public class ShellDutiesTests
         Assert.Contains("- MTW Florian 1-19-1", page);
         Assert.Equal("f1", Json.Text(Assert.Single(shell.Server.State.Collection("brandschutzerziehung/fahrzeug-reservierungen"))["fahrzeug_id"]));
     }
+    // Admin tile "Dokumente Orga", Vorlagenverwaltung: a type without name and a second of the same key are refused; two are
+    // made, one deleted; the one left is offered in Mitgliederverwaltung's "Dokumente".
+    [Fact]
+    public async Task DocumentTypesAreMadeRefusedTwiceAndDeleted()
+    {
+        await using var shell = await Shell.StartAsync();
+        const string name = "type z.B. Lehrgangsbescheinigung";
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click Dokumente Orga", "click Vorlagenverwaltung", "click Neuer Dokumenttyp", "click Speichern"]);
+        Assert.Contains("Bitte einen Namen eingeben.", page);
+        Assert.Contains("Dokumenttyp angelegt: lehrgangsbescheinigung", shell.Run("OK", $"{name} Lehrgangsbescheinigung", "click Speichern"));
+        shell.Run("OK", "click Neuer Dokumenttyp", $"{name} Atemschutz Nachweis", "click Speichern", "OK");
+        Assert.Contains("existiert bereits", shell.Run("click Neuer Dokumenttyp", $"{name} Lehrgangsbescheinigung", "click Speichern"));
+        Assert.Equal(2, shell.Server.State.Collection("dokumente/typen").Count);
+
+        page = shell.Run("OK", "click Abbrechen", "pick Vorlagenverwaltung Atemschutz Nachweis  (atemschutz_nachweis)", "click Löschen", "Ja");
+        Assert.Contains("Typ gelöscht.", page);
+        Assert.Equal("lehrgangsbescheinigung", Json.Text(Assert.Single(shell.Server.State.Collection("dokumente/typen"))["typ"]));
+        Assert.Contains("items: Lehrgangsbescheinigung", shell.Run("OK", "click btn_home", "click BtnMitgliederverwaltung", "click Mv_Dokumente"));
+    }
 }
