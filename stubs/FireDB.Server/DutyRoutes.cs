@@ -4,7 +4,8 @@
 // events, duties and courses with their material loans and vehicles, the vehicles' conflicting
 // reservations, and who is assigned to which duty; fire-safety education's events of a month; the training library (ausbildung):
 // a folder's content with its path, new folders, uploaded files kept in memory and their download;
-// the document types (key made from the name, a second of the same key refused, one with templates kept).
+// the document types (key made from the name, a second of the same key refused, one with templates kept)
+// and their uploaded .docx templates (the newest version of a type active).
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -96,6 +97,29 @@ public static class DutyRoutes
                 return state.Collection("dokumente/typen").RemoveAll(t => Json.Text(t["typ"]) == typ) > 0 ? Results.Json(new { success = true }) : Results.NotFound();
             }
         }).WithOrder(-1);
+
+        api.MapPost("/dokumente/vorlagen/upload", async (HttpRequest r) =>
+        {
+            var form = await r.ReadFormAsync();
+            if (form.Files["file"] is not { } file) return Results.BadRequest(new { detail = "Keine Datei." });
+            string typ = form["typ"].ToString(), id = Guid.NewGuid().ToString("D");
+            using var content = new MemoryStream();
+            await file.CopyToAsync(content);
+            lock (state.Gate)
+            {
+                var vorlagen = state.Collection("dokumente/vorlagen");
+                var own = vorlagen.Where(v => Json.Text(v["typ"]) == typ).ToList();
+                var version = int.TryParse(form["version"], out var given) ? given : own.Select(v => (int?)v["version"]?.GetValue<int>() ?? 0).DefaultIfEmpty(0).Max() + 1;
+                vorlagen.RemoveAll(v => Json.Text(v["typ"]) == typ && (int?)v["version"]?.GetValue<int>() == version);
+                foreach (var v in own) v["active"] = false;
+                vorlagen.Add(new JsonObject
+                {
+                    ["vorlage_id"] = id, ["id"] = id, ["typ"] = typ, ["version"] = version, ["active"] = true, ["filename"] = file.FileName,
+                    ["path"] = $"vorlagen/{typ}/{file.FileName}", ["exists"] = true, ["size_bytes"] = content.Length,
+                });
+            }
+            return Results.Json(new { success = true, id }, statusCode: 201);
+        });
 
         api.MapGet("/jf-dienst/mitglieder", () => Results.Json(Members(state).Select(m => JfMember(m, m)).ToList()));
 

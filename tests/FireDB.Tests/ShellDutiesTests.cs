@@ -179,4 +179,22 @@ public class ShellDutiesTests
         Assert.Equal("lehrgangsbescheinigung", Json.Text(Assert.Single(shell.Server.State.Collection("dokumente/typen"))["typ"]));
         Assert.Contains("items: Lehrgangsbescheinigung", shell.Run("OK", "click btn_home", "click BtnMitgliederverwaltung", "click Mv_Dokumente"));
     }
+
+    // Dokumente Orga: a type's .docx templates are uploaded (another file is refused); the newest version is the active one.
+    [Fact]
+    public async Task DocumentTemplatesAreUploadedAndTheNewestIsActive()
+    {
+        await using var shell = await Shell.StartAsync();
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        foreach (var file in new[] { "bescheinigung.docx", "bescheinigung.pdf" }) File.WriteAllText(Path.Combine(folder, file), "PK");
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Dokumente Orga", "click Vorlagenverwaltung", "click Neuer Dokumenttyp",
+            "type z.B. Lehrgangsbescheinigung Lehrgangsbescheinigung", "click Speichern", "OK", "click Abbrechen", "click Suchen"]);
+
+        Assert.Contains("Bitte eine .docx Datei auswählen.", shell.Run("click Upload", Path.Combine(folder, "bescheinigung.pdf")));
+        var page = shell.Run("OK", "click Upload", Path.Combine(folder, "bescheinigung.docx"), "OK", "click Upload", Path.Combine(folder, "bescheinigung.docx"), "OK");
+        Assert.Contains("List: 2 items", page);
+        Assert.Contains("Label: v2", page);
+        Assert.Contains("Aktiv: False", page);
+        Assert.Equal(["false", "true"], shell.Server.State.Collection("dokumente/vorlagen").Select(v => v["active"]!.ToJsonString()));
+    }
 }
