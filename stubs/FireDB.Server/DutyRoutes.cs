@@ -2,7 +2,8 @@
 // who took part in a duty (dienstteilnahmen: one row per duty and member, by number or id, with the
 // member's names), and the youth brigade's (jf-dienst): its members, the calendar of a month over its
 // events, duties and courses with their material loans and vehicles, the vehicles' conflicting
-// reservations, and who is assigned to which duty; fire-safety education's events of a month; the training library (ausbildung):
+// reservations, and who is assigned to which duty; fire-safety education's events of a month and its
+// document movements (stock kept, more than held refused); the training library (ausbildung):
 // a folder's content with its path, new folders, uploaded files kept in memory and their download;
 // the document types (key made from the name, a second of the same key refused, one with templates kept)
 // and their uploaded .docx templates (the newest version of a type active).
@@ -54,7 +55,7 @@ public static class DutyRoutes
             }).ToList());
         });
 
-        // Fire-safety education: the events (of a month, when asked), each with its educators, material loans and vehicles; before the plain collection's list.
+        // Fire-safety education: the events (of a month, when asked), each with its educators, material loans, documents and vehicles; before the plain collection's list.
         api.MapGet("/brandschutzerziehung/veranstaltungen", (int? jahr, int? monat) =>
         {
             var month = jahr is null || monat is null ? "" : $"{jahr:D4}-{monat:D2}";
@@ -65,6 +66,14 @@ public static class DutyRoutes
                     var ids = (o["erzieher_ids"] as JsonArray ?? []).Select(Json.Text).ToHashSet();
                     entry["erzieher"] = new JsonArray(state.Collection("brandschutzerziehung/erzieher").Where(e => ids.Contains(Json.Text(e["mitglied_id"]))).Select(e => e.DeepClone()).ToArray());
                     entry["material_ausleihen"] = Loans(state, "material-verleih/ausleihen", "brandschutzerziehung_veranstaltung_id", Json.Text(o["veranstaltung_id"]));
+                    entry["unterlagen"] = new JsonArray(state.Collection("brandschutzerziehung/unterlagen-bewegungen")
+                        .Where(m => Json.Text(m["bewegung_typ"]) == "Veranstaltung" && Json.Text(m["veranstaltung_id"]) == Json.Text(o["veranstaltung_id"])).Select(m =>
+                        {
+                            var doc = state.Collection("brandschutzerziehung/unterlagen").FirstOrDefault(u => Json.Text(u["unterlage_id"]) == Json.Text(m["unterlage_id"]));
+                            var row = (JsonObject)m.DeepClone();
+                            (row["typ"], row["name"], row["hersteller"]) = (doc?["typ"]?.DeepClone(), doc?["name"]?.DeepClone(), doc?["hersteller"]?.DeepClone());
+                            return (JsonNode)row;
+                        }).ToArray());
                     entry["fahrzeug_reservierungen"] = new JsonArray(Reservations(state, Kinds[3]).Where(r => Json.Text(r["veranstaltung_id"]) == Json.Text(o["veranstaltung_id"])).Select(r => (JsonNode)r).ToArray());
                     return entry;
                 }).ToList());
@@ -120,6 +129,22 @@ public static class DutyRoutes
             }
             return Results.Json(new { success = true, id }, statusCode: 201);
         });
+
+        // A document movement changes the document's stock (Auffuellen adds, Eigenverbrauch and Veranstaltung take); more than the stock is refused.
+        api.MapPost("/brandschutzerziehung/unterlagen-bewegungen", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            int count = int.TryParse(Json.Text(body["anzahl"]), out var n) ? n : 0;
+            lock (state.Gate)
+            {
+                var unterlage = state.Collection("brandschutzerziehung/unterlagen").FirstOrDefault(u => Json.Text(u["unterlage_id"]) == Json.Text(body["unterlage_id"]));
+                if (unterlage is null) return Results.Json(new { detail = "Unterlage nicht gefunden." }, statusCode: 404);
+                int stock = int.TryParse(Json.Text(unterlage["anzahl"]), out var b) ? b : 0, after = Json.Text(body["bewegung_typ"]) == "Auffuellen" ? stock + count : stock - count;
+                if (after < 0) return Results.Json(new { detail = $"Nicht genug Bestand ({stock})." }, statusCode: 409);
+                unterlage["anzahl"] = after;
+                return Results.Json(Collections.Create(state, Collections.Info("brandschutzerziehung/unterlagen-bewegungen"), body), statusCode: 201);
+            }
+        }).WithOrder(-1);
 
         api.MapGet("/jf-dienst/mitglieder", () => Results.Json(Members(state).Select(m => JfMember(m, m)).ToList()));
 

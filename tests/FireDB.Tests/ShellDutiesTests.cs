@@ -160,6 +160,24 @@ public class ShellDutiesTests
         Assert.Contains("- MTW Florian 1-19-1", page);
         Assert.Equal("f1", Json.Text(Assert.Single(shell.Server.State.Collection("brandschutzerziehung/fahrzeug-reservierungen"))["fahrzeug_id"]));
     }
+    // Brandschutzerziehung "Unterlagen": a document is refilled, taking more than its stock is refused, and one assigned to an
+    // event leaves the stock and shows under the event.
+    [Fact]
+    public async Task FireSafetyEducationDocumentsAreRefilledAndAssignedToAnEvent()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Run([.. Shell.Login(), "click BtnBeteiligung", "click Btn_Brandschutzerziehung", "click Veranstaltungen", "type Betreff Kita Sonnenschein",
+            $"type Datum {DateTime.Today:yyyy-MM-}16", "click Speichern", "click Unterlagen", "type Typ Broschüre", "type Name Brandschutz-Fibel", "click Speichern"]);
+
+        var page = shell.Run("click Broschüre: Brandschutz-Fibel (0)", "type Anzahl 50", "click Auffüllen");
+        Assert.Contains("Broschüre: Brandschutz-Fibel (50)", page);
+        Assert.Contains("Nicht genug Bestand (50).", shell.Run("click Broschüre: Brandschutz-Fibel (50)", "type Anzahl 60", "click Eigenverbrauch"));
+        page = shell.Run("OK", "click Kita Sonnenschein", "click Veranstaltung zuordnen");
+        Assert.Contains("Broschüre: Brandschutz-Fibel (49)", page);
+        Assert.Contains("- Broschüre: Brandschutz-Fibel (1)", page);
+        Assert.Equal(["Auffuellen", "Veranstaltung"], shell.Server.State.Collection("brandschutzerziehung/unterlagen-bewegungen").Select(m => Json.Text(m["bewegung_typ"])));
+    }
+
     // Admin tile "Dokumente Orga", Vorlagenverwaltung: a type without name and a second of the same key are refused; two are
     // made, one deleted; the one left is offered in Mitgliederverwaltung's "Dokumente".
     [Fact]
