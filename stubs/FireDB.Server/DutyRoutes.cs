@@ -1,8 +1,12 @@
 // Stand-in for the FireDB server: the duties' routes that compute from the plain collections:
 // who took part in a duty (dienstteilnahmen: one row per duty and member, by number or id, with the
 // member's names), and the youth brigade's (jf-dienst): its members, the calendar of a month over its
-// events, duties and courses, and who is assigned to which duty; the training library (ausbildung):
-// a folder's content with its path, new folders, uploaded files kept in memory and their download.
+// events, duties and courses with their material loans and vehicles, the vehicles' conflicting
+// reservations, and who is assigned to which duty; fire-safety education's events of a month and its
+// document movements (stock kept, more than held refused); the training library (ausbildung):
+// a folder's content with its path, new folders, uploaded files kept in memory and their download;
+// the document types (key made from the name, a second of the same key refused, one with templates kept)
+// and their uploaded .docx templates (the newest version of a type active).
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -51,20 +55,127 @@ public static class DutyRoutes
             }).ToList());
         });
 
+        // Fire-safety education: the events (of a month, when asked), each with its educators, material loans, documents and vehicles; before the plain collection's list.
+        api.MapGet("/brandschutzerziehung/veranstaltungen", (int? jahr, int? monat) =>
+        {
+            var month = jahr is null || monat is null ? "" : $"{jahr:D4}-{monat:D2}";
+            lock (state.Gate)
+                return Results.Json(state.Collection(Kinds[3].Route).Where(o => (Json.Text(o["datum"]) ?? "").StartsWith(month)).Select(o =>
+                {
+                    var entry = (JsonObject)o.DeepClone();
+                    var ids = (o["erzieher_ids"] as JsonArray ?? []).Select(Json.Text).ToHashSet();
+                    entry["erzieher"] = new JsonArray(state.Collection("brandschutzerziehung/erzieher").Where(e => ids.Contains(Json.Text(e["mitglied_id"]))).Select(e => e.DeepClone()).ToArray());
+                    entry["material_ausleihen"] = Loans(state, "material-verleih/ausleihen", "brandschutzerziehung_veranstaltung_id", Json.Text(o["veranstaltung_id"]));
+                    entry["unterlagen"] = new JsonArray(state.Collection("brandschutzerziehung/unterlagen-bewegungen")
+                        .Where(m => Json.Text(m["bewegung_typ"]) == "Veranstaltung" && Json.Text(m["veranstaltung_id"]) == Json.Text(o["veranstaltung_id"])).Select(m =>
+                        {
+                            var doc = state.Collection("brandschutzerziehung/unterlagen").FirstOrDefault(u => Json.Text(u["unterlage_id"]) == Json.Text(m["unterlage_id"]));
+                            var row = (JsonObject)m.DeepClone();
+                            (row["typ"], row["name"], row["hersteller"]) = (doc?["typ"]?.DeepClone(), doc?["name"]?.DeepClone(), doc?["hersteller"]?.DeepClone());
+                            return (JsonNode)row;
+                        }).ToArray());
+                    entry["fahrzeug_reservierungen"] = new JsonArray(Reservations(state, Kinds[3]).Where(r => Json.Text(r["veranstaltung_id"]) == Json.Text(o["veranstaltung_id"])).Select(r => (JsonNode)r).ToArray());
+                    return entry;
+                }).ToList());
+        }).WithOrder(-1);
+
+        // Document types, before the plain collection's routes.
+        api.MapGet("/dokumente/typen", () =>
+        {
+            lock (state.Gate) return Results.Json(state.Collection("dokumente/typen").Select(t => t.DeepClone()).ToList());
+        }).WithOrder(-1);
+        api.MapPost("/dokumente/typen", async (HttpRequest r) =>
+        {
+            var name = (Json.Text((await Json.ReadObjectAsync(r))["name"]) ?? "").Trim();
+            var typ = string.Concat(name.ToLowerInvariant().Select(c => char.IsLetterOrDigit(c) ? c : '_'));
+            lock (state.Gate)
+            {
+                var typen = state.Collection("dokumente/typen");
+                if (typ.Length == 0 || typen.Any(t => Json.Text(t["typ"]) == typ))
+                    return Results.Json(new { detail = $"Dokumenttyp '{typ}' existiert bereits." }, statusCode: 409);
+                typen.Add(new JsonObject { ["typ"] = typ, ["label"] = name, ["required_fields"] = new JsonArray() });
+            }
+            return Results.Json(new { success = true, typ });
+        }).WithOrder(-1);
+        api.MapDelete("/dokumente/typen/{typ}", (string typ) =>
+        {
+            lock (state.Gate)
+            {
+                if (state.Collection("dokumente/vorlagen").Any(v => Json.Text(v["typ"]) == typ))
+                    return Results.Json(new { detail = "Für diesen Typ gibt es noch Vorlagen." }, statusCode: 409);
+                return state.Collection("dokumente/typen").RemoveAll(t => Json.Text(t["typ"]) == typ) > 0 ? Results.Json(new { success = true }) : Results.NotFound();
+            }
+        }).WithOrder(-1);
+
+        api.MapPost("/dokumente/vorlagen/upload", async (HttpRequest r) =>
+        {
+            var form = await r.ReadFormAsync();
+            if (form.Files["file"] is not { } file) return Results.BadRequest(new { detail = "Keine Datei." });
+            string typ = form["typ"].ToString(), id = Guid.NewGuid().ToString("D");
+            using var content = new MemoryStream();
+            await file.CopyToAsync(content);
+            lock (state.Gate)
+            {
+                var vorlagen = state.Collection("dokumente/vorlagen");
+                var own = vorlagen.Where(v => Json.Text(v["typ"]) == typ).ToList();
+                var version = int.TryParse(form["version"], out var given) ? given : own.Select(v => (int?)v["version"]?.GetValue<int>() ?? 0).DefaultIfEmpty(0).Max() + 1;
+                vorlagen.RemoveAll(v => Json.Text(v["typ"]) == typ && (int?)v["version"]?.GetValue<int>() == version);
+                foreach (var v in own) v["active"] = false;
+                vorlagen.Add(new JsonObject
+                {
+                    ["vorlage_id"] = id, ["id"] = id, ["typ"] = typ, ["version"] = version, ["active"] = true, ["filename"] = file.FileName,
+                    ["path"] = $"vorlagen/{typ}/{file.FileName}", ["exists"] = true, ["size_bytes"] = content.Length,
+                });
+            }
+            return Results.Json(new { success = true, id }, statusCode: 201);
+        });
+
+        // A document movement changes the document's stock (Auffuellen adds, Eigenverbrauch and Veranstaltung take); more than the stock is refused.
+        api.MapPost("/brandschutzerziehung/unterlagen-bewegungen", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            int count = int.TryParse(Json.Text(body["anzahl"]), out var n) ? n : 0;
+            lock (state.Gate)
+            {
+                var unterlage = state.Collection("brandschutzerziehung/unterlagen").FirstOrDefault(u => Json.Text(u["unterlage_id"]) == Json.Text(body["unterlage_id"]));
+                if (unterlage is null) return Results.Json(new { detail = "Unterlage nicht gefunden." }, statusCode: 404);
+                int stock = int.TryParse(Json.Text(unterlage["anzahl"]), out var b) ? b : 0, after = Json.Text(body["bewegung_typ"]) == "Auffuellen" ? stock + count : stock - count;
+                if (after < 0) return Results.Json(new { detail = $"Nicht genug Bestand ({stock})." }, statusCode: 409);
+                unterlage["anzahl"] = after;
+                return Results.Json(Collections.Create(state, Collections.Info("brandschutzerziehung/unterlagen-bewegungen"), body), statusCode: 201);
+            }
+        }).WithOrder(-1);
+
         api.MapGet("/jf-dienst/mitglieder", () => Results.Json(Members(state).Select(m => JfMember(m, m)).ToList()));
 
-        // The events, duties and courses whose date lies in the month, each with its kind.
+        // The events, duties and courses whose date lies in the month, each with its kind, material loans and vehicles.
         api.MapGet("/jf-dienst/kalender", (int jahr, int monat) =>
         {
             var month = $"{jahr:D4}-{monat:D2}";
             lock (state.Gate)
-                return Results.Json(new[] { ("veranstaltungen", "veranstaltung_id", "Veranstaltung"), ("dienste", "dienst_id", "Dienst"), ("lehrgaenge", "lehrgang_id", "Lehrgang") }
-                    .SelectMany(k => state.Collection("jf-dienst/" + k.Item1).Where(o => (Json.Text(o["datum"]) ?? "").StartsWith(month)).Select(o =>
+                return Results.Json(Kinds[..3].SelectMany(k => state.Collection(k.Route).Where(o => (Json.Text(o["datum"]) ?? "").StartsWith(month)).Select(o =>
+                {
+                    var entry = (JsonObject)o.DeepClone();
+                    var id = entry["eintrag_id"] = Json.Text(o[k.IdField]);
+                    entry["eintrag_typ"] = k.Name;
+                    entry["material"] = Loans(state, k.Loans, k.IdField, Json.Text(id));
+                    entry["fahrzeuge"] = new JsonArray(Reservations(state, k).Where(r => Json.Text(r[k.IdField]) == Json.Text(id)).Select(r => (JsonNode)r).ToArray());
+                    return entry;
+                })).ToList());
+        });
+
+        // The youth brigade's and fire-safety education's vehicle reservations that overlap the given time, with what they are for.
+        api.MapGet("/fahrzeug-reservierungen/konflikte", (string start_date, string start_time, string end_date, string end_time) =>
+        {
+            var (from, to) = (At(start_date, start_time), At(end_date, end_time));
+            lock (state.Gate)
+                return Results.Json(Kinds.SelectMany(k => Reservations(state, k)
+                    .Where(r => At(Json.Text(r["start_date"]), Json.Text(r["start_time"])) < to && from < At(Json.Text(r["end_date"]), Json.Text(r["end_time"])))
+                    .Select(r => new
                     {
-                        var entry = (JsonObject)o.DeepClone();
-                        entry["eintrag_id"] = Json.Text(o[k.Item2]);
-                        entry["eintrag_typ"] = k.Item3;
-                        return entry;
+                        fahrzeug_id = Json.Text(r["fahrzeug_id"]), bereich = k.Name, referenz_id = Json.Text(r[k.IdField]),
+                        betreff = Json.Text(state.Collection(k.Route).FirstOrDefault(o => Json.Text(o[k.IdField]) == Json.Text(r[k.IdField]))?["betreff"]),
+                        start_date = Json.Text(r["start_date"]), start_time = Json.Text(r["start_time"]), end_date = Json.Text(r["end_date"]), end_time = Json.Text(r["end_time"]),
                     })).ToList());
         });
 
@@ -166,6 +277,41 @@ public static class DutyRoutes
         api.MapGet("/ausbildung/dateien/{id}/download", (string id) =>
             files.TryGetValue(id, out var bytes) ? Results.File(bytes, "application/octet-stream") : Results.NotFound());
     }
+
+    private sealed record Kind(string Route, string IdField, string Name, string Loans, string Reservations);
+
+    private static readonly Kind[] Kinds =
+    [
+        new("jf-dienst/veranstaltungen", "veranstaltung_id", "Veranstaltung", "jf-dienst/material-ausleihen", "jf-dienst/fahrzeug-reservierungen"),
+        new("jf-dienst/dienste", "dienst_id", "Dienst", "jf-dienst/dienst-material-ausleihen", "jf-dienst/dienst-fahrzeug-reservierungen"),
+        new("jf-dienst/lehrgaenge", "lehrgang_id", "Lehrgang", "jf-dienst/lehrgang-material-ausleihen", "jf-dienst/lehrgang-fahrzeug-reservierungen"),
+        new("brandschutzerziehung/veranstaltungen", "veranstaltung_id", "Brandschutzerziehung", "", "brandschutzerziehung/fahrzeug-reservierungen"),
+    ];
+
+    /// <summary>The kind's vehicle reservations, each with the vehicle's type and call sign.</summary>
+    private static IEnumerable<JsonObject> Reservations(ServerState state, Kind kind) =>
+        state.Collection(kind.Reservations).Select(r =>
+        {
+            var entry = (JsonObject)r.DeepClone();
+            var vehicle = state.Collection("fahrzeug").FirstOrDefault(f => Json.Text(f["fahrzeug_id"]) == Json.Text(r["fahrzeug_id"]));
+            entry["fahrzeug_typ"] = vehicle?["fahrzeug_typ"]?.DeepClone();
+            entry["fahrzeug_kennung"] = vehicle?["fahrzeug_kennung"]?.DeepClone();
+            return entry;
+        });
+
+    /// <summary>The loans of <paramref name="route"/> for the given event, each with the item's name and number.</summary>
+    private static JsonArray Loans(ServerState state, string route, string idField, string? id) =>
+        new(state.Collection(route).Where(a => Json.Text(a[idField]) == id).Select(a =>
+        {
+            var loan = (JsonObject)a.DeepClone();
+            var item = state.Collection("material-verleih/gegenstaende").FirstOrDefault(g => Json.Text(g["gegenstand_id"]) == Json.Text(a["gegenstand_id"]));
+            loan["bezeichnung"] = item?["bezeichnung"]?.DeepClone();
+            loan["artikelnummer"] = item?["artikelnummer"]?.DeepClone();
+            return (JsonNode)loan;
+        }).ToArray());
+
+    private static DateTime At(string? date, string? time) =>
+        DateTime.TryParse(date, out var day) ? day.Date + (TimeSpan.TryParse(time, out var t) ? t : TimeSpan.Zero) : DateTime.MinValue;
 
     private static List<JsonObject> Members(ServerState state)
     {

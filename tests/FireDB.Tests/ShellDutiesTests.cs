@@ -84,6 +84,30 @@ public class ShellDutiesTests
         Assert.Contains("JF-Mitglieder (1)", page);
         Assert.Contains("Label: Tom Adler", page);
     }
+
+    // JF Dienst, a duty's "Material planen" (more than the stock is refused) and "Fahrzeug planen": both show in the
+    // calendar, and the reserved vehicle shows its conflict when the duty's time is planned again.
+    [Fact]
+    public async Task YouthBrigadeDutyPlansMaterialAndAVehicle()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Server.State.Collection("material-verleih/gegenstaende").AddRange([
+            new JsonObject { ["gegenstand_id"] = "g1", ["bezeichnung"] = "Pylonen", ["anzahl"] = 10 },
+            new JsonObject { ["gegenstand_id"] = "g2", ["bezeichnung"] = "Funkgeraet", ["anzahl"] = 4 }]);
+        shell.Server.State.Collection("fahrzeug").Add(new JsonObject { ["fahrzeug_id"] = "f1", ["fahrzeug_typ"] = "MTW", ["fahrzeug_kennung"] = "Florian 1-19-1", ["fahrzeug_aktiv"] = true });
+        shell.Run([.. Shell.Login(), "click BtnBeteiligung", "click Btn_JFDienst", "click Dienste", "type Betreff Knoten und Stiche",
+            $"type Datum {DateTime.Today:yyyy-MM-}18", "click Speichern"]);
+
+        var page = shell.Run("click Material planen", "click Pylonen", "type Anzahl 12", "click Speichern");
+        Assert.Contains("Bitte eine Anzahl zwischen 1 und 10 eingeben.", page);
+        Assert.Contains("Ausleihe wurde geplant.", shell.Run("OK", "type Anzahl 3", "click Speichern"));
+        Assert.Contains("Fahrzeug wurde reserviert.", shell.Run("OK", "click Fahrzeug planen", "click MTW", "click Speichern"));
+
+        page = shell.Run("OK", "click Kalender");
+        Assert.Contains("Material: Pylonen (3x)", page);
+        Assert.Contains("Fahrzeug: MTW - Florian 1-19-1", page);
+        Assert.Contains("Dienst: Knoten und Stiche (", shell.Run("click Dienste", "click Fahrzeug planen"));
+    }
     // Mitgliederverwaltung "Ausbildung": two folders (a blank name makes none), a file uploaded into one, opened from the list.
     [Fact]
     public async Task TrainingLibraryKeepsFoldersAndOpensAnUploadedFile()
@@ -105,5 +129,90 @@ public class ShellDutiesTests
         Assert.Contains("Diese Datei wurde geladen", page);
         var copy = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, $"ausbildung_{Json.Text(datei["datei_id"])}_knoten.docx");
         Assert.Equal("Knotenkunde", File.ReadAllText(copy));
+    }
+    // Dienstverwaltung "Brandschutzerziehung": an event without subject is refused; two events of the month, one with an
+    // educator, show in the calendar's list; material lent (a count of 0 refused) and a vehicle reserved for one show under it.
+    [Fact]
+    public async Task FireSafetyEducationEventsWithEducatorsAndAVehicle()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Server.State.Collection("brandschutzerziehung/erzieher").AddRange([
+            new JsonObject { ["mitglied_id"] = "e1", ["vorname"] = "Anna", ["nachname"] = "Roth" },
+            new JsonObject { ["mitglied_id"] = "e2", ["vorname"] = "Ben", ["nachname"] = "Vogt" }]);
+        shell.Server.State.Collection("fahrzeug").Add(new JsonObject { ["fahrzeug_id"] = "f1", ["fahrzeug_typ"] = "MTW", ["fahrzeug_kennung"] = "Florian 1-19-1", ["fahrzeug_aktiv"] = true });
+        var month = DateTime.Today.ToString("yyyy-MM-");
+        var page = shell.Run([.. Shell.Login(), "click BtnBeteiligung", "click Btn_Brandschutzerziehung", "click Veranstaltungen", "click Speichern"]);
+        Assert.Contains("Bitte einen Betreff eingeben.", page);
+        shell.Run("OK", "type Betreff Kita Sonnenschein", $"type Datum {month}16", "type Gruppenart Kita", "click Anna Roth", "click Speichern",
+            "click Veranstaltungen", "type Betreff Grundschule Nord", $"type Datum {month}09", "click Speichern");
+        var events = shell.Server.State.Collection("brandschutzerziehung/veranstaltungen");
+        Assert.Equal(2, events.Count);
+        Assert.Equal("e1", Json.Text(Assert.Single(events[0]["erzieher_ids"]!.AsArray())));
+
+        shell.Server.State.Collection("material-verleih/gegenstaende").Add(new JsonObject { ["gegenstand_id"] = "g1", ["bezeichnung"] = "Rauchhaus", ["anzahl"] = 1 });
+        page = shell.Run("click Material", "click Kita Sonnenschein", "click Rauchhaus", "type Anzahl 0", "click Speichern");
+        Assert.Contains("Bitte eine gültige Anzahl eingeben.", page);
+        Assert.Contains("Ausleihe wurde geplant.", shell.Run("OK", "type Anzahl 1", "click Speichern"));
+        Assert.Contains("Fahrzeug wurde reserviert.", shell.Run("OK", "click Fahrzeug", "click Ort: Wache", "click MTW", "click Speichern"));
+        page = shell.Run("OK");
+        Assert.Contains("List: 2 items", page);
+        Assert.Contains("- Rauchhaus (1)", page);
+        Assert.Contains("- MTW Florian 1-19-1", page);
+        Assert.Equal("f1", Json.Text(Assert.Single(shell.Server.State.Collection("brandschutzerziehung/fahrzeug-reservierungen"))["fahrzeug_id"]));
+    }
+    // Brandschutzerziehung "Unterlagen": a document is refilled, taking more than its stock is refused, and one assigned to an
+    // event leaves the stock and shows under the event.
+    [Fact]
+    public async Task FireSafetyEducationDocumentsAreRefilledAndAssignedToAnEvent()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Run([.. Shell.Login(), "click BtnBeteiligung", "click Btn_Brandschutzerziehung", "click Veranstaltungen", "type Betreff Kita Sonnenschein",
+            $"type Datum {DateTime.Today:yyyy-MM-}16", "click Speichern", "click Unterlagen", "type Typ Broschüre", "type Name Brandschutz-Fibel", "click Speichern"]);
+
+        var page = shell.Run("click Broschüre: Brandschutz-Fibel (0)", "type Anzahl 50", "click Auffüllen");
+        Assert.Contains("Broschüre: Brandschutz-Fibel (50)", page);
+        Assert.Contains("Nicht genug Bestand (50).", shell.Run("click Broschüre: Brandschutz-Fibel (50)", "type Anzahl 60", "click Eigenverbrauch"));
+        page = shell.Run("OK", "click Kita Sonnenschein", "click Veranstaltung zuordnen");
+        Assert.Contains("Broschüre: Brandschutz-Fibel (49)", page);
+        Assert.Contains("- Broschüre: Brandschutz-Fibel (1)", page);
+        Assert.Equal(["Auffuellen", "Veranstaltung"], shell.Server.State.Collection("brandschutzerziehung/unterlagen-bewegungen").Select(m => Json.Text(m["bewegung_typ"])));
+    }
+
+    // Admin tile "Dokumente Orga", Vorlagenverwaltung: a type without name and a second of the same key are refused; two are
+    // made, one deleted; the one left is offered in Mitgliederverwaltung's "Dokumente".
+    [Fact]
+    public async Task DocumentTypesAreMadeRefusedTwiceAndDeleted()
+    {
+        await using var shell = await Shell.StartAsync();
+        const string name = "type z.B. Lehrgangsbescheinigung";
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click Dokumente Orga", "click Vorlagenverwaltung", "click Neuer Dokumenttyp", "click Speichern"]);
+        Assert.Contains("Bitte einen Namen eingeben.", page);
+        Assert.Contains("Dokumenttyp angelegt: lehrgangsbescheinigung", shell.Run("OK", $"{name} Lehrgangsbescheinigung", "click Speichern"));
+        shell.Run("OK", "click Neuer Dokumenttyp", $"{name} Atemschutz Nachweis", "click Speichern", "OK");
+        Assert.Contains("existiert bereits", shell.Run("click Neuer Dokumenttyp", $"{name} Lehrgangsbescheinigung", "click Speichern"));
+        Assert.Equal(2, shell.Server.State.Collection("dokumente/typen").Count);
+
+        page = shell.Run("OK", "click Abbrechen", "pick Vorlagenverwaltung Atemschutz Nachweis  (atemschutz_nachweis)", "click Löschen", "Ja");
+        Assert.Contains("Typ gelöscht.", page);
+        Assert.Equal("lehrgangsbescheinigung", Json.Text(Assert.Single(shell.Server.State.Collection("dokumente/typen"))["typ"]));
+        Assert.Contains("items: Lehrgangsbescheinigung", shell.Run("OK", "click btn_home", "click BtnMitgliederverwaltung", "click Mv_Dokumente"));
+    }
+
+    // Dokumente Orga: a type's .docx templates are uploaded (another file is refused); the newest version is the active one.
+    [Fact]
+    public async Task DocumentTemplatesAreUploadedAndTheNewestIsActive()
+    {
+        await using var shell = await Shell.StartAsync();
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        foreach (var file in new[] { "bescheinigung.docx", "bescheinigung.pdf" }) File.WriteAllText(Path.Combine(folder, file), "PK");
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Dokumente Orga", "click Vorlagenverwaltung", "click Neuer Dokumenttyp",
+            "type z.B. Lehrgangsbescheinigung Lehrgangsbescheinigung", "click Speichern", "OK", "click Abbrechen", "click Suchen"]);
+
+        Assert.Contains("Bitte eine .docx Datei auswählen.", shell.Run("click Upload", Path.Combine(folder, "bescheinigung.pdf")));
+        var page = shell.Run("OK", "click Upload", Path.Combine(folder, "bescheinigung.docx"), "OK", "click Upload", Path.Combine(folder, "bescheinigung.docx"), "OK");
+        Assert.Contains("List: 2 items", page);
+        Assert.Contains("Label: v2", page);
+        Assert.Contains("Aktiv: False", page);
+        Assert.Equal(["false", "true"], shell.Server.State.Collection("dokumente/vorlagen").Select(v => v["active"]!.ToJsonString()));
     }
 }
