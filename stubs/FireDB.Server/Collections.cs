@@ -20,7 +20,7 @@ public static class Collections
         new("einsatzberichttext", "einsatzberichttext_id", IdKind.Uuid),
         new("mitglied-quavivel", "mitglied_id", IdKind.Uuid),
         new("mitglied_gruppen", "gruppe_id", IdKind.Text),
-        new("ortswehr", "ortswehr_id", IdKind.Int),
+        new("ortswehr", "ortswehr_id", IdKind.Text),
         new("flasche", "flasche_id", IdKind.Text),
         new("pa_geraet", "pageraet_id", IdKind.Text),
         new("pamaske", "pa_maske_id", IdKind.Text),

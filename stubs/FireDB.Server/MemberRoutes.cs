@@ -1,5 +1,5 @@
 // Stand-in for the FireDB server: the members' routes that check or compute: a member (mitglied-quavivel)
-// is stored only with a name (NACHNAME and VORNAME of its Personenstammdaten); a vehicle's Maschinisten
+// is stored only with a name (NACHNAME and VORNAME of its Personenstammdaten); a station's update keeps its name; a vehicle's Maschinisten
 // (kept as the fahrzeug's "maschinisten" ids) and a member's briefings read from them; role assignments
 // (kept in api/v1/access/role-assignments) with their scopes, readiness and end.
 using System.Text.Json.Nodes;
@@ -22,6 +22,8 @@ public static class MemberRoutes
             var body = await Json.ReadObjectAsync(r);
             return MissingName(body) ?? Collections.Update(state, members, id, body, replace: true);
         }).WithOrder(-1);
+        // A station's update carries only street, postcode and town (OrtswehrUpdateDto): the name and the rest stay.
+        api.MapPut("/ortswehr/{id}", async (string id, HttpRequest r) => Collections.Update(state, Collections.Info("ortswehr"), id, await Json.ReadObjectAsync(r), replace: false)).WithOrder(-1);
 
         // A vehicle's Maschinisten: the member ids kept on the fahrzeug; a member's briefings: one per vehicle.
         api.MapGet("/fahrzeug/{id}/maschinisten", (string id) => Collections.Find(state, Collections.Info("fahrzeug"), id) is { } f

@@ -112,6 +112,27 @@ public class ShellMembersTests
         Assert.Empty(Stored(shell, "mitglied_gruppen"));
     }
 
+    [Fact]
+    public async Task StationsAreCreatedEditedAndDeleted()
+    {
+        await using var shell = await OpenAsync("Ortswehren");
+        Assert.Contains("Bitte einen Ortswehr-Namen eingeben.", shell.Run("click Neuer Eintrag", "click Speichern"));
+        Assert.Contains("PLZ muss eine Zahl sein.", shell.Run("OK", "type z. B. FF Beispielstadt Ortswehr Nord", "type 12345 12a", "click Speichern"));
+        shell.Run("OK", "type 12345 31234", "type z. B. Beispielstadt Nordheim", "click Speichern");
+        var page = shell.Run("click Neuer Eintrag", "type z. B. FF Beispielstadt Ortswehr Süd", "click Speichern");
+        Assert.Contains("Label: 2 Einträge", page);
+        Assert.Contains("Label:   31234 Nordheim", page);
+
+        page = shell.Run("click ⋯", "Bearbeiten", "type z. B. Musterstraße 1 Hauptstraße 5", "click Speichern");
+        Assert.Contains("Label: Ortswehr Nord", page);
+        Assert.Contains("Label: Hauptstraße 5  31234 Nordheim", page);
+        Assert.Equal("Hauptstraße 5", Json.Text(Stored(shell, "ortswehr").Single(o => Json.Text(o["ortswehr_name"]) == "Ortswehr Nord")["ortswehr_strasse"]));
+
+        page = shell.Run("click ⋯", "Löschen", "Löschen");
+        Assert.Contains("Label: 1 Einträge", page);
+        Assert.Equal("Ortswehr Süd", Json.Text(Assert.Single(Stored(shell, "ortswehr"))["ortswehr_name"]));
+    }
+
     /// <summary>A member as the member form stores it, for the views that list members.</summary>
     private static string AddMember(Shell shell, string vorname, string nachname)
     {
