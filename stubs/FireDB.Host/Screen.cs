@@ -274,6 +274,10 @@ internal sealed class Screen
     {
         key = key.Trim();
         var nodes = _nodes.Where(n => accept == null || accept(n.Element)).ToList();
+        // "<text> #n": the n-th of several controls with the same text (two "Absenden" buttons).
+        var nth = System.Text.RegularExpressions.Regex.Match(key, @"^(.+) #(\d+)$");
+        if (nth.Success)
+            return nodes.Where(n => string.Equals(n.Text?.Trim(), nth.Groups[1].Value, StringComparison.OrdinalIgnoreCase)).ElementAtOrDefault(int.Parse(nth.Groups[2].Value) - 1)?.Element;
         var node = nodes.FirstOrDefault(n => string.Equals(n.Name, key, StringComparison.OrdinalIgnoreCase))
             ?? nodes.FirstOrDefault(n => string.Equals(n.Text?.Trim(), key, StringComparison.OrdinalIgnoreCase));
         if (node != null) return node.Element;

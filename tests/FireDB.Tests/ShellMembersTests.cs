@@ -133,6 +133,29 @@ public class ShellMembersTests
         Assert.Equal("Ortswehr Süd", Json.Text(Assert.Single(Stored(shell, "ortswehr"))["ortswehr_name"]));
     }
 
+    [Fact]
+    public async Task BrigadeAndDepartmentInfoShowOnTheStartPage()
+    {
+        await using var shell = await OpenAsync("Wehr Info");
+        lock (shell.Server.State.Gate)
+            shell.Server.State.Collection("ortswehr").Add(new JsonObject { ["ortswehr_id"] = "1", ["ortswehr_name"] = "Ortswehr Nord" });
+        var page = shell.Run("type EditorWehr1 Dienstabend Dienstag 19 Uhr", "click Absenden", "type EditorWehr2 Hauptversammlung am 3. März", "click Absenden #2");
+        Assert.Contains("StatusLabel: Gespeichert", page);
+
+        Assert.Contains("Bitte Rolle, Tabelle, Attribut, Trigger-Art und Nachricht ausfüllen.", shell.Run("click btn_back", "click Abteilung-Info", "click Speichern"));
+        string[] rule = ["pick RolePicker Admin", "pick TablePicker ortswehr", "pick ColumnPicker ortswehr_name", "pick ModePicker not_empty"];
+        shell.Run(["OK", .. rule, "type MessageEditor Ortswehr Nord ist angelegt", "click Speichern", "OK"]);
+        page = shell.Run("type MessageEditor Bitte Stammdaten prüfen", "click Speichern", "OK");
+        Assert.Contains("RulesCv: 2 items", page);
+        Assert.Equal(2, Stored(shell, "abteilunginfo/rules").Count);
+
+        page = shell.Run("click btn_home");
+        Assert.Contains("AktuelleInfoWehrLabel1: Dienstabend Dienstag 19 Uhr", page);
+        Assert.Contains("AktuelleInfoWehrLabel2: Hauptversammlung am 3. März", page);
+        Assert.Contains("AktuelleInfoAbteilung1: Ortswehr Nord ist angelegt", page);
+        Assert.Contains("AktuelleInfoAbteilung2: Bitte Stammdaten prüfen", page);
+    }
+
     /// <summary>A member as the member form stores it, for the views that list members.</summary>
     private static string AddMember(Shell shell, string vorname, string nachname)
     {
