@@ -156,6 +156,28 @@ public class ShellMembersTests
         Assert.Contains("AktuelleInfoAbteilung2: Bitte Stammdaten prüfen", page);
     }
 
+    [Fact]
+    public async Task MemberOpensAnAssignedFunctionAndAnUnknownOneIsNamed()
+    {
+        await using var shell = await Shell.StartAsync();
+        lock (shell.Server.State.Gate)
+        {
+            shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject { ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["APP_USERNAME"] = "max", ["APP_PASSWORT"] = "pw", ["VORNAME"] = "Max" });
+            JsonObject Item(string target, string name, int order) => new() { ["navigationId"] = target, ["targetId"] = target, ["displayName"] = name, ["category"] = "Admin", ["iconKey"] = "", ["sortOrder"] = order, ["hasPermission"] = true, ["isLicensed"] = true, ["effective"] = true };
+            shell.Server.State.Collection("api/v1/access/function-area/roles").Add(new JsonObject
+            {
+                ["roleId"] = "Mitglied", ["functionAreaRevision"] = 1,
+                ["items"] = new JsonArray(Item("firedb.view.admin.stations", "Ortswehren", 1), Item("firedb.view.admin.unbekannt", "Neue Funktion", 2)),
+            });
+        }
+        var page = shell.Run([.. Shell.Login("max", "pw"), "click BtnFunktionsbereich"]);
+        Assert.Contains("verfügbare Funktionen · Mitglied", page);
+
+        Assert.Contains("Die Funktion 'firedb.view.admin.unbekannt' ist in diesem Client nicht verfügbar.", shell.Run("click Neue Funktion"));
+        page = shell.Run("OK", "click Ortswehren");
+        Assert.Contains("Label: Vorhandene Ortswehren", page);
+    }
+
     /// <summary>A member as the member form stores it, for the views that list members.</summary>
     private static string AddMember(Shell shell, string vorname, string nachname)
     {
