@@ -37,6 +37,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapShiftPlanning(state);
         api.MapRfid();
         api.MapMembers(state);
+        api.MapAccessAdministration(state);
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);
         app.MapGroup("").RequireHost($"*:{mailPort}").MapMail(state);

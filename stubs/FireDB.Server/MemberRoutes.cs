@@ -1,7 +1,8 @@
 // Stand-in for the FireDB server: the members' routes that check or compute: a member (mitglied-quavivel)
 // is stored only with a name (NACHNAME and VORNAME of its Personenstammdaten); a station's update keeps its name; a vehicle's Maschinisten
 // (kept as the fahrzeug's "maschinisten" ids) and a member's briefings read from them; role assignments
-// (kept in api/v1/access/role-assignments) with their scopes, readiness and end.
+// (kept in api/v1/access/role-assignments) with their scopes, readiness and end; custom roles and the
+// targets' policies (one revision for all), each change written to the access audit.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -80,7 +81,7 @@ public static class MemberRoutes
                 ["memberId"] = memberId, ["memberDisplayName"] = ShellRoutes.DisplayName(member),
                 ["roleId"] = roleId, ["roleDisplayName"] = Json.Text(role["displayName"]) ?? roleId, ["roleType"] = Json.Text(role["roleType"]) ?? "Standard",
                 ["scopeType"] = scopeType, ["scopeReference"] = scopeReference, ["scopeDisplayName"] = scopeName ?? scopeReference,
-                ["effectiveFrom"] = body["effectiveFrom"]?.DeepClone() ?? DateTimeOffset.UtcNow, ["effectiveTo"] = body["effectiveTo"]?.DeepClone(),
+                ["effectiveFrom"] = body["effectiveFrom"]?.DeepClone() ?? DateTimeOffset.UtcNow.ToString("O"), ["effectiveTo"] = body["effectiveTo"]?.DeepClone(),
                 ["active"] = true, ["missingCapabilities"] = new JsonArray(), ["revision"] = 1,
             });
             return Results.StatusCode(201);
@@ -93,10 +94,68 @@ public static class MemberRoutes
             if (Json.Text(a["revision"]) != Json.Text(body["expectedRevision"])) return Results.Conflict();
             return Collections.Update(state, assignments, id, new JsonObject
             {
-                ["active"] = false, ["effectiveTo"] = body["effectiveTo"]?.DeepClone() ?? DateTimeOffset.UtcNow, ["revision"] = long.Parse(Json.Text(a["revision"])!) + 1,
+                ["active"] = false, ["effectiveTo"] = body["effectiveTo"]?.DeepClone() ?? DateTimeOffset.UtcNow.ToString("O"), ["revision"] = long.Parse(Json.Text(a["revision"])!) + 1,
             }, replace: false);
         });
     }
+
+    public static void MapAccessAdministration(this IEndpointRouteBuilder api, ServerState state)
+    {
+        var roles = Collections.Info("api/v1/access/roles");
+        api.MapPost("/api/v1/access/roles", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var id = Json.Text(body["roleId"]);
+            if (string.IsNullOrWhiteSpace(id)) return Results.BadRequest();
+            if (Collections.Find(state, roles, id) is not null) return Results.Conflict();
+            body["roleType"] = "Custom"; body["level"] = "Custom"; body["isSystem"] = false; body["active"] = true;
+            Audit(state, r, "role.created", id);
+            return Results.Json(Collections.Create(state, roles, body), statusCode: 201);
+        }).WithOrder(-1);
+        // A target's allowed roles; the caller's revision must be the current one, the new one counts for every policy.
+        api.MapPut("/api/v1/access/policies/{targetId}", async (string targetId, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                var policies = state.Collection("api/v1/access/policies");
+                var revision = PolicyRevision(state);
+                if (Json.Text(body["expectedRevision"]) != revision.ToString()) return Results.Conflict();
+                policies.RemoveAll(p => Json.Text(p["targetId"]) == targetId);
+                policies.Add(new JsonObject { ["targetId"] = targetId, ["roleIds"] = body["roleIds"]?.DeepClone() ?? new JsonArray() });
+                foreach (var p in policies) p["revision"] = revision + 1;
+            }
+            Audit(state, r, "policy.updated", targetId);
+            return Results.Json(new { targetId, roleIds = Ids(body["roleIds"]), revision = PolicyRevision(state) });
+        }).WithOrder(-1);
+    }
+
+    /// <summary>The user's roles: the login role (APP_ROLLE) and the roles of the active assignments.</summary>
+    public static HashSet<string> RolesOf(ServerState state, JsonObject user)
+    {
+        var id = Json.Field(user, "mitglied_id") ?? "";
+        return [ShellRoutes.RoleOf(state, user), .. Assignments(state, "memberId", id).Where(a => Json.Text(a["readiness"]) == "Ready").Select(a => Json.Text(a["roleId"])!)];
+    }
+
+    /// <summary>Whether a target's policy lets one of the roles in; null when the target has no policy.</summary>
+    public static bool? Allows(ServerState state, string targetId, HashSet<string> roles)
+    {
+        lock (state.Gate)
+            return state.Collection("api/v1/access/policies").FirstOrDefault(p => Json.Text(p["targetId"]) == targetId) is { } policy
+                ? Ids(policy["roleIds"]).Any(roles.Contains) : null;
+    }
+
+    private static long PolicyRevision(ServerState state)
+    {
+        lock (state.Gate) return state.Collection("api/v1/access/policies").Select(p => long.TryParse(Json.Text(p["revision"]), out var n) ? n : 1).DefaultIfEmpty(1).Max();
+    }
+
+    private static void Audit(ServerState state, HttpRequest r, string eventType, string targetId) =>
+        Collections.Create(state, Collections.Info("api/v1/access/audit"), new JsonObject
+        {
+            ["eventType"] = eventType, ["targetId"] = targetId, ["reasonCode"] = "admin.change", ["correlationId"] = Guid.NewGuid().ToString("N"),
+            ["actorRole"] = ShellRoutes.CurrentUser(state, r) is { } user ? ShellRoutes.RoleOf(state, user) : "", ["createdAtUtc"] = DateTimeOffset.UtcNow.ToString("O"),
+        });
 
     private static List<string> Ids(JsonNode? node) => node is JsonArray a ? a.Select(Json.Text).OfType<string>().ToList() : [];
 

@@ -67,12 +67,13 @@ public static class ShellRoutes
         {
             if (CurrentUser(state, r) is not { } user) return Results.Unauthorized();
             var admin = IsAdmin(state, user);
+            var userRoles = MemberRoutes.RolesOf(state, user);
             return Results.Json(new
             {
                 memberId = Json.Field(user, "mitglied_id"),
                 displayName = DisplayName(user),
                 roles = admin ? new[] { "system.admin" } : new[] { "member" },
-                allowedTargets = Catalog.Select(t => t.TargetId).Where(t => admin || !IsAdminTarget(t)).ToArray(),
+                allowedTargets = Catalog.Select(t => t.TargetId).Where(t => admin || (MemberRoutes.Allows(state, t, userRoles) ?? !IsAdminTarget(t))).ToArray(),
                 authRevision = 1,
                 accessPolicyRevision = 1,
                 enforcementMode = "Enforced",

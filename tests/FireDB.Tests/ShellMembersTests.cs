@@ -157,6 +157,30 @@ public class ShellMembersTests
     }
 
     [Fact]
+    public async Task RoleIsCreatedGrantedAndAssignedAndItsMemberSeesWhatItGrants()
+    {
+        await using var shell = await OpenAsync("Zugriffsberechtigungen");
+        AddMember(shell, "Max", "Meier", "max");
+        AddMember(shell, "Moritz", "Schulz", "moritz");
+        string[] create = ["click Rollen", "click Neue Rolle", "Lagerwart", "custom.lagerwart", "Verwaltet das Lager", "Rolle anlegen"];
+        Assert.Contains("Lagerwart", shell.Run(create));
+        Assert.Contains("Diese Rollenkennung ist bereits vergeben.", shell.Run(create));
+        shell.Run("OK", "click Funktionen", "type Funktion suchen... Inventory", "select TargetsList 0", "select AvailableRolesList 0", "click →", "click Richtlinie speichern", "Speichern");
+        Assert.Equal(["custom.lagerwart"], Stored(shell, "api/v1/access/policies").Single(p => Json.Text(p["targetId"]) == "firedb.inventory")["roleIds"]!.AsArray().Select(Json.Text));
+        var page = shell.Run("click Protokoll");
+        Assert.Contains("Label: role.created", page);
+        Assert.Contains("Label: policy.updated", page);
+
+        shell.Run("click btn_back", "click Mitglieder", Search + "Max", "click Mitglied auswählen", "select List 0", "Bearbeiten",
+            "click PIM", "click + Rolle zuweisen", "Lagerwart · Custom", "Global", "Global", "Weiter", "Weiter", "Zuweisen");
+        Assert.Equal("custom.lagerwart", Json.Text(Assert.Single(Stored(shell, "api/v1/access/role-assignments"))["roleId"]));
+        shell.Run("click Btn_Login", "Ja");
+        Assert.Contains("BtnInventory", shell.Run(Shell.Login("max", "pw")));
+        shell.Run("click Btn_Login", "Ja");
+        Assert.DoesNotContain("BtnInventory", shell.Run(Shell.Login("moritz", "pw")));
+    }
+
+    [Fact]
     public async Task MemberOpensAnAssignedFunctionAndAnUnknownOneIsNamed()
     {
         await using var shell = await Shell.StartAsync();
@@ -179,14 +203,18 @@ public class ShellMembersTests
     }
 
     /// <summary>A member as the member form stores it, for the views that list members.</summary>
-    private static string AddMember(Shell shell, string vorname, string nachname)
+    private static string AddMember(Shell shell, string vorname, string nachname, string? user = null)
     {
         var id = Guid.NewGuid().ToString("D");
         lock (shell.Server.State.Gate)
             shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject
             {
                 ["mitglied_id"] = id,
-                ["records"] = new JsonObject { ["Personenstammdaten"] = new JsonArray(new JsonObject { ["data_json"] = new JsonObject { ["VORNAME"] = vorname, ["NACHNAME"] = nachname } }) },
+                ["records"] = new JsonObject
+                {
+                    ["Personenstammdaten"] = new JsonArray(new JsonObject { ["data_json"] = new JsonObject { ["VORNAME"] = vorname, ["NACHNAME"] = nachname } }),
+                    ["Intern"] = new JsonArray(new JsonObject { ["data_json"] = new JsonObject { ["APP_USERNAME"] = user, ["APP_PASSWORT"] = "pw" } }),
+                },
             });
         return id;
     }
