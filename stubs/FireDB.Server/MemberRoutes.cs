@@ -2,7 +2,7 @@
 // is stored only with a name (NACHNAME and VORNAME of its Personenstammdaten); a station's update keeps its name; a vehicle's Maschinisten
 // (kept as the fahrzeug's "maschinisten" ids) and a member's briefings read from them; role assignments
 // (kept in api/v1/access/role-assignments) with their scopes, readiness and end; custom roles and the
-// targets' policies (one revision for all), each change written to the access audit.
+// targets' policies (one revision for all) and the roles' function areas, each change written to the access audit.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -128,13 +128,58 @@ public static class MemberRoutes
             Audit(state, r, "policy.updated", targetId);
             return Results.Json(new { targetId, roleIds = Ids(body["roleIds"]), revision = PolicyRevision(state) });
         }).WithOrder(-1);
+
+        // Function areas: the catalog is the server's admin views (firedb.view.admin.*); a role's area is its ordered items.
+        var areas = Collections.Info("api/v1/access/function-area/roles");
+        api.MapGet("/api/v1/access/function-area/catalog", () => Results.Json(AreaCatalog())).WithOrder(-1);
+        api.MapGet("/api/v1/access/function-area/roles", () => Results.Json(Collections.List(state, roles, new QueryCollection()).Select(role => new
+        {
+            roleId = Json.Text(role["roleId"]), displayName = Json.Text(role["displayName"]), isSystem = false,
+            assignmentCount = (Collections.Find(state, areas, Json.Text(role["roleId"])!)?["items"] as JsonArray)?.Count ?? 0,
+        }))).WithOrder(-1);
+        api.MapGet("/api/v1/access/function-area/roles/{roleId}", (string roleId) => Collections.Find(state, roles, roleId) is { } role
+            ? Results.Json(AreaOf(state, role)) : Results.NotFound()).WithOrder(-1);
+        api.MapPut("/api/v1/access/function-area/roles/{roleId}", async (string roleId, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            if (Collections.Find(state, roles, roleId) is not { } role) return Results.NotFound();
+            var area = AreaOf(state, role);
+            if (Json.Text(body["expectedRevision"]) != Json.Text(area["functionAreaRevision"])) return Results.Conflict();
+            var catalog = AreaCatalog();
+            area["items"] = new JsonArray([.. Ids(body["navigationIds"]).Select((id, i) => catalog.FirstOrDefault(c => Json.Text(c["navigationId"]) == id) is { } c
+                ? new JsonObject { ["navigationId"] = id, ["targetId"] = c["targetId"]!.DeepClone(), ["displayName"] = c["displayName"]!.DeepClone(), ["category"] = "Admin", ["iconKey"] = "", ["sortOrder"] = i + 1, ["hasPermission"] = true, ["isLicensed"] = true, ["effective"] = true }
+                : null).OfType<JsonObject>()]);
+            area["functionAreaRevision"] = long.Parse(Json.Text(area["functionAreaRevision"])!) + 1;
+            lock (state.Gate)
+            {
+                state.Collection(areas.Route).RemoveAll(o => Json.Text(o["roleId"]) == roleId);
+                state.Collection(areas.Route).Add((JsonObject)area.DeepClone());
+            }
+            Audit(state, r, "function_area.updated", roleId);
+            return Results.Json(area);
+        }).WithOrder(-1);
+    }
+
+    private static List<JsonObject> AreaCatalog() => ShellRoutes.Catalog.Where(t => t.TargetId.StartsWith("firedb.view.admin.", StringComparison.Ordinal)).Select(t => new JsonObject
+    {
+        ["navigationId"] = t.TargetId, ["targetId"] = t.TargetId, ["displayName"] = t.DisplayName, ["category"] = "Admin", ["iconKey"] = "", ["assignable"] = true, ["systemCritical"] = false,
+    }).ToList();
+
+    private static JsonObject AreaOf(ServerState state, JsonObject role)
+    {
+        var stored = Collections.Find(state, Collections.Info("api/v1/access/function-area/roles"), Json.Text(role["roleId"])!);
+        return new JsonObject
+        {
+            ["roleId"] = Json.Text(role["roleId"]), ["displayName"] = Json.Text(role["displayName"]), ["isSystem"] = false,
+            ["items"] = stored?["items"]?.DeepClone() ?? new JsonArray(), ["functionAreaRevision"] = stored?["functionAreaRevision"]?.DeepClone() ?? 1,
+        };
     }
 
     /// <summary>The user's roles: the login role (APP_ROLLE) and the roles of the active assignments.</summary>
     public static HashSet<string> RolesOf(ServerState state, JsonObject user)
     {
         var id = Json.Field(user, "mitglied_id") ?? "";
-        return [ShellRoutes.RoleOf(state, user), .. Assignments(state, "memberId", id).Where(a => Json.Text(a["readiness"]) == "Ready").Select(a => Json.Text(a["roleId"])!)];
+        return new([ShellRoutes.RoleOf(state, user), .. Assignments(state, "memberId", id).Where(a => Json.Text(a["readiness"]) == "Ready").Select(a => Json.Text(a["roleId"])!)], StringComparer.OrdinalIgnoreCase);
     }
 
     /// <summary>Whether a target's policy lets one of the roles in; null when the target has no policy.</summary>

@@ -81,21 +81,21 @@ public static class ShellRoutes
             });
         });
         api.MapGet("/api/v1/access/catalog", () => Results.Json(Catalog));
-        // The function areas assigned to the user's role (kept as api/v1/access/function-area/roles objects: roleId, items, functionAreaRevision).
+        // The function areas assigned to the user's roles, the login role and the assigned ones (kept as api/v1/access/function-area/roles objects: roleId, items, functionAreaRevision).
         api.MapGet("/api/v1/access/function-area/me", (HttpRequest r) =>
         {
             if (CurrentUser(state, r) is not { } user) return Results.Unauthorized();
             var role = RoleOf(state, user);
-            JsonObject? assigned;
+            var roles = MemberRoutes.RolesOf(state, user);
+            List<JsonObject> assigned;
             lock (state.Gate)
-                assigned = (JsonObject?)state.Collection("api/v1/access/function-area/roles")
-                    .FirstOrDefault(o => string.Equals(Json.Text(o["roleId"]), role, StringComparison.OrdinalIgnoreCase))?.DeepClone();
+                assigned = state.Collection("api/v1/access/function-area/roles").Where(o => roles.Contains(Json.Text(o["roleId"]) ?? "")).Select(o => (JsonObject)o.DeepClone()).ToList();
             return Results.Json(new JsonObject
             {
                 ["role"] = role,
-                ["items"] = assigned?["items"]?.DeepClone() ?? new JsonArray(),
+                ["items"] = new JsonArray([.. assigned.SelectMany(a => a["items"] as JsonArray ?? []).Select(i => i!.DeepClone())]),
                 ["policyRevision"] = 1,
-                ["functionAreaRevision"] = assigned?["functionAreaRevision"]?.DeepClone() ?? 1,
+                ["functionAreaRevision"] = assigned.FirstOrDefault()?["functionAreaRevision"]?.DeepClone() ?? 1,
             });
         });
 

@@ -165,10 +165,15 @@ public class ShellMembersTests
         string[] create = ["click Rollen", "click Neue Rolle", "Lagerwart", "custom.lagerwart", "Verwaltet das Lager", "Rolle anlegen"];
         Assert.Contains("Lagerwart", shell.Run(create));
         Assert.Contains("Diese Rollenkennung ist bereits vergeben.", shell.Run(create));
-        shell.Run("OK", "click Funktionen", "type Funktion suchen... Inventory", "select TargetsList 0", "select AvailableRolesList 0", "click →", "click Richtlinie speichern", "Speichern");
+        foreach (var function in new[] { "Inventory", "AdminShiftPlanning" })
+            shell.Run("OK", "click Funktionen", "type Funktion suchen... " + function, "select TargetsList 0", "select AvailableRolesList 0", "click →", "click Richtlinie speichern", "Speichern");
+        // The granted admin view becomes the role's function area.
+        var page = shell.Run("click Funktionsbereiche", "select FunctionAreaRolesList 0", "select FunctionAreaAvailableList 0", "click →", "click Funktionsbereich speichern");
+        Assert.Equal("firedb.view.admin.shiftplanning", Json.Field(Assert.Single(Stored(shell, "api/v1/access/function-area/roles")), "navigationId"));
         Assert.Equal(["custom.lagerwart"], Stored(shell, "api/v1/access/policies").Single(p => Json.Text(p["targetId"]) == "firedb.inventory")["roleIds"]!.AsArray().Select(Json.Text));
-        var page = shell.Run("click Protokoll");
+        page = shell.Run("click Protokoll");
         Assert.Contains("Label: role.created", page);
+        Assert.Contains("Label: function_area.updated", page);
         Assert.Contains("Label: policy.updated", page);
 
         shell.Run("click btn_back", "click Mitglieder", Search + "Max", "click Mitglied auswählen", "select List 0", "Bearbeiten",
@@ -176,6 +181,8 @@ public class ShellMembersTests
         Assert.Equal("custom.lagerwart", Json.Text(Assert.Single(Stored(shell, "api/v1/access/role-assignments"))["roleId"]));
         shell.Run("click Btn_Login", "Ja");
         Assert.Contains("BtnInventory", shell.Run(Shell.Login("max", "pw")));
+        Assert.Contains("ShiftPlanning_Status", shell.Run("click BtnFunktionsbereich", "click AdminShiftPlanning"));
+        shell.Run("back");
         shell.Run("click Btn_Login", "Ja");
         Assert.DoesNotContain("BtnInventory", shell.Run(Shell.Login("moritz", "pw")));
     }
