@@ -92,6 +92,7 @@ public static class Collections
         new("api/v1/shiftplanning/calendars", "calendar_id", IdKind.Uuid),
         new("api/v1/aao", "aao_id", IdKind.Uuid),
         new("api/v1/access/role-assignments", "assignmentId", IdKind.Uuid),
+        new("api/v1/access/role-permissions", "grantId", IdKind.Uuid),
     ];
 
     /// <summary>Query fields that page a list instead of filtering it; active_only=true keeps the objects not archived; own (the caller's own shift calendars) keeps all here.</summary>

@@ -2,7 +2,7 @@
 // is stored only with a name (NACHNAME and VORNAME of its Personenstammdaten); a station's update keeps its name; a vehicle's Maschinisten
 // (kept as the fahrzeug's "maschinisten" ids) and a member's briefings read from them; role assignments
 // (kept in api/v1/access/role-assignments) with their scopes, readiness and end; custom roles and the
-// targets' policies (one revision for all) and the roles' function areas, each change written to the access audit.
+// targets' policies (one revision for all), the roles' permissions and function areas, each change written to the access audit.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -129,6 +129,26 @@ public static class MemberRoutes
             return Results.Json(new { targetId, roleIds = Ids(body["roleIds"]), revision = PolicyRevision(state) });
         }).WithOrder(-1);
 
+        // A role's permissions: one grant per target within a scope (api/v1/access/role-permissions); a stale policy revision is refused.
+        api.MapGet("/api/v1/access/roles/{roleId}/permissions", (string roleId) => Results.Json(Collections.List(state, Collections.Info("api/v1/access/role-permissions"), new QueryCollection(new Dictionary<string, Microsoft.Extensions.Primitives.StringValues> { ["roleId"] = roleId }))));
+        api.MapPut("/api/v1/access/roles/{roleId}/permissions/{targetId}", async (string roleId, string targetId, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            if (Collections.Find(state, roles, roleId) is null || ShellRoutes.Catalog.FirstOrDefault(t => t.TargetId == targetId) is not { } target) return Results.NotFound();
+            if (Json.Text(body["expectedPolicyRevision"]) != PolicyRevision(state).ToString()) return Results.Conflict();
+            lock (state.Gate) state.Collection("api/v1/access/role-permissions").RemoveAll(g => Json.Text(g["roleId"]) == roleId && Json.Text(g["targetId"]) == targetId);
+            var enabled = Json.Text(body["enabled"]) == "true";
+            if (enabled)
+                Collections.Create(state, Collections.Info("api/v1/access/role-permissions"), new JsonObject
+                {
+                    ["roleId"] = roleId, ["targetId"] = targetId, ["targetDisplayName"] = target.DisplayName, ["domain"] = target.Domain, ["action"] = target.TargetType,
+                    ["scopeType"] = Json.Text(body["scopeType"]), ["scopeReference"] = Json.Text(body["scopeReference"]), ["sensitivity"] = "Normal",
+                    ["revision"] = PolicyRevision(state), ["createdAtUtc"] = DateTimeOffset.UtcNow.ToString("O"),
+                });
+            Audit(state, r, enabled ? "permission.granted" : "permission.revoked", targetId);
+            return Results.NoContent();
+        });
+
         // Function areas: the catalog is the server's admin views (firedb.view.admin.*); a role's area is its ordered items.
         var areas = Collections.Info("api/v1/access/function-area/roles");
         api.MapGet("/api/v1/access/function-area/catalog", () => Results.Json(AreaCatalog())).WithOrder(-1);
@@ -182,11 +202,12 @@ public static class MemberRoutes
         return new([ShellRoutes.RoleOf(state, user), .. Assignments(state, "memberId", id).Where(a => Json.Text(a["readiness"]) == "Ready").Select(a => Json.Text(a["roleId"])!)], StringComparer.OrdinalIgnoreCase);
     }
 
-    /// <summary>Whether a target's policy lets one of the roles in; null when the target has no policy.</summary>
+    /// <summary>Whether a role's permission or the target's policy lets one of the roles in; null when neither names the target.</summary>
     public static bool? Allows(ServerState state, string targetId, HashSet<string> roles)
     {
         lock (state.Gate)
-            return state.Collection("api/v1/access/policies").FirstOrDefault(p => Json.Text(p["targetId"]) == targetId) is { } policy
+            return state.Collection("api/v1/access/role-permissions").Any(g => Json.Text(g["targetId"]) == targetId && roles.Contains(Json.Text(g["roleId"]) ?? "")) ? true
+                : state.Collection("api/v1/access/policies").FirstOrDefault(p => Json.Text(p["targetId"]) == targetId) is { } policy
                 ? Ids(policy["roleIds"]).Any(roles.Contains) : null;
     }
 

@@ -167,6 +167,10 @@ public class ShellMembersTests
         Assert.Contains("Diese Rollenkennung ist bereits vergeben.", shell.Run(create));
         foreach (var function in new[] { "Inventory", "AdminShiftPlanning" })
             shell.Run("OK", "click Funktionen", "type Funktion suchen... " + function, "select TargetsList 0", "select AvailableRolesList 0", "click →", "click Richtlinie speichern", "Speichern");
+        shell.Run("click Rollenberechtigungen", "select PermissionRolesList 0", "type Berechtigung suchen... Radio", "select PermissionTargetsList 0",
+            "click Berechtigung vergeben", "Gesamte Installation", "Vergeben");
+        var grant = Assert.Single(Stored(shell, "api/v1/access/role-permissions"));
+        Assert.Equal(("custom.lagerwart", "firedb.radio", "Global"), (Json.Text(grant["roleId"]), Json.Text(grant["targetId"]), Json.Text(grant["scopeType"])));
         // The granted admin view becomes the role's function area.
         var page = shell.Run("click Funktionsbereiche", "select FunctionAreaRolesList 0", "select FunctionAreaAvailableList 0", "click →", "click Funktionsbereich speichern");
         Assert.Equal("firedb.view.admin.shiftplanning", Json.Field(Assert.Single(Stored(shell, "api/v1/access/function-area/roles")), "navigationId"));
@@ -174,6 +178,7 @@ public class ShellMembersTests
         page = shell.Run("click Protokoll");
         Assert.Contains("Label: role.created", page);
         Assert.Contains("Label: function_area.updated", page);
+        Assert.Contains("Label: permission.granted", page);
         Assert.Contains("Label: policy.updated", page);
 
         shell.Run("click btn_back", "click Mitglieder", Search + "Max", "click Mitglied auswählen", "select List 0", "Bearbeiten",
