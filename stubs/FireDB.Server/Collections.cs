@@ -20,7 +20,7 @@ public static class Collections
         new("einsatzberichttext", "einsatzberichttext_id", IdKind.Uuid),
         new("mitglied-quavivel", "mitglied_id", IdKind.Uuid),
         new("mitglied_gruppen", "gruppe_id", IdKind.Text),
-        new("ortswehr", "ortswehr_id", IdKind.Int),
+        new("ortswehr", "ortswehr_id", IdKind.Text),
         new("flasche", "flasche_id", IdKind.Text),
         new("pa_geraet", "pageraet_id", IdKind.Text),
         new("pamaske", "pa_maske_id", IdKind.Text),
@@ -96,6 +96,7 @@ public static class Collections
         new("jf-dienst/fahrzeug-reservierungen", "reservierung_id", IdKind.Uuid),
         new("jf-dienst/dienst-fahrzeug-reservierungen", "reservierung_id", IdKind.Uuid),
         new("jf-dienst/lehrgang-fahrzeug-reservierungen", "reservierung_id", IdKind.Uuid),
+        new("api/v1/access/role-permissions", "grantId", IdKind.Uuid),
     ];
 
     /// <summary>Query fields that page a list instead of filtering it; active_only=true keeps the objects not archived; own (the caller's own shift calendars) keeps all here; q keeps the objects holding each of its words.</summary>

@@ -1,7 +1,8 @@
 // Stand-in for the FireDB server: the members' routes that check or compute: a member (mitglied-quavivel)
-// is stored only with a name (NACHNAME and VORNAME of its Personenstammdaten); a member's briefings read
-// from the vehicles' Maschinisten (VehicleRoutes); role assignments
-// (kept in api/v1/access/role-assignments) with their scopes, readiness and end.
+// is stored only with a name (NACHNAME and VORNAME of its Personenstammdaten); a station's update keeps its name;
+// a member's briefings read from the vehicles' Maschinisten (VehicleRoutes); role assignments
+// (kept in api/v1/access/role-assignments) with their scopes, readiness and end; custom roles and the
+// targets' policies (one revision for all), the roles' permissions and function areas, each change written to the access audit.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -22,6 +23,8 @@ public static class MemberRoutes
             var body = await Json.ReadObjectAsync(r);
             return MissingName(body) ?? Collections.Update(state, members, id, body, replace: true);
         }).WithOrder(-1);
+        // A station's update carries only street, postcode and town (OrtswehrUpdateDto): the name and the rest stay.
+        api.MapPut("/ortswehr/{id}", async (string id, HttpRequest r) => Collections.Update(state, Collections.Info("ortswehr"), id, await Json.ReadObjectAsync(r), replace: false)).WithOrder(-1);
 
         // A member's briefings: one per vehicle, from the vehicle's Maschinisten (VehicleRoutes).
         api.MapGet("/mitglied-quavivel/{id}/fahrzeug_einweisungen", (string id) =>
@@ -70,7 +73,7 @@ public static class MemberRoutes
                 ["memberId"] = memberId, ["memberDisplayName"] = ShellRoutes.DisplayName(member),
                 ["roleId"] = roleId, ["roleDisplayName"] = Json.Text(role["displayName"]) ?? roleId, ["roleType"] = Json.Text(role["roleType"]) ?? "Standard",
                 ["scopeType"] = scopeType, ["scopeReference"] = scopeReference, ["scopeDisplayName"] = scopeName ?? scopeReference,
-                ["effectiveFrom"] = body["effectiveFrom"]?.DeepClone() ?? DateTimeOffset.UtcNow, ["effectiveTo"] = body["effectiveTo"]?.DeepClone(),
+                ["effectiveFrom"] = body["effectiveFrom"]?.DeepClone() ?? DateTimeOffset.UtcNow.ToString("O"), ["effectiveTo"] = body["effectiveTo"]?.DeepClone(),
                 ["active"] = true, ["missingCapabilities"] = new JsonArray(), ["revision"] = 1,
             });
             return Results.StatusCode(201);
@@ -83,11 +86,136 @@ public static class MemberRoutes
             if (Json.Text(a["revision"]) != Json.Text(body["expectedRevision"])) return Results.Conflict();
             return Collections.Update(state, assignments, id, new JsonObject
             {
-                ["active"] = false, ["effectiveTo"] = body["effectiveTo"]?.DeepClone() ?? DateTimeOffset.UtcNow, ["revision"] = long.Parse(Json.Text(a["revision"])!) + 1,
+                ["active"] = false, ["effectiveTo"] = body["effectiveTo"]?.DeepClone() ?? DateTimeOffset.UtcNow.ToString("O"), ["revision"] = long.Parse(Json.Text(a["revision"])!) + 1,
             }, replace: false);
         });
     }
 
+    public static void MapAccessAdministration(this IEndpointRouteBuilder api, ServerState state)
+    {
+        var roles = Collections.Info("api/v1/access/roles");
+        api.MapPost("/api/v1/access/roles", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var id = Json.Text(body["roleId"]);
+            if (string.IsNullOrWhiteSpace(id)) return Results.BadRequest();
+            if (Collections.Find(state, roles, id) is not null) return Results.Conflict();
+            body["roleType"] = "Custom"; body["level"] = "Custom"; body["isSystem"] = false; body["active"] = true;
+            Audit(state, r, "role.created", id);
+            return Results.Json(Collections.Create(state, roles, body), statusCode: 201);
+        }).WithOrder(-1);
+        // A target's allowed roles; the caller's revision must be the current one, the new one counts for every policy.
+        api.MapPut("/api/v1/access/policies/{targetId}", async (string targetId, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                var policies = state.Collection("api/v1/access/policies");
+                var revision = PolicyRevision(state);
+                if (Json.Text(body["expectedRevision"]) != revision.ToString()) return Results.Conflict();
+                policies.RemoveAll(p => Json.Text(p["targetId"]) == targetId);
+                policies.Add(new JsonObject { ["targetId"] = targetId, ["roleIds"] = body["roleIds"]?.DeepClone() ?? new JsonArray() });
+                foreach (var p in policies) p["revision"] = revision + 1;
+            }
+            Audit(state, r, "policy.updated", targetId);
+            return Results.Json(new { targetId, roleIds = Ids(body["roleIds"]), revision = PolicyRevision(state) });
+        }).WithOrder(-1);
+
+        // A role's permissions: one grant per target within a scope (api/v1/access/role-permissions); a stale policy revision is refused.
+        api.MapGet("/api/v1/access/roles/{roleId}/permissions", (string roleId) => Results.Json(Collections.List(state, Collections.Info("api/v1/access/role-permissions"), new QueryCollection(new Dictionary<string, Microsoft.Extensions.Primitives.StringValues> { ["roleId"] = roleId }))));
+        api.MapPut("/api/v1/access/roles/{roleId}/permissions/{targetId}", async (string roleId, string targetId, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            if (Collections.Find(state, roles, roleId) is null || ShellRoutes.Catalog.FirstOrDefault(t => t.TargetId == targetId) is not { } target) return Results.NotFound();
+            if (Json.Text(body["expectedPolicyRevision"]) != PolicyRevision(state).ToString()) return Results.Conflict();
+            lock (state.Gate) state.Collection("api/v1/access/role-permissions").RemoveAll(g => Json.Text(g["roleId"]) == roleId && Json.Text(g["targetId"]) == targetId);
+            var enabled = Json.Text(body["enabled"]) == "true";
+            if (enabled)
+                Collections.Create(state, Collections.Info("api/v1/access/role-permissions"), new JsonObject
+                {
+                    ["roleId"] = roleId, ["targetId"] = targetId, ["targetDisplayName"] = target.DisplayName, ["domain"] = target.Domain, ["action"] = target.TargetType,
+                    ["scopeType"] = Json.Text(body["scopeType"]), ["scopeReference"] = Json.Text(body["scopeReference"]), ["sensitivity"] = "Normal",
+                    ["revision"] = PolicyRevision(state), ["createdAtUtc"] = DateTimeOffset.UtcNow.ToString("O"),
+                });
+            Audit(state, r, enabled ? "permission.granted" : "permission.revoked", targetId);
+            return Results.NoContent();
+        });
+
+        // Function areas: the catalog is the server's admin views (firedb.view.admin.*); a role's area is its ordered items.
+        var areas = Collections.Info("api/v1/access/function-area/roles");
+        api.MapGet("/api/v1/access/function-area/catalog", () => Results.Json(AreaCatalog())).WithOrder(-1);
+        api.MapGet("/api/v1/access/function-area/roles", () => Results.Json(Collections.List(state, roles, new QueryCollection()).Select(role => new
+        {
+            roleId = Json.Text(role["roleId"]), displayName = Json.Text(role["displayName"]), isSystem = false,
+            assignmentCount = (Collections.Find(state, areas, Json.Text(role["roleId"])!)?["items"] as JsonArray)?.Count ?? 0,
+        }))).WithOrder(-1);
+        api.MapGet("/api/v1/access/function-area/roles/{roleId}", (string roleId) => Collections.Find(state, roles, roleId) is { } role
+            ? Results.Json(AreaOf(state, role)) : Results.NotFound()).WithOrder(-1);
+        api.MapPut("/api/v1/access/function-area/roles/{roleId}", async (string roleId, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            if (Collections.Find(state, roles, roleId) is not { } role) return Results.NotFound();
+            var area = AreaOf(state, role);
+            if (Json.Text(body["expectedRevision"]) != Json.Text(area["functionAreaRevision"])) return Results.Conflict();
+            var catalog = AreaCatalog();
+            area["items"] = new JsonArray([.. Ids(body["navigationIds"]).Select((id, i) => catalog.FirstOrDefault(c => Json.Text(c["navigationId"]) == id) is { } c
+                ? new JsonObject { ["navigationId"] = id, ["targetId"] = c["targetId"]!.DeepClone(), ["displayName"] = c["displayName"]!.DeepClone(), ["category"] = "Admin", ["iconKey"] = "", ["sortOrder"] = i + 1, ["hasPermission"] = true, ["isLicensed"] = true, ["effective"] = true }
+                : null).OfType<JsonObject>()]);
+            area["functionAreaRevision"] = long.Parse(Json.Text(area["functionAreaRevision"])!) + 1;
+            lock (state.Gate)
+            {
+                state.Collection(areas.Route).RemoveAll(o => Json.Text(o["roleId"]) == roleId);
+                state.Collection(areas.Route).Add((JsonObject)area.DeepClone());
+            }
+            Audit(state, r, "function_area.updated", roleId);
+            return Results.Json(area);
+        }).WithOrder(-1);
+    }
+
+    private static List<JsonObject> AreaCatalog() => ShellRoutes.Catalog.Where(t => t.TargetId.StartsWith("firedb.view.admin.", StringComparison.Ordinal)).Select(t => new JsonObject
+    {
+        ["navigationId"] = t.TargetId, ["targetId"] = t.TargetId, ["displayName"] = t.DisplayName, ["category"] = "Admin", ["iconKey"] = "", ["assignable"] = true, ["systemCritical"] = false,
+    }).ToList();
+
+    private static JsonObject AreaOf(ServerState state, JsonObject role)
+    {
+        var stored = Collections.Find(state, Collections.Info("api/v1/access/function-area/roles"), Json.Text(role["roleId"])!);
+        return new JsonObject
+        {
+            ["roleId"] = Json.Text(role["roleId"]), ["displayName"] = Json.Text(role["displayName"]), ["isSystem"] = false,
+            ["items"] = stored?["items"]?.DeepClone() ?? new JsonArray(), ["functionAreaRevision"] = stored?["functionAreaRevision"]?.DeepClone() ?? 1,
+        };
+    }
+
+    /// <summary>The user's roles: the login role (APP_ROLLE) and the roles of the active assignments.</summary>
+    public static HashSet<string> RolesOf(ServerState state, JsonObject user)
+    {
+        var id = Json.Field(user, "mitglied_id") ?? "";
+        return new([ShellRoutes.RoleOf(state, user), .. Assignments(state, "memberId", id).Where(a => Json.Text(a["readiness"]) == "Ready").Select(a => Json.Text(a["roleId"])!)], StringComparer.OrdinalIgnoreCase);
+    }
+
+    /// <summary>Whether a role's permission or the target's policy lets one of the roles in; null when neither names the target.</summary>
+    public static bool? Allows(ServerState state, string targetId, HashSet<string> roles)
+    {
+        lock (state.Gate)
+            return state.Collection("api/v1/access/role-permissions").Any(g => Json.Text(g["targetId"]) == targetId && roles.Contains(Json.Text(g["roleId"]) ?? "")) ? true
+                : state.Collection("api/v1/access/policies").FirstOrDefault(p => Json.Text(p["targetId"]) == targetId) is { } policy
+                ? Ids(policy["roleIds"]).Any(roles.Contains) : null;
+    }
+
+    private static long PolicyRevision(ServerState state)
+    {
+        lock (state.Gate) return state.Collection("api/v1/access/policies").Select(p => long.TryParse(Json.Text(p["revision"]), out var n) ? n : 1).DefaultIfEmpty(1).Max();
+    }
+
+    private static void Audit(ServerState state, HttpRequest r, string eventType, string targetId) =>
+        Collections.Create(state, Collections.Info("api/v1/access/audit"), new JsonObject
+        {
+            ["eventType"] = eventType, ["targetId"] = targetId, ["reasonCode"] = "admin.change", ["correlationId"] = Guid.NewGuid().ToString("N"),
+            ["actorRole"] = ShellRoutes.CurrentUser(state, r) is { } user ? ShellRoutes.RoleOf(state, user) : "", ["createdAtUtc"] = DateTimeOffset.UtcNow.ToString("O"),
+        });
+
+    private static List<string> Ids(JsonNode? node) => node is JsonArray a ? a.Select(Json.Text).OfType<string>().ToList() : [];
 
     /// <summary>The assignments whose <paramref name="field"/> is <paramref name="value"/>, each with its readiness as of now.</summary>
     private static List<JsonObject> Assignments(ServerState state, string field, string value)

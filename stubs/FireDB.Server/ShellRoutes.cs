@@ -67,12 +67,13 @@ public static class ShellRoutes
         {
             if (CurrentUser(state, r) is not { } user) return Results.Unauthorized();
             var admin = IsAdmin(state, user);
+            var userRoles = MemberRoutes.RolesOf(state, user);
             return Results.Json(new
             {
                 memberId = Json.Field(user, "mitglied_id"),
                 displayName = DisplayName(user),
                 roles = admin ? new[] { "system.admin" } : new[] { "member" },
-                allowedTargets = Catalog.Select(t => t.TargetId).Where(t => admin || !IsAdminTarget(t)).ToArray(),
+                allowedTargets = Catalog.Select(t => t.TargetId).Where(t => admin || (MemberRoutes.Allows(state, t, userRoles) ?? !IsAdminTarget(t))).ToArray(),
                 authRevision = 1,
                 accessPolicyRevision = 1,
                 enforcementMode = "Enforced",
@@ -80,21 +81,21 @@ public static class ShellRoutes
             });
         });
         api.MapGet("/api/v1/access/catalog", () => Results.Json(Catalog));
-        // The function areas assigned to the user's role (kept as api/v1/access/function-area/roles objects: roleId, items, functionAreaRevision).
+        // The function areas assigned to the user's roles, the login role and the assigned ones (kept as api/v1/access/function-area/roles objects: roleId, items, functionAreaRevision).
         api.MapGet("/api/v1/access/function-area/me", (HttpRequest r) =>
         {
             if (CurrentUser(state, r) is not { } user) return Results.Unauthorized();
             var role = RoleOf(state, user);
-            JsonObject? assigned;
+            var roles = MemberRoutes.RolesOf(state, user);
+            List<JsonObject> assigned;
             lock (state.Gate)
-                assigned = (JsonObject?)state.Collection("api/v1/access/function-area/roles")
-                    .FirstOrDefault(o => string.Equals(Json.Text(o["roleId"]), role, StringComparison.OrdinalIgnoreCase))?.DeepClone();
+                assigned = state.Collection("api/v1/access/function-area/roles").Where(o => roles.Contains(Json.Text(o["roleId"]) ?? "")).Select(o => (JsonObject)o.DeepClone()).ToList();
             return Results.Json(new JsonObject
             {
                 ["role"] = role,
-                ["items"] = assigned?["items"]?.DeepClone() ?? new JsonArray(),
+                ["items"] = new JsonArray([.. assigned.SelectMany(a => a["items"] as JsonArray ?? []).Select(i => i!.DeepClone())]),
                 ["policyRevision"] = 1,
-                ["functionAreaRevision"] = assigned?["functionAreaRevision"]?.DeepClone() ?? 1,
+                ["functionAreaRevision"] = assigned.FirstOrDefault()?["functionAreaRevision"]?.DeepClone() ?? 1,
             });
         });
 

@@ -112,15 +112,121 @@ public class ShellMembersTests
         Assert.Empty(Stored(shell, "mitglied_gruppen"));
     }
 
+    [Fact]
+    public async Task StationsAreCreatedEditedAndDeleted()
+    {
+        await using var shell = await OpenAsync("Ortswehren");
+        Assert.Contains("Bitte einen Ortswehr-Namen eingeben.", shell.Run("click Neuer Eintrag", "click Speichern"));
+        Assert.Contains("PLZ muss eine Zahl sein.", shell.Run("OK", "type z. B. FF Beispielstadt Ortswehr Nord", "type 12345 12a", "click Speichern"));
+        shell.Run("OK", "type 12345 31234", "type z. B. Beispielstadt Nordheim", "click Speichern");
+        var page = shell.Run("click Neuer Eintrag", "type z. B. FF Beispielstadt Ortswehr Süd", "click Speichern");
+        Assert.Contains("Label: 2 Einträge", page);
+        Assert.Contains("Label:   31234 Nordheim", page);
+
+        page = shell.Run("click ⋯", "Bearbeiten", "type z. B. Musterstraße 1 Hauptstraße 5", "click Speichern");
+        Assert.Contains("Label: Ortswehr Nord", page);
+        Assert.Contains("Label: Hauptstraße 5  31234 Nordheim", page);
+        Assert.Equal("Hauptstraße 5", Json.Text(Stored(shell, "ortswehr").Single(o => Json.Text(o["ortswehr_name"]) == "Ortswehr Nord")["ortswehr_strasse"]));
+
+        page = shell.Run("click ⋯", "Löschen", "Löschen");
+        Assert.Contains("Label: 1 Einträge", page);
+        Assert.Equal("Ortswehr Süd", Json.Text(Assert.Single(Stored(shell, "ortswehr"))["ortswehr_name"]));
+    }
+
+    [Fact]
+    public async Task BrigadeAndDepartmentInfoShowOnTheStartPage()
+    {
+        await using var shell = await OpenAsync("Wehr Info");
+        lock (shell.Server.State.Gate)
+            shell.Server.State.Collection("ortswehr").Add(new JsonObject { ["ortswehr_id"] = "1", ["ortswehr_name"] = "Ortswehr Nord" });
+        var page = shell.Run("type EditorWehr1 Dienstabend Dienstag 19 Uhr", "click Absenden #1", "type EditorWehr2 Hauptversammlung am 3. März", "click Absenden #2");
+        Assert.Contains("StatusLabel: Gespeichert", page);
+
+        Assert.Contains("Bitte Rolle, Tabelle, Attribut, Trigger-Art und Nachricht ausfüllen.", shell.Run("click btn_back", "click Abteilung-Info", "click Speichern"));
+        string[] rule = ["pick RolePicker Admin", "pick TablePicker ortswehr", "pick ColumnPicker ortswehr_name", "pick ModePicker not_empty"];
+        shell.Run(["OK", .. rule, "type MessageEditor Ortswehr Nord ist angelegt", "click Speichern", "OK"]);
+        page = shell.Run("type MessageEditor Bitte Stammdaten prüfen", "click Speichern", "OK");
+        Assert.Contains("RulesCv: 2 items", page);
+        Assert.Equal(2, Stored(shell, "abteilunginfo/rules").Count);
+
+        page = shell.Run("click btn_home");
+        Assert.Contains("AktuelleInfoWehrLabel1: Dienstabend Dienstag 19 Uhr", page);
+        Assert.Contains("AktuelleInfoWehrLabel2: Hauptversammlung am 3. März", page);
+        Assert.Contains("AktuelleInfoAbteilung1: Ortswehr Nord ist angelegt", page);
+        Assert.Contains("AktuelleInfoAbteilung2: Bitte Stammdaten prüfen", page);
+    }
+
+    [Fact]
+    public async Task RoleIsCreatedGrantedAndAssignedAndItsMemberSeesWhatItGrants()
+    {
+        await using var shell = await OpenAsync("Zugriffsberechtigungen");
+        AddMember(shell, "Max", "Meier", "max");
+        AddMember(shell, "Moritz", "Schulz", "moritz");
+        string[] create = ["click Rollen", "click Neue Rolle", "Lagerwart", "custom.lagerwart", "Verwaltet das Lager", "Rolle anlegen"];
+        Assert.Contains("Lagerwart", shell.Run(create));
+        Assert.Contains("Diese Rollenkennung ist bereits vergeben.", shell.Run(create));
+        foreach (var function in new[] { "Inventory", "AdminShiftPlanning" })
+            shell.Run("OK", "click Funktionen", "type Funktion suchen... " + function, "select TargetsList 0", "select AvailableRolesList 0", "click →", "click Richtlinie speichern", "Speichern");
+        shell.Run("click Rollenberechtigungen", "select PermissionRolesList 0", "type Berechtigung suchen... Radio", "select PermissionTargetsList 0",
+            "click Berechtigung vergeben", "Gesamte Installation", "Vergeben");
+        var grant = Assert.Single(Stored(shell, "api/v1/access/role-permissions"));
+        Assert.Equal(("custom.lagerwart", "firedb.radio", "Global"), (Json.Text(grant["roleId"]), Json.Text(grant["targetId"]), Json.Text(grant["scopeType"])));
+        // The granted admin view becomes the role's function area.
+        var page = shell.Run("click Funktionsbereiche", "select FunctionAreaRolesList 0", "select FunctionAreaAvailableList 0", "click →", "click Funktionsbereich speichern");
+        Assert.Equal("firedb.view.admin.shiftplanning", Json.Field(Assert.Single(Stored(shell, "api/v1/access/function-area/roles")), "navigationId"));
+        Assert.Equal(["custom.lagerwart"], Stored(shell, "api/v1/access/policies").Single(p => Json.Text(p["targetId"]) == "firedb.inventory")["roleIds"]!.AsArray().Select(Json.Text));
+        page = shell.Run("click Protokoll");
+        Assert.Contains("Label: role.created", page);
+        Assert.Contains("Label: function_area.updated", page);
+        Assert.Contains("Label: permission.granted", page);
+        Assert.Contains("Label: policy.updated", page);
+
+        shell.Run("click btn_back", "click Mitglieder", Search + "Max", "click Mitglied auswählen", "select List 0", "Bearbeiten",
+            "click PIM", "click + Rolle zuweisen", "Lagerwart · Custom", "Global", "Global", "Weiter", "Weiter", "Zuweisen");
+        Assert.Equal("custom.lagerwart", Json.Text(Assert.Single(Stored(shell, "api/v1/access/role-assignments"))["roleId"]));
+        shell.Run("click Btn_Login", "Ja");
+        Assert.Contains("BtnInventory", shell.Run(Shell.Login("max", "pw")));
+        Assert.Contains("ShiftPlanning_Status", shell.Run("click BtnFunktionsbereich", "click AdminShiftPlanning"));
+        shell.Run("back");
+        shell.Run("click Btn_Login", "Ja");
+        Assert.DoesNotContain("BtnInventory", shell.Run(Shell.Login("moritz", "pw")));
+    }
+
+    [Fact]
+    public async Task MemberOpensAnAssignedFunctionAndAnUnknownOneIsNamed()
+    {
+        await using var shell = await Shell.StartAsync();
+        lock (shell.Server.State.Gate)
+        {
+            shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject { ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["APP_USERNAME"] = "max", ["APP_PASSWORT"] = "pw", ["VORNAME"] = "Max" });
+            JsonObject Item(string target, string name, int order) => new() { ["navigationId"] = target, ["targetId"] = target, ["displayName"] = name, ["category"] = "Admin", ["iconKey"] = "", ["sortOrder"] = order, ["hasPermission"] = true, ["isLicensed"] = true, ["effective"] = true };
+            shell.Server.State.Collection("api/v1/access/function-area/roles").Add(new JsonObject
+            {
+                ["roleId"] = "Mitglied", ["functionAreaRevision"] = 1,
+                ["items"] = new JsonArray(Item("firedb.view.admin.stations", "Ortswehren", 1), Item("firedb.view.admin.unbekannt", "Neue Funktion", 2)),
+            });
+        }
+        var page = shell.Run([.. Shell.Login("max", "pw"), "click BtnFunktionsbereich"]);
+        Assert.Contains("verfügbare Funktionen · Mitglied", page);
+
+        Assert.Contains("Die Funktion 'firedb.view.admin.unbekannt' ist in diesem Client nicht verfügbar.", shell.Run("click Neue Funktion"));
+        page = shell.Run("OK", "click Ortswehren");
+        Assert.Contains("Label: Vorhandene Ortswehren", page);
+    }
+
     /// <summary>A member as the member form stores it, for the views that list members.</summary>
-    private static string AddMember(Shell shell, string vorname, string nachname)
+    private static string AddMember(Shell shell, string vorname, string nachname, string? user = null)
     {
         var id = Guid.NewGuid().ToString("D");
         lock (shell.Server.State.Gate)
             shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject
             {
                 ["mitglied_id"] = id,
-                ["records"] = new JsonObject { ["Personenstammdaten"] = new JsonArray(new JsonObject { ["data_json"] = new JsonObject { ["VORNAME"] = vorname, ["NACHNAME"] = nachname } }) },
+                ["records"] = new JsonObject
+                {
+                    ["Personenstammdaten"] = new JsonArray(new JsonObject { ["data_json"] = new JsonObject { ["VORNAME"] = vorname, ["NACHNAME"] = nachname } }),
+                    ["Intern"] = new JsonArray(new JsonObject { ["data_json"] = new JsonObject { ["APP_USERNAME"] = user, ["APP_PASSWORT"] = "pw" } }),
+                },
             });
         return id;
     }
