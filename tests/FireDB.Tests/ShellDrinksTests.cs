@@ -51,7 +51,7 @@ public class ShellDrinksTests
             "click btn_home", "click BtnMitgliederverwaltung", "click Mv_Getraenke"]);
         Assert.Contains("Warenkorb ist leer.", shell.Run("click Zahlen"));
         // Three Pils, one taken back out of the cart, and a water.
-        var page = shell.Run("ok", "click +", "click +", "click +", "click −", "type Suchen… Wasser", "click +", "click Zahlen");
+        var page = shell.Run("ok", "click + #1", "click + #1", "click + #1", "click −", "type Suchen… Wasser", "click + #1", "click Zahlen");
         Assert.Contains("Summe: 3.80 €", page);
         page = shell.Run("Ja");
         Assert.Contains("Summe: 3.80 €", page);
@@ -187,7 +187,7 @@ public class ShellDrinksTests
         Assert.Contains("Bitte eine gültige Menge > 0 eingeben.", page);
         page = shell.Run("ok", "type EnMenge 4", "type EnQuelleLabel Dienst 01/2026", "click Speichern");
         Assert.Contains("Label: 20", page);
-        page = shell.Run("click btn_home", "click BtnMitgliederverwaltung", "click Mv_Getraenke", "click +", "click Zahlen", "Ja", "ok");
+        page = shell.Run("click btn_home", "click BtnMitgliederverwaltung", "click Mv_Getraenke", "click + #1", "click Zahlen", "Ja", "ok");
         Assert.Contains("Bestand: 19", page);
         Assert.Contains("Bestand: 12", page);
         Assert.Single(shell.Server.State.Collection("getraenke/verbrauch"));

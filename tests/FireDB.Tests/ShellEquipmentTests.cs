@@ -122,7 +122,7 @@ public class ShellEquipmentTests
         var erika = Field(Held(shell, "mitglied-quavivel").Single(m => Field(m, "VORNAME") == "Erika"), "mitglied_id");
         Assert.Equal("mitglied:" + erika, Held(shell, "items").Where(i => Field(i, "barcode") == "U-7").Select(i => $"{Field(i, "location_type")}:{Field(i, "location_id")}").Single());
 
-        page = shell.Run("click X", "type FltPoolTyp", "click body_psa_full.png", "select CvMemberPick 1");
+        page = shell.Run("click X #1", "type FltPoolTyp", "click body_psa_full.png", "select CvMemberPick 1");
         Assert.Contains("LblOverlayTitle: Zuweisungen – Max Muster", page);
         Assert.Equal(1, Held(shell, "items").Count(i => Field(i, "location_type") == "mitglied" && Field(i, "barcode") == "DK-100"));
         page = shell.Run("click ←");
@@ -248,7 +248,7 @@ public class ShellEquipmentTests
         Assert.Contains("LblBestandCount: (3 Items)", shell.Run("click Schutzkleidung"));
         Assert.Contains($"LblBestandCount: ({shown} Items)", shell.Run(filter));
         Assert.Contains("LblBestandCount: (0 Items)", shell.Run("type FltBestandModell xyz"));
-        Assert.Contains("LblBestandCount: (3 Items)", shell.Run("click Filter zurücksetzen"));
+        Assert.Contains("LblBestandCount: (3 Items)", shell.Run("click Filter zurücksetzen #1"));
     }
 
     private static string? Field(JsonObject o, string field) => FireDB.Server.Json.Field(o, field);

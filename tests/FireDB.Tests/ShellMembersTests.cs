@@ -123,12 +123,12 @@ public class ShellMembersTests
         Assert.Contains("Label: 2 Einträge", page);
         Assert.Contains("Label:   31234 Nordheim", page);
 
-        page = shell.Run("click ⋯", "Bearbeiten", "type z. B. Musterstraße 1 Hauptstraße 5", "click Speichern");
+        page = shell.Run("click ⋯ #1", "Bearbeiten", "type z. B. Musterstraße 1 Hauptstraße 5", "click Speichern");
         Assert.Contains("Label: Ortswehr Nord", page);
         Assert.Contains("Label: Hauptstraße 5  31234 Nordheim", page);
         Assert.Equal("Hauptstraße 5", Json.Text(Stored(shell, "ortswehr").Single(o => Json.Text(o["ortswehr_name"]) == "Ortswehr Nord")["ortswehr_strasse"]));
 
-        page = shell.Run("click ⋯", "Löschen", "Löschen");
+        page = shell.Run("click ⋯ #1", "Löschen", "Löschen");
         Assert.Contains("Label: 1 Einträge", page);
         Assert.Equal("Ortswehr Süd", Json.Text(Assert.Single(Stored(shell, "ortswehr"))["ortswehr_name"]));
     }

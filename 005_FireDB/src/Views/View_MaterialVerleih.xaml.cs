@@ -1008,10 +1008,7 @@ public partial class View_MaterialVerleih : ContentView
             _anzahlLend = new Entry { Placeholder = "Anzahl", Text = "1", Keyboard = Keyboard.Numeric, Style = TryGetStyle(StyleFieldEntry), FontSize = 12 };
             _startDate = new DatePicker { Date = DateTime.Today, FontSize = 12 };
             _startTime = new TimePicker { Time = DateTime.Now.TimeOfDay, Format = "HH:mm", FontSize = 12 };
-            // The default end is two hours after now, taken as a time of day only, so a plan
-            // started after 22:00 gets an end time that wraps past midnight onto the same date and
-            // ends before its start unless the user moves the end date.
-            _endDate = new DatePicker { Date = DateTime.Today, FontSize = 12 };
+            _endDate = new DatePicker { Date = DateTime.Now.AddHours(2).Date, FontSize = 12 };
             _endTime = new TimePicker { Time = DateTime.Now.AddHours(2).TimeOfDay, Format = "HH:mm", FontSize = 12 };
             CanBeDismissedByTappingOutsideOfPopup = true;
             Content = BuildContent();
