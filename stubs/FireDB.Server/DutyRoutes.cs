@@ -6,7 +6,9 @@
 // document movements (stock kept, more than held refused); the training library (ausbildung):
 // a folder's content with its path, new folders, uploaded files kept in memory and their download;
 // the document types (key made from the name, a second of the same key refused, one with templates kept)
-// and their uploaded .docx templates (the newest version of a type active).
+// and their uploaded .docx templates (the newest version of a type active); a type's field mapping, the
+// member data it previews, and a member's document request: the active template's {{placeholders}} filled
+// from the mapping (member fields, typed values), kept for download and mailed to the member.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -16,6 +18,8 @@ public static class DutyRoutes
     public static void MapDuties(this IEndpointRouteBuilder api, ServerState state)
     {
         api.MapTrainingLibrary(state);
+        var templates = new System.Collections.Concurrent.ConcurrentDictionary<string, byte[]>();
+        api.MapDocuments(state, templates);
         // Adds the member to the duty with that number; answers how many rows were added (0: already there).
         api.MapPost("/dienstteilnahmen", async (HttpRequest r) =>
         {
@@ -114,6 +118,7 @@ public static class DutyRoutes
             string typ = form["typ"].ToString(), id = Guid.NewGuid().ToString("D");
             using var content = new MemoryStream();
             await file.CopyToAsync(content);
+            templates[id] = content.ToArray();
             lock (state.Gate)
             {
                 var vorlagen = state.Collection("dokumente/vorlagen");
@@ -220,6 +225,89 @@ public static class DutyRoutes
             }
             return Results.NoContent();
         });
+    }
+
+    private static void MapDocuments(this IEndpointRouteBuilder api, ServerState state, System.Collections.Concurrent.ConcurrentDictionary<string, byte[]> templates)
+    {
+        var rendered = new System.Collections.Concurrent.ConcurrentDictionary<string, byte[]>();
+        JsonObject? User(HttpRequest r) => state.FindUserById(r.Headers["X-User-UUID"].ToString());
+        JsonObject? Typ(string typ) => state.Collection("dokumente/typen").FirstOrDefault(t => Json.Text(t["typ"]) == typ);
+        // The placeholders' values: a typed value first, else the member's field the rule names (manual ones stay empty).
+        Dictionary<string, string> Context(JsonObject? user, string typ, JsonObject? overrides)
+        {
+            lock (state.Gate)
+                return (Typ(typ)?["rules"] as JsonArray ?? []).OfType<JsonObject>().ToDictionary(rule => Json.Text(rule["placeholder"]) ?? "", rule =>
+                    Json.Text(overrides?[Json.Text(rule["placeholder"]) ?? ""]) ?? (Json.Text(rule["source"]) == "mitglied" ? Json.Field(user, Json.Text(rule["field"]) ?? "") : null) ?? "");
+        }
+
+        // The catalogue's one source is the member: the fields its stored records hold.
+        api.MapGet("/dokumente/attribute_catalog", () => Results.Json(new
+        {
+            sources = new[] { new { name = "mitglied", label = "Mitglied", fields = state.Users().SelectMany(u => u.Where(p => p.Value is JsonValue).Select(p => p.Key))
+                .Distinct(StringComparer.OrdinalIgnoreCase).Select(f => new { name = f, label = f }).ToList() } },
+        }));
+        api.MapGet("/dokumente/typen/{typ}/mapping", (string typ) =>
+        {
+            lock (state.Gate) return Typ(typ) is { } t ? Results.Json(new JsonObject { ["typ"] = typ, ["rules"] = (t["rules"] ?? new JsonArray()).DeepClone() }) : Results.NotFound();
+        });
+        api.MapPut("/dokumente/typen/{typ}/mapping", async (string typ, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                if (Typ(typ) is not { } t) return Results.NotFound();
+                t["rules"] = (body["rules"] ?? new JsonArray()).DeepClone();
+                return Results.Json(new { success = true });
+            }
+        });
+        api.MapPost("/dokumente/preview/{typ}", async (string typ, HttpRequest r) =>
+            Results.Json(new { ctx = Context(User(r), typ, (await Json.ReadObjectAsync(r))["overrides"] as JsonObject) }));
+
+        // A request is rendered at once: the type's active template filled, kept for download, and mailed to the member.
+        api.MapPost("/dokumente/anfragen", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            string typ = Json.Text(body["typ"]) ?? "", id = Guid.NewGuid().ToString("D");
+            if (User(r) is not { } user) return Results.Unauthorized();
+            JsonObject? vorlage;
+            lock (state.Gate) vorlage = state.Collection("dokumente/vorlagen").FirstOrDefault(v => Json.Text(v["typ"]) == typ && Json.Text(v["active"]) == "true");
+            if (vorlage is null || !templates.TryGetValue(Json.Text(vorlage["vorlage_id"])!, out var template))
+                return Results.Json(new { detail = $"Keine aktive Vorlage für '{typ}'." }, statusCode: 422);
+            using var docx = new MemoryStream();
+            docx.Write(template);
+            docx.Position = 0;
+            using (var zip = new System.IO.Compression.ZipArchive(docx, System.IO.Compression.ZipArchiveMode.Update, true))
+            {
+                var xml = "";
+                if (zip.GetEntry("word/document.xml") is { } part)
+                {
+                    using (var reader = new StreamReader(part.Open())) xml = reader.ReadToEnd();
+                    part.Delete();
+                }
+                foreach (var (placeholder, value) in Context(user, typ, body["overrides"] as JsonObject))
+                    xml = xml.Replace("{{" + placeholder + "}}", System.Security.SecurityElement.Escape(value));
+                using var writer = new StreamWriter(zip.CreateEntry("word/document.xml").Open());
+                writer.Write(xml);
+            }
+            rendered[id] = docx.ToArray();
+            var anfrage = new JsonObject { ["id"] = id, ["typ"] = typ, ["status"] = "sent", ["pdf_url"] = $"dokumente/download/{id}", ["mitglied_id"] = Json.Field(user, "mitglied_id") };
+            lock (state.Gate)
+            {
+                state.Collection("dokumente/anfragen").Add(anfrage);
+                state.SentMails.Add(new JsonObject { ["to"] = Json.Field(user, "email") ?? Json.Field(user, "username"), ["subject"] = Json.Text(Typ(typ)?["label"]), ["attachment"] = $"{typ}.docx", ["anfrage_id"] = id });
+            }
+            return Results.Json(anfrage.DeepClone(), statusCode: 201);
+        });
+        // A request and its file, for the member who made it only.
+        api.MapGet("/dokumente/anfragen/{id}", (string id, HttpRequest r) =>
+        {
+            lock (state.Gate)
+                return state.Collection("dokumente/anfragen").FirstOrDefault(a => Json.Text(a["id"]) == id && Json.Text(a["mitglied_id"]) == Json.Field(User(r), "mitglied_id")) is { } a
+                    ? Results.Json(a.DeepClone()) : Results.NotFound();
+        });
+        api.MapGet("/dokumente/download/{id}", (string id, HttpRequest r) =>
+            rendered.TryGetValue(id, out var bytes) && state.Collection("dokumente/anfragen").Any(a => Json.Text(a["id"]) == id && Json.Text(a["mitglied_id"]) == Json.Field(User(r), "mitglied_id"))
+                ? Results.File(bytes, "application/vnd.openxmlformats-officedocument.wordprocessingml.document", "dokument.docx") : Results.NotFound());
     }
 
     private static void MapTrainingLibrary(this IEndpointRouteBuilder api, ServerState state)

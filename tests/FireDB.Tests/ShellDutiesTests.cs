@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
+using DocumentFormat.OpenXml.Packaging;
 using FireDB.Server;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 using Xunit;
 
 namespace FireDB.Tests;
@@ -214,5 +216,36 @@ public class ShellDutiesTests
         Assert.Contains("Label: v2", page);
         Assert.Contains("Aktiv: False", page);
         Assert.Equal(["false", "true"], shell.Server.State.Collection("dokumente/vorlagen").Select(v => v["active"]!.ToJsonString()));
+    }
+
+    // Dokumente Orga "Vorlage bearbeiten": a member field and a free field are mapped (a placeholder with an umlaut refused) and
+    // read back; Mitgliederverwaltung "Dokumente": the member's fields previewed, the request filled into the template and mailed.
+    [Fact]
+    public async Task ADocumentTemplateIsMappedAndAMemberRequestsTheFilledDocument()
+    {
+        await using var shell = await Shell.StartAsync();
+        var template = Path.Combine(Directory.CreateTempSubdirectory().FullName, "bescheinigung.docx");
+        using (var doc = WordprocessingDocument.Create(template, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            doc.AddMainDocumentPart().Document = new(new W.Body(new W.Paragraph(new W.Run(new W.Text("Name: {{mitglied_display_name}}, Grund: {{begruendung}}")))));
+        shell.Server.State.Collection("dokumente/typen").Add(new JsonObject { ["typ"] = "bescheinigung", ["label"] = "Bescheinigung" });
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click Dokumente Orga", "click Suchen", "click Upload", template, "OK", "click Vorlage bearbeiten"]);
+        const string free = "type Freier Platzhalter (z.B. {{begruendung}} oder begruendung)";
+        page = shell.Run("click Hinzufügen#1", "check CheckBox", free + " Begründung", "click Hinzufügen#2");
+        Assert.Contains("Placeholder ungültig. Erlaubt: a-z 0-9 _", page);
+        Assert.Contains("Mapping gespeichert.", shell.Run("OK", free + " begruendung", "click Hinzufügen#2", "click Speichern"));
+        page = shell.Run("OK", "click Vorlage bearbeiten");
+        Assert.Contains("mitglied_display_name  ←  mitglied.display_name   (editierbar)", page);
+        Assert.Contains("begruendung  ←  freie Eingabe   (editierbar)", page);
+
+        page = shell.Run("click Abbrechen", "click btn_home", "click BtnMitgliederverwaltung", "click Mv_Dokumente", "click Anfordern");
+        Assert.Contains("Entry: \"admin\" (mitglied_display_name)", page);
+        shell.Run("type begruendung Lehrgang F1", "click Absenden");
+        Thread.Sleep(1500);   // the view polls the request after a delay the host does not wait for
+        Assert.Contains("Das Dokument wurde per E-Mail versendet.", shell.Run("show"));
+        var anfrage = Json.Text(Assert.Single(shell.Server.State.SentMails)["anfrage_id"]);
+        using var api = new HttpClient { BaseAddress = new Uri(Shell.ServerAddress) };
+        api.DefaultRequestHeaders.Add("X-User-UUID", Json.Text(shell.Server.State.Admin!["mitglied_id"]));
+        using var file = WordprocessingDocument.Open(await api.GetStreamAsync($"dokumente/download/{anfrage}"), false);
+        Assert.Equal("Name: admin, Grund: Lehrgang F1", file.MainDocumentPart!.Document!.Body!.InnerText);
     }
 }
