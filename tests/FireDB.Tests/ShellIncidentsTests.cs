@@ -212,31 +212,53 @@ public class ShellIncidentsTests
     [InlineData("Einsatzleiter", "EinsatzPicker", "Einsatzbeteiligung exportieren", "DienstPicker", "Dienstbeteiligung exportieren")]
     public async Task CommandersViewsShowIncidentsAndDutiesAndExportTheirParticipations(string tile, string einsatzPicker, string einsatzExport, string dienstPicker, string dienstExport)
     {
-        await using var shell = await Shell.StartAsync();
-        Seed(shell, "einsatz", Einsatz("2026000001", "Brand"), Einsatz("2026000002", "THL"));
-        Seed(shell, "dienst", new JsonObject { ["dienst_id"] = Guid.NewGuid().ToString(), ["dienstnummer"] = "D-7", ["dienststartdatum"] = "2026-03-06T19:00:00" });
-        var admin = shell.Server.State.Admin!["mitglied_id"]!.ToString();
-        Seed(shell, "einsatzteilnahmen", [.. new[] { "Maschinist", "Mannschaft" }.Select(f => new JsonObject { ["einsatznummer"] = "2026000001", ["mitglied_id"] = admin, ["funktion"] = f })]);
-        Seed(shell, "dienstteilnahmen", new JsonObject { ["dienstnummer"] = "D-7", ["mitglied_id"] = admin });
+        await using var shell = await StartWithParticipationsAsync();
         var page = shell.Run(Open(tile));
         Assert.Contains("items: 2026000001 | 2026000002", page);
         Assert.Contains("items: D-7", page);
         Assert.Contains("Bitte zuerst einen Einsatz wählen.", shell.Run("click " + einsatzExport));
 
         foreach (var (picker, item, button, rows) in new[] { (einsatzPicker, "2026000001", einsatzExport, 3), (dienstPicker, "D-7", dienstExport, 2) })
+            AssertExported(shell, shell.Run("OK", $"pick {picker} {item}", "click " + button), item, rows);
+    }
+
+    private static async Task<Shell> StartWithParticipationsAsync()
+    {
+        var shell = await Shell.StartAsync();
+        Seed(shell, "einsatz", Einsatz("2026000001", "Brand"), Einsatz("2026000002", "THL"));
+        Seed(shell, "dienst", new JsonObject { ["dienst_id"] = Guid.NewGuid().ToString(), ["dienstnummer"] = "D-7", ["dienststartdatum"] = "2026-03-06T19:00:00" });
+        var admin = shell.Server.State.Admin!["mitglied_id"]!.ToString();
+        Seed(shell, "einsatzteilnahmen", [.. new[] { "Maschinist", "Mannschaft" }.Select(f => new JsonObject { ["einsatznummer"] = "2026000001", ["mitglied_id"] = admin, ["funktion"] = f })]);
+        Seed(shell, "dienstteilnahmen", new JsonObject { ["dienstnummer"] = "D-7", ["mitglied_id"] = admin });
+        return shell;
+    }
+
+    /// <summary>The XLSX the page says it saved holds a header and the rows, the first of the item and the admin.</summary>
+    private static void AssertExported(Shell shell, string page, string item, int rows)
+    {
+        var path = page.Split('\n').Single(l => l.Contains("Gespeichert: ")).Split("Gespeichert: ")[1].Trim();
+        shell.Run("OK");
+        try
         {
-            page = shell.Run("OK", $"pick {picker} {item}", "click " + button);
-            var path = page.Split('\n').Single(l => l.Contains("Gespeichert: ")).Split("Gespeichert: ")[1].Trim();
-            shell.Run("OK");
-            try
-            {
-                using var xlsx = SpreadsheetDocument.Open(path, false);
-                var cells = xlsx.WorkbookPart!.WorksheetParts.Single().Worksheet.Descendants<Row>().Select(r => string.Join("|", r.Elements<Cell>().Select(c => c.InnerText))).ToList();
-                Assert.Equal(rows, cells.Count);
-                Assert.StartsWith(item + "|admin|", cells[1]);
-            }
-            finally { File.Delete(path); }
+            using var xlsx = SpreadsheetDocument.Open(path, false);
+            var cells = xlsx.WorkbookPart!.WorksheetParts.Single().Worksheet.Descendants<Row>().Select(r => string.Join("|", r.Elements<Cell>().Select(c => c.InnerText))).ToList();
+            Assert.Equal(rows, cells.Count);
+            Assert.StartsWith(item + "|admin|", cells[1]);
         }
+        finally { File.Delete(path); }
+    }
+
+    // Admin footer: the chosen duty's and incident's participations are exported as XLSX (Dienstteilnahmen, Einsatzteilnahmen);
+    // an incident whose number is not ten digits is refused.
+    [Theory]
+    [InlineData("Dienst", "D-7", "Export#1", 2)]
+    [InlineData("Einsatz", "2026000001", "Export#2", 3)]
+    public async Task AdminFooterExportsTheParticipationsOfTheChosenDutyOrIncident(string picker, string item, string button, int rows)
+    {
+        await using var shell = await StartWithParticipationsAsync();
+        Seed(shell, "einsatz", Einsatz("2026-01", "THL"));
+        Assert.Contains("Ungültige Einsatz-Nummer.", shell.Run([.. Open(), "pick Einsatz 2026-01", "click Export#2"]));
+        AssertExported(shell, shell.Run("OK", $"pick {picker} {item}", "click " + button), item, rows);
     }
 
     // A new form whose number an incident already has (in another case) updates that incident
