@@ -248,4 +248,24 @@ public class ShellDutiesTests
         using var file = WordprocessingDocument.Open(await api.GetStreamAsync($"dokumente/download/{anfrage}"), false);
         Assert.Equal("Name: admin, Grund: Lehrgang F1", file.MainDocumentPart!.Document!.Body!.InnerText);
     }
+
+    // Dienstverwaltung "Dienstbeteiligung": the duties are listed newest first, found by the search text, and "nur aktuelle"
+    // leaves out the one past more than two days.
+    [Fact]
+    public async Task DutiesInDienstbeteiligungAreSearchedAndFilteredToCurrentOnes()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Server.State.Collection("dienst").AddRange([
+            new JsonObject { ["dienst_id"] = "d1", ["dienstnummer"] = "101", ["dienstthema"] = "Maschinisten", ["dienststartdatum"] = DateTime.Today.AddDays(-10).ToString("s") },
+            new JsonObject { ["dienst_id"] = "d2", ["dienstnummer"] = "102", ["dienstthema"] = "Sprechfunk", ["dienststartdatum"] = DateTime.Today.AddDays(3).ToString("s") }]);
+        var page = shell.Run([.. Shell.Login(), "click BtnBeteiligung", "click Btn_Dienstbeteiligung"]);
+        Assert.Contains("LblAnzahl: 2 Dienste", page);
+        Assert.True(page.IndexOf("Sprechfunk") < page.IndexOf("Maschinisten"));
+        page = shell.Run("type SearchBar MASCH");
+        Assert.Contains("LblAnzahl: 1 / 2 gefiltert", page);
+        Assert.DoesNotContain("Sprechfunk", page);
+        page = shell.Run("check CbNurAktuelle");
+        Assert.Contains("LblAnzahl: 1 / 2 aktuell", page);
+        Assert.DoesNotContain("Maschinisten", page);
+    }
 }
