@@ -268,4 +268,28 @@ public class ShellDutiesTests
         Assert.Contains("LblAnzahl: 1 / 2 aktuell", page);
         Assert.DoesNotContain("Maschinisten", page);
     }
+
+    // Dokumente Orga: a template chosen in the list is updated in place (its version made the active one again) and another
+    // deleted; a type that still has templates is not deleted.
+    [Fact]
+    public async Task DocumentTemplatesAreUpdatedAndDeletedAndKeepTheirType()
+    {
+        await using var shell = await Shell.StartAsync();
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "bescheinigung.docx");
+        File.WriteAllText(file, "PK");
+        shell.Server.State.Collection("dokumente/typen").Add(new JsonObject { ["typ"] = "bescheinigung", ["label"] = "Bescheinigung" });
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Dokumente Orga", "click Suchen", "click Upload", file, "OK", "click Upload", file, "OK"]);
+
+        var page = shell.Run("select List 1", "Aktualisieren", file, "OK");
+        Assert.Equal(["false", "true"], shell.Server.State.Collection("dokumente/vorlagen").Select(v => v["active"]!.ToJsonString()));
+        Assert.Contains("Label: v1\n    Label: Aktiv: True", page);
+        Assert.Contains("Soll die Vorlage wirklich gelöscht werden?", shell.Run("select List 1", "Löschen"));
+        page = shell.Run("Ja", "OK");
+        Assert.Contains("List: 1 items", page);
+        Assert.Equal(1, Assert.Single(shell.Server.State.Collection("dokumente/vorlagen"))["version"]!.GetValue<int>());
+
+        page = shell.Run("click Vorlagenverwaltung", "pick Vorlagenverwaltung Bescheinigung  (bescheinigung)", "click Löschen", "Ja");
+        Assert.Contains("Für diesen Typ gibt es noch Vorlagen.", page);
+        Assert.Single(shell.Server.State.Collection("dokumente/typen"));
+    }
 }
