@@ -292,4 +292,22 @@ public class ShellDutiesTests
         Assert.Contains("Für diesen Typ gibt es noch Vorlagen.", page);
         Assert.Single(shell.Server.State.Collection("dokumente/typen"));
     }
+
+    // Brandschutzerziehung: an event opened from its day in the calendar is changed and saved, then deleted there.
+    [Fact]
+    public async Task FireSafetyEducationEventIsChangedAndDeletedFromTheCalendar()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Run([.. Shell.Login(), "click BtnBeteiligung", "click Btn_Brandschutzerziehung", "click Veranstaltungen", "type Betreff Kita Sonnenschein",
+            $"type Datum {DateTime.Today:yyyy-MM-}16", "click Speichern"]);
+        var events = shell.Server.State.Collection("brandschutzerziehung/veranstaltungen");
+
+        var page = shell.Run("click 16", "type Betreff Kita Regenbogen", "type Gruppenart Kita", "click Speichern");
+        Assert.Contains("Label: Kita Regenbogen", page);
+        Assert.Equal("Kita", Json.Text(Assert.Single(events)["gruppenart"]));
+        Assert.Contains("Diese Veranstaltung löschen?", shell.Run("click 16", "click Löschen"));
+        page = shell.Run("Löschen");
+        Assert.DoesNotContain("Kita Regenbogen", page);
+        Assert.Empty(events);
+    }
 }
