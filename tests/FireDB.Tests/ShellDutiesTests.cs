@@ -237,10 +237,12 @@ public class ShellDutiesTests
         Assert.Contains("mitglied_display_name  ←  mitglied.display_name   (editierbar)", page);
         Assert.Contains("begruendung  ←  freie Eingabe   (editierbar)", page);
 
-        page = shell.Run("click Abbrechen", "click btn_home", "click BtnMitgliederverwaltung", "click Mv_Dokumente", "click Anfordern");
+        page = shell.Run("click Abbrechen", "click btn_home", "click BtnMitgliederverwaltung", "click Mv_Dokumente", "click Absenden");
+        Assert.Contains("Bitte zuerst auf „Anfordern“ klicken, damit das Formular geladen wird.", page);
+        page = shell.Run("OK", "click Anfordern");
         Assert.Contains("Entry: \"admin\" (mitglied_display_name)", page);
         shell.Run("type begruendung Lehrgang F1", "click Absenden");
-        Thread.Sleep(1500);   // the view polls the request after a delay the host does not wait for
+        Thread.Sleep(2000);   // the view polls the request after a delay the host does not wait for
         Assert.Contains("Das Dokument wurde per E-Mail versendet.", shell.Run("show"));
         var anfrage = Json.Text(Assert.Single(shell.Server.State.SentMails)["anfrage_id"]);
         using var api = new HttpClient { BaseAddress = new Uri(Shell.ServerAddress) };
