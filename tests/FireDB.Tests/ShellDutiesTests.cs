@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
+using DocumentFormat.OpenXml.Packaging;
 using FireDB.Server;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 using Xunit;
 
 namespace FireDB.Tests;
@@ -214,5 +216,100 @@ public class ShellDutiesTests
         Assert.Contains("Label: v2", page);
         Assert.Contains("Aktiv: False", page);
         Assert.Equal(["false", "true"], shell.Server.State.Collection("dokumente/vorlagen").Select(v => v["active"]!.ToJsonString()));
+    }
+
+    // Dokumente Orga "Vorlage bearbeiten": a member field and a free field are mapped (a placeholder with an umlaut refused) and
+    // read back; Mitgliederverwaltung "Dokumente": the member's fields previewed, the request filled into the template and mailed.
+    [Fact]
+    public async Task ADocumentTemplateIsMappedAndAMemberRequestsTheFilledDocument()
+    {
+        await using var shell = await Shell.StartAsync();
+        var template = Path.Combine(Directory.CreateTempSubdirectory().FullName, "bescheinigung.docx");
+        using (var doc = WordprocessingDocument.Create(template, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            doc.AddMainDocumentPart().Document = new(new W.Body(new W.Paragraph(new W.Run(new W.Text("Name: {{mitglied_display_name}}, Grund: {{begruendung}}")))));
+        shell.Server.State.Collection("dokumente/typen").Add(new JsonObject { ["typ"] = "bescheinigung", ["label"] = "Bescheinigung" });
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click Dokumente Orga", "click Suchen", "click Upload", template, "OK", "click Vorlage bearbeiten"]);
+        const string free = "type Freier Platzhalter (z.B. {{begruendung}} oder begruendung)";
+        page = shell.Run("click Hinzufügen#1", "check CheckBox", free + " Begründung", "click Hinzufügen#2");
+        Assert.Contains("Placeholder ungültig. Erlaubt: a-z 0-9 _", page);
+        Assert.Contains("Mapping gespeichert.", shell.Run("OK", free + " begruendung", "click Hinzufügen#2", "click Speichern"));
+        page = shell.Run("OK", "click Vorlage bearbeiten");
+        Assert.Contains("mitglied_display_name  ←  mitglied.display_name   (editierbar)", page);
+        Assert.Contains("begruendung  ←  freie Eingabe   (editierbar)", page);
+
+        page = shell.Run("click Abbrechen", "click btn_home", "click BtnMitgliederverwaltung", "click Mv_Dokumente", "click Absenden");
+        Assert.Contains("Bitte zuerst auf „Anfordern“ klicken, damit das Formular geladen wird.", page);
+        page = shell.Run("OK", "click Anfordern");
+        Assert.Contains("Entry: \"admin\" (mitglied_display_name)", page);
+        shell.Run("type begruendung Lehrgang F1", "click Absenden");
+        Thread.Sleep(2000);   // the view polls the request after a delay the host does not wait for
+        Assert.Contains("Das Dokument wurde per E-Mail versendet.", shell.Run("show"));
+        var anfrage = Json.Text(Assert.Single(shell.Server.State.SentMails)["anfrage_id"]);
+        using var api = new HttpClient { BaseAddress = new Uri(Shell.ServerAddress) };
+        api.DefaultRequestHeaders.Add("X-User-UUID", Json.Text(shell.Server.State.Admin!["mitglied_id"]));
+        using var file = WordprocessingDocument.Open(await api.GetStreamAsync($"dokumente/download/{anfrage}"), false);
+        Assert.Equal("Name: admin, Grund: Lehrgang F1", file.MainDocumentPart!.Document!.Body!.InnerText);
+    }
+
+    // Dienstverwaltung "Dienstbeteiligung": the duties are listed newest first, found by the search text, and "nur aktuelle"
+    // leaves out the one past more than two days.
+    [Fact]
+    public async Task DutiesInDienstbeteiligungAreSearchedAndFilteredToCurrentOnes()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Server.State.Collection("dienst").AddRange([
+            new JsonObject { ["dienst_id"] = "d1", ["dienstnummer"] = "101", ["dienstthema"] = "Maschinisten", ["dienststartdatum"] = DateTime.Today.AddDays(-10).ToString("s") },
+            new JsonObject { ["dienst_id"] = "d2", ["dienstnummer"] = "102", ["dienstthema"] = "Sprechfunk", ["dienststartdatum"] = DateTime.Today.AddDays(3).ToString("s") }]);
+        var page = shell.Run([.. Shell.Login(), "click BtnBeteiligung", "click Btn_Dienstbeteiligung"]);
+        Assert.Contains("LblAnzahl: 2 Dienste", page);
+        Assert.True(page.IndexOf("Sprechfunk") < page.IndexOf("Maschinisten"));
+        page = shell.Run("type SearchBar MASCH");
+        Assert.Contains("LblAnzahl: 1 / 2 gefiltert", page);
+        Assert.DoesNotContain("Sprechfunk", page);
+        page = shell.Run("check CbNurAktuelle");
+        Assert.Contains("LblAnzahl: 1 / 2 aktuell", page);
+        Assert.DoesNotContain("Maschinisten", page);
+    }
+
+    // Dokumente Orga: a template chosen in the list is updated in place (its version made the active one again) and another
+    // deleted; a type that still has templates is not deleted.
+    [Fact]
+    public async Task DocumentTemplatesAreUpdatedAndDeletedAndKeepTheirType()
+    {
+        await using var shell = await Shell.StartAsync();
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "bescheinigung.docx");
+        File.WriteAllText(file, "PK");
+        shell.Server.State.Collection("dokumente/typen").Add(new JsonObject { ["typ"] = "bescheinigung", ["label"] = "Bescheinigung" });
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Dokumente Orga", "click Suchen", "click Upload", file, "OK", "click Upload", file, "OK"]);
+
+        var page = shell.Run("select List 1", "Aktualisieren", file, "OK");
+        Assert.Equal(["false", "true"], shell.Server.State.Collection("dokumente/vorlagen").Select(v => v["active"]!.ToJsonString()));
+        Assert.Contains("Label: v1\n    Label: Aktiv: True", page);
+        Assert.Contains("Soll die Vorlage wirklich gelöscht werden?", shell.Run("select List 1", "Löschen"));
+        page = shell.Run("Ja", "OK");
+        Assert.Contains("List: 1 items", page);
+        Assert.Equal(1, Assert.Single(shell.Server.State.Collection("dokumente/vorlagen"))["version"]!.GetValue<int>());
+
+        page = shell.Run("click Vorlagenverwaltung", "pick Vorlagenverwaltung Bescheinigung  (bescheinigung)", "click Löschen", "Ja");
+        Assert.Contains("Für diesen Typ gibt es noch Vorlagen.", page);
+        Assert.Single(shell.Server.State.Collection("dokumente/typen"));
+    }
+
+    // Brandschutzerziehung: an event opened from its day in the calendar is changed and saved, then deleted there.
+    [Fact]
+    public async Task FireSafetyEducationEventIsChangedAndDeletedFromTheCalendar()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Run([.. Shell.Login(), "click BtnBeteiligung", "click Btn_Brandschutzerziehung", "click Veranstaltungen", "type Betreff Kita Sonnenschein",
+            $"type Datum {DateTime.Today:yyyy-MM-}16", "click Speichern"]);
+        var events = shell.Server.State.Collection("brandschutzerziehung/veranstaltungen");
+
+        var page = shell.Run("click 16", "type Betreff Kita Regenbogen", "type Gruppenart Kita", "click Speichern");
+        Assert.Contains("Label: Kita Regenbogen", page);
+        Assert.Equal("Kita", Json.Text(Assert.Single(events)["gruppenart"]));
+        Assert.Contains("Diese Veranstaltung löschen?", shell.Run("click 16", "click Löschen"));
+        page = shell.Run("Löschen");
+        Assert.DoesNotContain("Kita Regenbogen", page);
+        Assert.Empty(events);
     }
 }
