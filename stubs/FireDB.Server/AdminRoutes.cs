@@ -1,7 +1,7 @@
 // Stand-in for the FireDB server: the admin tiles' routes that compute from the plain collections:
 // the Einsätze with KoAtEx records and their participants, the drinks orders not yet invoiced
 // (invoice picker), the short vehicle list, the members' station readiness, the QUAVIVEL scope mode and
-// the shift planning change feed, unread notifications, inbox counts and exchange boxes, and the AAO catalogs.
+// the shift planning change feed, unread notifications, inbox counts and exchange boxes.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -83,8 +83,6 @@ public static class AdminRoutes
         });
         // No exchanges, availability conflicts or submitted times are held here: each inbox counts none, each box's page is empty.
         api.MapGet("/api/v1/shiftplanning/inbox-counts", () => Results.Json(new { exchange_approval = 0, availability_conflicts = 0, submitted_times = 0 }));
-        // The AAO catalogs (damage types, time profiles, strengths, qualification profiles, locations, scopes): none are held here.
-        api.MapGet("/api/v1/aao/catalogs", () => Results.Json(new { damage_types = Array.Empty<object>(), time_profiles = Array.Empty<object>(), strengths = Array.Empty<object>(), qualification_profiles = Array.Empty<object>(), locations = Array.Empty<object>(), scopes = Array.Empty<object>() }));
         api.MapGet("/api/v1/shiftplanning/exchanges", (int? offset, int? limit) => Results.Json(new { total = 0, offset = offset ?? 0, limit = limit ?? 25, items = Array.Empty<object>() }));
     }
 

@@ -1,0 +1,81 @@
+using System.Text.Json.Nodes;
+using FireDB.Server;
+using Xunit;
+
+namespace FireDB.Tests;
+
+public class ShellAlarmRulesTests
+{
+    /// <summary>Logs in and opens the admin tile "Alarm- und Ausrückeordnung" (its own window).</summary>
+    private static async Task<Shell> OpenAaoAsync()
+    {
+        var shell = await Shell.StartAsync();
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Alarm- und Ausrückeordnung"]);
+        return shell;
+    }
+
+    private static string[] CreatePlan(string name, string description = "OK") => ["click ＋ Neue AAO", name, description, "OK"];
+
+    /// <summary>Two vehicles on the server, a plan with its draft and the catalogs a rule picks from: two damage types, a scope, a time profile, a strength, a qualification profile.</summary>
+    private static async Task<Shell> OpenPlanWithCatalogsAsync()
+    {
+        var shell = await OpenAaoAsync();
+        foreach (var (kennung, typ) in new[] { ("1-46-1", "HLF20"), ("1-23-1", "TLF3000") })
+            Collections.Create(shell.Server.State, Collections.Info("fahrzeug"), new JsonObject { ["fahrzeug_kennung"] = kennung, ["fahrzeug_typ"] = typ });
+        shell.Run([.. CreatePlan("AAO Nord"),
+            "click ◈ Schadenarten", "B1", "Kleinbrand", "Brandbekämpfung", "OK", "click ◈ Schadenarten", "TH1", "Verkehrsunfall", "Technische Hilfe", "OK",
+            "click ⌖ Geltungsbereiche", "Standard", "Default", "OK", "OK", "click ◷ Zeiträume", "type Bezeichnung Ganztags", "click Speichern", "OK",
+            "click ♟  Stärke", "Staffel", "OK", "1", "0", "5", "LeaderCrew", "OK", "OK", "Speichern", "OK", "click ✓  Qualifikationen", "AGT", "OK", "Fertig", "OK"]);
+        return shell;
+    }
+
+    /// <summary>From the draft matrix: a rule for the damage type with the two vehicles as its positions, the first with strength and qualification.</summary>
+    private static string[] AddRule(string damage) =>
+        ["click ▦  Matrix konfigurieren", "Regel hinzufügen", damage, "Ganztags", "Standard", "Base",
+         "Position hinzufügen", "1-46-1 · HLF20", "Staffel", "AGT", "Position hinzufügen", "1-23-1 · TLF3000", "Keine", "Keine", "Speichern"];
+
+    private static List<JsonObject> Held(Shell shell, string route) => shell.Server.State.Collection(route);
+
+    [Fact]
+    public async Task PlansAreCreatedWithTheirFirstDraftAndPickedInTheSelector()
+    {
+        await using var shell = await OpenAaoAsync();
+        shell.Run(CreatePlan("AAO Nord", "Standardplan"));
+        var page = shell.Run(CreatePlan("AAO Süd"));
+        Assert.Contains("Picker AAO_Selector: AAO Süd · V1 · Draft  items: AAO Nord · V1 · Draft | AAO Süd · V1 · Draft", page);
+        Assert.Equal(["AAO Nord", "AAO Süd"], Held(shell, "api/v1/aao").Select(p => Json.Text(p["name"])));
+        Assert.All(Held(shell, "aao/versions"), v => Assert.Equal(("Draft", "1", "Initialer Aufbau"), (Json.Text(v["status"]), Json.Text(v["version_number"]), Json.Text(v["change_reason"]))));
+
+        page = shell.Run(CreatePlan("aao nord"));
+        Assert.Contains("Eine AAO mit dem Namen aao nord besteht bereits.", page);
+        Assert.Equal(2, Held(shell, "api/v1/aao").Count);
+
+        page = shell.Run("OK", "pick AAO_Selector AAO Nord · V1 · Draft");
+        Assert.Contains("Picker AAO_Selector: AAO Nord · V1 · Draft", page);
+        Assert.Contains("ENTWURF · Version 1 · 0 Matrixzeilen", page);
+    }
+
+    [Fact]
+    public async Task TheCatalogsFeedTheDraftMatrixWhoseRulesGetVehiclesStrengthAndQualificationInOrder()
+    {
+        await using var shell = await OpenPlanWithCatalogsAsync();
+        var page = shell.Run("click ◈ Schadenarten", "OK", "OK", "Brandbekämpfung");
+        Assert.Contains("Code ist erforderlich.", page);
+        Assert.Equal(["Kleinbrand", "Verkehrsunfall"], Held(shell, "aao/schadenarten").Select(d => Json.Text(d["display_name"])));
+
+        page = shell.Run(["OK", .. AddRule("Kleinbrand")]);
+        Assert.Contains("Label: B1 – Kleinbrand", page);
+        Assert.Matches(@"Label: HLF20\s+Label: 1\. 1-46-1\s+Label: 1/5\s+Label: AGT\s+\S*\s*Label: TLF3000\s+Label: 2\. 1-23-1\s+Label: Stärke nicht hinterlegt", page);
+        Assert.Equal(["1-46-1", "1-23-1"], Held(shell, "aao/positions").OrderBy(p => (int)p["sort_order"]!).Select(p => Kennung(shell, p)));
+
+        page = shell.Run("click ▦  Matrix konfigurieren", "Regel hinzufügen", "Kleinbrand", "Ganztags", "Standard", "Base");
+        Assert.Contains("Für Schadenart, Zeitraum und Geltungsbereich besteht in diesem Entwurf bereits eine Regel.", page);
+        page = shell.Run("OK", "click ▦  Matrix konfigurieren", "Position runter", "B1 – Kleinbrand · Ganztags · Standard", "1. 1-46-1");
+        Assert.Matches(@"Label: 1\. 1-23-1[\s\S]*Label: 2\. 1-46-1", page);
+        Assert.Equal(["1-23-1", "1-46-1"], Held(shell, "aao/positions").OrderBy(p => (int)p["sort_order"]!).Select(p => Kennung(shell, p)));
+        Assert.Single(Held(shell, "aao/rules"));
+    }
+
+    private static string? Kennung(Shell shell, JsonObject position) =>
+        Json.Text(Held(shell, "fahrzeug").Single(f => Json.Text(f["fahrzeug_id"]) == Json.Text(position["fahrzeug_id"]))["fahrzeug_kennung"]);
+}
