@@ -17,6 +17,7 @@ public static class AlarmRulesRoutes
     {
         ["schadenarten"] = "schadenart_id", ["zeitraeume"] = "aao_zeitraum_id", ["staerken"] = "aao_staerke_id",
         ["qualifikationsprofile"] = "aao_quali_id", ["einsatzorte"] = "aao_einsatzort_id", ["geltungsbereiche"] = "aao_geltungsbereich_id",
+        ["overrides"] = "aao_override_id",
     };
 
     public static void MapAlarmRules(this IEndpointRouteBuilder api, ServerState state)
@@ -102,7 +103,7 @@ public static class AlarmRulesRoutes
             var validation = Validate(state, versionId);
             if (validation["errors"]!.AsArray().FirstOrDefault() is JsonObject error)
                 return Problem(422, Json.Text(error["code"])!, Json.Text(error["message"])!);
-            var now = DateTimeOffset.Now;
+            var now = DateTimeOffset.Now.ToString("O");
             foreach (var active in VersionsOf(state, aaoId).Where(v => Json.Text(v["status"]) == "Active"))
                 (active["status"], active["valid_until"]) = ("Superseded", now);
             (version["status"], version["published_at"]) = ("Active", now);
@@ -199,6 +200,60 @@ public static class AlarmRulesRoutes
             });
         });
 
+        // What the AAO sends out at a time: the version in force then, its rules for the damage type, with the outages recorded for then.
+        api.MapPost("/api/v1/aao/resolve", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            return Locked(state, () => Results.Json(Resolve(state, Json.Text(body["aao_id"])!, Json.Text(body["schadenart_id"]), Time(body["timestamp"]))));
+        });
+        api.MapPost("/api/v1/aao/matrix/resolve", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var (aaoId, at) = (Json.Text(body["aao_id"])!, Time(body["timestamp"]));
+            return Locked(state, () => Results.Json(RulesOf(state, Json.Text(InForce(state, aaoId, at)?["aao_version_id"])).Select(x => Json.Text(x["schadenart_id"])).Distinct().Select(damageId =>
+            {
+                var damage = Entry(state, "schadenarten", damageId);
+                var scope = Entry(state, "geltungsbereiche", RulesOf(state, Json.Text(InForce(state, aaoId, at)!["aao_version_id"])).Select(x => Json.Text(x["aao_geltungsbereich_id"])).First());
+                return new JsonObject
+                {
+                    ["rule_context_id"] = damageId, ["schadenart_id"] = damageId, ["schadenart_code"] = damage?["code"]?.DeepClone(), ["schadenart_name"] = damage?["display_name"]?.DeepClone(),
+                    ["schadenart_category"] = damage?["category"]?.DeepClone(), ["scope_id"] = scope?["aao_geltungsbereich_id"]?.DeepClone(), ["scope_name"] = scope?["name"]?.DeepClone(),
+                    ["scope_type"] = scope?["scope_type"]?.DeepClone() ?? "Default", ["resolution"] = Resolve(state, aaoId, damageId, at),
+                };
+            }).ToList()));
+        });
+        // A vehicle or station outage: its preview lists what it touches in the version in force; the commit records it as an override.
+        api.MapPost("/api/v1/aao/operational-plans/preview", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            return Locked(state, () => Results.Json(Preview(state, body)));
+        });
+        api.MapPost("/api/v1/aao/operational-plans/commit", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            return Locked(state, () =>
+            {
+                var preview = Preview(state, body);
+                if (preview["conflicts"]!.AsArray().FirstOrDefault() is JsonObject conflict) return Problem(409, Json.Text(conflict["code"])!, Json.Text(conflict["message"])!);
+                var replacements = body["replacements"] as JsonObject ?? [];
+                var suppressed = (body["suppressed_vehicle_ids"] as JsonArray ?? []).Select(Json.Text).ToHashSet();
+                var actions = new JsonArray(preview["affected_vehicle_snapshot"]!.AsArray().Select(v => (JsonNode)new JsonObject
+                {
+                    ["action_type"] = suppressed.Contains(Json.Text(v)) ? "Suppress" : replacements[Json.Text(v)!] is { } by ? "Substitute" : "NoReplacement",
+                    ["target_vehicle_id"] = v?.DeepClone(), ["replacement_vehicle_id"] = replacements[Json.Text(v)!]?.DeepClone(),
+                }).ToArray());
+                var id = Guid.NewGuid().ToString("D");
+                var vehicle = state.Collection("fahrzeug").FirstOrDefault(f => Json.Text(f["fahrzeug_id"]) == Json.Text(body["vehicle_id"]));
+                state.Collection("aao/overrides").Add(new JsonObject
+                {
+                    ["aao_override_id"] = id, ["aao_id"] = body["aao_id"]?.DeepClone(), ["display_name"] = vehicle is null ? $"Ausfall Ortswehr {body["organization_id"]}" : $"Ausfall {vehicle["fahrzeug_kennung"]}",
+                    ["status"] = "Active", ["revision_number"] = 1, ["valid_from"] = body["valid_from"]?.DeepClone(), ["valid_until"] = body["valid_until"]?.DeepClone(),
+                    ["availability_state"] = body["availability_state"]?.DeepClone(), ["reason"] = body["reason"]?.DeepClone(), ["actions"] = actions,
+                });
+                return Results.Json(new JsonObject { ["override_id"] = id, ["availability_vehicle_ids"] = preview["affected_vehicle_snapshot"]!.DeepClone(), ["status"] = "Committed" });
+            });
+        });
+
         // The catalogs as the matrix's pickers take them: the active entries of each resource.
         api.MapGet("/api/v1/aao/catalogs", () => Locked(state, () => Results.Json(new JsonObject
         {
@@ -206,8 +261,8 @@ public static class AlarmRulesRoutes
             ["strengths"] = CatalogItems(state, "staerken", "name", "unit_type"), ["qualification_profiles"] = CatalogItems(state, "qualifikationsprofile", "name", null),
             ["locations"] = CatalogItems(state, "einsatzorte", "name", "location_type"), ["scopes"] = CatalogItems(state, "geltungsbereiche", "name", null),
         })));
-        api.MapGet("/api/v1/aao/{resource}", (string resource) => Locked(state, () =>
-            Catalogs.ContainsKey(resource) ? Results.Json(state.Collection("aao/" + resource).Select(o => o.DeepClone()).ToList()) : Results.NotFound()));
+        api.MapGet("/api/v1/aao/{resource}", (string resource, string? aao_id) => Locked(state, () => Catalogs.ContainsKey(resource)
+            ? Results.Json(state.Collection("aao/" + resource).Where(o => aao_id is null || Json.Text(o["aao_id"]) == aao_id).Select(o => o.DeepClone()).ToList()) : Results.NotFound()));
         api.MapGet("/api/v1/aao/{resource}/{id}", (string resource, string id) => Locked(state, () =>
             Entry(state, resource, id) is { } entry ? Results.Json(entry.DeepClone()) : Results.NotFound()));
         api.MapPost("/api/v1/aao/{resource}", async (string resource, HttpRequest r) =>
@@ -259,7 +314,7 @@ public static class AlarmRulesRoutes
         var version = new JsonObject
         {
             ["aao_version_id"] = Guid.NewGuid().ToString("D"), ["aao_id"] = aaoId, ["version_number"] = VersionsOf(state, aaoId).Count() + 1, ["status"] = "Draft",
-            ["valid_from"] = body["valid_from"]?.DeepClone() ?? DateTimeOffset.Now, ["valid_until"] = body["valid_until"]?.DeepClone(),
+            ["valid_from"] = body["valid_from"]?.DeepClone() ?? DateTimeOffset.Now.ToString("O"), ["valid_until"] = body["valid_until"]?.DeepClone(),
             ["change_reason"] = Json.Text(body["change_reason"]), ["change_summary"] = Json.Text(body["change_summary"]), ["published_at"] = null,
         };
         state.Collection(Versions).Add(version);
@@ -378,4 +433,115 @@ public static class AlarmRulesRoutes
             ["id"] = o[Catalogs[resource]]!.DeepClone(), ["name"] = o[nameField]?.DeepClone(), ["code"] = o["code"]?.DeepClone(),
             ["category"] = categoryField is null ? null : o[categoryField]?.DeepClone(), ["type"] = o["scope_type"]?.DeepClone(),
         }).ToArray());
+
+    private static DateTimeOffset Time(JsonNode? node) => DateTimeOffset.TryParse(Json.Text(node), out var at) ? at : DateTimeOffset.Now;
+
+    /// <summary>The published version in force at a time: published by then and not superseded before it.</summary>
+    private static JsonObject? InForce(ServerState state, string aaoId, DateTimeOffset at) =>
+        VersionsOf(state, aaoId).Where(v => v["published_at"] is not null && Time(v["published_at"]) <= at && (v["valid_until"] is null || Time(v["valid_until"]) > at))
+            .OrderByDescending(v => (int)v["version_number"]!).FirstOrDefault();
+
+    /// <summary>A time profile holds a time when its weekday bit (Monday first) is set and the time lies between its start and the end of its last minute.</summary>
+    private static bool Holds(JsonObject? profile, DateTimeOffset at)
+    {
+        if (profile is null || Json.Text(profile["is_all_day"]) == "true") return true;
+        var (start, end) = (TimeSpan.Parse(Json.Text(profile["start_time"]) ?? "00:00"), TimeSpan.Parse(Json.Text(profile["end_time"]) ?? "23:59").Add(TimeSpan.FromMinutes(1)));
+        var inDay = (int.Parse(Json.Text(profile["weekday_mask"]) ?? "127") & (1 << (((int)at.DayOfWeek + 6) % 7))) != 0;
+        return inDay && (start <= end ? at.TimeOfDay >= start && at.TimeOfDay < end : at.TimeOfDay >= start || at.TimeOfDay < end);
+    }
+
+    /// <summary>
+    /// The damage type's rules of the version in force whose time profile holds: a Base or Replace rule starts the list anew, a
+    /// Supplement adds to it; within a rule Add appends, Replace and Remove act on their target. Then each vehicle that an active
+    /// outage takes out gets its replacement, none (KEIN ERSATZ), or is left out where suppressed.
+    /// </summary>
+    private static JsonObject Resolve(ServerState state, string aaoId, string? damageId, DateTimeOffset at)
+    {
+        var version = InForce(state, aaoId, at);
+        var rules = RulesOf(state, Json.Text(version?["aao_version_id"])).Where(x => Json.Text(x["schadenart_id"]) == damageId && Holds(Entry(state, "zeitraeume", Json.Text(x["aao_zeitraum_id"])), at))
+            .OrderBy(x => Json.Text(x["merge_strategy"]) == "Supplement").ToList();
+        var list = new List<(JsonObject Position, JsonObject Rule)>();
+        foreach (var rule in rules)
+        {
+            if (Json.Text(rule["merge_strategy"]) != "Supplement") list.Clear();
+            foreach (var p in PositionsOf(state, Json.Text(rule["aao_rule_id"])))
+            {
+                var target = list.FindIndex(x => Json.Text(x.Position["position_lineage_id"]) == Json.Text(p["target_lineage_id"]));
+                if (Json.Text(p["merge_action"]) == "Add") list.Add((p, rule));
+                else if (target >= 0 && Json.Text(p["merge_action"]) == "Replace") list[target] = (p, rule);
+                else if (target >= 0) list.RemoveAt(target);
+            }
+        }
+        var outages = state.Collection("aao/overrides").Where(o => Json.Text(o["aao_id"]) == aaoId && Json.Text(o["status"]) == "Active" && Time(o["valid_from"]) <= at && Time(o["valid_until"]) > at).ToList();
+        var positions = new JsonArray();
+        foreach (var (p, rule) in list)
+        {
+            var planned = Json.Text(p["fahrzeug_id"]);
+            var outage = outages.FirstOrDefault(o => o["actions"]!.AsArray().Any(a => Json.Text(a!["target_vehicle_id"]) == planned));
+            var action = outage?["actions"]!.AsArray().First(a => Json.Text(a!["target_vehicle_id"]) == planned)!;
+            if (Json.Text(action?["action_type"]) == "Suppress") continue;
+            var effective = action is null ? planned : Json.Text(action["replacement_vehicle_id"]);
+            var row = PositionRow(state, p);
+            var strength = row["strength"] as JsonObject;
+            int Count(string key) => int.TryParse(Json.Text(strength?[key]), out var n) ? n : 0;
+            positions.Add(new JsonObject
+            {
+                ["effective_order"] = positions.Count + 1, ["position_lineage_id"] = p["position_lineage_id"]!.DeepClone(), ["vehicle_id"] = effective,
+                ["staerke"] = strength is null ? null : new JsonObject
+                {
+                    ["leader_count"] = Count("leader"), ["subleader_count"] = Count("subleader"), ["crew_count"] = Count("crew"), ["total_count"] = Count("leader") + Count("subleader") + Count("crew"),
+                    ["display_mode"] = strength["display_mode"]?.DeepClone(), ["display_value"] = Json.Text(strength["display_override"]) ?? Json.Text(strength["display_mode"]) switch
+                    {
+                        "LeaderSubleader" => $"{Count("leader")}/{Count("subleader")}", "LeaderCrew" => $"{Count("leader")}/{Count("crew")}",
+                        "LeaderCrewTotal" => $"{Count("leader")}/{Count("crew")}/{Count("leader") + Count("crew")}", _ => $"{Count("leader")}/{Count("subleader")}/{Count("crew")}",
+                    },
+                },
+                ["qualification_requirements"] = new JsonArray((row["qualification_requirements"] as JsonArray ?? []).Select(q => (JsonNode)new JsonObject
+                    { ["requirement_type"] = "Profile", ["quantity"] = 1, ["is_mandatory"] = true, ["display_name"] = q!["display_name"]?.DeepClone() }).ToArray()),
+                ["source_rule_id"] = rule["aao_rule_id"]!.DeepClone(), ["source_rule_lineage_id"] = rule["rule_lineage_id"]!.DeepClone(), ["source_scope_id"] = rule["aao_geltungsbereich_id"]?.DeepClone(),
+                ["replaced_position_lineage_id"] = p["target_lineage_id"]?.DeepClone(), ["planned_vehicle_id"] = planned, ["effective_vehicle_id"] = effective,
+                ["availability_state"] = outage?["availability_state"]?.DeepClone() ?? "Available", ["availability_source"] = outage is null ? "None" : "AaoOverride", ["availability_reason"] = outage?["reason"]?.DeepClone() ?? "",
+                ["operational_availability"] = planned is null ? null : new JsonObject
+                {
+                    ["vehicle_id"] = planned, ["effective_state"] = outage?["availability_state"]?.DeepClone() ?? "Available", ["confidence"] = "Declared", ["hard_blockers"] = new JsonArray(), ["soft_blockers"] = new JsonArray(),
+                    ["warnings"] = new JsonArray(), ["capability_issues"] = new JsonArray(), ["source_evidence"] = new JsonArray(), ["valid_from"] = outage?["valid_from"]?.DeepClone(), ["valid_until"] = outage?["valid_until"]?.DeepClone(), ["resolved_at"] = DateTimeOffset.Now,
+                },
+                ["operational_trace"] = new JsonArray(action is null ? [] : [new JsonObject { ["code"] = Json.Text(action["action_type"]), ["details"] = new JsonObject { ["override_id"] = outage!["aao_override_id"]!.DeepClone() } }]),
+            });
+        }
+        var time = rules.Select(x => Entry(state, "zeitraeume", Json.Text(x["aao_zeitraum_id"]))).FirstOrDefault(t => t is not null);
+        return new JsonObject
+        {
+            ["resolved_at"] = DateTimeOffset.Now, ["effective_timestamp"] = at, ["aao_id"] = aaoId, ["aao_version_id"] = version?["aao_version_id"]?.DeepClone(), ["version_number"] = version?["version_number"]?.DeepClone(),
+            ["content_hash"] = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(positions.ToJsonString()))),
+            ["schadenart"] = Entry(state, "schadenarten", damageId)?.DeepClone() ?? new JsonObject(), ["matched_time_profile"] = time is null ? null : new JsonObject { ["id"] = time["aao_zeitraum_id"]?.DeepClone(), ["name"] = time["name"]?.DeepClone() },
+            ["matched_scopes"] = new JsonArray(), ["applied_rules"] = new JsonArray(rules.Select(x => (JsonNode)new JsonObject { ["aao_rule_id"] = x["aao_rule_id"]!.DeepClone(), ["merge_strategy"] = x["merge_strategy"]?.DeepClone() }).ToArray()),
+            ["positions"] = positions, ["warnings"] = new JsonArray(), ["resolution_status"] = version is null ? "NoPublishedVersion" : rules.Count == 0 ? "NoRule" : "Resolved",
+        };
+    }
+
+    /// <summary>What an outage touches in the version in force: its vehicle (or the station's vehicles), the rules and positions holding them; an overlapping active outage of a vehicle is a conflict.</summary>
+    private static JsonObject Preview(ServerState state, JsonObject plan)
+    {
+        var aaoId = Json.Text(plan["aao_id"])!;
+        var (from, until) = (Time(plan["valid_from"]), Time(plan["valid_until"]));
+        var vehicles = plan["vehicle_id"] is { } vehicle ? [Json.Text(vehicle)] : state.Collection("fahrzeug").Where(f => Json.Text(f["ortswehr_id"]) == Json.Text(plan["organization_id"])).Select(f => Json.Text(f["fahrzeug_id"])).ToList();
+        var rules = RulesOf(state, Json.Text(InForce(state, aaoId, from)?["aao_version_id"])).ToList();
+        var positions = rules.SelectMany(x => PositionsOf(state, Json.Text(x["aao_rule_id"]))).Where(p => vehicles.Contains(Json.Text(p["fahrzeug_id"]))).ToList();
+        var replacements = plan["replacements"] as JsonObject ?? [];
+        var suppressed = (plan["suppressed_vehicle_ids"] as JsonArray ?? []).Select(Json.Text).ToHashSet();
+        var conflicts = state.Collection("aao/overrides").Where(o => Json.Text(o["aao_id"]) == aaoId && Json.Text(o["status"]) == "Active" && Time(o["valid_from"]) < until && Time(o["valid_until"]) > from)
+            .SelectMany(o => o["actions"]!.AsArray().Where(a => vehicles.Contains(Json.Text(a!["target_vehicle_id"])))
+            .Select(a => (JsonNode)new JsonObject { ["code"] = "AaoOverrideOverlap", ["message"] = $"Für {o["display_name"]} ist im Zeitraum bereits ein Ausfall erfasst.", ["entity_type"] = "Override", ["entity_id"] = o["aao_override_id"]!.DeepClone() })).ToArray();
+        JsonArray Ids(IEnumerable<string?> ids) => new(ids.Distinct().Select(i => (JsonNode?)i).ToArray());
+        return new JsonObject
+        {
+            ["affected_rule_ids"] = Ids(positions.Select(p => Json.Text(p["aao_rule_id"]))), ["affected_position_lineages"] = Ids(positions.Select(p => Json.Text(p["position_lineage_id"]))),
+            ["affected_vehicle_snapshot"] = Ids(vehicles),
+            ["planned_substitutions"] = new JsonArray(vehicles.Where(v => replacements[v!] is not null).Select(v => (JsonNode)new JsonObject { ["vehicle_id"] = v, ["replacement_vehicle_id"] = replacements[v!]!.DeepClone() }).ToArray()),
+            ["suppressed_position_lineages"] = Ids(positions.Where(p => suppressed.Contains(Json.Text(p["fahrzeug_id"]))).Select(p => Json.Text(p["position_lineage_id"]))),
+            ["unresolved_resources"] = Ids(vehicles.Where(v => replacements.ContainsKey(v!) && replacements[v!] is null)),
+            ["warnings"] = new JsonArray(), ["conflicts"] = new JsonArray(conflicts),
+        };
+    }
 }

@@ -78,4 +78,25 @@ public class ShellAlarmRulesTests
 
     private static string? Kennung(Shell shell, JsonObject position) =>
         Json.Text(Held(shell, "fahrzeug").Single(f => Json.Text(f["fahrzeug_id"]) == Json.Text(position["fahrzeug_id"]))["fahrzeug_kennung"]);
+
+    [Fact]
+    public async Task AnEmptyDraftIsRefusedAndAValidOneIsPublishedAndResolvedAsTheActiveVersion()
+    {
+        await using var shell = await OpenPlanWithCatalogsAsync();
+        Assert.Contains("AaoVersionEmpty: Die Version enthält keine Regel.", shell.Run("click Prüfen"));
+        var page = shell.Run("OK", "click Veröffentlichen");
+        Assert.Contains("Publish blockiert", page);
+        Assert.Contains("AaoVersionEmpty: Die Version enthält keine Regel.", page);
+
+        page = shell.Run(["OK", .. AddRule("Kleinbrand"), "click Prüfen"]);
+        Assert.Contains("Fehler: 0", page);
+        Assert.Contains("AaoPositionWithoutStrength: Position 2 der Regel B1 · Ganztags · Standard: keine Stärke hinterlegt.", page);
+        Assert.Contains("Warnungen bestätigen", shell.Run("OK", "click Veröffentlichen"));
+        page = shell.Run("Trotzdem fortfahren", "Veröffentlichen");
+        Assert.Contains("Picker AAO_Selector: AAO Nord · V1 · Active", page);
+        Assert.Contains("Label: Resolved · Version 1", page);
+        Assert.Matches(@"Label: 1\. 1-46-1\s+Label: 1/5\s+Label: AGT\s+Label: Verfügbar", page);
+        var version = Held(shell, "aao/versions").Single();
+        Assert.Equal(("Active", Json.Text(version["aao_version_id"])), (Json.Text(version["status"]), Json.Text(Held(shell, "api/v1/aao").Single()["current_active_version_id"])));
+    }
 }
