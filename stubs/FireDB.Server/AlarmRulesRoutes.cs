@@ -59,12 +59,12 @@ public static class AlarmRulesRoutes
                     return Problem(409, "AaoDraftExists", $"V{draft["version_number"]} ist bereits ein Entwurf; erst veröffentlichen oder verwerfen.");
                 var version = NewVersion(state, aaoId, body);
                 var newId = Json.Text(version["aao_version_id"]);
-                foreach (var rule in RulesOf(state, Json.Text(body["based_on_version_id"])))
+                foreach (var rule in RulesOf(state, Json.Text(body["based_on_version_id"])).ToList())
                 {
                     var copy = Copy(rule, "aao_rule_id");
                     copy["aao_version_id"] = newId;
                     state.Collection(Rules).Add(copy);
-                    foreach (var position in PositionsOf(state, Json.Text(rule["aao_rule_id"])))
+                    foreach (var position in PositionsOf(state, Json.Text(rule["aao_rule_id"])).ToList())
                     {
                         var positionCopy = Copy(position, "aao_position_id");
                         positionCopy["aao_rule_id"] = copy["aao_rule_id"]!.DeepClone();

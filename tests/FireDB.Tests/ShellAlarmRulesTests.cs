@@ -34,6 +34,8 @@ public class ShellAlarmRulesTests
         ["click ▦  Matrix konfigurieren", "Regel hinzufügen", damage, "Ganztags", "Standard", "Base",
          "Position hinzufügen", "1-46-1 · HLF20", "Staffel", "AGT", "Position hinzufügen", "1-23-1 · TLF3000", "Keine", "Keine", "Speichern"];
 
+    private static string[] Publish() => ["click Veröffentlichen", "Trotzdem fortfahren", "Veröffentlichen"];
+
     private static List<JsonObject> Held(Shell shell, string route) => shell.Server.State.Collection(route);
 
     [Fact]
@@ -98,5 +100,25 @@ public class ShellAlarmRulesTests
         Assert.Matches(@"Label: 1\. 1-46-1\s+Label: 1/5\s+Label: AGT\s+Label: Verfügbar", page);
         var version = Held(shell, "aao/versions").Single();
         Assert.Equal(("Active", Json.Text(version["aao_version_id"])), (Json.Text(version["status"]), Json.Text(Held(shell, "api/v1/aao").Single()["current_active_version_id"])));
+    }
+
+    [Fact]
+    public async Task ANewDraftCopiesThePublishedVersionAndItsChangesShowInTheDiff()
+    {
+        await using var shell = await OpenPlanWithCatalogsAsync();
+        shell.Run([.. AddRule("Kleinbrand"), .. Publish()]);
+        var page = shell.Run("click Neue Version", "Fahrzeugtausch", "OK");
+        Assert.Contains("Picker AAO_Selector: AAO Nord · V2 · Draft", page);
+        Assert.Contains("ENTWURF · Version 2 · 1 Matrixzeilen", page);
+        Assert.Equal(4, Held(shell, "aao/positions").Count);
+
+        Assert.Contains("V2 ist bereits ein Entwurf; erst veröffentlichen oder verwerfen.", shell.Run("click Neue Version", "Zweiter Entwurf", "OK"));
+        Assert.Equal(2, Held(shell, "aao/versions").Count);
+
+        page = shell.Run(["OK", "click ▦  Matrix konfigurieren", "Position löschen", "B1 – Kleinbrand · Ganztags · Standard", "2. 1-23-1", "Löschen", .. AddRule("Verkehrsunfall"),
+            "click ◴  Versionen", "V2 · Draft", "Mit vorheriger vergleichen"]);
+        Assert.Contains("Semantischer Diff · lineage-basiert", page);
+        Assert.Contains("Rule: 1 (Added 1)", page);
+        Assert.Contains("Position: 3 (Removed 1, Added 2)", page);
     }
 }
