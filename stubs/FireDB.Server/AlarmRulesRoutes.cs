@@ -254,6 +254,18 @@ public static class AlarmRulesRoutes
             });
         });
 
+        // Cancelling an outage ends its effect; it stays in the history.
+        api.MapPost("/api/v1/aao/overrides/{id}/cancel", async (string id, HttpRequest r) =>
+        {
+            var reason = Json.Text((await Json.ReadObjectAsync(r))["reason"]);
+            return Locked(state, () =>
+            {
+                if (Entry(state, "overrides", id) is not { } outage) return Results.NotFound();
+                (outage["status"], outage["cancel_reason"]) = ("Cancelled", reason);
+                return Results.Json(outage.DeepClone());
+            });
+        });
+
         // The catalogs as the matrix's pickers take them: the active entries of each resource.
         api.MapGet("/api/v1/aao/catalogs", () => Locked(state, () => Results.Json(new JsonObject
         {

@@ -36,6 +36,9 @@ public class ShellAlarmRulesTests
 
     private static string[] Publish() => ["click Veröffentlichen", "Trotzdem fortfahren", "Veröffentlichen"];
 
+    private static string[] Outage(string reason, string choice) =>
+        ["click ↻  Ausfälle & Ersatz", "Fahrzeugausfall", "1-46-1 · HLF20", "OK", "OK", "Unavailable", reason, "Keine", "Keine", choice];
+
     private static List<JsonObject> Held(Shell shell, string route) => shell.Server.State.Collection(route);
 
     [Fact]
@@ -120,5 +123,27 @@ public class ShellAlarmRulesTests
         Assert.Contains("Semantischer Diff · lineage-basiert", page);
         Assert.Contains("Rule: 1 (Added 1)", page);
         Assert.Contains("Position: 3 (Removed 1, Added 2)", page);
+    }
+
+    [Fact]
+    public async Task AVehicleOutageTakesTheReplacementIntoTheActiveMatrixUntilItIsCancelled()
+    {
+        await using var shell = await OpenPlanWithCatalogsAsync();
+        shell.Run([.. AddRule("Kleinbrand"), .. Publish()]);
+        var page = shell.Run([.. Outage("Pumpe defekt", "Ersatz wählen"), "1-23-1 · TLF3000"]);
+        Assert.Contains("Ersatz: 1", page);
+        page = shell.Run("Verbindlich übernehmen");
+        Assert.Matches(@"Label: TLF3000\s+Label: 1\. 1-23-1\s+Label: 1/5\s+Label: AGT\s+Label: ERSATZ für 1-46-1", page);
+        var outage = Held(shell, "aao/overrides").Single();
+        Assert.Equal(("Active", "Pumpe defekt", "Substitute"), (Json.Text(outage["status"]), Json.Text(outage["reason"]), Json.Text(outage["actions"]![0]!["action_type"])));
+
+        page = shell.Run([.. Outage("Werkstatt", "Kein Ersatz")]);
+        Assert.Contains("Konflikte: 1", page);
+        Assert.Contains("Für Ausfall 1-46-1 ist im Zeitraum bereits ein Ausfall erfasst.", shell.Run("Verbindlich übernehmen"));
+        Assert.Single(Held(shell, "aao/overrides"));
+
+        page = shell.Run("OK", "click ↻  Ausfälle & Ersatz", "Override-Verwaltung", "Aktiv", "Ausfall 1-46-1 · Active", "Stornieren", "Fahrzeug wieder da", "Bestätigen", "click ↻ Aktualisieren");
+        Assert.Matches(@"Label: HLF20\s+Label: 1\. 1-46-1\s+Label: 1/5\s+Label: AGT\s+Label: Verfügbar", page);
+        Assert.Equal("Cancelled", Json.Text(Held(shell, "aao/overrides").Single()["status"]));
     }
 }
