@@ -254,6 +254,16 @@ public static class AlarmRulesRoutes
             });
         });
 
+        api.MapPost("/api/v1/aao/render", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            return Locked(state, () => Render(state, body) is { } model ? Results.Json(model) : Results.NotFound());
+        });
+        api.MapPost("/api/v1/aao/render/pdf", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            return Locked(state, () => Render(state, body) is { } model ? Results.File(RenderPdf(model, Json.Text(body["paper_size"])), "application/pdf") : Results.NotFound());
+        });
         // Cancelling an outage ends its effect; it stays in the history.
         api.MapPost("/api/v1/aao/overrides/{id}/cancel", async (string id, HttpRequest r) =>
         {
@@ -446,6 +456,81 @@ public static class AlarmRulesRoutes
             ["category"] = categoryField is null ? null : o[categoryField]?.DeepClone(), ["type"] = o["scope_type"]?.DeepClone(),
         }).ToArray());
 
+    /// <summary>A strength as its display mode shows it (leader/subleader/crew), or its own display text.</summary>
+    private static string StrengthText(JsonObject? strength)
+    {
+        int Count(string key) => int.TryParse(Json.Text(strength?[key]), out var n) ? n : 0;
+        return Json.Text(strength?["display_override"]) ?? Json.Text(strength?["display_mode"]) switch
+        {
+            "LeaderSubleader" => $"{Count("leader")}/{Count("subleader")}", "LeaderCrew" => $"{Count("leader")}/{Count("crew")}",
+            "LeaderCrewTotal" => $"{Count("leader")}/{Count("crew")}/{Count("leader") + Count("crew")}", _ => $"{Count("leader")}/{Count("subleader")}/{Count("crew")}",
+        };
+    }
+
+    /// <summary>
+    /// The print model: in plan mode each rule of the chosen version (else the newest) with its planned positions; otherwise each
+    /// damage type as the version in force resolves it then. Rules of a scope that is not Default go to that place's section.
+    /// </summary>
+    private static JsonObject? Render(ServerState state, JsonObject body)
+    {
+        var (aaoId, at, mode) = (Json.Text(body["aao_id"])!, Time(body["effective_timestamp"]), Json.Text(body["mode"]) ?? "Plan");
+        if (Plan(state, aaoId) is not { } plan) return null;
+        var version = mode != "Plan" ? InForce(state, aaoId, at) : Version(state, Json.Text(body["version_id"]) ?? "") ?? VersionsOf(state, aaoId).MaxBy(v => (int)v["version_number"]!);
+        JsonObject? Vehicle(string? id) => state.Collection("fahrzeug").FirstOrDefault(f => Json.Text(f["fahrzeug_id"]) == id) is not { } f ? null : new JsonObject
+            { ["vehicle_id"] = id, ["display_name"] = Json.Text(f["fahrzeug_typ"]) ?? Json.Text(f["fahrzeug_kennung"]), ["call_sign"] = f["fahrzeug_kennung"]?.DeepClone(), ["vehicle_type"] = f["fahrzeug_typ"]?.DeepClone() };
+        JsonObject Card(int sequence, string? planned, string? effective, string strength, string? quality, IEnumerable<string?> markers) => new()
+        {
+            ["sequence"] = sequence, ["planned_vehicle"] = Vehicle(planned), ["effective_vehicle"] = Vehicle(effective), ["strength"] = new JsonObject { ["profile_name"] = strength, ["display_value"] = strength },
+            ["minimum_qualification"] = new JsonObject { ["profile_name"] = quality ?? "", ["summary"] = quality ?? "Keine Mindestqualifikation" }, ["markers"] = new JsonArray(markers.Where(m => m is not null).Select(m => (JsonNode?)m).ToArray()),
+        };
+        var rows = new List<(string? Scope, JsonObject Row)>();
+        var rules = RulesOf(state, Json.Text(version?["aao_version_id"])).ToList();
+        foreach (var rule in mode == "Plan" ? rules : rules.DistinctBy(x => Json.Text(x["schadenart_id"])))
+        {
+            var row = Row(state, rule);
+            var cards = mode == "Plan"
+                ? row["positions"]!.AsArray().Select(p => Card((int)p!["sort_order"]!, Json.Text(p["fahrzeug_id"]), Json.Text(p["fahrzeug_id"]), p["strength"] is JsonObject st ? StrengthText(st) : "–",
+                    Json.Text(p["qualification_requirements"]?[0]?["display_name"]), [Json.Text(p["merge_action"]) is "Add" ? null : Json.Text(p["merge_action"])]))
+                : Resolve(state, aaoId, Json.Text(rule["schadenart_id"]), at)["positions"]!.AsArray().Select(p => Card((int)p!["effective_order"]!, Json.Text(p["planned_vehicle_id"]), Json.Text(p["effective_vehicle_id"]),
+                    Json.Text(p["staerke"]?["display_value"]) ?? "–", Json.Text(p["qualification_requirements"]?[0]?["display_name"]), p["operational_trace"]!.AsArray().Select(t => Json.Text(t!["code"]))));
+            var time = Entry(state, "zeitraeume", Json.Text(rule["aao_zeitraum_id"]));
+            rows.Add((Json.Text(row["scope"]!["type"]) is null or "Default" || mode != "Plan" ? null : Json.Text(row["scope"]!["name"]), new JsonObject
+            {
+                ["damage_type_code"] = row["damage"]!["code"]?.DeepClone(), ["damage_type_name"] = row["damage"]!["name"]?.DeepClone(), ["category"] = row["damage"]!["category"]?.DeepClone(),
+                ["time_profile_name"] = time?["name"]?.DeepClone(), ["time_profile_summary"] = time is null ? "" : $"{Json.Text(time["start_time"])?[..5]}–{Json.Text(time["end_time"])?[..5]}",
+                ["scope_name"] = row["scope"]!["name"]?.DeepClone(), ["positions"] = new JsonArray(cards.Select(c => (JsonNode)c).ToArray()),
+            }));
+        }
+        JsonArray Sections(IEnumerable<IGrouping<string?, (string? Scope, JsonObject Row)>> groups, string title) => new(groups.Select(g => (JsonNode)new JsonObject
+            { ["title"] = title, ["location_name"] = g.Key, ["rows"] = new JsonArray(g.Select(x => (JsonNode)x.Row).ToArray()) }).ToArray());
+        return new JsonObject
+        {
+            ["contract_version"] = "1", ["effective_timestamp"] = at.ToString("O"), ["mode"] = mode,
+            ["organization"] = state.Collection("ortswehr").FirstOrDefault(o => Json.Text(o["ortswehr_id"]) == Json.Text(plan["ortswehr_id"]))?["ortswehr_name"]?.DeepClone() ?? "global",
+            ["aao_name"] = plan["name"]?.DeepClone(), ["version_number"] = version?["version_number"]?.DeepClone() ?? 0, ["version_status"] = version?["status"]?.DeepClone() ?? "None",
+            ["standard_sections"] = Sections(rows.Where(x => x.Scope is null).GroupBy(x => x.Scope), "AAO – Standard (Alle Orte)"),
+            ["special_location_sections"] = Sections(rows.Where(x => x.Scope is not null).GroupBy(x => x.Scope), "AAO – Besondere Orte / Gebäude"),
+        };
+    }
+
+    /// <summary>The print model as PDF text lines: the header, each section, each row with its vehicles in order.</summary>
+    private static byte[] RenderPdf(JsonObject model, string? paper)
+    {
+        var lines = new List<string> { $"FireDB · {model["organization"]}", "Alarm- und Ausrückeordnung", $"{model["aao_name"]} · Version {model["version_number"]} · {model["mode"]} · {paper} Querformat", $"Stand: {model["effective_timestamp"]}" };
+        foreach (var section in model["standard_sections"]!.AsArray().Concat(model["special_location_sections"]!.AsArray()))
+        {
+            lines.Add(Json.Text(section!["location_name"]) is { } place ? $"{section["title"]} – {place}" : Json.Text(section["title"])!);
+            foreach (var row in section["rows"]!.AsArray())
+            {
+                lines.Add($"{row!["damage_type_code"]} – {row["damage_type_name"]} · {row["time_profile_name"]} {row["time_profile_summary"]}");
+                foreach (var p in row["positions"]!.AsArray())
+                    lines.Add($"   {p!["sequence"]}. {p["effective_vehicle"]?["call_sign"] ?? "Nicht belegt"} · {p["strength"]!["display_value"]} · {p["minimum_qualification"]!["summary"]}" +
+                        (Json.Text(p["planned_vehicle"]?["call_sign"]) != Json.Text(p["effective_vehicle"]?["call_sign"]) ? $" · Ersatz für {p["planned_vehicle"]?["call_sign"]}" : ""));
+            }
+        }
+        return VehicleRoutes.Pdf(lines.Select(l => l.Replace('–', '-')).ToList());
+    }
+
     private static DateTimeOffset Time(JsonNode? node) => DateTimeOffset.TryParse(Json.Text(node), out var at) ? at : DateTimeOffset.Now;
 
     /// <summary>The published version in force at a time: published by then and not superseded before it.</summary>
@@ -502,11 +587,7 @@ public static class AlarmRulesRoutes
                 ["staerke"] = strength is null ? null : new JsonObject
                 {
                     ["leader_count"] = Count("leader"), ["subleader_count"] = Count("subleader"), ["crew_count"] = Count("crew"), ["total_count"] = Count("leader") + Count("subleader") + Count("crew"),
-                    ["display_mode"] = strength["display_mode"]?.DeepClone(), ["display_value"] = Json.Text(strength["display_override"]) ?? Json.Text(strength["display_mode"]) switch
-                    {
-                        "LeaderSubleader" => $"{Count("leader")}/{Count("subleader")}", "LeaderCrew" => $"{Count("leader")}/{Count("crew")}",
-                        "LeaderCrewTotal" => $"{Count("leader")}/{Count("crew")}/{Count("leader") + Count("crew")}", _ => $"{Count("leader")}/{Count("subleader")}/{Count("crew")}",
-                    },
+                    ["display_mode"] = strength["display_mode"]?.DeepClone(), ["display_value"] = StrengthText(strength),
                 },
                 ["qualification_requirements"] = new JsonArray((row["qualification_requirements"] as JsonArray ?? []).Select(q => (JsonNode)new JsonObject
                     { ["requirement_type"] = "Profile", ["quantity"] = 1, ["is_mandatory"] = true, ["display_name"] = q!["display_name"]?.DeepClone() }).ToArray()),

@@ -235,7 +235,7 @@ public static class VehicleRoutes
     }
 
     /// <summary>A one-page PDF with the lines as text (Helvetica, WinAnsi), as the export's file.</summary>
-    private static byte[] Pdf(List<string> lines)
+    internal static byte[] Pdf(List<string> lines)
     {
         var text = new StringBuilder("BT /F1 9 Tf 11 TL 40 800 Td\n");
         foreach (var line in lines)

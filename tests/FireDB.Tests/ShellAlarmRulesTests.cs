@@ -20,13 +20,18 @@ public class ShellAlarmRulesTests
     private static async Task<Shell> OpenPlanWithCatalogsAsync()
     {
         var shell = await OpenAaoAsync();
+        AddPlanWithCatalogs(shell);
+        return shell;
+    }
+
+    private static void AddPlanWithCatalogs(Shell shell)
+    {
         foreach (var (kennung, typ) in new[] { ("1-46-1", "HLF20"), ("1-23-1", "TLF3000") })
             Collections.Create(shell.Server.State, Collections.Info("fahrzeug"), new JsonObject { ["fahrzeug_kennung"] = kennung, ["fahrzeug_typ"] = typ });
         shell.Run([.. CreatePlan("AAO Nord"),
             "click ◈ Schadenarten", "B1", "Kleinbrand", "Brandbekämpfung", "OK", "click ◈ Schadenarten", "TH1", "Verkehrsunfall", "Technische Hilfe", "OK",
             "click ⌖ Geltungsbereiche", "Standard", "Default", "OK", "OK", "click ◷ Zeiträume", "type Bezeichnung Ganztags", "click Speichern", "OK",
             "click ♟  Stärke", "Staffel", "OK", "1", "0", "5", "LeaderCrew", "OK", "OK", "Speichern", "OK", "click ✓  Qualifikationen", "AGT", "OK", "Fertig", "OK"]);
-        return shell;
     }
 
     /// <summary>From the draft matrix: a rule for the damage type with the two vehicles as its positions, the first with strength and qualification.</summary>
@@ -145,5 +150,25 @@ public class ShellAlarmRulesTests
         page = shell.Run("OK", "click ↻  Ausfälle & Ersatz", "Override-Verwaltung", "Aktiv", "Ausfall 1-46-1 · Active", "Stornieren", "Fahrzeug wieder da", "Bestätigen", "click ↻ Aktualisieren");
         Assert.Matches(@"Label: HLF20\s+Label: 1\. 1-46-1\s+Label: 1/5\s+Label: AGT\s+Label: Verfügbar", page);
         Assert.Equal("Cancelled", Json.Text(Held(shell, "aao/overrides").Single()["status"]));
+    }
+
+    [Fact]
+    public async Task ThePrintPreviewRendersTheVersionAndItsPdfIsWritten()
+    {
+        await using var shell = await OpenAaoAsync();
+        Assert.Contains("Bitte zuerst eine AAO auswählen.", shell.Run("click ▣ Drucken"));
+        shell.Run("OK");
+        AddPlanWithCatalogs(shell);
+        var page = shell.Run([.. AddRule("Kleinbrand"), .. AddRule("Verkehrsunfall"), "click ▣ Drucken"]);
+        Assert.Contains("AAO Nord · Version 1 · Plan", page);
+        Assert.Matches(@"Label: B1 – Kleinbrand\s+Label: Ganztags / 00:00–23:59\s+Label: HLF20\s+Label: 1\. 1-46-1\s+Label: 1/5\s+Label: AGT", page);
+        Assert.Contains("Label: TH1 – Verkehrsunfall", page);
+
+        shell.Run("click PDF erstellen");
+        var pdf = System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, "AAO_Plan_A4.pdf")));
+        Assert.StartsWith("%PDF", pdf);
+        Assert.Contains("(B1 - Kleinbrand · Ganztags 00:00-23:59) '", pdf);
+        Assert.Contains("(   2. 1-23-1 · - · Keine Mindestqualifikation) '", pdf);
+        Assert.Contains("(TH1 - Verkehrsunfall · Ganztags 00:00-23:59) '", pdf);
     }
 }
