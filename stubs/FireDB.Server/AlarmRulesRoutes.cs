@@ -254,6 +254,13 @@ public static class AlarmRulesRoutes
             });
         });
 
+        // A qualification profile's requirements (a QUAVIVEL qualification or function, how many, mandatory), kept in the profile.
+        api.MapPost("/api/v1/aao/qualifikationsprofile/{profileId}/requirements", async (string profileId, HttpRequest r) =>
+            SetRequirement(state, profileId, null, await Json.ReadObjectAsync(r)));
+        api.MapPut("/api/v1/aao/qualifikationsprofile/{profileId}/requirements/{id}", async (string profileId, string id, HttpRequest r) =>
+            SetRequirement(state, profileId, id, await Json.ReadObjectAsync(r)));
+        api.MapDelete("/api/v1/aao/qualifikationsprofile/{profileId}/requirements/{id}", (string profileId, string id) => Locked(state, () =>
+            Entry(state, "qualifikationsprofile", profileId)?["requirements"] is JsonArray list && list.Remove(list.FirstOrDefault(q => Json.Text(q!["aao_requirement_id"]) == id)) ? Results.NoContent() : Results.NotFound()));
         api.MapPost("/api/v1/aao/render", async (HttpRequest r) =>
         {
             var body = await Json.ReadObjectAsync(r);
@@ -331,6 +338,24 @@ public static class AlarmRulesRoutes
     private static JsonObject? Entry(ServerState state, string resource, string? id) =>
         Catalogs.TryGetValue(resource, out var idField) ? state.Collection("aao/" + resource).FirstOrDefault(o => Json.Text(o[idField]) == id) : null;
 
+    /// <summary>Adds or replaces a requirement; it names its catalog entry, and at least one is required.</summary>
+    private static IResult SetRequirement(ServerState state, string profileId, string? id, JsonObject body) => Locked(state, () =>
+    {
+        if (Entry(state, "qualifikationsprofile", profileId) is not { } profile) return Results.NotFound();
+        if (!int.TryParse(Json.Text(body["quantity"]), out var quantity) || quantity < 1) return Problem(422, "AaoRequirementQuantity", "Die Anzahl einer Anforderung muss mindestens 1 sein.");
+        var function = Json.Text(body["type"]) == "Function";
+        var item = state.Collection(function ? "mitglied-quavivel/catalog/functions" : "mitglied-quavivel/catalog/qualifications")
+            .FirstOrDefault(c => Json.Text(c["id"]) == Json.Text(body[function ? "function_id" : "qualification_id"]));
+        if (item is null) return Problem(422, "AaoRequirementUnknown", "Die gewählte QUAVIVEL-Anforderung ist nicht im Katalog.");
+        var list = profile["requirements"] as JsonArray ?? (JsonArray)(profile["requirements"] = new JsonArray());
+        var requirement = new JsonObject { ["aao_requirement_id"] = id ?? Guid.NewGuid().ToString("D"), ["display_name"] = item["display_name"]?.DeepClone() };
+        foreach (var (key, value) in body) requirement[key] = value?.DeepClone();
+        var index = list.Select(q => Json.Text(q!["aao_requirement_id"])).ToList().IndexOf(id);
+        if (id is not null && index < 0) return Results.NotFound();
+        if (index >= 0) list[index] = requirement; else list.Add(requirement);
+        return Results.Json(requirement.DeepClone(), statusCode: id is null ? 201 : 200);
+    });
+
     private static JsonObject NewVersion(ServerState state, string aaoId, JsonObject body)
     {
         var version = new JsonObject
@@ -393,7 +418,9 @@ public static class AlarmRulesRoutes
                 ["leader"] = strength["leader_count"]?.DeepClone(), ["subleader"] = strength["subleader_count"]?.DeepClone(), ["crew"] = strength["crew_count"]?.DeepClone(),
                 ["display_mode"] = strength["display_mode"]?.DeepClone(), ["display_override"] = strength["display_override"]?.DeepClone(),
             },
-            ["qualification_requirements"] = profile is null ? null : new JsonArray(new JsonObject { ["display_name"] = profile["name"]?.DeepClone(), ["quantity"] = 1 }),
+            ["qualification_requirements"] = profile is null ? null : profile["requirements"] is JsonArray { Count: > 0 } requirements
+                ? new JsonArray(requirements.Select(q => (JsonNode)new JsonObject { ["display_name"] = q!["display_name"]?.DeepClone(), ["quantity"] = q["quantity"]?.DeepClone() }).ToArray())
+                : new JsonArray(new JsonObject { ["display_name"] = profile["name"]?.DeepClone(), ["quantity"] = 1 }),
             ["vehicle_name"] = vehicle?["fahrzeug_kennung"]?.DeepClone(),
         };
     }

@@ -88,6 +88,8 @@ public static class Collections
         new("api/v1/access/function-area/roles", "roleId", IdKind.Text),
         new("api/v1/shiftplanning/calendars", "calendar_id", IdKind.Uuid),
         new("api/v1/access/role-assignments", "assignmentId", IdKind.Uuid),
+        new("mitglied-quavivel/catalog/qualifications", "id", IdKind.Uuid),
+        new("mitglied-quavivel/catalog/functions", "id", IdKind.Uuid),
     ];
 
     /// <summary>Query fields that page a list instead of filtering it; active_only=true keeps the objects not archived; own (the caller's own shift calendars) keeps all here; q keeps the objects holding each of its words.</summary>

@@ -35,9 +35,9 @@ public class ShellAlarmRulesTests
     }
 
     /// <summary>From the draft matrix: a rule for the damage type with the two vehicles as its positions, the first with strength and qualification.</summary>
-    private static string[] AddRule(string damage) =>
+    private static string[] AddRule(string damage, string profile = "AGT") =>
         ["click ▦  Matrix konfigurieren", "Regel hinzufügen", damage, "Ganztags", "Standard", "Base",
-         "Position hinzufügen", "1-46-1 · HLF20", "Staffel", "AGT", "Position hinzufügen", "1-23-1 · TLF3000", "Keine", "Keine", "Speichern"];
+         "Position hinzufügen", "1-46-1 · HLF20", "Staffel", profile, "Position hinzufügen", "1-23-1 · TLF3000", "Keine", "Keine", "Speichern"];
 
     private static string[] Publish() => ["click Veröffentlichen", "Trotzdem fortfahren", "Veröffentlichen"];
 
@@ -88,6 +88,23 @@ public class ShellAlarmRulesTests
 
     private static string? Kennung(Shell shell, JsonObject position) =>
         Json.Text(Held(shell, "fahrzeug").Single(f => Json.Text(f["fahrzeug_id"]) == Json.Text(position["fahrzeug_id"]))["fahrzeug_kennung"]);
+
+    [Fact]
+    public async Task AQualificationProfilesRequirementsShowInTheMatrixCell()
+    {
+        await using var shell = await OpenPlanWithCatalogsAsync();
+        foreach (var (code, name) in new[] { ("AGT", "Atemschutzgeräteträger"), ("MA", "Maschinist") })
+            Collections.Create(shell.Server.State, Collections.Info("mitglied-quavivel/catalog/qualifications"), new JsonObject { ["code"] = code, ["display_name"] = name, ["category"] = "Lehrgang", ["is_active"] = true });
+        var page = shell.Run("click ✓  Qualifikationen", "Löschangriff", "OK", "Hinzufügen", "Qualification", "AGT · Atemschutzgeräteträger", "2", "OK", "Ja",
+            "Hinzufügen", "Qualification", "MA · Maschinist", "OK", "OK", "Nein");
+        Assert.Contains("Requirements · 2", page);
+        Assert.Contains("Die Anzahl einer Anforderung muss mindestens 1 sein.", shell.Run("Hinzufügen", "Qualification", "MA · Maschinist", "0", "OK", "Ja"));
+
+        page = shell.Run(["OK", "click ↻ Aktualisieren", .. AddRule("Kleinbrand", "Löschangriff")]);
+        Assert.Matches(@"Label: 1\. 1-46-1\s+Label: 1/5\s+Label: 2 × Atemschutzgeräteträger · Maschinist", page);
+        var profile = Held(shell, "aao/qualifikationsprofile").Single(q => Json.Text(q["name"]) == "Löschangriff");
+        Assert.Equal(["2", "1"], profile["requirements"]!.AsArray().Select(q => Json.Text(q!["quantity"])));
+    }
 
     [Fact]
     public async Task AnEmptyDraftIsRefusedAndAValidOneIsPublishedAndResolvedAsTheActiveVersion()
