@@ -188,4 +188,23 @@ public class ShellAlarmRulesTests
         Assert.Contains("(   2. 1-23-1 · - · Keine Mindestqualifikation) '", pdf);
         Assert.Contains("(TH1 - Verkehrsunfall · Ganztags 00:00-23:59) '", pdf);
     }
+
+    [Fact]
+    public async Task TheLookupShowsTheActiveRuleAndADraftIsDiscardedAndThePlanDeactivatedWithoutDeletingThem()
+    {
+        await using var shell = await OpenPlanWithCatalogsAsync();
+        shell.Run([.. AddRule("Kleinbrand"), .. Publish()]);
+        var page = shell.Run("click AAO anzeigen");
+        Assert.Contains("Kleinbrand\n  Version 1\n  Resolved\n  Pos. 1 · HLF20 · 1-46-1\n  Pos. 2 · TLF3000 · 1-23-1", page);
+        Assert.Contains("Nur die aktuell ausgewählte Draft-Version kann verworfen werden.", shell.Run("no", "click Verwalten", "Entwurf verwerfen"));
+
+        shell.Run("OK", "click Neue Version", "Umbau", "OK", "click Verwalten", "Entwurf verwerfen");
+        page = shell.Run("Entwurf verwerfen");
+        Assert.Contains("Picker AAO_Selector: AAO Nord · V1 · Active", page);
+        Assert.Equal(["Active", "Discarded"], Held(shell, "aao/versions").Select(v => Json.Text(v["status"])));
+
+        Assert.Contains("AAO Nord wurde deaktiviert und nicht gelöscht.", shell.Run("click Verwalten", "Deaktivieren", "AAO deaktivieren"));
+        Assert.Contains("Diese AAO ist bereits deaktiviert.", shell.Run("OK", "click Verwalten", "Deaktivieren"));
+        Assert.Equal("false", Json.Text(Held(shell, "api/v1/aao").Single()["is_active"]));
+    }
 }
