@@ -207,4 +207,25 @@ public class ShellAlarmRulesTests
         Assert.Contains("Diese AAO ist bereits deaktiviert.", shell.Run("OK", "click Verwalten", "Deaktivieren"));
         Assert.Equal("false", Json.Text(Held(shell, "api/v1/aao").Single()["is_active"]));
     }
+
+    // The error projection: known codes get the view's own text (only a concurrency conflict offers a reload); a body that is not JSON keeps the status's text.
+    [Theory]
+    [InlineData(409, "{\"detail\":{\"code\":\"AaoImmutable\",\"message\":\"x\"}}", "ImmutablePublishedContent", "Veröffentlichte Inhalte sind schreibgeschützt.", false)]
+    [InlineData(409, "{\"code\":\"AaoConcurrencyConflict\"}", "ConcurrencyConflict", "Datensatz wurde zwischenzeitlich geändert.", true)]
+    [InlineData(404, "kein JSON", "NotFound", "Der Datensatz wurde nicht gefunden.", false)]
+    public void ServerErrorsAreShownWithTheViewsOwnText(int status, string body, string code, string message, bool reload) =>
+        Assert.Equal(new FireDB.ViewModels.Aao.AaoErrorPresentation(code, message, reload),
+            FireDB.ViewModels.Aao.AaoErrorProjector.Project(new FireDB.Client.Http.ApiException((System.Net.HttpStatusCode)status, body)));
+
+    // A catalog entry's payload: a count that is not a whole number is refused; an edited entry sends the updated_at it was read with.
+    [Fact]
+    public void ACatalogPayloadRefusesAFractionalCountAndCarriesTheReadTimestamp()
+    {
+        var editor = FireDB.ViewModels.Aao.AaoEditorDefinitions.All["staerken"];
+        var error = Assert.Throws<InvalidOperationException>(() => editor.CreatePayload(new Dictionary<string, string?> { ["name"] = "Staffel", ["leader_count"] = "1.5", ["display_mode"] = "LeaderCrew" }));
+        Assert.Equal("Führungsanteil muss eine ganze Zahl sein.", error.Message);
+        var source = System.Text.Json.JsonSerializer.Deserialize<FireDB.Shared.DTOs.Aao.AaoEntityDto>("{\"aao_staerke_id\":\"5d0f3c52-8a47-4c8e-9a4e-0a0d1c2b3e4f\",\"updated_at\":\"2026-12-01T10:00:00Z\"}")!;
+        var payload = editor.CreatePayload(new Dictionary<string, string?> { ["name"] = "Staffel", ["leader_count"] = "1", ["display_mode"] = "LeaderCrew" }, source);
+        Assert.Equal((1, "2026-12-01T10:00:00Z"), (payload["leader_count"], payload["expected_updated_at"]));
+    }
 }
