@@ -66,7 +66,7 @@ public class ShellAlarmRulesTests
     }
 
     [Fact]
-    public async Task TheCatalogsFeedTheDraftMatrixWhoseRulesGetVehiclesStrengthAndQualificationInOrder()
+    public async Task TheCatalogsFeedTheDraftMatrixWhoseRulesAndPositionsAreAddedOrderedEditedAndDeleted()
     {
         await using var shell = await OpenPlanWithCatalogsAsync();
         var page = shell.Run("click ◈ Schadenarten", "OK", "OK", "Brandbekämpfung");
@@ -83,7 +83,16 @@ public class ShellAlarmRulesTests
         page = shell.Run("OK", "click ▦  Matrix konfigurieren", "Position runter", "B1 – Kleinbrand · Ganztags · Standard", "1. 1-46-1");
         Assert.Matches(@"Label: 1\. 1-23-1[\s\S]*Label: 2\. 1-46-1", page);
         Assert.Equal(["1-23-1", "1-46-1"], Held(shell, "aao/positions").OrderBy(p => (int)p["sort_order"]!).Select(p => Kennung(shell, p)));
-        Assert.Single(Held(shell, "aao/rules"));
+
+        page = shell.Run("click ▦  Matrix konfigurieren", "Position bearbeiten", "B1 – Kleinbrand · Ganztags · Standard", "1. 1-23-1", "Add", "1-46-1 · HLF20", "Staffel", "Keine", "zweites HLF",
+            "click ▦  Matrix konfigurieren", "Regel bearbeiten", "B1 – Kleinbrand · Ganztags · Standard", "Replace", "5", "Hauptregel");
+        Assert.Matches(@"Label: HLF20\s+Label: 1\. 1-46-1\s+Label: 1/5\s+Label: Keine Mindestqualifikation", page);
+        var rule = Held(shell, "aao/rules").Single();
+        Assert.Equal(("Replace", "5", "Hauptregel"), (Json.Text(rule["merge_strategy"]), Json.Text(rule["priority"]), Json.Text(rule["description"])));
+        page = shell.Run("click ▦  Matrix konfigurieren", "Regel löschen", "B1 – Kleinbrand · Ganztags · Standard", "Löschen");
+        Assert.Contains("ENTWURF · Version 1 · 0 Matrixzeilen", page);
+        Assert.Empty(Held(shell, "aao/rules"));
+        Assert.Empty(Held(shell, "aao/positions"));
     }
 
     private static string? Kennung(Shell shell, JsonObject position) =>
