@@ -27,7 +27,8 @@ public class ShellAlarmRulesTests
     private static void AddPlanWithCatalogs(Shell shell)
     {
         foreach (var (kennung, typ) in new[] { ("1-46-1", "HLF20"), ("1-23-1", "TLF3000") })
-            Collections.Create(shell.Server.State, Collections.Info("fahrzeug"), new JsonObject { ["fahrzeug_kennung"] = kennung, ["fahrzeug_typ"] = typ });
+            Collections.Create(shell.Server.State, Collections.Info("fahrzeug"), new JsonObject { ["fahrzeug_kennung"] = kennung, ["fahrzeug_typ"] = typ, ["ortswehr_id"] = 1 });
+        Collections.Create(shell.Server.State, Collections.Info("ortswehr"), new JsonObject { ["ortswehr_name"] = "Nord" });
         shell.Run([.. CreatePlan("AAO Nord"),
             "click ◈ Schadenarten", "B1", "Kleinbrand", "Brandbekämpfung", "OK", "click ◈ Schadenarten", "TH1", "Verkehrsunfall", "Technische Hilfe", "OK",
             "click ⌖ Geltungsbereiche", "Standard", "Default", "OK", "OK", "click ◷ Zeiträume", "type Bezeichnung Ganztags", "click Speichern", "OK",
@@ -157,7 +158,7 @@ public class ShellAlarmRulesTests
     }
 
     [Fact]
-    public async Task AVehicleOutageTakesTheReplacementIntoTheActiveMatrixUntilItIsCancelled()
+    public async Task AVehicleOutageTakesTheReplacementIntoTheActiveMatrixUntilItIsCancelledAndAStationOutageLeavesOrDropsItsVehicles()
     {
         await using var shell = await OpenPlanWithCatalogsAsync();
         shell.Run([.. AddRule("Kleinbrand"), .. Publish()]);
@@ -176,6 +177,11 @@ public class ShellAlarmRulesTests
         page = shell.Run("OK", "click ↻  Ausfälle & Ersatz", "Override-Verwaltung", "Aktiv", "Ausfall 1-46-1 · Active", "Stornieren", "Fahrzeug wieder da", "Bestätigen", "click ↻ Aktualisieren");
         Assert.Matches(@"Label: HLF20\s+Label: 1\. 1-46-1\s+Label: 1/5\s+Label: AGT\s+Label: Verfügbar", page);
         Assert.Equal("Cancelled", Json.Text(Held(shell, "aao/overrides").Single()["status"]));
+
+        page = shell.Run("click ↻  Ausfälle & Ersatz", "Wachen-/Ortswehrausfall", "Nord", "OK", "OK", "Unavailable", "Unwetter", "Keine", "Keine", "Kein Ersatz", "Unterdrücken");
+        Assert.Contains("Fahrzeuge: 2\n  Regeln: 1\n  Positionen: 2\n  Ersatz: 0\n  Unterdrückt: 1\n  Unaufgelöst: 1", page);
+        page = shell.Run("Verbindlich übernehmen");
+        Assert.Matches(@"List: 1 items\s+\[0\]\s+Label: HLF20\s+Label: 1\. KEIN ERSATZ", page);
     }
 
     [Fact]
