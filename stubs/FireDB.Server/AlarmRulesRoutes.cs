@@ -247,7 +247,7 @@ public static class AlarmRulesRoutes
                 state.Collection("aao/overrides").Add(new JsonObject
                 {
                     ["aao_override_id"] = id, ["aao_id"] = body["aao_id"]?.DeepClone(), ["display_name"] = vehicle is null ? $"Ausfall Ortswehr {body["organization_id"]}" : $"Ausfall {vehicle["fahrzeug_kennung"]}",
-                    ["status"] = "Active", ["revision_number"] = 1, ["valid_from"] = body["valid_from"]?.DeepClone(), ["valid_until"] = body["valid_until"]?.DeepClone(),
+                    ["status"] = "Active", ["revision_number"] = "1", ["valid_from"] = body["valid_from"]?.DeepClone(), ["valid_until"] = body["valid_until"]?.DeepClone(),
                     ["availability_state"] = body["availability_state"]?.DeepClone(), ["reason"] = body["reason"]?.DeepClone(), ["actions"] = actions,
                 });
                 return Results.Json(new JsonObject { ["override_id"] = id, ["availability_vehicle_ids"] = preview["affected_vehicle_snapshot"]!.DeepClone(), ["status"] = "Committed" });
@@ -270,6 +270,23 @@ public static class AlarmRulesRoutes
         {
             var body = await Json.ReadObjectAsync(r);
             return Locked(state, () => Render(state, body) is { } model ? Results.File(RenderPdf(model, Json.Text(body["paper_size"])), "application/pdf") : Results.NotFound());
+        });
+        // What a recorded outage changes; a revision takes over from its valid_from, the outage before it ends there.
+        api.MapPost("/api/v1/aao/overrides/{id}/preview", (string id) => Locked(state, () =>
+            Entry(state, "overrides", id) is { } outage ? Results.Json(Preview(state, PlanOf(outage))) : Results.NotFound()));
+        api.MapPost("/api/v1/aao/overrides/{id}/revisions", async (string id, HttpRequest r) =>
+        {
+            var from = Time((await Json.ReadObjectAsync(r))["valid_from"]);
+            return Locked(state, () =>
+            {
+                if (Entry(state, "overrides", id) is not { } outage) return Results.NotFound();
+                if (from >= Time(outage["valid_until"])) return Problem(422, "AaoRevisionAfterEnd", "Die Revision muss vor dem Ende des Ausfalls beginnen.");
+                var revision = Copy(outage, "aao_override_id");
+                (revision["revision_number"], revision["valid_from"], revision["status"]) = ((int.Parse(Json.Text(outage["revision_number"])!) + 1).ToString(), from.ToString("O"), from <= DateTimeOffset.Now ? "Active" : "Scheduled");
+                (outage["valid_until"], outage["status"]) = (from.ToString("O"), "Expired");
+                state.Collection("aao/overrides").Add(revision);
+                return Results.Json(revision.DeepClone(), statusCode: 201);
+            });
         });
         // Cancelling an outage ends its effect; it stays in the history.
         api.MapPost("/api/v1/aao/overrides/{id}/cancel", async (string id, HttpRequest r) =>
@@ -596,7 +613,7 @@ public static class AlarmRulesRoutes
                 else if (target >= 0) list.RemoveAt(target);
             }
         }
-        var outages = state.Collection("aao/overrides").Where(o => Json.Text(o["aao_id"]) == aaoId && Json.Text(o["status"]) == "Active" && Time(o["valid_from"]) <= at && Time(o["valid_until"]) > at).ToList();
+        var outages = state.Collection("aao/overrides").Where(o => Json.Text(o["aao_id"]) == aaoId && Json.Text(o["status"]) != "Cancelled" && Time(o["valid_from"]) <= at && Time(o["valid_until"]) > at).ToList();
         var positions = new JsonArray();
         foreach (var (p, rule) in list)
         {
@@ -640,17 +657,30 @@ public static class AlarmRulesRoutes
         };
     }
 
+    /// <summary>A recorded outage as the plan it was committed from: its vehicles, replacements and suppressions.</summary>
+    private static JsonObject PlanOf(JsonObject outage)
+    {
+        var actions = outage["actions"]!.AsArray();
+        return new JsonObject
+        {
+            ["aao_override_id"] = outage["aao_override_id"]!.DeepClone(), ["aao_id"] = outage["aao_id"]?.DeepClone(), ["valid_from"] = outage["valid_from"]?.DeepClone(), ["valid_until"] = outage["valid_until"]?.DeepClone(),
+            ["vehicle_ids"] = new JsonArray(actions.Select(a => a!["target_vehicle_id"]?.DeepClone()).ToArray()),
+            ["replacements"] = new JsonObject(actions.Where(a => Json.Text(a!["action_type"]) != "Suppress").Select(a => KeyValuePair.Create(Json.Text(a!["target_vehicle_id"])!, a["replacement_vehicle_id"]?.DeepClone()))),
+            ["suppressed_vehicle_ids"] = new JsonArray(actions.Where(a => Json.Text(a!["action_type"]) == "Suppress").Select(a => a!["target_vehicle_id"]?.DeepClone()).ToArray()),
+        };
+    }
+
     /// <summary>What an outage touches in the version in force: its vehicle (or the station's vehicles), the rules and positions holding them; an overlapping active outage of a vehicle is a conflict.</summary>
     private static JsonObject Preview(ServerState state, JsonObject plan)
     {
         var aaoId = Json.Text(plan["aao_id"])!;
         var (from, until) = (Time(plan["valid_from"]), Time(plan["valid_until"]));
-        var vehicles = plan["vehicle_id"] is { } vehicle ? [Json.Text(vehicle)] : state.Collection("fahrzeug").Where(f => Json.Text(f["ortswehr_id"]) == Json.Text(plan["organization_id"])).Select(f => Json.Text(f["fahrzeug_id"])).ToList();
+        var vehicles = plan["vehicle_ids"] is JsonArray ids ? ids.Select(Json.Text).ToList() : plan["vehicle_id"] is { } vehicle ? [Json.Text(vehicle)] : state.Collection("fahrzeug").Where(f => Json.Text(f["ortswehr_id"]) == Json.Text(plan["organization_id"])).Select(f => Json.Text(f["fahrzeug_id"])).ToList();
         var rules = RulesOf(state, Json.Text(InForce(state, aaoId, from)?["aao_version_id"])).ToList();
         var positions = rules.SelectMany(x => PositionsOf(state, Json.Text(x["aao_rule_id"]))).Where(p => vehicles.Contains(Json.Text(p["fahrzeug_id"]))).ToList();
         var replacements = plan["replacements"] as JsonObject ?? [];
         var suppressed = (plan["suppressed_vehicle_ids"] as JsonArray ?? []).Select(Json.Text).ToHashSet();
-        var conflicts = state.Collection("aao/overrides").Where(o => Json.Text(o["aao_id"]) == aaoId && Json.Text(o["status"]) == "Active" && Time(o["valid_from"]) < until && Time(o["valid_until"]) > from)
+        var conflicts = state.Collection("aao/overrides").Where(o => Json.Text(o["aao_id"]) == aaoId && Json.Text(o["status"]) != "Cancelled" && Json.Text(o["aao_override_id"]) != Json.Text(plan["aao_override_id"]) && Time(o["valid_from"]) < until && Time(o["valid_until"]) > from)
             .SelectMany(o => o["actions"]!.AsArray().Where(a => vehicles.Contains(Json.Text(a!["target_vehicle_id"])))
             .Select(a => (JsonNode)new JsonObject { ["code"] = "AaoOverrideOverlap", ["message"] = $"Für {o["display_name"]} ist im Zeitraum bereits ein Ausfall erfasst.", ["entity_type"] = "Override", ["entity_id"] = o["aao_override_id"]!.DeepClone() })).ToArray();
         JsonArray Ids(IEnumerable<string?> ids) => new(ids.Distinct().Select(i => (JsonNode?)i).ToArray());

@@ -174,9 +174,14 @@ public class ShellAlarmRulesTests
         Assert.Contains("Für Ausfall 1-46-1 ist im Zeitraum bereits ein Ausfall erfasst.", shell.Run("Verbindlich übernehmen"));
         Assert.Single(Held(shell, "aao/overrides"));
 
-        page = shell.Run("OK", "click ↻  Ausfälle & Ersatz", "Override-Verwaltung", "Aktiv", "Ausfall 1-46-1 · Active", "Stornieren", "Fahrzeug wieder da", "Bestätigen", "click ↻ Aktualisieren");
+        string[] active = ["click ↻  Ausfälle & Ersatz", "Override-Verwaltung", "Aktiv", "Ausfall 1-46-1 · Active"];
+        Assert.Contains("Regeln: 1\n  Positionen: 1\n  Ersatz: 1\n  Unterdrückt: 0\n  Unaufgelöst: 0\n  Konflikte: 0", shell.Run(["OK", .. active, "Auswirkung prüfen"]));
+        Assert.Contains("Status Active · Revision 2", shell.Run(["OK", .. active, "Neue Revision", "OK", .. active]));
+        Assert.Equal(["Expired", "Active"], Held(shell, "aao/overrides").Select(o => Json.Text(o["status"])));
+
+        page = shell.Run("Stornieren", "Fahrzeug wieder da", "Bestätigen", "click ↻ Aktualisieren");
         Assert.Matches(@"Label: HLF20\s+Label: 1\. 1-46-1\s+Label: 1/5\s+Label: AGT\s+Label: Verfügbar", page);
-        Assert.Equal("Cancelled", Json.Text(Held(shell, "aao/overrides").Single()["status"]));
+        Assert.Equal(["Expired", "Cancelled"], Held(shell, "aao/overrides").Select(o => Json.Text(o["status"])));
 
         page = shell.Run("click ↻  Ausfälle & Ersatz", "Wachen-/Ortswehrausfall", "Nord", "OK", "OK", "Unavailable", "Unwetter", "Keine", "Keine", "Kein Ersatz", "Unterdrücken");
         Assert.Contains("Fahrzeuge: 2\n  Regeln: 1\n  Positionen: 2\n  Ersatz: 0\n  Unterdrückt: 1\n  Unaufgelöst: 1", page);
