@@ -200,6 +200,14 @@ public static class AlarmRulesRoutes
             });
         });
 
+        // What a special place's position may replace or remove: the positions of the damage type's standard rules in this version.
+        api.MapGet("/api/v1/aao/{aaoId}/versions/{versionId}/rules/{ruleId}/valid-targets", (string aaoId, string versionId, string ruleId) => Locked(state, () =>
+        {
+            if (RulesOf(state, versionId).FirstOrDefault(x => Json.Text(x["aao_rule_id"]) == ruleId) is not { } rule) return Results.NotFound();
+            return Results.Json(RulesOf(state, versionId).Where(x => Json.Text(x["schadenart_id"]) == Json.Text(rule["schadenart_id"]) && Json.Text(Row(state, x)["scope"]!["type"]) is null or "Default")
+                .SelectMany(x => PositionsOf(state, Json.Text(x["aao_rule_id"]))).Select(p => new JsonObject
+                { ["aao_position_id"] = p["aao_position_id"]!.DeepClone(), ["display_name"] = $"{p["sort_order"]}. {PositionRow(state, p)["vehicle_name"]}" }).ToList());
+        }));
         // What the AAO sends out at a time: the version in force then, its rules for the damage type, with the outages recorded for then.
         api.MapPost("/api/v1/aao/resolve", async (HttpRequest r) =>
         {

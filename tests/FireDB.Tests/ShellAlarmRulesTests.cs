@@ -100,6 +100,22 @@ public class ShellAlarmRulesTests
         Json.Text(Held(shell, "fahrzeug").Single(f => Json.Text(f["fahrzeug_id"]) == Json.Text(position["fahrzeug_id"]))["fahrzeug_kennung"]);
 
     [Fact]
+    public async Task ARuleForASpecialPlaceReplacesAPositionOfTheStandardRule()
+    {
+        await using var shell = await OpenPlanWithCatalogsAsync();
+        shell.Run([.. AddRule("Kleinbrand"), "click ▣  Besondere Orte", "Klinikum", "Krankenhaus", "Keiner", "Hauptstr.", "1", "12345", "Musterstadt", "OK", "Keine", "OK", "OK",
+            "click ⌖  Geltungsbereiche", "Klinikum-Bereich", "SpecificLocation", "Klinikum", "OK", "OK"]);
+        var page = shell.Run("click ▦  Matrix konfigurieren", "Regel hinzufügen", "Kleinbrand", "Ganztags", "Klinikum-Bereich", "Supplement", "Position hinzufügen", "Replace", "1-23-1 · TLF3000", "Keine", "Keine");
+        Assert.Contains("[1. 1-46-1] [2. 1-23-1] [Abbrechen]", page);
+        page = shell.Run("1. 1-46-1", "Speichern");
+        Assert.Matches(@"AAO – Besondere Orte / Gebäude\s+List: 1 items\s+\[0\]\s+Label: B1 – Kleinbrand[\s\S]*Label: 1\. 1-23-1\s+Label: Stärke nicht hinterlegt\s+Label: Keine Mindestqualifikation\s+Label: ERSETZT", page);
+        var place = Held(shell, "aao/einsatzorte").Single();
+        Assert.Equal(Json.Text(place["aao_einsatzort_id"]), Json.Text(Held(shell, "aao/geltungsbereiche").Single(g => Json.Text(g["name"]) == "Klinikum-Bereich")["aao_einsatzort_id"]));
+        var positions = Held(shell, "aao/positions");
+        Assert.Equal(Json.Text(positions[0]["position_lineage_id"]), Json.Text(positions.Single(p => Json.Text(p["merge_action"]) == "Replace")["target_lineage_id"]));
+    }
+
+    [Fact]
     public async Task AQualificationProfilesRequirementsShowInTheMatrixCell()
     {
         await using var shell = await OpenPlanWithCatalogsAsync();
