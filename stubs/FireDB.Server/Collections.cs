@@ -87,7 +87,6 @@ public static class Collections
         new("api/v1/access/function-area/catalog", "navigationId", IdKind.Text),
         new("api/v1/access/function-area/roles", "roleId", IdKind.Text),
         new("api/v1/shiftplanning/calendars", "calendar_id", IdKind.Uuid),
-        new("api/v1/aao", "aao_id", IdKind.Uuid),
         new("api/v1/access/role-assignments", "assignmentId", IdKind.Uuid),
         new("funkmelder-gruppen", "gruppe_id", IdKind.Uuid),
         new("jf-dienst/material-ausleihen", "ausleihe_id", IdKind.Uuid),
@@ -97,6 +96,8 @@ public static class Collections
         new("jf-dienst/dienst-fahrzeug-reservierungen", "reservierung_id", IdKind.Uuid),
         new("jf-dienst/lehrgang-fahrzeug-reservierungen", "reservierung_id", IdKind.Uuid),
         new("api/v1/access/role-permissions", "grantId", IdKind.Uuid),
+        new("mitglied-quavivel/catalog/qualifications", "id", IdKind.Uuid),
+        new("mitglied-quavivel/catalog/functions", "id", IdKind.Uuid),
     ];
 
     /// <summary>Query fields that page a list instead of filtering it; active_only=true keeps the objects not archived; own (the caller's own shift calendars) keeps all here; q keeps the objects holding each of its words.</summary>

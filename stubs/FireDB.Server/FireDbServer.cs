@@ -46,6 +46,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapBreathingProtection(state);
         api.MapDrinks(state);
         api.MapAccessAdministration(state);
+        api.MapAlarmRules(state);
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);
         app.MapGroup("").RequireHost($"*:{mailPort}").MapMail(state);
