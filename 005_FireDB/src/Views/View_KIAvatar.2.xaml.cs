@@ -298,6 +298,9 @@ public partial class View_KIAvatar : ContentView
 
     private async Task LoadVoiceTuningFromAssistantConfigAsync()
     {
+        // Without an assistant service folder there is no settings file: the defaults stay.
+        if (await GetAssistantServiceRootPathAsync() is null)
+            return;
         var configPath = await GetAssistantSettingsJsonPathAsync();
         var json = await File.ReadAllTextAsync(configPath);
 
