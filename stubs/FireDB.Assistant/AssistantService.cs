@@ -24,6 +24,8 @@ public sealed class AssistantService : IAsyncDisposable
     public JsonObject VoiceConfig { get; private set; } = new();
     public bool WakewordRunning { get; private set; }
     public List<JsonObject> Documents { get; } = [];
+    /// <summary>The action builder's rules, one per rule_id (saving under the same id replaces it).</summary>
+    public List<JsonObject> ActionRules { get; } = [];
     /// <summary>Each text turn: the text and the answer.</summary>
     public List<(string Text, string Answer)> Turns { get; } = [];
 
@@ -51,6 +53,29 @@ public sealed class AssistantService : IAsyncDisposable
         app.MapPost("/knowledge/project-manifest", (JsonObject body) => { ProjectManifest = body; return new { ok = true }; });
         app.MapPost("/knowledge/query", (JsonObject body) => Query(body));
 
+        app.MapGet("/knowledge/status", () => new { internal_document_count = Documents.Count, external_source_count = 0, app_workflow_count = 0 });
+        app.MapGet("/knowledge/internal-documents", () => Documents);
+        app.MapGet("/knowledge/external-sources", () => Array.Empty<object>());
+        app.MapGet("/knowledge/app-workflows", () => Array.Empty<object>());
+        app.MapPost("/knowledge/internal-documents", async (IFormFile file) =>
+        {
+            using var reader = new StreamReader(file.OpenReadStream());
+            var document = new JsonObject
+            {
+                ["id"] = Guid.NewGuid().ToString("N"), ["filename"] = file.FileName, ["size_bytes"] = file.Length,
+                ["status"] = "indexiert", ["created_utc"] = DateTime.UtcNow.ToString("O"), ["text"] = (await reader.ReadToEndAsync()).Replace("\r\n", "\n"),
+            };
+            Documents.Add(document);
+            return document;
+        }).DisableAntiforgery();
+        app.MapDelete("/knowledge/internal-documents/{id}", (string id) =>
+            Documents.RemoveAll(d => d["id"]?.ToString() == id) > 0 ? Results.Ok(new { ok = true }) : Results.NotFound(new { detail = "Dokument nicht gefunden." }));
+        app.MapPost("/knowledge/internal-documents/reindex", () => new
+        {
+            ok = true, documents_total = Documents.Count, documents_reindexed = Documents.Count, documents_failed = 0,
+            chunks_total = Documents.Sum(d => Chunks(d).Length),
+        });
+
         app.MapPost("/voice/test/manual-turn", (JsonObject body) => Turn(body["text"]?.GetValue<string>()));
         app.MapPost("/voice/wakeword/start", () => SetWakeword(true));
         app.MapPost("/voice/wakeword/stop", () => SetWakeword(false));
@@ -75,6 +100,16 @@ public sealed class AssistantService : IAsyncDisposable
         {
             FastPathReloads++;
             return new { success = true, message = $"{Rules().Count()} Regeln geladen.", config_path = "memory", document = FastPathRules };
+        });
+
+        app.MapGet("/action-builder/rules", () => new { success = true, config_path = "memory", rules = ActionRules });
+        app.MapPost("/action-builder/rules", (JsonObject rule) =>
+        {
+            if (string.IsNullOrWhiteSpace(rule["rule_id"]?.ToString()))
+                return Results.BadRequest(new { success = false, message = "rule_id fehlt." });
+            ActionRules.RemoveAll(r => r["rule_id"]?.ToString() == rule["rule_id"]!.ToString());
+            ActionRules.Add(rule);
+            return Results.Ok(new { success = true, message = "Regel gespeichert.", rules = ActionRules });
         });
     }
 
@@ -137,8 +172,7 @@ public sealed class AssistantService : IAsyncDisposable
         var words = query.ToLowerInvariant().Split([' ', '?', '!', '.', ','], StringSplitOptions.RemoveEmptyEntries).Where(w => w.Length > 2).ToArray();
         var max = (int?)body["maxHits"] ?? 3;
         var hits = Documents
-            .SelectMany(d => (d["text"]?.ToString() ?? "").Split("\n\n", StringSplitOptions.RemoveEmptyEntries)
-                .Select((chunk, index) => (Doc: d, Chunk: chunk.Trim(), Index: index, Score: words.Count(w => chunk.Contains(w, StringComparison.OrdinalIgnoreCase)))))
+            .SelectMany(d => Chunks(d).Select((chunk, index) => (Doc: d, Chunk: chunk, Index: index, Score: words.Count(w => chunk.Contains(w, StringComparison.OrdinalIgnoreCase)))))
             .Where(h => h.Score > 0)
             .OrderByDescending(h => h.Score)
             .Take(max)
@@ -154,6 +188,10 @@ public sealed class AssistantService : IAsyncDisposable
             hits = hits.Select(h => new { source_id = h.Doc["id"]?.ToString(), title = h.Doc["filename"]?.ToString(), snippet = h.Chunk, score = (double)h.Score }),
         };
     }
+
+    /// <summary>A document's paragraphs (split at blank lines).</summary>
+    private static string[] Chunks(JsonObject document)
+        => (document["text"]?.ToString() ?? "").Split("\n\n", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
     public async ValueTask DisposeAsync()
     {

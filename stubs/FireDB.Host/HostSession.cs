@@ -307,7 +307,8 @@ public sealed class HostSession : IDisposable
     {
         Quit();
         _ui.Dispose();
-        try { _app?.Dispose(); } catch (Exception) { /* the process ends with it */ }
+        // DisposeAsync: the app holds services that only dispose asynchronously (the assistant bridge listener)
+        try { _app?.DisposeAsync().AsTask().GetAwaiter().GetResult(); } catch (Exception) { /* the process ends with it */ }
     }
 
     // ---- dialogs (the host's keyed delegates) ----

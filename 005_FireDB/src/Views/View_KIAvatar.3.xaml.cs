@@ -267,7 +267,9 @@ public partial class View_KIAvatar : ContentView
                 "avatar.refresh",
                 "avatar.snapshot",
                 "avatar.apply_visual_settings",
-                "avatar.reset_visual_settings"
+                "avatar.reset_visual_settings",
+                // The client actions this view's own buttons run through the action bus.
+                "GoHome", "OpenAdmin", "OpenKIAvatar", "OpenMitgliederverwaltung"
             };
 
             // Booleans go out as bool.ToString() ("True"/"False"). The slider value uses the
