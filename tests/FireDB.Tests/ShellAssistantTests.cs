@@ -220,4 +220,31 @@ public class ShellAssistantTests
 
         Assert.Contains("Jedes Sprachmuster muss aktuell den Platzhalter {query} enthalten.", setting.Run("type EditorPatterns Zeige Mitglied", "click Speichern"));
     }
+
+    // The context a screen publishes can only narrow the global allow-list; an empty one narrows nothing.
+    [Fact]
+    public void ContextNarrowsTheAllowedActionsButNeverWidensThem()
+    {
+        var policy = new FireDB.Services.KIAvatar.AssistantClientAccessPolicy();
+        var context = new FireDB.KIAvatar.Context.ClientContextSnapshot { AllowedActions = ["GoHome", "Fliegen"] };
+        Assert.True(policy.IsActionAllowedInContext("gohome", context));
+        Assert.False(policy.IsActionAllowedInContext("OpenAdmin", context));
+        Assert.False(policy.IsActionAllowedInContext("Fliegen", context));
+        Assert.True(policy.IsActionAllowedInContext("OpenAdmin", new()));
+    }
+
+    // A service that answers but was started elsewhere counts as running and is not stopped from here.
+    [Fact]
+    public async Task RuntimeManagerLeavesAServiceStartedElsewhereRunning()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("firedb-test-").FullName);
+        await using var assistant = await AssistantService.StartAsync();
+        var manager = new FireDB.Services.KIAvatar.KIAvatarLocalRuntimeManager(new(), new());
+        await manager.InitializeAsync();
+        var state = await manager.StopAsync();
+        Assert.True(state.IsAssistantReachable);
+        Assert.True(state.IsProcessRunning);
+        Assert.False(state.IsManagedProcess);
+        Assert.Equal("Assistant erreichbar, Ollama nicht erreichbar.", state.StatusText);
+    }
 }
