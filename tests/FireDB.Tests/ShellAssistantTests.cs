@@ -221,6 +221,20 @@ public class ShellAssistantTests
         Assert.Contains("Jedes Sprachmuster muss aktuell den Platzhalter {query} enthalten.", setting.Run("type EditorPatterns Zeige Mitglied", "click Speichern"));
     }
 
+    [Fact]
+    public async Task VoiceProviderSettingsAreSavedToTheServiceAndLoadedBack()
+    {
+        await using var setting = await StartAtKIAvatarAsync();
+        Assert.Contains("Keine gültige Konfiguration erhalten. Standardwerte geladen.", setting.Run("click BtnOpenVoiceProviderSettings"));
+        var page = setting.Run("pick PickerSttEngine whisper_cpp", "pick PickerSttModel medium", "type EntrySttLanguage en", "click BtnSave");
+        Assert.Contains("Gespeichert. STT-Engine oder STT-Modell wurde geändert: Bitte lokale Runtime neu starten.", page);
+        Assert.Equal(("whisper_cpp", "medium", "en"), ((string?)setting.Assistant.VoiceConfig["stt_engine"], (string?)setting.Assistant.VoiceConfig["stt_model_name"], (string?)setting.Assistant.VoiceConfig["stt_language"]));
+
+        page = setting.Run("type EntrySttLanguage de", "click BtnLoad");
+        Assert.Contains("Konfiguration geladen: memory", page);
+        Assert.Contains("EntrySttLanguage: \"en\"", page);
+    }
+
     // The context a screen publishes can only narrow the global allow-list; an empty one narrows nothing.
     [Fact]
     public void ContextNarrowsTheAllowedActionsButNeverWidensThem()
