@@ -391,7 +391,7 @@ public sealed class ShiftTypeCatalogPage : ContentPage
             creating = false;
             // This reload runs inside the save button's RunAsync call, so it happens while busy is
             // set.
-            await LoadTypesAsync(selected?.ShiftTypeId);
+            await LoadTypesCoreAsync(selected?.ShiftTypeId);
             message.Text = "Änderungen wurden gespeichert.";
         }, "primary"));
         editor.Add(buttons);

@@ -10,7 +10,7 @@ public sealed class ShiftPlanningApiClient(HttpClient http):IShiftPlanningApiCli
     /// Web defaults give camelCase names on write. Case-insensitive matching on read lets payloads
     /// still bind when the server's casing differs from the property names.
     /// </summary>
-    private static readonly JsonSerializerOptions Json=new(JsonSerializerDefaults.Web){PropertyNameCaseInsensitive=true};
+    private static readonly JsonSerializerOptions Json=new(JsonSerializerDefaults.Web){PropertyNameCaseInsensitive=true,Converters={new Models.AtemschutzModels.FlexibleStringConverter()}};
     public async Task<ShiftExchangeOptions> GetExchangeOptionsAsync(Guid source,string type,int offset,CancellationToken ct)=>await Get<ShiftExchangeOptions>($"api/v1/shiftplanning/exchanges/options?source_assignment_id={source}&request_type={Q(type)}&offset={offset}&limit=25",ct);
     /// <summary>
     /// Status and type are left out when null or empty, so the server applies no filter for them.

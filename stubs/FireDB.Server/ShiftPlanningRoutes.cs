@@ -1,0 +1,155 @@
+// Stand-in for the FireDB server: the shift-planning routes the planner's client calls
+// (005 ShiftPlanningApiClient): calendars, their shift types and assignment roles. Each object
+// carries a version; a write's If-Match (W/"n") must name the stored version, else 409
+// version_conflict; codes are unique within a calendar; a role a shift type requires is not deleted.
+using System.Text.Json.Nodes;
+
+namespace FireDB.Server;
+
+public static class ShiftPlanningRoutes
+{
+    private const string Base = "/api/v1/shiftplanning";
+    private const string Calendars = "api/v1/shiftplanning/calendars", Types = "api/v1/shiftplanning/types", Roles = "api/v1/shiftplanning/assignment-roles",
+        Occurrences = "api/v1/shiftplanning/occurrences", Assignments = "api/v1/shiftplanning/assignments";
+
+    public static void Map(IEndpointRouteBuilder api, ServerState state)
+    {
+        api.MapGet(Base + "/calendars", () => Results.Json(Items(state, Calendars, _ => true)));
+        api.MapPost(Base + "/calendars", async (HttpRequest r) => Create(state, Calendars, "calendar_id", await Json.ReadObjectAsync(r), null));
+        api.MapPut(Base + "/calendars/{id}", async (string id, HttpRequest r) => Write(state, Calendars, "calendar_id", id, r, await Json.ReadObjectAsync(r)));
+        api.MapPost(Base + "/calendars/{id}/deactivate", (string id, HttpRequest r) => Write(state, Calendars, "calendar_id", id, r, new JsonObject { ["is_active"] = false }));
+        MapCatalog(api, state, "types", Types, "shift_type_id");
+        api.MapGet(Base + "/calendars/{calendar}/planner", (string calendar, DateTimeOffset start, DateTimeOffset end, string? status, string? shift_type_id) =>
+        {
+            lock (state.Gate)
+                return Results.Json(state.Collection(Occurrences)
+                    .Where(o => Json.Text(o["calendar_id"]) == calendar && (DateTimeOffset)o["starts_at_utc"]! < end && (DateTimeOffset)o["ends_at_utc"]! > start)
+                    .Where(o => (status ?? Json.Text(o["status"])) == Json.Text(o["status"]) && (shift_type_id ?? Json.Text(o["shift_type_id"])) == Json.Text(o["shift_type_id"]))
+                    .OrderBy(o => (DateTimeOffset)o["starts_at_utc"]!).Select(o => Summary(state, o)).ToList());
+        });
+        api.MapGet(Base + "/occurrences/{id}", (string id) => { lock (state.Gate) return Find(state, Occurrences, "occurrence_id", id) is { } o ? Results.Json(Detail(state, o)) : Refuse(404, "not_found"); });
+        api.MapPost(Base + "/occurrences", async (HttpRequest r) => Occurrence(state, Create(state, Occurrences, "occurrence_id", await Json.ReadObjectAsync(r), null)));
+        api.MapPut(Base + "/occurrences/{id}", async (string id, HttpRequest r) => Occurrence(state, Write(state, Occurrences, "occurrence_id", id, r, await Json.ReadObjectAsync(r))));
+        api.MapPost(Base + "/occurrences/{id}/cancel", (string id, HttpRequest r) => Occurrence(state, Write(state, Occurrences, "occurrence_id", id, r, new JsonObject { ["status"] = "cancelled" })));
+        MapCatalog(api, state, "assignment-roles", Roles, "assignment_role_id");
+    }
+
+    /// <summary>A calendar's shift types or assignment roles: list, create, change, delete.</summary>
+    private static void MapCatalog(IEndpointRouteBuilder api, ServerState state, string path, string route, string idField)
+    {
+        var items = $"{Base}/calendars/{{calendar}}/{path}";
+        api.MapGet(items, (string calendar) => Results.Json(Items(state, route, o => Json.Text(o["calendar_id"]) == calendar)));
+        api.MapPost(items, async (string calendar, HttpRequest r) => Create(state, route, idField, WithRequirements(state, await Json.ReadObjectAsync(r)), calendar));
+        api.MapPut(items + "/{id}", async (string id, HttpRequest r) => Write(state, route, idField, id, r, WithRequirements(state, await Json.ReadObjectAsync(r))));
+        api.MapDelete(items + "/{id}", (string id, HttpRequest r) =>
+        {
+            lock (state.Gate)
+            {
+                if (route == Roles && state.Collection(Types).Any(t => t["requirements"] is JsonArray a && a.Any(q => Json.Text(q?["assignment_role_id"]) == id)))
+                    return Refuse(409, "assignment_role_in_use");
+                var found = Find(state, route, idField, id);
+                if (found is null) return Refuse(404, "not_found");
+                if (Stale(found, r)) return Refuse(409, "version_conflict");
+                state.Collection(route).Remove(found);
+                return Results.NoContent();
+            }
+        });
+    }
+
+    /// <summary>A written occurrence answers with its detail.</summary>
+    private static IResult Occurrence(ServerState state, IResult written)
+    {
+        if (written is not IValueHttpResult { Value: JsonObject o }) return written;
+        lock (state.Gate) return Results.Json(Detail(state, o));
+    }
+
+    /// <summary>An occurrence with its calendar's and type's names, the type's required roles and the slots its assignments fill.</summary>
+    private static JsonObject Summary(ServerState state, JsonObject occurrence)
+    {
+        var o = (JsonObject)occurrence.DeepClone();
+        var calendar = Find(state, Calendars, "calendar_id", Json.Text(o["calendar_id"]));
+        var type = Find(state, Types, "shift_type_id", Json.Text(o["shift_type_id"]));
+        var assigned = state.Collection(Assignments).Where(a => Json.Text(a["occurrence_id"]) == Json.Text(o["occurrence_id"]) && Json.Text(a["status"]) != "removed").ToList();
+        var required = type?["requirements"] as JsonArray ?? [];
+        int requiredSlots = required.Sum(q => (int?)q?["required_count"] ?? 0);
+        int filled = required.Sum(q => Math.Min((int?)q?["required_count"] ?? 0, assigned.Count(a => Json.Text(a["assignment_role_id"]) == Json.Text(q?["assignment_role_id"]))));
+        o["calendar_name"] = Json.Text(calendar?["name"]);
+        o["calendar_time_zone"] = Json.Text(calendar?["time_zone"]);
+        o["shift_type_name"] = Json.Text(type?["name"]);
+        o["shift_type_color"] = Json.Text(type?["color"]);
+        o["required_roles"] = required.DeepClone();
+        o["assignment_count"] = assigned.Count;
+        o["required_slots"] = requiredSlots;
+        o["filled_slots"] = filled;
+        o["open_slots"] = requiredSlots - filled;
+        o["staffing_state"] = requiredSlots == 0 ? "unconfigured" : assigned.Count > requiredSlots ? "overstaffed" : filled == requiredSlots ? "complete" : filled == 0 ? "unfilled" : "partial";
+        return o;
+    }
+
+    private static JsonObject Detail(ServerState state, JsonObject occurrence)
+    {
+        var o = Summary(state, occurrence);
+        o["assignments"] = new JsonArray([.. state.Collection(Assignments).Where(a => Json.Text(a["occurrence_id"]) == Json.Text(o["occurrence_id"]) && Json.Text(a["status"]) != "removed").Select(a => a.DeepClone())]);
+        o["assignment_roles"] = new JsonArray([.. state.Collection(Roles).Where(r => Json.Text(r["calendar_id"]) == Json.Text(o["calendar_id"])).Select(r => r.DeepClone())]);
+        o["history"] ??= new JsonArray();
+        return o;
+    }
+
+    private static List<JsonNode> Items(ServerState state, string route, Func<JsonObject, bool> filter)
+    {
+        lock (state.Gate) return state.Collection(route).Where(filter).Select(o => o.DeepClone()).ToList();
+    }
+
+    private static IResult Create(ServerState state, string route, string idField, JsonObject body, string? calendar)
+    {
+        lock (state.Gate)
+        {
+            if (calendar is not null)
+            {
+                if (Find(state, Calendars, "calendar_id", calendar) is null) return Refuse(404, "not_found");
+                if (state.Collection(route).Any(o => Json.Text(o["calendar_id"]) == calendar && string.Equals(Json.Text(o["code"]), Json.Text(body["code"]), StringComparison.OrdinalIgnoreCase)))
+                    return Refuse(409, "duplicate_code");
+                body["calendar_id"] = calendar;
+            }
+            body[idField] = Guid.NewGuid().ToString("D");
+            body["is_active"] = true;
+            body["version"] = 1;
+            body.Remove("expected_version");
+            state.Collection(route).Add(body);
+            return Results.Json(body.DeepClone(), statusCode: 201);
+        }
+    }
+
+    /// <summary>Merges the fields into the stored object when If-Match names its version, and counts the version up.</summary>
+    private static IResult Write(ServerState state, string route, string idField, string id, HttpRequest request, JsonObject fields)
+    {
+        lock (state.Gate)
+        {
+            var found = Find(state, route, idField, id);
+            if (found is null) return Refuse(404, "not_found");
+            if (Stale(found, request)) return Refuse(409, "version_conflict");
+            fields.Remove("expected_version");
+            foreach (var (key, value) in fields.ToList())
+                if (key != idField) found[key] = value?.DeepClone();
+            found["version"] = (int?)found["version"] + 1;
+            return Results.Json(found.DeepClone());
+        }
+    }
+
+    /// <summary>A shift type's required roles carry the role's display name, as the planner shows them.</summary>
+    private static JsonObject WithRequirements(ServerState state, JsonObject body)
+    {
+        if (body["requirements"] is JsonArray requirements)
+            foreach (var q in requirements.OfType<JsonObject>())
+                q["display_name"] = Json.Text(Find(state, Roles, "assignment_role_id", Json.Text(q["assignment_role_id"]))?["display_name"]);
+        return body;
+    }
+
+    private static JsonObject? Find(ServerState state, string route, string idField, string? id) =>
+        state.Collection(route).FirstOrDefault(o => string.Equals(Json.Text(o[idField]), id, StringComparison.OrdinalIgnoreCase));
+
+    private static bool Stale(JsonObject found, HttpRequest request) =>
+        request.Headers.IfMatch.ToString() is { Length: > 0 } tag && tag.Replace("W/", "").Trim('"') != Json.Text(found["version"]);
+
+    private static IResult Refuse(int status, string reason) => Results.Json(new { detail = new { reasonCode = reason } }, statusCode: status);
+}

@@ -1,0 +1,64 @@
+using System.Text.Json.Nodes;
+using FireDB.Server;
+using Xunit;
+
+namespace FireDB.Tests;
+
+public class ShellShiftPlanningTests
+{
+    private const string Sp = "api/v1/shiftplanning/";
+
+    /// <summary>The server holds two stations; the admin logs in and opens the Schichtplan tile.</summary>
+    private static async Task<Shell> OpenAsync()
+    {
+        var shell = await Shell.StartAsync();
+        foreach (var name in new[] { "Nord", "Süd" })
+            Collections.Create(shell.Server.State, Collections.Info("ortswehr"), new JsonObject { ["ortswehr_name"] = name });
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Schichtplan"]);
+        return shell;
+    }
+
+    private static List<JsonObject> Held(Shell shell, string route) { lock (shell.Server.State.Gate) return [.. shell.Server.State.Collection(Sp + route)]; }
+
+    /// <summary>A calendar from the planner's first-run rail, two roles, and a shift type that requires both.</summary>
+    private static string[] SetUp(Shell shell, string calendar = "Plan Nord") =>
+    [
+        "click ShiftPlanning_CreateCalendar", "Nord", calendar,
+        "click ♟   Besetzungsrollen",
+        "click ShiftRoles_Create", "type ShiftRoles_Name Maschinist", "type ShiftRoles_Code MA", "click ShiftRoles_Save",
+        "click ShiftRoles_Create", "type ShiftRoles_Name Gruppenführer", "type ShiftRoles_Code GF", "click ShiftRoles_Save",
+    ];
+
+    [Fact]
+    public async Task CalendarsShiftTypesAndRolesAreCreated()
+    {
+        await using var shell = await OpenAsync();
+        var page = shell.Run(SetUp(shell));
+        Assert.Contains("Verfügbare Rollen · 2", page);
+        Assert.Equal(["MA", "GF"], Held(shell, "assignment-roles").Select(r => (string?)r["code"]));
+
+        // A second role under a code the calendar already has is refused.
+        page = shell.Run("click ShiftRoles_Create", "type ShiftRoles_Name Melder", "type ShiftRoles_Code ma", "click ShiftRoles_Save");
+        Assert.Contains("(duplicate_code)", page);
+        shell.Run("OK");
+        Assert.Equal(2, Held(shell, "assignment-roles").Count);
+
+        var roles = Held(shell, "assignment-roles").Select(r => (string?)r["assignment_role_id"]).ToList();
+        shell.Run("click ▤   Schichttypen", "click ShiftTypes_Create", "type ShiftTypes_Code TD");
+        Assert.Contains("Bezeichnung und eindeutiger Code sind erforderlich.", shell.Run("click ShiftTypes_Save"));
+        shell.Run("OK");
+        page = shell.Run("type ShiftTypes_Name Tagdienst", "type ShiftTypes_Duration 720", $"type ShiftTypes_Requirement_{roles[0]} 1", $"type ShiftTypes_Requirement_{roles[1]} 2", "click ShiftTypes_Save",
+            "click ShiftTypes_Create", "type ShiftTypes_Name Nachtdienst", "type ShiftTypes_Code ND", "click ShiftTypes_Save");
+        Assert.Contains("Tagdienst", page);
+        Assert.Contains("Nachtdienst", page);
+        var types = Held(shell, "types");
+        Assert.Equal(["TD", "ND"], types.Select(t => (string?)t["code"]));
+        Assert.Equal([1, 2], types[0]["requirements"]!.AsArray().Select(q => (int)q!["required_count"]!));
+        Assert.Equal("Gruppenführer", (string?)types[0]["requirements"]![1]!["display_name"]);
+
+        // A second calendar through the calendar catalog, at the other station.
+        page = shell.Run("click ▣   Kalender", "click ShiftCalendars_Create", "pick ShiftCalendars_Station Süd", "type ShiftCalendars_Name Plan Süd", "click ShiftCalendars_Save");
+        Assert.Contains("Verfügbare Kalender · 2", page);
+        Assert.Equal([(1, "Plan Nord"), (2, "Plan Süd")], Held(shell, "calendars").Select(c => ((int)c["ortswehr_id"]!, (string)c["name"]!)));
+    }
+}
