@@ -74,9 +74,6 @@ public static class AdminRoutes
     public static void MapShiftPlanning(this IEndpointRouteBuilder api, ServerState state)
     {
         ShiftPlanningRoutes.Map(api, state);
-        // The change feed: the stand-in records no changes, so every page is empty and the cursor stays.
-        api.MapGet("/api/v1/shiftplanning/changes", (string? cursor) =>
-            Results.Json(new { changes = Array.Empty<object>(), has_more = false, next_cursor = cursor ?? "0", access_stamp = "0" }));
         api.MapGet("/api/v1/shiftplanning/notifications/unread-count", () =>
         {
             lock (state.Gate)

@@ -10,10 +10,20 @@ public static class ShiftPlanningRoutes
 {
     private const string Base = "/api/v1/shiftplanning";
     private const string Calendars = "api/v1/shiftplanning/calendars", Types = "api/v1/shiftplanning/types", Roles = "api/v1/shiftplanning/assignment-roles",
-        Occurrences = "api/v1/shiftplanning/occurrences", Assignments = "api/v1/shiftplanning/assignments";
+        Occurrences = "api/v1/shiftplanning/occurrences", Assignments = "api/v1/shiftplanning/assignments", Changes = "api/v1/shiftplanning/changes", Series = "api/v1/shiftplanning/series";
 
     public static void Map(IEndpointRouteBuilder api, ServerState state)
     {
+        // The change feed: every write leaves a hint; the cursor is the number of hints read.
+        api.MapGet(Base + "/changes", (string? cursor) =>
+        {
+            lock (state.Gate)
+            {
+                var feed = state.Collection(Changes);
+                var from = Math.Min(int.TryParse(cursor, out var n) ? n : 0, feed.Count);
+                return Results.Json(new { changes = feed.Skip(from).Select(c => c.DeepClone()).ToList(), has_more = false, next_cursor = feed.Count.ToString(), access_stamp = "0" });
+            }
+        });
         api.MapGet(Base + "/calendars", () => Results.Json(Items(state, Calendars, _ => true)));
         api.MapPost(Base + "/calendars", async (HttpRequest r) => Create(state, Calendars, "calendar_id", await Json.ReadObjectAsync(r), null));
         api.MapPut(Base + "/calendars/{id}", async (string id, HttpRequest r) => Write(state, Calendars, "calendar_id", id, r, await Json.ReadObjectAsync(r)));
@@ -27,9 +37,23 @@ public static class ShiftPlanningRoutes
                     .Where(o => (status ?? Json.Text(o["status"])) == Json.Text(o["status"]) && (shift_type_id ?? Json.Text(o["shift_type_id"])) == Json.Text(o["shift_type_id"]))
                     .OrderBy(o => (DateTimeOffset)o["starts_at_utc"]!).Select(o => Summary(state, o)).ToList());
         });
+        api.MapGet(Base + "/calendars/{calendar}/series", (string calendar) => Results.Json(Items(state, Series, o => Json.Text(o["calendar_id"]) == calendar)));
+        api.MapGet(Base + "/series/{id}", (string id) => { lock (state.Gate) return Find(state, Series, "series_id", id) is { } o ? Results.Json(o) : Refuse(404, "not_found"); });
+        api.MapPost(Base + "/calendars/{calendar}/series", async (string calendar, HttpRequest r) =>
+        {
+            var created = Create(state, Series, "series_id", await Json.ReadObjectAsync(r), calendar);
+            if (created is not IValueHttpResult { Value: JsonObject series }) return created;
+            lock (state.Gate) return Results.Json(new { series, created = Generate(state, series), updated = 0, skipped = 0 }, statusCode: 201);
+        });
         api.MapGet(Base + "/occurrences/{id}", (string id) => { lock (state.Gate) return Find(state, Occurrences, "occurrence_id", id) is { } o ? Results.Json(Detail(state, o)) : Refuse(404, "not_found"); });
         api.MapPost(Base + "/occurrences", async (HttpRequest r) => Occurrence(state, Create(state, Occurrences, "occurrence_id", await Json.ReadObjectAsync(r), null)));
-        api.MapPut(Base + "/occurrences/{id}", async (string id, HttpRequest r) => Occurrence(state, Write(state, Occurrences, "occurrence_id", id, r, await Json.ReadObjectAsync(r))));
+        // A changed occurrence of a series becomes its exception.
+        api.MapPut(Base + "/occurrences/{id}", async (string id, HttpRequest r) =>
+        {
+            var fields = await Json.ReadObjectAsync(r);
+            lock (state.Gate) fields["is_series_exception"] = Json.Text(Find(state, Occurrences, "occurrence_id", id)?["series_id"]) is not null;
+            return Occurrence(state, Write(state, Occurrences, "occurrence_id", id, r, fields));
+        });
         api.MapPost(Base + "/occurrences/{id}/cancel", (string id, HttpRequest r) => Occurrence(state, Write(state, Occurrences, "occurrence_id", id, r, new JsonObject { ["status"] = "cancelled" })));
         MapCatalog(api, state, "assignment-roles", Roles, "assignment_role_id");
     }
@@ -51,9 +75,44 @@ public static class ShiftPlanningRoutes
                 if (found is null) return Refuse(404, "not_found");
                 if (Stale(found, r)) return Refuse(409, "version_conflict");
                 state.Collection(route).Remove(found);
+                Changed(state, route, found);
                 return Results.NoContent();
             }
         });
+    }
+
+    /// <summary>
+    /// A series' occurrences: from its start date, every interval-th day (daily) or on its weekdays of every
+    /// interval-th week (weekly), until its end date or count (at most 500, within two years), at its local
+    /// times in the calendar's time zone.
+    /// </summary>
+    private static int Generate(ServerState state, JsonObject series)
+    {
+        var calendar = Find(state, Calendars, "calendar_id", Json.Text(series["calendar_id"]));
+        var zone = TimeZoneInfo.FindSystemTimeZoneById(Json.Text(calendar?["time_zone"]) ?? "Europe/Berlin");
+        var start = DateOnly.Parse(Json.Text(series["start_local_date"])!);
+        var until = Json.Text(series["until_local_date"]) is { } u ? DateOnly.Parse(u) : start.AddDays(730);
+        int max = (int?)series["max_occurrences"] ?? 500, interval = Math.Max(1, (int?)series["recurrence_interval"] ?? 1);
+        var weekdays = (series["weekdays"] as JsonArray ?? []).Select(d => (int)d!).ToHashSet();
+        TimeOnly from = TimeOnly.Parse(Json.Text(series["start_local_time"])!), to = TimeOnly.Parse(Json.Text(series["end_local_time"])!);
+        int count = 0;
+        for (var day = start; day <= until && count < Math.Min(max, 500); day = day.AddDays(1))
+        {
+            int offset = day.DayNumber - start.DayNumber;
+            bool due = Json.Text(series["recurrence_kind"]) == "daily" ? offset % interval == 0
+                : weekdays.Contains(((int)day.DayOfWeek + 6) % 7) && (offset + ((int)start.DayOfWeek + 6) % 7) / 7 % interval == 0;
+            if (!due) continue;
+            var begins = TimeZoneInfo.ConvertTimeToUtc(day.ToDateTime(from), zone);
+            var ends = TimeZoneInfo.ConvertTimeToUtc(day.AddDays((int?)series["end_day_offset"] ?? 0).ToDateTime(to), zone);
+            Create(state, Occurrences, "occurrence_id", new JsonObject
+            {
+                ["calendar_id"] = Json.Text(series["calendar_id"]), ["shift_type_id"] = Json.Text(series["shift_type_id"]), ["title"] = Json.Text(series["name"]),
+                ["starts_at_utc"] = new DateTimeOffset(begins), ["ends_at_utc"] = new DateTimeOffset(ends), ["status"] = "published",
+                ["series_id"] = Json.Text(series["series_id"]), ["series_name"] = Json.Text(series["name"]),
+            }, null);
+            count++;
+        }
+        return count;
     }
 
     /// <summary>A written occurrence answers with its detail.</summary>
@@ -107,7 +166,7 @@ public static class ShiftPlanningRoutes
             if (calendar is not null)
             {
                 if (Find(state, Calendars, "calendar_id", calendar) is null) return Refuse(404, "not_found");
-                if (state.Collection(route).Any(o => Json.Text(o["calendar_id"]) == calendar && string.Equals(Json.Text(o["code"]), Json.Text(body["code"]), StringComparison.OrdinalIgnoreCase)))
+                if (Json.Text(body["code"]) is { } code && state.Collection(route).Any(o => Json.Text(o["calendar_id"]) == calendar && string.Equals(Json.Text(o["code"]), code, StringComparison.OrdinalIgnoreCase)))
                     return Refuse(409, "duplicate_code");
                 body["calendar_id"] = calendar;
             }
@@ -116,6 +175,7 @@ public static class ShiftPlanningRoutes
             body["version"] = 1;
             body.Remove("expected_version");
             state.Collection(route).Add(body);
+            Changed(state, route, body);
             return Results.Json(body.DeepClone(), statusCode: 201);
         }
     }
@@ -132,6 +192,7 @@ public static class ShiftPlanningRoutes
             foreach (var (key, value) in fields.ToList())
                 if (key != idField) found[key] = value?.DeepClone();
             found["version"] = (int?)found["version"] + 1;
+            Changed(state, route, found);
             return Results.Json(found.DeepClone());
         }
     }
@@ -143,6 +204,18 @@ public static class ShiftPlanningRoutes
             foreach (var q in requirements.OfType<JsonObject>())
                 q["display_name"] = Json.Text(Find(state, Roles, "assignment_role_id", Json.Text(q["assignment_role_id"]))?["display_name"]);
         return body;
+    }
+
+    /// <summary>The hint a write leaves in the change feed: its calendar, its occurrence and the read models it touched.</summary>
+    private static void Changed(ServerState state, string route, JsonObject o)
+    {
+        string[] models = route == Occurrences || route == Assignments ? ["planner", "detail", "own_shifts", "staffing"] : ["catalog"];
+        state.Collection(Changes).Add(new JsonObject
+        {
+            ["calendar_id"] = Json.Text(o["calendar_id"]),
+            ["occurrence_id"] = Json.Text(o["occurrence_id"]),
+            ["read_models"] = new JsonArray([.. models.Select(m => JsonValue.Create(m))]),
+        });
     }
 
     private static JsonObject? Find(ServerState state, string route, string idField, string? id) =>

@@ -61,4 +61,41 @@ public class ShellShiftPlanningTests
         Assert.Contains("Verfügbare Kalender · 2", page);
         Assert.Equal([(1, "Plan Nord"), (2, "Plan Süd")], Held(shell, "calendars").Select(c => ((int)c["ortswehr_id"]!, (string)c["name"]!)));
     }
+
+    /// <summary>Set-up, a shift type requiring one of each role, back to the planner (reloaded), and one single shift on 14.12.2026 08:00.</summary>
+    private static string[] WithShift(Shell shell)
+    {
+        shell.Run(SetUp(shell));
+        var roles = Held(shell, "assignment-roles").Select(r => (string?)r["assignment_role_id"]).ToList();
+        return ["click ▤   Schichttypen", "click ShiftTypes_Create", "type ShiftTypes_Name Tagdienst", "type ShiftTypes_Code TD",
+            $"type ShiftTypes_Requirement_{roles[0]} 1", $"type ShiftTypes_Requirement_{roles[1]} 1", "click ShiftTypes_Save",
+            "click ▦   Hauptseite", "click ShiftPlanning_All",
+            "click ShiftPlanning_Add", "Einzelschicht", "Frühdienst", "Tagdienst", "published", "12/14/2026 08:00", "yes"];
+    }
+
+    [Fact]
+    public async Task SingleShiftsAndASeriesAreCreatedAndOneOccurrenceIsChangedAndCancelled()
+    {
+        await using var shell = await OpenAsync();
+        shell.Run(WithShift(shell));
+        var page = shell.Run("click ShiftPlanning_Add", "Wiederkehrende Schicht", "Wache", "Tagdienst", "12/14/2026", "18:00", "Wöchentlich", "Jeden Woche", "Di,Do", "Nach Anzahl", "4");
+        Assert.Contains("Tue, 15.12.\n  Thu, 17.12.\n  Tue, 22.12.\n  Thu, 24.12.", page);
+        page = shell.Run("yes", "click ShiftPlanning_Next");
+        Assert.Contains("08:00–16:00 / Frühdienst / Tagdienst / Besetzung: 0/2 Slots · 2 offen · Unbesetzt", page);
+        Assert.Contains("18:00–02:00 / Wache / Tagdienst / ↻ Wache", page);
+        var shifts = Held(shell, "occurrences");
+        Assert.Equal(5, shifts.Count);
+        Assert.Equal(["2026-12-14T07:00:00+00:00", "2026-12-15T17:00:00+00:00", "2026-12-17T17:00:00+00:00", "2026-12-22T17:00:00+00:00", "2026-12-24T17:00:00+00:00"],
+            shifts.Select(o => ((DateTimeOffset)o["starts_at_utc"]!).ToString("yyyy-MM-ddTHH:mm:sszzz")));
+
+        // One occurrence of the series is moved to 19:00, another is cancelled.
+        var moved = (string)shifts[1]["occurrence_id"]!; var cancelled = (string)shifts[2]["occurrence_id"]!;
+        shell.Run($"click ShiftPlanning_Event_{moved}", "click ShiftPlanning_Edit", "Wache spät", "Tagdienst", "published", "12/15/2026 19:00", "yes");
+        page = shell.Run($"click ShiftPlanning_Event_{cancelled}", "click ShiftPlanning_Cancel", "yes");
+        Assert.Contains("19:00–03:00 / Wache spät / Tagdienst / ↻ Wache", page);
+        Assert.Contains("Status: cancelled", page);
+        shifts = Held(shell, "occurrences");
+        Assert.Equal(("Wache spät", "2026-12-15T18:00:00+00:00", true), ((string)shifts[1]["title"]!, (string)shifts[1]["starts_at_utc"]!, (bool)shifts[1]["is_series_exception"]!));
+        Assert.Equal(["published", "published", "cancelled", "published", "published"], shifts.Select(o => (string?)o["status"]));
+    }
 }
