@@ -10,7 +10,7 @@ public static class ShiftPlanningRoutes
 {
     private const string Base = "/api/v1/shiftplanning";
     private const string Calendars = "api/v1/shiftplanning/calendars", Types = "api/v1/shiftplanning/types", Roles = "api/v1/shiftplanning/assignment-roles",
-        Occurrences = "api/v1/shiftplanning/occurrences", Assignments = "api/v1/shiftplanning/assignments", Changes = "api/v1/shiftplanning/changes", Series = "api/v1/shiftplanning/series";
+        Occurrences = "api/v1/shiftplanning/occurrences", Assignments = "api/v1/shiftplanning/assignments", Changes = "api/v1/shiftplanning/changes", Series = "api/v1/shiftplanning/series", Availability = "api/v1/shiftplanning/availability";
 
     public static void Map(IEndpointRouteBuilder api, ServerState state)
     {
@@ -56,7 +56,56 @@ public static class ShiftPlanningRoutes
         });
         api.MapPost(Base + "/occurrences/{id}/cancel", (string id, HttpRequest r) => Occurrence(state, Write(state, Occurrences, "occurrence_id", id, r, new JsonObject { ["status"] = "cancelled" })));
         MapCatalog(api, state, "assignment-roles", Roles, "assignment_role_id");
+        foreach (var own in new[] { false, true })
+            MapAvailability(api, state, own);
     }
+
+    /// <summary>
+    /// Internal availability: a member's own entries (/me, origin self) or the service's absences for a member
+    /// (origin service); lists page what overlaps the window; removing deactivates; conflicts are a member's
+    /// assigned shifts that an active absence overlaps.
+    /// </summary>
+    private static void MapAvailability(IEndpointRouteBuilder api, ServerState state, bool own)
+    {
+        var path = Base + "/availability" + (own ? "/me" : "");
+        Func<JsonObject, bool> Mine(HttpRequest r) => o => !own || Json.Text(o["member_id"]) == Json.Text(ShellRoutes.CurrentUser(state, r)?["mitglied_id"]);
+        api.MapGet(path, (HttpRequest r, DateTimeOffset start, DateTimeOffset end, int? offset) =>
+            Page(Items(state, Availability, o => Mine(r)(o) && (DateTimeOffset)o["start_utc"]! < end && (DateTimeOffset)o["end_utc"]! > start), offset));
+        api.MapPost(path, async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            if ((DateTimeOffset)body["end_utc"]! <= (DateTimeOffset)body["start_utc"]!) return Refuse(422, "invalid_range");
+            body["origin"] = own ? "self" : "service";
+            lock (state.Gate)
+            {
+                var member = own ? ShellRoutes.CurrentUser(state, r) : state.FindUserById(Json.Text(body["member_id"]));
+                if (member is null) return Refuse(422, "member_not_found");
+                body["member_id"] = Json.Text(member["mitglied_id"]);
+                body["station_id"] = int.TryParse(Json.Field(member, "ortswehr_id"), out var station) ? station : 0;
+            }
+            return Create(state, Availability, "availability_id", body, null);
+        });
+        api.MapPut(path + "/{id}", async (string id, HttpRequest r) => Write(state, Availability, "availability_id", id, r, await Json.ReadObjectAsync(r)));
+        api.MapDelete(path + "/{id}", (string id, HttpRequest r) => Write(state, Availability, "availability_id", id, r, new JsonObject { ["is_active"] = false }));
+        api.MapGet(path + "/conflicts", (HttpRequest r, DateTimeOffset start, DateTimeOffset end, int? offset) =>
+        {
+            lock (state.Gate)
+                return Page([.. from a in state.Collection(Availability).Where(Mine(r))
+                                where Json.Text(a["is_active"]) == "true" && Json.Text(a["status"]) == "unavailable" && (DateTimeOffset)a["start_utc"]! < end && (DateTimeOffset)a["end_utc"]! > start
+                                from s in state.Collection(Assignments).Where(s => Json.Text(s["member_id"]) == Json.Text(a["member_id"]) && Json.Text(s["status"]) == "assigned")
+                                let o = Find(state, Occurrences, "occurrence_id", Json.Text(s["occurrence_id"]))
+                                where o is not null && (DateTimeOffset)o["starts_at_utc"]! < (DateTimeOffset)a["end_utc"]! && (DateTimeOffset)o["ends_at_utc"]! > (DateTimeOffset)a["start_utc"]!
+                                select (JsonNode)new JsonObject
+                                {
+                                    ["member_id"] = Json.Text(a["member_id"]), ["availability_id"] = Json.Text(a["availability_id"]), ["availability_version"] = a["version"]?.DeepClone(),
+                                    ["assignment_id"] = Json.Text(s["assignment_id"]), ["occurrence_id"] = Json.Text(o["occurrence_id"]), ["occurrence_title"] = Json.Text(o["title"]),
+                                    ["coverage_state"] = "replacement_needed", ["resolution_status"] = "open",
+                                }], offset);
+        });
+    }
+
+    private static IResult Page(List<JsonNode> items, int? offset) =>
+        Results.Json(new { total = items.Count, offset = offset ?? 0, limit = 25, items = items.Skip(offset ?? 0).Take(25).ToList() });
 
     /// <summary>A calendar's shift types or assignment roles: list, create, change, delete.</summary>
     private static void MapCatalog(IEndpointRouteBuilder api, ServerState state, string path, string route, string idField)
@@ -170,7 +219,7 @@ public static class ShiftPlanningRoutes
                     return Refuse(409, "duplicate_code");
                 body["calendar_id"] = calendar;
             }
-            body[idField] = Guid.NewGuid().ToString("D");
+            if (Json.Text(body[idField]) is null) body[idField] = Guid.NewGuid().ToString("D");
             body["is_active"] = true;
             body["version"] = 1;
             body.Remove("expected_version");

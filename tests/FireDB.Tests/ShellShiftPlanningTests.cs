@@ -98,4 +98,30 @@ public class ShellShiftPlanningTests
         Assert.Equal(("Wache spät", "2026-12-15T18:00:00+00:00", true), ((string)shifts[1]["title"]!, (string)shifts[1]["starts_at_utc"]!, (bool)shifts[1]["is_series_exception"]!));
         Assert.Equal(["published", "published", "cancelled", "published", "published"], shifts.Select(o => (string?)o["status"]));
     }
+
+    private static string[] Availability(string day, string from, string to, string status) =>
+        ["click InternalAvailability_New", $"type Availability_StartDate {day}", $"type Availability_StartTime {from}", $"type Availability_EndDate {day}", $"type Availability_EndTime {to}",
+         $"pick Availability_Status {status}", "click InternalAvailability_Save"];
+
+    [Fact]
+    public async Task AMemberRecordsAvailabilityAndThePlannerSeesIt()
+    {
+        await using var shell = await OpenAsync();
+        shell.Run("click ShiftPlanning_CreateCalendar", "Nord", "Plan Nord", "click ShiftPlanning_InternalAvailability");
+        var page = shell.Run([.. Availability("2026-12-14", "06:00", "12:00", "Nicht verfügbar"), "Speichern"]);
+        Assert.Contains("0 Überschneidungen.", page);
+        page = shell.Run(["click InternalAvailability_List", .. Availability("2026-12-15", "08:00", "16:00", "Verfügbar"), "click InternalAvailability_List"]);
+        Assert.Contains("15.12.2026 08:00–15.12.2026 16:00", page);
+        var held = Held(shell, "availability");
+        Assert.Equal(["unavailable", "available"], held.Select(a => (string?)a["status"]));
+        Assert.All(held, a => Assert.Equal((string?)shell.Server.State.Admin!["mitglied_id"], (string?)a["member_id"]));
+
+        // The planner's absences list shows both, marked as declared by the member; a service absence needs a member.
+        page = shell.Run("click InternalAvailability_Close", "click ShiftPlanning_Absences", "click InternalAvailability_Range", "type Availability_RangeStart 2026-12-01", "type Availability_RangeEnd 2026-12-31", "click InternalAvailability_ApplyRange");
+        Assert.Contains("14.12.2026 06:00–14.12.2026 12:00 · Intern nicht verfügbar · aktiv", page);
+        Assert.Contains("15.12.2026 08:00–15.12.2026 16:00", page);
+        Assert.Contains("selbst erklärt", page);
+        Assert.Contains("Vorhandene Mitglied-ID eingeben.", shell.Run(Availability("2026-12-16", "08:00", "16:00", "Nicht verfügbar")));
+        Assert.Equal(2, Held(shell, "availability").Count);
+    }
 }

@@ -26,8 +26,12 @@ public sealed class AccessContextService : IAccessContextService
     {
         var me = await _client.GetMeAsync(cancellationToken);
         if (me is null) { Clear(); return; }
-        _allowed = new HashSet<string>(me.AllowedTargets ?? Array.Empty<string>(), StringComparer.Ordinal);
-        IsSystemAdmin = me.Roles?.Contains("system.admin", StringComparer.Ordinal) == true;
+        var allowed = new HashSet<string>(me.AllowedTargets ?? Array.Empty<string>(), StringComparer.Ordinal);
+        var admin = me.Roles?.Contains("system.admin", StringComparer.Ordinal) == true;
+        // The periodic refresh finds the same access most times; only a difference is a change.
+        if (IsLoaded && allowed.SetEquals(_allowed) && admin == IsSystemAdmin && PolicyRevision == me.AccessPolicyRevision) return;
+        _allowed = allowed;
+        IsSystemAdmin = admin;
         PolicyRevision = me.AccessPolicyRevision;
         IsLoaded = true;
         Changed?.Invoke(this, EventArgs.Empty);

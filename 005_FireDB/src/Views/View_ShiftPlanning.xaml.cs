@@ -86,7 +86,7 @@ public sealed partial class View_ShiftPlanning:ContentView,IDisposable
    Cancel();rail.Clear();this.add.IsVisible=access.CanAccess("firedb.shiftplanning.manage");
    // Without either read permission the view stops live updates and shows nothing further.
    if(!access.CanAccess("firedb.shiftplanning.read") && !access.CanAccess("firedb.shiftplanning.own.read")){DetachRefresh();return;}
-   NormalizeScope();await InitializeAsync();await RefreshNowAsync();
+   NormalizeScope();await InitializeAsync();
   }catch(ObjectDisposedException){}
  }
  private void NormalizeScope()
