@@ -10,7 +10,7 @@ public static class ShiftPlanningRoutes
 {
     private const string Base = "/api/v1/shiftplanning";
     private const string Calendars = "api/v1/shiftplanning/calendars", Types = "api/v1/shiftplanning/types", Roles = "api/v1/shiftplanning/assignment-roles",
-        Occurrences = "api/v1/shiftplanning/occurrences", Assignments = "api/v1/shiftplanning/assignments", Changes = "api/v1/shiftplanning/changes", Series = "api/v1/shiftplanning/series", Availability = "api/v1/shiftplanning/availability";
+        Occurrences = "api/v1/shiftplanning/occurrences", Assignments = "api/v1/shiftplanning/assignments", Changes = "api/v1/shiftplanning/changes", Series = "api/v1/shiftplanning/series", Availability = "api/v1/shiftplanning/availability", Notifications = "api/v1/shiftplanning/notifications";
 
     public static void Map(IEndpointRouteBuilder api, ServerState state)
     {
@@ -56,6 +56,23 @@ public static class ShiftPlanningRoutes
         });
         api.MapPost(Base + "/occurrences/{id}/cancel", (string id, HttpRequest r) => Occurrence(state, Write(state, Occurrences, "occurrence_id", id, r, new JsonObject { ["status"] = "cancelled" })));
         MapCatalog(api, state, "assignment-roles", Roles, "assignment_role_id");
+        // Notifications: each change of a shift leaves one, pointing at it; read one by one (with its version) or in a batch.
+        api.MapGet(Base + "/notifications", (bool? unread, int? offset) =>
+            Page([.. Items(state, Notifications, n => unread != true || Json.Text(n["is_read"]) != "true").AsEnumerable().Reverse()], offset));
+        api.MapGet(Base + "/notifications/{id}/target", (string id) => { lock (state.Gate) return Find(state, Notifications, "notification_id", id)?["target"] is { } t ? Results.Json(t.DeepClone()) : Refuse(404, "not_found"); });
+        api.MapPost(Base + "/notifications/{id}/read", (string id, HttpRequest r) => Write(state, Notifications, "notification_id", id, r, new JsonObject { ["is_read"] = true }));
+        api.MapPost(Base + "/notifications/read-batch", async (HttpRequest r) =>
+        {
+            var reads = (await Json.ReadObjectAsync(r))["notifications"] as JsonArray ?? [];
+            lock (state.Gate)
+            {
+                var found = reads.Select(n => (Item: Find(state, Notifications, "notification_id", Json.Text(n?["notification_id"])), Version: Json.Text(n?["expected_version"]))).ToList();
+                if (found.Any(n => n.Item is null || Json.Text(n.Item["version"]) != n.Version)) return Refuse(409, "version_conflict");
+                foreach (var (item, _) in found) { item!["is_read"] = true; item["version"] = (int?)item["version"] + 1; }
+                Changed(state, Notifications, new JsonObject());
+                return Results.Json(new { updated = found.Count });
+            }
+        });
         foreach (var own in new[] { false, true })
             MapAvailability(api, state, own);
     }
@@ -258,13 +275,20 @@ public static class ShiftPlanningRoutes
     /// <summary>The hint a write leaves in the change feed: its calendar, its occurrence and the read models it touched.</summary>
     private static void Changed(ServerState state, string route, JsonObject o)
     {
-        string[] models = route == Occurrences || route == Assignments ? ["planner", "detail", "own_shifts", "staffing"] : ["catalog"];
-        state.Collection(Changes).Add(new JsonObject
+        string[] models = route == Occurrences || route == Assignments ? ["planner", "detail", "own_shifts", "staffing"] : route == Notifications ? ["notifications"] : ["catalog"];
+        var hint = new JsonObject
         {
             ["calendar_id"] = Json.Text(o["calendar_id"]),
             ["occurrence_id"] = Json.Text(o["occurrence_id"]),
             ["read_models"] = new JsonArray([.. models.Select(m => JsonValue.Create(m))]),
-        });
+        };
+        state.Collection(Changes).Add(hint);
+        if (route == Occurrences)
+            state.Collection(Notifications).Add(new JsonObject
+            {
+                ["notification_id"] = Guid.NewGuid().ToString("D"), ["notification_type"] = Json.Text(o["status"]) == "cancelled" ? "OccurrenceCancelled" : "OccurrenceChanged",
+                ["created_at"] = DateTimeOffset.UtcNow, ["is_read"] = false, ["version"] = 1, ["target"] = hint.DeepClone(),
+            });
     }
 
     private static JsonObject? Find(ServerState state, string route, string idField, string? id) =>

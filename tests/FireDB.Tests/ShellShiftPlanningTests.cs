@@ -124,4 +124,24 @@ public class ShellShiftPlanningTests
         Assert.Contains("Vorhandene Mitglied-ID eingeben.", shell.Run(Availability("2026-12-16", "08:00", "16:00", "Nicht verfügbar")));
         Assert.Equal(2, Held(shell, "availability").Count);
     }
+
+    [Fact]
+    public async Task NotificationsFollowChangesAndAreMarkedRead()
+    {
+        await using var shell = await OpenAsync();
+        var page = shell.Run(WithShift(shell));
+        Assert.Contains("Hinweise (1)", page);
+        var shift = (string)Held(shell, "occurrences").Single()["occurrence_id"]!;
+        page = shell.Run("click ShiftPlanning_Next", $"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_Cancel", "yes");
+        Assert.Contains("Hinweise (2)", page);
+
+        var ids = Held(shell, "notifications").Select(n => (string)n["notification_id"]!).ToList();
+        page = shell.Run("click ShiftPlanning_Notifications", $"click ShiftNotifications_Read_{ids[0]}");
+        Assert.Contains("2 Hinweise", page);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(page, "· Ungelesen"));
+        page = shell.Run("click ShiftNotifications_Filter", $"check Notification_Select_{ids[1]}", "click ShiftNotifications_ReadBatch");
+        Assert.Contains("0 Hinweise", page);
+        Assert.All(Held(shell, "notifications"), n => Assert.Equal(true, (bool?)n["is_read"]));
+        Assert.Contains("Hinweise (0)", shell.Run("click ShiftNotifications_Close"));
+    }
 }
