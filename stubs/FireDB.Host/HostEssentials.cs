@@ -25,6 +25,7 @@ internal static class HostEssentials
         Set(typeof(Preferences), "SetDefault", new HostPreferences(Path.Combine(fileSystem.AppDataDirectory, "preferences.json")));
         Set(typeof(Launcher), "SetDefault", new HostLauncher());
         Set(typeof(Clipboard), "SetDefault", new HostClipboard());
+        Set(typeof(Share), "SetDefault", new HostShare());
         Set(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => ui.IsCurrent), (Action<Action>)(a => ui.Post(_ => a(), null)));
     }
 
@@ -45,6 +46,27 @@ internal sealed class HostLauncher : ILauncher
     {
         Console.Out.WriteLine("Opened: " + what);
         return Task.FromResult(true);
+    }
+}
+
+/// <summary>A file handed to Windows' share sheet is kept as a copy in the user's documents folder, printed as "Shared: ...".</summary>
+internal sealed class HostShare : IShare
+{
+    public Task RequestAsync(ShareTextRequest request) => Shared(request.Text);
+    public Task RequestAsync(ShareFileRequest request) => Keep(request.File);
+    public Task RequestAsync(ShareMultipleFilesRequest request) => Task.WhenAll(request.Files.Select(Keep));
+
+    private static Task Keep(ShareFile file)
+    {
+        var copy = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create), file.FileName);
+        File.Copy(file.FullPath, copy, overwrite: true);
+        return Shared(copy);
+    }
+
+    private static Task Shared(string what)
+    {
+        Console.Out.WriteLine("Shared: " + what);
+        return Task.CompletedTask;
     }
 }
 

@@ -79,8 +79,7 @@ public static class AdminRoutes
             lock (state.Gate)
                 return Results.Json(new { count = state.Collection("api/v1/shiftplanning/notifications").Count(n => Json.Text(n["is_read"]) != "true") });
         });
-        // No exchanges, availability conflicts or submitted times are held here: each inbox counts none, each box's page is empty.
-        api.MapGet("/api/v1/shiftplanning/inbox-counts", () => Results.Json(new { exchange_approval = 0, availability_conflicts = 0, submitted_times = 0 }));
+        // No exchanges are held here: each box's page is empty.
         // The AAO catalogs (damage types, time profiles, strengths, qualification profiles, locations, scopes): none are held here.
         api.MapGet("/api/v1/aao/catalogs", () => Results.Json(new { damage_types = Array.Empty<object>(), time_profiles = Array.Empty<object>(), strengths = Array.Empty<object>(), qualification_profiles = Array.Empty<object>(), locations = Array.Empty<object>(), scopes = Array.Empty<object>() }));
         api.MapGet("/api/v1/shiftplanning/exchanges", (int? offset, int? limit) => Results.Json(new { total = 0, offset = offset ?? 0, limit = limit ?? 25, items = Array.Empty<object>() }));

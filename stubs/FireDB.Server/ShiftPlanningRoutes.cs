@@ -10,7 +10,7 @@ public static class ShiftPlanningRoutes
 {
     private const string Base = "/api/v1/shiftplanning";
     private const string Calendars = "api/v1/shiftplanning/calendars", Types = "api/v1/shiftplanning/types", Roles = "api/v1/shiftplanning/assignment-roles",
-        Occurrences = "api/v1/shiftplanning/occurrences", Assignments = "api/v1/shiftplanning/assignments", Changes = "api/v1/shiftplanning/changes", Series = "api/v1/shiftplanning/series", Availability = "api/v1/shiftplanning/availability", Notifications = "api/v1/shiftplanning/notifications";
+        Occurrences = "api/v1/shiftplanning/occurrences", Assignments = "api/v1/shiftplanning/assignments", Changes = "api/v1/shiftplanning/changes", Series = "api/v1/shiftplanning/series", Availability = "api/v1/shiftplanning/availability", Notifications = "api/v1/shiftplanning/notifications", Times = "api/v1/shiftplanning/time-entries";
 
     public static void Map(IEndpointRouteBuilder api, ServerState state)
     {
@@ -74,7 +74,31 @@ public static class ShiftPlanningRoutes
             }
         });
         foreach (var own in new[] { false, true })
+        {
             MapAvailability(api, state, own);
+            MapTimes(api, state, own);
+        }
+        // The approver's inboxes: no exchanges are held here; submitted time entries are counted.
+        api.MapGet(Base + "/inbox-counts", () => { lock (state.Gate) return Results.Json(new { exchange_approval = 0, availability_conflicts = 0, submitted_times = state.Collection(Times).Count(e => Json.Text(e["status"]) == "submitted") }); });
+        api.MapPost(Base + "/time-entries/approve-batch", async (HttpRequest r) =>
+        {
+            var entries = (await Json.ReadObjectAsync(r))["entries"] as JsonArray ?? [];
+            lock (state.Gate)
+            {
+                var found = entries.Select(e => (Item: Find(state, Times, "entry_id", Json.Text(e?["entry_id"])), Version: Json.Text(e?["expected_version"]))).ToList();
+                if (found.Any(e => e.Item is null || Json.Text(e.Item["version"]) != e.Version || Json.Text(e.Item["status"]) != "submitted")) return Refuse(409, "version_conflict");
+                foreach (var (item, _) in found) Approve(item!);
+                return Results.Json(new { approved = found.Count });
+            }
+        });
+        // The approved entries of the window (kind and member filters) as CSV, one line each.
+        api.MapPost(Base + "/time-entries/export", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var rows = Approved(state, (DateTimeOffset)body["start"]!, (DateTimeOffset)body["end"]!, Json.Text(body["member_id"]), Json.Text(body["kind"]));
+            var lines = rows.Select(e => string.Join(';', Json.Text(e["entry_id"]), Json.Text(e["member_id"]), Json.Text(e["kind"]), Json.Text(e["actual_start_utc"]), Json.Text(e["actual_end_utc"]), Seconds(e)));
+            return Results.Text(string.Join("\n", lines.Prepend("entry_id;member_id;kind;start_utc;end_utc;seconds")) + "\n", "text/csv");
+        });
     }
 
     /// <summary>
@@ -120,6 +144,78 @@ public static class ShiftPlanningRoutes
                                 }], offset);
         });
     }
+
+    /// <summary>
+    /// Time entries: recorded as drafts by the member (/me) or for a member by the service; submitted, withdrawn,
+    /// approved or rejected by their actions (each with its version); the report sums the approved ones.
+    /// </summary>
+    private static void MapTimes(IEndpointRouteBuilder api, ServerState state, bool own)
+    {
+        var path = Base + "/time-entries" + (own ? "/me" : "");
+        Func<JsonObject, bool> Mine(HttpRequest r) => o => !own || Json.Text(o["member_id"]) == Json.Text(ShellRoutes.CurrentUser(state, r)?["mitglied_id"]);
+        api.MapGet(path, (HttpRequest r, DateTimeOffset start, DateTimeOffset end, int? offset, string? status, string? kind, string? member_id) =>
+            Page(Items(state, Times, o => Mine(r)(o) && (DateTimeOffset)o["actual_start_utc"]! < end && (DateTimeOffset)o["actual_end_utc"]! > start
+                && (status ?? Json.Text(o["status"])) == Json.Text(o["status"]) && (kind ?? Json.Text(o["kind"])) == Json.Text(o["kind"]) && (member_id ?? Json.Text(o["member_id"])) == Json.Text(o["member_id"])), offset));
+        api.MapGet(path + "/{id}", (string id) => { lock (state.Gate) return Find(state, Times, "entry_id", id) is { } o ? Results.Json(o) : Refuse(404, "not_found"); });
+        api.MapGet(path + "/report", (HttpRequest r, DateTimeOffset start, DateTimeOffset end, string? member_id, string? kind) =>
+        {
+            var rows = Approved(state, start, end, own ? Json.Text(ShellRoutes.CurrentUser(state, r)?["mitglied_id"]) : member_id, kind);
+            var spans = rows.Select(e => (From: Max((DateTimeOffset)e["actual_start_utc"]!, start), To: Min((DateTimeOffset)e["actual_end_utc"]!, end))).OrderBy(x => x.From).ToList();
+            double total = 0; var reach = DateTimeOffset.MinValue;
+            foreach (var (from, to) in spans) { var begin = Max(from, reach); if (to > begin) total += (to - begin).TotalSeconds; reach = Max(reach, to); }
+            return Results.Json(new { total_seconds = total, category_seconds = rows.GroupBy(e => Json.Text(e["kind"]) ?? "").ToDictionary(g => g.Key, g => g.Sum(Seconds)), approved_entry_count = rows.Count });
+        });
+        api.MapPost(path, async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var (start, end) = ((DateTimeOffset)body["actual_start_utc"]!, (DateTimeOffset)body["actual_end_utc"]!);
+            if (end <= start) return Refuse(422, "invalid_range");
+            lock (state.Gate)
+            {
+                var member = own ? ShellRoutes.CurrentUser(state, r) : state.FindUserById(Json.Text(body["member_id"]));
+                if (member is null) return Refuse(422, "member_not_found");
+                body["member_id"] = Json.Text(member["mitglied_id"]);
+                body["station_id"] = int.TryParse(Json.Field(member, "ortswehr_id"), out var station) ? station : 0;
+            }
+            body["status"] = "draft"; body["origin"] = own ? "self" : "service"; body["revision"] = 1; body["current_revision"] = 1;
+            body["deviation"] = new JsonObject { ["actual_seconds"] = (end - start).TotalSeconds };
+            return Create(state, Times, "entry_id", body, null);
+        });
+        api.MapPost(path + "/{id}/actions", async (string id, HttpRequest r) =>
+        {
+            var action = Json.Text((await Json.ReadObjectAsync(r))["action"]);
+            lock (state.Gate)
+            {
+                var entry = Find(state, Times, "entry_id", id);
+                var status = Json.Text(entry?["status"]);
+                string? next = (action, status) switch
+                {
+                    ("submit", "draft") => "submitted", ("withdraw", "draft" or "submitted") => "withdrawn",
+                    ("approve", "submitted") when !own => "approved", ("reject", "submitted") when !own => "rejected", _ => null,
+                };
+                if (entry is null || next is null) return entry is null ? Refuse(404, "not_found") : Refuse(409, "invalid_transition");
+                if (next == "approved") { if (Stale(entry, r)) return Refuse(409, "version_conflict"); Approve(entry); return Results.Json(entry.DeepClone()); }
+                return Write(state, Times, "entry_id", id, r, new JsonObject { ["status"] = next });
+            }
+        });
+    }
+
+    private static void Approve(JsonObject entry)
+    {
+        entry["status"] = "approved"; entry["approved_revision"] = entry["current_revision"]?.DeepClone(); entry["approved_at"] = DateTimeOffset.UtcNow;
+        entry["version"] = (int?)entry["version"] + 1;
+    }
+
+    private static List<JsonObject> Approved(ServerState state, DateTimeOffset start, DateTimeOffset end, string? member, string? kind)
+    {
+        lock (state.Gate)
+            return [.. state.Collection(Times).Where(e => Json.Text(e["status"]) == "approved" && (DateTimeOffset)e["actual_start_utc"]! < end && (DateTimeOffset)e["actual_end_utc"]! > start
+                && (member ?? Json.Text(e["member_id"])) == Json.Text(e["member_id"]) && (kind ?? Json.Text(e["kind"])) == Json.Text(e["kind"])).Select(e => (JsonObject)e.DeepClone())];
+    }
+
+    private static double Seconds(JsonObject e) => ((DateTimeOffset)e["actual_end_utc"]! - (DateTimeOffset)e["actual_start_utc"]!).TotalSeconds;
+    private static DateTimeOffset Max(DateTimeOffset a, DateTimeOffset b) => a > b ? a : b;
+    private static DateTimeOffset Min(DateTimeOffset a, DateTimeOffset b) => a < b ? a : b;
 
     private static IResult Page(List<JsonNode> items, int? offset) =>
         Results.Json(new { total = items.Count, offset = offset ?? 0, limit = 25, items = items.Skip(offset ?? 0).Take(25).ToList() });

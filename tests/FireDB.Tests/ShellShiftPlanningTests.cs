@@ -144,4 +144,35 @@ public class ShellShiftPlanningTests
         Assert.All(Held(shell, "notifications"), n => Assert.Equal(true, (bool?)n["is_read"]));
         Assert.Contains("Hinweise (0)", shell.Run("click ShiftNotifications_Close"));
     }
+
+    private static string[] Time(string day, string from, string to) =>
+        ["click TimeEvidence_New", $"type TimeEvidence_StartDate {day}", $"type TimeEvidence_StartTime {from}", $"type TimeEvidence_EndDate {day}", $"type TimeEvidence_EndTime {to}", "click TimeEvidence_Save"];
+
+    [Fact]
+    public async Task TimeEntriesAreRecordedSubmittedApprovedAndExported()
+    {
+        await using var shell = await OpenAsync();
+        shell.Run("click ShiftPlanning_CreateCalendar", "Nord", "Plan Nord", "click ShiftPlanning_TimeOwn");
+        shell.Run([.. Time("2026-12-10", "08:00", "12:30"), "click TimeEvidence_Submit", "yes", "click TimeEvidence_Back", .. Time("2026-12-11", "18:00", "20:00"), "click TimeEvidence_Submit", "yes"]);
+        Assert.Contains("Das Ende muss nach dem Beginn liegen.", shell.Run(["click TimeEvidence_Back", .. Time("2026-12-12", "10:00", "09:00")]));
+        var page = shell.Run("click TimeEvidence_Close", "Schließen");
+        Assert.Contains("Dienstzeiten freigeben (2)", page);
+        var entries = Held(shell, "time-entries").Select(e => (string)e["entry_id"]!).ToList();
+        Assert.Equal(2, entries.Count);
+
+        // The approver approves one alone and the other in a batch; the report sums them, the export holds both.
+        shell.Run("click ShiftPlanning_TimeAdmin", $"click TimeEvidence_Entry_{entries[0]}", "click TimeEvidence_Approve", "yes", "click TimeEvidence_Back",
+            $"check TimeEvidence_Select_{entries[1]}", "click TimeEvidence_Batch", "yes");
+        Assert.All(Held(shell, "time-entries"), e => Assert.Equal("approved", (string?)e["status"]));
+        Assert.Contains("Gesamtdienstzeit ohne Doppelzählung: 23400 Sekunden / 2 Nachweise", shell.Run("click TimeEvidence_Report").Replace("\n", " / "));
+        var documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
+        var before = Directory.GetFiles(documents, "Dienstzeiten_*.csv");
+        shell.Run("click TimeEvidence_BackReport", "click TimeEvidence_Export", "yes");
+        var csv = Directory.GetFiles(documents, "Dienstzeiten_*.csv").Except(before).Single();
+        var lines = File.ReadAllLines(csv);
+        File.Delete(csv);
+        Assert.Equal(3, lines.Length);
+        Assert.EndsWith(";standby;2026-12-10T07:00:00+00:00;2026-12-10T11:30:00+00:00;16200", lines[1]);
+        Assert.EndsWith(";7200", lines[2]);
+    }
 }
