@@ -10,7 +10,8 @@ public static class ShiftPlanningRoutes
 {
     private const string Base = "/api/v1/shiftplanning";
     private const string Calendars = "api/v1/shiftplanning/calendars", Types = "api/v1/shiftplanning/types", Roles = "api/v1/shiftplanning/assignment-roles",
-        Occurrences = "api/v1/shiftplanning/occurrences", Assignments = "api/v1/shiftplanning/assignments", Changes = "api/v1/shiftplanning/changes", Series = "api/v1/shiftplanning/series", Availability = "api/v1/shiftplanning/availability", Notifications = "api/v1/shiftplanning/notifications", Times = "api/v1/shiftplanning/time-entries";
+        Occurrences = "api/v1/shiftplanning/occurrences", Assignments = "api/v1/shiftplanning/assignments", Changes = "api/v1/shiftplanning/changes", Series = "api/v1/shiftplanning/series", Availability = "api/v1/shiftplanning/availability", Notifications = "api/v1/shiftplanning/notifications", Times = "api/v1/shiftplanning/time-entries",
+        Sources = "api/v1/shiftplanning/integrations", Mappings = "api/v1/shiftplanning/integration-mappings";
 
     public static void Map(IEndpointRouteBuilder api, ServerState state)
     {
@@ -73,6 +74,7 @@ public static class ShiftPlanningRoutes
                 return Results.Json(new { updated = found.Count });
             }
         });
+        MapIntegrations(api, state);
         foreach (var own in new[] { false, true })
         {
             MapAvailability(api, state, own);
@@ -198,6 +200,71 @@ public static class ShiftPlanningRoutes
                 return Write(state, Times, "entry_id", id, r, new JsonObject { ["status"] = next });
             }
         });
+    }
+
+    /// <summary>
+    /// Integration sources (created inactive, activated once a credential exists), their credential (rotated:
+    /// a new secret shown once, its generation counted up) and their identity mappings (an external identity to
+    /// an existing member, one active mapping per identity; removing deactivates). No events are received here.
+    /// </summary>
+    private static void MapIntegrations(IEndpointRouteBuilder api, ServerState state)
+    {
+        var path = Base + "/integrations";
+        api.MapGet(path, (int? offset) => Page(Items(state, Sources, _ => true), offset));
+        api.MapGet(path + "/{id}", (string id) => { lock (state.Gate) return Find(state, Sources, "source_id", id) is { } o ? Results.Json(o) : Refuse(404, "not_found"); });
+        api.MapPost(path, async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            body["is_active"] = false; body["credential_present"] = false; body["credential_generation"] = 0;
+            return Create(state, Sources, "source_id", body, null);
+        });
+        api.MapPut(path + "/{id}", async (string id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+                if (Json.Text(body["is_active"]) == "true" && Json.Text(Find(state, Sources, "source_id", id)?["credential_present"]) != "true") return Refuse(422, "credential_required");
+            body.Remove("station_id");
+            return Write(state, Sources, "source_id", id, r, body);
+        });
+        api.MapPost(path + "/{id}/credential", (string id, HttpRequest r, HttpResponse response) =>
+        {
+            lock (state.Gate)
+            {
+                var source = Find(state, Sources, "source_id", id);
+                if (source is null) return Refuse(404, "not_found");
+                if (Stale(source, r)) return Refuse(409, "version_conflict");
+                var generation = ((int?)source["credential_generation"] ?? 0) + 1;
+                source["credential_generation"] = generation; source["credential_present"] = true; source["version"] = (int?)source["version"] + 1;
+                source["credential_hash"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Json.Text(source["source_id"]) + generation)));
+                response.Headers["X-FireDB-Generation"] = generation.ToString();
+                return Results.Text(Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)));
+            }
+        });
+        api.MapGet(path + "/{id}/health", (string id) =>
+        {
+            lock (state.Gate)
+                return Find(state, Sources, "source_id", id) is { } o
+                    ? Results.Json(new { source_id = id, is_active = (bool?)o["is_active"] ?? false, adapter_health = Json.Text(o["credential_present"]) == "true" ? "waiting" : "no_credential", last_success_at = (DateTimeOffset?)null, last_error_code = (string?)null, credential_present = (bool?)o["credential_present"] ?? false })
+                    : Refuse(404, "not_found");
+        });
+        api.MapGet(path + "/{id}/unknown-identities", (int? offset) => Page([], offset));
+        api.MapGet(path + "/{id}/mappings", (string id, string? q, int? offset) =>
+            Page(Items(state, Mappings, m => Json.Text(m["source_id"]) == id && Json.Text(m["is_active"]) == "true" && (string.IsNullOrEmpty(q) || Json.Text(m["external_subject_id"])!.Contains(q, StringComparison.OrdinalIgnoreCase))), offset));
+        api.MapPut(path + "/{id}/mappings/{mapping}", async (string id, string mapping, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                if (state.FindUserById(Json.Text(body["member_id"])) is null) return Refuse(422, "member_not_found");
+                if (state.Collection(Mappings).Any(m => Json.Text(m["source_id"]) == id && Json.Text(m["mapping_id"]) != mapping && Json.Text(m["is_active"]) == "true"
+                        && string.Equals(Json.Text(m["external_subject_id"]), Json.Text(body["external_subject_id"]), StringComparison.OrdinalIgnoreCase)))
+                    return Refuse(422, "duplicate_identity");
+                if (Find(state, Mappings, "mapping_id", mapping) is not null) return Write(state, Mappings, "mapping_id", mapping, r, body);
+                body["mapping_id"] = mapping; body["source_id"] = id;
+                return Create(state, Mappings, "mapping_id", body, null);
+            }
+        });
+        api.MapDelete(path + "/{id}/mappings/{mapping}", (string mapping, HttpRequest r) => Write(state, Mappings, "mapping_id", mapping, r, new JsonObject { ["is_active"] = false }));
     }
 
     private static void Approve(JsonObject entry)

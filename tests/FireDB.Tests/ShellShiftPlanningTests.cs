@@ -175,4 +175,31 @@ public class ShellShiftPlanningTests
         Assert.EndsWith(";standby;2026-12-10T07:00:00+00:00;2026-12-10T11:30:00+00:00;16200", lines[1]);
         Assert.EndsWith(";7200", lines[2]);
     }
+
+    private static string[] Mapping(string identity, string member) =>
+        ["click Integration_NewMapping", $"type Integration_ExternalIdentity {identity}", $"type Integration_MemberId {member}", "click Integration_SaveMapping"];
+
+    [Fact]
+    public async Task AnIntegrationGetsMappingsAndItsCredentialIsRotated()
+    {
+        await using var shell = await OpenAsync();
+        shell.Run("click ShiftPlanning_CreateCalendar", "Nord", "Plan Nord", "click ShiftPlanning_Integrations",
+            "click Integration_New", "type Integration_Name Alarmierung Nord", "type Integration_Station 1", "click Integration_Save");
+        var first = shell.Run("click Integration_Rotate", "Rotieren");
+        Assert.Contains("Credentialgeneration 1.", first);
+        var second = shell.Run("click Integration_CredentialDone", "click Integration_Rotate", "Rotieren");
+        Assert.Contains("Credentialgeneration 2.", second);
+        string Secret(string page) => page.Split('\n').Single(l => l.StartsWith("Entry Integration_OneTimeCredential"));
+        Assert.NotEqual(Secret(first), Secret(second));
+        var source = Held(shell, "integrations").Single();
+        Assert.Equal((2, true), ((int)source["credential_generation"]!, (bool)source["credential_present"]!));
+
+        var admin = (string)shell.Server.State.Admin!["mitglied_id"]!;
+        var page = shell.Run([.. "click Integration_CredentialDone,click Integration_Mappings".Split(','), .. Mapping("ext-42", admin)]);
+        Assert.Contains($"ext-42 → {admin} · aktiv", page);
+        Assert.Contains("Die Änderung wurde abgelehnt: member_not_found", shell.Run(Mapping("ext-43", Guid.NewGuid().ToString())));
+        shell.Run("click Integration_ReloadMappings", "yes");
+        Assert.Contains("Die Änderung wurde abgelehnt: duplicate_identity", shell.Run(Mapping("EXT-42", admin)));
+        Assert.Equal([("ext-42", admin)], Held(shell, "integration-mappings").Select(m => ((string)m["external_subject_id"]!, (string)m["member_id"]!)));
+    }
 }
