@@ -236,11 +236,13 @@ public static class ShellRoutes
 
     private static List<Target> BuildCatalog()
     {
-        var fields = typeof(AccessTargets).GetFields().Where(f => f.IsLiteral).ToList();
-        var ids = fields.Select(f => (string)f.GetRawConstantValue()!).ToHashSet();
+        // The platform settings' target, which the full-screen colour scheme checks by name, beside AccessTargets' own.
+        var fields = typeof(AccessTargets).GetFields().Where(f => f.IsLiteral).Select(f => (Name: f.Name, Id: (string)f.GetRawConstantValue()!))
+            .Append((Name: "PlatformSettingsManage", Id: "firedb.platform.settings.manage")).ToList();
+        var ids = fields.Select(f => f.Id).ToHashSet();
         return fields.Select(f =>
         {
-            var id = (string)f.GetRawConstantValue()!;
+            var id = f.Id;
             var parent = ids.Where(p => id.StartsWith(p + ".", StringComparison.Ordinal)).MaxBy(p => p.Length);
             return new Target(id, f.Name, "FireDB", id.Split('.').ElementAtOrDefault(1) ?? "firedb", parent is null ? "Module" : "Action",
                 parent, true, ["Global"], IsAdminTarget(id));
@@ -249,7 +251,7 @@ public static class ShellRoutes
 
     private static bool IsAdminTarget(string id)
         => id.StartsWith(AccessTargets.Admin, StringComparison.Ordinal) || id.StartsWith("firedb.system.", StringComparison.Ordinal)
-           || id.StartsWith("firedb.view.admin.", StringComparison.Ordinal);
+           || id.StartsWith("firedb.view.admin.", StringComparison.Ordinal) || id.StartsWith("firedb.platform.", StringComparison.Ordinal);
 
     private static IResult Login(ServerState state, JsonObject user)
     {

@@ -75,6 +75,7 @@ public static class ShiftPlanningRoutes
             }
         });
         MapIntegrations(api, state);
+        MapFullscreenTheme(api, state);
         foreach (var own in new[] { false, true })
         {
             MapAvailability(api, state, own);
@@ -265,6 +266,41 @@ public static class ShiftPlanningRoutes
             }
         });
         api.MapDelete(path + "/{id}/mappings/{mapping}", (string mapping, HttpRequest r) => Write(state, Mappings, "mapping_id", mapping, r, new JsonObject { ["is_active"] = false }));
+    }
+
+    /// <summary>
+    /// The full-screen windows' colour scheme: a global one and one per view (view_key), each saved with its
+    /// tokens; a view that inherits shows the global tokens overlaid by its own; removing a view's scheme
+    /// lets it inherit again.
+    /// </summary>
+    private static void MapFullscreenTheme(IEndpointRouteBuilder api, ServerState state)
+    {
+        const string Themes = "api/v1/platform/settings/fullscreen-theme", Path = "/" + Themes;
+        JsonObject? Stored(string key) => state.Collection(Themes).FirstOrDefault(t => Json.Text(t["viewKey"]) == key);
+        JsonObject Theme(string key)
+        {
+            var own = Stored(key);
+            var inherits = key != "global" && (own is null || Json.Text(own["inheritsGlobal"]) == "true");
+            var effective = new JsonObject();
+            foreach (var source in new[] { inherits ? Stored("global") : null, own })
+                foreach (var (token, value) in source?["overrideTokens"] as JsonObject ?? [])
+                    effective[token] = value?.DeepClone();
+            return new JsonObject { ["viewKey"] = key, ["inheritsGlobal"] = inherits, ["effectiveTokens"] = effective, ["overrideTokens"] = own?["overrideTokens"]?.DeepClone() ?? new JsonObject(), ["themeVersion"] = (int?)own?["themeVersion"] ?? 0 };
+        }
+        api.MapGet(Path, (string? view_key) => { lock (state.Gate) return Results.Json(Theme(view_key ?? "global")); });
+        api.MapPut(Path, async (string? view_key, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var key = view_key ?? "global";
+            lock (state.Gate)
+            {
+                var version = (int?)Stored(key)?["themeVersion"] ?? 0;
+                state.Collection(Themes).RemoveAll(t => Json.Text(t["viewKey"]) == key);
+                state.Collection(Themes).Add(new JsonObject { ["viewKey"] = key, ["inheritsGlobal"] = Json.Text(body["inherits_global"]) == "true", ["overrideTokens"] = body["tokens"]?.DeepClone() ?? new JsonObject(), ["themeVersion"] = version + 1 });
+                return Results.Json(Theme(key));
+            }
+        });
+        api.MapDelete(Path, (string view_key) => { lock (state.Gate) state.Collection(Themes).RemoveAll(t => Json.Text(t["viewKey"]) == view_key); return Results.NoContent(); });
     }
 
     private static void Approve(JsonObject entry)

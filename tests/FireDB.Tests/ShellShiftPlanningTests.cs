@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using FireDB.Server;
+using Microsoft.Maui.Graphics;
 using Xunit;
 
 namespace FireDB.Tests;
@@ -201,5 +202,27 @@ public class ShellShiftPlanningTests
         shell.Run("click Integration_ReloadMappings", "yes");
         Assert.Contains("Die Änderung wurde abgelehnt: duplicate_identity", shell.Run(Mapping("EXT-42", admin)));
         Assert.Equal([("ext-42", admin)], Held(shell, "integration-mappings").Select(m => ((string)m["external_subject_id"]!, (string)m["member_id"]!)));
+    }
+
+    [Fact]
+    public async Task TheFullscreenThemeIsSavedAndApplied()
+    {
+        await using var shell = await OpenAsync();
+        shell.Run("click ShiftPlanning_CreateCalendar", "Nord", "Plan Nord", "click ⚙", "click Standard wiederherstellen");
+        // Navigation text in its own background colour fails the contrast check; nothing is saved.
+        Assert.Contains("== ALERT: Kontrast", shell.Run("click Farbe#3", "#062A49", "click Speichern"));
+        shell.Run("OK");
+        var themes = shell.Server.State.Collection("api/v1/platform/settings/fullscreen-theme");
+        Assert.Empty(themes);
+
+        var page = shell.Run("click Farbe#3", "#FFFFFF", "click Farbe#1", "#D9363E", "click Speichern");
+        Assert.Contains("Gespeichert und angewendet.", page);
+        var theme = themes.Single();
+        Assert.Equal(("fullscreen.shiftplanning", "#D9363E"), ((string)theme["viewKey"]!, (string)theme["overrideTokens"]!["WindowBackground"]!));
+        Color? applied = null;
+        shell.Host.Execute("show");
+        Microsoft.Maui.Controls.Application.Current!.Dispatcher.Dispatch(() => applied = (Color)Microsoft.Maui.Controls.Application.Current.Resources["FullscreenWindowBackground"]);
+        shell.Host.Execute("show");
+        Assert.Equal(Color.FromArgb("#D9363E"), applied);
     }
 }
