@@ -225,4 +225,31 @@ public class ShellShiftPlanningTests
         shell.Host.Execute("show");
         Assert.Equal(Color.FromArgb("#D9363E"), applied);
     }
+
+    // A change made meanwhile (another planner) makes the edit's version stale: the server refuses it, the planner
+    // offers to apply the input to the current state, and the retry carries the current version.
+    [Fact]
+    public async Task AStaleShiftEditIsRefusedAndAppliedToTheCurrentState()
+    {
+        await using var shell = await OpenAsync();
+        shell.Run(WithShift(shell));
+        var shift = Held(shell, "occurrences").Single();
+        var page = shell.Run("click ShiftPlanning_Next", $"click ShiftPlanning_Event_{shift["occurrence_id"]}");
+        lock (shell.Server.State.Gate) shift["version"] = 5;
+        page = shell.Run("click ShiftPlanning_Edit", "Spätdienst", "Tagdienst", "published", "12/14/2026 10:00", "yes");
+        Assert.Contains("== ALERT: Änderungskonflikt", page);
+        page = shell.Run("yes");
+        Assert.Contains("10:00–18:00 / Spätdienst / Tagdienst", page);
+        Assert.Equal(("Spätdienst", 6), ((string)shift["title"]!, (int)shift["version"]!));
+    }
+
+    [Fact]
+    public async Task ARoleThatAShiftTypeRequiresIsNotDeleted()
+    {
+        await using var shell = await OpenAsync();
+        shell.Run(WithShift(shell));
+        var page = shell.Run("click ♟   Besetzungsrollen", "click Maschinist", "click ShiftRoles_Delete", "Löschen");
+        Assert.Contains("Die Rolle wird noch als Mindestfunktion verwendet.", page);
+        Assert.Equal(2, Held(shell, "assignment-roles").Count);
+    }
 }
