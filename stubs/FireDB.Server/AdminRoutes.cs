@@ -73,16 +73,13 @@ public static class AdminRoutes
 
     public static void MapShiftPlanning(this IEndpointRouteBuilder api, ServerState state)
     {
-        // The change feed: the stand-in records no changes, so every page is empty and the cursor stays.
-        api.MapGet("/api/v1/shiftplanning/changes", (string? cursor) =>
-            Results.Json(new { changes = Array.Empty<object>(), has_more = false, next_cursor = cursor ?? "0", access_stamp = "0" }));
+        ShiftPlanningRoutes.Map(api, state);
         api.MapGet("/api/v1/shiftplanning/notifications/unread-count", () =>
         {
             lock (state.Gate)
                 return Results.Json(new { count = state.Collection("api/v1/shiftplanning/notifications").Count(n => Json.Text(n["is_read"]) != "true") });
         });
-        // No exchanges, availability conflicts or submitted times are held here: each inbox counts none, each box's page is empty.
-        api.MapGet("/api/v1/shiftplanning/inbox-counts", () => Results.Json(new { exchange_approval = 0, availability_conflicts = 0, submitted_times = 0 }));
+        // No exchanges are held here: each box's page is empty.
         api.MapGet("/api/v1/shiftplanning/exchanges", (int? offset, int? limit) => Results.Json(new { total = 0, offset = offset ?? 0, limit = limit ?? 25, items = Array.Empty<object>() }));
     }
 

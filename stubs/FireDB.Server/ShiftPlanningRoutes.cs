@@ -1,0 +1,500 @@
+// Stand-in for the FireDB server: the shift-planning routes the planner's client calls
+// (005 ShiftPlanningApiClient): calendars, their shift types and assignment roles. Each object
+// carries a version; a write's If-Match (W/"n") must name the stored version, else 409
+// version_conflict; codes are unique within a calendar; a role a shift type requires is not deleted.
+using System.Text.Json.Nodes;
+
+namespace FireDB.Server;
+
+public static class ShiftPlanningRoutes
+{
+    private const string Base = "/api/v1/shiftplanning";
+    private const string Calendars = "api/v1/shiftplanning/calendars", Types = "api/v1/shiftplanning/types", Roles = "api/v1/shiftplanning/assignment-roles",
+        Occurrences = "api/v1/shiftplanning/occurrences", Assignments = "api/v1/shiftplanning/assignments", Changes = "api/v1/shiftplanning/changes", Series = "api/v1/shiftplanning/series", Availability = "api/v1/shiftplanning/availability", Notifications = "api/v1/shiftplanning/notifications", Times = "api/v1/shiftplanning/time-entries",
+        Sources = "api/v1/shiftplanning/integrations", Mappings = "api/v1/shiftplanning/integration-mappings";
+
+    public static void Map(IEndpointRouteBuilder api, ServerState state)
+    {
+        // The change feed: every write leaves a hint; the cursor is the number of hints read.
+        api.MapGet(Base + "/changes", (string? cursor) =>
+        {
+            lock (state.Gate)
+            {
+                var feed = state.Collection(Changes);
+                var from = Math.Min(int.TryParse(cursor, out var n) ? n : 0, feed.Count);
+                return Results.Json(new { changes = feed.Skip(from).Select(c => c.DeepClone()).ToList(), has_more = false, next_cursor = feed.Count.ToString(), access_stamp = "0" });
+            }
+        });
+        api.MapGet(Base + "/calendars", () => Results.Json(Items(state, Calendars, _ => true)));
+        api.MapPost(Base + "/calendars", async (HttpRequest r) => Create(state, Calendars, "calendar_id", await Json.ReadObjectAsync(r), null));
+        api.MapPut(Base + "/calendars/{id}", async (string id, HttpRequest r) => Write(state, Calendars, "calendar_id", id, r, await Json.ReadObjectAsync(r)));
+        api.MapPost(Base + "/calendars/{id}/deactivate", (string id, HttpRequest r) => Write(state, Calendars, "calendar_id", id, r, new JsonObject { ["is_active"] = false }));
+        MapCatalog(api, state, "types", Types, "shift_type_id");
+        api.MapGet(Base + "/calendars/{calendar}/planner", (string calendar, DateTimeOffset start, DateTimeOffset end, string? status, string? shift_type_id) =>
+        {
+            lock (state.Gate)
+                return Results.Json(state.Collection(Occurrences)
+                    .Where(o => Json.Text(o["calendar_id"]) == calendar && (DateTimeOffset)o["starts_at_utc"]! < end && (DateTimeOffset)o["ends_at_utc"]! > start)
+                    .Where(o => (status ?? Json.Text(o["status"])) == Json.Text(o["status"]) && (shift_type_id ?? Json.Text(o["shift_type_id"])) == Json.Text(o["shift_type_id"]))
+                    .OrderBy(o => (DateTimeOffset)o["starts_at_utc"]!).Select(o => Summary(state, o)).ToList());
+        });
+        api.MapGet(Base + "/calendars/{calendar}/series", (string calendar) => Results.Json(Items(state, Series, o => Json.Text(o["calendar_id"]) == calendar)));
+        api.MapGet(Base + "/series/{id}", (string id) => { lock (state.Gate) return Find(state, Series, "series_id", id) is { } o ? Results.Json(o) : Refuse(404, "not_found"); });
+        api.MapPost(Base + "/calendars/{calendar}/series", async (string calendar, HttpRequest r) =>
+        {
+            var created = Create(state, Series, "series_id", await Json.ReadObjectAsync(r), calendar);
+            if (created is not IValueHttpResult { Value: JsonObject series }) return created;
+            lock (state.Gate) return Results.Json(new { series, created = Generate(state, series), updated = 0, skipped = 0 }, statusCode: 201);
+        });
+        api.MapGet(Base + "/occurrences/{id}", (string id) => { lock (state.Gate) return Find(state, Occurrences, "occurrence_id", id) is { } o ? Results.Json(Detail(state, o)) : Refuse(404, "not_found"); });
+        api.MapPost(Base + "/occurrences", async (HttpRequest r) => Occurrence(state, Create(state, Occurrences, "occurrence_id", await Json.ReadObjectAsync(r), null)));
+        // A changed occurrence of a series becomes its exception.
+        api.MapPut(Base + "/occurrences/{id}", async (string id, HttpRequest r) =>
+        {
+            var fields = await Json.ReadObjectAsync(r);
+            lock (state.Gate) fields["is_series_exception"] = Json.Text(Find(state, Occurrences, "occurrence_id", id)?["series_id"]) is not null;
+            return Occurrence(state, Write(state, Occurrences, "occurrence_id", id, r, fields));
+        });
+        api.MapPost(Base + "/occurrences/{id}/cancel", (string id, HttpRequest r) => Occurrence(state, Write(state, Occurrences, "occurrence_id", id, r, new JsonObject { ["status"] = "cancelled" })));
+        MapCatalog(api, state, "assignment-roles", Roles, "assignment_role_id");
+        // Notifications: each change of a shift leaves one, pointing at it; read one by one (with its version) or in a batch.
+        api.MapGet(Base + "/notifications", (bool? unread, int? offset) =>
+            Page([.. Items(state, Notifications, n => unread != true || Json.Text(n["is_read"]) != "true").AsEnumerable().Reverse()], offset));
+        api.MapGet(Base + "/notifications/{id}/target", (string id) => { lock (state.Gate) return Find(state, Notifications, "notification_id", id)?["target"] is { } t ? Results.Json(t.DeepClone()) : Refuse(404, "not_found"); });
+        api.MapPost(Base + "/notifications/{id}/read", (string id, HttpRequest r) => Write(state, Notifications, "notification_id", id, r, new JsonObject { ["is_read"] = true }));
+        api.MapPost(Base + "/notifications/read-batch", async (HttpRequest r) =>
+        {
+            var reads = (await Json.ReadObjectAsync(r))["notifications"] as JsonArray ?? [];
+            lock (state.Gate)
+            {
+                var found = reads.Select(n => (Item: Find(state, Notifications, "notification_id", Json.Text(n?["notification_id"])), Version: Json.Text(n?["expected_version"]))).ToList();
+                if (found.Any(n => n.Item is null || Json.Text(n.Item["version"]) != n.Version)) return Refuse(409, "version_conflict");
+                foreach (var (item, _) in found) { item!["is_read"] = true; item["version"] = (int?)item["version"] + 1; }
+                Changed(state, Notifications, new JsonObject());
+                return Results.Json(new { updated = found.Count });
+            }
+        });
+        MapIntegrations(api, state);
+        MapFullscreenTheme(api, state);
+        foreach (var own in new[] { false, true })
+        {
+            MapAvailability(api, state, own);
+            MapTimes(api, state, own);
+        }
+        // The approver's inboxes: no exchanges are held here; submitted time entries are counted.
+        api.MapGet(Base + "/inbox-counts", () => { lock (state.Gate) return Results.Json(new { exchange_approval = 0, availability_conflicts = 0, submitted_times = state.Collection(Times).Count(e => Json.Text(e["status"]) == "submitted") }); });
+        api.MapPost(Base + "/time-entries/approve-batch", async (HttpRequest r) =>
+        {
+            var entries = (await Json.ReadObjectAsync(r))["entries"] as JsonArray ?? [];
+            lock (state.Gate)
+            {
+                var found = entries.Select(e => (Item: Find(state, Times, "entry_id", Json.Text(e?["entry_id"])), Version: Json.Text(e?["expected_version"]))).ToList();
+                if (found.Any(e => e.Item is null || Json.Text(e.Item["version"]) != e.Version || Json.Text(e.Item["status"]) != "submitted")) return Refuse(409, "version_conflict");
+                foreach (var (item, _) in found) Approve(item!);
+                return Results.Json(new { approved = found.Count });
+            }
+        });
+        // The approved entries of the window (kind and member filters) as CSV, one line each.
+        api.MapPost(Base + "/time-entries/export", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var rows = Approved(state, (DateTimeOffset)body["start"]!, (DateTimeOffset)body["end"]!, Json.Text(body["member_id"]), Json.Text(body["kind"]));
+            var lines = rows.Select(e => string.Join(';', Json.Text(e["entry_id"]), Json.Text(e["member_id"]), Json.Text(e["kind"]), Json.Text(e["actual_start_utc"]), Json.Text(e["actual_end_utc"]), Seconds(e)));
+            return Results.Text(string.Join("\n", lines.Prepend("entry_id;member_id;kind;start_utc;end_utc;seconds")) + "\n", "text/csv");
+        });
+    }
+
+    /// <summary>
+    /// Internal availability: a member's own entries (/me, origin self) or the service's absences for a member
+    /// (origin service); lists page what overlaps the window; removing deactivates; conflicts are a member's
+    /// assigned shifts that an active absence overlaps.
+    /// </summary>
+    private static void MapAvailability(IEndpointRouteBuilder api, ServerState state, bool own)
+    {
+        var path = Base + "/availability" + (own ? "/me" : "");
+        Func<JsonObject, bool> Mine(HttpRequest r) => o => !own || Json.Text(o["member_id"]) == Json.Text(ShellRoutes.CurrentUser(state, r)?["mitglied_id"]);
+        api.MapGet(path, (HttpRequest r, DateTimeOffset start, DateTimeOffset end, int? offset) =>
+            Page(Items(state, Availability, o => Mine(r)(o) && (DateTimeOffset)o["start_utc"]! < end && (DateTimeOffset)o["end_utc"]! > start), offset));
+        api.MapPost(path, async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            if ((DateTimeOffset)body["end_utc"]! <= (DateTimeOffset)body["start_utc"]!) return Refuse(422, "invalid_range");
+            body["origin"] = own ? "self" : "service";
+            lock (state.Gate)
+            {
+                var member = own ? ShellRoutes.CurrentUser(state, r) : state.FindUserById(Json.Text(body["member_id"]));
+                if (member is null) return Refuse(422, "member_not_found");
+                body["member_id"] = Json.Text(member["mitglied_id"]);
+                body["station_id"] = int.TryParse(Json.Field(member, "ortswehr_id"), out var station) ? station : 0;
+            }
+            return Create(state, Availability, "availability_id", body, null);
+        });
+        api.MapPut(path + "/{id}", async (string id, HttpRequest r) => Write(state, Availability, "availability_id", id, r, await Json.ReadObjectAsync(r)));
+        api.MapDelete(path + "/{id}", (string id, HttpRequest r) => Write(state, Availability, "availability_id", id, r, new JsonObject { ["is_active"] = false }));
+        api.MapGet(path + "/conflicts", (HttpRequest r, DateTimeOffset start, DateTimeOffset end, int? offset) =>
+        {
+            lock (state.Gate)
+                return Page([.. from a in state.Collection(Availability).Where(Mine(r))
+                                where Json.Text(a["is_active"]) == "true" && Json.Text(a["status"]) == "unavailable" && (DateTimeOffset)a["start_utc"]! < end && (DateTimeOffset)a["end_utc"]! > start
+                                from s in state.Collection(Assignments).Where(s => Json.Text(s["member_id"]) == Json.Text(a["member_id"]) && Json.Text(s["status"]) == "assigned")
+                                let o = Find(state, Occurrences, "occurrence_id", Json.Text(s["occurrence_id"]))
+                                where o is not null && (DateTimeOffset)o["starts_at_utc"]! < (DateTimeOffset)a["end_utc"]! && (DateTimeOffset)o["ends_at_utc"]! > (DateTimeOffset)a["start_utc"]!
+                                select (JsonNode)new JsonObject
+                                {
+                                    ["member_id"] = Json.Text(a["member_id"]), ["availability_id"] = Json.Text(a["availability_id"]), ["availability_version"] = a["version"]?.DeepClone(),
+                                    ["assignment_id"] = Json.Text(s["assignment_id"]), ["occurrence_id"] = Json.Text(o["occurrence_id"]), ["occurrence_title"] = Json.Text(o["title"]),
+                                    ["coverage_state"] = "replacement_needed", ["resolution_status"] = "open",
+                                }], offset);
+        });
+    }
+
+    /// <summary>
+    /// Time entries: recorded as drafts by the member (/me) or for a member by the service; submitted, withdrawn,
+    /// approved or rejected by their actions (each with its version); the report sums the approved ones.
+    /// </summary>
+    private static void MapTimes(IEndpointRouteBuilder api, ServerState state, bool own)
+    {
+        var path = Base + "/time-entries" + (own ? "/me" : "");
+        Func<JsonObject, bool> Mine(HttpRequest r) => o => !own || Json.Text(o["member_id"]) == Json.Text(ShellRoutes.CurrentUser(state, r)?["mitglied_id"]);
+        api.MapGet(path, (HttpRequest r, DateTimeOffset start, DateTimeOffset end, int? offset, string? status, string? kind, string? member_id) =>
+            Page(Items(state, Times, o => Mine(r)(o) && (DateTimeOffset)o["actual_start_utc"]! < end && (DateTimeOffset)o["actual_end_utc"]! > start
+                && (status ?? Json.Text(o["status"])) == Json.Text(o["status"]) && (kind ?? Json.Text(o["kind"])) == Json.Text(o["kind"]) && (member_id ?? Json.Text(o["member_id"])) == Json.Text(o["member_id"])), offset));
+        api.MapGet(path + "/{id}", (string id) => { lock (state.Gate) return Find(state, Times, "entry_id", id) is { } o ? Results.Json(o) : Refuse(404, "not_found"); });
+        api.MapGet(path + "/report", (HttpRequest r, DateTimeOffset start, DateTimeOffset end, string? member_id, string? kind) =>
+        {
+            var rows = Approved(state, start, end, own ? Json.Text(ShellRoutes.CurrentUser(state, r)?["mitglied_id"]) : member_id, kind);
+            var spans = rows.Select(e => (From: Max((DateTimeOffset)e["actual_start_utc"]!, start), To: Min((DateTimeOffset)e["actual_end_utc"]!, end))).OrderBy(x => x.From).ToList();
+            double total = 0; var reach = DateTimeOffset.MinValue;
+            foreach (var (from, to) in spans) { var begin = Max(from, reach); if (to > begin) total += (to - begin).TotalSeconds; reach = Max(reach, to); }
+            return Results.Json(new { total_seconds = total, category_seconds = rows.GroupBy(e => Json.Text(e["kind"]) ?? "").ToDictionary(g => g.Key, g => g.Sum(Seconds)), approved_entry_count = rows.Count });
+        });
+        api.MapPost(path, async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var (start, end) = ((DateTimeOffset)body["actual_start_utc"]!, (DateTimeOffset)body["actual_end_utc"]!);
+            if (end <= start) return Refuse(422, "invalid_range");
+            lock (state.Gate)
+            {
+                var member = own ? ShellRoutes.CurrentUser(state, r) : state.FindUserById(Json.Text(body["member_id"]));
+                if (member is null) return Refuse(422, "member_not_found");
+                body["member_id"] = Json.Text(member["mitglied_id"]);
+                body["station_id"] = int.TryParse(Json.Field(member, "ortswehr_id"), out var station) ? station : 0;
+            }
+            body["status"] = "draft"; body["origin"] = own ? "self" : "service"; body["revision"] = 1; body["current_revision"] = 1;
+            body["deviation"] = new JsonObject { ["actual_seconds"] = (end - start).TotalSeconds };
+            return Create(state, Times, "entry_id", body, null);
+        });
+        api.MapPost(path + "/{id}/actions", async (string id, HttpRequest r) =>
+        {
+            var action = Json.Text((await Json.ReadObjectAsync(r))["action"]);
+            lock (state.Gate)
+            {
+                var entry = Find(state, Times, "entry_id", id);
+                var status = Json.Text(entry?["status"]);
+                string? next = (action, status) switch
+                {
+                    ("submit", "draft") => "submitted", ("withdraw", "draft" or "submitted") => "withdrawn",
+                    ("approve", "submitted") when !own => "approved", ("reject", "submitted") when !own => "rejected", _ => null,
+                };
+                if (entry is null || next is null) return entry is null ? Refuse(404, "not_found") : Refuse(409, "invalid_transition");
+                if (next == "approved") { if (Stale(entry, r)) return Refuse(409, "version_conflict"); Approve(entry); return Results.Json(entry.DeepClone()); }
+                return Write(state, Times, "entry_id", id, r, new JsonObject { ["status"] = next });
+            }
+        });
+    }
+
+    /// <summary>
+    /// Integration sources (created inactive, activated once a credential exists), their credential (rotated:
+    /// a new secret shown once, its generation counted up) and their identity mappings (an external identity to
+    /// an existing member, one active mapping per identity; removing deactivates). No events are received here.
+    /// </summary>
+    private static void MapIntegrations(IEndpointRouteBuilder api, ServerState state)
+    {
+        var path = Base + "/integrations";
+        api.MapGet(path, (int? offset) => Page(Items(state, Sources, _ => true), offset));
+        api.MapGet(path + "/{id}", (string id) => { lock (state.Gate) return Find(state, Sources, "source_id", id) is { } o ? Results.Json(o) : Refuse(404, "not_found"); });
+        api.MapPost(path, async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            body["is_active"] = false; body["credential_present"] = false; body["credential_generation"] = 0;
+            return Create(state, Sources, "source_id", body, null);
+        });
+        api.MapPut(path + "/{id}", async (string id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+                if (Json.Text(body["is_active"]) == "true" && Json.Text(Find(state, Sources, "source_id", id)?["credential_present"]) != "true") return Refuse(422, "credential_required");
+            body.Remove("station_id");
+            return Write(state, Sources, "source_id", id, r, body);
+        });
+        api.MapPost(path + "/{id}/credential", (string id, HttpRequest r, HttpResponse response) =>
+        {
+            lock (state.Gate)
+            {
+                var source = Find(state, Sources, "source_id", id);
+                if (source is null) return Refuse(404, "not_found");
+                if (Stale(source, r)) return Refuse(409, "version_conflict");
+                var generation = ((int?)source["credential_generation"] ?? 0) + 1;
+                source["credential_generation"] = generation; source["credential_present"] = true; source["version"] = (int?)source["version"] + 1;
+                source["credential_hash"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(Json.Text(source["source_id"]) + generation)));
+                response.Headers["X-FireDB-Generation"] = generation.ToString();
+                return Results.Text(Convert.ToBase64String(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)));
+            }
+        });
+        api.MapGet(path + "/{id}/health", (string id) =>
+        {
+            lock (state.Gate)
+                return Find(state, Sources, "source_id", id) is { } o
+                    ? Results.Json(new { source_id = id, is_active = (bool?)o["is_active"] ?? false, adapter_health = Json.Text(o["credential_present"]) == "true" ? "waiting" : "no_credential", last_success_at = (DateTimeOffset?)null, last_error_code = (string?)null, credential_present = (bool?)o["credential_present"] ?? false })
+                    : Refuse(404, "not_found");
+        });
+        api.MapGet(path + "/{id}/unknown-identities", (int? offset) => Page([], offset));
+        api.MapGet(path + "/{id}/mappings", (string id, string? q, int? offset) =>
+            Page(Items(state, Mappings, m => Json.Text(m["source_id"]) == id && Json.Text(m["is_active"]) == "true" && (string.IsNullOrEmpty(q) || Json.Text(m["external_subject_id"])!.Contains(q, StringComparison.OrdinalIgnoreCase))), offset));
+        api.MapPut(path + "/{id}/mappings/{mapping}", async (string id, string mapping, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                if (state.FindUserById(Json.Text(body["member_id"])) is null) return Refuse(422, "member_not_found");
+                if (state.Collection(Mappings).Any(m => Json.Text(m["source_id"]) == id && Json.Text(m["mapping_id"]) != mapping && Json.Text(m["is_active"]) == "true"
+                        && string.Equals(Json.Text(m["external_subject_id"]), Json.Text(body["external_subject_id"]), StringComparison.OrdinalIgnoreCase)))
+                    return Refuse(422, "duplicate_identity");
+                if (Find(state, Mappings, "mapping_id", mapping) is not null) return Write(state, Mappings, "mapping_id", mapping, r, body);
+                body["mapping_id"] = mapping; body["source_id"] = id;
+                return Create(state, Mappings, "mapping_id", body, null);
+            }
+        });
+        api.MapDelete(path + "/{id}/mappings/{mapping}", (string mapping, HttpRequest r) => Write(state, Mappings, "mapping_id", mapping, r, new JsonObject { ["is_active"] = false }));
+    }
+
+    /// <summary>
+    /// The full-screen windows' colour scheme: a global one and one per view (view_key), each saved with its
+    /// tokens; a view that inherits shows the global tokens overlaid by its own; removing a view's scheme
+    /// lets it inherit again.
+    /// </summary>
+    private static void MapFullscreenTheme(IEndpointRouteBuilder api, ServerState state)
+    {
+        const string Themes = "api/v1/platform/settings/fullscreen-theme", Path = "/" + Themes;
+        JsonObject? Stored(string key) => state.Collection(Themes).FirstOrDefault(t => Json.Text(t["viewKey"]) == key);
+        JsonObject Theme(string key)
+        {
+            var own = Stored(key);
+            var inherits = key != "global" && (own is null || Json.Text(own["inheritsGlobal"]) == "true");
+            var effective = new JsonObject();
+            foreach (var source in new[] { inherits ? Stored("global") : null, own })
+                foreach (var (token, value) in source?["overrideTokens"] as JsonObject ?? [])
+                    effective[token] = value?.DeepClone();
+            return new JsonObject { ["viewKey"] = key, ["inheritsGlobal"] = inherits, ["effectiveTokens"] = effective, ["overrideTokens"] = own?["overrideTokens"]?.DeepClone() ?? new JsonObject(), ["themeVersion"] = (int?)own?["themeVersion"] ?? 0 };
+        }
+        api.MapGet(Path, (string? view_key) => { lock (state.Gate) return Results.Json(Theme(view_key ?? "global")); });
+        api.MapPut(Path, async (string? view_key, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var key = view_key ?? "global";
+            lock (state.Gate)
+            {
+                var version = (int?)Stored(key)?["themeVersion"] ?? 0;
+                state.Collection(Themes).RemoveAll(t => Json.Text(t["viewKey"]) == key);
+                state.Collection(Themes).Add(new JsonObject { ["viewKey"] = key, ["inheritsGlobal"] = Json.Text(body["inherits_global"]) == "true", ["overrideTokens"] = body["tokens"]?.DeepClone() ?? new JsonObject(), ["themeVersion"] = version + 1 });
+                return Results.Json(Theme(key));
+            }
+        });
+        api.MapDelete(Path, (string view_key) => { lock (state.Gate) state.Collection(Themes).RemoveAll(t => Json.Text(t["viewKey"]) == view_key); return Results.NoContent(); });
+    }
+
+    private static void Approve(JsonObject entry)
+    {
+        entry["status"] = "approved"; entry["approved_revision"] = entry["current_revision"]?.DeepClone(); entry["approved_at"] = DateTimeOffset.UtcNow;
+        entry["version"] = (int?)entry["version"] + 1;
+    }
+
+    private static List<JsonObject> Approved(ServerState state, DateTimeOffset start, DateTimeOffset end, string? member, string? kind)
+    {
+        lock (state.Gate)
+            return [.. state.Collection(Times).Where(e => Json.Text(e["status"]) == "approved" && (DateTimeOffset)e["actual_start_utc"]! < end && (DateTimeOffset)e["actual_end_utc"]! > start
+                && (member ?? Json.Text(e["member_id"])) == Json.Text(e["member_id"]) && (kind ?? Json.Text(e["kind"])) == Json.Text(e["kind"])).Select(e => (JsonObject)e.DeepClone())];
+    }
+
+    private static double Seconds(JsonObject e) => ((DateTimeOffset)e["actual_end_utc"]! - (DateTimeOffset)e["actual_start_utc"]!).TotalSeconds;
+    private static DateTimeOffset Max(DateTimeOffset a, DateTimeOffset b) => a > b ? a : b;
+    private static DateTimeOffset Min(DateTimeOffset a, DateTimeOffset b) => a < b ? a : b;
+
+    private static IResult Page(List<JsonNode> items, int? offset) =>
+        Results.Json(new { total = items.Count, offset = offset ?? 0, limit = 25, items = items.Skip(offset ?? 0).Take(25).ToList() });
+
+    /// <summary>A calendar's shift types or assignment roles: list, create, change, delete.</summary>
+    private static void MapCatalog(IEndpointRouteBuilder api, ServerState state, string path, string route, string idField)
+    {
+        var items = $"{Base}/calendars/{{calendar}}/{path}";
+        api.MapGet(items, (string calendar) => Results.Json(Items(state, route, o => Json.Text(o["calendar_id"]) == calendar)));
+        api.MapPost(items, async (string calendar, HttpRequest r) => Create(state, route, idField, WithRequirements(state, await Json.ReadObjectAsync(r)), calendar));
+        api.MapPut(items + "/{id}", async (string id, HttpRequest r) => Write(state, route, idField, id, r, WithRequirements(state, await Json.ReadObjectAsync(r))));
+        api.MapDelete(items + "/{id}", (string id, HttpRequest r) =>
+        {
+            lock (state.Gate)
+            {
+                if (route == Roles && state.Collection(Types).Any(t => t["requirements"] is JsonArray a && a.Any(q => Json.Text(q?["assignment_role_id"]) == id)))
+                    return Refuse(409, "assignment_role_in_use");
+                var found = Find(state, route, idField, id);
+                if (found is null) return Refuse(404, "not_found");
+                if (Stale(found, r)) return Refuse(409, "version_conflict");
+                state.Collection(route).Remove(found);
+                Changed(state, route, found);
+                return Results.NoContent();
+            }
+        });
+    }
+
+    /// <summary>
+    /// A series' occurrences: from its start date, every interval-th day (daily) or on its weekdays of every
+    /// interval-th week (weekly), until its end date or count (at most 500, within two years), at its local
+    /// times in the calendar's time zone.
+    /// </summary>
+    private static int Generate(ServerState state, JsonObject series)
+    {
+        var calendar = Find(state, Calendars, "calendar_id", Json.Text(series["calendar_id"]));
+        var zone = TimeZoneInfo.FindSystemTimeZoneById(Json.Text(calendar?["time_zone"]) ?? "Europe/Berlin");
+        var start = DateOnly.Parse(Json.Text(series["start_local_date"])!);
+        var until = Json.Text(series["until_local_date"]) is { } u ? DateOnly.Parse(u) : start.AddDays(730);
+        int max = (int?)series["max_occurrences"] ?? 500, interval = Math.Max(1, (int?)series["recurrence_interval"] ?? 1);
+        var weekdays = (series["weekdays"] as JsonArray ?? []).Select(d => (int)d!).ToHashSet();
+        TimeOnly from = TimeOnly.Parse(Json.Text(series["start_local_time"])!), to = TimeOnly.Parse(Json.Text(series["end_local_time"])!);
+        int count = 0;
+        for (var day = start; day <= until && count < Math.Min(max, 500); day = day.AddDays(1))
+        {
+            int offset = day.DayNumber - start.DayNumber;
+            bool due = Json.Text(series["recurrence_kind"]) == "daily" ? offset % interval == 0
+                : weekdays.Contains(((int)day.DayOfWeek + 6) % 7) && (offset + ((int)start.DayOfWeek + 6) % 7) / 7 % interval == 0;
+            if (!due) continue;
+            var begins = TimeZoneInfo.ConvertTimeToUtc(day.ToDateTime(from), zone);
+            var ends = TimeZoneInfo.ConvertTimeToUtc(day.AddDays((int?)series["end_day_offset"] ?? 0).ToDateTime(to), zone);
+            Create(state, Occurrences, "occurrence_id", new JsonObject
+            {
+                ["calendar_id"] = Json.Text(series["calendar_id"]), ["shift_type_id"] = Json.Text(series["shift_type_id"]), ["title"] = Json.Text(series["name"]),
+                ["starts_at_utc"] = new DateTimeOffset(begins), ["ends_at_utc"] = new DateTimeOffset(ends), ["status"] = "published",
+                ["series_id"] = Json.Text(series["series_id"]), ["series_name"] = Json.Text(series["name"]),
+            }, null);
+            count++;
+        }
+        return count;
+    }
+
+    /// <summary>A written occurrence answers with its detail.</summary>
+    private static IResult Occurrence(ServerState state, IResult written)
+    {
+        if (written is not IValueHttpResult { Value: JsonObject o }) return written;
+        lock (state.Gate) return Results.Json(Detail(state, o));
+    }
+
+    /// <summary>An occurrence with its calendar's and type's names, the type's required roles and the slots its assignments fill.</summary>
+    private static JsonObject Summary(ServerState state, JsonObject occurrence)
+    {
+        var o = (JsonObject)occurrence.DeepClone();
+        var calendar = Find(state, Calendars, "calendar_id", Json.Text(o["calendar_id"]));
+        var type = Find(state, Types, "shift_type_id", Json.Text(o["shift_type_id"]));
+        var assigned = state.Collection(Assignments).Where(a => Json.Text(a["occurrence_id"]) == Json.Text(o["occurrence_id"]) && Json.Text(a["status"]) != "removed").ToList();
+        var required = type?["requirements"] as JsonArray ?? [];
+        int requiredSlots = required.Sum(q => (int?)q?["required_count"] ?? 0);
+        int filled = required.Sum(q => Math.Min((int?)q?["required_count"] ?? 0, assigned.Count(a => Json.Text(a["assignment_role_id"]) == Json.Text(q?["assignment_role_id"]))));
+        o["calendar_name"] = Json.Text(calendar?["name"]);
+        o["calendar_time_zone"] = Json.Text(calendar?["time_zone"]);
+        o["shift_type_name"] = Json.Text(type?["name"]);
+        o["shift_type_color"] = Json.Text(type?["color"]);
+        o["required_roles"] = required.DeepClone();
+        o["assignment_count"] = assigned.Count;
+        o["required_slots"] = requiredSlots;
+        o["filled_slots"] = filled;
+        o["open_slots"] = requiredSlots - filled;
+        o["staffing_state"] = requiredSlots == 0 ? "unconfigured" : assigned.Count > requiredSlots ? "overstaffed" : filled == requiredSlots ? "complete" : filled == 0 ? "unfilled" : "partial";
+        return o;
+    }
+
+    private static JsonObject Detail(ServerState state, JsonObject occurrence)
+    {
+        var o = Summary(state, occurrence);
+        o["assignments"] = new JsonArray([.. state.Collection(Assignments).Where(a => Json.Text(a["occurrence_id"]) == Json.Text(o["occurrence_id"]) && Json.Text(a["status"]) != "removed").Select(a => a.DeepClone())]);
+        o["assignment_roles"] = new JsonArray([.. state.Collection(Roles).Where(r => Json.Text(r["calendar_id"]) == Json.Text(o["calendar_id"])).Select(r => r.DeepClone())]);
+        o["history"] ??= new JsonArray();
+        return o;
+    }
+
+    private static List<JsonNode> Items(ServerState state, string route, Func<JsonObject, bool> filter)
+    {
+        lock (state.Gate) return state.Collection(route).Where(filter).Select(o => o.DeepClone()).ToList();
+    }
+
+    private static IResult Create(ServerState state, string route, string idField, JsonObject body, string? calendar)
+    {
+        lock (state.Gate)
+        {
+            if (calendar is not null)
+            {
+                if (Find(state, Calendars, "calendar_id", calendar) is null) return Refuse(404, "not_found");
+                if (Json.Text(body["code"]) is { } code && state.Collection(route).Any(o => Json.Text(o["calendar_id"]) == calendar && string.Equals(Json.Text(o["code"]), code, StringComparison.OrdinalIgnoreCase)))
+                    return Refuse(409, "duplicate_code");
+                body["calendar_id"] = calendar;
+            }
+            if (Json.Text(body[idField]) is null) body[idField] = Guid.NewGuid().ToString("D");
+            body["is_active"] = true;
+            body["version"] = 1;
+            body.Remove("expected_version");
+            state.Collection(route).Add(body);
+            Changed(state, route, body);
+            return Results.Json(body.DeepClone(), statusCode: 201);
+        }
+    }
+
+    /// <summary>Merges the fields into the stored object when If-Match names its version, and counts the version up.</summary>
+    private static IResult Write(ServerState state, string route, string idField, string id, HttpRequest request, JsonObject fields)
+    {
+        lock (state.Gate)
+        {
+            var found = Find(state, route, idField, id);
+            if (found is null) return Refuse(404, "not_found");
+            if (Stale(found, request)) return Refuse(409, "version_conflict");
+            fields.Remove("expected_version");
+            foreach (var (key, value) in fields.ToList())
+                if (key != idField) found[key] = value?.DeepClone();
+            found["version"] = (int?)found["version"] + 1;
+            Changed(state, route, found);
+            return Results.Json(found.DeepClone());
+        }
+    }
+
+    /// <summary>A shift type's required roles carry the role's display name, as the planner shows them.</summary>
+    private static JsonObject WithRequirements(ServerState state, JsonObject body)
+    {
+        if (body["requirements"] is JsonArray requirements)
+            foreach (var q in requirements.OfType<JsonObject>())
+                q["display_name"] = Json.Text(Find(state, Roles, "assignment_role_id", Json.Text(q["assignment_role_id"]))?["display_name"]);
+        return body;
+    }
+
+    /// <summary>The hint a write leaves in the change feed: its calendar, its occurrence and the read models it touched.</summary>
+    private static void Changed(ServerState state, string route, JsonObject o)
+    {
+        string[] models = route == Occurrences || route == Assignments ? ["planner", "detail", "own_shifts", "staffing"] : route == Notifications ? ["notifications"] : ["catalog"];
+        var hint = new JsonObject
+        {
+            ["calendar_id"] = Json.Text(o["calendar_id"]),
+            ["occurrence_id"] = Json.Text(o["occurrence_id"]),
+            ["read_models"] = new JsonArray([.. models.Select(m => JsonValue.Create(m))]),
+        };
+        state.Collection(Changes).Add(hint);
+        if (route == Occurrences)
+            state.Collection(Notifications).Add(new JsonObject
+            {
+                ["notification_id"] = Guid.NewGuid().ToString("D"), ["notification_type"] = Json.Text(o["status"]) == "cancelled" ? "OccurrenceCancelled" : "OccurrenceChanged",
+                ["created_at"] = DateTimeOffset.UtcNow, ["is_read"] = false, ["version"] = 1, ["target"] = hint.DeepClone(),
+            });
+    }
+
+    private static JsonObject? Find(ServerState state, string route, string idField, string? id) =>
+        state.Collection(route).FirstOrDefault(o => string.Equals(Json.Text(o[idField]), id, StringComparison.OrdinalIgnoreCase));
+
+    private static bool Stale(JsonObject found, HttpRequest request) =>
+        request.Headers.IfMatch.ToString() is { Length: > 0 } tag && tag.Replace("W/", "").Trim('"') != Json.Text(found["version"]);
+
+    private static IResult Refuse(int status, string reason) => Results.Json(new { detail = new { reasonCode = reason } }, statusCode: status);
+}

@@ -1,0 +1,255 @@
+using System.Text.Json.Nodes;
+using FireDB.Server;
+using Microsoft.Maui.Graphics;
+using Xunit;
+
+namespace FireDB.Tests;
+
+public class ShellShiftPlanningTests
+{
+    private const string Sp = "api/v1/shiftplanning/";
+
+    /// <summary>The server holds two stations; the admin logs in and opens the Schichtplan tile.</summary>
+    private static async Task<Shell> OpenAsync()
+    {
+        var shell = await Shell.StartAsync();
+        foreach (var name in new[] { "Nord", "Süd" })
+            Collections.Create(shell.Server.State, Collections.Info("ortswehr"), new JsonObject { ["ortswehr_name"] = name });
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Schichtplan"]);
+        return shell;
+    }
+
+    private static List<JsonObject> Held(Shell shell, string route) { lock (shell.Server.State.Gate) return [.. shell.Server.State.Collection(Sp + route)]; }
+
+    /// <summary>A calendar from the planner's first-run rail, two roles, and a shift type that requires both.</summary>
+    private static string[] SetUp(Shell shell, string calendar = "Plan Nord") =>
+    [
+        "click ShiftPlanning_CreateCalendar", "Nord", calendar,
+        "click ♟   Besetzungsrollen",
+        "click ShiftRoles_Create", "type ShiftRoles_Name Maschinist", "type ShiftRoles_Code MA", "click ShiftRoles_Save",
+        "click ShiftRoles_Create", "type ShiftRoles_Name Gruppenführer", "type ShiftRoles_Code GF", "click ShiftRoles_Save",
+    ];
+
+    [Fact]
+    public async Task CalendarsShiftTypesAndRolesAreCreated()
+    {
+        await using var shell = await OpenAsync();
+        var page = shell.Run(SetUp(shell));
+        Assert.Contains("Verfügbare Rollen · 2", page);
+        Assert.Equal(["MA", "GF"], Held(shell, "assignment-roles").Select(r => (string?)r["code"]));
+
+        // A second role under a code the calendar already has is refused.
+        page = shell.Run("click ShiftRoles_Create", "type ShiftRoles_Name Melder", "type ShiftRoles_Code ma", "click ShiftRoles_Save");
+        Assert.Contains("(duplicate_code)", page);
+        shell.Run("OK");
+        Assert.Equal(2, Held(shell, "assignment-roles").Count);
+
+        var roles = Held(shell, "assignment-roles").Select(r => (string?)r["assignment_role_id"]).ToList();
+        shell.Run("click ▤   Schichttypen", "click ShiftTypes_Create", "type ShiftTypes_Code TD");
+        Assert.Contains("Bezeichnung und eindeutiger Code sind erforderlich.", shell.Run("click ShiftTypes_Save"));
+        shell.Run("OK");
+        page = shell.Run("type ShiftTypes_Name Tagdienst", "type ShiftTypes_Duration 720", $"type ShiftTypes_Requirement_{roles[0]} 1", $"type ShiftTypes_Requirement_{roles[1]} 2", "click ShiftTypes_Save",
+            "click ShiftTypes_Create", "type ShiftTypes_Name Nachtdienst", "type ShiftTypes_Code ND", "click ShiftTypes_Save");
+        Assert.Contains("Tagdienst", page);
+        Assert.Contains("Nachtdienst", page);
+        var types = Held(shell, "types");
+        Assert.Equal(["TD", "ND"], types.Select(t => (string?)t["code"]));
+        Assert.Equal([1, 2], types[0]["requirements"]!.AsArray().Select(q => (int)q!["required_count"]!));
+        Assert.Equal("Gruppenführer", (string?)types[0]["requirements"]![1]!["display_name"]);
+
+        // A second calendar through the calendar catalog, at the other station.
+        page = shell.Run("click ▣   Kalender", "click ShiftCalendars_Create", "pick ShiftCalendars_Station Süd", "type ShiftCalendars_Name Plan Süd", "click ShiftCalendars_Save");
+        Assert.Contains("Verfügbare Kalender · 2", page);
+        Assert.Equal([(1, "Plan Nord"), (2, "Plan Süd")], Held(shell, "calendars").Select(c => ((int)c["ortswehr_id"]!, (string)c["name"]!)));
+    }
+
+    /// <summary>Set-up, a shift type requiring one of each role, back to the planner (reloaded), and one single shift on 14.12.2026 08:00.</summary>
+    private static string[] WithShift(Shell shell)
+    {
+        shell.Run(SetUp(shell));
+        var roles = Held(shell, "assignment-roles").Select(r => (string?)r["assignment_role_id"]).ToList();
+        return ["click ▤   Schichttypen", "click ShiftTypes_Create", "type ShiftTypes_Name Tagdienst", "type ShiftTypes_Code TD",
+            $"type ShiftTypes_Requirement_{roles[0]} 1", $"type ShiftTypes_Requirement_{roles[1]} 1", "click ShiftTypes_Save",
+            "click ▦   Hauptseite", "click ShiftPlanning_All",
+            "click ShiftPlanning_Add", "Einzelschicht", "Frühdienst", "Tagdienst", "published", "12/14/2026 08:00", "yes"];
+    }
+
+    [Fact]
+    public async Task SingleShiftsAndASeriesAreCreatedAndOneOccurrenceIsChangedAndCancelled()
+    {
+        await using var shell = await OpenAsync();
+        shell.Run(WithShift(shell));
+        var page = shell.Run("click ShiftPlanning_Add", "Wiederkehrende Schicht", "Wache", "Tagdienst", "12/14/2026", "18:00", "Wöchentlich", "Jeden Woche", "Di,Do", "Nach Anzahl", "4");
+        Assert.Contains("Tue, 15.12.\n  Thu, 17.12.\n  Tue, 22.12.\n  Thu, 24.12.", page);
+        page = shell.Run("yes", "click ShiftPlanning_Next");
+        Assert.Contains("08:00–16:00 / Frühdienst / Tagdienst / Besetzung: 0/2 Slots · 2 offen · Unbesetzt", page);
+        Assert.Contains("18:00–02:00 / Wache / Tagdienst / ↻ Wache", page);
+        var shifts = Held(shell, "occurrences");
+        Assert.Equal(5, shifts.Count);
+        Assert.Equal(["2026-12-14T07:00:00+00:00", "2026-12-15T17:00:00+00:00", "2026-12-17T17:00:00+00:00", "2026-12-22T17:00:00+00:00", "2026-12-24T17:00:00+00:00"],
+            shifts.Select(o => ((DateTimeOffset)o["starts_at_utc"]!).ToString("yyyy-MM-ddTHH:mm:sszzz")));
+
+        // One occurrence of the series is moved to 19:00, another is cancelled.
+        var moved = (string)shifts[1]["occurrence_id"]!; var cancelled = (string)shifts[2]["occurrence_id"]!;
+        shell.Run($"click ShiftPlanning_Event_{moved}", "click ShiftPlanning_Edit", "Wache spät", "Tagdienst", "published", "12/15/2026 19:00", "yes");
+        page = shell.Run($"click ShiftPlanning_Event_{cancelled}", "click ShiftPlanning_Cancel", "yes");
+        Assert.Contains("19:00–03:00 / Wache spät / Tagdienst / ↻ Wache", page);
+        Assert.Contains("Status: cancelled", page);
+        shifts = Held(shell, "occurrences");
+        Assert.Equal(("Wache spät", "2026-12-15T18:00:00+00:00", true), ((string)shifts[1]["title"]!, (string)shifts[1]["starts_at_utc"]!, (bool)shifts[1]["is_series_exception"]!));
+        Assert.Equal(["published", "published", "cancelled", "published", "published"], shifts.Select(o => (string?)o["status"]));
+    }
+
+    private static string[] Availability(string day, string from, string to, string status) =>
+        ["click InternalAvailability_New", $"type Availability_StartDate {day}", $"type Availability_StartTime {from}", $"type Availability_EndDate {day}", $"type Availability_EndTime {to}",
+         $"pick Availability_Status {status}", "click InternalAvailability_Save"];
+
+    [Fact]
+    public async Task AMemberRecordsAvailabilityAndThePlannerSeesIt()
+    {
+        await using var shell = await OpenAsync();
+        shell.Run("click ShiftPlanning_CreateCalendar", "Nord", "Plan Nord", "click ShiftPlanning_InternalAvailability");
+        var page = shell.Run([.. Availability("2026-12-14", "06:00", "12:00", "Nicht verfügbar"), "Speichern"]);
+        Assert.Contains("0 Überschneidungen.", page);
+        page = shell.Run(["click InternalAvailability_List", .. Availability("2026-12-15", "08:00", "16:00", "Verfügbar"), "click InternalAvailability_List"]);
+        Assert.Contains("15.12.2026 08:00–15.12.2026 16:00", page);
+        var held = Held(shell, "availability");
+        Assert.Equal(["unavailable", "available"], held.Select(a => (string?)a["status"]));
+        Assert.All(held, a => Assert.Equal((string?)shell.Server.State.Admin!["mitglied_id"], (string?)a["member_id"]));
+
+        // The planner's absences list shows both, marked as declared by the member; a service absence needs a member.
+        page = shell.Run("click InternalAvailability_Close", "click ShiftPlanning_Absences", "click InternalAvailability_Range", "type Availability_RangeStart 2026-12-01", "type Availability_RangeEnd 2026-12-31", "click InternalAvailability_ApplyRange");
+        Assert.Contains("14.12.2026 06:00–14.12.2026 12:00 · Intern nicht verfügbar · aktiv", page);
+        Assert.Contains("15.12.2026 08:00–15.12.2026 16:00", page);
+        Assert.Contains("selbst erklärt", page);
+        Assert.Contains("Vorhandene Mitglied-ID eingeben.", shell.Run(Availability("2026-12-16", "08:00", "16:00", "Nicht verfügbar")));
+        Assert.Equal(2, Held(shell, "availability").Count);
+    }
+
+    [Fact]
+    public async Task NotificationsFollowChangesAndAreMarkedRead()
+    {
+        await using var shell = await OpenAsync();
+        var page = shell.Run(WithShift(shell));
+        Assert.Contains("Hinweise (1)", page);
+        var shift = (string)Held(shell, "occurrences").Single()["occurrence_id"]!;
+        page = shell.Run("click ShiftPlanning_Next", $"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_Cancel", "yes");
+        Assert.Contains("Hinweise (2)", page);
+
+        var ids = Held(shell, "notifications").Select(n => (string)n["notification_id"]!).ToList();
+        page = shell.Run("click ShiftPlanning_Notifications", $"click ShiftNotifications_Read_{ids[0]}");
+        Assert.Contains("2 Hinweise", page);
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(page, "· Ungelesen"));
+        page = shell.Run("click ShiftNotifications_Filter", $"check Notification_Select_{ids[1]}", "click ShiftNotifications_ReadBatch");
+        Assert.Contains("0 Hinweise", page);
+        Assert.All(Held(shell, "notifications"), n => Assert.Equal(true, (bool?)n["is_read"]));
+        Assert.Contains("Hinweise (0)", shell.Run("click ShiftNotifications_Close"));
+    }
+
+    private static string[] Time(string day, string from, string to) =>
+        ["click TimeEvidence_New", $"type TimeEvidence_StartDate {day}", $"type TimeEvidence_StartTime {from}", $"type TimeEvidence_EndDate {day}", $"type TimeEvidence_EndTime {to}", "click TimeEvidence_Save"];
+
+    [Fact]
+    public async Task TimeEntriesAreRecordedSubmittedApprovedAndExported()
+    {
+        await using var shell = await OpenAsync();
+        shell.Run("click ShiftPlanning_CreateCalendar", "Nord", "Plan Nord", "click ShiftPlanning_TimeOwn");
+        shell.Run([.. Time("2026-12-10", "08:00", "12:30"), "click TimeEvidence_Submit", "yes", "click TimeEvidence_Back", .. Time("2026-12-11", "18:00", "20:00"), "click TimeEvidence_Submit", "yes"]);
+        Assert.Contains("Das Ende muss nach dem Beginn liegen.", shell.Run(["click TimeEvidence_Back", .. Time("2026-12-12", "10:00", "09:00")]));
+        var page = shell.Run("click TimeEvidence_Close", "Schließen");
+        Assert.Contains("Dienstzeiten freigeben (2)", page);
+        var entries = Held(shell, "time-entries").Select(e => (string)e["entry_id"]!).ToList();
+        Assert.Equal(2, entries.Count);
+
+        // The approver approves one alone and the other in a batch; the report sums them, the export holds both.
+        shell.Run("click ShiftPlanning_TimeAdmin", $"click TimeEvidence_Entry_{entries[0]}", "click TimeEvidence_Approve", "yes", "click TimeEvidence_Back",
+            $"check TimeEvidence_Select_{entries[1]}", "click TimeEvidence_Batch", "yes");
+        Assert.All(Held(shell, "time-entries"), e => Assert.Equal("approved", (string?)e["status"]));
+        Assert.Contains("Gesamtdienstzeit ohne Doppelzählung: 23400 Sekunden / 2 Nachweise", shell.Run("click TimeEvidence_Report").Replace("\n", " / "));
+        var documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
+        var before = Directory.GetFiles(documents, "Dienstzeiten_*.csv");
+        shell.Run("click TimeEvidence_BackReport", "click TimeEvidence_Export", "yes");
+        var csv = Directory.GetFiles(documents, "Dienstzeiten_*.csv").Except(before).Single();
+        var lines = File.ReadAllLines(csv);
+        File.Delete(csv);
+        Assert.Equal(3, lines.Length);
+        Assert.EndsWith(";standby;2026-12-10T07:00:00+00:00;2026-12-10T11:30:00+00:00;16200", lines[1]);
+        Assert.EndsWith(";7200", lines[2]);
+    }
+
+    private static string[] Mapping(string identity, string member) =>
+        ["click Integration_NewMapping", $"type Integration_ExternalIdentity {identity}", $"type Integration_MemberId {member}", "click Integration_SaveMapping"];
+
+    [Fact]
+    public async Task AnIntegrationGetsMappingsAndItsCredentialIsRotated()
+    {
+        await using var shell = await OpenAsync();
+        shell.Run("click ShiftPlanning_CreateCalendar", "Nord", "Plan Nord", "click ShiftPlanning_Integrations",
+            "click Integration_New", "type Integration_Name Alarmierung Nord", "type Integration_Station 1", "click Integration_Save");
+        var first = shell.Run("click Integration_Rotate", "Rotieren");
+        Assert.Contains("Credentialgeneration 1.", first);
+        var second = shell.Run("click Integration_CredentialDone", "click Integration_Rotate", "Rotieren");
+        Assert.Contains("Credentialgeneration 2.", second);
+        string Secret(string page) => page.Split('\n').Single(l => l.StartsWith("Entry Integration_OneTimeCredential"));
+        Assert.NotEqual(Secret(first), Secret(second));
+        var source = Held(shell, "integrations").Single();
+        Assert.Equal((2, true), ((int)source["credential_generation"]!, (bool)source["credential_present"]!));
+
+        var admin = (string)shell.Server.State.Admin!["mitglied_id"]!;
+        var page = shell.Run([.. "click Integration_CredentialDone,click Integration_Mappings".Split(','), .. Mapping("ext-42", admin)]);
+        Assert.Contains($"ext-42 → {admin} · aktiv", page);
+        Assert.Contains("Die Änderung wurde abgelehnt: member_not_found", shell.Run(Mapping("ext-43", Guid.NewGuid().ToString())));
+        shell.Run("click Integration_ReloadMappings", "yes");
+        Assert.Contains("Die Änderung wurde abgelehnt: duplicate_identity", shell.Run(Mapping("EXT-42", admin)));
+        Assert.Equal([("ext-42", admin)], Held(shell, "integration-mappings").Select(m => ((string)m["external_subject_id"]!, (string)m["member_id"]!)));
+    }
+
+    [Fact]
+    public async Task TheFullscreenThemeIsSavedAndApplied()
+    {
+        await using var shell = await OpenAsync();
+        shell.Run("click ShiftPlanning_CreateCalendar", "Nord", "Plan Nord", "click ⚙", "click Standard wiederherstellen");
+        // Navigation text in its own background colour fails the contrast check; nothing is saved.
+        Assert.Contains("== ALERT: Kontrast", shell.Run("click Farbe#3", "#062A49", "click Speichern"));
+        shell.Run("OK");
+        var themes = shell.Server.State.Collection("api/v1/platform/settings/fullscreen-theme");
+        Assert.Empty(themes);
+
+        var page = shell.Run("click Farbe#3", "#FFFFFF", "click Farbe#1", "#D9363E", "click Speichern");
+        Assert.Contains("Gespeichert und angewendet.", page);
+        var theme = themes.Single();
+        Assert.Equal(("fullscreen.shiftplanning", "#D9363E"), ((string)theme["viewKey"]!, (string)theme["overrideTokens"]!["WindowBackground"]!));
+        Color? applied = null;
+        shell.Host.Execute("show");
+        Microsoft.Maui.Controls.Application.Current!.Dispatcher.Dispatch(() => applied = (Color)Microsoft.Maui.Controls.Application.Current.Resources["FullscreenWindowBackground"]);
+        shell.Host.Execute("show");
+        Assert.Equal(Color.FromArgb("#D9363E"), applied);
+    }
+
+    // A change made meanwhile (another planner) makes the edit's version stale: the server refuses it, the planner
+    // offers to apply the input to the current state, and the retry carries the current version.
+    [Fact]
+    public async Task AStaleShiftEditIsRefusedAndAppliedToTheCurrentState()
+    {
+        await using var shell = await OpenAsync();
+        shell.Run(WithShift(shell));
+        var shift = Held(shell, "occurrences").Single();
+        var page = shell.Run("click ShiftPlanning_Next", $"click ShiftPlanning_Event_{shift["occurrence_id"]}");
+        lock (shell.Server.State.Gate) shift["version"] = 5;
+        page = shell.Run("click ShiftPlanning_Edit", "Spätdienst", "Tagdienst", "published", "12/14/2026 10:00", "yes");
+        Assert.Contains("== ALERT: Änderungskonflikt", page);
+        page = shell.Run("yes");
+        Assert.Contains("10:00–18:00 / Spätdienst / Tagdienst", page);
+        Assert.Equal(("Spätdienst", 6), ((string)shift["title"]!, (int)shift["version"]!));
+    }
+
+    [Fact]
+    public async Task ARoleThatAShiftTypeRequiresIsNotDeleted()
+    {
+        await using var shell = await OpenAsync();
+        shell.Run(WithShift(shell));
+        var page = shell.Run("click ♟   Besetzungsrollen", "click Maschinist", "click ShiftRoles_Delete", "Löschen");
+        Assert.Contains("Die Rolle wird noch als Mindestfunktion verwendet.", page);
+        Assert.Equal(2, Held(shell, "assignment-roles").Count);
+    }
+}
