@@ -1,0 +1,189 @@
+// Stand-in for the FireDB server: the incident-command module's (FELIS) routes that compute from
+// what is stored: an incident's FELIS record (got or created by its number, changed, completed) with
+// its action flags; the incident journal, where the server writes an entry for each note, ELW crew,
+// feedback, change, vehicle event and completion, listed by time and exported as PDF; the vehicles'
+// FMS events, from which the vehicles bound to an incident follow (status 3 and up binds, 1 or 2
+// releases), with their crew details.
+using System.Text.Json.Nodes;
+
+namespace FireDB.Server;
+
+public static class IncidentCommandRoutes
+{
+    private const string Records = "felis/einsatz", Journal = "felis/journal", Events = "felis/fahrzeug_events", Details = "felis/fahrzeug_details";
+    private static readonly string[] Editable = ["felis_einsatzschadenart", "felis_einsatzstrasse", "einsatzort", "einsatzpostleitzahl", "einsatzleiter", "einsatzlage", "einsatzinfo"];
+
+    public static void MapIncidentCommand(this IEndpointRouteBuilder api, ServerState state)
+    {
+        api.MapPost("/felis/einsatz/get_or_create", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var nummer = Json.Text(body["einsatznummer"])?.Trim();
+            if (string.IsNullOrEmpty(nummer)) return Results.Json(new JsonObject { ["detail"] = "einsatznummer fehlt" }, statusCode: 422);
+            lock (state.Gate)
+            {
+                if (Record(state, nummer) is { } found) return Results.Json(found.DeepClone());
+                var record = new JsonObject
+                {
+                    ["id"] = Guid.NewGuid().ToString("D"), ["einsatznummer"] = nummer, ["status"] = "offen",
+                    ["felis_einsatzschadenart"] = body["einsatzschadenart"]?.DeepClone(), ["felis_einsatzstrasse"] = body["einsatzstrasse"]?.DeepClone(),
+                    ["einsatzort"] = body["einsatzort"]?.DeepClone(), ["einsatzpostleitzahl"] = body["einsatzpostleitzahl"]?.DeepClone(),
+                    ["created_at"] = DateTimeOffset.UtcNow, ["action_a_started"] = false, ["action_b_status4_seen"] = false, ["action_c_completed"] = false,
+                };
+                state.Collection(Records).Add(record);
+                Write(state, nummer, "created", "Einsatz in FELIS angelegt.");
+                return Results.Json(record.DeepClone());
+            }
+        });
+
+        api.MapGet("/felis/einsatz/flags", (HttpRequest r) =>
+        {
+            lock (state.Gate)
+                return Results.Json(r.Query["einsatznummer"].Select(n => Record(state, n)).OfType<JsonObject>().Select(o => new JsonObject
+                {
+                    ["einsatznummer"] = Json.Text(o["einsatznummer"]), ["action_a_started"] = o["action_a_started"]?.DeepClone(),
+                    ["action_b_status4_seen"] = o["action_b_status4_seen"]?.DeepClone(), ["action_c_completed"] = o["action_c_completed"]?.DeepClone(),
+                }).ToList());
+        });
+
+        api.MapGet("/felis/einsatz/{nummer}", (string nummer) => { lock (state.Gate) return Record(state, nummer) is { } o ? Results.Json(o.DeepClone()) : NotFound(nummer); });
+
+        // Writes the changed fields into the journal, one entry for the save.
+        api.MapPut("/felis/einsatz/{nummer}", async (string nummer, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                if (Record(state, nummer) is not { } record) return NotFound(nummer);
+                var changes = Editable.Where(f => body.ContainsKey(f) && (Json.Text(body[f]) ?? "") != (Json.Text(record[f]) ?? "")).ToList();
+                foreach (var f in changes) record[f] = body[f]?.DeepClone();
+                record["updated_at"] = DateTimeOffset.UtcNow;
+                if (changes.Count > 0) Write(state, nummer, "update", "Einsatzdaten geändert: " + string.Join(", ", changes.Select(f => $"{f}={Json.Text(record[f])}")));
+                return Results.Json(record.DeepClone());
+            }
+        });
+
+        api.MapPut("/felis/einsatz/{nummer}/complete", (string nummer) =>
+        {
+            lock (state.Gate)
+            {
+                if (Record(state, nummer) is not { } record) return NotFound(nummer);
+                if (Bound(state, nummer).Count > 0) return Results.Json(new JsonObject { ["detail"] = "Es sind noch Fahrzeuge gebunden." }, statusCode: 409);
+                record["status"] = "abgeschlossen";
+                record["abgeschlossen_utc"] = DateTimeOffset.UtcNow;
+                record["action_c_completed_utc"] = DateTimeOffset.UtcNow;
+                record["action_c_completed"] = true;
+                Write(state, nummer, "completed", "Einsatz abgeschlossen.");
+                return Results.Json(record.DeepClone());
+            }
+        });
+
+        api.MapGet("/felis/einsatz/{nummer}/journal", (string nummer) =>
+        {
+            lock (state.Gate) return Results.Json(Entries(state, nummer).Select(e => e.DeepClone()).ToList());
+        });
+
+        api.MapPost("/felis/einsatz/{nummer}/journal/manual", async (string nummer, HttpRequest r) =>
+            Add(state, nummer, "manual", Json.Text((await Json.ReadObjectAsync(r))["message"])));
+
+        api.MapPost("/felis/einsatz/{nummer}/journal/rueckmeldung", async (string nummer, HttpRequest r) =>
+            Add(state, nummer, "rueckmeldung", Json.Text((await Json.ReadObjectAsync(r))["message"]) is { Length: > 0 } m ? "RÜCKMELDUNG: " + m : null));
+
+        api.MapPost("/felis/einsatz/{nummer}/journal/elw", async (string nummer, HttpRequest r) =>
+        {
+            var b = await Json.ReadObjectAsync(r);
+            string? Of(string f) => Json.Text(b[f])?.Trim() is { Length: > 0 } v ? v : null;
+            if (Of("elw_fuehrungsassistent") is null || Of("elw_maschinist") is null)
+                return Results.Json(new JsonObject { ["detail"] = "elw_fuehrungsassistent und elw_maschinist sind Pflicht." }, statusCode: 422);
+            return Add(state, nummer, "elw", $"ELW-Besatzung: Führungsassistent {Of("elw_fuehrungsassistent")}, Maschinist {Of("elw_maschinist")}, " +
+                $"Funker {Of("funker") ?? "-"}, Melder {Of("melder") ?? "-"}, Standort {Of("standort_elw") ?? "-"}");
+        });
+
+        api.MapGet("/felis/einsatz/{nummer}/journal/pdf", (string nummer) =>
+        {
+            lock (state.Gate)
+            {
+                if (Record(state, nummer) is null) return NotFound(nummer);
+                var lines = new[] { $"Einsatzjournal {nummer}", "" }.Concat(Entries(state, nummer).Select(e => $"{Json.Text(e["event_utc"])}  [{Json.Text(e["kind"])}]  {Json.Text(e["message"])}"));
+                return Results.File(IncidentRoutes.Pdf(lines), "application/pdf", $"felis_journal_{nummer}.pdf");
+            }
+        });
+
+        // A vehicle's FMS event: status 3 and up marks the incident started (A), 4 and up the arrival seen (B).
+        api.MapPost("/felis/einsatz/fahrzeuge/events", async (HttpRequest r) =>
+        {
+            var e = await Json.ReadObjectAsync(r);
+            var nummer = Json.Text(e["einsatznummer"]) ?? "";
+            int.TryParse(Json.Text(e["fms_status"]), out var status);
+            lock (state.Gate)
+            {
+                if (Record(state, nummer) is not { } record) return NotFound(nummer);
+                if (status is < 1 or > 9) return Results.Json(new JsonObject { ["detail"] = "fms_status muss 1 bis 9 sein." }, statusCode: 422);
+                e["id"] = Guid.NewGuid().ToString("D");
+                state.Collection(Events).Add(e);
+                foreach (var (flag, from) in new[] { ("action_a_started", 3), ("action_b_status4_seen", 4) })
+                    if (status >= from && Json.Text(record[flag]) != "true") { record[flag] = true; record[flag + "_utc"] = DateTimeOffset.UtcNow; }
+                var vehicle = $"{Json.Text(e["fahrzeug_typ"])} {Json.Text(e["fahrzeug_kennung"])}";
+                Write(state, nummer, Json.Text(e["event_type"]) ?? "status_change", Json.Text(e["event_type"]) == "bound_to_einsatz"
+                    ? $"{vehicle} an den Einsatz gebunden (Status {status})." : $"{vehicle} Status {status}");
+                return Results.Json(e.DeepClone(), statusCode: 201);
+            }
+        });
+
+        api.MapGet("/felis/einsatz/{nummer}/fahrzeuge/bound", (string nummer) => { lock (state.Gate) return Results.Json(Bound(state, nummer)); });
+
+        api.MapPut("/felis/einsatz/{nummer}/fahrzeuge/{fahrzeugId}/details", async (string nummer, string fahrzeugId, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                var list = state.Collection(Details);
+                list.RemoveAll(d => Json.Text(d["einsatznummer"]) == nummer && Json.Text(d["fahrzeug_id"]) == fahrzeugId);
+                body["einsatznummer"] = nummer;
+                body["fahrzeug_id"] = fahrzeugId;
+                list.Add(body);
+                return Results.Json(body.DeepClone());
+            }
+        });
+    }
+
+    private static IResult NotFound(string nummer) => Results.Json(new JsonObject { ["detail"] = $"Einsatz {nummer} nicht gefunden." }, statusCode: 404);
+
+    private static JsonObject? Record(ServerState state, string? nummer) =>
+        state.Collection(Records).FirstOrDefault(o => string.Equals(Json.Text(o["einsatznummer"]), nummer?.Trim(), StringComparison.OrdinalIgnoreCase));
+
+    private static IEnumerable<JsonObject> Entries(ServerState state, string nummer) =>
+        state.Collection(Journal).Where(e => Json.Text(e["einsatznummer"]) == nummer).OrderBy(e => Json.Text(e["event_utc"]), StringComparer.Ordinal);
+
+    private static void Write(ServerState state, string nummer, string kind, string message) => state.Collection(Journal).Add(new JsonObject
+    {
+        ["id"] = Guid.NewGuid().ToString("D"), ["einsatznummer"] = nummer, ["event_utc"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffffffZ"),
+        ["kind"] = kind, ["message"] = message, ["source"] = "felis",
+    });
+
+    private static IResult Add(ServerState state, string nummer, string kind, string? message)
+    {
+        if (string.IsNullOrWhiteSpace(message)) return Results.Json(new JsonObject { ["detail"] = "message fehlt" }, statusCode: 422);
+        lock (state.Gate)
+        {
+            if (Record(state, nummer) is null) return NotFound(nummer);
+            Write(state, nummer, kind, message.Trim());
+            return Results.Json(new JsonObject { ["ok"] = true }, statusCode: 201);
+        }
+    }
+
+    /// <summary>The vehicles whose last event in the incident has status 3 or up, bound since their last binding, with their crew details.</summary>
+    private static List<JsonObject> Bound(ServerState state, string nummer) =>
+        state.Collection(Events).Where(e => Json.Text(e["einsatznummer"]) == nummer).GroupBy(e => Json.Text(e["fahrzeug_id"]) ?? "").Select(g =>
+        {
+            var last = g.Last();
+            if (!int.TryParse(Json.Text(last["fms_status"]), out var status) || status < 3) return null;
+            var details = state.Collection(Details).LastOrDefault(d => Json.Text(d["einsatznummer"]) == nummer && Json.Text(d["fahrzeug_id"]) == g.Key);
+            return new JsonObject
+            {
+                ["einsatznummer"] = nummer, ["fahrzeug_id"] = g.Key, ["fahrzeug_kennung"] = Json.Text(last["fahrzeug_kennung"]), ["fahrzeug_typ"] = Json.Text(last["fahrzeug_typ"]),
+                ["fms_status"] = status, ["bound_at_utc"] = Json.Text(g.LastOrDefault(e => Json.Text(e["event_type"]) == "bound_to_einsatz")?["event_utc"]),
+                ["fahrzeugfuehrer"] = Json.Text(details?["fahrzeugfuehrer"]), ["staerke"] = details?["staerke"]?.DeepClone() ?? 0, ["pa_traeger"] = details?["pa_traeger"]?.DeepClone() ?? 0,
+            };
+        }).OfType<JsonObject>().ToList();
+}

@@ -1,0 +1,121 @@
+using System.Text.Json.Nodes;
+using FireDB.Server;
+using Xunit;
+
+namespace FireDB.Tests;
+
+/// <summary>The incident-command module (FELIS), opened by the logo on the start page's incident card.</summary>
+public class ShellIncidentCommandTests
+{
+    /// <summary>Starts with two incidents and two vehicles on the server, logs in and opens FELIS.</summary>
+    private static async Task<Shell> OpenFelisAsync()
+    {
+        var shell = await Shell.StartAsync();
+        foreach (var (nummer, art, tag) in new[] { ("E-1", "Brand", "2026-12-13"), ("E-2", "THL", "2026-12-12") })
+            Collections.Create(shell.Server.State, Collections.Info("einsatz"), new JsonObject
+            {
+                ["einsatznummer"] = nummer, ["einsatzschadenart"] = art, ["einsatzstartdatum"] = tag + "T00:00:00", ["einsatzstrasse"] = "Hauptstr. 1", ["einsatzort"] = "Musterstadt",
+            });
+        foreach (var (id, typ, kennung) in new[] { ("f1", "HLF", "1-46-1"), ("f2", "TLF", "1-23-1") })
+            Collections.Create(shell.Server.State, Collections.Info("fahrzeug"), new JsonObject
+            {
+                ["fahrzeug_id"] = id, ["fahrzeug_typ"] = typ, ["fahrzeug_kennung"] = kennung, ["fahrzeug_aktiv"] = true,
+            });
+        shell.Run([.. Shell.Login(), "click felis_logo_final.png"]);
+        return shell;
+    }
+
+    private static JsonObject Record(Shell shell, string nummer)
+    {
+        lock (shell.Server.State.Gate)
+            return (JsonObject)shell.Server.State.Collection("felis/einsatz").Single(o => (string?)o["einsatznummer"] == nummer).DeepClone();
+    }
+
+    private static string[] Journal(Shell shell, string nummer)
+    {
+        lock (shell.Server.State.Gate)
+            return [.. shell.Server.State.Collection("felis/journal").Where(o => (string?)o["einsatznummer"] == nummer).Select(o => (string)o["message"]!)];
+    }
+
+    /// <summary>Shows the page until it holds the text (work the view starts after a delay, such as the autosave).</summary>
+    private static string Until(Shell shell, string text)
+    {
+        var page = shell.Host.Show();
+        for (var until = DateTime.UtcNow.AddSeconds(15); !page.Contains(text) && DateTime.UtcNow < until; Thread.Sleep(300))
+            page = shell.Host.Show();
+        return page;
+    }
+
+    // Incidents: the list holds both, newest first; opening one creates its FELIS record from the
+    // row, what is typed is saved by itself; completing is refused while a vehicle is bound, then done.
+    [Fact]
+    public async Task IncidentIsListedOpenedAutosavedAndCompleted()
+    {
+        await using var shell = await OpenFelisAsync();
+        var page = shell.Run("show");
+        Assert.Contains("Label: E-1 00:00 Brand", page);
+        Assert.Contains("Label: E-2 00:00 THL", page);
+        page = shell.Run("select CvEinsaetze 1");
+        Assert.Contains("Label: Einsatz: E-2", page);
+        page = shell.Run("select CvEinsaetze 0");
+        Assert.Contains("FELIS geladen: E-1", page);
+        Assert.Contains("Entry: \"Brand\" (Schadenart)", page);
+        shell.Run("type Einsatzleiter Meier", "type Lage Feuer im EG");
+        Assert.Contains("Auto gespeichert: E-1", Until(shell, "Auto gespeichert"));
+        Assert.Equal("Feuer im EG", (string?)Record(shell, "E-1")["einsatzlage"]);
+        Assert.Equal("Meier", (string?)Record(shell, "E-1")["einsatzleiter"]);
+
+        page = shell.Run("select CvFahrzeuge 1", "click 3", "click Einsatz abschließen");
+        Assert.Contains("Nicht möglich: Es sind noch Fahrzeuge gebunden.", page);
+        page = shell.Run("OK", "select CvFahrzeuge 1", "click 1", "click Einsatz abschließen");
+        Assert.Contains("Label: Einsatz abgeschlossen.", page);
+        Assert.Equal("abgeschlossen", (string?)Record(shell, "E-1")["status"]);
+        Assert.Equal(true, (bool?)Record(shell, "E-1")["action_c_completed"]);
+        Assert.Equal("Einsatz abgeschlossen.", Journal(shell, "E-1")[^1]);
+    }
+
+    // Vehicles: status 3 binds the vehicle to the open incident, a jump to 2 is refused with the
+    // code's toast, 4 is taken and then only 1, which releases it; the other vehicle stays bound.
+    [Fact]
+    public async Task VehicleStatusFollowsTheFmsRulesAndBindsAndReleases()
+    {
+        await using var shell = await OpenFelisAsync();
+        var page = shell.Run("select CvEinsaetze 0", "select CvFahrzeuge 1", "click 3", "select CvFahrzeuge 0", "click 3");
+        Assert.Contains("List CvEinsatzFahrzeuge: 2 items", page);
+        Assert.Contains("Label: 1-46-1 HLF FMS 3", page);
+        Assert.Contains("Status 2 ist erst nach Status 1 zulässig.", shell.Run("select CvFahrzeuge 1", "click 2"));
+        Assert.Contains("Aus Status 4 ist nur Status 1 zulässig.", shell.Run("OK", "click 4", "select CvFahrzeuge 1", "click 3"));
+        page = shell.Run("OK", "click 1");
+        Assert.Contains("List CvEinsatzFahrzeuge: 1 items", page);
+        Assert.Contains("Label: 1-46-1 HLF FMS 1", page);
+        Assert.Contains("Label: 1-23-1 TLF FMS 3", page);
+        Assert.Equal(true, (bool?)Record(shell, "E-1")["action_b_status4_seen"]);
+        Assert.Contains("HLF 1-46-1 Status 1", Journal(shell, "E-1"));
+        Assert.Contains("List CvEinsatzFahrzeuge: 1 items", shell.Run("select CvEinsaetze 1", "select CvEinsaetze 0"));   // read back from the server
+    }
+
+    // Journal: a note, the ELW crew (refused without its Maschinist) and a feedback (refused when
+    // empty) are written by the server into the journal, listed by time with the feedback marked,
+    // and exported as a PDF file that holds them.
+    [Fact]
+    public async Task JournalTakesNotesElwAndFeedbackAndIsExportedAsPdf()
+    {
+        await using var shell = await OpenFelisAsync();
+        shell.Run("select CvEinsaetze 0", "click Notiz", "type EditorManualJournal Lagemeldung 1", "click Notiz speichern");
+        Assert.Contains("ELW Maschinist fehlt.", shell.Run("click ELW", "type Führungsassistent Meier", "click ELW speichern"));
+        shell.Run("OK", "type Maschinist Schulz", "type Funker Kurz", "click ELW speichern");
+        Assert.Contains("Rückmeldung ist leer.", shell.Run("click Rückmeldung", "click Rückmeldung speichern"));
+        var page = shell.Run("OK", "type EditorRueckmeldung Feuer aus", "click Rückmeldung speichern", "click Journal");
+        Assert.Contains("Label: 4 Einträge.", page);
+        string[] written = ["Einsatz in FELIS angelegt.", "Lagemeldung 1", "ELW-Besatzung: Führungsassistent Meier, Maschinist Schulz, Funker Kurz, Melder -, Standort -", "RÜCKMELDUNG: Feuer aus"];
+        Assert.Equal(written, Journal(shell, "E-1"));
+        Assert.True(page.IndexOf("Lagemeldung 1") < page.IndexOf("ELW-Besatzung") && page.IndexOf("ELW-Besatzung") < page.IndexOf("Label: 🚩 RÜCKMELDUNG: Feuer aus"));
+
+        var lines = shell.Run("click PDF exportieren").Split('\n').Select(l => l.Trim()).ToList();
+        var pdf = File.ReadAllText(lines[lines.IndexOf("PDF gespeichert:") + 1], System.Text.Encoding.Latin1);
+        File.Delete(lines[lines.IndexOf("PDF gespeichert:") + 1]);
+        Assert.StartsWith("%PDF", pdf);
+        Assert.All(written, w => Assert.Contains(w, pdf));
+        Assert.Contains("Label: PDF exportiert.", shell.Run("OK"));
+    }
+}
