@@ -118,4 +118,32 @@ public class ShellIncidentCommandTests
         Assert.All(written, w => Assert.Contains(w, pdf));
         Assert.Contains("Label: PDF exportiert.", shell.Run("OK"));
     }
+
+    // Rote Seiten: the areas and their contacts are listed, an area's contacts shown when tapped, the
+    // search finds a contact by any field; dialling is refused while no phone is configured, then
+    // goes through the default adapter (SIP URI) with the number normalized.
+    [Fact]
+    public async Task PhoneDirectoryIsSearchedAndANumberDialled()
+    {
+        await using var shell = await OpenFelisAsync();
+        Add(shell, "rote-seiten/bereiche", new() { ["name"] = "Behoerden", ["ebene"] = 1, ["sortierung"] = 1 }, new() { ["name"] = "Versorger", ["ebene"] = 1, ["sortierung"] = 2 });
+        var ids = shell.Server.State.Collection("rote-seiten/bereiche").Select(b => (string)b["bereich_id"]!).ToArray();
+        Add(shell, "rote-seiten/kontakte", new() { ["bereich_id"] = ids[0], ["vorname"] = "Anna", ["nachname"] = "Meier", ["funktion"] = "Ordnungsamt", ["telefon_arbeit"] = "030 1234" },
+            new() { ["bereich_id"] = ids[1], ["vorname"] = "Bernd", ["nachname"] = "Kraft", ["organisation_firma"] = "Stadtwerke", ["mobil_arbeit"] = "0171 999" });
+        var page = shell.Run("select CvEinsaetze 0", "click Rote Seiten");
+        Assert.Contains("Label: Anna Meier", page);
+        page = shell.Run("click -  Versorger (1)");
+        Assert.Contains("Label: Bereich: Versorger", page);
+        Assert.DoesNotContain("Anna Meier", page);
+        page = shell.Run("type Suche ab 3 Zeichen: Name, Funktion, Organisation, Kontakt... ordnungs", "select List 0");
+        Assert.Contains("Label: Telefon Arbeit: 030 1234", page);
+        Assert.Contains("Label: Keine aktive Telefon-Schnittstelle konfiguriert.", shell.Run("click call_icon.png"));
+        Add(shell, "telefonie/devices", new JsonObject { ["name"] = "Wache", ["adapter_key"] = "sip_uri", ["ist_aktiv"] = true });
+        Assert.Contains("Nummer: +49301234 ueber Wache", shell.Run("click call_icon.png"));
+    }
+
+    private static void Add(Shell shell, string route, params JsonObject[] items)
+    {
+        foreach (var item in items) Collections.Create(shell.Server.State, Collections.Info(route), item);
+    }
 }
