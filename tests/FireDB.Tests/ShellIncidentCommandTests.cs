@@ -142,6 +142,31 @@ public class ShellIncidentCommandTests
         Assert.Contains("Nummer: +49301234 ueber Wache", shell.Run("click call_icon.png"));
     }
 
+    // Recordings: with no incident open there are none to show; the open incident's recordings,
+    // uploaded by the mobile side, are listed newest first, a photo previewed and opened.
+    [Fact]
+    public async Task RecordingsOfTheIncidentAreListedPreviewedAndOpened()
+    {
+        await using var shell = await OpenFelisAsync();
+        var mobile = new FireDB.Client.Api.MediaApiClient(new HttpClient { BaseAddress = new Uri(Shell.ServerAddress) });
+        foreach (var (type, name, minute) in new[] { (FireDB.Shared.Enums.FirstGlimpseMediaType.Photo, "lage.png", 0), (FireDB.Shared.Enums.FirstGlimpseMediaType.Audio, "funk.wav", 5) })
+            await mobile.UploadAsync(new FireDB.Shared.DTOs.Media.FirstGlimpseMediaMetadataDto
+            {
+                ClientId = "first-glimpse", ClientMediaId = name, Einsatznummer = "E-1", MediaType = type, OriginalFilename = name,
+                ContentType = name.EndsWith("png") ? "image/png" : "audio/wav", CapturedAtUtc = new DateTimeOffset(2026, 12, 13, 10, minute, 0, TimeSpan.Zero),
+            }, new MemoryStream(System.Text.Encoding.UTF8.GetBytes("Inhalt " + name)));
+        Assert.Contains("Label: Kein aktiver Einsatz vorhanden.", shell.Run("click Aufnahmen"));
+        var page = shell.Run("click Schliessen", "select CvEinsaetze 0", "click Aufnahmen");
+        Assert.Contains("Label: 2 Aufnahmen gefunden.", page);
+        Assert.True(page.IndexOf("funk.wav") < page.IndexOf("lage.png"));
+        Assert.Contains("Label: Medium kann ueber Oeffnen gestartet werden.", shell.Run("select List 0"));
+        Assert.Contains("Label: Bild geladen.", shell.Run("select List 1"));
+        page = shell.Run("click Oeffnen");
+        Assert.Contains("Label: Datei geoeffnet.", page);
+        var opened = Directory.GetFiles(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "felis-aufnahme-*-lage.png", SearchOption.AllDirectories);
+        Assert.Equal("Inhalt lage.png", File.ReadAllText(Assert.Single(opened)));
+    }
+
     private static void Add(Shell shell, string route, params JsonObject[] items)
     {
         foreach (var item in items) Collections.Create(shell.Server.State, Collections.Info(route), item);

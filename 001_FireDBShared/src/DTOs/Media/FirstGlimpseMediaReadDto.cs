@@ -19,6 +19,7 @@ public sealed class FirstGlimpseMediaReadDto
     public string Einsatznummer { get; set; } = string.Empty;
 
     [JsonPropertyName("mediaType")]
+    [JsonConverter(typeof(JsonStringEnumConverter))]
     public FirstGlimpseMediaType MediaType { get; set; }
 
     [JsonPropertyName("contentType")]
