@@ -3,7 +3,8 @@
 // its action flags; the incident journal, where the server writes an entry for each note, ELW crew,
 // feedback, change, vehicle event and completion, listed by time and exported as PDF; the vehicles'
 // FMS events, from which the vehicles bound to an incident follow (status 3 and up binds, 1 or 2
-// releases), with their crew details.
+// releases), with their crew details. A building plan's PDF versions: uploaded (the newest is the
+// current one) and downloaded.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -15,6 +16,7 @@ public static class IncidentCommandRoutes
 
     public static void MapIncidentCommand(this IEndpointRouteBuilder api, ServerState state)
     {
+        MapBuildingPlanFiles(api, state);
         api.MapPost("/felis/einsatz/get_or_create", async (HttpRequest r) =>
         {
             var body = await Json.ReadObjectAsync(r);
@@ -144,6 +146,43 @@ public static class IncidentCommandRoutes
                 list.Add(body);
                 return Results.Json(body.DeepClone());
             }
+        });
+    }
+
+    private const string Plans = "api/v1/platform/building-plans";
+
+    private static void MapBuildingPlanFiles(IEndpointRouteBuilder api, ServerState state)
+    {
+        api.MapPost("/" + Plans + "/{id}/versions", async (string id, HttpRequest r) =>
+        {
+            var form = await r.ReadFormAsync();
+            if (form.Files["file"] is not { Length: > 0 } file) return Results.Json(new JsonObject { ["detail"] = "PDF-Datei fehlt." }, statusCode: 422);
+            using var content = new MemoryStream();
+            await file.CopyToAsync(content);
+            lock (state.Gate)
+            {
+                if (state.Collection(Plans).FirstOrDefault(p => Json.Text(p["buildingPlanId"]) == id) is not { } plan) return Results.NotFound();
+                var versions = state.Collection(Plans + "/versions");
+                var version = new JsonObject
+                {
+                    ["versionId"] = Guid.NewGuid().ToString("D"), ["buildingPlanId"] = id, ["versionNumber"] = versions.Count(v => Json.Text(v["buildingPlanId"]) == id) + 1,
+                    ["fileName"] = file.FileName, ["sizeBytes"] = content.Length, ["changeNote"] = form["change_note"].ToString(), ["createdAtUtc"] = DateTimeOffset.UtcNow,
+                };
+                versions.Add(version);
+                state.Collection(Plans + "/files").Add(new JsonObject { ["versionId"] = Json.Text(version["versionId"]), ["content"] = Convert.ToBase64String(content.ToArray()) });
+                plan["currentVersionId"] = Json.Text(version["versionId"]);
+                plan["currentVersionNumber"] = version["versionNumber"]!.DeepClone();
+                return Results.Json(version.DeepClone(), statusCode: 201);
+            }
+        });
+
+        api.MapGet("/" + Plans + "/{id}/pdf", (string id) =>
+        {
+            lock (state.Gate)
+                return state.Collection(Plans).FirstOrDefault(p => Json.Text(p["buildingPlanId"]) == id) is { } plan
+                    && state.Collection(Plans + "/files").FirstOrDefault(f => Json.Text(f["versionId"]) == Json.Text(plan["currentVersionId"])) is { } f
+                    ? Results.File(Convert.FromBase64String(Json.Text(f["content"])!), "application/pdf", $"{Json.Text(plan["title"])}.pdf")
+                    : Results.Json(new JsonObject { ["detail"] = "Kein PDF hinterlegt." }, statusCode: 404);
         });
     }
 

@@ -6,10 +6,10 @@ namespace FireDB.Server;
 
 public static class Json
 {
-    /// <summary>A value as text: strings as they are, numbers and booleans as JSON text, null for the rest.</summary>
+    /// <summary>A value as text: strings as they are (a time the server set as its JSON text), numbers and booleans as JSON text, null for the rest.</summary>
     public static string? Text(JsonNode? node) => node switch
     {
-        JsonValue v when v.GetValueKind() == JsonValueKind.String => v.GetValue<string>(),
+        JsonValue v when v.GetValueKind() == JsonValueKind.String => v.TryGetValue<string>(out var text) ? text : v.ToJsonString().Trim('"'),
         JsonValue v when v.GetValueKind() is JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False => v.ToJsonString(),
         _ => null,
     };

@@ -167,6 +167,30 @@ public class ShellIncidentCommandTests
         Assert.Equal("Inhalt lage.png", File.ReadAllText(Assert.Single(opened)));
     }
 
+    // Building plans: listed and found by search; opening one before any is chosen is refused; the
+    // chosen plan's PDF is fetched, the in-app viewer is unavailable off Windows, so it opens externally.
+    [Fact]
+    public async Task BuildingPlansAreFoundAndOpenedExternally()
+    {
+        await using var shell = await OpenFelisAsync();
+        var plans = new FireDB.Client.Api.BuildingPlansApiClient(new HttpClient { BaseAddress = new Uri(Shell.ServerAddress) });
+        foreach (var (title, street) in new[] { ("Schule Nord", "Schulweg"), ("Halle Sued", "Hallenweg") })
+        {
+            var plan = await plans.CreateAsync(new FireDB.Shared.DTOs.BuildingPlans.BuildingPlanCreateDto { Title = title, Street = street, City = "Musterstadt" });
+            await plans.UploadVersionAsync(plan.BuildingPlanId, new MemoryStream(System.Text.Encoding.ASCII.GetBytes("%PDF-1.4 " + title)), title + ".pdf");
+        }
+        var page = shell.Run("select CvEinsaetze 0", "click Gebäudepläne");
+        Assert.Contains("Label: 2 Gebaeudeplaene gefunden.", page);
+        Assert.Contains("Label: Kein Plan geoeffnet.", shell.Run("click Extern"));
+        page = shell.Run("type Gebaeudeplan suchen Schule", "click Gebaeudeplan suchen");
+        Assert.Contains("Label: 1 Gebaeudeplan gefunden.", page);
+        Assert.Contains("Label: Schulweg, Musterstadt", page);
+        Assert.Contains("Label: PDF konnte nicht geoeffnet werden.", shell.Run("select List 0"));
+        shell.Run("click Extern");
+        var cached = Directory.GetFiles(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "felis-gebaeudeplan-*.pdf", SearchOption.AllDirectories);
+        Assert.Equal("%PDF-1.4 Schule Nord", File.ReadAllText(Assert.Single(cached)));
+    }
+
     private static void Add(Shell shell, string route, params JsonObject[] items)
     {
         foreach (var item in items) Collections.Create(shell.Server.State, Collections.Info(route), item);
