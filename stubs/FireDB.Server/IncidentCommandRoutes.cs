@@ -4,7 +4,9 @@
 // feedback, change, vehicle event and completion, listed by time and exported as PDF; the vehicles'
 // FMS events, from which the vehicles bound to an incident follow (status 3 and up binds, 1 or 2
 // releases), with their crew details. A building plan's PDF versions: uploaded (the newest is the
-// current one) and downloaded.
+// current one) and downloaded. An incident's sections board: its sections with their leader,
+// radio channel, order and the bound vehicles assigned to them (the other bound vehicles are
+// unassigned), saved against the version it was read in; members searched as section leaders.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -17,6 +19,7 @@ public static class IncidentCommandRoutes
     public static void MapIncidentCommand(this IEndpointRouteBuilder api, ServerState state)
     {
         MapBuildingPlanFiles(api, state);
+        MapSections(api, state);
         api.MapPost("/felis/einsatz/get_or_create", async (HttpRequest r) =>
         {
             var body = await Json.ReadObjectAsync(r);
@@ -184,6 +187,65 @@ public static class IncidentCommandRoutes
                     ? Results.File(Convert.FromBase64String(Json.Text(f["content"])!), "application/pdf", $"{Json.Text(plan["title"])}.pdf")
                     : Results.Json(new JsonObject { ["detail"] = "Kein PDF hinterlegt." }, statusCode: 404);
         });
+    }
+
+    private const string Boards = "felis/sections";
+
+    private static void MapSections(IEndpointRouteBuilder api, ServerState state)
+    {
+        const string Route = "/api/v1/platform/incidents/by-einsatznummer/{nummer}/sections";
+        api.MapGet(Route, (string nummer) => { lock (state.Gate) return Results.Json(Board(state, nummer)); });
+        api.MapPut(Route, async (string nummer, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                var old = state.Collection(Boards).FirstOrDefault(b => Json.Text(b["einsatznummer"]) == nummer);
+                var version = (int?)old?["version"] ?? 0;
+                if (Json.Text(body["expected_version"]) != version.ToString())
+                    return Results.Json(new JsonObject { ["detail"] = $"Die Einsatzabschnitte wurden inzwischen geändert (Version {version})." }, statusCode: 409);
+                var sections = body["sections"]?.AsArray() ?? [];
+                if (sections.Count > 4) return Results.Json(new JsonObject { ["detail"] = "Maximal vier Einsatzabschnitte sind erlaubt." }, statusCode: 422);
+                foreach (var section in sections.OfType<JsonObject>())
+                    section["section_id"] = Json.Text(section["section_id"]) ?? Guid.NewGuid().ToString("D");
+                if (old is not null) state.Collection(Boards).Remove(old);
+                state.Collection(Boards).Add(new JsonObject
+                {
+                    ["einsatznummer"] = nummer, ["version"] = version + 1, ["updated_at_utc"] = DateTimeOffset.UtcNow, ["updated_by"] = body["updated_by"]?.DeepClone(),
+                    ["incident_commander_display_name"] = body["incident_commander_display_name"]?.DeepClone(), ["sections"] = sections.DeepClone(),
+                });
+                return Results.Json(Board(state, nummer));
+            }
+        });
+        api.MapGet("/api/v1/platform/incident-sections/members/search", (string? q) => Results.Json(state.Users()
+            .Select(u => new JsonObject
+            {
+                ["member_id"] = Json.Field(u, "mitglied_id"), ["dienstgrad"] = Json.Field(u, "dienstgrad"),
+                ["display_name"] = Json.Field(u, "VORNAME") is { } vorname ? $"{vorname} {Json.Field(u, "NACHNAME")}" : Json.Field(u, "display_name"),
+            })
+            .Where(m => Json.Text(m["display_name"])?.Contains(q ?? "", StringComparison.OrdinalIgnoreCase) == true).ToList()));
+    }
+
+    /// <summary>The stored board (a new one at version 0) with each section's vehicles and the incident's other bound vehicles.</summary>
+    private static JsonObject Board(ServerState state, string nummer)
+    {
+        var stored = state.Collection(Boards).FirstOrDefault(b => Json.Text(b["einsatznummer"]) == nummer) ?? new JsonObject { ["version"] = 0, ["sections"] = new JsonArray() };
+        var vehicles = Bound(state, nummer).ToDictionary(v => Json.Text(v["fahrzeug_id"])!, v => new JsonObject
+        {
+            ["vehicle_id"] = Json.Text(v["fahrzeug_id"]), ["kennung"] = Json.Text(v["fahrzeug_kennung"]), ["fahrzeugart"] = Json.Text(v["fahrzeug_typ"]),
+            ["fahrzeugfuehrer"] = Json.Text(v["fahrzeugfuehrer"]), ["staerke"] = v["staerke"]?.DeepClone(), ["pa_traeger"] = v["pa_traeger"]?.DeepClone(), ["fms_status"] = v["fms_status"]?.DeepClone(),
+        });
+        var board = (JsonObject)stored.DeepClone();
+        board["einsatznummer"] = nummer;
+        board["incident_id"] = Json.Text(Record(state, nummer)?["id"]) ?? "";
+        foreach (var section in board["sections"]!.AsArray().OfType<JsonObject>())
+        {
+            var ids = section["vehicle_ids"]?.AsArray().Select(Json.Text).ToList() ?? [];
+            section["vehicles"] = new JsonArray([.. ids.Where(id => id is not null && vehicles.ContainsKey(id)).Select(id => vehicles[id!].DeepClone())]);
+            foreach (var id in ids) vehicles.Remove(id ?? "");
+        }
+        board["unassigned_vehicles"] = new JsonArray([.. vehicles.Values]);
+        return board;
     }
 
     private static IResult NotFound(string nummer) => Results.Json(new JsonObject { ["detail"] = $"Einsatz {nummer} nicht gefunden." }, statusCode: 404);

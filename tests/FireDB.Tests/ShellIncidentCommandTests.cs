@@ -191,6 +191,31 @@ public class ShellIncidentCommandTests
         Assert.Equal("%PDF-1.4 Schule Nord", File.ReadAllText(Assert.Single(cached)));
     }
 
+    // Sections: two are created, each given one of the incident's bound vehicles (a third has none
+    // left), a leader found by search and a radio channel; saved, changed and saved again, and the
+    // bound vehicles show their section.
+    [Fact]
+    public async Task SectionsAreCreatedGivenUnitsAndChanged()
+    {
+        await using var shell = await OpenFelisAsync();
+        shell.Run("select CvEinsaetze 0", "select CvFahrzeuge 1", "click 3", "select CvFahrzeuge 0", "click 3", "click Einsatzabschnitte");
+        shell.Run("click Einsatzabschnitt hinzufügen", "Nord", "click + Fahrzeug", "1-46-1 HLF", "click Leiter wählen", "adm", "admin", "click Funkkanal", "K 2");
+        shell.Run("click Einsatzabschnitt hinzufügen", "Sued", "click + Fahrzeug#2", "1-23-1 TLF");
+        Assert.Contains("Keine freien Fahrzeuge.", shell.Run("click + Fahrzeug#2"));
+        Assert.Contains("Overlay gespeichert.", shell.Run("OK", "click Overlay speichern"));
+        var page = shell.Run("OK");
+        Assert.Contains("Label: Einsatz E-1 | Version 1 | Leitung: -", page);
+        Assert.Contains("Label: Leitung: admin", page);
+        shell.Run("click Funkkanal#2", "K 3", "click Overlay speichern", "OK");
+        JsonObject board;
+        lock (shell.Server.State.Gate) board = (JsonObject)shell.Server.State.Collection("felis/sections").Single().DeepClone();
+        Assert.Equal(2, (int)board["version"]!);
+        Assert.Equal(["Nord|K 2|f1", "Sued|K 3|f2"], board["sections"]!.AsArray().Select(x => $"{x!["name"]}|{x["radio_channel"]}|{x["vehicle_ids"]![0]}"));
+        page = shell.Run("click Schließen", "select CvEinsaetze 1", "select CvEinsaetze 0");
+        Assert.Contains("Label: 1-46-1 HLF FMS 3  Nord", page);
+        Assert.Contains("Label: 1-23-1 TLF FMS 3  Sued", page);
+    }
+
     private static void Add(Shell shell, string route, params JsonObject[] items)
     {
         foreach (var item in items) Collections.Create(shell.Server.State, Collections.Info(route), item);
