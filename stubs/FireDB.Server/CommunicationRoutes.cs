@@ -25,7 +25,8 @@ public static class CommunicationRoutes
         });
         api.MapPost(Messaging + "/messages", async (HttpRequest r) =>
         {
-            var body = await Json.ReadObjectAsync(r);
+            var form = r.HasFormContentType ? await r.ReadFormAsync() : null;   // a message with a photo: its JSON part and the file
+            var body = form is null ? await Json.ReadObjectAsync(r) : JsonNode.Parse(form["message"].ToString()) as JsonObject ?? new JsonObject();
             var sender = ShellRoutes.CurrentUser(state, r);
             var text = Json.Text(body["bodyText"])?.Trim();
             if (sender is null) return Results.Unauthorized();
@@ -44,8 +45,7 @@ public static class CommunicationRoutes
             body["senderUserId"] = senderId;
             body["createdAtUtc"] = DateTimeOffset.UtcNow;
             body["status"] = "delivered";
-            body["recipients"] = new JsonArray();
-            return Results.Json(body, statusCode: 201);
+            return Results.Json(IncidentCommandRoutes.Keep(state, r, body, form?.Files["file"]), statusCode: 201);
         });
     }
 

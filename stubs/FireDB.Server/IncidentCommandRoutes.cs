@@ -7,6 +7,9 @@
 // current one) and downloaded. An incident's sections board: its sections with their leader,
 // radio channel, order and the bound vehicles assigned to them (the other bound vehicles are
 // unassigned), saved against the version it was read in; members searched as section leaders.
+// Messaging between this FELIS instance (registered by its instance header) and the FireBuddy
+// devices assigned to vehicles: participants, the messages kept with their recipients' states
+// (displayed, acknowledged, with reply) and photo attachments.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -20,6 +23,7 @@ public static class IncidentCommandRoutes
     {
         MapBuildingPlanFiles(api, state);
         MapSections(api, state);
+        MapMessaging(api, state);
         api.MapPost("/felis/einsatz/get_or_create", async (HttpRequest r) =>
         {
             var body = await Json.ReadObjectAsync(r);
@@ -246,6 +250,118 @@ public static class IncidentCommandRoutes
         }
         board["unassigned_vehicles"] = new JsonArray([.. vehicles.Values]);
         return board;
+    }
+
+    private const string Messaging = "/api/v1/platform/messaging", Instances = "felis/instances", Messages = "platform/messages";
+
+    private static void MapMessaging(IEndpointRouteBuilder api, ServerState state)
+    {
+        api.MapGet(Messaging + "/felis-instances/current", (HttpRequest r) => { lock (state.Gate) return Instance(state, r) is { } i ? Results.Json(i.DeepClone()) : Results.NotFound(); });
+        api.MapPost(Messaging + "/felis-instances", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var id = Json.Text(body["instanceId"]);
+            if (string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(Json.Text(body["displayName"]))) return Results.Json(new JsonObject { ["detail"] = "instanceId und displayName sind Pflicht." }, statusCode: 422);
+            lock (state.Gate)
+            {
+                state.Collection(Instances).RemoveAll(i => Json.Text(i["instanceId"]) == id);
+                var instance = new JsonObject { ["instanceId"] = id, ["participantId"] = "felis:" + id, ["displayName"] = Json.Text(body["displayName"])!.Trim(), ["lastSeenAtUtc"] = DateTimeOffset.UtcNow };
+                state.Collection(Instances).Add(instance);
+                return Results.Json(instance.DeepClone());
+            }
+        });
+        api.MapDelete(Messaging + "/felis-instances/{id}", (string id) => { lock (state.Gate) return state.Collection(Instances).RemoveAll(i => Json.Text(i["instanceId"]) == id) > 0 ? Results.NoContent() : Results.NotFound(); });
+        api.MapGet(Messaging + "/participants", () => { lock (state.Gate) return Results.Json(Participants(state)); });
+
+        // A message counts as unread for the caller while the caller is a recipient that has not displayed it.
+        api.MapGet(Messaging + "/messages", (HttpRequest r, string? einsatznummer, bool? unread_only) =>
+        {
+            lock (state.Gate)
+            {
+                var me = Json.Text(Instance(state, r)?["participantId"]);
+                return Results.Json(state.Collection(Messages).Where(m => einsatznummer is null || Json.Text(m["einsatznummer"]) == einsatznummer)
+                    .Where(m => unread_only != true || Recipient(m, me) is { } mine && Json.Text(mine["deliveryStatus"]) == "delivered").Select(m => m.DeepClone()).ToList());
+            }
+        });
+        api.MapGet(Messaging + "/messages/{id}", (string id) => { lock (state.Gate) return Message(state, id) is { } m ? Results.Json(m.DeepClone()) : Results.NotFound(); });
+        api.MapPost(Messaging + "/messages/{id}/displayed", (string id, HttpRequest r) => Mark(state, r, id, null));
+        api.MapPost(Messaging + "/messages/{id}/acknowledge", async (string id, HttpRequest r) => Mark(state, r, id, await Json.ReadObjectAsync(r)));
+        api.MapGet(Messaging + "/messages/{id}/attachments/{attachmentId}/download", (string id, string attachmentId) =>
+        {
+            lock (state.Gate)
+                return state.Collection(Messages + "/files").FirstOrDefault(f => Json.Text(f["attachmentId"]) == attachmentId) is { } f
+                    ? Results.File(Convert.FromBase64String(Json.Text(f["content"])!), Json.Text(f["contentType"]) ?? "application/octet-stream") : Results.NotFound();
+        });
+    }
+
+    /// <summary>Keeps a message sent through the messaging route: its sender (this FELIS instance, by its header), its recipients among the participants and its photo.</summary>
+    public static JsonObject Keep(ServerState state, HttpRequest r, JsonObject message, IFormFile? photo)
+    {
+        lock (state.Gate)
+        {
+            var sender = Instance(state, r);
+            var participants = Participants(state);
+            var id = Json.Text(message["messageId"])!;
+            message["senderParticipantId"] = Json.Text(sender?["participantId"]) ?? "user:" + Json.Text(message["senderUserId"]);
+            message["senderType"] = sender is null ? "fireDBDesktop" : "felis";
+            message["senderDisplayName"] = Json.Text(sender?["displayName"]);
+            message["recipients"] = new JsonArray([.. (message["recipientIds"]?.AsArray().Select(Json.Text) ?? []).Select(p => participants.FirstOrDefault(x => Json.Text(x["participantId"]) == p))
+                .OfType<JsonObject>().Select(p => new JsonObject
+                {
+                    ["recipientId"] = Guid.NewGuid().ToString("D"), ["messageId"] = id, ["recipientParticipantId"] = Json.Text(p["participantId"]), ["recipientType"] = Json.Text(p["participantType"]),
+                    ["recipientDisplayName"] = Json.Text(p["displayName"]), ["deliveryStatus"] = "delivered", ["deliveredAtUtc"] = DateTimeOffset.UtcNow,
+                })]);
+            if (photo is not null)
+            {
+                using var content = new MemoryStream();
+                photo.CopyTo(content);
+                var attachmentId = Guid.NewGuid().ToString("D");
+                message["attachments"] = new JsonArray(new JsonObject
+                {
+                    ["attachmentId"] = attachmentId, ["messageId"] = id, ["attachmentType"] = "photo", ["contentType"] = photo.ContentType, ["originalFilename"] = photo.FileName,
+                    ["sizeBytes"] = content.Length, ["createdAtUtc"] = DateTimeOffset.UtcNow, ["downloadUrl"] = $"{Messaging.TrimStart('/')}/messages/{id}/attachments/{attachmentId}/download",
+                });
+                state.Collection(Messages + "/files").Add(new JsonObject { ["attachmentId"] = attachmentId, ["contentType"] = photo.ContentType, ["content"] = Convert.ToBase64String(content.ToArray()) });
+            }
+            state.Collection(Messages).Add(message);
+            return (JsonObject)message.DeepClone();
+        }
+    }
+
+    private static JsonObject? Instance(ServerState state, HttpRequest r) =>
+        state.Collection(Instances).FirstOrDefault(i => Json.Text(i["instanceId"]) == r.Headers["X-FELIS-Instance-Id"].ToString());
+
+    private static JsonObject? Message(ServerState state, string id) => state.Collection(Messages).FirstOrDefault(m => Json.Text(m["messageId"]) == id);
+
+    private static JsonObject? Recipient(JsonObject message, string? participantId) =>
+        message["recipients"]?.AsArray().OfType<JsonObject>().FirstOrDefault(x => participantId is not null && Json.Text(x["recipientParticipantId"]) == participantId);
+
+    /// <summary>The FELIS instances and the FireBuddy devices assigned to a vehicle (online), each with its vehicle.</summary>
+    private static List<JsonObject> Participants(ServerState state) =>
+    [
+        .. state.Collection(Instances).Select(i => new JsonObject { ["participantId"] = Json.Text(i["participantId"]), ["participantType"] = "felis", ["displayName"] = Json.Text(i["displayName"]), ["isOnline"] = true }),
+        .. state.Collection("api/v1/mobile/firebuddy/device/pending").Where(d => Json.Text(d["status"]) == "assigned").Select(d =>
+        {
+            var kennung = Json.Text(state.Collection("fahrzeug").FirstOrDefault(f => Json.Text(f["fahrzeug_id"]) == Json.Text(d["fahrzeugId"]))?["fahrzeug_kennung"]);
+            return new JsonObject { ["participantId"] = "firebuddy:" + Json.Text(d["deviceId"]), ["participantType"] = "fireBuddy", ["displayName"] = $"{kennung} ({Json.Text(d["deviceId"])})", ["fahrzeugKennung"] = kennung, ["isOnline"] = true };
+        }),
+    ];
+
+    /// <summary>The caller's receipt of a message: displayed, or acknowledged (with a reply where it gives one).</summary>
+    private static IResult Mark(ServerState state, HttpRequest r, string id, JsonObject? acknowledgement)
+    {
+        lock (state.Gate)
+        {
+            if (Message(state, id) is not { } message) return Results.NotFound();
+            if (Recipient(message, Json.Text(Instance(state, r)?["participantId"])) is not { } mine) return Results.Json(new JsonObject { ["detail"] = "Kein Empfänger dieser Nachricht." }, statusCode: 403);
+            if (acknowledgement is null) { mine["deliveryStatus"] = "displayed"; mine["displayedAtUtc"] = DateTimeOffset.UtcNow; return Results.NoContent(); }
+            var reply = Json.Text(acknowledgement["replyText"]);
+            mine["deliveryStatus"] = string.IsNullOrWhiteSpace(reply) ? "acknowledged" : "acknowledgedWithReply";
+            mine["acknowledgementType"] = string.IsNullOrWhiteSpace(reply) ? "verstanden" : "verstandenUndAntwort";
+            mine["acknowledgedAtUtc"] = DateTimeOffset.UtcNow;
+            mine["replyText"] = reply;
+            return Results.NoContent();
+        }
     }
 
     private static IResult NotFound(string nummer) => Results.Json(new JsonObject { ["detail"] = $"Einsatz {nummer} nicht gefunden." }, statusCode: 404);

@@ -163,8 +163,7 @@ public class ShellIncidentCommandTests
         Assert.Contains("Label: Bild geladen.", shell.Run("select List 1"));
         page = shell.Run("click Oeffnen");
         Assert.Contains("Label: Datei geoeffnet.", page);
-        var opened = Directory.GetFiles(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "felis-aufnahme-*-lage.png", SearchOption.AllDirectories);
-        Assert.Equal("Inhalt lage.png", File.ReadAllText(Assert.Single(opened)));
+        Assert.Equal("Inhalt lage.png", File.ReadAllText(Fetched("felis-aufnahme-*-lage.png")));
     }
 
     // Building plans: listed and found by search; opening one before any is chosen is refused; the
@@ -187,8 +186,7 @@ public class ShellIncidentCommandTests
         Assert.Contains("Label: Schulweg, Musterstadt", page);
         Assert.Contains("Label: PDF konnte nicht geoeffnet werden.", shell.Run("select List 0"));
         shell.Run("click Extern");
-        var cached = Directory.GetFiles(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "felis-gebaeudeplan-*.pdf", SearchOption.AllDirectories);
-        Assert.Equal("%PDF-1.4 Schule Nord", File.ReadAllText(Assert.Single(cached)));
+        Assert.Equal("%PDF-1.4 Schule Nord", File.ReadAllText(Fetched("felis-gebaeudeplan-*.pdf")));
     }
 
     // Sections: two are created, each given one of the incident's bound vehicles (a third has none
@@ -215,6 +213,47 @@ public class ShellIncidentCommandTests
         Assert.Contains("Label: 1-46-1 HLF FMS 3  Nord", page);
         Assert.Contains("Label: 1-23-1 TLF FMS 3  Sued", page);
     }
+
+    // Messages: the FELIS instance is registered, a message goes to one FireBuddy device (refused
+    // without a recipient) and one to all; an incoming message is acknowledged with a reply.
+    [Fact]
+    public async Task MessagesAreSentAndAcknowledged()
+    {
+        await using var shell = await OpenFelisAsync();
+        foreach (var (device, vehicle) in new[] { ("FB-1", "f1"), ("FB-2", "f2") })
+            Add(shell, "api/v1/mobile/firebuddy/device/pending", new JsonObject { ["deviceId"] = device, ["status"] = "assigned", ["fahrzeugId"] = vehicle });
+        shell.Run("select CvEinsaetze 0", "click Nachrichten");
+        shell.Run("click FELIS registrieren", "ELW 1");
+        Assert.Contains("Bitte Empfaenger auswaehlen.", shell.Run("type Nachricht eingeben Lage melden", "click Senden"));
+        Assert.Contains("Label: Lage melden", shell.Run("pick Picker 1-46-1 (FB-1)", "click Senden"));
+        var page = shell.Run("type Nachricht eingeben Wasser marsch", "click Senden an Alle");
+        Assert.Contains("Label: 2 Nachrichten geladen.", page);
+        Assert.Contains("Label: Wasser marsch", page);
+        JsonObject[] sent;
+        lock (shell.Server.State.Gate) sent = [.. shell.Server.State.Collection("platform/messages").Select(m => (JsonObject)m.DeepClone())];
+        Assert.Equal(["Lage melden|ELW 1|firebuddy:FB-1", "Wasser marsch|ELW 1|firebuddy:FB-2,firebuddy:FB-1"],
+            sent.Select(m => $"{m["bodyText"]}|{m["senderDisplayName"]}|{string.Join(",", m["recipients"]!.AsArray().Select(x => (string?)x!["recipientParticipantId"]))}"));
+
+        var felis = (string)sent[0]["senderParticipantId"]!;
+        lock (shell.Server.State.Gate) shell.Server.State.Collection("platform/messages").Add(new JsonObject
+        {
+            ["messageId"] = "m-in", ["einsatznummer"] = "E-1", ["bodyText"] = "Brauchen Wasser", ["senderParticipantId"] = "firebuddy:FB-1", ["senderType"] = "fireBuddy",
+            ["senderDisplayName"] = "1-46-1 (FB-1)", ["createdAtUtc"] = DateTimeOffset.UtcNow.AddMinutes(1),
+            ["recipients"] = new JsonArray(new JsonObject { ["recipientId"] = "r1", ["messageId"] = "m-in", ["recipientParticipantId"] = felis, ["recipientType"] = "felis", ["deliveryStatus"] = "displayed" }),
+        });
+        page = shell.Run("click Aktualisieren");
+        Assert.Contains("Label: Brauchen Wasser", page);
+        shell.Run("select List 0", "Verstanden und Antworten", "Komme sofort");
+        lock (shell.Server.State.Gate)
+        {
+            var receipt = shell.Server.State.Collection("platform/messages").Single(m => (string?)m["messageId"] == "m-in")["recipients"]![0]!;
+            Assert.Equal("acknowledgedWithReply|Komme sofort", $"{receipt["deliveryStatus"]}|{receipt["replyText"]}");
+        }
+    }
+
+    /// <summary>The file the view fetched last into the app's cache (the host's cache folder stays the first test's).</summary>
+    private static string Fetched(string pattern) =>
+        new DirectoryInfo(Microsoft.Maui.Storage.FileSystem.CacheDirectory).GetFiles(pattern).OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
 
     private static void Add(Shell shell, string route, params JsonObject[] items)
     {
