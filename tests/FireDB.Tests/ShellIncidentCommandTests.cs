@@ -119,6 +119,21 @@ public class ShellIncidentCommandTests
         Assert.Contains("Label: PDF exportiert.", shell.Run("OK"));
     }
 
+    // Vehicle card: a bound vehicle's crew is entered (a strength that is no number is refused),
+    // saved on the server, written into the journal and read back when the incident is opened again.
+    [Fact]
+    public async Task BoundVehicleCrewIsSavedAndReadBack()
+    {
+        await using var shell = await OpenFelisAsync();
+        shell.Run("select CvEinsaetze 0", "select CvFahrzeuge 1", "click 3", "select CvEinsatzFahrzeuge 0", "type Fahrzeugführer Meier", "type Stärke sechs");
+        Assert.Contains("Stärke ist keine Zahl.", shell.Run("click Karte speichern"));
+        shell.Run("OK", "type Stärke 6", "type PA-Träger 2", "click Karte speichern");
+        lock (shell.Server.State.Gate)
+            Assert.Equal("f1|Meier|6|2", string.Join("|", new[] { "fahrzeug_id", "fahrzeugfuehrer", "staerke", "pa_traeger" }.Select(f => shell.Server.State.Collection("felis/fahrzeug_details").Single()[f]!.ToString())));
+        Assert.Contains("Fahrzeug 1-46-1: Fahrzeugführer=Meier, Stärke=6, PA=2, Einsatzabschnitt=", Journal(shell, "E-1"));
+        Assert.Contains("Label: 1-46-1 HLF FMS 3 Meier", shell.Run("select CvEinsaetze 1", "select CvEinsaetze 0"));
+    }
+
     // Rote Seiten: the areas and their contacts are listed, an area's contacts shown when tapped, the
     // search finds a contact by any field; dialling is refused while no phone is configured, then
     // goes through the default adapter (SIP URI) with the number normalized.
