@@ -47,6 +47,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapDrinks(state);
         api.MapAccessAdministration(state);
         api.MapAlarmRules(state);
+        api.MapIncidentCommand(state);
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);
         app.MapGroup("").RequireHost($"*:{mailPort}").MapMail(state);
