@@ -86,8 +86,6 @@ public static class Collections
         new("api/v1/access/audit", "eventId", IdKind.Uuid),
         new("api/v1/access/function-area/catalog", "navigationId", IdKind.Text),
         new("api/v1/access/function-area/roles", "roleId", IdKind.Text),
-        new("api/v1/shiftplanning/calendars", "calendar_id", IdKind.Uuid),
-        new("api/v1/aao", "aao_id", IdKind.Uuid),
         new("api/v1/access/role-assignments", "assignmentId", IdKind.Uuid),
         new("funkmelder-gruppen", "gruppe_id", IdKind.Uuid),
         new("jf-dienst/material-ausleihen", "ausleihe_id", IdKind.Uuid),
