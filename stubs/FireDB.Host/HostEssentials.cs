@@ -1,13 +1,15 @@
 // Stand-in for the Windows host's platform services that MAUI Essentials leaves unimplemented on plain
 // net10.0 (its members throw NotImplementedInReferenceAssemblyException): AppInfo, MainThread,
 // Preferences, FileSystem, Launcher and Clipboard, installed through Essentials' own (internal)
-// setters, as a platform build installs its implementations.
+// setters, as a platform build installs its implementations; FilePickerFileType's platform file types
+// (Images, Png, Jpeg, Videos, Pdf), which it has no setter for, are given by patching their methods.
 using System.Globalization;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
+using Microsoft.Maui.Devices;
 using Microsoft.Maui.Storage;
 
 namespace FireDB.Host;
@@ -26,6 +28,25 @@ internal static class HostEssentials
         Set(typeof(Launcher), "SetDefault", new HostLauncher());
         Set(typeof(Clipboard), "SetDefault", new HostClipboard());
         Set(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => ui.IsCurrent), (Action<Action>)(a => ui.Post(_ => a(), null)));
+        var harmony = new HarmonyLib.Harmony("FireDB.Host");
+        foreach (var name in FileTypes.Keys)
+            harmony.Patch(typeof(FilePickerFileType).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic), new HarmonyLib.HarmonyMethod(typeof(HostEssentials), nameof(PlatformFileType)));
+    }
+
+    /// <summary>The extensions Windows' file picker offers for each of FilePickerFileType's platform types.</summary>
+    private static readonly Dictionary<string, string[]> FileTypes = new()
+    {
+        ["PlatformImageFileType"] = [".png", ".jpg", ".jpeg", ".gif", ".bmp"],
+        ["PlatformPngFileType"] = [".png"],
+        ["PlatformJpegFileType"] = [".jpg", ".jpeg"],
+        ["PlatformVideoFileType"] = [".mp4", ".mov", ".avi", ".wmv", ".mkv"],
+        ["PlatformPdfFileType"] = [".pdf"],
+    };
+
+    private static bool PlatformFileType(MethodBase __originalMethod, ref FilePickerFileType __result)
+    {
+        __result = new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>> { [DevicePlatform.WinUI] = FileTypes[__originalMethod.Name] });
+        return false;
     }
 
     private static void Set(Type type, string setter, params object[] args)

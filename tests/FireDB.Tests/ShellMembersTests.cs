@@ -214,6 +214,22 @@ public class ShellMembersTests
         Assert.Contains("Label: Vorhandene Ortswehren", page);
     }
 
+    [Fact]
+    public async Task MemberPhotoIsUploadedStoredAndRemoved()
+    {
+        await using var shell = await OpenAsync("Mitglieder");
+        var photo = Path.Combine(Directory.CreateTempSubdirectory().FullName, "anna.png");
+        File.WriteAllBytes(photo, [0x89, 0x50, 0x4E, 0x47]);
+        var page = shell.Run("click Neues Mitglied", "type Nachname Meier", "type Vorname Anna", "click FireDB", "click Profilbild hochladen", photo);
+        Assert.Contains("Label: anna.png", page);
+        shell.Run("click Speichern", "OK");
+        var stored = Assert.Single(Stored(shell, "mitglied-quavivel"));
+        Assert.Equal(("iVBORw==", "anna.png"), (Json.Field(stored, "PROFILBILD_BASE64"), Json.Field(stored, "PROFILBILD_DATEINAME")));
+
+        Assert.Contains("Label: Kein Profilbild vorhanden.", shell.Run("click Entfernen", "click Speichern", "OK"));
+        Assert.Null(Json.Field(Assert.Single(Stored(shell, "mitglied-quavivel")), "PROFILBILD_BASE64"));
+    }
+
     /// <summary>A member as the member form stores it, for the views that list members.</summary>
     private static string AddMember(Shell shell, string vorname, string nachname, string? user = null)
     {
