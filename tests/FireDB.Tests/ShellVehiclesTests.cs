@@ -259,4 +259,24 @@ public class ShellVehiclesTests
         var entry = Held(shell, "fahrtenbuch").Single();
         Assert.Equal((Json.Text(anna["mitglied_id"]), "Anna Becker"), (Json.Text(entry["fahrer_mitglied_id"]), Json.Text(entry["fahrer_name_snapshot"])));
     }
+
+    // A vehicle's images: none before the vehicle is saved; two slots uploaded through the file picker, one deleted.
+    [Fact]
+    public async Task AVehiclesImagesAreUploadedAndDeleted()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        foreach (var name in new[] { "front.png", "heck.jpg" }) File.WriteAllText(Path.Combine(folder, name), name);
+        Assert.Contains("Bitte zuerst ein Fahrzeug auswählen oder speichern.", shell.Run("click Tab3", "click Upload"));
+
+        shell.Run(["OK", .. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK"]);
+        Assert.Contains("Bild 1 wurde hochgeladen.", shell.Run("click Upload#1", Path.Combine(folder, "front.png")));
+        var page = shell.Run("OK", "click Upload#2", Path.Combine(folder, "heck.jpg"), "OK");
+        Assert.Contains("Label: Vorhanden", page);
+        Assert.Equal(["front.png", "heck.jpg"], Held(shell, "fahrzeug-bilder").Select(b => Json.Text(b["file_name"])));
+
+        page = shell.Run("click Löschen#1", "Ja");
+        Assert.Contains("Label: Nicht vorhanden", page);
+        Assert.Equal("2", Json.Text(Held(shell, "fahrzeug-bilder").Single()["slot"]));
+    }
 }
