@@ -227,4 +227,19 @@ public class ShellDrinksTests
         Assert.Contains("Reset durchgeführt.", shell.Run(["ok", .. reset, "RESET"]));
         Assert.Empty(shell.Server.State.Collection("getraenke/bestellungen"));
     }
+
+    // An article's icon: none before an article is picked, a .jpg refused, a PNG stored with the article.
+    [Fact]
+    public async Task AnArticlesIconIsUploadedAsPng()
+    {
+        await using var shell = await OpenGetraenkewartAsync();
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        foreach (var name in new[] { "pils.png", "pils.jpg" }) File.WriteAllText(Path.Combine(folder, name), name);
+        shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1.50"), .. Article("4002", "Quelle", "Wasser", "0.80")]);
+        Assert.Contains("Bitte zuerst einen Artikel auswählen.", shell.Run("click Icon"));
+        Assert.Contains("Bitte eine .png Datei auswählen.", shell.Run("OK", "select Cv 0", "click Icon", Path.Combine(folder, "pils.jpg")));
+        Assert.Contains("Icon wurde hochgeladen.", shell.Run("OK", "click Icon", Path.Combine(folder, "pils.png")));
+        var artikel = shell.Server.State.Collection("getraenke/artikel").Single(a => a["icon_dateiname"]?.ToString() == "pils.png");
+        Assert.Equal(("Pils", Convert.ToBase64String("pils.png"u8.ToArray())), (artikel["getraenke_name"]!.ToString(), artikel["icon_png"]!.ToString()));
+    }
 }
