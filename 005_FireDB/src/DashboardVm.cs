@@ -48,120 +48,9 @@ public class DashboardVm : INotifyPropertyChanged
     public DashboardVm()
     {
         // Each tile holds a factory instead of a finished view, so an info card is built only when
-        // it is requested, and is built again on every call.
-        Sections.Add(new SectionVm(
-            "Fahrzeuge",
-            new[]
-            {
-                new ThumbVm("elw.png", () => new InfoCardView
-                {
-                    Title = "ELW 1",
-                    Subtitle = "Einsatzleitwagen",
-                    ImageSource = ImageSource.FromFile("elw.png"),
-                    Items = new ObservableCollection<InfoRow>
-                    {
-                        new("Kennung", "23/11/01"),
-                        new("Baujahr", "2019"),
-                        new("Status", "einsatzbereit")
-                    }
-                }),
-                new ThumbVm("hlf.png", () => new InfoCardView
-                {
-                    Title = "HLF 20",
-                    Subtitle = "Hilfeleistungslöschfahrzeug",
-                    ImageSource = ImageSource.FromFile("hlf.png"),
-                    Items = new ObservableCollection<InfoRow>
-                    {
-                        new("Kennung", "23/48/11"),
-                        new("Wassertank", "2000 l"),
-                        new("Pumpenleistung", "2000 l/min")
-                    }
-                }),
-                new ThumbVm("dl.png", () => new InfoCardView
-                {
-                    Title = "DL(A)K 23/12 GL",
-                    Subtitle = "Drehleiter",
-                    ImageSource = ImageSource.FromFile("dl.png"),
-                    Items = new ObservableCollection<InfoRow>
-                    {
-                        new("Kennung", "23/30/11"),
-                        new("Wassertank", "2000 l"),
-                        new("Pumpenleistung", "2000 l/min")
-                    }
-                }),
-                new ThumbVm("tlf.png", () => new InfoCardView
-                {
-                    Title = "TLF 16/25",
-                    Subtitle = "Tanklöschfahrzeug",
-                    ImageSource = ImageSource.FromFile("tlf.png"),
-                    Items = new ObservableCollection<InfoRow>
-                    {
-                        new("Kennung", "23/23/11"),
-                        new("Wassertank", "2000 l"),
-                        new("Pumpenleistung", "2000 l/min")
-                    }
-                }),
-                new ThumbVm("rw.png", () => new InfoCardView
-                {
-                    Title = "RW 2",
-                    Subtitle = "Rüstwagen",
-                    ImageSource = ImageSource.FromFile("rw.png"),
-                    Items = new ObservableCollection<InfoRow>
-                    {
-                        new("Kennung", "23/52/11"),
-                        new("Wassertank", "2000 l"),
-                        new("Pumpenleistung", "2000 l/min")
-                    }
-                }),
-                new ThumbVm("klkw.png", () => new InfoCardView
-                {
-                    Title = "KLKW",
-                    Subtitle = "Gerätewagen Logistik",
-                    ImageSource = ImageSource.FromFile("klkw.png"),
-                    Items = new ObservableCollection<InfoRow>
-                    {
-                        new("Kennung", "23/63/11"),
-                        new("Wassertank", "2000 l"),
-                        new("Pumpenleistung", "2000 l/min")
-                    }
-                }),
-                new ThumbVm("gw_taucher.png", () => new InfoCardView
-                {
-                    Title = "GW Taucher",
-                    Subtitle = "Gerätewagen Taucher",
-                    ImageSource = ImageSource.FromFile("gw_taucher.png"),
-                    Items = new ObservableCollection<InfoRow>
-                    {
-                        new("Kennung", "23/57/11"),
-                        new("Wassertank", "2000 l"),
-                        new("Pumpenleistung", "2000 l/min")
-                    }
-                }),
-                new ThumbVm("mtw1.png", () => new InfoCardView
-                {
-                    Title = "MTW",
-                    Subtitle = "Mannschaftstransportwagen",
-                    ImageSource = ImageSource.FromFile("mtw1.png"),
-                    Items = new ObservableCollection<InfoRow>
-                    {
-                        new("Kennung", "23/17/11"),
-                        new("Wassertank", "2000 l"),
-                        new("Pumpenleistung", "2000 l/min")
-                    }
-                }),
-                new ThumbVm("mtw2.png", () => new InfoCardView
-                {
-                    Title = "MTW",
-                    Subtitle = "Mannschaftstransportwagen",
-                    ImageSource = ImageSource.FromFile("mtw2.png"),
-                    Items = new ObservableCollection<InfoRow>
-                    {
-                        new("Kennung", "23/17/12"),
-                        new("Wassertank", "2000 l"),
-                        new("Pumpenleistung", "2000 l/min")
-                    }
-                })
-            }));
+        // it is requested, and is built again on every call. The vehicles' tiles are the stored
+        // vehicles (ShowFahrzeuge); until they are loaded the section is empty.
+        Sections.Add(new SectionVm("Fahrzeuge", Array.Empty<ThumbVm>()));
 
         Sections.Add(new SectionVm(
             "Einsätze",
@@ -175,6 +64,26 @@ public class DashboardVm : INotifyPropertyChanged
         // Setting the field is already 0 here, so this assignment raises no change event; it only
         // documents the initial selection of the first section.
         SelectedIndex = 0;
+    }
+
+    /// <summary>One tile per vehicle: its type and name, call sign, plate, inspection date and whether it is in service.</summary>
+    public void ShowFahrzeuge(System.Collections.Generic.IEnumerable<FireDB.Models.FahrzeugReadDto> fahrzeuge)
+    {
+        var thumbs = Sections[0].Thumbnails;
+        thumbs.Clear();
+        foreach (var f in fahrzeuge)
+            thumbs.Add(new ThumbVm("btn_fahrzeug_anlegen.png", () => new InfoCardView
+            {
+                Title = f.fahrzeug_typ,
+                Subtitle = f.fahrzeug_klarname,
+                Items = new ObservableCollection<InfoRow>
+                {
+                    new("Kennung", f.fahrzeug_kennung),
+                    new("Kennzeichen", f.fahrzeug_kennzeichen),
+                    new("HU", f.fahrzeug_hu_ablauf?.ToString("dd.MM.yyyy") ?? "-"),
+                    new("Status", f.fahrzeug_aktiv ? "einsatzbereit" : "außer Dienst")
+                }
+            }));
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;

@@ -418,8 +418,8 @@ internal sealed class Screen
                 cv.Position = r.Index;
                 return;
         }
-        // Lists without selection (and BindableLayout): a click on the item itself.
-        if (view is View v && (Taps(v).Any() || v is Button or ImageButton))
+        // Lists without selection (and BindableLayout): a click on the item itself, or on the part of it that takes taps.
+        if ((view as IVisualTreeElement)?.GetVisualTreeDescendants().OfType<View>().FirstOrDefault(d => Taps(d).Any() || d is Button or ImageButton) is { } v)
         {
             var name = $"#item{r.Index}";
             var nodes = new Screen();

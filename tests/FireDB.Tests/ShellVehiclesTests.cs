@@ -279,4 +279,19 @@ public class ShellVehiclesTests
         Assert.Contains("Label: Nicht vorhanden", page);
         Assert.Equal("2", Json.Text(Held(shell, "fahrzeug-bilder").Single()["slot"]));
     }
+
+    // The vehicle dashboard (admin tile beside the tableau) shows each stored vehicle's card, its status from its active flag.
+    [Fact]
+    public async Task TheDashboardShowsTheStoredVehiclesAndTheirStatus()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        shell.Run(["click Tab1", "check Fahrzeug_Aktiv_switch", .. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK", "click BtnFahrzeug_FelderLeeren", .. CreateVehicle("TLF3000", "1-23-1", "Sued"), "OK"]);
+        var page = shell.Run("back", "click Fahrzeug-Dashboard");
+        Assert.Contains("List ThumbnailList: 2 items", page);
+        Assert.Contains("Label: HLF20", page);
+        Assert.Contains("Label: Status: außer Dienst", page);
+        page = shell.Run("select ThumbnailList 1");
+        Assert.Contains("Label: Kennung: 1-23-1", page);
+        Assert.Contains("Label: Status: einsatzbereit", page);
+    }
 }

@@ -473,6 +473,7 @@ public partial class View_Admin : MauiControl.ContentView
             new AdminMenuItem("Rote Seiten", "btn_roteseiten.png", () => Btn_RoteSeiten_Clicked(this, EventArgs.Empty), null),
             new AdminMenuItem("Materialverleih", "btn_materialverleih.png", () => Btn_MaterialVerleih_Clicked(this, EventArgs.Empty), null),
             new AdminMenuItem("Fahrzeug-Tableau", "btn_fahrzeugtableau.png", () => BtnVehicleTableau_Clicked(this, EventArgs.Empty), null),
+            new AdminMenuItem("Fahrzeug-Dashboard", "btn_fahrzeugtableau.png", () => _mainPage.PushView(new View_Fahrzeuge(_mainPage)), null),
             new AdminMenuItem("Einsatzdokumentation", "btn_einsatzdokumentation.png", () => BtnEinsatzDokumentation_Clicked(this, EventArgs.Empty), null),
             new AdminMenuItem("Alarm- und Ausrückeordnung", "btn_aao.png", () => BtnAao_Clicked(this, EventArgs.Empty), "Admin_AAO_Open"),
             new AdminMenuItem("Schichtplan", "btn_shiftplanning.png", () => BtnShiftPlanning_Clicked(this, EventArgs.Empty), "Admin_ShiftPlanning_Open"),

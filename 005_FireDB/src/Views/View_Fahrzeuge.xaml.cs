@@ -32,6 +32,22 @@ namespace FireDB.Views
             var first = Vm!.CurrentThumbnails.Count > 0 ? Vm.CurrentThumbnails[0] : null;
             CurrentLayer.Content = first?.ContentFactory?.Invoke()
                                    ?? ViewFactories.TextCentered("Keine Inhalte");
+            Loaded += async (_, _) => await LoadFahrzeugeAsync();
+        }
+
+        /// <summary>The vehicles as the vehicle store holds them; on the vehicles' section the first one's card shows.</summary>
+        private async System.Threading.Tasks.Task LoadFahrzeugeAsync()
+        {
+            try
+            {
+                Vm!.ShowFahrzeuge(await FireDB.Helpers.ServiceHelper.GetRequiredService<FireDB.Services.FahrzeugeHttpStore>().GetAllAsync());
+                if (Vm.SelectedIndex == 0)
+                    CurrentLayer.Content = Vm.CurrentThumbnails.FirstOrDefault()?.ContentFactory() ?? ViewFactories.TextCentered("Keine Inhalte");
+            }
+            catch (Exception ex)
+            {
+                if (_mainPage is not null) await _mainPage.DisplayAlert("Fehler", ex.Message, "OK");
+            }
         }
 
         private async void OnSectionTapped(SectionVm section)
