@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using FireDB.Server;
 using Xunit;
 
 namespace FireDB.Tests;
@@ -191,5 +192,23 @@ public class ShellBreathingProtectionTests
         page = shell.Run("OK", "type EntryScan M-1", "click EntryScan", "click BtnEditSave", "click BtnEditSave");
         Assert.Contains("PA-Maskendaten wurden gespeichert.", page);
         Assert.Equal(("true", "pool"), (shell.Server.State.Collection("pamaske").Single()["aktiv"]?.ToJsonString(), (string?)shell.Server.State.Collection("pamaske").Single()["zugewiesen_zu"]));
+    }
+
+    // A vehicle's breathing-apparatus places (Fahrzeuge, pane 3): refused before the vehicle is saved; counted up and down, saved with the vehicle.
+    [Fact]
+    public async Task AVehiclesBreathingApparatusPlacesAreCountedAndSaved()
+    {
+        await using var shell = await Shell.StartAsync();
+        Collections.Create(shell.Server.State, Collections.Info("ortswehr"), new JsonObject { ["ortswehr_name"] = "Nord" });
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Fahrzeuge"]);
+        Assert.Contains("Bitte zuerst ein Fahrzeug auswählen oder speichern.", shell.Run("click Tab3", "click Atemschutz Plätze"));
+        shell.Run("OK", "click Tab1", "type Fahrzeug_Typ_field HLF20", "type Fahrzeug_Kennung_field 1-46-1", "pick Fahrzeug_Ortswehr_field Nord",
+            "click Tab3", "click BtnFahrzeug_Anlegen_inDB", "OK");
+        var page = shell.Run("click Atemschutz Plätze", "click +#1", "click +#1", "click +#1", "click -#1", "click +#3", "click +#4", "click +#4");
+        Assert.Contains("Label: 2\n", page);
+        Assert.Contains("Geändert: HLF20 1-46-1", shell.Run("click Speichern"));
+        var fahrzeug = Assert.Single(shell.Server.State.Collection("fahrzeug"));
+        Assert.Equal(["2", "0", "1", "2"], new[] { "pa_geraete_kabine_plaetze", "pa_geraete_reserve_plaetze", "pa_flaschen_plaetze", "pa_masken_plaetze" }.Select(f => Json.Text(fahrzeug[f])));
+        Assert.Contains("Label: 2\n", shell.Run("OK", "click Atemschutz Plätze"));
     }
 }
