@@ -9,7 +9,8 @@ public static class Json
     /// <summary>A value as text: strings as they are, numbers and booleans as JSON text, null for the rest.</summary>
     public static string? Text(JsonNode? node) => node switch
     {
-        JsonValue v when v.GetValueKind() == JsonValueKind.String => v.GetValue<string>(),
+        // A value the stand-in made itself (a created_at DateTime) is read as the text it is sent as.
+        JsonValue v when v.GetValueKind() == JsonValueKind.String => v.TryGetValue<string>(out var s) ? s : v.Deserialize<string>(),
         JsonValue v when v.GetValueKind() is JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False => v.ToJsonString(),
         _ => null,
     };

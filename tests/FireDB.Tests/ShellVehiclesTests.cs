@@ -294,4 +294,18 @@ public class ShellVehiclesTests
         Assert.Contains("Label: Kennung: 1-23-1", page);
         Assert.Contains("Label: Status: einsatzbereit", page);
     }
+
+    // The saved signs' search (q): the list keeps the signs with the text (its box waits a moment before it asks).
+    [Fact]
+    public async Task TacticalSignsAreFoundByText()
+    {
+        await using var shell = await Shell.StartAsync();
+        foreach (var name in new[] { "HLF 1", "ELW 1", "ELW 2" })
+            Collections.Create(shell.Server.State, Collections.Info("taktikzeichen"), new JsonObject { ["name"] = name, ["state_json"] = "{}" });
+        Assert.Contains("List CvSaved: 3 items", shell.Run([.. Shell.Login(), "click BtnAdmin", "click Taktik-Zeichen Editor"]));
+        shell.Run("type SbSaved elw");
+        var page = "";
+        for (int i = 0; i < 20 && !page.Contains("CvSaved: 2 items"); i++, Thread.Sleep(100)) page = shell.Run("show");
+        Assert.Contains("List CvSaved: 2 items\n  [0]\n    Label: ELW 1", page);
+    }
 }
