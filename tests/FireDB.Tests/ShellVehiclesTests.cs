@@ -259,4 +259,53 @@ public class ShellVehiclesTests
         var entry = Held(shell, "fahrtenbuch").Single();
         Assert.Equal((Json.Text(anna["mitglied_id"]), "Anna Becker"), (Json.Text(entry["fahrer_mitglied_id"]), Json.Text(entry["fahrer_name_snapshot"])));
     }
+
+    // A vehicle's images: none before the vehicle is saved; two slots uploaded through the file picker, one deleted.
+    [Fact]
+    public async Task AVehiclesImagesAreUploadedAndDeleted()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        foreach (var name in new[] { "front.png", "heck.jpg" }) File.WriteAllText(Path.Combine(folder, name), name);
+        Assert.Contains("Bitte zuerst ein Fahrzeug auswählen oder speichern.", shell.Run("click Tab3", "click Upload"));
+
+        shell.Run(["OK", .. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK"]);
+        Assert.Contains("Bild 1 wurde hochgeladen.", shell.Run("click Upload#1", Path.Combine(folder, "front.png")));
+        var page = shell.Run("OK", "click Upload#2", Path.Combine(folder, "heck.jpg"), "OK");
+        Assert.Contains("Label: Vorhanden", page);
+        Assert.Equal(["front.png", "heck.jpg"], Held(shell, "fahrzeug-bilder").Select(b => Json.Text(b["file_name"])));
+
+        page = shell.Run("click Löschen#1", "Ja");
+        Assert.Contains("Label: Nicht vorhanden", page);
+        Assert.Equal("2", Json.Text(Held(shell, "fahrzeug-bilder").Single()["slot"]));
+    }
+
+    // The vehicle dashboard (admin tile beside the tableau) shows each stored vehicle's card, its status from its active flag.
+    [Fact]
+    public async Task TheDashboardShowsTheStoredVehiclesAndTheirStatus()
+    {
+        await using var shell = await OpenVehiclesAsync();
+        shell.Run(["click Tab1", "check Fahrzeug_Aktiv_switch", .. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK", "click BtnFahrzeug_FelderLeeren", .. CreateVehicle("TLF3000", "1-23-1", "Sued"), "OK"]);
+        var page = shell.Run("back", "click Fahrzeug-Dashboard");
+        Assert.Contains("List ThumbnailList: 2 items", page);
+        Assert.Contains("Label: HLF20", page);
+        Assert.Contains("Label: Status: außer Dienst", page);
+        page = shell.Run("select ThumbnailList 1");
+        Assert.Contains("Label: Kennung: 1-23-1", page);
+        Assert.Contains("Label: Status: einsatzbereit", page);
+    }
+
+    // The saved signs' search (q): the list keeps the signs with the text (its box waits a moment before it asks).
+    [Fact]
+    public async Task TacticalSignsAreFoundByText()
+    {
+        await using var shell = await Shell.StartAsync();
+        foreach (var name in new[] { "HLF 1", "ELW 1", "ELW 2" })
+            Collections.Create(shell.Server.State, Collections.Info("taktikzeichen"), new JsonObject { ["name"] = name, ["state_json"] = "{}" });
+        Assert.Contains("List CvSaved: 3 items", shell.Run([.. Shell.Login(), "click BtnAdmin", "click Taktik-Zeichen Editor"]));
+        shell.Run("type SbSaved elw");
+        var page = "";
+        for (int i = 0; i < 20 && !page.Contains("CvSaved: 2 items"); i++, Thread.Sleep(100)) page = shell.Run("show");
+        Assert.Contains("List CvSaved: 2 items\n  [0]\n    Label: ELW 1", page);
+    }
 }
