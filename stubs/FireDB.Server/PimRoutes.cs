@@ -9,6 +9,7 @@ namespace FireDB.Server;
 public static class PimRoutes
 {
     private const string Inventory = "api/v1/inventory";
+    private const string Procurement = "api/v1/procurement";
 
     /// <summary>Query fields that shape the page instead of filtering by a field of the same name.</summary>
     private static readonly HashSet<string> PageFields = new(StringComparer.OrdinalIgnoreCase) { "q", "sortBy", "direction", "offset", "limit" };
@@ -25,9 +26,23 @@ public static class PimRoutes
             return Results.Json(Children(all, null));
         });
 
+        api.MapGet($"/{Procurement}/cases/{{id:guid}}/process", (Guid id) => Resource(state, "cases", id) is { } c ? Results.Json(Process(state, c)) : Results.NotFound());
+        api.MapGet($"/{Procurement}/{{kind}}", (string kind, HttpRequest r) => Results.Json(Page(state, $"{Procurement}/{kind}", r.Query)));
+        api.MapGet($"/{Procurement}/{{kind}}/{{id:guid}}", (string kind, Guid id) => Resource(state, kind, id) is { } o ? Results.Json(o) : Results.NotFound());
+
         api.MapGet("/api/v1/tasks/mine", (HttpRequest r) => Results.Json(MyTasks(state, r)));
         api.MapGet("/api/v1/procurement/dashboard/mine", (HttpRequest r) =>
-            Results.Json(new JsonObject { ["tasks"] = MyTasks(state, r), ["involvedCases"] = new JsonArray() }));
+        {
+            var tasks = MyTasks(state, r);
+            var caseIds = tasks["items"]!.AsArray().Where(t => Json.Text(t!["resourceKind"]) == "cases").Select(t => Json.Text(t!["resourceId"])).Distinct();
+            var involved = caseIds.Select(id => Guid.TryParse(id, out var g) ? Resource(state, "cases", g) : null).OfType<JsonObject>().Select(c => (JsonNode)new JsonObject
+            {
+                ["caseId"] = c["resourceId"]?.DeepClone(), ["caseNumber"] = c["number"]?.DeepClone(), ["title"] = c["title"]?.DeepClone(), ["status"] = c["status"]?.DeepClone(),
+                ["currentStep"] = Process(state, c)["currentStage"]?.DeepClone(), ["involvementReasons"] = new JsonArray("Offene Aufgabe"), ["hasOpenTask"] = true,
+                ["updatedAt"] = c["updatedAt"]?.DeepClone() ?? DateTimeOffset.UtcNow, ["navigation"] = new JsonObject(),
+            });
+            return Results.Json(new JsonObject { ["tasks"] = tasks, ["involvedCases"] = new JsonArray(involved.ToArray()) });
+        });
     }
 
     /// <summary>One page of the collection: fields filtered, q searched in every text, sorted by sortBy (direction asc/desc).</summary>
@@ -52,6 +67,50 @@ public static class PimRoutes
             ["total"] = all.Count,
             ["offset"] = offset,
             ["limit"] = limit,
+        };
+    }
+
+    /// <summary>The stored procurement resource of that kind and id (resourceId), or null.</summary>
+    public static JsonObject? Resource(ServerState state, string kind, Guid id)
+    {
+        lock (state.Gate)
+            return (JsonObject?)state.Collection($"{Procurement}/{kind}").FirstOrDefault(o => Json.Text(o["resourceId"]) == id.ToString("D"))?.DeepClone();
+    }
+
+    /// <summary>The kinds of a case's steps with their stage keys, in their order.</summary>
+    private static readonly (string Kind, string Key)[] Stages =
+        [("requirements", "requirement"), ("specifications", "specification"), ("procedures", "procedure"), ("solicitations", "solicitation"), ("bids", "bids"), ("awards", "award"), ("orders", "order"), ("receipts", "receipt")];
+
+    /// <summary>
+    /// The case's process: the resources whose fields name it (caseId), one stage per kind of step, done
+    /// where one of its kind is there; the current stage is the first one not done.
+    /// </summary>
+    private static JsonObject Process(ServerState state, JsonObject c)
+    {
+        var id = Json.Text(c["resourceId"]);
+        List<JsonObject> related;
+        lock (state.Gate)
+            related = Stages.SelectMany(s => state.Collection($"{Procurement}/{s.Kind}"))
+                .Where(o => Json.Text(o["fields"]?["caseId"]) == id).Select(o => (JsonObject)o.DeepClone()).ToList();
+        JsonObject Link(JsonObject o) => new()
+        {
+            ["resourceKind"] = o["resourceKind"]?.DeepClone(), ["resourceId"] = o["resourceId"]?.DeepClone(),
+            ["label"] = $"{Json.Text(o["number"])} {Json.Text(o["title"])}".Trim(), ["deepLink"] = $"{Json.Text(o["resourceKind"])}/{Json.Text(o["resourceId"])}",
+        };
+        var stages = Stages.Select(s => (s.Key, first: related.FirstOrDefault(o => Json.Text(o["resourceKind"]) == s.Kind))).ToList();
+        int done = stages.Count(s => s.first is not null);
+        return new JsonObject
+        {
+            ["caseId"] = id, ["caseNumber"] = c["number"]?.DeepClone(), ["title"] = c["title"]?.DeepClone(), ["overallStatus"] = c["status"]?.DeepClone(),
+            ["currentStage"] = stages.FirstOrDefault(s => s.first is null).Key ?? "completed", ["completionPercentage"] = done * 100 / Stages.Length,
+            ["stages"] = new JsonArray(stages.Select(s => (JsonNode)new JsonObject
+            {
+                ["stageKey"] = s.Key, ["labelKey"] = s.Key, ["status"] = s.first is null ? "NotStarted" : "Completed", ["blockingCount"] = 0, ["warningCount"] = 0,
+                ["primaryResource"] = s.first is null ? null : Link(s.first),
+            }).ToArray()),
+            ["blockers"] = new JsonArray(), ["nextActions"] = new JsonArray(), ["relatedResources"] = new JsonArray(related.Select(o => (JsonNode)Link(o)).ToArray()),
+            ["outcomeSummary"] = new JsonObject(), ["regulatorySummary"] = new JsonObject(), ["phase3Controls"] = new JsonObject(),
+            ["documentGateSummary"] = new JsonObject(), ["completionReadiness"] = new JsonObject(), ["lastUpdated"] = DateTimeOffset.UtcNow,
         };
     }
 

@@ -1,0 +1,51 @@
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace FireDB.Tests;
+
+public class ShellProcurementTests
+{
+    private static JsonObject Resource(string kind, string number, string title, string status = "Draft", JsonObject? fields = null) => new()
+    {
+        ["resourceId"] = Guid.NewGuid().ToString("D"), ["resourceKind"] = kind, ["number"] = number, ["title"] = title, ["status"] = status,
+        ["rowVersion"] = 1, ["sealed"] = false, ["fields"] = fields ?? new JsonObject(), ["links"] = new JsonObject(),
+    };
+
+    private static JsonObject Task(string title, JsonObject target) => new()
+    {
+        ["taskId"] = Guid.NewGuid().ToString("D"), ["taskType"] = "approval", ["title"] = title, ["summary"] = Json(target, "number"), ["module"] = "procurement",
+        ["resourceKind"] = Json(target, "resourceKind"), ["resourceId"] = Json(target, "resourceId"), ["requiredRoleId"] = "", ["requiredRoleDisplayName"] = "Beschaffung", ["state"] = "Open",
+    };
+
+    private static string? Json(JsonObject o, string field) => o[field]?.GetValue<string>();
+
+    private static void Store(Shell shell, string route, params JsonObject[] items)
+    {
+        lock (shell.Server.State.Gate) shell.Server.State.Collection(route).AddRange(items);
+    }
+
+    // The dashboard shows the stored open tasks, the cases they point at and the inventory counts; a
+    // task opens its case with the process computed from the records that name the case.
+    [Fact]
+    public async Task DashboardShowsMyTasksAndATaskOpensItsCase()
+    {
+        await using var shell = await Shell.StartAsync();
+        var masks = Resource("cases", "BA-2026-001", "Atemschutzmasken");
+        var hoses = Resource("cases", "BA-2026-002", "Schläuche B");
+        Store(shell, "api/v1/procurement/cases", masks, hoses);
+        Store(shell, "api/v1/procurement/requirements", Resource("requirements", "BD-1", "Masken", "Approved", new JsonObject { ["caseId"] = Json(masks, "resourceId") }));
+        Store(shell, "api/v1/tasks", Task("Vorgang prüfen", masks), Task("Schläuche freigeben", hoses));
+        Store(shell, "api/v1/inventory/articles", new JsonObject { ["articleId"] = Guid.NewGuid().ToString("D"), ["name"] = "Maske" });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory");
+        Assert.Contains("Meine Aufgaben (2)", page);
+        Assert.Contains("Button: BA-2026-002 · Schläuche B", page);
+        Assert.Contains("Artikel\nLabel: 1", page.Replace("Label: Artikel\n", "Artikel\n"));
+
+        page = shell.Run("click Vorgang prüfen");
+        Assert.Contains("Label: BA-2026-001", page);
+        Assert.Contains("Aktuelle Stufe: Spezifikation · 12%", page);
+        Assert.Contains("Button: Bedarf / Abgeschlossen", page);
+    }
+}
