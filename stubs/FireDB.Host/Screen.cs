@@ -276,7 +276,7 @@ internal sealed class Screen
     // ---- actions ----
 
     /// <summary>
-    /// The control by its x:Name, else by its text (an entry's placeholder), else the one unnamed
+    /// The control by its x:Name, else by its text (an entry's placeholder, a picker's title), else the one unnamed
     /// control of that kind ("CheckBox"); among those <paramref name="accept"/> takes, when given.
     /// </summary>
     public Element Find(string key, Func<Element, bool>? accept = null) =>
@@ -287,7 +287,8 @@ internal sealed class Screen
         key = key.Trim();
         var nodes = _nodes.Where(n => accept == null || accept(n.Element)).ToList();
         var node = nodes.FirstOrDefault(n => string.Equals(n.Name, key, StringComparison.OrdinalIgnoreCase))
-            ?? nodes.FirstOrDefault(n => string.Equals(n.Text?.Trim(), key, StringComparison.OrdinalIgnoreCase));
+            ?? nodes.FirstOrDefault(n => string.Equals(n.Text?.Trim(), key, StringComparison.OrdinalIgnoreCase))
+            ?? nodes.FirstOrDefault(n => n.Element is Picker p && string.Equals(p.Title, key, StringComparison.OrdinalIgnoreCase));
         if (node != null) return node.Element;
         // A control without name or placeholder, by the label just before it (its caption).
         int caption = _nodes.FindIndex(n => n.Element is Label && string.Equals(n.Text?.Trim(), key, StringComparison.OrdinalIgnoreCase));

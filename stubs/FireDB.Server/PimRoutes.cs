@@ -19,6 +19,19 @@ public static class PimRoutes
         foreach (var kind in new[] { "articles", "assets", "stocks" })
             api.MapGet($"/{Inventory}/{kind}", (HttpRequest r) => Results.Json(Page(state, $"{Inventory}/{kind}", r.Query)));
 
+        // What the user may do with assets (the admin everything), the owners (legal entities) and stations to choose.
+        api.MapGet($"/{Inventory}/asset-creation-context", (HttpRequest r) =>
+        {
+            var may = ShellRoutes.CurrentUser(state, r) is { } user && ShellRoutes.IsAdmin(state, user);
+            lock (state.Gate)
+                return Results.Json(new JsonObject
+                {
+                    ["canCreate"] = may, ["canEdit"] = may, ["canManageOwnership"] = may, ["canManageOrganization"] = may, ["canManageLocation"] = may, ["canRetire"] = may,
+                    ["owners"] = new JsonArray(state.Collection($"{Inventory}/owners").Select(o => o.DeepClone()).ToArray()),
+                    ["stations"] = new JsonArray(state.Collection("ortswehr").Select(o => (JsonNode)new JsonObject { ["ortswehrId"] = o["ortswehr_id"]?.DeepClone(), ["displayName"] = o["ortswehr_name"]?.DeepClone() }).ToArray()),
+                });
+        });
+
         api.MapGet($"/{Inventory}/category-tree", () =>
         {
             List<JsonObject> all;
@@ -27,6 +40,7 @@ public static class PimRoutes
         });
 
         api.MapGet($"/{Procurement}/cases/{{id:guid}}/process", (Guid id) => Resource(state, "cases", id) is { } c ? Results.Json(Process(state, c)) : Results.NotFound());
+        api.MapGet($"/{Procurement}/search", (HttpRequest r) => Results.Json(Search(state, r.Query)));
         api.MapGet($"/{Procurement}/{{kind}}", (string kind, HttpRequest r) => Results.Json(Page(state, $"{Procurement}/{kind}", r.Query)));
         api.MapGet($"/{Procurement}/{{kind}}/{{id:guid}}", (string kind, Guid id) => Resource(state, kind, id) is { } o ? Results.Json(o) : Results.NotFound());
 
@@ -68,6 +82,23 @@ public static class PimRoutes
             ["offset"] = offset,
             ["limit"] = limit,
         };
+    }
+
+    /// <summary>The procurement resources of every kind holding q in a text, as search results, one page of them.</summary>
+    private static JsonObject Search(ServerState state, IQueryCollection query)
+    {
+        var q = query["q"].ToString();
+        List<JsonObject> found;
+        lock (state.Gate)
+            found = state.Collections.Where(c => c.Key.StartsWith(Procurement + "/")).SelectMany(c => c.Value)
+                .Where(o => o.Any(p => Json.Text(p.Value)?.Contains(q, StringComparison.OrdinalIgnoreCase) == true))
+                .Select(o => new JsonObject
+                {
+                    ["resourceId"] = o["resourceId"]?.DeepClone(), ["resourceKind"] = o["resourceKind"]?.DeepClone(), ["title"] = $"{Json.Text(o["number"])} · {Json.Text(o["title"])}",
+                    ["subtitle"] = o["subtitle"]?.DeepClone(), ["status"] = o["status"]?.DeepClone(), ["deepLink"] = $"{Json.Text(o["resourceKind"])}/{Json.Text(o["resourceId"])}",
+                }).ToList();
+        int offset = int.TryParse(query["offset"], out var o) ? o : 0, limit = int.TryParse(query["limit"], out var l) ? l : 50;
+        return new JsonObject { ["items"] = new JsonArray(found.Skip(offset).Take(limit).Select(x => (JsonNode)x).ToArray()), ["total"] = found.Count, ["offset"] = offset, ["limit"] = limit };
     }
 
     /// <summary>The stored procurement resource of that kind and id (resourceId), or null.</summary>

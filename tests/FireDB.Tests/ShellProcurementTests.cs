@@ -48,4 +48,46 @@ public class ShellProcurementTests
         Assert.Contains("Aktuelle Stufe: Spezifikation · 12%", page);
         Assert.Contains("Button: Bedarf / Abgeschlossen", page);
     }
+
+    private static JsonObject Asset(string number, string status, string article) => new()
+    {
+        ["assetId"] = Guid.NewGuid().ToString("D"), ["inventoryNumber"] = number, ["articleId"] = Guid.NewGuid().ToString("D"), ["articleName"] = article,
+        ["categoryId"] = Guid.NewGuid().ToString("D"), ["categoryName"] = "PSA", ["status"] = status, ["ownerEntityId"] = Guid.NewGuid().ToString("D"), ["ownerName"] = "Stadt",
+        ["ortswehrName"] = "Mitte", ["locationName"] = "Lager", ["createdAt"] = "2026-03-01T10:00:00Z", ["updatedAt"] = "2026-03-01T10:00:00Z",
+    };
+
+    // Cases are found by the procurement search (a result opens its case) and in their list by text;
+    // assets by their status filter; articles and assets by the inventory search.
+    [Fact]
+    public async Task SearchAndListsFindCasesArticlesAndAssets()
+    {
+        await using var shell = await Shell.StartAsync();
+        Store(shell, "api/v1/procurement/cases", Resource("cases", "BA-2026-001", "Atemschutzmasken"), Resource("cases", "BA-2026-002", "Schläuche B", "Active"));
+        Store(shell, "api/v1/inventory/assets", Asset("INV-1", "Available", "Atemschutzmaske"), Asset("INV-2", "Retired", "Hitzeschutzhaube"));
+        Store(shell, "api/v1/inventory/articles", new JsonObject
+        {
+            ["articleId"] = Guid.NewGuid().ToString("D"), ["articleNumber"] = "A-1", ["name"] = "Atemschutzmaske", ["categoryId"] = Guid.NewGuid().ToString("D"), ["categoryName"] = "PSA",
+            ["assetMode"] = "Individual", ["archived"] = false, ["createdAt"] = "2026-03-01T10:00:00Z", ["updatedAt"] = "2026-03-01T10:00:00Z",
+        });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Suche", "type PimPersistentSearch schl", "click Suchen");
+        Assert.Contains("Label: BA-2026-002 · Schläuche B", page);
+        Assert.DoesNotContain("Atemschutzmasken", page);
+        page = shell.Run("click BA-2026-002 · Schläuche B");
+        Assert.Contains("Aktuelle Stufe: Bedarf · 0%", page);
+
+        page = shell.Run("click ✓ Beschaffungsakten", "type PimPersistentSearch masken", "click Suchen");
+        Assert.Contains("Label: Atemschutzmasken", page);
+        Assert.DoesNotContain("Schläuche B", page);
+
+        page = shell.Run("click Assets", "pick Status Retired");
+        Assert.Contains("Label: INV-2", page);
+        Assert.DoesNotContain("INV-1", page);
+
+        page = shell.Run("click Suche / Scan", "type Entry maske", "click Entry");
+        Assert.Contains("Button: INV-1 | Atemschutzmaske", page);
+        Assert.Contains("Button: Atemschutzmaske | A-1", page);
+        Assert.DoesNotContain("INV-2", page);
+    }
 }

@@ -54,8 +54,9 @@ void QueueDeepLink(ResourceNavigationRequest request)
         try
         {
             var result=await dispatcher.OpenAsync(request);
-            // NoChange counts as success, so tapping a result that is already open shows no alert.
-            if(result.Status is not ResourceNavigationStatus.Navigated and not ResourceNavigationStatus.NoChange)
+            // NoChange counts as success, so tapping a result that is already open shows no alert; the
+            // PIM handler answers Opened or Activated (the window it navigated).
+            if(result.Status is not ResourceNavigationStatus.Navigated and not ResourceNavigationStatus.NoChange and not ResourceNavigationStatus.Opened and not ResourceNavigationStatus.Activated)
                 await Owner().DisplayAlert("Navigation",
                     $"Die Ressource konnte nicht geöffnet werden ({result.Status}).","OK");
         }

@@ -17,7 +17,7 @@ public sealed class PimResourceNavigationHandler(IPimWindowService windowService
     };
 
     public string Module => ModuleId;
-    public string? RequiredAccessTarget => "zenranor.inventory";
+    public string? RequiredAccessTarget => FireDB.Shared.Constants.AccessTargets.Inventory;
 
     public async Task<ResourceNavigationResult> OpenAsync(
         ResourceNavigationRequest request,
