@@ -40,6 +40,43 @@ public static class PimRoutes
         });
 
         api.MapGet($"/{Procurement}/cases/{{id:guid}}/process", (Guid id) => Resource(state, "cases", id) is { } c ? Results.Json(Process(state, c)) : Results.NotFound());
+        api.MapGet($"/{Procurement}/operational/catalog", () => Results.Json(Catalog(state)));
+        api.MapPost($"/{Procurement}/operational/requirements", async (HttpRequest r) =>
+            Results.Json(CreateRequirement(state, await Json.ReadObjectAsync(r), ShellRoutes.CurrentUser(state, r) is { } user ? ShellRoutes.DisplayName(user) : null), statusCode: 201));
+        api.MapPut($"/{Procurement}/operational/requirements/{{id:guid}}", async (Guid id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            return Change(state, "requirements", id, body, ["Draft", "Returned"], o =>
+            {
+                o["fields"] = RequirementFields(state, body, o["fields"]?.AsObject());
+                o["title"] = body["beneficiary"]?.DeepClone();
+                o["legalEntityId"] = body["legalEntityId"]?.DeepClone();
+            });
+        });
+        api.MapPut($"/{Procurement}/operational/requirements/{{id:guid}}/lines/{{lineId:guid}}", async (Guid id, Guid lineId, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            return Change(state, "requirements", id, body, null, o =>
+            {
+                var line = o["fields"]!["lines"]!.AsArray().OfType<JsonObject>().FirstOrDefault(l => Json.Text(l["requirementLineId"]) == lineId.ToString("D"));
+                if (line is not null) foreach (var (key, value) in Line(body, lineId).ToList()) line[key] = value?.DeepClone();
+            });
+        });
+        api.MapPost($"/{Procurement}/operational/requirements/{{id:guid}}/lines", async (Guid id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            return Change(state, "requirements", id, body, null, o => o["fields"]!["lines"]!.AsArray().Add(Line(body, Guid.NewGuid())));
+        });
+        api.MapDelete($"/{Procurement}/operational/requirements/{{id:guid}}/lines/{{lineId:guid}}", async (Guid id, Guid lineId, HttpRequest r) =>
+            Change(state, "requirements", id, await Json.ReadObjectAsync(r), null, o =>
+            {
+                var lines = o["fields"]!["lines"]!.AsArray();
+                foreach (var line in lines.OfType<JsonObject>().Where(l => Json.Text(l["requirementLineId"]) == lineId.ToString("D")).ToList()) lines.Remove(line);
+            }));
+        api.MapPost($"/{Procurement}/{{kind}}/{{id:guid}}/{{action}}", async (string kind, Guid id, string action, HttpRequest r) =>
+            Transitions.TryGetValue(action, out var t) ? Change(state, kind, id, await Json.ReadObjectAsync(r), t.From, o => o["status"] = t.To) : Results.NotFound());
+        api.MapGet($"/{Procurement}/{{kind}}/{{id:guid}}/timeline", (string kind, Guid id, HttpRequest r) =>
+            Results.Json(Page(state, $"{Procurement}/timeline", new QueryCollection(new Dictionary<string, Microsoft.Extensions.Primitives.StringValues>(r.Query.ToDictionary(q => q.Key, q => q.Value)) { ["aggregateId"] = id.ToString("D") }))));
         api.MapGet($"/{Procurement}/search", (HttpRequest r) => Results.Json(Search(state, r.Query)));
         api.MapGet($"/{Procurement}/{{kind}}", (string kind, HttpRequest r) => Results.Json(Page(state, $"{Procurement}/{kind}", r.Query)));
         api.MapGet($"/{Procurement}/{{kind}}/{{id:guid}}", (string kind, Guid id) => Resource(state, kind, id) is { } o ? Results.Json(o) : Results.NotFound());
@@ -83,6 +120,103 @@ public static class PimRoutes
             ["limit"] = limit,
         };
     }
+
+    /// <summary>A workflow action: the states it starts from and the state it leads to.</summary>
+    private static readonly Dictionary<string, (string[] From, string To)> Transitions = new()
+    {
+        ["submit"] = (["Draft", "Returned"], "Submitted"), ["approve"] = (["Submitted"], "Approved"), ["reject"] = (["Submitted"], "Rejected"),
+        ["return"] = (["Submitted"], "Returned"), ["start"] = (["Draft"], "Active"), ["cancel"] = (["Draft", "Active"], "Cancelled"),
+    };
+
+    /// <summary>What a requirement may be made of: the stored legal entities, stations, articles, suppliers and members.</summary>
+    private static JsonObject Catalog(ServerState state)
+    {
+        lock (state.Gate)
+            return new JsonObject
+            {
+                ["legalEntities"] = new JsonArray(state.Collection($"{Procurement}/legal-entities").Select(o => o.DeepClone()).ToArray()),
+                ["stations"] = new JsonArray(state.Collection("ortswehr").Select(o => (JsonNode)new JsonObject { ["id"] = o["ortswehr_id"]?.DeepClone(), ["name"] = o["ortswehr_name"]?.DeepClone() }).ToArray()),
+                ["articles"] = new JsonArray(state.Collection($"{Inventory}/articles").Select(o => (JsonNode)new JsonObject { ["id"] = o["articleId"]?.DeepClone(), ["number"] = o["articleNumber"]?.DeepClone(), ["name"] = o["name"]?.DeepClone(), ["unit"] = o["unit"]?.DeepClone() }).ToArray()),
+                ["suppliers"] = new JsonArray(state.Collection($"{Procurement}/suppliers").Select(o => o.DeepClone()).ToArray()),
+                ["members"] = new JsonArray(state.Collection("mitglied-quavivel").Select(o => (JsonNode)new JsonObject { ["id"] = o["mitglied_id"]?.DeepClone(), ["name"] = ShellRoutes.DisplayName(o) }).ToArray()),
+                ["roles"] = new JsonArray(),
+            };
+    }
+
+    private static JsonObject Line(JsonObject body, Guid id) => new()
+    {
+        ["requirementLineId"] = id.ToString("D"), ["articleId"] = body["articleId"]?.DeepClone(), ["title"] = body["title"]?.DeepClone(), ["description"] = body["description"]?.DeepClone(),
+        ["quantity"] = body["quantity"]?.DeepClone(), ["unit"] = body["unit"]?.DeepClone(), ["estimatedGrossValue"] = body["estimatedGrossValue"]?.DeepClone(),
+    };
+
+    /// <summary>
+    /// The requirement's fields from a create or update body, with the names of its legal entity and
+    /// station and the sum of its lines' estimated values; new lines get ids of their own, an update
+    /// keeps the stored lines (they change through the line routes) and who recorded it.
+    /// </summary>
+    private static JsonObject RequirementFields(ServerState state, JsonObject body, JsonObject? stored = null)
+    {
+        var fields = new JsonObject { ["requester_display_name"] = stored?["requester_display_name"]?.DeepClone() };
+        foreach (var key in new[] { "ortswehrId", "reason", "desiredDate", "contactMemberId", "approvalMode", "approvalRoleId", "approvalMemberId" }) fields[key] = body[key]?.DeepClone();
+        fields["desired_date"] = body["desiredDate"]?.DeepClone();
+        fields["lines"] = stored?["lines"]?.DeepClone() ?? new JsonArray((body["lines"]?.AsArray() ?? []).OfType<JsonObject>().Select(l => (JsonNode)Line(l, Guid.NewGuid())).ToArray());
+        var values = (body["lines"]?.AsArray() ?? []).Select(l => decimal.TryParse(Json.Text(l?["estimatedGrossValue"]), System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : (decimal?)null).OfType<decimal>().ToList();
+        if (values.Count > 0) fields["estimated_gross_value"] = values.Sum();
+        lock (state.Gate)
+        {
+            fields["legal_entity_display_name"] = state.Collection($"{Procurement}/legal-entities").FirstOrDefault(e => Json.Text(e["id"]) == Json.Text(body["legalEntityId"]))?["name"]?.DeepClone();
+            fields["station_display_name"] = state.Collection("ortswehr").FirstOrDefault(e => Json.Text(e["ortswehr_id"]) == Json.Text(body["ortswehrId"]))?["ortswehr_name"]?.DeepClone();
+        }
+        return fields;
+    }
+
+    /// <summary>A new requirement in Draft, numbered BD-year-n, row version 1.</summary>
+    private static JsonObject CreateRequirement(ServerState state, JsonObject body, string? requester)
+    {
+        lock (state.Gate)
+        {
+            var list = state.Collection($"{Procurement}/requirements");
+            var now = DateTimeOffset.UtcNow;
+            var requirement = new JsonObject
+            {
+                ["resourceId"] = Guid.NewGuid().ToString("D"), ["resourceKind"] = "requirements", ["number"] = $"BD-{now.Year}-{list.Count + 1:000}",
+                ["title"] = body["beneficiary"]?.DeepClone(), ["status"] = "Draft", ["legalEntityId"] = body["legalEntityId"]?.DeepClone(), ["rowVersion"] = 1,
+                ["createdAt"] = now, ["updatedAt"] = now, ["sealed"] = false, ["fields"] = RequirementFields(state, body, new JsonObject { ["requester_display_name"] = requester }), ["links"] = new JsonObject(),
+            };
+            list.Add(requirement);
+            Event(state, requirement, "Created");
+            return (JsonObject)requirement.DeepClone();
+        }
+    }
+
+    /// <summary>
+    /// Changes the stored resource when the body's expectedRowVersion is its row version (else 409
+    /// row_version_conflict) and its status one of <paramref name="from"/> (else 409 invalid_state);
+    /// the row version goes up by one and the change is kept in the timeline.
+    /// </summary>
+    private static IResult Change(ServerState state, string kind, Guid id, JsonObject body, string[]? from, Action<JsonObject> change)
+    {
+        lock (state.Gate)
+        {
+            var o = state.Collection($"{Procurement}/{kind}").FirstOrDefault(x => Json.Text(x["resourceId"]) == id.ToString("D"));
+            if (o is null) return Results.NotFound();
+            if (Json.Text(body["expectedRowVersion"]) != Json.Text(o["rowVersion"]))
+                return Results.Json(new { reasonCode = "row_version_conflict" }, statusCode: 409);
+            if (from is not null && !from.Contains(Json.Text(o["status"])))
+                return Results.Json(new { reasonCode = "invalid_state" }, statusCode: 409);
+            change(o);
+            o["rowVersion"] = (o["rowVersion"]?.GetValue<int>() ?? 0) + 1;
+            o["updatedAt"] = DateTimeOffset.UtcNow;
+            Event(state, o, from is null ? "Updated" : Json.Text(o["status"]) + (Json.Text(body["reason"]) is { Length: > 0 } reason ? ": " + reason : ""));
+            return Results.Json(o.DeepClone());
+        }
+    }
+
+    private static void Event(ServerState state, JsonObject o, string what) => state.Collection($"{Procurement}/timeline").Add(new JsonObject
+    {
+        ["eventId"] = Guid.NewGuid().ToString("D"), ["aggregateType"] = o["resourceKind"]?.DeepClone(), ["aggregateId"] = o["resourceId"]?.DeepClone(), ["eventType"] = what,
+        ["occurredAt"] = DateTimeOffset.UtcNow.ToString("O"), ["details"] = new JsonObject { ["rowVersion"] = o["rowVersion"]?.DeepClone() },
+    });
 
     /// <summary>The procurement resources of every kind holding q in a text, as search results, one page of them.</summary>
     private static JsonObject Search(ServerState state, IQueryCollection query)

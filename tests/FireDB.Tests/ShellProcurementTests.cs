@@ -90,4 +90,45 @@ public class ShellProcurementTests
         Assert.Contains("Button: Atemschutzmaske | A-1", page);
         Assert.DoesNotContain("INV-2", page);
     }
+
+    private static JsonObject Held(Shell shell, string route)
+    {
+        lock (shell.Server.State.Gate) return (JsonObject)shell.Server.State.Collection(route).Single().DeepClone();
+    }
+
+    // A requirement is recorded with two lines (a first save without them is refused), edited,
+    // submitted and decided; a decision sent with a row version another change has passed is refused.
+    [Fact]
+    public async Task RequirementIsCreatedEditedAndRunsItsWorkflow()
+    {
+        await using var shell = await Shell.StartAsync();
+        Store(shell, "api/v1/procurement/legal-entities", new JsonObject { ["id"] = Guid.NewGuid().ToString("D"), ["name"] = "Stadt Musterstadt" });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Neuen Bedarf erfassen", "type Kurze Bezeichnung Atemschutzmasken", "click RequirementEditor_Save");
+        Assert.Contains("ALERT: Angaben unvollständig", page);
+        page = shell.Run("OK", "type Bezeichnung der Position Maske FFP3", "type Menge 10", "click Position hinzufügen",
+            "type Bezeichnung der Position Filter", "type Menge 20", "click Position hinzufügen", "click Rechtsträger suchen", "click Stadt Musterstadt",
+            "type Warum wird die Beschaffung benötigt? Ersatz alter Masken", "type 0,00 1250", "click RequirementEditor_Save", "Bedarf öffnen");
+        Assert.Contains("Label: Bedarfe · Entwurf", page);
+        Assert.Contains("Label: 20.00 Stück", page);
+        Assert.Equal(2, Held(shell, "api/v1/procurement/requirements")["fields"]!["lines"]!.AsArray().Count);
+
+        page = shell.Run("click Bearbeiten", "type Kurze Bezeichnung Atemschutzmasken FFP3", "click RequirementEditor_Save", "Bedarf öffnen", "click Zur Freigabe einreichen", "yes");
+        Assert.Contains("Label: Bedarfe · Zur Freigabe eingereicht", page);
+        Assert.Equal("Atemschutzmasken FFP3", Json(Held(shell, "api/v1/procurement/requirements"), "title"));
+
+        lock (shell.Server.State.Gate)
+        {
+            var stored = shell.Server.State.Collection("api/v1/procurement/requirements").Single();
+            stored["rowVersion"] = stored["rowVersion"]!.GetValue<int>() + 1;
+        }
+        page = shell.Run("click Genehmigen", "yes");
+        Assert.Contains("Bitte aktualisieren und versuchen Sie es erneut.", page);
+        Assert.Equal("Submitted", Json(Held(shell, "api/v1/procurement/requirements"), "status"));
+
+        page = shell.Run("click Aktualisieren", "click Ablehnen", "Zu teuer", "yes");
+        Assert.Contains("Label: Bedarfe · Abgelehnt", page);
+        Assert.Equal("Rejected", Json(Held(shell, "api/v1/procurement/requirements"), "status"));
+    }
 }

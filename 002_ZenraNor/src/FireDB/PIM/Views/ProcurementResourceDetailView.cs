@@ -57,7 +57,9 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
 
     protected override async Task LoadAsync(CancellationToken ct)
     {
-        await vm.LoadAsync(id, ct: ct);
+        // Read from the server: a cached copy misses the edits made through the operational
+        // routes (the editor, line changes), whose row version the next command must send.
+        await vm.LoadAsync(id, forceRefresh: true, ct: ct);
         if (kind == "regulatory-rules") ruleDetail = await regulatoryAdmin.RuleDetailAsync(id, ct);
         if (kind == "cases" && vm is ProcurementCaseDetailViewModel caseVm) await caseVm.LoadProcessAsync(id, ct: ct);
         if (kind is "solicitations" or "tenders")
@@ -162,7 +164,9 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         {
             var edit = InventoryVisual.HeaderAction("Bearbeiten", true);
             // The view reloads after the editor dialog closes, whatever the dialog's result.
-            edit.Clicked += async (_, _) => { await RequirementEditorDialog.ShowAsync(Owner(), operations, documentWorkspace, Navigation, resource); await ReloadAsync(); };
+            // A save opens the saved requirement in a new view; this one, replaced, must not set the
+            // workspace header again with its own buttons.
+            edit.Clicked += async (_, _) => { await RequirementEditorDialog.ShowAsync(Owner(), operations, documentWorkspace, Navigation, resource); if (Parent is not null) await ReloadAsync(); };
             yield return edit;
         }
         if (status == "approved")
