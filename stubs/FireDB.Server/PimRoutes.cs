@@ -73,6 +73,18 @@ public static class PimRoutes
                 var lines = o["fields"]!["lines"]!.AsArray();
                 foreach (var line in lines.OfType<JsonObject>().Where(l => Json.Text(l["requirementLineId"]) == lineId.ToString("D")).ToList()) lines.Remove(line);
             }));
+        api.MapPost($"/{Procurement}/operational/cases", async (HttpRequest r) => Results.Json(CreateCase(state, await Json.ReadObjectAsync(r)), statusCode: 201));
+        api.MapPost($"/{Procurement}/operational/specifications", async (HttpRequest r) =>
+            CreateSpecification(state, await Json.ReadObjectAsync(r), ShellRoutes.CurrentUser(state, r) is { } user ? ShellRoutes.DisplayName(user) : null));
+        api.MapPut($"/{Procurement}/operational/specifications/{{versionId:guid}}", async (Guid versionId, HttpRequest r) => UpdateSpecification(state, versionId, await Json.ReadObjectAsync(r)));
+        api.MapGet($"/{Procurement}/resources/{{type}}/{{id:guid}}/document-families", (string type, Guid id) =>
+        {
+            lock (state.Gate)
+            {
+                var found = state.Collection($"{Procurement}/document-families").Where(f => Json.Text(f["targetType"]) == type && Json.Text(f["targetId"]) == id.ToString("D")).Select(f => f.DeepClone()).ToArray();
+                return Results.Json(new JsonObject { ["items"] = new JsonArray(found), ["total"] = found.Length });
+            }
+        });
         api.MapPost($"/{Procurement}/{{kind}}/{{id:guid}}/{{action}}", async (string kind, Guid id, string action, HttpRequest r) =>
             Transitions.TryGetValue(action, out var t) ? Change(state, kind, id, await Json.ReadObjectAsync(r), t.From, o => o["status"] = t.To) : Results.NotFound());
         api.MapGet($"/{Procurement}/{{kind}}/{{id:guid}}/timeline", (string kind, Guid id, HttpRequest r) =>
@@ -168,6 +180,82 @@ public static class PimRoutes
             fields["station_display_name"] = state.Collection("ortswehr").FirstOrDefault(e => Json.Text(e["ortswehr_id"]) == Json.Text(body["ortswehrId"]))?["ortswehr_name"]?.DeepClone();
         }
         return fields;
+    }
+
+    /// <summary>A new resource of that kind in Draft, numbered prefix-year-n, row version 1, kept with its timeline entry.</summary>
+    private static JsonObject New(ServerState state, string kind, string prefix, JsonNode? title, Guid? legalEntityId, JsonObject fields)
+    {
+        lock (state.Gate)
+        {
+            var list = state.Collection($"{Procurement}/{kind}");
+            var now = DateTimeOffset.UtcNow;
+            var o = new JsonObject
+            {
+                ["resourceId"] = Guid.NewGuid().ToString("D"), ["resourceKind"] = kind, ["number"] = $"{prefix}-{now.Year}-{list.Count + 1:000}", ["title"] = title?.DeepClone(),
+                ["status"] = "Draft", ["legalEntityId"] = legalEntityId?.ToString("D"), ["rowVersion"] = 1, ["createdAt"] = now, ["updatedAt"] = now, ["sealed"] = false,
+                ["fields"] = fields, ["links"] = new JsonObject(),
+            };
+            list.Add(o);
+            Event(state, o, "Created");
+            return (JsonObject)o.DeepClone();
+        }
+    }
+
+    /// <summary>A case with the requirements it is started from; each of them then names the case (caseId).</summary>
+    private static JsonObject CreateCase(ServerState state, JsonObject body)
+    {
+        var ids = (body["requirementIds"]?.AsArray() ?? []).Select(Json.Text).ToList();
+        var created = New(state, "cases", "BA", body["title"], Guid.TryParse(Json.Text(body["legalEntityId"]), out var legal) ? legal : null, new JsonObject
+        {
+            ["description"] = body["description"]?.DeepClone(), ["requirements"] = new JsonArray(ids.Select(id => (JsonNode)new JsonObject { ["requirementId"] = id }).ToArray()),
+            ["specification_ids"] = new JsonArray(),
+        });
+        lock (state.Gate)
+            foreach (var requirement in state.Collection($"{Procurement}/requirements").Where(o => ids.Contains(Json.Text(o["resourceId"]))))
+                requirement["fields"]!["caseId"] = created["resourceId"]?.DeepClone();
+        return created;
+    }
+
+    /// <summary>A specification of a stored case with its first draft version; the case lists it (specification_ids).</summary>
+    private static IResult CreateSpecification(ServerState state, JsonObject body, string? creator)
+    {
+        lock (state.Gate)
+        {
+            var owner = state.Collection($"{Procurement}/cases").FirstOrDefault(o => Json.Text(o["resourceId"]) == Json.Text(body["caseId"]));
+            if (owner is null) return Results.Json(new { reasonCode = "case_not_found" }, statusCode: 404);
+            var version = new JsonObject
+            {
+                ["specificationVersionId"] = Guid.NewGuid().ToString("D"), ["versionNumber"] = 1, ["status"] = "Draft", ["rowVersion"] = 1,
+                ["title"] = body["title"]?.DeepClone(), ["purpose"] = body["purpose"]?.DeepClone(), ["items"] = new JsonArray(), ["acceptanceCriteria"] = new JsonArray(),
+            };
+            var created = New(state, "specifications", "SP", body["title"], Guid.TryParse(Json.Text(owner["legalEntityId"]), out var legal) ? legal : null, new JsonObject
+            {
+                ["case_id"] = owner["resourceId"]?.DeepClone(), ["caseId"] = owner["resourceId"]?.DeepClone(), ["case_number"] = owner["number"]?.DeepClone(),
+                ["case_title"] = owner["title"]?.DeepClone(), ["creator_display_name"] = creator, ["versions"] = new JsonArray(version),
+            });
+            owner["fields"]!["specification_ids"]!.AsArray().Add(created["resourceId"]?.DeepClone());
+            return Results.Json(created, statusCode: 201);
+        }
+    }
+
+    /// <summary>Title and purpose of a draft version, when the body's expectedRowVersion is the version's (else 409).</summary>
+    private static IResult UpdateSpecification(ServerState state, Guid versionId, JsonObject body)
+    {
+        lock (state.Gate)
+        {
+            var spec = state.Collection($"{Procurement}/specifications").FirstOrDefault(o => o["fields"]?["versions"]?.AsArray().Any(v => Json.Text(v?["specificationVersionId"]) == versionId.ToString("D")) == true);
+            var version = spec?["fields"]!["versions"]!.AsArray().OfType<JsonObject>().First(v => Json.Text(v["specificationVersionId"]) == versionId.ToString("D"));
+            if (spec is null || version is null) return Results.NotFound();
+            if (Json.Text(body["expectedRowVersion"]) != Json.Text(version["rowVersion"])) return Results.Json(new { reasonCode = "row_version_conflict" }, statusCode: 409);
+            if (Json.Text(version["status"]) != "Draft") return Results.Json(new { reasonCode = "invalid_state" }, statusCode: 409);
+            version["title"] = body["title"]?.DeepClone();
+            spec["title"] = body["title"]?.DeepClone();
+            version["purpose"] = body["purpose"]?.DeepClone();
+            version["rowVersion"] = version["rowVersion"]!.GetValue<int>() + 1;
+            spec["rowVersion"] = spec["rowVersion"]!.GetValue<int>() + 1;
+            Event(state, spec, "Updated");
+            return Results.Json(spec.DeepClone());
+        }
     }
 
     /// <summary>A new requirement in Draft, numbered BD-year-n, row version 1.</summary>

@@ -131,4 +131,35 @@ public class ShellProcurementTests
         Assert.Contains("Label: Bedarfe · Abgelehnt", page);
         Assert.Equal("Rejected", Json(Held(shell, "api/v1/procurement/requirements"), "status"));
     }
+
+    // An approved requirement starts a case; the case gets a specification whose draft is edited; a
+    // procedure is cancelled with a reason (a blank one sends nothing).
+    [Fact]
+    public async Task CaseGetsASpecificationAndAProcedureIsCancelled()
+    {
+        await using var shell = await Shell.StartAsync();
+        var entity = Guid.NewGuid().ToString("D");
+        Store(shell, "api/v1/procurement/legal-entities", new JsonObject { ["id"] = entity, ["name"] = "Stadt Nord" });
+        var requirement = Resource("requirements", "BD-2026-007", "Schläuche B", "Approved");
+        requirement["legalEntityId"] = entity;
+        Store(shell, "api/v1/procurement/requirements", requirement);
+        Store(shell, "api/v1/procurement/procedures", Resource("procedures", "VV-2026-001", "Verhandlungsvergabe Schläuche", "Active"));
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Bedarfe", "click BD-2026-007", "click Beschaffungsvorgang starten", "Schläuche B 2026", "20 B-Schläuche", "Vorgang anlegen");
+        Assert.Contains("Label: BA-2026-001 · Schläuche B 2026", page);
+        Assert.Contains("Button: Bedarf / Abgeschlossen", page);
+
+        page = shell.Run("click InventoryTab_Spezifikationen", "click Spezifikation erstellen", "Spezifikation B-Schlauch", "Druckfest bis 16 bar",
+            "click Grunddaten speichern", "Spezifikation B-Schlauch 20 m", "Druckfest bis 16 bar, 20 m");
+        Assert.Contains("Label: Version 1 · Spezifikation B-Schlauch 20 m", page);
+        var specification = Held(shell, "api/v1/procurement/specifications");
+        Assert.Equal("Druckfest bis 16 bar, 20 m", specification["fields"]!["versions"]![0]!["purpose"]!.GetValue<string>());
+
+        page = shell.Run("click Vergabeverfahren", "click VV-2026-001", "click Verfahren abbrechen", "");
+        Assert.Equal("Active", Json(Held(shell, "api/v1/procurement/procedures"), "status"));
+        page = shell.Run("click Verfahren abbrechen", "Lieferant insolvent", "yes");
+        Assert.Contains("Label: Vergabeverfahren · Cancelled", page);
+        Assert.Equal("Cancelled", Json(Held(shell, "api/v1/procurement/procedures"), "status"));
+    }
 }
