@@ -162,4 +162,41 @@ public class ShellProcurementTests
         Assert.Contains("Label: Vergabeverfahren · Cancelled", page);
         Assert.Equal("Cancelled", Json(Held(shell, "api/v1/procurement/procedures"), "status"));
     }
+
+    private static decimal Quantity(Shell shell)
+    {
+        lock (shell.Server.State.Gate) return shell.Server.State.Collection("api/v1/inventory/stocks").Single(s => Json(s, "articleName") == "B-Schlauch")["quantity"]!.GetValue<decimal>();
+    }
+
+    // Receipts, issues and corrections change the stock position and its timeline; a quantity that is
+    // no number is refused by the view, an issue beyond the stock by the server.
+    [Fact]
+    public async Task StockBookingsChangeTheStockLevel()
+    {
+        await using var shell = await Shell.StartAsync();
+        foreach (var (name, quantity) in new[] { ("B-Schlauch", 12.5m), ("Ölbindemittel", 40m) })
+            Store(shell, "api/v1/inventory/stocks", new JsonObject
+            {
+                ["stockId"] = Guid.NewGuid().ToString("D"), ["articleId"] = Guid.NewGuid().ToString("D"), ["articleName"] = name, ["categoryId"] = Guid.NewGuid().ToString("D"),
+                ["categoryName"] = "Verbrauch", ["ownerEntityId"] = Guid.NewGuid().ToString("D"), ["ownerName"] = "Stadt Nord", ["locationId"] = Guid.NewGuid().ToString("D"),
+                ["locationName"] = "Lager", ["quantity"] = quantity, ["unit"] = "Stück", ["createdAt"] = "2026-03-01T10:00:00Z", ["updatedAt"] = "2026-03-01T10:00:00Z",
+            });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Bestand", "click B-Schlauch", "click Zugang buchen", "5", "Lieferung", "yes");
+        Assert.Contains("Label: 17.5000 Stück", page);
+        Assert.Contains("Label: Grund: Lieferung", page);
+
+        page = shell.Run("click Entnahme buchen", "abc");
+        Assert.Contains("Bitte geben Sie eine gültige, von 0 verschiedene Menge ein.", page);
+        page = shell.Run("OK", "click Entnahme buchen", "30", "Einsatz", "yes");
+        Assert.Contains("(insufficient_stock)", page);
+        Assert.Equal(17.5m, Quantity(shell));
+
+        page = shell.Run("click Entnahme buchen", "3.5", "Einsatz", "yes", "click Bestandskorrektur", "-1", "Inventur", "yes");
+        Assert.Contains("Label: 13.0000 Stück", page);
+        Assert.Contains("Label: Änderung: -1 Stück", page);
+        Assert.Equal(13m, Quantity(shell));
+        lock (shell.Server.State.Gate) Assert.Equal(3, shell.Server.State.Collection("api/v1/inventory/stock-movements").Count);
+    }
 }
