@@ -199,4 +199,39 @@ public class ShellProcurementTests
         Assert.Equal(13m, Quantity(shell));
         lock (shell.Server.State.Gate) Assert.Equal(3, shell.Server.State.Collection("api/v1/inventory/stock-movements").Count);
     }
+
+    // An asset is created from an article and owner (without them it is refused) with its serial
+    // number, gets its inventory number, moves to a nested location and is retired.
+    [Fact]
+    public async Task AssetIsCreatedMovedAndRetired()
+    {
+        await using var shell = await Shell.StartAsync();
+        var entity = Guid.NewGuid().ToString("D");
+        var hall = Guid.NewGuid().ToString("D");
+        Store(shell, "api/v1/inventory/owners", new JsonObject { ["legalEntityId"] = entity, ["displayName"] = "Stadt Nord" });
+        Store(shell, "api/v1/inventory/locations", new JsonObject { ["locationId"] = hall, ["code"] = "GH", ["name"] = "Gerätehaus", ["locationType"] = "Building" },
+            new JsonObject { ["locationId"] = Guid.NewGuid().ToString("D"), ["parentLocationId"] = hall, ["code"] = "HLF", ["name"] = "HLF 20", ["locationType"] = "Vehicle" });
+        Store(shell, "api/v1/inventory/articles", new JsonObject
+        {
+            ["articleId"] = Guid.NewGuid().ToString("D"), ["articleNumber"] = "A-9", ["name"] = "Wärmebildkamera", ["categoryId"] = Guid.NewGuid().ToString("D"), ["categoryName"] = "Technik",
+            ["assetMode"] = "IndividualAsset", ["archived"] = false, ["createdAt"] = "2026-03-01T10:00:00Z", ["updatedAt"] = "2026-03-01T10:00:00Z",
+        });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Assets", "click Neues Asset", "click Asset anlegen");
+        Assert.Contains("Artikel und Owner sind Pflichtfelder.", page);
+        page = shell.Run("type Artikel (Individual Asset) Wärmebildkamera", "type Owner Stadt Nord", "type Standort (optional) Gerätehaus",
+            "type Identifier-Typ SerialNumber", "type Identifier (optional) SN-4711", "click Asset anlegen");
+        Assert.Contains("Label: INV-00001", page);
+        var asset = Held(shell, "api/v1/inventory/assets");
+        Assert.Equal("SN-4711", asset["identifiers"]![0]!["value"]!.GetValue<string>());
+        Assert.Equal("Gerätehaus", Json(asset, "locationName"));
+
+        page = shell.Run("click InventoryTab_Zuordnung", "click Standort ändern", "click HLF 20 (Vehicle)", "Umgelagert", "Ändern");
+        Assert.Contains("Label: HLF 20", page);
+        page = shell.Run("click InventoryTab_Übersicht", "click Aussondern", "Defekt", "Aussondern");
+        Assert.Contains("Label: Retired", page);
+        asset = Held(shell, "api/v1/inventory/assets");
+        Assert.Equal(("HLF 20", "Retired"), (Json(asset, "locationName"), Json(asset, "status")));
+    }
 }
