@@ -47,6 +47,33 @@ public static class InventoryRoutes
                 return true;
             });
         });
+        api.MapPatch($"/{Inventory}/assets/{{id:guid}}", async (Guid id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            return ChangeAsset(state, id, body, "Stammdaten geändert", asset =>
+            {
+                asset["condition"] = body["condition"]?.DeepClone() ?? "";
+                asset["note"] = body["note"]?.DeepClone() ?? "";
+                return true;
+            });
+        });
+        // An identifier of a type and value no asset holds yet (else 409 identifier_duplicate).
+        api.MapPost($"/{Inventory}/assets/{{id:guid}}/identifiers", async (Guid id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                if (state.Collection($"{Inventory}/assets").SelectMany(a => a["identifiers"]?.AsArray() ?? []).Any(i =>
+                        Json.Text(i?["identifierType"]) == Json.Text(body["identifierType"]) && string.Equals(Json.Text(i?["value"]), Json.Text(body["value"]), StringComparison.OrdinalIgnoreCase)))
+                    return Results.Json(new { reasonCode = "identifier_duplicate" }, statusCode: 409);
+                body["identifierId"] = Guid.NewGuid().ToString("D");
+                return ChangeAsset(state, id, new JsonObject { ["expectedRowVersion"] = Asset(state, id)?["rowVersion"]?.DeepClone() }, "Identifier hinzugefügt", asset =>
+                {
+                    asset["identifiers"]!.AsArray().Add(body);
+                    return true;
+                });
+            }
+        });
         api.MapPost($"/{Inventory}/assets/{{id:guid}}/retire", async (Guid id, HttpRequest r) =>
             ChangeAsset(state, id, await Json.ReadObjectAsync(r), "Ausgesondert", asset =>
             {

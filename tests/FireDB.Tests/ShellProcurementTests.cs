@@ -201,9 +201,10 @@ public class ShellProcurementTests
     }
 
     // An asset is created from an article and owner (without them it is refused) with its serial
-    // number, gets its inventory number, moves to a nested location and is retired.
+    // number, gets its inventory number, its condition and note are edited, an identifier is added
+    // (the serial number again is refused as a duplicate), it moves to a nested location and is retired.
     [Fact]
-    public async Task AssetIsCreatedMovedAndRetired()
+    public async Task AssetIsCreatedEditedMovedAndRetired()
     {
         await using var shell = await Shell.StartAsync();
         var entity = Guid.NewGuid().ToString("D");
@@ -226,6 +227,15 @@ public class ShellProcurementTests
         var asset = Held(shell, "api/v1/inventory/assets");
         Assert.Equal("SN-4711", asset["identifiers"]![0]!["value"]!.GetValue<string>());
         Assert.Equal("Gerätehaus", Json(asset, "locationName"));
+
+        page = shell.Run("click Stammdaten bearbeiten", "type Zustand Gut", "type Bemerkung Akku neu", "click Speichern");
+        Assert.Contains("Label: Akku neu", page);
+        page = shell.Run("click InventoryTab_Identifier", "click Identifier hinzufügen", "Seriennummer", "Hersteller", "OK", "SN-4711", "Nicht primär", "Speichern");
+        Assert.Contains("(identifier_duplicate)", page);
+        page = shell.Run("click Identifier hinzufügen", "RFID", "RFID", "OK", "04A1B2C3", "Nicht primär", "Speichern");
+        Assert.Contains("Label: 04A1B2C3", page);
+        asset = Held(shell, "api/v1/inventory/assets");
+        Assert.Equal(("Gut", 2), (Json(asset, "condition"), asset["identifiers"]!.AsArray().Count));
 
         page = shell.Run("click InventoryTab_Zuordnung", "click Standort ändern", "click HLF 20 (Vehicle)", "Umgelagert", "Ändern");
         Assert.Contains("Label: HLF 20", page);
