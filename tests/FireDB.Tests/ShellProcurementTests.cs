@@ -243,5 +243,8 @@ public class ShellProcurementTests
         Assert.Contains("Label: Retired", page);
         asset = Held(shell, "api/v1/inventory/assets");
         Assert.Equal(("HLF 20", "Retired"), (Json(asset, "locationName"), Json(asset, "status")));
+
+        page = shell.Run("click Standorte", "click ▸ Gerätehaus (Building)");
+        Assert.Contains("Button: HLF 20 (Vehicle)", page);
     }
 }
