@@ -85,6 +85,38 @@ public static class PimRoutes
                 return Results.Json(new JsonObject { ["items"] = new JsonArray(found), ["total"] = found.Length });
             }
         });
+        api.MapPost($"/{Procurement}/document-workspace/upload", async (HttpRequest r) => Upload(state, await r.ReadFormAsync(), ShellRoutes.CurrentUser(state, r) is not null));
+        api.MapGet($"/{Procurement}/documents/{{id:guid}}/content", (Guid id) =>
+        {
+            lock (state.Gate)
+                return Document(state, id) is { } v
+                    ? Results.File(Convert.FromBase64String(Json.Text(v["content"])!), Json.Text(v["mimeType"]), Json.Text(v["originalFilename"]))
+                    : Results.NotFound();
+        });
+        api.MapPost($"/{Procurement}/documents/{{id:guid}}/{{action}}", async (Guid id, string action, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                var version = Document(state, id);
+                if (version is null) return Results.NotFound();
+                var decision = Json.Text(body["decision"]);
+                var (from, to) = action switch
+                {
+                    "submit-review" => (new[] { "Draft", "ReturnedForRevision" }, "InReview"),
+                    "review" => (["InReview"], decision == "Accepted" ? "Reviewed" : "ReturnedForRevision"),
+                    "approve" => (["Reviewed"], decision == "Approved" ? "Approved" : "Rejected"),
+                    _ => (Array.Empty<string>(), ""),
+                };
+                if (!from.Contains(Json.Text(version["workflowState"]))) return Results.Json(new { reasonCode = "document_invalid_state" }, statusCode: 409);
+                version["workflowState"] = to;
+                version["reason"] = body["reason"]?.DeepClone();
+                var family = state.Collection($"{Procurement}/document-families").First(f => f["versions"]!.AsArray().Contains(version));
+                family["latestState"] = to;
+                family["rowVersion"] = family["rowVersion"]!.GetValue<int>() + 1;
+                return Results.Json(family.DeepClone());
+            }
+        });
         api.MapPost($"/{Procurement}/{{kind}}/{{id:guid}}/{{action}}", async (string kind, Guid id, string action, HttpRequest r) =>
             Transitions.TryGetValue(action, out var t) ? Change(state, kind, id, await Json.ReadObjectAsync(r), t.From, o => o["status"] = t.To) : Results.NotFound());
         api.MapGet($"/{Procurement}/{{kind}}/{{id:guid}}/timeline", (string kind, Guid id, HttpRequest r) =>
@@ -131,6 +163,51 @@ public static class PimRoutes
             ["offset"] = offset,
             ["limit"] = limit,
         };
+    }
+
+    private static JsonObject? Document(ServerState state, Guid id) => state.Collection($"{Procurement}/document-families")
+        .SelectMany(f => f["versions"]!.AsArray().OfType<JsonObject>()).FirstOrDefault(v => Json.Text(v["documentId"]) == id.ToString("D"));
+
+    /// <summary>
+    /// A file uploaded to a record: a new document family in Draft, or (documentFamilyId) its next
+    /// version, which becomes the current one; the bytes are kept with the version.
+    /// </summary>
+    private static IResult Upload(ServerState state, IFormCollection form, bool signedIn)
+    {
+        var file = form.Files["file"];
+        if (!signedIn) return Results.Unauthorized();
+        if (file is null || file.Length == 0) return Results.Json(new { reasonCode = "document_file_missing" }, statusCode: 400);
+        using var memory = new MemoryStream();
+        file.CopyTo(memory);
+        lock (state.Gate)
+        {
+            var families = state.Collection($"{Procurement}/document-families");
+            var now = DateTimeOffset.UtcNow.ToString("O");
+            var family = families.FirstOrDefault(f => Json.Text(f["documentFamilyId"]) == form["documentFamilyId"].ToString());
+            if (family is null)
+                families.Add(family = new JsonObject
+                {
+                    ["documentFamilyId"] = Guid.NewGuid().ToString("D"), ["title"] = form["title"].ToString(), ["description"] = form["description"].ToString(),
+                    ["documentType"] = form["documentType"].ToString(), ["targetType"] = form["targetType"].ToString(), ["targetId"] = form["targetId"].ToString(),
+                    ["legalEntityId"] = form["legalEntityId"].ToString(), ["confidentiality"] = form["confidentiality"].ToString() is { Length: > 0 } c ? c : "Internal",
+                    ["retentionProfileReference"] = form["retentionProfileReference"].ToString(), ["legalHold"] = false, ["rowVersion"] = 1, ["createdAt"] = now, ["versions"] = new JsonArray(),
+                });
+            var versions = family["versions"]!.AsArray();
+            foreach (var old in versions.OfType<JsonObject>()) old["current"] = false;
+            var version = new JsonObject
+            {
+                ["documentId"] = Guid.NewGuid().ToString("D"), ["versionNumber"] = versions.Count + 1, ["originalFilename"] = file.FileName, ["mimeType"] = file.ContentType,
+                ["sizeBytes"] = memory.Length, ["sha256"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(memory.ToArray())), ["workflowState"] = "Draft",
+                ["securityScanStatus"] = "Clean", ["changeReason"] = form["changeReason"].ToString(), ["source"] = "Upload", ["createdAt"] = now, ["current"] = true,
+                ["currentApproved"] = false, ["content"] = Convert.ToBase64String(memory.ToArray()),
+            };
+            versions.Add(version);
+            family["latestVersion"] = version["versionNumber"]!.DeepClone();
+            family["latestVersionId"] = version["documentId"]!.DeepClone();
+            family["latestState"] = "Draft";
+            family["updatedAt"] = now;
+            return Results.Json(family.DeepClone());
+        }
     }
 
     /// <summary>A workflow action: the states it starts from and the state it leads to.</summary>

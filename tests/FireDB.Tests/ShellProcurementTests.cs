@@ -247,4 +247,34 @@ public class ShellProcurementTests
         page = shell.Run("click Standorte", "click ▸ Gerätehaus (Building)");
         Assert.Contains("Button: HLF 20 (Vehicle)", page);
     }
+
+    // A file uploaded to a case is kept as a document in Draft, opens as the same bytes, and passes
+    // review and approval; a return for revision without a reason sends nothing.
+    [Fact]
+    public async Task DocumentIsUploadedOpenedAndReviewed()
+    {
+        await using var shell = await Shell.StartAsync();
+        var file = Path.Combine(Directory.CreateTempSubdirectory("firedb-doc-").FullName, "angebot.pdf");
+        File.WriteAllText(file, "%PDF-1.4 Angebot Drehleiter");
+        var drehleiter = Resource("cases", "BA-2026-009", "Drehleiter", "Active");
+        drehleiter["legalEntityId"] = Guid.NewGuid().ToString("D");
+        Store(shell, "api/v1/procurement/cases", drehleiter, Resource("cases", "BA-2026-010", "Tauchpumpe", "Active"));
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Beschaffungsakten", "click BA-2026-009", "click InventoryTab_Dokumente", "click Dokument hinzufügen",
+            file, "Angebot Drehleiter", "Technische Unterlage");
+        Assert.Contains("Label: V1 · angebot.pdf · Entwurf · Sicherheitsprüfung bestanden", page);
+        var document = Held(shell, "api/v1/procurement/document-families");
+        Assert.Equal(Json(drehleiter, "resourceId"), Json(document, "targetId"));
+
+        shell.Run("click Öffnen");
+        var opened = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, $"{Json(document, "latestVersionId")}-angebot.pdf");
+        Assert.Equal("%PDF-1.4 Angebot Drehleiter", File.ReadAllText(opened));
+
+        page = shell.Run("click Zur Prüfung", "Ausführen", "click Überarbeiten", "");
+        Assert.Contains("· In Prüfung ·", page);
+        page = shell.Run("click Prüfung abschließen", "Ausführen", "click Freigeben", "Ausführen");
+        Assert.Contains("Label: V1 · angebot.pdf · Freigegeben · Sicherheitsprüfung bestanden", page);
+        Assert.Equal("Approved", Json(Held(shell, "api/v1/procurement/document-families"), "latestState"));
+    }
 }
