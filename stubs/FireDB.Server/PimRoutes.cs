@@ -73,6 +73,23 @@ public static class PimRoutes
                 var lines = o["fields"]!["lines"]!.AsArray();
                 foreach (var line in lines.OfType<JsonObject>().Where(l => Json.Text(l["requirementLineId"]) == lineId.ToString("D")).ToList()) lines.Remove(line);
             }));
+        api.MapPost($"/{Procurement}/operational/suppliers", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            if (string.IsNullOrWhiteSpace(Json.Text(body["displayName"]))) return Results.Json(new { reasonCode = "supplier_name_required" }, statusCode: 400);
+            var supplier = new JsonObject { ["id"] = Guid.NewGuid().ToString("D"), ["name"] = body["displayName"]?.DeepClone(), ["legalEntityId"] = body["legalEntityId"]?.DeepClone() };
+            lock (state.Gate) state.Collection($"{Procurement}/suppliers").Add(supplier);
+            return Results.Json(supplier.DeepClone(), statusCode: 201);
+        });
+        api.MapPost($"/{Procurement}/operational/orders", async (HttpRequest r) => Results.Json(CreateOrder(state, await Json.ReadObjectAsync(r)), statusCode: 201));
+        api.MapGet($"/{Procurement}/orders/{{id:guid}}/document-template-readiness", (Guid id) =>
+        {
+            lock (state.Gate)
+            {
+                var templates = state.Collection($"{Procurement}/document-templates/order").Count;
+                return Results.Json(new { ready = templates > 0, message = templates > 0 ? "Vorlage vorhanden." : "Keine Bestellvorlage hinterlegt.", templateVersion = templates > 0 ? templates : (int?)null, scope = (string?)null });
+            }
+        });
         api.MapPost($"/{Procurement}/operational/cases", async (HttpRequest r) => Results.Json(CreateCase(state, await Json.ReadObjectAsync(r)), statusCode: 201));
         api.MapPost($"/{Procurement}/operational/specifications", async (HttpRequest r) =>
             CreateSpecification(state, await Json.ReadObjectAsync(r), ShellRoutes.CurrentUser(state, r) is { } user ? ShellRoutes.DisplayName(user) : null));
@@ -276,6 +293,27 @@ public static class PimRoutes
             Event(state, o, "Created");
             return (JsonObject)o.DeepClone();
         }
+    }
+
+    /// <summary>A draft order of a supplier with its lines and their gross total; the case of a requirement line it names is the order's too (caseId).</summary>
+    private static JsonObject CreateOrder(ServerState state, JsonObject body)
+    {
+        JsonObject? supplier;
+        string? caseId;
+        lock (state.Gate)
+        {
+            supplier = state.Collection($"{Procurement}/suppliers").FirstOrDefault(x => Json.Text(x["id"]) == Json.Text(body["supplierId"]));
+            var lineIds = (body["lines"]?.AsArray() ?? []).Select(l => Json.Text(l?["requirementLineId"])).OfType<string>().ToHashSet();
+            caseId = state.Collection($"{Procurement}/requirements").Where(q => q["fields"]?["lines"]?.AsArray().Any(l => lineIds.Contains(Json.Text(l?["requirementLineId"]) ?? "")) == true)
+                .Select(q => Json.Text(q["fields"]?["caseId"])).FirstOrDefault(c => c is not null);
+        }
+        var lines = (body["lines"]?.AsArray() ?? []).OfType<JsonObject>().ToList();
+        var total = lines.Sum(l => decimal.Parse(Json.Text(l["quantity"]) ?? "0", System.Globalization.CultureInfo.InvariantCulture) * decimal.Parse(Json.Text(l["grossUnitPrice"]) ?? "0", System.Globalization.CultureInfo.InvariantCulture));
+        return New(state, "orders", "BE", supplier?["name"], Guid.TryParse(Json.Text(body["legalEntityId"]), out var legal) ? legal : null, new JsonObject
+        {
+            ["supplier_id"] = body["supplierId"]?.DeepClone(), ["supplier_display_name"] = supplier?["name"]?.DeepClone(), ["currency_code"] = body["currencyCode"]?.DeepClone(),
+            ["lines"] = new JsonArray(lines.Select(l => l.DeepClone()).ToArray()), ["gross_total"] = total, ["caseId"] = caseId,
+        });
     }
 
     /// <summary>A case with the requirements it is started from; each of them then names the case (caseId).</summary>

@@ -277,4 +277,26 @@ public class ShellProcurementTests
         Assert.Contains("Label: V1 · angebot.pdf · Freigegeben · Sicherheitsprüfung bestanden", page);
         Assert.Equal("Approved", Json(Held(shell, "api/v1/procurement/document-families"), "latestState"));
     }
+
+    // A draft order is made for a new supplier with two lines and their gross total; a price that is
+    // no number ends the wizard with its refusal and stores nothing.
+    [Fact]
+    public async Task OrderIsCreatedForANewSupplier()
+    {
+        await using var shell = await Shell.StartAsync();
+        Store(shell, "api/v1/procurement/legal-entities", new JsonObject { ["id"] = Guid.NewGuid().ToString("D"), ["name"] = "Stadt Nord" });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Bestellungen", "click Neue Bestellung", "Weiter", "Stadt Nord", "Neuen Lieferanten anlegen",
+            "Schlauchtechnik GmbH", "Weiter", "K-4711", "B-Schlauch 20 m", "4", "abc");
+        Assert.Contains("Menge und Preis konnten nicht übernommen werden.", page);
+        lock (shell.Server.State.Gate) Assert.Empty(shell.Server.State.Collection("api/v1/procurement/orders"));
+
+        page = shell.Run("OK", "click Neue Bestellung", "Weiter", "Stadt Nord", "Schlauchtechnik GmbH", "B-Schlauch 20 m", "4", "89.50", "Stück",
+            "Hinzufügen", "Hinzufügen", "Kupplung B", "8", "12", "Stück", "Weiter", "Entwurf speichern");
+        Assert.Contains("Label: Bestellungen · Entwurf", page);
+        Assert.Contains("Label: 454.00", page);
+        var order = Held(shell, "api/v1/procurement/orders");
+        Assert.Equal(("Schlauchtechnik GmbH", 2), (Json(order, "title"), order["fields"]!["lines"]!.AsArray().Count));
+    }
 }
