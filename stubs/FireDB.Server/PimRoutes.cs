@@ -73,6 +73,40 @@ public static class PimRoutes
                 var lines = o["fields"]!["lines"]!.AsArray();
                 foreach (var line in lines.OfType<JsonObject>().Where(l => Json.Text(l["requirementLineId"]) == lineId.ToString("D")).ToList()) lines.Remove(line);
             }));
+        api.MapGet($"/{Procurement}/regulatory-admin/rule-builder/catalog", () =>
+        {
+            lock (state.Gate)
+                return Results.Json(new JsonObject
+                {
+                    ["contractVersion"] = 1, ["roles"] = new JsonArray(),
+                    ["ruleTypes"] = new JsonArray(state.Collection($"{Procurement}/regulatory-rule-types").Select(t => t.DeepClone()).ToArray()),
+                });
+        });
+        api.MapPost($"/{Procurement}/regulatory-admin/rule-builder/preview", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            return RuleType(state, body) is { } type
+                ? Results.Json(new JsonObject { ["summary"] = RuleSummary(type, body), ["ruleTypeKey"] = body["ruleTypeKey"]?.DeepClone(), ["contractVersion"] = 1, ["technicalDetails"] = body })
+                : Results.Json(new { reasonCode = "rule_type_unknown" }, statusCode: 400);
+        });
+        // A rule of a stored type whose required values are all given and whose stable key is new (else 400/409).
+        api.MapPost($"/{Procurement}/regulatory-admin/rule-builder/rules", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            var type = RuleType(state, body);
+            if (type is null || (type["fields"]?.AsArray() ?? []).Any(f => Json.Text(f?["required"]) == "true" && string.IsNullOrWhiteSpace(Json.Text(body["values"]?[Json.Text(f?["key"])!]))))
+                return Results.Json(new { reasonCode = "rule_values_invalid" }, statusCode: 400);
+            lock (state.Gate)
+                if (state.Collection($"{Procurement}/regulatory-rules").Any(x => Json.Text(x["fields"]?["stable_key"]) == Json.Text(body["stableKey"])))
+                    return Results.Json(new { reasonCode = "rule_stable_key_exists" }, statusCode: 409);
+            var global = Json.Text(body["scope"]?["scopeMode"]) is null or "Global";
+            return Results.Json(New(state, "regulatory-rules", "RR", body["name"], null, new JsonObject
+            {
+                ["stable_key"] = body["stableKey"]?.DeepClone(), ["rule_type_key"] = body["ruleTypeKey"]?.DeepClone(), ["authority_class"] = body["authorityClass"]?.DeepClone(),
+                ["scope_display_name"] = global ? "Gesamte Installation" : Json.Text(body["scope"]?["scopeReference"]), ["description"] = body["description"]?.DeepClone(),
+                ["values"] = body["values"]?.DeepClone(), ["summary"] = RuleSummary(type, body),
+            }), statusCode: 201);
+        });
         api.MapPost($"/{Procurement}/operational/suppliers", async (HttpRequest r) =>
         {
             var body = await Json.ReadObjectAsync(r);
@@ -294,6 +328,16 @@ public static class PimRoutes
             return (JsonObject)o.DeepClone();
         }
     }
+
+    private static JsonObject? RuleType(ServerState state, JsonObject body)
+    {
+        lock (state.Gate)
+            return (JsonObject?)state.Collection($"{Procurement}/regulatory-rule-types").FirstOrDefault(t => Json.Text(t["key"]) == Json.Text(body["ruleTypeKey"]))?.DeepClone();
+    }
+
+    /// <summary>The rule in words: its type's name and each of its field labels with the value given.</summary>
+    private static string RuleSummary(JsonObject type, JsonObject body) => Json.Text(type["name"]) + ": " + string.Join(", ",
+        (type["fields"]?.AsArray() ?? []).Select(f => $"{Json.Text(f?["label"])} = {Json.Text(body["values"]?[Json.Text(f?["key"])!]) ?? "–"}"));
 
     /// <summary>A draft order of a supplier with its lines and their gross total; the case of a requirement line it names is the order's too (caseId).</summary>
     private static JsonObject CreateOrder(ServerState state, JsonObject body)

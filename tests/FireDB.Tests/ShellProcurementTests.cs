@@ -299,4 +299,34 @@ public class ShellProcurementTests
         var order = Held(shell, "api/v1/procurement/orders");
         Assert.Equal(("Schlauchtechnik GmbH", 2), (Json(order, "title"), order["fields"]!["lines"]!.AsArray().Count));
     }
+
+    private static string[] NewRule(string key, string value) =>
+        ["click Neue Regel hinzufügen", key, "Drei Angebote ab 1000 EUR", "Weiter", "Mindestanzahl Angebote", "Internal", "Weiter", "Gesamte Installation", "Weiter", value];
+
+    // A rule of a stored rule type is built, previewed and saved for the whole installation; a blank
+    // required value and a second rule of the same key are refused.
+    [Fact]
+    public async Task RegulatoryRuleIsBuiltAndSaved()
+    {
+        await using var shell = await Shell.StartAsync();
+        Store(shell, "api/v1/procurement/regulatory-rule-types", JsonNode.Parse("""
+            {"key":"MinimumBids","name":"Mindestanzahl Angebote","description":"","family":"Competition","allowedTargets":[],"supportedAuthorities":["Internal"],
+             "allowedScopeDimensions":["Global"],"fields":[{"key":"minimumBids","label":"Mindestanzahl","fieldType":"integer","required":true}]}
+            """)!.AsObject());
+        shell.Run(Shell.Login());
+        shell.Run("click BtnInventory", "click >  Administration", "click >  Vorgaben & Regelwerke", "click Regelwerk konfigurieren");
+
+        var page = shell.Run(NewRule("min-bids-3", ""));
+        Assert.Contains("'Mindestanzahl' ist erforderlich.", page);
+        page = shell.Run(["OK", .. NewRule("min-bids-3", "3"), "Weiter", "Drei Vergleichsangebote"]);
+        Assert.Contains("Mindestanzahl Angebote: Mindestanzahl = 3", page);
+        page = shell.Run("Speichern", "OK");
+        Assert.Contains("Label: Drei Angebote ab 1000 EUR", page);
+        Assert.Contains("Label: Gesamte Installation", page);
+
+        page = shell.Run([.. NewRule("min-bids-3", "4"), "Weiter", "", "Speichern"]);
+        Assert.Contains("ALERT: Zwischenzeitliche Änderung", page);
+        var rule = Held(shell, "api/v1/procurement/regulatory-rules");
+        Assert.Equal(3, rule["fields"]!["values"]!["minimumBids"]!.GetValue<int>());
+    }
 }
