@@ -1,7 +1,10 @@
-// Stand-in for the FireDB server: what the procurement & inventory window (002) reads when it opens:
-// the inventory lists as pages (articles, assets, stocks: search, filters, sort, offset/limit), the
+// Stand-in for the FireDB server: what the procurement & inventory window (002) reads and runs: the
+// inventory lists as pages (articles, assets, stocks: search, filters, sort, offset/limit), the
 // category tree built from the flat categories, the user's open tasks and the personal procurement
-// dashboard. No procurement workflow runs here, so no case involves the user.
+// dashboard (the cases those tasks name); the procurement resources (listed, searched, read), their
+// workflow actions checked against the row version, the requirement editor's operational routes,
+// cases, specifications, orders and suppliers, the case's process computed from what names it, the
+// document workspace (upload, content, review and approval) and the guided regulatory rule builder.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
