@@ -1,7 +1,8 @@
 // Stand-in for the FireDB server: the inventory's computed routes (part 002's PIM window): a stock
 // position read by id, the stock bookings (receipt, issue, adjustment) that change its quantity
 // and are kept as its append-only movement timeline, and who may book them; the location tree built
-// from the flat locations; assets created (numbered), read, moved and retired with their timeline.
+// from the flat locations; assets created (numbered), read, edited, given identifiers, moved to
+// another location or owner and retired, with their timeline.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -73,6 +74,18 @@ public static class InventoryRoutes
                     return true;
                 });
             }
+        });
+        api.MapPost($"/{Inventory}/assets/{{id:guid}}/ownership", async (Guid id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            return ChangeAsset(state, id, body, "Eigentümer geändert", asset =>
+            {
+                var owner = state.Collection($"{Inventory}/owners").FirstOrDefault(o => Json.Text(o["legalEntityId"]) == Json.Text(body["ownerEntityId"]));
+                if (owner is null) return false;
+                asset["ownerEntityId"] = owner["legalEntityId"]?.DeepClone();
+                asset["ownerName"] = owner["displayName"]?.DeepClone();
+                return true;
+            });
         });
         api.MapPost($"/{Inventory}/assets/{{id:guid}}/retire", async (Guid id, HttpRequest r) =>
             ChangeAsset(state, id, await Json.ReadObjectAsync(r), "Ausgesondert", asset =>

@@ -202,14 +202,16 @@ public class ShellProcurementTests
 
     // An asset is created from an article and owner (without them it is refused) with its serial
     // number, gets its inventory number, its condition and note are edited, an identifier is added
-    // (the serial number again is refused as a duplicate), it moves to a nested location and is retired.
+    // (the serial number again is refused as a duplicate), it moves to a nested location and to another
+    // owner and is retired.
     [Fact]
     public async Task AssetIsCreatedEditedMovedAndRetired()
     {
         await using var shell = await Shell.StartAsync();
         var entity = Guid.NewGuid().ToString("D");
         var hall = Guid.NewGuid().ToString("D");
-        Store(shell, "api/v1/inventory/owners", new JsonObject { ["legalEntityId"] = entity, ["displayName"] = "Stadt Nord" });
+        Store(shell, "api/v1/inventory/owners", new JsonObject { ["legalEntityId"] = entity, ["displayName"] = "Stadt Nord" },
+            new JsonObject { ["legalEntityId"] = Guid.NewGuid().ToString("D"), ["displayName"] = "Förderverein" });
         Store(shell, "api/v1/inventory/locations", new JsonObject { ["locationId"] = hall, ["code"] = "GH", ["name"] = "Gerätehaus", ["locationType"] = "Building" },
             new JsonObject { ["locationId"] = Guid.NewGuid().ToString("D"), ["parentLocationId"] = hall, ["code"] = "HLF", ["name"] = "HLF 20", ["locationType"] = "Vehicle" });
         Store(shell, "api/v1/inventory/articles", new JsonObject
@@ -239,10 +241,12 @@ public class ShellProcurementTests
 
         page = shell.Run("click InventoryTab_Zuordnung", "click Standort ändern", "click HLF 20 (Vehicle)", "Umgelagert", "Ändern");
         Assert.Contains("Label: HLF 20", page);
+        page = shell.Run("click Eigentümer ändern", "Förderverein", "Schenkung", "Übertragen");
+        Assert.Contains("Label: Förderverein", page);
         page = shell.Run("click InventoryTab_Übersicht", "click Aussondern", "Defekt", "Aussondern");
         Assert.Contains("Label: Retired", page);
         asset = Held(shell, "api/v1/inventory/assets");
-        Assert.Equal(("HLF 20", "Retired"), (Json(asset, "locationName"), Json(asset, "status")));
+        Assert.Equal(("HLF 20", "Förderverein", "Retired"), (Json(asset, "locationName"), Json(asset, "ownerName"), Json(asset, "status")));
 
         page = shell.Run("click Standorte", "click ▸ Gerätehaus (Building)");
         Assert.Contains("Button: HLF 20 (Vehicle)", page);
