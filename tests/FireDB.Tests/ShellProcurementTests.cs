@@ -1,0 +1,336 @@
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace FireDB.Tests;
+
+public class ShellProcurementTests
+{
+    private static JsonObject Resource(string kind, string number, string title, string status = "Draft", JsonObject? fields = null) => new()
+    {
+        ["resourceId"] = Guid.NewGuid().ToString("D"), ["resourceKind"] = kind, ["number"] = number, ["title"] = title, ["status"] = status,
+        ["rowVersion"] = 1, ["sealed"] = false, ["fields"] = fields ?? new JsonObject(), ["links"] = new JsonObject(),
+    };
+
+    private static JsonObject Task(string title, JsonObject target) => new()
+    {
+        ["taskId"] = Guid.NewGuid().ToString("D"), ["taskType"] = "approval", ["title"] = title, ["summary"] = Json(target, "number"), ["module"] = "procurement",
+        ["resourceKind"] = Json(target, "resourceKind"), ["resourceId"] = Json(target, "resourceId"), ["requiredRoleId"] = "", ["requiredRoleDisplayName"] = "Beschaffung", ["state"] = "Open",
+    };
+
+    private static string? Json(JsonObject o, string field) => o[field]?.GetValue<string>();
+
+    private static void Store(Shell shell, string route, params JsonObject[] items)
+    {
+        lock (shell.Server.State.Gate) shell.Server.State.Collection(route).AddRange(items);
+    }
+
+    // The dashboard shows the stored open tasks, the cases they point at and the inventory counts; a
+    // task opens its case with the process computed from the records that name the case.
+    [Fact]
+    public async Task DashboardShowsMyTasksAndATaskOpensItsCase()
+    {
+        await using var shell = await Shell.StartAsync();
+        var masks = Resource("cases", "BA-2026-001", "Atemschutzmasken");
+        var hoses = Resource("cases", "BA-2026-002", "Schläuche B");
+        Store(shell, "api/v1/procurement/cases", masks, hoses);
+        Store(shell, "api/v1/procurement/requirements", Resource("requirements", "BD-1", "Masken", "Approved", new JsonObject { ["caseId"] = Json(masks, "resourceId") }));
+        Store(shell, "api/v1/tasks", Task("Vorgang prüfen", masks), Task("Schläuche freigeben", hoses));
+        Store(shell, "api/v1/inventory/articles", new JsonObject { ["articleId"] = Guid.NewGuid().ToString("D"), ["name"] = "Maske" });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory");
+        Assert.Contains("Meine Aufgaben (2)", page);
+        Assert.Contains("Button: BA-2026-002 · Schläuche B", page);
+        Assert.Contains("Artikel\nLabel: 1", page.Replace("Label: Artikel\n", "Artikel\n"));
+
+        page = shell.Run("click Vorgang prüfen");
+        Assert.Contains("Label: BA-2026-001", page);
+        Assert.Contains("Aktuelle Stufe: Spezifikation · 12%", page);
+        Assert.Contains("Button: Bedarf / Abgeschlossen", page);
+    }
+
+    private static JsonObject Asset(string number, string status, string article) => new()
+    {
+        ["assetId"] = Guid.NewGuid().ToString("D"), ["inventoryNumber"] = number, ["articleId"] = Guid.NewGuid().ToString("D"), ["articleName"] = article,
+        ["categoryId"] = Guid.NewGuid().ToString("D"), ["categoryName"] = "PSA", ["status"] = status, ["ownerEntityId"] = Guid.NewGuid().ToString("D"), ["ownerName"] = "Stadt",
+        ["ortswehrName"] = "Mitte", ["locationName"] = "Lager", ["createdAt"] = "2026-03-01T10:00:00Z", ["updatedAt"] = "2026-03-01T10:00:00Z",
+    };
+
+    // Cases are found by the procurement search (a result opens its case) and in their list by text;
+    // assets by their status filter; articles and assets by the inventory search.
+    [Fact]
+    public async Task SearchAndListsFindCasesArticlesAndAssets()
+    {
+        await using var shell = await Shell.StartAsync();
+        Store(shell, "api/v1/procurement/cases", Resource("cases", "BA-2026-001", "Atemschutzmasken"), Resource("cases", "BA-2026-002", "Schläuche B", "Active"));
+        Store(shell, "api/v1/inventory/assets", Asset("INV-1", "Available", "Atemschutzmaske"), Asset("INV-2", "Retired", "Hitzeschutzhaube"));
+        Store(shell, "api/v1/inventory/articles", new JsonObject
+        {
+            ["articleId"] = Guid.NewGuid().ToString("D"), ["articleNumber"] = "A-1", ["name"] = "Atemschutzmaske", ["categoryId"] = Guid.NewGuid().ToString("D"), ["categoryName"] = "PSA",
+            ["assetMode"] = "Individual", ["archived"] = false, ["createdAt"] = "2026-03-01T10:00:00Z", ["updatedAt"] = "2026-03-01T10:00:00Z",
+        });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Suche", "type PimPersistentSearch schl", "click Suchen");
+        Assert.Contains("Label: BA-2026-002 · Schläuche B", page);
+        Assert.DoesNotContain("Atemschutzmasken", page);
+        page = shell.Run("click BA-2026-002 · Schläuche B");
+        Assert.Contains("Aktuelle Stufe: Bedarf · 0%", page);
+
+        page = shell.Run("click ✓ Beschaffungsakten", "type PimPersistentSearch masken", "click Suchen");
+        Assert.Contains("Label: Atemschutzmasken", page);
+        Assert.DoesNotContain("Schläuche B", page);
+
+        page = shell.Run("click Assets", "pick Status Retired");
+        Assert.Contains("Label: INV-2", page);
+        Assert.DoesNotContain("INV-1", page);
+
+        page = shell.Run("click Suche / Scan", "type Entry maske", "click Entry");
+        Assert.Contains("Button: INV-1 | Atemschutzmaske", page);
+        Assert.Contains("Button: Atemschutzmaske | A-1", page);
+        Assert.DoesNotContain("INV-2", page);
+    }
+
+    private static JsonObject Held(Shell shell, string route)
+    {
+        lock (shell.Server.State.Gate) return (JsonObject)shell.Server.State.Collection(route).Single().DeepClone();
+    }
+
+    // A requirement is recorded with two lines (a first save without them is refused), edited,
+    // submitted and decided; a decision sent with a row version another change has passed is refused.
+    [Fact]
+    public async Task RequirementIsCreatedEditedAndRunsItsWorkflow()
+    {
+        await using var shell = await Shell.StartAsync();
+        Store(shell, "api/v1/procurement/legal-entities", new JsonObject { ["id"] = Guid.NewGuid().ToString("D"), ["name"] = "Stadt Musterstadt" });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Neuen Bedarf erfassen", "type Kurze Bezeichnung Atemschutzmasken", "click RequirementEditor_Save");
+        Assert.Contains("ALERT: Angaben unvollständig", page);
+        page = shell.Run("OK", "type Bezeichnung der Position Maske FFP3", "type Menge 10", "click Position hinzufügen",
+            "type Bezeichnung der Position Filter", "type Menge 20", "click Position hinzufügen", "click Rechtsträger suchen", "click Stadt Musterstadt",
+            "type Warum wird die Beschaffung benötigt? Ersatz alter Masken", "type 0,00 1250", "click RequirementEditor_Save", "Bedarf öffnen");
+        Assert.Contains("Label: Bedarfe · Entwurf", page);
+        Assert.Contains("Label: 20.00 Stück", page);
+        Assert.Equal(2, Held(shell, "api/v1/procurement/requirements")["fields"]!["lines"]!.AsArray().Count);
+
+        page = shell.Run("click Bearbeiten", "type Kurze Bezeichnung Atemschutzmasken FFP3", "click RequirementEditor_Save", "Bedarf öffnen", "click Zur Freigabe einreichen", "yes");
+        Assert.Contains("Label: Bedarfe · Zur Freigabe eingereicht", page);
+        Assert.Equal("Atemschutzmasken FFP3", Json(Held(shell, "api/v1/procurement/requirements"), "title"));
+
+        lock (shell.Server.State.Gate)
+        {
+            var stored = shell.Server.State.Collection("api/v1/procurement/requirements").Single();
+            stored["rowVersion"] = stored["rowVersion"]!.GetValue<int>() + 1;
+        }
+        page = shell.Run("click Genehmigen", "yes");
+        Assert.Contains("Bitte aktualisieren und versuchen Sie es erneut.", page);
+        Assert.Equal("Submitted", Json(Held(shell, "api/v1/procurement/requirements"), "status"));
+
+        page = shell.Run("click Aktualisieren", "click Ablehnen", "Zu teuer", "yes");
+        Assert.Contains("Label: Bedarfe · Abgelehnt", page);
+        Assert.Equal("Rejected", Json(Held(shell, "api/v1/procurement/requirements"), "status"));
+    }
+
+    // An approved requirement starts a case; the case gets a specification whose draft is edited; a
+    // procedure is cancelled with a reason (a blank one sends nothing).
+    [Fact]
+    public async Task CaseGetsASpecificationAndAProcedureIsCancelled()
+    {
+        await using var shell = await Shell.StartAsync();
+        var entity = Guid.NewGuid().ToString("D");
+        Store(shell, "api/v1/procurement/legal-entities", new JsonObject { ["id"] = entity, ["name"] = "Stadt Nord" });
+        var requirement = Resource("requirements", "BD-2026-007", "Schläuche B", "Approved");
+        requirement["legalEntityId"] = entity;
+        Store(shell, "api/v1/procurement/requirements", requirement);
+        Store(shell, "api/v1/procurement/procedures", Resource("procedures", "VV-2026-001", "Verhandlungsvergabe Schläuche", "Active"));
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Bedarfe", "click BD-2026-007", "click Beschaffungsvorgang starten", "Schläuche B 2026", "20 B-Schläuche", "Vorgang anlegen");
+        Assert.Contains("Label: BA-2026-001 · Schläuche B 2026", page);
+        Assert.Contains("Button: Bedarf / Abgeschlossen", page);
+
+        page = shell.Run("click InventoryTab_Spezifikationen", "click Spezifikation erstellen", "Spezifikation B-Schlauch", "Druckfest bis 16 bar",
+            "click Grunddaten speichern", "Spezifikation B-Schlauch 20 m", "Druckfest bis 16 bar, 20 m");
+        Assert.Contains("Label: Version 1 · Spezifikation B-Schlauch 20 m", page);
+        var specification = Held(shell, "api/v1/procurement/specifications");
+        Assert.Equal("Druckfest bis 16 bar, 20 m", specification["fields"]!["versions"]![0]!["purpose"]!.GetValue<string>());
+
+        page = shell.Run("click Vergabeverfahren", "click VV-2026-001", "click Verfahren abbrechen", "");
+        Assert.Equal("Active", Json(Held(shell, "api/v1/procurement/procedures"), "status"));
+        page = shell.Run("click Verfahren abbrechen", "Lieferant insolvent", "yes");
+        Assert.Contains("Label: Vergabeverfahren · Cancelled", page);
+        Assert.Equal("Cancelled", Json(Held(shell, "api/v1/procurement/procedures"), "status"));
+    }
+
+    private static decimal Quantity(Shell shell)
+    {
+        lock (shell.Server.State.Gate) return shell.Server.State.Collection("api/v1/inventory/stocks").Single(s => Json(s, "articleName") == "B-Schlauch")["quantity"]!.GetValue<decimal>();
+    }
+
+    // Receipts, issues and corrections change the stock position and its timeline; a quantity that is
+    // no number is refused by the view, an issue beyond the stock by the server.
+    [Fact]
+    public async Task StockBookingsChangeTheStockLevel()
+    {
+        await using var shell = await Shell.StartAsync();
+        foreach (var (name, quantity) in new[] { ("B-Schlauch", 12.5m), ("Ölbindemittel", 40m) })
+            Store(shell, "api/v1/inventory/stocks", new JsonObject
+            {
+                ["stockId"] = Guid.NewGuid().ToString("D"), ["articleId"] = Guid.NewGuid().ToString("D"), ["articleName"] = name, ["categoryId"] = Guid.NewGuid().ToString("D"),
+                ["categoryName"] = "Verbrauch", ["ownerEntityId"] = Guid.NewGuid().ToString("D"), ["ownerName"] = "Stadt Nord", ["locationId"] = Guid.NewGuid().ToString("D"),
+                ["locationName"] = "Lager", ["quantity"] = quantity, ["unit"] = "Stück", ["createdAt"] = "2026-03-01T10:00:00Z", ["updatedAt"] = "2026-03-01T10:00:00Z",
+            });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Bestand", "click B-Schlauch", "click Zugang buchen", "5", "Lieferung", "yes");
+        Assert.Contains("Label: 17.5000 Stück", page);
+        Assert.Contains("Label: Grund: Lieferung", page);
+
+        page = shell.Run("click Entnahme buchen", "abc");
+        Assert.Contains("Bitte geben Sie eine gültige, von 0 verschiedene Menge ein.", page);
+        page = shell.Run("OK", "click Entnahme buchen", "30", "Einsatz", "yes");
+        Assert.Contains("(insufficient_stock)", page);
+        Assert.Equal(17.5m, Quantity(shell));
+
+        page = shell.Run("click Entnahme buchen", "3.5", "Einsatz", "yes", "click Bestandskorrektur", "-1", "Inventur", "yes");
+        Assert.Contains("Label: 13.0000 Stück", page);
+        Assert.Contains("Label: Änderung: -1 Stück", page);
+        Assert.Equal(13m, Quantity(shell));
+        lock (shell.Server.State.Gate) Assert.Equal(3, shell.Server.State.Collection("api/v1/inventory/stock-movements").Count);
+    }
+
+    // An asset is created from an article and owner (without them it is refused) with its serial
+    // number, gets its inventory number, its condition and note are edited, an identifier is added
+    // (the serial number again is refused as a duplicate), it moves to a nested location and to another
+    // owner and is retired.
+    [Fact]
+    public async Task AssetIsCreatedEditedMovedAndRetired()
+    {
+        await using var shell = await Shell.StartAsync();
+        var entity = Guid.NewGuid().ToString("D");
+        var hall = Guid.NewGuid().ToString("D");
+        Store(shell, "api/v1/inventory/owners", new JsonObject { ["legalEntityId"] = entity, ["displayName"] = "Stadt Nord" },
+            new JsonObject { ["legalEntityId"] = Guid.NewGuid().ToString("D"), ["displayName"] = "Förderverein" });
+        Store(shell, "api/v1/inventory/locations", new JsonObject { ["locationId"] = hall, ["code"] = "GH", ["name"] = "Gerätehaus", ["locationType"] = "Building" },
+            new JsonObject { ["locationId"] = Guid.NewGuid().ToString("D"), ["parentLocationId"] = hall, ["code"] = "HLF", ["name"] = "HLF 20", ["locationType"] = "Vehicle" });
+        Store(shell, "api/v1/inventory/articles", new JsonObject
+        {
+            ["articleId"] = Guid.NewGuid().ToString("D"), ["articleNumber"] = "A-9", ["name"] = "Wärmebildkamera", ["categoryId"] = Guid.NewGuid().ToString("D"), ["categoryName"] = "Technik",
+            ["assetMode"] = "IndividualAsset", ["archived"] = false, ["createdAt"] = "2026-03-01T10:00:00Z", ["updatedAt"] = "2026-03-01T10:00:00Z",
+        });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Assets", "click Neues Asset", "click Asset anlegen");
+        Assert.Contains("Artikel und Owner sind Pflichtfelder.", page);
+        page = shell.Run("type Artikel (Individual Asset) Wärmebildkamera", "type Owner Stadt Nord", "type Standort (optional) Gerätehaus",
+            "type Identifier-Typ SerialNumber", "type Identifier (optional) SN-4711", "click Asset anlegen");
+        Assert.Contains("Label: INV-00001", page);
+        var asset = Held(shell, "api/v1/inventory/assets");
+        Assert.Equal("SN-4711", asset["identifiers"]![0]!["value"]!.GetValue<string>());
+        Assert.Equal("Gerätehaus", Json(asset, "locationName"));
+
+        page = shell.Run("click Stammdaten bearbeiten", "type Zustand Gut", "type Bemerkung Akku neu", "click Speichern");
+        Assert.Contains("Label: Akku neu", page);
+        page = shell.Run("click InventoryTab_Identifier", "click Identifier hinzufügen", "Seriennummer", "Hersteller", "OK", "SN-4711", "Nicht primär", "Speichern");
+        Assert.Contains("(identifier_duplicate)", page);
+        page = shell.Run("click Identifier hinzufügen", "RFID", "RFID", "OK", "04A1B2C3", "Nicht primär", "Speichern");
+        Assert.Contains("Label: 04A1B2C3", page);
+        asset = Held(shell, "api/v1/inventory/assets");
+        Assert.Equal(("Gut", 2), (Json(asset, "condition"), asset["identifiers"]!.AsArray().Count));
+
+        page = shell.Run("click InventoryTab_Zuordnung", "click Standort ändern", "click HLF 20 (Vehicle)", "Umgelagert", "Ändern");
+        Assert.Contains("Label: HLF 20", page);
+        page = shell.Run("click Eigentümer ändern", "Förderverein", "Schenkung", "Übertragen");
+        Assert.Contains("Label: Förderverein", page);
+        page = shell.Run("click InventoryTab_Übersicht", "click Aussondern", "Defekt", "Aussondern");
+        Assert.Contains("Label: Retired", page);
+        asset = Held(shell, "api/v1/inventory/assets");
+        Assert.Equal(("HLF 20", "Förderverein", "Retired"), (Json(asset, "locationName"), Json(asset, "ownerName"), Json(asset, "status")));
+
+        page = shell.Run("click Standorte", "click ▸ Gerätehaus (Building)");
+        Assert.Contains("Button: HLF 20 (Vehicle)", page);
+    }
+
+    // A file uploaded to a case is kept as a document in Draft, opens as the same bytes, and passes
+    // review and approval; a return for revision without a reason sends nothing.
+    [Fact]
+    public async Task DocumentIsUploadedOpenedAndReviewed()
+    {
+        await using var shell = await Shell.StartAsync();
+        var file = Path.Combine(Directory.CreateTempSubdirectory("firedb-doc-").FullName, "angebot.pdf");
+        File.WriteAllText(file, "%PDF-1.4 Angebot Drehleiter");
+        var drehleiter = Resource("cases", "BA-2026-009", "Drehleiter", "Active");
+        drehleiter["legalEntityId"] = Guid.NewGuid().ToString("D");
+        Store(shell, "api/v1/procurement/cases", drehleiter, Resource("cases", "BA-2026-010", "Tauchpumpe", "Active"));
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Beschaffungsakten", "click BA-2026-009", "click InventoryTab_Dokumente", "click Dokument hinzufügen",
+            file, "Angebot Drehleiter", "Technische Unterlage");
+        Assert.Contains("Label: V1 · angebot.pdf · Entwurf · Sicherheitsprüfung bestanden", page);
+        var document = Held(shell, "api/v1/procurement/document-families");
+        Assert.Equal(Json(drehleiter, "resourceId"), Json(document, "targetId"));
+
+        shell.Run("click Öffnen");
+        var opened = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, $"{Json(document, "latestVersionId")}-angebot.pdf");
+        Assert.Equal("%PDF-1.4 Angebot Drehleiter", File.ReadAllText(opened));
+
+        page = shell.Run("click Zur Prüfung", "Ausführen", "click Überarbeiten", "");
+        Assert.Contains("· In Prüfung ·", page);
+        page = shell.Run("click Prüfung abschließen", "Ausführen", "click Freigeben", "Ausführen");
+        Assert.Contains("Label: V1 · angebot.pdf · Freigegeben · Sicherheitsprüfung bestanden", page);
+        Assert.Equal("Approved", Json(Held(shell, "api/v1/procurement/document-families"), "latestState"));
+    }
+
+    // A draft order is made for a new supplier with two lines and their gross total; a price that is
+    // no number ends the wizard with its refusal and stores nothing.
+    [Fact]
+    public async Task OrderIsCreatedForANewSupplier()
+    {
+        await using var shell = await Shell.StartAsync();
+        Store(shell, "api/v1/procurement/legal-entities", new JsonObject { ["id"] = Guid.NewGuid().ToString("D"), ["name"] = "Stadt Nord" });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Bestellungen", "click Neue Bestellung", "Weiter", "Stadt Nord", "Neuen Lieferanten anlegen",
+            "Schlauchtechnik GmbH", "Weiter", "K-4711", "B-Schlauch 20 m", "4", "abc");
+        Assert.Contains("Menge und Preis konnten nicht übernommen werden.", page);
+        lock (shell.Server.State.Gate) Assert.Empty(shell.Server.State.Collection("api/v1/procurement/orders"));
+
+        page = shell.Run("OK", "click Neue Bestellung", "Weiter", "Stadt Nord", "Schlauchtechnik GmbH", "B-Schlauch 20 m", "4", "89.50", "Stück",
+            "Hinzufügen", "Hinzufügen", "Kupplung B", "8", "12", "Stück", "Weiter", "Entwurf speichern");
+        Assert.Contains("Label: Bestellungen · Entwurf", page);
+        Assert.Contains("Label: 454.00", page);
+        var order = Held(shell, "api/v1/procurement/orders");
+        Assert.Equal(("Schlauchtechnik GmbH", 2), (Json(order, "title"), order["fields"]!["lines"]!.AsArray().Count));
+    }
+
+    private static string[] NewRule(string key, string value) =>
+        ["click Neue Regel hinzufügen", key, "Drei Angebote ab 1000 EUR", "Weiter", "Mindestanzahl Angebote", "Internal", "Weiter", "Gesamte Installation", "Weiter", value];
+
+    // A rule of a stored rule type is built, previewed and saved for the whole installation; a blank
+    // required value and a second rule of the same key are refused.
+    [Fact]
+    public async Task RegulatoryRuleIsBuiltAndSaved()
+    {
+        await using var shell = await Shell.StartAsync();
+        Store(shell, "api/v1/procurement/regulatory-rule-types", JsonNode.Parse("""
+            {"key":"MinimumBids","name":"Mindestanzahl Angebote","description":"","family":"Competition","allowedTargets":[],"supportedAuthorities":["Internal"],
+             "allowedScopeDimensions":["Global"],"fields":[{"key":"minimumBids","label":"Mindestanzahl","fieldType":"integer","required":true}]}
+            """)!.AsObject());
+        shell.Run(Shell.Login());
+        shell.Run("click BtnInventory", "click >  Administration", "click >  Vorgaben & Regelwerke", "click Regelwerk konfigurieren");
+
+        var page = shell.Run(NewRule("min-bids-3", ""));
+        Assert.Contains("'Mindestanzahl' ist erforderlich.", page);
+        page = shell.Run(["OK", .. NewRule("min-bids-3", "3"), "Weiter", "Drei Vergleichsangebote"]);
+        Assert.Contains("Mindestanzahl Angebote: Mindestanzahl = 3", page);
+        page = shell.Run("Speichern", "OK");
+        Assert.Contains("Label: Drei Angebote ab 1000 EUR", page);
+        Assert.Contains("Label: Gesamte Installation", page);
+
+        page = shell.Run([.. NewRule("min-bids-3", "4"), "Weiter", "", "Speichern"]);
+        Assert.Contains("ALERT: Zwischenzeitliche Änderung", page);
+        var rule = Held(shell, "api/v1/procurement/regulatory-rules");
+        Assert.Equal(3, rule["fields"]!["values"]!["minimumBids"]!.GetValue<int>());
+    }
+}
