@@ -68,6 +68,56 @@ public static class PlatformRoutes
         api.MapDelete(Base + "/branding/assets/{type}", (string type, HttpRequest r) =>
             Refusal(state, r) ?? (state.BrandingAssets.TryRemove(type, out _) ? Results.NoContent() : Results.NotFound()));
 
+        api.MapGet(Base + "/organization", () =>
+        {
+            var general = Settings(state).General;
+            List<JsonObject> units, held;
+            lock (state.Gate) (units, held) = (state.Collection("ortswehr").ToList(), state.Collection(Base + "/organization/responsibilities").ToList());
+            return Results.Json(new OrganizationHierarchyDto(units.Count > 1 ? "CityFireDepartment" : "SingleStation", general.OrganizationDisplayName ?? "",
+                general.FireDepartmentName, units.Select(u => new OrganizationUnitDto(int.Parse(Json.Text(u["ortswehr_id"])!), Json.Text(u["ortswehr_name"]) ?? "", "LocalUnit")).ToList(),
+                OrganizationRoleCatalog.CityRoles, held.Select(h => h.Deserialize<OrganizationResponsibilityDto>(Web)!).ToList(), false));
+        });
+        api.MapGet(Base + "/organization/members", (string? search, int? limit) =>
+            Results.Json(state.Users().Where(u => u != state.Admin).Select(Lookup)
+                .Where(m => string.IsNullOrEmpty(search) || $"{m.DisplayName} {m.PersonalNumber}".Contains(search, StringComparison.OrdinalIgnoreCase))
+                .Take(limit ?? 20).ToList()));
+        api.MapPut(Base + "/organization/responsibilities/{type}", async (string type, HttpRequest r) =>
+        {
+            if (Refusal(state, r) is { } refused) return refused;
+            var update = await r.ReadFromJsonAsync<OrganizationResponsibilityUpdateDto>(Web);
+            var role = OrganizationRoleCatalog.CityRoles.FirstOrDefault(c => c.RoleId == type);
+            if (role is null || update is null || state.FindUserById(update.MemberId.ToString()) is not { } member)
+                return Results.Json(new { detail = "Unbekannte Funktion oder unbekanntes Mitglied." }, statusCode: 400);
+            lock (state.Gate)
+            {
+                var held = state.Collection(Base + "/organization/responsibilities");
+                var old = held.FirstOrDefault(h => Json.Text(h["responsibilityType"]) == type);
+                if (old is not null && update.ExpectedRevision != (long?)old["revision"])
+                    return Results.Json(new { detail = "Die Zuständigkeit wurde zwischenzeitlich geändert." }, statusCode: 409);
+                held.Remove(old!);
+                held.Add(JsonSerializer.SerializeToNode(new OrganizationResponsibilityDto(Guid.NewGuid(), type, role.DisplayName, role.Domain, Lookup(member),
+                    "City", null, ((long?)old?["revision"] ?? 0) + 1, DateTimeOffset.UtcNow), Web)!.AsObject());
+            }
+            return Results.NoContent();
+        });
+        api.MapDelete(Base + "/organization/responsibilities/{type}", (string type, HttpRequest r) =>
+        {
+            if (Refusal(state, r) is { } refused) return refused;
+            lock (state.Gate)
+                return state.Collection(Base + "/organization/responsibilities").RemoveAll(h => Json.Text(h["responsibilityType"]) == type) > 0
+                    ? Results.NoContent() : Results.NotFound();
+        });
+
+        api.MapGet(Base + "/device-authorization", () => Results.Json(new DeviceAuthorizationStatusDto(state.DeviceCode is not null, state.DeviceCode == "0000", 4)));
+        api.MapPut(Base + "/device-authorization", async (HttpRequest r) =>
+        {
+            if (Refusal(state, r) is { } refused) return refused;
+            var code = (await r.ReadFromJsonAsync<DeviceCodeUpdateDto>(Web))?.DeviceCode?.Trim() ?? "";
+            if (code.Length is < 4 or > 64) return Results.Json(new { detail = "Der Gerätecode muss 4 bis 64 Zeichen lang sein." }, statusCode: 400);
+            state.DeviceCode = code;
+            return Results.Json(new DeviceAuthorizationStatusDto(true, code == "0000", 4));
+        });
+
         // Licence: nothing installed is ever valid, so every install or change is refused.
         api.MapGet(Base + "/license/status", () => Results.Json(LicenseStatus(state)));
         api.MapPut(Base + "/license", () => RefuseLicence());
@@ -81,6 +131,9 @@ public static class PlatformRoutes
     private static IResult? Refusal(ServerState state, HttpRequest r)
         => ShellRoutes.CurrentUser(state, r) is not { } user ? Results.Unauthorized()
             : ShellRoutes.IsAdmin(state, user) ? null : Results.StatusCode(403);
+
+    private static QuavivelMemberLookupDto Lookup(JsonObject m) => new(Guid.Parse(Json.Field(m, "mitglied_id")!), ShellRoutes.DisplayName(m),
+        Json.Field(m, "PERS_NR") ?? "", Json.Field(m, "ABTEILUNG") ?? "", true, Json.Field(m, "APP_ROLLE") ?? "");
 
     private static IResult RefuseLicence()
         => Results.Json(new { detail = "Die Lizenz ist ungültig und wurde nicht übernommen." }, statusCode: 422);

@@ -25,6 +25,7 @@ public sealed class ServerState
     public ServerState(ServerSettings settings)
     {
         Settings = settings;
+        DeviceCode = settings.DeviceCode;
         if (settings.Initialized)
             Admin = new JsonObject
             {
@@ -37,6 +38,8 @@ public sealed class ServerState
     }
 
     public ServerSettings Settings { get; }
+    /// <summary>The code a workstation must enter: the settings' one until an administrator changes it.</summary>
+    public string? DeviceCode { get; set; }
     public string ServerId { get; } = Guid.NewGuid().ToString("D");
     public JsonObject? Admin { get; }
     public readonly object Gate = new();

@@ -27,11 +27,11 @@ public static class ShellRoutes
             ["max_supported_client_version"] = "1.x",
         }));
 
-        // Only the device code from the settings is accepted; without one no device is authorized.
+        // Only the device code (from the settings, or as an administrator changed it) is accepted; without one no device is authorized.
         api.MapPost("/device-authorization/validate", async (HttpRequest r) =>
         {
             var code = Json.Text((await Json.ReadObjectAsync(r))["deviceCode"]);
-            return !string.IsNullOrEmpty(state.Settings.DeviceCode) && code == state.Settings.DeviceCode
+            return !string.IsNullOrEmpty(state.DeviceCode) && code == state.DeviceCode
                 ? Results.NoContent()
                 : Results.Json(new { detail = new { code = "INVALID_DEVICE_CODE" } }, statusCode: 403);
         });

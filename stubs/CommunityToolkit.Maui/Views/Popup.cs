@@ -81,6 +81,7 @@ internal sealed class PopupPage : ContentPage
         if (Navigation.ModalStack.Contains(this))
             await Navigation.PopModalAsync(false);
 
+        Content = null;   // the closed popup is gone from the page, so its owner's host page is the one below
         Popup.RaiseClosed();
         completion.TrySetResult((result, dismissed));
     }

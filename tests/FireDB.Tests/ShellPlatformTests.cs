@@ -1,0 +1,58 @@
+using Xunit;
+
+namespace FireDB.Tests;
+
+/// <summary>The administration and platform jobs, run from the start page's header and the admin tiles through the host.</summary>
+public class ShellPlatformTests
+{
+    [Fact]
+    public async Task ChangesServerAddressAndWorkstationIdAndRefusesInvalidOnes()
+    {
+        await using var shell = await Shell.StartAsync();
+        var page = shell.Run("click Btn_Einstellungen", "type UrlEntry a b", "click Speichern");
+        Assert.Contains("ErrorLabel: Die Adresse ist keine gültige URL.", page);
+        page = shell.Run("type UrlEntry localhost:8000", "type WorkstationEntry x!", "click Speichern");
+        Assert.Contains("ErrorLabel: WorkstationId ungültig.", page);
+
+        page = shell.Run("type UrlEntry https://localhost:8000/", "type WorkstationEntry GH_Schreibtisch_1", "click Speichern");
+        Assert.Contains("ALERT: Gespeichert", page);
+        Assert.Contains("GH_Schreibtisch_1", page);
+        page = shell.Run("OK");
+        Assert.Contains("LblClientInfo: GH_Schreibtisch_1 · localhost:8000", page);
+        Assert.Equal("https://localhost:8000", FireDB.Config.AppConfig.GetApiBaseUrl());
+        Assert.Contains("Willkommen, admin", shell.Run(Shell.Login()));
+    }
+
+    // Organisation data, a city role, the device code and the licence: each saved and read back as the popup shows it;
+    // a too short device code and any licence are refused.
+    [Fact]
+    public async Task SavesPlatformSettingsAndRefusesTheLicence()
+    {
+        await using var shell = await Shell.StartAsync();
+        var member = Guid.NewGuid().ToString();
+        shell.Server.State.Collection("mitglied-quavivel").Add(new() { ["mitglied_id"] = member, ["VORNAME"] = "Anna", ["NACHNAME"] = "Meier", ["PERS_NR"] = "4711" });
+        shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Organization", "type OrganizationNameEntry Feuerwehr Musterstadt", "type CityEntry Musterstadt"]);
+        Assert.Contains("StatusLabel: Einstellungen wurden installationsweit gespeichert.", shell.Run("click Speichern"));
+        var page = shell.Run("click Mitglied auswählen#1", "type Vorname, Nachname oder Personalnummer (mindestens 2 Zeichen) Mei");
+        for (int i = 0; i < 20 && !page.Contains("1 Treffer"); i++, await Task.Delay(200))   // the search waits for typing to pause
+            page = shell.Run("show");
+        Assert.Contains("Label: Anna Meier", page);
+        page = shell.Run("select List 0");
+        Assert.Contains("StatusLabel: Stadtbrandmeister wurde zugewiesen.", page);
+
+        page = shell.Run("click DeviceAuthorization", "type DeviceCodeEntry ab", "type DeviceCodeRepeatEntry ab", "click SaveDeviceCodeClicked");
+        Assert.Contains("StatusLabel: Der Gerätecode muss 4 bis 64 Zeichen lang sein.", page);
+        page = shell.Run("type DeviceCodeEntry NEU-5678", "type DeviceCodeRepeatEntry NEU-5678", "click SaveDeviceCodeClicked");
+        Assert.Contains("DeviceAuthorizationStateLabel: Ein individueller Gerätecode ist aktiv.", page);
+        Assert.Equal("NEU-5678", shell.Server.State.DeviceCode);
+
+        page = shell.Run("click License", "type LicenseDocumentEditor {\"license\":\"x\"}", "click InstallLicenseClicked");
+        Assert.Contains("StatusLabel: Die Lizenz ist ungültig und wurde nicht übernommen.", page);
+
+        page = shell.Run("click Schließen", "click Btn_SystemEinstellungen", "click Organization");
+        Assert.Contains("OrganizationNameEntry: \"Feuerwehr Musterstadt\"", page);
+        Assert.Contains("CityEntry: \"Musterstadt\"", page);
+        Assert.Contains("Label: Anna Meier", page);
+        Assert.Contains("OverviewLicenseState: NotConfigured", shell.Run("click Overview"));
+    }
+}
