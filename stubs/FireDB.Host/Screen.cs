@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.Maui.Controls.Internals;
 
 namespace FireDB.Host;
@@ -102,7 +103,9 @@ internal sealed class Screen
                 if (Name(img) != null) Add(img, indent, "Image", null, (img.Source as FileImageSource)?.File);
                 return;
             case WebView wv:
-                Add(wv, indent, "WebView", null, (wv.Source as UrlWebViewSource)?.Url);
+                // An HTML page shows as its text, as a browser renders it (markup, styles and scripts left out).
+                Add(wv, indent, "WebView", null, (wv.Source as UrlWebViewSource)?.Url ?? (wv.Source is HtmlWebViewSource { Html: { } html }
+                    ? System.Net.WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(html, @"<(style|script|head)\b.*?</\1>|<[^>]+>", " ", RegexOptions.Singleline), @"\s+", " ")).Trim() : null));
                 return;
             case ItemsView or ListView:
                 VisitList(e, indent);

@@ -55,4 +55,19 @@ public class ShellPlatformTests
         Assert.Contains("Label: Anna Meier", page);
         Assert.Contains("OverviewLicenseState: NotConfigured", shell.Run("click Overview"));
     }
+
+    // The start page's documentation shows the view's document; help in a view without one says which file it expects.
+    [Fact]
+    public async Task DocumentationAndHelpShowTheirContent()
+    {
+        await using var shell = await Shell.StartAsync();
+        var page = shell.Run("click Btn_Dokumentation");
+        Assert.Contains("LblTitel: Dokumentation – View_Main", page);
+        Assert.Contains("WebView DocWebView: Startseite Die Startseite zeigt", page);
+
+        page = shell.Run(["click icon_no.png", .. Shell.Login(), "click BtnAdmin", "click btn_help"]);
+        Assert.Contains("LblTitel: Dokumentation – View_Admin", page);
+        Assert.Contains("FallbackLabel: Keine Dokumentation für die aktuelle View gefunden.", page);
+        Assert.Contains("Btn_Dokumentation", shell.Run("click icon_no.png"));
+    }
 }
