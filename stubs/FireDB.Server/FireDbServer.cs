@@ -45,6 +45,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapVehicles(state);
         api.MapBreathingProtection(state);
         api.MapDrinks(state);
+        api.MapAdministration(state);
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);
         app.MapGroup("").RequireHost($"*:{mailPort}").MapMail(state);

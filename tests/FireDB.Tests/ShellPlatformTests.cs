@@ -70,4 +70,28 @@ public class ShellPlatformTests
         Assert.Contains("FallbackLabel: Keine Dokumentation für die aktuelle View gefunden.", page);
         Assert.Contains("Btn_Dokumentation", shell.Run("click icon_no.png"));
     }
+
+    // Two plans; an upload without a chosen plan is refused; two PDF versions of one plan, the second current;
+    // the plan opened is the current version's PDF; activated, then archived.
+    [Fact]
+    public async Task UploadsBuildingPlanVersionsAndOpensThePlan()
+    {
+        await using var shell = await Shell.StartAsync();
+        var pdf = Path.Combine(Directory.CreateTempSubdirectory().FullName, "schule.pdf");
+        File.WriteAllText(pdf, "%PDF-1.4\n%%EOF\n");
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click Gebäudepläne", "click PDF hochladen"]);
+        Assert.Contains("Label: Bitte zuerst einen Plan auswaehlen.", page);
+        page = shell.Run("click Neuer Plan", "Schule Nord", "click Neuer Plan", "Rathaus", "select List 0",
+            "click PDF hochladen", pdf, "click PDF hochladen", pdf, "click Plan aktivieren");
+        Assert.Contains("Label: 2 Gebaeudeplaene geladen.", page);
+        Assert.Contains("Label: Active | Feuerwehrplan | V2", page);
+        Assert.Contains("Label: Draft | Feuerwehrplan | V-", page);
+        var versions = shell.Server.State.Collection("api/v1/platform/building-plans/versions");
+        Assert.Equal([false, true], versions.Select(v => (bool)v["isCurrent"]!));
+
+        shell.Run("click PDF oeffnen");   // handed to the PDF viewer from the cache folder
+        var opened = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "FireDB", "Cache", $"admin-gebaeudeplan-{versions[1]["buildingPlanId"]}.pdf");
+        Assert.Equal(File.ReadAllText(pdf), File.ReadAllText(opened));
+        Assert.Contains("Label: Archived | Feuerwehrplan | V2", shell.Run("click Archivieren"));
+    }
 }
