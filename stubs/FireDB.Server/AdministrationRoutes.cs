@@ -1,6 +1,6 @@
 // Stand-in for the FireDB server: the administration area's computed routes: building plans' PDF
-// versions (upload, list, activate, download) and the plans' activation and archiving; the plans
-// themselves are a plain collection (Collections.cs).
+// versions (upload, list, activate, download) and the plans' activation and archiving, the active
+// telephony device; the plans and devices themselves are plain collections (Collections.cs).
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 
@@ -57,6 +57,18 @@ public static class AdministrationRoutes
         foreach (var (action, status) in new[] { ("activate", "active"), ("archive", "archived") })
             api.MapPost($"/{Plans}/{{id}}/{action}", (string id) =>
                 Collections.Update(state, plans, id, new JsonObject { ["status"] = status, ["isArchived"] = status == "archived", ["updatedAtUtc"] = DateTimeOffset.UtcNow }, replace: false));
+
+        // One telephony device is the active one: activating it deactivates the others.
+        api.MapPost("/telefonie/devices/{id}/activate", (string id) =>
+        {
+            lock (state.Gate)
+            {
+                var devices = state.Collection("telefonie/devices");
+                if (devices.FirstOrDefault(d => Json.Text(d["device_id"]) == id) is not { } active) return Results.NotFound();
+                foreach (var d in devices) d["ist_aktiv"] = ReferenceEquals(d, active);
+                return Results.Json(active.DeepClone());
+            }
+        });
     }
 
     /// <summary>The version becomes the plan's current one (the others no longer are); returns it without its bytes.</summary>

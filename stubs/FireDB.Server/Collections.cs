@@ -32,7 +32,7 @@ public static class Collections
         new("beladung/items", "beladung_id", IdKind.Uuid),
         new("waschmaschine", "waesche_id", IdKind.Text),
         new("taktikzeichen", "taktik_zeichen_id", IdKind.Uuid),
-        new("telefonie/devices", "id", IdKind.Text),
+        new("telefonie/devices", "device_id", IdKind.Uuid),
         new("items", "item_id", IdKind.Text),
         new("ausruestung", "ausruestung_id", IdKind.Text),
         new("ausruestung/katalog", "katalog_id", IdKind.Int),

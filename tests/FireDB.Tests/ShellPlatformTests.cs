@@ -94,4 +94,26 @@ public class ShellPlatformTests
         Assert.Equal(File.ReadAllText(pdf), File.ReadAllText(opened));
         Assert.Contains("Label: Archived | Feuerwehrplan | V2", shell.Run("click Archivieren"));
     }
+
+    // Two telephony devices (sip_uri by default) created and named, the first made the active one, the second deleted
+    // after its confirmation (a cancelled confirmation keeps it).
+    [Fact]
+    public async Task CreatesActivatesAndDeletesTelephonyDevices()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Run([.. Shell.Login(), "click BtnAdmin", "click Telefon-Schnittstelle",
+            "click Geraet anlegen", "type Name ELW Telefon", "type IP-Adresse 192.168.1.20", "click Speichern", "click Als aktiv nutzen"]);
+        var page = shell.Run("click Geraet anlegen", "type Name Wache PBX", "click Speichern");
+        Assert.Contains("Picker: Aktiv: ELW Telefon (SIP-URI)  items: Aktiv: ELW Telefon (SIP-URI) | Wache PBX (SIP-URI)", page);
+        var devices = shell.Server.State.Collection("telefonie/devices");
+        Assert.Equal(["ELW Telefon:192.168.1.20:sip_uri:true", "Wache PBX::sip_uri:false"],
+            devices.Select(d => $"{d["name"]}:{d["ip_adresse"]}:{d["adapter_key"]}:{d["ist_aktiv"]}"));
+
+        shell.Run("click Loeschen", "Abbrechen");
+        Assert.Equal(2, devices.Count);
+        page = shell.Run("click Loeschen", "Loeschen");
+        Assert.Equal("ELW Telefon", Assert.Single(devices)["name"]!.ToString());
+        Assert.Contains("items: Aktiv: ELW Telefon (SIP-URI)", page);
+        Assert.DoesNotContain("Wache PBX", page);
+    }
 }

@@ -489,7 +489,7 @@ public partial class View_TelefonSchnittstelle : ContentView
     private async Task AddDeviceAsync()
     {
         var device = new TelefonDeviceDto { name = "Neues Telefonie-Ziel", status = "Neu" };
-        await _store.SaveDeviceAsync(device);
+        device = await _store.SaveDeviceAsync(device);
         await LoadAsync();
         // The device is looked up by the device_id it has after SaveDeviceAsync. If that id is
         // still unset or does not match, _selectedDevice becomes null and the detail pane shows
