@@ -1,6 +1,7 @@
 // Stand-in for the FireDB server: the administration area's computed routes: building plans' PDF
 // versions (upload, list, activate, download) and the plans' activation and archiving, the active
-// telephony device; the plans and devices themselves are plain collections (Collections.cs).
+// telephony device, the phone directory's areas with their contact counts; the plans, devices, areas
+// and contacts themselves are plain collections (Collections.cs).
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 
@@ -69,6 +70,23 @@ public static class AdministrationRoutes
                 return Results.Json(active.DeepClone());
             }
         });
+
+        // The phone directory's areas, each with the number of its contacts.
+        api.MapGet("/rote-seiten/bereiche", (HttpRequest r) =>
+        {
+            var areas = Collections.List(state, Collections.Info("rote-seiten/bereiche"), r.Query);
+            lock (state.Gate)
+                foreach (var area in areas)
+                    area["kontakt_count"] = state.Collection("rote-seiten/kontakte").Count(k => Json.Text(k["bereich_id"]) == Json.Text(area["bereich_id"]));
+            return Results.Json(areas);
+        }).WithOrder(-1);
+        // An area's change names only what changes (a new name); the fields it leaves empty stay.
+        api.MapPut("/rote-seiten/bereiche/{id}", async (string id, HttpRequest r) =>
+        {
+            var change = await Json.ReadObjectAsync(r);
+            foreach (var empty in change.Where(f => f.Value is null).Select(f => f.Key).ToList()) change.Remove(empty);
+            return Collections.Update(state, Collections.Info("rote-seiten/bereiche"), id, change, replace: false);
+        }).WithOrder(-1);
     }
 
     /// <summary>The version becomes the plan's current one (the others no longer are); returns it without its bytes.</summary>

@@ -90,7 +90,7 @@ public class ShellPlatformTests
         Assert.Equal([false, true], versions.Select(v => (bool)v["isCurrent"]!));
 
         shell.Run("click PDF oeffnen");   // handed to the PDF viewer from the cache folder
-        var opened = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "FireDB", "Cache", $"admin-gebaeudeplan-{versions[1]["buildingPlanId"]}.pdf");
+        var opened = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, $"admin-gebaeudeplan-{versions[1]["buildingPlanId"]}.pdf");
         Assert.Equal(File.ReadAllText(pdf), File.ReadAllText(opened));
         Assert.Contains("Label: Archived | Feuerwehrplan | V2", shell.Run("click Archivieren"));
     }
@@ -115,5 +115,30 @@ public class ShellPlatformTests
         Assert.Equal("ELW Telefon", Assert.Single(devices)["name"]!.ToString());
         Assert.Contains("items: Aktiv: ELW Telefon (SIP-URI)", page);
         Assert.DoesNotContain("Wache PBX", page);
+    }
+
+    // Phone directory: two areas, a record refused without a chosen area, two records created, one changed, one deleted
+    // after its confirmation; an area renamed and one deleted.
+    [Fact]
+    public async Task KeepsPhoneDirectoryAreasAndContacts()
+    {
+        await using var shell = await Shell.StartAsync();
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click Rote Seiten", "click Datensatz anlegen"]);
+        Assert.Contains("Bitte zuerst einen Bereich auswaehlen.", page);
+        page = shell.Run("OK", "click Bereich anlegen", "type Bereichsname Behoerden", "click Speichern",
+            "click Bereich anlegen", "type Bereichsname Abschleppdienste", "click Speichern", "click -  Behoerden",
+            "click Datensatz anlegen", "type Vorname * Max", "type Nachname * Mustermann", "type Telefon Arbeit 0511 1234", "click Speichern",
+            "click Datensatz anlegen", "type Vorname * Erika", "type Nachname * Muster", "click Speichern",
+            "select List 1", "click Bearbeiten", "type Telefon Arbeit 0511 9999", "click Speichern", "select List 0", "click Loeschen", "Loeschen", "click Aktualisieren");
+        Assert.Contains("Label: -  Behoerden (1)", page);
+        var kontakt = Assert.Single(shell.Server.State.Collection("rote-seiten/kontakte"));
+        Assert.Equal("Mustermann:0511 9999", $"{kontakt["nachname"]}:{kontakt["telefon_arbeit"]}");
+
+        page = shell.Run("click Bereich anlegen", "click Abschleppdienste", "Bearbeiten", "Abschleppen");
+        Assert.Contains("Label: -  Abschleppen", page);
+        page = shell.Run("click Bereich anlegen", "click Abschleppen", "Löschen", "Löschen");
+        Assert.DoesNotContain("Abschleppen", page);
+        var bereich = Assert.Single(shell.Server.State.Collection("rote-seiten/bereiche"));
+        Assert.Equal("Behoerden:1", $"{bereich["name"]}:{bereich["ebene"]}");
     }
 }
