@@ -1,9 +1,10 @@
 // Stand-in for the FireDB server: the administration area's computed routes: building plans' PDF
 // versions (upload, list, activate, download) and the plans' activation and archiving, the active
 // telephony device, the phone directory's areas with their contact counts; the plans, devices, areas
-// and contacts themselves are plain collections (Collections.cs).
+// and contacts themselves are plain collections (Collections.cs); the database cleanup on those collections.
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
+using FireDB.Shared.DTOs.Platform;
 
 namespace FireDB.Server;
 
@@ -87,6 +88,70 @@ public static class AdministrationRoutes
             foreach (var empty in change.Where(f => f.Value is null).Select(f => f.Key).ToList()) change.Remove(empty);
             return Collections.Update(state, Collections.Info("rote-seiten/bereiche"), id, change, replace: false);
         }).WithOrder(-1);
+
+        MapDatabaseReset(api, state);
+    }
+
+    // Database cleanup: the catalogue is the server's own tables (the plain collections); the installation's
+    // baseline (local units), the access audit, the journal and the cleanup's own audit are never reset. Every change
+    // needs its exact confirmation and a reason, and is written to the cleanup's audit.
+    private const string Reset = "api/v1/admin/database-reset";
+    private static readonly string[] NeverReset = ["ortswehr", "api/v1/access/audit", "journal/entries"];
+
+    private static void MapDatabaseReset(IEndpointRouteBuilder api, ServerState state)
+    {
+        api.MapGet($"/{Reset}/tables", () => Results.Json(new DatabaseResetCatalogDto(
+            Collections.Table.Select(t => Table(state, t)).OrderBy(t => t.TableName).ToList(), Collections.Table.Length, Collections.Table.Length, [], "FIREDB RESET")));
+        api.MapGet($"/{Reset}/tables/{{*table}}", (string table, string? q, int? offset, int? limit) =>
+        {
+            table = Uri.UnescapeDataString(table);
+            if (!table.EndsWith("/records") || Collections.Table.FirstOrDefault(t => t.Route == table[..^"/records".Length]) is not { } info) return Results.NotFound();
+            var items = Collections.List(state, info, new QueryCollection(new Dictionary<string, Microsoft.Extensions.Primitives.StringValues> { ["q"] = q ?? "" }))
+                .Select(o => new DatabaseResetRecordDto(Json.Text(o[info.IdField]) ?? "", string.Join(" · ", o.Where(f => f.Key != info.IdField && f.Key != "created_at" && f.Value is JsonValue).Take(3).Select(f => f.Value!.ToString())),
+                    o.ToDictionary(f => f.Key, f => System.Text.Json.JsonSerializer.SerializeToElement(f.Value)))).ToList();
+            return Results.Json(new DatabaseResetRecordPageDto(info.Route, items.Skip(offset ?? 0).Take(limit ?? 100).ToList(), items.Count, offset ?? 0, limit ?? 100));
+        });
+        api.MapDelete($"/{Reset}/tables/{{*table}}", async (string table, HttpRequest r) =>
+        {
+            table = Uri.UnescapeDataString(table);
+            var records = table.EndsWith("/records");
+            var route = records ? table[..^"/records".Length] : table;
+            if (Collections.Table.FirstOrDefault(t => t.Route == route) is not { } info || NeverReset.Contains(route)) return Results.NotFound();
+            var body = await Json.ReadObjectAsync(r);
+            var keys = (body["recordKeys"] as JsonArray)?.Select(k => Json.Text(k)).ToHashSet();
+            return Change(state, r, body, route, records ? "delete-records" : "clear-table", false,
+                () => new() { [route] = state.Collection(route).RemoveAll(o => !records || keys?.Contains(Json.Text(o[info.IdField])) == true) });
+        });
+        api.MapPost($"/{Reset}/full-reset", async (bool dryRun, HttpRequest r) =>
+        {
+            var resettable = Collections.Table.Select(t => t.Route).Where(t => !NeverReset.Contains(t)).ToList();
+            return Change(state, r, await Json.ReadObjectAsync(r), "FIREDB RESET", "full-reset", dryRun, () => resettable
+                .Select(t => (t, Count: dryRun ? state.Collection(t).Count : state.Collection(t).RemoveAll(_ => true))).Where(c => c.Count > 0).ToDictionary(c => c.t, c => (long)c.Count));
+        });
+    }
+
+    /// <summary>Refuses without the exact confirmation or a reason (422), else runs the change, audits it and returns what it touched.</summary>
+    private static IResult Change(ServerState state, HttpRequest r, JsonObject body, string confirmation, string operation, bool dryRun, Func<Dictionary<string, long>> run)
+    {
+        if (!ShellRoutes.IsAdmin(state, ShellRoutes.CurrentUser(state, r) ?? new JsonObject())) return Results.StatusCode(403);
+        if (Json.Text(body["confirmation"]) != confirmation || string.IsNullOrWhiteSpace(Json.Text(body["reason"])))
+            return Results.Json(new { detail = "Bestätigung oder Begründung fehlt." }, statusCode: 422);
+        lock (state.Gate)
+        {
+            var result = new DatabaseResetResultDto(operation, run(), Guid.NewGuid().ToString("D"), dryRun, []);
+            if (!dryRun)
+                state.Collection(Reset + "/audit").Add(new JsonObject { ["operation"] = operation, ["reason"] = Json.Text(body["reason"]), ["correlationId"] = result.CorrelationId, ["affectedRows"] = System.Text.Json.JsonSerializer.SerializeToNode(result.AffectedRows) });
+            return Results.Json(result);
+        }
+    }
+
+    private static DatabaseResetTableDto Table(ServerState state, CollectionInfo t)
+    {
+        var never = NeverReset.Contains(t.Route);
+        int count;
+        lock (state.Gate) count = state.Collection(t.Route).Count;
+        return new(t.Route, t.Route, t.Route.Split('/')[0], "", never ? "NeverReset" : "Operational", [t.IdField], [], [], count, !never, !never,
+            never ? "Gehört zur Grundinstallation und wird nie zurückgesetzt." : null!);
     }
 
     /// <summary>The version becomes the plan's current one (the others no longer are); returns it without its bytes.</summary>

@@ -141,4 +141,33 @@ public class ShellPlatformTests
         var bereich = Assert.Single(shell.Server.State.Collection("rote-seiten/bereiche"));
         Assert.Equal("Behoerden:1", $"{bereich["name"]}:{bereich["ebene"]}");
     }
+
+    // Database cleanup: a table is cleared only with its exact name typed (a wrong one is refused), the full reset only
+    // after its preview and FIREDB RESET; both are audited with their reason, the local units (baseline) stay.
+    [Fact]
+    public async Task CleansUpTheDatabaseOnlyWithItsConfirmation()
+    {
+        await using var shell = await Shell.StartAsync();
+        var state = shell.Server.State;
+        state.Collection("einsatz").AddRange([new() { ["einsatz_id"] = "e1", ["stichwort"] = "B2" }, new() { ["einsatz_id"] = "e2", ["stichwort"] = "TH1" }]);
+        state.Collection("dienst").Add(new() { ["dienst_id"] = "d1", ["thema"] = "Knoten" });
+        state.Collection("ortswehr").Add(new() { ["ortswehr_id"] = 1, ["ortswehr_name"] = "Nord" });
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click Datenbankbereinigung", "type TableSearch einsatz", "select TablesList 0"]);
+        Assert.Contains("Label: TH1", page);
+        Assert.Contains("StatusLabel: 2 von 2 Datensätzen angezeigt.", page);
+
+        Assert.Contains("Bestätigung stimmt nicht überein.", shell.Run("click Tabelle leeren", "Altdaten", "einsätze"));
+        Assert.Equal(2, state.Collection("einsatz").Count);
+        Assert.Contains("Betroffene Datensätze: 2", shell.Run("OK", "click Tabelle leeren", "Altdaten", "einsatz"));
+        Assert.Empty(state.Collection("einsatz"));
+
+        Assert.Contains("Geplant: 1 Datensätze in 1 Tabellen.", shell.Run("OK", "click Vollständiger Reset", "Neuinstallation"));
+        Assert.Contains("Bestätigung stimmt nicht überein.", shell.Run("Bestätigung eingeben", "RESET"));
+        Assert.Single(state.Collection("dienst"));
+        Assert.Contains("Betroffene Datensätze: 1", shell.Run("OK", "click Vollständiger Reset", "Neuinstallation", "Bestätigung eingeben", "FIREDB RESET"));
+        Assert.Empty(state.Collection("dienst"));
+        Assert.Single(state.Collection("ortswehr"));
+        Assert.Equal(["clear-table:Altdaten", "full-reset:Neuinstallation"],
+            state.Collection("api/v1/admin/database-reset/audit").Select(a => $"{a["operation"]}:{a["reason"]}"));
+    }
 }
