@@ -170,4 +170,13 @@ public class ShellPlatformTests
         Assert.Equal(["clear-table:Altdaten", "full-reset:Neuinstallation"],
             state.Collection("api/v1/admin/database-reset/audit").Select(a => $"{a["operation"]}:{a["reason"]}"));
     }
+
+    [Fact]
+    public async Task QuitsTheProgram()
+    {
+        await using var shell = await Shell.StartAsync();
+        shell.Run(Shell.Login());
+        shell.Run("click App_Beenden");
+        Assert.True(shell.Host.Ended);
+    }
 }
