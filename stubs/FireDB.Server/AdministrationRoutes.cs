@@ -90,6 +90,45 @@ public static class AdministrationRoutes
         }).WithOrder(-1);
 
         MapDatabaseReset(api, state);
+        MapExport(api, state);
+    }
+
+    // Export and import of a table (a plain collection) as an XLSX workbook: one sheet, the field names in
+    // the first row, one object a row; the import inserts new rows and updates those whose id exists (upsert).
+    private static void MapExport(IEndpointRouteBuilder api, ServerState state)
+    {
+        api.MapGet("/export/tables", () => Results.Json(Collections.Table.Select(t => t.Route).Order().ToList()));
+        api.MapGet("/export/xlsx/{*table}", (string table) =>
+        {
+            if (Collections.Table.FirstOrDefault(t => t.Route == Uri.UnescapeDataString(table)) is not { } info) return Results.NotFound();
+            var rows = Collections.List(state, info, new QueryCollection());
+            var fields = rows.SelectMany(o => o.Select(f => f.Key)).Prepend(info.IdField).Distinct().ToList();
+            return Results.File(Xlsx.Write([fields.Select(f => (JsonNode?)f).ToList(), .. rows.Select(o => fields.Select(f => o[f]).ToList())]),
+                "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", info.Route.Replace('/', '_') + ".xlsx");
+        });
+        api.MapPost("/export/import/xlsx/{*table}", async (string table, bool? dry_run, HttpRequest r) =>
+        {
+            if (Collections.Table.FirstOrDefault(t => t.Route == Uri.UnescapeDataString(table)) is not { } info) return Results.NotFound();
+            var file = r.HasFormContentType ? (await r.ReadFormAsync()).Files.GetFile("file") : null;
+            List<List<JsonNode?>> sheet;
+            try { using var stream = file!.OpenReadStream(); sheet = Xlsx.Read(stream); }
+            catch (Exception) { return Results.Json(new { detail = "Die Datei ist keine lesbare XLSX-Arbeitsmappe." }, statusCode: 400); }
+            var header = sheet.FirstOrDefault()?.Select(h => Json.Text(h) ?? "").ToList() ?? [];
+            if (!header.Contains(info.IdField)) return Results.Json(new { detail = $"Die erste Zeile nennt die Spalte {info.IdField} nicht." }, statusCode: 400);
+            int inserted = 0, updated = 0;
+            foreach (var row in sheet.Skip(1))
+            {
+                var item = new JsonObject();
+                for (int i = 0; i < header.Count && i < row.Count; i++)
+                    if (header[i].Length > 0 && row[i] is not null) item[header[i]] = row[i]!.DeepClone();
+                var id = Json.Text(item[info.IdField]);
+                var exists = id is not null && Collections.Find(state, info, id) is not null;
+                if (dry_run != true)
+                    if (exists) Collections.Update(state, info, id!, item, replace: false); else Collections.Create(state, info, item);
+                if (exists) updated++; else inserted++;
+            }
+            return Results.Json(new { table = info.Route, inserted, updated, errors = Array.Empty<object>() });
+        });
     }
 
     // Database cleanup: the catalogue is the server's own tables (the plain collections); the installation's

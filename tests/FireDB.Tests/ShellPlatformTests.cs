@@ -179,4 +179,31 @@ public class ShellPlatformTests
         shell.Run("click App_Beenden");
         Assert.True(shell.Host.Ended);
     }
+
+    // A table exported as XLSX and imported again: the rows changed since are updated, the deleted one inserted anew;
+    // an import without a chosen table and one of a file that is no workbook are refused.
+    [Fact]
+    public async Task ExportsATableAsXlsxAndImportsItAgain()
+    {
+        await using var shell = await Shell.StartAsync();
+        var areas = shell.Server.State.Collection("rote-seiten/bereiche");
+        areas.AddRange([new() { ["bereich_id"] = "b1", ["name"] = "Behoerden", ["ebene"] = 1 }, new() { ["bereich_id"] = "b2", ["name"] = "Abschleppdienste", ["ebene"] = 1 }]);
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click Export / Import", "click Importieren (XLSX → DB)"]);
+        Assert.Contains("Bitte zuerst eine Tabelle im Picker wählen.", page);
+        page = shell.Run("OK", "pick TablesPicker rote-seiten/bereiche", "click BtnExport", "OK");
+        var file = page.Split('\n').Single(l => l.StartsWith("Label LblStatus: Gespeichert: "))["Label LblStatus: Gespeichert: ".Length..].Trim();
+
+        areas.RemoveAt(1);
+        areas[0]["name"] = "Ämter";
+        page = shell.Run("click Importieren (XLSX → DB)", file);
+        Assert.Contains("Tabelle: rote-seiten/bereiche", page);
+        Assert.Contains("Inserted: 1", page);
+        Assert.Contains("Updated:  1", page);
+        Assert.Equal(["b1:Behoerden:1", "b2:Abschleppdienste:1"], areas.Select(a => $"{a["bereich_id"]}:{a["name"]}:{a["ebene"]}"));
+
+        var notAWorkbook = Path.Combine(Directory.CreateTempSubdirectory().FullName, "liste.xlsx");
+        File.WriteAllText(notAWorkbook, "Name;Ebene");
+        Assert.Contains("Die Datei ist keine lesbare XLSX-Arbeitsmappe.", shell.Run("OK", "click Importieren (XLSX → DB)", notAWorkbook));
+        Assert.Equal(2, areas.Count);
+    }
 }

@@ -473,7 +473,8 @@ public partial class View_Admin : MauiControl.ContentView
             new AdminMenuItem("Einsatzdokumentation", "btn_einsatzdokumentation.png", () => BtnEinsatzDokumentation_Clicked(this, EventArgs.Empty), null),
             new AdminMenuItem("Alarm- und Ausrückeordnung", "btn_aao.png", () => BtnAao_Clicked(this, EventArgs.Empty), "Admin_AAO_Open"),
             new AdminMenuItem("Schichtplan", "btn_shiftplanning.png", () => BtnShiftPlanning_Clicked(this, EventArgs.Empty), "Admin_ShiftPlanning_Open"),
-            new AdminMenuItem("Datenbankbereinigung", "btn_reset.png", () => BtnDatabaseReset_Clicked(this, EventArgs.Empty), null)
+            new AdminMenuItem("Datenbankbereinigung", "btn_reset.png", () => BtnDatabaseReset_Clicked(this, EventArgs.Empty), null),
+            new AdminMenuItem("Export / Import", "btn_export.png", () => _mainPage.PushView(new View_Export(_mainPage)), null)
         };
     }
 
