@@ -118,6 +118,35 @@ public static class PlatformRoutes
             return Results.Json(new DeviceAuthorizationStatusDto(true, code == "0000", 4));
         });
 
+        // Connection tests: the mail server's SMTP port is reached over TCP, the public address over HTTP(S).
+        api.MapPost(Base + "/settings/mail/test", async () =>
+        {
+            var mail = Settings(state).Mail;
+            if (string.IsNullOrWhiteSpace(mail.SmtpHost) || mail.SmtpPort is not { } port)
+                return Results.Json(new ConnectionTestResultDto(false, "Incomplete", "SMTP-Server und -Port sind nicht hinterlegt.", ""));
+            var target = $"smtp://{mail.SmtpHost}:{port}";
+            try
+            {
+                using var tcp = new System.Net.Sockets.TcpClient();
+                await tcp.ConnectAsync(mail.SmtpHost, port).WaitAsync(TimeSpan.FromSeconds(5));
+                return Results.Json(new ConnectionTestResultDto(true, "Reachable", $"SMTP-Server {mail.SmtpHost}:{port} ist erreichbar.", target));
+            }
+            catch (Exception ex) { return Results.Json(new ConnectionTestResultDto(false, "Unreachable", $"SMTP-Server {mail.SmtpHost}:{port} ist nicht erreichbar: {ex.Message}", target)); }
+        });
+        api.MapPost(Base + "/settings/platform/test", async () =>
+        {
+            var url = Settings(state).PlatformAddress.PublicBaseUrl;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
+                return Results.Json(new ConnectionTestResultDto(false, "Incomplete", "Es ist keine öffentliche Basisadresse hinterlegt.", url ?? ""));
+            try
+            {
+                using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+                using var response = await http.GetAsync(uri);
+                return Results.Json(new ConnectionTestResultDto(true, "Reachable", $"{uri} antwortet ({(int)response.StatusCode}).", uri.ToString()));
+            }
+            catch (Exception ex) { return Results.Json(new ConnectionTestResultDto(false, "Unreachable", $"{uri} ist nicht erreichbar: {ex.Message}", uri.ToString())); }
+        });
+
         // Licence: nothing installed is ever valid, so every install or change is refused.
         api.MapGet(Base + "/license/status", () => Results.Json(LicenseStatus(state)));
         api.MapPut(Base + "/license", () => RefuseLicence());

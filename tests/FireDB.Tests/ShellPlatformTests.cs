@@ -56,6 +56,29 @@ public class ShellPlatformTests
         Assert.Contains("OverviewLicenseState: NotConfigured", shell.Run("click Overview"));
     }
 
+    // The organisation's logo uploaded in the branding panel is the start page's logo; the mail test is refused until
+    // an SMTP server is saved, then reaches it; the platform test reaches the saved public address.
+    [Fact]
+    public async Task BrandingShowsOnTheStartPageAndConnectionTestsReachTheSavedServers()
+    {
+        await using var shell = await Shell.StartAsync();
+        var logo = Path.Combine(Directory.CreateTempSubdirectory().FullName, "wappen.png");
+        File.WriteAllBytes(logo, [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
+        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Branding", "click UploadLogoClicked", logo]);
+        Assert.Contains("LogoMetadataLabel: wappen.png · image/png", page);
+        page = shell.Run("click Mail", "click mailTestbutton_Clicked");
+        Assert.Contains("MailTestStateLabel: Letzter Test", page);
+        Assert.Contains("SMTP-Server und -Port sind nicht hinterlegt.", page);
+        page = shell.Run("type SmtpHostEntry localhost", "type SmtpPortEntry 8021", "click Speichern", "click mailTestbutton_Clicked");
+        Assert.Contains("StatusLabel: SMTP-Server localhost:8021 ist erreichbar.", page);
+        page = shell.Run("click Platform", "type PublicBaseUrlEntry https://localhost:8000/", "click Speichern", "click PlatformTestButton_Clicked");
+        Assert.Contains("StatusLabel: https://localhost:8000/ antwortet", page);
+
+        page = shell.Run("click Schließen");
+        Assert.Contains("Image OrganizationLogoImage: " + Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, "branding_organization_logo_primary"), page);
+        Assert.Equal(File.ReadAllBytes(logo), shell.Server.State.BrandingAssets["organization_logo_primary"].Content);
+    }
+
     // The start page's documentation shows the view's document; help in a view without one says which file it expects.
     [Fact]
     public async Task DocumentationAndHelpShowTheirContent()
