@@ -1,5 +1,6 @@
-// Stand-in for the FireDB server: platform settings, branding assets and the licence routes
-// (api/v1/platform). The licence routes always refuse: an installed licence is never valid.
+// Stand-in for the FireDB server: platform settings, branding assets, organisation, device code, connection
+// tests, remote operations' hosts and the licence routes (api/v1/platform). The licence routes always
+// refuse: an installed licence is never valid.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -147,6 +148,62 @@ public static class PlatformRoutes
             catch (Exception ex) { return Results.Json(new ConnectionTestResultDto(false, "Unreachable", $"{uri} ist nicht erreichbar: {ex.Message}", uri.ToString())); }
         });
 
+        // Remote operations: the monitoring and backup hosts are kept and checked for reachability over TCP; the
+        // stand-in installs nothing on other machines, so a deployment job fails with that reason.
+        api.MapGet(Base + "/operations/remote", () =>
+        {
+            lock (state.Gate)
+                return Results.Json(new RemoteOperationsDto(false, [], Endpoint(state, "monitoring"), Endpoint(state, "backup")));
+        });
+        api.MapPut(Base + "/operations/{role}/config", async (string role, HttpRequest r) =>
+        {
+            if (Refusal(state, r) is { } refused) return refused;
+            var update = await r.ReadFromJsonAsync<RemoteOperationsUpdateDto>(Web);
+            if (role is not ("monitoring" or "backup") || update is null || string.IsNullOrWhiteSpace(update.Host))
+                return Results.Json(new { detail = "Bitte Host und Benutzer des Servers angeben." }, statusCode: 400);
+            lock (state.Gate)
+            {
+                var old = Endpoint(state, role);
+                if (old is not null && update.ExpectedRevision is { } expected && expected != old.Revision)
+                    return Results.Json(new { detail = "Der Zugang wurde zwischenzeitlich geändert." }, statusCode: 409);
+                var email = update.EmergencyEmail is { Length: > 0 } e ? e[..1] + "***" + (e.Contains('@') ? e[e.IndexOf('@')..] : "") : old?.EmergencyEmailMasked;
+                var endpoint = new RemoteOperationsEndpointDto(old?.EndpointId ?? Guid.NewGuid().ToString("D"), role, update.Host.Trim(), update.SshPort, update.Username,
+                    update.AuthenticationMethod, !string.IsNullOrEmpty(update.Credential) || old?.CredentialConfigured == true, update.HostKeyFingerprint,
+                    email!, old?.InstallationState ?? "NotInstalled", old?.InstalledVersion!,
+                    old?.LastCheckedAtUtc, old?.LastSuccessAtUtc, old?.LastErrorCode!, (old?.Revision ?? 0) + 1,
+                    new() { ["monitoringIntervalSeconds"] = JsonSerializer.SerializeToElement(update.MonitoringIntervalSeconds), ["rpoMinutes"] = JsonSerializer.SerializeToElement(update.RpoMinutes) });
+                state.Collection(Base + "/operations/endpoints").RemoveAll(e => Json.Text(e["role"]) == role);
+                state.Collection(Base + "/operations/endpoints").Add(JsonSerializer.SerializeToNode(endpoint, Web)!.AsObject());
+                return Results.Json(endpoint);
+            }
+        });
+        api.MapPost(Base + "/operations/{role}/test", async (string role) =>
+        {
+            RemoteOperationsEndpointDto? endpoint;
+            lock (state.Gate) endpoint = Endpoint(state, role);
+            if (endpoint is null) return Results.NotFound();
+            string message;
+            var success = false;
+            try
+            {
+                using var tcp = new System.Net.Sockets.TcpClient();
+                await tcp.ConnectAsync(endpoint.Host, endpoint.SshPort).WaitAsync(TimeSpan.FromSeconds(5));
+                (success, message) = (true, $"{endpoint.Host}:{endpoint.SshPort} ist erreichbar.");
+            }
+            catch (Exception ex) { message = $"{endpoint.Host}:{endpoint.SshPort} ist nicht erreichbar: {ex.Message}"; }
+            lock (state.Gate)
+            {
+                var stored = state.Collection(Base + "/operations/endpoints").First(e => Json.Text(e["role"]) == role);
+                stored["lastCheckedAtUtc"] = DateTimeOffset.UtcNow;
+                stored["lastErrorCode"] = success ? null : "Unreachable";
+                if (success) stored["lastSuccessAtUtc"] = DateTimeOffset.UtcNow;
+            }
+            return Results.Json(new RemotePreflightDto(success, endpoint.HostKeyFingerprint, false, "", "", null, null, message));
+        });
+        foreach (var action in new[] { "deploy", "update" })
+            api.MapPost(Base + "/operations/{role}/" + action, (string role) => Results.Json(new RemoteOperationsJobDto(Guid.NewGuid().ToString("D"), role, action, "Failed",
+                "RemoteInstallationUnavailable", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, [])));
+
         // Licence: nothing installed is ever valid, so every install or change is refused.
         api.MapGet(Base + "/license/status", () => Results.Json(LicenseStatus(state)));
         api.MapPut(Base + "/license", () => RefuseLicence());
@@ -160,6 +217,9 @@ public static class PlatformRoutes
     private static IResult? Refusal(ServerState state, HttpRequest r)
         => ShellRoutes.CurrentUser(state, r) is not { } user ? Results.Unauthorized()
             : ShellRoutes.IsAdmin(state, user) ? null : Results.StatusCode(403);
+
+    private static RemoteOperationsEndpointDto? Endpoint(ServerState state, string role)
+        => state.Collection(Base + "/operations/endpoints").FirstOrDefault(e => Json.Text(e["role"]) == role)?.Deserialize<RemoteOperationsEndpointDto>(Web);
 
     private static QuavivelMemberLookupDto Lookup(JsonObject m) => new(Guid.Parse(Json.Field(m, "mitglied_id")!), ShellRoutes.DisplayName(m),
         Json.Field(m, "PERS_NR") ?? "", Json.Field(m, "ABTEILUNG") ?? "", true, Json.Field(m, "APP_ROLLE") ?? "");

@@ -79,6 +79,26 @@ public class ShellPlatformTests
         Assert.Equal(File.ReadAllBytes(logo), shell.Server.State.BrandingAssets["organization_logo_primary"].Content);
     }
 
+    // Remote operations: the monitoring and backup hosts are saved with their test (reachable or not) and read back;
+    // installing on another machine is refused with its reason.
+    [Fact]
+    public async Task SavesAndTestsTheRemoteOperationsHosts()
+    {
+        await using var shell = await Shell.StartAsync();
+        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Operations", "type MonitoringHostEntry localhost",
+            "type MonitoringPortEntry 8011", "type MonitoringUserEntry monitor", "type MonitoringEmailEntry leitstelle@example.org", "click TestMonitoringClicked"]);
+        Assert.Contains("StatusLabel: localhost:8011 ist erreichbar.", page);
+        page = shell.Run("type BackupHostEntry localhost", "type BackupPortEntry 1", "type BackupUserEntry backup", "click TestBackupClicked");
+        Assert.Contains("StatusLabel: localhost:1 ist nicht erreichbar", page);
+        Assert.Contains("StatusLabel: Einrichtung fehlgeschlagen: RemoteInstallationUnavailable", shell.Run("click DeployBackupClicked"));
+
+        page = shell.Run("click Schließen", "Verwerfen", "click Btn_SystemEinstellungen", "click Operations");
+        Assert.Contains("MonitoringUserEntry: \"monitor\"", page);
+        Assert.Contains("MonitoringEmailEntry: \"\" (Konfiguriert: l***@example.org)", page);
+        Assert.Contains("BackupPortEntry: \"1\"", page);
+        Assert.Equal(["monitoring:", "backup:Unreachable"], shell.Server.State.Collection("api/v1/platform/operations/endpoints").Select(e => $"{e["role"]}:{e["lastErrorCode"]}"));
+    }
+
     // The start page's documentation shows the view's document; help in a view without one says which file it expects.
     [Fact]
     public async Task DocumentationAndHelpShowTheirContent()
