@@ -201,8 +201,38 @@ public static class PlatformRoutes
             return Results.Json(new RemotePreflightDto(success, endpoint.HostKeyFingerprint, false, "", "", null, null, message));
         });
         foreach (var action in new[] { "deploy", "update" })
-            api.MapPost(Base + "/operations/{role}/" + action, (string role) => Results.Json(new RemoteOperationsJobDto(Guid.NewGuid().ToString("D"), role, action, "Failed",
-                "RemoteInstallationUnavailable", DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, [])));
+            api.MapPost(Base + "/operations/{role}/" + action, (string role) => Results.Json(Job(role, action, "Failed", "RemoteInstallationUnavailable")));
+
+        // Backup: a restore point is a snapshot of the server's collections (its bytes and their hash), taken only
+        // with a backup host saved whose last test reached it; verifying one checks its hash again.
+        api.MapPost(Base + "/operations/backup/run", () =>
+        {
+            lock (state.Gate)
+            {
+                if (Endpoint(state, "backup") is not { } node) return Results.Json(Job("backup", "run", "Failed", "BackupNodeNotConfigured"));
+                if (node.LastSuccessAtUtc is null || node.LastErrorCode is not null) return Results.Json(Job("backup", "run", "Failed", "BackupNodeUnreachable"));
+                var bytes = JsonSerializer.SerializeToUtf8Bytes(state.Collections.Where(c => !c.Key.StartsWith(Base.TrimStart('/') + "/operations")).ToDictionary(c => c.Key, c => c.Value));
+                state.Collection(Base + "/operations/backup/restore-points").Insert(0, new JsonObject
+                {
+                    ["backupId"] = Guid.NewGuid().ToString("D"), ["completedAtUtc"] = DateTimeOffset.UtcNow, ["release"] = "1.0.0", ["alembic"] = "",
+                    ["databaseBytes"] = bytes.Length, ["storageBytes"] = bytes.Length, ["integrity"] = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(),
+                    ["content"] = Convert.ToBase64String(bytes),
+                });
+                return Results.Json(Job("backup", "run", "Succeeded", null));
+            }
+        });
+        api.MapGet(Base + "/operations/backup/restore-points", () =>
+        {
+            lock (state.Gate)
+                return Results.Json(state.Collection(Base + "/operations/backup/restore-points").Select(p => p.Deserialize<RestorePointDto>(Web)).ToList());
+        });
+        api.MapPost(Base + "/operations/backup/verify/{backupId}", (string backupId) =>
+        {
+            lock (state.Gate)
+                return state.Collection(Base + "/operations/backup/restore-points").FirstOrDefault(p => Json.Text(p["backupId"]) == backupId) is not { } point ? Results.NotFound()
+                    : Results.Json(Convert.ToHexString(SHA256.HashData(Convert.FromBase64String(Json.Text(point["content"])!))).ToLowerInvariant() == Json.Text(point["integrity"])
+                        ? Job("backup", "verify", "Succeeded", null) : Job("backup", "verify", "Failed", "IntegrityMismatch"));
+        });
 
         // Licence: nothing installed is ever valid, so every install or change is refused.
         api.MapGet(Base + "/license/status", () => Results.Json(LicenseStatus(state)));
@@ -217,6 +247,9 @@ public static class PlatformRoutes
     private static IResult? Refusal(ServerState state, HttpRequest r)
         => ShellRoutes.CurrentUser(state, r) is not { } user ? Results.Unauthorized()
             : ShellRoutes.IsAdmin(state, user) ? null : Results.StatusCode(403);
+
+    private static RemoteOperationsJobDto Job(string role, string type, string jobState, string? error)
+        => new(Guid.NewGuid().ToString("D"), role, type, jobState, error!, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, []);
 
     private static RemoteOperationsEndpointDto? Endpoint(ServerState state, string role)
         => state.Collection(Base + "/operations/endpoints").FirstOrDefault(e => Json.Text(e["role"]) == role)?.Deserialize<RemoteOperationsEndpointDto>(Web);

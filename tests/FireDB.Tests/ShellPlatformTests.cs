@@ -99,6 +99,23 @@ public class ShellPlatformTests
         Assert.Equal(["monitoring:", "backup:Unreachable"], shell.Server.State.Collection("api/v1/platform/operations/endpoints").Select(e => $"{e["role"]}:{e["lastErrorCode"]}"));
     }
 
+    // Backup: refused without a reachable backup host; then two restore points of the server's data, listed, the newest verified.
+    [Fact]
+    public async Task BacksUpTheDataToRestorePointsAndVerifiesThem()
+    {
+        await using var shell = await Shell.StartAsync();
+        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Operations", "click RunBackupClicked"]);
+        Assert.Contains("StatusLabel: Sicherung fehlgeschlagen: BackupNodeNotConfigured", page);
+        page = shell.Run("type BackupHostEntry localhost", "type BackupPortEntry 1", "type BackupUserEntry backup", "click TestBackupClicked", "click RunBackupClicked");
+        Assert.Contains("StatusLabel: Sicherung fehlgeschlagen: BackupNodeUnreachable", page);
+        page = shell.Run("type BackupPortEntry 8021", "click TestBackupClicked", "click RunBackupClicked", "click RunBackupClicked");
+        Assert.Contains("StatusLabel: Off-host-Sicherung erfolgreich und remote bestätigt.", page);
+        var points = shell.Server.State.Collection("api/v1/platform/operations/backup/restore-points");
+        Assert.Equal(2, points.Count);
+        Assert.Contains($"· {points[0]["backupId"]} · {points[0]["integrity"]}", shell.Run("click RestorePointsClicked"));
+        Assert.Contains("StatusLabel: Backup ist lesbar;", shell.Run("Schließen", "click VerifyBackupClicked"));
+    }
+
     // The start page's documentation shows the view's document; help in a view without one says which file it expects.
     [Fact]
     public async Task DocumentationAndHelpShowTheirContent()
