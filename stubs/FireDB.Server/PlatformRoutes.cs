@@ -234,6 +234,33 @@ public static class PlatformRoutes
                         ? Job("backup", "verify", "Succeeded", null) : Job("backup", "verify", "Failed", "IntegrityMismatch"));
         });
 
+        // Retention: one policy for each of the server's tables; a saved change is the policy's next version.
+        api.MapGet(Base + "/operations/privacy-retention", () =>
+        {
+            lock (state.Gate)
+            {
+                var versions = state.Collection(Base + "/operations/privacy-retention").Select(v => v.Deserialize<PrivacyRetentionPolicyDto>(Web)!).ToList();
+                return Results.Json(Collections.Table.Select(t => versions.Where(v => v.PolicyKey == t.Route).MaxBy(v => v.Version)
+                    ?? new PrivacyRetentionPolicyDto(t.Route, 0, "table", [], "Pending")).ToList());
+            }
+        });
+        api.MapPut(Base + "/operations/privacy-retention/policy", async (HttpRequest r) =>
+        {
+            if (Refusal(state, r) is { } refused) return refused;
+            var update = await r.ReadFromJsonAsync<PrivacyRetentionPolicyUpdateDto>(Web);
+            if (update is null || !Collections.Table.Any(t => t.Route == update.PolicyKey) || update.RetentionValue < 0)
+                return Results.Json(new { detail = "Unbekannte Aufbewahrungsregel oder ungültige Dauer." }, statusCode: 400);
+            lock (state.Gate)
+            {
+                var versions = state.Collection(Base + "/operations/privacy-retention");
+                var values = JsonSerializer.SerializeToElement(update, Web).EnumerateObject().Where(f => f.Name is not ("policyKey" or "ownerReviewState")).ToDictionary(f => f.Name, f => f.Value.Clone());
+                versions.Add(JsonSerializer.SerializeToNode(new PrivacyRetentionPolicyDto(update.PolicyKey!, versions.Count(v => Json.Text(v["policyKey"]) == update.PolicyKey) + 1,
+                    "table", values, update.OwnerReviewState ?? "Pending"), Web)!.AsObject());
+            }
+            return Results.NoContent();
+        });
+        api.MapGet(Base + "/operations/production-access-candidate", () => Results.Json(new ProductionAccessCandidateDto("NotCreated", null, null, null, false)));
+
         // Licence: nothing installed is ever valid, so every install or change is refused.
         api.MapGet(Base + "/license/status", () => Results.Json(LicenseStatus(state)));
         api.MapPut(Base + "/license", () => RefuseLicence());

@@ -116,6 +116,22 @@ public class ShellPlatformTests
         Assert.Contains("StatusLabel: Backup ist lesbar;", shell.Run("Schließen", "click VerifyBackupClicked"));
     }
 
+    // Retention: a negative duration is refused; a saved rule becomes the table's next version and is read back.
+    [Fact]
+    public async Task SavesARetentionRuleAsItsNextVersion()
+    {
+        await using var shell = await Shell.StartAsync();
+        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Governance", "pick RetentionPolicyPicker einsatz · Version 0 · Pending",
+            "type RetentionValueEntry -3", "click SaveRetentionClicked"]);
+        Assert.Contains("StatusLabel: Bitte eine gültige Aufbewahrungsdauer eingeben.", page);
+        page = shell.Run("type RetentionValueEntry 10", "pick RetentionUnitPicker Years", "type RetentionSourceEntry FwG Paragraph 5", "click SaveRetentionClicked");
+        Assert.Contains("StatusLabel: Die neue Aufbewahrungsregelversion wurde gespeichert.", page);
+        Assert.Contains("RetentionPolicyPicker: einsatz · Version 1 · Pending", page);
+        Assert.Contains("RetentionValueEntry: \"10\"", page);
+        Assert.Contains("RetentionUnitPicker: Years", page);
+        Assert.Contains("RetentionSourceEntry: \"FwG Paragraph 5\"", page);
+    }
+
     // The start page's documentation shows the view's document; help in a view without one says which file it expects.
     [Fact]
     public async Task DocumentationAndHelpShowTheirContent()
