@@ -261,6 +261,28 @@ public static class PlatformRoutes
         });
         api.MapGet(Base + "/operations/production-access-candidate", () => Results.Json(new ProductionAccessCandidateDto("NotCreated", null, null, null, false)));
 
+        // Readiness: each gate is computed from what is stored; the licence gate stays blocked (no licence is ever valid).
+        api.MapGet(Base + "/operations/production-readiness", () =>
+        {
+            var settings = Settings(state);
+            bool backedUp;
+            RemoteOperationsEndpointDto? monitoring;
+            lock (state.Gate) (backedUp, monitoring) = (state.Collection(Base + "/operations/backup/restore-points").Count > 0, Endpoint(state, "monitoring"));
+            ProductionReadinessGateDto Gate(string key, string label, bool ready, string summary)
+                => new(key, label, "Operations", ready ? "TechnicallyReady" : "Blocked", summary, !ready, null);
+            var gates = new[]
+            {
+                Gate("organization", "Organisation", !string.IsNullOrWhiteSpace(settings.General.OrganizationDisplayName), "Organisationsdaten hinterlegt"),
+                Gate("mail", "E-Mail", !string.IsNullOrWhiteSpace(settings.Mail.SmtpHost), "SMTP-Server hinterlegt"),
+                Gate("monitoring", "Monitoring", monitoring?.LastSuccessAtUtc is not null, "Monitoring-Host erreichbar"),
+                Gate("backup", "Backup", backedUp, "Restore-Punkt vorhanden"),
+                Gate("license", "Lizenz", false, "Keine gültige Lizenz installiert"),
+            };
+            var blocking = gates.Count(g => g.Blocking);
+            return Results.Json(new ProductionReadinessSummaryDto(blocking > 0 ? "Blocked" : "ReadyForOwnerDecision", "1.0.0", "Production", settings.SettingsRevision,
+                gates, [], blocking, 0, blocking == 0, false, false, [], []));
+        });
+
         // Licence: nothing installed is ever valid, so every install or change is refused.
         api.MapGet(Base + "/license/status", () => Results.Json(LicenseStatus(state)));
         api.MapPut(Base + "/license", () => RefuseLicence());

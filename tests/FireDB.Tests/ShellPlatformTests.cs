@@ -132,6 +132,19 @@ public class ShellPlatformTests
         Assert.Contains("RetentionSourceEntry: \"FwG Paragraph 5\"", page);
     }
 
+    // Readiness: each gate follows what is stored (here the organisation's name); the licence gate stays blocked.
+    [Fact]
+    public async Task ReadinessGatesFollowTheStoredSettings()
+    {
+        await using var shell = await Shell.StartAsync();
+        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Readiness"]);
+        Assert.Contains("ReadinessOverallLabel: Blocked · 5 Blocker", page);
+        page = shell.Run("click Organization", "type OrganizationNameEntry Feuerwehr Musterstadt", "click Speichern", "click Schließen", "click Btn_SystemEinstellungen", "click Readiness");
+        Assert.Contains("ReadinessOverallLabel: Blocked · 4 Blocker", page);
+        Assert.Contains("Label: Operations · Organisation\nLabel: Technisch bereit", page);
+        Assert.Contains("Label: Operations · Lizenz\nLabel: Gesperrt", page);
+    }
+
     // The start page's documentation shows the view's document; help in a view without one says which file it expects.
     [Fact]
     public async Task DocumentationAndHelpShowTheirContent()
