@@ -119,6 +119,11 @@ public static class PlatformRoutes
             return Results.Json(new DeviceAuthorizationStatusDto(true, code == "0000", 4));
         });
 
+        // The mail password is kept write-only: the settings say only whether one is stored and since when.
+        api.MapPut(Base + "/settings/mail/credential", async (HttpRequest r) =>
+            Refusal(state, r) ?? (Json.Text((await Json.ReadObjectAsync(r))["value"]) is { Length: > 0 } secret ? Credential(state, secret) : Results.Json(new { detail = "Kein Kennwort übermittelt." }, statusCode: 400)));
+        api.MapDelete(Base + "/settings/mail/credential", (HttpRequest r) => Refusal(state, r) ?? Credential(state, null));
+
         // Connection tests: the mail server's SMTP port is reached over TCP, the public address over HTTP(S).
         api.MapPost(Base + "/settings/mail/test", async () =>
         {
@@ -296,6 +301,23 @@ public static class PlatformRoutes
     private static IResult? Refusal(ServerState state, HttpRequest r)
         => ShellRoutes.CurrentUser(state, r) is not { } user ? Results.Unauthorized()
             : ShellRoutes.IsAdmin(state, user) ? null : Results.StatusCode(403);
+
+    private static IResult Credential(ServerState state, string? secret)
+    {
+        lock (state.Gate)
+        {
+            var current = Settings(state);
+            var stored = state.Collection(Base + "/settings/mail/credential");
+            stored.Clear();
+            if (secret is not null) stored.Add(new JsonObject { ["value"] = secret });
+            state.PlatformSettings = JsonSerializer.SerializeToNode(current with
+            {
+                Mail = current.Mail with { HasPassword = secret is not null, CredentialUpdatedAtUtc = secret is null ? null : DateTimeOffset.UtcNow },
+                SettingsRevision = current.SettingsRevision + 1,
+            }, Web)!.AsObject();
+            return Results.Json(Settings(state));
+        }
+    }
 
     private static RemoteOperationsJobDto Job(string role, string type, string jobState, string? error)
         => new(Guid.NewGuid().ToString("D"), role, type, jobState, error!, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, []);

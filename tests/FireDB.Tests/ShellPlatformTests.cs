@@ -57,7 +57,7 @@ public class ShellPlatformTests
     }
 
     // The organisation's logo uploaded in the branding panel is the start page's logo; the mail test is refused until
-    // an SMTP server is saved, then reaches it; the platform test reaches the saved public address.
+    // an SMTP server is saved (with its password, kept write-only), then reaches it; the platform test reaches the saved public address.
     [Fact]
     public async Task BrandingShowsOnTheStartPageAndConnectionTestsReachTheSavedServers()
     {
@@ -69,8 +69,11 @@ public class ShellPlatformTests
         page = shell.Run("click Mail", "click mailTestbutton_Clicked");
         Assert.Contains("MailTestStateLabel: Letzter Test", page);
         Assert.Contains("SMTP-Server und -Port sind nicht hinterlegt.", page);
-        page = shell.Run("type SmtpHostEntry localhost", "type SmtpPortEntry 8021", "click Speichern", "click mailTestbutton_Clicked");
+        page = shell.Run("type SmtpHostEntry localhost", "type SmtpPortEntry 8021", "type MailPasswordEntry geheim123", "click Speichern", "click mailTestbutton_Clicked");
         Assert.Contains("StatusLabel: SMTP-Server localhost:8021 ist erreichbar.", page);
+        Assert.Contains("PasswordStateLabel: Zugangsdaten vorhanden", page);
+        Assert.Contains("MailPasswordEntry: \"\"", page);   // write-only: stored on the server, never shown again
+        Assert.Equal("geheim123", shell.Server.State.Collection("api/v1/platform/settings/mail/credential").Single()["value"]!.ToString());
         page = shell.Run("click Platform", "type PublicBaseUrlEntry https://localhost:8000/", "click Speichern", "click PlatformTestButton_Clicked");
         Assert.Contains("StatusLabel: https://localhost:8000/ antwortet", page);
 
