@@ -49,6 +49,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapAccessAdministration(state);
         api.MapAlarmRules(state);
         api.MapIncidentCommand(state);
+        api.MapAdministration(state);
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);
         app.MapGroup("").RequireHost($"*:{mailPort}").MapMail(state);

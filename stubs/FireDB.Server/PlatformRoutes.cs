@@ -1,5 +1,6 @@
-// Stand-in for the FireDB server: platform settings, branding assets and the licence routes
-// (api/v1/platform). The licence routes always refuse: an installed licence is never valid.
+// Stand-in for the FireDB server: platform settings, branding assets, organisation, device code, connection
+// tests, remote operations' hosts and the licence routes (api/v1/platform). The licence routes always
+// refuse: an installed licence is never valid.
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -68,6 +69,225 @@ public static class PlatformRoutes
         api.MapDelete(Base + "/branding/assets/{type}", (string type, HttpRequest r) =>
             Refusal(state, r) ?? (state.BrandingAssets.TryRemove(type, out _) ? Results.NoContent() : Results.NotFound()));
 
+        api.MapGet(Base + "/organization", () =>
+        {
+            var general = Settings(state).General;
+            List<JsonObject> units, held;
+            lock (state.Gate) (units, held) = (state.Collection("ortswehr").ToList(), state.Collection(Base + "/organization/responsibilities").ToList());
+            return Results.Json(new OrganizationHierarchyDto(units.Count > 1 ? "CityFireDepartment" : "SingleStation", general.OrganizationDisplayName ?? "",
+                general.FireDepartmentName, units.Select(u => new OrganizationUnitDto(int.Parse(Json.Text(u["ortswehr_id"])!), Json.Text(u["ortswehr_name"]) ?? "", "LocalUnit")).ToList(),
+                OrganizationRoleCatalog.CityRoles, held.Select(h => h.Deserialize<OrganizationResponsibilityDto>(Web)!).ToList(), false));
+        });
+        api.MapGet(Base + "/organization/members", (string? search, int? limit) =>
+            Results.Json(state.Users().Where(u => u != state.Admin).Select(Lookup)
+                .Where(m => string.IsNullOrEmpty(search) || $"{m.DisplayName} {m.PersonalNumber}".Contains(search, StringComparison.OrdinalIgnoreCase))
+                .Take(limit ?? 20).ToList()));
+        api.MapPut(Base + "/organization/responsibilities/{type}", async (string type, HttpRequest r) =>
+        {
+            if (Refusal(state, r) is { } refused) return refused;
+            var update = await r.ReadFromJsonAsync<OrganizationResponsibilityUpdateDto>(Web);
+            var role = OrganizationRoleCatalog.CityRoles.FirstOrDefault(c => c.RoleId == type);
+            if (role is null || update is null || state.FindUserById(update.MemberId.ToString()) is not { } member)
+                return Results.Json(new { detail = "Unbekannte Funktion oder unbekanntes Mitglied." }, statusCode: 400);
+            lock (state.Gate)
+            {
+                var held = state.Collection(Base + "/organization/responsibilities");
+                var old = held.FirstOrDefault(h => Json.Text(h["responsibilityType"]) == type);
+                if (old is not null && update.ExpectedRevision != (long?)old["revision"])
+                    return Results.Json(new { detail = "Die Zuständigkeit wurde zwischenzeitlich geändert." }, statusCode: 409);
+                held.Remove(old!);
+                held.Add(JsonSerializer.SerializeToNode(new OrganizationResponsibilityDto(Guid.NewGuid(), type, role.DisplayName, role.Domain, Lookup(member),
+                    "City", null, ((long?)old?["revision"] ?? 0) + 1, DateTimeOffset.UtcNow), Web)!.AsObject());
+            }
+            return Results.NoContent();
+        });
+        api.MapDelete(Base + "/organization/responsibilities/{type}", (string type, HttpRequest r) =>
+        {
+            if (Refusal(state, r) is { } refused) return refused;
+            lock (state.Gate)
+                return state.Collection(Base + "/organization/responsibilities").RemoveAll(h => Json.Text(h["responsibilityType"]) == type) > 0
+                    ? Results.NoContent() : Results.NotFound();
+        });
+
+        api.MapGet(Base + "/device-authorization", () => Results.Json(new DeviceAuthorizationStatusDto(state.DeviceCode is not null, state.DeviceCode == "0000", 4)));
+        api.MapPut(Base + "/device-authorization", async (HttpRequest r) =>
+        {
+            if (Refusal(state, r) is { } refused) return refused;
+            var code = (await r.ReadFromJsonAsync<DeviceCodeUpdateDto>(Web))?.DeviceCode?.Trim() ?? "";
+            if (code.Length is < 4 or > 64) return Results.Json(new { detail = "Der Gerätecode muss 4 bis 64 Zeichen lang sein." }, statusCode: 400);
+            state.DeviceCode = code;
+            return Results.Json(new DeviceAuthorizationStatusDto(true, code == "0000", 4));
+        });
+
+        // The mail password is kept write-only: the settings say only whether one is stored and since when.
+        api.MapPut(Base + "/settings/mail/credential", async (HttpRequest r) =>
+            Refusal(state, r) ?? (Json.Text((await Json.ReadObjectAsync(r))["value"]) is { Length: > 0 } secret ? Credential(state, secret) : Results.Json(new { detail = "Kein Kennwort übermittelt." }, statusCode: 400)));
+        api.MapDelete(Base + "/settings/mail/credential", (HttpRequest r) => Refusal(state, r) ?? Credential(state, null));
+
+        // Connection tests: the mail server's SMTP port is reached over TCP, the public address over HTTP(S).
+        api.MapPost(Base + "/settings/mail/test", async () =>
+        {
+            var mail = Settings(state).Mail;
+            if (string.IsNullOrWhiteSpace(mail.SmtpHost) || mail.SmtpPort is not { } port)
+                return Results.Json(new ConnectionTestResultDto(false, "Incomplete", "SMTP-Server und -Port sind nicht hinterlegt.", ""));
+            var target = $"smtp://{mail.SmtpHost}:{port}";
+            try
+            {
+                using var tcp = new System.Net.Sockets.TcpClient();
+                await tcp.ConnectAsync(mail.SmtpHost, port).WaitAsync(TimeSpan.FromSeconds(5));
+                return Results.Json(new ConnectionTestResultDto(true, "Reachable", $"SMTP-Server {mail.SmtpHost}:{port} ist erreichbar.", target));
+            }
+            catch (Exception ex) { return Results.Json(new ConnectionTestResultDto(false, "Unreachable", $"SMTP-Server {mail.SmtpHost}:{port} ist nicht erreichbar: {ex.Message}", target)); }
+        });
+        api.MapPost(Base + "/settings/platform/test", async () =>
+        {
+            var url = Settings(state).PlatformAddress.PublicBaseUrl;
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
+                return Results.Json(new ConnectionTestResultDto(false, "Incomplete", "Es ist keine öffentliche Basisadresse hinterlegt.", url ?? ""));
+            try
+            {
+                using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+                using var response = await http.GetAsync(uri);
+                return Results.Json(new ConnectionTestResultDto(true, "Reachable", $"{uri} antwortet ({(int)response.StatusCode}).", uri.ToString()));
+            }
+            catch (Exception ex) { return Results.Json(new ConnectionTestResultDto(false, "Unreachable", $"{uri} ist nicht erreichbar: {ex.Message}", uri.ToString())); }
+        });
+
+        // Remote operations: the monitoring and backup hosts are kept and checked for reachability over TCP; the
+        // stand-in installs nothing on other machines, so a deployment job fails with that reason.
+        api.MapGet(Base + "/operations/remote", () =>
+        {
+            lock (state.Gate)
+                return Results.Json(new RemoteOperationsDto(false, [], Endpoint(state, "monitoring"), Endpoint(state, "backup")));
+        });
+        api.MapPut(Base + "/operations/{role}/config", async (string role, HttpRequest r) =>
+        {
+            if (Refusal(state, r) is { } refused) return refused;
+            var update = await r.ReadFromJsonAsync<RemoteOperationsUpdateDto>(Web);
+            if (role is not ("monitoring" or "backup") || update is null || string.IsNullOrWhiteSpace(update.Host))
+                return Results.Json(new { detail = "Bitte Host und Benutzer des Servers angeben." }, statusCode: 400);
+            lock (state.Gate)
+            {
+                var old = Endpoint(state, role);
+                if (old is not null && update.ExpectedRevision is { } expected && expected != old.Revision)
+                    return Results.Json(new { detail = "Der Zugang wurde zwischenzeitlich geändert." }, statusCode: 409);
+                var email = update.EmergencyEmail is { Length: > 0 } e ? e[..1] + "***" + (e.Contains('@') ? e[e.IndexOf('@')..] : "") : old?.EmergencyEmailMasked;
+                var endpoint = new RemoteOperationsEndpointDto(old?.EndpointId ?? Guid.NewGuid().ToString("D"), role, update.Host.Trim(), update.SshPort, update.Username,
+                    update.AuthenticationMethod, !string.IsNullOrEmpty(update.Credential) || old?.CredentialConfigured == true, update.HostKeyFingerprint,
+                    email!, old?.InstallationState ?? "NotInstalled", old?.InstalledVersion!,
+                    old?.LastCheckedAtUtc, old?.LastSuccessAtUtc, old?.LastErrorCode!, (old?.Revision ?? 0) + 1,
+                    new() { ["monitoringIntervalSeconds"] = JsonSerializer.SerializeToElement(update.MonitoringIntervalSeconds), ["rpoMinutes"] = JsonSerializer.SerializeToElement(update.RpoMinutes) });
+                state.Collection(Base + "/operations/endpoints").RemoveAll(e => Json.Text(e["role"]) == role);
+                state.Collection(Base + "/operations/endpoints").Add(JsonSerializer.SerializeToNode(endpoint, Web)!.AsObject());
+                return Results.Json(endpoint);
+            }
+        });
+        api.MapPost(Base + "/operations/{role}/test", async (string role) =>
+        {
+            RemoteOperationsEndpointDto? endpoint;
+            lock (state.Gate) endpoint = Endpoint(state, role);
+            if (endpoint is null) return Results.NotFound();
+            string message;
+            var success = false;
+            try
+            {
+                using var tcp = new System.Net.Sockets.TcpClient();
+                await tcp.ConnectAsync(endpoint.Host, endpoint.SshPort).WaitAsync(TimeSpan.FromSeconds(5));
+                (success, message) = (true, $"{endpoint.Host}:{endpoint.SshPort} ist erreichbar.");
+            }
+            catch (Exception ex) { message = $"{endpoint.Host}:{endpoint.SshPort} ist nicht erreichbar: {ex.Message}"; }
+            lock (state.Gate)
+            {
+                var stored = state.Collection(Base + "/operations/endpoints").First(e => Json.Text(e["role"]) == role);
+                stored["lastCheckedAtUtc"] = DateTimeOffset.UtcNow;
+                stored["lastErrorCode"] = success ? null : "Unreachable";
+                if (success) stored["lastSuccessAtUtc"] = DateTimeOffset.UtcNow;
+            }
+            return Results.Json(new RemotePreflightDto(success, endpoint.HostKeyFingerprint, false, "", "", null, null, message));
+        });
+        foreach (var action in new[] { "deploy", "update" })
+            api.MapPost(Base + "/operations/{role}/" + action, (string role) => Results.Json(Job(role, action, "Failed", "RemoteInstallationUnavailable")));
+
+        // Backup: a restore point is a snapshot of the server's collections (its bytes and their hash), taken only
+        // with a backup host saved whose last test reached it; verifying one checks its hash again.
+        api.MapPost(Base + "/operations/backup/run", () =>
+        {
+            lock (state.Gate)
+            {
+                if (Endpoint(state, "backup") is not { } node) return Results.Json(Job("backup", "run", "Failed", "BackupNodeNotConfigured"));
+                if (node.LastSuccessAtUtc is null || node.LastErrorCode is not null) return Results.Json(Job("backup", "run", "Failed", "BackupNodeUnreachable"));
+                var bytes = JsonSerializer.SerializeToUtf8Bytes(state.Collections.Where(c => !c.Key.StartsWith(Base.TrimStart('/') + "/operations")).ToDictionary(c => c.Key, c => c.Value));
+                state.Collection(Base + "/operations/backup/restore-points").Insert(0, new JsonObject
+                {
+                    ["backupId"] = Guid.NewGuid().ToString("D"), ["completedAtUtc"] = DateTimeOffset.UtcNow, ["release"] = "1.0.0", ["alembic"] = "",
+                    ["databaseBytes"] = bytes.Length, ["storageBytes"] = bytes.Length, ["integrity"] = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(),
+                    ["content"] = Convert.ToBase64String(bytes),
+                });
+                return Results.Json(Job("backup", "run", "Succeeded", null));
+            }
+        });
+        api.MapGet(Base + "/operations/backup/restore-points", () =>
+        {
+            lock (state.Gate)
+                return Results.Json(state.Collection(Base + "/operations/backup/restore-points").Select(p => p.Deserialize<RestorePointDto>(Web)).ToList());
+        });
+        api.MapPost(Base + "/operations/backup/verify/{backupId}", (string backupId) =>
+        {
+            lock (state.Gate)
+                return state.Collection(Base + "/operations/backup/restore-points").FirstOrDefault(p => Json.Text(p["backupId"]) == backupId) is not { } point ? Results.NotFound()
+                    : Results.Json(Convert.ToHexString(SHA256.HashData(Convert.FromBase64String(Json.Text(point["content"])!))).ToLowerInvariant() == Json.Text(point["integrity"])
+                        ? Job("backup", "verify", "Succeeded", null) : Job("backup", "verify", "Failed", "IntegrityMismatch"));
+        });
+
+        // Retention: one policy for each of the server's tables; a saved change is the policy's next version.
+        api.MapGet(Base + "/operations/privacy-retention", () =>
+        {
+            lock (state.Gate)
+            {
+                var versions = state.Collection(Base + "/operations/privacy-retention").Select(v => v.Deserialize<PrivacyRetentionPolicyDto>(Web)!).ToList();
+                return Results.Json(Collections.Table.Select(t => versions.Where(v => v.PolicyKey == t.Route).MaxBy(v => v.Version)
+                    ?? new PrivacyRetentionPolicyDto(t.Route, 0, "table", [], "Pending")).ToList());
+            }
+        });
+        api.MapPut(Base + "/operations/privacy-retention/policy", async (HttpRequest r) =>
+        {
+            if (Refusal(state, r) is { } refused) return refused;
+            var update = await r.ReadFromJsonAsync<PrivacyRetentionPolicyUpdateDto>(Web);
+            if (update is null || !Collections.Table.Any(t => t.Route == update.PolicyKey) || update.RetentionValue < 0)
+                return Results.Json(new { detail = "Unbekannte Aufbewahrungsregel oder ungültige Dauer." }, statusCode: 400);
+            lock (state.Gate)
+            {
+                var versions = state.Collection(Base + "/operations/privacy-retention");
+                var values = JsonSerializer.SerializeToElement(update, Web).EnumerateObject().Where(f => f.Name is not ("policyKey" or "ownerReviewState")).ToDictionary(f => f.Name, f => f.Value.Clone());
+                versions.Add(JsonSerializer.SerializeToNode(new PrivacyRetentionPolicyDto(update.PolicyKey!, versions.Count(v => Json.Text(v["policyKey"]) == update.PolicyKey) + 1,
+                    "table", values, update.OwnerReviewState ?? "Pending"), Web)!.AsObject());
+            }
+            return Results.NoContent();
+        });
+        api.MapGet(Base + "/operations/production-access-candidate", () => Results.Json(new ProductionAccessCandidateDto("NotCreated", null, null, null, false)));
+
+        // Readiness: each gate is computed from what is stored; the licence gate stays blocked (no licence is ever valid).
+        api.MapGet(Base + "/operations/production-readiness", () =>
+        {
+            var settings = Settings(state);
+            bool backedUp;
+            RemoteOperationsEndpointDto? monitoring;
+            lock (state.Gate) (backedUp, monitoring) = (state.Collection(Base + "/operations/backup/restore-points").Count > 0, Endpoint(state, "monitoring"));
+            ProductionReadinessGateDto Gate(string key, string label, bool ready, string summary)
+                => new(key, label, "Operations", ready ? "TechnicallyReady" : "Blocked", summary, !ready, null);
+            var gates = new[]
+            {
+                Gate("organization", "Organisation", !string.IsNullOrWhiteSpace(settings.General.OrganizationDisplayName), "Organisationsdaten hinterlegt"),
+                Gate("mail", "E-Mail", !string.IsNullOrWhiteSpace(settings.Mail.SmtpHost), "SMTP-Server hinterlegt"),
+                Gate("monitoring", "Monitoring", monitoring?.LastSuccessAtUtc is not null, "Monitoring-Host erreichbar"),
+                Gate("backup", "Backup", backedUp, "Restore-Punkt vorhanden"),
+                Gate("license", "Lizenz", false, "Keine gültige Lizenz installiert"),
+            };
+            var blocking = gates.Count(g => g.Blocking);
+            return Results.Json(new ProductionReadinessSummaryDto(blocking > 0 ? "Blocked" : "ReadyForOwnerDecision", "1.0.0", "Production", settings.SettingsRevision,
+                gates, [], blocking, 0, blocking == 0, false, false, [], []));
+        });
+
         // Licence: nothing installed is ever valid, so every install or change is refused.
         api.MapGet(Base + "/license/status", () => Results.Json(LicenseStatus(state)));
         api.MapPut(Base + "/license", () => RefuseLicence());
@@ -81,6 +301,32 @@ public static class PlatformRoutes
     private static IResult? Refusal(ServerState state, HttpRequest r)
         => ShellRoutes.CurrentUser(state, r) is not { } user ? Results.Unauthorized()
             : ShellRoutes.IsAdmin(state, user) ? null : Results.StatusCode(403);
+
+    private static IResult Credential(ServerState state, string? secret)
+    {
+        lock (state.Gate)
+        {
+            var current = Settings(state);
+            var stored = state.Collection(Base + "/settings/mail/credential");
+            stored.Clear();
+            if (secret is not null) stored.Add(new JsonObject { ["value"] = secret });
+            state.PlatformSettings = JsonSerializer.SerializeToNode(current with
+            {
+                Mail = current.Mail with { HasPassword = secret is not null, CredentialUpdatedAtUtc = secret is null ? null : DateTimeOffset.UtcNow },
+                SettingsRevision = current.SettingsRevision + 1,
+            }, Web)!.AsObject();
+            return Results.Json(Settings(state));
+        }
+    }
+
+    private static RemoteOperationsJobDto Job(string role, string type, string jobState, string? error)
+        => new(Guid.NewGuid().ToString("D"), role, type, jobState, error!, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow, []);
+
+    private static RemoteOperationsEndpointDto? Endpoint(ServerState state, string role)
+        => state.Collection(Base + "/operations/endpoints").FirstOrDefault(e => Json.Text(e["role"]) == role)?.Deserialize<RemoteOperationsEndpointDto>(Web);
+
+    private static QuavivelMemberLookupDto Lookup(JsonObject m) => new(Guid.Parse(Json.Field(m, "mitglied_id")!), ShellRoutes.DisplayName(m),
+        Json.Field(m, "PERS_NR") ?? "", Json.Field(m, "ABTEILUNG") ?? "", true, Json.Field(m, "APP_ROLLE") ?? "");
 
     private static IResult RefuseLicence()
         => Results.Json(new { detail = "Die Lizenz ist ungültig und wurde nicht übernommen." }, statusCode: 422);

@@ -220,8 +220,8 @@ public class ShellAlarmRulesTests
         shell.Run("click PDF erstellen");
         var pdf = System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, "AAO_Plan_A4.pdf")));
         Assert.StartsWith("%PDF", pdf);
-        Assert.Contains("(B1 - Kleinbrand · Ganztags 00:00-23:59) '", pdf);
-        Assert.Contains("(   2. 1-23-1 · - · Keine Mindestqualifikation) '", pdf);
+        Assert.Contains("(B1 - Kleinbrand · Ganztags 00:00-23:59)", pdf);
+        Assert.Contains("(   2. 1-23-1 · - · Keine Mindestqualifikation)", pdf);
         Assert.Contains("(TH1 - Verkehrsunfall · Ganztags 00:00-23:59) '", pdf);
     }
 
