@@ -221,7 +221,7 @@ public class ShellProcurementTests
         });
         shell.Run(Shell.Login());
 
-        var page = shell.Run("click BtnInventory", "click Assets", "click Neues Asset", "click Asset anlegen");
+        var page = shell.Run("click BtnInventory", "click Assets #1", "click Neues Asset", "click Asset anlegen");
         Assert.Contains("Artikel und Owner sind Pflichtfelder.", page);
         page = shell.Run("type Artikel (Individual Asset) Wärmebildkamera", "type Owner Stadt Nord", "type Standort (optional) Gerätehaus",
             "type Identifier-Typ SerialNumber", "type Identifier (optional) SN-4711", "click Asset anlegen");
