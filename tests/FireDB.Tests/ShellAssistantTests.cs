@@ -189,8 +189,8 @@ public class ShellAssistantTests
     public async Task FastPathRulesAreCreatedChangedDeletedSavedAndAnswerATextTurn()
     {
         await using var setting = await StartAtKIAvatarAsync();
-        setting.Run("click BtnAddFastPathRule", "click BtnAddFastPathRule", "type Regelname Mitglieder öffnen", "type Muster öffne mitglieder",
-            "type Tool client.open_view", "type Regelname#2 Ping", "type Muster#2 ping bitte");
+        setting.Run("click BtnAddFastPathRule", "click BtnAddFastPathRule", "type Regelname#1 Mitglieder öffnen", "type Muster#1 öffne mitglieder",
+            "type Tool#1 client.open_view", "type Regelname#2 Ping", "type Muster#2 ping bitte");
         Assert.Contains("LblFastPathSummary: 2 Regeln gespeichert.", setting.Run("click BtnSaveFastPathRules"));
         Assert.Equal(["Mitglieder öffnen", "Ping"], ((JsonArray)setting.Assistant.FastPathRules["rules"]!).Select(r => (string?)r!["display_name"]));
 
