@@ -33,6 +33,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapShell(state);
         api.MapPlatform(state);
         api.MapPim(state);
+        api.MapInventory(state);
         api.MapAdmin(state);
         api.MapShiftPlanning(state);
         api.MapIncidents(state);
