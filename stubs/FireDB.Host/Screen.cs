@@ -292,9 +292,9 @@ internal sealed class Screen
         // A control without name or placeholder, by the label just before it (its caption).
         int caption = _nodes.FindIndex(n => n.Element is Label && string.Equals(n.Text?.Trim(), key, StringComparison.OrdinalIgnoreCase));
         if (caption >= 0 && caption + 1 < _nodes.Count && _nodes[caption + 1] is { Name: null } next && nodes.Contains(next)) return next.Element;
-        // "Montieren#2": the second control of that text, where several share it.
+        // "Montieren#2": the second control of that text, where several share it; "Picker#2": the second unnamed one of that kind without text.
         if (key.LastIndexOf('#') is > 0 and var hash && int.TryParse(key[(hash + 1)..], out var nth) && nth > 0)
-            return nodes.Where(n => string.Equals(n.Text?.Trim(), key[..hash].Trim(), StringComparison.OrdinalIgnoreCase)).ElementAtOrDefault(nth - 1)?.Element;
+            return nodes.Where(n => string.Equals(n.Text?.Trim() ?? (n.Name == null ? n.Kind : null), key[..hash].Trim(), StringComparison.OrdinalIgnoreCase)).ElementAtOrDefault(nth - 1)?.Element;
         var ofKind = nodes.Where(n => n.Name == null && string.Equals(n.Kind, key, StringComparison.OrdinalIgnoreCase)).ToList();
         if (ofKind.Count > 1) throw new HostException($"{ofKind.Count} unnamed controls '{key}' on this page: name one by its text");
         return ofKind.FirstOrDefault()?.Element;

@@ -21,6 +21,20 @@ public class ShellInventoryTests
         ["createdAt"] = DateTimeOffset.UtcNow, ["updatedAt"] = DateTimeOffset.UtcNow,
     };
 
+    private static readonly string Lager = Guid.NewGuid().ToString("D"), Regal = Guid.NewGuid().ToString("D"), Halle = Guid.NewGuid().ToString("D");
+
+    /// <summary>Two individually kept articles, an owner, two stations and three locations (Regal inside Lager).</summary>
+    private static void Seed(Shell shell)
+    {
+        var category = Guid.NewGuid().ToString("D");
+        foreach (var (name, number) in new[] { ("Wärmebildkamera", "A-100"), ("Akku-Lampe", "A-200") })
+            Stored(shell, "articles").Add(new() { ["articleId"] = Guid.NewGuid().ToString("D"), ["articleNumber"] = number, ["name"] = name, ["categoryId"] = category, ["categoryName"] = "Geräte", ["assetMode"] = "IndividualAsset", ["archived"] = false });
+        Stored(shell, "owners").Add(new() { ["legalEntityId"] = Guid.NewGuid().ToString("D"), ["displayName"] = "Gemeinde Nord" });
+        shell.Server.State.Collection("ortswehr").AddRange([new() { ["ortswehr_id"] = "1", ["ortswehr_name"] = "Mitte" }, new() { ["ortswehr_id"] = "2", ["ortswehr_name"] = "Süd" }]);
+        foreach (var (id, parent, name) in new[] { (Lager, null, "Lager"), (Regal, Lager, "Regal 1"), (Halle, null, "Halle") })
+            Stored(shell, "locations").Add(new() { ["locationId"] = id, ["parentLocationId"] = parent, ["code"] = name, ["name"] = name, ["locationType"] = "Raum" });
+    }
+
     private static List<JsonObject> Stored(Shell shell, string kind) => shell.Server.State.Collection($"api/v1/inventory/{kind}");
 
     // Stock: a receipt, an issue and a correction are booked on one of two positions and its quantity follows;
@@ -41,5 +55,37 @@ public class ShellInventoryTests
         Assert.Contains("Label: 1–3 von 3\n", page);
         Assert.Equal(["10", "5"], Stored(shell, "stocks").Select(s => Json.Text(s["quantity"])));
         Assert.Equal(["3", "-1", "-1"], Stored(shell, "stock-movements").Select(m => Json.Text(m["delta"])));
+    }
+
+    private static string[] CreateAsset(string article, string owner, string location, string serial = "") =>
+        ["click Neues Asset", $"pick Picker#2 {article}", "pick Picker#3 Gut", $"pick Picker#4 {owner}", "pick Picker#5 Süd", $"pick Picker#6 {location}",
+         "pick Picker#7 SerialNumber", $"type Identifier (optional) {serial}", "click Asset anlegen"];
+
+    // Assets: two are created (article and owner required), one's condition changed (a stale row version refused), moved to another
+    // location, given a second identifier (one already in use refused) and retired; the list shows both with their numbers.
+    [Fact]
+    public async Task AssetsAreCreatedChangedMovedAndRetired()
+    {
+        await using var shell = await OpenInventoryAsync();
+        Seed(shell);
+        Assert.Contains("Artikel und Owner sind Pflichtfelder.", shell.Run("click Assets öffnen", "click Neues Asset", "click Asset anlegen"));
+        shell.Run([.. CreateAsset("Akku-Lampe", "Gemeinde Nord", "Halle"), "click Assets"]);
+        var page = shell.Run([.. CreateAsset("Wärmebildkamera", "Gemeinde Nord", "Lager / Regal 1", "SN-1"), "click Stammdaten bearbeiten", "type Zustand Beschädigt", "click Speichern"]);
+        Assert.Contains("Label: INV-000002\n", page);
+        Assert.Contains("Label: Beschädigt\n", page);
+        Stored(shell, "assets")[1]["rowVersion"] = 99;   // changed meanwhile by someone else
+        Assert.Contains("(row_version_conflict)", shell.Run("click Stammdaten bearbeiten", "type Zustand Defekt", "click Speichern"));
+        page = shell.Run("click Assets", "click INV-000002", "click InventoryTab_Zuordnung", "click Standort ändern", "click Halle (Raum)", "Umzug", "Ändern");
+        Assert.Contains("Label: Halle\n", page);
+        page = shell.Run("click InventoryTab_Identifier", "click Identifier hinzufügen", "Seriennummer", "serialnumber", "", "SN-1", "Nicht primär", "Speichern");
+        Assert.Contains("(identifier_conflict)", page);
+        page = shell.Run("click Identifier hinzufügen", "RFID", "rfid", "", "E200-77", "Primär", "Speichern", "click InventoryTab_Übersicht", "click Aussondern", "Ausgemustert", "Aussondern");
+        Assert.Contains("Dieses Asset wurde ausgesondert.", page);
+        page = shell.Run("click Assets");
+        Assert.Contains("Label: INV-000001\nLabel: Akku-Lampe\nLabel: Geräte\nLabel: Inventoried\n", page);
+        Assert.Contains("Label: INV-000002\nLabel: Wärmebildkamera\nLabel: Geräte\nLabel: Retired\n", page);
+        var asset = Stored(shell, "assets")[1];
+        Assert.Equal(("Retired", "Beschädigt", "Halle"), (Json.Text(asset["status"]), Json.Text(asset["condition"]), Json.Text(asset["locationName"])));
+        Assert.Equal(["SN-1", "E200-77"], asset["identifiers"]!.AsArray().Select(i => Json.Text(i!["value"])));
     }
 }
