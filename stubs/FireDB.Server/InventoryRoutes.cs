@@ -4,7 +4,8 @@
 // permission context of the signed-in user; assets (created from an article with the next inventory number,
 // their condition and note changed, moved, handed to another owner or station, retired, their identifiers
 // added, replaced and removed; each change sent with the loaded row version, a stale one refused) with
-// their timeline; the location tree built from the flat locations (parentLocationId).
+// their timeline; the location tree built from the flat locations (parentLocationId); an article with
+// the count of its assets and stock positions and its total stock.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -21,6 +22,7 @@ public static class InventoryRoutes
         foreach (var (kind, sign) in new[] { ("receipts", 1), ("issues", -1), ("adjustments", 0) })
             api.MapPost($"/{Inventory}/stocks/{{id}}/{kind}", async (string id, HttpRequest r) => Book(state, r, id, kind, sign, await Json.ReadObjectAsync(r)));
 
+        api.MapGet($"/{Inventory}/articles/{{id}}", (string id) => Find(state, "articles", "articleId", id) is { } a ? Results.Json(Article(state, a)) : NotFound());
         api.MapGet($"/{Inventory}/location-tree", () => { lock (state.Gate) return Results.Json(LocationChildren(state.Collection($"{Inventory}/locations"), null, "")); });
         api.MapGet($"/{Inventory}/asset-creation-context", (HttpRequest r) => Results.Json(Context(state, r)));
         api.MapPost($"/{Inventory}/assets", async (HttpRequest r) => CreateAsset(state, r, await Json.ReadObjectAsync(r)));
@@ -255,5 +257,20 @@ public static class InventoryRoutes
         asset["identifiers"] = new JsonArray((asset["identifiers"]?.AsArray() ?? []).Where(i => Json.Text(i!["active"]) == "true").Select(i => i!.DeepClone()).ToArray());
         asset["metadata"] ??= new JsonArray();
         return asset;
+    }
+
+    private static JsonObject Article(ServerState state, JsonObject article)
+    {
+        var id = Json.Text(article["articleId"]);
+        lock (state.Gate)
+        {
+            var stocks = state.Collection($"{Inventory}/stocks").Where(s => Json.Text(s["articleId"]) == id).ToList();
+            article["assetCount"] = state.Collection($"{Inventory}/assets").Count(a => Json.Text(a["articleId"]) == id);
+            article["stockPositionCount"] = stocks.Count;
+            article["totalStockQuantity"] = stocks.Sum(s => decimal.TryParse(Json.Text(s["quantity"]), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var q) ? q : 0);
+        }
+        article["metadata"] ??= new JsonObject();
+        article["identifiers"] ??= new JsonArray();
+        return article;
     }
 }

@@ -88,4 +88,20 @@ public class ShellInventoryTests
         Assert.Equal(("Retired", "Beschädigt", "Halle"), (Json.Text(asset["status"]), Json.Text(asset["condition"]), Json.Text(asset["locationName"])));
         Assert.Equal(["SN-1", "E200-77"], asset["identifiers"]!.AsArray().Select(i => Json.Text(i!["value"])));
     }
+
+    // Articles and locations: the article list (searched) opens an article with its counted assets and stock; the location tree
+    // shows Regal 1 nested in Lager once Lager is opened. The views offer no creating or editing of either.
+    [Fact]
+    public async Task ArticlesAndNestedLocationsAreShown()
+    {
+        await using var shell = await OpenInventoryAsync();
+        Seed(shell);
+        var page = shell.Run(["click Assets öffnen", .. CreateAsset("Wärmebildkamera", "Gemeinde Nord", "Halle"), "click Artikelliste", "type Artikel oder Kategorie suchen Wärme", "click Artikel auswählen"]);
+        Assert.DoesNotContain("Akku-Lampe", page);
+        page = shell.Run("click A-100");
+        Assert.Contains("Label: Assets: 1 | Stockpositionen: 0 | Bestand: 0 \n", page);
+        page = shell.Run("click Standorte");
+        Assert.DoesNotContain("Regal 1", page);
+        Assert.Contains("Button: Regal 1 (Raum)", shell.Run("click ▸ Lager (Raum)"));
+    }
 }
