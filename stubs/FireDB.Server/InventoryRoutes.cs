@@ -58,12 +58,13 @@ public static class InventoryRoutes
             return (JsonObject?)state.Collection($"{Inventory}/{kind}").FirstOrDefault(o => string.Equals(Json.Text(o[idField]), id, StringComparison.OrdinalIgnoreCase))?.DeepClone();
     }
 
-    /// <summary>The events of one position, newest first, as a page (offset, limit).</summary>
+    /// <summary>The events of one position (of the type asked for), newest first, as a page (offset, limit).</summary>
     private static JsonObject Timeline(ServerState state, string kind, string idField, string id, IQueryCollection query)
     {
         List<JsonObject> events;
         lock (state.Gate)
             events = state.Collection($"{Inventory}/{kind}").Where(e => string.Equals(Json.Text(e[idField]), id, StringComparison.OrdinalIgnoreCase))
+                .Where(e => query["type"].ToString() is not { Length: > 0 } type || Json.Text(e["eventType"]) == type)
                 .Select(e => (JsonObject)e.DeepClone()).Reverse().ToList();
         int offset = int.TryParse(query["offset"], out var o) ? Math.Max(o, 0) : 0;
         int limit = int.TryParse(query["limit"], out var l) ? Math.Max(l, 0) : 25;
@@ -218,16 +219,21 @@ public static class InventoryRoutes
         }
     }
 
-    /// <summary>Counts the change (rowVersion, timestamps) and writes it into the asset's timeline.</summary>
+    /// <summary>Counts the change (rowVersion, timestamps) and writes it into the asset's timeline under its type (the detail's history filters).</summary>
     private static void Touch(ServerState state, HttpRequest r, JsonObject asset, string title, string? reason = null)
     {
         var now = DateTimeOffset.UtcNow;
+        var type = title switch
+        {
+            "Standort geändert" => "Location", "Eigentümer geändert" => "Ownership", "Ortswehr geändert" => "Organization",
+            "Stammdaten geändert" => "MasterData", _ when title.StartsWith("Identifier") => "Identifier", _ => "Lifecycle",
+        };
         asset["rowVersion"] = (long.TryParse(Json.Text(asset["rowVersion"]), out var v) ? v : 0) + 1;
         asset["updatedAt"] = now;
         asset["lastChangedAt"] = now;
         state.Collection($"{Inventory}/asset-events").Add(new JsonObject
         {
-            ["eventId"] = Guid.NewGuid().ToString("D"), ["assetId"] = Json.Text(asset["assetId"]), ["eventType"] = title, ["sourceType"] = "asset", ["occurredAt"] = now,
+            ["eventId"] = Guid.NewGuid().ToString("D"), ["assetId"] = Json.Text(asset["assetId"]), ["eventType"] = type, ["sourceType"] = "asset", ["occurredAt"] = now,
             ["actorDisplay"] = ShellRoutes.CurrentUser(state, r) is { } user ? ShellRoutes.DisplayName(user) : "", ["title"] = title, ["summary"] = "", ["reason"] = reason,
         });
         Describe(state, asset);

@@ -104,4 +104,27 @@ public class ShellInventoryTests
         Assert.DoesNotContain("Regal 1", page);
         Assert.Contains("Button: Regal 1 (Raum)", shell.Run("click ▸ Lager (Raum)"));
     }
+
+    // Assignment and identifiers: with one owner only, a transfer is refused by the view; then the owner and the station change,
+    // the serial number is replaced (the old one kept inactive) and removed, and the history, filtered, shows those changes.
+    [Fact]
+    public async Task AssetOwnerStationAndIdentifiersChangeAndShowInItsHistory()
+    {
+        await using var shell = await OpenInventoryAsync();
+        Seed(shell);
+        var page = shell.Run(["click Assets öffnen", .. CreateAsset("Wärmebildkamera", "Gemeinde Nord", "Lager / Regal 1", "SN-1"), "click InventoryTab_Zuordnung", "click Eigentümer ändern"]);
+        Assert.Contains("Kein weiterer berechtigter Eigentümer verfügbar.", page);
+        Stored(shell, "owners").Add(new() { ["legalEntityId"] = Guid.NewGuid().ToString("D"), ["displayName"] = "Förderverein" });
+        page = shell.Run("OK", "click Assets", "click INV-000001", "click InventoryTab_Zuordnung", "click Eigentümer ändern", "Förderverein", "", "Übertragen", "click Ortswehr ändern", "Mitte", "", "Ändern");
+        Assert.Contains("Label: Förderverein\n", page);
+        Assert.Contains("Label: Mitte\n", page);
+        Assert.Contains("Label: SN-9\n", shell.Run("click InventoryTab_Identifier", "click Ersetzen", "serialnumber", "", "SN-9", "Ersetzen"));
+        Assert.Contains("Keine aktiven Identifier", shell.Run("click Entfernen", "Entfernen"));
+        page = shell.Run("click Assets", "click INV-000001", "click InventoryTab_Historie", "pick Picker#1 Identifier");
+        Assert.Contains("Label: Identifier entfernt\n", page);
+        Assert.Contains("Label: 1–2 von 2\n", page);
+        var asset = Stored(shell, "assets").Single();
+        Assert.Equal(["SN-1", "SN-9"], asset["identifiers"]!.AsArray().Select(i => Json.Text(i!["value"])));
+        Assert.Equal(("Förderverein", "Mitte"), (Json.Text(asset["ownerName"]), Json.Text(asset["ortswehrName"])));
+    }
 }
