@@ -5,7 +5,8 @@
 // their condition and note changed, moved, handed to another owner or station, retired, their identifiers
 // added, replaced and removed; each change sent with the loaded row version, a stale one refused) with
 // their timeline; the location tree built from the flat locations (parentLocationId); an article with
-// the count of its assets and stock positions and its total stock.
+// the count of its assets and stock positions and its total stock; an asset's metadata, in the sections
+// its article's category names (metadataSections), read and saved per record (row version, required fields).
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -28,8 +29,9 @@ public static class InventoryRoutes
         api.MapPost($"/{Inventory}/assets", async (HttpRequest r) => CreateAsset(state, r, await Json.ReadObjectAsync(r)));
         api.MapGet($"/{Inventory}/assets/{{id}}", (string id) => Find(state, "assets", "assetId", id) is { } a ? Results.Json(Detail(a)) : NotFound());
         api.MapGet($"/{Inventory}/assets/{{id}}/timeline", (string id, HttpRequest r) => Results.Json(Timeline(state, "asset-events", "assetId", id, r.Query)));
-        api.MapGet($"/{Inventory}/assets/{{id}}/metadata", (string id, HttpRequest r) =>
-            Results.Json(new JsonObject { ["assetId"] = id, ["canEdit"] = false, ["sections"] = new JsonArray() }));
+        api.MapGet($"/{Inventory}/assets/{{id}}/metadata", (string id, HttpRequest r) => Metadata(state, r, id, null, null, null));
+        api.MapPut($"/{Inventory}/assets/{{id}}/metadata/{{section}}/{{index:int}}", async (string id, string section, int index, HttpRequest r) =>
+            Metadata(state, r, id, section, index, await Json.ReadObjectAsync(r)));
         api.MapPatch($"/{Inventory}/assets/{{id}}", async (string id, HttpRequest r) => ChangeAsset(state, r, id, await Json.ReadObjectAsync(r), "Stammdaten geändert",
             (asset, body) => { asset["condition"] = Json.Text(body["condition"]); asset["note"] = Json.Text(body["note"]); }));
         api.MapPost($"/{Inventory}/assets/{{id}}/move", async (string id, HttpRequest r) => ChangeAsset(state, r, id, await Json.ReadObjectAsync(r), "Standort geändert",
@@ -278,5 +280,56 @@ public static class InventoryRoutes
         article["metadata"] ??= new JsonObject();
         article["identifiers"] ??= new JsonArray();
         return article;
+    }
+
+    /// <summary>
+    /// The asset's metadata sections, from its category's metadataSections with the values of its records; with
+    /// <paramref name="save"/>, saves one record first (refused when its row version is stale or a required field is empty)
+    /// and answers with that section.
+    /// </summary>
+    private static IResult Metadata(ServerState state, HttpRequest r, string id, string? key, int? index, JsonObject? save)
+    {
+        lock (state.Gate)
+        {
+            if (state.Collection($"{Inventory}/assets").FirstOrDefault(a => Json.Text(a["assetId"]) == id) is not { } asset) return NotFound();
+            var category = Json.Text(state.Collection($"{Inventory}/articles").FirstOrDefault(a => Json.Text(a["articleId"]) == Json.Text(asset["articleId"]))?["categoryId"]);
+            var schema = state.Collection($"{Inventory}/categories").FirstOrDefault(c => Json.Text(c["categoryId"]) == category)?["metadataSections"]?.AsArray() ?? [];
+            var records = (JsonObject)(asset["metadataRecords"] ??= new JsonObject());
+            if (save is not null)
+            {
+                if (!CanManage(state, r)) return Refused("forbidden", 403);
+                if (schema.FirstOrDefault(x => Json.Text(x!["sectionKey"]) == key) is not { } definition) return NotFound();
+                var stored = records[$"{key}/{index}"] as JsonObject;
+                if (Json.Text(save["expectedRowVersion"]) != Json.Text(stored?["rowVersion"])) return Refused("row_version_conflict", 409);
+                var data = save["data"] as JsonObject ?? new JsonObject();
+                if (definition["fields"]!.AsArray().Any(f => Json.Text(f!["required"]) == "true" && string.IsNullOrWhiteSpace(data[Json.Text(f["key"])!]?.ToJsonString().Trim('"', '[', ']'))))
+                    return Refused("metadata_required");
+                records[$"{key}/{index}"] = new JsonObject
+                {
+                    ["recordId"] = Json.Text(stored?["recordId"]) ?? Guid.NewGuid().ToString("D"), ["rowVersion"] = (long.TryParse(Json.Text(stored?["rowVersion"]), out var v) ? v : 0) + 1,
+                    ["data"] = data.DeepClone(),
+                };
+            }
+            var sections = new JsonArray(schema.Select(x => (JsonNode)Section((JsonObject)x!, records, index ?? 0)).ToArray());
+            return save is null
+                ? Results.Json(new JsonObject { ["assetId"] = id, ["canEdit"] = CanManage(state, r), ["sections"] = sections })
+                : Results.Json(sections.First(x => Json.Text(x!["sectionKey"]) == key));
+        }
+    }
+
+    private static JsonObject Section(JsonObject definition, JsonObject records, int index)
+    {
+        var record = records[$"{Json.Text(definition["sectionKey"])}/{index}"] as JsonObject;
+        var section = (JsonObject)definition.DeepClone();
+        section["recordIndex"] = index;
+        section["recordId"] = Json.Text(record?["recordId"]);
+        section["rowVersion"] = record?["rowVersion"]?.DeepClone();
+        section["editable"] = true;
+        foreach (var field in section["fields"]!.AsArray().OfType<JsonObject>())
+        {
+            foreach (var map in new[] { "options", "validation", "visibility" }) field[map] ??= new JsonObject();
+            field["value"] = record?["data"]?[Json.Text(field["key"])!]?.DeepClone();
+        }
+        return section;
     }
 }

@@ -23,10 +23,18 @@ public class ShellInventoryTests
 
     private static readonly string Lager = Guid.NewGuid().ToString("D"), Regal = Guid.NewGuid().ToString("D"), Halle = Guid.NewGuid().ToString("D");
 
-    /// <summary>Two individually kept articles, an owner, two stations and three locations (Regal inside Lager).</summary>
+    /// <summary>Two individually kept articles of a category with a metadata section, an owner, two stations and three locations (Regal inside Lager).</summary>
     private static void Seed(Shell shell)
     {
         var category = Guid.NewGuid().ToString("D");
+        Stored(shell, "categories").Add(new()
+        {
+            ["categoryId"] = category, ["name"] = "Geräte", ["metadataSections"] = JsonNode.Parse("""
+                [{"sectionKey": "technik", "label": "Technik", "schemaVersion": 1, "repeatable": false, "fields": [
+                  {"key": "hersteller", "label": "Hersteller", "type": "Text", "required": true},
+                  {"key": "gewicht", "label": "Gewicht", "type": "Decimal", "required": false, "unit": "kg"}]}]
+                """),
+        });
         foreach (var (name, number) in new[] { ("Wärmebildkamera", "A-100"), ("Akku-Lampe", "A-200") })
             Stored(shell, "articles").Add(new() { ["articleId"] = Guid.NewGuid().ToString("D"), ["articleNumber"] = number, ["name"] = name, ["categoryId"] = category, ["categoryName"] = "Geräte", ["assetMode"] = "IndividualAsset", ["archived"] = false });
         Stored(shell, "owners").Add(new() { ["legalEntityId"] = Guid.NewGuid().ToString("D"), ["displayName"] = "Gemeinde Nord" });
@@ -126,5 +134,19 @@ public class ShellInventoryTests
         var asset = Stored(shell, "assets").Single();
         Assert.Equal(["SN-1", "SN-9"], asset["identifiers"]!.AsArray().Select(i => Json.Text(i!["value"])));
         Assert.Equal(("Förderverein", "Mitte"), (Json.Text(asset["ownerName"]), Json.Text(asset["ortswehrName"])));
+    }
+
+    // Metadata: the section its category names is edited; an empty required field is refused, then both values are saved.
+    [Fact]
+    public async Task AssetMetadataIsEditedInItsCategorysSection()
+    {
+        await using var shell = await OpenInventoryAsync();
+        Seed(shell);
+        var page = shell.Run(["click Assets öffnen", .. CreateAsset("Wärmebildkamera", "Gemeinde Nord", "Halle"), "click InventoryTab_Metadaten", "click Bearbeiten", "type Gewicht (kg) 1.5", "click Speichern"]);
+        Assert.Contains("(metadata_required)", page);
+        page = shell.Run("type Hersteller * Dräger", "type Gewicht (kg) 1.5", "click Speichern");
+        Assert.Contains("Label: Dräger\n", page);
+        Assert.Contains("Label: 1.5\n", page);
+        Assert.Equal("1.5", Json.Text(Stored(shell, "assets").Single()["metadataRecords"]!["technik/0"]!["data"]!["gewicht"]));
     }
 }
