@@ -2,7 +2,9 @@
 // position read by id, the stock bookings (receipt, issue, adjustment) that change its quantity
 // and are kept as its append-only movement timeline, and who may book them; the location tree built
 // from the flat locations; assets created (numbered), read, edited, given identifiers, moved to
-// another location or owner and retired, with their timeline.
+// another location, owner or station and retired, their identifiers replaced and removed (kept
+// inactive), with their timeline (filtered by type); an asset's metadata in the sections its article's
+// category names (metadataSections), saved per record; an article with its assets and stock counted.
 using System.Globalization;
 using System.Text.Json.Nodes;
 
@@ -28,12 +30,12 @@ public static class InventoryRoutes
         api.MapPost($"/{Inventory}/assets", async (HttpRequest r) => CreateAsset(state, await Json.ReadObjectAsync(r)));
         api.MapGet($"/{Inventory}/assets/{{id:guid}}", (Guid id) =>
         {
-            lock (state.Gate) return Asset(state, id) is { } asset ? Results.Json(asset.DeepClone()) : Results.NotFound();
+            lock (state.Gate) return Asset(state, id) is { } asset ? Results.Json(Detail((JsonObject)asset.DeepClone())) : Results.NotFound();
         });
-        api.MapGet($"/{Inventory}/assets/{{id:guid}}/metadata", (Guid id, HttpRequest r) => Results.Json(new JsonObject
-        {
-            ["assetId"] = id.ToString("D"), ["canEdit"] = ShellRoutes.CurrentUser(state, r) is { } user && ShellRoutes.IsAdmin(state, user), ["sections"] = new JsonArray(),
-        }));
+        api.MapGet($"/{Inventory}/articles/{{id:guid}}", (Guid id) => Article(state, id) is { } article ? Results.Json(article) : Results.NotFound());
+        api.MapGet($"/{Inventory}/assets/{{id:guid}}/metadata", (Guid id, HttpRequest r) => Metadata(state, r, id, null, null, null));
+        api.MapPut($"/{Inventory}/assets/{{id:guid}}/metadata/{{section}}/{{index:int}}", async (Guid id, string section, int index, HttpRequest r) =>
+            Metadata(state, r, id, section, index, await Json.ReadObjectAsync(r)));
         api.MapGet($"/{Inventory}/assets/{{id:guid}}/timeline", (Guid id, HttpRequest r) => Timeline(state, "asset-events", "assetId", id, r.Query));
         api.MapPost($"/{Inventory}/assets/{{id:guid}}/move", async (Guid id, HttpRequest r) =>
         {
@@ -58,23 +60,23 @@ public static class InventoryRoutes
                 return true;
             });
         });
-        // An identifier of a type and value no asset holds yet (else 409 identifier_duplicate).
+        // An identifier of a type and value no asset holds active yet (else 409 identifier_duplicate).
         api.MapPost($"/{Inventory}/assets/{{id:guid}}/identifiers", async (Guid id, HttpRequest r) =>
         {
             var body = await Json.ReadObjectAsync(r);
             lock (state.Gate)
             {
-                if (state.Collection($"{Inventory}/assets").SelectMany(a => a["identifiers"]?.AsArray() ?? []).Any(i =>
-                        Json.Text(i?["identifierType"]) == Json.Text(body["identifierType"]) && string.Equals(Json.Text(i?["value"]), Json.Text(body["value"]), StringComparison.OrdinalIgnoreCase)))
-                    return Results.Json(new { reasonCode = "identifier_duplicate" }, statusCode: 409);
-                body["identifierId"] = Guid.NewGuid().ToString("D");
+                if (IdentifierTaken(state, body["identifierType"], body["value"])) return Results.Json(new { reasonCode = "identifier_duplicate" }, statusCode: 409);
                 return ChangeAsset(state, id, new JsonObject { ["expectedRowVersion"] = Asset(state, id)?["rowVersion"]?.DeepClone() }, "Identifier hinzugefügt", asset =>
                 {
-                    asset["identifiers"]!.AsArray().Add(body);
+                    asset["identifiers"]!.AsArray().Add(Identifier(body));
                     return true;
                 });
             }
         });
+        // Replacing (PUT) keeps the old identifier inactive and adds one of its type with the new value; removing (DELETE) deactivates it.
+        api.MapPut($"/{Inventory}/identifiers/{{id:guid}}", async (Guid id, HttpRequest r) => ChangeIdentifier(state, id, await Json.ReadObjectAsync(r)));
+        api.MapDelete($"/{Inventory}/identifiers/{{id:guid}}", (Guid id) => ChangeIdentifier(state, id, null));
         api.MapPost($"/{Inventory}/assets/{{id:guid}}/ownership", async (Guid id, HttpRequest r) =>
         {
             var body = await Json.ReadObjectAsync(r);
@@ -84,6 +86,18 @@ public static class InventoryRoutes
                 if (owner is null) return false;
                 asset["ownerEntityId"] = owner["legalEntityId"]?.DeepClone();
                 asset["ownerName"] = owner["displayName"]?.DeepClone();
+                return true;
+            });
+        });
+        api.MapPost($"/{Inventory}/assets/{{id:guid}}/organization", async (Guid id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            return ChangeAsset(state, id, body, "Ortswehr geändert", asset =>
+            {
+                var station = state.Collection("ortswehr").FirstOrDefault(o => Json.Text(o["ortswehr_id"]) == Json.Text(body["ortswehrId"]));
+                if (station is null && body["ortswehrId"] is not null) return false;   // none: the assignment lifted
+                asset["ortswehrId"] = body["ortswehrId"]?.DeepClone();
+                asset["ortswehrName"] = station?["ortswehr_name"]?.DeepClone();
                 return true;
             });
         });
@@ -122,6 +136,8 @@ public static class InventoryRoutes
             var article = state.Collection($"{Inventory}/articles").FirstOrDefault(a => Json.Text(a["articleId"]) == Json.Text(body["articleId"]));
             var owner = state.Collection($"{Inventory}/owners").FirstOrDefault(o => Json.Text(o["legalEntityId"]) == Json.Text(body["ownerEntityId"]));
             if (article is null || owner is null) return Results.Json(new { reasonCode = "article_or_owner_not_found" }, statusCode: 400);
+            if ((body["identifiers"]?.AsArray() ?? []).Any(i => IdentifierTaken(state, i?["identifierType"], i?["value"])))
+                return Results.Json(new { reasonCode = "identifier_duplicate" }, statusCode: 409);
             var location = state.Collection($"{Inventory}/locations").FirstOrDefault(l => Json.Text(l["locationId"]) == Json.Text(body["locationId"]));
             var station = state.Collection("ortswehr").FirstOrDefault(o => Json.Text(o["ortswehr_id"]) == Json.Text(body["ortswehrId"]));
             var assets = state.Collection($"{Inventory}/assets");
@@ -134,12 +150,7 @@ public static class InventoryRoutes
                 ["ortswehrId"] = body["ortswehrId"]?.DeepClone(), ["ortswehrName"] = station?["ortswehr_name"]?.DeepClone() ?? "", ["locationId"] = location?["locationId"]?.DeepClone(),
                 ["locationName"] = location?["name"]?.DeepClone() ?? "", ["locationPath"] = location?["name"]?.DeepClone() ?? "", ["condition"] = body["condition"]?.DeepClone() ?? "",
                 ["note"] = body["note"]?.DeepClone() ?? "", ["createdAt"] = now, ["updatedAt"] = now, ["lastChangedAt"] = now, ["rowVersion"] = 1, ["metadata"] = new JsonArray(),
-                ["identifiers"] = new JsonArray((body["identifiers"]?.AsArray() ?? []).OfType<JsonObject>().Select(i =>
-                {
-                    var identifier = (JsonObject)i.DeepClone();
-                    identifier["identifierId"] = Guid.NewGuid().ToString("D");
-                    return (JsonNode)identifier;
-                }).ToArray()),
+                ["identifiers"] = new JsonArray((body["identifiers"]?.AsArray() ?? []).OfType<JsonObject>().Select(i => (JsonNode)Identifier(i)).ToArray()),
             };
             assets.Add(asset);
             AssetEvent(state, asset, "Angelegt", null);
@@ -164,18 +175,131 @@ public static class InventoryRoutes
         }
     }
 
+    /// <summary>Replaces (the old identifier kept inactive, a new one of its type with the new value) or removes (deactivates) an identifier.</summary>
+    private static IResult ChangeIdentifier(ServerState state, Guid id, JsonObject? replacement)
+    {
+        lock (state.Gate)
+        {
+            var asset = state.Collection($"{Inventory}/assets").FirstOrDefault(a => a["identifiers"]?.AsArray().Any(i => Json.Text(i?["identifierId"]) == id.ToString("D")) == true);
+            if (asset is null) return Results.NotFound();
+            var old = (JsonObject)asset["identifiers"]!.AsArray().First(i => Json.Text(i?["identifierId"]) == id.ToString("D"))!;
+            if (replacement is not null && IdentifierTaken(state, old["identifierType"], replacement["value"])) return Results.Json(new { reasonCode = "identifier_duplicate" }, statusCode: 409);
+            return ChangeAsset(state, Guid.Parse(Json.Text(asset["assetId"])!), new JsonObject { ["expectedRowVersion"] = asset["rowVersion"]?.DeepClone() },
+                replacement is null ? "Identifier entfernt" : "Identifier ersetzt", asset =>
+                {
+                    old["active"] = false;
+                    if (replacement is null) return true;
+                    var added = Identifier(replacement);
+                    added["identifierType"] = old["identifierType"]?.DeepClone();
+                    asset["identifiers"]!.AsArray().Add(added);
+                    return true;
+                });
+        }
+    }
+
+    private static JsonObject Identifier(JsonObject body)
+    {
+        var identifier = (JsonObject)body.DeepClone();
+        identifier["identifierId"] = Guid.NewGuid().ToString("D");
+        identifier["active"] = true;
+        return identifier;
+    }
+
+    private static bool IdentifierTaken(ServerState state, JsonNode? type, JsonNode? value) => state.Collection($"{Inventory}/assets").SelectMany(a => a["identifiers"]?.AsArray() ?? [])
+        .Any(i => Json.Text(i?["active"]) != "false" && Json.Text(i?["identifierType"]) == Json.Text(type) && string.Equals(Json.Text(i?["value"]), Json.Text(value), StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>The asset as the detail reads it: only its active identifiers.</summary>
+    private static JsonObject Detail(JsonObject asset)
+    {
+        asset["identifiers"] = new JsonArray((asset["identifiers"]?.AsArray() ?? []).Where(i => Json.Text(i?["active"]) != "false").Select(i => i!.DeepClone()).ToArray());
+        return asset;
+    }
+
+    /// <summary>The article with the count of its assets and stock positions and its total stock.</summary>
+    private static JsonObject? Article(ServerState state, Guid id)
+    {
+        lock (state.Gate)
+        {
+            if (state.Collection($"{Inventory}/articles").FirstOrDefault(a => Json.Text(a["articleId"]) == id.ToString("D"))?.DeepClone() is not JsonObject article) return null;
+            var stocks = state.Collection($"{Inventory}/stocks").Where(s => Json.Text(s["articleId"]) == id.ToString("D")).ToList();
+            article["assetCount"] = state.Collection($"{Inventory}/assets").Count(a => Json.Text(a["articleId"]) == id.ToString("D"));
+            article["stockPositionCount"] = stocks.Count;
+            article["totalStockQuantity"] = stocks.Sum(s => Number(s["quantity"]));
+            article["metadata"] ??= new JsonObject();
+            article["identifiers"] ??= new JsonArray();
+            return article;
+        }
+    }
+
+    /// <summary>
+    /// The asset's metadata sections, from its category's metadataSections with the values of its records; with
+    /// <paramref name="save"/>, saves one record first (refused when its row version is stale or a required field is empty)
+    /// and answers with that section.
+    /// </summary>
+    private static IResult Metadata(ServerState state, HttpRequest r, Guid id, string? key, int? index, JsonObject? save)
+    {
+        bool canEdit = ShellRoutes.CurrentUser(state, r) is { } user && ShellRoutes.IsAdmin(state, user);
+        lock (state.Gate)
+        {
+            if (Asset(state, id) is not { } asset) return Results.NotFound();
+            var category = Json.Text(state.Collection($"{Inventory}/articles").FirstOrDefault(a => Json.Text(a["articleId"]) == Json.Text(asset["articleId"]))?["categoryId"]);
+            var schema = state.Collection($"{Inventory}/categories").FirstOrDefault(c => Json.Text(c["categoryId"]) == category)?["metadataSections"]?.AsArray() ?? [];
+            var records = (JsonObject)(asset["metadataRecords"] ??= new JsonObject());
+            if (save is not null)
+            {
+                if (!canEdit) return Results.Json(new { reasonCode = "forbidden" }, statusCode: 403);
+                if (schema.FirstOrDefault(x => Json.Text(x!["sectionKey"]) == key) is not { } definition) return Results.NotFound();
+                var stored = records[$"{key}/{index}"] as JsonObject;
+                if (Json.Text(save["expectedRowVersion"]) != Json.Text(stored?["rowVersion"])) return Results.Json(new { reasonCode = "row_version_conflict" }, statusCode: 409);
+                var data = save["data"] as JsonObject ?? new JsonObject();
+                if (definition["fields"]!.AsArray().Any(f => Json.Text(f!["required"]) == "true" && string.IsNullOrWhiteSpace(data[Json.Text(f["key"])!]?.ToJsonString().Trim('"', '[', ']'))))
+                    return Results.Json(new { reasonCode = "metadata_required" }, statusCode: 422);
+                records[$"{key}/{index}"] = new JsonObject
+                {
+                    ["recordId"] = Json.Text(stored?["recordId"]) ?? Guid.NewGuid().ToString("D"), ["rowVersion"] = (long)Number(stored?["rowVersion"]) + 1, ["data"] = data.DeepClone(),
+                };
+            }
+            var sections = new JsonArray(schema.Select(x => (JsonNode)Section((JsonObject)x!, records, index ?? 0)).ToArray());
+            return save is null
+                ? Results.Json(new JsonObject { ["assetId"] = id.ToString("D"), ["canEdit"] = canEdit, ["sections"] = sections })
+                : Results.Json(sections.First(x => Json.Text(x!["sectionKey"]) == key));
+        }
+    }
+
+    private static JsonObject Section(JsonObject definition, JsonObject records, int index)
+    {
+        var record = records[$"{Json.Text(definition["sectionKey"])}/{index}"] as JsonObject;
+        var section = (JsonObject)definition.DeepClone();
+        section["recordIndex"] = index;
+        section["recordId"] = Json.Text(record?["recordId"]);
+        section["rowVersion"] = record?["rowVersion"]?.DeepClone();
+        section["editable"] = true;
+        foreach (var field in section["fields"]!.AsArray().OfType<JsonObject>())
+        {
+            foreach (var map in new[] { "options", "validation", "visibility" }) field[map] ??= new JsonObject();
+            field["value"] = record?["data"]?[Json.Text(field["key"])!]?.DeepClone();
+        }
+        return section;
+    }
+
+    /// <summary>An event of the asset's timeline; its type (the history's filter) follows from the title.</summary>
     private static void AssetEvent(ServerState state, JsonObject asset, string title, string? reason) => state.Collection($"{Inventory}/asset-events").Add(new JsonObject
     {
-        ["eventId"] = Guid.NewGuid().ToString("D"), ["assetId"] = asset["assetId"]?.DeepClone(), ["eventType"] = title, ["sourceType"] = "Asset", ["occurredAt"] = DateTimeOffset.UtcNow.ToString("O"),
+        ["eventId"] = Guid.NewGuid().ToString("D"), ["assetId"] = asset["assetId"]?.DeepClone(), ["eventType"] = title switch
+        {
+            "Standort geändert" => "Location", "Eigentümer geändert" => "Ownership", "Ortswehr geändert" => "Organization",
+            "Stammdaten geändert" => "MasterData", _ when title.StartsWith("Identifier") => "Identifier", _ => "Lifecycle",
+        }, ["sourceType"] = "Asset", ["occurredAt"] = DateTimeOffset.UtcNow.ToString("O"),
         ["actorDisplay"] = "", ["title"] = title, ["summary"] = $"{Json.Text(asset["inventoryNumber"])} · {Json.Text(asset["locationName"])}", ["reason"] = reason,
     });
 
-    /// <summary>One page of the entries of <paramref name="route"/> naming the record, newest first.</summary>
+    /// <summary>One page of the entries of <paramref name="route"/> naming the record (of the type asked for), newest first.</summary>
     private static IResult Timeline(ServerState state, string route, string idField, Guid id, IQueryCollection query)
     {
         List<JsonObject> entries;
         lock (state.Gate)
             entries = state.Collection($"{Inventory}/{route}").Where(m => Json.Text(m[idField]) == id.ToString("D"))
+                .Where(m => query["type"].ToString() is not { Length: > 0 } type || Json.Text(m["eventType"]) == type)
                 .OrderByDescending(m => Json.Text(m["occurredAt"]), StringComparer.Ordinal).Select(m => (JsonObject)m.DeepClone()).ToList();
         int offset = int.TryParse(query["offset"], out var o) ? o : 0, limit = int.TryParse(query["limit"], out var l) ? l : 25;
         return Results.Json(new JsonObject
@@ -192,7 +316,8 @@ public static class InventoryRoutes
     /// <summary>
     /// Receipts add a positive quantity, issues take one off (never more than is there), an
     /// adjustment adds its signed delta (not zero, with a reason, never below zero); the movement is
-    /// kept with the quantity it leaves.
+    /// kept with the quantity it leaves. A correlation id already booked is not booked again (the same
+    /// request repeated), unless it came with other values (409 idempotency_conflict).
     /// </summary>
     private static IResult Book(ServerState state, Guid id, JsonObject body, int sign, string title, string actor)
     {
@@ -203,6 +328,10 @@ public static class InventoryRoutes
             var delta = sign == 0 ? Number(body["quantityDelta"]) : sign * Number(body["quantity"]);
             if (sign != 0 && delta * sign <= 0 || sign == 0 && (delta == 0 || string.IsNullOrWhiteSpace(Json.Text(body["reason"]))))
                 return Results.Json(new { reasonCode = "invalid_quantity" }, statusCode: 400);
+            var movements = state.Collection($"{Inventory}/stock-movements");
+            if (Json.Text(body["correlationId"]) is { Length: > 0 } correlation && movements.FirstOrDefault(m => Json.Text(m["correlationId"]) == correlation) is { } earlier)
+                return Json.Text(earlier["stockId"]) == id.ToString("D") && Number(earlier["delta"]) == delta
+                    ? Results.NoContent() : Results.Json(new { reasonCode = "idempotency_conflict" }, statusCode: 409);
             var quantity = Number(stock["quantity"]) + delta;
             if (quantity < 0) return Results.Json(new { reasonCode = "insufficient_stock" }, statusCode: 409);
             var now = DateTimeOffset.UtcNow.ToString("O");
@@ -210,7 +339,7 @@ public static class InventoryRoutes
             stock["updatedAt"] = now;
             if (sign > 0) stock["lastReceiptAt"] = now;
             if (sign < 0) stock["lastIssueAt"] = now;
-            state.Collection($"{Inventory}/stock-movements").Add(new JsonObject
+            movements.Add(new JsonObject
             {
                 ["eventId"] = Guid.NewGuid().ToString("D"), ["stockId"] = id.ToString("D"), ["eventType"] = title, ["sourceType"] = "Stock", ["occurredAt"] = now,
                 ["actorDisplay"] = actor, ["title"] = title, ["summary"] = Json.Text(stock["articleName"]) ?? "", ["reason"] = body["reason"]?.DeepClone(),
