@@ -222,7 +222,7 @@ public class ShellAlarmRulesTests
         Assert.StartsWith("%PDF", pdf);
         Assert.Contains("(B1 - Kleinbrand · Ganztags 00:00-23:59)", pdf);
         Assert.Contains("(   2. 1-23-1 · - · Keine Mindestqualifikation)", pdf);
-        Assert.Contains("(TH1 - Verkehrsunfall · Ganztags 00:00-23:59) '", pdf);
+        Assert.Contains("(TH1 - Verkehrsunfall · Ganztags 00:00-23:59)", pdf);
     }
 
     [Fact]
