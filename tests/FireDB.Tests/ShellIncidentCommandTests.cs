@@ -230,7 +230,7 @@ public class ShellIncidentCommandTests
     }
 
     // Messages: the FELIS instance is registered, a message goes to one FireBuddy device (refused
-    // without a recipient) and one to all; an incoming message is acknowledged with a reply.
+    // without a recipient) and one to all with a photo; an incoming message is acknowledged with a reply.
     [Fact]
     public async Task MessagesAreSentAndAcknowledged()
     {
@@ -241,6 +241,9 @@ public class ShellIncidentCommandTests
         shell.Run("click FELIS registrieren", "ELW 1");
         Assert.Contains("Bitte Empfaenger auswaehlen.", shell.Run("type Nachricht eingeben Lage melden", "click Senden"));
         Assert.Contains("Label: Lage melden", shell.Run("pick Picker 1-46-1 (FB-1)", "click Senden"));
+        var photo = Path.Combine(Directory.CreateTempSubdirectory().FullName, "lage.jpg");
+        File.WriteAllBytes(photo, [0xFF, 0xD8, 0xFF, 0xD9]);
+        Assert.Contains("lage.jpg", shell.Run("click Foto auswaehlen", photo));
         var page = shell.Run("type Nachricht eingeben Wasser marsch", "click Senden an Alle");
         Assert.Contains("Label: 2 Nachrichten geladen.", page);
         Assert.Contains("Label: Wasser marsch", page);
@@ -249,6 +252,7 @@ public class ShellIncidentCommandTests
         Assert.Equal(["Lage melden|ELW 1|firebuddy:FB-1", "Wasser marsch|ELW 1|firebuddy:FB-2,firebuddy:FB-1"],
             sent.Select(m => $"{m["bodyText"]}|{m["senderDisplayName"]}|{string.Join(",", m["recipients"]!.AsArray().Select(x => (string?)x!["recipientParticipantId"]))}"));
 
+        Assert.Equal("lage.jpg|4", $"{sent[1]["attachments"]![0]!["originalFilename"]}|{sent[1]["attachments"]![0]!["sizeBytes"]}");
         var felis = (string)sent[0]["senderParticipantId"]!;
         lock (shell.Server.State.Gate) shell.Server.State.Collection("platform/messages").Add(new JsonObject
         {
