@@ -152,9 +152,9 @@ public class ShellIncidentCommandTests
         Assert.DoesNotContain("Anna Meier", page);
         page = shell.Run("type Suche ab 3 Zeichen: Name, Funktion, Organisation, Kontakt... ordnungs", "select List 0");
         Assert.Contains("Label: Telefon Arbeit: 030 1234", page);
-        Assert.Contains("Label: Keine aktive Telefon-Schnittstelle konfiguriert.", shell.Run("click call_icon.png"));
+        Assert.Contains("Label: Keine aktive Telefon-Schnittstelle konfiguriert.", shell.Run("click call_icon.png #1"));
         Add(shell, "telefonie/devices", new JsonObject { ["name"] = "Wache", ["adapter_key"] = "sip_uri", ["ist_aktiv"] = true });
-        Assert.Contains("Nummer: +49301234 ueber Wache", shell.Run("click call_icon.png"));
+        Assert.Contains("Nummer: +49301234 ueber Wache", shell.Run("click call_icon.png #1"));
     }
 
     // Recordings: with no incident open there are none to show; the open incident's recordings,
