@@ -50,6 +50,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapAlarmRules(state);
         api.MapIncidentCommand(state);
         api.MapAdministration(state);
+        api.MapOrderTemplates(state);
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);
         app.MapGroup("").RequireHost($"*:{mailPort}").MapMail(state);

@@ -312,4 +312,30 @@ public class ShellDutiesTests
         Assert.DoesNotContain("Kita Regenbogen", page);
         Assert.Empty(events);
     }
+
+    // Dokumente Orga "PIM-Bestellvorlagen": the legal entities load, a file that is no DOCX is refused by the server, two DOCX
+    // versions are uploaded for the first legal entity (picked at load) and the newest is the active one.
+    [Fact]
+    public async Task OrderTemplatesOfALegalEntityAreUploadedAndTheNewestIsActive()
+    {
+        await using var shell = await Shell.StartAsync();
+        var entity = Guid.NewGuid().ToString("D");
+        shell.Server.State.Collection("api/v1/procurement/legal-entities").AddRange([
+            new JsonObject { ["id"] = entity, ["name"] = "Stadt Nord" }, new JsonObject { ["id"] = Guid.NewGuid().ToString("D"), ["name"] = "Stadt Süd" }]);
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var (fake, docx) = (Path.Combine(folder, "falsch.docx"), Path.Combine(folder, "bestellung.docx"));
+        File.WriteAllText(fake, "kein zip");
+        using (var doc = WordprocessingDocument.Create(docx, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+            doc.AddMainDocumentPart().Document = new(new W.Body(new W.Paragraph(new W.Run(new W.Text("Bestellung")))));
+
+        var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click Dokumente Orga", "click Bestellvorlage prüfen"]);
+        Assert.Contains("Keine Bestellvorlage eingerichtet.", page);
+        Assert.Contains("The FireDB API returned status code 400", shell.Run("click Neue DOCX-Version hochladen", fake));
+        var versions = shell.Server.State.Collection("api/v1/procurement/document-templates/order");
+        Assert.Empty(versions);
+        page = shell.Run("OK", "click Neue DOCX-Version hochladen", docx, "OK", "click Neue DOCX-Version hochladen", docx, "OK", "click Bestellvorlage prüfen");
+        Assert.Contains("Aktiv: Version 2 · Sicherheitsprüfung Clean", page);
+        Assert.Equal(["false", "true"], versions.Select(v => v["active"]!.ToJsonString()));
+        Assert.All(versions, v => Assert.Equal(entity, Json.Text(v["legalEntityId"])));
+    }
 }

@@ -1,0 +1,70 @@
+// Stand-in for the FireDB server: the PIM order templates of Admin "Dokumente Orga": a legal entity's
+// uploaded DOCX versions (a zip without macros; another file refused), numbered per legal entity, the
+// newest the active one, and their list filtered by legal entity.
+using System.IO.Compression;
+using System.Text.Json.Nodes;
+
+namespace FireDB.Server;
+
+public static class OrderTemplateRoutes
+{
+    private const string Templates = "api/v1/procurement/document-templates/order";
+
+    public static void MapOrderTemplates(this IEndpointRouteBuilder api, ServerState state)
+    {
+        api.MapGet($"/{Templates}", (string? legalEntityId) =>
+        {
+            lock (state.Gate)
+            {
+                var items = state.Collection(Templates).Where(t => legalEntityId is null || Json.Text(t["legalEntityId"]) == legalEntityId)
+                    .OrderByDescending(t => t["version"]!.GetValue<int>()).Select(t => Without(t, "content")).ToArray();
+                return Results.Json(new JsonObject { ["items"] = new JsonArray(items), ["total"] = items.Length });
+            }
+        });
+        api.MapPost($"/{Templates}/upload", async (HttpRequest r) =>
+        {
+            var form = await r.ReadFormAsync();
+            var entity = form["legalEntityId"].ToString();
+            if (form.Files["file"] is not { } file) return Results.BadRequest(new { message = "Keine Datei übermittelt." });
+            using var memory = new MemoryStream();
+            await file.CopyToAsync(memory);
+            if (!IsDocxWithoutMacros(memory)) return Results.BadRequest(new { message = "Nur DOCX-Dateien ohne Makros sind zulässig." });
+            lock (state.Gate)
+            {
+                if (!state.Collection("api/v1/procurement/legal-entities").Any(e => Json.Text(e["id"]) == entity)) return Results.NotFound(new { message = "Rechtsträger unbekannt." });
+                var versions = state.Collection(Templates).Where(t => Json.Text(t["legalEntityId"]) == entity).ToList();
+                foreach (var old in versions) old["active"] = false;
+                var version = new JsonObject
+                {
+                    ["templateId"] = versions.Select(v => Json.Text(v["templateId"])).FirstOrDefault() ?? Guid.NewGuid().ToString("D"),
+                    ["templateVersionId"] = Guid.NewGuid().ToString("D"), ["purpose"] = "Order", ["legalEntityId"] = entity,
+                    ["installationDefault"] = form["installationDefault"].ToString() == "true", ["organizationScopeType"] = "LegalEntity", ["organizationScopeReference"] = entity,
+                    ["version"] = versions.Count + 1, ["active"] = true, ["contentHash"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(memory.ToArray())),
+                    ["scanStatus"] = "Clean", ["validation"] = new JsonObject { ["fileName"] = file.FileName }, ["createdAt"] = DateTimeOffset.UtcNow.ToString("O"),
+                    ["content"] = Convert.ToBase64String(memory.ToArray()),
+                };
+                state.Collection(Templates).Add(version);
+                return Results.Json(Without(version, "content"), statusCode: 201);
+            }
+        });
+    }
+
+    /// <summary>A zip (DOCX) holding no vbaProject part.</summary>
+    private static bool IsDocxWithoutMacros(MemoryStream memory)
+    {
+        try
+        {
+            memory.Position = 0;
+            using var zip = new ZipArchive(memory, ZipArchiveMode.Read, leaveOpen: true);
+            return zip.Entries.Any(e => e.FullName == "[Content_Types].xml") && !zip.Entries.Any(e => e.Name.StartsWith("vbaProject", StringComparison.OrdinalIgnoreCase));
+        }
+        catch (InvalidDataException) { return false; }
+    }
+
+    private static JsonNode Without(JsonNode node, string field)
+    {
+        var copy = node.DeepClone().AsObject();
+        copy.Remove(field);
+        return copy;
+    }
+}
