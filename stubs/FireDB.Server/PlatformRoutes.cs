@@ -267,25 +267,58 @@ public static class PlatformRoutes
         api.MapGet(Base + "/operations/production-access-candidate", () => Results.Json(new ProductionAccessCandidateDto("NotCreated", null, null, null, false)));
 
         // Readiness: each gate is computed from what is stored; the licence gate stays blocked (no licence is ever valid).
-        api.MapGet(Base + "/operations/production-readiness", () =>
+        // Configuration, owner decisions and operational deferrals are stored and bound to the candidates' revision and hash.
+        const string Ready = Base + "/operations/production-readiness";
+        api.MapGet(Ready, () => Results.Json(Readiness(state)));
+        api.MapPut(Ready + "/configuration", async (HttpRequest r) =>
         {
-            var settings = Settings(state);
-            bool backedUp;
-            RemoteOperationsEndpointDto? monitoring;
-            lock (state.Gate) (backedUp, monitoring) = (state.Collection(Base + "/operations/backup/restore-points").Count > 0, Endpoint(state, "monitoring"));
-            ProductionReadinessGateDto Gate(string key, string label, bool ready, string summary)
-                => new(key, label, "Operations", ready ? "TechnicallyReady" : "Blocked", summary, !ready, null);
-            var gates = new[]
+            if (Refusal(state, r) is { } refused) return refused;
+            var update = JsonNode.Parse(await new StreamReader(r.Body).ReadToEndAsync())!.AsObject();
+            lock (state.Gate)
             {
-                Gate("organization", "Organisation", !string.IsNullOrWhiteSpace(settings.General.OrganizationDisplayName), "Organisationsdaten hinterlegt"),
-                Gate("mail", "E-Mail", !string.IsNullOrWhiteSpace(settings.Mail.SmtpHost), "SMTP-Server hinterlegt"),
-                Gate("monitoring", "Monitoring", monitoring?.LastSuccessAtUtc is not null, "Monitoring-Host erreichbar"),
-                Gate("backup", "Backup", backedUp, "Restore-Punkt vorhanden"),
-                Gate("license", "Lizenz", false, "Keine gültige Lizenz installiert"),
-            };
-            var blocking = gates.Count(g => g.Blocking);
-            return Results.Json(new ProductionReadinessSummaryDto(blocking > 0 ? "Blocked" : "ReadyForOwnerDecision", "1.0.0", "Production", settings.SettingsRevision,
-                gates, [], blocking, 0, blocking == 0, false, false, [], []));
+                var config = ReadinessConfig(state);
+                if (Json.Text(update["expectedRevision"]) != Json.Text(config["revision"]))
+                    return Results.Json(new { detail = "Die Bereitschaftsdaten wurden zwischenzeitlich geändert. Bitte neu laden." }, statusCode: 409);
+                foreach (var (name, value) in update.ToList()) if (name != "expectedRevision") config[name] = value?.DeepClone();
+                config["revision"] = (long)config["revision"]! + 1;
+            }
+            return Results.Json(Readiness(state));
+        });
+        IResult Decide(HttpRequest r, string key, string status, string revision, string sha, string? owner, string comment)
+        {
+            lock (state.Gate)
+            {
+                if (!Readiness(state).Candidates.TryGetValue(key, out var candidate) || candidate.Revision != revision || candidate.Sha256 != sha)
+                    return Results.Json(new { detail = "Der Prüfinhalt hat sich geändert. Bitte neu laden." }, statusCode: 409);
+                var decisions = state.Collection(Ready + "/decisions");
+                var previous = decisions.FirstOrDefault(d => Json.Text(d["decisionKey"]) == key);
+                if (previous is not null) decisions.Remove(previous);
+                var name = ShellRoutes.DisplayName(ShellRoutes.CurrentUser(state, r)!);
+                decisions.Add(JsonSerializer.SerializeToNode(new ProductionReadinessDecisionDto(key, status, revision, sha, owner ?? name, name, DateTimeOffset.UtcNow,
+                    comment ?? "", (previous is null ? 0 : (long)previous["revision"]!) + 1), Web)!.AsObject());
+            }
+            return Results.Json(Readiness(state));
+        }
+        api.MapPost(Ready + "/decisions", async (HttpRequest r) => Refusal(state, r) ?? (await r.ReadFromJsonAsync<ProductionReadinessDecisionInputDto>(Web) is { } d
+            ? Decide(r, d.Key, d.Decision, d.CandidateRevision, d.CandidateSha256, null, d.Comment) : Results.BadRequest()));
+        api.MapPut(Ready + "/decisions/{key}", async (string key, HttpRequest r) => Refusal(state, r) ?? (await r.ReadFromJsonAsync<ProductionReadinessDecisionUpdateDto>(Web) is { } d
+            ? Decide(r, key, d.Status, d.CandidateRevision, d.CandidateSha256, d.OwnerRole, d.Comment) : Results.BadRequest()));
+        api.MapPut(Ready + "/operational-deferrals/{key}", async (string key, HttpRequest r) =>
+        {
+            if (Refusal(state, r) is { } refused) return refused;
+            var d = await r.ReadFromJsonAsync<OperationalDeferralUpdateDto>(Web);
+            lock (state.Gate)
+            {
+                var config = ReadinessConfig(state);
+                if (d is null || key is not ("Monitoring" or "Backup") || !Readiness(state).Candidates.TryGetValue(key, out var candidate)
+                    || candidate.Revision != d.CandidateRevision || candidate.Sha256 != d.CandidateSha256 || d.ExpectedStateRevision != (long)config["revision"]!)
+                    return Results.Json(new { detail = "Die Bereitschaftsdaten wurden zwischenzeitlich geändert. Bitte neu laden." }, statusCode: 409);
+                if (config["operationalDeferrals"] is not JsonObject deferrals) config["operationalDeferrals"] = deferrals = new JsonObject();
+                deferrals[key] = new JsonObject { ["accepted"] = d.Accepted, ["actorName"] = ShellRoutes.DisplayName(ShellRoutes.CurrentUser(state, r)!),
+                    ["decidedAtUtc"] = DateTimeOffset.UtcNow.ToString("O"), ["comment"] = d.Comment };
+                config["revision"] = (long)config["revision"]! + 1;
+            }
+            return Results.Json(Readiness(state));
         });
 
         // Licence: nothing installed is ever valid, so every install or change is refused.
@@ -295,6 +328,55 @@ public static class PlatformRoutes
         api.MapPut(Base + "/settings/license-key", () => RefuseLicence());
         api.MapDelete(Base + "/license", () => Results.Json(new { detail = "Es ist keine Lizenz installiert." }, statusCode: 404));
         api.MapDelete(Base + "/settings/license-key", () => Results.Json(new { detail = "Es ist kein Lizenzschlüssel hinterlegt." }, statusCode: 404));
+    }
+
+    private static JsonObject ReadinessConfig(ServerState state)
+    {
+        var stored = state.Collection(Base + "/operations/production-readiness/configuration");
+        if (stored.Count == 0) stored.Add(new JsonObject { ["revision"] = 0L });
+        return stored[0];
+    }
+
+    /// <summary>The gates follow the stored data; a deferral accepted for the current candidate turns a missing
+    /// monitoring or backup into "AcceptedDeferred" (no blocker); the candidates' hash binds decisions to their content.</summary>
+    private static ProductionReadinessSummaryDto Readiness(ServerState state)
+    {
+        var settings = Settings(state);
+        lock (state.Gate)
+        {
+            var config = ReadinessConfig(state);
+            var backups = state.Collection(Base + "/operations/backup/restore-points").Count;
+            var monitoring = Endpoint(state, "monitoring");
+            ProductionReadinessCandidateDto Candidate(object content)
+            {
+                var element = JsonSerializer.SerializeToElement(content, Web);
+                var sha = Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(element)));
+                return new(sha[..8], sha, element);
+            }
+            var candidates = new Dictionary<string, ProductionReadinessCandidateDto>
+            {
+                ["Regulatory"] = Candidate(new { primaryStateKey = Json.Text(config["primaryStateKey"]) }),
+                ["Monitoring"] = Candidate(new { host = monitoring?.Host, lastSuccessAtUtc = monitoring?.LastSuccessAtUtc }),
+                ["Backup"] = Candidate(new { restorePoints = backups, rpoMinutes = Json.Text(config["rpoMinutes"]), rtoHours = Json.Text(config["rtoHours"]) }),
+            };
+            bool Deferred(string key) => config["operationalDeferrals"]?[key]?["accepted"]?.GetValue<bool>() == true;
+            ProductionReadinessGateDto Gate(string key, string label, bool ready, string summary, bool deferred = false)
+                => new(key, label, "Operations", ready ? "TechnicallyReady" : deferred ? "AcceptedDeferred" : "Blocked", summary, !ready && !deferred, null);
+            var gates = new[]
+            {
+                Gate("organization", "Organisation", !string.IsNullOrWhiteSpace(settings.General.OrganizationDisplayName), "Organisationsdaten hinterlegt"),
+                Gate("mail", "E-Mail", !string.IsNullOrWhiteSpace(settings.Mail.SmtpHost), "SMTP-Server hinterlegt"),
+                Gate("monitoring", "Monitoring", monitoring?.LastSuccessAtUtc is not null, "Monitoring-Host erreichbar", Deferred("Monitoring")),
+                Gate("backup", "Backup", backups > 0, "Restore-Punkt vorhanden", Deferred("Backup")),
+                Gate("license", "Lizenz", false, "Keine gültige Lizenz installiert"),
+            };
+            var decisions = state.Collection(Base + "/operations/production-readiness/decisions").Select(d => d.Deserialize<ProductionReadinessDecisionDto>(Web)!).ToList();
+            var pending = decisions.Any(d => d.DecisionKey == "Regulatory" && d.Status == "OwnerApproved" && d.CandidateSha256 == candidates["Regulatory"].Sha256) ? 0 : 1;
+            var blocking = gates.Count(g => g.Blocking);
+            return new ProductionReadinessSummaryDto(blocking > 0 ? "Blocked" : "ReadyForOwnerDecision", "1.0.0", "Production", (long)config["revision"]!,
+                gates, decisions, blocking, pending, blocking == 0 && pending == 0, false, false,
+                config.Where(f => f.Key != "revision").ToDictionary(f => f.Key, f => JsonSerializer.SerializeToElement(f.Value, Web)), candidates);
+        }
     }
 
     /// <summary>401 without a session, 403 for a user who is no administrator, else null.</summary>

@@ -148,6 +148,23 @@ public class ShellPlatformTests
         Assert.Contains("Label: Operations · Lizenz\nLabel: Gesperrt", page);
     }
 
+    // Readiness: a deferral turns the monitoring gate from blocker to "deferred"; an owner decision (refused without a role) is stored and read back.
+    [Fact]
+    public async Task ReadinessDeferralAndDecisionAreStored()
+    {
+        await using var shell = await Shell.StartAsync();
+        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Readiness", "type DeferralCommentEditor Überwachung folgt", "click Monitoring: OnDeferCandidateClicked", "yes"]);
+        Assert.Contains("ReadinessOverallLabel: Blocked · 4 Blocker", page);
+        Assert.Contains("Label: Operations · Monitoring\nLabel: Bewusst zurückgestellt", page);
+        Assert.Equal("Überwachung folgt", shell.Server.State.Collection("/api/v1/platform/operations/production-readiness/configuration")[0]["operationalDeferrals"]!["Monitoring"]!["comment"]!.ToString());
+        page = shell.Run("click Regulatory: OnCandidateRemoveClicked");
+        Assert.Contains("StatusLabel: Bitte zuerst die verantwortliche Stelle oder Funktion eintragen.", page);
+        page = shell.Run("type DecisionOwnerRoleEntry Wehrleitung", "click Regulatory: OnCandidateRemoveClicked", "yes");
+        Assert.Contains("Label: Fachlich freigegeben durch", page);
+        var decision = Assert.Single(shell.Server.State.Collection("/api/v1/platform/operations/production-readiness/decisions"));
+        Assert.Equal(("OwnerApproved", "Wehrleitung"), (decision["status"]!.ToString(), decision["owner"]!.ToString()));
+    }
+
     // The start page's documentation shows the view's document; help in a view without one says which file it expects.
     [Fact]
     public async Task DocumentationAndHelpShowTheirContent()
