@@ -74,6 +74,10 @@ public class ShellShiftPlanningTests
             "click ShiftPlanning_Add", "Einzelschicht", "Frühdienst", "Tagdienst", "published", "12/14/2026 08:00", "yes"];
     }
 
+    // The planner opens on the current week (the calendar's time zone): the week of the shifts (14.12.) is that one or the next.
+    private static string WeekOfTheShifts(Shell shell) =>
+        shell.Host.Show() is var page && page.Contains("14. Dec – 20. Dec 2026") ? page : shell.Run("click ShiftPlanning_Next");
+
     [Fact]
     public async Task SingleShiftsAndASeriesAreCreatedAndOneOccurrenceIsChangedAndCancelled()
     {
@@ -81,7 +85,8 @@ public class ShellShiftPlanningTests
         shell.Run(WithShift(shell));
         var page = shell.Run("click ShiftPlanning_Add", "Wiederkehrende Schicht", "Wache", "Tagdienst", "12/14/2026", "18:00", "Wöchentlich", "Jeden Woche", "Di,Do", "Nach Anzahl", "4");
         Assert.Contains("Tue, 15.12.\n  Thu, 17.12.\n  Tue, 22.12.\n  Thu, 24.12.", page);
-        page = shell.Run("yes", "click ShiftPlanning_Next");
+        shell.Run("yes");
+        page = WeekOfTheShifts(shell);
         Assert.Contains("08:00–16:00 / Frühdienst / Tagdienst / Besetzung: 0/2 Slots · 2 offen · Unbesetzt", page);
         Assert.Contains("18:00–02:00 / Wache / Tagdienst / ↻ Wache", page);
         var shifts = Held(shell, "occurrences");
@@ -133,7 +138,8 @@ public class ShellShiftPlanningTests
         var page = shell.Run(WithShift(shell));
         Assert.Contains("Hinweise (1)", page);
         var shift = (string)Held(shell, "occurrences").Single()["occurrence_id"]!;
-        page = shell.Run("click ShiftPlanning_Next", $"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_Cancel", "yes");
+        WeekOfTheShifts(shell);
+        page = shell.Run($"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_Cancel", "yes");
         Assert.Contains("Hinweise (2)", page);
 
         var ids = Held(shell, "notifications").Select(n => (string)n["notification_id"]!).ToList();
@@ -234,7 +240,8 @@ public class ShellShiftPlanningTests
         await using var shell = await OpenAsync();
         shell.Run(WithShift(shell));
         var shift = Held(shell, "occurrences").Single();
-        var page = shell.Run("click ShiftPlanning_Next", $"click ShiftPlanning_Event_{shift["occurrence_id"]}");
+        WeekOfTheShifts(shell);
+        var page = shell.Run($"click ShiftPlanning_Event_{shift["occurrence_id"]}");
         lock (shell.Server.State.Gate) shift["version"] = 5;
         page = shell.Run("click ShiftPlanning_Edit", "Spätdienst", "Tagdienst", "published", "12/14/2026 10:00", "yes");
         Assert.Contains("== ALERT: Änderungskonflikt", page);
