@@ -65,6 +65,8 @@ public class ShellPlatformTests
         var logo = Path.Combine(Directory.CreateTempSubdirectory().FullName, "wappen.png");
         File.WriteAllBytes(logo, [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
         var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Branding", "click UploadLogoClicked", logo]);
+        for (int i = 0; i < 20 && !page.Contains("LogoMetadataLabel: wappen.png"); i++, await Task.Delay(200))   // the file is read off the UI thread
+            page = shell.Run("show");
         Assert.Contains("LogoMetadataLabel: wappen.png · image/png", page);
         page = shell.Run("click Mail", "click mailTestbutton_Clicked");
         Assert.Contains("MailTestStateLabel: Letzter Test", page);
