@@ -111,7 +111,7 @@ public static class BreathingProtectionRoutes
         {
             string[] columns = ["nutzung_pa_geraet_id", "created_at", "einsatznummer", "dienstnummer", "mitgliednachname", "mitgliedvorname", "pageraet_id", "pa_maske_id", "flaschen_id", "lungenautomat_id", "grundgeraet_id"];
             var rows = History(state, uses, r.Query).Select(o => columns.Select(c => o[c] is JsonValue v && v.TryGetValue<DateTime>(out var at) ? at.ToString("dd.MM.yyyy HH:mm") : Json.Text(o[c]) ?? ""));
-            return Results.File(Xlsx([columns, .. rows]), "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "nutzung_pa_geraet.xlsx");
+            return Results.File(Xlsx.Write([columns, .. rows]), "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "nutzung_pa_geraet.xlsx");
         });
     }
 
@@ -120,27 +120,4 @@ public static class BreathingProtectionRoutes
         Collections.List(state, uses, new QueryCollection(query.Where(q => q.Key != "limit").ToDictionary(q => q.Key, q => q.Value)))
             .OrderByDescending(o => o["created_at"]?.ToJsonString()).ThenByDescending(o => (int?)o["nutzung_pa_geraet_id"])
             .Take(int.TryParse(query["limit"], out var limit) ? limit : int.MaxValue);
-
-    /// <summary>A workbook of one sheet holding the rows as inline strings (the smallest valid SpreadsheetML package).</summary>
-    private static byte[] Xlsx(IEnumerable<IEnumerable<string>> rows)
-    {
-        string Part(string xml) => "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" + xml;
-        const string Rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships", Pkg = "http://schemas.openxmlformats.org/package/2006/relationships";
-        var sheet = string.Concat(rows.Select(row => "<row>" + string.Concat(row.Select(v => $"<c t=\"inlineStr\"><is><t>{System.Security.SecurityElement.Escape(v)}</t></is></c>")) + "</row>"));
-        var parts = new Dictionary<string, string>
-        {
-            ["[Content_Types].xml"] = Part("<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/>"
-                + "<Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/><Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\"/></Types>"),
-            ["_rels/.rels"] = Part($"<Relationships xmlns=\"{Pkg}\"><Relationship Id=\"rId1\" Type=\"{Rel}/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>"),
-            ["xl/workbook.xml"] = Part($"<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"{Rel}\"><sheets><sheet name=\"Nutzung\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>"),
-            ["xl/_rels/workbook.xml.rels"] = Part($"<Relationships xmlns=\"{Pkg}\"><Relationship Id=\"rId1\" Type=\"{Rel}/worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>"),
-            ["xl/worksheets/sheet1.xml"] = Part($"<worksheet xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><sheetData>{sheet}</sheetData></worksheet>"),
-        };
-        using var stream = new MemoryStream();
-        using (var zip = new System.IO.Compression.ZipArchive(stream, System.IO.Compression.ZipArchiveMode.Create))
-            foreach (var (name, xml) in parts)
-                using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
-                    writer.Write(xml);
-        return stream.ToArray();
-    }
 }

@@ -5,10 +5,8 @@
 // KoAtEx records exported (CSV or XLSX, one row each; per incident as a PDF) and deleted; the incidents' documentation
 // entries that devices write, listed per incident (filters, order, pages by cursor) and deleted
 // (kept with the deletion marked, as an audit trail).
-using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Xml.Linq;
 
 namespace FireDB.Server;
 
@@ -166,39 +164,10 @@ public static class IncidentRoutes
     public static IResult Export(string name, string? format, string[] columns, IEnumerable<string[]> rows)
     {
         if (format == "xlsx")
-            return Results.File(Xlsx([columns, .. rows]), "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", name + ".xlsx");
+            return Results.File(Xlsx.Write([columns, .. rows]), "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", name + ".xlsx");
         static string Quote(string v) => v.IndexOfAny([';', '"', '\n']) < 0 ? v : "\"" + v.Replace("\"", "\"\"") + "\"";
         var csv = string.Join("\n", new[] { columns }.Concat(rows).Select(r => string.Join(";", r.Select(Quote))));
         return Results.File(Encoding.UTF8.GetBytes(csv), "text/csv", name + ".csv");
-    }
-
-    /// <summary>A one-sheet workbook with the rows as inline strings, the first row the header.</summary>
-    public static byte[] Xlsx(IEnumerable<string[]> rows)
-    {
-        const string Rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
-        XNamespace ns = "http://schemas.openxmlformats.org/spreadsheetml/2006/main", ct = "http://schemas.openxmlformats.org/package/2006/content-types",
-            pr = "http://schemas.openxmlformats.org/package/2006/relationships";
-        XElement Rels(string type, string target) => new(pr + "Relationships", new XElement(pr + "Relationship", new XAttribute("Id", "rId1"), new XAttribute("Type", Rel + "/" + type), new XAttribute("Target", target)));
-        var parts = new Dictionary<string, XElement>
-        {
-            ["[Content_Types].xml"] = new(ct + "Types",
-                new XElement(ct + "Default", new XAttribute("Extension", "rels"), new XAttribute("ContentType", "application/vnd.openxmlformats-package.relationships+xml")),
-                new XElement(ct + "Default", new XAttribute("Extension", "xml"), new XAttribute("ContentType", "application/xml")),
-                new XElement(ct + "Override", new XAttribute("PartName", "/xl/workbook.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml")),
-                new XElement(ct + "Override", new XAttribute("PartName", "/xl/worksheets/sheet1.xml"), new XAttribute("ContentType", "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml"))),
-            ["_rels/.rels"] = Rels("officeDocument", "xl/workbook.xml"),
-            ["xl/_rels/workbook.xml.rels"] = Rels("worksheet", "worksheets/sheet1.xml"),
-            ["xl/workbook.xml"] = new(ns + "workbook", new XAttribute(XNamespace.Xmlns + "r", Rel),
-                new XElement(ns + "sheets", new XElement(ns + "sheet", new XAttribute("name", "Export"), new XAttribute("sheetId", 1), new XAttribute(XNamespace.Get(Rel) + "id", "rId1")))),
-            ["xl/worksheets/sheet1.xml"] = new(ns + "worksheet", new XElement(ns + "sheetData", rows.Select(r => new XElement(ns + "row",
-                r.Select(v => new XElement(ns + "c", new XAttribute("t", "inlineStr"), new XElement(ns + "is", new XElement(ns + "t", v)))))))),
-        };
-        using var buffer = new MemoryStream();
-        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create))
-            foreach (var (name, xml) in parts)
-                using (var entry = zip.CreateEntry(name).Open())
-                    xml.Save(entry);
-        return buffer.ToArray();
     }
 
     /// <summary>A one-page PDF with one line of text (Helvetica, Latin-1) each.</summary>

@@ -28,6 +28,9 @@ public static class Xlsx
         return buffer.ToArray();
     }
 
+    /// <summary>The rows as text cells, the first row the header.</summary>
+    public static byte[] Write(IEnumerable<IEnumerable<string>> rows) => Write([.. rows.Select(r => r.Select(v => (JsonNode?)JsonValue.Create(v)).ToList())]);
+
     private static XElement Cell(string reference, JsonNode? value) => value switch
     {
         null => new XElement(Main + "c", new XAttribute("r", reference)),
