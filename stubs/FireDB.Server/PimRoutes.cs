@@ -42,7 +42,7 @@ public static class PimRoutes
             return Results.Json(Children(all, null));
         });
 
-        api.MapGet($"/{Procurement}/cases/{{id:guid}}/process", (Guid id) => Resource(state, "cases", id) is { } c ? Results.Json(Process(state, c)) : Results.NotFound());
+        api.MapGet($"/{Procurement}/cases/{{id:guid}}/process", (Guid id) => Resource(state, "cases", id) is { } c ? Results.Json(PimPathRoutes.WithPath(state, c, Process(state, c))) : Results.NotFound());
         api.MapGet($"/{Procurement}/operational/catalog", () => Results.Json(Catalog(state)));
         api.MapPost($"/{Procurement}/operational/requirements", async (HttpRequest r) =>
             Results.Json(CreateRequirement(state, await Json.ReadObjectAsync(r), ShellRoutes.CurrentUser(state, r) is { } user ? ShellRoutes.DisplayName(user) : null), statusCode: 201));

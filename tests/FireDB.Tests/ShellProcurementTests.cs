@@ -333,4 +333,54 @@ public class ShellProcurementTests
         var rule = Held(shell, "api/v1/procurement/regulatory-rules");
         Assert.Equal(3, rule["fields"]!["values"]!["minimumBids"]!.GetValue<int>());
     }
+
+    private static JsonObject Rule(string key, string type, string summary, JsonObject values)
+    {
+        var rule = Resource("regulatory-rules", "RR-" + key, summary, "Draft", new JsonObject
+        {
+            ["stable_key"] = key, ["rule_type_key"] = type, ["authority_class"] = "Internal", ["scope_display_name"] = "Gesamte Installation", ["values"] = values, ["summary"] = summary,
+        });
+        rule["createdAt"] = "2026-03-01T10:00:00Z";
+        return rule;
+    }
+
+    // The case's rules are evaluated from its requirements' value; a value changed since then makes the
+    // evaluation stale and the path can't be confirmed until it is evaluated anew; the path the rules
+    // now permit (with its minimum bids) is recorded and the procurement is then authorized.
+    [Fact]
+    public async Task CaseRulesAreEvaluatedAndItsPathAndAuthorizationDecided()
+    {
+        await using var shell = await Shell.StartAsync();
+        var pump = Resource("cases", "BA-2026-003", "Tauchpumpen", "Active");
+        var requirement = Resource("requirements", "BD-2026-011", "Tauchpumpen", "Approved", new JsonObject { ["caseId"] = Json(pump, "resourceId"), ["estimated_gross_value"] = 800 });
+        Store(shell, "api/v1/procurement/cases", pump);
+        Store(shell, "api/v1/procurement/requirements", requirement);
+        Store(shell, "api/v1/procurement/regulatory-rules",
+            Rule("direkt-unter-1000", "ProcedureSelection", "Direktkauf unter 1000 EUR", new JsonObject { ["pathFamily"] = "Direct", ["comparison"] = "lt", ["amount"] = 1000 }),
+            Rule("anfrage-ab-1000", "ProcedureSelection", "Angebotsvergleich ab 1000 EUR", new JsonObject { ["pathFamily"] = "Rfq", ["minimumAmount"] = 1000 }),
+            Rule("drei-angebote", "MinimumBids", "Drei Angebote ab 1000 EUR", new JsonObject { ["minimumBids"] = 3, ["comparison"] = "gte", ["amount"] = 1000 }),
+            Rule("freigabe-ab-500", "ValueBasedApproval", "Freigabe ab 500 EUR", new JsonObject { ["comparison"] = "gte", ["amount"] = 500, ["roleId"] = "Wehrführung" }));
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Beschaffungsakten", "click BA-2026-003", "click Regelwerk auswerten");
+        Assert.Contains("Button: Beschaffungsweg festlegen", page);
+        lock (shell.Server.State.Gate) shell.Server.State.Collection("api/v1/procurement/requirements").Single()["fields"]!["estimated_gross_value"] = 1250;
+        page = shell.Run("click Beschaffungsweg festlegen");
+        Assert.Contains("Auswertung veraltet: Die Angaben des Vorgangs", page);
+        Assert.Contains("Direktbeschaffung", page);
+        page = shell.Run("click ProcurementRegulatoryEvaluate", "OK", "click Beschaffungsweg festlegen");
+        Assert.DoesNotContain("Direktbeschaffung", page);
+        Assert.Contains("Nächster Schritt: Angebotsanfrage vorbereiten · Mindestens 3 Angebote", page);
+
+        page = shell.Run("click ProcurementPathCandidate_anfrage-ab-1000", "click ProcurementPathConfirm");
+        Assert.Contains("Label: Angebotsanfrage / Angebotsvergleich", page);
+        page = shell.Run("click Beschaffung freigeben", "click ProcurementAuthorizationApproveFinal", "OK");
+        Assert.Contains("Label: Freigegeben", page);
+        lock (shell.Server.State.Gate)
+        {
+            Assert.Equal("Rfq", shell.Server.State.Collection("procurement-path-decisions").Single()["pathFamily"]!.GetValue<string>());
+            Assert.Equal("Rfq", shell.Server.State.Collection("api/v1/procurement/cases").Single()["fields"]!["procurement_path_family"]!.GetValue<string>());
+            Assert.Equal("Approved", shell.Server.State.Collection("procurement-authorization-decisions").Single()["decision"]!.GetValue<string>());
+        }
+    }
 }
