@@ -15,7 +15,7 @@ namespace FireDB.Server;
 public static class PimPathRoutes
 {
     private const string Procurement = "api/v1/procurement";
-    private const string Snapshots = "procurement-regulatory-snapshots", Decisions = "procurement-path-decisions", Authorizations = "procurement-authorization-decisions";
+    private const string Snapshots = "procurement-regulatory-snapshots", Decisions = "procurement-path-decisions", Authorizations = "procurement-authorization-decisions", Conflicts = "procurement-conflicts";
 
     public static void MapPimPath(this IEndpointRouteBuilder api, ServerState state)
     {
@@ -82,7 +82,18 @@ public static class PimPathRoutes
                 });
             return Results.Json(new { controlType = "ProcurementAuthorization", decision = Json.Text(body["decision"]), decisionIds = new[] { decisionId }, caseStatus = Json.Text(c["status"]) });
         });
+        // Whoever declares a conflict of interest for the case is no longer eligible to decide its authorization.
+        api.MapPost($"/{Procurement}/cases/{{id:guid}}/conflicts/self-declare", async (Guid id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            if (PimRoutes.Resource(state, "cases", id) is null || Identity(ShellRoutes.CurrentUser(state, r)) is not { } who) return Results.NotFound();
+            var conflict = new JsonObject { ["caseId"] = id.ToString("D"), ["identity"] = who, ["controlType"] = body["controlType"]?.DeepClone(), ["reason"] = body["reason"]?.DeepClone(), ["declaredAt"] = DateTimeOffset.UtcNow };
+            lock (state.Gate) state.Collection(Conflicts).Add(conflict);
+            return Results.Json(conflict.DeepClone());
+        });
     }
+
+    private static string? Identity(JsonObject? user) => user is null ? null : Json.Field(user, "username") ?? ShellRoutes.DisplayName(user);
 
     /// <summary>The case's process with what its path adds: the next path step, the evaluation in short and the recorded path.</summary>
     public static JsonObject WithPath(ServerState state, JsonObject c, JsonObject process)
@@ -102,8 +113,10 @@ public static class PimPathRoutes
             });
         process["regulatorySummary"] = new JsonObject
         {
-            ["regulatory_evaluation"] = blockers.Contains("regulatory_snapshot_missing") ? "Nicht ausgewertet" : blockers.Contains("regulatory_snapshot_stale") ? "Veraltet" : "Aktuell",
-            ["permitted_paths"] = readiness["candidatePaths"]!.AsArray().Count, ["procurement_authorization"] = authorization["status"]?.DeepClone(),
+            ["snapshotId"] = readiness["regulatorySnapshotId"]?.DeepClone(), ["profileName"] = "Regeln der Installation", ["evaluatedAt"] = readiness["evaluatedAt"]?.DeepClone(),
+            ["status"] = blockers.Contains("regulatory_snapshot_missing") ? "NotEvaluated" : blockers.Contains("regulatory_snapshot_stale") ? "Stale" : "Current",
+            ["appliedRules"] = new JsonArray(readiness["sources"]!.AsArray().Select(x => (JsonNode)new JsonObject { ["title"] = x?["title"]?.DeepClone(), ["code"] = x?["code"]?.DeepClone() }).ToArray()),
+            ["outputs"] = new JsonArray(), ["conflicts"] = new JsonArray(), ["procurementAuthorization"] = authorization["status"]?.DeepClone(),
         };
         process["pathDecision"] = readiness["currentDecision"]?.DeepClone();
         return process;
@@ -140,7 +153,9 @@ public static class PimPathRoutes
         var rules = current.Sources.Select(s => Json.Text(s?["ruleVersionId"])).ToHashSet();
         var approval = Rules(state, c, Amount(current.Facts["estimated_gross_value"]) ?? 0).Where(x => Json.Text(x["fields"]?["rule_type_key"]) == "ValueBasedApproval").ToList();
         var role = approval.Select(x => Json.Text(x["fields"]?["values"]?["roleId"]) ?? Json.Text(x["fields"]?["values"]?["approvalRoleId"]) ?? Json.Text(x["fields"]?["values"]?["requiredRoleId"])).FirstOrDefault();
-        bool eligible = user is not null && (ShellRoutes.IsAdmin(state, user) || string.Equals(ShellRoutes.RoleOf(state, user), role, StringComparison.OrdinalIgnoreCase));
+        bool conflict;
+        lock (state.Gate) conflict = state.Collection(Conflicts).Any(x => Json.Text(x["caseId"]) == id.ToString("D") && Json.Text(x["identity"]) == Identity(user));
+        bool eligible = user is not null && !conflict && (ShellRoutes.IsAdmin(state, user) || string.Equals(ShellRoutes.RoleOf(state, user), role, StringComparison.OrdinalIgnoreCase));
         var status = approval.Count == 0 ? "NotRequired" : Json.Text(authorized?["decision"]) ?? "Pending";
         return new JsonObject
         {
@@ -154,7 +169,7 @@ public static class PimPathRoutes
             ["procurementAuthorization"] = Control("ProcurementAuthorization", approval.Count > 0, status, eligible && decision is not null, role is null ? [] : [new JsonObject
             {
                 ["requirementKey"] = "procurement-authorization", ["controlType"] = "ProcurementAuthorization", ["mode"] = "Internal", ["requiredRoleId"] = role, ["requiredRoleDisplayName"] = role,
-                ["minimumApprovals"] = 1, ["currentActorEligible"] = eligible, ["approvalCount"] = authorized is null ? 0 : 1, ["satisfied"] = status == "Approved", ["status"] = status,
+                ["minimumApprovals"] = 1, ["currentActorEligible"] = eligible, ["currentActorConflict"] = conflict, ["approvalCount"] = authorized is null ? 0 : 1, ["satisfied"] = status == "Approved", ["status"] = status,
             }]),
             ["finance"] = Control("Finance", false, "NotRequired", false, []), ["exceptionApproval"] = Control("ExceptionApproval", false, "NotRequired", false, []),
         };
@@ -187,7 +202,7 @@ public static class PimPathRoutes
         JsonObject Source(JsonObject x) => new()
         {
             ["ruleVersionId"] = x["resourceId"]?.DeepClone(), ["title"] = x["title"]?.DeepClone(), ["authorityClass"] = x["fields"]?["authority_class"]?.DeepClone(),
-            ["effectiveFrom"] = x["createdAt"]?.DeepClone(), ["effectiveTo"] = null, ["sources"] = new JsonArray(),
+            ["effectiveFrom"] = x["createdAt"]?.DeepClone(), ["effectiveTo"] = null, ["sources"] = new JsonArray(), ["code"] = x["fields"]?["stable_key"]?.DeepClone(),
         };
         var candidates = rules.Where(x => Json.Text(x["fields"]?["rule_type_key"]) == "ProcedureSelection").Select(x =>
         {
