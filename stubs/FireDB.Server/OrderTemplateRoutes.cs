@@ -1,5 +1,5 @@
 // Stand-in for the FireDB server: the PIM order templates of Admin "Dokumente Orga": a legal entity's
-// uploaded DOCX versions (a zip without macros; another file refused), numbered per legal entity, the
+// uploaded DOCX versions (a zip without macros whose text holds a {{placeholder}}; another file refused), numbered per legal entity, the
 // newest the active one, and their list filtered by legal entity.
 using System.IO.Compression;
 using System.Text.Json.Nodes;
@@ -29,6 +29,8 @@ public static class OrderTemplateRoutes
             using var memory = new MemoryStream();
             await file.CopyToAsync(memory);
             if (!IsDocxWithoutMacros(memory)) return Results.BadRequest(new { message = "Nur DOCX-Dateien ohne Makros sind zulässig." });
+            var placeholders = PimOrderRoutes.Placeholders(memory.ToArray());
+            if (placeholders.Count == 0) return Results.BadRequest(new { reasonCode = "order_template_placeholders_missing" });
             lock (state.Gate)
             {
                 if (!state.Collection("api/v1/procurement/legal-entities").Any(e => Json.Text(e["id"]) == entity)) return Results.NotFound(new { message = "Rechtsträger unbekannt." });
@@ -40,7 +42,7 @@ public static class OrderTemplateRoutes
                     ["templateVersionId"] = Guid.NewGuid().ToString("D"), ["purpose"] = "Order", ["legalEntityId"] = entity,
                     ["installationDefault"] = form["installationDefault"].ToString() == "true", ["organizationScopeType"] = "LegalEntity", ["organizationScopeReference"] = entity,
                     ["version"] = versions.Count + 1, ["active"] = true, ["contentHash"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(memory.ToArray())),
-                    ["scanStatus"] = "Clean", ["validation"] = new JsonObject { ["fileName"] = file.FileName }, ["createdAt"] = DateTimeOffset.UtcNow.ToString("O"),
+                    ["scanStatus"] = "Clean", ["validation"] = new JsonObject { ["filename"] = file.FileName, ["placeholders"] = placeholders }, ["createdAt"] = DateTimeOffset.UtcNow.ToString("O"),
                     ["content"] = Convert.ToBase64String(memory.ToArray()),
                 };
                 state.Collection(Templates).Add(version);

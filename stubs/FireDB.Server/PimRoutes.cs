@@ -119,14 +119,6 @@ public static class PimRoutes
             return Results.Json(supplier.DeepClone(), statusCode: 201);
         });
         api.MapPost($"/{Procurement}/operational/orders", async (HttpRequest r) => Results.Json(CreateOrder(state, await Json.ReadObjectAsync(r)), statusCode: 201));
-        api.MapGet($"/{Procurement}/orders/{{id:guid}}/document-template-readiness", (Guid id) =>
-        {
-            lock (state.Gate)
-            {
-                var templates = state.Collection($"{Procurement}/document-templates/order").Count;
-                return Results.Json(new { ready = templates > 0, message = templates > 0 ? "Vorlage vorhanden." : "Keine Bestellvorlage hinterlegt.", templateVersion = templates > 0 ? templates : (int?)null, scope = (string?)null });
-            }
-        });
         api.MapPost($"/{Procurement}/operational/cases", async (HttpRequest r) => Results.Json(CreateCase(state, await Json.ReadObjectAsync(r)), statusCode: 201));
         api.MapPost($"/{Procurement}/operational/specifications", async (HttpRequest r) =>
             CreateSpecification(state, await Json.ReadObjectAsync(r), ShellRoutes.CurrentUser(state, r) is { } user ? ShellRoutes.DisplayName(user) : null));
@@ -444,7 +436,7 @@ public static class PimRoutes
     /// row_version_conflict) and its status one of <paramref name="from"/> (else 409 invalid_state);
     /// the row version goes up by one and the change is kept in the timeline.
     /// </summary>
-    private static IResult Change(ServerState state, string kind, Guid id, JsonObject body, string[]? from, Action<JsonObject> change)
+    internal static IResult Change(ServerState state, string kind, Guid id, JsonObject body, string[]? from, Action<JsonObject> change)
     {
         lock (state.Gate)
         {
@@ -523,7 +515,7 @@ public static class PimRoutes
                 ["stageKey"] = s.Key, ["labelKey"] = s.Key, ["status"] = s.first is null ? "NotStarted" : "Completed", ["blockingCount"] = 0, ["warningCount"] = 0,
                 ["primaryResource"] = s.first is null ? null : Link(s.first),
             }).ToArray()),
-            ["blockers"] = new JsonArray(), ["nextActions"] = new JsonArray(), ["relatedResources"] = new JsonArray(related.Select(o => (JsonNode)Link(o)).ToArray()),
+            ["blockers"] = new JsonArray(), ["nextActions"] = PimOrderRoutes.NextActions(c, related), ["pathDecision"] = PimOrderRoutes.PathDecision(c), ["relatedResources"] = new JsonArray(related.Select(o => (JsonNode)Link(o)).ToArray()),
             ["outcomeSummary"] = new JsonObject(), ["regulatorySummary"] = new JsonObject(), ["phase3Controls"] = new JsonObject(),
             ["documentGateSummary"] = new JsonObject(), ["completionReadiness"] = new JsonObject(), ["lastUpdated"] = DateTimeOffset.UtcNow,
         };

@@ -326,7 +326,7 @@ public class ShellDutiesTests
         var (fake, docx) = (Path.Combine(folder, "falsch.docx"), Path.Combine(folder, "bestellung.docx"));
         File.WriteAllText(fake, "kein zip");
         using (var doc = WordprocessingDocument.Create(docx, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
-            doc.AddMainDocumentPart().Document = new(new W.Body(new W.Paragraph(new W.Run(new W.Text("Bestellung")))));
+            doc.AddMainDocumentPart().Document = new(new W.Body(new W.Paragraph(new W.Run(new W.Text("Bestellung {{bestellnummer}}")))));
 
         var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click Dokumente Orga", "click Bestellvorlage prüfen"]);
         Assert.Contains("Keine Bestellvorlage eingerichtet.", page);

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 using Xunit;
 
 namespace FireDB.Tests;
@@ -332,5 +333,90 @@ public class ShellProcurementTests
         Assert.Contains("ALERT: Zwischenzeitliche Änderung", page);
         var rule = Held(shell, "api/v1/procurement/regulatory-rules");
         Assert.Equal(3, rule["fields"]!["values"]!["minimumBids"]!.GetValue<int>());
+    }
+
+    private static string Docx(string text)
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory("firedb-template-").FullName, "bestellung.docx");
+        using var doc = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Create(file, DocumentFormat.OpenXml.WordprocessingDocumentType.Document);
+        doc.AddMainDocumentPart().Document = new(new W.Body(text.Split('|').Select(t => new W.Paragraph(new W.Run(new W.Text(t)))).ToArray()));
+        return file;
+    }
+
+    // A case whose direct procurement path is decided prepares its order from the requirement's lines
+    // (a price each); the approved order's document is filled from the legal entity's order template,
+    // uploaded (one without placeholders refused) and mapped in the PIM window, and opens as a DOCX.
+    [Fact]
+    public async Task OrderIsPreparedFromACaseAndItsDocumentFilledFromTheTemplate()
+    {
+        await using var shell = await Shell.StartAsync();
+        var entity = Guid.NewGuid().ToString("D");
+        Store(shell, "api/v1/procurement/legal-entities", new JsonObject { ["id"] = entity, ["name"] = "Stadt Nord" });
+        Store(shell, "api/v1/procurement/suppliers", new JsonObject { ["id"] = Guid.NewGuid().ToString("D"), ["name"] = "Schlauchtechnik GmbH", ["legalEntityId"] = entity });
+        var hoses = Resource("cases", "BA-2026-004", "Schläuche B", "Active", new JsonObject
+        {
+            ["pathDecision"] = new JsonObject { ["pathDecisionId"] = Guid.NewGuid().ToString("D"), ["pathFamily"] = "Direct", ["status"] = "Confirmed", ["decidedAt"] = "2026-03-02T09:00:00Z" },
+        });
+        hoses["legalEntityId"] = entity;
+        var requirement = Resource("requirements", "BD-2026-004", "Schläuche B", "Approved", new JsonObject
+        {
+            ["caseId"] = Json(hoses, "resourceId"), ["lines"] = JsonNode.Parse("""
+                [{"requirementLineId":"6f1c1d52-0f7e-4a59-9d1e-3c4f5a6b7c81","description":"B-Schlauch 20 m","quantity":4,"unit":"Stück"},
+                 {"requirementLineId":"6f1c1d52-0f7e-4a59-9d1e-3c4f5a6b7c82","description":"Kupplung B","quantity":"8","unit":"Stück"}]
+                """),
+        });
+        requirement["legalEntityId"] = entity;
+        Store(shell, "api/v1/procurement/cases", hoses);
+        Store(shell, "api/v1/procurement/requirements", requirement);
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click >  Vorlagen", "click Upload", "click Neue Vorlage hochladen", Docx("Bestellung"));
+        Assert.Contains("Die DOCX-Datei enthält keine erkennbaren Platzhalter.", page);
+        shell.Run("OK", "click Neue Vorlage hochladen", Docx("Bestellung {{bestellnummer}} vom {{datum}}|An: {{lieferant}}|{{positionen}}|Summe: {{summe}}"), "click Mapping");
+        page = shell.Run("click Mapping bearbeiten", "Bestellung → Bestellnummer", "Bestellung → Bestelldatum", "Lieferant → Name", "Bestellung → Positionen", "Bestellung → Bruttosumme", "Aktivieren");
+        Assert.Contains("Label: Bestellung · Version 2\nLabel: Aktiv verwendete Version", page);
+
+        page = shell.Run("click Beschaffungsakten", "click BA-2026-004", "click Bestellung vorbereiten", "Weiter", "Schlauchtechnik GmbH", "89.50", "12", "Weiter", "Entwurf speichern");
+        Assert.Contains("Label: Bestellungen · Entwurf", page);
+        Assert.Contains("Label: 454.00", page);
+        Assert.Equal(Json(hoses, "resourceId"), Held(shell, "api/v1/procurement/orders")["fields"]!["caseId"]!.GetValue<string>());
+
+        page = shell.Run("click Einreichen", "Ausführen", "click Genehmigen", "Ausführen", "click Bestelldokument erstellen", "Erstellen", "OK", "click Bestelldokument anzeigen");
+        Assert.Contains("Button: E-Mail mit Bestelldokument", page);
+        var document = Held(shell, "api/v1/procurement/document-families");
+        var opened = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, $"{Json(document, "latestVersionId")}-Bestellung-BE-2026-001.docx");
+        using var docx = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(opened, false);
+        Assert.Equal($"Bestellung BE-2026-001 vom {DateTime.UtcNow:dd.MM.yyyy}|An: Schlauchtechnik GmbH|4 Stück B-Schlauch 20 m à 89.50 = 358.00 EUR8 Stück Kupplung B à 12.00 = 96.00 EUR|Summe: 454.00 EUR",
+            string.Join("|", docx.MainDocumentPart!.Document!.Body!.Elements<W.Paragraph>().Select(p => p.InnerText)));
+    }
+
+    // An approved order is placed only with its document, filled from its legal entity's template once
+    // that template's placeholders are mapped: an unmapped one (another entity's mapped one aside)
+    // refuses the placement with the server's reason and nothing is generated or placed.
+    [Fact]
+    public async Task OrderIsNotPlacedWithoutAMappedTemplateOfItsLegalEntity()
+    {
+        await using var shell = await Shell.StartAsync();
+        var entity = Guid.NewGuid().ToString("D");
+        var order = Resource("orders", "BE-2026-007", "Schlauchtechnik GmbH", "Approved", new JsonObject
+        {
+            ["lines"] = JsonNode.Parse("""[{"description":"B-Schlauch 20 m","quantity":4,"unit":"Stück","grossUnitPrice":89.5}]"""), ["supplier_display_name"] = "Schlauchtechnik GmbH",
+        });
+        order["legalEntityId"] = entity;
+        Store(shell, "api/v1/procurement/orders", order);
+        foreach (var (owner, mapping) in new[] { (entity, (JsonObject?)null), (Guid.NewGuid().ToString("D"), new JsonObject { ["bestellnummer"] = "order.number" }) })
+            Store(shell, "api/v1/procurement/document-templates/order", new JsonObject
+            {
+                ["templateVersionId"] = Guid.NewGuid().ToString("D"), ["legalEntityId"] = owner, ["version"] = 1, ["active"] = true, ["installationDefault"] = false,
+                ["validation"] = new JsonObject { ["placeholders"] = new JsonArray("bestellnummer") }, ["mapping"] = mapping, ["content"] = Convert.ToBase64String(File.ReadAllBytes(Docx("{{bestellnummer}}"))),
+            });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Bestellungen", "click BE-2026-007");
+        Assert.DoesNotContain("Bestelldokument erstellen", page);
+        page = shell.Run("click Bestellung auslösen");
+        Assert.Contains("ALERT: Bestellung noch nicht versandbereit\n  Die Platzhalter der Bestellvorlage sind noch nicht zugeordnet.", page);
+        lock (shell.Server.State.Gate) Assert.Empty(shell.Server.State.Collection("api/v1/procurement/document-families"));
+        Assert.Equal("Approved", Json(Held(shell, "api/v1/procurement/orders"), "status"));
     }
 }

@@ -226,7 +226,8 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
             // A missing requirement passes null detail to the order wizard rather than aborting.
             var detail = requirement is null ? null : await requirements.GetAsync(requirement.ResourceId, true);
             await ProcurementOperationalWizard.CreateOrderAsync(Owner(), operations, Navigation, detail);
-            await ReloadAsync();
+            // A created order opens in a new view; this one, replaced, must not set the workspace header again.
+            if (Parent is not null) await ReloadAsync();
         }
         else
         {
