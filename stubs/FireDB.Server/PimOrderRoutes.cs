@@ -70,6 +70,8 @@ public static partial class PimOrderRoutes
                 return Results.Json(new { ready, message, templateVersion = template?["version"]?.GetValue<int>(), scope = Json.Text(template?["organizationScopeType"]) });
             }
         });
+        // The DOCX-to-PDF converter of a preview is a renderer, not rebuilt here: the preview is refused with its reason.
+        api.MapGet($"/{Procurement}/orders/{{id:guid}}/document-preview", () => Results.Json(new { reasonCode = "order_template_pdf_converter_unavailable" }, statusCode: 503));
         api.MapPost($"/{Procurement}/orders/{{id:guid}}/documents", (Guid id, HttpRequest r) => Generate(state, id, r.Headers["Idempotency-Key"].ToString()));
     }
 
