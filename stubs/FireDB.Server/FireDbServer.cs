@@ -52,6 +52,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapAdministration(state);
         api.MapOrderTemplates(state);
         api.MapPimPath(state);
+        api.MapPimOrders(state);
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);
         app.MapGroup("").RequireHost($"*:{mailPort}").MapMail(state);

@@ -15,7 +15,8 @@ namespace FireDB.Server;
 public static class PimPathRoutes
 {
     private const string Procurement = "api/v1/procurement";
-    private const string Snapshots = "procurement-regulatory-snapshots", Decisions = "procurement-path-decisions", Authorizations = "procurement-authorization-decisions", Conflicts = "procurement-conflicts";
+    public const string Decisions = "procurement-path-decisions";
+    private const string Snapshots = "procurement-regulatory-snapshots", Authorizations = "procurement-authorization-decisions", Conflicts = "procurement-conflicts";
 
     public static void MapPimPath(this IEndpointRouteBuilder api, ServerState state)
     {
