@@ -9,6 +9,10 @@ public class ShellShiftPlanningTests
 {
     private const string Sp = "api/v1/shiftplanning/";
 
+    // The shifts' Monday: the next one after today; every date typed and expected is formatted from it (Utc: a local time of the calendar's zone in UTC).
+    private static readonly DateTime Monday = DateOnly.FromDateTime(DateTime.Today.AddDays(7 - ((int)DateTime.Today.DayOfWeek + 6) % 7)).ToDateTime(TimeOnly.MinValue);
+    private static string Utc(DateTime local) => TimeZoneInfo.ConvertTimeToUtc(local, TimeZoneInfo.FindSystemTimeZoneById("Europe/Berlin")).ToString("yyyy-MM-ddTHH:mm:ss+00:00");
+
     /// <summary>The server holds two stations; the admin logs in and opens the Schichtplan tile.</summary>
     private static async Task<Shell> OpenAsync()
     {
@@ -63,7 +67,7 @@ public class ShellShiftPlanningTests
         Assert.Equal([(1, "Plan Nord"), (2, "Plan Süd")], Held(shell, "calendars").Select(c => ((int)c["ortswehr_id"]!, (string)c["name"]!)));
     }
 
-    /// <summary>Set-up, a shift type requiring one of each role, back to the planner (reloaded), and one single shift on 14.12.2026 08:00.</summary>
+    /// <summary>Set-up, a shift type requiring one of each role, back to the planner (reloaded), and one single shift on the next Monday 08:00.</summary>
     private static string[] WithShift(Shell shell)
     {
         shell.Run(SetUp(shell));
@@ -71,42 +75,42 @@ public class ShellShiftPlanningTests
         return ["click ▤   Schichttypen", "click ShiftTypes_Create", "type ShiftTypes_Name Tagdienst", "type ShiftTypes_Code TD",
             $"type ShiftTypes_Requirement_{roles[0]} 1", $"type ShiftTypes_Requirement_{roles[1]} 1", "click ShiftTypes_Save",
             "click ▦   Hauptseite", "click ShiftPlanning_All",
-            "click ShiftPlanning_Add", "Einzelschicht", "Frühdienst", "Tagdienst", "published", "12/14/2026 08:00", "yes"];
+            "click ShiftPlanning_Add", "Einzelschicht", "Frühdienst", "Tagdienst", "published", $"{Monday:MM/dd/yyyy} 08:00", "yes"];
     }
 
-    // The planner opens on the current week (the calendar's time zone): the week of the shifts (14.12.) is that one or the next.
+    // The planner opens on the current week (the calendar's time zone): the week of the shifts (Monday) is that one or the next.
     private static string WeekOfTheShifts(Shell shell) =>
-        shell.Host.Show() is var page && page.Contains("14. Dec – 20. Dec 2026") ? page : shell.Run("click ShiftPlanning_Next");
+        shell.Host.Show() is var page && page.Contains($"{Monday:dd. MMM} – {Monday.AddDays(6):dd. MMM yyyy}") ? page : shell.Run("click ShiftPlanning_Next");
 
     [Fact]
     public async Task SingleShiftsAndASeriesAreCreatedAndOneOccurrenceIsChangedAndCancelled()
     {
         await using var shell = await OpenAsync();
         shell.Run(WithShift(shell));
-        var page = shell.Run("click ShiftPlanning_Add", "Wiederkehrende Schicht", "Wache", "Tagdienst", "12/14/2026", "18:00", "Wöchentlich", "Jeden Woche", "Di,Do", "Nach Anzahl", "4");
-        Assert.Contains("Tue, 15.12.\n  Thu, 17.12.\n  Tue, 22.12.\n  Thu, 24.12.", page);
+        var page = shell.Run("click ShiftPlanning_Add", "Wiederkehrende Schicht", "Wache", "Tagdienst", $"{Monday:MM/dd/yyyy}", "18:00", "Wöchentlich", "Jeden Woche", "Di,Do", "Nach Anzahl", "4");
+        Assert.Contains(string.Join("\n  ", new[] { 1, 3, 8, 10 }.Select(d => Monday.AddDays(d).ToString("ddd, dd.MM."))), page);
         shell.Run("yes");
         page = WeekOfTheShifts(shell);
         Assert.Contains("08:00–16:00 / Frühdienst / Tagdienst / Besetzung: 0/2 Slots · 2 offen · Unbesetzt", page);
         Assert.Contains("18:00–02:00 / Wache / Tagdienst / ↻ Wache", page);
         var shifts = Held(shell, "occurrences");
         Assert.Equal(5, shifts.Count);
-        Assert.Equal(["2026-12-14T07:00:00+00:00", "2026-12-15T17:00:00+00:00", "2026-12-17T17:00:00+00:00", "2026-12-22T17:00:00+00:00", "2026-12-24T17:00:00+00:00"],
+        Assert.Equal([Utc(Monday.AddHours(8)), .. new[] { 1, 3, 8, 10 }.Select(d => Utc(Monday.AddDays(d).AddHours(18)))],
             shifts.Select(o => ((DateTimeOffset)o["starts_at_utc"]!).ToString("yyyy-MM-ddTHH:mm:sszzz")));
 
         // One occurrence of the series is moved to 19:00, another is cancelled.
         var moved = (string)shifts[1]["occurrence_id"]!; var cancelled = (string)shifts[2]["occurrence_id"]!;
-        shell.Run($"click ShiftPlanning_Event_{moved}", "click ShiftPlanning_Edit", "Wache spät", "Tagdienst", "published", "12/15/2026 19:00", "yes");
+        shell.Run($"click ShiftPlanning_Event_{moved}", "click ShiftPlanning_Edit", "Wache spät", "Tagdienst", "published", $"{Monday.AddDays(1):MM/dd/yyyy} 19:00", "yes");
         page = shell.Run($"click ShiftPlanning_Event_{cancelled}", "click ShiftPlanning_Cancel", "yes");
         Assert.Contains("19:00–03:00 / Wache spät / Tagdienst / ↻ Wache", page);
         Assert.Contains("Status: cancelled", page);
         shifts = Held(shell, "occurrences");
-        Assert.Equal(("Wache spät", "2026-12-15T18:00:00+00:00", true), ((string)shifts[1]["title"]!, (string)shifts[1]["starts_at_utc"]!, (bool)shifts[1]["is_series_exception"]!));
+        Assert.Equal(("Wache spät", Utc(Monday.AddDays(1).AddHours(19)), true), ((string)shifts[1]["title"]!, (string)shifts[1]["starts_at_utc"]!, (bool)shifts[1]["is_series_exception"]!));
         Assert.Equal(["published", "published", "cancelled", "published", "published"], shifts.Select(o => (string?)o["status"]));
     }
 
-    private static string[] Availability(string day, string from, string to, string status) =>
-        ["click InternalAvailability_New", $"type Availability_StartDate {day}", $"type Availability_StartTime {from}", $"type Availability_EndDate {day}", $"type Availability_EndTime {to}",
+    private static string[] Availability(DateTime day, string from, string to, string status) =>
+        ["click InternalAvailability_New", $"type Availability_StartDate {day:yyyy-MM-dd}", $"type Availability_StartTime {from}", $"type Availability_EndDate {day:yyyy-MM-dd}", $"type Availability_EndTime {to}",
          $"pick Availability_Status {status}", "click InternalAvailability_Save"];
 
     [Fact]
@@ -114,20 +118,20 @@ public class ShellShiftPlanningTests
     {
         await using var shell = await OpenAsync();
         shell.Run("click ShiftPlanning_CreateCalendar", "Nord", "Plan Nord", "click ShiftPlanning_InternalAvailability");
-        var page = shell.Run([.. Availability("2026-12-14", "06:00", "12:00", "Nicht verfügbar"), "Speichern"]);
+        var page = shell.Run([.. Availability(Monday, "06:00", "12:00", "Nicht verfügbar"), "Speichern"]);
         Assert.Contains("0 Überschneidungen.", page);
-        page = shell.Run(["click InternalAvailability_List", .. Availability("2026-12-15", "08:00", "16:00", "Verfügbar"), "click InternalAvailability_List"]);
-        Assert.Contains("15.12.2026 08:00–15.12.2026 16:00", page);
+        page = shell.Run(["click InternalAvailability_List", .. Availability(Monday.AddDays(1), "08:00", "16:00", "Verfügbar"), "click InternalAvailability_List"]);
+        Assert.Contains($"{Monday.AddDays(1):dd.MM.yyyy} 08:00–{Monday.AddDays(1):dd.MM.yyyy} 16:00", page);
         var held = Held(shell, "availability");
         Assert.Equal(["unavailable", "available"], held.Select(a => (string?)a["status"]));
         Assert.All(held, a => Assert.Equal((string?)shell.Server.State.Admin!["mitglied_id"], (string?)a["member_id"]));
 
         // The planner's absences list shows both, marked as declared by the member; a service absence needs a member.
-        page = shell.Run("click InternalAvailability_Close", "click ShiftPlanning_Absences", "click InternalAvailability_Range", "type Availability_RangeStart 2026-12-01", "type Availability_RangeEnd 2026-12-31", "click InternalAvailability_ApplyRange");
-        Assert.Contains("14.12.2026 06:00–14.12.2026 12:00 · Intern nicht verfügbar · aktiv", page);
-        Assert.Contains("15.12.2026 08:00–15.12.2026 16:00", page);
+        page = shell.Run("click InternalAvailability_Close", "click ShiftPlanning_Absences", "click InternalAvailability_Range", $"type Availability_RangeStart {Monday.AddDays(-13):yyyy-MM-dd}", $"type Availability_RangeEnd {Monday.AddDays(17):yyyy-MM-dd}", "click InternalAvailability_ApplyRange");
+        Assert.Contains($"{Monday:dd.MM.yyyy} 06:00–{Monday:dd.MM.yyyy} 12:00 · Intern nicht verfügbar · aktiv", page);
+        Assert.Contains($"{Monday.AddDays(1):dd.MM.yyyy} 08:00–{Monday.AddDays(1):dd.MM.yyyy} 16:00", page);
         Assert.Contains("selbst erklärt", page);
-        Assert.Contains("Vorhandene Mitglied-ID eingeben.", shell.Run(Availability("2026-12-16", "08:00", "16:00", "Nicht verfügbar")));
+        Assert.Contains("Vorhandene Mitglied-ID eingeben.", shell.Run(Availability(Monday.AddDays(2), "08:00", "16:00", "Nicht verfügbar")));
         Assert.Equal(2, Held(shell, "availability").Count);
     }
 
@@ -152,16 +156,16 @@ public class ShellShiftPlanningTests
         Assert.Contains("Hinweise (0)", shell.Run("click ShiftNotifications_Close"));
     }
 
-    private static string[] Time(string day, string from, string to) =>
-        ["click TimeEvidence_New", $"type TimeEvidence_StartDate {day}", $"type TimeEvidence_StartTime {from}", $"type TimeEvidence_EndDate {day}", $"type TimeEvidence_EndTime {to}", "click TimeEvidence_Save"];
+    private static string[] Time(DateTime day, string from, string to) =>
+        ["click TimeEvidence_New", $"type TimeEvidence_StartDate {day:yyyy-MM-dd}", $"type TimeEvidence_StartTime {from}", $"type TimeEvidence_EndDate {day:yyyy-MM-dd}", $"type TimeEvidence_EndTime {to}", "click TimeEvidence_Save"];
 
     [Fact]
     public async Task TimeEntriesAreRecordedSubmittedApprovedAndExported()
     {
         await using var shell = await OpenAsync();
         shell.Run("click ShiftPlanning_CreateCalendar", "Nord", "Plan Nord", "click ShiftPlanning_TimeOwn");
-        shell.Run([.. Time("2026-12-10", "08:00", "12:30"), "click TimeEvidence_Submit", "yes", "click TimeEvidence_Back", .. Time("2026-12-11", "18:00", "20:00"), "click TimeEvidence_Submit", "yes"]);
-        Assert.Contains("Das Ende muss nach dem Beginn liegen.", shell.Run(["click TimeEvidence_Back", .. Time("2026-12-12", "10:00", "09:00")]));
+        shell.Run([.. Time(Monday.AddDays(-11), "08:00", "12:30"), "click TimeEvidence_Submit", "yes", "click TimeEvidence_Back", .. Time(Monday.AddDays(-10), "18:00", "20:00"), "click TimeEvidence_Submit", "yes"]);
+        Assert.Contains("Das Ende muss nach dem Beginn liegen.", shell.Run(["click TimeEvidence_Back", .. Time(Monday.AddDays(-9), "10:00", "09:00")]));
         var page = shell.Run("click TimeEvidence_Close", "Schließen");
         Assert.Contains("Dienstzeiten freigeben (2)", page);
         var entries = Held(shell, "time-entries").Select(e => (string)e["entry_id"]!).ToList();
@@ -179,7 +183,7 @@ public class ShellShiftPlanningTests
         var lines = File.ReadAllLines(csv);
         File.Delete(csv);
         Assert.Equal(3, lines.Length);
-        Assert.EndsWith(";standby;2026-12-10T07:00:00+00:00;2026-12-10T11:30:00+00:00;16200", lines[1]);
+        Assert.EndsWith($";standby;{Utc(Monday.AddDays(-11).AddHours(8))};{Utc(Monday.AddDays(-11).AddHours(12.5))};16200", lines[1]);
         Assert.EndsWith(";7200", lines[2]);
     }
 
@@ -243,7 +247,7 @@ public class ShellShiftPlanningTests
         WeekOfTheShifts(shell);
         var page = shell.Run($"click ShiftPlanning_Event_{shift["occurrence_id"]}");
         lock (shell.Server.State.Gate) shift["version"] = 5;
-        page = shell.Run("click ShiftPlanning_Edit", "Spätdienst", "Tagdienst", "published", "12/14/2026 10:00", "yes");
+        page = shell.Run("click ShiftPlanning_Edit", "Spätdienst", "Tagdienst", "published", $"{Monday:MM/dd/yyyy} 10:00", "yes");
         Assert.Contains("== ALERT: Änderungskonflikt", page);
         page = shell.Run("yes");
         Assert.Contains("10:00–18:00 / Spätdienst / Tagdienst", page);
