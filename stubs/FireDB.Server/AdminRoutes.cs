@@ -79,8 +79,6 @@ public static class AdminRoutes
             lock (state.Gate)
                 return Results.Json(new { count = state.Collection("api/v1/shiftplanning/notifications").Count(n => Json.Text(n["is_read"]) != "true") });
         });
-        // No exchanges are held here: each box's page is empty.
-        api.MapGet("/api/v1/shiftplanning/exchanges", (int? offset, int? limit) => Results.Json(new { total = 0, offset = offset ?? 0, limit = limit ?? 25, items = Array.Empty<object>() }));
     }
 
     /// <summary>Members counted by active flag (AKTIV) and station (ortswehr_id or ORTSWEHR, valid when an Ortswehr has that id or name).</summary>

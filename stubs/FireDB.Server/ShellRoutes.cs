@@ -179,6 +179,7 @@ public static class ShellRoutes
                     personalnummer = Json.Field(m, "PERS_NR"),
                     abteilung = Json.Field(m, "ABTEILUNG"),
                     dienstgrad = Json.Field(m, "DNST_GR"),
+                    ortswehr_id = int.TryParse(Json.Field(m, "ortswehr_id"), out var station) ? station : (int?)null,
                     aktiv = true,
                 }).ToList());
         });

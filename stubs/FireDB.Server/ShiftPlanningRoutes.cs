@@ -11,7 +11,8 @@ public static class ShiftPlanningRoutes
     private const string Base = "/api/v1/shiftplanning";
     private const string Calendars = "api/v1/shiftplanning/calendars", Types = "api/v1/shiftplanning/types", Roles = "api/v1/shiftplanning/assignment-roles",
         Occurrences = "api/v1/shiftplanning/occurrences", Assignments = "api/v1/shiftplanning/assignments", Changes = "api/v1/shiftplanning/changes", Series = "api/v1/shiftplanning/series", Availability = "api/v1/shiftplanning/availability", Notifications = "api/v1/shiftplanning/notifications", Times = "api/v1/shiftplanning/time-entries",
-        Sources = "api/v1/shiftplanning/integrations", Mappings = "api/v1/shiftplanning/integration-mappings";
+        Sources = "api/v1/shiftplanning/integrations", Mappings = "api/v1/shiftplanning/integration-mappings",
+        Positions = "api/v1/shiftplanning/positions", Profiles = "api/v1/shiftplanning/vehicle-profiles", Exchanges = "api/v1/shiftplanning/exchanges";
 
     public static void Map(IEndpointRouteBuilder api, ServerState state)
     {
@@ -30,11 +31,12 @@ public static class ShiftPlanningRoutes
         api.MapPut(Base + "/calendars/{id}", async (string id, HttpRequest r) => Write(state, Calendars, "calendar_id", id, r, await Json.ReadObjectAsync(r)));
         api.MapPost(Base + "/calendars/{id}/deactivate", (string id, HttpRequest r) => Write(state, Calendars, "calendar_id", id, r, new JsonObject { ["is_active"] = false }));
         MapCatalog(api, state, "types", Types, "shift_type_id");
-        api.MapGet(Base + "/calendars/{calendar}/planner", (string calendar, DateTimeOffset start, DateTimeOffset end, string? status, string? shift_type_id) =>
+        // The planner's window; the own plan holds only the shifts the caller is assigned to.
+        api.MapGet(Base + "/calendars/{calendar}/planner", (HttpRequest r, string calendar, DateTimeOffset start, DateTimeOffset end, string? status, string? shift_type_id, bool? own) =>
         {
             lock (state.Gate)
                 return Results.Json(state.Collection(Occurrences)
-                    .Where(o => Json.Text(o["calendar_id"]) == calendar && (DateTimeOffset)o["starts_at_utc"]! < end && (DateTimeOffset)o["ends_at_utc"]! > start)
+                    .Where(o => Json.Text(o["calendar_id"]) == calendar && (DateTimeOffset)o["starts_at_utc"]! < end && (DateTimeOffset)o["ends_at_utc"]! > start && (own != true || Own(state, o, Me(state, r)) is not null))
                     .Where(o => (status ?? Json.Text(o["status"])) == Json.Text(o["status"]) && (shift_type_id ?? Json.Text(o["shift_type_id"])) == Json.Text(o["shift_type_id"]))
                     .OrderBy(o => (DateTimeOffset)o["starts_at_utc"]!).Select(o => Summary(state, o)).ToList());
         });
@@ -46,7 +48,13 @@ public static class ShiftPlanningRoutes
             if (created is not IValueHttpResult { Value: JsonObject series }) return created;
             lock (state.Gate) return Results.Json(new { series, created = Generate(state, series), updated = 0, skipped = 0 }, statusCode: 201);
         });
-        api.MapGet(Base + "/occurrences/{id}", (string id) => { lock (state.Gate) return Find(state, Occurrences, "occurrence_id", id) is { } o ? Results.Json(Detail(state, o)) : Refuse(404, "not_found"); });
+        api.MapGet(Base + "/occurrences/{id}", (string id, HttpRequest r) => { lock (state.Gate) return Find(state, Occurrences, "occurrence_id", id) is { } o ? Results.Json(Detail(state, o, Me(state, r))) : Refuse(404, "not_found"); });
+        api.MapGet(Base + "/me/shifts", (HttpRequest r, DateTimeOffset start, DateTimeOffset end) =>
+        {
+            lock (state.Gate)
+                return Results.Json(state.Collection(Occurrences).Where(o => (DateTimeOffset)o["starts_at_utc"]! < end && (DateTimeOffset)o["ends_at_utc"]! > start && Own(state, o, Me(state, r)) is not null)
+                    .OrderBy(o => (DateTimeOffset)o["starts_at_utc"]!).Select(o => { var s = Summary(state, o); s["assignment"] = Own(state, o, Me(state, r))!.DeepClone(); s["assignment"]!["is_own"] = true; return s; }).ToList());
+        });
         api.MapPost(Base + "/occurrences", async (HttpRequest r) => Occurrence(state, Create(state, Occurrences, "occurrence_id", await Json.ReadObjectAsync(r), null)));
         // A changed occurrence of a series becomes its exception.
         api.MapPut(Base + "/occurrences/{id}", async (string id, HttpRequest r) =>
@@ -75,14 +83,16 @@ public static class ShiftPlanningRoutes
             }
         });
         MapIntegrations(api, state);
+        MapStaffing(api, state);
+        MapExchanges(api, state);
         MapFullscreenTheme(api, state);
         foreach (var own in new[] { false, true })
         {
             MapAvailability(api, state, own);
             MapTimes(api, state, own);
         }
-        // The approver's inboxes: no exchanges are held here; submitted time entries are counted.
-        api.MapGet(Base + "/inbox-counts", () => { lock (state.Gate) return Results.Json(new { exchange_approval = 0, availability_conflicts = 0, submitted_times = state.Collection(Times).Count(e => Json.Text(e["status"]) == "submitted") }); });
+        // The approver's inboxes: exchanges awaiting approval and submitted time entries are counted.
+        api.MapGet(Base + "/inbox-counts", () => { lock (state.Gate) return Results.Json(new { exchange_approval = state.Collection(Exchanges).Count(x => Json.Text(x["status"]) == "awaiting_approval"), availability_conflicts = 0, submitted_times = state.Collection(Times).Count(e => Json.Text(e["status"]) == "submitted") }); });
         api.MapPost(Base + "/time-entries/approve-batch", async (HttpRequest r) =>
         {
             var entries = (await Json.ReadObjectAsync(r))["entries"] as JsonArray ?? [];
@@ -102,6 +112,231 @@ public static class ShiftPlanningRoutes
             var lines = rows.Select(e => string.Join(';', Json.Text(e["entry_id"]), Json.Text(e["member_id"]), Json.Text(e["kind"]), Json.Text(e["actual_start_utc"]), Json.Text(e["actual_end_utc"]), Seconds(e)));
             return Results.Text(string.Join("\n", lines.Prepend("entry_id;member_id;kind;start_utc;end_utc;seconds")) + "\n", "text/csv");
         });
+    }
+
+    /// <summary>
+    /// Staffing: the vehicle functions (positions) and vehicle profiles (versioned catalogs), a vehicle slot's
+    /// candidates (the active members of the calendar's station with their availability in the window), the
+    /// qualification preview (no requirements are held here: every entry is not_configured) and the whole
+    /// staffing, written against the occurrence's version (If-Match), which then counts up.
+    /// </summary>
+    private static void MapStaffing(IEndpointRouteBuilder api, ServerState state)
+    {
+        foreach (var (path, route, idField) in new[] { ("positions", Positions, "position_id"), ("vehicle-profiles", Profiles, "profile_id") })
+        {
+            api.MapGet($"{Base}/{path}", () => Results.Json(Items(state, route, _ => true)));
+            api.MapPost($"{Base}/{path}", async (HttpRequest r) => Create(state, route, idField, await Json.ReadObjectAsync(r), null));
+            api.MapPut($"{Base}/{path}/{{id}}", async (string id, HttpRequest r) => Write(state, route, idField, id, r, await Json.ReadObjectAsync(r)));
+        }
+        api.MapGet(Base + "/occurrences/{id}/positions/{position}/candidates", (string id, string position, string? q, int? offset, Guid? vehicle_id, Guid? profile_id, int? profile_version, int? slot_number,
+            DateTimeOffset? participation_start_utc, DateTimeOffset? participation_end_utc) =>
+        {
+            lock (state.Gate)
+            {
+                if (Find(state, Occurrences, "occurrence_id", id) is not { } o) return Refuse(404, "not_found");
+                DateTimeOffset start = participation_start_utc ?? (DateTimeOffset)o["starts_at_utc"]!, end = participation_end_utc ?? (DateTimeOffset)o["ends_at_utc"]!;
+                var items = Members(state, o).Where(m => string.IsNullOrWhiteSpace(q) || ShellRoutes.DisplayName(m).Contains(q, StringComparison.CurrentCultureIgnoreCase))
+                    .Select(m => new { member_id = Json.Field(m, "mitglied_id"), display_name = ShellRoutes.DisplayName(m), status = "not_configured", groups = Array.Empty<object>(), internal_availability = Declared(state, Json.Field(m, "mitglied_id"), start, end) }).ToList();
+                return Results.Json(new
+                {
+                    occurrence_version = (int?)o["version"], total = items.Count, offset = offset ?? 0, limit = 25, items = items.Skip(offset ?? 0).Take(25), vehicle_id, profile_id, profile_version, slot_number,
+                    occurrence_id = id, evaluated_at = DateTimeOffset.UtcNow, participation_start_utc = start, participation_end_utc = end,
+                });
+            }
+        });
+        api.MapPost(Base + "/occurrences/{id}/qualification-preview", async (string id, HttpRequest r) =>
+        {
+            var writes = (await Json.ReadObjectAsync(r))["assignments"] as JsonArray ?? [];
+            lock (state.Gate)
+            {
+                if (Find(state, Occurrences, "occurrence_id", id) is not { } o) return Refuse(404, "not_found");
+                var items = writes.OfType<JsonObject>().Select(w => new JsonObject
+                {
+                    ["member_id"] = Json.Text(w["mitglied_id"]), ["position_id"] = Json.Text(w["position_id"]), ["vehicle_id"] = Json.Text(w["fahrzeug_id"]), ["slot_number"] = w["slot_number"]?.DeepClone(),
+                    ["assignment_role_id"] = Json.Text(w["assignment_role_id"]), ["status"] = "not_configured", ["quavivel_state"] = "not_configured",
+                    ["participation_start_utc"] = w["participation_start_utc"]?.DeepClone() ?? o["starts_at_utc"]!.DeepClone(), ["participation_end_utc"] = w["participation_end_utc"]?.DeepClone() ?? o["ends_at_utc"]!.DeepClone(),
+                }).ToList();
+                var fingerprint = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(writes.ToJsonString() + o["version"])));
+                return Results.Json(new { occurrence_version = (int?)o["version"], unknown_count = 0, items, qualification_fingerprint = fingerprint });
+            }
+        });
+        // The staffing replaces the occurrence's assignments: an unchanged entry keeps its assignment, the others are removed.
+        api.MapPut(Base + "/occurrences/{id}/staffing", async (string id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                if (Find(state, Occurrences, "occurrence_id", id) is not { } o) return Refuse(404, "not_found");
+                if (Stale(o, r)) return Refuse(409, "version_conflict");
+                var writes = (body["assignments"] as JsonArray ?? []).OfType<JsonObject>().ToList();
+                if (writes.Any(w => state.FindUserById(Json.Text(w["mitglied_id"])) is null)) return Refuse(422, "member_not_found");
+                static string Key(JsonObject a) => string.Join('|', new[] { "mitglied_id", "assignment_role_id", "fahrzeug_id", "position_id", "slot_number" }.Select(f => Json.Text(a[f])));
+                var held = state.Collection(Assignments).Where(a => Json.Text(a["occurrence_id"]) == id && Json.Text(a["status"]) == "assigned").ToList();
+                foreach (var a in held) a["status"] = "removed";
+                foreach (var w in writes)
+                {
+                    var member = state.FindUserById(Json.Text(w["mitglied_id"]))!;
+                    var assignment = held.FirstOrDefault(a => Key(a) == Key(w));
+                    if (assignment is null) state.Collection(Assignments).Add(assignment = new JsonObject { ["assignment_id"] = Guid.NewGuid().ToString("D"), ["occurrence_id"] = id, ["calendar_id"] = Json.Text(o["calendar_id"]), ["version"] = 0 });
+                    foreach (var f in new[] { "assignment_role_id", "fahrzeug_id", "position_id", "slot_number", "note" }) assignment[f] = w[f]?.DeepClone();
+                    assignment["mitglied_id"] = Json.Field(member, "mitglied_id"); assignment["member_display_name"] = ShellRoutes.DisplayName(member);
+                    assignment["role_display_name"] = Json.Text(Find(state, Roles, "assignment_role_id", Json.Text(w["assignment_role_id"]))?["display_name"]) ?? Json.Text(Find(state, Positions, "position_id", Json.Text(w["position_id"]))?["display_name"]) ?? "optional";
+                    assignment["vehicle_display_name"] = Json.Text(state.Collection("fahrzeug").FirstOrDefault(v => Json.Text(v["fahrzeug_id"]) == Json.Text(w["fahrzeug_id"]))?["kennung"]);
+                    assignment["participation_full_shift"] = w["participation_start_utc"] is null;
+                    assignment["participation_start_utc"] = w["participation_start_utc"]?.DeepClone() ?? o["starts_at_utc"]!.DeepClone();
+                    assignment["participation_end_utc"] = w["participation_end_utc"]?.DeepClone() ?? o["ends_at_utc"]!.DeepClone();
+                    assignment["status"] = "assigned"; assignment["version"] = (int?)assignment["version"] + 1;
+                }
+                o["vehicles"] = new JsonArray([.. (body["vehicles"] as JsonArray ?? []).OfType<JsonObject>().Select(v => Vehicle(state, o, v))]);
+                o["version"] = (int?)o["version"] + 1;
+                Changed(state, Assignments, o);
+                return Results.Json(Detail(state, o));
+            }
+        });
+    }
+
+    /// <summary>
+    /// Exchanges: a member offers the replacement of an own assigned shift (open to every member of the station, or
+    /// to one); another member accepts (awaiting approval); a planner approves, and the assignment passes to the
+    /// accepting member. Each step is taken with the request's version; the boxes list what concerns the caller.
+    /// </summary>
+    private static void MapExchanges(IEndpointRouteBuilder api, ServerState state)
+    {
+        api.MapGet(Base + "/exchanges", (HttpRequest r, string box, string? status, string? request_type, int? offset) =>
+        {
+            lock (state.Gate)
+            {
+                var me = Me(state, r);
+                var rows = state.Collection(Exchanges).Select(x => Exchange(state, x, r)).Where(x => box switch
+                {
+                    "mine" => (bool)x["is_mine"]!, "incoming" => Json.Text(x["target_member_id"]) == me,
+                    "open" => Json.Text(x["status"]) == "open" && x["target_member_id"] is null && !(bool)x["is_mine"]!,
+                    _ => Json.Text(x["status"]) == "awaiting_approval",
+                }).Where(x => (status ?? Json.Text(x["status"])) == Json.Text(x["status"]) && (request_type ?? Json.Text(x["request_type"])) == Json.Text(x["request_type"]));
+                return Page([.. rows], offset);
+            }
+        });
+        api.MapGet(Base + "/exchanges/{id}", (string id, HttpRequest r) => { lock (state.Gate) return Find(state, Exchanges, "request_id", id) is { } x ? Results.Json(Exchange(state, x, r)) : Refuse(404, "not_found"); });
+        // The members of the station who are not on the shift yet can take it over.
+        api.MapGet(Base + "/exchanges/options", (string source_assignment_id, int? offset) =>
+        {
+            lock (state.Gate)
+            {
+                if (Find(state, Assignments, "assignment_id", source_assignment_id) is not { } a || Find(state, Occurrences, "occurrence_id", Json.Text(a["occurrence_id"])) is not { } o) return Refuse(404, "not_found");
+                var taken = state.Collection(Assignments).Where(s => Json.Text(s["occurrence_id"]) == Json.Text(o["occurrence_id"]) && Json.Text(s["status"]) == "assigned").Select(s => Json.Text(s["mitglied_id"])).ToHashSet();
+                return Page([.. Members(state, o).Where(m => !taken.Contains(Json.Field(m, "mitglied_id"))).Select(m => (JsonNode)new JsonObject { ["member_id"] = Json.Field(m, "mitglied_id"), ["member_display_name"] = ShellRoutes.DisplayName(m) })], offset);
+            }
+        });
+        foreach (var preview in new[] { true, false })
+            api.MapPost(Base + "/exchanges" + (preview ? "/preview" : ""), async (HttpRequest r) =>
+            {
+                var body = await Json.ReadObjectAsync(r);
+                lock (state.Gate)
+                {
+                    var source = Find(state, Assignments, "assignment_id", Json.Text(body["source_assignment_id"]));
+                    if (source is null || Json.Text(source["status"]) != "assigned") return Refuse(404, "not_found");
+                    if (Json.Text(source["mitglied_id"]) != Me(state, r)) return Refuse(403, "not_own_assignment");
+                    if (body["coverage_end_utc"] is { } end && (DateTimeOffset)end <= (DateTimeOffset)body["coverage_start_utc"]!) return Refuse(422, "invalid_range");
+                    if (state.Collection(Exchanges).Any(x => Json.Text(x["source_assignment_id"]) == Json.Text(source["assignment_id"]) && Json.Text(x["status"]) is "open" or "awaiting_approval"))
+                        return Refuse(409, "exchange_already_open");
+                    var occurrence = Find(state, Occurrences, "occurrence_id", Json.Text(source["occurrence_id"]))!;
+                    body["status"] = "open"; body["version"] = 1; body["requester_id"] = Me(state, r); body["source_occurrence_id"] = Json.Text(occurrence["occurrence_id"]);
+                    body["calendar_id"] = Json.Text(occurrence["calendar_id"]); body["occurrence_id"] = Json.Text(occurrence["occurrence_id"]);
+                    body["created_at"] = DateTimeOffset.UtcNow; body["expires_at"] = occurrence["starts_at_utc"]!.DeepClone(); body["history"] = new JsonArray();
+                    if (!preview) { state.Collection(Exchanges).Add(body); Changed(state, Exchanges, body); }
+                    return Results.Json(Exchange(state, body, r), statusCode: preview ? 200 : 201);
+                }
+            });
+        api.MapPost(Base + "/exchanges/{id}/actions", async (string id, HttpRequest r) =>
+        {
+            var action = Json.Text((await Json.ReadObjectAsync(r))["action"]);
+            lock (state.Gate)
+            {
+                if (Find(state, Exchanges, "request_id", id) is not { } x) return Refuse(404, "not_found");
+                if (Stale(x, r)) return Refuse(409, "version_conflict");
+                var (view, me, status) = (Exchange(state, x, r), Me(state, r), Json.Text(x["status"]));
+                var planner = ShellRoutes.CurrentUser(state, r) is { } user && ShellRoutes.IsAdmin(state, user);
+                string? next = action switch
+                {
+                    "accept" when (bool)view["can_accept"]! => "awaiting_approval", "approve" when (bool)view["can_approve"]! => "completed",
+                    "withdraw" when (bool)view["is_mine"]! && status is "open" or "awaiting_approval" => "withdrawn",
+                    "decline" when status is "open" or "awaiting_approval" && me is not null && (Json.Text(x["target_member_id"]) == me || Json.Text(x["accepted_member_id"]) == me) => "rejected",
+                    "reject" when planner && status is "open" or "awaiting_approval" => "rejected", _ => null,
+                };
+                if (next is null) return Refuse(409, "invalid_transition");
+                if (action == "accept") x["accepted_member_id"] = me;
+                if (next == "completed" && Find(state, Assignments, "assignment_id", Json.Text(x["source_assignment_id"])) is { } assignment && state.FindUserById(Json.Text(x["accepted_member_id"])) is { } member)
+                {
+                    assignment["mitglied_id"] = Json.Field(member, "mitglied_id"); assignment["member_display_name"] = ShellRoutes.DisplayName(member);
+                    assignment["version"] = (int?)assignment["version"] + 1;
+                    var occurrence = Find(state, Occurrences, "occurrence_id", Json.Text(x["source_occurrence_id"]))!;
+                    occurrence["version"] = (int?)occurrence["version"] + 1;
+                    Changed(state, Assignments, occurrence);
+                }
+                ((JsonArray)x["history"]!).Add(new JsonObject { ["event_id"] = Guid.NewGuid().ToString("D"), ["event_type"] = action, ["occurred_at"] = DateTimeOffset.UtcNow, ["from_status"] = status, ["to_status"] = next, ["snapshot"] = view["snapshot"]!.DeepClone() });
+                x["status"] = next; x["version"] = (int?)x["version"] + 1;
+                Changed(state, Exchanges, x);
+                return Results.Json(Exchange(state, x, r));
+            }
+        });
+    }
+
+    private static string? Me(ServerState state, HttpRequest r) => Json.Field(ShellRoutes.CurrentUser(state, r), "mitglied_id");
+
+    /// <summary>A request as the caller sees it: whether it is theirs, what they may do, and the assignment before and after.</summary>
+    private static JsonObject Exchange(ServerState state, JsonObject stored, HttpRequest r)
+    {
+        var (x, me) = ((JsonObject)stored.DeepClone(), Me(state, r));
+        var planner = ShellRoutes.CurrentUser(state, r) is { } user && ShellRoutes.IsAdmin(state, user);
+        var status = Json.Text(x["status"]);
+        x["stored_status"] = status;
+        x["is_mine"] = Json.Text(x["requester_id"]) == me;
+        x["can_accept"] = status == "open" && me is not null && Json.Text(x["requester_id"]) != me && (x["target_member_id"] is null || Json.Text(x["target_member_id"]) == me);
+        x["can_approve"] = status == "awaiting_approval" && planner;
+        x["action_fingerprint"] = Json.Text(x["version"]);
+        var source = Find(state, Assignments, "assignment_id", Json.Text(x["source_assignment_id"]));
+        var occurrence = Find(state, Occurrences, "occurrence_id", Json.Text(x["source_occurrence_id"]));
+        JsonArray Slot(string? member) => source is null || state.FindUserById(member) is not { } m ? [] : [new JsonObject
+        {
+            ["assignment_id"] = Json.Text(source["assignment_id"]), ["occurrence_id"] = Json.Text(source["occurrence_id"]), ["member_id"] = member, ["member_display_name"] = ShellRoutes.DisplayName(m),
+            ["assignment_role_id"] = Json.Text(source["assignment_role_id"]), ["position_display_name"] = Json.Text(source["role_display_name"]), ["slot_number"] = source["slot_number"]?.DeepClone() ?? 1,
+            ["participation_start_utc"] = x["coverage_start_utc"]?.DeepClone() ?? source["participation_start_utc"]?.DeepClone(), ["participation_end_utc"] = x["coverage_end_utc"]?.DeepClone() ?? source["participation_end_utc"]?.DeepClone(),
+            ["participation_hidden"] = false, ["quavivel_state"] = "not_configured", ["vehicle_instruction_state"] = "not_configured", ["occurrence_title"] = Json.Text(occurrence?["title"]),
+        }];
+        x["snapshot"] = new JsonObject { ["current"] = Slot(Json.Text(x["requester_id"])), ["proposed"] = Slot(Json.Text(x["accepted_member_id"] ?? x["target_member_id"])) };
+        return x;
+    }
+
+    /// <summary>The active members of the occurrence's calendar's station.</summary>
+    private static IEnumerable<JsonObject> Members(ServerState state, JsonObject occurrence) =>
+        state.Collection("mitglied-quavivel").Where(m => Json.Field(m, "AKTIV") is not ("false" or "0")
+            && Json.Field(m, "ortswehr_id") == Json.Text(Find(state, Calendars, "calendar_id", Json.Text(occurrence["calendar_id"]))?["ortswehr_id"]));
+
+    /// <summary>A member's declared status for the window: unavailable when an active absence overlaps it, else available when one is declared.</summary>
+    private static string Declared(ServerState state, string? member, DateTimeOffset start, DateTimeOffset end) =>
+        state.Collection(Availability).Where(a => Json.Text(a["member_id"]) == member && Json.Text(a["is_active"]) == "true" && (DateTimeOffset)a["start_utc"]! < end && (DateTimeOffset)a["end_utc"]! > start)
+            .Select(a => Json.Text(a["status"])).OrderByDescending(s => s == "unavailable").FirstOrDefault() ?? "not_declared";
+
+    /// <summary>A staffed vehicle: its profile's slots, each filled when an assignment holds it.</summary>
+    private static JsonObject Vehicle(ServerState state, JsonObject occurrence, JsonObject write)
+    {
+        var profile = Find(state, Profiles, "profile_id", Json.Text(write["profile_id"]));
+        var slots = (profile?["requirements"] as JsonArray ?? []).OfType<JsonObject>().SelectMany(q => Enumerable.Range(1, (int?)q["required_count"] ?? 0).Select(n =>
+        {
+            var filled = state.Collection(Assignments).Any(a => Json.Text(a["occurrence_id"]) == Json.Text(occurrence["occurrence_id"]) && Json.Text(a["status"]) == "assigned"
+                && Json.Text(a["fahrzeug_id"]) == Json.Text(write["fahrzeug_id"]) && Json.Text(a["position_id"]) == Json.Text(q["position_id"]) && (int?)a["slot_number"] == n);
+            return (JsonNode)new JsonObject
+            {
+                ["slot_id"] = Guid.NewGuid().ToString("D"), ["position_id"] = Json.Text(q["position_id"]), ["display_name"] = Json.Text(Find(state, Positions, "position_id", Json.Text(q["position_id"]))?["display_name"]),
+                ["slot_number"] = n, ["sort_order"] = q["sort_order"]?.DeepClone(), ["is_filled"] = filled, ["temporal_state"] = filled ? "filled" : "unfilled",
+            };
+        })).ToList();
+        int required = slots.Count, full = slots.Count(x => (bool)x["is_filled"]!);
+        var vehicle = (JsonObject)write.DeepClone();
+        vehicle["vehicle_display_name"] = Json.Text(state.Collection("fahrzeug").FirstOrDefault(v => Json.Text(v["fahrzeug_id"]) == Json.Text(write["fahrzeug_id"]))?["kennung"]);
+        vehicle["staffing_state"] = profile is null ? "unconfigured" : full == required ? "complete" : full == 0 ? "unfilled" : "partial";
+        vehicle["required_slots"] = required; vehicle["filled_slots"] = full; vehicle["open_slots"] = required - full; vehicle["slots"] = new JsonArray([.. slots]);
+        return vehicle;
     }
 
     /// <summary>
@@ -136,7 +371,7 @@ public static class ShiftPlanningRoutes
             lock (state.Gate)
                 return Page([.. from a in state.Collection(Availability).Where(Mine(r))
                                 where Json.Text(a["is_active"]) == "true" && Json.Text(a["status"]) == "unavailable" && (DateTimeOffset)a["start_utc"]! < end && (DateTimeOffset)a["end_utc"]! > start
-                                from s in state.Collection(Assignments).Where(s => Json.Text(s["member_id"]) == Json.Text(a["member_id"]) && Json.Text(s["status"]) == "assigned")
+                                from s in state.Collection(Assignments).Where(s => Json.Text(s["mitglied_id"]) == Json.Text(a["member_id"]) && Json.Text(s["status"]) == "assigned")
                                 let o = Find(state, Occurrences, "occurrence_id", Json.Text(s["occurrence_id"]))
                                 where o is not null && (DateTimeOffset)o["starts_at_utc"]! < (DateTimeOffset)a["end_utc"]! && (DateTimeOffset)o["ends_at_utc"]! > (DateTimeOffset)a["start_utc"]!
                                 select (JsonNode)new JsonObject
@@ -406,14 +641,21 @@ public static class ShiftPlanningRoutes
         o["required_slots"] = requiredSlots;
         o["filled_slots"] = filled;
         o["open_slots"] = requiredSlots - filled;
+        o["exchange_counts"] = new JsonObject([.. state.Collection(Exchanges).Where(x => Json.Text(x["source_occurrence_id"]) == Json.Text(o["occurrence_id"])).GroupBy(x => Json.Text(x["status"])!)
+            .Select(g => KeyValuePair.Create(g.Key, (JsonNode?)g.Count()))]);
         o["staffing_state"] = requiredSlots == 0 ? "unconfigured" : assigned.Count > requiredSlots ? "overstaffed" : filled == requiredSlots ? "complete" : filled == 0 ? "unfilled" : "partial";
         return o;
     }
 
-    private static JsonObject Detail(ServerState state, JsonObject occurrence)
+    /// <summary>The caller's assignment to the occurrence, if any.</summary>
+    private static JsonObject? Own(ServerState state, JsonObject occurrence, string? me) =>
+        state.Collection(Assignments).FirstOrDefault(a => Json.Text(a["occurrence_id"]) == Json.Text(occurrence["occurrence_id"]) && Json.Text(a["status"]) == "assigned" && me is not null && Json.Text(a["mitglied_id"]) == me);
+
+    private static JsonObject Detail(ServerState state, JsonObject occurrence, string? me = null)
     {
         var o = Summary(state, occurrence);
-        o["assignments"] = new JsonArray([.. state.Collection(Assignments).Where(a => Json.Text(a["occurrence_id"]) == Json.Text(o["occurrence_id"]) && Json.Text(a["status"]) != "removed").Select(a => a.DeepClone())]);
+        o["assignments"] = new JsonArray([.. state.Collection(Assignments).Where(a => Json.Text(a["occurrence_id"]) == Json.Text(o["occurrence_id"]) && Json.Text(a["status"]) != "removed")
+            .Select(a => { var c = (JsonObject)a.DeepClone(); c["is_own"] = me is not null && Json.Text(a["mitglied_id"]) == me; return c; })]);
         o["assignment_roles"] = new JsonArray([.. state.Collection(Roles).Where(r => Json.Text(r["calendar_id"]) == Json.Text(o["calendar_id"])).Select(r => r.DeepClone())]);
         o["history"] ??= new JsonArray();
         return o;
@@ -474,7 +716,7 @@ public static class ShiftPlanningRoutes
     /// <summary>The hint a write leaves in the change feed: its calendar, its occurrence and the read models it touched.</summary>
     private static void Changed(ServerState state, string route, JsonObject o)
     {
-        string[] models = route == Occurrences || route == Assignments ? ["planner", "detail", "own_shifts", "staffing"] : route == Notifications ? ["notifications"] : ["catalog"];
+        string[] models = route == Occurrences || route == Assignments ? ["planner", "detail", "own_shifts", "staffing"] : route == Notifications ? ["notifications"] : route == Exchanges ? ["exchange_inbox", "detail"] : ["catalog"];
         var hint = new JsonObject
         {
             ["calendar_id"] = Json.Text(o["calendar_id"]),

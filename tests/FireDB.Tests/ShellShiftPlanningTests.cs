@@ -13,12 +13,16 @@ public class ShellShiftPlanningTests
     private static readonly DateTime Monday = DateOnly.FromDateTime(DateTime.Today.AddDays(7 - ((int)DateTime.Today.DayOfWeek + 6) % 7)).ToDateTime(TimeOnly.MinValue);
     private static string Utc(DateTime local) => TimeZoneInfo.ConvertTimeToUtc(local, TimeZoneInfo.FindSystemTimeZoneById("Europe/Berlin")).ToString("yyyy-MM-ddTHH:mm:ss+00:00");
 
-    /// <summary>The server holds two stations; the admin logs in and opens the Schichtplan tile.</summary>
+    private static readonly string Max = Guid.NewGuid().ToString("D"), Erika = Guid.NewGuid().ToString("D");
+
+    /// <summary>The server holds two stations and two members of Nord (max, erika; password pw); the admin logs in and opens the Schichtplan tile.</summary>
     private static async Task<Shell> OpenAsync()
     {
         var shell = await Shell.StartAsync();
         foreach (var name in new[] { "Nord", "Süd" })
             Collections.Create(shell.Server.State, Collections.Info("ortswehr"), new JsonObject { ["ortswehr_name"] = name });
+        foreach (var (id, user, first) in new[] { (Max, "max", "Max"), (Erika, "erika", "Erika") })
+            shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject { ["mitglied_id"] = id, ["APP_USERNAME"] = user, ["APP_PASSWORT"] = "pw", ["VORNAME"] = first, ["NACHNAME"] = "Muster", ["ortswehr_id"] = 1 });
         shell.Run([.. Shell.Login(), "click BtnAdmin", "click Schichtplan"]);
         return shell;
     }
@@ -252,6 +256,34 @@ public class ShellShiftPlanningTests
         page = shell.Run("yes");
         Assert.Contains("10:00–18:00 / Spätdienst / Tagdienst", page);
         Assert.Equal(("Spätdienst", 6), ((string)shift["title"]!, (int)shift["version"]!));
+    }
+
+    // Job 3: Max fills the Maschinist (the Gruppenführer stays open: the gap shows); reopened, Max is refused for
+    // the Maschinist again; a change made meanwhile makes the save stale, the planner reloads, keeps the draft and saves it.
+    [Fact]
+    public async Task MembersAreAssignedToTheShiftsRolesAgainstItsVersionAndTheGapsShow()
+    {
+        await using var shell = await OpenAsync();
+        shell.Run(WithShift(shell));
+        var roles = Held(shell, "assignment-roles").Select(r => (string?)r["assignment_role_id"]).ToList();
+        var shift = Held(shell, "occurrences").Single();
+        WeekOfTheShifts(shell);
+        string[] open = [$"click ShiftPlanning_Event_{shift["occurrence_id"]}", "click ShiftPlanning_EditAssignments"];
+        var page = shell.Run([.. open, $"click Staffing_RequiredRole_{roles[0]}_1", $"click Staffing_GeneralCandidate_{Max}", "click Staffing_Save"]);
+        Assert.Contains("Besetzung: 1/2 Slots · 1 offen · Teilweise besetzt", page);
+        Assert.Contains("Max Muster · Maschinist · Nicht angegeben · 08:00–16:00", page);
+
+        page = shell.Run([.. open, $"click Staffing_RequiredRole_{roles[0]}_1"]);
+        Assert.Contains($"Staffing_GeneralCandidate_{Max}: Max Muster · für diese Funktion eingeplant", page);
+        lock (shell.Server.State.Gate) shift["version"] = 7;
+        page = shell.Run($"click Staffing_RequiredRole_{roles[1]}_1", $"click Staffing_GeneralCandidate_{Erika}", "click Staffing_Save");
+        Assert.Contains("== ALERT: Schichtstand geändert", page);
+        Assert.Single(Held(shell, "assignments"));
+        page = shell.Run("Entwurf weiter prüfen", "click Staffing_Save");
+        Assert.Contains("Besetzung: 2/2 Slots · 0 offen · Vollständig besetzt", page);
+        Assert.Contains("Erika Muster · Gruppenführer", page);
+        Assert.Equal([(Max, roles[0]), (Erika, roles[1])], Held(shell, "assignments").Select(a => ((string)a["mitglied_id"]!, (string?)a["assignment_role_id"])));
+        Assert.Equal(8, (int)shift["version"]!);
     }
 
     [Fact]

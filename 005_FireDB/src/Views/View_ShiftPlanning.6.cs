@@ -104,7 +104,7 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
 
     private async Task OpenStaffingPlannerAsync(ShiftOccurrenceDetail item)
     {
-        // The flag blocks a second planner while one is open; it is reset only on failure here.
+        // The flag blocks a second planner while one is open; it is reset when the planner closes or on failure.
         if (staffingOpen || Page is null)
         {
             return;
@@ -137,7 +137,7 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
                 async () => { await LoadAsync(); await ShowDetailAsync(item.OccurrenceId); });
             // Refreshing the calendars after close is fire-and-forget, so its errors are not
             // observed here.
-            page.Closed += (_, _) => _ = RefreshVisibleAsync();
+            page.Closed += (_, _) => { staffingOpen = false; _ = RefreshVisibleAsync(); };
             await Page.Navigation.PushModalAsync(page);
         }
         catch (OperationCanceledException)
