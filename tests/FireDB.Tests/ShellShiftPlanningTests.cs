@@ -286,6 +286,53 @@ public class ShellShiftPlanningTests
         Assert.Equal(8, (int)shift["version"]!);
     }
 
+    // Jobs 4 and 9: Max, staffed on the shift, finds it in his own plan and offers it (a reversed period is refused first);
+    // Erika finds it among the open replacements and accepts; the planner's approval box counts it, and approving
+    // passes the assignment to Erika.
+    [Fact]
+    public async Task AMemberOffersHisShiftAnotherAcceptsAndThePlannerApproves()
+    {
+        await using var shell = await OpenAsync();
+        lock (shell.Server.State.Gate)
+            shell.Server.State.Collection("api/v1/access/function-area/roles").Add(new JsonObject
+            {
+                ["roleId"] = "Mitglied", ["functionAreaRevision"] = 1, ["items"] = new JsonArray(new JsonObject
+                {
+                    ["navigationId"] = "firedb.view.admin.shiftplanning", ["targetId"] = "firedb.view.admin.shiftplanning", ["displayName"] = "Schichtplan", ["category"] = "Admin",
+                    ["iconKey"] = "", ["sortOrder"] = 1, ["hasPermission"] = true, ["isLicensed"] = true, ["effective"] = true,
+                }),
+            });
+        shell.Run(WithShift(shell));
+        var roles = Held(shell, "assignment-roles").Select(r => (string?)r["assignment_role_id"]).ToList();
+        var shift = (string)Held(shell, "occurrences").Single()["occurrence_id"]!;
+        WeekOfTheShifts(shell);
+        shell.Run($"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_EditAssignments", $"click Staffing_RequiredRole_{roles[0]}_1", $"click Staffing_GeneralCandidate_{Max}", "click Staffing_Save");
+        var assignment = (string)Held(shell, "assignments").Single()["assignment_id"]!;
+        string[] As(string user, string password = "pw") => ["click ShiftExchange_Close", "back", "click Btn_Login", "Ja", .. Shell.Login(user, password)];
+
+        shell.Run([.. As("max"), "click BtnFunktionsbereich", "click Schichtplan", "click ShiftPlanning_Mine"]);
+        Assert.Contains($"ShiftPlanning_Event_{shift}: 08:00–16:00 / Frühdienst / Tagdienst", WeekOfTheShifts(shell));
+        var page = shell.Run($"click ShiftPlanning_Event_{shift}", $"click ShiftPlanning_SelectReplacement_{assignment}", "type ShiftExchange_EndTime 06:00", "click ShiftExchange_Create");
+        Assert.Contains("Der Vertretungszeitraum muss positiv sein.", page);
+        Assert.Empty(Held(shell, "exchanges"));
+        page = shell.Run("type ShiftExchange_EndTime 15:00", "click ShiftExchange_Create", "Absenden");
+        var request = Held(shell, "exchanges").Single();
+        Assert.Contains($"ShiftExchange_Request_{request["request_id"]}: Vertretung · Offen", page);
+
+        page = shell.Run([.. As("erika"), "click BtnFunktionsbereich", "click Schichtplan", "click ShiftPlanning_Exchanges", "click ShiftExchange_Box_open"]);
+        Assert.Contains($"ShiftExchange_Request_{request["request_id"]}: Vertretung · Offen", page);
+        shell.Run($"click ShiftExchange_Request_{request["request_id"]}", "click ShiftExchange_Accept");
+        Assert.Equal(("awaiting_approval", Erika), ((string)request["status"]!, (string)request["accepted_member_id"]!));
+
+        Assert.Contains("Anfragen · Freigaben 1", shell.Run([.. As(Shell.AdminUser, Shell.AdminPassword), "click BtnAdmin", "click Schichtplan"]));
+        shell.Run("click ShiftPlanning_Exchanges", "click ShiftExchange_Box_approval", $"click ShiftExchange_Request_{request["request_id"]}", "click ShiftExchange_Approve");
+        Assert.Equal(("completed", Erika), ((string)request["status"]!, (string)Held(shell, "assignments").Single()["mitglied_id"]!));
+        page = shell.Run("click ShiftExchange_Close", $"click ShiftPlanning_Event_{shift}");
+        Assert.Contains("Anfragen · Freigaben 0", page);
+        Assert.Contains("Anfragen: completed: 1", page);
+        Assert.Contains("Erika Muster · Maschinist", page);
+    }
+
     [Fact]
     public async Task ARoleThatAShiftTypeRequiresIsNotDeleted()
     {
