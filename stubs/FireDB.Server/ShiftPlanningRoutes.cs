@@ -1,5 +1,5 @@
 // Stand-in for the FireDB server: the shift-planning routes the planner's client calls
-// (005 ShiftPlanningApiClient): calendars, their shift types and assignment roles. Each object
+// (005 ShiftPlanningApiClient): calendars, their shift types and assignment roles, shifts, staffing and exchanges. Each object
 // carries a version; a write's If-Match (W/"n") must name the stored version, else 409
 // version_conflict; codes are unique within a calendar; a role a shift type requires is not deleted.
 using System.Text.Json.Nodes;
@@ -181,7 +181,7 @@ public static class ShiftPlanningRoutes
                     foreach (var f in new[] { "assignment_role_id", "fahrzeug_id", "position_id", "slot_number", "note" }) assignment[f] = w[f]?.DeepClone();
                     assignment["mitglied_id"] = Json.Field(member, "mitglied_id"); assignment["member_display_name"] = ShellRoutes.DisplayName(member);
                     assignment["role_display_name"] = Json.Text(Find(state, Roles, "assignment_role_id", Json.Text(w["assignment_role_id"]))?["display_name"]) ?? Json.Text(Find(state, Positions, "position_id", Json.Text(w["position_id"]))?["display_name"]) ?? "optional";
-                    assignment["vehicle_display_name"] = Json.Text(state.Collection("fahrzeug").FirstOrDefault(v => Json.Text(v["fahrzeug_id"]) == Json.Text(w["fahrzeug_id"]))?["kennung"]);
+                    assignment["vehicle_display_name"] = Json.Text(state.Collection("fahrzeug").FirstOrDefault(v => Json.Text(v["fahrzeug_id"]) == Json.Text(w["fahrzeug_id"]))?["fahrzeug_kennung"]);
                     assignment["participation_full_shift"] = w["participation_start_utc"] is null;
                     assignment["participation_start_utc"] = w["participation_start_utc"]?.DeepClone() ?? o["starts_at_utc"]!.DeepClone();
                     assignment["participation_end_utc"] = w["participation_end_utc"]?.DeepClone() ?? o["ends_at_utc"]!.DeepClone();
@@ -317,24 +317,32 @@ public static class ShiftPlanningRoutes
         state.Collection(Availability).Where(a => Json.Text(a["member_id"]) == member && Json.Text(a["is_active"]) == "true" && (DateTimeOffset)a["start_utc"]! < end && (DateTimeOffset)a["end_utc"]! > start)
             .Select(a => Json.Text(a["status"])).OrderByDescending(s => s == "unavailable").FirstOrDefault() ?? "not_declared";
 
-    /// <summary>A staffed vehicle: its profile's slots, each filled when an assignment holds it.</summary>
+    /// <summary>
+    /// A staffed vehicle: its profile's slots, each covered by the participation windows of the assignments that hold
+    /// it; the gaps are the parts of the shift no window covers, and only a slot without gaps counts as filled.
+    /// </summary>
     private static JsonObject Vehicle(ServerState state, JsonObject occurrence, JsonObject write)
     {
         var profile = Find(state, Profiles, "profile_id", Json.Text(write["profile_id"]));
+        DateTimeOffset start = (DateTimeOffset)occurrence["starts_at_utc"]!, end = (DateTimeOffset)occurrence["ends_at_utc"]!;
         var slots = (profile?["requirements"] as JsonArray ?? []).OfType<JsonObject>().SelectMany(q => Enumerable.Range(1, (int?)q["required_count"] ?? 0).Select(n =>
         {
-            var filled = state.Collection(Assignments).Any(a => Json.Text(a["occurrence_id"]) == Json.Text(occurrence["occurrence_id"]) && Json.Text(a["status"]) == "assigned"
-                && Json.Text(a["fahrzeug_id"]) == Json.Text(write["fahrzeug_id"]) && Json.Text(a["position_id"]) == Json.Text(q["position_id"]) && (int?)a["slot_number"] == n);
+            var windows = state.Collection(Assignments).Where(a => Json.Text(a["occurrence_id"]) == Json.Text(occurrence["occurrence_id"]) && Json.Text(a["status"]) == "assigned"
+                && Json.Text(a["fahrzeug_id"]) == Json.Text(write["fahrzeug_id"]) && Json.Text(a["position_id"]) == Json.Text(q["position_id"]) && (int?)a["slot_number"] == n)
+                .Select(a => (From: (DateTimeOffset)a["participation_start_utc"]!, To: (DateTimeOffset)a["participation_end_utc"]!)).OrderBy(w => w.From).ToList();
+            var gaps = new JsonArray(); var reach = start;
+            foreach (var (from, to) in windows.Append((end, end))) { if (from > reach) gaps.Add(new JsonObject { ["start"] = reach, ["end"] = Min(from, end) }); reach = Max(reach, to); }
             return (JsonNode)new JsonObject
             {
                 ["slot_id"] = Guid.NewGuid().ToString("D"), ["position_id"] = Json.Text(q["position_id"]), ["display_name"] = Json.Text(Find(state, Positions, "position_id", Json.Text(q["position_id"]))?["display_name"]),
-                ["slot_number"] = n, ["sort_order"] = q["sort_order"]?.DeepClone(), ["is_filled"] = filled, ["temporal_state"] = filled ? "filled" : "unfilled",
+                ["slot_number"] = n, ["sort_order"] = q["sort_order"]?.DeepClone(), ["is_filled"] = windows.Count > 0, ["temporal_state"] = windows.Count == 0 ? "unfilled" : gaps.Count == 0 ? "complete" : "partial",
+                ["covered_segments"] = new JsonArray([.. windows.Select(w => (JsonNode)new JsonObject { ["start"] = w.From, ["end"] = w.To })]), ["gaps"] = gaps,
             };
         })).ToList();
-        int required = slots.Count, full = slots.Count(x => (bool)x["is_filled"]!);
+        int required = slots.Count, full = slots.Count(x => Json.Text(x["temporal_state"]) == "complete");
         var vehicle = (JsonObject)write.DeepClone();
-        vehicle["vehicle_display_name"] = Json.Text(state.Collection("fahrzeug").FirstOrDefault(v => Json.Text(v["fahrzeug_id"]) == Json.Text(write["fahrzeug_id"]))?["kennung"]);
-        vehicle["staffing_state"] = profile is null ? "unconfigured" : full == required ? "complete" : full == 0 ? "unfilled" : "partial";
+        vehicle["vehicle_display_name"] = Json.Text(state.Collection("fahrzeug").FirstOrDefault(v => Json.Text(v["fahrzeug_id"]) == Json.Text(write["fahrzeug_id"]))?["fahrzeug_kennung"]);
+        vehicle["staffing_state"] = profile is null ? "unconfigured" : full == required ? "complete" : slots.All(x => Json.Text(x["temporal_state"]) == "unfilled") ? "unfilled" : "partial";
         vehicle["required_slots"] = required; vehicle["filled_slots"] = full; vehicle["open_slots"] = required - full; vehicle["slots"] = new JsonArray([.. slots]);
         return vehicle;
     }

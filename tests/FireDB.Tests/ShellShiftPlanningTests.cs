@@ -286,6 +286,32 @@ public class ShellShiftPlanningTests
         Assert.Equal(8, (int)shift["version"]!);
     }
 
+    // Job 3 on a vehicle: a function (position) from the catalog, the vehicle's functions set in the planner (a profile),
+    // Max in its slot for the first half of the shift: the second half shows as the slot's gap, in the planner and after saving.
+    [Fact]
+    public async Task AVehicleSlotIsStaffedForPartOfTheShiftAndItsGapShows()
+    {
+        await using var shell = await OpenAsync();
+        var vehicle = Guid.NewGuid().ToString("D");
+        lock (shell.Server.State.Gate) shell.Server.State.Collection("fahrzeug").Add(new JsonObject { ["fahrzeug_id"] = vehicle, ["fahrzeug_kennung"] = "HLF 1", ["fahrzeug_aktiv"] = true });
+        shell.Run(WithShift(shell));
+        shell.Run("click ⚙   Verwaltung", "click StaffingCatalog_CreatePosition", "type StaffingCatalog_Name Maschinist", "type StaffingCatalog_Code MA", "type StaffingCatalog_Order 1", "click StaffingCatalog_SavePosition");
+        var position = (string)Held(shell, "positions").Single()["position_id"]!;
+        var shift = Held(shell, "occurrences").Single();
+        shell.Run("click StaffingCatalog_BackToCalendar");
+        WeekOfTheShifts(shell);
+        shell.Run($"click ShiftPlanning_Event_{shift["occurrence_id"]}", "click ShiftPlanning_EditAssignments", "click Fahrzeug hinzufügen", $"HLF 1 ({vehicle})", $"click Staffing_EditVehicleFunctions_{vehicle}",
+            $"type Staffing_VehicleFunctionCount_{vehicle}_{position} 1", $"click Staffing_SaveVehicleFunctions_{vehicle}", $"click Staffing_Slot_{vehicle}_{position}_1");
+        var page = shell.Run($"click Teilnahme: {Monday:dd.MM.} 08:00 → {Monday:dd.MM.} 16:00 · ändern", "Erste Hälfte", $"click Qualification_Candidate_{position}_{Max}", "Zuweisen");
+        Assert.Contains($"Participation_State_{vehicle}_{position}_1: Teilweise besetzt", page);
+        Assert.Contains($"Lücke: {Monday:dd.MM.} 12:00 → {Monday:dd.MM.} 16:00", page);
+        page = shell.Run("click Staffing_Save");
+        Assert.Contains("HLF 1: 0/1 Slots besetzt · 1 offen", page);
+        Assert.Contains("Max Muster · Maschinist · HLF 1 · Nicht angegeben · 08:00–12:00", page);
+        Assert.Equal(("HLF 1 – Standardbesetzung", 1), ((string)Held(shell, "vehicle-profiles").Single()["name"]!, (int)Held(shell, "vehicle-profiles").Single()["requirements"]![0]!["required_count"]!));
+        Assert.Equal(Utc(Monday.AddHours(12)), ((DateTimeOffset)shift["vehicles"]![0]!["slots"]![0]!["gaps"]![0]!["start"]!).ToString("yyyy-MM-ddTHH:mm:sszzz"));
+    }
+
     // Jobs 4 and 9: Max, staffed on the shift, finds it in his own plan and offers it (a reversed period is refused first);
     // Erika finds it among the open replacements and accepts; the planner's approval box counts it, and approving
     // passes the assignment to Erika.

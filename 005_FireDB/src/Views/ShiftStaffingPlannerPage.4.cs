@@ -58,7 +58,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
             selectProfile.Clicked += async (_, _) => await ChooseProfile(vehicleId);
             var editFunctions = SmallButton(draft.ProfileId is null ? "Funktionen festlegen" : "Funktionen bearbeiten", "primary");
             editFunctions.AutomationId = $"Staffing_EditVehicleFunctions_{vehicleId}";
-            editFunctions.Clicked += (_, _) => { editingVehicleId = vehicleId; RenderPositions(); };
+            editFunctions.Clicked += (_, _) => BeginVehicleFunctionEdit(vehicleId, name);
             var remove = SmallButton("Fahrzeug entfernen", "danger");
             remove.AutomationId = $"Staffing_RemoveVehicle_{vehicleId}";
             remove.Clicked += async (_, _) =>
