@@ -312,7 +312,7 @@ public class ShellShiftPlanningTests
         Assert.Equal(Utc(Monday.AddHours(12)), ((DateTimeOffset)shift["vehicles"]![0]!["slots"]![0]!["gaps"]![0]!["start"]!).ToString("yyyy-MM-ddTHH:mm:sszzz"));
     }
 
-    // Jobs 4 and 9: Max, staffed on the shift, finds it in his own plan and offers it (a reversed period is refused first);
+    // Jobs 4 and 9: Max, staffed on the shift, finds it in his own plan, opens it as his own shift and offers it (a reversed period is refused first);
     // Erika finds it among the open replacements and accepts; the planner's approval box counts it, and approving
     // passes the assignment to Erika.
     [Fact]
@@ -338,7 +338,8 @@ public class ShellShiftPlanningTests
 
         shell.Run([.. As("max"), "click BtnFunktionsbereich", "click Schichtplan", "click ShiftPlanning_Mine"]);
         Assert.Contains($"ShiftPlanning_Event_{shift}: 08:00–16:00 / Frühdienst / Tagdienst", WeekOfTheShifts(shell));
-        var page = shell.Run($"click ShiftPlanning_Event_{shift}", $"click ShiftPlanning_SelectReplacement_{assignment}", "type ShiftExchange_EndTime 06:00", "click ShiftExchange_Create");
+        Assert.Contains("Plan Nord · Tagdienst · Status: published", shell.Run($"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_OpenOwnShift"));
+        var page = shell.Run($"click ShiftOwn_SelectReplacement_{assignment}", "type ShiftExchange_EndTime 06:00", "click ShiftExchange_Create");
         Assert.Contains("Der Vertretungszeitraum muss positiv sein.", page);
         Assert.Empty(Held(shell, "exchanges"));
         page = shell.Run("type ShiftExchange_EndTime 15:00", "click ShiftExchange_Create", "Absenden");
