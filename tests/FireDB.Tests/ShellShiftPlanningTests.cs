@@ -360,6 +360,20 @@ public class ShellShiftPlanningTests
         Assert.Contains("Erika Muster · Maschinist", page);
     }
 
+    // A slot's coverage (the planner's gaps): adjacent windows cover the shift, overlapping ones are overstaffed
+    // (the gap before them still listed), a window outside the shift is invalid.
+    [Theory]
+    [InlineData("8-12,12-16", "complete", "")]
+    [InlineData("9-12,11-16", "overstaffed", "8-9")]
+    [InlineData("8-17", "invalid", "")]
+    public void ASlotsCoverageFindsItsGapsAndOverlaps(string windows, string state, string gaps)
+    {
+        FireDB.Shared.ShiftPlanning.ShiftTimeSegment At(string span) => new(Monday.AddHours(int.Parse(span.Split('-')[0])), Monday.AddHours(int.Parse(span.Split('-')[1])));
+        var coverage = FireDB.Shared.ShiftPlanning.ShiftParticipation.Coverage(windows.Split(',').Select(At), Monday.AddHours(8), Monday.AddHours(16));
+        Assert.Equal(state, coverage.State);
+        Assert.Equal(gaps.Split(',', StringSplitOptions.RemoveEmptyEntries).Select(At), coverage.Gaps);
+    }
+
     [Fact]
     public async Task ARoleThatAShiftTypeRequiresIsNotDeleted()
     {
