@@ -1,6 +1,6 @@
 // Stand-in for the Windows host's platform services that MAUI Essentials leaves unimplemented on plain
 // net10.0 (its members throw NotImplementedInReferenceAssemblyException): AppInfo, MainThread,
-// Preferences, FileSystem, Launcher and Clipboard, installed through Essentials' own (internal)
+// Preferences, FileSystem, Launcher, Clipboard and Email, installed through Essentials' own (internal)
 // setters, as a platform build installs its implementations; FilePickerFileType's platform file types
 // (Images, Png, Jpeg, Videos, Pdf), which it has no setter for, are given by patching their methods.
 using System.Globalization;
@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Text.Json;
 using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.ApplicationModel.Communication;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Storage;
@@ -28,6 +29,7 @@ internal static class HostEssentials
         Set(typeof(Launcher), "SetDefault", new HostLauncher());
         Set(typeof(Clipboard), "SetDefault", new HostClipboard());
         Set(typeof(Share), "SetDefault", new HostShare());
+        Set(typeof(Email), "SetDefault", new HostEmail());
         Set(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => ui.IsCurrent), (Action<Action>)(a => ui.Post(_ => a(), null)));
         var harmony = new HarmonyLib.Harmony("FireDB.Host");
         foreach (var name in FileTypes.Keys)
@@ -87,6 +89,20 @@ internal sealed class HostShare : IShare
     private static Task Shared(string what)
     {
         Console.Out.WriteLine("Shared: " + what);
+        return Task.CompletedTask;
+    }
+}
+
+/// <summary>A message handed to Windows' mail program to compose is kept as its draft (a plain .eml in the cache's Mail folder), printed as "Mail: ..."; it is sent from there.</summary>
+internal sealed class HostEmail : IEmail
+{
+    public bool IsComposeSupported => true;
+
+    public Task ComposeAsync(EmailMessage? message)
+    {
+        var draft = Path.Combine(Directory.CreateDirectory(Path.Combine(FileSystem.CacheDirectory, "Mail")).FullName, Guid.NewGuid().ToString("N") + ".eml");
+        File.WriteAllText(draft, $"To: {string.Join(", ", message?.To ?? [])}\nSubject: {message?.Subject}\n{string.Concat(message?.Attachments?.Select(a => $"X-Attachment: {a.FullPath}\n") ?? [])}\n{message?.Body}");
+        Console.Out.WriteLine("Mail: " + draft);
         return Task.CompletedTask;
     }
 }

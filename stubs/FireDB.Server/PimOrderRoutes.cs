@@ -1,5 +1,5 @@
 // Stand-in for the FireDB server: orders of the PIM window (002) and their documents: an order's
-// workflow (submitted for approval, approved, placed; row version checked), the "prepare order" step
+// workflow (submitted for approval, approved, placed; row version checked; its history's events), the "prepare order" step
 // a case offers once its direct procurement path is decided, the order document fields a template's
 // {{placeholders}} are mapped to (a new template version), the readiness of the order's legal entity's
 // template and the order document filled from it (a DOCX kept as the order's document).
@@ -15,11 +15,12 @@ public static partial class PimOrderRoutes
     private const string Procurement = "api/v1/procurement";
     private const string Templates = "api/v1/procurement/document-templates/order";
 
-    /// <summary>An order's workflow action: the states it starts from and the state it leads to.</summary>
-    private static readonly Dictionary<string, (string[] From, string To)> Transitions = new()
+    /// <summary>An order's workflow action: the states it starts from, the state it leads to and its history's event.</summary>
+    private static readonly Dictionary<string, (string[] From, string To, string Event)> Transitions = new()
     {
-        ["submit"] = (["Draft", "Returned"], "PendingApproval"), ["approve"] = (["PendingApproval"], "Approved"), ["reject"] = (["PendingApproval"], "Rejected"),
-        ["return"] = (["PendingApproval"], "Returned"), ["place"] = (["Approved"], "Placed"),
+        ["submit"] = (["Draft", "Returned"], "PendingApproval", "PurchaseOrderSubmitted"), ["approve"] = (["PendingApproval"], "Approved", "PurchaseOrderApproved"),
+        ["reject"] = (["PendingApproval"], "Rejected", "PurchaseOrderRejected"), ["return"] = (["PendingApproval"], "Returned", "PurchaseOrderReturnedForRevision"),
+        ["place"] = (["Approved"], "Placed", "PurchaseOrderPlaced"),
     };
 
     /// <summary>The order fields a placeholder may be mapped to: key, group and name.</summary>
@@ -33,7 +34,7 @@ public static partial class PimOrderRoutes
     public static void MapPimOrders(this IEndpointRouteBuilder api, ServerState state)
     {
         api.MapPost($"/{Procurement}/orders/{{id:guid}}/{{action}}", async (Guid id, string action, HttpRequest r) =>
-            Transitions.TryGetValue(action, out var t) ? PimRoutes.Change(state, "orders", id, await Json.ReadObjectAsync(r), t.From, o => o["status"] = t.To) : Results.NotFound());
+            Transitions.TryGetValue(action, out var t) ? PimRoutes.Change(state, "orders", id, await Json.ReadObjectAsync(r), t.From, o => o["status"] = t.To, t.Event) : Results.NotFound());
         api.MapGet($"/{Procurement}/document-templates/field-catalog", () =>
             Results.Json(new JsonObject { ["items"] = new JsonArray(Fields.Select(f => (JsonNode)new JsonObject { ["key"] = f.Key, ["group"] = f.Group, ["name"] = f.Name }).ToArray()) }));
         api.MapPost($"/{Templates}/{{versionId:guid}}/mapping", async (Guid versionId, HttpRequest r) =>

@@ -436,7 +436,7 @@ public static class PimRoutes
     /// row_version_conflict) and its status one of <paramref name="from"/> (else 409 invalid_state);
     /// the row version goes up by one and the change is kept in the timeline.
     /// </summary>
-    internal static IResult Change(ServerState state, string kind, Guid id, JsonObject body, string[]? from, Action<JsonObject> change)
+    internal static IResult Change(ServerState state, string kind, Guid id, JsonObject body, string[]? from, Action<JsonObject> change, string? eventType = null)
     {
         lock (state.Gate)
         {
@@ -449,15 +449,15 @@ public static class PimRoutes
             change(o);
             o["rowVersion"] = (o["rowVersion"]?.GetValue<int>() ?? 0) + 1;
             o["updatedAt"] = DateTimeOffset.UtcNow;
-            Event(state, o, from is null ? "Updated" : Json.Text(o["status"]) + (Json.Text(body["reason"]) is { Length: > 0 } reason ? ": " + reason : ""));
+            Event(state, o, eventType ?? (from is null ? "Updated" : Json.Text(o["status"]) + (Json.Text(body["reason"]) is { Length: > 0 } reason ? ": " + reason : "")), eventType is null ? null : Json.Text(body["reason"]));
             return Results.Json(o.DeepClone());
         }
     }
 
-    private static void Event(ServerState state, JsonObject o, string what) => state.Collection($"{Procurement}/timeline").Add(new JsonObject
+    private static void Event(ServerState state, JsonObject o, string what, string? reason = null) => state.Collection($"{Procurement}/timeline").Add(new JsonObject
     {
         ["eventId"] = Guid.NewGuid().ToString("D"), ["aggregateType"] = o["resourceKind"]?.DeepClone(), ["aggregateId"] = o["resourceId"]?.DeepClone(), ["eventType"] = what,
-        ["occurredAt"] = DateTimeOffset.UtcNow.ToString("O"), ["details"] = new JsonObject { ["rowVersion"] = o["rowVersion"]?.DeepClone() },
+        ["occurredAt"] = DateTimeOffset.UtcNow.ToString("O"), ["details"] = new JsonObject { ["rowVersion"] = o["rowVersion"]?.DeepClone(), ["reason"] = reason },
     });
 
     /// <summary>The procurement resources of every kind holding q in a text, as search results, one page of them.</summary>

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using W = DocumentFormat.OpenXml.Wordprocessing;
 using Xunit;
 
@@ -446,19 +447,7 @@ public class ShellProcurementTests
     public async Task OrderIsNotPlacedWithoutAMappedTemplateOfItsLegalEntity()
     {
         await using var shell = await Shell.StartAsync();
-        var entity = Guid.NewGuid().ToString("D");
-        var order = Resource("orders", "BE-2026-007", "Schlauchtechnik GmbH", "Approved", new JsonObject
-        {
-            ["lines"] = JsonNode.Parse("""[{"description":"B-Schlauch 20 m","quantity":4,"unit":"Stück","grossUnitPrice":89.5}]"""), ["supplier_display_name"] = "Schlauchtechnik GmbH",
-        });
-        order["legalEntityId"] = entity;
-        Store(shell, "api/v1/procurement/orders", order);
-        foreach (var (owner, mapping) in new[] { (entity, (JsonObject?)null), (Guid.NewGuid().ToString("D"), new JsonObject { ["bestellnummer"] = "order.number" }) })
-            Store(shell, "api/v1/procurement/document-templates/order", new JsonObject
-            {
-                ["templateVersionId"] = Guid.NewGuid().ToString("D"), ["legalEntityId"] = owner, ["version"] = 1, ["active"] = true, ["installationDefault"] = false,
-                ["validation"] = new JsonObject { ["placeholders"] = new JsonArray("bestellnummer") }, ["mapping"] = mapping, ["content"] = Convert.ToBase64String(File.ReadAllBytes(Docx("{{bestellnummer}}"))),
-            });
+        StoreApprovedOrder(shell, null);
         shell.Run(Shell.Login());
 
         var page = shell.Run("click BtnInventory", "click Bestellungen", "click BE-2026-007");
@@ -467,5 +456,69 @@ public class ShellProcurementTests
         Assert.Contains("ALERT: Bestellung noch nicht versandbereit\n  Die Platzhalter der Bestellvorlage sind noch nicht zugeordnet.", page);
         lock (shell.Server.State.Gate) Assert.Empty(shell.Server.State.Collection("api/v1/procurement/document-families"));
         Assert.Equal("Approved", Json(Held(shell, "api/v1/procurement/orders"), "status"));
+    }
+
+    /// <summary>The approved order BE-2026-007 of a new legal entity whose active template maps its placeholder so (null: unmapped), another entity's mapped one beside it.</summary>
+    private static void StoreApprovedOrder(Shell shell, JsonObject? mapping)
+    {
+        var entity = Guid.NewGuid().ToString("D");
+        var order = Resource("orders", "BE-2026-007", "Schlauchtechnik GmbH", "Approved", new JsonObject
+        {
+            ["lines"] = JsonNode.Parse("""[{"description":"B-Schlauch 20 m","quantity":4,"unit":"Stück","grossUnitPrice":89.5}]"""), ["supplier_display_name"] = "Schlauchtechnik GmbH",
+        });
+        (order["legalEntityId"], order["createdAt"]) = (entity, "2026-03-02T10:00:00Z");
+        Store(shell, "api/v1/procurement/orders", order);
+        foreach (var (owner, map) in new[] { (entity, mapping), (Guid.NewGuid().ToString("D"), new JsonObject { ["bestellnummer"] = "order.number" }) })
+            Store(shell, "api/v1/procurement/document-templates/order", new JsonObject
+            {
+                ["templateVersionId"] = Guid.NewGuid().ToString("D"), ["legalEntityId"] = owner, ["version"] = 1, ["active"] = true, ["installationDefault"] = false,
+                ["validation"] = new JsonObject { ["placeholders"] = new JsonArray("bestellnummer") }, ["mapping"] = map, ["content"] = Convert.ToBase64String(File.ReadAllBytes(Docx("Bestellung {{bestellnummer}}"))),
+            });
+    }
+
+    // An approved order is placed through the placing assistant: its document is generated, the mail with it
+    // is composed for the supplier in the local mail program, and only once the user confirms that it was
+    // sent is the order placed (its history names the supplier); a placed order is not offered for placing again.
+    [Fact]
+    public async Task ApprovedOrderIsPlacedWithItsDocumentMailedToTheSupplier()
+    {
+        await using var shell = await Shell.StartAsync();
+        StoreApprovedOrder(shell, new JsonObject { ["bestellnummer"] = "order.number" });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Bestellungen", "click BE-2026-007", "click Bestellung auslösen", "Bestelldokument erstellen");
+        Assert.Contains("ACTION SHEET: Bestellung an Schlauchtechnik GmbH übermitteln", page);
+        page = shell.Run("E-Mail mit Bestelldokument vorbereiten");
+        var mail = File.ReadAllText(Assert.Single(Directory.GetFiles(Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, "Mail"))));
+        Assert.Contains("Subject: Bestellung BE-2026-007\n", mail);
+        Assert.Contains("anbei erhalten Sie unsere Bestellung BE-2026-007.", mail);
+        using (var docx = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(Regex.Match(mail, "X-Attachment: (.+)").Groups[1].Value, false))
+            Assert.Equal("Bestellung BE-2026-007", docx.MainDocumentPart!.Document!.Body!.InnerText);
+        page = shell.Run("Als ausgelöst bestätigen", "click InventoryTab_Historie");
+        Assert.Equal("Placed", Json(Held(shell, "api/v1/procurement/orders"), "status"));
+        Assert.Contains("Label: Bestellungen · Placed", page);
+        Assert.DoesNotContain("Bestellung auslösen", page);
+        Assert.Contains("Label: Bestellung ausgelöst\n", page);
+        Assert.Contains("Label: Begründung: Extern an Schlauchtechnik GmbH übermittelt", page);
+    }
+
+    // The app sends nothing itself: an order is placed only once the user confirms the supplier channel was
+    // used. Declined, it stays approved with its document, which a second attempt reuses (none generated anew).
+    [Fact]
+    public async Task OrderIsPlacedOnlyOnceTheUserConfirmsItsTransmission()
+    {
+        await using var shell = await Shell.StartAsync();
+        StoreApprovedOrder(shell, new JsonObject { ["bestellnummer"] = "order.number" });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Bestellungen", "click BE-2026-007", "click Bestellung auslösen", "Bestelldokument erstellen", "Externe Bestellung anderweitig auslösen", "Noch nicht");
+        Assert.Contains("Label: Bestellungen · Freigegeben", page);
+        Assert.Contains("Button ProcurementCommand_orders_place: Bestellung auslösen", page);
+        Assert.Equal("Approved", Json(Held(shell, "api/v1/procurement/orders"), "status"));
+        page = shell.Run("click Bestellung auslösen");
+        Assert.Contains("ACTION SHEET: Bestellung an Schlauchtechnik GmbH übermitteln", page);
+        page = shell.Run("Externe Bestellung anderweitig auslösen", "Als ausgelöst bestätigen");
+        Assert.Contains("Label: Bestellungen · Placed", page);
+        lock (shell.Server.State.Gate) Assert.Single(shell.Server.State.Collection("api/v1/procurement/document-families"));
     }
 }
