@@ -334,24 +334,41 @@ public static class PimRoutes
     private static string RuleSummary(JsonObject type, JsonObject body) => Json.Text(type["name"]) + ": " + string.Join(", ",
         (type["fields"]?.AsArray() ?? []).Select(f => $"{Json.Text(f?["label"])} = {Json.Text(body["values"]?[Json.Text(f?["key"])!]) ?? "–"}"));
 
-    /// <summary>A draft order of a supplier with its lines and their gross total; the case of a requirement line it names is the order's too (caseId).</summary>
+    /// <summary>
+    /// A draft order of a supplier with its lines and their gross total; each line taken from a requirement line
+    /// is allocated to it (requirement_allocations: the requirement, its line, the quantity and the case), and
+    /// that case is the order's too (caseId).
+    /// </summary>
     private static JsonObject CreateOrder(ServerState state, JsonObject body)
     {
         JsonObject? supplier;
-        string? caseId;
+        var lines = (body["lines"]?.AsArray() ?? []).OfType<JsonObject>().ToList();
+        var allocations = new JsonArray();
         lock (state.Gate)
         {
             supplier = state.Collection($"{Procurement}/suppliers").FirstOrDefault(x => Json.Text(x["id"]) == Json.Text(body["supplierId"]));
-            var lineIds = (body["lines"]?.AsArray() ?? []).Select(l => Json.Text(l?["requirementLineId"])).OfType<string>().ToHashSet();
-            caseId = state.Collection($"{Procurement}/requirements").Where(q => q["fields"]?["lines"]?.AsArray().Any(l => lineIds.Contains(Json.Text(l?["requirementLineId"]) ?? "")) == true)
-                .Select(q => Json.Text(q["fields"]?["caseId"])).FirstOrDefault(c => c is not null);
+            foreach (var line in lines)
+                foreach (var q in state.Collection($"{Procurement}/requirements"))
+                {
+                    var own = q["fields"]?["lines"]?.AsArray().ToList() ?? [];
+                    var index = own.FindIndex(l => Json.Text(l?["requirementLineId"]) is { } id && id == Json.Text(line["requirementLineId"]));
+                    if (index < 0) continue;
+                    var c = state.Collection($"{Procurement}/cases").FirstOrDefault(c => Json.Text(c["resourceId"]) == Json.Text(q["fields"]?["caseId"]));
+                    allocations.Add(new JsonObject
+                    {
+                        ["requirementId"] = q["resourceId"]?.DeepClone(), ["requirementNumber"] = q["number"]?.DeepClone(), ["requirementTitle"] = q["title"]?.DeepClone(), ["requirementLineNumber"] = index + 1,
+                        ["requirementLineTitle"] = (own[index]?["title"] ?? own[index]?["description"])?.DeepClone(), ["allocatedQuantity"] = line["quantity"]?.DeepClone(), ["unit"] = line["unit"]?.DeepClone(),
+                        ["caseId"] = q["fields"]?["caseId"]?.DeepClone(), ["caseNumber"] = c?["number"]?.DeepClone(), ["caseTitle"] = c?["title"]?.DeepClone(),
+                    });
+                }
         }
-        var lines = (body["lines"]?.AsArray() ?? []).OfType<JsonObject>().ToList();
+        var caseId = allocations.Select(a => Json.Text(a?["caseId"])).FirstOrDefault(c => c is not null);
         var total = lines.Sum(l => decimal.Parse(Json.Text(l["quantity"]) ?? "0", System.Globalization.CultureInfo.InvariantCulture) * decimal.Parse(Json.Text(l["grossUnitPrice"]) ?? "0", System.Globalization.CultureInfo.InvariantCulture));
         return New(state, "orders", "BE", supplier?["name"], Guid.TryParse(Json.Text(body["legalEntityId"]), out var legal) ? legal : null, new JsonObject
         {
             ["supplier_id"] = body["supplierId"]?.DeepClone(), ["supplier_display_name"] = supplier?["name"]?.DeepClone(), ["currency_code"] = body["currencyCode"]?.DeepClone(),
             ["lines"] = new JsonArray(lines.Select(l => l.DeepClone()).ToArray()), ["gross_total"] = total, ["caseId"] = caseId,
+            ["requirement_allocations"] = allocations,
         });
     }
 

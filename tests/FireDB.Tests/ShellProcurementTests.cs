@@ -430,6 +430,8 @@ public class ShellProcurementTests
         Assert.Contains("Label: Bestellungen · Entwurf", page);
         Assert.Contains("Label: 454.00", page);
         Assert.Equal(Json(hoses, "resourceId"), Held(shell, "api/v1/procurement/orders")["fields"]!["caseId"]!.GetValue<string>());
+        page = shell.Run("click InventoryTab_Bedarfszuordnung");
+        Assert.Contains("Label: BD-2026-004 · Schläuche B\nLabel: Bedarfsposition 2: Kupplung B\nLabel: Übernommene Menge: 8 Stück\nLabel: Beschaffungsakte: BA-2026-004 · Schläuche B", page);
 
         page = shell.Run("click Einreichen", "Ausführen", "click Genehmigen", "Ausführen", "click Bestelldokument erstellen", "Erstellen", "OK", "click Bestelldokument anzeigen");
         Assert.Contains("Button: E-Mail mit Bestelldokument", page);
