@@ -18,8 +18,8 @@ public static partial class PimOrderRoutes
     /// <summary>An order's workflow action: the states it starts from, the state it leads to and its history's event.</summary>
     private static readonly Dictionary<string, (string[] From, string To, string Event)> Transitions = new()
     {
-        ["submit"] = (["Draft", "Returned"], "PendingApproval", "PurchaseOrderSubmitted"), ["approve"] = (["PendingApproval"], "Approved", "PurchaseOrderApproved"),
-        ["reject"] = (["PendingApproval"], "Rejected", "PurchaseOrderRejected"), ["return"] = (["PendingApproval"], "Returned", "PurchaseOrderReturnedForRevision"),
+        ["submit"] = (["Draft", "ReturnedForRevision"], "PendingApproval", "PurchaseOrderSubmitted"), ["approve"] = (["PendingApproval"], "Approved", "PurchaseOrderApproved"),
+        ["reject"] = (["PendingApproval"], "Rejected", "PurchaseOrderRejected"), ["return"] = (["PendingApproval"], "ReturnedForRevision", "PurchaseOrderReturnedForRevision"),
         ["place"] = (["Approved"], "Placed", "PurchaseOrderPlaced"),
     };
 

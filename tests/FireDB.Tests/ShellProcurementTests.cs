@@ -449,7 +449,7 @@ public class ShellProcurementTests
     public async Task OrderIsNotPlacedWithoutAMappedTemplateOfItsLegalEntity()
     {
         await using var shell = await Shell.StartAsync();
-        StoreApprovedOrder(shell, null);
+        StoreOrder(shell, "Approved", null);
         shell.Run(Shell.Login());
 
         var page = shell.Run("click BtnInventory", "click Bestellungen", "click BE-2026-007");
@@ -460,11 +460,11 @@ public class ShellProcurementTests
         Assert.Equal("Approved", Json(Held(shell, "api/v1/procurement/orders"), "status"));
     }
 
-    /// <summary>The approved order BE-2026-007 of a new legal entity whose active template maps its placeholder so (null: unmapped), another entity's mapped one beside it.</summary>
-    private static void StoreApprovedOrder(Shell shell, JsonObject? mapping)
+    /// <summary>The order BE-2026-007 in that status of a new legal entity whose active template maps its placeholder so (null: unmapped), another entity's mapped one beside it.</summary>
+    private static void StoreOrder(Shell shell, string status, JsonObject? mapping)
     {
         var entity = Guid.NewGuid().ToString("D");
-        var order = Resource("orders", "BE-2026-007", "Schlauchtechnik GmbH", "Approved", new JsonObject
+        var order = Resource("orders", "BE-2026-007", "Schlauchtechnik GmbH", status, new JsonObject
         {
             ["lines"] = JsonNode.Parse("""[{"description":"B-Schlauch 20 m","quantity":4,"unit":"Stück","grossUnitPrice":89.5}]"""), ["supplier_display_name"] = "Schlauchtechnik GmbH",
         });
@@ -485,7 +485,7 @@ public class ShellProcurementTests
     public async Task ApprovedOrderIsPlacedWithItsDocumentMailedToTheSupplier()
     {
         await using var shell = await Shell.StartAsync();
-        StoreApprovedOrder(shell, new JsonObject { ["bestellnummer"] = "order.number" });
+        StoreOrder(shell, "Approved", new JsonObject { ["bestellnummer"] = "order.number" });
         shell.Run(Shell.Login());
 
         var page = shell.Run("click BtnInventory", "click Bestellungen", "click BE-2026-007", "click Bestellung auslösen", "Bestelldokument erstellen");
@@ -510,7 +510,7 @@ public class ShellProcurementTests
     public async Task OrderIsPlacedOnlyOnceTheUserConfirmsItsTransmission()
     {
         await using var shell = await Shell.StartAsync();
-        StoreApprovedOrder(shell, new JsonObject { ["bestellnummer"] = "order.number" });
+        StoreOrder(shell, "Approved", new JsonObject { ["bestellnummer"] = "order.number" });
         shell.Run(Shell.Login());
 
         var page = shell.Run("click BtnInventory", "click Bestellungen", "click BE-2026-007", "click Bestellung auslösen", "Bestelldokument erstellen", "Externe Bestellung anderweitig auslösen", "Noch nicht");
@@ -522,5 +522,24 @@ public class ShellProcurementTests
         page = shell.Run("Externe Bestellung anderweitig auslösen", "Als ausgelöst bestätigen");
         Assert.Contains("Label: Bestellungen · Placed", page);
         lock (shell.Server.State.Gate) Assert.Single(shell.Server.State.Collection("api/v1/procurement/document-families"));
+    }
+
+    // A pending order returned for revision (with its reason) is offered for submitting again; a rejected one
+    // offers no further step.
+    [Fact]
+    public async Task PendingOrderIsReturnedForRevisionSubmittedAgainAndRejected()
+    {
+        await using var shell = await Shell.StartAsync();
+        StoreOrder(shell, "PendingApproval", null);
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Bestellungen", "click BE-2026-007", "click ProcurementCommand_orders_return", "Preise prüfen", "Ausführen");
+        Assert.Equal("ReturnedForRevision", Json(Held(shell, "api/v1/procurement/orders"), "status"));
+        Assert.Contains("Button ProcurementCommand_orders_submit: Einreichen", page);
+        page = shell.Run("click ProcurementCommand_orders_submit", "Ausführen", "click ProcurementCommand_orders_reject", "Lieferant ungeeignet", "Ausführen", "click InventoryTab_Historie");
+        Assert.Equal("Rejected", Json(Held(shell, "api/v1/procurement/orders"), "status"));
+        Assert.DoesNotContain("ProcurementCommand_orders_", page);
+        Assert.Contains("Label: Bestellung zur Überarbeitung zurückgegeben\n", page);
+        Assert.Contains("Label: Begründung: Lieferant ungeeignet", page);
     }
 }
