@@ -129,7 +129,7 @@ public static partial class PimOrderRoutes
             var families = state.Collection($"{Procurement}/document-families");
             if (families.SelectMany(f => f["versions"]!.AsArray()).FirstOrDefault(v => Json.Text(v?["generationRequestId"]) == key) is { } done) return Results.Json(Answer(done!));
             if (Json.Text(order["status"]) is not ("Approved" or "Placed")) return Results.Json(new { reasonCode = "order_document_not_approved" }, statusCode: 409);
-            if (order["fields"]?["lines"]?.AsArray().Count is not > 0) return Results.Json(new { reasonCode = "order_document_lines_missing" }, statusCode: 409);
+            if (order["fields"]?["order_lines"]?.AsArray().Count is not > 0) return Results.Json(new { reasonCode = "order_document_lines_missing" }, statusCode: 409);
             if (Template(state, order) is not { } template || template["mapping"] is not JsonObject mapping)
                 return Results.Json(new { reasonCode = "order_template_not_ready" }, statusCode: 409);
             var values = Values(state, order);
@@ -165,12 +165,12 @@ public static partial class PimOrderRoutes
     {
         var fields = order["fields"]!;
         decimal Number(JsonNode? n) => decimal.Parse(Json.Text(n) ?? "0", CultureInfo.InvariantCulture);
-        var lines = fields["lines"]!.AsArray().Select(l => $"{Number(l?["quantity"]):0.##} {Json.Text(l?["unit"])} {Json.Text(l?["description"])} à {Number(l?["grossUnitPrice"]):0.00} = {Number(l?["quantity"]) * Number(l?["grossUnitPrice"]):0.00} EUR");
+        var lines = fields["order_lines"]!.AsArray().Select(l => $"{Number(l?["quantity"]):0.##} {Json.Text(l?["unit"])} {Json.Text(l?["description"])} à {Number(l?["grossUnitPrice"]):0.00} = {Number(l?["quantity"]) * Number(l?["grossUnitPrice"]):0.00} EUR");
         var @case = state.Collection($"{Procurement}/cases").FirstOrDefault(c => Json.Text(c["resourceId"]) == Json.Text(fields["caseId"]));
         return new()
         {
             ["order.number"] = Json.Text(order["number"]) ?? "", ["order.date"] = DateTimeOffset.Parse(Json.Text(order["createdAt"])!, CultureInfo.InvariantCulture).ToString("dd.MM.yyyy"),
-            ["order.lines"] = string.Join("\n", lines), ["order.grossTotal"] = lines.Any() ? $"{fields["lines"]!.AsArray().Sum(l => Number(l?["quantity"]) * Number(l?["grossUnitPrice"])):0.00} EUR" : "",
+            ["order.lines"] = string.Join("\n", lines), ["order.grossTotal"] = lines.Any() ? $"{fields["order_lines"]!.AsArray().Sum(l => Number(l?["quantity"]) * Number(l?["grossUnitPrice"])):0.00} EUR" : "",
             ["supplier.name"] = Json.Text(fields["supplier_display_name"]) ?? "", ["case.number"] = Json.Text(@case?["number"]) ?? "", ["case.title"] = Json.Text(@case?["title"]) ?? "",
             ["legalEntity.name"] = Json.Text(state.Collection($"{Procurement}/legal-entities").FirstOrDefault(e => Json.Text(e["id"]) == Json.Text(order["legalEntityId"]))?["name"]) ?? "",
         };

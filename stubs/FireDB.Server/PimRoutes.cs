@@ -335,7 +335,7 @@ public static class PimRoutes
         (type["fields"]?.AsArray() ?? []).Select(f => $"{Json.Text(f?["label"])} = {Json.Text(body["values"]?[Json.Text(f?["key"])!]) ?? "–"}"));
 
     /// <summary>
-    /// A draft order of a supplier with its lines and their gross total; each line taken from a requirement line
+    /// A draft order of a supplier with its lines (order_lines, numbered, each with its gross total) and their gross total; each line taken from a requirement line
     /// is allocated to it (requirement_allocations: the requirement, its line, the quantity and the case), and
     /// that case is the order's too (caseId).
     /// </summary>
@@ -363,11 +363,13 @@ public static class PimRoutes
                 }
         }
         var caseId = allocations.Select(a => Json.Text(a?["caseId"])).FirstOrDefault(c => c is not null);
-        var total = lines.Sum(l => decimal.Parse(Json.Text(l["quantity"]) ?? "0", System.Globalization.CultureInfo.InvariantCulture) * decimal.Parse(Json.Text(l["grossUnitPrice"]) ?? "0", System.Globalization.CultureInfo.InvariantCulture));
+        decimal Sum(JsonObject l) => decimal.Parse(Json.Text(l["quantity"]) ?? "0", System.Globalization.CultureInfo.InvariantCulture) * decimal.Parse(Json.Text(l["grossUnitPrice"]) ?? "0", System.Globalization.CultureInfo.InvariantCulture);
+        var total = lines.Sum(Sum);
         return New(state, "orders", "BE", supplier?["name"], Guid.TryParse(Json.Text(body["legalEntityId"]), out var legal) ? legal : null, new JsonObject
         {
             ["supplier_id"] = body["supplierId"]?.DeepClone(), ["supplier_display_name"] = supplier?["name"]?.DeepClone(), ["currency_code"] = body["currencyCode"]?.DeepClone(),
-            ["lines"] = new JsonArray(lines.Select(l => l.DeepClone()).ToArray()), ["gross_total"] = total, ["caseId"] = caseId,
+            ["order_lines"] = new JsonArray(lines.Select((l, i) => { var line = (JsonObject)l.DeepClone(); (line["lineNumber"], line["grossLineTotal"]) = (i + 1, Sum(l)); return (JsonNode)line; }).ToArray()),
+            ["gross_total"] = total, ["caseId"] = caseId,
             ["requirement_allocations"] = allocations,
         });
     }

@@ -284,7 +284,7 @@ public class ShellProcurementTests
         Assert.Equal("Approved", Json(Held(shell, "api/v1/procurement/document-families"), "latestState"));
     }
 
-    // A draft order is made for a new supplier with two lines and their gross total; a price that is
+    // A draft order is made for a new supplier with two lines (listed, numbered, with their sums) and their gross total; a price that is
     // no number ends the wizard with its refusal and stores nothing.
     [Fact]
     public async Task OrderIsCreatedForANewSupplier()
@@ -303,7 +303,9 @@ public class ShellProcurementTests
         Assert.Contains("Label: Bestellungen · Entwurf", page);
         Assert.Contains("Label: 454.00", page);
         var order = Held(shell, "api/v1/procurement/orders");
-        Assert.Equal(("Schlauchtechnik GmbH", 2), (Json(order, "title"), order["fields"]!["lines"]!.AsArray().Count));
+        Assert.Equal(("Schlauchtechnik GmbH", 2), (Json(order, "title"), order["fields"]!["order_lines"]!.AsArray().Count));
+        page = shell.Run("click InventoryTab_Positionen");
+        Assert.Contains("Label: 2. Kupplung B\nLabel: Menge: 8.0000 Stück\nLabel: Brutto-Einzelpreis: 12.0000 € – Euro · Positionssumme: 96.00 € – Euro", page);
     }
 
     private static string[] NewRule(string key, string value) =>
@@ -466,7 +468,7 @@ public class ShellProcurementTests
         var entity = Guid.NewGuid().ToString("D");
         var order = Resource("orders", "BE-2026-007", "Schlauchtechnik GmbH", status, new JsonObject
         {
-            ["lines"] = JsonNode.Parse("""[{"description":"B-Schlauch 20 m","quantity":4,"unit":"Stück","grossUnitPrice":89.5}]"""), ["supplier_display_name"] = "Schlauchtechnik GmbH",
+            ["order_lines"] = JsonNode.Parse("""[{"description":"B-Schlauch 20 m","quantity":4,"unit":"Stück","grossUnitPrice":89.5}]"""), ["supplier_display_name"] = "Schlauchtechnik GmbH",
         });
         (order["legalEntityId"], order["createdAt"]) = (entity, "2026-03-02T10:00:00Z");
         Store(shell, "api/v1/procurement/orders", order);
