@@ -334,24 +334,43 @@ public static class PimRoutes
     private static string RuleSummary(JsonObject type, JsonObject body) => Json.Text(type["name"]) + ": " + string.Join(", ",
         (type["fields"]?.AsArray() ?? []).Select(f => $"{Json.Text(f?["label"])} = {Json.Text(body["values"]?[Json.Text(f?["key"])!]) ?? "–"}"));
 
-    /// <summary>A draft order of a supplier with its lines and their gross total; the case of a requirement line it names is the order's too (caseId).</summary>
+    /// <summary>
+    /// A draft order of a supplier with its lines (order_lines, numbered, each with its gross total) and their gross total; each line taken from a requirement line
+    /// is allocated to it (requirement_allocations: the requirement, its line, the quantity and the case), and
+    /// that case is the order's too (caseId).
+    /// </summary>
     private static JsonObject CreateOrder(ServerState state, JsonObject body)
     {
         JsonObject? supplier;
-        string? caseId;
+        var lines = (body["lines"]?.AsArray() ?? []).OfType<JsonObject>().ToList();
+        var allocations = new JsonArray();
         lock (state.Gate)
         {
             supplier = state.Collection($"{Procurement}/suppliers").FirstOrDefault(x => Json.Text(x["id"]) == Json.Text(body["supplierId"]));
-            var lineIds = (body["lines"]?.AsArray() ?? []).Select(l => Json.Text(l?["requirementLineId"])).OfType<string>().ToHashSet();
-            caseId = state.Collection($"{Procurement}/requirements").Where(q => q["fields"]?["lines"]?.AsArray().Any(l => lineIds.Contains(Json.Text(l?["requirementLineId"]) ?? "")) == true)
-                .Select(q => Json.Text(q["fields"]?["caseId"])).FirstOrDefault(c => c is not null);
+            foreach (var line in lines)
+                foreach (var q in state.Collection($"{Procurement}/requirements"))
+                {
+                    var own = q["fields"]?["lines"]?.AsArray().ToList() ?? [];
+                    var index = own.FindIndex(l => Json.Text(l?["requirementLineId"]) is { } id && id == Json.Text(line["requirementLineId"]));
+                    if (index < 0) continue;
+                    var c = state.Collection($"{Procurement}/cases").FirstOrDefault(c => Json.Text(c["resourceId"]) == Json.Text(q["fields"]?["caseId"]));
+                    allocations.Add(new JsonObject
+                    {
+                        ["requirementId"] = q["resourceId"]?.DeepClone(), ["requirementNumber"] = q["number"]?.DeepClone(), ["requirementTitle"] = q["title"]?.DeepClone(), ["requirementLineNumber"] = index + 1,
+                        ["requirementLineTitle"] = (own[index]?["title"] ?? own[index]?["description"])?.DeepClone(), ["allocatedQuantity"] = line["quantity"]?.DeepClone(), ["unit"] = line["unit"]?.DeepClone(),
+                        ["caseId"] = q["fields"]?["caseId"]?.DeepClone(), ["caseNumber"] = c?["number"]?.DeepClone(), ["caseTitle"] = c?["title"]?.DeepClone(),
+                    });
+                }
         }
-        var lines = (body["lines"]?.AsArray() ?? []).OfType<JsonObject>().ToList();
-        var total = lines.Sum(l => decimal.Parse(Json.Text(l["quantity"]) ?? "0", System.Globalization.CultureInfo.InvariantCulture) * decimal.Parse(Json.Text(l["grossUnitPrice"]) ?? "0", System.Globalization.CultureInfo.InvariantCulture));
+        var caseId = allocations.Select(a => Json.Text(a?["caseId"])).FirstOrDefault(c => c is not null);
+        decimal Sum(JsonObject l) => decimal.Parse(Json.Text(l["quantity"]) ?? "0", System.Globalization.CultureInfo.InvariantCulture) * decimal.Parse(Json.Text(l["grossUnitPrice"]) ?? "0", System.Globalization.CultureInfo.InvariantCulture);
+        var total = lines.Sum(Sum);
         return New(state, "orders", "BE", supplier?["name"], Guid.TryParse(Json.Text(body["legalEntityId"]), out var legal) ? legal : null, new JsonObject
         {
             ["supplier_id"] = body["supplierId"]?.DeepClone(), ["supplier_display_name"] = supplier?["name"]?.DeepClone(), ["currency_code"] = body["currencyCode"]?.DeepClone(),
-            ["lines"] = new JsonArray(lines.Select(l => l.DeepClone()).ToArray()), ["gross_total"] = total, ["caseId"] = caseId,
+            ["order_lines"] = new JsonArray(lines.Select((l, i) => { var line = (JsonObject)l.DeepClone(); (line["lineNumber"], line["grossLineTotal"]) = (i + 1, Sum(l)); return (JsonNode)line; }).ToArray()),
+            ["gross_total"] = total, ["caseId"] = caseId,
+            ["requirement_allocations"] = allocations,
         });
     }
 
@@ -436,7 +455,7 @@ public static class PimRoutes
     /// row_version_conflict) and its status one of <paramref name="from"/> (else 409 invalid_state);
     /// the row version goes up by one and the change is kept in the timeline.
     /// </summary>
-    internal static IResult Change(ServerState state, string kind, Guid id, JsonObject body, string[]? from, Action<JsonObject> change)
+    internal static IResult Change(ServerState state, string kind, Guid id, JsonObject body, string[]? from, Action<JsonObject> change, string? eventType = null)
     {
         lock (state.Gate)
         {
@@ -449,15 +468,15 @@ public static class PimRoutes
             change(o);
             o["rowVersion"] = (o["rowVersion"]?.GetValue<int>() ?? 0) + 1;
             o["updatedAt"] = DateTimeOffset.UtcNow;
-            Event(state, o, from is null ? "Updated" : Json.Text(o["status"]) + (Json.Text(body["reason"]) is { Length: > 0 } reason ? ": " + reason : ""));
+            Event(state, o, eventType ?? (from is null ? "Updated" : Json.Text(o["status"]) + (Json.Text(body["reason"]) is { Length: > 0 } reason ? ": " + reason : "")), eventType is null ? null : Json.Text(body["reason"]));
             return Results.Json(o.DeepClone());
         }
     }
 
-    private static void Event(ServerState state, JsonObject o, string what) => state.Collection($"{Procurement}/timeline").Add(new JsonObject
+    private static void Event(ServerState state, JsonObject o, string what, string? reason = null) => state.Collection($"{Procurement}/timeline").Add(new JsonObject
     {
         ["eventId"] = Guid.NewGuid().ToString("D"), ["aggregateType"] = o["resourceKind"]?.DeepClone(), ["aggregateId"] = o["resourceId"]?.DeepClone(), ["eventType"] = what,
-        ["occurredAt"] = DateTimeOffset.UtcNow.ToString("O"), ["details"] = new JsonObject { ["rowVersion"] = o["rowVersion"]?.DeepClone() },
+        ["occurredAt"] = DateTimeOffset.UtcNow.ToString("O"), ["details"] = new JsonObject { ["rowVersion"] = o["rowVersion"]?.DeepClone(), ["reason"] = reason },
     });
 
     /// <summary>The procurement resources of every kind holding q in a text, as search results, one page of them.</summary>
