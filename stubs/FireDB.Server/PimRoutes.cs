@@ -259,8 +259,8 @@ public static class PimRoutes
     /// <summary>A workflow action: the states it starts from and the state it leads to.</summary>
     private static readonly Dictionary<string, (string[] From, string To)> Transitions = new()
     {
-        ["submit"] = (["Draft", "Returned"], "Submitted"), ["approve"] = (["Submitted"], "Approved"), ["reject"] = (["Submitted"], "Rejected"),
-        ["return"] = (["Submitted"], "Returned"), ["start"] = (["Draft"], "Active"), ["cancel"] = (["Draft", "Active"], "Cancelled"),
+        ["submit"] = (["Draft", "ReturnedForRevision"], "Submitted"), ["approve"] = (["Submitted"], "Approved"), ["reject"] = (["Submitted"], "Rejected"),
+        ["return"] = (["Submitted"], "ReturnedForRevision"), ["start"] = (["Draft"], "Active"), ["cancel"] = (["Draft", "Active"], "Cancelled"),
     };
 
     /// <summary>What a requirement may be made of: the stored legal entities, stations, articles, suppliers and members.</summary>

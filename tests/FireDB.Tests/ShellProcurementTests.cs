@@ -99,7 +99,7 @@ public class ShellProcurementTests
     }
 
     // A requirement is recorded with two lines (a first save without them is refused), edited,
-    // submitted and decided; a decision sent with a row version another change has passed is refused.
+    // submitted, returned for revision, submitted again and rejected; a decision sent with a row version another change has passed is refused.
     [Fact]
     public async Task RequirementIsCreatedEditedAndRunsItsWorkflow()
     {
@@ -129,7 +129,9 @@ public class ShellProcurementTests
         Assert.Contains("Bitte aktualisieren und versuchen Sie es erneut.", page);
         Assert.Equal("Submitted", Json(Held(shell, "api/v1/procurement/requirements"), "status"));
 
-        page = shell.Run("click Aktualisieren", "click Ablehnen", "Zu teuer", "yes");
+        page = shell.Run("click Aktualisieren", "click ProcurementCommand_requirements_return", "Position fehlt", "yes");
+        Assert.Contains("Label: Bedarfe · Zur Überarbeitung zurückgegeben", page);
+        page = shell.Run("click Zur Freigabe einreichen", "yes", "click Ablehnen", "Zu teuer", "yes");
         Assert.Contains("Label: Bedarfe · Abgelehnt", page);
         Assert.Equal("Rejected", Json(Held(shell, "api/v1/procurement/requirements"), "status"));
     }
