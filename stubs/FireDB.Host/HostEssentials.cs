@@ -225,7 +225,9 @@ public static class HostFiles
         return file;
     }
 
-    public static Task<Stream> Read(FileBase file) => Task.FromResult<Stream>(File.OpenRead(file.FullPath));
+    // The file's bytes, read when the app opens it: reading them then runs on the UI thread, so the host
+    // waits for the app's work on them (a FileStream would read on the thread pool, unseen by the host).
+    public static Task<Stream> Read(FileBase file) => Task.FromResult<Stream>(new MemoryStream(File.ReadAllBytes(file.FullPath), false));
 
     private static Type Build()
     {
