@@ -152,7 +152,7 @@ public class ShellDrinksTests
         "click BtnRechnungErstellen", "check SwBestellung",
     ];
 
-    private static readonly string PickOrder = $"pick PkBestellung {DateTime.Today:yyyyMMdd}-01 • {DateTime.Today:dd.MM.yyyy}";
+    private static string PickOrder => $"pick PkBestellung {DateTime.Today:yyyyMMdd}-01 • {DateTime.Today:dd.MM.yyyy}";
 
     // An invoice prefilled from its order (positions at the purchase prices, sum with cents), recorded and booked: the cash box pays it.
     [Fact]

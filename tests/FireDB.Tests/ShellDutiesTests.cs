@@ -241,9 +241,10 @@ public class ShellDutiesTests
         Assert.Contains("Bitte zuerst auf „Anfordern“ klicken, damit das Formular geladen wird.", page);
         page = shell.Run("OK", "click Anfordern");
         Assert.Contains("Entry: \"admin\" (mitglied_display_name)", page);
-        shell.Run("type begruendung Lehrgang F1", "click Absenden");
-        Thread.Sleep(2000);   // the view polls the request after a delay the host does not wait for
-        Assert.Contains("Das Dokument wurde per E-Mail versendet.", shell.Run("show"));
+        page = shell.Run("type begruendung Lehrgang F1", "click Absenden");
+        for (int i = 0; i < 20 && !page.Contains("per E-Mail versendet"); i++, Thread.Sleep(200))   // the view polls the request after a delay the host does not wait for
+            page = shell.Run("show");
+        Assert.Contains("Das Dokument wurde per E-Mail versendet.", page);
         var anfrage = Json.Text(Assert.Single(shell.Server.State.SentMails)["anfrage_id"]);
         using var api = new HttpClient { BaseAddress = new Uri(Shell.ServerAddress) };
         api.DefaultRequestHeaders.Add("X-User-UUID", Json.Text(shell.Server.State.Admin!["mitglied_id"]));
