@@ -378,11 +378,13 @@ public sealed class HostSession : IDisposable
     {
         const int quietMs = 300;
         var deadline = Environment.TickCount64 + (long)MaxWait.TotalMilliseconds;
+        long queued = 0;   // when work was last seen waiting for the thread pool (the app's file reads and writes run there, then post back)
         while (Environment.TickCount64 < deadline && !Ended)
         {
+            if (ThreadPool.PendingWorkItemCount > 0) queued = Environment.TickCount64;
             bool idle = _ui.IsIdle && HttpWatch.InFlight <= 0;
             if (idle && TopDialog() != null) return;
-            long quiet = Environment.TickCount64 - Math.Max(_ui.LastActivity, HttpWatch.LastActivity);
+            long quiet = Environment.TickCount64 - Math.Max(Math.Max(_ui.LastActivity, HttpWatch.LastActivity), queued);
             if (idle && quiet >= quietMs) return;
             Thread.Sleep(10);
         }
