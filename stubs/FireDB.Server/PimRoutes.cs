@@ -49,7 +49,7 @@ public static class PimRoutes
         api.MapPut($"/{Procurement}/operational/requirements/{{id:guid}}", async (Guid id, HttpRequest r) =>
         {
             var body = await Json.ReadObjectAsync(r);
-            return Change(state, "requirements", id, body, ["Draft", "Returned"], o =>
+            return Change(state, "requirements", id, body, ["Draft", "ReturnedForRevision"], o =>
             {
                 o["fields"] = RequirementFields(state, body, o["fields"]?.AsObject());
                 o["title"] = body["beneficiary"]?.DeepClone();
@@ -468,14 +468,27 @@ public static class PimRoutes
             change(o);
             o["rowVersion"] = (o["rowVersion"]?.GetValue<int>() ?? 0) + 1;
             o["updatedAt"] = DateTimeOffset.UtcNow;
-            Event(state, o, eventType ?? (from is null ? "Updated" : Json.Text(o["status"]) + (Json.Text(body["reason"]) is { Length: > 0 } reason ? ": " + reason : "")), eventType is null ? null : Json.Text(body["reason"]));
+            Event(state, o, eventType ?? (from is null ? "Updated" : Json.Text(o["status"])!), Json.Text(body["reason"]));
             return Results.Json(o.DeepClone());
         }
     }
 
+    /// <summary>The event type the history view names for a kind's creation, change or new status (others as they are).</summary>
+    private static string EventType(string? kind, string what) => (kind, what) switch
+    {
+        ("requirements", _) => "Requirement" + what,
+        ("cases" or "procedures", "Active") => kind == "cases" ? "ProcurementCaseTransitioned" : "ProcurementProcedureStarted",
+        ("cases", _) => "ProcurementCase" + what,
+        ("specifications", _) => "ProcurementSpecification" + what,
+        ("procedures", _) => "ProcurementProcedure" + what,
+        ("solicitations", _) => "ProcurementSolicitation" + what,
+        ("orders", _) when !what.StartsWith("PurchaseOrder") => "PurchaseOrder" + what,
+        _ => what,
+    };
+
     private static void Event(ServerState state, JsonObject o, string what, string? reason = null) => state.Collection($"{Procurement}/timeline").Add(new JsonObject
     {
-        ["eventId"] = Guid.NewGuid().ToString("D"), ["aggregateType"] = o["resourceKind"]?.DeepClone(), ["aggregateId"] = o["resourceId"]?.DeepClone(), ["eventType"] = what,
+        ["eventId"] = Guid.NewGuid().ToString("D"), ["aggregateType"] = o["resourceKind"]?.DeepClone(), ["aggregateId"] = o["resourceId"]?.DeepClone(), ["eventType"] = EventType(Json.Text(o["resourceKind"]), what),
         ["occurredAt"] = DateTimeOffset.UtcNow.ToString("O"), ["details"] = new JsonObject { ["rowVersion"] = o["rowVersion"]?.DeepClone(), ["reason"] = reason },
     });
 

@@ -134,6 +134,9 @@ public class ShellProcurementTests
         page = shell.Run("click Zur Freigabe einreichen", "yes", "click Ablehnen", "Zu teuer", "yes");
         Assert.Contains("Label: Bedarfe · Abgelehnt", page);
         Assert.Equal("Rejected", Json(Held(shell, "api/v1/procurement/requirements"), "status"));
+        page = shell.Run("click InventoryTab_Historie");
+        Assert.Contains("Label: Bedarf angelegt", page);
+        Assert.Contains("Label: Bedarf zur Überarbeitung zurückgegeben", page);
     }
 
     // An approved requirement starts a case; the case gets a specification whose draft is edited; a
