@@ -51,6 +51,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapIncidentCommand(state);
         api.MapAdministration(state);
         api.MapOrderTemplates(state);
+        api.MapPimSolicitations(state);
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);
         app.MapGroup("").RequireHost($"*:{mailPort}").MapMail(state);

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace FireDB.Tests;
@@ -332,5 +333,56 @@ public class ShellProcurementTests
         Assert.Contains("ALERT: Zwischenzeitliche Änderung", page);
         var rule = Held(shell, "api/v1/procurement/regulatory-rules");
         Assert.Equal(3, rule["fields"]!["values"]!["minimumBids"]!.GetValue<int>());
+    }
+    // A solicitation of a case is prepared (title, description, a deadline with its contact; without a
+    // contact the dialog refuses), gets two bidders, is issued, sent to both and receives a bid as a
+    // sealed bid of the case; a bid after the deadline is refused.
+    [Fact]
+    public async Task SolicitationIsIssuedSentAndReceivesBids()
+    {
+        await using var shell = await Shell.StartAsync();
+        var entity = Guid.NewGuid().ToString("D");
+        var hoses = Resource("cases", "BA-2026-004", "Schläuche B", "Active");
+        var caseId = new JsonObject { ["caseId"] = Json(hoses, "resourceId") };
+        var solicitation = Resource("solicitations", "AA-2026-001", "Angebotsanfrage Schläuche", fields: (JsonObject)caseId.DeepClone());
+        solicitation["legalEntityId"] = entity;
+        Store(shell, "api/v1/procurement/cases", hoses);
+        Store(shell, "api/v1/procurement/solicitations", solicitation);
+        var requirement = Resource("requirements", "BD-2026-004", "B-Schläuche", "Approved", (JsonObject)caseId.DeepClone());
+        requirement["fields"]!["lines"] = new JsonArray(new JsonObject { ["title"] = "B-Schlauch 20 m", ["quantity"] = 20, ["unit"] = "Stück" });
+        Store(shell, "api/v1/procurement/requirements", requirement);
+        var specification = Resource("specifications", "SP-2026-004", "Spezifikation B-Schlauch", fields: (JsonObject)caseId.DeepClone());
+        specification["fields"]!["versions"] = new JsonArray(new JsonObject { ["title"] = "Spezifikation B-Schlauch", ["purpose"] = "Druckfest bis 16 bar" });
+        Store(shell, "api/v1/procurement/specifications", specification);
+        Store(shell, "api/v1/procurement/regulatory-rules", Resource("regulatory-rules", "RR-1", "Zwei Angebote", fields: new JsonObject { ["values"] = new JsonObject { ["minimumBids"] = 2 } }));
+        Store(shell, "mitglied-quavivel", new JsonObject { ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["VORNAME"] = "Ada", ["NACHNAME"] = "Admin" });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Angebotsanfragen", "click AA-2026-001");
+        Assert.Contains("Label: Die Angebotsfrist ist noch nicht festgelegt.", page);
+        Assert.Contains("Label: Es sind mindestens 2 Anbieter erforderlich.", page);
+        page = shell.Run("click Angebotsanfrage bearbeiten", "Schläuche B 2026", "20 B-Schläuche 20 m", "click Angebotsfrist übernehmen");
+        Assert.Contains("ALERT: Kontakt fehlt", page);
+        page = shell.Run("OK", "click Kontaktperson auswählen", "click Ada Admin", "click Angebotsfrist übernehmen", "click InventoryTab_Anfrageinhalt");
+        Assert.Contains("Label: 1. B-Schlauch 20 m", page);
+        Assert.Contains("Label: Druckfest bis 16 bar", page);
+
+        page = shell.Run("click InventoryTab_Anbieter", "click Weiteren Anbieter erfassen", "Schlauchtechnik GmbH", "Schlauchtechnik GmbH", "info@schlauch.de", "",
+            "click Weiteren Anbieter erfassen", "Feuerschutz AG", "Feuerschutz AG", "", "", "click InventoryTab_Übersicht", "click Angebotsanfrage ausgeben");
+        Assert.Contains("Angebotsanfrage wurde ausgegeben.", page);
+        page = shell.Run("OK", "click InventoryTab_Anbieter", "click Als versendet markieren", "OK", "click Als versendet markieren", "OK");
+        Assert.Equal(2, Regex.Matches(page, "Label: Versendet · Angebot ausstehend").Count);
+        var file = Path.Combine(Directory.CreateTempSubdirectory("firedb-bid-").FullName, "angebot.pdf");
+        File.WriteAllText(file, "%PDF-1.4 Angebot Schläuche");
+        page = shell.Run("click Angebot erfassen", file);
+        Assert.Contains("Label: Versiegelt", page);
+        var held = Held(shell, "api/v1/procurement/solicitations");
+        Assert.Equal(("Issued", "Ada Admin", 2), (Json(held, "status"), Json(held["fields"]!.AsObject(), "contact"), held["fields"]!["participants"]!.AsArray().Count(p => p!["distributed"]!.GetValue<bool>())));
+        Assert.Equal(Json(hoses, "resourceId"), Held(shell, "api/v1/procurement/bids")["fields"]!["caseId"]!.GetValue<string>());
+
+        lock (shell.Server.State.Gate) shell.Server.State.Collection("api/v1/procurement/solicitations").Single()["fields"]!["deadline"] = DateTimeOffset.UtcNow.AddMinutes(-1).ToString("O");
+        page = shell.Run("click Angebotsanfragen", "click AA-2026-001", "click InventoryTab_Anbieter", "click Angebot erfassen", file);
+        Assert.Contains("bid_after_deadline", page);
+        lock (shell.Server.State.Gate) Assert.Single(shell.Server.State.Collection("api/v1/procurement/bids"));
     }
 }
