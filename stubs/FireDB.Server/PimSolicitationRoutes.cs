@@ -1,5 +1,6 @@
-// Stand-in for the FireDB server: the PIM window's solicitations (002). A stored solicitation (or
-// tender) gets its workspace built from what it names: its case's requirements, their lines and the
+// Stand-in for the FireDB server: the PIM window's solicitations (002). A procedure starts a formal
+// tender round of itself and its case, kept among its rounds. A solicitation (or tender) gets its
+// workspace built from what it names: its case's requirements, their lines and the
 // case's specifications, its procedure, the minimum number of bidders the stored regulatory rules ask
 // for, its participants with their dispatch and bids. The draft is edited (title, description,
 // deadline, contact) by row version, participants are added, it is issued once it is ready, dispatch
@@ -15,6 +16,35 @@ public static class PimSolicitationRoutes
 
     public static void MapPimSolicitations(this IEndpointRouteBuilder api, ServerState state)
     {
+        // A procedure's next tender round: its open draft round where it has one, else a new formal
+        // tender of the procedure and its case, which the procedure lists among its rounds.
+        api.MapPost($"/{Procurement}/procedures/{{id:guid}}/solicitation-draft", (Guid id) =>
+        {
+            lock (state.Gate)
+            {
+                if (Related(state, "procedures", JsonValue.Create(id.ToString("D"))) is not { } procedure) return Results.NotFound();
+                if (Json.Text(procedure["status"]) == "Cancelled") return Results.Json(new { reasonCode = "procedure_cancelled" }, statusCode: 409);
+                var pf = (procedure["fields"] ??= new JsonObject()).AsObject();
+                var rounds = (pf["tender_rounds"] ??= new JsonArray()).AsArray();
+                if (rounds.FirstOrDefault(r => Json.Text(r?["status"]) == "Draft") is { } open)
+                    return Results.Json(new { mode = "Existing", resourceKind = "tenders", resourceId = Json.Text(open["solicitationId"]) });
+                var tenders = state.Collection($"{Procurement}/tenders");
+                var now = DateTimeOffset.UtcNow;
+                var tender = new JsonObject
+                {
+                    ["resourceId"] = Guid.NewGuid().ToString("D"), ["resourceKind"] = "tenders", ["number"] = $"AS-{now.Year}-{tenders.Count + 1:000}", ["title"] = procedure["title"]?.DeepClone(),
+                    ["status"] = "Draft", ["legalEntityId"] = procedure["legalEntityId"]?.DeepClone(), ["rowVersion"] = 1, ["createdAt"] = now, ["updatedAt"] = now, ["sealed"] = false, ["links"] = new JsonObject(),
+                    ["fields"] = new JsonObject
+                    {
+                        ["caseId"] = (pf["caseId"] ?? pf["case_id"])?.DeepClone(), ["procedureId"] = procedure["resourceId"]?.DeepClone(), ["participationModel"] = "OpenPublic",
+                        ["deadline"] = pf["submission_deadline"]?.DeepClone(), ["versionNumber"] = 1,
+                    },
+                };
+                tenders.Add(tender);
+                rounds.Add(Round(tender));
+                return Results.Json(new { mode = "Created", resourceKind = "tenders", resourceId = Json.Text(tender["resourceId"]) }, statusCode: 201);
+            }
+        });
         api.MapGet($"/{Procurement}/solicitations/{{id:guid}}/workspace", (Guid id) =>
         {
             lock (state.Gate) return Find(state, id) is { } s ? Results.Json(Workspace(state, s)) : Results.NotFound();
@@ -118,6 +148,12 @@ public static class PimSolicitationRoutes
 
     private static JsonObject? Related(ServerState state, string kind, JsonNode? id) => id is null ? null : state.Collection($"{Procurement}/{kind}").FirstOrDefault(o => Json.Text(o["resourceId"]) == Json.Text(id));
 
+    /// <summary>A tender round as its procedure lists it.</summary>
+    private static JsonObject Round(JsonObject s) => new()
+    {
+        ["solicitationId"] = s["resourceId"]?.DeepClone(), ["number"] = s["number"]?.DeepClone(), ["title"] = s["title"]?.DeepClone(), ["status"] = s["status"]?.DeepClone(), ["deadline"] = s["fields"]?["deadline"]?.DeepClone(),
+    };
+
     private static JsonObject? Participant(JsonObject fields, JsonObject body) =>
         fields["participants"]?.AsArray().OfType<JsonObject>().FirstOrDefault(p => Json.Text(p["participantId"]) == Json.Text(body["participantId"]));
 
@@ -141,6 +177,9 @@ public static class PimSolicitationRoutes
             if (refusal is not null) return Results.Json(new { reasonCode = refusal }, statusCode: 409);
             s["rowVersion"] = (s["rowVersion"]?.GetValue<int>() ?? 0) + 1;
             s["updatedAt"] = DateTimeOffset.UtcNow;
+            if (Related(state, "procedures", s["fields"]!["procedureId"])?["fields"]?["tender_rounds"]?.AsArray() is { } rounds)
+                foreach (var round in rounds.OfType<JsonObject>().Where(r => Json.Text(r["solicitationId"]) == Json.Text(s["resourceId"])).ToList())
+                    rounds[rounds.IndexOf(round)] = Round(s);
             state.Collection($"{Procurement}/timeline").Add(new JsonObject
             {
                 ["eventId"] = Guid.NewGuid().ToString("D"), ["aggregateType"] = s["resourceKind"]?.DeepClone(), ["aggregateId"] = s["resourceId"]?.DeepClone(),
@@ -154,8 +193,9 @@ public static class PimSolicitationRoutes
     /// <summary>
     /// The workspace of a solicitation: its own values, its case's requirements, lines and latest
     /// specification versions, the participants with their bids and the counts; it is ready to issue
-    /// when it has a title, a deadline in the future, a specification and at least the minimum of
-    /// bidders (the largest minimumBids of the stored regulatory rules, else 1).
+    /// when it has a title, a deadline in the future, a specification and, unless it is an open
+    /// (formal) tender, at least the minimum of bidders (the largest minimumBids of the stored
+    /// regulatory rules, else 1).
     /// </summary>
     private static JsonObject Workspace(ServerState state, JsonObject s)
     {
@@ -181,7 +221,8 @@ public static class PimSolicitationRoutes
         if (!hasDeadline) blockers.Add("Die Angebotsfrist ist noch nicht festgelegt.");
         else if (deadline <= DateTimeOffset.UtcNow) blockers.Add("Die Angebotsfrist liegt in der Vergangenheit.");
         if (specifications.Length == 0 && string.IsNullOrWhiteSpace(Json.Text(f["specificationNotRequiredReason"]))) blockers.Add("Es liegt keine Spezifikation oder begründete Ausnahme vor.");
-        if (participants.Count < minimum) blockers.Add($"Es sind mindestens {minimum} Anbieter erforderlich.");
+        var formal = Json.Text(f["participationModel"]) == "OpenPublic";
+        if (!formal && participants.Count < minimum) blockers.Add($"Es sind mindestens {minimum} Anbieter erforderlich.");
         return new JsonObject
         {
             ["resourceId"] = s["resourceId"]?.DeepClone(), ["number"] = s["number"]?.DeepClone(), ["title"] = s["title"]?.DeepClone(), ["status"] = s["status"]?.DeepClone(),

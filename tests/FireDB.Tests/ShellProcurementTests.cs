@@ -336,7 +336,7 @@ public class ShellProcurementTests
     }
     // A solicitation of a case is prepared (title, description, a deadline with its contact; without a
     // contact the dialog refuses), gets two bidders, is issued, sent to both and receives a bid as a
-    // sealed bid of the case; a bid after the deadline is refused.
+    // sealed bid of the case; an issue with a stale row version and a bid after the deadline are refused.
     [Fact]
     public async Task SolicitationIsIssuedSentAndReceivesBids()
     {
@@ -368,7 +368,12 @@ public class ShellProcurementTests
         Assert.Contains("Label: Druckfest bis 16 bar", page);
 
         page = shell.Run("click InventoryTab_Anbieter", "click Weiteren Anbieter erfassen", "Schlauchtechnik GmbH", "Schlauchtechnik GmbH", "info@schlauch.de", "",
-            "click Weiteren Anbieter erfassen", "Feuerschutz AG", "Feuerschutz AG", "", "", "click InventoryTab_Übersicht", "click Angebotsanfrage ausgeben");
+            "click Weiteren Anbieter erfassen", "Feuerschutz AG", "Feuerschutz AG", "", "", "click InventoryTab_Übersicht");
+        lock (shell.Server.State.Gate) shell.Server.State.Collection("api/v1/procurement/solicitations").Single()["rowVersion"] = 99;
+        page = shell.Run("click Angebotsanfrage ausgeben");
+        Assert.Contains("row_version_conflict", page);
+        Assert.Equal("Draft", Json(Held(shell, "api/v1/procurement/solicitations"), "status"));
+        page = shell.Run("OK", "click Aktualisieren", "click Angebotsanfrage ausgeben");
         Assert.Contains("Angebotsanfrage wurde ausgegeben.", page);
         page = shell.Run("OK", "click InventoryTab_Anbieter", "click Als versendet markieren", "OK", "click Als versendet markieren", "OK");
         Assert.Equal(2, Regex.Matches(page, "Label: Versendet · Angebot ausstehend").Count);
@@ -384,5 +389,35 @@ public class ShellProcurementTests
         page = shell.Run("click Angebotsanfragen", "click AA-2026-001", "click InventoryTab_Anbieter", "click Angebot erfassen", file);
         Assert.Contains("bid_after_deadline", page);
         lock (shell.Server.State.Gate) Assert.Single(shell.Server.State.Collection("api/v1/procurement/bids"));
+    }
+    // A procedure starts its first tender round, built from the procedure and its case; the formal
+    // draft gets its deadline, contact and award criteria, is issued and its publication recorded.
+    [Fact]
+    public async Task TenderOfAProcedureIsIssuedAndItsPublicationRecorded()
+    {
+        await using var shell = await Shell.StartAsync();
+        var pump = Resource("cases", "BA-2026-005", "Tragkraftspritze", "Active");
+        var caseId = new JsonObject { ["caseId"] = Json(pump, "resourceId") };
+        var procedure = Resource("procedures", "VV-2026-005", "Offenes Verfahren TS", "Active", new JsonObject { ["caseId"] = Json(pump, "resourceId"), ["can_start_tender_round"] = true });
+        procedure["legalEntityId"] = Guid.NewGuid().ToString("D");
+        var specification = Resource("specifications", "SP-2026-005", "Spezifikation TS", fields: (JsonObject)caseId.DeepClone());
+        specification["fields"]!["versions"] = new JsonArray(new JsonObject { ["title"] = "Spezifikation TS", ["purpose"] = "Förderleistung 1000 l/min" });
+        Store(shell, "api/v1/procurement/cases", pump);
+        Store(shell, "api/v1/procurement/procedures", procedure);
+        Store(shell, "api/v1/procurement/specifications", specification);
+        Store(shell, "mitglied-quavivel", new JsonObject { ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["VORNAME"] = "Ada", ["NACHNAME"] = "Admin" });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Vergabeverfahren", "click VV-2026-005", "click Ausschreibung starten");
+        Assert.Contains("Label: VV-2026-005 · Offenes Verfahren TS", page);
+        Assert.Contains("Label: Die Angebotsfrist ist noch nicht festgelegt.", page);
+        shell.Run("click Mindestanforderungen bearbeiten", "Tragkraftspritze PFPN 10-1000", "TS nach DIN EN 14466", "click Kontaktperson auswählen", "click Ada Admin", "click Angebotsfrist übernehmen",
+            "elektronisch über die Vergabeplattform", "Vergabeplattform des Landes", "Eignungsnachweise nach § 122 GWB", "Preis 70 %, Technik 30 %", "VOL/B", "VOL/B 2003", "Ohne Angabe");
+        page = shell.Run("click Ausschreibung verbindlich ausgeben", "OK", "click Veröffentlichung / Ausgabe nachweisen", "Externe Plattform", "VP-2026-0042", "");
+        Assert.Contains("Label: Veröffentlichung oder externe Ausgabe nachweisen", page);
+        Assert.Contains(" · VP-2026-0042", page);
+        var tender = Held(shell, "api/v1/procurement/tenders");
+        Assert.Equal(("Issued", "Preis 70 %, Technik 30 %", "ExternalPlatform"), (Json(tender, "status"), Json(tender["fields"]!.AsObject(), "awardCriteria"), Json(tender["fields"]!["publicationEvidence"]![0]!.AsObject(), "channel")));
+        Assert.Equal("Issued", Json(Held(shell, "api/v1/procurement/procedures")["fields"]!["tender_rounds"]![0]!.AsObject(), "status"));
     }
 }
