@@ -5,7 +5,8 @@
 // for, its participants with their dispatch and bids. The draft is edited (title, description,
 // deadline, contact) by row version, participants are added, it is issued once it is ready, dispatch
 // and publication are recorded, and bids arrive as sealed bids of a distributed participant up to
-// the deadline.
+// the deadline. An award of a solicitation is submitted, approved and issued only after the deadline
+// and with a bid received.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -43,6 +44,34 @@ public static class PimSolicitationRoutes
                 tenders.Add(tender);
                 rounds.Add(Round(tender));
                 return Results.Json(new { mode = "Created", resourceKind = "tenders", resourceId = Json.Text(tender["resourceId"]) }, statusCode: 201);
+            }
+        });
+        // An award's workflow by row version; it goes forward only once the deadline of its
+        // solicitation (solicitation_id) has passed and a bid has been received there.
+        api.MapPost($"/{Procurement}/awards/{{id:guid}}/{{action}}", async (Guid id, string action, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            if (!AwardSteps.TryGetValue(action, out var step)) return Results.NotFound();
+            lock (state.Gate)
+            {
+                if (Related(state, "awards", JsonValue.Create(id.ToString("D"))) is not { } award) return Results.NotFound();
+                var solicitation = Guid.TryParse(Json.Text(award["fields"]?["solicitation_id"]), out var sid) ? Find(state, sid) : null;
+                var refusal = Json.Text(body["expectedRowVersion"]) != Json.Text(award["rowVersion"]) ? "row_version_conflict"
+                    : !step.From.Contains(Json.Text(award["status"])) ? "invalid_state"
+                    : action is "reject" or "return" ? null
+                    : !DateTimeOffset.TryParse(Json.Text(solicitation?["fields"]?["deadline"]), out var deadline) || deadline > DateTimeOffset.UtcNow ? "award_before_deadline"
+                    : !state.Collection($"{Procurement}/bids").Any(b => Json.Text(b["fields"]?["solicitation_id"]) == sid.ToString("D")) ? "award_without_bids"
+                    : null;
+                if (refusal is not null) return Results.Json(new { reasonCode = refusal }, statusCode: 409);
+                award["status"] = step.To;
+                award["rowVersion"] = (award["rowVersion"]?.GetValue<int>() ?? 0) + 1;
+                award["updatedAt"] = DateTimeOffset.UtcNow;
+                state.Collection($"{Procurement}/timeline").Add(new JsonObject
+                {
+                    ["eventId"] = Guid.NewGuid().ToString("D"), ["aggregateType"] = "awards", ["aggregateId"] = award["resourceId"]?.DeepClone(), ["eventType"] = step.To,
+                    ["occurredAt"] = DateTimeOffset.UtcNow.ToString("O"), ["details"] = new JsonObject { ["rowVersion"] = award["rowVersion"]?.DeepClone(), ["reason"] = body["reason"]?.DeepClone() },
+                });
+                return Results.Json(award.DeepClone());
             }
         });
         api.MapGet($"/{Procurement}/solicitations/{{id:guid}}/workspace", (Guid id) =>
@@ -141,6 +170,13 @@ public static class PimSolicitationRoutes
             return bid is null ? result : Results.Json(new JsonObject { ["bidId"] = bid["resourceId"]?.DeepClone(), ["number"] = bid["number"]?.DeepClone() });
         });
     }
+
+    /// <summary>The award's steps: from which states to which (the detail view offers approval while it is pending).</summary>
+    private static readonly Dictionary<string, (string[] From, string To)> AwardSteps = new()
+    {
+        ["submit"] = (["Draft", "ReturnedForRevision"], "PendingApproval"), ["approve"] = (["PendingApproval"], "Approved"), ["reject"] = (["PendingApproval"], "Rejected"),
+        ["return"] = (["PendingApproval"], "ReturnedForRevision"), ["issue"] = (["Approved"], "Issued"),
+    };
 
     /// <summary>The stored solicitation or tender of that id.</summary>
     private static JsonObject? Find(ServerState state, Guid id) => state.Collection($"{Procurement}/solicitations").Concat(state.Collection($"{Procurement}/tenders"))

@@ -420,4 +420,33 @@ public class ShellProcurementTests
         Assert.Equal(("Issued", "Preis 70 %, Technik 30 %", "ExternalPlatform"), (Json(tender, "status"), Json(tender["fields"]!.AsObject(), "awardCriteria"), Json(tender["fields"]!["publicationEvidence"]![0]!.AsObject(), "channel")));
         Assert.Equal("Issued", Json(Held(shell, "api/v1/procurement/procedures")["fields"]!["tender_rounds"]![0]!.AsObject(), "status"));
     }
+    private static void Deadline(Shell shell, TimeSpan fromNow)
+    {
+        lock (shell.Server.State.Gate) shell.Server.State.Collection("api/v1/procurement/solicitations").Single()["fields"]!["deadline"] = DateTimeOffset.UtcNow.Add(fromNow).ToString("O");
+    }
+
+    // An award of a solicitation is submitted, approved and issued; without a bid received there and
+    // before the solicitation's deadline it is refused.
+    [Fact]
+    public async Task AwardIsIssuedOnlyAfterTheDeadlineWithABid()
+    {
+        await using var shell = await Shell.StartAsync();
+        var solicitation = Resource("solicitations", "AA-2026-007", "Angebotsanfrage Pumpe", "Issued");
+        Store(shell, "api/v1/procurement/solicitations", solicitation);
+        Store(shell, "api/v1/procurement/awards", Resource("awards", "ZS-2026-001", "Zuschlag Pumpe", fields: new JsonObject { ["solicitation_id"] = Json(solicitation, "resourceId") }));
+        Deadline(shell, TimeSpan.FromMinutes(-1));
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Zuschläge", "click ZS-2026-001", "click Einreichen", "Ausführen");
+        Assert.Contains("Bitte aktualisieren und erneut prüfen.", page);
+        Store(shell, "api/v1/procurement/bids", Resource("bids", "AN-2026-007", "Angebot Pumpen AG", "Received", new JsonObject { ["solicitation_id"] = Json(solicitation, "resourceId") }));
+        Deadline(shell, TimeSpan.FromDays(1));
+        shell.Run("click Einreichen", "Ausführen");
+        Assert.Equal("Draft", Json(Held(shell, "api/v1/procurement/awards"), "status"));
+
+        Deadline(shell, TimeSpan.FromMinutes(-1));
+        page = shell.Run("click Einreichen", "Ausführen", "click Genehmigen", "Ausführen", "click Erteilen", "Ausführen");
+        Assert.Contains("Label: Zuschläge · Issued", page);
+        Assert.Equal("Issued", Json(Held(shell, "api/v1/procurement/awards"), "status"));
+    }
 }
