@@ -1,12 +1,12 @@
 // Stand-in for the FireDB server: the PIM window's solicitations (002). A procedure starts a formal
 // tender round of itself and its case, kept among its rounds. A solicitation (or tender) gets its
-// workspace built from what it names: its case's requirements, their lines and the
-// case's specifications, its procedure, the minimum number of bidders the stored regulatory rules ask
-// for, its participants with their dispatch and bids. The draft is edited (title, description,
-// deadline, contact) by row version, participants are added, it is issued once it is ready, dispatch
-// and publication are recorded, and bids arrive as sealed bids of a distributed participant up to
-// the deadline. An award of a solicitation is submitted, approved and issued only after the deadline
-// and with a bid received.
+// workspace built from what it names: its case's requirements, their lines and the case's
+// specifications, its procedure, the minimum number of bidders the stored regulatory rules ask for,
+// its participants with their dispatch and bids. The draft is edited (title, description, deadline,
+// contact, the formal tender's values) by row version, participants are added, it is issued once it
+// is ready, dispatch and publication are recorded, a new version reopens it, and bids arrive as
+// sealed bids of a distributed participant up to the deadline. An award of a solicitation is
+// submitted, approved and issued only after the deadline and with a bid received.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -84,8 +84,7 @@ public static class PimSolicitationRoutes
             return Command(state, id, body, "Draft", true, (s, f) =>
             {
                 s["title"] = body["title"]?.DeepClone();
-                foreach (var key in new[] { "description", "deadline", "contact", "contactMemberId", "contactPhone", "contactEmail", "submissionMethod", "publicationChannel", "eligibilityRequirements", "awardCriteria", "contractTerms", "standardTexts", "additionalInformation" })
-                    f[key] = body[key]?.DeepClone();
+                foreach (var (key, value) in body.Where(p => p.Key is not ("expectedRowVersion" or "title")).ToList()) f[key] = value?.DeepClone();
                 return null;
             });
         });
@@ -135,6 +134,19 @@ public static class PimSolicitationRoutes
                 {
                     ["channel"] = body["channel"]?.DeepClone(), ["reference"] = body["reference"]?.DeepClone(), ["comment"] = body["comment"]?.DeepClone(), ["recordedAt"] = DateTimeOffset.UtcNow.ToString("O"),
                 });
+                return null;
+            });
+        });
+        // An issued solicitation's next version: a draft again, to be amended and issued anew.
+        api.MapPost($"/{Procurement}/solicitations/{{id:guid}}/new-version", async (Guid id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            return Command(state, id, body, "Issued", false, (s, f) =>
+            {
+                if (string.IsNullOrWhiteSpace(Json.Text(body["reason"]))) return "amendment_reason_required";
+                s["status"] = "Draft";
+                f["versionNumber"] = (int.TryParse(Json.Text(f["versionNumber"]), out var v) ? v : 1) + 1;
+                f["amendmentReason"] = body["reason"]?.DeepClone();
                 return null;
             });
         });
@@ -228,7 +240,8 @@ public static class PimSolicitationRoutes
 
     /// <summary>
     /// The workspace of a solicitation: its own values, its case's requirements, lines and latest
-    /// specification versions, the participants with their bids and the counts; it is ready to issue
+    /// specification versions, the participants with their bids and the counts, and for a formal
+    /// tender its draft state (the stored draft values, contact and checks); it is ready to issue
     /// when it has a title, a deadline in the future, a specification and, unless it is an open
     /// (formal) tender, at least the minimum of bidders (the largest minimumBids of the stored
     /// regulatory rules, else 1).
@@ -252,13 +265,18 @@ public static class PimSolicitationRoutes
             return view;
         }).ToList();
         var hasDeadline = DateTimeOffset.TryParse(Json.Text(f["deadline"]), out var deadline);
-        var blockers = new List<string>();
-        if (string.IsNullOrWhiteSpace(Json.Text(s["title"]))) blockers.Add("Die Bezeichnung fehlt.");
-        if (!hasDeadline) blockers.Add("Die Angebotsfrist ist noch nicht festgelegt.");
-        else if (deadline <= DateTimeOffset.UtcNow) blockers.Add("Die Angebotsfrist liegt in der Vergangenheit.");
-        if (specifications.Length == 0 && string.IsNullOrWhiteSpace(Json.Text(f["specificationNotRequiredReason"]))) blockers.Add("Es liegt keine Spezifikation oder begründete Ausnahme vor.");
         var formal = Json.Text(f["participationModel"]) == "OpenPublic";
-        if (!formal && participants.Count < minimum) blockers.Add($"Es sind mindestens {minimum} Anbieter erforderlich.");
+        var checks = new List<(string Label, string Blocker, bool Complete)>
+        {
+            ("Bezeichnung", "Die Bezeichnung fehlt.", !string.IsNullOrWhiteSpace(Json.Text(s["title"]))),
+            ("Angebotsfrist", hasDeadline ? "Die Angebotsfrist liegt in der Vergangenheit." : "Die Angebotsfrist ist noch nicht festgelegt.", hasDeadline && deadline > DateTimeOffset.UtcNow),
+            ("Spezifikation", "Es liegt keine Spezifikation oder begründete Ausnahme vor.", specifications.Length > 0 || !string.IsNullOrWhiteSpace(Json.Text(f["specificationNotRequiredReason"]))),
+        };
+        if (!formal) checks.Add(("Anbieter", $"Es sind mindestens {minimum} Anbieter erforderlich.", participants.Count >= minimum));
+        var blockers = checks.Where(c => !c.Complete).Select(c => c.Blocker).ToList();
+        var package = new JsonObject();
+        foreach (var key in new[] { "submissionMethod", "publicationChannel", "eligibilityRequirements", "awardCriteria", "contractTerms", "standardTexts", "additionalInformation", "submissionMethods", "submissionOther", "publicationDetails", "eligibilityItems", "exclusionItems", "awardCriteriaItems", "contractTermItems" })
+            package[key] = f[key]?.DeepClone();
         return new JsonObject
         {
             ["resourceId"] = s["resourceId"]?.DeepClone(), ["number"] = s["number"]?.DeepClone(), ["title"] = s["title"]?.DeepClone(), ["status"] = s["status"]?.DeepClone(),
@@ -281,6 +299,12 @@ public static class PimSolicitationRoutes
                 return (JsonNode)line;
             }).ToArray()),
             ["specifications"] = new JsonArray(specifications), ["specificationNotRequiredReason"] = f["specificationNotRequiredReason"]?.DeepClone(),
+            ["regulatoryOutputs"] = formal ? new JsonArray(new JsonObject
+            {
+                ["type"] = "FormalTenderDraftState", ["package"] = package,
+                ["contact"] = new JsonObject { ["memberId"] = f["contactMemberId"]?.DeepClone(), ["name"] = f["contact"]?.DeepClone(), ["phone"] = f["contactPhone"]?.DeepClone(), ["email"] = f["contactEmail"]?.DeepClone() },
+                ["checks"] = new JsonArray(checks.Select(c => (JsonNode)new JsonObject { ["label"] = c.Label, ["complete"] = c.Complete, ["detail"] = c.Complete ? null : c.Blocker }).ToArray()),
+            }) : new JsonArray(),
         };
     }
 }

@@ -391,7 +391,9 @@ public class ShellProcurementTests
         lock (shell.Server.State.Gate) Assert.Single(shell.Server.State.Collection("api/v1/procurement/bids"));
     }
     // A procedure starts its first tender round, built from the procedure and its case; the formal
-    // draft gets its deadline, contact and award criteria, is issued and its publication recorded.
+    // draft gets its deadline, contact and award criteria, is issued and its publication recorded; a
+    // new version is a draft again whose weighted award criteria are kept (a weight that is no number
+    // is refused).
     [Fact]
     public async Task TenderOfAProcedureIsIssuedAndItsPublicationRecorded()
     {
@@ -419,6 +421,16 @@ public class ShellProcurementTests
         var tender = Held(shell, "api/v1/procurement/tenders");
         Assert.Equal(("Issued", "Preis 70 %, Technik 30 %", "ExternalPlatform"), (Json(tender, "status"), Json(tender["fields"]!.AsObject(), "awardCriteria"), Json(tender["fields"]!["publicationEvidence"]![0]!.AsObject(), "channel")));
         Assert.Equal("Issued", Json(Held(shell, "api/v1/procurement/procedures")["fields"]!["tender_rounds"]![0]!.AsObject(), "status"));
+
+        page = shell.Run("click Neue Ausschreibungsfassung erstellen", "Frist verlängert", "click InventoryTab_Mindestanforderungen", "click Zuschlagskriterien",
+            "type Kriterium Preis", "type Gewichtung in % siebzig", "click Eintrag hinzufügen");
+        Assert.Contains("ALERT: Gewichtung ungültig", page);
+        page = shell.Run("OK", "type Gewichtung in % 70", "pick Wertungsmethode Preisformel", "click Eintrag hinzufügen",
+            "type Kriterium Technik", "type Gewichtung in % 30", "pick Wertungsmethode Punkteskala", "click Eintrag hinzufügen");
+        Assert.Contains("Label: 70 % · Preisformel", page);
+        Assert.Contains("Label: Ausschreibungen · Entwurf", page);
+        tender = Held(shell, "api/v1/procurement/tenders");
+        Assert.Equal((2, 2, "Preis 70 %, Technik 30 %"), (tender["fields"]!["versionNumber"]!.GetValue<int>(), tender["fields"]!["awardCriteriaItems"]!.AsArray().Count, Json(tender["fields"]!.AsObject(), "awardCriteria")));
     }
     private static void Deadline(Shell shell, TimeSpan fromNow)
     {
