@@ -2,7 +2,7 @@
 // tender round of itself and its case, kept among its rounds. A solicitation (or tender) gets its
 // workspace built from what it names: its case's requirements, their lines and the case's
 // specifications, its procedure, the minimum number of bidders the stored regulatory rules ask for,
-// its participants with their dispatch and bids. The draft is edited (title, description, deadline,
+// its participants with their dispatch and bids, the request's mail text. The draft is edited (title, description, deadline,
 // contact, the formal tender's values) by row version, participants are added, it is issued once it
 // is ready, dispatch and publication are recorded, a new version reopens it, and bids arrive as
 // sealed bids of a distributed participant up to the deadline. An award of a solicitation is
@@ -286,6 +286,12 @@ public static class PimSolicitationRoutes
             ["caseNumber"] = c?["number"]?.DeepClone(), ["minimumBidCount"] = minimum, ["selectedParticipantCount"] = participants.Count,
             ["distributedParticipantCount"] = participants.Count(p => p["distributed"]?.GetValue<bool>() == true), ["receivedBidCount"] = participants.Count(p => p["bidId"] is not null),
             ["readyToIssue"] = blockers.Count == 0, ["issueBlockers"] = new JsonArray(blockers.Select(b => (JsonNode)b).ToArray()),
+            ["communication"] = new JsonObject
+            {
+                ["subject"] = $"Angebotsanfrage {Json.Text(s["number"])}: {Json.Text(s["title"])}",
+                ["body"] = $"Guten Tag {{{{participant_name}}}},\n\nwir bitten um Ihr Angebot zur Angebotsanfrage {{{{solicitation_number}}}} ({Json.Text(s["title"])}). "
+                    + $"Angebotsfrist: {(hasDeadline ? deadline.ToString("dd.MM.yyyy HH:mm zzz") : "folgt")}.{(Json.Text(f["contact"]) is { } contact ? $"\n\nRückfragen an: {contact}" : "")}",
+            },
             ["participants"] = new JsonArray(participants.ToArray()), ["publicationEvidence"] = f["publicationEvidence"]?.DeepClone() ?? new JsonArray(),
             ["requirements"] = new JsonArray(requirements.Select(q => (JsonNode)new JsonObject
             {
