@@ -1,6 +1,6 @@
 // Stand-in for the Windows host's platform services that MAUI Essentials leaves unimplemented on plain
 // net10.0 (its members throw NotImplementedInReferenceAssemblyException): AppInfo, MainThread,
-// Preferences, FileSystem, Launcher, Clipboard and the mail program, installed through Essentials' own (internal)
+// Preferences, FileSystem, Launcher and Clipboard, installed through Essentials' own (internal)
 // setters, as a platform build installs its implementations; FilePickerFileType's platform file types
 // (Images, Png, Jpeg, Videos, Pdf), which it has no setter for, are given by patching their methods.
 using System.Globalization;
@@ -28,7 +28,6 @@ internal static class HostEssentials
         Set(typeof(Launcher), "SetDefault", new HostLauncher());
         Set(typeof(Clipboard), "SetDefault", new HostClipboard());
         Set(typeof(Share), "SetDefault", new HostShare());
-        Set(typeof(Email), "SetDefault", new HostEmail());
         Set(typeof(MainThread), "SetCustomImplementation", (Func<bool>)(() => ui.IsCurrent), (Action<Action>)(a => ui.Post(_ => a(), null)));
         var harmony = new HarmonyLib.Harmony("FireDB.Host");
         foreach (var name in FileTypes.Keys)
@@ -88,18 +87,6 @@ internal sealed class HostShare : IShare
     private static Task Shared(string what)
     {
         Console.Out.WriteLine("Shared: " + what);
-        return Task.CompletedTask;
-    }
-}
-
-/// <summary>A mail draft handed to Windows' mail program is printed: "Mail: to | subject", then its body.</summary>
-internal sealed class HostEmail : IEmail
-{
-    public bool IsComposeSupported => true;
-
-    public Task ComposeAsync(EmailMessage? message)
-    {
-        Console.Out.WriteLine($"Mail: {string.Join(", ", message?.To ?? [])} | {message?.Subject}\n{message?.Body}");
         return Task.CompletedTask;
     }
 }
