@@ -53,6 +53,7 @@ public sealed class FireDbServer : IAsyncDisposable
         api.MapOrderTemplates(state);
         api.MapPimPath(state);
         api.MapPimOrders(state);
+        api.MapPimSolicitations(state);
         api.MapCollections(state);
         app.MapGroup("").RequireHost($"*:{messagePort}").MapMessages(state);
         app.MapGroup("").RequireHost($"*:{mailPort}").MapMail(state);

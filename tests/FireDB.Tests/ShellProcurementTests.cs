@@ -549,4 +549,132 @@ public class ShellProcurementTests
         Assert.Contains("Label: Bestellung zur Überarbeitung zurückgegeben\n", page);
         Assert.Contains("Label: Begründung: Lieferant ungeeignet", page);
     }
+
+    // A solicitation of a case is prepared (title, description, a deadline with its contact; without a
+    // contact the dialog refuses), gets two bidders, is issued, sent to both and receives a bid as a
+    // sealed bid of the case; an issue with a stale row version and a bid after the deadline are refused.
+    [Fact]
+    public async Task SolicitationIsIssuedSentAndReceivesBids()
+    {
+        await using var shell = await Shell.StartAsync();
+        var entity = Guid.NewGuid().ToString("D");
+        var hoses = Resource("cases", "BA-2026-004", "Schläuche B", "Active");
+        var caseId = new JsonObject { ["caseId"] = Json(hoses, "resourceId") };
+        var solicitation = Resource("solicitations", "AA-2026-001", "Angebotsanfrage Schläuche", fields: (JsonObject)caseId.DeepClone());
+        solicitation["legalEntityId"] = entity;
+        Store(shell, "api/v1/procurement/cases", hoses);
+        Store(shell, "api/v1/procurement/solicitations", solicitation);
+        var requirement = Resource("requirements", "BD-2026-004", "B-Schläuche", "Approved", (JsonObject)caseId.DeepClone());
+        requirement["fields"]!["lines"] = new JsonArray(new JsonObject { ["title"] = "B-Schlauch 20 m", ["quantity"] = 20, ["unit"] = "Stück" });
+        Store(shell, "api/v1/procurement/requirements", requirement);
+        var specification = Resource("specifications", "SP-2026-004", "Spezifikation B-Schlauch", fields: (JsonObject)caseId.DeepClone());
+        specification["fields"]!["versions"] = new JsonArray(new JsonObject { ["title"] = "Spezifikation B-Schlauch", ["purpose"] = "Druckfest bis 16 bar" });
+        Store(shell, "api/v1/procurement/specifications", specification);
+        Store(shell, "api/v1/procurement/regulatory-rules", Resource("regulatory-rules", "RR-1", "Zwei Angebote", fields: new JsonObject { ["values"] = new JsonObject { ["minimumBids"] = 2 } }));
+        Store(shell, "mitglied-quavivel", new JsonObject { ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["VORNAME"] = "Ada", ["NACHNAME"] = "Admin" });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Angebotsanfragen", "click AA-2026-001");
+        Assert.Contains("Label: Die Angebotsfrist ist noch nicht festgelegt.", page);
+        Assert.Contains("Label: Es sind mindestens 2 Anbieter erforderlich.", page);
+        page = shell.Run("click Angebotsanfrage bearbeiten", "Schläuche B 2026", "20 B-Schläuche 20 m", "click Angebotsfrist übernehmen");
+        Assert.Contains("ALERT: Kontakt fehlt", page);
+        page = shell.Run("OK", "click Kontaktperson auswählen", "click Ada Admin", "click Angebotsfrist übernehmen", "click InventoryTab_Anfrageinhalt");
+        Assert.Contains("Label: 1. B-Schlauch 20 m", page);
+        Assert.Contains("Label: Druckfest bis 16 bar", page);
+
+        page = shell.Run("click InventoryTab_Anbieter", "click Weiteren Anbieter erfassen", "Schlauchtechnik GmbH", "Schlauchtechnik GmbH", "info@schlauch.de", "",
+            "click Weiteren Anbieter erfassen", "Feuerschutz AG", "Feuerschutz AG", "", "", "click InventoryTab_Übersicht");
+        lock (shell.Server.State.Gate) shell.Server.State.Collection("api/v1/procurement/solicitations").Single()["rowVersion"] = 99;
+        page = shell.Run("click Angebotsanfrage ausgeben");
+        Assert.Contains("row_version_conflict", page);
+        Assert.Equal("Draft", Json(Held(shell, "api/v1/procurement/solicitations"), "status"));
+        page = shell.Run("OK", "click Aktualisieren", "click Angebotsanfrage ausgeben");
+        Assert.Contains("Angebotsanfrage wurde ausgegeben.", page);
+        page = shell.Run("OK", "click InventoryTab_Anbieter", "click Als versendet markieren", "OK", "click Als versendet markieren", "OK");
+        Assert.Equal(2, Regex.Matches(page, "Label: Versendet · Angebot ausstehend").Count);
+        var file = Path.Combine(Directory.CreateTempSubdirectory("firedb-bid-").FullName, "angebot.pdf");
+        File.WriteAllText(file, "%PDF-1.4 Angebot Schläuche");
+        page = shell.Run("click Angebot erfassen", file);
+        Assert.Contains("Label: Versiegelt", page);
+        var held = Held(shell, "api/v1/procurement/solicitations");
+        Assert.Equal(("Issued", "Ada Admin", 2), (Json(held, "status"), Json(held["fields"]!.AsObject(), "contact"), held["fields"]!["participants"]!.AsArray().Count(p => p!["distributed"]!.GetValue<bool>())));
+        Assert.Equal(Json(hoses, "resourceId"), Held(shell, "api/v1/procurement/bids")["fields"]!["caseId"]!.GetValue<string>());
+
+        lock (shell.Server.State.Gate) shell.Server.State.Collection("api/v1/procurement/solicitations").Single()["fields"]!["deadline"] = DateTimeOffset.UtcNow.AddMinutes(-1).ToString("O");
+        page = shell.Run("click Angebotsanfragen", "click AA-2026-001", "click InventoryTab_Anbieter", "click Angebot erfassen", file);
+        Assert.Contains("bid_after_deadline", page);
+        lock (shell.Server.State.Gate) Assert.Single(shell.Server.State.Collection("api/v1/procurement/bids"));
+    }
+    // A procedure starts its first tender round, built from the procedure and its case; the formal
+    // draft gets its deadline, contact and award criteria, is issued and its publication recorded; a
+    // new version is a draft again whose weighted award criteria are kept (a weight that is no number
+    // is refused).
+    [Fact]
+    public async Task TenderOfAProcedureIsIssuedAndItsPublicationRecorded()
+    {
+        await using var shell = await Shell.StartAsync();
+        var pump = Resource("cases", "BA-2026-005", "Tragkraftspritze", "Active");
+        var caseId = new JsonObject { ["caseId"] = Json(pump, "resourceId") };
+        var procedure = Resource("procedures", "VV-2026-005", "Offenes Verfahren TS", "Active", new JsonObject { ["caseId"] = Json(pump, "resourceId"), ["can_start_tender_round"] = true });
+        procedure["legalEntityId"] = Guid.NewGuid().ToString("D");
+        var specification = Resource("specifications", "SP-2026-005", "Spezifikation TS", fields: (JsonObject)caseId.DeepClone());
+        specification["fields"]!["versions"] = new JsonArray(new JsonObject { ["title"] = "Spezifikation TS", ["purpose"] = "Förderleistung 1000 l/min" });
+        Store(shell, "api/v1/procurement/cases", pump);
+        Store(shell, "api/v1/procurement/procedures", procedure);
+        Store(shell, "api/v1/procurement/specifications", specification);
+        Store(shell, "mitglied-quavivel", new JsonObject { ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["VORNAME"] = "Ada", ["NACHNAME"] = "Admin" });
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Vergabeverfahren", "click VV-2026-005", "click Ausschreibung starten");
+        Assert.Contains("Label: VV-2026-005 · Offenes Verfahren TS", page);
+        Assert.Contains("Label: Die Angebotsfrist ist noch nicht festgelegt.", page);
+        shell.Run("click Mindestanforderungen bearbeiten", "Tragkraftspritze PFPN 10-1000", "TS nach DIN EN 14466", "click Kontaktperson auswählen", "click Ada Admin", "click Angebotsfrist übernehmen",
+            "elektronisch über die Vergabeplattform", "Vergabeplattform des Landes", "Eignungsnachweise nach § 122 GWB", "Preis 70 %, Technik 30 %", "VOL/B", "VOL/B 2003", "Ohne Angabe");
+        page = shell.Run("click Ausschreibung verbindlich ausgeben", "OK", "click Veröffentlichung / Ausgabe nachweisen", "Externe Plattform", "VP-2026-0042", "");
+        Assert.Contains("Label: Veröffentlichung oder externe Ausgabe nachweisen", page);
+        Assert.Contains(" · VP-2026-0042", page);
+        var tender = Held(shell, "api/v1/procurement/tenders");
+        Assert.Equal(("Issued", "Preis 70 %, Technik 30 %", "ExternalPlatform"), (Json(tender, "status"), Json(tender["fields"]!.AsObject(), "awardCriteria"), Json(tender["fields"]!["publicationEvidence"]![0]!.AsObject(), "channel")));
+        Assert.Equal("Issued", Json(Held(shell, "api/v1/procurement/procedures")["fields"]!["tender_rounds"]![0]!.AsObject(), "status"));
+
+        page = shell.Run("click Neue Ausschreibungsfassung erstellen", "Frist verlängert", "click InventoryTab_Mindestanforderungen", "click Zuschlagskriterien",
+            "type Kriterium Preis", "type Gewichtung in % siebzig", "click Eintrag hinzufügen");
+        Assert.Contains("ALERT: Gewichtung ungültig", page);
+        page = shell.Run("OK", "type Gewichtung in % 70", "pick Wertungsmethode Preisformel", "click Eintrag hinzufügen",
+            "type Kriterium Technik", "type Gewichtung in % 30", "pick Wertungsmethode Punkteskala", "click Eintrag hinzufügen");
+        Assert.Contains("Label: 70 % · Preisformel", page);
+        Assert.Contains("Label: Ausschreibungen · Entwurf", page);
+        tender = Held(shell, "api/v1/procurement/tenders");
+        Assert.Equal((2, 2, "Preis 70 %, Technik 30 %"), (tender["fields"]!["versionNumber"]!.GetValue<int>(), tender["fields"]!["awardCriteriaItems"]!.AsArray().Count, Json(tender["fields"]!.AsObject(), "awardCriteria")));
+    }
+    private static void Deadline(Shell shell, TimeSpan fromNow)
+    {
+        lock (shell.Server.State.Gate) shell.Server.State.Collection("api/v1/procurement/solicitations").Single()["fields"]!["deadline"] = DateTimeOffset.UtcNow.Add(fromNow).ToString("O");
+    }
+
+    // An award of a solicitation is submitted, approved and issued; without a bid received there and
+    // before the solicitation's deadline it is refused.
+    [Fact]
+    public async Task AwardIsIssuedOnlyAfterTheDeadlineWithABid()
+    {
+        await using var shell = await Shell.StartAsync();
+        var solicitation = Resource("solicitations", "AA-2026-007", "Angebotsanfrage Pumpe", "Issued");
+        Store(shell, "api/v1/procurement/solicitations", solicitation);
+        Store(shell, "api/v1/procurement/awards", Resource("awards", "ZS-2026-001", "Zuschlag Pumpe", fields: new JsonObject { ["solicitation_id"] = Json(solicitation, "resourceId") }));
+        Deadline(shell, TimeSpan.FromMinutes(-1));
+        shell.Run(Shell.Login());
+
+        var page = shell.Run("click BtnInventory", "click Zuschläge", "click ZS-2026-001", "click Einreichen", "Ausführen");
+        Assert.Contains("Bitte aktualisieren und erneut prüfen.", page);
+        Store(shell, "api/v1/procurement/bids", Resource("bids", "AN-2026-007", "Angebot Pumpen AG", "Received", new JsonObject { ["solicitation_id"] = Json(solicitation, "resourceId") }));
+        Deadline(shell, TimeSpan.FromDays(1));
+        shell.Run("click Einreichen", "Ausführen");
+        Assert.Equal("Draft", Json(Held(shell, "api/v1/procurement/awards"), "status"));
+
+        Deadline(shell, TimeSpan.FromMinutes(-1));
+        page = shell.Run("click Einreichen", "Ausführen", "click Genehmigen", "Ausführen", "click Erteilen", "Ausführen");
+        Assert.Contains("Label: Zuschläge · Issued", page);
+        Assert.Equal("Issued", Json(Held(shell, "api/v1/procurement/awards"), "status"));
+    }
 }
