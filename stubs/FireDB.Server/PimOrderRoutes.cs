@@ -1,6 +1,6 @@
 // Stand-in for the FireDB server: orders of the PIM window (002) and their documents: an order's
 // workflow (submitted for approval, approved, placed; row version checked; its history's events), the "prepare order" step
-// a case offers once its direct procurement path is decided, the order document fields a template's
+// a case offers once its direct procurement path is decided (an Rfq or formal path's step beside it), the order document fields a template's
 // {{placeholders}} are mapped to (a new template version), the readiness of the order's legal entity's
 // template and the order document filled from it (a DOCX kept as the order's document).
 using System.Globalization;
@@ -96,15 +96,27 @@ public static partial class PimOrderRoutes
         lock (state.Gate) return state.Collection(PimPathRoutes.Decisions).LastOrDefault(d => Json.Text(d["caseId"]) == Json.Text(c["resourceId"]))?.DeepClone();
     }
 
-    /// <summary>Where the decided path is a direct procurement, the step to prepare the order, open while the case has none.</summary>
+    /// <summary>
+    /// The step the decided path leads to, open while the case has no record of the kind it prepares:
+    /// a direct path's order, an Rfq path's solicitation, a formal path's procedure and then its tender.
+    /// </summary>
     public static JsonArray NextActions(ServerState state, JsonObject c, List<JsonObject> related)
     {
-        if (Json.Text(PathDecision(state, c)?["pathFamily"]) != "Direct") return [];
-        var ordered = related.Any(o => Json.Text(o["resourceKind"]) == "orders");
+        bool Has(string kind) => related.Any(o => Json.Text(o["resourceKind"]) == kind);
+        (string Key, string Label, string Kind, string What)? step = Json.Text(PathDecision(state, c)?["pathFamily"]) switch
+        {
+            null => null,
+            "Direct" => ("prepare-order", "Bestellung vorbereiten", "orders", "eine Bestellung"),
+            "Rfq" => ("prepare-rfq", "Angebotsanfrage vorbereiten", "solicitations", "eine Angebotsanfrage"),
+            _ when Has("procedures") => ("prepare-formal-solicitation", "Ausschreibung vorbereiten", "tenders", "eine Ausschreibung"),
+            _ => ("prepare-procedure", "Vergabeverfahren vorbereiten", "procedures", "ein Vergabeverfahren"),
+        };
+        if (step is not { } s) return [];
+        var done = Has(s.Kind);
         return [new JsonObject
         {
-            ["actionKey"] = "prepare-order", ["label"] = "Bestellung vorbereiten", ["available"] = !ordered, ["blocked"] = false,
-            ["reason"] = ordered ? "Zu diesem Vorgang besteht bereits eine Bestellung." : null, ["kind"] = "handoff",
+            ["actionKey"] = s.Key, ["label"] = s.Label, ["available"] = !done, ["blocked"] = false,
+            ["reason"] = done ? $"Zu diesem Vorgang besteht bereits {s.What}." : null, ["kind"] = "handoff",
         }];
     }
 

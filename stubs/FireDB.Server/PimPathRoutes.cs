@@ -4,7 +4,8 @@
 // whose value conditions hold offers its path, MinimumBids rules give the bids a non-direct path
 // needs, ValueBasedApproval rules ask for a procurement authorization by a role. The evaluation is
 // kept as a snapshot with the hash of its inputs; a confirmed path is checked against the case's row
-// version and a snapshot whose inputs are still the same, and the authorization decision follows it.
+// version and a snapshot whose inputs are still the same, and the authorization decision follows it;
+// a decided Rfq or formal path then hands off to the solicitation or procedure it starts with.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -83,6 +84,28 @@ public static class PimPathRoutes
                 });
             return Results.Json(new { controlType = "ProcurementAuthorization", decision = Json.Text(body["decision"]), decisionIds = new[] { decisionId }, caseStatus = Json.Text(c["status"]) });
         });
+        // The record a decided path starts with (an Rfq path's draft solicitation, a formal path's procedure), of the case's
+        // current decision only and once authorized where that is required; the one the case already has is handed back.
+        api.MapPost($"/{Procurement}/cases/{{id:guid}}/procurement-path/handoff", async (Guid id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            if (PimRoutes.Resource(state, "cases", id) is not { } c) return Results.NotFound();
+            var readiness = Readiness(state, c, null);
+            if (readiness["currentDecision"] is not { } decision || Json.Text(decision["pathDecisionId"]) != Json.Text(body["pathDecisionId"]))
+                return Results.Json(new { reasonCode = "path_decision_not_current" }, statusCode: 409);
+            if (readiness["procurementAuthorization"]!["satisfied"]!.GetValue<bool>() is false) return Results.Json(new { reasonCode = "procurement_authorization_required" }, statusCode: 409);
+            if (Json.Text(decision["pathFamily"]) == "Direct") return Results.Json(new { reasonCode = "path_handoff_not_available" }, statusCode: 409);
+            var (kind, prefix) = Json.Text(decision["pathFamily"]) == "Rfq" ? ("solicitations", "AA") : ("procedures", "VV");
+            lock (state.Gate)
+            {
+                if (state.Collection($"{Procurement}/{kind}").FirstOrDefault(o => Json.Text(o["fields"]?["caseId"]) == id.ToString("D")) is { } existing)
+                    return Results.Json(new { mode = "Existing", resourceKind = kind, resourceId = Json.Text(existing["resourceId"]) });
+                var fields = kind == "solicitations" ? new JsonObject { ["caseId"] = id.ToString("D") }
+                    : new JsonObject { ["caseId"] = id.ToString("D"), ["procedure_type_key"] = decision["procedureTypeReference"]?.DeepClone(), ["can_start_tender_round"] = true };
+                var created = PimRoutes.New(state, kind, prefix, c["title"], Guid.TryParse(Json.Text(c["legalEntityId"]), out var legal) ? legal : null, fields);
+                return Results.Json(new { mode = "Created", resourceKind = kind, resourceId = Json.Text(created["resourceId"]) }, statusCode: 201);
+            }
+        });
         // Whoever declares a conflict of interest for the case is no longer eligible to decide its authorization.
         api.MapPost($"/{Procurement}/cases/{{id:guid}}/conflicts/self-declare", async (Guid id, HttpRequest r) =>
         {
@@ -112,6 +135,7 @@ public static class PimPathRoutes
             {
                 ["actionKey"] = a.Key, ["label"] = a.Label, ["available"] = a.Key != "select-procurement-path" || Json.Text(readiness["ready"]) == "true", ["blocked"] = false, ["reason"] = a.Reason,
             });
+        else if (authorization["satisfied"]!.GetValue<bool>() is false) process["nextActions"] = new JsonArray();
         process["regulatorySummary"] = new JsonObject
         {
             ["snapshotId"] = readiness["regulatorySnapshotId"]?.DeepClone(), ["profileName"] = "Regeln der Installation", ["evaluatedAt"] = readiness["evaluatedAt"]?.DeepClone(),

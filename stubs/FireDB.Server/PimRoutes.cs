@@ -306,7 +306,7 @@ public static class PimRoutes
     }
 
     /// <summary>A new resource of that kind in Draft, numbered prefix-year-n, row version 1, kept with its timeline entry.</summary>
-    private static JsonObject New(ServerState state, string kind, string prefix, JsonNode? title, Guid? legalEntityId, JsonObject fields)
+    public static JsonObject New(ServerState state, string kind, string prefix, JsonNode? title, Guid? legalEntityId, JsonObject fields)
     {
         lock (state.Gate)
         {
@@ -521,7 +521,7 @@ public static class PimRoutes
         [("requirements", "requirement"), ("specifications", "specification"), ("procedures", "procedure"), ("solicitations", "solicitation"), ("bids", "bids"), ("awards", "award"), ("orders", "order"), ("receipts", "receipt")];
 
     /// <summary>
-    /// The case's process: the resources whose fields name it (caseId), one stage per kind of step, done
+    /// The case's process: the resources whose fields name it (caseId, its procedures' tenders too), one stage per kind of step, done
     /// where one of its kind is there; the current stage is the first one not done.
     /// </summary>
     private static JsonObject Process(ServerState state, JsonObject c)
@@ -529,7 +529,7 @@ public static class PimRoutes
         var id = Json.Text(c["resourceId"]);
         List<JsonObject> related;
         lock (state.Gate)
-            related = Stages.SelectMany(s => state.Collection($"{Procurement}/{s.Kind}"))
+            related = Stages.Select(s => s.Kind).Append("tenders").SelectMany(kind => state.Collection($"{Procurement}/{kind}"))
                 .Where(o => Json.Text(o["fields"]?["caseId"]) == id).Select(o => (JsonObject)o.DeepClone()).ToList();
         JsonObject Link(JsonObject o) => new()
         {

@@ -677,4 +677,30 @@ public class ShellProcurementTests
         Assert.Contains("Label: Zuschläge · Issued", page);
         Assert.Equal("Issued", Json(Held(shell, "api/v1/procurement/awards"), "status"));
     }
+
+    // A decided Rfq path prepares the case's solicitation, a formal path its procedure and then the
+    // procedure's tender; each opens with its workspace built from the case and is not offered again.
+    [Theory]
+    [InlineData("Rfq", "Anfrageinhalt", "click Angebotsanfrage vorbereiten")]
+    [InlineData("Formal", "Ausschreibungsunterlagen", "click Vergabeverfahren vorbereiten", "click Beschaffungsakten", "click BA-2026-009", "click Ausschreibung vorbereiten")]
+    public async Task DecidedPathPreparesTheCasesSolicitation(string family, string tab, params string[] prepare)
+    {
+        await using var shell = await Shell.StartAsync();
+        var lights = Resource("cases", "BA-2026-009", "Lichtmast", "Active");
+        Store(shell, "api/v1/procurement/cases", lights);
+        Store(shell, "api/v1/procurement/requirements", Resource("requirements", "BD-2026-009", "Lichtmast", "Approved", new JsonObject
+        {
+            ["caseId"] = Json(lights, "resourceId"), ["estimated_gross_value"] = 5000, ["lines"] = new JsonArray(new JsonObject { ["title"] = "LED-Lichtmast 4 x 55 W", ["quantity"] = 2, ["unit"] = "Stück" }),
+        }));
+        Store(shell, "api/v1/procurement/regulatory-rules", Rule("weg", "ProcedureSelection", "Weg ab 1000 EUR", new JsonObject { ["pathFamily"] = family, ["minimumAmount"] = 1000 }));
+        shell.Run(Shell.Login());
+
+        shell.Run("click BtnInventory", "click Beschaffungsakten", "click BA-2026-009", "click Regelwerk auswerten", "click Beschaffungsweg festlegen", "click ProcurementPathCandidate_weg", "click ProcurementPathConfirm");
+        var page = shell.Run([.. prepare, "click InventoryTab_" + tab]);
+        Assert.Contains("Label: 1. LED-Lichtmast 4 x 55 W", page);
+        page = shell.Run("click Beschaffungsakten", "click BA-2026-009");
+        Assert.Contains("Label: Zu diesem Vorgang besteht bereits eine", page);
+        lock (shell.Server.State.Gate)
+            Assert.Equal(Json(lights, "resourceId"), shell.Server.State.Collection(family == "Rfq" ? "api/v1/procurement/solicitations" : "api/v1/procurement/tenders").Single()["fields"]!["caseId"]!.GetValue<string>());
+    }
 }
