@@ -198,7 +198,8 @@ public static class ShiftPlanningRoutes
     /// <summary>
     /// Exchanges: a member offers the replacement of an own assigned shift (open to every member of the station, or
     /// to one); another member accepts (awaiting approval); a planner approves, and the assignment passes to the
-    /// accepting member. Each step is taken with the request's version; the boxes list what concerns the caller.
+    /// accepting member; a swap asks another member for one of their assignments, and approving exchanges the two.
+    /// Each step is taken with the request's version; the boxes list what concerns the caller.
     /// </summary>
     private static void MapExchanges(IEndpointRouteBuilder api, ServerState state)
     {
@@ -217,12 +218,19 @@ public static class ShiftPlanningRoutes
             }
         });
         api.MapGet(Base + "/exchanges/{id}", (string id, HttpRequest r) => { lock (state.Gate) return Find(state, Exchanges, "request_id", id) is { } x ? Results.Json(Exchange(state, x, r)) : Refuse(404, "not_found"); });
-        // The members of the station who are not on the shift yet can take it over.
-        api.MapGet(Base + "/exchanges/options", (string source_assignment_id, int? offset) =>
+        // The members of the station who are not on the shift yet can take it over; a swap is offered the other members'
+        // assignments on the calendar's coming shifts, where neither of the two is on the other's shift yet.
+        api.MapGet(Base + "/exchanges/options", (string source_assignment_id, string? request_type, int? offset) =>
         {
             lock (state.Gate)
             {
                 if (Find(state, Assignments, "assignment_id", source_assignment_id) is not { } a || Find(state, Occurrences, "occurrence_id", Json.Text(a["occurrence_id"])) is not { } o) return Refuse(404, "not_found");
+                if (request_type == "swap")
+                    return Page([.. SwapTargets(state, a).Select(t => (JsonNode)new JsonObject
+                    {
+                        ["member_id"] = Json.Text(t["mitglied_id"]), ["member_display_name"] = Json.Text(t["member_display_name"]), ["assignment_id"] = Json.Text(t["assignment_id"]),
+                        ["participation_start_utc"] = t["participation_start_utc"]?.DeepClone(), ["participation_end_utc"] = t["participation_end_utc"]?.DeepClone(),
+                    })], offset);
                 var taken = state.Collection(Assignments).Where(s => Json.Text(s["occurrence_id"]) == Json.Text(o["occurrence_id"]) && Json.Text(s["status"]) == "assigned").Select(s => Json.Text(s["mitglied_id"])).ToHashSet();
                 return Page([.. Members(state, o).Where(m => !taken.Contains(Json.Field(m, "mitglied_id"))).Select(m => (JsonNode)new JsonObject { ["member_id"] = Json.Field(m, "mitglied_id"), ["member_display_name"] = ShellRoutes.DisplayName(m) })], offset);
             }
@@ -240,6 +248,11 @@ public static class ShiftPlanningRoutes
                     if (state.Collection(Exchanges).Any(x => Json.Text(x["source_assignment_id"]) == Json.Text(source["assignment_id"]) && Json.Text(x["status"]) is "open" or "awaiting_approval"))
                         return Refuse(409, "exchange_already_open");
                     var occurrence = Find(state, Occurrences, "occurrence_id", Json.Text(source["occurrence_id"]))!;
+                    if (Json.Text(body["request_type"]) == "swap")
+                    {
+                        if (SwapTargets(state, source).FirstOrDefault(t => Json.Text(t["assignment_id"]) == Json.Text(body["target_assignment_id"])) is not { } target) return Refuse(422, "invalid_swap_target");
+                        body["target_member_id"] = Json.Text(target["mitglied_id"]); body["target_occurrence_id"] = Json.Text(target["occurrence_id"]);
+                    }
                     body["status"] = "open"; body["version"] = 1; body["requester_id"] = Me(state, r); body["source_occurrence_id"] = Json.Text(occurrence["occurrence_id"]);
                     body["calendar_id"] = Json.Text(occurrence["calendar_id"]); body["occurrence_id"] = Json.Text(occurrence["occurrence_id"]);
                     body["created_at"] = DateTimeOffset.UtcNow; body["expires_at"] = occurrence["starts_at_utc"]!.DeepClone(); body["history"] = new JsonArray();
@@ -265,14 +278,17 @@ public static class ShiftPlanningRoutes
                 };
                 if (next is null) return Refuse(409, "invalid_transition");
                 if (action == "accept") x["accepted_member_id"] = me;
-                if (next == "completed" && Find(state, Assignments, "assignment_id", Json.Text(x["source_assignment_id"])) is { } assignment && state.FindUserById(Json.Text(x["accepted_member_id"])) is { } member)
-                {
-                    assignment["mitglied_id"] = Json.Field(member, "mitglied_id"); assignment["member_display_name"] = ShellRoutes.DisplayName(member);
-                    assignment["version"] = (int?)assignment["version"] + 1;
-                    var occurrence = Find(state, Occurrences, "occurrence_id", Json.Text(x["source_occurrence_id"]))!;
-                    occurrence["version"] = (int?)occurrence["version"] + 1;
-                    Changed(state, Assignments, occurrence);
-                }
+                // Approved, the source assignment passes to the accepting member; a swap's target assignment passes to the requester.
+                if (next == "completed")
+                    foreach (var (field, holder) in new[] { ("source_assignment_id", "accepted_member_id"), ("target_assignment_id", "requester_id") })
+                        if (Find(state, Assignments, "assignment_id", Json.Text(x[field])) is { } assignment && state.FindUserById(Json.Text(x[holder])) is { } member)
+                        {
+                            assignment["mitglied_id"] = Json.Field(member, "mitglied_id"); assignment["member_display_name"] = ShellRoutes.DisplayName(member);
+                            assignment["version"] = (int?)assignment["version"] + 1;
+                            var occurrence = Find(state, Occurrences, "occurrence_id", Json.Text(assignment["occurrence_id"]))!;
+                            occurrence["version"] = (int?)occurrence["version"] + 1;
+                            Changed(state, Assignments, occurrence);
+                        }
                 ((JsonArray)x["history"]!).Add(new JsonObject { ["event_id"] = Guid.NewGuid().ToString("D"), ["event_type"] = action, ["occurred_at"] = DateTimeOffset.UtcNow, ["from_status"] = status, ["to_status"] = next, ["snapshot"] = view["snapshot"]!.DeepClone() });
                 x["status"] = next; x["version"] = (int?)x["version"] + 1;
                 Changed(state, Exchanges, x);
@@ -294,17 +310,27 @@ public static class ShiftPlanningRoutes
         x["can_accept"] = status == "open" && me is not null && Json.Text(x["requester_id"]) != me && (x["target_member_id"] is null || Json.Text(x["target_member_id"]) == me);
         x["can_approve"] = status == "awaiting_approval" && planner;
         x["action_fingerprint"] = Json.Text(x["version"]);
-        var source = Find(state, Assignments, "assignment_id", Json.Text(x["source_assignment_id"]));
-        var occurrence = Find(state, Occurrences, "occurrence_id", Json.Text(x["source_occurrence_id"]));
-        JsonArray Slot(string? member) => source is null || state.FindUserById(member) is not { } m ? [] : [new JsonObject
+        JsonObject? source = Find(state, Assignments, "assignment_id", Json.Text(x["source_assignment_id"])), target = Find(state, Assignments, "assignment_id", Json.Text(x["target_assignment_id"]));
+        JsonArray Slot(string? member) => [.. Held(source, member), .. Held(target, member == Json.Text(x["requester_id"]) ? Json.Text(x["target_member_id"]) : Json.Text(x["requester_id"]))];
+        IEnumerable<JsonNode> Held(JsonObject? source, string? member) => source is null || state.FindUserById(member) is not { } m ? [] : [new JsonObject
         {
             ["assignment_id"] = Json.Text(source["assignment_id"]), ["occurrence_id"] = Json.Text(source["occurrence_id"]), ["member_id"] = member, ["member_display_name"] = ShellRoutes.DisplayName(m),
             ["assignment_role_id"] = Json.Text(source["assignment_role_id"]), ["position_display_name"] = Json.Text(source["role_display_name"]), ["slot_number"] = source["slot_number"]?.DeepClone() ?? 1,
             ["participation_start_utc"] = x["coverage_start_utc"]?.DeepClone() ?? source["participation_start_utc"]?.DeepClone(), ["participation_end_utc"] = x["coverage_end_utc"]?.DeepClone() ?? source["participation_end_utc"]?.DeepClone(),
-            ["participation_hidden"] = false, ["quavivel_state"] = "not_configured", ["vehicle_instruction_state"] = "not_configured", ["occurrence_title"] = Json.Text(occurrence?["title"]),
+            ["participation_hidden"] = false, ["quavivel_state"] = "not_configured", ["vehicle_instruction_state"] = "not_configured", ["occurrence_title"] = Json.Text(Find(state, Occurrences, "occurrence_id", Json.Text(source["occurrence_id"]))?["title"]),
         }];
         x["snapshot"] = new JsonObject { ["current"] = Slot(Json.Text(x["requester_id"])), ["proposed"] = Slot(Json.Text(x["accepted_member_id"] ?? x["target_member_id"])) };
         return x;
+    }
+
+    /// <summary>The other members' assignments a swap may take: on the calendar's coming shifts that are not cancelled, where neither member is on the other's shift.</summary>
+    private static IEnumerable<JsonObject> SwapTargets(ServerState state, JsonObject source)
+    {
+        var on = (string? member) => state.Collection(Assignments).Where(a => Json.Text(a["mitglied_id"]) == member && Json.Text(a["status"]) == "assigned").Select(a => Json.Text(a["occurrence_id"])).ToHashSet();
+        var mine = on(Json.Text(source["mitglied_id"]));
+        return state.Collection(Assignments).Where(t => Json.Text(t["status"]) == "assigned" && Json.Text(t["calendar_id"]) == Json.Text(source["calendar_id"]) && !mine.Contains(Json.Text(t["occurrence_id"]))
+            && !on(Json.Text(t["mitglied_id"])).Contains(Json.Text(source["occurrence_id"]))
+            && Find(state, Occurrences, "occurrence_id", Json.Text(t["occurrence_id"])) is { } o && Json.Text(o["status"]) != "cancelled" && (DateTimeOffset)o["starts_at_utc"]! > DateTimeOffset.UtcNow);
     }
 
     /// <summary>The active members of the occurrence's calendar's station.</summary>

@@ -312,13 +312,9 @@ public class ShellShiftPlanningTests
         Assert.Equal(Utc(Monday.AddHours(12)), ((DateTimeOffset)shift["vehicles"]![0]!["slots"]![0]!["gaps"]![0]!["start"]!).ToString("yyyy-MM-ddTHH:mm:sszzz"));
     }
 
-    // Jobs 4 and 9: Max, staffed on the shift, finds it in his own plan, opens it as his own shift and offers it (a reversed period is refused first);
-    // Erika finds it among the open replacements and accepts; the planner's approval box counts it, and approving
-    // passes the assignment to Erika.
-    [Fact]
-    public async Task AMemberOffersHisShiftAnotherAcceptsAndThePlannerApproves()
+    /// <summary>The members' function area (role Mitglied) holds the Schichtplan tile.</summary>
+    private static void MembersReachThePlanner(Shell shell)
     {
-        await using var shell = await OpenAsync();
         lock (shell.Server.State.Gate)
             shell.Server.State.Collection("api/v1/access/function-area/roles").Add(new JsonObject
             {
@@ -328,13 +324,25 @@ public class ShellShiftPlanningTests
                     ["iconKey"] = "", ["sortOrder"] = 1, ["hasPermission"] = true, ["isLicensed"] = true, ["effective"] = true,
                 }),
             });
+    }
+
+    /// <summary>From the exchange window: closed, logged out, and logged in as another user.</summary>
+    private static string[] As(string user, string password = "pw") => ["click ShiftExchange_Close", "back", "click Btn_Login", "Ja", .. Shell.Login(user, password)];
+
+    // Jobs 4 and 9: Max, staffed on the shift, finds it in his own plan, opens it as his own shift and offers it (a reversed period is refused first);
+    // Erika finds it among the open replacements and accepts; the planner's approval box counts it, and approving
+    // passes the assignment to Erika.
+    [Fact]
+    public async Task AMemberOffersHisShiftAnotherAcceptsAndThePlannerApproves()
+    {
+        await using var shell = await OpenAsync();
+        MembersReachThePlanner(shell);
         shell.Run(WithShift(shell));
         var roles = Held(shell, "assignment-roles").Select(r => (string?)r["assignment_role_id"]).ToList();
         var shift = (string)Held(shell, "occurrences").Single()["occurrence_id"]!;
         WeekOfTheShifts(shell);
         shell.Run($"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_EditAssignments", $"click Staffing_RequiredRole_{roles[0]}_1", $"click Staffing_GeneralCandidate_{Max}", "click Staffing_Save");
         var assignment = (string)Held(shell, "assignments").Single()["assignment_id"]!;
-        string[] As(string user, string password = "pw") => ["click ShiftExchange_Close", "back", "click Btn_Login", "Ja", .. Shell.Login(user, password)];
 
         shell.Run([.. As("max"), "click BtnFunktionsbereich", "click Schichtplan", "click ShiftPlanning_Mine"]);
         Assert.Contains($"ShiftPlanning_Event_{shift}: 08:00–16:00 / Frühdienst / Tagdienst", WeekOfTheShifts(shell));
@@ -358,6 +366,41 @@ public class ShellShiftPlanningTests
         Assert.Contains("Anfragen · Freigaben 0", page);
         Assert.Contains("Anfragen: completed: 1", page);
         Assert.Contains("Erika Muster · Maschinist", page);
+    }
+
+    // Job 4, a swap: Max (early shift) asks from his shift's detail to swap with Erika's assignment on the late shift (sending
+    // without a target is refused first); Erika accepts it from her incoming box, the planner approves: both assignments are exchanged.
+    [Fact]
+    public async Task AMemberSwapsHisShiftWithAnothersAndThePlannerApproves()
+    {
+        await using var shell = await OpenAsync();
+        MembersReachThePlanner(shell);
+        shell.Run([.. WithShift(shell), "click ShiftPlanning_Add", "Einzelschicht", "Spätdienst", "Tagdienst", "published", $"{Monday:MM/dd/yyyy} 16:00", "yes"]);
+        var role = (string?)Held(shell, "assignment-roles")[0]["assignment_role_id"];
+        var shifts = Held(shell, "occurrences").Select(o => (string)o["occurrence_id"]!).ToList();
+        WeekOfTheShifts(shell);
+        foreach (var (shift, member) in new[] { (shifts[0], Max), (shifts[1], Erika) })
+            shell.Run($"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_EditAssignments", $"click Staffing_RequiredRole_{role}_1", $"click Staffing_GeneralCandidate_{member}", "click Staffing_Save");
+        var (early, late) = (Held(shell, "assignments")[0], Held(shell, "assignments")[1]);
+
+        shell.Run([.. As("max"), "click BtnFunktionsbereich", "click Schichtplan", "click ShiftPlanning_Mine"]);
+        WeekOfTheShifts(shell);
+        var page = shell.Run($"click ShiftPlanning_Event_{shifts[0]}", $"click ShiftPlanning_Swap_{early["assignment_id"]}", "click ShiftExchange_Create");
+        Assert.Contains("Bitte ein Zielassignment auswählen.", page);
+        Assert.Empty(Held(shell, "exchanges"));
+        DateTimeOffset from = DateTimeOffset.Parse(Utc(Monday.AddHours(16))), to = from.AddHours(8);
+        page = shell.Run("click ShiftExchange_Targets", $"pick ShiftExchange_Target Erika Muster · {from:dd.MM.yyyy HH:mm zzz} – {to:dd.MM.yyyy HH:mm zzz}", "click ShiftExchange_Create", "Absenden");
+        var request = Held(shell, "exchanges").Single();
+        Assert.Contains($"ShiftExchange_Request_{request["request_id"]}: Tausch · Offen", page);
+
+        page = shell.Run([.. As("erika"), "click BtnFunktionsbereich", "click Schichtplan", "click ShiftPlanning_Exchanges", "click ShiftExchange_Box_incoming"]);
+        Assert.Contains($"ShiftExchange_Request_{request["request_id"]}: Tausch · Offen", page);
+        page = shell.Run($"click ShiftExchange_Request_{request["request_id"]}");
+        Assert.Contains("Spätdienst · Max Muster", page[page.IndexOf("Nachher")..]);
+        shell.Run("click ShiftExchange_Accept");
+        shell.Run([.. As(Shell.AdminUser, Shell.AdminPassword), "click BtnAdmin", "click Schichtplan", "click ShiftPlanning_Exchanges", "click ShiftExchange_Box_approval", $"click ShiftExchange_Request_{request["request_id"]}", "click ShiftExchange_Approve"]);
+        Assert.Equal(("completed", Erika, Max), ((string)request["status"]!, (string)early["mitglied_id"]!, (string)late["mitglied_id"]!));
+        Assert.Contains("Erika Muster · Maschinist", shell.Run("click ShiftExchange_Close", $"click ShiftPlanning_Event_{shifts[0]}"));
     }
 
     // A slot's coverage (the planner's gaps): adjacent windows cover the shift, overlapping ones are overstaffed
