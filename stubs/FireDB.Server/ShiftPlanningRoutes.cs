@@ -12,7 +12,7 @@ public static class ShiftPlanningRoutes
     private const string Calendars = "api/v1/shiftplanning/calendars", Types = "api/v1/shiftplanning/types", Roles = "api/v1/shiftplanning/assignment-roles",
         Occurrences = "api/v1/shiftplanning/occurrences", Assignments = "api/v1/shiftplanning/assignments", Changes = "api/v1/shiftplanning/changes", Series = "api/v1/shiftplanning/series", Availability = "api/v1/shiftplanning/availability", Notifications = "api/v1/shiftplanning/notifications", Times = "api/v1/shiftplanning/time-entries",
         Sources = "api/v1/shiftplanning/integrations", Mappings = "api/v1/shiftplanning/integration-mappings",
-        Positions = "api/v1/shiftplanning/positions", Profiles = "api/v1/shiftplanning/vehicle-profiles", Exchanges = "api/v1/shiftplanning/exchanges";
+        Positions = "api/v1/shiftplanning/positions", Profiles = "api/v1/shiftplanning/vehicle-profiles", Exchanges = "api/v1/shiftplanning/exchanges", Requirements = "api/v1/shiftplanning/qualification-requirements";
 
     public static void Map(IEndpointRouteBuilder api, ServerState state)
     {
@@ -117,11 +117,28 @@ public static class ShiftPlanningRoutes
     /// <summary>
     /// Staffing: the vehicle functions (positions) and vehicle profiles (versioned catalogs), a vehicle slot's
     /// candidates (the active members of the calendar's station with their availability in the window), the
-    /// qualification preview (no requirements are held here: every entry is not_configured) and the whole
+    /// qualification requirements of a position (groups of alternatives from the QUAVIVEL catalog, versioned), the
+    /// qualification preview (each member against the position's requirements, from the member's records) and the whole
     /// staffing, written against the occurrence's version (If-Match), which then counts up.
     /// </summary>
     private static void MapStaffing(IEndpointRouteBuilder api, ServerState state)
     {
+        api.MapGet(Base + "/qualification-requirement-catalog", () => Results.Json(new
+        {
+            qualifications = Items(state, "mitglied-quavivel/catalog/qualifications", c => Json.Text(c["is_active"]) != "false"),
+            functions = Items(state, "mitglied-quavivel/catalog/functions", c => Json.Text(c["is_active"]) != "false"), capabilities = Array.Empty<object>(),
+        }));
+        api.MapGet(Base + "/positions/{id}/qualification-requirements", (string id) => { lock (state.Gate) return Results.Json(Find(state, Requirements, "position_id", id) ?? new JsonObject { ["position_id"] = id, ["version"] = 0, ["requirements"] = new JsonArray() }); });
+        api.MapPut(Base + "/positions/{id}/qualification-requirements", async (string id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                if (Find(state, Positions, "position_id", id) is null) return Refuse(404, "not_found");
+                if (Find(state, Requirements, "position_id", id) is null) state.Collection(Requirements).Add(new JsonObject { ["position_id"] = id, ["version"] = 0 });
+                return Write(state, Requirements, "position_id", id, r, new JsonObject { ["requirements"] = body["requirements"]?.DeepClone() ?? new JsonArray() });
+            }
+        });
         foreach (var (path, route, idField) in new[] { ("positions", Positions, "position_id"), ("vehicle-profiles", Profiles, "profile_id") })
         {
             api.MapGet($"{Base}/{path}", () => Results.Json(Items(state, route, _ => true)));
@@ -136,7 +153,7 @@ public static class ShiftPlanningRoutes
                 if (Find(state, Occurrences, "occurrence_id", id) is not { } o) return Refuse(404, "not_found");
                 DateTimeOffset start = participation_start_utc ?? (DateTimeOffset)o["starts_at_utc"]!, end = participation_end_utc ?? (DateTimeOffset)o["ends_at_utc"]!;
                 var items = Members(state, o).Where(m => string.IsNullOrWhiteSpace(q) || ShellRoutes.DisplayName(m).Contains(q, StringComparison.CurrentCultureIgnoreCase))
-                    .Select(m => new { member_id = Json.Field(m, "mitglied_id"), display_name = ShellRoutes.DisplayName(m), status = "not_configured", groups = Array.Empty<object>(), internal_availability = Declared(state, Json.Field(m, "mitglied_id"), start, end) }).ToList();
+                    .Select(m => new { member_id = Json.Field(m, "mitglied_id"), display_name = ShellRoutes.DisplayName(m), status = Assess(state, m, position, out var groups), groups, internal_availability = Declared(state, Json.Field(m, "mitglied_id"), start, end) }).ToList();
                 return Results.Json(new
                 {
                     occurrence_version = (int?)o["version"], total = items.Count, offset = offset ?? 0, limit = 25, items = items.Skip(offset ?? 0).Take(25), vehicle_id, profile_id, profile_version, slot_number,
@@ -153,11 +170,11 @@ public static class ShiftPlanningRoutes
                 var items = writes.OfType<JsonObject>().Select(w => new JsonObject
                 {
                     ["member_id"] = Json.Text(w["mitglied_id"]), ["position_id"] = Json.Text(w["position_id"]), ["vehicle_id"] = Json.Text(w["fahrzeug_id"]), ["slot_number"] = w["slot_number"]?.DeepClone(),
-                    ["assignment_role_id"] = Json.Text(w["assignment_role_id"]), ["status"] = "not_configured", ["quavivel_state"] = "not_configured",
+                    ["assignment_role_id"] = Json.Text(w["assignment_role_id"]), ["status"] = Assess(state, state.FindUserById(Json.Text(w["mitglied_id"])), Json.Text(w["position_id"]), out var groups), ["groups"] = groups,
                     ["participation_start_utc"] = w["participation_start_utc"]?.DeepClone() ?? o["starts_at_utc"]!.DeepClone(), ["participation_end_utc"] = w["participation_end_utc"]?.DeepClone() ?? o["ends_at_utc"]!.DeepClone(),
                 }).ToList();
                 var fingerprint = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(writes.ToJsonString() + o["version"])));
-                return Results.Json(new { occurrence_version = (int?)o["version"], unknown_count = 0, items, qualification_fingerprint = fingerprint });
+                return Results.Json(new { occurrence_version = (int?)o["version"], unknown_count = items.Count(i => Json.Text(i["status"]) == "unknown"), items, qualification_fingerprint = fingerprint });
             }
         });
         // The staffing replaces the occurrence's assignments: an unchanged entry keeps its assignment, the others are removed.
@@ -321,6 +338,27 @@ public static class ShiftPlanningRoutes
         }];
         x["snapshot"] = new JsonObject { ["current"] = Slot(Json.Text(x["requester_id"])), ["proposed"] = Slot(Json.Text(x["accepted_member_id"] ?? x["target_member_id"])) };
         return x;
+    }
+
+    /// <summary>
+    /// A member against a position's active requirements: each group needs one alternative the member holds (a
+    /// qualification among the records' courses, AUSBILDG, or a function among their functions, FUNKTION, named as in
+    /// the catalog); satisfied when every group is, unknown when one is not, not_configured without requirements.
+    /// </summary>
+    private static string Assess(ServerState state, JsonObject? member, string? position, out JsonArray groups)
+    {
+        var held = (member?["records"] as JsonObject ?? []).SelectMany(s => s.Value as JsonArray ?? []).Select(r => r?["data_json"])
+            .SelectMany(d => new[] { ("q", Json.Text(d?["AUSBILDG"])), ("f", Json.Text(d?["FUNKTION"])) }).ToHashSet();
+        string Name(string route, string? id) => Json.Text(state.Collection(route).FirstOrDefault(c => Json.Text(c["id"]) == id)?["display_name"]) ?? "";
+        bool Holds(JsonNode? q) => q?["qualification_id"] is { } qid ? held.Contains(("q", Name("mitglied-quavivel/catalog/qualifications", Json.Text(qid))))
+            : q?["function_id"] is { } fid && held.Contains(("f", Name("mitglied-quavivel/catalog/functions", Json.Text(fid))));
+        var required = (Find(state, Requirements, "position_id", position)?["requirements"] as JsonArray ?? []).Where(q => Json.Text(q?["is_active"]) != "false").GroupBy(q => Json.Text(q?["group_id"])).ToList();
+        groups = new JsonArray([.. required.Select(g => (JsonNode)new JsonObject
+        {
+            ["group_id"] = g.Key, ["status"] = g.Any(Holds) ? "satisfied" : "unknown",
+            ["alternatives"] = new JsonArray([.. g.Select(q => (JsonNode)new JsonObject { ["requirement_id"] = Json.Text(q?["requirement_id"]), ["status"] = Holds(q) ? "satisfied" : "unknown", ["evidence"] = new JsonArray() })]),
+        })]);
+        return required.Count == 0 ? "not_configured" : required.All(g => g.Any(Holds)) ? "satisfied" : "unknown";
     }
 
     /// <summary>The other members' assignments a swap may take: on the calendar's coming shifts that are not cancelled, where neither member is on the other's shift.</summary>

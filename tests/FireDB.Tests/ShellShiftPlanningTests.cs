@@ -329,6 +329,33 @@ public class ShellShiftPlanningTests
     /// <summary>From the exchange window: closed, logged out, and logged in as another user.</summary>
     private static string[] As(string user, string password = "pw") => ["click ShiftExchange_Close", "back", "click Btn_Login", "Ja", .. Shell.Login(user, password)];
 
+    // Job 3 with a position's qualification requirement: the Maschinist function requires the course Maschinist (set in the
+    // staffing catalog); Max holds it in his member records, Erika does not: the staffed slots' assessments show it.
+    [Fact]
+    public async Task APositionsQualificationRequirementIsCheckedAgainstTheMembersRecords()
+    {
+        await using var shell = await OpenAsync();
+        var vehicle = Guid.NewGuid().ToString("D");
+        lock (shell.Server.State.Gate)
+        {
+            shell.Server.State.Collection("fahrzeug").Add(new JsonObject { ["fahrzeug_id"] = vehicle, ["fahrzeug_kennung"] = "HLF 1", ["fahrzeug_aktiv"] = true });
+            Collections.Create(shell.Server.State, Collections.Info("mitglied-quavivel/catalog/qualifications"), new JsonObject { ["code"] = "MA", ["display_name"] = "Maschinist", ["is_active"] = true });
+            shell.Server.State.FindUserById(Max)!["records"] = new JsonObject { ["Ausbildungen / Lehrgänge"] = new JsonArray(new JsonObject { ["section_key"] = "Ausbildungen / Lehrgänge", ["data_json"] = new JsonObject { ["AUSBILDG"] = "Maschinist" } }) };
+        }
+        shell.Run(WithShift(shell));
+        shell.Run("click ⚙   Verwaltung", "click StaffingCatalog_CreatePosition", "type StaffingCatalog_Name Maschinist", "type StaffingCatalog_Code MA", "type StaffingCatalog_Order 1", "click StaffingCatalog_SavePosition",
+            "click StaffingCatalog_Qualifications", "click Qualification_AddGroup", "click Qualification_Save", "click StaffingCatalog_BackToCalendar");
+        var position = (string)Held(shell, "positions").Single()["position_id"]!;
+        Assert.Equal((string?)shell.Server.State.Collection("mitglied-quavivel/catalog/qualifications").Single()["id"], (string?)Held(shell, "qualification-requirements").Single()["requirements"]![0]!["qualification_id"]);
+        var shift = Held(shell, "occurrences").Single();
+        WeekOfTheShifts(shell);
+        var page = shell.Run($"click ShiftPlanning_Event_{shift["occurrence_id"]}", "click ShiftPlanning_EditAssignments", "click Fahrzeug hinzufügen", $"HLF 1 ({vehicle})", $"click Staffing_EditVehicleFunctions_{vehicle}",
+            $"type Staffing_VehicleFunctionCount_{vehicle}_{position} 2", $"click Staffing_SaveVehicleFunctions_{vehicle}", $"click Staffing_Slot_{vehicle}_{position}_1", $"click Qualification_Candidate_{position}_{Max}", "Zuweisen",
+            $"click Staffing_Slot_{vehicle}_{position}_2", $"click Qualification_Candidate_{position}_{Erika}", "Zuweisen");
+        Assert.Contains($"Participation_Assessment_{Max}: Allgemeine Qualifikation bestätigt", page);
+        Assert.Contains($"Participation_Assessment_{Erika}: Nachweise für die gesamte Schicht nicht vollständig belegt", page);
+    }
+
     // Jobs 4 and 9: Max, staffed on the shift, finds it in his own plan, opens it as his own shift and offers it (a reversed period is refused first);
     // Erika finds it among the open replacements and accepts; the planner's approval box counts it, and approving
     // passes the assignment to Erika.
