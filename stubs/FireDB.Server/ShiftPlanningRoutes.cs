@@ -279,7 +279,8 @@ public static class ShiftPlanningRoutes
             });
         api.MapPost(Base + "/exchanges/{id}/actions", async (string id, HttpRequest r) =>
         {
-            var action = Json.Text((await Json.ReadObjectAsync(r))["action"]);
+            var body = await Json.ReadObjectAsync(r);
+            var action = Json.Text(body["action"]);
             lock (state.Gate)
             {
                 if (Find(state, Exchanges, "request_id", id) is not { } x) return Refuse(404, "not_found");
@@ -294,6 +295,8 @@ public static class ShiftPlanningRoutes
                     "reject" when planner && status is "open" or "awaiting_approval" => "rejected", _ => null,
                 };
                 if (next is null) return Refuse(409, "invalid_transition");
+                // A taker lacking a required qualification is accepted and approved only with the warning confirmed.
+                if (action is "accept" or "approve" && (bool)view["warning_required"]! && Json.Text(body["warnings_confirmed"]) != "true") return Refuse(422, "warnings_not_confirmed");
                 if (action == "accept") x["accepted_member_id"] = me;
                 // Approved, the source assignment passes to the accepting member; a swap's target assignment passes to the requester.
                 if (next == "completed")
@@ -334,9 +337,11 @@ public static class ShiftPlanningRoutes
             ["assignment_id"] = Json.Text(source["assignment_id"]), ["occurrence_id"] = Json.Text(source["occurrence_id"]), ["member_id"] = member, ["member_display_name"] = ShellRoutes.DisplayName(m),
             ["assignment_role_id"] = Json.Text(source["assignment_role_id"]), ["position_display_name"] = Json.Text(source["role_display_name"]), ["slot_number"] = source["slot_number"]?.DeepClone() ?? 1,
             ["participation_start_utc"] = x["coverage_start_utc"]?.DeepClone() ?? source["participation_start_utc"]?.DeepClone(), ["participation_end_utc"] = x["coverage_end_utc"]?.DeepClone() ?? source["participation_end_utc"]?.DeepClone(),
-            ["participation_hidden"] = false, ["quavivel_state"] = "not_configured", ["vehicle_instruction_state"] = "not_configured", ["occurrence_title"] = Json.Text(Find(state, Occurrences, "occurrence_id", Json.Text(source["occurrence_id"]))?["title"]),
+            ["vehicle_display_name"] = Json.Text(source["vehicle_display_name"]), ["participation_hidden"] = false, ["quavivel_state"] = Assess(state, m, Json.Text(source["position_id"]), out _), ["vehicle_instruction_state"] = "not_configured", ["occurrence_title"] = Json.Text(Find(state, Occurrences, "occurrence_id", Json.Text(source["occurrence_id"]))?["title"]),
         }];
-        x["snapshot"] = new JsonObject { ["current"] = Slot(Json.Text(x["requester_id"])), ["proposed"] = Slot(Json.Text(x["accepted_member_id"] ?? x["target_member_id"])) };
+        // Proposed is the taker: the accepting or target member, or the caller who may accept.
+        x["snapshot"] = new JsonObject { ["current"] = Slot(Json.Text(x["requester_id"])), ["proposed"] = Slot(Json.Text(x["accepted_member_id"] ?? x["target_member_id"]) ?? ((bool)x["can_accept"]! ? me : null)) };
+        x["warning_required"] = x["snapshot"]!["proposed"]!.AsArray().Any(p => Json.Text(p?["quavivel_state"]) == "unknown");
         return x;
     }
 

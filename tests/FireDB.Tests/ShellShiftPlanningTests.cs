@@ -329,12 +329,12 @@ public class ShellShiftPlanningTests
     /// <summary>From the exchange window: closed, logged out, and logged in as another user.</summary>
     private static string[] As(string user, string password = "pw") => ["click ShiftExchange_Close", "back", "click Btn_Login", "Ja", .. Shell.Login(user, password)];
 
-    // Job 3 with a position's qualification requirement: the Maschinist function requires the course Maschinist (set in the
-    // staffing catalog); Max holds it in his member records, Erika does not: the staffed slots' assessments show it.
-    [Fact]
-    public async Task APositionsQualificationRequirementIsCheckedAgainstTheMembersRecords()
+    /// <summary>
+    /// HLF 1 and the catalog's course Maschinist, which Max holds in his member records (Erika does not); the shift, and the
+    /// function Maschinist requiring the course (set in the staffing catalog); back on the shifts' week.
+    /// </summary>
+    private static (string Vehicle, string Position) WithQualifiedPosition(Shell shell)
     {
-        await using var shell = await OpenAsync();
         var vehicle = Guid.NewGuid().ToString("D");
         lock (shell.Server.State.Gate)
         {
@@ -345,15 +345,48 @@ public class ShellShiftPlanningTests
         shell.Run(WithShift(shell));
         shell.Run("click ⚙   Verwaltung", "click StaffingCatalog_CreatePosition", "type StaffingCatalog_Name Maschinist", "type StaffingCatalog_Code MA", "type StaffingCatalog_Order 1", "click StaffingCatalog_SavePosition",
             "click StaffingCatalog_Qualifications", "click Qualification_AddGroup", "click Qualification_Save", "click StaffingCatalog_BackToCalendar");
-        var position = (string)Held(shell, "positions").Single()["position_id"]!;
-        Assert.Equal((string?)shell.Server.State.Collection("mitglied-quavivel/catalog/qualifications").Single()["id"], (string?)Held(shell, "qualification-requirements").Single()["requirements"]![0]!["qualification_id"]);
-        var shift = Held(shell, "occurrences").Single();
         WeekOfTheShifts(shell);
-        var page = shell.Run($"click ShiftPlanning_Event_{shift["occurrence_id"]}", "click ShiftPlanning_EditAssignments", "click Fahrzeug hinzufügen", $"HLF 1 ({vehicle})", $"click Staffing_EditVehicleFunctions_{vehicle}",
-            $"type Staffing_VehicleFunctionCount_{vehicle}_{position} 2", $"click Staffing_SaveVehicleFunctions_{vehicle}", $"click Staffing_Slot_{vehicle}_{position}_1", $"click Qualification_Candidate_{position}_{Max}", "Zuweisen",
-            $"click Staffing_Slot_{vehicle}_{position}_2", $"click Qualification_Candidate_{position}_{Erika}", "Zuweisen");
+        return (vehicle, (string)Held(shell, "positions").Single()["position_id"]!);
+    }
+
+    /// <summary>The shift's staffing planner with HLF 1 and the given number of Maschinist slots; the members in the slots one by one.</summary>
+    private static string[] Slots(Shell shell, (string Vehicle, string Position) at, params string[] members) =>
+        [$"click ShiftPlanning_Event_{Held(shell, "occurrences").Single()["occurrence_id"]}", "click ShiftPlanning_EditAssignments", "click Fahrzeug hinzufügen", $"HLF 1 ({at.Vehicle})", $"click Staffing_EditVehicleFunctions_{at.Vehicle}",
+         $"type Staffing_VehicleFunctionCount_{at.Vehicle}_{at.Position} {members.Length}", $"click Staffing_SaveVehicleFunctions_{at.Vehicle}",
+         .. members.SelectMany((m, i) => new[] { $"click Staffing_Slot_{at.Vehicle}_{at.Position}_{i + 1}", $"click Qualification_Candidate_{at.Position}_{m}", "Zuweisen" })];
+
+    // Job 3 with a position's qualification requirement: Max holds the course the Maschinist function requires, Erika
+    // does not: the staffed slots' assessments show it.
+    [Fact]
+    public async Task APositionsQualificationRequirementIsCheckedAgainstTheMembersRecords()
+    {
+        await using var shell = await OpenAsync();
+        var at = WithQualifiedPosition(shell);
+        Assert.Equal((string?)shell.Server.State.Collection("mitglied-quavivel/catalog/qualifications").Single()["id"], (string?)Held(shell, "qualification-requirements").Single()["requirements"]![0]!["qualification_id"]);
+        var page = shell.Run(Slots(shell, at, Max, Erika));
         Assert.Contains($"Participation_Assessment_{Max}: Allgemeine Qualifikation bestätigt", page);
         Assert.Contains($"Participation_Assessment_{Erika}: Nachweise für die gesamte Schicht nicht vollständig belegt", page);
+    }
+
+    // The rule a replacement rests on: Erika, lacking the qualification Max's position requires, sees the warning and
+    // can accept his offer only with the confirmation checked.
+    [Fact]
+    public async Task TakingOverAPositionWithoutItsQualificationNeedsTheWarningConfirmed()
+    {
+        await using var shell = await OpenAsync();
+        MembersReachThePlanner(shell);
+        shell.Run([.. Slots(shell, WithQualifiedPosition(shell), Max), "click Staffing_Save"]);
+        var (shift, assignment) = ((string)Held(shell, "occurrences").Single()["occurrence_id"]!, (string)Held(shell, "assignments").Single()["assignment_id"]!);
+        shell.Run([.. As("max"), "click BtnFunktionsbereich", "click Schichtplan", "click ShiftPlanning_Mine"]);
+        WeekOfTheShifts(shell);
+        shell.Run($"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_OpenOwnShift", $"click ShiftOwn_SelectReplacement_{assignment}", "click ShiftExchange_Create", "Absenden");
+        var request = Held(shell, "exchanges").Single();
+        var page = shell.Run([.. As("erika"), "click BtnFunktionsbereich", "click Schichtplan", "click ShiftPlanning_Exchanges", "click ShiftExchange_Box_open", $"click ShiftExchange_Request_{request["request_id"]}"]);
+        Assert.Contains("Qualifikation oder Fahrzeugeinweisung ist nicht vollständig nachgewiesen. Die Übernahme bewusst bestätigen.", page);
+        Assert.Contains("Bitte die unvollständigen Nachweise bewusst bestätigen.", shell.Run("click ShiftExchange_Accept"));
+        Assert.Equal("open", (string?)request["status"]);
+        shell.Run("check ShiftExchange_Warnings", "click ShiftExchange_Accept");
+        Assert.Equal(("awaiting_approval", Erika), ((string)request["status"]!, (string)request["accepted_member_id"]!));
     }
 
     // Jobs 4 and 9: Max, staffed on the shift, finds it in his own plan, opens it as his own shift and offers it (a reversed period is refused first);
