@@ -12,7 +12,7 @@ public static class ShiftPlanningRoutes
     private const string Calendars = "api/v1/shiftplanning/calendars", Types = "api/v1/shiftplanning/types", Roles = "api/v1/shiftplanning/assignment-roles",
         Occurrences = "api/v1/shiftplanning/occurrences", Assignments = "api/v1/shiftplanning/assignments", Changes = "api/v1/shiftplanning/changes", Series = "api/v1/shiftplanning/series", Availability = "api/v1/shiftplanning/availability", Notifications = "api/v1/shiftplanning/notifications", Times = "api/v1/shiftplanning/time-entries",
         Sources = "api/v1/shiftplanning/integrations", Mappings = "api/v1/shiftplanning/integration-mappings",
-        Positions = "api/v1/shiftplanning/positions", Profiles = "api/v1/shiftplanning/vehicle-profiles", Exchanges = "api/v1/shiftplanning/exchanges";
+        Positions = "api/v1/shiftplanning/positions", Profiles = "api/v1/shiftplanning/vehicle-profiles", Exchanges = "api/v1/shiftplanning/exchanges", Requirements = "api/v1/shiftplanning/qualification-requirements";
 
     public static void Map(IEndpointRouteBuilder api, ServerState state)
     {
@@ -117,11 +117,28 @@ public static class ShiftPlanningRoutes
     /// <summary>
     /// Staffing: the vehicle functions (positions) and vehicle profiles (versioned catalogs), a vehicle slot's
     /// candidates (the active members of the calendar's station with their availability in the window), the
-    /// qualification preview (no requirements are held here: every entry is not_configured) and the whole
+    /// qualification requirements of a position (groups of alternatives from the QUAVIVEL catalog, versioned), the
+    /// qualification preview (each member against the position's requirements, from the member's records) and the whole
     /// staffing, written against the occurrence's version (If-Match), which then counts up.
     /// </summary>
     private static void MapStaffing(IEndpointRouteBuilder api, ServerState state)
     {
+        api.MapGet(Base + "/qualification-requirement-catalog", () => Results.Json(new
+        {
+            qualifications = Items(state, "mitglied-quavivel/catalog/qualifications", c => Json.Text(c["is_active"]) != "false"),
+            functions = Items(state, "mitglied-quavivel/catalog/functions", c => Json.Text(c["is_active"]) != "false"), capabilities = Array.Empty<object>(),
+        }));
+        api.MapGet(Base + "/positions/{id}/qualification-requirements", (string id) => { lock (state.Gate) return Results.Json(Find(state, Requirements, "position_id", id) ?? new JsonObject { ["position_id"] = id, ["version"] = 0, ["requirements"] = new JsonArray() }); });
+        api.MapPut(Base + "/positions/{id}/qualification-requirements", async (string id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                if (Find(state, Positions, "position_id", id) is null) return Refuse(404, "not_found");
+                if (Find(state, Requirements, "position_id", id) is null) state.Collection(Requirements).Add(new JsonObject { ["position_id"] = id, ["version"] = 0 });
+                return Write(state, Requirements, "position_id", id, r, new JsonObject { ["requirements"] = body["requirements"]?.DeepClone() ?? new JsonArray() });
+            }
+        });
         foreach (var (path, route, idField) in new[] { ("positions", Positions, "position_id"), ("vehicle-profiles", Profiles, "profile_id") })
         {
             api.MapGet($"{Base}/{path}", () => Results.Json(Items(state, route, _ => true)));
@@ -136,7 +153,7 @@ public static class ShiftPlanningRoutes
                 if (Find(state, Occurrences, "occurrence_id", id) is not { } o) return Refuse(404, "not_found");
                 DateTimeOffset start = participation_start_utc ?? (DateTimeOffset)o["starts_at_utc"]!, end = participation_end_utc ?? (DateTimeOffset)o["ends_at_utc"]!;
                 var items = Members(state, o).Where(m => string.IsNullOrWhiteSpace(q) || ShellRoutes.DisplayName(m).Contains(q, StringComparison.CurrentCultureIgnoreCase))
-                    .Select(m => new { member_id = Json.Field(m, "mitglied_id"), display_name = ShellRoutes.DisplayName(m), status = "not_configured", groups = Array.Empty<object>(), internal_availability = Declared(state, Json.Field(m, "mitglied_id"), start, end) }).ToList();
+                    .Select(m => new { member_id = Json.Field(m, "mitglied_id"), display_name = ShellRoutes.DisplayName(m), status = Assess(state, m, position, out var groups), groups, internal_availability = Declared(state, Json.Field(m, "mitglied_id"), start, end) }).ToList();
                 return Results.Json(new
                 {
                     occurrence_version = (int?)o["version"], total = items.Count, offset = offset ?? 0, limit = 25, items = items.Skip(offset ?? 0).Take(25), vehicle_id, profile_id, profile_version, slot_number,
@@ -153,11 +170,11 @@ public static class ShiftPlanningRoutes
                 var items = writes.OfType<JsonObject>().Select(w => new JsonObject
                 {
                     ["member_id"] = Json.Text(w["mitglied_id"]), ["position_id"] = Json.Text(w["position_id"]), ["vehicle_id"] = Json.Text(w["fahrzeug_id"]), ["slot_number"] = w["slot_number"]?.DeepClone(),
-                    ["assignment_role_id"] = Json.Text(w["assignment_role_id"]), ["status"] = "not_configured", ["quavivel_state"] = "not_configured",
+                    ["assignment_role_id"] = Json.Text(w["assignment_role_id"]), ["status"] = Assess(state, state.FindUserById(Json.Text(w["mitglied_id"])), Json.Text(w["position_id"]), out var groups), ["groups"] = groups,
                     ["participation_start_utc"] = w["participation_start_utc"]?.DeepClone() ?? o["starts_at_utc"]!.DeepClone(), ["participation_end_utc"] = w["participation_end_utc"]?.DeepClone() ?? o["ends_at_utc"]!.DeepClone(),
                 }).ToList();
                 var fingerprint = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(writes.ToJsonString() + o["version"])));
-                return Results.Json(new { occurrence_version = (int?)o["version"], unknown_count = 0, items, qualification_fingerprint = fingerprint });
+                return Results.Json(new { occurrence_version = (int?)o["version"], unknown_count = items.Count(i => Json.Text(i["status"]) == "unknown"), items, qualification_fingerprint = fingerprint });
             }
         });
         // The staffing replaces the occurrence's assignments: an unchanged entry keeps its assignment, the others are removed.
@@ -198,7 +215,8 @@ public static class ShiftPlanningRoutes
     /// <summary>
     /// Exchanges: a member offers the replacement of an own assigned shift (open to every member of the station, or
     /// to one); another member accepts (awaiting approval); a planner approves, and the assignment passes to the
-    /// accepting member. Each step is taken with the request's version; the boxes list what concerns the caller.
+    /// accepting member; a swap asks another member for one of their assignments, and approving exchanges the two.
+    /// Each step is taken with the request's version; the boxes list what concerns the caller.
     /// </summary>
     private static void MapExchanges(IEndpointRouteBuilder api, ServerState state)
     {
@@ -217,12 +235,19 @@ public static class ShiftPlanningRoutes
             }
         });
         api.MapGet(Base + "/exchanges/{id}", (string id, HttpRequest r) => { lock (state.Gate) return Find(state, Exchanges, "request_id", id) is { } x ? Results.Json(Exchange(state, x, r)) : Refuse(404, "not_found"); });
-        // The members of the station who are not on the shift yet can take it over.
-        api.MapGet(Base + "/exchanges/options", (string source_assignment_id, int? offset) =>
+        // The members of the station who are not on the shift yet can take it over; a swap is offered the other members'
+        // assignments on the calendar's coming shifts, where neither of the two is on the other's shift yet.
+        api.MapGet(Base + "/exchanges/options", (string source_assignment_id, string? request_type, int? offset) =>
         {
             lock (state.Gate)
             {
                 if (Find(state, Assignments, "assignment_id", source_assignment_id) is not { } a || Find(state, Occurrences, "occurrence_id", Json.Text(a["occurrence_id"])) is not { } o) return Refuse(404, "not_found");
+                if (request_type == "swap")
+                    return Page([.. SwapTargets(state, a).Select(t => (JsonNode)new JsonObject
+                    {
+                        ["member_id"] = Json.Text(t["mitglied_id"]), ["member_display_name"] = Json.Text(t["member_display_name"]), ["assignment_id"] = Json.Text(t["assignment_id"]),
+                        ["participation_start_utc"] = t["participation_start_utc"]?.DeepClone(), ["participation_end_utc"] = t["participation_end_utc"]?.DeepClone(),
+                    })], offset);
                 var taken = state.Collection(Assignments).Where(s => Json.Text(s["occurrence_id"]) == Json.Text(o["occurrence_id"]) && Json.Text(s["status"]) == "assigned").Select(s => Json.Text(s["mitglied_id"])).ToHashSet();
                 return Page([.. Members(state, o).Where(m => !taken.Contains(Json.Field(m, "mitglied_id"))).Select(m => (JsonNode)new JsonObject { ["member_id"] = Json.Field(m, "mitglied_id"), ["member_display_name"] = ShellRoutes.DisplayName(m) })], offset);
             }
@@ -240,6 +265,11 @@ public static class ShiftPlanningRoutes
                     if (state.Collection(Exchanges).Any(x => Json.Text(x["source_assignment_id"]) == Json.Text(source["assignment_id"]) && Json.Text(x["status"]) is "open" or "awaiting_approval"))
                         return Refuse(409, "exchange_already_open");
                     var occurrence = Find(state, Occurrences, "occurrence_id", Json.Text(source["occurrence_id"]))!;
+                    if (Json.Text(body["request_type"]) == "swap")
+                    {
+                        if (SwapTargets(state, source).FirstOrDefault(t => Json.Text(t["assignment_id"]) == Json.Text(body["target_assignment_id"])) is not { } target) return Refuse(422, "invalid_swap_target");
+                        body["target_member_id"] = Json.Text(target["mitglied_id"]); body["target_occurrence_id"] = Json.Text(target["occurrence_id"]);
+                    }
                     body["status"] = "open"; body["version"] = 1; body["requester_id"] = Me(state, r); body["source_occurrence_id"] = Json.Text(occurrence["occurrence_id"]);
                     body["calendar_id"] = Json.Text(occurrence["calendar_id"]); body["occurrence_id"] = Json.Text(occurrence["occurrence_id"]);
                     body["created_at"] = DateTimeOffset.UtcNow; body["expires_at"] = occurrence["starts_at_utc"]!.DeepClone(); body["history"] = new JsonArray();
@@ -249,7 +279,8 @@ public static class ShiftPlanningRoutes
             });
         api.MapPost(Base + "/exchanges/{id}/actions", async (string id, HttpRequest r) =>
         {
-            var action = Json.Text((await Json.ReadObjectAsync(r))["action"]);
+            var body = await Json.ReadObjectAsync(r);
+            var action = Json.Text(body["action"]);
             lock (state.Gate)
             {
                 if (Find(state, Exchanges, "request_id", id) is not { } x) return Refuse(404, "not_found");
@@ -264,15 +295,20 @@ public static class ShiftPlanningRoutes
                     "reject" when planner && status is "open" or "awaiting_approval" => "rejected", _ => null,
                 };
                 if (next is null) return Refuse(409, "invalid_transition");
+                // A taker lacking a required qualification is accepted and approved only with the warning confirmed.
+                if (action is "accept" or "approve" && (bool)view["warning_required"]! && Json.Text(body["warnings_confirmed"]) != "true") return Refuse(422, "warnings_not_confirmed");
                 if (action == "accept") x["accepted_member_id"] = me;
-                if (next == "completed" && Find(state, Assignments, "assignment_id", Json.Text(x["source_assignment_id"])) is { } assignment && state.FindUserById(Json.Text(x["accepted_member_id"])) is { } member)
-                {
-                    assignment["mitglied_id"] = Json.Field(member, "mitglied_id"); assignment["member_display_name"] = ShellRoutes.DisplayName(member);
-                    assignment["version"] = (int?)assignment["version"] + 1;
-                    var occurrence = Find(state, Occurrences, "occurrence_id", Json.Text(x["source_occurrence_id"]))!;
-                    occurrence["version"] = (int?)occurrence["version"] + 1;
-                    Changed(state, Assignments, occurrence);
-                }
+                // Approved, the source assignment passes to the accepting member; a swap's target assignment passes to the requester.
+                if (next == "completed")
+                    foreach (var (field, holder) in new[] { ("source_assignment_id", "accepted_member_id"), ("target_assignment_id", "requester_id") })
+                        if (Find(state, Assignments, "assignment_id", Json.Text(x[field])) is { } assignment && state.FindUserById(Json.Text(x[holder])) is { } member)
+                        {
+                            assignment["mitglied_id"] = Json.Field(member, "mitglied_id"); assignment["member_display_name"] = ShellRoutes.DisplayName(member);
+                            assignment["version"] = (int?)assignment["version"] + 1;
+                            var occurrence = Find(state, Occurrences, "occurrence_id", Json.Text(assignment["occurrence_id"]))!;
+                            occurrence["version"] = (int?)occurrence["version"] + 1;
+                            Changed(state, Assignments, occurrence);
+                        }
                 ((JsonArray)x["history"]!).Add(new JsonObject { ["event_id"] = Guid.NewGuid().ToString("D"), ["event_type"] = action, ["occurred_at"] = DateTimeOffset.UtcNow, ["from_status"] = status, ["to_status"] = next, ["snapshot"] = view["snapshot"]!.DeepClone() });
                 x["status"] = next; x["version"] = (int?)x["version"] + 1;
                 Changed(state, Exchanges, x);
@@ -294,17 +330,50 @@ public static class ShiftPlanningRoutes
         x["can_accept"] = status == "open" && me is not null && Json.Text(x["requester_id"]) != me && (x["target_member_id"] is null || Json.Text(x["target_member_id"]) == me);
         x["can_approve"] = status == "awaiting_approval" && planner;
         x["action_fingerprint"] = Json.Text(x["version"]);
-        var source = Find(state, Assignments, "assignment_id", Json.Text(x["source_assignment_id"]));
-        var occurrence = Find(state, Occurrences, "occurrence_id", Json.Text(x["source_occurrence_id"]));
-        JsonArray Slot(string? member) => source is null || state.FindUserById(member) is not { } m ? [] : [new JsonObject
+        JsonObject? source = Find(state, Assignments, "assignment_id", Json.Text(x["source_assignment_id"])), target = Find(state, Assignments, "assignment_id", Json.Text(x["target_assignment_id"]));
+        JsonArray Slot(string? member) => [.. Held(source, member), .. Held(target, member == Json.Text(x["requester_id"]) ? Json.Text(x["target_member_id"]) : Json.Text(x["requester_id"]))];
+        IEnumerable<JsonNode> Held(JsonObject? source, string? member) => source is null || state.FindUserById(member) is not { } m ? [] : [new JsonObject
         {
             ["assignment_id"] = Json.Text(source["assignment_id"]), ["occurrence_id"] = Json.Text(source["occurrence_id"]), ["member_id"] = member, ["member_display_name"] = ShellRoutes.DisplayName(m),
             ["assignment_role_id"] = Json.Text(source["assignment_role_id"]), ["position_display_name"] = Json.Text(source["role_display_name"]), ["slot_number"] = source["slot_number"]?.DeepClone() ?? 1,
             ["participation_start_utc"] = x["coverage_start_utc"]?.DeepClone() ?? source["participation_start_utc"]?.DeepClone(), ["participation_end_utc"] = x["coverage_end_utc"]?.DeepClone() ?? source["participation_end_utc"]?.DeepClone(),
-            ["participation_hidden"] = false, ["quavivel_state"] = "not_configured", ["vehicle_instruction_state"] = "not_configured", ["occurrence_title"] = Json.Text(occurrence?["title"]),
+            ["vehicle_display_name"] = Json.Text(source["vehicle_display_name"]), ["participation_hidden"] = false, ["quavivel_state"] = Assess(state, m, Json.Text(source["position_id"]), out _), ["vehicle_instruction_state"] = "not_configured", ["occurrence_title"] = Json.Text(Find(state, Occurrences, "occurrence_id", Json.Text(source["occurrence_id"]))?["title"]),
         }];
-        x["snapshot"] = new JsonObject { ["current"] = Slot(Json.Text(x["requester_id"])), ["proposed"] = Slot(Json.Text(x["accepted_member_id"] ?? x["target_member_id"])) };
+        // Proposed is the taker: the accepting or target member, or the caller who may accept.
+        x["snapshot"] = new JsonObject { ["current"] = Slot(Json.Text(x["requester_id"])), ["proposed"] = Slot(Json.Text(x["accepted_member_id"] ?? x["target_member_id"]) ?? ((bool)x["can_accept"]! ? me : null)) };
+        x["warning_required"] = x["snapshot"]!["proposed"]!.AsArray().Any(p => Json.Text(p?["quavivel_state"]) == "unknown");
         return x;
+    }
+
+    /// <summary>
+    /// A member against a position's active requirements: each group needs one alternative the member holds (a
+    /// qualification among the records' courses, AUSBILDG, or a function among their functions, FUNKTION, named as in
+    /// the catalog); satisfied when every group is, unknown when one is not, not_configured without requirements.
+    /// </summary>
+    private static string Assess(ServerState state, JsonObject? member, string? position, out JsonArray groups)
+    {
+        var held = (member?["records"] as JsonObject ?? []).SelectMany(s => s.Value as JsonArray ?? []).Select(r => r?["data_json"])
+            .SelectMany(d => new[] { ("q", Json.Text(d?["AUSBILDG"])), ("f", Json.Text(d?["FUNKTION"])) }).ToHashSet();
+        string Name(string route, string? id) => Json.Text(state.Collection(route).FirstOrDefault(c => Json.Text(c["id"]) == id)?["display_name"]) ?? "";
+        bool Holds(JsonNode? q) => q?["qualification_id"] is { } qid ? held.Contains(("q", Name("mitglied-quavivel/catalog/qualifications", Json.Text(qid))))
+            : q?["function_id"] is { } fid && held.Contains(("f", Name("mitglied-quavivel/catalog/functions", Json.Text(fid))));
+        var required = (Find(state, Requirements, "position_id", position)?["requirements"] as JsonArray ?? []).Where(q => Json.Text(q?["is_active"]) != "false").GroupBy(q => Json.Text(q?["group_id"])).ToList();
+        groups = new JsonArray([.. required.Select(g => (JsonNode)new JsonObject
+        {
+            ["group_id"] = g.Key, ["status"] = g.Any(Holds) ? "satisfied" : "unknown",
+            ["alternatives"] = new JsonArray([.. g.Select(q => (JsonNode)new JsonObject { ["requirement_id"] = Json.Text(q?["requirement_id"]), ["status"] = Holds(q) ? "satisfied" : "unknown", ["evidence"] = new JsonArray() })]),
+        })]);
+        return required.Count == 0 ? "not_configured" : required.All(g => g.Any(Holds)) ? "satisfied" : "unknown";
+    }
+
+    /// <summary>The other members' assignments a swap may take: on the calendar's coming shifts that are not cancelled, where neither member is on the other's shift.</summary>
+    private static IEnumerable<JsonObject> SwapTargets(ServerState state, JsonObject source)
+    {
+        var on = (string? member) => state.Collection(Assignments).Where(a => Json.Text(a["mitglied_id"]) == member && Json.Text(a["status"]) == "assigned").Select(a => Json.Text(a["occurrence_id"])).ToHashSet();
+        var mine = on(Json.Text(source["mitglied_id"]));
+        return state.Collection(Assignments).Where(t => Json.Text(t["status"]) == "assigned" && Json.Text(t["calendar_id"]) == Json.Text(source["calendar_id"]) && !mine.Contains(Json.Text(t["occurrence_id"]))
+            && !on(Json.Text(t["mitglied_id"])).Contains(Json.Text(source["occurrence_id"]))
+            && Find(state, Occurrences, "occurrence_id", Json.Text(t["occurrence_id"])) is { } o && Json.Text(o["status"]) != "cancelled" && (DateTimeOffset)o["starts_at_utc"]! > DateTimeOffset.UtcNow);
     }
 
     /// <summary>The active members of the occurrence's calendar's station.</summary>

@@ -312,13 +312,9 @@ public class ShellShiftPlanningTests
         Assert.Equal(Utc(Monday.AddHours(12)), ((DateTimeOffset)shift["vehicles"]![0]!["slots"]![0]!["gaps"]![0]!["start"]!).ToString("yyyy-MM-ddTHH:mm:sszzz"));
     }
 
-    // Jobs 4 and 9: Max, staffed on the shift, finds it in his own plan, opens it as his own shift and offers it (a reversed period is refused first);
-    // Erika finds it among the open replacements and accepts; the planner's approval box counts it, and approving
-    // passes the assignment to Erika.
-    [Fact]
-    public async Task AMemberOffersHisShiftAnotherAcceptsAndThePlannerApproves()
+    /// <summary>The members' function area (role Mitglied) holds the Schichtplan tile.</summary>
+    private static void MembersReachThePlanner(Shell shell)
     {
-        await using var shell = await OpenAsync();
         lock (shell.Server.State.Gate)
             shell.Server.State.Collection("api/v1/access/function-area/roles").Add(new JsonObject
             {
@@ -328,13 +324,85 @@ public class ShellShiftPlanningTests
                     ["iconKey"] = "", ["sortOrder"] = 1, ["hasPermission"] = true, ["isLicensed"] = true, ["effective"] = true,
                 }),
             });
+    }
+
+    /// <summary>From the exchange window: closed, logged out, and logged in as another user.</summary>
+    private static string[] As(string user, string password = "pw") => ["click ShiftExchange_Close", "back", "click Btn_Login", "Ja", .. Shell.Login(user, password)];
+
+    /// <summary>
+    /// HLF 1 and the catalog's course Maschinist, which Max holds in his member records (Erika does not); the shift, and the
+    /// function Maschinist requiring the course (set in the staffing catalog); back on the shifts' week.
+    /// </summary>
+    private static (string Vehicle, string Position) WithQualifiedPosition(Shell shell)
+    {
+        var vehicle = Guid.NewGuid().ToString("D");
+        lock (shell.Server.State.Gate)
+        {
+            shell.Server.State.Collection("fahrzeug").Add(new JsonObject { ["fahrzeug_id"] = vehicle, ["fahrzeug_kennung"] = "HLF 1", ["fahrzeug_aktiv"] = true });
+            Collections.Create(shell.Server.State, Collections.Info("mitglied-quavivel/catalog/qualifications"), new JsonObject { ["code"] = "MA", ["display_name"] = "Maschinist", ["is_active"] = true });
+            shell.Server.State.FindUserById(Max)!["records"] = new JsonObject { ["Ausbildungen / Lehrgänge"] = new JsonArray(new JsonObject { ["section_key"] = "Ausbildungen / Lehrgänge", ["data_json"] = new JsonObject { ["AUSBILDG"] = "Maschinist" } }) };
+        }
+        shell.Run(WithShift(shell));
+        shell.Run("click ⚙   Verwaltung", "click StaffingCatalog_CreatePosition", "type StaffingCatalog_Name Maschinist", "type StaffingCatalog_Code MA", "type StaffingCatalog_Order 1", "click StaffingCatalog_SavePosition",
+            "click StaffingCatalog_Qualifications", "click Qualification_AddGroup", "click Qualification_Save", "click StaffingCatalog_BackToCalendar");
+        WeekOfTheShifts(shell);
+        return (vehicle, (string)Held(shell, "positions").Single()["position_id"]!);
+    }
+
+    /// <summary>The shift's staffing planner with HLF 1 and the given number of Maschinist slots; the members in the slots one by one.</summary>
+    private static string[] Slots(Shell shell, (string Vehicle, string Position) at, params string[] members) =>
+        [$"click ShiftPlanning_Event_{Held(shell, "occurrences").Single()["occurrence_id"]}", "click ShiftPlanning_EditAssignments", "click Fahrzeug hinzufügen", $"HLF 1 ({at.Vehicle})", $"click Staffing_EditVehicleFunctions_{at.Vehicle}",
+         $"type Staffing_VehicleFunctionCount_{at.Vehicle}_{at.Position} {members.Length}", $"click Staffing_SaveVehicleFunctions_{at.Vehicle}",
+         .. members.SelectMany((m, i) => new[] { $"click Staffing_Slot_{at.Vehicle}_{at.Position}_{i + 1}", $"click Qualification_Candidate_{at.Position}_{m}", "Zuweisen" })];
+
+    // Job 3 with a position's qualification requirement: Max holds the course the Maschinist function requires, Erika
+    // does not: the staffed slots' assessments show it.
+    [Fact]
+    public async Task APositionsQualificationRequirementIsCheckedAgainstTheMembersRecords()
+    {
+        await using var shell = await OpenAsync();
+        var at = WithQualifiedPosition(shell);
+        Assert.Equal((string?)shell.Server.State.Collection("mitglied-quavivel/catalog/qualifications").Single()["id"], (string?)Held(shell, "qualification-requirements").Single()["requirements"]![0]!["qualification_id"]);
+        var page = shell.Run(Slots(shell, at, Max, Erika));
+        Assert.Contains($"Participation_Assessment_{Max}: Allgemeine Qualifikation bestätigt", page);
+        Assert.Contains($"Participation_Assessment_{Erika}: Nachweise für die gesamte Schicht nicht vollständig belegt", page);
+    }
+
+    // The rule a replacement rests on: Erika, lacking the qualification Max's position requires, sees the warning and
+    // can accept his offer only with the confirmation checked.
+    [Fact]
+    public async Task TakingOverAPositionWithoutItsQualificationNeedsTheWarningConfirmed()
+    {
+        await using var shell = await OpenAsync();
+        MembersReachThePlanner(shell);
+        shell.Run([.. Slots(shell, WithQualifiedPosition(shell), Max), "click Staffing_Save"]);
+        var (shift, assignment) = ((string)Held(shell, "occurrences").Single()["occurrence_id"]!, (string)Held(shell, "assignments").Single()["assignment_id"]!);
+        shell.Run([.. As("max"), "click BtnFunktionsbereich", "click Schichtplan", "click ShiftPlanning_Mine"]);
+        WeekOfTheShifts(shell);
+        shell.Run($"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_OpenOwnShift", $"click ShiftOwn_SelectReplacement_{assignment}", "click ShiftExchange_Create", "Absenden");
+        var request = Held(shell, "exchanges").Single();
+        var page = shell.Run([.. As("erika"), "click BtnFunktionsbereich", "click Schichtplan", "click ShiftPlanning_Exchanges", "click ShiftExchange_Box_open", $"click ShiftExchange_Request_{request["request_id"]}"]);
+        Assert.Contains("Qualifikation oder Fahrzeugeinweisung ist nicht vollständig nachgewiesen. Die Übernahme bewusst bestätigen.", page);
+        Assert.Contains("Bitte die unvollständigen Nachweise bewusst bestätigen.", shell.Run("click ShiftExchange_Accept"));
+        Assert.Equal("open", (string?)request["status"]);
+        shell.Run("check ShiftExchange_Warnings", "click ShiftExchange_Accept");
+        Assert.Equal(("awaiting_approval", Erika), ((string)request["status"]!, (string)request["accepted_member_id"]!));
+    }
+
+    // Jobs 4 and 9: Max, staffed on the shift, finds it in his own plan, opens it as his own shift and offers it (a reversed period is refused first);
+    // Erika finds it among the open replacements and accepts; the planner's approval box counts it, and approving
+    // passes the assignment to Erika.
+    [Fact]
+    public async Task AMemberOffersHisShiftAnotherAcceptsAndThePlannerApproves()
+    {
+        await using var shell = await OpenAsync();
+        MembersReachThePlanner(shell);
         shell.Run(WithShift(shell));
         var roles = Held(shell, "assignment-roles").Select(r => (string?)r["assignment_role_id"]).ToList();
         var shift = (string)Held(shell, "occurrences").Single()["occurrence_id"]!;
         WeekOfTheShifts(shell);
         shell.Run($"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_EditAssignments", $"click Staffing_RequiredRole_{roles[0]}_1", $"click Staffing_GeneralCandidate_{Max}", "click Staffing_Save");
         var assignment = (string)Held(shell, "assignments").Single()["assignment_id"]!;
-        string[] As(string user, string password = "pw") => ["click ShiftExchange_Close", "back", "click Btn_Login", "Ja", .. Shell.Login(user, password)];
 
         shell.Run([.. As("max"), "click BtnFunktionsbereich", "click Schichtplan", "click ShiftPlanning_Mine"]);
         Assert.Contains($"ShiftPlanning_Event_{shift}: 08:00–16:00 / Frühdienst / Tagdienst", WeekOfTheShifts(shell));
@@ -358,6 +426,41 @@ public class ShellShiftPlanningTests
         Assert.Contains("Anfragen · Freigaben 0", page);
         Assert.Contains("Anfragen: completed: 1", page);
         Assert.Contains("Erika Muster · Maschinist", page);
+    }
+
+    // Job 4, a swap: Max (early shift) asks from his shift's detail to swap with Erika's assignment on the late shift (sending
+    // without a target is refused first); Erika accepts it from her incoming box, the planner approves: both assignments are exchanged.
+    [Fact]
+    public async Task AMemberSwapsHisShiftWithAnothersAndThePlannerApproves()
+    {
+        await using var shell = await OpenAsync();
+        MembersReachThePlanner(shell);
+        shell.Run([.. WithShift(shell), "click ShiftPlanning_Add", "Einzelschicht", "Spätdienst", "Tagdienst", "published", $"{Monday:MM/dd/yyyy} 16:00", "yes"]);
+        var role = (string?)Held(shell, "assignment-roles")[0]["assignment_role_id"];
+        var shifts = Held(shell, "occurrences").Select(o => (string)o["occurrence_id"]!).ToList();
+        WeekOfTheShifts(shell);
+        foreach (var (shift, member) in new[] { (shifts[0], Max), (shifts[1], Erika) })
+            shell.Run($"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_EditAssignments", $"click Staffing_RequiredRole_{role}_1", $"click Staffing_GeneralCandidate_{member}", "click Staffing_Save");
+        var (early, late) = (Held(shell, "assignments")[0], Held(shell, "assignments")[1]);
+
+        shell.Run([.. As("max"), "click BtnFunktionsbereich", "click Schichtplan", "click ShiftPlanning_Mine"]);
+        WeekOfTheShifts(shell);
+        var page = shell.Run($"click ShiftPlanning_Event_{shifts[0]}", $"click ShiftPlanning_Swap_{early["assignment_id"]}", "click ShiftExchange_Create");
+        Assert.Contains("Bitte ein Zielassignment auswählen.", page);
+        Assert.Empty(Held(shell, "exchanges"));
+        DateTimeOffset from = DateTimeOffset.Parse(Utc(Monday.AddHours(16))), to = from.AddHours(8);
+        page = shell.Run("click ShiftExchange_Targets", $"pick ShiftExchange_Target Erika Muster · {from:dd.MM.yyyy HH:mm zzz} – {to:dd.MM.yyyy HH:mm zzz}", "click ShiftExchange_Create", "Absenden");
+        var request = Held(shell, "exchanges").Single();
+        Assert.Contains($"ShiftExchange_Request_{request["request_id"]}: Tausch · Offen", page);
+
+        page = shell.Run([.. As("erika"), "click BtnFunktionsbereich", "click Schichtplan", "click ShiftPlanning_Exchanges", "click ShiftExchange_Box_incoming"]);
+        Assert.Contains($"ShiftExchange_Request_{request["request_id"]}: Tausch · Offen", page);
+        page = shell.Run($"click ShiftExchange_Request_{request["request_id"]}");
+        Assert.Contains("Spätdienst · Max Muster", page[page.IndexOf("Nachher")..]);
+        shell.Run("click ShiftExchange_Accept");
+        shell.Run([.. As(Shell.AdminUser, Shell.AdminPassword), "click BtnAdmin", "click Schichtplan", "click ShiftPlanning_Exchanges", "click ShiftExchange_Box_approval", $"click ShiftExchange_Request_{request["request_id"]}", "click ShiftExchange_Approve"]);
+        Assert.Equal(("completed", Erika, Max), ((string)request["status"]!, (string)early["mitglied_id"]!, (string)late["mitglied_id"]!));
+        Assert.Contains("Erika Muster · Maschinist", shell.Run("click ShiftExchange_Close", $"click ShiftPlanning_Event_{shifts[0]}"));
     }
 
     // A slot's coverage (the planner's gaps): adjacent windows cover the shift, overlapping ones are overstaffed
