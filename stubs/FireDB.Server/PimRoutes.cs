@@ -455,7 +455,7 @@ public static class PimRoutes
     /// row_version_conflict) and its status one of <paramref name="from"/> (else 409 invalid_state);
     /// the row version goes up by one and the change is kept in the timeline.
     /// </summary>
-    internal static IResult Change(ServerState state, string kind, Guid id, JsonObject body, string[]? from, Action<JsonObject> change, string? eventType = null)
+    internal static IResult Change(ServerState state, string kind, Guid id, JsonObject body, string[]? from, Action<JsonObject> change, string? eventType = null, Func<JsonObject, string?>? refuse = null)
     {
         lock (state.Gate)
         {
@@ -465,6 +465,8 @@ public static class PimRoutes
                 return Results.Json(new { reasonCode = "row_version_conflict" }, statusCode: 409);
             if (from is not null && !from.Contains(Json.Text(o["status"])))
                 return Results.Json(new { reasonCode = "invalid_state" }, statusCode: 409);
+            if (refuse?.Invoke(o) is { } refusal)
+                return Results.Json(new { reasonCode = refusal }, statusCode: 409);
             change(o);
             o["rowVersion"] = (o["rowVersion"]?.GetValue<int>() ?? 0) + 1;
             o["updatedAt"] = DateTimeOffset.UtcNow;
@@ -477,16 +479,17 @@ public static class PimRoutes
     private static string EventType(string? kind, string what) => (kind, what) switch
     {
         ("requirements", _) => "Requirement" + what,
-        ("cases" or "procedures", "Active") => kind == "cases" ? "ProcurementCaseTransitioned" : "ProcurementProcedureStarted",
+        ("cases", "Active") => "ProcurementCaseTransitioned",
+        ("procedures", "Active") => "ProcurementProcedureStarted",
         ("cases", _) => "ProcurementCase" + what,
         ("specifications", _) => "ProcurementSpecification" + what,
         ("procedures", _) => "ProcurementProcedure" + what,
-        ("solicitations", _) => "ProcurementSolicitation" + what,
+        ("solicitations" or "tenders", _) => "ProcurementSolicitation" + what,
         ("orders", _) when !what.StartsWith("PurchaseOrder") => "PurchaseOrder" + what,
         _ => what,
     };
 
-    private static void Event(ServerState state, JsonObject o, string what, string? reason = null) => state.Collection($"{Procurement}/timeline").Add(new JsonObject
+    internal static void Event(ServerState state, JsonObject o, string what, string? reason = null) => state.Collection($"{Procurement}/timeline").Add(new JsonObject
     {
         ["eventId"] = Guid.NewGuid().ToString("D"), ["aggregateType"] = o["resourceKind"]?.DeepClone(), ["aggregateId"] = o["resourceId"]?.DeepClone(), ["eventType"] = EventType(Json.Text(o["resourceKind"]), what),
         ["occurredAt"] = DateTimeOffset.UtcNow.ToString("O"), ["details"] = new JsonObject { ["rowVersion"] = o["rowVersion"]?.DeepClone(), ["reason"] = reason },

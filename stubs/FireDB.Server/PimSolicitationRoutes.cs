@@ -52,27 +52,14 @@ public static class PimSolicitationRoutes
         {
             var body = await Json.ReadObjectAsync(r);
             if (!AwardSteps.TryGetValue(action, out var step)) return Results.NotFound();
-            lock (state.Gate)
+            return PimRoutes.Change(state, "awards", id, body, step.From, award => award["status"] = step.To, refuse: award =>
             {
-                if (Related(state, "awards", JsonValue.Create(id.ToString("D"))) is not { } award) return Results.NotFound();
+                if (action is "reject" or "return") return null;
                 var solicitation = Guid.TryParse(Json.Text(award["fields"]?["solicitation_id"]), out var sid) ? Find(state, sid) : null;
-                var refusal = Json.Text(body["expectedRowVersion"]) != Json.Text(award["rowVersion"]) ? "row_version_conflict"
-                    : !step.From.Contains(Json.Text(award["status"])) ? "invalid_state"
-                    : action is "reject" or "return" ? null
-                    : !DateTimeOffset.TryParse(Json.Text(solicitation?["fields"]?["deadline"]), out var deadline) || deadline > DateTimeOffset.UtcNow ? "award_before_deadline"
+                return !DateTimeOffset.TryParse(Json.Text(solicitation?["fields"]?["deadline"]), out var deadline) || deadline > DateTimeOffset.UtcNow ? "award_before_deadline"
                     : !state.Collection($"{Procurement}/bids").Any(b => Json.Text(b["fields"]?["solicitation_id"]) == sid.ToString("D")) ? "award_without_bids"
                     : null;
-                if (refusal is not null) return Results.Json(new { reasonCode = refusal }, statusCode: 409);
-                award["status"] = step.To;
-                award["rowVersion"] = (award["rowVersion"]?.GetValue<int>() ?? 0) + 1;
-                award["updatedAt"] = DateTimeOffset.UtcNow;
-                state.Collection($"{Procurement}/timeline").Add(new JsonObject
-                {
-                    ["eventId"] = Guid.NewGuid().ToString("D"), ["aggregateType"] = "awards", ["aggregateId"] = award["resourceId"]?.DeepClone(), ["eventType"] = step.To,
-                    ["occurredAt"] = DateTimeOffset.UtcNow.ToString("O"), ["details"] = new JsonObject { ["rowVersion"] = award["rowVersion"]?.DeepClone(), ["reason"] = body["reason"]?.DeepClone() },
-                });
-                return Results.Json(award.DeepClone());
-            }
+            });
         });
         api.MapGet($"/{Procurement}/solicitations/{{id:guid}}/workspace", (Guid id) =>
         {
@@ -228,12 +215,7 @@ public static class PimSolicitationRoutes
             if (Related(state, "procedures", s["fields"]!["procedureId"])?["fields"]?["tender_rounds"]?.AsArray() is { } rounds)
                 foreach (var round in rounds.OfType<JsonObject>().Where(r => Json.Text(r["solicitationId"]) == Json.Text(s["resourceId"])).ToList())
                     rounds[rounds.IndexOf(round)] = Round(s);
-            state.Collection($"{Procurement}/timeline").Add(new JsonObject
-            {
-                ["eventId"] = Guid.NewGuid().ToString("D"), ["aggregateType"] = s["resourceKind"]?.DeepClone(), ["aggregateId"] = s["resourceId"]?.DeepClone(),
-                ["eventType"] = Json.Text(s["status"]) == "Issued" && status == "Draft" ? "ProcurementSolicitationIssued" : "ProcurementSolicitationUpdated",
-                ["occurredAt"] = DateTimeOffset.UtcNow.ToString("O"), ["details"] = new JsonObject { ["rowVersion"] = s["rowVersion"]?.DeepClone() },
-            });
+            PimRoutes.Event(state, s, Json.Text(s["status"]) == "Issued" && status == "Draft" ? "Issued" : "Updated");
             return Results.Json(Workspace(state, s));
         }
     }
