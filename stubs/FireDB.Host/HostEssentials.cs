@@ -22,6 +22,9 @@ internal static class HostEssentials
         // Windows always has the user's local application data folder; here it is made if missing,
         // as .NET names no folder that does not exist (the app keeps its configuration there too).
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
+        // A Windows profile always has its Documents and Downloads folders; a fresh profile here gets them too.
+        Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
+        Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"));
         var fileSystem = new HostFileSystem();
         Set(typeof(AppInfo), "SetCurrent", new HostAppInfo());
         Set(typeof(FileSystem), "SetCurrent", fileSystem);

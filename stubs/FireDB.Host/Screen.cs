@@ -365,9 +365,8 @@ internal sealed class Screen
         throw new HostException($"'{key}' takes no text");
     }
 
-    private static DateTime ParseDate(string text) =>
-        DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) ? d
-        : DateTime.Parse(text, CultureInfo.GetCultureInfo("de-DE"));
+    // A date is typed as the workstation's culture writes it (the UI thread's, de-DE).
+    private static DateTime ParseDate(string text) => DateTime.Parse(text, CultureInfo.CurrentCulture);
 
     public void Pick(string key, string item) => Pick(Find(key, e => e is Picker), key, item);
 

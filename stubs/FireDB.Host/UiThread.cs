@@ -2,6 +2,7 @@
 // SynchronizationContext, the MAUI dispatcher and timers on it, and the bookkeeping the host needs
 // to tell when the UI has nothing left to do.
 using System.Collections.Concurrent;
+using System.Globalization;
 using Microsoft.Maui.Dispatching;
 
 namespace FireDB.Host;
@@ -71,6 +72,9 @@ public sealed class UiThread : SynchronizationContext, IDisposable
     private void Loop()
     {
         SetSynchronizationContext(this);
+        // The app is written for German Windows workstations: it runs under de-DE, as there (the culture
+        // flows with the execution context into the work the UI thread starts).
+        CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("de-DE");
         UiDispatcherProvider.SetForCurrentThread(Dispatcher);
         foreach (var (callback, state, counted) in _queue.GetConsumingEnumerable())
         {

@@ -15,10 +15,7 @@ public sealed class FileSaver : IFileSaver
     {
         try
         {
-            var folder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-            if (string.IsNullOrEmpty(folder))
-                folder = Directory.GetCurrentDirectory();
-            Directory.CreateDirectory(folder);
+            var folder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create);
 
             var path = Path.Combine(folder, Path.GetFileName(fileName));
             await using (var target = File.Create(path))
