@@ -20,11 +20,11 @@ public class ShellDrinksTests
     {
         await using var shell = await OpenGetraenkewartAsync();
         // A price typed the German way ("1,50") is 1.50.
-        Assert.Contains("Label: 1.50\n", shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1,50")]));
-        shell.Run(["type EntBarcode 4002", "type EntMarke Quelle", "type EntName Wasser", "type EntVk 0.80"]);
+        Assert.Contains("Label: 1,50\n", shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1,50")]));
+        shell.Run(["type EntBarcode 4002", "type EntMarke Quelle", "type EntName Wasser", "type EntVk 0,80"]);
         var page = shell.Run("click Speichern");
         Assert.Contains("Bitte Barcode/Marke/Name/Größe ausfüllen.", page);
-        page = shell.Run("ok", "type EntGroesse 0.7", "click Speichern", "select Cv 0", "type EntVk 1.70", "type EntMinimum 10", "click Speichern", "select Cv 1", "click Löschen", "Löschen");
+        page = shell.Run("ok", "type EntGroesse 0.7", "click Speichern", "select Cv 0", "type EntVk 1,70", "type EntMinimum 10", "click Speichern", "select Cv 1", "click Löschen", "Löschen");
         Assert.Contains("List Cv: 1 items", page);
         var artikel = Assert.Single(shell.Server.State.Collection("getraenke/artikel"));
         Assert.Equal(("Pils", "1.70"), (artikel["getraenke_name"]!.ToString(), artikel["getraenke_vkpreis"]!.ToJsonString()));
@@ -47,16 +47,16 @@ public class ShellDrinksTests
     public async Task ASaleChargesTheMembersAccountWithTheComputedSum()
     {
         await using var shell = await OpenGetraenkewartAsync();
-        shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1.50"), .. Article("4002", "Quelle", "Wasser", "0.80"), "click Schließen",
+        shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1,50"), .. Article("4002", "Quelle", "Wasser", "0,80"), "click Schließen",
             "click btn_home", "click BtnMitgliederverwaltung", "click Mv_Getraenke"]);
         Assert.Contains("Warenkorb ist leer.", shell.Run("click Zahlen"));
         // Three Pils, one taken back out of the cart, and a water.
         var page = shell.Run("ok", "click + #1", "click + #1", "click + #1", "click −", "type Suchen… Wasser", "click + #1", "click Zahlen");
-        Assert.Contains("Summe: 3.80 €", page);
+        Assert.Contains("Summe: 3,80 €", page);
         page = shell.Run("Ja");
-        Assert.Contains("Summe: 3.80 €", page);
+        Assert.Contains("Summe: 3,80 €", page);
         page = shell.Run("ok");
-        Assert.Contains("Saldo: -3.80 €", page);
+        Assert.Contains("Saldo: -3,80 €", page);
         Assert.Contains("Bestand: -1", page);
         var charged = shell.Server.State.Collection("getraenke/buchhaltung/buchungen").Where(b => b["typ"]!.ToString() == "verbrauch").Select(b => b["amount_eur"]!.ToJsonString());
         Assert.Equal(["-3.80", "3.80"], charged);
@@ -83,7 +83,7 @@ public class ShellDrinksTests
     /// <summary>Two articles, then an order of 24 Pils and 12 water from its template.</summary>
     private static readonly string[] Order =
     [
-        "click BtnArtikel", .. Article("4001", "Brau", "Pils", "1.50", "0.90"), .. Article("4002", "Quelle", "Wasser", "0.80", "0.40"), "click Schließen",
+        "click BtnArtikel", .. Article("4001", "Brau", "Pils", "1,50", "0,90"), .. Article("4002", "Quelle", "Wasser", "0,80", "0,40"), "click Schließen",
         "click BtnBestellungAnlegen", "select CvLeft 0", "select CvLeft 0",
         "type Bestellung durchsuchen… Pils", "type Menge 24", "type Bestellung durchsuchen… Wasser", "type Menge 12",
     ];
@@ -139,7 +139,7 @@ public class ShellDrinksTests
         Assert.Contains("Guthaben an Mitglied", page);
         Assert.Contains("15,00 €", page);
         page = shell.Run("click btn_home", "click BtnMitgliederverwaltung", "click Mv_Getraenke");
-        Assert.Contains("Saldo: 15.00 €", page);
+        Assert.Contains("Saldo: 15,00 €", page);
         page = shell.Run("click Journal");
         Assert.Contains("Einträge: 2", page);
         Assert.Contains("Vorkasse", page);
@@ -207,7 +207,7 @@ public class ShellDrinksTests
         Assert.Contains("Keine Einträge gefunden.", shell.Run("click Laden"));
         var page = shell.Run("ok", "pick PkReport Kasse – Journal Zeitraum (kasse_journal)", "click Laden");
         Assert.Contains("Einträge: 2", page);
-        Assert.Contains("-12.50 €", page);
+        Assert.Contains("-12,50 €", page);
         Assert.Contains("PDF gespeichert.", shell.Run("click PDF Export"));
         var pdf = File.ReadAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), $"Getraenke_Bericht_kasse_journal_{DateTime.Now:ddMMyyyy}.pdf"));
         Assert.StartsWith("%PDF", pdf);
@@ -235,7 +235,7 @@ public class ShellDrinksTests
         await using var shell = await OpenGetraenkewartAsync();
         var folder = Directory.CreateTempSubdirectory().FullName;
         foreach (var name in new[] { "pils.png", "pils.jpg" }) File.WriteAllText(Path.Combine(folder, name), name);
-        shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1.50"), .. Article("4002", "Quelle", "Wasser", "0.80")]);
+        shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1,50"), .. Article("4002", "Quelle", "Wasser", "0,80")]);
         Assert.Contains("Bitte zuerst einen Artikel auswählen.", shell.Run("click Icon"));
         Assert.Contains("Bitte eine .png Datei auswählen.", shell.Run("OK", "select Cv 0", "click Icon", Path.Combine(folder, "pils.jpg")));
         Assert.Contains("Icon wurde hochgeladen.", shell.Run("OK", "click Icon", Path.Combine(folder, "pils.png")));

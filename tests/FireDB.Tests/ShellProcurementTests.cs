@@ -113,7 +113,7 @@ public class ShellProcurementTests
             "type Bezeichnung der Position Filter", "type Menge 20", "click Position hinzufügen", "click Rechtsträger suchen", "click Stadt Musterstadt",
             "type Warum wird die Beschaffung benötigt? Ersatz alter Masken", "type 0,00 1250", "click RequirementEditor_Save", "Bedarf öffnen");
         Assert.Contains("Label: Bedarfe · Entwurf", page);
-        Assert.Contains("Label: 20.00 Stück", page);
+        Assert.Contains("Label: 20,00 Stück", page);
         Assert.Equal(2, Held(shell, "api/v1/procurement/requirements")["fields"]!["lines"]!.AsArray().Count);
 
         page = shell.Run("click Bearbeiten", "type Kurze Bezeichnung Atemschutzmasken FFP3", "click RequirementEditor_Save", "Bedarf öffnen", "click Zur Freigabe einreichen", "yes");
@@ -191,7 +191,7 @@ public class ShellProcurementTests
         shell.Run(Shell.Login());
 
         var page = shell.Run("click BtnInventory", "click Bestand", "click B-Schlauch", "click Zugang buchen", "5", "Lieferung", "yes");
-        Assert.Contains("Label: 17.5000 Stück", page);
+        Assert.Contains("Label: 17,5000 Stück", page);
         Assert.Contains("Label: Grund: Lieferung", page);
 
         page = shell.Run("click Entnahme buchen", "abc");
@@ -200,8 +200,8 @@ public class ShellProcurementTests
         Assert.Contains("(insufficient_stock)", page);
         Assert.Equal(17.5m, Quantity(shell));
 
-        page = shell.Run("click Entnahme buchen", "3.5", "Einsatz", "yes", "click Bestandskorrektur", "-1", "Inventur", "yes");
-        Assert.Contains("Label: 13.0000 Stück", page);
+        page = shell.Run("click Entnahme buchen", "3,5", "Einsatz", "yes", "click Bestandskorrektur", "-1", "Inventur", "yes");
+        Assert.Contains("Label: 13,0000 Stück", page);
         Assert.Contains("Label: Änderung: -1 Stück", page);
         Assert.Equal(13m, Quantity(shell));
         lock (shell.Server.State.Gate) Assert.Equal(3, shell.Server.State.Collection("api/v1/inventory/stock-movements").Count);
@@ -303,14 +303,14 @@ public class ShellProcurementTests
         Assert.Contains("Menge und Preis konnten nicht übernommen werden.", page);
         lock (shell.Server.State.Gate) Assert.Empty(shell.Server.State.Collection("api/v1/procurement/orders"));
 
-        page = shell.Run("OK", "click Neue Bestellung", "Weiter", "Stadt Nord", "Schlauchtechnik GmbH", "B-Schlauch 20 m", "4", "89.50", "Stück",
+        page = shell.Run("OK", "click Neue Bestellung", "Weiter", "Stadt Nord", "Schlauchtechnik GmbH", "B-Schlauch 20 m", "4", "89,50", "Stück",
             "Hinzufügen", "Hinzufügen", "Kupplung B", "8", "12", "Stück", "Weiter", "Entwurf speichern");
         Assert.Contains("Label: Bestellungen · Entwurf", page);
         Assert.Contains("Label: 454.00", page);
         var order = Held(shell, "api/v1/procurement/orders");
         Assert.Equal(("Schlauchtechnik GmbH", 2), (Json(order, "title"), order["fields"]!["order_lines"]!.AsArray().Count));
         page = shell.Run("click InventoryTab_Positionen");
-        Assert.Contains("Label: 2. Kupplung B\nLabel: Menge: 8.0000 Stück\nLabel: Brutto-Einzelpreis: 12.0000 € – Euro · Positionssumme: 96.00 € – Euro", page);
+        Assert.Contains("Label: 2. Kupplung B\nLabel: Menge: 8,0000 Stück\nLabel: Brutto-Einzelpreis: 12,0000 € – Euro · Positionssumme: 96,00 € – Euro", page);
     }
 
     private static string[] NewRule(string key, string value) =>
@@ -433,7 +433,7 @@ public class ShellProcurementTests
         Assert.Contains("Label: Bestellung · Version 2\nLabel: Aktiv verwendete Version", page);
 
         shell.Run("click Beschaffungsakten", "click BA-2026-004", "click Regelwerk auswerten", "click Beschaffungsweg festlegen", "click ProcurementPathCandidate_direkt-unter-1000", "click ProcurementPathConfirm");
-        page = shell.Run("click Bestellung vorbereiten", "Weiter", "Schlauchtechnik GmbH", "89.50", "12", "Weiter", "Entwurf speichern");
+        page = shell.Run("click Bestellung vorbereiten", "Weiter", "Schlauchtechnik GmbH", "89,50", "12", "Weiter", "Entwurf speichern");
         Assert.Contains("Label: Bestellungen · Entwurf", page);
         Assert.Contains("Label: 454.00", page);
         Assert.Equal(Json(hoses, "resourceId"), Held(shell, "api/v1/procurement/orders")["fields"]!["caseId"]!.GetValue<string>());

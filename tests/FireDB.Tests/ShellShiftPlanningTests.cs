@@ -11,6 +11,8 @@ public class ShellShiftPlanningTests
 
     // The shifts' Monday: the next one after today; every date typed and expected is formatted from it (Utc: a local time of the calendar's zone in UTC).
     private static readonly DateTime Monday = DateOnly.FromDateTime(DateTime.Today.AddDays(7 - ((int)DateTime.Today.DayOfWeek + 6) % 7)).ToDateTime(TimeOnly.MinValue);
+    // The app runs under de-DE (a German workstation): dates are typed and shown as there.
+    private static readonly System.Globalization.CultureInfo De = System.Globalization.CultureInfo.GetCultureInfo("de-DE");
     private static string Utc(DateTime local) => TimeZoneInfo.ConvertTimeToUtc(local, TimeZoneInfo.FindSystemTimeZoneById("Europe/Berlin")).ToString("yyyy-MM-ddTHH:mm:ss+00:00");
 
     private static readonly string Max = Guid.NewGuid().ToString("D"), Erika = Guid.NewGuid().ToString("D");
@@ -79,20 +81,20 @@ public class ShellShiftPlanningTests
         return ["click ▤   Schichttypen", "click ShiftTypes_Create", "type ShiftTypes_Name Tagdienst", "type ShiftTypes_Code TD",
             $"type ShiftTypes_Requirement_{roles[0]} 1", $"type ShiftTypes_Requirement_{roles[1]} 1", "click ShiftTypes_Save",
             "click ▦   Hauptseite", "click ShiftPlanning_All",
-            "click ShiftPlanning_Add", "Einzelschicht", "Frühdienst", "Tagdienst", "published", $"{Monday:MM/dd/yyyy} 08:00", "yes"];
+            "click ShiftPlanning_Add", "Einzelschicht", "Frühdienst", "Tagdienst", "published", $"{Monday:dd.MM.yyyy} 08:00", "yes"];
     }
 
     // The planner opens on the current week (the calendar's time zone): the week of the shifts (Monday) is that one or the next.
     private static string WeekOfTheShifts(Shell shell) =>
-        shell.Host.Show() is var page && page.Contains($"{Monday:dd. MMM} – {Monday.AddDays(6):dd. MMM yyyy}") ? page : shell.Run("click ShiftPlanning_Next");
+        shell.Host.Show() is var page && page.Contains($"{Monday.ToString("dd. MMM", De)} – {Monday.AddDays(6).ToString("dd. MMM yyyy", De)}") ? page : shell.Run("click ShiftPlanning_Next");
 
     [Fact]
     public async Task SingleShiftsAndASeriesAreCreatedAndOneOccurrenceIsChangedAndCancelled()
     {
         await using var shell = await OpenAsync();
         shell.Run(WithShift(shell));
-        var page = shell.Run("click ShiftPlanning_Add", "Wiederkehrende Schicht", "Wache", "Tagdienst", $"{Monday:MM/dd/yyyy}", "18:00", "Wöchentlich", "Jeden Woche", "Di,Do", "Nach Anzahl", "4");
-        Assert.Contains(string.Join("\n  ", new[] { 1, 3, 8, 10 }.Select(d => Monday.AddDays(d).ToString("ddd, dd.MM."))), page);
+        var page = shell.Run("click ShiftPlanning_Add", "Wiederkehrende Schicht", "Wache", "Tagdienst", $"{Monday:dd.MM.yyyy}", "18:00", "Wöchentlich", "Jeden Woche", "Di,Do", "Nach Anzahl", "4");
+        Assert.Contains(string.Join("\n  ", new[] { 1, 3, 8, 10 }.Select(d => Monday.AddDays(d).ToString("ddd, dd.MM.", De))), page);
         shell.Run("yes");
         page = WeekOfTheShifts(shell);
         Assert.Contains("08:00–16:00 / Frühdienst / Tagdienst / Besetzung: 0/2 Slots · 2 offen · Unbesetzt", page);
@@ -104,7 +106,7 @@ public class ShellShiftPlanningTests
 
         // One occurrence of the series is moved to 19:00, another is cancelled.
         var moved = (string)shifts[1]["occurrence_id"]!; var cancelled = (string)shifts[2]["occurrence_id"]!;
-        shell.Run($"click ShiftPlanning_Event_{moved}", "click ShiftPlanning_Edit", "Wache spät", "Tagdienst", "published", $"{Monday.AddDays(1):MM/dd/yyyy} 19:00", "yes");
+        shell.Run($"click ShiftPlanning_Event_{moved}", "click ShiftPlanning_Edit", "Wache spät", "Tagdienst", "published", $"{Monday.AddDays(1):dd.MM.yyyy} 19:00", "yes");
         page = shell.Run($"click ShiftPlanning_Event_{cancelled}", "click ShiftPlanning_Cancel", "yes");
         Assert.Contains("19:00–03:00 / Wache spät / Tagdienst / ↻ Wache", page);
         Assert.Contains("Status: cancelled", page);
@@ -251,7 +253,7 @@ public class ShellShiftPlanningTests
         WeekOfTheShifts(shell);
         var page = shell.Run($"click ShiftPlanning_Event_{shift["occurrence_id"]}");
         lock (shell.Server.State.Gate) shift["version"] = 5;
-        page = shell.Run("click ShiftPlanning_Edit", "Spätdienst", "Tagdienst", "published", $"{Monday:MM/dd/yyyy} 10:00", "yes");
+        page = shell.Run("click ShiftPlanning_Edit", "Spätdienst", "Tagdienst", "published", $"{Monday:dd.MM.yyyy} 10:00", "yes");
         Assert.Contains("== ALERT: Änderungskonflikt", page);
         page = shell.Run("yes");
         Assert.Contains("10:00–18:00 / Spätdienst / Tagdienst", page);
@@ -435,7 +437,7 @@ public class ShellShiftPlanningTests
     {
         await using var shell = await OpenAsync();
         MembersReachThePlanner(shell);
-        shell.Run([.. WithShift(shell), "click ShiftPlanning_Add", "Einzelschicht", "Spätdienst", "Tagdienst", "published", $"{Monday:MM/dd/yyyy} 16:00", "yes"]);
+        shell.Run([.. WithShift(shell), "click ShiftPlanning_Add", "Einzelschicht", "Spätdienst", "Tagdienst", "published", $"{Monday:dd.MM.yyyy} 16:00", "yes"]);
         var role = (string?)Held(shell, "assignment-roles")[0]["assignment_role_id"];
         var shifts = Held(shell, "occurrences").Select(o => (string)o["occurrence_id"]!).ToList();
         WeekOfTheShifts(shell);
