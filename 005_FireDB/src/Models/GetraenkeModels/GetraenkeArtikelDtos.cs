@@ -15,6 +15,12 @@ public class GetraenkeArtikelReadDto
     public decimal? getraenke_ekpreis { get; set; }
     public decimal getraenke_vkpreis { get; set; }
     public decimal minimum_bestand { get; set; }
+
+    /// <summary>
+    /// For the invoice rows' picker: "Marke • Name • Variante • Größe", a blank part left out.
+    /// </summary>
+    public string display => string.Join(" • ", new[] { getraenke_marke, getraenke_name, getraenke_variante, getraenke_groesse }
+        .Select(x => x?.Trim() ?? "").Where(x => !string.IsNullOrWhiteSpace(x)));
 }
 
 /// <summary>
