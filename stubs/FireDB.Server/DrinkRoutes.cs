@@ -1,7 +1,8 @@
 // Stand-in for the FireDB server: the drinks routes that compute from what was stored: the stock per
 // article (from its movements: receipts of booked invoices, sales, consumption), consumption and the
 // cash-desk checkout, the accounts (cash box, one per member) with their bookings, balances and
-// journals, invoice booking and cancellation, article icons and the maintenance reset.
+// journals, invoices (kept with their supplier's display), their booking and cancellation, article icons and the
+// maintenance reset.
 using System.Globalization;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -179,6 +180,18 @@ public static class DrinkRoutes
                 });
             }
         });
+        // A new invoice keeps its supplier as the preview's header shows it (name • street • postcode town), so it outlives the supplier.
+        api.MapPost("/getraenke/rechnungen", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                if (Find(state, "getraenke/lieferanten", "getraenke_lieferid", Json.Text(body["getraenke_lieferid"])) is { } l)
+                    body["snapshot_json"] = new JsonObject { ["lieferant_display"] = string.Join(" • ", new[] { Json.Text(l["getraenke_liefername"]), Json.Text(l["getraenke_lieferstrasse"]),
+                        $"{Json.Text(l["getraenke_lieferplz"])} {Json.Text(l["getraenke_lieferort"])}".Trim() }.Where(x => !string.IsNullOrWhiteSpace(x))) };
+                return Results.Json(Collections.Create(state, Collections.Info("getraenke/rechnungen"), body), statusCode: 201);
+            }
+        }).WithOrder(-1);
 
         // The balance sheet: stock movements of a period, the stock at a day, the cash box's or the members' journal, the top outflows/inflows; and as PDF.
         api.MapPost("/getraenke/buchhaltung/bilanz", async (HttpRequest r) => Results.Json(new { rows = Bilanz(state, await Json.ReadObjectAsync(r)) }));

@@ -177,6 +177,25 @@ public class ShellDrinksTests
         Assert.Equal(0m, shell.Server.State.Collection("getraenke/lager/bewegungen").Sum(b => (decimal)b["menge"]!));
     }
 
+    // A cash invoice: each row's article is picked by its name, the total follows quantities and prices; its preview shows the supplier.
+    [Fact]
+    public async Task ACashInvoicesArticlesArePickedByNameAndItsPreviewShowsTheSupplier()
+    {
+        await using var shell = await OpenGetraenkewartAsync();
+        shell.Run(["click BtnArtikel", .. Article("4001", "Brau", "Pils", "1,50"), .. Article("4002", "Quelle", "Wasser", "0,80"), "click Schließen", "click BtnLieferanten",
+            "type EntLieferName Brauhaus Süd", "type EntStrasse Hafenweg 3", "type EntPlz 23552", "type EntOrt Lübeck", "click Speichern", "click Schließen", "click BtnRechnungErstellen"]);
+        // The second row first: the host types into the first empty field of a placeholder.
+        var page = shell.Run("pick Picker#1 Brau • Pils • 0.5", "pick Picker#2 Quelle • Wasser • 0.5", "type Menge#2 12", "type EK (€)#2 0,45", "type Menge#1 24", "type EK (€)#1 0,90",
+            "pick PkLieferant Brauhaus Süd • Hafenweg 3 • 23552 Lübeck", "type EnRechnungsnummer BAR-1");
+        Assert.Contains("Entry EnRechnungsbetrag: \"27,00\"", page);
+        Assert.Contains("Rechnung 'BAR-1' wurde angelegt.", shell.Run("click Rechnung erfassen"));
+        var rechnung = Assert.Single(shell.Server.State.Collection("getraenke/rechnungen"));
+        Assert.Equal(["1 × 24", "2 × 12"], rechnung["positionen"]!.AsArray().Select(p => $"{p!["getraenke_artikel_id"]} × {p["menge"]}"));
+        page = shell.Run("ok", "click Abbrechen", "click BtnRechnungenVerwalten", "select CvRechnungen 0", "Ansehen");
+        Assert.Matches(@"Label: Lieferant:\s+Label: Brauhaus Süd • Hafenweg 3 • 23552 Lübeck", page);
+        Assert.Contains("Label: Quelle Wasser • 0.5", page);
+    }
+
     // The stock follows the booked receipt, a consumption (a zero quantity refused) and a sale.
     [Fact]
     public async Task TheStockFollowsReceiptsConsumptionAndSales()
