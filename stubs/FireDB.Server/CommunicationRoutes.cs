@@ -1,6 +1,7 @@
 // Stand-in for the FireDB server: messaging to groups (api/v1/platform/messaging). The function
 // groups a message can go to are the member groups (mitglied_gruppen) with their members; a group
-// message is delivered into the message service's inbox (8011) of each member of its groups.
+// message is delivered into the message service's inbox (8011) of each member of its groups. The media
+// portal's press reports (api/v1/media-portal) are kept with the preview image they are posted with.
 // Incident media (api/v1/mobile/media): the mobile side's uploads (multipart: metadata and file) are
 // kept with their bytes, size and SHA-256, listed by the view's filters and downloaded.
 using System.Security.Cryptography;
@@ -46,6 +47,27 @@ public static class CommunicationRoutes
             body["createdAtUtc"] = DateTimeOffset.UtcNow;
             body["status"] = "delivered";
             return Results.Json(IncidentCommandRoutes.Keep(state, r, body, form?.Files["file"]), statusCode: 201);
+        });
+        // A press report the media portal posts keeps its image ("preview", base64) under its preview_media_id (a new one if it has none); the view loads it as the report's preview.
+        api.MapPost("/api/v1/media-portal/publications", async (HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                if (Json.Text(body["preview"]) is { Length: > 0 } image)
+                {
+                    body["preview_media_id"] ??= Guid.NewGuid().ToString("D");
+                    state.Collection("api/v1/media-portal/media").Add(new JsonObject { ["id"] = Json.Text(body["preview_media_id"]), ["content"] = image });
+                }
+                body.Remove("preview");
+                return Results.Json(Collections.Create(state, Collections.Info("api/v1/media-portal/publications"), body), statusCode: 201);
+            }
+        }).WithOrder(-1);
+        api.MapGet("/api/v1/media-portal/media/{id}/preview", (string id) =>
+        {
+            lock (state.Gate)
+                return state.Collection("api/v1/media-portal/media").FirstOrDefault(m => Json.Text(m["id"]) == id) is { } m
+                    ? Results.File(Convert.FromBase64String(Json.Text(m["content"])!), "application/octet-stream") : Results.NotFound();
         });
     }
 

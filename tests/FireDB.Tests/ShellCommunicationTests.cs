@@ -138,17 +138,15 @@ public class ShellCommunicationTests
         Assert.Empty(shell.Server.State.IngestedMails);
     }
 
-    // Job 4: the press reports the media portal published are listed, found by their words, and one opens.
+    // Job 4: the press reports the media portal published are listed, found by their words, and one opens with the image it was published with.
     [Fact]
     public async Task PressReportsAreListedSearchedAndOpened()
     {
         await using var shell = await Shell.StartAsync();
-        lock (shell.Server.State.Gate)
-            foreach (var (title, body) in new[] { ("Wohnungsbrand in der Hauptstraße", "Zwei Personen gerettet."), ("Tag der offenen Tür", "Besuch der Kita am Gerätehaus.") })
-                shell.Server.State.Collection("api/v1/media-portal/publications").Add(new JsonObject
-                {
-                    ["id"] = Guid.NewGuid().ToString("D"), ["title"] = title, ["author"] = "Pressewart", ["teaser"] = body, ["body"] = body, ["contact"] = "presse@wehr.example",
-                });
+        using var portal = new HttpClient { BaseAddress = new Uri(Shell.ServerAddress) };
+        byte[] image = [0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10];
+        foreach (var (title, body, preview) in new[] { ("Wohnungsbrand in der Hauptstraße", "Zwei Personen gerettet.", Convert.ToBase64String(image)), ("Tag der offenen Tür", "Besuch der Kita am Gerätehaus.", null) })
+            (await portal.PostAsJsonAsync("api/v1/media-portal/publications", new { title, author = "Pressewart", teaser = body, body, contact = "presse@wehr.example", preview })).EnsureSuccessStatusCode();
         var page = shell.Run([.. Shell.Login(), "click BtnAdmin", "click Presseberichte"]);
         Assert.Contains("StatusLabel: 2 Presseberichte gefunden.", page);
         page = shell.Run("type SearchBox Tür Kita", "click SearchBox");
@@ -160,6 +158,11 @@ public class ShellCommunicationTests
         Assert.Contains("DetailTitle: Tag der offenen Tür", page);
         Assert.Contains("DetailBody: Besuch der Kita am Gerätehaus.", page);
         Assert.Contains("DetailContact: Pressekontakt: presse@wehr.example", page);
+        Assert.DoesNotContain("Image DetailImage", page);
+        page = shell.Run("type SearchBox Wohnungsbrand", "click SearchBox", "select PublicationList 0");
+        Assert.Contains("DetailTitle: Wohnungsbrand in der Hauptstraße", page);
+        Assert.Contains("Image DetailImage", page);
+        Assert.Equal(image, Convert.FromBase64String((string)Assert.Single(shell.Server.State.Collection("api/v1/media-portal/media"))["content"]!));
         Assert.Contains("StatusLabel: 0 Presseberichte gefunden.", shell.Run("type SearchBox Hochwasser", "click SearchBox"));
     }
 
