@@ -221,7 +221,7 @@ public static class AlarmRulesRoutes
             return Locked(state, () => Results.Json(RulesOf(state, Json.Text(InForce(state, aaoId, at)?["aao_version_id"])).Select(x => Json.Text(x["schadenart_id"])).Distinct().Select(damageId =>
             {
                 var damage = Entry(state, "schadenarten", damageId);
-                var scope = Entry(state, "geltungsbereiche", RulesOf(state, Json.Text(InForce(state, aaoId, at)!["aao_version_id"])).Select(x => Json.Text(x["aao_geltungsbereich_id"])).First());
+                var scope = Entry(state, "geltungsbereiche", RulesOf(state, Json.Text(InForce(state, aaoId, at)!["aao_version_id"])).Where(x => Json.Text(x["schadenart_id"]) == damageId).Select(x => Json.Text(x["aao_geltungsbereich_id"])).First());
                 return new JsonObject
                 {
                     ["rule_context_id"] = damageId, ["schadenart_id"] = damageId, ["schadenart_code"] = damage?["code"]?.DeepClone(), ["schadenart_name"] = damage?["display_name"]?.DeepClone(),
@@ -519,6 +519,10 @@ public static class AlarmRulesRoutes
         };
     }
 
+    /// <summary>A position's requirements as the matrix cell shows them ("2 × Atemschutzgeräteträger · Maschinist"); none gives null.</summary>
+    private static string? Summary(JsonNode? requirements) => requirements is JsonArray { Count: > 0 } list
+        ? string.Join(" · ", list.Select(q => int.TryParse(Json.Text(q!["quantity"]), out var n) && n > 1 ? $"{n} × {Json.Text(q["display_name"])}" : Json.Text(q["display_name"]))) : null;
+
     /// <summary>
     /// The print model: in plan mode each rule of the chosen version (else the newest) with its planned positions; otherwise each
     /// damage type as the version in force resolves it then. Rules of a scope that is not Default go to that place's section.
@@ -542,9 +546,9 @@ public static class AlarmRulesRoutes
             var row = Row(state, rule);
             var cards = mode == "Plan"
                 ? row["positions"]!.AsArray().Select(p => Card((int)p!["sort_order"]!, Json.Text(p["fahrzeug_id"]), Json.Text(p["fahrzeug_id"]), p["strength"] is JsonObject st ? StrengthText(st) : "–",
-                    Json.Text(p["qualification_requirements"]?[0]?["display_name"]), [Json.Text(p["merge_action"]) is "Add" ? null : Json.Text(p["merge_action"])]))
+                    Summary(p["qualification_requirements"]), [Json.Text(p["merge_action"]) is "Add" ? null : Json.Text(p["merge_action"])]))
                 : Resolve(state, aaoId, Json.Text(rule["schadenart_id"]), at)["positions"]!.AsArray().Select(p => Card((int)p!["effective_order"]!, Json.Text(p["planned_vehicle_id"]), Json.Text(p["effective_vehicle_id"]),
-                    Json.Text(p["staerke"]?["display_value"]) ?? "–", Json.Text(p["qualification_requirements"]?[0]?["display_name"]), p["operational_trace"]!.AsArray().Select(t => Json.Text(t!["code"]))));
+                    Json.Text(p["staerke"]?["display_value"]) ?? "–", Summary(p["qualification_requirements"]), p["operational_trace"]!.AsArray().Select(t => Json.Text(t!["code"]))));
             var time = Entry(state, "zeitraeume", Json.Text(rule["aao_zeitraum_id"]));
             rows.Add((Json.Text(row["scope"]!["type"]) is null or "Default" || mode != "Plan" ? null : Json.Text(row["scope"]!["name"]), new JsonObject
             {
@@ -642,7 +646,7 @@ public static class AlarmRulesRoutes
                     ["display_mode"] = strength["display_mode"]?.DeepClone(), ["display_value"] = StrengthText(strength),
                 },
                 ["qualification_requirements"] = new JsonArray((row["qualification_requirements"] as JsonArray ?? []).Select(q => (JsonNode)new JsonObject
-                    { ["requirement_type"] = "Profile", ["quantity"] = 1, ["is_mandatory"] = true, ["display_name"] = q!["display_name"]?.DeepClone() }).ToArray()),
+                    { ["requirement_type"] = "Profile", ["quantity"] = q!["quantity"]?.DeepClone() ?? 1, ["is_mandatory"] = true, ["display_name"] = q["display_name"]?.DeepClone() }).ToArray()),
                 ["source_rule_id"] = rule["aao_rule_id"]!.DeepClone(), ["source_rule_lineage_id"] = rule["rule_lineage_id"]!.DeepClone(), ["source_scope_id"] = rule["aao_geltungsbereich_id"]?.DeepClone(),
                 ["replaced_position_lineage_id"] = p["target_lineage_id"]?.DeepClone(), ["planned_vehicle_id"] = planned, ["effective_vehicle_id"] = effective,
                 ["availability_state"] = outage?["availability_state"]?.DeepClone() ?? "Available", ["availability_source"] = outage is null ? "None" : "AaoOverride", ["availability_reason"] = outage?["reason"]?.DeepClone() ?? "",

@@ -113,6 +113,10 @@ public class ShellAlarmRulesTests
         Assert.Equal(Json.Text(place["aao_einsatzort_id"]), Json.Text(Held(shell, "aao/geltungsbereiche").Single(g => Json.Text(g["name"]) == "Klinikum-Bereich")["aao_einsatzort_id"]));
         var positions = Held(shell, "aao/positions");
         Assert.Equal(Json.Text(positions[0]["position_lineage_id"]), Json.Text(positions.Single(p => Json.Text(p["merge_action"]) == "Replace")["target_lineage_id"]));
+
+        // A damage type ruled only for the place: in the active matrix it stands among the places, the standard rule's stays standard.
+        page = shell.Run(["click ▦  Matrix konfigurieren", "Regel hinzufügen", "Verkehrsunfall", "Ganztags", "Klinikum-Bereich", "Base", "Position hinzufügen", "Add", "1-23-1 · TLF3000", "Staffel", "Keine", "Speichern", .. Publish()]);
+        Assert.Matches(@"AAO – Standard \(Alle Orte\)[^\[]+List: 1 items\s+\[0\]\s+Label: B1 – Kleinbrand[\s\S]*AAO – Besondere Orte / Gebäude\s+List: 1 items\s+\[0\]\s+Label: TH1 – Verkehrsunfall", page);
     }
 
     [Fact]
@@ -130,6 +134,12 @@ public class ShellAlarmRulesTests
         Assert.Matches(@"Label: 1\. 1-46-1\s+Label: 1/5\s+Label: 2 × Atemschutzgeräteträger · Maschinist", page);
         var profile = Held(shell, "aao/qualifikationsprofile").Single(q => Json.Text(q["name"]) == "Löschangriff");
         Assert.Equal(["2", "1"], profile["requirements"]!.AsArray().Select(q => Json.Text(q!["quantity"])));
+
+        // Published, the active matrix and the print of what is in force keep the counts; a position without a profile prints none.
+        Assert.Matches(@"Label: 1/5\s+Label: 2 × Atemschutzgeräteträger · Maschinist\s+Label: Verfügbar", shell.Run(Publish()));
+        page = shell.Run("click ▣ Drucken", "pick Darstellung Aktuell effektiv", "click Vorschau aktualisieren");
+        Assert.Contains("AAO Nord · Version 1 · Aktuell effektiv", page);
+        Assert.Matches(@"Label: 1\. 1-46-1\s+Label: 1/5\s+Label: 2 × Atemschutzgeräteträger · Maschinist\s+Label: TLF3000\s+Label: 2\. 1-23-1\s+Label: –\s+Label: Keine Mindestqualifikation", page);
     }
 
     [Fact]

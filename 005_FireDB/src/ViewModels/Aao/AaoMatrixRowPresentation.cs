@@ -74,11 +74,12 @@ public sealed record AaoMatrixRowPresentation(
         var availability = VehicleAvailabilityPresentationMapper.Map(position.OperationalAvailability);
         // Order matters here. An added vehicle is labelled ZUSATZ even when it has no effective
         // id. Only after that does a null effective id mean no replacement. A differing id means a
-        // substitute, and only an unchanged vehicle shows its availability text.
+        // substitute, and only an unchanged vehicle shows its availability text. The requirements
+        // read as in the plan cell: "n ×" only above a quantity of 1.
         var special = trace.Contains("AddVehicle") ? "ZUSATZ" : position.EffectiveVehicleId is null ? "KEIN ERSATZ" :
             (position.PlannedVehicleId != position.EffectiveVehicleId ? "ERSATZ für " + VehicleLabel(planned, position.PlannedVehicleId) : availability.Text);
         return new(Guid.Empty, position.EffectiveOrder, VehicleLabel(planned, position.PlannedVehicleId), VehicleLabel(effectiveVehicle, position.EffectiveVehicleId), type ?? "", image, position.Staerke?.DisplayValue ?? "",
-            string.Join(" · ", position.QualificationRequirements.Select(q => q.DisplayName ?? q.RequirementType)),
+            string.Join(" · ", position.QualificationRequirements.Select(q => q.Quantity > 1 ? $"{q.Quantity} × {q.DisplayName ?? q.RequirementType}" : q.DisplayName ?? q.RequirementType)),
             position.OperationalAvailability, special, string.Join(" · ", trace));
     }
 
