@@ -1,5 +1,5 @@
 // Stand-in for the FireDB server: the PIM order templates of Admin "Dokumente Orga": a legal entity's
-// uploaded DOCX versions (a zip without macros whose text holds a {{placeholder}}; another file refused), numbered per legal entity, the
+// uploaded DOCX versions (a zip without macros whose text holds a {{placeholder}}; another file refused with its reason code), numbered per legal entity, the
 // newest the active one, and their list filtered by legal entity.
 using System.IO.Compression;
 using System.Text.Json.Nodes;
@@ -28,7 +28,7 @@ public static class OrderTemplateRoutes
             if (form.Files["file"] is not { } file) return Results.BadRequest(new { message = "Keine Datei übermittelt." });
             using var memory = new MemoryStream();
             await file.CopyToAsync(memory);
-            if (!IsDocxWithoutMacros(memory)) return Results.BadRequest(new { message = "Nur DOCX-Dateien ohne Makros sind zulässig." });
+            if (DocxRefusal(memory) is { } refusal) return Results.BadRequest(new { reasonCode = refusal });
             var placeholders = PimOrderRoutes.Placeholders(memory.ToArray());
             if (placeholders.Count == 0) return Results.BadRequest(new { reasonCode = "order_template_placeholders_missing" });
             lock (state.Gate)
@@ -51,16 +51,17 @@ public static class OrderTemplateRoutes
         });
     }
 
-    /// <summary>A zip (DOCX) holding no vbaProject part.</summary>
-    private static bool IsDocxWithoutMacros(MemoryStream memory)
+    /// <summary>Why the file is no DOCX without macros (no zip with [Content_Types].xml: order_template_invalid_docx; a vbaProject part: order_template_macros_forbidden), else null.</summary>
+    private static string? DocxRefusal(MemoryStream memory)
     {
         try
         {
             memory.Position = 0;
             using var zip = new ZipArchive(memory, ZipArchiveMode.Read, leaveOpen: true);
-            return zip.Entries.Any(e => e.FullName == "[Content_Types].xml") && !zip.Entries.Any(e => e.Name.StartsWith("vbaProject", StringComparison.OrdinalIgnoreCase));
+            return !zip.Entries.Any(e => e.FullName == "[Content_Types].xml") ? "order_template_invalid_docx"
+                : zip.Entries.Any(e => e.Name.StartsWith("vbaProject", StringComparison.OrdinalIgnoreCase)) ? "order_template_macros_forbidden" : null;
         }
-        catch (InvalidDataException) { return false; }
+        catch (InvalidDataException) { return "order_template_invalid_docx"; }
     }
 
     private static JsonNode Without(JsonNode node, string field)

@@ -223,7 +223,7 @@ public static class PimPathRoutes
             ["requirementsApproved"] = requirements.Count > 0 && requirements.All(q => Json.Text(q["status"]) == "Approved"),
         };
         var rules = Rules(state, c, value);
-        int? bids = rules.Where(x => Json.Text(x["fields"]?["rule_type_key"]) == "MinimumBids").Select(x => (int?)Amount(x["fields"]?["values"]?["minimumBids"])).Max();
+        var bids = Bids(rules);
         JsonObject Source(JsonObject x) => new()
         {
             ["ruleVersionId"] = x["resourceId"]?.DeepClone(), ["title"] = x["title"]?.DeepClone(), ["authorityClass"] = x["fields"]?["authority_class"]?.DeepClone(),
@@ -246,6 +246,12 @@ public static class PimPathRoutes
         var inputs = facts.ToJsonString() + string.Join("|", all.Select(x => $"{Json.Text(x["resourceId"])}:{Json.Text(x["rowVersion"])}:{x["fields"]?.ToJsonString()}"));
         return (facts, new JsonArray(candidates), new JsonArray(rules.Select(x => (JsonNode)Source(x)).ToArray()), Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(inputs))));
     }
+
+    /// <summary>The highest minimum of the MinimumBids rules among <paramref name="rules"/> (null: none).</summary>
+    private static int? Bids(List<JsonObject> rules) => rules.Where(x => Json.Text(x["fields"]?["rule_type_key"]) == "MinimumBids").Select(x => (int?)Amount(x["fields"]?["values"]?["minimumBids"])).Max();
+
+    /// <summary>The minimum of bids the rules that apply to the case as it is now ask for, as its evaluation computes it (null: none).</summary>
+    public static int? MinimumBids(ServerState state, JsonObject c) => Bids(Rules(state, c, Amount(Evaluate(state, c).Facts["estimated_gross_value"]) ?? 0));
 
     /// <summary>The stored rules for the whole installation or the case's legal entity whose value conditions hold for <paramref name="value"/>.</summary>
     private static List<JsonObject> Rules(ServerState state, JsonObject c, decimal value)

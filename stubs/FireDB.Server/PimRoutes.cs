@@ -1,9 +1,9 @@
 // Stand-in for the FireDB server: what the procurement & inventory window (002) reads and runs: the
-// inventory lists as pages (articles, assets, stocks: search, filters, sort, offset/limit), the
+// inventory lists as pages (articles, assets, stocks: search, an asset's identifiers too, filters, sort, offset/limit), the
 // category tree built from the flat categories, the user's open tasks and the personal procurement
 // dashboard (the cases those tasks name); the procurement resources (listed, searched, read), their
 // workflow actions checked against the row version, the requirement editor's operational routes,
-// cases, specifications, orders and suppliers, the case's process computed from what names it, the
+// cases, specifications (a draft version's items, criteria and publication), orders and suppliers, the case's process computed from what names it, the
 // document workspace (upload, content, review and approval) and the guided regulatory rule builder.
 using System.Text.Json.Nodes;
 
@@ -122,7 +122,31 @@ public static class PimRoutes
         api.MapPost($"/{Procurement}/operational/cases", async (HttpRequest r) => Results.Json(CreateCase(state, await Json.ReadObjectAsync(r)), statusCode: 201));
         api.MapPost($"/{Procurement}/operational/specifications", async (HttpRequest r) =>
             CreateSpecification(state, await Json.ReadObjectAsync(r), ShellRoutes.CurrentUser(state, r) is { } user ? ShellRoutes.DisplayName(user) : null));
-        api.MapPut($"/{Procurement}/operational/specifications/{{versionId:guid}}", async (Guid versionId, HttpRequest r) => UpdateSpecification(state, versionId, await Json.ReadObjectAsync(r)));
+        api.MapPut($"/{Procurement}/operational/specifications/{{versionId:guid}}", async (Guid versionId, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            return ChangeSpecification(state, versionId, body, (spec, version) => (version["title"], spec["title"], version["purpose"]) = (body["title"]?.DeepClone(), body["title"]?.DeepClone(), body["purpose"]?.DeepClone()));
+        });
+        // A draft version's items and acceptance criteria: added (a new id), replaced or removed; publishing makes the version and its specification Published.
+        api.MapPost($"/{Procurement}/operational/specifications/{{versionId:guid}}/{{part}}", async (Guid versionId, string part, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            return part == "publish" ? ChangeSpecification(state, versionId, body, (spec, version) => (version["status"], spec["status"]) = ("Published", "Published"), "Published")
+                : SpecificationParts.TryGetValue(part, out var p) ? ChangeSpecification(state, versionId, body, (_, version) => version[p.List]!.AsArray().Add(SpecificationPart(body, p.Id, Guid.NewGuid()))) : Results.NotFound();
+        });
+        api.MapMethods($"/{Procurement}/operational/specifications/{{versionId:guid}}/{{part}}/{{entryId:guid}}", ["PUT", "DELETE"], async (Guid versionId, string part, Guid entryId, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            if (!SpecificationParts.TryGetValue(part, out var p)) return Results.NotFound();
+            return ChangeSpecification(state, versionId, body, (_, version) =>
+            {
+                var list = version[p.List]!.AsArray();
+                var index = list.ToList().FindIndex(e => Json.Text(e?[p.Id]) == entryId.ToString("D"));
+                if (index < 0) return;
+                list.RemoveAt(index);
+                if (HttpMethods.IsPut(r.Method)) list.Insert(index, SpecificationPart(body, p.Id, entryId));
+            });
+        });
         api.MapGet($"/{Procurement}/resources/{{type}}/{{id:guid}}/document-families", (string type, Guid id) =>
         {
             lock (state.Gate)
@@ -186,7 +210,7 @@ public static class PimRoutes
         });
     }
 
-    /// <summary>One page of the collection: fields filtered, q searched in every text, sorted by sortBy (direction asc/desc).</summary>
+    /// <summary>One page of the collection: fields filtered, q searched in every text (and an asset's active identifiers), sorted by sortBy (direction asc/desc).</summary>
     private static JsonObject Page(ServerState state, string route, IQueryCollection query)
     {
         IEnumerable<JsonObject> items;
@@ -194,7 +218,8 @@ public static class PimRoutes
         foreach (var (field, value) in query.Where(q => !PageFields.Contains(q.Key)))
             items = items.Where(o => string.Equals(Json.Field(o, field), value.ToString(), StringComparison.OrdinalIgnoreCase));
         if (query["q"].ToString() is { Length: > 0 } search)
-            items = items.Where(o => o.Any(p => Json.Text(p.Value)?.Contains(search, StringComparison.OrdinalIgnoreCase) == true));
+            items = items.Where(o => o.Any(p => Json.Text(p.Value)?.Contains(search, StringComparison.OrdinalIgnoreCase) == true)
+                || (o["identifiers"] as JsonArray ?? []).Any(i => Json.Text(i?["active"]) != "false" && Json.Text(i?["value"])?.Contains(search, StringComparison.OrdinalIgnoreCase) == true));
         if (query["sortBy"].ToString() is { Length: > 0 } sortBy)
             items = string.Equals(query["direction"], "desc", StringComparison.OrdinalIgnoreCase)
                 ? items.OrderByDescending(o => Json.Field(o, sortBy), StringComparer.OrdinalIgnoreCase)
@@ -411,8 +436,20 @@ public static class PimRoutes
         }
     }
 
-    /// <summary>Title and purpose of a draft version, when the body's expectedRowVersion is the version's (else 409).</summary>
-    private static IResult UpdateSpecification(ServerState state, Guid versionId, JsonObject body)
+    /// <summary>The lists of a specification version's parts by route (items, criteria) with their id field.</summary>
+    private static readonly Dictionary<string, (string List, string Id)> SpecificationParts = new() { ["items"] = ("items", "specificationItemId"), ["criteria"] = ("acceptanceCriteria", "acceptanceCriterionId") };
+
+    /// <summary>An item or criterion as the body sends it, under its id.</summary>
+    private static JsonObject SpecificationPart(JsonObject body, string idField, Guid id)
+    {
+        var part = (JsonObject)body.DeepClone();
+        part.Remove("expectedRowVersion");
+        part[idField] = id.ToString("D");
+        return part;
+    }
+
+    /// <summary>Changes a draft version (its specification too), when the body's expectedRowVersion is the version's (else 409).</summary>
+    private static IResult ChangeSpecification(ServerState state, Guid versionId, JsonObject body, Action<JsonObject, JsonObject> change, string what = "Updated")
     {
         lock (state.Gate)
         {
@@ -421,12 +458,10 @@ public static class PimRoutes
             if (spec is null || version is null) return Results.NotFound();
             if (Json.Text(body["expectedRowVersion"]) != Json.Text(version["rowVersion"])) return Results.Json(new { reasonCode = "row_version_conflict" }, statusCode: 409);
             if (Json.Text(version["status"]) != "Draft") return Results.Json(new { reasonCode = "invalid_state" }, statusCode: 409);
-            version["title"] = body["title"]?.DeepClone();
-            spec["title"] = body["title"]?.DeepClone();
-            version["purpose"] = body["purpose"]?.DeepClone();
+            change(spec, version);
             version["rowVersion"] = version["rowVersion"]!.GetValue<int>() + 1;
             spec["rowVersion"] = spec["rowVersion"]!.GetValue<int>() + 1;
-            Event(state, spec, "Updated");
+            Event(state, spec, what);
             return Results.Json(spec.DeepClone());
         }
     }
@@ -452,8 +487,9 @@ public static class PimRoutes
 
     /// <summary>
     /// Changes the stored resource when the body's expectedRowVersion is its row version (else 409
-    /// row_version_conflict) and its status one of <paramref name="from"/> (else 409 invalid_state);
-    /// the row version goes up by one and the change is kept in the timeline.
+    /// row_version_conflict) and its status one of <paramref name="from"/> (else 409 invalid_state) and
+    /// <paramref name="refuse"/> names no rule it breaks (else 422 with that reason code, a refusal the
+    /// client reads as such, not as another user's change); the row version goes up by one and the change is kept in the timeline.
     /// </summary>
     internal static IResult Change(ServerState state, string kind, Guid id, JsonObject body, string[]? from, Action<JsonObject> change, string? eventType = null, Func<JsonObject, string?>? refuse = null)
     {
@@ -466,7 +502,7 @@ public static class PimRoutes
             if (from is not null && !from.Contains(Json.Text(o["status"])))
                 return Results.Json(new { reasonCode = "invalid_state" }, statusCode: 409);
             if (refuse?.Invoke(o) is { } refusal)
-                return Results.Json(new { reasonCode = refusal }, statusCode: 409);
+                return Results.Json(new { reasonCode = refusal }, statusCode: 422);
             change(o);
             o["rowVersion"] = (o["rowVersion"]?.GetValue<int>() ?? 0) + 1;
             o["updatedAt"] = DateTimeOffset.UtcNow;

@@ -1,7 +1,7 @@
 // Stand-in for the FireDB server: the PIM window's solicitations (002). A procedure starts a formal
 // tender round of itself and its case, kept among its rounds. A solicitation (or tender) gets its
 // workspace built from what it names: its case's requirements, their lines and the case's
-// specifications, its procedure, the minimum number of bidders the stored regulatory rules ask for,
+// specifications, its procedure, the minimum number of bidders the regulatory rules that apply to its case ask for,
 // its participants with their dispatch and bids, the request's mail text. The draft is edited (title, description, deadline,
 // contact, the formal tender's values) by row version, participants are added, it is issued once it
 // is ready, dispatch and publication are recorded, a new version reopens it, and bids arrive as
@@ -225,8 +225,8 @@ public static class PimSolicitationRoutes
     /// specification versions, the participants with their bids and the counts, and for a formal
     /// tender its draft state (the stored draft values, contact and checks); it is ready to issue
     /// when it has a title, a deadline in the future, a specification and, unless it is an open
-    /// (formal) tender, at least the minimum of bidders (the largest minimumBids of the stored
-    /// regulatory rules, else 1).
+    /// (formal) tender, at least the minimum of bidders (that of the MinimumBids rules that apply to
+    /// its case, as its path evaluation computes it, else 1).
     /// </summary>
     private static JsonObject Workspace(ServerState state, JsonObject s)
     {
@@ -237,7 +237,7 @@ public static class PimSolicitationRoutes
         var requirements = state.Collection($"{Procurement}/requirements").Where(q => caseId is not null && Json.Text(q["fields"]?["caseId"]) == caseId).ToList();
         var specifications = state.Collection($"{Procurement}/specifications").Where(p => caseId is not null && Json.Text(p["fields"]?["caseId"]) == caseId)
             .Select(p => p["fields"]?["versions"]?.AsArray().LastOrDefault()?.DeepClone() ?? new JsonObject { ["title"] = p["title"]?.DeepClone() }).ToArray();
-        var minimum = state.Collection($"{Procurement}/regulatory-rules").Select(r => int.TryParse(Json.Text(r["fields"]?["values"]?["minimumBids"]), out var m) ? m : 1).DefaultIfEmpty(1).Max();
+        var minimum = (c is null ? null : PimPathRoutes.MinimumBids(state, c)) ?? 1;
         var participants = (f["participants"]?.AsArray() ?? []).OfType<JsonObject>().Select(p =>
         {
             var view = (JsonObject)p.DeepClone();

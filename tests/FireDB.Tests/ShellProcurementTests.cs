@@ -17,6 +17,8 @@ public class ShellProcurementTests
     {
         ["taskId"] = Guid.NewGuid().ToString("D"), ["taskType"] = "approval", ["title"] = title, ["summary"] = Json(target, "number"), ["module"] = "procurement",
         ["resourceKind"] = Json(target, "resourceKind"), ["resourceId"] = Json(target, "resourceId"), ["requiredRoleId"] = "", ["requiredRoleDisplayName"] = "Beschaffung", ["state"] = "Open",
+        ["organizationalScope"] = new JsonObject { ["reference"] = Json(target, "number") },
+        ["navigation"] = new JsonObject { ["resourceKind"] = Json(target, "resourceKind"), ["resourceId"] = Json(target, "resourceId") },
     };
 
     private static string? Json(JsonObject o, string field) => o[field]?.GetValue<string>();
@@ -27,7 +29,8 @@ public class ShellProcurementTests
     }
 
     // The dashboard shows the stored open tasks, the cases they point at and the inventory counts; a
-    // task opens its case with the process computed from the records that name the case.
+    // task opens its case with the process computed from the records that name the case, from the
+    // dashboard or from the bell's list (without an alert).
     [Fact]
     public async Task DashboardShowsMyTasksAndATaskOpensItsCase()
     {
@@ -36,7 +39,8 @@ public class ShellProcurementTests
         var hoses = Resource("cases", "BA-2026-002", "Schläuche B");
         Store(shell, "api/v1/procurement/cases", masks, hoses);
         Store(shell, "api/v1/procurement/requirements", Resource("requirements", "BD-1", "Masken", "Approved", new JsonObject { ["caseId"] = Json(masks, "resourceId") }));
-        Store(shell, "api/v1/tasks", Task("Vorgang prüfen", masks), Task("Schläuche freigeben", hoses));
+        var tasks = new[] { Task("Vorgang prüfen", masks), Task("Schläuche freigeben", hoses) };
+        Store(shell, "api/v1/tasks", tasks);
         Store(shell, "api/v1/inventory/articles", new JsonObject { ["articleId"] = Guid.NewGuid().ToString("D"), ["name"] = "Maske" });
         shell.Run(Shell.Login());
 
@@ -49,6 +53,12 @@ public class ShellProcurementTests
         Assert.Contains("Label: BA-2026-001", page);
         Assert.Contains("Aktuelle Stufe: Spezifikation · 12%", page);
         Assert.Contains("Button: Bedarf / Abgeschlossen", page);
+
+        page = shell.Run("click PlatformUserTasks");
+        Assert.Contains("Label: Meine Aufgaben (2)", page);
+        page = shell.Run("click PimTask_" + Json(tasks[1], "taskId"));
+        Assert.DoesNotContain("ALERT", page);
+        Assert.Contains("Label: BA-2026-002", page);
     }
 
     private static JsonObject Asset(string number, string status, string article) => new()
@@ -59,13 +69,15 @@ public class ShellProcurementTests
     };
 
     // Cases are found by the procurement search (a result opens its case) and in their list by text;
-    // assets by their status filter; articles and assets by the inventory search.
+    // assets by their status filter; articles and assets by the inventory search, an asset by its serial number or RFID too.
     [Fact]
     public async Task SearchAndListsFindCasesArticlesAndAssets()
     {
         await using var shell = await Shell.StartAsync();
         Store(shell, "api/v1/procurement/cases", Resource("cases", "BA-2026-001", "Atemschutzmasken"), Resource("cases", "BA-2026-002", "Schläuche B", "Active"));
-        Store(shell, "api/v1/inventory/assets", Asset("INV-1", "Available", "Atemschutzmaske"), Asset("INV-2", "Retired", "Hitzeschutzhaube"));
+        var mask = Asset("INV-1", "Available", "Atemschutzmaske");
+        mask["identifiers"] = JsonNode.Parse("""[{"identifierType":"SerialNumber","value":"SN-4711","active":true},{"identifierType":"Rfid","value":"E2801160","active":true}]""");
+        Store(shell, "api/v1/inventory/assets", mask, Asset("INV-2", "Retired", "Hitzeschutzhaube"));
         Store(shell, "api/v1/inventory/articles", new JsonObject
         {
             ["articleId"] = Guid.NewGuid().ToString("D"), ["articleNumber"] = "A-1", ["name"] = "Atemschutzmaske", ["categoryId"] = Guid.NewGuid().ToString("D"), ["categoryName"] = "PSA",
@@ -91,6 +103,14 @@ public class ShellProcurementTests
         Assert.Contains("Button: INV-1 | Atemschutzmaske", page);
         Assert.Contains("Button: Atemschutzmaske | A-1", page);
         Assert.DoesNotContain("INV-2", page);
+        foreach (var identifier in new[] { "sn-4711", "E2801160" })
+        {
+            page = shell.Run($"type Entry {identifier}", "click Entry");
+            Assert.Contains("Button: INV-1 | Atemschutzmaske", page);
+            Assert.DoesNotContain("Button: Atemschutzmaske | A-1", page);
+        }
+        page = shell.Run("type Entry SN-4712", "click Entry");
+        Assert.DoesNotContain("INV-1", page);
     }
 
     private static JsonObject Held(Shell shell, string route)
@@ -139,7 +159,8 @@ public class ShellProcurementTests
         Assert.Contains("Label: Bedarf zur Überarbeitung zurückgegeben", page);
     }
 
-    // An approved requirement starts a case; the case gets a specification whose draft is edited; a
+    // An approved requirement starts a case; the case gets a specification whose draft is edited, gets
+    // two items (a blank name sends nothing) and a criterion and is published; a
     // procedure is cancelled with a reason (a blank one sends nothing).
     [Fact]
     public async Task CaseGetsASpecificationAndAProcedureIsCancelled()
@@ -162,6 +183,12 @@ public class ShellProcurementTests
         Assert.Contains("Label: Version 1 · Spezifikation B-Schlauch 20 m", page);
         var specification = Held(shell, "api/v1/procurement/specifications");
         Assert.Equal("Druckfest bis 16 bar, 20 m", specification["fields"]!["versions"]![0]!["purpose"]!.GetValue<string>());
+        page = shell.Run("click Position hinzufügen", "Nenndruck", "16 bar", "click Position hinzufügen", "Länge", "20 m", "click Position hinzufügen", "",
+            "click Abnahmekriterium hinzufügen", "Druckprobe bestanden", "click Spezifikation veröffentlichen", "Veröffentlichen");
+        Assert.Contains("Label: Status: Veröffentlicht · 2 Positionen · 1 Abnahmekriterien", page);
+        Assert.Contains("Button: Neue Version erstellen", page);
+        var version = Held(shell, "api/v1/procurement/specifications")["fields"]!["versions"]![0]!;
+        Assert.Equal(("Published", "Länge", "Druckprobe bestanden"), (version["status"]!.GetValue<string>(), version["items"]![1]!["name"]!.GetValue<string>(), version["acceptanceCriteria"]![0]!["description"]!.GetValue<string>()));
 
         page = shell.Run("click Vergabeverfahren", "click VV-2026-001", "click Verfahren abbrechen", "");
         Assert.Equal("Active", Json(Held(shell, "api/v1/procurement/procedures"), "status"));
@@ -403,7 +430,7 @@ public class ShellProcurementTests
 
     // A case whose rules permit a direct path, once that path is decided, prepares its order from the requirement's lines
     // (a price each); the approved order's document is filled from the legal entity's order template,
-    // uploaded (one without placeholders refused) and mapped in the PIM window, and opens as a DOCX.
+    // uploaded (a file that is no DOCX and one without placeholders refused with their reasons) and mapped in the PIM window, and opens as a DOCX.
     [Fact]
     public async Task OrderIsPreparedFromACaseAndItsDocumentFilledFromTheTemplate()
     {
@@ -426,7 +453,11 @@ public class ShellProcurementTests
         Store(shell, "api/v1/procurement/requirements", requirement);
         shell.Run(Shell.Login());
 
-        var page = shell.Run("click BtnInventory", "click >  Vorlagen", "click Upload", "click Neue Vorlage hochladen", Docx("Bestellung"));
+        var notDocx = Path.Combine(Directory.CreateTempSubdirectory("firedb-template-").FullName, "bestellung.docx");
+        File.WriteAllText(notDocx, "Bestellung {{bestellnummer}}");
+        var page = shell.Run("click BtnInventory", "click >  Vorlagen", "click Upload", "click Neue Vorlage hochladen", notDocx);
+        Assert.Contains("ALERT: Vorlage konnte nicht hochgeladen werden\n  Die gewählte Datei ist keine gültige, lesbare DOCX-Datei.", page);
+        page = shell.Run("OK", "click Neue Vorlage hochladen", Docx("Bestellung"));
         Assert.Contains("Die DOCX-Datei enthält keine erkennbaren Platzhalter.", page);
         shell.Run("OK", "click Neue Vorlage hochladen", Docx("Bestellung {{bestellnummer}} vom {{datum}}|An: {{lieferant}}|{{positionen}}|Summe: {{summe}}"), "click Mapping");
         page = shell.Run("click Mapping bearbeiten", "Bestellung → Bestellnummer", "Bestellung → Bestelldatum", "Lieferant → Name", "Bestellung → Positionen", "Bestellung → Bruttosumme", "Aktivieren");
@@ -551,7 +582,7 @@ public class ShellProcurementTests
     }
 
     // A solicitation of a case is prepared (title, description, a deadline with its contact; without a
-    // contact the dialog refuses), gets two bidders, is issued, sent to both and receives a bid as a
+    // contact the dialog refuses), gets the two bidders the rule for its value asks for, is issued, sent to both and receives a bid as a
     // sealed bid of the case; an issue with a stale row version and a bid after the deadline are refused.
     [Fact]
     public async Task SolicitationIsIssuedSentAndReceivesBids()
@@ -570,7 +601,8 @@ public class ShellProcurementTests
         var specification = Resource("specifications", "SP-2026-004", "Spezifikation B-Schlauch", fields: (JsonObject)caseId.DeepClone());
         specification["fields"]!["versions"] = new JsonArray(new JsonObject { ["title"] = "Spezifikation B-Schlauch", ["purpose"] = "Druckfest bis 16 bar" });
         Store(shell, "api/v1/procurement/specifications", specification);
-        Store(shell, "api/v1/procurement/regulatory-rules", Resource("regulatory-rules", "RR-1", "Zwei Angebote", fields: new JsonObject { ["values"] = new JsonObject { ["minimumBids"] = 2 } }));
+        Store(shell, "api/v1/procurement/regulatory-rules", Rule("zwei-angebote", "MinimumBids", "Zwei Angebote", new JsonObject { ["minimumBids"] = 2 }),
+            Rule("fuenf-ab-50000", "MinimumBids", "Fünf Angebote ab 50000 EUR", new JsonObject { ["minimumBids"] = 5, ["comparison"] = "gte", ["amount"] = 50000 }));
         Store(shell, "mitglied-quavivel", new JsonObject { ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["VORNAME"] = "Ada", ["NACHNAME"] = "Admin" });
         shell.Run(Shell.Login());
 
@@ -654,7 +686,7 @@ public class ShellProcurementTests
     }
 
     // An award of a solicitation is submitted, approved and issued; without a bid received there and
-    // before the solicitation's deadline it is refused.
+    // before the solicitation's deadline it is refused (as a refusal, not as another person's change).
     [Fact]
     public async Task AwardIsIssuedOnlyAfterTheDeadlineWithABid()
     {
@@ -666,10 +698,12 @@ public class ShellProcurementTests
         shell.Run(Shell.Login());
 
         var page = shell.Run("click BtnInventory", "click Zuschläge", "click ZS-2026-001", "click Einreichen", "Ausführen");
-        Assert.Contains("Bitte aktualisieren und erneut prüfen.", page);
+        Assert.Contains("Die Aktion konnte nicht abgeschlossen werden.", page);
         Store(shell, "api/v1/procurement/bids", Resource("bids", "AN-2026-007", "Angebot Pumpen AG", "Received", new JsonObject { ["solicitation_id"] = Json(solicitation, "resourceId") }));
         Deadline(shell, TimeSpan.FromDays(1));
-        shell.Run("click Einreichen", "Ausführen");
+        page = shell.Run("click Einreichen", "Ausführen");
+        Assert.Contains("Die Aktion konnte nicht abgeschlossen werden.", page);
+        Assert.DoesNotContain("von einer anderen Person", page);
         Assert.Equal("Draft", Json(Held(shell, "api/v1/procurement/awards"), "status"));
 
         Deadline(shell, TimeSpan.FromMinutes(-1));

@@ -225,9 +225,9 @@ public sealed class InventoryWorkspaceLayout : Grid
     {
         if(tasks is null) return;
         var result=await tasks.NavigateAsync(task);
-        // Navigated and Focused both count as success. Every other status is reported to the user
-        // along with its name.
-        if(result.Status is FireDB.Shared.Navigation.ResourceNavigationStatus.Navigated or FireDB.Shared.Navigation.ResourceNavigationStatus.Focused) return;
+        // Navigated and Focused count as success, and so do Opened and Activated (the PIM handler's
+        // answer: the window it navigated). Every other status is reported to the user along with its name.
+        if(result.Status is FireDB.Shared.Navigation.ResourceNavigationStatus.Navigated or FireDB.Shared.Navigation.ResourceNavigationStatus.Focused or FireDB.Shared.Navigation.ResourceNavigationStatus.Opened or FireDB.Shared.Navigation.ResourceNavigationStatus.Activated) return;
         if(Window?.Page is {} page)await page.DisplayAlert("Aufgabe konnte nicht geöffnet werden",$"Das Navigationsziel wurde abgewiesen ({result.Status}).","OK");
     }
 
