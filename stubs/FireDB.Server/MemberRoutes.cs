@@ -1,8 +1,8 @@
 // Stand-in for the FireDB server: the members' routes that check or compute: a member (mitglied-quavivel)
 // is stored only with a name (NACHNAME and VORNAME of its Personenstammdaten); a station's update keeps its name;
 // a member's briefings read from the vehicles' Maschinisten (VehicleRoutes); role assignments
-// (kept in api/v1/access/role-assignments) with their scopes, readiness and end; custom roles and the
-// targets' policies (one revision for all), the roles' permissions and function areas, each change written to the access audit.
+// (kept in api/v1/access/role-assignments) with their scopes, readiness and end, a role's members and a member's
+// effective rights; custom roles and the targets' policies (one revision for all), the roles' permissions and function areas, each change written to the access audit.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -78,6 +78,40 @@ public static class MemberRoutes
             });
             return Results.StatusCode(201);
         });
+        // A role's members: by an assignment in force (with its scope) or by their login role (APP_ROLLE).
+        api.MapGet("/api/v1/access/roles/{roleId}/members", (string roleId) => Results.Json(state.Users()
+            .Select(u => (User: u, Assignment: Assignments(state, "memberId", Json.Field(u, "mitglied_id") ?? "").FirstOrDefault(a => Json.Text(a["roleId"]) == roleId && Json.Text(a["readiness"]) == "Ready")))
+            .Where(m => m.Assignment is not null || string.Equals(ShellRoutes.RoleOf(state, m.User), roleId, StringComparison.OrdinalIgnoreCase))
+            .Select(m => new
+            {
+                memberId = Json.Field(m.User, "mitglied_id"), displayName = ShellRoutes.DisplayName(m.User), status = "Ready",
+                assignmentId = Json.Text(m.Assignment?["assignmentId"]), assignmentType = m.Assignment is null ? "LoginRole" : "Assignment",
+                scopeType = Json.Text(m.Assignment?["scopeType"]) ?? "Global", scopeReference = Json.Text(m.Assignment?["scopeReference"]) ?? "global",
+            }).ToList()));
+        // A member's effective rights, as the login grants them (access/me): the login role and the assignments in force;
+        // every target a role's permission or the target's policy lets in, else every target that is not the admin's.
+        api.MapGet("/api/v1/access/members/{id}/effective-authorizations", (string id) =>
+        {
+            if (state.FindUserById(id) is not { } user) return Results.NotFound();
+            var (login, roles, assigned, admin) = (ShellRoutes.RoleOf(state, user), RolesOf(state, user), Assignments(state, "memberId", id), ShellRoutes.IsAdmin(state, user));
+            string RoleName(string roleId) => Json.Text(Collections.Find(state, Collections.Info("api/v1/access/roles"), roleId)?["displayName"]) ?? roleId;
+            List<string> Scopes(string roleId) => roleId == login ? ["Global"] : [.. assigned.Where(a => Json.Text(a["roleId"]) == roleId && Json.Text(a["readiness"]) == "Ready").Select(a => Json.Text(a["scopeDisplayName"]) ?? "")];
+            List<JsonObject> grants, policies;
+            lock (state.Gate) (grants, policies) = (state.Collection("api/v1/access/role-permissions").ToList(), state.Collection("api/v1/access/policies").ToList());
+            return Results.Json(new
+            {
+                memberId = id, displayName = ShellRoutes.DisplayName(user), active = user == state.Admin || Json.Field(user, "APP_USERNAME") is not null,
+                roles = assigned.Select(a => new { roleId = Json.Text(a["roleId"]), displayName = Json.Text(a["roleDisplayName"]), roleType = Json.Text(a["roleType"]), scopeDisplayName = Json.Text(a["scopeDisplayName"]), active = Json.Text(a["readiness"]) == "Ready" })
+                    .Prepend(new { roleId = (string?)login, displayName = (string?)login, roleType = (string?)"Login", scopeDisplayName = (string?)"Global", active = true }).ToList(),
+                permissions = ShellRoutes.Catalog.Where(t => admin || (Allows(state, t.TargetId, roles) ?? !t.SystemCritical)).Select(t =>
+                {
+                    var by = roles.Where(r => grants.Any(g => Json.Text(g["targetId"]) == t.TargetId && string.Equals(Json.Text(g["roleId"]), r, StringComparison.OrdinalIgnoreCase))
+                        || policies.Any(p => Json.Text(p["targetId"]) == t.TargetId && Ids(p["roleIds"]).Contains(r, StringComparer.OrdinalIgnoreCase))).DefaultIfEmpty(login).ToList();
+                    return new { targetId = t.TargetId, displayName = t.DisplayName, description = "", domain = t.Domain, scopeDisplayNames = by.SelectMany(Scopes).Distinct().ToList(), contributingRoleNames = by.Select(RoleName).ToList() };
+                }).ToList(),
+                authRevision = 1, policyRevision = PolicyRevision(state),
+            });
+        });
         // Ends an assignment at the given time, when the caller's revision is still the current one.
         api.MapPut("/api/v1/access/role-assignments/{id}/end", async (string id, HttpRequest r) =>
         {
@@ -141,7 +175,7 @@ public static class MemberRoutes
             return Results.NoContent();
         });
 
-        // Function areas: the catalog is the server's admin views (firedb.view.admin.*); a role's area is its ordered items.
+        // Function areas: the catalog is the function areas the client opens (FunctionAreas); a role's area is its ordered items.
         var areas = Collections.Info("api/v1/access/function-area/roles");
         api.MapGet("/api/v1/access/function-area/catalog", () => Results.Json(AreaCatalog())).WithOrder(-1);
         api.MapGet("/api/v1/access/function-area/roles", () => Results.Json(Collections.List(state, roles, new QueryCollection()).Select(role => new
@@ -172,9 +206,26 @@ public static class MemberRoutes
         }).WithOrder(-1);
     }
 
-    private static List<JsonObject> AreaCatalog() => ShellRoutes.Catalog.Where(t => t.TargetId.StartsWith("firedb.view.admin.", StringComparison.Ordinal)).Select(t => new JsonObject
+    /// <summary>The function areas the client opens (View_Admin.OpenFunctionAreaTarget), named as their admin tiles; also access targets (ShellRoutes.Catalog).</summary>
+    public static readonly (string Name, string Id)[] FunctionAreas =
+    [
+        ("Mitglieder", "firedb.view.admin.members"), ("Email-Dienst", "firedb.view.admin.email_service"), ("Fahrzeuge", "firedb.view.admin.vehicles"), ("Einsatzbericht", "firedb.view.admin.incident_reports"),
+        ("Einsätze", "firedb.view.admin.incidents"), ("KoAtEx per Einsatz", "firedb.view.admin.koatex"), ("Dienste", "firedb.view.admin.services"), ("Ortswehren", "firedb.view.admin.stations"),
+        ("PA Doku", "firedb.view.admin.pa_documentation"), ("PA-Flaschen", "firedb.view.admin.pa_bottles"), ("PA-Grundgeräte", "firedb.view.admin.pa_base_devices"), ("Lungenautomaten", "firedb.view.admin.pa_lung_demand_valves"),
+        ("PA Bauen", "firedb.view.admin.pa_assembly"), ("PA Masken", "firedb.view.admin.pa_masks"), ("Fahrzeug-Zuweisung", "firedb.view.admin.pa_vehicle_assignment"), ("Schutzkleidung", "firedb.view.admin.protective_clothing"),
+        ("Dienstkleidung", "firedb.view.admin.service_clothing"), ("Kleidung Zuweisen", "firedb.view.admin.clothing_assignment"), ("Wäscherei", "firedb.view.admin.laundry"), ("DME Orga", "firedb.view.admin.radio_pagers"),
+        ("Wehr Info", "firedb.view.admin.station_info"), ("Dokumente Orga", "firedb.view.admin.documents"), ("Mitgliedergruppen", "firedb.view.admin.member_groups"), ("Abteilung-Info", "firedb.view.admin.department_info"),
+        ("Beladung", "firedb.view.admin.loading"), ("Verbrauch", "firedb.view.admin.consumption"), ("Mitglieder Karte", "firedb.view.admin.member_map"), ("Getraenkewart", "firedb.view.admin.beverages"),
+        ("KI-Avatar", "firedb.view.admin.ai_avatar"), ("Einsatzmedien", "firedb.view.admin.incident_media"), ("Presseberichte", "firedb.view.admin.press_reports"), ("Gebäudepläne", "firedb.view.admin.building_plans"),
+        ("Taktik-Zeichen Editor", "firedb.view.admin.tactical_symbols"), ("Telefon-Schnittstelle", "firedb.view.admin.telephony"), ("Rote Seiten", "firedb.view.admin.red_pages"), ("Materialverleih", "firedb.view.admin.material_rental"),
+        ("Fahrzeug-Tableau", "firedb.view.admin.vehicle_tableau"), ("Einsatzdokumentation", "firedb.view.admin.incident_documentation"), ("Alarm- und Ausrückeordnung", "firedb.view.admin.aao"), ("Schichtplan", "firedb.view.admin.shiftplanning"),
+        ("Zugriffsberechtigungen", "firedb.admin.access"), ("Datenbankbereinigung", "firedb.system.database_reset"),
+    ];
+
+    // The access and database-reset areas are the system's (not assignable to a role's area).
+    private static List<JsonObject> AreaCatalog() => FunctionAreas.Select(a => new JsonObject
     {
-        ["navigationId"] = t.TargetId, ["targetId"] = t.TargetId, ["displayName"] = t.DisplayName, ["category"] = "Admin", ["iconKey"] = "", ["assignable"] = true, ["systemCritical"] = false,
+        ["navigationId"] = a.Id, ["targetId"] = a.Id, ["displayName"] = a.Name, ["category"] = "Admin", ["iconKey"] = "", ["assignable"] = true, ["systemCritical"] = !a.Id.StartsWith("firedb.view.admin.", StringComparison.Ordinal),
     }).ToList();
 
     private static JsonObject AreaOf(ServerState state, JsonObject role)

@@ -238,9 +238,9 @@ public static class ShellRoutes
 
     private static List<Target> BuildCatalog()
     {
-        // The platform settings' target, which the full-screen colour scheme checks by name, beside AccessTargets' own.
+        // The platform settings' target, which the full-screen colour scheme checks by name, and the function areas' (MemberRoutes), beside AccessTargets' own.
         var fields = typeof(AccessTargets).GetFields().Where(f => f.IsLiteral).Select(f => (Name: f.Name, Id: (string)f.GetRawConstantValue()!))
-            .Append((Name: "PlatformSettingsManage", Id: "firedb.platform.settings.manage")).ToList();
+            .Append((Name: "PlatformSettingsManage", Id: "firedb.platform.settings.manage")).Concat(MemberRoutes.FunctionAreas).DistinctBy(f => f.Id).ToList();
         var ids = fields.Select(f => f.Id).ToHashSet();
         return fields.Select(f =>
         {

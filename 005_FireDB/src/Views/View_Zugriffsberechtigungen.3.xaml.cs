@@ -7,6 +7,8 @@ public partial class View_Zugriffsberechtigungen : ContentView
     private async void Role_Selected(object sender, SelectionChangedEventArgs e)
     {
         if (e.CurrentSelection.FirstOrDefault() is not AccessRoleDto role) return;
+        // The selection is cleared below so the role can be opened again; "Rolle zuweisen" keeps it marked here.
+        _markedRole = role;
         try
         {
             var members = await _service.GetRoleMembersAsync(role.RoleId);

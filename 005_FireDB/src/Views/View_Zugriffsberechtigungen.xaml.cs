@@ -23,6 +23,7 @@ public partial class View_Zugriffsberechtigungen : ContentView
     private HashSet<string> _originalRoles = [];
     private long _revision = 1;
     private AccessRoleDto? _permissionRole;
+    private AccessRoleDto? _markedRole;
     private IReadOnlyList<RoleCapabilityGrantDto> _roleGrants = Array.Empty<RoleCapabilityGrantDto>();
     private readonly Dictionary<string,string> _scopeDisplayNames=new(StringComparer.OrdinalIgnoreCase);
     private CancellationTokenSource? _diagnosticMemberSearchCancellation;
@@ -115,7 +116,7 @@ public partial class View_Zugriffsberechtigungen : ContentView
 
     private async void AssignRole_Clicked(object sender, EventArgs e)
     {
-        if(RolesList.SelectedItem is not AccessRoleDto role){await _mainPage.DisplayAlert("Rolle auswählen","Bitte zuerst die zuzuweisende Rolle markieren.","OK");return;}
+        if(_markedRole is not AccessRoleDto role){await _mainPage.DisplayAlert("Rolle auswählen","Bitte zuerst die zuzuweisende Rolle markieren.","OK");return;}
         if(!role.Active){await _mainPage.DisplayAlert("Rolle inaktiv","Eine inaktive Rolle kann nicht zugewiesen werden.","OK");return;}
         var term=await _mainPage.DisplayPromptAsync("Mitglied suchen","Name oder Suchbegriff:","Suchen","Abbrechen");
         if(string.IsNullOrWhiteSpace(term))return;
