@@ -70,16 +70,20 @@ public class ShellMembersTests
         var member = Assert.Single(Stored(shell, "mitglied-quavivel"));
         Assert.Equal("Einsatzabteilung", Json.Field(member["records"]?["Abteilungen"], "ABTEILUNG"));
 
-        // The vehicles from the vehicle management, Anna briefed on the HLF; a role to give.
+        // The vehicles from the vehicle management, Anna briefed on the HLF (kept as the vehicle's Maschinisten); a role to give.
         lock (shell.Server.State.Gate)
         {
-            shell.Server.State.Collection("fahrzeug").Add(new JsonObject { ["fahrzeug_id"] = "f1", ["fahrzeug_typ"] = "HLF 20", ["maschinisten"] = new JsonArray(Json.Text(member["mitglied_id"])) });
+            shell.Server.State.Collection("fahrzeug").Add(new JsonObject { ["fahrzeug_id"] = "f1", ["fahrzeug_typ"] = "HLF 20" });
+            shell.Server.State.Collection("fahrzeug-maschinisten").Add(new JsonObject { ["fahrzeug_id"] = "f1", ["mitglied_id"] = Json.Text(member["mitglied_id"]) });
             shell.Server.State.Collection("fahrzeug").Add(new JsonObject { ["fahrzeug_id"] = "f2", ["fahrzeug_typ"] = "TLF 3000" });
             shell.Server.State.Collection("api/v1/access/roles").Add(new JsonObject { ["roleId"] = "lager", ["displayName"] = "Lagerwart", ["allowedScopeTypes"] = new JsonArray("Global") });
         }
         page = shell.Run("click Fahrzeuge");
         Assert.Contains("Label: HLF 20", page);
         Assert.Contains("Label: TLF 3000", page);
+        // The tab shows a briefing only by its lamps' colour; what it read for them: briefed on the HLF, not on the TLF.
+        using (var http = new HttpClient { BaseAddress = new Uri(Shell.ServerAddress) })
+            Assert.Equal([("HLF 20", true), ("TLF 3000", false)], (await new FireDB.Services.MitgliedMaschinistenAnzeigeStore(http).GetEinweisungenAsync(Json.Text(member["mitglied_id"])!)).Select(b => (b.FahrzeugBezeichnung, b.Eingewiesen)));
 
         string[] assign = ["click + Rolle zuweisen", "Lagerwart · Standard", "Global", "Global", "2026-01-01", "Weiter", "Zuweisen"];
         page = shell.Run(["click PIM", .. assign]);
@@ -165,15 +169,16 @@ public class ShellMembersTests
         string[] create = ["click Rollen", "click Neue Rolle", "Lagerwart", "custom.lagerwart", "Verwaltet das Lager", "Rolle anlegen"];
         Assert.Contains("Lagerwart", shell.Run(create));
         Assert.Contains("Diese Rollenkennung ist bereits vergeben.", shell.Run(create));
-        foreach (var function in new[] { "Inventory", "AdminShiftPlanning" })
+        foreach (var function in new[] { "Inventory", "Ortswehren", "Mitgliedergruppen" })
             shell.Run("OK", "click Funktionen", "type Funktion suchen... " + function, "select TargetsList 0", "select AvailableRolesList 0", "click →", "click Richtlinie speichern", "Speichern");
         shell.Run("click Rollenberechtigungen", "select PermissionRolesList 0", "type Berechtigung suchen... Radio", "select PermissionTargetsList 0",
             "click Berechtigung vergeben", "Gesamte Installation", "Vergeben");
         var grant = Assert.Single(Stored(shell, "api/v1/access/role-permissions"));
         Assert.Equal(("custom.lagerwart", "firedb.radio", "Global"), (Json.Text(grant["roleId"]), Json.Text(grant["targetId"]), Json.Text(grant["scopeType"])));
-        // The granted admin view becomes the role's function area.
-        var page = shell.Run("click Funktionsbereiche", "select FunctionAreaRolesList 0", "select FunctionAreaAvailableList 0", "click →", "click Funktionsbereich speichern");
-        Assert.Equal("firedb.view.admin.shiftplanning", Json.Field(Assert.Single(Stored(shell, "api/v1/access/function-area/roles")), "navigationId"));
+        // The granted admin views become the role's function area (the areas by name: 0 Abteilung-Info, not granted; 24 Mitgliedergruppen, then Ortswehren).
+        Assert.Contains("Berechtigung erforderlich", shell.Run("click Funktionsbereiche", "select FunctionAreaRolesList 0", "select FunctionAreaAvailableList 0", "click →"));
+        var page = shell.Run("OK", "select FunctionAreaAvailableList 24", "click →", "select FunctionAreaAvailableList 24", "click →", "click Funktionsbereich speichern");
+        Assert.Equal(["firedb.view.admin.member_groups", "firedb.view.admin.stations"], Assert.Single(Stored(shell, "api/v1/access/function-area/roles"))["items"]!.AsArray().Select(i => Json.Text(i!["navigationId"])));
         Assert.Equal(["custom.lagerwart"], Stored(shell, "api/v1/access/policies").Single(p => Json.Text(p["targetId"]) == "firedb.inventory")["roleIds"]!.AsArray().Select(Json.Text));
         page = shell.Run("click Protokoll");
         Assert.Contains("Label: role.created", page);
@@ -181,13 +186,23 @@ public class ShellMembersTests
         Assert.Contains("Label: permission.granted", page);
         Assert.Contains("Label: policy.updated", page);
 
-        shell.Run("click btn_back", "click Mitglieder", Search + "Max", "click Mitglied auswählen", "select List 0", "Bearbeiten",
-            "click PIM", "click + Rolle zuweisen", "Lagerwart · Custom", "Global", "Global", "Weiter", "Weiter", "Zuweisen");
+        // The role marked in the list is assigned; then it lists its member, whose effective rights show what the role grants.
+        Assert.Contains("Bitte zuerst die zuzuweisende Rolle markieren.", shell.Run("click Rollen", "click Rolle zuweisen"));
+        Assert.Contains("Dieser Rolle sind keine aktiven Mitglieder zugeordnet.", shell.Run("OK", "select RolesList 0", "Mitglieder anzeigen"));
+        shell.Run("OK", "click Rolle zuweisen", "Max", "1. Max Meier", "Gesamte Installation", "Global", "Weiter", "Zuweisen");
         Assert.Equal("custom.lagerwart", Json.Text(Assert.Single(Stored(shell, "api/v1/access/role-assignments"))["roleId"]));
-        shell.Run("click Btn_Login", "Ja");
+        Assert.Contains("[Max Meier (Ready)]", shell.Run("select RolesList 0", "Mitglieder anzeigen"));
+        page = shell.Run("Abbrechen", "click Wirksame Rechte", "type Mitglied suchen... Max", "select DiagnosticMemberSuggestions 0", "click Rechte anzeigen");
+        Assert.Contains("• Mitglied · Global · aktiv / • Lagerwart · Global · aktiv", page);
+        Assert.Contains("• Radio /   Geltungsbereich: Global /   Durch Rolle: Lagerwart", page);
+        Assert.Contains("• Home /   Geltungsbereich: Global /   Durch Rolle: Mitglied", page);
+
+        shell.Run("click btn_back", "click Btn_Login", "Ja");
         Assert.Contains("BtnInventory", shell.Run(Shell.Login("max", "pw")));
-        Assert.Contains("ShiftPlanning_Status", shell.Run("click BtnFunktionsbereich", "click AdminShiftPlanning"));
-        shell.Run("back");
+        page = shell.Run("click BtnFunktionsbereich");
+        Assert.Contains("List ItemsHost: 2 items", page);
+        Assert.Contains("Label: Ortswehren", page);
+        Assert.Contains("Label: Verteilergruppen verwalten", shell.Run("click Mitgliedergruppen"));
         shell.Run("click Btn_Login", "Ja");
         Assert.DoesNotContain("BtnInventory", shell.Run(Shell.Login("moritz", "pw")));
     }
