@@ -31,7 +31,7 @@ public class ShellPlatformTests
         await using var shell = await Shell.StartAsync();
         var member = Guid.NewGuid().ToString();
         shell.Server.State.Collection("mitglied-quavivel").Add(new() { ["mitglied_id"] = member, ["VORNAME"] = "Anna", ["NACHNAME"] = "Meier", ["PERS_NR"] = "4711" });
-        shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Organization", "type OrganizationNameEntry Feuerwehr Musterstadt", "type CityEntry Musterstadt"]);
+        shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Organisation", "type OrganizationNameEntry Feuerwehr Musterstadt", "type CityEntry Musterstadt"]);
         Assert.Contains("StatusLabel: Einstellungen wurden installationsweit gespeichert.", shell.Run("click Speichern"));
         var page = shell.Run("click Mitglied auswählen#1", "type Vorname, Nachname oder Personalnummer (mindestens 2 Zeichen) Mei");
         for (int i = 0; i < 20 && !page.Contains("1 Treffer"); i++, await Task.Delay(200))   // the search waits for typing to pause
@@ -40,20 +40,20 @@ public class ShellPlatformTests
         page = shell.Run("select List 0");
         Assert.Contains("StatusLabel: Stadtbrandmeister wurde zugewiesen.", page);
 
-        page = shell.Run("click DeviceAuthorization", "type DeviceCodeEntry ab", "type DeviceCodeRepeatEntry ab", "click SaveDeviceCodeClicked");
+        page = shell.Run("click Gerätecode", "type DeviceCodeEntry ab", "type DeviceCodeRepeatEntry ab", "click Gerätecode speichern");
         Assert.Contains("StatusLabel: Der Gerätecode muss 4 bis 64 Zeichen lang sein.", page);
-        page = shell.Run("type DeviceCodeEntry NEU-5678", "type DeviceCodeRepeatEntry NEU-5678", "click SaveDeviceCodeClicked");
+        page = shell.Run("type DeviceCodeEntry NEU-5678", "type DeviceCodeRepeatEntry NEU-5678", "click Gerätecode speichern");
         Assert.Contains("DeviceAuthorizationStateLabel: Ein individueller Gerätecode ist aktiv.", page);
         Assert.Equal("NEU-5678", shell.Server.State.DeviceCode);
 
-        page = shell.Run("click License", "type LicenseDocumentEditor {\"license\":\"x\"}", "click InstallLicenseClicked");
+        page = shell.Run("click Lizenz", "type LicenseDocumentEditor {\"license\":\"x\"}", "click Lizenz installieren");
         Assert.Contains("StatusLabel: Die Lizenz ist ungültig und wurde nicht übernommen.", page);
 
-        page = shell.Run("click Schließen", "click Btn_SystemEinstellungen", "click Organization");
+        page = shell.Run("click Schließen", "click Btn_SystemEinstellungen", "click Organisation");
         Assert.Contains("OrganizationNameEntry: \"Feuerwehr Musterstadt\"", page);
         Assert.Contains("CityEntry: \"Musterstadt\"", page);
         Assert.Contains("Label: Anna Meier", page);
-        Assert.Contains("OverviewLicenseState: NotConfigured", shell.Run("click Overview"));
+        Assert.Contains("OverviewLicenseState: NotConfigured", shell.Run("click Übersicht"));
     }
 
     // The organisation's logo uploaded in the branding panel is the start page's logo; the mail test is refused until
@@ -64,19 +64,19 @@ public class ShellPlatformTests
         await using var shell = await Shell.StartAsync();
         var logo = Path.Combine(Directory.CreateTempSubdirectory().FullName, "wappen.png");
         File.WriteAllBytes(logo, [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
-        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Branding", "click UploadLogoClicked", logo]);
+        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Branding", "click Logo hochladen", logo]);
         for (int i = 0; i < 20 && !page.Contains("LogoMetadataLabel: wappen.png"); i++, await Task.Delay(200))   // the file is read off the UI thread
             page = shell.Run("show");
         Assert.Contains("LogoMetadataLabel: wappen.png · image/png", page);
-        page = shell.Run("click Mail", "click mailTestbutton_Clicked");
+        page = shell.Run("click Mail", "click Mailverbindung testen");
         Assert.Contains("MailTestStateLabel: Letzter Test", page);
         Assert.Contains("SMTP-Server und -Port sind nicht hinterlegt.", page);
-        page = shell.Run("type SmtpHostEntry localhost", "type SmtpPortEntry 8021", "type MailPasswordEntry geheim123", "click Speichern", "click mailTestbutton_Clicked");
+        page = shell.Run("type SmtpHostEntry localhost", "type SmtpPortEntry 8021", "type MailPasswordEntry geheim123", "click Speichern", "click Mailverbindung testen");
         Assert.Contains("StatusLabel: SMTP-Server localhost:8021 ist erreichbar.", page);
         Assert.Contains("PasswordStateLabel: Zugangsdaten vorhanden", page);
         Assert.Contains("MailPasswordEntry: \"\"", page);   // write-only: stored on the server, never shown again
         Assert.Equal("geheim123", shell.Server.State.Collection("api/v1/platform/settings/mail/credential").Single()["value"]!.ToString());
-        page = shell.Run("click Platform", "type PublicBaseUrlEntry https://localhost:8000/", "click Speichern", "click PlatformTestButton_Clicked");
+        page = shell.Run("click Plattform", "type PublicBaseUrlEntry https://localhost:8000/", "click Speichern", "click Plattformadresse testen");
         Assert.Contains("StatusLabel: https://localhost:8000/ antwortet", page);
 
         page = shell.Run("click Schließen");
@@ -90,14 +90,14 @@ public class ShellPlatformTests
     public async Task SavesAndTestsTheRemoteOperationsHosts()
     {
         await using var shell = await Shell.StartAsync();
-        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Operations", "type MonitoringHostEntry localhost",
-            "type MonitoringPortEntry 8011", "type MonitoringUserEntry monitor", "type MonitoringEmailEntry leitstelle@example.org", "click TestMonitoringClicked"]);
+        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Betrieb & Ausfallsicherheit", "type MonitoringHostEntry localhost",
+            "type MonitoringPortEntry 8011", "type MonitoringUserEntry monitor", "type MonitoringEmailEntry leitstelle@example.org", "click Überwachung testen"]);
         Assert.Contains("StatusLabel: localhost:8011 ist erreichbar.", page);
-        page = shell.Run("type BackupHostEntry localhost", "type BackupPortEntry 1", "type BackupUserEntry backup", "click TestBackupClicked");
+        page = shell.Run("type BackupHostEntry localhost", "type BackupPortEntry 1", "type BackupUserEntry backup", "click Datensicherung testen");
         Assert.Contains("StatusLabel: localhost:1 ist nicht erreichbar", page);
-        Assert.Contains("StatusLabel: Einrichtung fehlgeschlagen: RemoteInstallationUnavailable", shell.Run("click DeployBackupClicked"));
+        Assert.Contains("StatusLabel: Einrichtung fehlgeschlagen: RemoteInstallationUnavailable", shell.Run("click Datensicherung einrichten"));
 
-        page = shell.Run("click Schließen", "Verwerfen", "click Btn_SystemEinstellungen", "click Operations");
+        page = shell.Run("click Schließen", "Verwerfen", "click Btn_SystemEinstellungen", "click Betrieb & Ausfallsicherheit");
         Assert.Contains("MonitoringUserEntry: \"monitor\"", page);
         Assert.Contains("MonitoringEmailEntry: \"\" (Konfiguriert: l***@example.org)", page);
         Assert.Contains("BackupPortEntry: \"1\"", page);
@@ -109,16 +109,16 @@ public class ShellPlatformTests
     public async Task BacksUpTheDataToRestorePointsAndVerifiesThem()
     {
         await using var shell = await Shell.StartAsync();
-        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Operations", "click RunBackupClicked"]);
+        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Betrieb & Ausfallsicherheit", "click Datensicherung starten"]);
         Assert.Contains("StatusLabel: Sicherung fehlgeschlagen: BackupNodeNotConfigured", page);
-        page = shell.Run("type BackupHostEntry localhost", "type BackupPortEntry 1", "type BackupUserEntry backup", "click TestBackupClicked", "click RunBackupClicked");
+        page = shell.Run("type BackupHostEntry localhost", "type BackupPortEntry 1", "type BackupUserEntry backup", "click Datensicherung testen", "click Datensicherung starten");
         Assert.Contains("StatusLabel: Sicherung fehlgeschlagen: BackupNodeUnreachable", page);
-        page = shell.Run("type BackupPortEntry 8021", "click TestBackupClicked", "click RunBackupClicked", "click RunBackupClicked");
+        page = shell.Run("type BackupPortEntry 8021", "click Datensicherung testen", "click Datensicherung starten", "click Datensicherung starten");
         Assert.Contains("StatusLabel: Off-host-Sicherung erfolgreich und remote bestätigt.", page);
         var points = shell.Server.State.Collection("api/v1/platform/operations/backup/restore-points");
         Assert.Equal(2, points.Count);
-        Assert.Contains($"· {points[0]["backupId"]} · {points[0]["integrity"]}", shell.Run("click RestorePointsClicked"));
-        Assert.Contains("StatusLabel: Backup ist lesbar;", shell.Run("Schließen", "click VerifyBackupClicked"));
+        Assert.Contains($"· {points[0]["backupId"]} · {points[0]["integrity"]}", shell.Run("click Restore-Punkte"));
+        Assert.Contains("StatusLabel: Backup ist lesbar;", shell.Run("Schließen", "click Backup prüfen"));
     }
 
     // Retention: a negative duration is refused; a saved rule becomes the table's next version and is read back.
@@ -126,10 +126,10 @@ public class ShellPlatformTests
     public async Task SavesARetentionRuleAsItsNextVersion()
     {
         await using var shell = await Shell.StartAsync();
-        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Governance", "pick RetentionPolicyPicker einsatz · Version 0 · Pending",
-            "type RetentionValueEntry -3", "click SaveRetentionClicked"]);
+        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Datenschutz & Zugriffsprüfung", "pick RetentionPolicyPicker einsatz · Version 0 · Pending",
+            "type RetentionValueEntry -3", "click Aufbewahrung speichern"]);
         Assert.Contains("StatusLabel: Bitte eine gültige Aufbewahrungsdauer eingeben.", page);
-        page = shell.Run("type RetentionValueEntry 10", "pick RetentionUnitPicker Years", "type RetentionSourceEntry FwG Paragraph 5", "click SaveRetentionClicked");
+        page = shell.Run("type RetentionValueEntry 10", "pick RetentionUnitPicker Years", "type RetentionSourceEntry FwG Paragraph 5", "click Aufbewahrung speichern");
         Assert.Contains("StatusLabel: Die neue Aufbewahrungsregelversion wurde gespeichert.", page);
         Assert.Contains("RetentionPolicyPicker: einsatz · Version 1 · Pending", page);
         Assert.Contains("RetentionValueEntry: \"10\"", page);
@@ -142,9 +142,9 @@ public class ShellPlatformTests
     public async Task ReadinessGatesFollowTheStoredSettings()
     {
         await using var shell = await Shell.StartAsync();
-        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Readiness"]);
+        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Produktivsetzung"]);
         Assert.Contains("ReadinessOverallLabel: Blocked · 5 Blocker", page);
-        page = shell.Run("click Organization", "type OrganizationNameEntry Feuerwehr Musterstadt", "click Speichern", "click Schließen", "click Btn_SystemEinstellungen", "click Readiness");
+        page = shell.Run("click Organisation", "type OrganizationNameEntry Feuerwehr Musterstadt", "click Speichern", "click Schließen", "click Btn_SystemEinstellungen", "click Produktivsetzung");
         Assert.Contains("ReadinessOverallLabel: Blocked · 4 Blocker", page);
         Assert.Contains("Label: Operations · Organisation\nLabel: Technisch bereit", page);
         Assert.Contains("Label: Operations · Lizenz\nLabel: Gesperrt", page);
@@ -155,13 +155,13 @@ public class ShellPlatformTests
     public async Task ReadinessDeferralAndDecisionAreStored()
     {
         await using var shell = await Shell.StartAsync();
-        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Readiness", "type DeferralCommentEditor Überwachung folgt", "click Monitoring: OnDeferCandidateClicked", "yes"]);
+        var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Produktivsetzung", "type DeferralCommentEditor Überwachung folgt", "click Externe Überwachung: Zurückstellung bestätigen", "yes"]);
         Assert.Contains("ReadinessOverallLabel: Blocked · 4 Blocker", page);
         Assert.Contains("Label: Operations · Monitoring\nLabel: Bewusst zurückgestellt", page);
         Assert.Equal("Überwachung folgt", shell.Server.State.Collection("/api/v1/platform/operations/production-readiness/configuration")[0]["operationalDeferrals"]!["Monitoring"]!["comment"]!.ToString());
-        page = shell.Run("click Regulatory: OnCandidateRemoveClicked");
+        page = shell.Run("click Regelwerksprüfung: Für Produktivsetzung freigeben");
         Assert.Contains("StatusLabel: Bitte zuerst die verantwortliche Stelle oder Funktion eintragen.", page);
-        page = shell.Run("type DecisionOwnerRoleEntry Wehrleitung", "click Regulatory: OnCandidateRemoveClicked", "yes");
+        page = shell.Run("type DecisionOwnerRoleEntry Wehrleitung", "click Regelwerksprüfung: Für Produktivsetzung freigeben", "yes");
         Assert.Contains("Label: Fachlich freigegeben durch", page);
         var decision = Assert.Single(shell.Server.State.Collection("/api/v1/platform/operations/production-readiness/decisions"));
         Assert.Equal(("OwnerApproved", "Wehrleitung"), (decision["status"]!.ToString(), decision["owner"]!.ToString()));
