@@ -464,6 +464,7 @@ public partial class View_Admin : MauiControl.ContentView
             new AdminMenuItem("Mitglieder Karte", "btn_mitgliederkarte.png", () => BtnMitgliederKarte_Clicked(this, EventArgs.Empty), null),
             new AdminMenuItem("Getraenkewart", "btn_getraenkewart.png", () => BtnGetraenkewart_Clicked(this, EventArgs.Empty), null),
             new AdminMenuItem("Getraenkewart Verwaltung", "btn_getraenkewart.png", () => _mainPage.PushView(new View_Getraenkewart(_storeGetraenkeArtikel, _storeGetraenkeLieferant, _storeGetraenkeBestellungen, _storeGetraenkeRechnungen, _lagerStore, _verbrauchStore, _wartungStore)), null),
+            new AdminMenuItem("Gerätewart", "btn_geraetewart.png", () => _mainPage.PushView(new View_Geraetewart(_mainPage, _storeFahrzeug, _storeEinsatz, _storeDienst, _storeKoAtEx, _storePAGeraet, _storePAMaske, _storeFlasche, _storeLungenautomat, _storeGrundgeraet, _storeBeladung, _storeGetraenkeArtikel, _storeGetraenkeLieferant, _hub)), null),
             new AdminMenuItem("KI-Avatar", "btn_kiavatar.png", () => BtnKIAvatar_Clicked(this, EventArgs.Empty), null),
             new AdminMenuItem("Einsatzmedien", "btn_dokumenteorga.png", () => Btn_FirstGlimpseMedia_Clicked(this, EventArgs.Empty), null),
             new AdminMenuItem("Presseberichte", "btn_pressesprecher.png", () => Btn_Presse_Clicked(this, EventArgs.Empty), null),
