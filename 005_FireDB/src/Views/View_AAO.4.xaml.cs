@@ -34,7 +34,7 @@ public partial class View_AAO : ContentView
             var selected = await AaoDialogHost.Current.DisplayActionSheet("Ortswehr/Wache", "Abbrechen", null, organizations.Select(x => x.Name).ToArray());
             // The picked name is mapped back to its organization and the id must parse as an
             // integer; cancel, an unknown name or a non-numeric id ends the flow.
-            if (!int.TryParse(organizations.FirstOrDefault(x => x.Name == selected)?.Id.ToString(), out var orgId)) return;
+            if (!int.TryParse(organizations.FirstOrDefault(x => x.Name == selected)?.Id, out var orgId)) return;
             organization = orgId;
         }
         // Reached with neither target when the vehicle pick was cancelled.

@@ -85,7 +85,7 @@ public partial class View_AAO : ContentView
                 var organizations = await viewModel.GetOrganizationsAsync();
                 var selection = await AaoDialogHost.Current.DisplayActionSheet("Ortswehr", "Abbrechen", null, ["Keine", .. organizations.Select(static x => x.Name)]);
                 if (selection == "Abbrechen") return;
-                raw[field.Key] = selection == "Keine" ? null : organizations.First(x => x.Name == selection).Id.ToString();
+                raw[field.Key] = selection == "Keine" ? null : organizations.First(x => x.Name == selection).Id;
             }
             else if (field.Key is "aao_einsatzort_id")
             {
