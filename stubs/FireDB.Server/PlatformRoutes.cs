@@ -60,7 +60,8 @@ public static class PlatformRoutes
             var bytes = buffer.ToArray();
             var now = DateTimeOffset.UtcNow;
             var revision = state.BrandingAssets.TryGetValue(type, out var old) ? (long)old.Info["revision"]! + 1 : 1;
-            var info = JsonSerializer.SerializeToNode(new PlatformAssetDto(Guid.NewGuid().ToString("D"), type, file.FileName, file.ContentType, bytes.Length, 0, 0,
+            var (width, height) = ImageSize(bytes);
+            var info = JsonSerializer.SerializeToNode(new PlatformAssetDto(Guid.NewGuid().ToString("D"), type, file.FileName, file.ContentType, bytes.Length, width, height,
                 Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant(), revision, now, now,
                 ShellRoutes.DisplayName(ShellRoutes.CurrentUser(state, r)!), $"api/v1/platform/branding/assets/{Uri.EscapeDataString(type)}"), Web)!.AsObject();
             state.BrandingAssets[type] = (bytes, info);
@@ -380,6 +381,25 @@ public static class PlatformRoutes
     }
 
     /// <summary>401 without a session, 403 for a user who is no administrator, else null.</summary>
+    /// <summary>Width and height from the image's header (PNG, JPEG, WebP, the types the settings pick); 0 × 0 for anything else.</summary>
+    private static (int Width, int Height) ImageSize(byte[] b)
+    {
+        static int Be16(byte[] b, int i) => b[i] << 8 | b[i + 1];
+        static int Le24(byte[] b, int i) => b[i] | b[i + 1] << 8 | b[i + 2] << 16;
+        if (b.Length >= 24 && b[0] == 0x89 && b[1] == 'P' && b[12] == 'I' && b[13] == 'H')
+            return (Be16(b, 16) << 16 | Be16(b, 18), Be16(b, 20) << 16 | Be16(b, 22));
+        if (b.Length >= 30 && b[0] == 'R' && b[8] == 'W' && b[12] == 'V' && b[15] == 'X')
+            return (Le24(b, 24) + 1, Le24(b, 27) + 1);
+        if (b.Length >= 30 && b[0] == 'R' && b[8] == 'W' && b[12] == 'V' && b[15] == ' ')
+            return ((b[26] | b[27] << 8) & 0x3FFF, (b[28] | b[29] << 8) & 0x3FFF);
+        if (b.Length >= 25 && b[0] == 'R' && b[8] == 'W' && b[12] == 'V' && b[15] == 'L')
+            return ((Le24(b, 21) & 0x3FFF) + 1, (Le24(b, 22) >> 6 & 0x3FFF) + 1);
+        for (var i = 2; b.Length > 1 && b[0] == 0xFF && b[1] == 0xD8 && i + 9 < b.Length; i += 2 + Be16(b, i + 2))
+            if (b[i] == 0xFF && b[i + 1] is >= 0xC0 and <= 0xCF and not 0xC4 and not 0xC8 and not 0xCC)
+                return (Be16(b, i + 7), Be16(b, i + 5));
+        return (0, 0);
+    }
+
     private static IResult? Refusal(ServerState state, HttpRequest r)
         => ShellRoutes.CurrentUser(state, r) is not { } user ? Results.Unauthorized()
             : ShellRoutes.IsAdmin(state, user) ? null : Results.StatusCode(403);

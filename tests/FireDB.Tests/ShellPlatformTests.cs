@@ -63,11 +63,11 @@ public class ShellPlatformTests
     {
         await using var shell = await Shell.StartAsync();
         var logo = Path.Combine(Directory.CreateTempSubdirectory().FullName, "wappen.png");
-        File.WriteAllBytes(logo, [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
+        File.WriteAllBytes(logo, [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, (byte)'I', (byte)'H', (byte)'D', (byte)'R', 0, 0, 0, 64, 0, 0, 0, 48, 8, 6, 0, 0, 0]);   // its header: 64 × 48 px
         var page = shell.Run([.. Shell.Login(), "click Btn_SystemEinstellungen", "click Branding", "click Logo hochladen", logo]);
         for (int i = 0; i < 20 && !page.Contains("LogoMetadataLabel: wappen.png"); i++, await Task.Delay(200))   // the file is read off the UI thread
             page = shell.Run("show");
-        Assert.Contains("LogoMetadataLabel: wappen.png · image/png", page);
+        Assert.Contains("LogoMetadataLabel: wappen.png · image/png · 64 × 48 px", page);
         page = shell.Run("click Mail", "click Mailverbindung testen");
         Assert.Contains("MailTestStateLabel: Letzter Test", page);
         Assert.Contains("SMTP-Server und -Port sind nicht hinterlegt.", page);
