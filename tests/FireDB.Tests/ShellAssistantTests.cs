@@ -167,6 +167,7 @@ public class ShellAssistantTests
         page = setting.Run("click btn_back", "click KI-Avatar", "type EditorKnowledgeQuery Wer prüft die Atemschutzgeräte?", "click BtnRunKnowledgeQuery");
         Assert.Contains("Atemschutzgeräte prüft der Gerätewart monatlich.", page);
         Assert.Contains("Dokument: Dienstanweisung.txt", page);
+        Assert.Matches(@"List CvKnowledgeHits: 2 items\s+\[0\]\s+Label: Dienstanweisung\.txt\s+Label: \w+\s+Label: Score: 2\s+Label: Atemschutzgeräte prüft der Gerätewart monatlich\.", page);   // each hit through its template
         Assert.Contains("Bitte eine Frage eingeben.", setting.Run("type EditorKnowledgeQuery  ", "click BtnRunKnowledgeQuery"));
     }
 
