@@ -29,7 +29,7 @@ public static class CommunicationRoutes
             var body = form is null ? await Json.ReadObjectAsync(r) : JsonNode.Parse(form["message"].ToString()) as JsonObject ?? new JsonObject();
             var sender = ShellRoutes.CurrentUser(state, r);
             var text = Json.Text(body["bodyText"])?.Trim();
-            if (sender is null) return Results.Unauthorized();
+            if (sender is null && !IncidentCommandRoutes.IsDevice(state, r)) return Results.Unauthorized();   // a user, or a FireBuddy device by its header
             if (string.IsNullOrEmpty(text)) return Results.Json(new { detail = "Nachrichtentext fehlt." }, statusCode: 422);
             var recipients = new List<string>();
             lock (state.Gate)

@@ -7,7 +7,7 @@
 // radio channel, order and the bound vehicles assigned to them (the other bound vehicles are
 // unassigned), saved against the version it was read in; members searched as section leaders.
 // Messaging between this FELIS instance (registered by its instance header) and the FireBuddy
-// devices assigned to vehicles: participants, the messages kept with their recipients' states
+// devices assigned to vehicles (a device sends by its device header): participants, the messages kept with their recipients' states
 // (displayed, acknowledged, with reply) and photo attachments.
 using System.Text.Json.Nodes;
 
@@ -260,11 +260,11 @@ public static class IncidentCommandRoutes
     {
         lock (state.Gate)
         {
-            var sender = Instance(state, r);
+            var sender = Instance(state, r) ?? Device(state, r);
             var participants = Participants(state);
             var id = Json.Text(message["messageId"])!;
             message["senderParticipantId"] = Json.Text(sender?["participantId"]) ?? "user:" + Json.Text(message["senderUserId"]);
-            message["senderType"] = sender is null ? "fireDBDesktop" : "felis";
+            message["senderType"] = sender is null ? "fireDBDesktop" : Json.Text(sender["participantType"]) ?? "felis";
             message["senderDisplayName"] = Json.Text(sender?["displayName"]);
             message["recipients"] = new JsonArray([.. (message["recipientIds"]?.AsArray().Select(Json.Text) ?? []).Select(p => participants.FirstOrDefault(x => Json.Text(x["participantId"]) == p))
                 .OfType<JsonObject>().Select(p => new JsonObject
@@ -291,6 +291,12 @@ public static class IncidentCommandRoutes
 
     private static JsonObject? Instance(ServerState state, HttpRequest r) =>
         state.Collection(Instances).FirstOrDefault(i => Json.Text(i["instanceId"]) == r.Headers["X-FELIS-Instance-Id"].ToString());
+
+    /// <summary>A FireBuddy device assigned to a vehicle sends by its X-FireBuddy-Device-Id header, in place of a user's token.</summary>
+    public static bool IsDevice(ServerState state, HttpRequest r) { lock (state.Gate) return Device(state, r) is not null; }
+
+    private static JsonObject? Device(ServerState state, HttpRequest r) =>
+        Participants(state).FirstOrDefault(p => Json.Text(p["participantId"]) == "firebuddy:" + r.Headers["X-FireBuddy-Device-Id"].ToString());
 
     private static JsonObject? Message(ServerState state, string id) => state.Collection(Messages).FirstOrDefault(m => Json.Text(m["messageId"]) == id);
 

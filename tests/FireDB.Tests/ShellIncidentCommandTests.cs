@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using FireDB.Server;
 using Xunit;
@@ -254,18 +255,16 @@ public class ShellIncidentCommandTests
 
         Assert.Equal("lage.jpg|4", $"{sent[1]["attachments"]![0]!["originalFilename"]}|{sent[1]["attachments"]![0]!["sizeBytes"]}");
         var felis = (string)sent[0]["senderParticipantId"]!;
-        lock (shell.Server.State.Gate) shell.Server.State.Collection("platform/messages").Add(new JsonObject
-        {
-            ["messageId"] = "m-in", ["einsatznummer"] = "E-1", ["bodyText"] = "Brauchen Wasser", ["senderParticipantId"] = "firebuddy:FB-1", ["senderType"] = "fireBuddy",
-            ["senderDisplayName"] = "1-46-1 (FB-1)", ["createdAtUtc"] = DateTimeOffset.UtcNow.AddMinutes(1),
-            ["recipients"] = new JsonArray(new JsonObject { ["recipientId"] = "r1", ["messageId"] = "m-in", ["recipientParticipantId"] = felis, ["recipientType"] = "felis", ["deliveryStatus"] = "displayed" }),
-        });
-        page = shell.Run("click Aktualisieren");
-        Assert.Contains("Label: Brauchen Wasser", page);
-        shell.Run("select List 0", "Verstanden und Antworten", "Komme sofort");
+        using var fireBuddy = new HttpClient { BaseAddress = new Uri(Shell.ServerAddress) };   // the FireBuddy device FB-1 answers FELIS
+        fireBuddy.DefaultRequestHeaders.Add("X-FireBuddy-Device-Id", "FB-1");
+        (await fireBuddy.PostAsJsonAsync("api/v1/platform/messaging/messages", new { einsatznummer = "E-1", bodyText = "Brauchen Wasser", recipientIds = new[] { felis } })).EnsureSuccessStatusCode();
+        page = shell.Run("click Aktualisieren");   // unread: it opens by itself
+        Assert.Contains("== ALERT: Neue Nachricht\n  1-46-1 (FB-1)", page);
+        Assert.Contains("Brauchen Wasser", page);
+        Assert.Contains("Label: Brauchen Wasser", shell.Run("Weiter", "Verstanden und Antworten", "Komme sofort"));
         lock (shell.Server.State.Gate)
         {
-            var receipt = shell.Server.State.Collection("platform/messages").Single(m => (string?)m["messageId"] == "m-in")["recipients"]![0]!;
+            var receipt = shell.Server.State.Collection("platform/messages").Single(m => (string?)m["bodyText"] == "Brauchen Wasser")["recipients"]![0]!;
             Assert.Equal("acknowledgedWithReply|Komme sofort", $"{receipt["deliveryStatus"]}|{receipt["replyText"]}");
         }
     }
