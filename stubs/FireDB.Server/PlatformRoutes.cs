@@ -1,4 +1,4 @@
-// Stand-in for the FireDB server: platform settings, branding assets, organisation, device code, connection
+// Stand-in for the FireDB server: platform settings, branding assets (the image's size read from its header), organisation, device code, connection
 // tests, remote operations' hosts and the licence routes (api/v1/platform). The licence routes always
 // refuse: an installed licence is never valid.
 using System.Security.Cryptography;
