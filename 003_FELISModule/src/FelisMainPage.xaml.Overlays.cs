@@ -385,7 +385,8 @@ public partial class FelisMainPage
 
     private async void BtnLoadOverlays_Clicked(object? sender, EventArgs e)
     {
-        await LoadAndApplyOverlaysAsync(applyToSmallToo: true);
+        // The user's load reads the overlays again, also when they were loaded for this Einsatz.
+        await LoadAndApplyOverlaysAsync(applyToSmallToo: true, forceReload: true);
     }
 
     private async void BtnSaveOverlays_Clicked(object? sender, EventArgs e)

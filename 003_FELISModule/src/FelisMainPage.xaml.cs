@@ -533,7 +533,7 @@ public partial class FelisMainPage : ContentPage
             var einsatznummer = (_vm.Einsatznummer ?? "").Trim();
             if (einsatznummer.Length == 0)
             {
-                await SafeDisplayAlertAsync("Export", "Kein Einsatz geÃ¶ffnet.", "OK");
+                await SafeDisplayAlertAsync("Export", "Kein Einsatz geöffnet.", "OK");
                 return;
             }
 
@@ -541,12 +541,14 @@ public partial class FelisMainPage : ContentPage
             if (_vm.IsMapOverlayVisible)
                 await SaveOverlaysFromBigMapAsync();
 
-            // The inner catch reports a render failure with its own text. The outer catch covers
-            // failures of the save and the check.
+            // The inner catch reports a render failure with its own text, a false (no map stored)
+            // its own line. The outer catch covers failures of the save and the check.
             try
             {
-                await _mapStore.TriggerSnapshotRenderAsync(einsatznummer);
-                await SafeDisplayAlertAsync("Export", "Snapshot wurde serverseitig erzeugt (aktueller Stand der gespeicherten Overlays).", "OK");
+                if (await _mapStore.TriggerSnapshotRenderAsync(einsatznummer))
+                    await SafeDisplayAlertAsync("Export", "Snapshot wurde serverseitig erzeugt (aktueller Stand der gespeicherten Overlays).", "OK");
+                else
+                    await SafeDisplayAlertAsync("Export", "Snapshot-Render fehlgeschlagen: keine Karte hinterlegt.", "OK");
             }
             catch (Exception ex)
             {
@@ -566,7 +568,7 @@ public partial class FelisMainPage : ContentPage
             var einsatznummer = (_vm.Einsatznummer ?? "").Trim();
             if (einsatznummer.Length == 0)
             {
-                await SafeDisplayAlertAsync("Beratung", "Kein Einsatz geÃ¶ffnet.", "OK");
+                await SafeDisplayAlertAsync("Beratung", "Kein Einsatz geöffnet.", "OK");
                 return;
             }
 

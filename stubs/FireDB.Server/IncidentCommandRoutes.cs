@@ -8,7 +8,12 @@
 // unassigned), saved against the version it was read in; members searched as section leaders.
 // Messaging between this FELIS instance (registered by its instance header) and the FireBuddy
 // devices assigned to vehicles: participants, the messages kept with their recipients' states
-// (displayed, acknowledged, with reply) and photo attachments.
+// (displayed, acknowledged, with reply) and photo attachments. The tactical map: the incident's
+// position (stored with its record or its row, else where its first geotagged recording was taken; no
+// geocoder is rebuilt, so an address alone is not found), its overlays kept by the PUT, the map page
+// the WebViews load (static/einsatz_map.html, copied beside the server), the DV 102 catalog of the
+// stored tactical signs with their uploaded PNG (fahrzeug_id empty: a mission sign); the snapshot
+// render is a renderer, not rebuilt here, so it is refused with its reason.
 using System.Text.Json.Nodes;
 
 namespace FireDB.Server;
@@ -22,6 +27,7 @@ public static class IncidentCommandRoutes
     {
         MapSections(api, state);
         MapMessaging(api, state);
+        MapTacticalMap(api, state);
         api.MapPost("/felis/einsatz/get_or_create", async (HttpRequest r) =>
         {
             var body = await Json.ReadObjectAsync(r);
@@ -153,6 +159,90 @@ public static class IncidentCommandRoutes
             }
         });
     }
+
+    private const string SignPngs = "taktikzeichen/png";
+
+    private static void MapTacticalMap(IEndpointRouteBuilder api, ServerState state)
+    {
+        api.MapGet("/static/einsatz_map.html", () => Results.File(Path.Combine(AppContext.BaseDirectory, "static", "einsatz_map.html"), "text/html; charset=utf-8"));
+        api.MapGet("/felis/einsatz/{nummer}/map", (string nummer) =>
+        {
+            lock (state.Gate)
+            {
+                if (Record(state, nummer) is not { } record) return NotFound(nummer);
+                var address = string.Join(", ", new[] { Json.Text(record["felis_einsatzstrasse"]), $"{Json.Text(record["einsatzpostleitzahl"])} {Json.Text(record["einsatzort"])}".Trim() }.Where(t => !string.IsNullOrWhiteSpace(t)));
+                var stored = new[] { record }.Concat(state.Collection("einsatz").Where(e => Json.Text(e["einsatznummer"]) == nummer))
+                    .Concat(state.Collection("api/v1/mobile/media").Where(m => Json.Text(m["einsatznummer"]) == nummer))
+                    .Select(o => (Lat: Coordinate(o, "lat", "latitude"), Lon: Coordinate(o, "lon", "longitude"))).FirstOrDefault(p => p.Lat is not null && p.Lon is not null);
+                return Results.Json(new JsonObject
+                {
+                    ["found"] = stored.Lat is not null, ["lat"] = stored.Lat ?? 0, ["lon"] = stored.Lon ?? 0, ["display_name"] = stored.Lat is null ? null : $"{nummer} {address}".Trim(),
+                    ["address_query"] = address, ["reason"] = stored.Lat is null ? "Zum Einsatz ist keine Position gespeichert." : null,
+                });
+            }
+        });
+        api.MapGet("/felis/einsatz/{nummer}/map_overlays", (string nummer) => { lock (state.Gate) return Record(state, nummer) is { } o ? Results.Json(Overlays(o)) : NotFound(nummer); });
+        api.MapPut("/felis/einsatz/{nummer}/map_overlays", async (string nummer, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                if (Record(state, nummer) is not { } record) return NotFound(nummer);
+                record["map_overlays"] = body["overlays"]?.DeepClone() ?? new JsonArray();
+                return Results.Json(Overlays(record));
+            }
+        });
+        api.MapPost("/felis/einsatz/{nummer}/map_snapshot/render", (string nummer) =>
+        {
+            lock (state.Gate)
+                return Record(state, nummer) is null ? NotFound(nummer)
+                    : Results.Json(new JsonObject { ["detail"] = "Kein Karten-Renderer auf diesem Server: das Lagebild wird nicht erzeugt." }, statusCode: 503);
+        });
+
+        var signs = Collections.Info("taktikzeichen");
+        // A sign's update keeps its png_url (its DTO does not carry it); the constrained id takes this route before the plain collection's replacing PUT.
+        api.MapPut("/taktikzeichen/{id:guid}", async (string id, HttpRequest r) => Collections.Update(state, signs, id, await Json.ReadObjectAsync(r), replace: false));
+        api.MapGet("/taktikzeichen/dv102/catalog", () =>
+        {
+            lock (state.Gate)
+                return Results.Json(state.Collection(signs.Route).Where(z => Json.Text(z["png_url"]) is not null).Select(z => new JsonObject
+                {
+                    ["icon_key"] = Json.Text(z["png_url"]), ["taktik_zeichen_id"] = Json.Text(z["taktik_zeichen_id"]), ["name"] = Json.Text(z["name"]),
+                    ["fahrzeug_id"] = Json.Text(z["fahrzeug_id"]) ?? "", ["png_url"] = Json.Text(z["png_url"]),
+                }).ToList());
+        });
+        // The sign's PNG (multipart "file", optionally "fahrzeug_id" binding the sign to that vehicle): the bytes kept, served under its png_url.
+        api.MapPost("/taktikzeichen/{id}/upload_png", async (string id, HttpRequest r) =>
+        {
+            if (Collections.Find(state, signs, id) is null) return Results.NotFound();
+            var form = await r.ReadFormAsync();
+            if (form.Files["file"] is not { } file) return Results.BadRequest();
+            using var content = new MemoryStream();
+            await file.CopyToAsync(content);
+            lock (state.Gate)
+            {
+                state.Collection(SignPngs).RemoveAll(p => Json.Text(p["taktik_zeichen_id"]) == id);
+                state.Collection(SignPngs).Add(new JsonObject { ["taktik_zeichen_id"] = id, ["content"] = Convert.ToBase64String(content.ToArray()) });
+            }
+            var change = new JsonObject { ["png_url"] = $"/static/taktikzeichen/{id}.png" };
+            if (!string.IsNullOrWhiteSpace(form["fahrzeug_id"])) change["fahrzeug_id"] = form["fahrzeug_id"].ToString();
+            return Collections.Update(state, signs, id, change, replace: false);
+        });
+        api.MapGet("/static/taktikzeichen/{id}.png", (string id) =>
+        {
+            lock (state.Gate)
+                return state.Collection(SignPngs).FirstOrDefault(p => Json.Text(p["taktik_zeichen_id"]) == id) is { } png
+                    ? Results.File(Convert.FromBase64String(Json.Text(png["content"])!), "image/png") : Results.NotFound();
+        });
+    }
+
+    private static JsonObject Overlays(JsonObject record) => new()
+    {
+        ["einsatznummer"] = Json.Text(record["einsatznummer"]), ["overlays"] = record["map_overlays"]?.DeepClone() ?? new JsonArray(),
+    };
+
+    private static double? Coordinate(JsonObject o, string name, string longName) =>
+        double.TryParse(Json.Text(o[name]) ?? Json.Text(o[longName]), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) ? v : null;
 
     private const string Boards = "felis/sections";
 

@@ -7,8 +7,8 @@ namespace FireDB.Tests;
 /// <summary>The incident-command module (FELIS), opened by the logo on the start page's incident card.</summary>
 public class ShellIncidentCommandTests
 {
-    /// <summary>Starts with two incidents and two vehicles on the server, logs in and opens FELIS.</summary>
-    private static async Task<Shell> OpenFelisAsync()
+    /// <summary>Starts with two incidents, two vehicles and the given tactical signs on the server, logs in and opens FELIS.</summary>
+    private static async Task<Shell> OpenFelisAsync(params JsonObject[] signs)
     {
         var shell = await Shell.StartAsync();
         foreach (var (nummer, art, tag) in new[] { ("E-1", "Brand", "2026-12-13"), ("E-2", "THL", "2026-12-12") })
@@ -21,6 +21,7 @@ public class ShellIncidentCommandTests
             {
                 ["fahrzeug_id"] = id, ["fahrzeug_typ"] = typ, ["fahrzeug_kennung"] = kennung, ["fahrzeug_aktiv"] = true,
             });
+        Add(shell, "taktikzeichen", signs);
         shell.Run([.. Shell.Login(), "click felis_logo_final.png"]);
         return shell;
     }
@@ -268,6 +269,27 @@ public class ShellIncidentCommandTests
             var receipt = shell.Server.State.Collection("platform/messages").Single(m => (string?)m["messageId"] == "m-in")["recipients"]![0]!;
             Assert.Equal("acknowledgedWithReply|Komme sofort", $"{receipt["deliveryStatus"]}|{receipt["replyText"]}");
         }
+    }
+
+    // Tactical map: the DV 102 tools are the stored signs with their PNG and no vehicle; the incident's
+    // stored overlays are loaded and cleared; the snapshot is refused with no incident open, then by the
+    // server (no renderer here), each with its reason.
+    [Fact]
+    public async Task TacticalMapListsTheSignsLoadsAndClearsOverlaysAndShowsTheRefusedSnapshot()
+    {
+        await using var shell = await OpenFelisAsync(new JsonObject { ["name"] = "Gruppe FW", ["png_url"] = "/static/taktikzeichen/g.png" }, new JsonObject { ["name"] = "Ohne Bild" },
+            new JsonObject { ["name"] = "HLF 1", ["png_url"] = "/static/taktikzeichen/h.png", ["fahrzeug_id"] = "f1" });
+        Assert.Contains("Kein Einsatz geöffnet.", shell.Run("click Snapshot"));
+        shell.Run("OK", "select CvEinsaetze 0");
+        lock (shell.Server.State.Gate)
+            shell.Server.State.Collection("felis/einsatz").Single(o => (string?)o["einsatznummer"] == "E-1")["map_overlays"] = new JsonArray(
+                new JsonObject { ["id"] = "o1", ["kind"] = "icon", ["lat"] = 52.52, ["lon"] = 13.40, ["iconKey"] = "/static/taktikzeichen/g.png" },
+                new JsonObject { ["id"] = "o2", ["kind"] = "text", ["lat"] = 52.53, ["lon"] = 13.41, ["text"] = "Wasser" });
+        Assert.Contains("List CvMapTools: 1 items\n  [0]\n    Label: Gruppe FW\n", shell.Run("click Karte öffnen", "click DV 102"));
+        Assert.Contains("Label LblOverlayStatus: Overlays geladen 2", shell.Run("click Overlays laden"));
+        Assert.Contains("Label LblOverlayStatus: Overlays gelöscht", shell.Run("click Overlays löschen"));
+        Assert.Empty(Record(shell, "E-1")["map_overlays"]!.AsArray());
+        Assert.Contains("Snapshot-Render fehlgeschlagen: 503 ServiceUnavailable: Kein Karten-Renderer auf diesem Server", shell.Run("click Snapshot"));
     }
 
     /// <summary>The file the view fetched last into the app's cache (the host's cache folder stays the first test's).</summary>
