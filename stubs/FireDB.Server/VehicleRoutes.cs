@@ -21,7 +21,7 @@ public static class VehicleRoutes
         api.MapPut("/fahrzeug/{id}/organization", async (string id, HttpRequest r) =>
             Collections.Update(state, fahrzeug, id, new JsonObject { ["ortswehr_id"] = (await Json.ReadObjectAsync(r))["ortswehr_id"]?.DeepClone() }, replace: false));
 
-        // Image slots 1 to 3: the status, an upload (multipart field "file") and a delete.
+        // Image slots 1 to 3: the status, an image, an upload (multipart field "file") and a delete.
         api.MapGet("/fahrzeug/{id}/bilder", (string id) =>
         {
             var status = new JsonObject();
@@ -33,6 +33,9 @@ public static class VehicleRoutes
             }
             return Results.Json(status);
         });
+        api.MapGet("/fahrzeug/{id}/bilder/{slot:int}", (string id, int slot) =>
+            Find(state, Bilder, b => Json.Text(b["fahrzeug_id"]) == id && Json.Text(b["slot"]) == slot.ToString()) is { } bild
+                ? Results.File(Convert.FromBase64String(Json.Text(bild["content"])!), Json.Text(bild["content_type"]) ?? "application/octet-stream") : Results.NotFound());
         api.MapPost("/fahrzeug/{id}/bilder/{slot:int}", async (string id, int slot, HttpRequest r) =>
         {
             if (Collections.Find(state, fahrzeug, id) is null || slot is < 1 or > 3) return Results.NotFound();

@@ -207,17 +207,18 @@ public class ShellVehiclesTests
         shell.Run([.. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK", "click btn_back", "click Taktik-Zeichen Editor"]);
         Assert.Contains("Bitte einen Namen eingeben.", shell.Run("click BtnSave"));
 
-        var page = shell.Run("OK", "type EntName HLF 1", "type EntZusatztext 1-46-1", "pick PkFahrzeug HLF20  1-46-1", "click BtnSave");
+        var page = shell.Run("OK", "type EntName HLF 1", "type EntZusatztext 1-46-1", "pick PkFahrzeug HLF20  1-46-1", "pick PkGrundzeichen Fahrzeug", "pick PkOrganisation Feuerwehr", "click BtnSave");
         Assert.Contains("Gespeichert.", page);
         page = shell.Run("OK", "click BtnNeu", "type EntName ELW", "click BtnSave", "OK");
         Assert.Contains("List CvSaved: 2 items", page);
         var hlf = Held(shell, "taktikzeichen").Single(z => Json.Text(z["name"]) == "HLF 1");
         Assert.Equal(Json.Text(Held(shell, "fahrzeug").Single()["fahrzeug_id"]), Json.Text(hlf["fahrzeug_id"]));
-        Assert.Contains("\"zusatztext\":\"1-46-1\"", Json.Text(hlf["state_json"]));
+        Assert.Contains("\"zusatztext\":\"1-46-1\",\"grundzeichen\":\"fahrzeug\",\"organisation\":\"feuerwehr\"", Json.Text(hlf["state_json"]));
 
         page = shell.Run("select CvSaved 0", "Öffnen");
         Assert.Contains("Entry EntName: \"HLF 1\"", page);
         Assert.Contains("Picker PkFahrzeug: HLF20  1-46-1", page);
+        Assert.Contains("Picker PkGrundzeichen: Fahrzeug  items: Taktische Formation | Befehlsstelle | Fahrzeug", page);
         page = shell.Run("select CvSaved 1", "Löschen", "yes");
         Assert.Contains("List CvSaved: 1 items", page);
         Assert.Equal("HLF 1", Json.Text(Held(shell, "taktikzeichen").Single()["name"]));
@@ -274,6 +275,7 @@ public class ShellVehiclesTests
         var page = shell.Run("OK", "click Upload#2", Path.Combine(folder, "heck.jpg"), "OK");
         Assert.Contains("Label: Vorhanden", page);
         Assert.Equal(["front.png", "heck.jpg"], Held(shell, "fahrzeug-bilder").Select(b => Json.Text(b["file_name"])));
+        Assert.Equal("heck.jpg", await new HttpClient().GetStringAsync($"{Shell.ServerAddress}fahrzeug/{Json.Text(Held(shell, "fahrzeug").Single()["fahrzeug_id"])}/bilder/2"));
 
         page = shell.Run("click Löschen#1", "Ja");
         Assert.Contains("Label: Nicht vorhanden", page);
