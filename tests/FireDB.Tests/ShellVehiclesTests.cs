@@ -204,10 +204,12 @@ public class ShellVehiclesTests
     public async Task TacticalSignsAreMadeSavedOpenedAndDeleted()
     {
         await using var shell = await OpenVehiclesAsync();
-        shell.Run([.. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK", "click btn_back", "click Taktik-Zeichen Editor"]);
-        Assert.Contains("Bitte einen Namen eingeben.", shell.Run("click BtnSave"));
+        var page = shell.Run([.. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK", "click btn_back", "click Taktik-Zeichen Editor"]);
+        // The preview's page reports no navigation here: its load gives up after 8 s with an alert, answered first.
+        for (var until = DateTime.UtcNow.AddSeconds(20); !page.Contains("Preview-Fehler") && DateTime.UtcNow < until; Thread.Sleep(300)) page = shell.Host.Show();
+        Assert.Contains("Bitte einen Namen eingeben.", shell.Run("OK", "click BtnSave"));
 
-        var page = shell.Run("OK", "type EntName HLF 1", "type EntZusatztext 1-46-1", "pick PkFahrzeug HLF20  1-46-1", "pick PkGrundzeichen Fahrzeug", "pick PkOrganisation Feuerwehr", "click BtnSave");
+        page = shell.Run("OK", "type EntName HLF 1", "type EntZusatztext 1-46-1", "pick PkFahrzeug HLF20  1-46-1", "pick PkGrundzeichen Fahrzeug", "pick PkOrganisation Feuerwehr", "click BtnSave");
         Assert.Contains("Gespeichert.", page);
         page = shell.Run("OK", "click BtnNeu", "type EntName ELW", "click BtnSave", "OK");
         Assert.Contains("List CvSaved: 2 items", page);
