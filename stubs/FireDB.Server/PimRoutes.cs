@@ -1,7 +1,7 @@
 // Stand-in for the FireDB server: what the procurement & inventory window (002) reads and runs: the
 // inventory lists as pages (articles, assets, stocks: search, filters, sort, offset/limit), the
-// category tree built from the flat categories, the user's open tasks and the personal procurement
-// dashboard (the cases those tasks name); the procurement resources (listed, searched, read), their
+// category tree built from the flat categories, the user's open tasks (an approval task while a resource
+// waits for its approval) and the personal procurement dashboard (the cases those tasks name); the procurement resources (listed, searched, read), their
 // workflow actions checked against the row version, the requirement editor's operational routes,
 // cases, specifications, orders and suppliers, the case's process computed from what names it, the
 // document workspace (upload, content, review and approval) and the guided regulatory rule builder.
@@ -467,12 +467,32 @@ public static class PimRoutes
                 return Results.Json(new { reasonCode = "invalid_state" }, statusCode: 409);
             if (refuse?.Invoke(o) is { } refusal)
                 return Results.Json(new { reasonCode = refusal }, statusCode: 409);
+            var status = Json.Text(o["status"]);
             change(o);
+            if (Json.Text(o["status"]) != status) Tasks(state, o);
             o["rowVersion"] = (o["rowVersion"]?.GetValue<int>() ?? 0) + 1;
             o["updatedAt"] = DateTimeOffset.UtcNow;
             Event(state, o, eventType ?? (from is null ? "Updated" : Json.Text(o["status"])!), Json.Text(body["reason"]));
             return Results.Json(o.DeepClone());
         }
+    }
+
+    /// <summary>
+    /// The tasks of a resource whose status moved: its open task is done; where it now waits for an approval
+    /// (Submitted, PendingApproval) an open approval task names it, for its chosen approval role (else for everyone).
+    /// </summary>
+    private static void Tasks(ServerState state, JsonObject o)
+    {
+        var tasks = state.Collection("api/v1/tasks");
+        foreach (var done in tasks.Where(t => Json.Text(t["resourceId"]) == Json.Text(o["resourceId"]) && Json.Text(t["state"]) == "Open")) done["state"] = "Completed";
+        if (Json.Text(o["status"]) is not ("Submitted" or "PendingApproval")) return;
+        tasks.Add(new JsonObject
+        {
+            ["taskId"] = Guid.NewGuid().ToString("D"), ["taskType"] = "approval", ["title"] = $"Freigabe: {Json.Text(o["number"])} · {Json.Text(o["title"])}", ["summary"] = o["number"]?.DeepClone(),
+            ["module"] = "procurement", ["resourceKind"] = o["resourceKind"]?.DeepClone(), ["resourceId"] = o["resourceId"]?.DeepClone(), ["actionKey"] = "approve",
+            ["requiredRoleId"] = Json.Text(o["fields"]?["approvalRoleId"]) ?? "", ["requiredRoleDisplayName"] = "Freigabe", ["priority"] = 1, ["becameActionableAt"] = DateTimeOffset.UtcNow, ["state"] = "Open",
+            ["navigation"] = new JsonObject { ["resourceKind"] = o["resourceKind"]?.DeepClone(), ["resourceId"] = o["resourceId"]?.DeepClone(), ["actionContext"] = "approve" },
+        });
     }
 
     /// <summary>The event type the history view names for a kind's creation, change or new status (others as they are).</summary>

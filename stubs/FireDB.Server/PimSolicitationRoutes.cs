@@ -5,7 +5,7 @@
 // its participants with their dispatch and bids, the request's mail text. The draft is edited (title, description, deadline,
 // contact, the formal tender's values) by row version, participants are added, it is issued once it
 // is ready, dispatch and publication are recorded, a new version reopens it, and bids arrive as
-// sealed bids of a distributed participant up to the deadline. An award of a solicitation is
+// sealed bids of a distributed participant up to the deadline; its first bid makes its draft award. An award of a solicitation is
 // submitted, approved and issued only after the deadline and with a bid received.
 using System.Text.Json.Nodes;
 
@@ -164,6 +164,11 @@ public static class PimSolicitationRoutes
                         ["external_reference"] = body["externalReference"]?.DeepClone(), ["document_id"] = body["documentId"]?.DeepClone(), ["currency_code"] = body["currencyCode"]?.DeepClone(), ["gross_total"] = body["grossTotal"]?.DeepClone(),
                     },
                 });
+                if (!state.Collection($"{Procurement}/awards").Any(a => Json.Text(a["fields"]?["solicitation_id"]) == Json.Text(s["resourceId"])))
+                    PimRoutes.New(state, "awards", "ZS", JsonValue.Create("Zuschlag " + Json.Text(s["title"])), Guid.TryParse(Json.Text(s["legalEntityId"]), out var legal) ? legal : null, new JsonObject
+                    {
+                        ["solicitation_id"] = s["resourceId"]?.DeepClone(), ["caseId"] = f["caseId"]?.DeepClone(), ["solicitation_number"] = s["number"]?.DeepClone(), ["case_number"] = c?["number"]?.DeepClone(),
+                    });
                 return null;
             });
             return bid is null ? result : Results.Json(new JsonObject { ["bidId"] = bid["resourceId"]?.DeepClone(), ["number"] = bid["number"]?.DeepClone() });

@@ -1,4 +1,4 @@
-// Stand-in for the FireDB server: its in-memory data (collections of JSON objects, sessions,
+// Stand-in for the FireDB server: its in-memory data (collections of JSON objects with the master data loaded at start, sessions,
 // messages, received mails, branding assets) and the settings it starts from.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
@@ -6,7 +6,7 @@ using System.Text.Json.Nodes;
 namespace FireDB.Server;
 
 /// <summary>
-/// What the server starts with: a first admin user and the device code, nothing else.
+/// What the server starts with: a first admin user and the device code; its master data come from masterdata.json (ServerState).
 /// </summary>
 public sealed record ServerSettings(string? AdminUser, string? AdminPassword, string? AdminRfid, string? DeviceCode)
 {
@@ -35,6 +35,10 @@ public sealed class ServerState
                 ["role"] = "Admin",
                 ["RFID_UID"] = settings.AdminRfid?.ToUpperInvariant(),
             };
+        // The master data an administrator keeps and the app only reads (legal entities, rule types, inventory
+        // categories, owners, locations, articles, stock positions): masterdata.json beside the server, collection route → its records.
+        foreach (var (route, records) in JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "masterdata.json")))!.AsObject())
+            Collection(route).AddRange(records!.AsArray().Select(r => (JsonObject)r!.DeepClone()));
     }
 
     public ServerSettings Settings { get; }

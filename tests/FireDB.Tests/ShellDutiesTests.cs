@@ -320,9 +320,7 @@ public class ShellDutiesTests
     public async Task OrderTemplatesOfALegalEntityAreUploadedAndTheNewestIsActive()
     {
         await using var shell = await Shell.StartAsync();
-        var entity = Guid.NewGuid().ToString("D");
-        shell.Server.State.Collection("api/v1/procurement/legal-entities").AddRange([
-            new JsonObject { ["id"] = entity, ["name"] = "Stadt Nord" }, new JsonObject { ["id"] = Guid.NewGuid().ToString("D"), ["name"] = "Stadt Süd" }]);
+        var entity = Json.Text(shell.Server.State.Collection("api/v1/procurement/legal-entities")[0]["id"]);
         var folder = Directory.CreateTempSubdirectory().FullName;
         var (fake, docx) = (Path.Combine(folder, "falsch.docx"), Path.Combine(folder, "bestellung.docx"));
         File.WriteAllText(fake, "kein zip");

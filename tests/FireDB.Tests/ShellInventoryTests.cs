@@ -15,21 +15,9 @@ public class ShellInventoryTests
 
     private static readonly string Lager = Guid.NewGuid().ToString("D"), Regal = Guid.NewGuid().ToString("D"), Halle = Guid.NewGuid().ToString("D");
 
-    /// <summary>Two individually kept articles of a category with a metadata section, an owner, two stations and three locations (Regal inside Lager).</summary>
+    /// <summary>Two stations and three locations (Regal inside Lager) beside the master data (the articles Wärmebildkamera and Akku-Lampe of Geräte with its metadata section, the one owner Stadt Nord).</summary>
     private static void Seed(Shell shell)
     {
-        var category = Guid.NewGuid().ToString("D");
-        Stored(shell, "categories").Add(new()
-        {
-            ["categoryId"] = category, ["name"] = "Geräte", ["metadataSections"] = JsonNode.Parse("""
-                [{"sectionKey": "technik", "label": "Technik", "schemaVersion": 1, "repeatable": false, "fields": [
-                  {"key": "hersteller", "label": "Hersteller", "type": "Text", "required": true},
-                  {"key": "gewicht", "label": "Gewicht", "type": "Decimal", "required": false, "unit": "kg"}]}]
-                """),
-        });
-        foreach (var (name, number) in new[] { ("Wärmebildkamera", "A-100"), ("Akku-Lampe", "A-200") })
-            Stored(shell, "articles").Add(new() { ["articleId"] = Guid.NewGuid().ToString("D"), ["articleNumber"] = number, ["name"] = name, ["categoryId"] = category, ["categoryName"] = "Geräte", ["assetMode"] = "IndividualAsset", ["archived"] = false });
-        Stored(shell, "owners").Add(new() { ["legalEntityId"] = Guid.NewGuid().ToString("D"), ["displayName"] = "Gemeinde Nord" });
         shell.Server.State.Collection("ortswehr").AddRange([new() { ["ortswehr_id"] = "1", ["ortswehr_name"] = "Mitte" }, new() { ["ortswehr_id"] = "2", ["ortswehr_name"] = "Süd" }]);
         foreach (var (id, parent, name) in new[] { (Lager, null, "Lager"), (Regal, Lager, "Regal 1"), (Halle, null, "Halle") })
             Stored(shell, "locations").Add(new() { ["locationId"] = id, ["parentLocationId"] = parent, ["code"] = name, ["name"] = name, ["locationType"] = "Raum" });
@@ -48,10 +36,10 @@ public class ShellInventoryTests
     {
         await using var shell = await OpenInventoryAsync();
         Seed(shell);
-        var page = shell.Run(["click Assets öffnen", .. CreateAsset("Wärmebildkamera", "Gemeinde Nord", "Halle"), "click Artikelliste", "type Artikel oder Kategorie suchen Wärme", "click Artikel auswählen"]);
+        var page = shell.Run(["click Assets öffnen", .. CreateAsset("Wärmebildkamera", "Stadt Nord", "Halle"), "click Artikelliste", "type Artikel oder Kategorie suchen Wärme", "click Artikel auswählen"]);
         Assert.DoesNotContain("Akku-Lampe", page);
         page = shell.Run("click A-100");
-        Assert.Contains("Label: Assets: 1 | Stockpositionen: 0 | Bestand: 0 \n", page);
+        Assert.Contains("Label: Assets: 1 | Stockpositionen: 0 | Bestand: 0 Stück\n", page);
         page = shell.Run("click Standorte");
         Assert.DoesNotContain("Regal 1", page);
         Assert.Contains("Button: Regal 1 (Raum)", shell.Run("click ▸ Lager (Raum)"));
@@ -64,7 +52,7 @@ public class ShellInventoryTests
     {
         await using var shell = await OpenInventoryAsync();
         Seed(shell);
-        var page = shell.Run(["click Assets öffnen", .. CreateAsset("Wärmebildkamera", "Gemeinde Nord", "Lager / Regal 1", "SN-1"), "click InventoryTab_Zuordnung", "click Eigentümer ändern"]);
+        var page = shell.Run(["click Assets öffnen", .. CreateAsset("Wärmebildkamera", "Stadt Nord", "Lager / Regal 1", "SN-1"), "click InventoryTab_Zuordnung", "click Eigentümer ändern"]);
         Assert.Contains("Kein weiterer berechtigter Eigentümer verfügbar.", page);
         Stored(shell, "owners").Add(new() { ["legalEntityId"] = Guid.NewGuid().ToString("D"), ["displayName"] = "Förderverein" });
         page = shell.Run("OK", "click Assets", "click INV-00001", "click InventoryTab_Zuordnung", "click Eigentümer ändern", "Förderverein", "", "Übertragen", "click Ortswehr ändern", "Mitte", "", "Ändern");
@@ -86,7 +74,7 @@ public class ShellInventoryTests
     {
         await using var shell = await OpenInventoryAsync();
         Seed(shell);
-        var page = shell.Run(["click Assets öffnen", .. CreateAsset("Wärmebildkamera", "Gemeinde Nord", "Halle"), "click InventoryTab_Metadaten", "click Bearbeiten", "type Gewicht (kg) 1.5", "click Speichern"]);
+        var page = shell.Run(["click Assets öffnen", .. CreateAsset("Wärmebildkamera", "Stadt Nord", "Halle"), "click InventoryTab_Metadaten", "click Bearbeiten", "type Gewicht (kg) 1.5", "click Speichern"]);
         Assert.Contains("(metadata_required)", page);
         page = shell.Run("type Hersteller * Dräger", "type Gewicht (kg) 1.5", "click Speichern");
         Assert.Contains("Label: Dräger\n", page);

@@ -26,6 +26,12 @@ public class ShellProcurementTests
         lock (shell.Server.State.Gate) shell.Server.State.Collection(route).AddRange(items);
     }
 
+    /// <summary>The id of the legal entity Stadt Nord of the server's master data.</summary>
+    private static string StadtNord(Shell shell)
+    {
+        lock (shell.Server.State.Gate) return Json(shell.Server.State.Collection("api/v1/procurement/legal-entities").First(e => Json(e, "name") == "Stadt Nord"), "id")!;
+    }
+
     // The dashboard shows the stored open tasks, the cases they point at and the inventory counts; a
     // task opens its case with the process computed from the records that name the case.
     [Fact]
@@ -37,13 +43,12 @@ public class ShellProcurementTests
         Store(shell, "api/v1/procurement/cases", masks, hoses);
         Store(shell, "api/v1/procurement/requirements", Resource("requirements", "BD-1", "Masken", "Approved", new JsonObject { ["caseId"] = Json(masks, "resourceId") }));
         Store(shell, "api/v1/tasks", Task("Vorgang prüfen", masks), Task("Schläuche freigeben", hoses));
-        Store(shell, "api/v1/inventory/articles", new JsonObject { ["articleId"] = Guid.NewGuid().ToString("D"), ["name"] = "Maske" });
         shell.Run(Shell.Login());
 
         var page = shell.Run("click BtnInventory");
         Assert.Contains("Meine Aufgaben (2)", page);
         Assert.Contains("Button: BA-2026-002 · Schläuche B", page);
-        Assert.Contains("Artikel\nLabel: 1", page.Replace("Label: Artikel\n", "Artikel\n"));
+        Assert.Contains("Artikel\nLabel: 4", page.Replace("Label: Artikel\n", "Artikel\n"));
 
         page = shell.Run("click Vorgang prüfen");
         Assert.Contains("Label: BA-2026-001", page);
@@ -99,26 +104,30 @@ public class ShellProcurementTests
     }
 
     // A requirement is recorded with two lines (a first save without them is refused), edited,
-    // submitted, returned for revision, submitted again and rejected; a decision sent with a row version another change has passed is refused.
+    // submitted (an approval task for it shows on the dashboard and opens it), returned for revision, submitted again and rejected
+    // (its tasks then done); a decision sent with a row version another change has passed is refused.
     [Fact]
     public async Task RequirementIsCreatedEditedAndRunsItsWorkflow()
     {
         await using var shell = await Shell.StartAsync();
-        Store(shell, "api/v1/procurement/legal-entities", new JsonObject { ["id"] = Guid.NewGuid().ToString("D"), ["name"] = "Stadt Musterstadt" });
         shell.Run(Shell.Login());
 
         var page = shell.Run("click BtnInventory", "click Neuen Bedarf erfassen", "type Kurze Bezeichnung Atemschutzmasken", "click RequirementEditor_Save");
         Assert.Contains("ALERT: Angaben unvollständig", page);
         page = shell.Run("OK", "type Bezeichnung der Position Maske FFP3", "type Menge 10", "click Position hinzufügen",
-            "type Bezeichnung der Position Filter", "type Menge 20", "click Position hinzufügen", "click Rechtsträger suchen", "click Stadt Musterstadt",
+            "type Bezeichnung der Position Filter", "type Menge 20", "click Position hinzufügen", "click Rechtsträger suchen", "click Stadt Nord",
             "type Warum wird die Beschaffung benötigt? Ersatz alter Masken", "type 0,00 1250", "click RequirementEditor_Save", "Bedarf öffnen");
         Assert.Contains("Label: Bedarfe · Entwurf", page);
-        Assert.Contains("Label: 20.00 Stück", page);
+        Assert.Contains("Label: 20,00 Stück", page);
         Assert.Equal(2, Held(shell, "api/v1/procurement/requirements")["fields"]!["lines"]!.AsArray().Count);
 
         page = shell.Run("click Bearbeiten", "type Kurze Bezeichnung Atemschutzmasken FFP3", "click RequirementEditor_Save", "Bedarf öffnen", "click Zur Freigabe einreichen", "yes");
         Assert.Contains("Label: Bedarfe · Zur Freigabe eingereicht", page);
         Assert.Equal("Atemschutzmasken FFP3", Json(Held(shell, "api/v1/procurement/requirements"), "title"));
+        page = shell.Run("click Dashboard");
+        Assert.Contains("Label: Meine Aufgaben (1)", page);
+        Assert.Contains("ImageButton PlatformUserTasks: pim_glocke_on.png", page);
+        Assert.Contains("Label: Bedarfe · Zur Freigabe eingereicht", shell.Run("click Freigabe: BD-2026-001 · Atemschutzmasken FFP3"));
 
         lock (shell.Server.State.Gate)
         {
@@ -137,6 +146,8 @@ public class ShellProcurementTests
         page = shell.Run("click InventoryTab_Historie");
         Assert.Contains("Label: Bedarf angelegt", page);
         Assert.Contains("Label: Bedarf zur Überarbeitung zurückgegeben", page);
+        Assert.Contains("Label: Meine Aufgaben (0)", shell.Run("click Dashboard"));
+        lock (shell.Server.State.Gate) Assert.Equal(["Completed", "Completed"], shell.Server.State.Collection("api/v1/tasks").Select(t => Json(t, "state")));
     }
 
     // An approved requirement starts a case; the case gets a specification whose draft is edited; a
@@ -145,8 +156,7 @@ public class ShellProcurementTests
     public async Task CaseGetsASpecificationAndAProcedureIsCancelled()
     {
         await using var shell = await Shell.StartAsync();
-        var entity = Guid.NewGuid().ToString("D");
-        Store(shell, "api/v1/procurement/legal-entities", new JsonObject { ["id"] = entity, ["name"] = "Stadt Nord" });
+        var entity = StadtNord(shell);
         var requirement = Resource("requirements", "BD-2026-007", "Schläuche B", "Approved");
         requirement["legalEntityId"] = entity;
         Store(shell, "api/v1/procurement/requirements", requirement);
@@ -181,29 +191,22 @@ public class ShellProcurementTests
     public async Task StockBookingsChangeTheStockLevel()
     {
         await using var shell = await Shell.StartAsync();
-        foreach (var (name, quantity) in new[] { ("B-Schlauch", 12.5m), ("Ölbindemittel", 40m) })
-            Store(shell, "api/v1/inventory/stocks", new JsonObject
-            {
-                ["stockId"] = Guid.NewGuid().ToString("D"), ["articleId"] = Guid.NewGuid().ToString("D"), ["articleName"] = name, ["categoryId"] = Guid.NewGuid().ToString("D"),
-                ["categoryName"] = "Verbrauch", ["ownerEntityId"] = Guid.NewGuid().ToString("D"), ["ownerName"] = "Stadt Nord", ["locationId"] = Guid.NewGuid().ToString("D"),
-                ["locationName"] = "Lager", ["quantity"] = quantity, ["unit"] = "Stück", ["createdAt"] = "2026-03-01T10:00:00Z", ["updatedAt"] = "2026-03-01T10:00:00Z",
-            });
         shell.Run(Shell.Login());
 
         var page = shell.Run("click BtnInventory", "click Bestand", "click B-Schlauch", "click Zugang buchen", "5", "Lieferung", "yes");
-        Assert.Contains("Label: 17.5000 Stück", page);
+        Assert.Contains("Label: 17,0000 Stück", page);
         Assert.Contains("Label: Grund: Lieferung", page);
 
         page = shell.Run("click Entnahme buchen", "abc");
         Assert.Contains("Bitte geben Sie eine gültige, von 0 verschiedene Menge ein.", page);
         page = shell.Run("OK", "click Entnahme buchen", "30", "Einsatz", "yes");
         Assert.Contains("(insufficient_stock)", page);
-        Assert.Equal(17.5m, Quantity(shell));
+        Assert.Equal(17m, Quantity(shell));
 
-        page = shell.Run("click Entnahme buchen", "3.5", "Einsatz", "yes", "click Bestandskorrektur", "-1", "Inventur", "yes");
-        Assert.Contains("Label: 13.0000 Stück", page);
+        page = shell.Run("click Entnahme buchen", "3,5", "Einsatz", "yes", "click Bestandskorrektur", "-1", "Inventur", "yes");
+        Assert.Contains("Label: 12,5000 Stück", page);
         Assert.Contains("Label: Änderung: -1 Stück", page);
-        Assert.Equal(13m, Quantity(shell));
+        Assert.Equal(12.5m, Quantity(shell));
         lock (shell.Server.State.Gate) Assert.Equal(3, shell.Server.State.Collection("api/v1/inventory/stock-movements").Count);
     }
 
@@ -215,17 +218,7 @@ public class ShellProcurementTests
     public async Task AssetIsCreatedEditedMovedAndRetired()
     {
         await using var shell = await Shell.StartAsync();
-        var entity = Guid.NewGuid().ToString("D");
-        var hall = Guid.NewGuid().ToString("D");
-        Store(shell, "api/v1/inventory/owners", new JsonObject { ["legalEntityId"] = entity, ["displayName"] = "Stadt Nord" },
-            new JsonObject { ["legalEntityId"] = Guid.NewGuid().ToString("D"), ["displayName"] = "Förderverein" });
-        Store(shell, "api/v1/inventory/locations", new JsonObject { ["locationId"] = hall, ["code"] = "GH", ["name"] = "Gerätehaus", ["locationType"] = "Building" },
-            new JsonObject { ["locationId"] = Guid.NewGuid().ToString("D"), ["parentLocationId"] = hall, ["code"] = "HLF", ["name"] = "HLF 20", ["locationType"] = "Vehicle" });
-        Store(shell, "api/v1/inventory/articles", new JsonObject
-        {
-            ["articleId"] = Guid.NewGuid().ToString("D"), ["articleNumber"] = "A-9", ["name"] = "Wärmebildkamera", ["categoryId"] = Guid.NewGuid().ToString("D"), ["categoryName"] = "Technik",
-            ["assetMode"] = "IndividualAsset", ["archived"] = false, ["createdAt"] = "2026-03-01T10:00:00Z", ["updatedAt"] = "2026-03-01T10:00:00Z",
-        });
+        Store(shell, "api/v1/inventory/owners", new JsonObject { ["legalEntityId"] = Guid.NewGuid().ToString("D"), ["displayName"] = "Förderverein" });
         shell.Run(Shell.Login());
 
         var page = shell.Run("click BtnInventory", "click Assets #1", "click Neues Asset", "click Asset anlegen");
@@ -295,7 +288,6 @@ public class ShellProcurementTests
     public async Task OrderIsCreatedForANewSupplier()
     {
         await using var shell = await Shell.StartAsync();
-        Store(shell, "api/v1/procurement/legal-entities", new JsonObject { ["id"] = Guid.NewGuid().ToString("D"), ["name"] = "Stadt Nord" });
         shell.Run(Shell.Login());
 
         var page = shell.Run("click BtnInventory", "click Bestellungen", "click Neue Bestellung", "Weiter", "Stadt Nord", "Neuen Lieferanten anlegen",
@@ -322,10 +314,6 @@ public class ShellProcurementTests
     public async Task RegulatoryRuleIsBuiltAndSaved()
     {
         await using var shell = await Shell.StartAsync();
-        Store(shell, "api/v1/procurement/regulatory-rule-types", JsonNode.Parse("""
-            {"key":"MinimumBids","name":"Mindestanzahl Angebote","description":"","family":"Competition","allowedTargets":[],"supportedAuthorities":["Internal"],
-             "allowedScopeDimensions":["Global"],"fields":[{"key":"minimumBids","label":"Mindestanzahl","fieldType":"integer","required":true}]}
-            """)!.AsObject());
         shell.Run(Shell.Login());
         shell.Run("click BtnInventory", "click >  Administration", "click >  Vorgaben & Regelwerke", "click Regelwerk konfigurieren");
 
@@ -408,8 +396,7 @@ public class ShellProcurementTests
     public async Task OrderIsPreparedFromACaseAndItsDocumentFilledFromTheTemplate()
     {
         await using var shell = await Shell.StartAsync();
-        var entity = Guid.NewGuid().ToString("D");
-        Store(shell, "api/v1/procurement/legal-entities", new JsonObject { ["id"] = entity, ["name"] = "Stadt Nord" });
+        var entity = StadtNord(shell);
         Store(shell, "api/v1/procurement/suppliers", new JsonObject { ["id"] = Guid.NewGuid().ToString("D"), ["name"] = "Schlauchtechnik GmbH", ["legalEntityId"] = entity });
         var hoses = Resource("cases", "BA-2026-004", "Schläuche B", "Active");
         Store(shell, "api/v1/procurement/regulatory-rules", Rule("direkt-unter-1000", "ProcedureSelection", "Direktkauf unter 1000 EUR", new JsonObject { ["pathFamily"] = "Direct", ["comparison"] = "lt", ["amount"] = 1000 }));
@@ -552,7 +539,7 @@ public class ShellProcurementTests
 
     // A solicitation of a case is prepared (title, description, a deadline with its contact; without a
     // contact the dialog refuses), gets two bidders, is issued, sent to both and receives a bid as a
-    // sealed bid of the case; an issue with a stale row version and a bid after the deadline are refused.
+    // sealed bid of the case, which makes the solicitation's draft award; an issue with a stale row version and a bid after the deadline are refused.
     [Fact]
     public async Task SolicitationIsIssuedSentAndReceivesBids()
     {
@@ -600,6 +587,8 @@ public class ShellProcurementTests
         var held = Held(shell, "api/v1/procurement/solicitations");
         Assert.Equal(("Issued", "Ada Admin", 2), (Json(held, "status"), Json(held["fields"]!.AsObject(), "contact"), held["fields"]!["participants"]!.AsArray().Count(p => p!["distributed"]!.GetValue<bool>())));
         Assert.Equal(Json(hoses, "resourceId"), Held(shell, "api/v1/procurement/bids")["fields"]!["caseId"]!.GetValue<string>());
+        Assert.Contains("ZS-2026-001", shell.Run("click Zuschläge"));
+        Assert.Equal(Json(solicitation, "resourceId"), Held(shell, "api/v1/procurement/awards")["fields"]!["solicitation_id"]!.GetValue<string>());
 
         lock (shell.Server.State.Gate) shell.Server.State.Collection("api/v1/procurement/solicitations").Single()["fields"]!["deadline"] = DateTimeOffset.UtcNow.AddMinutes(-1).ToString("O");
         page = shell.Run("click Angebotsanfragen", "click AA-2026-001", "click InventoryTab_Anbieter", "click Angebot erfassen", file);
