@@ -109,8 +109,8 @@ public static class ShellRoutes
             lock (state.Gate) rules = state.Collection("abteilunginfo/rules").ToList();
             var messages = rules
                 .Where(rule => Json.Text(rule["active"]) != "false" && string.Equals(Json.Text(rule["mitgliedrolle"]), role, StringComparison.OrdinalIgnoreCase))
-                .Where(rule => RuleMatches(state, rule))
-                .Select(rule => Json.Text(rule["nachricht"]) ?? "")
+                .Select(rule => RuleMessage(state, rule))
+                .OfType<string>()
                 .ToList();
             return Results.Json(new { messages });
         });
@@ -299,21 +299,32 @@ public static class ShellRoutes
     }
 
     /// <summary>
-    /// A rule fires when a row of its trigger table has the trigger attribute: "exists" (or no mode)
-    /// needs a value, "equals" needs the trigger value, "contains" needs it as a part.
+    /// A rule fires on the rows of its trigger table whose trigger attribute meets its trigger mode: "any" on every
+    /// row, "not_empty" (or no mode) on a value, "equals" on the trigger value, "bool_equals" on it as a truth value,
+    /// "contains" on it as a part, "date_before_today"/"date_after_today" on a date before/after today; "count_gt"
+    /// when more rows than the trigger value have a value. Its message then names those rows' output attribute.
     /// </summary>
-    private static bool RuleMatches(ServerState state, JsonObject rule)
+    private static string? RuleMessage(ServerState state, JsonObject rule)
     {
         var table = Json.Text(rule["trigger_tabelle"]);
         var attribute = Json.Text(rule["trigger_attribut"]);
-        if (string.IsNullOrWhiteSpace(table) || string.IsNullOrWhiteSpace(attribute)) return true;
+        var message = Json.Text(rule["nachricht"]) ?? "";
+        if (string.IsNullOrWhiteSpace(table) || string.IsNullOrWhiteSpace(attribute)) return message;
         var expected = Json.Text(rule["trigger_value"]) ?? "";
-        return state.Collection(table).Any(row => Json.Text(row[attribute]) is { } value && (Json.Text(rule["trigger_mode"])?.ToLowerInvariant() switch
+        var mode = Json.Text(rule["trigger_mode"])?.ToLowerInvariant();
+        var rows = state.Collection(table).Where(row => Json.Text(row[attribute]) is var value && mode switch
         {
+            "any" => true,
             "equals" => string.Equals(value, expected, StringComparison.OrdinalIgnoreCase),
-            "contains" => value.Contains(expected, StringComparison.OrdinalIgnoreCase),
+            "bool_equals" => bool.TryParse(value, out var b) && bool.TryParse(expected, out var e) && b == e,
+            "contains" => value?.Contains(expected, StringComparison.OrdinalIgnoreCase) == true,
+            "date_before_today" or "date_after_today" => DateTime.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, out var d)
+                && (mode == "date_before_today" ? d.Date < DateTime.Today : d.Date > DateTime.Today),
             _ => !string.IsNullOrWhiteSpace(value),
-        }));
+        }).ToList();
+        if (mode == "count_gt" ? rows.Count <= (int.TryParse(expected, out var n) ? n : 0) : rows.Count == 0) return null;
+        var output = rows.Select(row => Json.Text(row[Json.Text(rule["output_attribut"]) ?? ""])).Where(v => !string.IsNullOrWhiteSpace(v)).ToList();
+        return output.Count == 0 ? message : $"{message}: {string.Join(", ", output)}";
     }
 
     /// <summary>Map points: the objects of the collection that carry coordinates (lat/lon as numbers).</summary>

@@ -137,23 +137,26 @@ public class ShellMembersTests
     public async Task BrigadeAndDepartmentInfoShowOnTheStartPage()
     {
         await using var shell = await OpenAsync("Wehr Info");
+        // Two breathing air cylinders: one overdue for its check, one checked next year.
         lock (shell.Server.State.Gate)
-            shell.Server.State.Collection("ortswehr").Add(new JsonObject { ["ortswehr_id"] = "1", ["ortswehr_name"] = "Ortswehr Nord" });
+            foreach (var (code, next) in new[] { ("FL-1", new DateTime(2020, 1, 1)), ("FL-2", DateTime.Today.AddYears(1)) })
+                shell.Server.State.Collection("flasche").Add(new JsonObject { ["flasche_id"] = code, ["flaschebarcode"] = code, ["flasche_nextcheck"] = next.ToString("s") });
         var page = shell.Run("type EditorWehr1 Dienstabend Dienstag 19 Uhr", "click Absenden #1", "type EditorWehr2 Hauptversammlung am 3. März", "click Absenden #2");
         Assert.Contains("StatusLabel: Gespeichert", page);
 
         Assert.Contains("Bitte Rolle, Tabelle, Attribut, Trigger-Art und Nachricht ausfüllen.", shell.Run("click btn_back", "click Abteilung-Info", "click Speichern"));
-        string[] rule = ["pick RolePicker Admin", "pick TablePicker ortswehr", "pick ColumnPicker ortswehr_name", "pick ModePicker not_empty"];
-        shell.Run(["OK", .. rule, "type MessageEditor Ortswehr Nord ist angelegt", "click Speichern", "OK"]);
-        page = shell.Run("type MessageEditor Bitte Stammdaten prüfen", "click Speichern", "OK");
+        string[] rule = ["pick RolePicker Admin", "pick TablePicker flasche", "pick ColumnPicker flasche_nextcheck", "pick ModePicker date_after_today", "pick OutputColumnPicker flaschebarcode"];
+        shell.Run(["OK", .. rule, "type MessageEditor Prüfung geplant", "click Speichern", "OK"]);
+        page = shell.Run("pick ModePicker date_before_today", "pick OutputColumnPicker flaschebarcode", "type MessageEditor Prüfung überfällig", "click Speichern", "OK");
         Assert.Contains("RulesCv: 2 items", page);
-        Assert.Equal(2, Stored(shell, "abteilunginfo/rules").Count);
+        Assert.Equal([("date_after_today", "flaschebarcode"), ("date_before_today", "flaschebarcode")],
+            Stored(shell, "abteilunginfo/rules").Select(r => (Json.Text(r["trigger_mode"]), Json.Text(r["output_attribut"]))));
 
         page = shell.Run("click btn_home");
         Assert.Contains("AktuelleInfoWehrLabel1: Dienstabend Dienstag 19 Uhr", page);
         Assert.Contains("AktuelleInfoWehrLabel2: Hauptversammlung am 3. März", page);
-        Assert.Contains("AktuelleInfoAbteilung1: Ortswehr Nord ist angelegt", page);
-        Assert.Contains("AktuelleInfoAbteilung2: Bitte Stammdaten prüfen", page);
+        Assert.Contains("AktuelleInfoAbteilung1: Prüfung geplant: FL-2", page);
+        Assert.Contains("AktuelleInfoAbteilung2: Prüfung überfällig: FL-1", page);
     }
 
     [Fact]
