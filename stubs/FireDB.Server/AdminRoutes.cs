@@ -74,10 +74,10 @@ public static class AdminRoutes
     public static void MapShiftPlanning(this IEndpointRouteBuilder api, ServerState state)
     {
         ShiftPlanningRoutes.Map(api, state);
-        api.MapGet("/api/v1/shiftplanning/notifications/unread-count", () =>
+        api.MapGet("/api/v1/shiftplanning/notifications/unread-count", (HttpRequest r) =>
         {
             lock (state.Gate)
-                return Results.Json(new { count = state.Collection("api/v1/shiftplanning/notifications").Count(n => Json.Text(n["is_read"]) != "true") });
+                return Results.Json(new { count = state.Collection("api/v1/shiftplanning/notifications").Count(n => Json.Text(n["is_read"]) != "true" && Json.Text(n["member_id"]) == Json.Field(ShellRoutes.CurrentUser(state, r), "mitglied_id")) });
         });
     }
 

@@ -65,9 +65,9 @@ public static class ShiftPlanningRoutes
         });
         api.MapPost(Base + "/occurrences/{id}/cancel", (string id, HttpRequest r) => Occurrence(state, Write(state, Occurrences, "occurrence_id", id, r, new JsonObject { ["status"] = "cancelled" })));
         MapCatalog(api, state, "assignment-roles", Roles, "assignment_role_id");
-        // Notifications: each change of a shift leaves one, pointing at it; read one by one (with its version) or in a batch.
-        api.MapGet(Base + "/notifications", (bool? unread, int? offset) =>
-            Page([.. Items(state, Notifications, n => unread != true || Json.Text(n["is_read"]) != "true").AsEnumerable().Reverse()], offset));
+        // Notifications: each member's own (a change of a shift he is assigned to, his assignment made or removed), pointing at it; read one by one (with its version) or in a batch.
+        api.MapGet(Base + "/notifications", (HttpRequest r, bool? unread, int? offset) =>
+            Page([.. Items(state, Notifications, n => Json.Text(n["member_id"]) == Me(state, r) && (unread != true || Json.Text(n["is_read"]) != "true")).AsEnumerable().Reverse()], offset));
         api.MapGet(Base + "/notifications/{id}/target", (string id) => { lock (state.Gate) return Find(state, Notifications, "notification_id", id)?["target"] is { } t ? Results.Json(t.DeepClone()) : Refuse(404, "not_found"); });
         api.MapPost(Base + "/notifications/{id}/read", (string id, HttpRequest r) => Write(state, Notifications, "notification_id", id, r, new JsonObject { ["is_read"] = true }));
         api.MapPost(Base + "/notifications/read-batch", async (HttpRequest r) =>
@@ -92,7 +92,7 @@ public static class ShiftPlanningRoutes
             MapTimes(api, state, own);
         }
         // The approver's inboxes: exchanges awaiting approval and submitted time entries are counted.
-        api.MapGet(Base + "/inbox-counts", () => { lock (state.Gate) return Results.Json(new { exchange_approval = state.Collection(Exchanges).Count(x => Json.Text(x["status"]) == "awaiting_approval"), availability_conflicts = 0, submitted_times = state.Collection(Times).Count(e => Json.Text(e["status"]) == "submitted") }); });
+        api.MapGet(Base + "/inbox-counts", (DateTimeOffset start, DateTimeOffset end) => { lock (state.Gate) return Results.Json(new { exchange_approval = state.Collection(Exchanges).Count(x => Json.Text(x["status"]) == "awaiting_approval"), availability_conflicts = Conflicts(state, _ => true, start, end).Count(), submitted_times = state.Collection(Times).Count(e => Json.Text(e["status"]) == "submitted") }); });
         api.MapPost(Base + "/time-entries/approve-batch", async (HttpRequest r) =>
         {
             var entries = (await Json.ReadObjectAsync(r))["entries"] as JsonArray ?? [];
@@ -194,7 +194,7 @@ public static class ShiftPlanningRoutes
                 {
                     var member = state.FindUserById(Json.Text(w["mitglied_id"]))!;
                     var assignment = held.FirstOrDefault(a => Key(a) == Key(w));
-                    if (assignment is null) state.Collection(Assignments).Add(assignment = new JsonObject { ["assignment_id"] = Guid.NewGuid().ToString("D"), ["occurrence_id"] = id, ["calendar_id"] = Json.Text(o["calendar_id"]), ["version"] = 0 });
+                    if (assignment is null) { state.Collection(Assignments).Add(assignment = new JsonObject { ["assignment_id"] = Guid.NewGuid().ToString("D"), ["occurrence_id"] = id, ["calendar_id"] = Json.Text(o["calendar_id"]), ["version"] = 0 }); Notify(state, Json.Field(member, "mitglied_id"), "AssignmentCreated", o); }
                     foreach (var f in new[] { "assignment_role_id", "fahrzeug_id", "position_id", "slot_number", "note" }) assignment[f] = w[f]?.DeepClone();
                     assignment["mitglied_id"] = Json.Field(member, "mitglied_id"); assignment["member_display_name"] = ShellRoutes.DisplayName(member);
                     assignment["role_display_name"] = Json.Text(Find(state, Roles, "assignment_role_id", Json.Text(w["assignment_role_id"]))?["display_name"]) ?? Json.Text(Find(state, Positions, "position_id", Json.Text(w["position_id"]))?["display_name"]) ?? "optional";
@@ -204,6 +204,7 @@ public static class ShiftPlanningRoutes
                     assignment["participation_end_utc"] = w["participation_end_utc"]?.DeepClone() ?? o["ends_at_utc"]!.DeepClone();
                     assignment["status"] = "assigned"; assignment["version"] = (int?)assignment["version"] + 1;
                 }
+                foreach (var a in held.Where(a => Json.Text(a["status"]) == "removed")) Notify(state, Json.Text(a["mitglied_id"]), "AssignmentRemoved", o);
                 o["vehicles"] = new JsonArray([.. (body["vehicles"] as JsonArray ?? []).OfType<JsonObject>().Select(v => Vehicle(state, o, v))]);
                 o["version"] = (int?)o["version"] + 1;
                 Changed(state, Assignments, o);
@@ -382,9 +383,12 @@ public static class ShiftPlanningRoutes
             && Json.Field(m, "ortswehr_id") == Json.Text(Find(state, Calendars, "calendar_id", Json.Text(occurrence["calendar_id"]))?["ortswehr_id"]));
 
     /// <summary>A member's declared status for the window: unavailable when an active absence overlaps it, else available when one is declared.</summary>
-    private static string Declared(ServerState state, string? member, DateTimeOffset start, DateTimeOffset end) =>
+    private static string Declared(ServerState state, string? member, DateTimeOffset start, DateTimeOffset end) => Json.Text(Declaration(state, member, start, end)?["status"]) ?? "not_declared";
+
+    /// <summary>The member's declaration that gives his status for the window: an active absence overlapping it first, else an active availability.</summary>
+    private static JsonObject? Declaration(ServerState state, string? member, DateTimeOffset start, DateTimeOffset end) =>
         state.Collection(Availability).Where(a => Json.Text(a["member_id"]) == member && Json.Text(a["is_active"]) == "true" && (DateTimeOffset)a["start_utc"]! < end && (DateTimeOffset)a["end_utc"]! > start)
-            .Select(a => Json.Text(a["status"])).OrderByDescending(s => s == "unavailable").FirstOrDefault() ?? "not_declared";
+            .OrderByDescending(a => Json.Text(a["status"]) == "unavailable").FirstOrDefault();
 
     /// <summary>
     /// A staffed vehicle: its profile's slots, each covered by the participation windows of the assignments that hold
@@ -443,22 +447,30 @@ public static class ShiftPlanningRoutes
         });
         api.MapPut(path + "/{id}", async (string id, HttpRequest r) => Write(state, Availability, "availability_id", id, r, await Json.ReadObjectAsync(r)));
         api.MapDelete(path + "/{id}", (string id, HttpRequest r) => Write(state, Availability, "availability_id", id, r, new JsonObject { ["is_active"] = false }));
-        api.MapGet(path + "/conflicts", (HttpRequest r, DateTimeOffset start, DateTimeOffset end, int? offset) =>
+        api.MapGet(path + "/conflicts", (HttpRequest r, DateTimeOffset start, DateTimeOffset end, int? offset, string? occurrence_id, string? availability_id) =>
         {
             lock (state.Gate)
-                return Page([.. from a in state.Collection(Availability).Where(Mine(r))
-                                where Json.Text(a["is_active"]) == "true" && Json.Text(a["status"]) == "unavailable" && (DateTimeOffset)a["start_utc"]! < end && (DateTimeOffset)a["end_utc"]! > start
-                                from s in state.Collection(Assignments).Where(s => Json.Text(s["mitglied_id"]) == Json.Text(a["member_id"]) && Json.Text(s["status"]) == "assigned")
-                                let o = Find(state, Occurrences, "occurrence_id", Json.Text(s["occurrence_id"]))
-                                where o is not null && (DateTimeOffset)o["starts_at_utc"]! < (DateTimeOffset)a["end_utc"]! && (DateTimeOffset)o["ends_at_utc"]! > (DateTimeOffset)a["start_utc"]!
-                                select (JsonNode)new JsonObject
-                                {
-                                    ["member_id"] = Json.Text(a["member_id"]), ["availability_id"] = Json.Text(a["availability_id"]), ["availability_version"] = a["version"]?.DeepClone(),
-                                    ["assignment_id"] = Json.Text(s["assignment_id"]), ["occurrence_id"] = Json.Text(o["occurrence_id"]), ["occurrence_title"] = Json.Text(o["title"]),
-                                    ["coverage_state"] = "replacement_needed", ["resolution_status"] = "open",
-                                }], offset);
+                return Page([.. Conflicts(state, Mine(r), start, end).Where(c => (occurrence_id ?? Json.Text(c["occurrence_id"])) == Json.Text(c["occurrence_id"]) && (availability_id ?? Json.Text(c["availability_id"])) == Json.Text(c["availability_id"]))], offset);
         });
     }
+
+    /// <summary>The conflicts of the absences in the window: each active absence against the assigned shifts whose participation it overlaps, with the overlap.</summary>
+    private static IEnumerable<JsonNode> Conflicts(ServerState state, Func<JsonObject, bool> absences, DateTimeOffset start, DateTimeOffset end) =>
+        from a in state.Collection(Availability).Where(absences)
+        where Json.Text(a["is_active"]) == "true" && Json.Text(a["status"]) == "unavailable" && (DateTimeOffset)a["start_utc"]! < end && (DateTimeOffset)a["end_utc"]! > start
+        from s in state.Collection(Assignments).Where(s => Json.Text(s["mitglied_id"]) == Json.Text(a["member_id"]) && Json.Text(s["status"]) == "assigned")
+        let o = Find(state, Occurrences, "occurrence_id", Json.Text(s["occurrence_id"]))
+        where o is not null
+        let begin = (DateTimeOffset)(s["participation_start_utc"] ?? o["starts_at_utc"])! let finish = (DateTimeOffset)(s["participation_end_utc"] ?? o["ends_at_utc"])!
+        where begin < (DateTimeOffset)a["end_utc"]! && finish > (DateTimeOffset)a["start_utc"]!
+        select (JsonNode)new JsonObject
+        {
+            ["member_id"] = Json.Text(a["member_id"]), ["availability_id"] = Json.Text(a["availability_id"]), ["availability_version"] = a["version"]?.DeepClone(),
+            ["assignment_id"] = Json.Text(s["assignment_id"]), ["occurrence_id"] = Json.Text(o["occurrence_id"]), ["occurrence_title"] = Json.Text(o["title"]),
+            ["participation_start_utc"] = begin, ["participation_end_utc"] = finish, ["overlap_start_utc"] = Max(begin, (DateTimeOffset)a["start_utc"]!), ["overlap_end_utc"] = Min(finish, (DateTimeOffset)a["end_utc"]!),
+            ["role_id"] = Json.Text(s["assignment_role_id"]), ["vehicle_id"] = Json.Text(s["fahrzeug_id"]), ["position_name"] = Json.Text(s["role_display_name"]), ["vehicle_name"] = Json.Text(s["vehicle_display_name"]),
+            ["coverage_state"] = "replacement_needed", ["resolution_status"] = "open",
+        };
 
     /// <summary>
     /// Time entries: recorded as drafts by the member (/me) or for a member by the service; submitted, withdrawn,
@@ -720,7 +732,8 @@ public static class ShiftPlanningRoutes
         o["open_slots"] = requiredSlots - filled;
         o["exchange_counts"] = new JsonObject([.. state.Collection(Exchanges).Where(x => Json.Text(x["source_occurrence_id"]) == Json.Text(o["occurrence_id"])).GroupBy(x => Json.Text(x["status"])!)
             .Select(g => KeyValuePair.Create(g.Key, (JsonNode?)g.Count()))]);
-        o["staffing_state"] = requiredSlots == 0 ? "unconfigured" : assigned.Count > requiredSlots ? "overstaffed" : filled == requiredSlots ? "complete" : filled == 0 ? "unfilled" : "partial";
+        // Assignments beyond the required roles count as additional only once every required role is filled.
+        o["staffing_state"] = requiredSlots == 0 ? "unconfigured" : filled < requiredSlots ? (filled == 0 ? "unfilled" : "partial") : assigned.Count > requiredSlots ? "overstaffed" : "complete";
         return o;
     }
 
@@ -732,10 +745,18 @@ public static class ShiftPlanningRoutes
     {
         var o = Summary(state, occurrence);
         o["assignments"] = new JsonArray([.. state.Collection(Assignments).Where(a => Json.Text(a["occurrence_id"]) == Json.Text(o["occurrence_id"]) && Json.Text(a["status"]) != "removed")
-            .Select(a => { var c = (JsonObject)a.DeepClone(); c["is_own"] = me is not null && Json.Text(a["mitglied_id"]) == me; return c; })]);
+            .Select(a => { var c = (JsonObject)a.DeepClone(); c["is_own"] = me is not null && Json.Text(a["mitglied_id"]) == me; Declare(state, c, o); return c; })]);
         o["assignment_roles"] = new JsonArray([.. state.Collection(Roles).Where(r => Json.Text(r["calendar_id"]) == Json.Text(o["calendar_id"])).Select(r => r.DeepClone())]);
         o["history"] ??= new JsonArray();
         return o;
+    }
+
+    /// <summary>An assignment's internal availability: the member's declaration over his participation, with its window.</summary>
+    private static void Declare(ServerState state, JsonObject assignment, JsonObject occurrence)
+    {
+        var declared = Declaration(state, Json.Text(assignment["mitglied_id"]), (DateTimeOffset)(assignment["participation_start_utc"] ?? occurrence["starts_at_utc"])!, (DateTimeOffset)(assignment["participation_end_utc"] ?? occurrence["ends_at_utc"])!);
+        assignment["internal_availability"] = Json.Text(declared?["status"]) ?? "not_declared";
+        assignment["availability_start_utc"] = declared?["start_utc"]?.DeepClone(); assignment["availability_end_utc"] = declared?["end_utc"]?.DeepClone();
     }
 
     private static List<JsonNode> Items(ServerState state, string route, Func<JsonObject, bool> filter)
@@ -801,13 +822,19 @@ public static class ShiftPlanningRoutes
             ["read_models"] = new JsonArray([.. models.Select(m => JsonValue.Create(m))]),
         };
         state.Collection(Changes).Add(hint);
+        // A changed shift is notified to each member assigned to it.
         if (route == Occurrences)
-            state.Collection(Notifications).Add(new JsonObject
-            {
-                ["notification_id"] = Guid.NewGuid().ToString("D"), ["notification_type"] = Json.Text(o["status"]) == "cancelled" ? "OccurrenceCancelled" : "OccurrenceChanged",
-                ["created_at"] = DateTimeOffset.UtcNow, ["is_read"] = false, ["version"] = 1, ["target"] = hint.DeepClone(),
-            });
+            foreach (var member in state.Collection(Assignments).Where(a => Json.Text(a["occurrence_id"]) == Json.Text(o["occurrence_id"]) && Json.Text(a["status"]) == "assigned").Select(a => Json.Text(a["mitglied_id"])).Distinct())
+                Notify(state, member, Json.Text(o["status"]) == "cancelled" ? "OccurrenceCancelled" : "OccurrenceChanged", o);
     }
+
+    /// <summary>A member's own notification of a change to the occurrence, pointing at it.</summary>
+    private static void Notify(ServerState state, string? member, string type, JsonObject occurrence) =>
+        state.Collection(Notifications).Add(new JsonObject
+        {
+            ["notification_id"] = Guid.NewGuid().ToString("D"), ["member_id"] = member, ["notification_type"] = type, ["created_at"] = DateTimeOffset.UtcNow, ["is_read"] = false, ["version"] = 1,
+            ["target"] = new JsonObject { ["calendar_id"] = Json.Text(occurrence["calendar_id"]), ["occurrence_id"] = Json.Text(occurrence["occurrence_id"]), ["read_models"] = new JsonArray("detail") },
+        });
 
     private static JsonObject? Find(ServerState state, string route, string idField, string? id) =>
         state.Collection(route).FirstOrDefault(o => string.Equals(Json.Text(o[idField]), id, StringComparison.OrdinalIgnoreCase));

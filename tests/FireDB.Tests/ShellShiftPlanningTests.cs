@@ -139,25 +139,72 @@ public class ShellShiftPlanningTests
         Assert.Equal(2, Held(shell, "availability").Count);
     }
 
+    // Each member's own notifications: the planner, not on the shift, gets none; Max gets his assignment and the shift's cancellation.
     [Fact]
     public async Task NotificationsFollowChangesAndAreMarkedRead()
     {
         await using var shell = await OpenAsync();
-        var page = shell.Run(WithShift(shell));
-        Assert.Contains("Hinweise (1)", page);
+        MembersReachThePlanner(shell);
+        shell.Run(WithShift(shell));
+        var role = (string?)Held(shell, "assignment-roles")[0]["assignment_role_id"];
         var shift = (string)Held(shell, "occurrences").Single()["occurrence_id"]!;
         WeekOfTheShifts(shell);
-        page = shell.Run($"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_Cancel", "yes");
-        Assert.Contains("Hinweise (2)", page);
+        shell.Run($"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_EditAssignments", $"click Staffing_RequiredRole_{role}_1", $"click Staffing_GeneralCandidate_{Max}", "click Staffing_Save");
+        var page = shell.Run($"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_Cancel", "yes");
+        Assert.Contains("Hinweise (0)", page);
+        Assert.All(Held(shell, "notifications"), n => Assert.Equal(Max, (string?)n["member_id"]));
 
+        Assert.Contains("Hinweise (2)", shell.Run([.. As("max"), "click BtnFunktionsbereich", "click Schichtplan"]));
         var ids = Held(shell, "notifications").Select(n => (string)n["notification_id"]!).ToList();
         page = shell.Run("click ShiftPlanning_Notifications", $"click ShiftNotifications_Read_{ids[0]}");
         Assert.Contains("2 Hinweise", page);
+        Assert.Contains("Neue Zuweisung · ", page);
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(page, "· Ungelesen"));
         page = shell.Run("click ShiftNotifications_Filter", $"check Notification_Select_{ids[1]}", "click ShiftNotifications_ReadBatch");
         Assert.Contains("0 Hinweise", page);
         Assert.All(Held(shell, "notifications"), n => Assert.Equal(true, (bool?)n["is_read"]));
         Assert.Contains("Hinweise (0)", shell.Run("click ShiftNotifications_Close"));
+    }
+
+    // Max, on the shift as Maschinist (Erika and Tom optional, the Gruppenführer still open), enters his absence from his own shift
+    // (an end before its start is refused first): his and the planner's conflict views show the shift, his participation and the
+    // overlap; the planner counts the conflict and sees Max absent on the shift.
+    [Fact]
+    public async Task AMembersAbsenceOverHisShiftIsAConflictForHimAndThePlanner()
+    {
+        await using var shell = await OpenAsync();
+        var tom = Guid.NewGuid().ToString("D");
+        lock (shell.Server.State.Gate) shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject { ["mitglied_id"] = tom, ["VORNAME"] = "Tom", ["NACHNAME"] = "Muster", ["ortswehr_id"] = 1 });
+        MembersReachThePlanner(shell);
+        shell.Run(WithShift(shell));
+        var role = (string?)Held(shell, "assignment-roles")[0]["assignment_role_id"];
+        var shift = (string)Held(shell, "occurrences").Single()["occurrence_id"]!;
+        WeekOfTheShifts(shell);
+        var page = shell.Run($"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_EditAssignments", $"click Staffing_RequiredRole_{role}_1", $"click Staffing_GeneralCandidate_{Max}",
+            "click Staffing_AddOptionalMember", $"click Staffing_GeneralCandidate_{Erika}", "click Staffing_AddOptionalMember", $"click Staffing_GeneralCandidate_{tom}", "click Staffing_Save");
+        Assert.Contains("Besetzung: 1/2 Slots · 1 offen · Teilweise besetzt", page);
+
+        shell.Run([.. As("max"), "click BtnFunktionsbereich", "click Schichtplan", "click ShiftPlanning_Mine"]);
+        WeekOfTheShifts(shell);
+        page = shell.Run($"click ShiftPlanning_Event_{shift}", "click ShiftPlanning_OpenOwnShift", "click ShiftOwn_AddAbsence", $"type Availability_EndDate {Monday:dd.MM.yyyy}", "type Availability_EndTime 06:00", "click InternalAvailability_Save", "Speichern");
+        Assert.Contains("Die Aktion wurde abgelehnt: invalid_range", page);
+        page = shell.Run("type Availability_EndTime 12:00", "click InternalAvailability_Save", "Speichern");
+        Assert.Contains("1 Überschneidungen.", page);
+        Assert.Contains("Position Maschinist · Fahrzeug –", page);
+        Assert.Contains($"Teilnahme {Monday:dd.MM.yyyy} 08:00–{Monday:dd.MM.yyyy} 16:00", page);
+        Assert.Contains($"Konflikt {Monday:dd.MM.yyyy} 08:00–{Monday:dd.MM.yyyy} 12:00", page);
+        var absence = Held(shell, "availability").Single();
+        Assert.Equal((Max, "unavailable", Utc(Monday.AddHours(12))), ((string?)absence["member_id"], (string?)absence["status"], ((DateTimeOffset)absence["end_utc"]!).ToString("yyyy-MM-ddTHH:mm:sszzz")));
+
+        shell.Run([.. As(Shell.AdminUser, Shell.AdminPassword), "click BtnAdmin", "click Schichtplan"]);
+        page = WeekOfTheShifts(shell);
+        Assert.Contains("Abwesenheiten · Konflikte 1", page);
+        page = shell.Run($"click ShiftPlanning_Event_{shift}");
+        Assert.Contains("Max Muster · Maschinist · Abwesend · 08:00–16:00", page);
+        Assert.Contains($"Abwesend: {Monday:dd.MM.} 08:00–{Monday:dd.MM.} 12:00", page);
+        Assert.Contains("Erika Muster · optional · Nicht angegeben · 08:00–16:00", page);
+        page = shell.Run("click ShiftPlanning_Absences", "click InternalAvailability_Conflicts");
+        Assert.Contains($"Konflikt {Monday:dd.MM.yyyy} 08:00–{Monday:dd.MM.yyyy} 12:00", page);
     }
 
     private static string[] Time(DateTime day, string from, string to) =>
