@@ -346,16 +346,16 @@ public class ShellProcurementTests
 
         var page = shell.Run(NewRule("min-bids-3", ""));
         Assert.Contains("'Mindestanzahl' ist erforderlich.", page);
-        page = shell.Run(["OK", .. NewRule("min-bids-3", "3"), "Weiter", "Drei Vergleichsangebote"]);
-        Assert.Contains("Mindestanzahl Angebote: Mindestanzahl = 3", page);
+        page = shell.Run(["OK", .. NewRule("min-bids-3", "3"), "Weiter", "1000", "Weiter", "Drei Vergleichsangebote"]);
+        Assert.Contains("Mindestanzahl Angebote: Mindestanzahl = 3, Ab Betrag = 1000", page);
         page = shell.Run("Speichern", "OK");
         Assert.Contains("Label: Drei Angebote ab 1000 EUR", page);
         Assert.Contains("Label: Gesamte Installation", page);
 
-        page = shell.Run([.. NewRule("min-bids-3", "4"), "Weiter", "", "Speichern"]);
+        page = shell.Run([.. NewRule("min-bids-3", "4"), "Weiter", "", "Weiter", "", "Speichern"]);
         Assert.Contains("ALERT: Zwischenzeitliche Änderung", page);
         var rule = Held(shell, "api/v1/procurement/regulatory-rules");
-        Assert.Equal(3, rule["fields"]!["values"]!["minimumBids"]!.GetValue<int>());
+        Assert.Equal((3, "1000"), (rule["fields"]!["values"]!["minimumBids"]!.GetValue<int>(), rule["fields"]!["values"]!["minimumAmount"]!.ToString()));
     }
 
     private static JsonObject Rule(string key, string type, string summary, JsonObject values)
@@ -589,7 +589,7 @@ public class ShellProcurementTests
         specification["fields"]!["versions"] = new JsonArray(new JsonObject { ["title"] = "Spezifikation B-Schlauch", ["purpose"] = "Druckfest bis 16 bar" });
         Store(shell, "api/v1/procurement/specifications", specification);
         Store(shell, "api/v1/procurement/regulatory-rules", Rule("zwei-angebote", "MinimumBids", "Zwei Angebote", new JsonObject { ["minimumBids"] = 2 }),
-            Rule("fuenf-ab-50000", "MinimumBids", "Fünf Angebote ab 50000 EUR", new JsonObject { ["minimumBids"] = 5, ["comparison"] = "gte", ["amount"] = 50000 }));
+            Rule("fuenf-ab-50000", "MinimumBids", "Fünf Angebote ab 50000 EUR", new JsonObject { ["minimumBids"] = 5, ["minimumAmount"] = 50000 }));
         Store(shell, "mitglied-quavivel", new JsonObject { ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["VORNAME"] = "Ada", ["NACHNAME"] = "Admin" });
         shell.Run(Shell.Login());
 
