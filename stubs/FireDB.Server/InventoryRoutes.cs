@@ -27,7 +27,7 @@ public static class InventoryRoutes
         {
             lock (state.Gate) return Results.Json(Locations(state.Collection($"{Inventory}/locations"), null, ""));
         });
-        api.MapPost($"/{Inventory}/assets", async (HttpRequest r) => CreateAsset(state, await Json.ReadObjectAsync(r)));
+        api.MapPost($"/{Inventory}/assets", async (HttpRequest r) => CreateAsset(state, await Json.ReadObjectAsync(r), Actor(state, r)));
         api.MapGet($"/{Inventory}/assets/{{id:guid}}", (Guid id) =>
         {
             lock (state.Gate) return Asset(state, id) is { } asset ? Results.Json(Detail((JsonObject)asset.DeepClone())) : Results.NotFound();
@@ -40,7 +40,7 @@ public static class InventoryRoutes
         api.MapPost($"/{Inventory}/assets/{{id:guid}}/move", async (Guid id, HttpRequest r) =>
         {
             var body = await Json.ReadObjectAsync(r);
-            return ChangeAsset(state, id, body, "Standort geändert", asset =>
+            return ChangeAsset(state, id, body, "Standort geändert", Actor(state, r), asset =>
             {
                 var location = state.Collection($"{Inventory}/locations").FirstOrDefault(l => Json.Text(l["locationId"]) == Json.Text(body["locationId"]));
                 if (location is null) return false;
@@ -53,7 +53,7 @@ public static class InventoryRoutes
         api.MapPatch($"/{Inventory}/assets/{{id:guid}}", async (Guid id, HttpRequest r) =>
         {
             var body = await Json.ReadObjectAsync(r);
-            return ChangeAsset(state, id, body, "Stammdaten geändert", asset =>
+            return ChangeAsset(state, id, body, "Stammdaten geändert", Actor(state, r), asset =>
             {
                 asset["condition"] = body["condition"]?.DeepClone() ?? "";
                 asset["note"] = body["note"]?.DeepClone() ?? "";
@@ -67,7 +67,7 @@ public static class InventoryRoutes
             lock (state.Gate)
             {
                 if (IdentifierTaken(state, body["identifierType"], body["value"])) return Results.Json(new { reasonCode = "identifier_duplicate" }, statusCode: 409);
-                return ChangeAsset(state, id, new JsonObject { ["expectedRowVersion"] = Asset(state, id)?["rowVersion"]?.DeepClone() }, "Identifier hinzugefügt", asset =>
+                return ChangeAsset(state, id, new JsonObject { ["expectedRowVersion"] = Asset(state, id)?["rowVersion"]?.DeepClone() }, "Identifier hinzugefügt", Actor(state, r), asset =>
                 {
                     asset["identifiers"]!.AsArray().Add(Identifier(body));
                     return true;
@@ -75,12 +75,12 @@ public static class InventoryRoutes
             }
         });
         // Replacing (PUT) keeps the old identifier inactive and adds one of its type with the new value; removing (DELETE) deactivates it.
-        api.MapPut($"/{Inventory}/identifiers/{{id:guid}}", async (Guid id, HttpRequest r) => ChangeIdentifier(state, id, await Json.ReadObjectAsync(r)));
-        api.MapDelete($"/{Inventory}/identifiers/{{id:guid}}", (Guid id) => ChangeIdentifier(state, id, null));
+        api.MapPut($"/{Inventory}/identifiers/{{id:guid}}", async (Guid id, HttpRequest r) => ChangeIdentifier(state, id, await Json.ReadObjectAsync(r), Actor(state, r)));
+        api.MapDelete($"/{Inventory}/identifiers/{{id:guid}}", (Guid id, HttpRequest r) => ChangeIdentifier(state, id, null, Actor(state, r)));
         api.MapPost($"/{Inventory}/assets/{{id:guid}}/ownership", async (Guid id, HttpRequest r) =>
         {
             var body = await Json.ReadObjectAsync(r);
-            return ChangeAsset(state, id, body, "Eigentümer geändert", asset =>
+            return ChangeAsset(state, id, body, "Eigentümer geändert", Actor(state, r), asset =>
             {
                 var owner = state.Collection($"{Inventory}/owners").FirstOrDefault(o => Json.Text(o["legalEntityId"]) == Json.Text(body["ownerEntityId"]));
                 if (owner is null) return false;
@@ -92,7 +92,7 @@ public static class InventoryRoutes
         api.MapPost($"/{Inventory}/assets/{{id:guid}}/organization", async (Guid id, HttpRequest r) =>
         {
             var body = await Json.ReadObjectAsync(r);
-            return ChangeAsset(state, id, body, "Ortswehr geändert", asset =>
+            return ChangeAsset(state, id, body, "Ortswehr geändert", Actor(state, r), asset =>
             {
                 var station = state.Collection("ortswehr").FirstOrDefault(o => Json.Text(o["ortswehr_id"]) == Json.Text(body["ortswehrId"]));
                 if (station is null && body["ortswehrId"] is not null) return false;   // none: the assignment lifted
@@ -102,7 +102,7 @@ public static class InventoryRoutes
             });
         });
         api.MapPost($"/{Inventory}/assets/{{id:guid}}/retire", async (Guid id, HttpRequest r) =>
-            ChangeAsset(state, id, await Json.ReadObjectAsync(r), "Ausgesondert", asset =>
+            ChangeAsset(state, id, await Json.ReadObjectAsync(r), "Ausgesondert", Actor(state, r), asset =>
             {
                 if (Json.Text(asset["status"]) == "Retired") return false;
                 asset["status"] = "Retired";
@@ -113,6 +113,9 @@ public static class InventoryRoutes
             api.MapPost($"/{Inventory}/stocks/{{id:guid}}/{route}", async (Guid id, HttpRequest r) =>
                 Book(state, id, await Json.ReadObjectAsync(r), sign, title, ShellRoutes.CurrentUser(state, r) is { } user ? ShellRoutes.DisplayName(user) : ""));
     }
+
+    /// <summary>Who makes the change: the signed-in user's name, as the entries of the timelines name him.</summary>
+    private static string Actor(ServerState state, HttpRequest r) => ShellRoutes.CurrentUser(state, r) is { } user ? ShellRoutes.DisplayName(user) : "";
 
     private static JsonObject? Asset(ServerState state, Guid id) =>
         state.Collection($"{Inventory}/assets").FirstOrDefault(s => Json.Text(s["assetId"]) == id.ToString("D"));
@@ -129,7 +132,7 @@ public static class InventoryRoutes
         }).ToArray());
 
     /// <summary>An individual asset of a stored article and owner, numbered INV-n, with its identifiers.</summary>
-    private static IResult CreateAsset(ServerState state, JsonObject body)
+    private static IResult CreateAsset(ServerState state, JsonObject body, string actor)
     {
         lock (state.Gate)
         {
@@ -153,13 +156,13 @@ public static class InventoryRoutes
                 ["identifiers"] = new JsonArray((body["identifiers"]?.AsArray() ?? []).OfType<JsonObject>().Select(i => (JsonNode)Identifier(i)).ToArray()),
             };
             assets.Add(asset);
-            AssetEvent(state, asset, "Angelegt", null);
+            AssetEvent(state, asset, "Angelegt", null, actor);
             return Results.Json(asset.DeepClone(), statusCode: 201);
         }
     }
 
     /// <summary>Changes the asset when the body's expectedRowVersion is its row version (else 409) and <paramref name="change"/> applies (else 409 invalid_state).</summary>
-    private static IResult ChangeAsset(ServerState state, Guid id, JsonObject body, string title, Func<JsonObject, bool> change)
+    private static IResult ChangeAsset(ServerState state, Guid id, JsonObject body, string title, string actor, Func<JsonObject, bool> change)
     {
         lock (state.Gate)
         {
@@ -170,13 +173,13 @@ public static class InventoryRoutes
             asset["rowVersion"] = (long)Number(asset["rowVersion"]) + 1;
             asset["updatedAt"] = DateTimeOffset.UtcNow.ToString("O");
             asset["lastChangedAt"] = asset["updatedAt"]!.DeepClone();
-            AssetEvent(state, asset, title, Json.Text(body["reason"]));
+            AssetEvent(state, asset, title, Json.Text(body["reason"]), actor);
             return Results.NoContent();
         }
     }
 
     /// <summary>Replaces (the old identifier kept inactive, a new one of its type with the new value) or removes (deactivates) an identifier.</summary>
-    private static IResult ChangeIdentifier(ServerState state, Guid id, JsonObject? replacement)
+    private static IResult ChangeIdentifier(ServerState state, Guid id, JsonObject? replacement, string actor)
     {
         lock (state.Gate)
         {
@@ -185,7 +188,7 @@ public static class InventoryRoutes
             var old = (JsonObject)asset["identifiers"]!.AsArray().First(i => Json.Text(i?["identifierId"]) == id.ToString("D"))!;
             if (replacement is not null && IdentifierTaken(state, old["identifierType"], replacement["value"])) return Results.Json(new { reasonCode = "identifier_duplicate" }, statusCode: 409);
             return ChangeAsset(state, Guid.Parse(Json.Text(asset["assetId"])!), new JsonObject { ["expectedRowVersion"] = asset["rowVersion"]?.DeepClone() },
-                replacement is null ? "Identifier entfernt" : "Identifier ersetzt", asset =>
+                replacement is null ? "Identifier entfernt" : "Identifier ersetzt", actor, asset =>
                 {
                     old["active"] = false;
                     if (replacement is null) return true;
@@ -283,14 +286,14 @@ public static class InventoryRoutes
     }
 
     /// <summary>An event of the asset's timeline; its type (the history's filter) follows from the title.</summary>
-    private static void AssetEvent(ServerState state, JsonObject asset, string title, string? reason) => state.Collection($"{Inventory}/asset-events").Add(new JsonObject
+    private static void AssetEvent(ServerState state, JsonObject asset, string title, string? reason, string actor) => state.Collection($"{Inventory}/asset-events").Add(new JsonObject
     {
         ["eventId"] = Guid.NewGuid().ToString("D"), ["assetId"] = asset["assetId"]?.DeepClone(), ["eventType"] = title switch
         {
             "Standort geändert" => "Location", "Eigentümer geändert" => "Ownership", "Ortswehr geändert" => "Organization",
             "Stammdaten geändert" => "MasterData", _ when title.StartsWith("Identifier") => "Identifier", _ => "Lifecycle",
         }, ["sourceType"] = "Asset", ["occurredAt"] = DateTimeOffset.UtcNow.ToString("O"),
-        ["actorDisplay"] = "", ["title"] = title, ["summary"] = $"{Json.Text(asset["inventoryNumber"])} · {Json.Text(asset["locationName"])}", ["reason"] = reason,
+        ["actorDisplay"] = actor, ["title"] = title, ["summary"] = $"{Json.Text(asset["inventoryNumber"])} · {Json.Text(asset["locationName"])}", ["reason"] = reason,
     });
 
     /// <summary>One page of the entries of <paramref name="route"/> naming the record (of the type asked for), newest first.</summary>
@@ -327,13 +330,13 @@ public static class InventoryRoutes
             if (stock is null) return Results.NotFound();
             var delta = sign == 0 ? Number(body["quantityDelta"]) : sign * Number(body["quantity"]);
             if (sign != 0 && delta * sign <= 0 || sign == 0 && (delta == 0 || string.IsNullOrWhiteSpace(Json.Text(body["reason"]))))
-                return Results.Json(new { reasonCode = "invalid_quantity" }, statusCode: 400);
+                return Results.Json(new { reasonCode = sign != 0 ? "quantity_not_positive" : delta == 0 ? "zero_adjustment" : "reason_required" }, statusCode: 400);
             var movements = state.Collection($"{Inventory}/stock-movements");
             if (Json.Text(body["correlationId"]) is { Length: > 0 } correlation && movements.FirstOrDefault(m => Json.Text(m["correlationId"]) == correlation) is { } earlier)
                 return Json.Text(earlier["stockId"]) == id.ToString("D") && Number(earlier["delta"]) == delta
                     ? Results.NoContent() : Results.Json(new { reasonCode = "idempotency_conflict" }, statusCode: 409);
             var quantity = Number(stock["quantity"]) + delta;
-            if (quantity < 0) return Results.Json(new { reasonCode = "insufficient_stock" }, statusCode: 409);
+            if (quantity < 0) return Results.Json(new { reasonCode = "negative_stock" }, statusCode: 422);
             var now = DateTimeOffset.UtcNow.ToString("O");
             stock["quantity"] = quantity;
             stock["updatedAt"] = now;

@@ -58,7 +58,7 @@ public static class PimPathRoutes
                     ["caseId"] = id.ToString("D"), ["pathDecisionId"] = Guid.NewGuid().ToString("D"),
                     ["decisionVersion"] = state.Collection(Decisions).Count(d => Json.Text(d["caseId"]) == id.ToString("D")) + 1, ["status"] = "Recorded",
                     ["pathFamily"] = candidate["pathFamily"]?.DeepClone(), ["procedureTypeReference"] = candidate["procedureTypeReference"]?.DeepClone(), ["candidateKey"] = candidate["candidateKey"]?.DeepClone(),
-                    ["regulatorySnapshotId"] = snapshot["snapshotId"]?.DeepClone(), ["reason"] = body["reason"]?.DeepClone() ?? "", ["decidedByIdentityId"] = Guid.Empty,
+                    ["regulatorySnapshotId"] = snapshot["snapshotId"]?.DeepClone(), ["reason"] = body["reason"]?.DeepClone() ?? "", ["decidedByIdentityId"] = Json.Field(user, "mitglied_id") ?? Guid.Empty.ToString("D"),
                     ["decidedBy"] = user is null ? null : ShellRoutes.DisplayName(user), ["decidedAt"] = DateTimeOffset.UtcNow,
                 };
                 state.Collection(Decisions).Add(decision);

@@ -2,7 +2,7 @@
 // inventory lists as pages (articles, assets, stocks: search, an asset's identifiers too, filters, sort, offset/limit), the
 // category tree built from the flat categories, the user's open tasks (an approval task while a resource
 // waits for its approval) and the personal procurement
-// dashboard (the cases those tasks name); the procurement resources (listed, searched, read), their
+// dashboard (the cases those tasks name, themselves or by a record of theirs); the procurement resources (listed, searched, read), their
 // workflow actions checked against the row version, the requirement editor's operational routes,
 // cases, specifications (a draft version's items, criteria and publication), orders and suppliers, the case's process computed from what names it, the
 // document workspace (upload, content, review and approval) and the guided regulatory rule builder.
@@ -200,7 +200,8 @@ public static class PimRoutes
         api.MapGet("/api/v1/procurement/dashboard/mine", (HttpRequest r) =>
         {
             var tasks = MyTasks(state, r);
-            var caseIds = tasks["items"]!.AsArray().Where(t => Json.Text(t!["resourceKind"]) == "cases").Select(t => Json.Text(t!["resourceId"])).Distinct();
+            var caseIds = tasks["items"]!.AsArray().Select(t => Json.Text(t!["resourceKind"]) == "cases" ? Json.Text(t["resourceId"])
+                : Guid.TryParse(Json.Text(t["resourceId"]), out var g) ? Json.Text(Resource(state, Json.Text(t["resourceKind"]) ?? "", g)?["fields"]?["caseId"]) : null).Distinct();
             var involved = caseIds.Select(id => Guid.TryParse(id, out var g) ? Resource(state, "cases", g) : null).OfType<JsonObject>().Select(c => (JsonNode)new JsonObject
             {
                 ["caseId"] = c["resourceId"]?.DeepClone(), ["caseNumber"] = c["number"]?.DeepClone(), ["title"] = c["title"]?.DeepClone(), ["status"] = c["status"]?.DeepClone(),
@@ -582,8 +583,9 @@ public static class PimRoutes
         [("requirements", "requirement"), ("specifications", "specification"), ("procedures", "procedure"), ("solicitations", "solicitation"), ("bids", "bids"), ("awards", "award"), ("orders", "order"), ("receipts", "receipt")];
 
     /// <summary>
-    /// The case's process: the resources whose fields name it (caseId, its procedures' tenders too), one stage per kind of step, done
-    /// where one of its kind is there; the current stage is the first one not done.
+    /// The case's process: the resources whose fields name it (caseId, its procedures' tenders too), one stage per kind of step on the
+    /// case's decided path (a direct one has no procedure, solicitation, bids or award, an Rfq one no procedure; a formal one's
+    /// solicitation is its tender), done where one of its kind is there; the current stage is the first one not done.
     /// </summary>
     private static JsonObject Process(ServerState state, JsonObject c)
     {
@@ -597,12 +599,14 @@ public static class PimRoutes
             ["resourceKind"] = o["resourceKind"]?.DeepClone(), ["resourceId"] = o["resourceId"]?.DeepClone(),
             ["label"] = $"{Json.Text(o["number"])} {Json.Text(o["title"])}".Trim(), ["deepLink"] = $"{Json.Text(o["resourceKind"])}/{Json.Text(o["resourceId"])}",
         };
-        var stages = Stages.Select(s => (s.Key, first: related.FirstOrDefault(o => Json.Text(o["resourceKind"]) == s.Kind))).ToList();
+        var path = Json.Text(c["fields"]?["procurement_path_family"]);
+        var stages = Stages.Where(s => path switch { "Direct" => s.Key is not ("procedure" or "solicitation" or "bids" or "award"), "Rfq" => s.Key != "procedure", _ => true })
+            .Select(s => (s.Key, first: related.FirstOrDefault(o => Json.Text(o["resourceKind"]) is var k && (k == s.Kind || k == "tenders" && s.Kind == "solicitations")))).ToList();
         int done = stages.Count(s => s.first is not null);
         return new JsonObject
         {
             ["caseId"] = id, ["caseNumber"] = c["number"]?.DeepClone(), ["title"] = c["title"]?.DeepClone(), ["overallStatus"] = c["status"]?.DeepClone(),
-            ["currentStage"] = stages.FirstOrDefault(s => s.first is null).Key ?? "completed", ["completionPercentage"] = done * 100 / Stages.Length,
+            ["currentStage"] = stages.FirstOrDefault(s => s.first is null).Key ?? "completed", ["completionPercentage"] = done * 100 / stages.Count,
             ["stages"] = new JsonArray(stages.Select(s => (JsonNode)new JsonObject
             {
                 ["stageKey"] = s.Key, ["labelKey"] = s.Key, ["status"] = s.first is null ? "NotStarted" : "Completed", ["blockingCount"] = 0, ["warningCount"] = 0,

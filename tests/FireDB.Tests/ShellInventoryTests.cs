@@ -46,7 +46,7 @@ public class ShellInventoryTests
     }
 
     // Assignment and identifiers: with one owner only, a transfer is refused by the view; then the owner and the station change,
-    // the serial number is replaced (the old one kept inactive) and removed, and the history, filtered, shows those changes.
+    // the serial number is replaced (the old one kept inactive) and removed, and the history, filtered, shows those changes (by the user who made them).
     [Fact]
     public async Task AssetOwnerStationAndIdentifiersChangeAndShowInItsHistory()
     {
@@ -61,7 +61,7 @@ public class ShellInventoryTests
         Assert.Contains("Label: SN-9\n", shell.Run("click InventoryTab_Identifier", "click Ersetzen", "serialnumber", "", "SN-9", "Ersetzen"));
         Assert.Contains("Keine aktiven Identifier", shell.Run("click Entfernen", "Entfernen"));
         page = shell.Run("click Assets", "click INV-00001", "click InventoryTab_Historie", "pick Picker#1 Identifier");
-        Assert.Contains("Label: Identifier entfernt\n", page);
+        Assert.Matches(@"Label: Identifier entfernt\nLabel: [\d.: ]+ · admin\n", page);
         Assert.Contains("Label: 1–2 von 2\n", page);
         var asset = Stored(shell, "assets").Single();
         Assert.Equal(["SN-1", "SN-9"], asset["identifiers"]!.AsArray().Select(i => Json.Text(i!["value"])));

@@ -227,7 +227,7 @@ public class ShellProcurementTests
         page = shell.Run("click Entnahme buchen", "abc");
         Assert.Contains("Bitte geben Sie eine gültige, von 0 verschiedene Menge ein.", page);
         page = shell.Run("OK", "click Entnahme buchen", "30", "Einsatz", "yes");
-        Assert.Contains("(insufficient_stock)", page);
+        Assert.Contains("Die Entnahme oder Korrektur würde einen negativen Bestand erzeugen. (negative_stock)", page);
         Assert.Equal(17m, Quantity(shell));
 
         page = shell.Run("click Entnahme buchen", "3,5", "Einsatz", "yes", "click Bestandskorrektur", "-1", "Inventur", "yes");
@@ -403,6 +403,7 @@ public class ShellProcurementTests
         lock (shell.Server.State.Gate)
         {
             Assert.Equal("Rfq", shell.Server.State.Collection("procurement-path-decisions").Single()["pathFamily"]!.GetValue<string>());
+            Assert.Equal(shell.Server.State.Admin!["mitglied_id"]!.GetValue<string>(), shell.Server.State.Collection("procurement-path-decisions").Single()["decidedByIdentityId"]!.GetValue<string>());
             Assert.Equal("Rfq", shell.Server.State.Collection("api/v1/procurement/cases").Single()["fields"]!["procurement_path_family"]!.GetValue<string>());
             Assert.Equal("Approved", shell.Server.State.Collection("procurement-authorization-decisions").Single()["decision"]!.GetValue<string>());
         }
@@ -416,8 +417,8 @@ public class ShellProcurementTests
         return file;
     }
 
-    // A case whose rules permit a direct path, once that path is decided, prepares its order from the requirement's lines
-    // (a price each); the approved order's document is filled from the legal entity's order template,
+    // A case whose rules permit a direct path, once that path is decided (its process then without the solicitation's stages), prepares its order from the requirement's lines
+    // (a price each; the submitted order's approval task puts the case on the dashboard); the approved order's document is filled from the legal entity's order template,
     // uploaded (a file that is no DOCX and one without placeholders refused with their reasons) and mapped in the PIM window, and opens as a DOCX.
     [Fact]
     public async Task OrderIsPreparedFromACaseAndItsDocumentFilledFromTheTemplate()
@@ -450,7 +451,9 @@ public class ShellProcurementTests
         page = shell.Run("click Mapping bearbeiten", "Bestellung → Bestellnummer", "Bestellung → Bestelldatum", "Lieferant → Name", "Bestellung → Positionen", "Bestellung → Bruttosumme", "Aktivieren");
         Assert.Contains("Label: Bestellung · Version 2\nLabel: Aktiv verwendete Version", page);
 
-        shell.Run("click Beschaffungsakten", "click BA-2026-004", "click Regelwerk auswerten", "click Beschaffungsweg festlegen", "click ProcurementPathCandidate_direkt-unter-1000", "click ProcurementPathConfirm");
+        page = shell.Run("click Beschaffungsakten", "click BA-2026-004", "click Regelwerk auswerten", "click Beschaffungsweg festlegen", "click ProcurementPathCandidate_direkt-unter-1000", "click ProcurementPathConfirm");
+        Assert.Contains("Aktuelle Stufe: Spezifikation · 25%", page);
+        Assert.DoesNotContain("Button: Angebotsanfrage / ", page);
         page = shell.Run("click Bestellung vorbereiten", "Weiter", "Schlauchtechnik GmbH", "89,50", "12", "Weiter", "Entwurf speichern");
         Assert.Contains("Label: Bestellungen · Entwurf", page);
         Assert.Contains("Label: 454.00", page);
@@ -458,7 +461,8 @@ public class ShellProcurementTests
         page = shell.Run("click InventoryTab_Bedarfszuordnung");
         Assert.Contains("Label: BD-2026-004 · Schläuche B\nLabel: Bedarfsposition 2: Kupplung B\nLabel: Übernommene Menge: 8 Stück\nLabel: Beschaffungsakte: BA-2026-004 · Schläuche B", page);
 
-        page = shell.Run("click Einreichen", "Ausführen", "click Genehmigen", "Ausführen", "click Bestelldokument erstellen", "Erstellen", "OK", "click Bestelldokument anzeigen");
+        Assert.Contains("Button: BA-2026-004 · Schläuche B", shell.Run("click Einreichen", "Ausführen", "click Dashboard"));
+        page = shell.Run("click Freigabe: BE-2026-001 · Schlauchtechnik GmbH", "click Genehmigen", "Ausführen", "click Bestelldokument erstellen", "Erstellen", "OK", "click Bestelldokument anzeigen");
         Assert.Contains("Button: E-Mail mit Bestelldokument", page);
         var document = Held(shell, "api/v1/procurement/document-families");
         var opened = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, $"{Json(document, "latestVersionId")}-Bestellung-BE-2026-001.docx");
@@ -702,11 +706,11 @@ public class ShellProcurementTests
     }
 
     // A decided Rfq path prepares the case's solicitation, a formal path its procedure and then the
-    // procedure's tender; each opens with its workspace built from the case and is not offered again.
+    // procedure's tender; each opens with its workspace built from the case and is not offered again; the case's stages follow its path.
     [Theory]
-    [InlineData("Rfq", "Anfrageinhalt", "click Angebotsanfrage vorbereiten")]
-    [InlineData("Formal", "Ausschreibungsunterlagen", "click Vergabeverfahren vorbereiten", "click Beschaffungsakten", "click BA-2026-009", "click Ausschreibung vorbereiten")]
-    public async Task DecidedPathPreparesTheCasesSolicitation(string family, string tab, params string[] prepare)
+    [InlineData("Rfq", "Anfrageinhalt", "28%", "click Angebotsanfrage vorbereiten")]
+    [InlineData("Formal", "Ausschreibungsunterlagen", "37%", "click Vergabeverfahren vorbereiten", "click Beschaffungsakten", "click BA-2026-009", "click Ausschreibung vorbereiten")]
+    public async Task DecidedPathPreparesTheCasesSolicitation(string family, string tab, string done, params string[] prepare)
     {
         await using var shell = await Shell.StartAsync();
         var lights = Resource("cases", "BA-2026-009", "Lichtmast", "Active");
@@ -723,6 +727,8 @@ public class ShellProcurementTests
         Assert.Contains("Label: 1. LED-Lichtmast 4 x 55 W", page);
         page = shell.Run("click Beschaffungsakten", "click BA-2026-009");
         Assert.Contains("Label: Zu diesem Vorgang besteht bereits eine", page);
+        Assert.Contains("Aktuelle Stufe: Spezifikation · " + done, page);
+        Assert.Equal(family == "Formal", page.Contains("Button: Verfahren / Abgeschlossen"));
         lock (shell.Server.State.Gate)
             Assert.Equal(Json(lights, "resourceId"), shell.Server.State.Collection(family == "Rfq" ? "api/v1/procurement/solicitations" : "api/v1/procurement/tenders").Single()["fields"]!["caseId"]!.GetValue<string>());
     }
