@@ -45,6 +45,13 @@ public static class PimRoutes
 
         api.MapGet($"/{Procurement}/cases/{{id:guid}}/process", (Guid id) => Resource(state, "cases", id) is { } c ? Results.Json(PimPathRoutes.WithPath(state, c, Process(state, c))) : Results.NotFound());
         api.MapGet($"/{Procurement}/operational/catalog", () => Results.Json(Catalog(state)));
+        // The requirement editor's article search: the stored inventory articles whose number, name or manufacturer holds the query, at most limit of them.
+        api.MapGet($"/{Procurement}/operational/articles", (string? query, int? limit) =>
+        {
+            lock (state.Gate)
+                return Results.Json(state.Collection($"{Inventory}/articles").Where(o => new[] { "articleNumber", "name", "manufacturer" }.Any(f => Json.Text(o[f])?.Contains(query ?? "", StringComparison.OrdinalIgnoreCase) == true))
+                    .Take(limit ?? 30).Select(o => new { id = Json.Text(o["articleId"]), number = Json.Text(o["articleNumber"]), name = Json.Text(o["name"]), unit = Json.Text(o["unit"]), manufacturer = Json.Text(o["manufacturer"]), model = Json.Text(o["model"]) }).ToList());
+        });
         api.MapPost($"/{Procurement}/operational/requirements", async (HttpRequest r) =>
             Results.Json(CreateRequirement(state, await Json.ReadObjectAsync(r), ShellRoutes.CurrentUser(state, r) is { } user ? ShellRoutes.DisplayName(user) : null), statusCode: 201));
         api.MapPut($"/{Procurement}/operational/requirements/{{id:guid}}", async (Guid id, HttpRequest r) =>
@@ -93,12 +100,12 @@ public static class PimRoutes
                 ? Results.Json(new JsonObject { ["summary"] = RuleSummary(type, body), ["ruleTypeKey"] = body["ruleTypeKey"]?.DeepClone(), ["contractVersion"] = 1, ["technicalDetails"] = body })
                 : Results.Json(new { reasonCode = "rule_type_unknown" }, statusCode: 400);
         });
-        // A rule of a stored type whose required values are all given and whose stable key is new (else 400/409).
+        // A rule of a stored type whose required values are all given, whose values fit their field types and whose stable key is new (else 400/409).
         api.MapPost($"/{Procurement}/regulatory-admin/rule-builder/rules", async (HttpRequest r) =>
         {
             var body = await Json.ReadObjectAsync(r);
             var type = RuleType(state, body);
-            if (type is null || (type["fields"]?.AsArray() ?? []).Any(f => Json.Text(f?["required"]) == "true" && string.IsNullOrWhiteSpace(Json.Text(body["values"]?[Json.Text(f?["key"])!]))))
+            if (type is null || (type["fields"]?.AsArray() ?? []).Any(f => (Json.Text(f?["required"]) == "true" && string.IsNullOrWhiteSpace(Json.Text(body["values"]?[Json.Text(f?["key"])!]))) || !Fits(f, Json.Text(body["values"]?[Json.Text(f?["key"])!]))))
                 return Results.Json(new { reasonCode = "rule_values_invalid" }, statusCode: 400);
             lock (state.Gate)
                 if (state.Collection($"{Procurement}/regulatory-rules").Any(x => Json.Text(x["fields"]?["stable_key"]) == Json.Text(body["stableKey"])))
@@ -356,9 +363,18 @@ public static class PimRoutes
             return (JsonObject?)state.Collection($"{Procurement}/regulatory-rule-types").FirstOrDefault(t => Json.Text(t["key"]) == Json.Text(body["ruleTypeKey"]))?.DeepClone();
     }
 
-    /// <summary>The rule in words: its type's name and each of its field labels with the value given.</summary>
+    /// <summary>The rule in words: its type's name and each of its field labels with the value given (a value left blank is left out).</summary>
     private static string RuleSummary(JsonObject type, JsonObject body) => Json.Text(type["name"]) + ": " + string.Join(", ",
-        (type["fields"]?.AsArray() ?? []).Select(f => $"{Json.Text(f?["label"])} = {Json.Text(body["values"]?[Json.Text(f?["key"])!]) ?? "–"}"));
+        (type["fields"]?.AsArray() ?? []).Where(f => !string.IsNullOrWhiteSpace(Json.Text(body["values"]?[Json.Text(f?["key"])!]))).Select(f => $"{Json.Text(f?["label"])} = {Json.Text(body["values"]?[Json.Text(f?["key"])!])}"));
+
+    /// <summary>Whether a rule value fits its field's type: an integer a whole number, money a number, a choice one of its options (a blank value fits: only a required one is refused).</summary>
+    private static bool Fits(JsonNode? field, string? value) => string.IsNullOrWhiteSpace(value) || Json.Text(field?["fieldType"]) switch
+    {
+        "integer" => int.TryParse(value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out _),
+        "money" => decimal.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _),
+        "choice" => (field?["options"]?.AsArray() ?? []).Any(o => Json.Text(o) == value),
+        _ => true,
+    };
 
     /// <summary>
     /// A draft order of a supplier with its lines (order_lines, numbered, each with its gross total) and their gross total; each line taken from a requirement line

@@ -123,7 +123,7 @@ public class ShellProcurementTests
         lock (shell.Server.State.Gate) return (JsonObject)shell.Server.State.Collection(route).Single().DeepClone();
     }
 
-    // A requirement is recorded with two lines (a first save without them is refused), edited,
+    // A requirement is recorded with two lines, one linked to an article found by the article search (a first save without them is refused), edited,
     // submitted (an approval task for it shows on the dashboard and opens it), returned for revision, submitted again and rejected
     // (its tasks then done); a decision sent with a row version another change has passed is refused.
     [Fact]
@@ -135,11 +135,12 @@ public class ShellProcurementTests
         var page = shell.Run("click BtnInventory", "click Neuen Bedarf erfassen", "type Kurze Bezeichnung Atemschutzmasken", "click RequirementEditor_Save");
         Assert.Contains("ALERT: Angaben unvollständig", page);
         page = shell.Run("OK", "type Bezeichnung der Position Maske FFP3", "type Menge 10", "click Position hinzufügen",
-            "type Bezeichnung der Position Filter", "type Menge 20", "click Position hinzufügen", "click Rechtsträger suchen", "click Stadt Nord",
+            "click Artikel suchen", "type Artikelnummer, Bezeichnung oder Hersteller schlauch", "click A-300 · B-Schlauch", "type Menge 20", "click Position hinzufügen", "click Rechtsträger suchen", "click Stadt Nord",
             "type Warum wird die Beschaffung benötigt? Ersatz alter Masken", "type 0,00 1250", "click RequirementEditor_Save", "Bedarf öffnen");
         Assert.Contains("Label: Bedarfe · Entwurf", page);
         Assert.Contains("Label: 20,00 Stück", page);
         Assert.Equal(2, Held(shell, "api/v1/procurement/requirements")["fields"]!["lines"]!.AsArray().Count);
+        Assert.Equal("d5e4f3a2-7b6c-4d5e-8f4a-000000000003", Json(Held(shell, "api/v1/procurement/requirements")["fields"]!["lines"]![1]!.AsObject(), "articleId"));
 
         page = shell.Run("click Bearbeiten", "type Kurze Bezeichnung Atemschutzmasken FFP3", "click RequirementEditor_Save", "Bedarf öffnen", "click Zur Freigabe einreichen", "yes");
         Assert.Contains("Label: Bedarfe · Zur Freigabe eingereicht", page);
@@ -266,7 +267,7 @@ public class ShellProcurementTests
         asset = Held(shell, "api/v1/inventory/assets");
         Assert.Equal(("Gut", 2), (Json(asset, "condition"), asset["identifiers"]!.AsArray().Count));
 
-        page = shell.Run("click InventoryTab_Zuordnung", "click Standort ändern", "click HLF 20 (Vehicle)", "Umgelagert", "Ändern");
+        page = shell.Run("click InventoryTab_Zuordnung", "click Standort ändern", "click HLF 20 (Fahrzeug)", "Umgelagert", "Ändern");
         Assert.Contains("Label: HLF 20", page);
         page = shell.Run("click Eigentümer ändern", "Förderverein", "Schenkung", "Übertragen");
         Assert.Contains("Label: Förderverein", page);
@@ -275,8 +276,8 @@ public class ShellProcurementTests
         asset = Held(shell, "api/v1/inventory/assets");
         Assert.Equal(("HLF 20", "Förderverein", "Retired"), (Json(asset, "locationName"), Json(asset, "ownerName"), Json(asset, "status")));
 
-        page = shell.Run("click Standorte", "click ▸ Gerätehaus (Building)");
-        Assert.Contains("Button: HLF 20 (Vehicle)", page);
+        page = shell.Run("click Standorte", "click ▸ Gerätehaus (Gebäude)");
+        Assert.Contains("Button: HLF 20 (Fahrzeug)", page);
     }
 
     // A file uploaded to a case is kept as a document in Draft, opens as the same bytes, and passes
@@ -332,11 +333,12 @@ public class ShellProcurementTests
         Assert.Contains("Label: 2. Kupplung B\nLabel: Menge: 8,0000 Stück\nLabel: Brutto-Einzelpreis: 12,0000 € – Euro · Positionssumme: 96,00 € – Euro", page);
     }
 
-    private static string[] NewRule(string key, string value) =>
-        ["click Neue Regel hinzufügen", key, "Drei Angebote ab 1000 EUR", "Weiter", "Mindestanzahl Angebote", "Internal", "Weiter", "Gesamte Installation", "Weiter", value];
+    private static string[] NewRule(string key, string value, string type = "Mindestanzahl Angebote") =>
+        ["click Neue Regel hinzufügen", key, "Drei Angebote ab 1000 EUR", "Weiter", type, "Interne Organisationsregel", "Weiter", "Gesamte Installation", "Weiter", value];
 
-    // A rule of a stored rule type is built, previewed and saved for the whole installation; a blank
-    // required value and a second rule of the same key are refused.
+    // A rule of a stored rule type is built, previewed and saved for the whole installation (an amount as a German user types it,
+    // a path chosen with its upper bound, a blank optional value left out of the summary); a blank required value, a value that is
+    // no number and a second rule of the same key are refused.
     [Fact]
     public async Task RegulatoryRuleIsBuiltAndSaved()
     {
@@ -346,7 +348,7 @@ public class ShellProcurementTests
 
         var page = shell.Run(NewRule("min-bids-3", ""));
         Assert.Contains("'Mindestanzahl' ist erforderlich.", page);
-        page = shell.Run(["OK", .. NewRule("min-bids-3", "3"), "Weiter", "1000", "Weiter", "Drei Vergleichsangebote"]);
+        page = shell.Run(["OK", .. NewRule("min-bids-3", "3"), "Weiter", "1.000", "Weiter", "Drei Vergleichsangebote"]);
         Assert.Contains("Mindestanzahl Angebote: Mindestanzahl = 3, Ab Betrag = 1000", page);
         page = shell.Run("Speichern", "OK");
         Assert.Contains("Label: Drei Angebote ab 1000 EUR", page);
@@ -354,8 +356,16 @@ public class ShellProcurementTests
 
         page = shell.Run([.. NewRule("min-bids-3", "4"), "Weiter", "", "Weiter", "", "Speichern"]);
         Assert.Contains("ALERT: Zwischenzeitliche Änderung", page);
+        page = shell.Run(["OK", .. NewRule("min-bids-2", "OK"), "Weiter", "Weiter", "Weiter", "OK"]);
+        Assert.Contains("Mindestanzahl Angebote: Mindestanzahl = OK\n", page);
+        Assert.Contains("ALERT: Regel konnte nicht gespeichert werden", shell.Run("Speichern"));
         var rule = Held(shell, "api/v1/procurement/regulatory-rules");
         Assert.Equal((3, "1000"), (rule["fields"]!["values"]!["minimumBids"]!.GetValue<int>(), rule["fields"]!["values"]!["minimumAmount"]!.ToString()));
+
+        page = shell.Run(["OK", .. NewRule("direkt-bis-999", "Direct", "Beschaffungsweg nach Wert"), "Weiter", "Weiter", "Weiter", "999,99", "Weiter", "OK"]);
+        Assert.Contains("Beschaffungsweg nach Wert: Beschaffungsweg = Direct, Bis Betrag = 999.99\n", page);
+        shell.Run("Speichern", "OK");
+        lock (shell.Server.State.Gate) Assert.Equal("999.99", shell.Server.State.Collection("api/v1/procurement/regulatory-rules")[1]["fields"]!["values"]!["maximumAmount"]!.ToString());
     }
 
     private static JsonObject Rule(string key, string type, string summary, JsonObject values)
