@@ -380,7 +380,6 @@ public static class PlatformRoutes
         }
     }
 
-    /// <summary>401 without a session, 403 for a user who is no administrator, else null.</summary>
     /// <summary>Width and height from the image's header (PNG, JPEG, WebP, the types the settings pick); 0 × 0 for anything else.</summary>
     private static (int Width, int Height) ImageSize(byte[] b)
     {
@@ -400,6 +399,7 @@ public static class PlatformRoutes
         return (0, 0);
     }
 
+    /// <summary>401 without a session, 403 for a user who is no administrator, else null.</summary>
     private static IResult? Refusal(ServerState state, HttpRequest r)
         => ShellRoutes.CurrentUser(state, r) is not { } user ? Results.Unauthorized()
             : ShellRoutes.IsAdmin(state, user) ? null : Results.StatusCode(403);

@@ -81,7 +81,7 @@ public static class ShellRoutes
             });
         });
         api.MapGet("/api/v1/access/catalog", () => Results.Json(Catalog));
-        // The function areas assigned to the user's roles, the login role and the assigned ones (kept as api/v1/access/function-area/roles objects: roleId, items, functionAreaRevision).
+        // The function areas assigned to the user's roles, the login role and the assigned ones, each area once (kept as api/v1/access/function-area/roles objects: roleId, items, functionAreaRevision).
         api.MapGet("/api/v1/access/function-area/me", (HttpRequest r) =>
         {
             if (CurrentUser(state, r) is not { } user) return Results.Unauthorized();
@@ -93,7 +93,7 @@ public static class ShellRoutes
             return Results.Json(new JsonObject
             {
                 ["role"] = role,
-                ["items"] = new JsonArray([.. assigned.SelectMany(a => a["items"] as JsonArray ?? []).Select(i => i!.DeepClone())]),
+                ["items"] = new JsonArray([.. assigned.SelectMany(a => a["items"] as JsonArray ?? []).DistinctBy(i => Json.Text(i?["navigationId"])).Select(i => i!.DeepClone())]),
                 ["policyRevision"] = 1,
                 ["functionAreaRevision"] = assigned.FirstOrDefault()?["functionAreaRevision"]?.DeepClone() ?? 1,
             });

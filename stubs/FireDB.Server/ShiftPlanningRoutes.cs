@@ -11,7 +11,7 @@ public static class ShiftPlanningRoutes
     private const string Base = "/api/v1/shiftplanning";
     private const string Calendars = "api/v1/shiftplanning/calendars", Types = "api/v1/shiftplanning/types", Roles = "api/v1/shiftplanning/assignment-roles",
         Occurrences = "api/v1/shiftplanning/occurrences", Assignments = "api/v1/shiftplanning/assignments", Changes = "api/v1/shiftplanning/changes", Series = "api/v1/shiftplanning/series", Availability = "api/v1/shiftplanning/availability", Notifications = "api/v1/shiftplanning/notifications", Times = "api/v1/shiftplanning/time-entries",
-        Sources = "api/v1/shiftplanning/integrations", Mappings = "api/v1/shiftplanning/integration-mappings",
+        Sources = "api/v1/shiftplanning/integrations", Mappings = "api/v1/shiftplanning/integration-mappings", Events = "api/v1/shiftplanning/events",
         Positions = "api/v1/shiftplanning/positions", Profiles = "api/v1/shiftplanning/vehicle-profiles", Exchanges = "api/v1/shiftplanning/exchanges", Requirements = "api/v1/shiftplanning/qualification-requirements";
 
     public static void Map(IEndpointRouteBuilder api, ServerState state)
@@ -46,7 +46,12 @@ public static class ShiftPlanningRoutes
         {
             var created = Create(state, Series, "series_id", await Json.ReadObjectAsync(r), calendar);
             if (created is not IValueHttpResult { Value: JsonObject series }) return created;
-            lock (state.Gate) return Results.Json(new { series, created = Generate(state, series), updated = 0, skipped = 0 }, statusCode: 201);
+            lock (state.Gate)
+            {
+                var count = Generate(state, series);
+                foreach (var o in state.Collection(Occurrences).Where(o => Json.Text(o["series_id"]) == Json.Text(series["series_id"]))) Event(state, r, o, "created");
+                return Results.Json(new { series, created = count, updated = 0, skipped = 0 }, statusCode: 201);
+            }
         });
         api.MapGet(Base + "/occurrences/{id}", (string id, HttpRequest r) => { lock (state.Gate) return Find(state, Occurrences, "occurrence_id", id) is { } o ? Results.Json(Detail(state, o, Me(state, r))) : Refuse(404, "not_found"); });
         api.MapGet(Base + "/me/shifts", (HttpRequest r, DateTimeOffset start, DateTimeOffset end) =>
@@ -55,15 +60,15 @@ public static class ShiftPlanningRoutes
                 return Results.Json(state.Collection(Occurrences).Where(o => (DateTimeOffset)o["starts_at_utc"]! < end && (DateTimeOffset)o["ends_at_utc"]! > start && Own(state, o, Me(state, r)) is not null)
                     .OrderBy(o => (DateTimeOffset)o["starts_at_utc"]!).Select(o => { var s = Summary(state, o); s["assignment"] = Own(state, o, Me(state, r))!.DeepClone(); s["assignment"]!["is_own"] = true; return s; }).ToList());
         });
-        api.MapPost(Base + "/occurrences", async (HttpRequest r) => Occurrence(state, Create(state, Occurrences, "occurrence_id", await Json.ReadObjectAsync(r), null)));
+        api.MapPost(Base + "/occurrences", async (HttpRequest r) => Occurrence(state, Create(state, Occurrences, "occurrence_id", await Json.ReadObjectAsync(r), null), r, "created"));
         // A changed occurrence of a series becomes its exception.
         api.MapPut(Base + "/occurrences/{id}", async (string id, HttpRequest r) =>
         {
             var fields = await Json.ReadObjectAsync(r);
             lock (state.Gate) fields["is_series_exception"] = Json.Text(Find(state, Occurrences, "occurrence_id", id)?["series_id"]) is not null;
-            return Occurrence(state, Write(state, Occurrences, "occurrence_id", id, r, fields));
+            return Occurrence(state, Write(state, Occurrences, "occurrence_id", id, r, fields), r, "updated");
         });
-        api.MapPost(Base + "/occurrences/{id}/cancel", (string id, HttpRequest r) => Occurrence(state, Write(state, Occurrences, "occurrence_id", id, r, new JsonObject { ["status"] = "cancelled" })));
+        api.MapPost(Base + "/occurrences/{id}/cancel", (string id, HttpRequest r) => Occurrence(state, Write(state, Occurrences, "occurrence_id", id, r, new JsonObject { ["status"] = "cancelled" }), r, "cancelled"));
         MapCatalog(api, state, "assignment-roles", Roles, "assignment_role_id");
         // Notifications: each member's own (a change of a shift he is assigned to, his assignment made or removed), pointing at it; read one by one (with its version) or in a batch.
         api.MapGet(Base + "/notifications", (HttpRequest r, bool? unread, int? offset) =>
@@ -208,6 +213,7 @@ public static class ShiftPlanningRoutes
                 o["vehicles"] = new JsonArray([.. (body["vehicles"] as JsonArray ?? []).OfType<JsonObject>().Select(v => Vehicle(state, o, v))]);
                 o["version"] = (int?)o["version"] + 1;
                 Changed(state, Assignments, o);
+                Event(state, r, o, "staffing_changed");
                 return Results.Json(Detail(state, o));
             }
         });
@@ -309,6 +315,7 @@ public static class ShiftPlanningRoutes
                             var occurrence = Find(state, Occurrences, "occurrence_id", Json.Text(assignment["occurrence_id"]))!;
                             occurrence["version"] = (int?)occurrence["version"] + 1;
                             Changed(state, Assignments, occurrence);
+                            Event(state, r, occurrence, "assignment_exchanged");
                         }
                 ((JsonArray)x["history"]!).Add(new JsonObject { ["event_id"] = Guid.NewGuid().ToString("D"), ["event_type"] = action, ["occurred_at"] = DateTimeOffset.UtcNow, ["from_status"] = status, ["to_status"] = next, ["snapshot"] = view["snapshot"]!.DeepClone() });
                 x["status"] = next; x["version"] = (int?)x["version"] + 1;
@@ -704,14 +711,22 @@ public static class ShiftPlanningRoutes
         return count;
     }
 
-    /// <summary>A written occurrence answers with its detail.</summary>
-    private static IResult Occurrence(ServerState state, IResult written)
+    /// <summary>A written occurrence keeps the write as an event of its history and answers with its detail.</summary>
+    private static IResult Occurrence(ServerState state, IResult written, HttpRequest r, string type)
     {
         if (written is not IValueHttpResult { Value: JsonObject o }) return written;
-        lock (state.Gate) return Results.Json(Detail(state, o));
+        lock (state.Gate) { Event(state, r, o, type); return Results.Json(Detail(state, o)); }
     }
 
-    /// <summary>An occurrence with its calendar's and type's names, the type's required roles and the slots its assignments fill.</summary>
+    /// <summary>An event of the occurrence's history (its Verlauf), with the caller as its actor.</summary>
+    private static void Event(ServerState state, HttpRequest r, JsonObject occurrence, string type) =>
+        state.Collection(Events).Add(new JsonObject
+        {
+            ["event_id"] = Guid.NewGuid().ToString("D"), ["occurrence_id"] = Json.Text(occurrence["occurrence_id"]), ["event_type"] = type, ["occurred_at"] = DateTimeOffset.UtcNow,
+            ["actor_display_name"] = ShellRoutes.CurrentUser(state, r) is { } user ? ShellRoutes.DisplayName(user) : null,
+        });
+
+    /// <summary>An occurrence with its calendar's and type's names, the type's required roles, the slots its assignments fill and its absence conflicts.</summary>
     private static JsonObject Summary(ServerState state, JsonObject occurrence)
     {
         var o = (JsonObject)occurrence.DeepClone();
@@ -730,6 +745,7 @@ public static class ShiftPlanningRoutes
         o["required_slots"] = requiredSlots;
         o["filled_slots"] = filled;
         o["open_slots"] = requiredSlots - filled;
+        o["replacement_needed_count"] = Conflicts(state, _ => true, (DateTimeOffset)o["starts_at_utc"]!, (DateTimeOffset)o["ends_at_utc"]!).Count(c => Json.Text(c["occurrence_id"]) == Json.Text(o["occurrence_id"]));
         o["exchange_counts"] = new JsonObject([.. state.Collection(Exchanges).Where(x => Json.Text(x["source_occurrence_id"]) == Json.Text(o["occurrence_id"])).GroupBy(x => Json.Text(x["status"])!)
             .Select(g => KeyValuePair.Create(g.Key, (JsonNode?)g.Count()))]);
         // Assignments beyond the required roles count as additional only once every required role is filled.
@@ -747,7 +763,7 @@ public static class ShiftPlanningRoutes
         o["assignments"] = new JsonArray([.. state.Collection(Assignments).Where(a => Json.Text(a["occurrence_id"]) == Json.Text(o["occurrence_id"]) && Json.Text(a["status"]) != "removed")
             .Select(a => { var c = (JsonObject)a.DeepClone(); c["is_own"] = me is not null && Json.Text(a["mitglied_id"]) == me; Declare(state, c, o); return c; })]);
         o["assignment_roles"] = new JsonArray([.. state.Collection(Roles).Where(r => Json.Text(r["calendar_id"]) == Json.Text(o["calendar_id"])).Select(r => r.DeepClone())]);
-        o["history"] ??= new JsonArray();
+        o["history"] = new JsonArray([.. Items(state, Events, e => Json.Text(e["occurrence_id"]) == Json.Text(o["occurrence_id"])).AsEnumerable().Reverse()]);
         return o;
     }
 

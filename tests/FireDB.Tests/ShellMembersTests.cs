@@ -214,18 +214,23 @@ public class ShellMembersTests
     public async Task MemberOpensAnAssignedFunctionAndAnUnknownOneIsNamed()
     {
         await using var shell = await Shell.StartAsync();
+        var max = Guid.NewGuid().ToString("D");
         lock (shell.Server.State.Gate)
         {
-            shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject { ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["APP_USERNAME"] = "max", ["APP_PASSWORT"] = "pw", ["VORNAME"] = "Max" });
+            shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject { ["mitglied_id"] = max, ["APP_USERNAME"] = "max", ["APP_PASSWORT"] = "pw", ["VORNAME"] = "Max" });
             JsonObject Item(string target, string name, int order) => new() { ["navigationId"] = target, ["targetId"] = target, ["displayName"] = name, ["category"] = "Admin", ["iconKey"] = "", ["sortOrder"] = order, ["hasPermission"] = true, ["isLicensed"] = true, ["effective"] = true };
             shell.Server.State.Collection("api/v1/access/function-area/roles").Add(new JsonObject
             {
                 ["roleId"] = "Mitglied", ["functionAreaRevision"] = 1,
                 ["items"] = new JsonArray(Item("firedb.view.admin.stations", "Ortswehren", 1), Item("firedb.view.admin.unbekannt", "Neue Funktion", 2)),
             });
+            // Max's second role holds Ortswehren too: its tile shows once.
+            shell.Server.State.Collection("api/v1/access/function-area/roles").Add(new JsonObject { ["roleId"] = "custom.wache", ["functionAreaRevision"] = 1, ["items"] = new JsonArray(Item("firedb.view.admin.stations", "Ortswehren", 1)) });
+            shell.Server.State.Collection("api/v1/access/role-assignments").Add(new JsonObject { ["memberId"] = max, ["roleId"] = "custom.wache", ["active"] = true });
         }
         var page = shell.Run([.. Shell.Login("max", "pw"), "click BtnFunktionsbereich"]);
         Assert.Contains("verfügbare Funktionen · Mitglied", page);
+        Assert.Contains("List ItemsHost: 2 items", page);
 
         Assert.Contains("Die Funktion 'firedb.view.admin.unbekannt' ist in diesem Client nicht verfügbar.", shell.Run("click Neue Funktion"));
         page = shell.Run("OK", "click Ortswehren");

@@ -106,8 +106,10 @@ public class ShellShiftPlanningTests
 
         // One occurrence of the series is moved to 19:00, another is cancelled.
         var moved = (string)shifts[1]["occurrence_id"]!; var cancelled = (string)shifts[2]["occurrence_id"]!;
-        shell.Run($"click ShiftPlanning_Event_{moved}", "click ShiftPlanning_Edit", "Wache spät", "Tagdienst", "published", $"{Monday.AddDays(1):dd.MM.yyyy} 19:00", "yes");
+        page = shell.Run($"click ShiftPlanning_Event_{moved}", "click ShiftPlanning_Edit", "Wache spät", "Tagdienst", "published", $"{Monday.AddDays(1):dd.MM.yyyy} 19:00", "yes");
+        Assert.Matches("Verlauf\nLabel: .* · updated\nLabel: .* · created\n", page);
         page = shell.Run($"click ShiftPlanning_Event_{cancelled}", "click ShiftPlanning_Cancel", "yes");
+        Assert.Matches("Verlauf\nLabel: .* · cancelled\nLabel: .* · created\n", page);
         Assert.Contains("19:00–03:00 / Wache spät / Tagdienst / ↻ Wache", page);
         Assert.Contains("Status: cancelled", page);
         shifts = Held(shell, "occurrences");
@@ -170,7 +172,7 @@ public class ShellShiftPlanningTests
 
     // Max, on the shift as Maschinist (Erika and Tom optional, the Gruppenführer still open), enters his absence from his own shift
     // (an end before its start is refused first): his and the planner's conflict views show the shift, his participation and the
-    // overlap; the planner counts the conflict and sees Max absent on the shift.
+    // overlap; the planner counts the conflict, sees it on the shift as its replacement need and Max absent on the shift, and the shift's history.
     [Fact]
     public async Task AMembersAbsenceOverHisShiftIsAConflictForHimAndThePlanner()
     {
@@ -201,7 +203,10 @@ public class ShellShiftPlanningTests
         shell.Run([.. As(Shell.AdminUser, Shell.AdminPassword), "click BtnAdmin", "click Schichtplan"]);
         page = WeekOfTheShifts(shell);
         Assert.Contains("Abwesenheiten · Konflikte 1", page);
+        Assert.Contains("Besetzung: 1/2 Slots · 1 offen · Teilweise besetzt · Abwesenheitskonflikte: 1", page);
         page = shell.Run($"click ShiftPlanning_Event_{shift}");
+        Assert.Contains("Abwesenheitskonflikt · Ersatzbedarf: 1", page);
+        Assert.Matches("Verlauf\nLabel: .* · staffing_changed\nLabel: .* · created\n", page);
         Assert.Contains("Max Muster · Maschinist · Abwesend · 08:00–16:00", page);
         Assert.Contains($"Abwesend: {Monday:dd.MM.} 08:00–{Monday:dd.MM.} 12:00", page);
         Assert.Contains("Erika Muster · optional · Nicht angegeben · 08:00–16:00", page);
