@@ -208,25 +208,28 @@ public static class AlarmRulesRoutes
                 .SelectMany(x => PositionsOf(state, Json.Text(x["aao_rule_id"]))).Select(p => new JsonObject
                 { ["aao_position_id"] = p["aao_position_id"]!.DeepClone(), ["display_name"] = $"{p["sort_order"]}. {PositionRow(state, p)["vehicle_name"]}" }).ToList());
         }));
-        // What the AAO sends out at a time: the version in force then, its rules for the damage type, with the outages recorded for then.
+        // What the AAO sends out at a time: the version in force then, its rules for the damage type and the station or place the request names, with the outages recorded for then.
         api.MapPost("/api/v1/aao/resolve", async (HttpRequest r) =>
         {
             var body = await Json.ReadObjectAsync(r);
-            return Locked(state, () => Results.Json(Resolve(state, Json.Text(body["aao_id"])!, Json.Text(body["schadenart_id"]), Time(body["timestamp"]))));
+            return Locked(state, () => Results.Json(Resolve(state, Json.Text(body["aao_id"])!, Json.Text(body["schadenart_id"]), Time(body["timestamp"]), body)));
         });
+        // One row per damage type and scope of the version in force, each resolved for its scope (a place's row: the standard rules with the place's merged in);
+        // a request naming a station or place keeps the rows that apply to it.
         api.MapPost("/api/v1/aao/matrix/resolve", async (HttpRequest r) =>
         {
             var body = await Json.ReadObjectAsync(r);
-            var (aaoId, at) = (Json.Text(body["aao_id"])!, Time(body["timestamp"]));
-            return Locked(state, () => Results.Json(RulesOf(state, Json.Text(InForce(state, aaoId, at)?["aao_version_id"])).Select(x => Json.Text(x["schadenart_id"])).Distinct().Select(damageId =>
+            var (aaoId, at, named) = (Json.Text(body["aao_id"])!, Time(body["timestamp"]), body["ortswehr_id"] is not null || body["aao_einsatzort_id"] is not null);
+            return Locked(state, () => Results.Json(RulesOf(state, Json.Text(InForce(state, aaoId, at)?["aao_version_id"])).DistinctBy(x => (Json.Text(x["schadenart_id"]), Json.Text(x["aao_geltungsbereich_id"])))
+                .Where(x => !named || Applies(ScopeOf(state, x), body)).Select(x =>
             {
+                var (damageId, scope) = (Json.Text(x["schadenart_id"]), ScopeOf(state, x));
                 var damage = Entry(state, "schadenarten", damageId);
-                var scope = Entry(state, "geltungsbereiche", RulesOf(state, Json.Text(InForce(state, aaoId, at)!["aao_version_id"])).Where(x => Json.Text(x["schadenart_id"]) == damageId).Select(x => Json.Text(x["aao_geltungsbereich_id"])).First());
                 return new JsonObject
                 {
                     ["rule_context_id"] = damageId, ["schadenart_id"] = damageId, ["schadenart_code"] = damage?["code"]?.DeepClone(), ["schadenart_name"] = damage?["display_name"]?.DeepClone(),
                     ["schadenart_category"] = damage?["category"]?.DeepClone(), ["scope_id"] = scope?["aao_geltungsbereich_id"]?.DeepClone(), ["scope_name"] = scope?["name"]?.DeepClone(),
-                    ["scope_type"] = scope?["scope_type"]?.DeepClone() ?? "Default", ["resolution"] = Resolve(state, aaoId, damageId, at),
+                    ["scope_type"] = scope?["scope_type"]?.DeepClone() ?? "Default", ["resolution"] = Resolve(state, aaoId, damageId, at, Context(scope)),
                 };
             }).ToList()));
         });
@@ -252,9 +255,10 @@ public static class AlarmRulesRoutes
                 }).ToArray());
                 var id = Guid.NewGuid().ToString("D");
                 var vehicle = state.Collection("fahrzeug").FirstOrDefault(f => Json.Text(f["fahrzeug_id"]) == Json.Text(body["vehicle_id"]));
+                var station = state.Collection("ortswehr").FirstOrDefault(o => Json.Text(o["ortswehr_id"]) == Json.Text(body["organization_id"]));
                 state.Collection("aao/overrides").Add(new JsonObject
                 {
-                    ["aao_override_id"] = id, ["aao_id"] = body["aao_id"]?.DeepClone(), ["display_name"] = vehicle is null ? $"Ausfall Ortswehr {body["organization_id"]}" : $"Ausfall {vehicle["fahrzeug_kennung"]}",
+                    ["aao_override_id"] = id, ["aao_id"] = body["aao_id"]?.DeepClone(), ["display_name"] = vehicle is null ? $"Ausfall {station?["ortswehr_name"]}" : $"Ausfall {vehicle["fahrzeug_kennung"]}",
                     ["status"] = "Active", ["revision_number"] = "1", ["valid_from"] = body["valid_from"]?.DeepClone(), ["valid_until"] = body["valid_until"]?.DeepClone(),
                     ["availability_state"] = body["availability_state"]?.DeepClone(), ["reason"] = body["reason"]?.DeepClone(), ["actions"] = actions,
                 });
@@ -525,7 +529,9 @@ public static class AlarmRulesRoutes
 
     /// <summary>
     /// The print model: in plan mode each rule of the chosen version (else the newest) with its planned positions; otherwise each
-    /// damage type as the version in force resolves it then. Rules of a scope that is not Default go to that place's section.
+    /// damage type and scope as the version in force resolves it then (with the outages unless include_active_overrides is off).
+    /// Rules of a scope that is not Default go to that place's section, left out when include_special_locations is off; a
+    /// scope_filter keeps the rules of the scope with that id, name or type.
     /// </summary>
     private static JsonObject? Render(ServerState state, JsonObject body)
     {
@@ -540,17 +546,19 @@ public static class AlarmRulesRoutes
             ["minimum_qualification"] = new JsonObject { ["profile_name"] = quality ?? "", ["summary"] = quality ?? "Keine Mindestqualifikation" }, ["markers"] = new JsonArray(markers.Where(m => m is not null).Select(m => (JsonNode?)m).ToArray()),
         };
         var rows = new List<(string? Scope, JsonObject Row)>();
-        var rules = RulesOf(state, Json.Text(version?["aao_version_id"])).ToList();
-        foreach (var rule in mode == "Plan" ? rules : rules.DistinctBy(x => Json.Text(x["schadenart_id"])))
+        var filter = Json.Text(body["scope_filter"]);
+        var rules = RulesOf(state, Json.Text(version?["aao_version_id"])).Where(x => ScopeOf(state, x) is var scope && (Json.Text(body["include_special_locations"]) != "false" || IsDefault(scope))
+            && (filter is null || new[] { Json.Text(scope?["aao_geltungsbereich_id"]), Json.Text(scope?["name"]), Json.Text(scope?["scope_type"]) ?? "Default" }.Contains(filter))).ToList();
+        foreach (var rule in mode == "Plan" ? rules : rules.DistinctBy(x => (Json.Text(x["schadenart_id"]), Json.Text(x["aao_geltungsbereich_id"]))))
         {
             var row = Row(state, rule);
             var cards = mode == "Plan"
                 ? row["positions"]!.AsArray().Select(p => Card((int)p!["sort_order"]!, Json.Text(p["fahrzeug_id"]), Json.Text(p["fahrzeug_id"]), p["strength"] is JsonObject st ? StrengthText(st) : "–",
                     Summary(p["qualification_requirements"]), [Json.Text(p["merge_action"]) is "Add" ? null : Json.Text(p["merge_action"])]))
-                : Resolve(state, aaoId, Json.Text(rule["schadenart_id"]), at)["positions"]!.AsArray().Select(p => Card((int)p!["effective_order"]!, Json.Text(p["planned_vehicle_id"]), Json.Text(p["effective_vehicle_id"]),
+                : Resolve(state, aaoId, Json.Text(rule["schadenart_id"]), at, Context(ScopeOf(state, rule)), Json.Text(body["include_active_overrides"]) != "false")["positions"]!.AsArray().Select(p => Card((int)p!["effective_order"]!, Json.Text(p["planned_vehicle_id"]), Json.Text(p["effective_vehicle_id"]),
                     Json.Text(p["staerke"]?["display_value"]) ?? "–", Summary(p["qualification_requirements"]), p["operational_trace"]!.AsArray().Select(t => Json.Text(t!["code"]))));
             var time = Entry(state, "zeitraeume", Json.Text(rule["aao_zeitraum_id"]));
-            rows.Add((Json.Text(row["scope"]!["type"]) is null or "Default" || mode != "Plan" ? null : Json.Text(row["scope"]!["name"]), new JsonObject
+            rows.Add((Json.Text(row["scope"]!["type"]) is null or "Default" ? null : Json.Text(row["scope"]!["name"]), new JsonObject
             {
                 ["damage_type_code"] = row["damage"]!["code"]?.DeepClone(), ["damage_type_name"] = row["damage"]!["name"]?.DeepClone(), ["category"] = row["damage"]!["category"]?.DeepClone(),
                 ["time_profile_name"] = time?["name"]?.DeepClone(), ["time_profile_summary"] = time is null ? "" : $"{Json.Text(time["start_time"])?[..5]}–{Json.Text(time["end_time"])?[..5]}",
@@ -603,16 +611,36 @@ public static class AlarmRulesRoutes
         return inDay && (start <= end ? at.TimeOfDay >= start && at.TimeOfDay < end : at.TimeOfDay >= start || at.TimeOfDay < end);
     }
 
+    private static JsonObject? ScopeOf(ServerState state, JsonObject rule) => Entry(state, "geltungsbereiche", Json.Text(rule["aao_geltungsbereich_id"]));
+    private static bool IsDefault(JsonObject? scope) => Json.Text(scope?["scope_type"]) is null or "Default";
+
+    /// <summary>A rule applies where its scope is the default one, or the station, special place or area the request names.</summary>
+    private static bool Applies(JsonObject? scope, JsonObject? context)
+    {
+        static bool Same(JsonNode? a, JsonNode? b) => Json.Text(a) is { } x && x == Json.Text(b);
+        return IsDefault(scope) || Json.Text(scope!["scope_type"]) switch
+        {
+            "Organization" => Same(scope["ortswehr_id"], context?["ortswehr_id"]),
+            "SpecificLocation" => Same(scope["aao_einsatzort_id"], context?["aao_einsatzort_id"]),
+            _ => Same(scope["external_area_reference"], context?["external_reference"]),
+        };
+    }
+
+    /// <summary>A scope as a request for it names it: its station, place or area.</summary>
+    private static JsonObject Context(JsonObject? scope) => new()
+        { ["ortswehr_id"] = scope?["ortswehr_id"]?.DeepClone(), ["aao_einsatzort_id"] = scope?["aao_einsatzort_id"]?.DeepClone(), ["external_reference"] = scope?["external_area_reference"]?.DeepClone() };
+
     /// <summary>
-    /// The damage type's rules of the version in force whose time profile holds: a Base or Replace rule starts the list anew, a
-    /// Supplement adds to it; within a rule Add appends, Replace and Remove act on their target. Then each vehicle that an active
+    /// The damage type's rules of the version in force whose time profile holds and that apply to the request's station or place:
+    /// the default scope's first, then the place's merged in; a Base or Replace rule starts the list anew, a Supplement adds to it;
+    /// within a rule Add appends, Replace and Remove act on their target. Then (unless left out) each vehicle that an active
     /// outage takes out gets its replacement, none (KEIN ERSATZ), or is left out where suppressed.
     /// </summary>
-    private static JsonObject Resolve(ServerState state, string aaoId, string? damageId, DateTimeOffset at)
+    private static JsonObject Resolve(ServerState state, string aaoId, string? damageId, DateTimeOffset at, JsonObject? context = null, bool withOutages = true)
     {
         var version = InForce(state, aaoId, at);
-        var rules = RulesOf(state, Json.Text(version?["aao_version_id"])).Where(x => Json.Text(x["schadenart_id"]) == damageId && Holds(Entry(state, "zeitraeume", Json.Text(x["aao_zeitraum_id"])), at))
-            .OrderBy(x => Json.Text(x["merge_strategy"]) == "Supplement").ToList();
+        var rules = RulesOf(state, Json.Text(version?["aao_version_id"])).Where(x => Json.Text(x["schadenart_id"]) == damageId && Holds(Entry(state, "zeitraeume", Json.Text(x["aao_zeitraum_id"])), at) && Applies(ScopeOf(state, x), context))
+            .OrderBy(x => !IsDefault(ScopeOf(state, x))).ThenBy(x => Json.Text(x["merge_strategy"]) == "Supplement").ToList();
         var list = new List<(JsonObject Position, JsonObject Rule)>();
         foreach (var rule in rules)
         {
@@ -625,7 +653,7 @@ public static class AlarmRulesRoutes
                 else if (target >= 0) list.RemoveAt(target);
             }
         }
-        var outages = state.Collection("aao/overrides").Where(o => Json.Text(o["aao_id"]) == aaoId && Json.Text(o["status"]) != "Cancelled" && Time(o["valid_from"]) <= at && Time(o["valid_until"]) > at).ToList();
+        var outages = state.Collection("aao/overrides").Where(o => withOutages && Json.Text(o["aao_id"]) == aaoId && Json.Text(o["status"]) != "Cancelled" && Time(o["valid_from"]) <= at && Time(o["valid_until"]) > at).ToList();
         var positions = new JsonArray();
         foreach (var (p, rule) in list)
         {
@@ -664,7 +692,9 @@ public static class AlarmRulesRoutes
             ["resolved_at"] = DateTimeOffset.Now, ["effective_timestamp"] = at, ["aao_id"] = aaoId, ["aao_version_id"] = version?["aao_version_id"]?.DeepClone(), ["version_number"] = version?["version_number"]?.DeepClone(),
             ["content_hash"] = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(positions.ToJsonString()))),
             ["schadenart"] = Entry(state, "schadenarten", damageId)?.DeepClone() ?? new JsonObject(), ["matched_time_profile"] = time is null ? null : new JsonObject { ["id"] = time["aao_zeitraum_id"]?.DeepClone(), ["name"] = time["name"]?.DeepClone() },
-            ["matched_scopes"] = new JsonArray(), ["applied_rules"] = new JsonArray(rules.Select(x => (JsonNode)new JsonObject { ["aao_rule_id"] = x["aao_rule_id"]!.DeepClone(), ["merge_strategy"] = x["merge_strategy"]?.DeepClone() }).ToArray()),
+            ["matched_scopes"] = new JsonArray(rules.Select(x => ScopeOf(state, x)).OfType<JsonObject>().DistinctBy(x => Json.Text(x["aao_geltungsbereich_id"]))
+                .Select(x => (JsonNode)new JsonObject { ["id"] = x["aao_geltungsbereich_id"]?.DeepClone(), ["name"] = x["name"]?.DeepClone(), ["scope_type"] = x["scope_type"]?.DeepClone() }).ToArray()),
+            ["applied_rules"] = new JsonArray(rules.Select(x => (JsonNode)new JsonObject { ["aao_rule_id"] = x["aao_rule_id"]!.DeepClone(), ["merge_strategy"] = x["merge_strategy"]?.DeepClone() }).ToArray()),
             ["positions"] = positions, ["warnings"] = new JsonArray(), ["resolution_status"] = version is null ? "NoPublishedVersion" : rules.Count == 0 ? "NoRule" : "Resolved",
         };
     }

@@ -114,9 +114,13 @@ public class ShellAlarmRulesTests
         var positions = Held(shell, "aao/positions");
         Assert.Equal(Json.Text(positions[0]["position_lineage_id"]), Json.Text(positions.Single(p => Json.Text(p["merge_action"]) == "Replace")["target_lineage_id"]));
 
-        // A damage type ruled only for the place: in the active matrix it stands among the places, the standard rule's stays standard.
+        // A damage type ruled only for the place: in the active matrix it stands among the places; the standard row keeps the standard rule,
+        // the place's row has it with the place's replacement merged in. So does the print of what is in force, without the places when they are left out.
         page = shell.Run(["click ▦  Matrix konfigurieren", "Regel hinzufügen", "Verkehrsunfall", "Ganztags", "Klinikum-Bereich", "Base", "Position hinzufügen", "Add", "1-23-1 · TLF3000", "Staffel", "Keine", "Speichern", .. Publish()]);
-        Assert.Matches(@"AAO – Standard \(Alle Orte\)[^\[]+List: 1 items\s+\[0\]\s+Label: B1 – Kleinbrand[\s\S]*AAO – Besondere Orte / Gebäude\s+List: 1 items\s+\[0\]\s+Label: TH1 – Verkehrsunfall", page);
+        Assert.Matches(@"AAO – Standard \(Alle Orte\)[^\[]+List: 1 items\s+\[0\]\s+Label: B1 – Kleinbrand[^\[]+List: 2 items\s+\[0\]\s+Label: HLF20\s+Label: 1\. 1-46-1[\s\S]*AAO – Besondere Orte / Gebäude\s+List: 2 items\s+\[0\]\s+Label: B1 – Kleinbrand[^\[]+List: 2 items\s+\[0\]\s+Label: TLF3000\s+Label: 1\. 1-23-1[\s\S]*\s+\[1\]\s+Label: TH1 – Verkehrsunfall", page);
+        page = shell.Run("click ▣ Drucken", "pick Darstellung Aktuell effektiv", "click Vorschau aktualisieren");
+        Assert.Matches(@"AAO – Besondere Orte / Gebäude – Klinikum-Bereich[\s\S]*Label: B1 – Kleinbrand\s+Label: Ganztags / 00:00–23:59\s+Label: TLF3000\s+Label: 1\. 1-23-1", page);
+        Assert.DoesNotContain("Klinikum-Bereich", shell.Run("check CheckBox#1", "click Vorschau aktualisieren"));
     }
 
     [Fact]
@@ -213,6 +217,7 @@ public class ShellAlarmRulesTests
         Assert.Contains("Fahrzeuge: 2\n  Regeln: 1\n  Positionen: 2\n  Ersatz: 0\n  Unterdrückt: 1\n  Unaufgelöst: 1", page);
         page = shell.Run("Verbindlich übernehmen");
         Assert.Matches(@"List: 1 items\s+\[0\]\s+Label: HLF20\s+Label: 1\. KEIN ERSATZ", page);
+        Assert.Equal("Ausfall Nord", Json.Text(Held(shell, "aao/overrides").Last()["display_name"]));
     }
 
     [Fact]

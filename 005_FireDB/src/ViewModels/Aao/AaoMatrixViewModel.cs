@@ -188,9 +188,9 @@ public sealed class AaoMatrixViewModel : INotifyPropertyChanged
             return LastResolution ?? new AaoResolutionDto(DateTimeOffset.Now, DateTimeOffset.Now, SelectedAao.AaoId, SelectedVersion?.AaoVersionId, SelectedVersion?.VersionNumber, null, null, null, [], [], [], [], "Plan");
         }
         // Historical mode resolves at the user-chosen timestamp; operational mode always uses the
-        // current time.
+        // current time. A chosen place (Ort/Gebäude) resolves for that place.
         var timestamp = Mode == AaoViewMode.Historical ? HistoricalTimestamp : DateTimeOffset.Now;
-        LastResolution = await api.ResolveAsync(new(SelectedAao.AaoId, SelectedDamageType.Id, timestamp), ct);
+        LastResolution = await api.ResolveAsync(new(SelectedAao.AaoId, SelectedDamageType.Id, timestamp, null, SelectedLocation?.Id), ct);
         var vehicles = await LoadVehicleLookupAsync(ct);
         Positions.Clear();
         foreach (var item in LastResolution.Positions)
