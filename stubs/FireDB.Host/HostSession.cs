@@ -298,7 +298,8 @@ public sealed class HostSession : IDisposable
                 // The process end closes the start page's card-reader connection (it reconnects until stopped).
                 foreach (var page in _windows.SelectMany(w => w.Page is null ? [] : w.Page.Navigation.NavigationStack.Append(w.Page)).OfType<FireDB.MainPage>().Distinct())
                     (typeof(FireDB.MainPage).GetField("_rfidStream", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(page) as IAsyncDisposable)?.DisposeAsync();
-                foreach (var window in _windows.ToList()) ((IWindow)window).Destroying();
+                // A window's end may close another (the main window closes the PIM window): each is destroyed once.
+                foreach (var window in _windows.ToList()) if (_windows.Remove(window)) ((IWindow)window).Destroying();
                 _windows.Clear();
                 return 0;
             }, TimeSpan.FromSeconds(10));
