@@ -111,7 +111,7 @@ public static class InventoryRoutes
             }));
         foreach (var (route, sign, title) in new[] { ("receipts", 1, "Zugang"), ("issues", -1, "Entnahme"), ("adjustments", 0, "Bestandskorrektur") })
             api.MapPost($"/{Inventory}/stocks/{{id:guid}}/{route}", async (Guid id, HttpRequest r) =>
-                Book(state, id, await Json.ReadObjectAsync(r), sign, title, ShellRoutes.CurrentUser(state, r) is { } user ? ShellRoutes.DisplayName(user) : ""));
+                Book(state, id, await Json.ReadObjectAsync(r), sign, title, Actor(state, r)));
     }
 
     /// <summary>Who makes the change: the signed-in user's name, as the entries of the timelines name him.</summary>

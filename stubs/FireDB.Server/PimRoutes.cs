@@ -105,7 +105,7 @@ public static class PimRoutes
         {
             var body = await Json.ReadObjectAsync(r);
             var type = RuleType(state, body);
-            if (type is null || (type["fields"]?.AsArray() ?? []).Any(f => (Json.Text(f?["required"]) == "true" && string.IsNullOrWhiteSpace(Json.Text(body["values"]?[Json.Text(f?["key"])!]))) || !Fits(f, Json.Text(body["values"]?[Json.Text(f?["key"])!]))))
+            if (type is null || (type["fields"]?.AsArray() ?? []).Any(f => (Json.Text(f?["required"]) == "true" && string.IsNullOrWhiteSpace(RuleValue(body, f))) || !Fits(f, RuleValue(body, f))))
                 return Results.Json(new { reasonCode = "rule_values_invalid" }, statusCode: 400);
             lock (state.Gate)
                 if (state.Collection($"{Procurement}/regulatory-rules").Any(x => Json.Text(x["fields"]?["stable_key"]) == Json.Text(body["stableKey"])))
@@ -366,7 +366,10 @@ public static class PimRoutes
 
     /// <summary>The rule in words: its type's name and each of its field labels with the value given (a value left blank is left out).</summary>
     private static string RuleSummary(JsonObject type, JsonObject body) => Json.Text(type["name"]) + ": " + string.Join(", ",
-        (type["fields"]?.AsArray() ?? []).Where(f => !string.IsNullOrWhiteSpace(Json.Text(body["values"]?[Json.Text(f?["key"])!]))).Select(f => $"{Json.Text(f?["label"])} = {Json.Text(body["values"]?[Json.Text(f?["key"])!])}"));
+        (type["fields"]?.AsArray() ?? []).Where(f => !string.IsNullOrWhiteSpace(RuleValue(body, f))).Select(f => $"{Json.Text(f?["label"])} = {RuleValue(body, f)}"));
+
+    /// <summary>The value the rule gives for the field (by its key).</summary>
+    private static string? RuleValue(JsonObject body, JsonNode? field) => Json.Text(body["values"]?[Json.Text(field?["key"])!]);
 
     /// <summary>Whether a rule value fits its field's type: an integer a whole number, money a number, a choice one of its options (a blank value fits: only a required one is refused).</summary>
     private static bool Fits(JsonNode? field, string? value) => string.IsNullOrWhiteSpace(value) || Json.Text(field?["fieldType"]) switch
