@@ -6,5 +6,5 @@ namespace FireDB.Shared.Navigation;
 public sealed record ResourceNavigationResult(ResourceNavigationStatus Status)
 {
     /// <summary><c>true</c>, wenn die Navigation erfolgreich ausgelöst wurde.</summary>
-    public bool Succeeded => Status is ResourceNavigationStatus.Navigated or ResourceNavigationStatus.Noop;
+    public bool Succeeded => Status is ResourceNavigationStatus.Opened or ResourceNavigationStatus.Activated or ResourceNavigationStatus.Navigated or ResourceNavigationStatus.Focused or ResourceNavigationStatus.Noop;
 }
