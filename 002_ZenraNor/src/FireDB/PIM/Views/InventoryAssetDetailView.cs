@@ -260,14 +260,18 @@ public sealed class InventoryAssetDetailView : InventoryViewBase<AssetDetailView
             Button save = InventoryVisual.Action("Speichern", primary: true);
             cancel.Clicked += (_, _) => { this.editingMetadata.Remove(slot); Render(); };
             // The button is disabled to stop a second submit while saving. The slot leaves edit
-            // mode only when the save reports success. On failure the section re-renders still in
-            // edit mode, and the same values dictionary is rebuilt from the DTO.
+            // mode only when the save reports success. On failure the section stays as it is,
+            // keeping the user's edits, and the button is enabled again.
             save.Clicked += async (_, _) =>
             {
                 save.IsEnabled = false;
                 if (await this.ViewModel.SaveMetadataAsync(section, values))
+                {
                     this.editingMetadata.Remove(slot);
-                Render();
+                    Render();
+                }
+                else
+                    save.IsEnabled = true;
             };
             view.Actions.Add(cancel);
             view.Actions.Add(save);
@@ -378,9 +382,8 @@ public sealed class InventoryAssetDetailView : InventoryViewBase<AssetDetailView
             return null;
         if (type == "Integer" && int.TryParse(text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int integer))
             return integer;
-        // NumberStyles.Number allows thousands separators under the invariant culture, so "12,5"
-        // parses as 125 and "12.5" as 12.5.
-        if (type == "Decimal" && decimal.TryParse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal number))
+        // A comma is taken as the decimal separator, so "12,5" and "12.5" both parse as 12.5.
+        if (type == "Decimal" && decimal.TryParse(text.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal number))
             return number.ToString(System.Globalization.CultureInfo.InvariantCulture);
         return text;
     }
