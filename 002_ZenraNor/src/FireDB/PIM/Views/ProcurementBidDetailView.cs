@@ -57,7 +57,14 @@ public sealed class ProcurementBidDetailView : ProcurementViewBase
             {
                 // The timeline is fetched only when the history tab is chosen, and again on each
                 // switch to it; the first page of at most 50 entries is shown.
-                timeline = await repository.TimelineAsync(id, 0, 50);
+                try
+                {
+                    timeline = await repository.TimelineAsync(id, 0, 50);
+                }
+                catch (Exception ex)
+                {
+                    await Owner().DisplayAlert("Historie konnte nicht geladen werden", ex.Message, "OK");
+                }
             }
             Render();
         }));
