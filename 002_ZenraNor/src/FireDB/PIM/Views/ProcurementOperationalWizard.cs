@@ -76,7 +76,7 @@ internal static class ProcurementOperationalWizard
                 var priceText = await owner.DisplayPromptAsync("Bestellposition", "Brutto-Stückpreis in Euro:", "Weiter", "Abbrechen", keyboard: Keyboard.Numeric, initialValue: "");
                 // Quantity must be strictly positive while price may be zero; either failure ends
                 // the wizard rather than re-prompting.
-                if (!decimal.TryParse(quantityText, NumberStyles.Number, CultureInfo.CurrentCulture, out var quantity) || quantity <= 0 ||
+                if (!(decimal.TryParse(quantityText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var quantity) || decimal.TryParse(quantityText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out quantity)) || quantity <= 0 ||
                     !decimal.TryParse(priceText, NumberStyles.Number, CultureInfo.CurrentCulture, out var price) || price < 0)
                 {
                     await owner.DisplayAlert("Ungültige Position", "Menge und Preis konnten nicht übernommen werden.", "OK");
@@ -118,7 +118,7 @@ internal static class ProcurementOperationalWizard
             // Invariant culture is tried first so stored JSON text like "1.5" reads as one and a
             // half; under a German current culture the dot is a group separator and the same text
             // would parse as 15.
-            if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.InvariantCulture, out var invariant)) return invariant;
+            if (decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var invariant)) return invariant;
             if (decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out var current)) return current;
         }
         return 0;
