@@ -33,7 +33,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
             foreach (var field in type.Fields)
             {
                 var current = values.TryGetValue(field.Key, out var v) ? v?.ToString() : null;
-                object? value = current;
+                object? value = v;
                 if (field.FieldType == "currency")
                 {
                     // Currency is fixed to EUR regardless of the stored value, and the alert only
