@@ -323,11 +323,15 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         // Every action needs an explicit confirmation because it changes the version's workflow
         // state.
         if (!await Owner().DisplayAlert(DocumentActionLabel(action), $"Version {version.VersionNumber} verbindlich bearbeiten?", "Ausführen", "Abbrechen")) return;
-        await caseVm.DocumentActionAsync(version.DocumentId, action, reason);
-        // Tasks are refreshed after each action because a workflow step can create or close review
-        // tasks elsewhere in the workspace.
-        await Navigation.Workspace.RefreshTasksAsync();
-        Render();
+        try
+        {
+            await caseVm.DocumentActionAsync(version.DocumentId, action, reason);
+            // Tasks are refreshed after each action because a workflow step can create or close review
+            // tasks elsewhere in the workspace.
+            await Navigation.Workspace.RefreshTasksAsync();
+            Render();
+        }
+        catch (Exception error) { await Owner().DisplayAlert("Aktion fehlgeschlagen", error.Message, "OK"); }
     }
 
     /// <summary>
