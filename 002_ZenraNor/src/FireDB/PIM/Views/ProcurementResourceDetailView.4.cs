@@ -67,10 +67,24 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         edit.Clicked += EditCaseEvent(x, key => Value(key));
         Body.Add(edit);
         var control = InventoryVisual.Action("Auftragsart, Wert und Finanzierung bearbeiten", true, false);
-        control.Clicked += async (_, _) => await EditCaseControls(x);
+        control.Clicked += async (_, _) =>
+        {
+            try { await EditCaseControls(x); }
+            catch (Exception error)
+            {
+                await Owner().DisplayAlert("Steuerungsdaten konnten nicht gespeichert werden", error is ProcurementClientException known ? known.Error.ReasonCode ?? "Die serverseitige Prüfung hat die Änderung abgelehnt." : error.Message, "OK");
+            }
+        };
         Body.Add(control);
         var exception = InventoryVisual.Action("Begründete Ausnahme erfassen", false, false);
-        exception.Clicked += async (_, _) => await DeclareCaseException(x);
+        exception.Clicked += async (_, _) =>
+        {
+            try { await DeclareCaseException(x); }
+            catch (Exception error)
+            {
+                await Owner().DisplayAlert("Ausnahme konnte nicht erfasst werden", error is ProcurementClientException known ? known.Error.ReasonCode ?? "Die serverseitige Prüfung hat die Ausnahme abgelehnt." : error.Message, "OK");
+            }
+        };
         Body.Add(exception);
     }
     private async Task EditCaseControls(ProcurementResourceDto x)
