@@ -91,12 +91,13 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
             x.Fields.TryGetValue(key, out JsonElement field) && field.ValueKind == JsonValueKind.String ? field.GetString() : null;
     }
     /// <summary>
-    /// Accepts JSON numbers and numeric strings; strings are parsed with invariant culture, so
-    /// "1234.50" is 1234.5 and "1.234,50" fails and yields 0.
+    /// Accepts JSON numbers and numeric strings; strings are parsed with invariant culture first,
+    /// without group separators, then with the current culture, so "1234.50" is 1234.5 and "12,5"
+    /// is 12.5 under a German culture; text that fits neither yields 0.
     /// </summary>
     private static decimal DecimalValue(JsonElement value) =>
         value.ValueKind == JsonValueKind.Number && value.TryGetDecimal(out decimal number) ? number
-        : value.ValueKind == JsonValueKind.String && decimal.TryParse(value.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out number) ? number : 0m;
+        : value.ValueKind == JsonValueKind.String && (decimal.TryParse(value.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out number) || decimal.TryParse(value.GetString(), NumberStyles.Number, CultureInfo.CurrentCulture, out number)) ? number : 0m;
 
     /// <summary>
     /// Returns the determination text first, then the role or person, then availability; the
@@ -132,7 +133,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         };
         // The count is used only in the "Resolved" text; a missing or non-integer value shows as 0
         // persons.
-        int count = value.TryGetProperty("eligibleActorCount", out JsonElement countValue) && countValue.TryGetInt32(out int number) ? number : 0;
+        int count = value.TryGetProperty("eligibleActorCount", out JsonElement countValue) && countValue.ValueKind == JsonValueKind.Number && countValue.TryGetInt32(out int number) ? number : 0;
         string availability = resolution switch
         {
             "Resolved" => $"{count} aktuell ausführungsberechtigte{(count == 1 ? " Person" : " Personen")}",
