@@ -256,7 +256,7 @@ internal sealed class RequirementEditorDialog : ContentPage
     }
 
     private string? FieldString(string key) => existing!.Fields.TryGetValue(key, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
-    private int? FieldInt(string key) => existing!.Fields.TryGetValue(key, out var value) && value.TryGetInt32(out var result) ? result : null;
+    private int? FieldInt(string key) => existing!.Fields.TryGetValue(key, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var result) ? result : null;
     private Guid? FieldGuid(string key) => existing!.Fields.TryGetValue(key, out var value) && value.ValueKind == JsonValueKind.String && Guid.TryParse(value.GetString(), out var result) ? result : null;
     private decimal? FieldDecimal(string key) => existing!.Fields.TryGetValue(key, out var value) ? ParseDecimal(value, key) : null;
     private static string? Property(JsonElement item, string key) => item.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
@@ -274,7 +274,7 @@ internal sealed class RequirementEditorDialog : ContentPage
     {
         if (value.ValueKind == JsonValueKind.Null) return null;
         if (value.ValueKind == JsonValueKind.Number && value.TryGetDecimal(out var number)) return number;
-        if (value.ValueKind == JsonValueKind.String && decimal.TryParse(value.GetString(), NumberStyles.Number, CultureInfo.InvariantCulture, out number)) return number;
+        if (value.ValueKind == JsonValueKind.String && decimal.TryParse(value.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out number)) return number;
         if (value.ValueKind == JsonValueKind.String && decimal.TryParse(value.GetString(), NumberStyles.Number, CultureInfo.CurrentCulture, out number)) return number;
         throw new FormatException($"Der Zahlenwert '{key}' besitzt ein nicht unterstütztes Format.");
     }
@@ -320,7 +320,16 @@ internal sealed class RequirementEditorDialog : ContentPage
     private static Button Action(string text, Func<Task> run, bool primary = false)
     {
         var button = InventoryVisual.Action(text, primary);
-        button.Clicked += async (_, _) => await run();
+        button.Clicked += async (_, _) =>
+        {
+            try { await run(); }
+            catch (Exception ex)
+            {
+                Element? owner = button;
+                while (owner is not null and not Page) owner = owner.Parent;
+                if (owner is Page page) await page.DisplayAlert("Aktion fehlgeschlagen", ex is ProcurementClientException failure ? failure.Error.ReasonCode ?? "Die Aktion konnte nicht ausgeführt werden." : ex.Message, "OK");
+            }
+        };
         return button;
     }
 
@@ -338,9 +347,9 @@ internal sealed class RequirementEditorDialog : ContentPage
     {
         // Each position remains independently removable and traceable.
         if (string.IsNullOrWhiteSpace(lineTitle.Text)) { await DisplayAlert("Bezeichnung fehlt", "Bitte geben Sie eine Bezeichnung für die Position ein.", "OK"); return; }
-        // The quantity must parse in the current culture and be greater than zero. Zero and
-        // negative values are rejected.
-        if (!decimal.TryParse(lineQuantity.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out var quantity) || quantity <= 0) { await DisplayAlert("Ungültige Menge", "Bitte geben Sie eine Menge größer als null ein.", "OK"); return; }
+        // The quantity must parse in the current culture or with a decimal point, without
+        // thousands separators, and be greater than zero. Zero and negative values are rejected.
+        if (!(decimal.TryParse(lineQuantity.Text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var quantity) || decimal.TryParse(lineQuantity.Text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out quantity)) || quantity <= 0) { await DisplayAlert("Ungültige Menge", "Bitte geben Sie eine Menge größer als null ein.", "OK"); return; }
         if (string.IsNullOrWhiteSpace(lineUnit.Text)) { await DisplayAlert("Einheit fehlt", "Bitte geben Sie eine Einheit ein.", "OK"); return; }
         // If no line is being edited, a new draft is added. Otherwise the draft picked with
         // "Bearbeiten" is overwritten. An empty description falls back to the title.
