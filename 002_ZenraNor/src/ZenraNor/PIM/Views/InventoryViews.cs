@@ -59,9 +59,9 @@ public sealed class InventoryStockView : InventoryViewBase<StockViewModel>{
  }
  /// <summary>
  /// Parsing tries the current culture first and falls back to invariant culture, so both "2,5" on a
- /// German device and "2.5" are accepted; thousands separators are allowed by NumberStyles.Number.
+ /// German device and "2.5" are accepted; thousands separators are not accepted in either culture.
  /// </summary>
- static bool TryQuantity(string? text,out decimal quantity)=>decimal.TryParse(text,System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.CurrentCulture,out quantity)||decimal.TryParse(text,System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.InvariantCulture,out quantity);
+ static bool TryQuantity(string? text,out decimal quantity)=>decimal.TryParse(text,System.Globalization.NumberStyles.Number&~System.Globalization.NumberStyles.AllowThousands,System.Globalization.CultureInfo.CurrentCulture,out quantity)||decimal.TryParse(text,System.Globalization.NumberStyles.Number&~System.Globalization.NumberStyles.AllowThousands,System.Globalization.CultureInfo.InvariantCulture,out quantity);
 }
 /// <summary>
 /// Child panels start collapsed and each level indents by 20; the arrow prefix and the toggle
