@@ -16,6 +16,7 @@ internal sealed class ProcurementAuthorizationDecisionDialog : ContentPage
         BackgroundColor = Colors.White
     };
     private bool saving;
+    private bool closing;
 
     private ProcurementAuthorizationDecisionDialog(IProcurementCaseProcessRepository repository, ProcurementPathReadinessDto readiness)
     {
@@ -29,10 +30,11 @@ internal sealed class ProcurementAuthorizationDecisionDialog : ContentPage
         // falls back to the path family, then to "Nicht festgelegt".
         var selected = readiness.CurrentDecision is null ? null : readiness.CandidatePaths.FirstOrDefault(x => x.CandidateKey == readiness.CurrentDecision.CandidateKey);
         summary.Fields.Add(new InventoryFieldDisplay("Beschaffungsweg", selected?.Label ?? readiness.CurrentDecision?.PathFamily ?? "Nicht festgelegt"));
-        // A missing fact counts as "Offen"; GetBoolean throws if the property exists but is not a
-        // JSON boolean.
-        summary.Fields.Add(new InventoryFieldDisplay("Anforderungen", readiness.Facts.TryGetProperty("requirementsApproved", out var requirements) && requirements.GetBoolean() ? "Erfüllt" : "Offen"));
-        summary.Fields.Add(new InventoryFieldDisplay("Pflichtdokumente", readiness.Facts.TryGetProperty("requiredDocumentsSatisfied", out var documents) && documents.GetBoolean() ? "Erfüllt" : "Offen"));
+        // The facts are read only from a JSON object; a missing fact or any value other than JSON
+        // true counts as "Offen".
+        var facts = readiness.Facts.ValueKind == System.Text.Json.JsonValueKind.Object;
+        summary.Fields.Add(new InventoryFieldDisplay("Anforderungen", facts && readiness.Facts.TryGetProperty("requirementsApproved", out var requirements) && requirements.ValueKind == System.Text.Json.JsonValueKind.True ? "Erfüllt" : "Offen"));
+        summary.Fields.Add(new InventoryFieldDisplay("Pflichtdokumente", facts && readiness.Facts.TryGetProperty("requiredDocumentsSatisfied", out var documents) && documents.ValueKind == System.Text.Json.JsonValueKind.True ? "Erfüllt" : "Offen"));
         summary.Fields.Add(new InventoryFieldDisplay("Finanzierung", readiness.Finance.Status));
         summary.Fields.Add(new InventoryFieldDisplay("Beschaffungsfreigabe", readiness.ProcurementAuthorization.Status));
         foreach (var requirement in readiness.ProcurementAuthorization.Requirements)
@@ -137,6 +139,8 @@ internal sealed class ProcurementAuthorizationDecisionDialog : ContentPage
 
     private async Task Close(bool changed)
     {
+        if (closing || (saving && !changed)) return;
+        closing = true;
         await Navigation.PopModalAsync();
         // TrySetResult makes later closes harmless; a back press during an in-flight close cannot
         // throw on an already completed task.
