@@ -41,9 +41,9 @@ internal sealed class ProcurementPathDecisionDialog : ContentPage
         var blockers = new VerticalStackLayout { Spacing = 6 };
         foreach (var blocker in readiness.Blockers) blockers.Add(new Label { Text = $"{blocker.Title}: {blocker.Explanation}", TextColor = Microsoft.Maui.Graphics.Color.FromArgb("#991B1B"), FontAttributes = FontAttributes.Bold });
         var control = new InventorySection("Entscheidungsbereitschaft", "Bedarf, Finanzierung und Beschaffungsfreigabe bleiben getrennte Steuerungspunkte.");
-        // The Facts lookup assumes requirementsApproved, when present, is a JSON boolean. Any
-        // other value kind makes GetBoolean throw while the dialog is being built.
-        control.Fields.Add(new InventoryFieldDisplay("Anforderungen", readiness.Facts.TryGetProperty("requirementsApproved", out var requirements) && requirements.GetBoolean() ? "Erfüllt" : "Offen"));
+        // The Facts lookup reads requirementsApproved only from a JSON object. Any value other
+        // than JSON true shows the requirements as open.
+        control.Fields.Add(new InventoryFieldDisplay("Anforderungen", readiness.Facts.ValueKind == System.Text.Json.JsonValueKind.Object && readiness.Facts.TryGetProperty("requirementsApproved", out var requirements) && requirements.ValueKind == System.Text.Json.JsonValueKind.True ? "Erfüllt" : "Offen"));
         control.Fields.Add(new InventoryFieldDisplay("Finanzierung", readiness.Finance.Status));
         control.Fields.Add(new InventoryFieldDisplay("Beschaffungsfreigabe", readiness.ProcurementAuthorization.Status));
         // The exception status is shown only when an exception approval is configured. Otherwise
@@ -201,8 +201,8 @@ internal sealed class ProcurementPathDecisionDialog : ContentPage
     }
 
     /// <summary>
-    /// Returning true takes over the hardware back button. The dialog closes through CloseAsync, so
-    /// the awaiting caller gets null instead of hanging.
+    /// Returning true takes over the hardware back button. When no action is running, the dialog
+    /// closes through CloseAsync, so the awaiting caller gets null instead of hanging.
     /// </summary>
-    protected override bool OnBackButtonPressed() { _ = CloseAsync(null); return true; }
+    protected override bool OnBackButtonPressed() { if (!saving) _ = CloseAsync(null); return true; }
 }
