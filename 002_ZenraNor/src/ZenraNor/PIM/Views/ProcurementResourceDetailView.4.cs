@@ -158,7 +158,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         var section = new InventorySection("Angebotsfrist und Kontaktstelle", "Die Frist bezeichnet den spätesten Eingang des Angebots. Änderungen werden gesammelt und beim Wechsel des Bereichs oder Verlassen der Seite gespeichert.");
         // A missing or unparsable deadline falls back to fourteen days from now. That fallback is
         // only saved if the user then edits a control and the section is flushed.
-        var local = DateTimeOffset.TryParse(workspace.GetProperty("deadline").ToString(), out var parsed) ? parsed : DateTimeOffset.Now.AddDays(14);
+        var local = (DateTimeOffset.TryParse(workspace.GetProperty("deadline").ToString(), out var parsed) ? parsed : DateTimeOffset.Now.AddDays(14)).ToLocalTime();
         var date = new DatePicker { Date = local.LocalDateTime.Date, BackgroundColor = Colors.White };
         var hour = new Picker { Title = "Stunde", ItemsSource = Enumerable.Range(0, 24).Select(x => x.ToString("00")).ToList(), SelectedIndex = local.Hour, BackgroundColor = Colors.White, MinimumHeightRequest = 48 };
         var minute = new Picker { Title = "Minute", ItemsSource = Enumerable.Range(0, 60).Select(x => x.ToString("00")).ToList(), SelectedIndex = local.Minute, BackgroundColor = Colors.White, MinimumHeightRequest = 48 };
@@ -172,7 +172,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         JsonElement existingContact = default;
         // existingContact is read further down only after checking ValueKind, because
         // TryGetProperty leaves it default when "contact" is missing.
-        if (state is { } root && root.TryGetProperty("contact", out existingContact) && existingContact.TryGetProperty("memberId", out var id) && Guid.TryParse(id.GetString(), out var parsedId)) selectedId = parsedId;
+        if (state is { } root && root.TryGetProperty("contact", out existingContact) && existingContact.ValueKind == JsonValueKind.Object && existingContact.TryGetProperty("memberId", out var id) && Guid.TryParse(id.GetString(), out var parsedId)) selectedId = parsedId;
         // FindIndex gives -1 when the stored member is absent or not in the catalog, which leaves
         // the picker unselected.
         picker.SelectedIndex = Math.Max(-1, members.ToList().FindIndex(x => x.Id == selectedId));
