@@ -85,14 +85,13 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
             var saveDraft = InventoryVisual.Action("Grunddaten speichern", true, false);
             saveDraft.Clicked += async (_, _) =>
             {
-                // GetProperty throws if the current version has no "title" or "purpose", unlike
-                // the TryGetProperty reads used for display; GetString throws if the value is not
-                // a string or null.
-                var title = await Owner().DisplayPromptAsync("Spezifikation bearbeiten", "Bezeichnung:", "Weiter", "Abbrechen", initialValue: current.Value.GetProperty("title").GetString());
+                // A missing "title" or "purpose" leaves the prompt empty, like the TryGetProperty
+                // reads used for display; GetString throws if the value is not a string or null.
+                var title = await Owner().DisplayPromptAsync("Spezifikation bearbeiten", "Bezeichnung:", "Weiter", "Abbrechen", initialValue: current.Value.TryGetProperty("title", out var titleElement) ? titleElement.GetString() : null);
                 // An empty or cancelled prompt (null) ends the edit without saving, so both
                 // prompts must be answered before anything is sent.
                 if (string.IsNullOrWhiteSpace(title)) return;
-                var purpose = await Owner().DisplayPromptAsync("Spezifikation bearbeiten", "Zweck:", "Speichern", "Abbrechen", initialValue: current.Value.GetProperty("purpose").GetString());
+                var purpose = await Owner().DisplayPromptAsync("Spezifikation bearbeiten", "Zweck:", "Speichern", "Abbrechen", initialValue: current.Value.TryGetProperty("purpose", out var purposeElement) ? purposeElement.GetString() : null);
                 if (string.IsNullOrWhiteSpace(purpose)) return;
                 // The case id is re-read from the resource fields and falls back to Guid.Empty
                 // when it is absent or unparsable. Each call passes a fresh Guid as its last
