@@ -26,7 +26,15 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
 
         // The row version read when the page loaded is sent with the update, so a concurrent
         // change elsewhere is expected to be rejected rather than overwritten.
-        await operations.UpdateCaseAsync(x.ResourceId, new OperationalCaseUpdateDto(x.RowVersion.Value, next.Trim(), description.Trim()), Guid.NewGuid());
+        try
+        {
+            await operations.UpdateCaseAsync(x.ResourceId, new OperationalCaseUpdateDto(x.RowVersion.Value, next.Trim(), description.Trim()), Guid.NewGuid());
+        }
+        catch (Exception ex)
+        {
+            await Owner().DisplayAlert("Speichern fehlgeschlagen", ex.Message, "OK");
+            return;
+        }
         await ReloadAsync();
     };
 
