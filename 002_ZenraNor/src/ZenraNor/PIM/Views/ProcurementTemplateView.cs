@@ -121,8 +121,8 @@ public sealed class ProcurementTemplateView : ProcurementViewBase
             var detail = root.TryGetProperty("detail", out var value) ? value : root;
             // The error detail may be a bare string or an object carrying the reason under either
             // "reasonCode" or "reason_code"; if it is any other kind (number, array)
-            // TryGetProperty throws InvalidOperationException, which the JsonException catch does
-            // not cover.
+            // TryGetProperty throws InvalidOperationException, which falls back to the exception
+            // message.
             var reason = detail.ValueKind == JsonValueKind.String ? detail.GetString() : detail.TryGetProperty("reasonCode", out var camel) ? camel.GetString() : detail.TryGetProperty("reason_code", out var snake) ? snake.GetString() : null;
             // Known reason codes map to user-facing German text; an unknown code is still shown in
             // parentheses so the server's wording is not lost, and a missing code falls back to
@@ -138,6 +138,6 @@ public sealed class ProcurementTemplateView : ProcurementViewBase
                 _ => "Die serverseitige Prüfung hat die Vorlage abgelehnt (" + reason + ")."
             };
         }
-        catch (JsonException) { return error.Message; }
+        catch (Exception parseError) when (parseError is JsonException or InvalidOperationException) { return error.Message; }
     }
 }
