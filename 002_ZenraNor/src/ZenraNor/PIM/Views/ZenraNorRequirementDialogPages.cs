@@ -51,6 +51,7 @@ internal sealed class SearchSelectionPage<T> : ContentPage where T : class
     private readonly Func<T, string> label;
     private readonly TaskCompletionSource<T> completion = new();
     private readonly bool optional;
+    private bool finishing;
 
     private SearchSelectionPage(
         string title,
@@ -132,9 +133,11 @@ internal sealed class SearchSelectionPage<T> : ContentPage where T : class
 
     private async Task Finish(T value)
     {
+        // A second tap while the first one is still closing the page is ignored.
+        if (finishing)
+            return;
+        finishing = true;
         await Navigation.PopModalAsync();
-        // TrySetResult ignores a second tap that finishes after the first one already set the
-        // result.
         completion.TrySetResult(value);
     }
 }
