@@ -32,6 +32,7 @@ internal static class SearchSelectionPage
         var results = new VerticalStackLayout { Spacing = 4 };
         var done = new TaskCompletionSource<ArticleResult>();
         CancellationTokenSource? debounce = null;
+        var closing = false;
 
         var run = async () =>
         {
@@ -58,6 +59,8 @@ internal static class SearchSelectionPage
                         false, false);
                     button.Clicked += async (_, _) =>
                     {
+                        if (closing) return;
+                        closing = true;
                         await page.Navigation.PopModalAsync();
                         done.TrySetResult(new ArticleResult(item, false, false));
                     };
@@ -72,6 +75,8 @@ internal static class SearchSelectionPage
         var freeText = InventoryVisual.Action("Ohne Artikel erfassen", false, false);
         freeText.Clicked += async (_, _) =>
         {
+            if (closing) return;
+            closing = true;
             await page.Navigation.PopModalAsync();
             // FreeText and Cancelled are mutually exclusive; Value is set only when both are
             // false.
@@ -80,6 +85,8 @@ internal static class SearchSelectionPage
         var cancel = InventoryVisual.Action("Abbrechen", false, false);
         cancel.Clicked += async (_, _) =>
         {
+            if (closing) return;
+            closing = true;
             await page.Navigation.PopModalAsync();
             done.TrySetResult(new ArticleResult(null, false, true));
         };
