@@ -60,6 +60,12 @@ public partial class FelisMainPage
                 await EvalJsAsync(EinsatzMapWebView, "window.fitToContent && window.fitToContent();", retries: 2, swallow: true);
             }
 
+            if (!_navReadyBig && !(applyToSmallToo && _navReadySmall))
+            {
+                SetOverlayStatus("Karte nicht bereit");
+                return;
+            }
+
             _overlaysLoadedForCurrentEinsatz = true;
             _overlaysEinsatzKey = einsatznummer;
             
@@ -103,8 +109,8 @@ public partial class FelisMainPage
             }
             catch
             {
-                // Falls WebView doch mal Müll liefert: lieber als leer behandeln als abzuschmieren
-                overlays = new List<FelisEinsatzMapStore.FelisMapOverlayDto>();
+                // Falls WebView doch mal Müll liefert: nicht speichern, damit vorhandene Overlays erhalten bleiben
+                throw;
             }
 
             NormalizeOverlayListInPlace(overlays);
