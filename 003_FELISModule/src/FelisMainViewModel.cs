@@ -47,6 +47,7 @@ public partial class FelisMainViewModel : ObservableObject
     private bool _loadedOnce;
     private CancellationTokenSource? _autosaveCts;
     private bool _suspendAutosave;
+    private bool _autosavePending;
 
     // -----------------------
     // Parent State (Einsatz)
@@ -313,6 +314,15 @@ public partial class FelisMainViewModel : ObservableObject
     {
         if (item is null) return;
 
+        // Noch ausstehende Änderungen des bisherigen Einsatzes sofort speichern
+        if (_autosavePending)
+        {
+            _autosavePending = false;
+            _autosaveCts?.Cancel();
+            await SaveFelisLeftAsync();
+        }
+        _currentFelis = null;
+
         // ✅ Map immer zuerst schließen (sonst sieht es klemmend aus)
         IsMapOverlayVisible = false;
 
@@ -322,6 +332,7 @@ public partial class FelisMainViewModel : ObservableObject
         Einsatzschadenart = item.Einsatzschadenart ?? "";
         Einsatzstrasse = item.Einsatzstrasse ?? "";
         Einsatzpostleitzahl = item.Einsatzpostleitzahl ?? "";
+        Einsatzort = item.Einsatzort ?? "";
 
         // ✅ FELIS-Links IMMER leeren, auch wenn API später evtl. nichts liefert / Fehler wirft
         Einsatzleiter = "";
@@ -1274,6 +1285,7 @@ public partial class FelisMainViewModel : ObservableObject
         _autosaveCts?.Cancel();
         _autosaveCts?.Dispose();
         _autosaveCts = new CancellationTokenSource();
+        _autosavePending = true;
 
         // Fire-and-forget on purpose. Errors are handled inside AutosaveAsync, which reports them
         // through StatusText and a toast.
@@ -1291,6 +1303,7 @@ public partial class FelisMainViewModel : ObservableObject
         try
         {
             await Task.Delay(600, ct);
+            _autosavePending = false;
 
             // The field values are read after the delay, not when the save was triggered. The PUT
             // therefore carries whatever the fields hold at that moment, including edits that
