@@ -551,27 +551,34 @@ public sealed class FelisEinsatzabschnitteOverlayPopup : ContentView
             return;
         }
 
-        var results = await apiClient.SearchMembersAsync(query);
-        if (results.Count == 0)
+        try
         {
-            await AlertAsync("Leiter wählen", "Keine Treffer.");
-            return;
-        }
+            var results = await apiClient.SearchMembersAsync(query);
+            if (results.Count == 0)
+            {
+                await AlertAsync("Leiter wählen", "Keine Treffer.");
+                return;
+            }
 
-        var values = results.Select(x => x.DisplayName).ToArray();
-        var choice = await ActionSheetAsync("Leiter wählen", values);
-        // The choice is matched back by display name, so among members with the same name the
-        // first result always wins. Cancelling returns "Abbrechen" or null, which matches no
-        // member as long as no member has that name.
-        var member = results.FirstOrDefault(x => x.DisplayName == choice);
-        if (member is null)
+            var values = results.Select(x => x.DisplayName).ToArray();
+            var choice = await ActionSheetAsync("Leiter wählen", values);
+            // The choice is matched back by display name, so among members with the same name the
+            // first result always wins. Cancelling returns "Abbrechen" or null, which matches no
+            // member as long as no member has that name.
+            var member = results.FirstOrDefault(x => x.DisplayName == choice);
+            if (member is null)
+            {
+                return;
+            }
+
+            section.LeaderMemberId = member.MemberId;
+            section.LeaderDisplayName = member.DisplayName;
+            RebuildSections();
+        }
+        catch (Exception ex)
         {
-            return;
+            await AlertAsync("Leiter wählen", "Fehler bei der Suche: " + ex.Message);
         }
-
-        section.LeaderMemberId = member.MemberId;
-        section.LeaderDisplayName = member.DisplayName;
-        RebuildSections();
     }
 
     private async Task AddVehicleAsync(SectionModel section)
@@ -656,9 +663,17 @@ public sealed class FelisEinsatzabschnitteOverlayPopup : ContentView
             }).ToList()
         };
 
-        // An exception from saving is not caught here and escapes into the async button handler,
-        // and LoadAsync is then skipped.
-        board = await apiClient.SaveByEinsatznummerAsync(einsatznummer, request);
+        // An exception from saving is shown as an alert, LoadAsync is then skipped and the local
+        // edits stay in place.
+        try
+        {
+            board = await apiClient.SaveByEinsatznummerAsync(einsatznummer, request);
+        }
+        catch (Exception ex)
+        {
+            await AlertAsync("Einsatzabschnitte", "Fehler beim Speichern: " + ex.Message);
+            return;
+        }
         await LoadAsync();
         await AlertAsync("Einsatzabschnitte", "Overlay gespeichert.");
     }
