@@ -155,7 +155,17 @@ public sealed class FelisGebaeudeplaeneOverlayPopup : ContentView
         openButton.Clicked += async (_, _) => await OpenExternalAsync();
 
         var shareButton = new Button { Text = "An Geraet senden", BackgroundColor = Color.FromArgb("#0F766E"), TextColor = Colors.White, FontAttributes = FontAttributes.Bold };
-        shareButton.Clicked += async (_, _) => await SendCurrentPlanToDeviceAsync();
+        shareButton.Clicked += async (_, _) =>
+        {
+            try
+            {
+                await SendCurrentPlanToDeviceAsync();
+            }
+            catch
+            {
+                _viewerStatusLabel.Text = "Gebaeudeplan konnte nicht gesendet werden.";
+            }
+        };
 
         var toolbar = new Grid
         {
@@ -774,6 +784,10 @@ public sealed class FelisGebaeudeplaeneOverlayPopup : ContentView
         }
         catch (OperationCanceledException)
         {
+        }
+        catch
+        {
+            _viewerStatusLabel.Text = "Seite konnte nicht gerendert werden.";
         }
         finally
         {
