@@ -687,8 +687,8 @@ public sealed class FelisNachrichtenOverlayPopup : ContentView
     }
 
     /// <summary>
-    /// There is no catch here, so failures reach the caller. The refresh tick and the retry
-    /// handlers let them propagate.
+    /// There is no catch here, so failures reach the caller. The refresh tick lets them propagate;
+    /// the retry handlers show them in the status label.
     /// </summary>
     private async Task RefreshOutboxAsync()
     {
@@ -921,14 +921,21 @@ public sealed class FelisNachrichtenOverlayPopup : ContentView
     }
 
     /// <summary>
-    /// Passing null retries every pending outbox entry. Exceptions from these calls are not caught
-    /// in this handler.
+    /// Passing null retries every pending outbox entry. Exceptions from these calls are shown in
+    /// the status label.
     /// </summary>
     private async void RetryAllOutbox_Clicked(object? sender, EventArgs e)
     {
-        await _messagingService.RetryOutboxAsync(null);
-        await RefreshOutboxAsync();
-        await LoadMessagesAsync();
+        try
+        {
+            await _messagingService.RetryOutboxAsync(null);
+            await RefreshOutboxAsync();
+            await LoadMessagesAsync();
+        }
+        catch (Exception ex)
+        {
+            _statusLabel.Text = $"Erneutes Senden fehlgeschlagen: {FormatMessagingError(ex)}";
+        }
     }
 
     private async void RetryOutbox_Clicked(object? sender, EventArgs e)
@@ -937,9 +944,16 @@ public sealed class FelisNachrichtenOverlayPopup : ContentView
         if (sender is Button button
             && button.CommandParameter is string outboxId)
         {
-            await _messagingService.RetryOutboxAsync(outboxId);
-            await RefreshOutboxAsync();
-            await LoadMessagesAsync();
+            try
+            {
+                await _messagingService.RetryOutboxAsync(outboxId);
+                await RefreshOutboxAsync();
+                await LoadMessagesAsync();
+            }
+            catch (Exception ex)
+            {
+                _statusLabel.Text = $"Erneutes Senden fehlgeschlagen: {FormatMessagingError(ex)}";
+            }
         }
     }
 
