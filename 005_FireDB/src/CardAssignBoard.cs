@@ -174,6 +174,7 @@ internal sealed class CardAssignBoard
                     // Inserts at the first position whose id is not smaller, which keeps ascending
                     // id order if the local pool is already sorted. Ids 2, 5, 9 with 7 inserted
                     // give 2, 5, 7, 9.
+                    if (_localPool.Any(x => x.Id == item.Id)) return;
                     int idx = 0;
                     while (idx < _localPool.Count && _localPool[idx].Id < item.Id) idx++;
                     _localPool.Insert(idx, item);
