@@ -1,6 +1,6 @@
 using FireDB.Client.Api; using FireDB.Services.Platform; using FireDB.Shared.DTOs.Platform; namespace FireDB.Views;
 public sealed class FullscreenThemeSettingsPage : ContentPage { static readonly (string Group,string[] Items)[] Clusters = [("Hintergrund",["WindowBackground"]),("Navigation",["NavigationBackground","NavigationForeground","NavigationSelectedBackground","NavigationSelectedForeground"]),("Überschriften",["HeaderBackground","HeaderForeground"]),("Oberflächen",["SurfaceBackground","SurfaceForeground","SurfaceBorder"]),("Tabellen & Filter",["NeutralBackground","NeutralForeground","NeutralBorder","NeutralAlternateBackground"]),("Primäraktionen",["PrimaryAccent","PrimaryAccentForeground","PrimaryAccentSoft"]),("Sekundäraktionen",["SecondaryActionBackground","SecondaryActionForeground","SecondaryActionBorder"]),("Statusfarben",["StatusSuccess","StatusWarning","StatusCritical","StatusInfo","StatusNeutral"])];
- readonly IFullscreenThemeProvider provider; readonly PlatformSettingsApiClient api; readonly Dictionary<string,Entry> entries=new(); readonly Dictionary<string,Button> swatches=new(); readonly Picker target; readonly Switch inherit; readonly Grid preview=new Grid{Padding=10,RowDefinitions={new RowDefinition(GridLength.Auto),new RowDefinition(GridLength.Auto),new RowDefinition(GridLength.Auto),new RowDefinition(GridLength.Auto)}}; IReadOnlyDictionary<string,string> globalTokens=new Dictionary<string,string>(); long revision;
+ readonly IFullscreenThemeProvider provider; readonly PlatformSettingsApiClient api; readonly Dictionary<string,Entry> entries=new(); readonly Dictionary<string,Button> swatches=new(); readonly Picker target; readonly Switch inherit; readonly Grid preview=new Grid{Padding=10,ColumnDefinitions={new ColumnDefinition(GridLength.Star),new ColumnDefinition(GridLength.Star)},RowDefinitions={new RowDefinition(GridLength.Auto),new RowDefinition(GridLength.Auto),new RowDefinition(GridLength.Auto),new RowDefinition(GridLength.Auto)}}; IReadOnlyDictionary<string,string> globalTokens=new Dictionary<string,string>(); long revision;
  /// <summary>
  /// If both flags are set, the shift plan is selected.
  /// </summary>
@@ -39,7 +39,7 @@ public sealed class FullscreenThemeSettingsPage : ContentPage { static readonly 
  /// <summary>
  /// The global scheme has no override to remove, so only view targets reach ResetViewAsync.
  /// </summary>
- async void Reset(object? sender,EventArgs e){if(ViewKey==null){await DisplayAlert("Hinweis","Für das globale Schema bitte Standard wiederherstellen und speichern.","OK");return;}await provider.ResetViewAsync(ViewKey);await LoadTheme();}
+ async void Reset(object? sender,EventArgs e){if(ViewKey==null){await DisplayAlert("Hinweis","Für das globale Schema bitte Standard wiederherstellen und speichern.","OK");return;}try{await provider.ResetViewAsync(ViewKey);await LoadTheme();}catch(Exception ex){await DisplayAlert("Farbschema",ex.Message,"OK");}}
  async Task ChooseColor(string token){string[] presets={"#062A49","#0867BE","#0878E8","#FFFFFF","#F4F7FB","#16875D","#C87900","#D9363E","#1479C9","#68788A"};var c=await DisplayActionSheet($"{token} – Farbe auswählen","Abbrechen",null,presets);if(c is not null and not "Abbrechen")entries[token].Text=c;}
  /// <summary>
  /// Children are added in a fixed order that Preview relies on: 0 navigation, 1 header, 2 surface,
