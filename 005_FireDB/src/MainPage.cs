@@ -711,6 +711,9 @@ public partial class MainPage : ContentPage
             await MainThread.InvokeOnMainThreadAsync(() =>
             {
                 _viewHistory.Clear();
+                if (!IsCanonicalAdminSession)
+                    Frame_Inhalt.Content = new View_Main(this);
+                else
                 Frame_Inhalt.Content = new View_Admin(this, _storeFahrzeug, _storeEinsatz, _storeDienst, _storeKoAtEx,
                         _storeOrtswehr, _storePAGeraet, _storePAMaske, _storeFlasche, _storeLungenautomat, _storeGrundgeraet, _storeFunkMelder,
                         _storeBeladung, _storeGetraenkeArtikel, _storeGetraenkeLieferant, _storeGetraenkeBestellungen,
