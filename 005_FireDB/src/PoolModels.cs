@@ -16,7 +16,7 @@ internal static class PaPool
     private static bool _loaded;
 
     /// <summary>
-    /// Without force, only the first call fetches; later calls return at once.
+    /// Without force, only the first call fetches; later calls return at once, unless that fetch failed.
     /// </summary>
     public static async Task LoadAsync(bool force = false)
     {
@@ -57,6 +57,7 @@ internal static class PaPool
         catch
         {
             // ignore – UI kann weiterarbeiten
+            lock (_lock) _loaded = false;
         }
     }
 
@@ -110,7 +111,7 @@ internal static class MaskPool
     private static bool _loaded;
 
     /// <summary>
-    /// Without force, only the first call fetches; the flag is set before the request.
+    /// Without force, only the first call fetches; the flag is set before the request and cleared if it fails.
     /// </summary>
     public static async Task LoadAsync(bool force = false)
     {
@@ -147,6 +148,7 @@ internal static class MaskPool
         catch
         {
             // ignore – UI kann weiterarbeiten
+            lock (_lock) _loaded = false;
         }
     }
 
@@ -192,7 +194,7 @@ internal static class FlPool
     private static bool _loaded;
 
     /// <summary>
-    /// Without force, only the first call fetches; the flag is set before the request.
+    /// Without force, only the first call fetches; the flag is set before the request and cleared if it fails.
     /// </summary>
     public static async Task LoadAsync(bool force = false)
     {
@@ -229,6 +231,7 @@ internal static class FlPool
         catch
         {
             // ignore – UI kann weiterarbeiten
+            lock (_lock) _loaded = false;
         }
     }
 
