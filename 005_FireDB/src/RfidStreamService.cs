@@ -199,7 +199,7 @@ public sealed class RfidStreamService : IAsyncDisposable
         {
             var status = root.TryGetProperty("status", out var s) ? (s.GetString() ?? "") : "";
             var uid = root.TryGetProperty("uid", out var u) ? (u.GetString() ?? "") : "";
-            var memberId = root.TryGetProperty("mitglied_id", out var m) ? m.GetString() : null;
+            var memberId = root.TryGetProperty("mitglied_id", out var m) ? (m.ValueKind == JsonValueKind.Number ? m.GetRawText() : m.GetString()) : null;
 
             EnrollReceived?.Invoke(this, new RfidEnrollEvent(status, uid, memberId));
             return;
