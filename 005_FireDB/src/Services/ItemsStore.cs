@@ -161,7 +161,7 @@ public sealed class ItemsStore
     }
 
     /// <summary>
-    /// A null or blank barcode drops the filter, so every item GetItemsAsync returns gets deleted.
+    /// A null or blank barcode deletes nothing and returns 0.
     /// </summary>
-    public Task<int> DeleteByBarcodeAsync(string barcode) => DeleteItemsAsync(barcode: barcode);
+    public Task<int> DeleteByBarcodeAsync(string barcode) => string.IsNullOrWhiteSpace(barcode) ? Task.FromResult(0) : DeleteItemsAsync(barcode: barcode);
 }
