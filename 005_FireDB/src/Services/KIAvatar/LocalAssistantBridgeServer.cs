@@ -213,6 +213,16 @@ public sealed class LocalAssistantBridgeServer : IAsyncDisposable
 
         if (method == "POST" && path == "/tools/invoke")
         {
+            if (!string.IsNullOrEmpty(request.Headers["Origin"]))
+            {
+                await WriteJsonAsync(context.Response, 403, new
+                {
+                    success = false,
+                    error = "Browser-Anfragen sind an diesem Endpunkt nicht erlaubt."
+                });
+                return;
+            }
+
             if (_mainPage is null)
             {
                 await WriteJsonAsync(context.Response, 503, new
