@@ -23,9 +23,9 @@ public sealed class NavigationClientActionHandler : IClientActionHandler
         {
             new()
             {
-                // Action names are the ClientActionNames member names via nameof (for example
-                // "OpenView"), so renaming a member changes the name that requests must send.
-                ActionName = nameof(ClientActionNames.OpenView),
+                // Action names are the ClientActionNames constant values, the same names that
+                // are published as available actions and sent by requests.
+                ActionName = ClientActionNames.OpenView,
                 DisplayName = "View öffnen",
                 Description = "Öffnet eine freigegebene View über ihren technischen View-Key.",
                 IsMutating = true,
@@ -39,7 +39,7 @@ public sealed class NavigationClientActionHandler : IClientActionHandler
             },
             new()
             {
-                ActionName = nameof(ClientActionNames.GoHome),
+                ActionName = ClientActionNames.GoHome,
                 DisplayName = "Startseite öffnen",
                 Description = "Navigiert zurück zur Startseite.",
                 IsMutating = true,
@@ -49,7 +49,7 @@ public sealed class NavigationClientActionHandler : IClientActionHandler
             },
             new()
             {
-                ActionName = nameof(ClientActionNames.OpenAdmin),
+                ActionName = ClientActionNames.OpenAdmin,
                 DisplayName = "Admin öffnen",
                 Description = "Öffnet den Admin-Bereich.",
                 IsMutating = true,
@@ -59,7 +59,7 @@ public sealed class NavigationClientActionHandler : IClientActionHandler
             },
             new()
             {
-                ActionName = nameof(ClientActionNames.OpenKIAvatar),
+                ActionName = ClientActionNames.OpenKIAvatar,
                 DisplayName = "KI-Avatar öffnen",
                 Description = "Öffnet die KI-Avatar-Verwaltung.",
                 IsMutating = true,
@@ -69,7 +69,7 @@ public sealed class NavigationClientActionHandler : IClientActionHandler
             },
             new()
             {
-                ActionName = nameof(ClientActionNames.OpenMitgliederverwaltung),
+                ActionName = ClientActionNames.OpenMitgliederverwaltung,
                 DisplayName = "Mitgliederverwaltung öffnen",
                 Description = "Öffnet die Mitgliederverwaltung.",
                 IsMutating = true,
@@ -122,7 +122,7 @@ public sealed class NavigationClientActionHandler : IClientActionHandler
         // OpenView skips the per-context action check; it is gated further down by the view-key
         // policy instead. Every other action must pass IsActionAllowedInContext for the snapshot
         // read above.
-        if (!request.ActionName.Equals(nameof(ClientActionNames.OpenView), StringComparison.OrdinalIgnoreCase)
+        if (!request.ActionName.Equals(ClientActionNames.OpenView, StringComparison.OrdinalIgnoreCase)
             && !bridgeContext.Policy.IsActionAllowedInContext(request.ActionName, currentContext))
         {
             return ClientActionResult.Fail(
@@ -134,15 +134,15 @@ public sealed class NavigationClientActionHandler : IClientActionHandler
         // if a name is listed in _supportedActions without a matching arm here.
         return request.ActionName switch
         {
-            var x when x.Equals(nameof(ClientActionNames.OpenView), StringComparison.OrdinalIgnoreCase)
+            var x when x.Equals(ClientActionNames.OpenView, StringComparison.OrdinalIgnoreCase)
                 => await ExecuteOpenViewAsync(bridgeContext, currentContext),
-            var x when x.Equals(nameof(ClientActionNames.GoHome), StringComparison.OrdinalIgnoreCase)
+            var x when x.Equals(ClientActionNames.GoHome, StringComparison.OrdinalIgnoreCase)
                 => await ExecuteGoHomeAsync(bridgeContext),
-            var x when x.Equals(nameof(ClientActionNames.OpenAdmin), StringComparison.OrdinalIgnoreCase)
+            var x when x.Equals(ClientActionNames.OpenAdmin, StringComparison.OrdinalIgnoreCase)
                 => await ExecuteOpenAdminAsync(bridgeContext),
-            var x when x.Equals(nameof(ClientActionNames.OpenKIAvatar), StringComparison.OrdinalIgnoreCase)
+            var x when x.Equals(ClientActionNames.OpenKIAvatar, StringComparison.OrdinalIgnoreCase)
                 => await ExecuteOpenKIAvatarAsync(bridgeContext),
-            var x when x.Equals(nameof(ClientActionNames.OpenMitgliederverwaltung), StringComparison.OrdinalIgnoreCase)
+            var x when x.Equals(ClientActionNames.OpenMitgliederverwaltung, StringComparison.OrdinalIgnoreCase)
                 => await ExecuteOpenMitgliederverwaltungAsync(bridgeContext),
             _ => ClientActionResult.Fail(request.RequestId, $"Aktion nicht implementiert: {request.ActionName}")
         };
