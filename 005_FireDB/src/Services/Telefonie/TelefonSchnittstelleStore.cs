@@ -257,6 +257,7 @@ public sealed class TelefonSchnittstelleStore
         if (_fallbackDevices.Count > 0) return;
         _fallbackDevices.Add(new TelefonDeviceDto
         {
+            device_id = Guid.NewGuid().ToString("N"),
             name = "ELW Standardtelefon",
             standort = "Einsatzleitwagen",
             hersteller = "Nicht konfiguriert",
