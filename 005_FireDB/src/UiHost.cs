@@ -44,20 +44,20 @@ public static class UiHost
 
         if (page is NavigationPage nav)
         {
-            // Falls back to the last entry of the navigation stack, then to the navigation page
-            // itself, so the recursion always receives a non-null page.
-            var current = nav.CurrentPage ?? nav.Navigation?.NavigationStack?.LastOrDefault() ?? nav;
-            return GetTopPage(current);
+            // Falls back to the last entry of the navigation stack, then returns the navigation
+            // page itself when neither gives a page.
+            var current = nav.CurrentPage ?? nav.Navigation?.NavigationStack?.LastOrDefault();
+            return current is null || current == nav ? nav : GetTopPage(current);
         }
 
         if (page is TabbedPage tabbed)
         {
-            return GetTopPage(tabbed.CurrentPage ?? tabbed);
+            return tabbed.CurrentPage is null ? tabbed : GetTopPage(tabbed.CurrentPage);
         }
 
         if (page is FlyoutPage flyout)
         {
-            return GetTopPage(flyout.Detail ?? flyout);
+            return flyout.Detail is null ? flyout : GetTopPage(flyout.Detail);
         }
 
         // Checked only after the container cases, so a modal above a plain page wins; the modal !=
