@@ -32,7 +32,8 @@ public static class AaoErrorProjector
             using var document = JsonDocument.Parse(api.ResponseBody);
             // The error object may sit under "detail" or at the root. If it is not an object, code
             // and message stay null and the fallback applies.
-            var root = document.RootElement.TryGetProperty("detail", out var detail)
+            var root = document.RootElement.ValueKind == JsonValueKind.Object
+                && document.RootElement.TryGetProperty("detail", out var detail)
                 ? detail : document.RootElement;
             var code = root.ValueKind == JsonValueKind.Object && root.TryGetProperty("code", out var c)
                 ? c.GetString() : null;
