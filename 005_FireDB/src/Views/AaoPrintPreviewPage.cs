@@ -51,12 +51,17 @@ public sealed class AaoPrintPreviewPage : ContentPage
         paper = new Picker { Title = "Papier", ItemsSource = new[] { "A4", "A3" }, SelectedIndex = 0, MinimumHeightRequest = 44 };
         date = new DatePicker { IsVisible = false };
         time = new TimePicker { IsVisible = false };
-        date.DateSelected += (_, _) => historicalTimestampConfirmed = false;
+        date.DateSelected += (_, _) =>
+        {
+            historicalTimestampConfirmed = false;
+            lastPdf = null;
+        };
         time.PropertyChanged += (_, args) =>
         {
             if (args.PropertyName == TimePicker.TimeProperty.PropertyName)
             {
                 historicalTimestampConfirmed = false;
+                lastPdf = null;
             }
         };
         confirmTimestamp = new Button { Text = "Zeitpunkt übernehmen", IsVisible = false };
@@ -345,6 +350,10 @@ public sealed class AaoPrintPreviewPage : ContentPage
 
     private async Task CreatePdfAsync()
     {
+        if (mode.SelectedIndex == 2 && !historicalTimestampConfirmed)
+        {
+            throw new InvalidOperationException("Bitte Datum und Uhrzeit festlegen und mit „Zeitpunkt übernehmen“ bestätigen.");
+        }
         lastPdf = await api.RenderPdfAsync(new(aaoId, ApiMode, Timestamp, versionId, paper.SelectedIndex == 1 ? "A3" : "A4", "Landscape", null, special.IsChecked, overrides.IsChecked));
         // The file name depends only on the mode and paper, so repeated exports with the same
         // settings overwrite the same cache file.
