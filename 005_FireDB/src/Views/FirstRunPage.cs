@@ -59,6 +59,7 @@ public sealed class FirstRunPage : ContentPage
         catch (Client.Installer.BootstrapException ex) { _status.Text=ex.Message; }
         catch (Client.Installer.DeviceAuthorizationException ex) { _status.Text=ex.Message; }
         catch (HttpRequestException) { _status.Text="Server nicht erreichbar. Adresse, Netzwerk und TLS-Zertifikat prüfen."; }
+        catch (OperationCanceledException) { _status.Text="Zeitüberschreitung: Der Server hat nicht rechtzeitig geantwortet. Bitte erneut versuchen."; }
         catch (Exception ex) when (ex is ArgumentException or InvalidDataException) { _status.Text=ex.Message; }
         finally { _action.IsEnabled = true; }
     }
@@ -66,11 +67,12 @@ public sealed class FirstRunPage : ContentPage
     {
         _serverUri = Client.Installer.ServerDiscoveryClient.NormalizeServerUri(_server.Text ?? string.Empty, IsDevelopmentHttpAllowed());
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
-        _discovery = await new Client.Installer.ServerDiscoveryClient(http).DiscoverAsync(_serverUri);
-        if (!Client.Installer.ServerDiscoveryClient.IsCompatible(_discovery, AppInfo.Current.VersionString)) throw new InvalidDataException("Diese Clientversion ist mit dem Server nicht kompatibel.");
+        var discovery = await new Client.Installer.ServerDiscoveryClient(http).DiscoverAsync(_serverUri);
+        if (!Client.Installer.ServerDiscoveryClient.IsCompatible(discovery, AppInfo.Current.VersionString)) throw new InvalidDataException("Diese Clientversion ist mit dem Server nicht kompatibel.");
         // Only these two states let setup go on. Any other state reported by the server blocks it.
-        if (_discovery.BootstrapState is not ("INITIALIZED" or "UNINITIALIZED")) throw new InvalidDataException("Die Initialisierung ist auf diesem Server deaktiviert.");
-        _apiUri = Client.Installer.ServerDiscoveryClient.ResolveApiBase(_serverUri, _discovery);
+        if (discovery.BootstrapState is not ("INITIALIZED" or "UNINITIALIZED")) throw new InvalidDataException("Die Initialisierung ist auf diesem Server deaktiviert.");
+        _apiUri = Client.Installer.ServerDiscoveryClient.ResolveApiBase(_serverUri, discovery);
+        _discovery = discovery;
         // The address is locked after discovery because _serverUri and _apiUri stay fixed for the
         // rest of the flow.
         _server.IsEnabled = false;
