@@ -27,6 +27,7 @@ public sealed class ShiftAssignmentRoleCatalogPage : ContentPage
 	private Shared.ShiftPlanning.ShiftAssignmentRoleSummary? selected;
 	private bool creating;
 	private bool busy;
+	private bool reloadPending;
 
 	public ShiftAssignmentRoleCatalogPage(Services.ShiftPlanning.IShiftPlanningApiClient api, Services.IAccessContextService access)
 	{
@@ -37,7 +38,8 @@ public sealed class ShiftAssignmentRoleCatalogPage : ContentPage
 		roleCountLabel.SetDynamicResource(Label.TextColorProperty, "ShiftCatalogText");
 		message.SetDynamicResource(Label.TextColorProperty, "ShiftCatalogTextSecondary");
 		calendarPicker.SetDynamicResource(BackgroundColorProperty, "ShiftCatalogInput");
-		// The handler also fires during `LoadAsync`, where it is suppressed by `busy`.
+		// The handler also fires during `LoadAsync`; while `busy` is set it only marks a reload,
+		// which runs when the current action ends unless that action has reloaded the roles itself.
 		calendarPicker.SelectedIndexChanged += async (_, _) => await LoadRolesAsync();
 		Loaded += async (_, _) => await LoadAsync();
 		access.Changed += AccessChanged;
@@ -175,7 +177,7 @@ public sealed class ShiftAssignmentRoleCatalogPage : ContentPage
 				? await api.CreateRoleAsync(calendar.CalendarId, write, lifetime.Token)
 				: await api.UpdateRoleAsync(calendar.CalendarId, current.AssignmentRoleId, write, current.Version, lifetime.Token);
 			// This runs inside `RunAsync`, so it must call `LoadRolesCoreAsync`; `LoadRolesAsync`
-			// would be skipped while `busy` is set. Reloading with the saved id keeps the saved
+			// would only be deferred while `busy` is set. Reloading with the saved id keeps the saved
 			// role selected in the refreshed list.
 			selected = saved; creating = false; await LoadRolesCoreAsync(selected.AssignmentRoleId); message.Text = "Änderungen wurden gespeichert.";
 		}, true));
@@ -206,7 +208,7 @@ public sealed class ShiftAssignmentRoleCatalogPage : ContentPage
 			calendarPicker.ItemsSource = calendars.ToList();
 			calendarPicker.ItemDisplayBinding = new Binding(nameof(Shared.ShiftPlanning.ShiftCalendarSummary.Name));
 			// Setting `SelectedIndex` raises `SelectedIndexChanged`, but `LoadRolesAsync` is then
-			// skipped because `busy` is still set. This is why the roles are loaded directly here
+			// deferred because `busy` is still set. This is why the roles are loaded directly here
 			// through `LoadRolesCoreAsync`.
 			calendarPicker.SelectedIndex = calendars.Count == 0 ? -1 : 0;
 			if (calendars.Count == 0) { roles = Array.Empty<Shared.ShiftPlanning.ShiftAssignmentRoleSummary>(); selected = null; RenderList(); RenderEditor(); }
@@ -222,11 +224,13 @@ public sealed class ShiftAssignmentRoleCatalogPage : ContentPage
 		{
 			roles = Array.Empty<Shared.ShiftPlanning.ShiftAssignmentRoleSummary>(); selected = null; RenderList(); RenderEditor(); return;
 		}
+		if (busy) { reloadPending = true; return; }
 		await RunAsync(() => LoadRolesCoreAsync(selectId));
 	}
 
 	private async Task LoadRolesCoreAsync(Guid? selectId = null)
 	{
+		reloadPending = false;
 		if (calendarPicker.SelectedItem is not Shared.ShiftPlanning.ShiftCalendarSummary calendar) return;
 		roles = await api.GetAssignmentRolesAsync(calendar.CalendarId, lifetime.Token);
 		// If `selectId` is not in the reloaded list, the selection becomes null and the editor
@@ -283,7 +287,11 @@ public sealed class ShiftAssignmentRoleCatalogPage : ContentPage
 			await DisplayAlert("Besetzungsrollen", text, "OK");
 		}
 		catch (Exception error) { await DisplayAlert("Besetzungsrollen", error.Message, "OK"); }
-		finally { busy = false; }
+		finally
+		{
+			busy = false;
+			if (reloadPending) { reloadPending = false; await LoadRolesAsync(); }
+		}
 	}
 
 	/// <summary>
