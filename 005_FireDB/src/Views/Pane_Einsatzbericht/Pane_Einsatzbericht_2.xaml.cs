@@ -134,26 +134,33 @@ namespace FireDB.Views.Pane_Einsatzbericht
             if (page is null)
                 return;
 
-            var api = Helpers.ServiceHelper.GetRequiredService<IApiService>();
-            // There is no try/catch here, so a failing API call escapes this async void handler.
-            var snap = (await api.GetNutzungPaGeraetByEinsatznummerAsync(vm.Einsatznummer))
-                .Select(r => new Models.EinsatzberichtPaSnapshotDto
-                {
-                    mitglied_id = r.mitglied_id,
-                    mitglied_vorname = r.mitgliedvorname,
-                    mitglied_nachname = r.mitgliednachname,
-                    pageraet_id = r.pageraet_id,
-                    pa_maske_id = r.pa_maske_id,
-                    created_at = r.created_at
-                })
-                .ToList();
+            try
+            {
+                var api = Helpers.ServiceHelper.GetRequiredService<IApiService>();
+                // A failing API call is caught below and shown as an alert.
+                var snap = (await api.GetNutzungPaGeraetByEinsatznummerAsync(vm.Einsatznummer))
+                    .Select(r => new Models.EinsatzberichtPaSnapshotDto
+                    {
+                        mitglied_id = r.mitglied_id,
+                        mitglied_vorname = r.mitgliedvorname,
+                        mitglied_nachname = r.mitgliednachname,
+                        pageraet_id = r.pageraet_id,
+                        pa_maske_id = r.pa_maske_id,
+                        created_at = r.created_at
+                    })
+                    .ToList();
 
-            // The snapshot is stored on the VM before the popup opens, which updates the shown
-            // device count.
-            vm.SetPaSnapshot(snap);
+                // The snapshot is stored on the VM before the popup opens, which updates the shown
+                // device count.
+                vm.SetPaSnapshot(snap);
 
-            var popup = new EinsatzberichtPAPopup(snap);
-            await page.ShowPopupAsync(popup);
+                var popup = new EinsatzberichtPAPopup(snap);
+                await page.ShowPopupAsync(popup);
+            }
+            catch (Exception ex)
+            {
+                await page.DisplayAlert("Fehler", ex.Message, "OK");
+            }
         }
 
         private void BtnEinsatzbericht_NextPage3_Clicked(object? sender, EventArgs e)
