@@ -13,6 +13,8 @@ namespace FireDB.Views.Pane_Fahrzeuge
     {
         public ObservableCollection<FahrtenbuchReadDto> JournalEntries { get; } = new();
         private bool _vmEventsAttached;
+        private FahrzeugFormVM? _attachedVm;
+        private int _loadVersion;
 
         public Pane_Fahrzeuge_2()
         {
@@ -38,23 +40,29 @@ namespace FireDB.Views.Pane_Fahrzeuge
             // VM's FelderLeerenCommand and the Clicked handler.
             BtnFahrzeug_FelderLeeren.SetBinding(Button.CommandProperty, "FelderLeerenCommand");
 
-            // The flag makes sure only one PropertyChanged handler is attached, however often the
-            // BindingContext changes. Without it, each change would add another handler, and every
-            // FahrzeugId change would trigger several overlapping reloads.
-            if (!_vmEventsAttached)
+            // The flag and the stored VM make sure only one PropertyChanged handler is attached, to
+            // the current VM, however often the BindingContext changes. Without it, each change would
+            // add another handler, and every FahrzeugId change would trigger several overlapping reloads.
+            if (!_vmEventsAttached || !ReferenceEquals(_attachedVm, vm))
             {
-                vm.PropertyChanged += async (_, args) =>
-                {
-                    if (args.PropertyName == nameof(FahrzeugFormVM.FahrzeugId))
-                    {
-                        await LoadJournalAsync();
-                    }
-                };
+                if (_attachedVm is not null)
+                    _attachedVm.PropertyChanged -= OnVmPropertyChanged;
+
+                vm.PropertyChanged += OnVmPropertyChanged;
+                _attachedVm = vm;
 
                 _vmEventsAttached = true;
             }
 
             await LoadJournalAsync();
+        }
+
+        private async void OnVmPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
+        {
+            if (args.PropertyName == nameof(FahrzeugFormVM.FahrzeugId))
+            {
+                await LoadJournalAsync();
+            }
         }
 
         // -------------------- Header + Next/Back --------------------
@@ -96,6 +104,8 @@ namespace FireDB.Views.Pane_Fahrzeuge
         {
             try
             {
+                var version = ++_loadVersion;
+
                 // The list is emptied first so that a missing vehicle or a failed load never
                 // leaves the previous vehicle's trips on screen.
                 JournalEntries.Clear();
@@ -111,6 +121,10 @@ namespace FireDB.Views.Pane_Fahrzeuge
                 // Only active entries are requested here, and the PDF export below uses nurAktiv:
                 // true in the same way.
                 var items = await store.GetByFahrzeugAsync(vm.FahrzeugId, onlyActive: true);
+
+                // A newer load has started meanwhile; only that one fills the list.
+                if (version != _loadVersion)
+                    return;
 
                 // The entries are sorted on the client, newest first, whatever order the store
                 // returns.
@@ -145,28 +159,35 @@ namespace FireDB.Views.Pane_Fahrzeuge
             Page? page = GetHostingPage();
             if (page is null) return;
 
-            var fahrzeugdaten = await ServiceHelper
-                .GetRequiredService<IDataStoreStringId<FahrzeugReadDto, FahrzeugCreateDto, FahrzeugUpdateDto>>()
-                .GetAllAsync();
-
-            var popup = new FahrzeugSuchePopup(fahrzeugdaten);
-            var popupResult = await page.ShowPopupAsync<FahrzeugReadDto>(popup);
-
-            // Tapping outside the popup, or closing it without a vehicle, keeps the current
-            // vehicle and list unchanged.
-            if (popupResult.WasDismissedByTappingOutsideOfPopup)
-                return;
-
-            var selectedFahrzeug = popupResult.Result;
-            if (selectedFahrzeug is null)
-                return;
-
-            if (BindingContext is FahrzeugFormVM vm)
+            try
             {
-                // LoadFrom may also change FahrzeugId and fire the PropertyChanged reload, so the
-                // list can be loaded twice in a row.
-                vm.LoadFrom(selectedFahrzeug);
-                await LoadJournalAsync();
+                var fahrzeugdaten = await ServiceHelper
+                    .GetRequiredService<IDataStoreStringId<FahrzeugReadDto, FahrzeugCreateDto, FahrzeugUpdateDto>>()
+                    .GetAllAsync();
+
+                var popup = new FahrzeugSuchePopup(fahrzeugdaten);
+                var popupResult = await page.ShowPopupAsync<FahrzeugReadDto>(popup);
+
+                // Tapping outside the popup, or closing it without a vehicle, keeps the current
+                // vehicle and list unchanged.
+                if (popupResult.WasDismissedByTappingOutsideOfPopup)
+                    return;
+
+                var selectedFahrzeug = popupResult.Result;
+                if (selectedFahrzeug is null)
+                    return;
+
+                if (BindingContext is FahrzeugFormVM vm)
+                {
+                    // LoadFrom may also change FahrzeugId and fire the PropertyChanged reload, so the
+                    // list can be loaded twice in a row; only the later load fills it.
+                    vm.LoadFrom(selectedFahrzeug);
+                    await LoadJournalAsync();
+                }
+            }
+            catch (Exception ex)
+            {
+                await page.DisplayAlert("Fehler", $"Fahrzeuge konnten nicht geladen werden: {ex.Message}", "OK");
             }
         }
 
