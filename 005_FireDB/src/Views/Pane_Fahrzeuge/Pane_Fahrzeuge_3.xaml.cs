@@ -208,21 +208,32 @@ namespace FireDB.Views.Pane_Fahrzeuge
             if (page is null)
                 return;
 
-            var store = ServiceHelper.GetRequiredService<IDataStoreStringId<FahrzeugReadDto,FahrzeugCreateDto,FahrzeugUpdateDto>>();
-            // Every vehicle is loaded for the search popup. This call is outside any try, so a
-            // store failure is not caught here.
-            var items = await store.GetAllAsync();
+            try
+            {
+                var store = ServiceHelper.GetRequiredService<IDataStoreStringId<FahrzeugReadDto,FahrzeugCreateDto,FahrzeugUpdateDto>>();
+                // Every vehicle is loaded for the search popup. A store failure is caught below
+                // and shown to the user.
+                var items = await store.GetAllAsync();
 
-            var popup = new FahrzeugSuchePopup(items);
+                var popup = new FahrzeugSuchePopup(items);
 
-            var result = await page.ShowPopupAsync<FahrzeugReadDto>(popup);
+                var result = await page.ShowPopupAsync<FahrzeugReadDto>(popup);
 
-            // The selection is applied only when the popup was closed by a choice and returned a
-            // vehicle.
-            if (!result.WasDismissedByTappingOutsideOfPopup && result.Result is FahrzeugReadDto dto)
+                // The selection is applied only when the popup was closed by a choice and returned a
+                // vehicle.
+                if (!result.WasDismissedByTappingOutsideOfPopup && result.Result is FahrzeugReadDto dto)
 
-                if (BindingContext is FahrzeugFormVM vm)
-                    vm.LoadFrom(dto);
+                    if (BindingContext is FahrzeugFormVM vm)
+                        vm.LoadFrom(dto);
+            }
+            catch (HttpRequestException hre)
+            {
+                await page.DisplayAlert("Netzwerkfehler", hre.Message, "OK");
+            }
+            catch (Exception ex)
+            {
+                await page.DisplayAlert("Fehler", ex.Message, "OK");
+            }
         }
 
 
