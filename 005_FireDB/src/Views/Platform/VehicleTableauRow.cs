@@ -122,7 +122,7 @@ public sealed class VehicleTableauRow : INotifyPropertyChanged
             $"<b>{EscapeHtml(VehicleTypeLine)}</b>",
             $"<b>{EscapeHtml(VehicleIdentifierLine)}</b>",
             string.Empty,
-            $"Status: {EscapeHtml(string.IsNullOrWhiteSpace(StatusLine) ? StatusCode : StatusLine)}"
+            $"Status: {EscapeHtml(StatusCode)}"
         };
 
         // The sentinel title from BuildIncidentText is matched literally; changing that text there
