@@ -128,15 +128,15 @@ public partial class BeladungEditPopup : Popup<bool>
         s = (s ?? "").Trim();
         if (string.IsNullOrWhiteSpace(s)) return null;
         // Exact match only: "2024-3-5" or a date with a time part fails. A failed parse gives
-        // null, so the item is saved with no date and no alert is shown.
+        // null; OnSaveClicked then shows an alert and saves nothing.
         if (!DateTime.TryParseExact(s, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
             return null;
         return d.Date;
     }
 
     /// <summary>
-    /// Checks run in order and stop at the first failure: name, vehicle id, count. Nothing is saved
-    /// unless all of them pass.
+    /// Checks run in order and stop at the first failure: name, vehicle id, count, dates. Nothing
+    /// is saved unless all of them pass.
     /// </summary>
     private async void OnSaveClicked(object sender, EventArgs e)
     {
@@ -178,6 +178,12 @@ public partial class BeladungEditPopup : Popup<bool>
 
             var pruef = ParseDate(EntPruefdatum.Text);
             var ablauf = ParseDate(EntAblaufdatum.Text);
+            if ((pruef == null && !string.IsNullOrWhiteSpace(EntPruefdatum.Text)) ||
+                (ablauf == null && !string.IsNullOrWhiteSpace(EntAblaufdatum.Text)))
+            {
+                await _mainPage.DisplayAlert("Beladung", "Datum ist ungültig (Format: JJJJ-MM-TT).", "OK");
+                return;
+            }
             var fach = GetSelectedFach();
 
             if (_isEdit)
