@@ -357,6 +357,10 @@ public partial class BeladungPlanPopup : Popup<bool>
                 return;
             }
         }
+        catch (Exception ex)
+        {
+            await _hostPage.DisplayAlert("Beladung", "Fehler: " + ex.Message, "OK");
+        }
         finally
         {
             _isBusy = false;
@@ -392,8 +396,15 @@ public partial class BeladungPlanPopup : Popup<bool>
             geraetefaechOptions,
             _selectedGeraetefach);
 
-        var saved = await ShowPopupBoolAsync(popup);
-        if (saved) await ReloadAsync();
+        try
+        {
+            var saved = await ShowPopupBoolAsync(popup);
+            if (saved) await ReloadAsync();
+        }
+        catch (Exception ex)
+        {
+            await _hostPage.DisplayAlert("Beladung", "Fehler: " + ex.Message, "OK");
+        }
     }
 
     private async Task OpenEditAsync(BeladungItemReadDto dto)
