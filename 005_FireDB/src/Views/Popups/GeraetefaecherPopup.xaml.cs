@@ -31,6 +31,7 @@ public partial class GeraetefaecherPopup : Popup<string>
                     Items.Add(new GeraetefachItemVm { Name = name });
             }
         }
+        OnPropertyChanged(nameof(SummaryText));
 
         // Subscribed after loading so the initial adds raise no notifications; later adds and
         // removes refresh the summary.
