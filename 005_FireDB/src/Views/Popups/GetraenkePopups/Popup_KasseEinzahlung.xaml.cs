@@ -53,9 +53,10 @@ public partial class Popup_KasseEinzahlung : CommunityToolkit.Maui.Views.Popup
     private static bool TryParseDecimalDe(string s, out decimal value)
     {
         var de = CultureInfo.GetCultureInfo("de-DE");
-        // The de-DE parse is tried first; the invariant parse with commas turned into dots runs
-        // only if it fails.
-        if (decimal.TryParse(s, NumberStyles.Number, de, out value)) return true;
+        // The de-DE parse is tried first unless the text has a dot and no comma; the invariant
+        // parse with commas turned into dots runs if it is skipped or fails.
+        var dotOnly = s.Contains('.') && !s.Contains(',');
+        if (!dotOnly && decimal.TryParse(s, NumberStyles.Number, de, out value)) return true;
         return decimal.TryParse(s.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out value);
     }
 
