@@ -56,8 +56,11 @@ public partial class Popup_KasseEntnahme : CommunityToolkit.Maui.Views.Popup
     private static bool TryParseDecimalDe(string s, out decimal value)
     {
         var de = CultureInfo.GetCultureInfo("de-DE");
-        // The de-DE parse wins when it succeeds. Only failing input gets the comma-to-dot
+        // Input with a dot and no comma is read with the dot as decimal separator. Otherwise the
+        // de-DE parse wins when it succeeds. Only failing input gets the comma-to-dot
         // invariant attempt.
+        if (s.Contains('.') && !s.Contains(','))
+            return decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out value);
         if (decimal.TryParse(s, NumberStyles.Number, de, out value)) return true;
         return decimal.TryParse(s.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out value);
     }
