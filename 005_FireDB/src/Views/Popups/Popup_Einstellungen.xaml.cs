@@ -292,7 +292,7 @@ public partial class Popup_Einstellungen : Popup<bool>
       try
       {
         SetBusy(true, update ? "Remote-Dienst wird aktualisiert …" : "Remote-Dienst wird installiert …");
-        var job = await apiClient.DeployRemoteOperationsAsync(role, update);
+        var job = await WaitForJobAsync(await apiClient.DeployRemoteOperationsAsync(role, update));
         remoteOperations = await apiClient.GetRemoteOperationsAsync();
         PopulateRemoteOperations();
         SetBusy(false, job.State == "Succeeded" ? "Remote-Dienst wurde erfolgreich eingerichtet." : "Einrichtung fehlgeschlagen: " + job.ErrorCode);
