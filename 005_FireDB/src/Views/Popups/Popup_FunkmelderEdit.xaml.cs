@@ -12,6 +12,7 @@ public partial class Popup_FunkmelderEdit : CommunityToolkit.Maui.Views.Popup
     private readonly FunkMelderReadDto _dto;
     private readonly Func<string, string> _resolveMitgliedName;
     private bool _initialized;
+    private bool _groupLoadFailed;
     public bool WasSaved { get; private set; }
 
     private readonly ObservableCollection<FunkmelderGruppeReadDto> _alarmGroupCatalog = [];
@@ -86,6 +87,7 @@ public partial class Popup_FunkmelderEdit : CommunityToolkit.Maui.Views.Popup
         catch
         {
             // bewusst tolerant
+            _groupLoadFailed = true;
         }
     }
 
@@ -100,6 +102,7 @@ public partial class Popup_FunkmelderEdit : CommunityToolkit.Maui.Views.Popup
         }
         catch
         {
+            _groupLoadFailed = true;
             return null;
         }
     }
@@ -232,6 +235,12 @@ public partial class Popup_FunkmelderEdit : CommunityToolkit.Maui.Views.Popup
         if (api is null)
         {
             await ShowErrorAsync("Funkmelder", "API-Client nicht verfügbar.");
+            return;
+        }
+
+        if (_groupLoadFailed)
+        {
+            await ShowErrorAsync("Funkmelder", "Gruppen konnten nicht geladen werden.");
             return;
         }
 
