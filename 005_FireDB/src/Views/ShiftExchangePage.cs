@@ -39,6 +39,7 @@ public sealed class ShiftExchangePage : ContentPage
     private string filter = "";
     private string typeFilter = "";
     private int offset;
+    private Func<Task>? view;
     private readonly Label message = new();
     private readonly Label connectionState = new() { AutomationId = "ShiftExchange_Connection" };
 
@@ -179,6 +180,7 @@ public sealed class ShiftExchangePage : ContentPage
     private VerticalStackLayout Form()
     {
         var layout = new VerticalStackLayout { Padding = 20, Spacing = 10 };
+        (connectionState.Parent as Layout)?.Remove(connectionState); (message.Parent as Layout)?.Remove(message);
         layout.Add(connectionState);
         layout.Add(Action("Verbindung erneut prüfen", "RefreshConnection", () =>
         {
@@ -231,6 +233,7 @@ public sealed class ShiftExchangePage : ContentPage
         var result = await api.GetExchangesAsync(box, filter, typeFilter, offset, lifetime.Token);
         var layout = Form();
         dirty = false;
+        view = Inbox;
         layout.Add(new Label { Text = "Meine Anfragen", FontSize = 22 });
         foreach (var entry in new[] { ("mine", "Von mir erstellt"), ("incoming", "An mich gerichtet"),
             ("open", "Offene Vertretungen"), ("approval", "Zur Freigabe") })
@@ -320,6 +323,8 @@ public sealed class ShiftExchangePage : ContentPage
             ? new VerticalStackLayout { Padding = 24, Spacing = 12 }
             : Form();
         dirty = false;
+        view = () => Detail(id);
+        if (decisionPrompt) { message.Text = ""; (message.Parent as Layout)?.Remove(message); layout.Add(message); }
         if (!decisionPrompt) layout.Add(Action("Zur Übersicht", "Back", Inbox));
         layout.Add(new Label { Text = State(row.Status), FontSize = 22 });
         if (row.CoverageStartUtc is { } coverageStart && row.CoverageEndUtc is { } coverageEnd)
@@ -611,14 +616,14 @@ public sealed class ShiftExchangePage : ContentPage
 
     private async void RefreshInvalidated(IReadOnlyList<string> models)
     {
-        // Reloads only when the inbox model changed, and never replaces a draft or interrupts a
-        // running action; the user is informed instead.
+        // Reloads the current view only when the inbox model changed, and never replaces a draft
+        // or interrupts a running action; the user is informed instead.
         if (!models.Contains("exchange_inbox") || closing || lifetime.IsCancellationRequested) return;
         if (dirty || busy)
         {
             message.Text = "Neuere Informationen verfügbar. Ihr Entwurf bleibt erhalten; vor dem Speichern wird die Version geprüft.";
             return;
         }
-        await Run(Inbox);
+        await Run(view ?? Inbox);
     }
 }
