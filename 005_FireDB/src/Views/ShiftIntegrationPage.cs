@@ -57,6 +57,7 @@ public sealed class ShiftIntegrationPage : ContentPage
         var l = new VerticalStackLayout { Padding = 20, Spacing = 10 };
         l.Add(Action("Schließen", "Close", () => Close()));
         message.Text = "";
+        (message.Parent as Layout)?.Remove(message);
         l.Add(message);
         return l;
     }
