@@ -61,6 +61,7 @@ public sealed class ShiftInternalAvailabilityPage : ContentPage
     private VerticalStackLayout Form()
     {
         var f = new VerticalStackLayout { Padding = 20, Spacing = 10 };
+        (connectionState.Parent as Layout)?.Remove(connectionState); (message.Parent as Layout)?.Remove(message);
         f.Add(connectionState); f.Add(Action("Verbindung erneut prüfen", "RefreshConnection", () => { ShiftRefreshSession.Changed(); return Task.CompletedTask; }));
         ApplyWriteGate();var close=new Button{Text="Schließen",AutomationId="InternalAvailability_Close"};close.Clicked+=async(_,_)=>await Close();f.Add(close);message.Text="";f.Add(message);return f;
     }
