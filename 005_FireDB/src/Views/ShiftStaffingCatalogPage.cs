@@ -53,7 +53,7 @@ public sealed class ShiftStaffingCatalogPage : ContentPage
     private PositionDraft positionDraft = new(); private ProfileDraft profileDraft = new();
     private PositionFilter positionFilter = PositionFilter.All; private string positionSearch = "";
     private bool creatingPosition; private bool creatingProfile; private bool loaded; private bool closing; private bool accessRevoked; private bool busy;
-    private bool keyboardInstalled;
+    private bool keyboardInstalled; private bool editingQualifications;
     private bool positionDirty; private bool profileDirty;
     private bool dirty => positionDirty || profileDirty;
     private int renderGeneration; private int layoutBucket = -1;
@@ -72,7 +72,7 @@ public sealed class ShiftStaffingCatalogPage : ContentPage
         Loaded += async (_, _) => { if (!loaded) await LoadInitialAsync(); };
         // Re-render only when the bucket changes, not on every pixel of resizing. Before the first
         // load nothing is rendered, so the bucket is left alone.
-        SizeChanged += (_, _) => { var c = CurrentLayoutBucket(); if (loaded && c != layoutBucket) { layoutBucket = c; RenderWorkspace(); } };
+        SizeChanged += (_, _) => { var c = CurrentLayoutBucket(); if (loaded && c != layoutBucket) { layoutBucket = c; if (!editingQualifications) RenderWorkspace(); } };
         ShowLoading();
     }
 
@@ -205,7 +205,7 @@ public sealed class ShiftStaffingCatalogPage : ContentPage
         // Each render gets a new generation and cancels earlier image loads, so late results
         // cannot write into controls that are no longer shown. The save delegates are cleared so
         // that only the editors built below register them again.
-        CancelImageRequests(); renderGeneration++; savePositionAction = null; saveProfileAction = null; var compact = layoutBucket == 0;
+        editingQualifications = false; CancelImageRequests(); renderGeneration++; savePositionAction = null; saveProfileAction = null; var compact = layoutBucket == 0;
         var content = new VerticalStackLayout { Spacing = 24, Padding = compact ? new Thickness(16) : new Thickness(24) };
         var back = Action("←  Kalender", "StaffingCatalog_BackToCalendar", Close, minimumWidth: 0);
         Describe(back, "Zurück zur Kalenderseite des Schichtplans");
@@ -415,7 +415,7 @@ private View PositionList()
             }
             Show(page);
         }
-        positionDirty = false; Rebuild();
+        positionDirty = false; editingQualifications = true; Rebuild();
     }
     private async Task DeletePositionAsync()
     {
