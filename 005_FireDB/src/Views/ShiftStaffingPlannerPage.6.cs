@@ -71,7 +71,7 @@ public sealed partial class ShiftStaffingPlannerPage : ContentPage
     }
 
     private void OnAppearing(object sender, EventArgs e) => ConfigureKeyboard();
-    private async void OnDisappearing(object sender, EventArgs e) => await LoadAsync();
+    private void OnDisappearing(object sender, EventArgs e) { }
     /// <summary>
     /// Yields RequiredCount unfilled slots numbered from 1, e.g. a count of 2 gives slots 1 and 2;
     /// a count of zero yields none.
