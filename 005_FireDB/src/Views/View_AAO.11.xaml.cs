@@ -9,7 +9,7 @@ namespace FireDB.Views
         {
             internal object LoadDataTemplate()
             {
-                // Three equal star columns share the width left after padding and the fixed 4-unit
+                // Three equal star columns share the width left after padding and the auto-sized
                 // fourth column. With no row definitions, every child sits in one row.
                 var rowGrid = new Grid
                 {
@@ -19,7 +19,7 @@ namespace FireDB.Views
                         new ColumnDefinition(GridLength.Star),
                         new ColumnDefinition(GridLength.Star),
                         new ColumnDefinition(GridLength.Star),
-                        new ColumnDefinition(new GridLength(4, GridUnitType.Absolute))
+                        new ColumnDefinition(GridLength.Auto)
                     },
                     MinimumHeightRequest = 86
                 };
