@@ -33,6 +33,12 @@ public partial class View_AAO : ContentView
 
     private void View_AAO_Loaded(object? sender, EventArgs e)
     {
+        if (BindingContext is AaoVM loadedVM)
+        {
+            loadedVM.WizardRequested -= TagVM_WizardRequested;
+            loadedVM.WizardRequested += TagVM_WizardRequested;
+        }
+
         // The work is queued on the dispatcher and delayed so it runs after the first layout pass,
         // when Width is more likely to be set. Widths are applied again after a second delay so
         // that they use sizes settled by the first pass.
