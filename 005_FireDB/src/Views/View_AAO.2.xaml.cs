@@ -54,9 +54,9 @@ public partial class View_AAO : ContentView
                 "Neu laden",
                 "Schließen"))
             {
-                // This reload runs outside the try block, so a second failure here is not
-                // projected and escapes to the async void handler that started it.
-                await viewModel.LoadAsync();
+                // This reload goes through RunAsync again, so a second failure here is
+                // projected and handled the same way.
+                await RunAsync(() => viewModel.LoadAsync());
             }
             else if (!error.OfferReload)
             {
@@ -384,9 +384,9 @@ public partial class View_AAO : ContentView
         var defaultStrategy = scope.Type == "Default" ? "Base" : "Supplement";
         var actions = new[] { defaultStrategy }.Concat(new[] { "Base", "Supplement", "Replace" }.Where(x => x != defaultStrategy)).ToArray();
         var strategy = await AaoDialogHost.Current.DisplayActionSheet("Regeltyp · Empfehlung: " + defaultStrategy, "Abbrechen", null, actions);
-        // A sheet dismissed without the cancel button may return null, which is not caught here
-        // and is passed on as the strategy.
-        if (strategy == "Abbrechen") return;
+        // A sheet dismissed without the cancel button may return null, which aborts like the
+        // cancel button.
+        if (strategy is null || strategy == "Abbrechen") return;
         // The selected version is assumed to be a draft here, since the callers reach this only
         // from draft editing.
         var created = await viewModel.CreateRuleAsync(viewModel.SelectedVersion!.AaoVersionId, new AaoRuleCreateDto(
