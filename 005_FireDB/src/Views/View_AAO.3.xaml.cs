@@ -17,17 +17,17 @@ public partial class View_AAO : ContentView
         AaoMatrixRowPresentation? row = await PickRuleAsync("Regel bearbeiten");
         if (row is null)
             return;
-        // Only the "Abbrechen" label aborts; any other result, including a null from dismissing
-        // the sheet, is sent on as merge_strategy.
+        // The "Abbrechen" label or a null from dismissing the sheet aborts; any other result is
+        // sent on as merge_strategy.
         string strategy = await AaoDialogHost.Current.DisplayActionSheet(
             "Merge Strategy", "Abbrechen", null, "Base", "Supplement", "Replace");
-        if (strategy == "Abbrechen")
+        if (strategy is null || strategy == "Abbrechen")
             return;
-        // A cancelled prompt falls back to "0" here, so cancelling still saves the rule with
-        // priority 0.
-        string prioText = await AaoDialogHost.Current.DisplayPromptAsync(
-            "Regel", "Priorität", "OK", "Cancel", null, keyboard: Keyboard.Numeric, initialValue: "0")
-            ?? "0";
+        // A cancelled prompt aborts the edit without saving the rule.
+        string? prioText = await AaoDialogHost.Current.DisplayPromptAsync(
+            "Regel", "Priorität", "OK", "Cancel", null, keyboard: Keyboard.Numeric, initialValue: "0");
+        if (prioText is null)
+            return;
         string? description = await AaoDialogHost.Current.DisplayPromptAsync(
             "Regel", "Beschreibung", "OK", "Cancel", null);
         // A failed parse leaves priority at 0, so empty or non-numeric input is sent as priority
