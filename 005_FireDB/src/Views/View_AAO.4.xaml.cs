@@ -44,13 +44,18 @@ public partial class View_AAO : ContentView
         // accepting both prompts gives a valid range.
         var fromText = await AaoDialogHost.Current.DisplayPromptAsync("Ausfallzeitraum", "Von (ISO mit Zeitzone)", "OK", "Cancel", initialValue: DateTimeOffset.Now.ToString("O"));
         var toText = await AaoDialogHost.Current.DisplayPromptAsync("Ausfallzeitraum", "Bis (ISO mit Zeitzone)", "OK", "Cancel", initialValue: DateTimeOffset.Now.AddHours(4).ToString("O"));
-        // Bad dates or an empty or reversed range throw instead of returning, unlike the other
-        // cancels; "until" must be strictly after "from", so a zero-length outage is rejected.
+        // A cancelled prompt ends the flow like the other cancels. Bad dates or an empty or
+        // reversed range are reported and end it too; "until" must be strictly after "from", so
+        // a zero-length outage is rejected.
+        if (fromText is null || toText is null) return;
         if (!DateTimeOffset.TryParse(fromText, out var from) || !DateTimeOffset.TryParse(toText, out var until) || until <= from)
-            throw new InvalidOperationException("Ungültiger Ausfallzeitraum.");
+        {
+            await AaoDialogHost.Current.DisplayAlert("Ausfallzeitraum", "Ungültiger Ausfallzeitraum.", "OK");
+            return;
+        }
 
         var state = await AaoDialogHost.Current.DisplayActionSheet("Availability State", "Abbrechen", null, ["Unavailable", "Limited", "Available"]);
-        if (state == "Abbrechen") return;
+        if (state is null || state == "Abbrechen") return;
         var reason = await AaoDialogHost.Current.DisplayPromptAsync("Ausfallgrund", "Freitextgrund (generischer Vehicle-Vertrag)", "OK", "Cancel");
         // A reason is mandatory; blank or cancelled input stops without saving.
         if (string.IsNullOrWhiteSpace(reason)) return;
