@@ -46,9 +46,13 @@ namespace FireDB.Views
             tcs.Task.ContinueWith(e => viewModel.BestätigenCommand.Execute(viewModel.GewaehlteItems.ToArray()), new CancellationToken(), TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.FromCurrentSynchronizationContext());
         }
 
-        public event PropertyChangedEventHandler PropertyChanged;
+        public new event PropertyChangedEventHandler PropertyChanged
+        {
+            add => base.PropertyChanged += value;
+            remove => base.PropertyChanged -= value;
+        }
 
         protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
-            => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            => base.OnPropertyChanged(propertyName);
     }
 }
