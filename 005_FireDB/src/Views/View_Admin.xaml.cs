@@ -228,10 +228,10 @@ public partial class View_Admin : MauiControl.ContentView
     /// </summary>
     private MauiControl.View BuildMenuArea()
     {
-        // Column direction with wrapping fills tiles top to bottom and then starts a new column.
+        // Row direction with wrapping fills tiles left to right and then starts a new row.
         var tileGrid = new MauiControl.FlexLayout
         {
-            Direction = Microsoft.Maui.Layouts.FlexDirection.Column,
+            Direction = Microsoft.Maui.Layouts.FlexDirection.Row,
             Wrap = Microsoft.Maui.Layouts.FlexWrap.Wrap,
             AlignItems = Microsoft.Maui.Layouts.FlexAlignItems.Start,
             AlignContent = Microsoft.Maui.Layouts.FlexAlignContent.Start,
