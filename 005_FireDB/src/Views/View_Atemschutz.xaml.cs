@@ -218,15 +218,25 @@ public partial class View_Atemschutz : ContentView
         // A fresh session per call keeps the completion source and handlers of one popup apart
         // from any earlier one.
         var session = new PaPopupSession();
-        var http = _mainPage.CreateApiClient();
+        List<PAGeraeteReadDto> geraete;
+        List<PAMaskenReadDto> masken;
+        try
+        {
+            var http = _mainPage.CreateApiClient();
 
-        // A null JSON body becomes an empty list, so the popup still opens with nothing to choose.
-        // Only active devices and masks are requested.
-        var geraete = await http.GetFromJsonAsync<List<PAGeraeteReadDto>>("pa_geraet?aktiv=true")
-                      ?? new List<PAGeraeteReadDto>();
+            // A null JSON body becomes an empty list, so the popup still opens with nothing to choose.
+            // Only active devices and masks are requested.
+            geraete = await http.GetFromJsonAsync<List<PAGeraeteReadDto>>("pa_geraet?aktiv=true")
+                          ?? new List<PAGeraeteReadDto>();
 
-        var masken = await http.GetFromJsonAsync<List<PAMaskenReadDto>>("pamaske/?aktiv=true")
-                     ?? new List<PAMaskenReadDto>();
+            masken = await http.GetFromJsonAsync<List<PAMaskenReadDto>>("pamaske/?aktiv=true")
+                         ?? new List<PAMaskenReadDto>();
+        }
+        catch (Exception ex)
+        {
+            await _mainPage.DisplayAlert("Fehler", ex.Message, "OK");
+            return null;
+        }
 
         var popup = new PAGeraetMaskePopup(geraete, masken);
 
@@ -349,7 +359,8 @@ public partial class View_Atemschutz : ContentView
         }
 
         var result = await OpenPaPopupAsync();
-        // A null result means the popup closed without a pick, so nothing is posted.
+        // A null result means the popup closed without a pick or its lists could not be loaded, so
+        // nothing is posted.
         if (result == null) return;
 
         var (geraet, maske) = result.Value;
