@@ -326,7 +326,15 @@ public partial class View_Ausbildung : ContentView
 
         // The new folder is created inside the folder currently shown; at the root the parent id
         // is null.
-        await _store.CreateOrdnerAsync(new AusbildungOrdnerCreateDto { name = name.Trim(), parent_id = _currentOrdnerId });
+        try
+        {
+            await _store.CreateOrdnerAsync(new AusbildungOrdnerCreateDto { name = name.Trim(), parent_id = _currentOrdnerId });
+        }
+        catch (Exception ex)
+        {
+            await _mainPage.DisplayAlert("Ausbildung", ex.Message, "OK");
+            return;
+        }
         await LoadAsync();
     }
 
@@ -350,9 +358,16 @@ public partial class View_Ausbildung : ContentView
 
         // The stream stays open until the upload call has finished and is disposed when the method
         // returns.
-        await using var stream = await file.OpenReadAsync();
-        await _store.UploadDateiAsync(_currentOrdnerId, stream, file.FileName, file.ContentType);
-        await LoadAsync();
+        try
+        {
+            await using var stream = await file.OpenReadAsync();
+            await _store.UploadDateiAsync(_currentOrdnerId, stream, file.FileName, file.ContentType);
+            await LoadAsync();
+        }
+        catch (Exception ex)
+        {
+            await _mainPage.DisplayAlert("Ausbildung", ex.Message, "OK");
+        }
     }
 
     private async Task OpenFileAsync(AusbildungDateiReadDto datei)
