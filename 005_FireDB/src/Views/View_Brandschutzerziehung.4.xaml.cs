@@ -356,10 +356,10 @@ public partial class View_Brandschutzerziehung : ContentView
 
         var search = EntryField();
         search.Placeholder = "Fahrzeug suchen";
-        var startDate = new DatePicker { Date = DateTime.Today, Format = "dd.MM.yy", IsEnabled = false };
-        var startTime = new TimePicker { Time = new TimeSpan(0, 1, 0), Format = "HH:mm", IsEnabled = false };
-        var endDate = new DatePicker { Date = DateTime.Today, Format = "dd.MM.yy", IsEnabled = false };
-        var endTime = new TimePicker { Time = new TimeSpan(23, 59, 0), Format = "HH:mm", IsEnabled = false };
+        var startDate = new DatePicker { Date = DateTime.Today, Format = "dd.MM.yy", IsEnabled = true };
+        var startTime = new TimePicker { Time = new TimeSpan(0, 1, 0), Format = "HH:mm", IsEnabled = true };
+        var endDate = new DatePicker { Date = DateTime.Today, Format = "dd.MM.yy", IsEnabled = true };
+        var endTime = new TimePicker { Time = new TimeSpan(23, 59, 0), Format = "HH:mm", IsEnabled = true };
         var save = new Button
         {
             Text = "Speichern",
