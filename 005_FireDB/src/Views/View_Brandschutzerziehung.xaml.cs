@@ -100,9 +100,16 @@ public partial class View_Brandschutzerziehung : ContentView
         _calendarView.MonthChanged += async month =>
         {
             _currentMonth = month;
-            // This reload runs outside LoadAsync's try/catch, so a failing store call here shows
-            // no alert.
-            await LoadVeranstaltungenAsync();
+            // This reload runs outside LoadAsync's try/catch, so it catches a failing store call
+            // itself and shows an alert.
+            try
+            {
+                await LoadVeranstaltungenAsync();
+            }
+            catch (Exception ex)
+            {
+                await _mainPage.DisplayAlert("Brandschutzerziehung", ex.Message, "OK");
+            }
         };
         _calendarView.DayEventsSelected += selected =>
         {
