@@ -635,7 +635,15 @@ catch (Exception ex)
                 if (!await UiHost.DisplayAlertAsync("Löschen?", $"„{sel.Hersteller} / {sel.Modell}“ dauerhaft löschen?", "Ja", "Nein"))
                     return;
 
-                await _storeKatalog.DeleteAsync(sel.KatalogId);
+                try
+                {
+                    await _storeKatalog.DeleteAsync(sel.KatalogId);
+                }
+                catch (Exception ex)
+                {
+                    await UiHost.DisplayAlertAsync("Fehler", ex.Message, "OK");
+                    return;
+                }
 
                 // Quelle bereinigen & Filter neu anwenden
                 var idx = _katalogAll.IndexOf(sel);
