@@ -113,6 +113,9 @@ public partial class View_DokumenteOrga : ContentView
 
     private async void PimTemplateRefresh_Clicked(object? sender, EventArgs e)
     {
+        if (PimLegalEntityPicker.SelectedItem is PimLegalEntity pickedEntity)
+            _activeLegalEntity = pickedEntity;
+
         // Without a resolved legal entity there is nothing to check, so a full reload is run
         // instead.
         if (_activeLegalEntity?.Id is null)
@@ -182,11 +185,21 @@ public partial class View_DokumenteOrga : ContentView
         if (!confirm)
             return;
 
-        // The busy flag is set around the server call only; an exception from the call would leave
-        // it set.
+        // The busy flag is set around the server call only; an exception from the call resets it
+        // and is reported.
         _isTypBusy = true;
 
-        bool success = await Server.Delete_Orga_Doc_Kategorie(typ);
+        bool success;
+        try
+        {
+            success = await Server.Delete_Orga_Doc_Kategorie(typ);
+        }
+        catch (Exception ex)
+        {
+            _isTypBusy = false;
+            PopUp_Handler.ErrorMSG($"Fehler beim Löschen:\n{ex.Message}", "Dokumente - PIM");
+            return;
+        }
 
         _isTypBusy = false;
 
@@ -259,8 +272,8 @@ public partial class View_DokumenteOrga : ContentView
     private async Task OpenMappingEditor(PimOrderTemplateFolder template)
     {
         // These controls stay disabled while the mapping and the sources load, so a second
-        // template cannot be opened in between. They are only re-enabled on success, because an
-        // exception leaves them disabled.
+        // template cannot be opened in between. They are re-enabled afterwards, also when loading
+        // fails.
         CvVorlagenOv.IsEnabled = false;
         PkDokTyp.IsEnabled = false;
         BtnTypLoeschen.IsEnabled = false;
@@ -269,9 +282,20 @@ public partial class View_DokumenteOrga : ContentView
         // saving, so loading and saving always address the same file.
         string path = $"{(template.Type == "moved" ? "PIM/Vorlagen/Moved" : "PIM/Vorlagen")}/{template.Filename}";
 
-        _mappingRules = await Server.Load_PIM_Template_Mapping(path);
+        try
+        {
+            _mappingRules = await Server.Load_PIM_Template_Mapping(path);
 
-        _mappingSources = await Server.Load_Server_Orderdb_Mapping();
+            _mappingSources = await Server.Load_Server_Orderdb_Mapping();
+        }
+        catch (Exception ex)
+        {
+            PopUp_Handler.ErrorMSG($"Fehler beim Laden der Vorlage:\n{ex.Message}", "Dokumente - PIM");
+            CvVorlagenOv.IsEnabled = true;
+            PkDokTyp.IsEnabled = true;
+            OnDokTypChanged(null, EventArgs.Empty);
+            return;
+        }
         // The field cache is cleared on every open so a reopened editor reflects the current
         // database columns.
         _mappingDbFields.Clear();
@@ -359,12 +383,14 @@ public partial class View_DokumenteOrga : ContentView
 
         if (!string.IsNullOrWhiteSpace(normalizedClosedOrgUnit))
         {
-            // The Contains test is checked last, so an exact name or short-code match is preferred
-            // in list order. With an empty short code, Contains matches any text.
+            // The Contains test runs only when no entity matches exactly by name or short code,
+            // and entities with an empty short code are skipped for it.
             PimLegalEntity? mappedByServerSetting = _legalEntities.FirstOrDefault(e =>
                 string.Equals(normalizedClosedOrgUnit, NormalizeLegalEntityKey(e.Name), StringComparison.OrdinalIgnoreCase) ||
-                string.Equals(normalizedClosedOrgUnit, NormalizeLegalEntityKey(e.ShortCode), StringComparison.OrdinalIgnoreCase) ||
-                normalizedClosedOrgUnit.Contains(NormalizeLegalEntityKey(e.ShortCode), StringComparison.OrdinalIgnoreCase));
+                string.Equals(normalizedClosedOrgUnit, NormalizeLegalEntityKey(e.ShortCode), StringComparison.OrdinalIgnoreCase))
+                ?? _legalEntities.FirstOrDefault(e =>
+                !string.IsNullOrWhiteSpace(NormalizeLegalEntityKey(e.ShortCode)) &&
+                normalizedClosedOrgUnit.Contains(NormalizeLegalEntityKey(e.ShortCode)!, StringComparison.OrdinalIgnoreCase));
 
             if (mappedByServerSetting is not null)
                 return mappedByServerSetting;
