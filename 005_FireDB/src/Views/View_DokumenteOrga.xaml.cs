@@ -190,6 +190,7 @@ public partial class View_DokumenteOrga : ContentView
         }
         catch (Exception ex)
         {
+            OvMapping.IsVisible = false;
             await _mainPage.DisplayAlert("Fehler", ex.Message, "OK");
         }
     }
