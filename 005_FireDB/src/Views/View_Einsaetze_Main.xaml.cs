@@ -77,10 +77,11 @@ namespace FireDB.Views
             if (tabNo < 1 || tabNo > 3) return;
             if (tabNo == _selectedTab) return;
 
-            // The panes are switched before _selectedTab changes, so SwitchContentAsync receives
-            // the outgoing index from the still-current tab.
-            await SwitchContentAsync(_selectedTab - 1, tabNo - 1);
+            // _selectedTab changes before the panes are switched, so a switch started while this
+            // one is still animating receives the pane shown here as its outgoing index.
+            int fromTab = _selectedTab;
             _selectedTab = tabNo;
+            await SwitchContentAsync(fromTab - 1, tabNo - 1);
 
             await StyleTabsAsync(tabNo, animate: true);
             await UpdateBridgeAsync(tabNo, animate: true);
@@ -190,10 +191,11 @@ namespace FireDB.Views
             ];
             await Task.WhenAll(hide);
 
-            // The old pane is hidden only after its fade ends; it keeps its shifted translation
+            // The old pane is hidden only after its fade ends, and not when a switch started
+            // meanwhile shows it again; it keeps its shifted translation
             // and zero opacity, which the next switch does not reset when it becomes the new pane
             // again.
-            oldPane.IsVisible = false;
+            if (_panes[_selectedTab - 1] != oldPane) oldPane.IsVisible = false;
 
             await Task.WhenAll(show);
         }
