@@ -35,6 +35,7 @@ public sealed class View_EinsatzDokumentation : ContentView
 
     private bool loadingFilters;
     private string? nextCursor;
+    private string? loadedQueryKey;
     private readonly Dictionary<string, FahrzeugReadDto> vehiclesById = new(StringComparer.OrdinalIgnoreCase);
     private IncidentDocumentationRow? selectedRow;
 
@@ -375,13 +376,20 @@ public sealed class View_EinsatzDokumentation : ContentView
 
     private async Task LoadAsync(bool reset)
     {
-        // The incident comes from the picker at call time, so changing the incident and pressing
-        // "Weitere laden" appends the new incident's rows to the old list with the old cursor;
-        // only a reset starts clean.
+        // The incident comes from the picker at call time; if it or a filter changed since the
+        // last load, "Weitere laden" starts clean like a reset.
         var incidentId = (einsatzPicker.SelectedItem as Option)?.Value;
         if (string.IsNullOrWhiteSpace(incidentId))
         {
             statusLabel.Text = "Bitte einen Einsatz auswählen.";
+            return;
+        }
+
+        var queryKey = $"{incidentId}|{(eventTypePicker.SelectedItem as Option)?.Value}|{(eventCategoryPicker.SelectedItem as Option)?.Value}|{(sourcePicker.SelectedItem as Option)?.Value}|{(vehiclePicker.SelectedItem as Option)?.Value}|{memberEntry.Text?.Trim()}|{mediaOnlyCheck.IsChecked}|{gpsOnlyCheck.IsChecked}|{(sortPicker.SelectedItem as Option)?.Value ?? "asc"}";
+        if (!reset && queryKey != loadedQueryKey) reset = true;
+        else if (!reset && string.IsNullOrWhiteSpace(nextCursor))
+        {
+            statusLabel.Text = $"{Rows.Count} Einträge geladen.";
             return;
         }
 
@@ -395,6 +403,7 @@ public sealed class View_EinsatzDokumentation : ContentView
                 // without it a refresh would continue from the old position and drop earlier
                 // entries.
                 nextCursor = null;
+                loadedQueryKey = null;
             }
 
             var query = new IncidentDocumentationQueryDto
@@ -423,6 +432,7 @@ public sealed class View_EinsatzDokumentation : ContentView
             // request repeats the previous cursor. A null or blank cursor means no further page is
             // reported.
             nextCursor = response.NextCursor;
+            loadedQueryKey = queryKey;
             statusLabel.Text = $"{Rows.Count} Einträge geladen." + (string.IsNullOrWhiteSpace(nextCursor) ? "" : " Weitere vorhanden.");
             if (Rows.Count == 0)
             {
