@@ -85,9 +85,11 @@ public partial class View_Einsatzbericht_Main : ContentView
         if (tabNo < 1 || tabNo > 3) return;
         if (tabNo == _selectedTab) return;
         // Inhalt wechseln
-        await SwitchContentAsync(_selectedTab - 1, tabNo - 1);
+        int fromTab = _selectedTab;
         // State für Tabs und Bridge
         _selectedTab = tabNo;
+        await SwitchContentAsync(fromTab - 1, tabNo - 1);
+        if (_selectedTab != tabNo) return;
         await StyleTabsAsync(tabNo, animate: true);
         await UpdateBridgeAsync(tabNo, animate: true);
     }
@@ -188,8 +190,10 @@ public partial class View_Einsatzbericht_Main : ContentView
 
         await hide;
         // The old pane stays visible until its 140 ms fade ends, then is hidden so it takes no
-        // input; the 200 ms show animation keeps running meanwhile.
-        oldPane.IsVisible = false;
+        // input, unless a switch started meanwhile shows it again; the 200 ms show animation
+        // keeps running meanwhile.
+        if (_panes[_selectedTab - 1] != oldPane)
+            oldPane.IsVisible = false;
         await show;
     }
 }
