@@ -21,6 +21,11 @@ public partial class View_Einsatzbeteiligung : ContentView
         InitializeComponent();
         CollectionView_Einsaetze.ItemsSource = Einsaetze;
         CollectionView_MeineEinsaetze.ItemsSource = MeineTeilnahmen;
+        this.Loaded += (_, _) =>
+        {
+            RealtimeClientManager.Shared.RemoteDataChanged -= Shared_RemoteDataChanged;
+            RealtimeClientManager.Shared.RemoteDataChanged += Shared_RemoteDataChanged;
+        };
         this.Unloaded += View_Einsatzbeteiligung_Unloaded;
         // Setting this raises OnFilterChanged, which performs the first load of the list, so the
         // constructor needs no separate load call.
@@ -43,7 +48,7 @@ public partial class View_Einsatzbeteiligung : ContentView
                 // The shared data is refreshed before the list is rebuilt so the list query sees
                 // the new state. Both collection names take the same path.
                 await FirePage.LoadDataAsync(XAFObjectSpace, false);
-                await LoadEinsatzListAsync();
+                await MainThread.InvokeOnMainThreadAsync(() => LoadEinsatzListAsync());
             });
         }
         else if (e.CollectionName == nameof(EbePersonal))
@@ -51,7 +56,7 @@ public partial class View_Einsatzbeteiligung : ContentView
             Task.Run(async () =>
             {
                 await FirePage.LoadDataAsync(XAFObjectSpace, false);
-                await LoadEinsatzListAsync();
+                await MainThread.InvokeOnMainThreadAsync(() => LoadEinsatzListAsync());
             });
         }
     }
@@ -143,11 +148,10 @@ public partial class View_Einsatzbeteiligung : ContentView
             Einsaetze.Clear();
             try
             {
-                // Only operations with a status are listed. The limit of 1000 comes before the
-                // date and text filters and the ordering, so those act on the limited set.
+                // Only operations with a status are listed. The limit of 1000 comes after the
+                // date and text filters and the ordering.
                 var query = XAFObjectSpace.GetObjectsQuery<Ereignis>()
-                    .Where(o => o.Status != null)
-                    .Take(1000);
+                    .Where(o => o.Status != null);
 
                 if (nurLetzte2Tage == true)
                 {
@@ -166,7 +170,7 @@ public partial class View_Einsatzbeteiligung : ContentView
                         (o.Schadenart != null && o.Schadenart.Text.Contains(filterText)));
                 }
 
-                var list = query.OrderByDescending(o => o.Alarmierungszeit).ToList();
+                var list = query.OrderByDescending(o => o.Alarmierungszeit).Take(1000).ToList();
                 foreach (var item in list)
                 {
                     Einsaetze.Add(item);
@@ -197,15 +201,18 @@ public partial class View_Einsatzbeteiligung : ContentView
     private void OnOpenSuchePopupClicked(object? sender, EventArgs e)
     {
         var popup = new EinsatzSuchePopup();
-        this.ShowPopup(popup);
-        if (popup?.Result != null)
+        popup.Closed += (_, _) =>
         {
-            // A search result replaces the whole list with that one operation. An unknown key
-            // leaves the list empty.
-            var einsatz = XAFObjectSpace.GetObjectByKey<Ereignis>(popup.Result.ID);
-            Einsaetze.Clear();
-            if (einsatz != null) Einsaetze.Add(einsatz);
-        }
+            if (popup?.Result != null)
+            {
+                // A search result replaces the whole list with that one operation. An unknown key
+                // leaves the list empty.
+                var einsatz = XAFObjectSpace.GetObjectByKey<Ereignis>(popup.Result.ID);
+                Einsaetze.Clear();
+                if (einsatz != null) Einsaetze.Add(einsatz);
+            }
+        };
+        this.ShowPopup(popup);
     }
 
     private void OnEinsatzSelected(object? sender, SelectionChangedEventArgs e)
