@@ -67,7 +67,7 @@ public partial class View_FirstGlimpse_Media : ContentView
             ApplyGpsSelectionHint();
             // Fire-and-forget. LoadPreviewAsync catches its own download errors and reports them
             // in PreviewHintLabel. Rapid selection changes can start overlapping downloads, and
-            // whichever finishes last sets the image.
+            // only the download for the current selection sets the image.
             _ = LoadPreviewAsync(value);
         }
     }
@@ -129,7 +129,14 @@ public partial class View_FirstGlimpse_Media : ContentView
         // Set before the awaits so a second Loaded during the first load does not start a parallel
         // load.
         _loadedOnce = true;
-        await LoadVehiclesAsync();
+        try
+        {
+            await LoadVehiclesAsync();
+        }
+        catch (Exception)
+        {
+            // The vehicle filter keeps its default entries. The media list still loads below.
+        }
         await LoadAsync();
     }
 
@@ -160,10 +167,17 @@ public partial class View_FirstGlimpse_Media : ContentView
 
     private async void RefreshMedia_Refreshing(object sender, EventArgs e)
     {
-        await LoadVehiclesAsync();
+        try
+        {
+            await LoadVehiclesAsync();
+        }
+        catch (Exception)
+        {
+            // The vehicle filter keeps its current entries. The media list still loads below.
+        }
         await LoadAsync();
-        // Clears the pull-to-refresh spinner. LoadAsync catches its own errors, but an exception
-        // from LoadVehiclesAsync would skip this line.
+        // Clears the pull-to-refresh spinner. LoadAsync catches its own errors, and errors from
+        // LoadVehiclesAsync are caught above.
         RefreshMedia.IsRefreshing = false;
     }
 
@@ -454,13 +468,16 @@ public partial class View_FirstGlimpse_Media : ContentView
             PreviewHintLabel.Text = "Vorschau wird geladen...";
 
             var tempPath = await _store.DownloadToTempAsync(row.Item);
+            if (!ReferenceEquals(row, _selectedRow))
+                return;
             PreviewImage.Source = ImageSource.FromFile(tempPath);
 
             PreviewHintLabel.Text = "Vorschau geladen.";
         }
         catch (Exception ex)
         {
-            PreviewHintLabel.Text = "Vorschau konnte nicht geladen werden: " + ex.Message;
+            if (ReferenceEquals(row, _selectedRow))
+                PreviewHintLabel.Text = "Vorschau konnte nicht geladen werden: " + ex.Message;
         }
     }
 
