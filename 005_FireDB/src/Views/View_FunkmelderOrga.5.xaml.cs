@@ -78,6 +78,7 @@ public partial class View_FunkmelderOrga : ContentView, IOverlayAware
             _selectedEinzelFunkmelder = value;
             OnPropertyChanged();
             OnPropertyChanged(nameof(EinzelFunkmelderHatAenderungen));
+            OnPropertyChanged(nameof(EinzelAenderungenForSelected));
             // Wenn Auswahl aufgehoben wird, Popup verlassen
             if (_selectedEinzelFunkmelder is null)
             {
@@ -127,7 +128,9 @@ public partial class View_FunkmelderOrga : ContentView, IOverlayAware
             }
             else
             {
-                SelectedEinzelFunkmelder = null;
+                _selectedEinzelFunkmelder = null;
+                OnPropertyChanged(nameof(SelectedEinzelFunkmelder));
+                OnPropertyChanged(nameof(EinzelAenderungenForSelected));
             }
         }
     }
