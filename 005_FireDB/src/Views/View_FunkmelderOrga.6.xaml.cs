@@ -38,7 +38,7 @@ public partial class View_FunkmelderOrga : ContentView, IOverlayAware
     }
 
     /// <summary>
-    /// Sends a fixed prompt to the AI service and replaces home.Funkmelder with one cleaned entry
+    /// Sends a prompt with the current entries to the AI service and refills home.Funkmelder with one cleaned entry
     /// per distinct organisation name.
     /// </summary>
     private async void FilterOrgaKiClicked(object? sender, TappedEventArgs e)
@@ -57,6 +57,8 @@ public partial class View_FunkmelderOrga : ContentView, IOverlayAware
             "Gib zurück ein JSON Array mit jedem gefundenen Element. " +
             "Mit diese Format: [{\"org_name\":\"string\",\"short\":\"string\",\"ort\":\"string\",\"id\":\"string\"}]" +
             "Wenn möglich, erstelle eine Kurzbezeichnung (short) bitte so kurz möglich." +
+            Environment.NewLine +
+            "Daten: " + JsonSerializer.Serialize(items) +
             Environment.NewLine +
             "Antworte nur mit einem JSON Array, kein Markdown, kein Text außen herum.";
 
@@ -127,8 +129,10 @@ public partial class View_FunkmelderOrga : ContentView, IOverlayAware
             }
         }
 
-        // Replaces the whole collection instead of editing it in place.
-        home.Funkmelder = new(map.Values);
+        // Edits the existing collection in place so all bindings see the change.
+        home.Funkmelder.Clear();
+        foreach (var f in map.Values)
+            home.Funkmelder.Add(f);
     }
 
     public View_FunkmelderOrga()
