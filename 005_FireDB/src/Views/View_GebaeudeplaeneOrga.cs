@@ -55,8 +55,7 @@ public sealed class View_GebaeudeplaeneOrga : ContentView
         _searchBar.SearchButtonPressed += async (_, _) => await LoadAsync();
 
         Content = BuildLayout();
-        // Loaded can fire again when the view is re-attached, which reloads the list and clears
-        // the selection.
+        // Loaded can fire again when the view is re-attached, which reloads the list.
         Loaded += async (_, _) => await LoadAsync();
     }
 
@@ -69,14 +68,14 @@ public sealed class View_GebaeudeplaeneOrga : ContentView
             FontAttributes = FontAttributes.Bold
         };
 
-        var backButton = Button("Zurueck", async (_, _) => await _mainPage.NavigateBackAsync());
+        var backButton = Button("Zurueck", async (_, _) => await RunAsync(async () => await _mainPage.NavigateBackAsync()));
         var refreshButton = Button("Neu laden", async (_, _) => await LoadAsync());
-        var newButton = Button("Neuer Plan", async (_, _) => await CreatePlanAsync());
-        var uploadButton = Button("PDF hochladen", async (_, _) => await UploadPdfAsync());
-        var openButton = Button("PDF oeffnen", async (_, _) => await OpenPdfAsync());
-        var activateVersionButton = Button("Version aktivieren", async (_, _) => await ActivateCurrentVersionAsync());
-        var activatePlanButton = Button("Plan aktivieren", async (_, _) => await ActivatePlanAsync());
-        var archiveButton = Button("Archivieren", async (_, _) => await ArchivePlanAsync());
+        var newButton = Button("Neuer Plan", async (_, _) => await RunAsync(CreatePlanAsync));
+        var uploadButton = Button("PDF hochladen", async (_, _) => await RunAsync(UploadPdfAsync));
+        var openButton = Button("PDF oeffnen", async (_, _) => await RunAsync(OpenPdfAsync));
+        var activateVersionButton = Button("Version aktivieren", async (_, _) => await RunAsync(ActivateCurrentVersionAsync));
+        var activatePlanButton = Button("Plan aktivieren", async (_, _) => await RunAsync(ActivatePlanAsync));
+        var archiveButton = Button("Archivieren", async (_, _) => await RunAsync(ArchivePlanAsync));
 
         var header = new Grid
         {
@@ -172,6 +171,18 @@ public sealed class View_GebaeudeplaeneOrga : ContentView
         return button;
     }
 
+    private async Task RunAsync(Func<Task> action)
+    {
+        try
+        {
+            await action();
+        }
+        catch (Exception ex)
+        {
+            _statusLabel.Text = "Aktion fehlgeschlagen: " + ex.Message;
+        }
+    }
+
     private DataTemplate CreateRowTemplate()
     {
         return new DataTemplate(() =>
@@ -236,13 +247,14 @@ public sealed class View_GebaeudeplaeneOrga : ContentView
                     await card.ScaleTo(0.985, 70, Easing.CubicOut);
                     await card.ScaleTo(1, 90, Easing.CubicIn);
 
-                    // The command parameter is not set, so row arrives as null here; selection
-                    // then relies on the CollectionView's own single selection.
+                    // The command parameter is bound to the row, so the tap selects it in the
+                    // list.
                     if (row is not null)
                         _list.SelectedItem = row;
                 })
             };
 
+            tap.SetBinding(TapGestureRecognizer.CommandParameterProperty, ".");
             card.GestureRecognizers.Add(tap);
             return card;
         });
@@ -273,6 +285,7 @@ public sealed class View_GebaeudeplaeneOrga : ContentView
             _statusLabel.Text = "Lade Gebaeudeplaene...";
             // Clearing the rows first means the list stays empty while the search runs and also
             // after a failed search, so old rows are never shown beside an error.
+            var selectedId = _selected?.BuildingPlanId;
             _rows.Clear();
 
             var result = await _apiClient.SearchAsync(new BuildingPlanSearchRequestDto
@@ -281,18 +294,20 @@ public sealed class View_GebaeudeplaeneOrga : ContentView
                 ActiveOnly = false
             });
 
-            // Every reload creates new row objects, so the selected object in _selected is no
-            // longer among them. The actions after a reload still use the old object's ids until
-            // the user selects a row again.
+            // Every reload creates new row objects, so the selection moves to the new row with
+            // the same plan id.
             foreach (var plan in result.Select(GebaeudeplanAdminRow.FromDto))
                 _rows.Add(plan);
+
+            _selected = _rows.FirstOrDefault(r => r.BuildingPlanId == selectedId);
+            _list.SelectedItem = _selected;
 
             _statusLabel.Text = $"{_rows.Count} Gebaeudeplaene geladen.";
         }
         catch (Exception ex)
         {
-            // Only loading shows errors in the status line. A failure in the other actions is
-            // thrown out of the async click handler.
+            // Loading shows its own error text in the status line; the other actions report
+            // failures there through RunAsync.
             _statusLabel.Text = "Gebaeudeplaene konnten nicht geladen werden: " + ex.Message;
         }
     }
