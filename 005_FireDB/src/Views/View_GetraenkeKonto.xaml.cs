@@ -453,7 +453,7 @@ namespace FireDB.Views
                     if (v is T typed) return typed;
                     // Uses the invariant culture, so a string such as "12.50" converts to 12.50m
                     // whatever the kiosk's locale is.
-                    return (T?)Convert.ChangeType(v, typeof(T), CultureInfo.InvariantCulture);
+                    return (T?)Convert.ChangeType(v, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), CultureInfo.InvariantCulture);
                 }
                 catch
                 {
