@@ -515,9 +515,9 @@ public partial class View_Getraenkekasse : ContentView
     }
 
     /// <summary>
-    /// German format is tried first, so "1.234,56" reads as 1234.56. Because NumberStyles.Any
-    /// allows group separators, "12.50" parses under de-DE as 1250 and never reaches the invariant
-    /// attempt. Currency symbols and surrounding signs are also accepted.
+    /// A value with a dot and no comma, such as "12.50", is read with the invariant culture first
+    /// and gives 12.50. Otherwise German format is tried first, so "1.234,56" reads as 1234.56.
+    /// Currency symbols and surrounding signs are also accepted.
     /// </summary>
     private static bool TryParseMoney(string? s, out decimal value)
     {
@@ -526,6 +526,10 @@ public partial class View_Getraenkekasse : ContentView
 
         var de = CultureInfo.GetCultureInfo("de-DE");
         var inv = CultureInfo.InvariantCulture;
+
+        var t = s.Trim();
+        if (t.Contains('.') && !t.Contains(',') && decimal.TryParse(t, NumberStyles.Any, inv, out value))
+            return true;
 
         if (decimal.TryParse(s.Trim(), NumberStyles.Any, de, out value))
             return true;
