@@ -175,7 +175,12 @@ public partial class View_JFDienst : ContentView
         // cover all appointments of that type.
         string typ = planungsart == JfPlanungsart.Dienst ? "dienst" : "lehrgang";
         IReadOnlyDictionary<int, int> awayMaterial;
-        awayMaterial = await _store.GetAwayMaterialAmountsAsync(source_id: null, source_type: typ, datum: null, cancellationToken: cts.Token);
+        try {
+            awayMaterial = await _store.GetAwayMaterialAmountsAsync(source_id: null, source_type: typ, datum: null, cancellationToken: cts.Token);
+        }
+        catch (OperationCanceledException) {
+            return;
+        }
 
         List<JfPlanungTermin> events = [];
         if (planungsart == JfPlanungsart.Dienst) {
@@ -239,7 +244,13 @@ public partial class View_JFDienst : ContentView
         anzahl.TextChanged += (_, __) => UpdateSaveState();
 
         Entry search = new() { Placeholder = "suchen", Text = string.Empty };
-        List<MaterialVerleihGegenstandReadDto> allItems = (await _store.GetMaterialAsync(cts.Token)).ToList();
+        List<MaterialVerleihGegenstandReadDto> allItems;
+        try {
+            allItems = (await _store.GetMaterialAsync(cts.Token)).ToList();
+        }
+        catch (OperationCanceledException) {
+            return;
+        }
         ObservableCollection<MaterialVerleihGegenstandReadDto> filteredItems = new(allItems);
 
         Button openAddMaterialPopup = new() { Text = "Ausrüstungsgegenstände anlegen" };
@@ -330,6 +341,11 @@ public partial class View_JFDienst : ContentView
                 Button addBig = new() { Text = "+", WidthRequest = 40, HeightRequest = 38 };
                 Button removeBig = new() { Text = "–", WidthRequest = 40, HeightRequest = 38 };
                 Label bestand = new() { FontAttributes = FontAttributes.Italic };
+
+                name.SetBinding(Label.TextProperty, nameof(MaterialVerleihGegenstandReadDto.bezeichnung));
+                artikelnummer.SetBinding(Label.TextProperty, nameof(MaterialVerleihGegenstandReadDto.artikelnummer));
+                besitzer.SetBinding(Label.TextProperty, nameof(MaterialVerleihGegenstandReadDto.BesitzerText));
+                bestand.SetBinding(Label.TextProperty, nameof(MaterialVerleihGegenstandReadDto.anzahl), stringFormat: "Bestand: {0}");
 
                 Grid.SetColumn(artikelnummer, 1);
                 Grid.SetRow(besitzer, 1);
@@ -498,9 +514,10 @@ public partial class View_JFDienst : ContentView
             JfPlanungTermin? konkretTermin = events.FirstOrDefault(x => x.id == selectedTermId);
 
             // With exactly one offered appointment that matches the chosen id, it is only shown as
-            // a label. No list is built, so no selection event fires for it.
+            // a label. No list is built, so no selection event fires for it; it is applied here.
             if (events.Count == 1 && konkretTermin != null) {
                 Label termin = new Label { Text = $"{konkretTermin.title}" };
+                ApplySelectionForEvent(konkretTermin);
                 return new VerticalStackLayout { Spacing = 12, Children = { termin } };
             }
 
