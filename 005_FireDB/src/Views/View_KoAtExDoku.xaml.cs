@@ -29,14 +29,22 @@ public partial class View_KoAtExDoku : ContentView
         _storeKoAtEx = storeKoAtEx ?? throw new ArgumentNullException(nameof(storeKoAtEx));
 
         // Fire-and-forget: the constructor does not wait, so the picker and list fill in later.
-        // Errors in GetAllAsync for incidents are not caught here.
+        // Errors in GetAllAsync for incidents are handled inside LoadAsync.
         _ = LoadAsync();
     }
 
     private async Task LoadAsync()
     {
-        var einsaetze = await _storeEinsatz.GetAllAsync();
-        PickerEinsatz.ItemsSource = einsaetze is null ? new List<EinsatzReadDto>() : einsaetze.ToList();
+        try
+        {
+            var einsaetze = await _storeEinsatz.GetAllAsync();
+            PickerEinsatz.ItemsSource = einsaetze is null ? new List<EinsatzReadDto>() : einsaetze.ToList();
+        }
+        catch (Exception ex)
+        {
+            PickerEinsatz.ItemsSource = new List<EinsatzReadDto>();
+            await _mainPage.DisplayAlert("KoAtEx", $"Laden fehlgeschlagen: {ex.Message}", "OK");
+        }
 
         await RefreshListAsync();
     }
