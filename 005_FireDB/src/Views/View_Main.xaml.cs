@@ -49,6 +49,20 @@ public partial class View_Main : ContentView
         {
             StartClock();
 
+            // Unloaded drops the messenger registrations, so a reloaded view registers them again.
+            if (!WeakReferenceMessenger.Default.IsRegistered<AuthChangedMessage>(this))
+            {
+                WeakReferenceMessenger.Default.Register<WaschmaschineHasItemsMessage>(this, (_, __) =>
+                {
+                    MainThread.BeginInvokeOnMainThread(async () => await RenderAbteilungLabelsAsync());
+                });
+
+                WeakReferenceMessenger.Default.Register<AuthChangedMessage>(this, (_, __) =>
+                {
+                    MainThread.BeginInvokeOnMainThread(async () => await RenderAbteilungLabelsAsync());
+                });
+            }
+
             // Data loads need a session; the Abteilung labels still render and fall back to "Keine
             // Info" without a role.
             if (SessionState.IsAuthenticated)
