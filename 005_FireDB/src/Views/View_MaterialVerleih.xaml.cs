@@ -571,23 +571,37 @@ public partial class View_MaterialVerleih : ContentView
 
     private async Task DeleteAusleiheAsync(MaterialVerleihAusleiheReadDto loan)
     {
-        // Unlike add and edit, store errors from the two delete actions are not caught here and go
-        // to the caller.
+        // As in add and edit, store errors from the two delete actions are caught here and shown
+        // as an alert.
         if (!await _mainPage.DisplayAlert("Ausleihe loeschen", $"Ausleihe '{loan.ZeitraumText}' wirklich loeschen?", "Loeschen", "Abbrechen"))
             return;
-        await _store.DeleteAusleiheAsync(loan.ausleihe_id);
-        await LoadAsync();
+        try
+        {
+            await _store.DeleteAusleiheAsync(loan.ausleihe_id);
+            await LoadAsync();
+        }
+        catch (Exception ex)
+        {
+            await _mainPage.DisplayAlert("Ausleihe loeschen", ex.Message, "OK");
+        }
     }
 
     private async Task DeleteAsync(MaterialVerleihGegenstandReadDto item)
     {
         if (!await _mainPage.DisplayAlert("Gegenstand loeschen", $"'{item.bezeichnung}' wirklich loeschen?", "Loeschen", "Abbrechen"))
             return;
-        await _store.DeleteAsync(item.gegenstand_id);
-        // Clearing the selection makes the reload fall back to the first remaining item instead of
-        // looking for the deleted id.
-        _selected = null;
-        await LoadAsync();
+        try
+        {
+            await _store.DeleteAsync(item.gegenstand_id);
+            // Clearing the selection makes the reload fall back to the first remaining item instead of
+            // looking for the deleted id.
+            _selected = null;
+            await LoadAsync();
+        }
+        catch (Exception ex)
+        {
+            await _mainPage.DisplayAlert("Gegenstand loeschen", ex.Message, "OK");
+        }
     }
 
     private Button CreateActionButton(string text, string styleKey, Func<Task> clickedAsync)
@@ -973,7 +987,7 @@ public partial class View_MaterialVerleih : ContentView
         }
 
         /// <summary>
-        /// German format is tried first, so "1.234,50" gives 1234.50. If that fails, spaces are
+        /// German format is tried first when the text has a comma, so "1.234,50" gives 1234.50. Otherwise or if that fails, spaces are
         /// removed and a comma becomes a point for an invariant parse. Text that still fails gives
         /// null, so a bad amount is saved as empty without any message.
         /// </summary>
@@ -984,7 +998,7 @@ public partial class View_MaterialVerleih : ContentView
                 return null;
             raw = raw.Replace("EUR", "", StringComparison.OrdinalIgnoreCase).Replace("€", "").Trim();
             var culture = CultureInfo.GetCultureInfo("de-DE");
-            if (decimal.TryParse(raw, NumberStyles.Number | NumberStyles.AllowThousands | NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowTrailingSign | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowCurrencySymbol, culture, out var parsed))
+            if (raw.Contains(',') && decimal.TryParse(raw, NumberStyles.Number | NumberStyles.AllowThousands | NumberStyles.AllowDecimalPoint | NumberStyles.AllowLeadingSign | NumberStyles.AllowTrailingSign | NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowCurrencySymbol, culture, out var parsed))
                 return parsed;
             var normalized = raw.Replace(" ", "").Replace(',', '.');
             return decimal.TryParse(normalized, NumberStyles.Number, CultureInfo.InvariantCulture, out parsed) ? parsed : null;
