@@ -87,7 +87,11 @@ public partial class View_MitgliedGruppe : ContentView
             if (PickerGruppe.SelectedIndex >= _gruppen.Count) return;
 
             var selected = _gruppen[PickerGruppe.SelectedIndex];
-            _loadedGroupDetail = await _storeGruppen.GetGroupAsync(selected.gruppe_id);
+            var detail = await _storeGruppen.GetGroupAsync(selected.gruppe_id);
+            // A response for a group that is no longer picked is dropped.
+            if (PickerGruppe.SelectedIndex < 0 || PickerGruppe.SelectedIndex >= _gruppen.Count ||
+                _gruppen[PickerGruppe.SelectedIndex].gruppe_id != selected.gruppe_id) return;
+            _loadedGroupDetail = detail;
             // If the detail comes back null, the name and member lists from the previous state
             // stay on screen.
             if (_loadedGroupDetail is null) return;
