@@ -814,7 +814,14 @@ public partial class View_Mitglieder_Main : ContentView
             // The selection is cleared first so picking the same member again still raises
             // SelectionChanged.
             _searchSuggestionList.SelectedItem = null;
-            await OpenMemberFromSummaryAsync(selected);
+            try
+            {
+                await OpenMemberFromSummaryAsync(selected);
+            }
+            catch (Exception ex)
+            {
+                await _mainPage.DisplayAlert("Mitglied auswählen", ex.Message, "OK");
+            }
         };
 
         return new Border
@@ -1039,10 +1046,17 @@ public partial class View_Mitglieder_Main : ContentView
 
                     // The revision is passed along with the id so the server can refuse ending an
                     // assignment that changed in the meantime.
-                    await _accessAdministration.EndRoleAssignmentAsync(
-                        Guid.Parse(row.AssignmentId),
-                        row.Revision);
-                    await LoadPimRoleAssignmentsAsync(host);
+                    try
+                    {
+                        await _accessAdministration.EndRoleAssignmentAsync(
+                            Guid.Parse(row.AssignmentId),
+                            row.Revision);
+                        await LoadPimRoleAssignmentsAsync(host);
+                    }
+                    catch (Exception ex)
+                    {
+                        await _mainPage.DisplayAlert("Rollenzuweisung beenden", ex.Message, "OK");
+                    }
                 };
 
                 var grid = new Grid
@@ -1717,7 +1731,7 @@ public partial class View_Mitglieder_Main : ContentView
         wrapper.Children.Add(listContainer);
 
         // Multi-record sections also show the single-value form; it edits _singleValues, which the
-        // save path ignores for these sections.
+        // save path sends as one more record for these sections when any value is filled.
         var formHost = BuildSingleRecordEditor(section, _singleValues[section.Name]);
         Grid.SetRow(formHost, 2);
         wrapper.Children.Add(formHost);
@@ -2283,6 +2297,7 @@ public partial class View_Mitglieder_Main : ContentView
     private async Task ReceiveRfidAsync(Entry target, Dictionary<string, string?> values, QuavivelMemberField field)
     {
         var buffer = new byte[4096];
+        var listenCts = _rfidListenCts;
 
         try
         {
@@ -2357,7 +2372,9 @@ public partial class View_Mitglieder_Main : ContentView
         {
             await MainThread.InvokeOnMainThreadAsync(async () =>
             {
-                await StopRfidListeningAsync("Zeit überschritten.");
+                // Only the session this loop belongs to is ended here; an explicit stop already did it.
+                if (ReferenceEquals(_rfidListenCts, listenCts))
+                    await StopRfidListeningAsync("Zeit überschritten.");
             });
         }
         catch (Exception ex)
@@ -2534,6 +2551,9 @@ public partial class View_Mitglieder_Main : ContentView
             {
                 // Record indexes are renumbered 0..n-1 in list order on every save.
                 records.AddRange(_multiRecords[section.Name].Select((record, index) => CreateRecord(section, index, record.Values)));
+                var formValues = _singleValues[section.Name];
+                if (formValues.Any(x => !string.IsNullOrWhiteSpace(x.Value)))
+                    records.Add(CreateRecord(section, records.Count, formValues));
             }
             else
             {
