@@ -21,7 +21,11 @@ public partial class View_Nachrichtendienst : ContentView
         _msg = msg;
 
         // The view loads its data every time Loaded fires, not only once when it is constructed.
-        this.Loaded += async (_, __) => await LoadAsync();
+        this.Loaded += async (_, __) =>
+        {
+            try { await LoadAsync(); }
+            catch (Exception ex) { await UiHost.DisplayAlertAsync("Nachrichten", "Konnte nicht laden: " + ex.Message, "OK"); }
+        };
     }
 
     private static bool TryResolveUserGuid(out Guid me)
@@ -89,7 +93,8 @@ public partial class View_Nachrichtendienst : ContentView
 
         // The view reloads once the popup has closed, so a message that was just sent can show up
         // in the lists.
-        await LoadAsync();
+        try { await LoadAsync(); }
+        catch (Exception ex) { await UiHost.DisplayAlertAsync("Nachrichten", "Konnte nicht laden: " + ex.Message, "OK"); }
     }
 
     private async void InboxList_SelectionChanged(object sender, SelectionChangedEventArgs e)
