@@ -287,9 +287,11 @@ public partial class View_PADoku : ContentView
         UpdateHistoryTitle();
 
         // Cancels any running load, so a slower response for the old limit cannot overwrite the
-        // list for the new one.
+        // list for the new one. The device and mask lists are reloaded too, since a cancelled
+        // load may have left them incomplete.
         _lifecycleCts?.Cancel();
         _lifecycleCts = new System.Threading.CancellationTokenSource();
+        await ReloadTopAsync(_lifecycleCts.Token);
         await LoadHistoryAsync(_lifecycleCts.Token);
     }
 
