@@ -139,9 +139,11 @@ public partial class View_Reset : ContentView
         }
         try
         {
-            // The keys are copied to a list at call time. The set is not cleared here, so keys of
-            // deleted rows stay selected until another table is chosen.
+            // The keys are copied to a list at call time. After a successful delete the set is
+            // cleared, so keys of deleted rows are not sent again.
             var result = await _api.DeleteRecordsAsync(_selectedTable.TableName, _selectedKeys.ToList(), confirmation, reason!);
+            _selectedKeys.Clear();
+            DeleteRecordsButton.IsEnabled = false;
             await ShowResultAsync(result);
             // The catalog is reloaded first so record counts and the unknown-table status reflect
             // the change. The record list for the still-selected table is reloaded after it.
@@ -166,6 +168,8 @@ public partial class View_Reset : ContentView
         try
         {
             var result = await _api.ClearTableAsync(_selectedTable.TableName, confirmation, reason!);
+            _selectedKeys.Clear();
+            DeleteRecordsButton.IsEnabled = false;
             await ShowResultAsync(result);
             await LoadCatalogAsync();
             await LoadRecordsAsync();
