@@ -443,13 +443,20 @@ public partial class View_RoteSeiten : ContentView
         // handler.
         EventHandler<TappedEventArgs> onTap = async (_, _) =>
         {
-            await AnimateTapElementAsync(root);
-            if (hasChildren)
+            try
             {
-                ToggleExpanded(bereich);
+                await AnimateTapElementAsync(root);
+                if (hasChildren)
+                {
+                    ToggleExpanded(bereich);
+                }
+                await SelectBereichAsync(bereich);
+                RenderBereiche();
             }
-            await SelectBereichAsync(bereich);
-            RenderBereiche();
+            catch (Exception ex)
+            {
+                await _mainPage.DisplayAlert("Rote Seiten", ex.Message, "OK");
+            }
         };
 
         TapGestureRecognizer tap = new();
@@ -908,6 +915,12 @@ public partial class View_RoteSeiten : ContentView
                 button.IsEnabled = false;
                 await AnimateButtonClickAsync(button);
                 await clickedAsync();
+            }
+            catch (Exception ex)
+            {
+                Page page = button.Window?.Page;
+                if (page is not null)
+                    await page.DisplayAlert("Rote Seiten", ex.Message, "OK");
             }
             finally
             {
@@ -1598,10 +1611,10 @@ public partial class View_RoteSeiten : ContentView
         private static DateTime? ParseDate(string value)
         {
             if (string.IsNullOrWhiteSpace(value)) return null;
-            // The date is parsed with the current culture, not with the TT.MM.JJJJ pattern shown
-            // in the label. Text that cannot be parsed silently becomes null, and the time part is
-            // dropped.
-            return DateTime.TryParse(value, out DateTime parsed) ? parsed.Date : null;
+            // The date is parsed as German, matching the TT.MM.JJJJ pattern shown in the label,
+            // whatever the device culture. Text that cannot be parsed silently becomes null, and
+            // the time part is dropped.
+            return DateTime.TryParse(value, System.Globalization.CultureInfo.GetCultureInfo("de-DE"), System.Globalization.DateTimeStyles.None, out DateTime parsed) ? parsed.Date : null;
         }
     }
 
