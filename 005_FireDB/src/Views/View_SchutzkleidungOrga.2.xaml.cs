@@ -468,7 +468,14 @@ public partial class View_SchutzkleidungOrga : ContentView
         if (sender is not Button b) return;
         if (b.BindingContext is not SchutzKatalogReadDto sel) return;
 
-        await HandleKatalogRowActionAsync(sel);
+        try
+        {
+            await HandleKatalogRowActionAsync(sel);
+        }
+        catch (Exception ex)
+        {
+            await UiHost.DisplayAlertAsync("Fehler", ex.Message, "OK");
+        }
     }
 
     private async Task HandleKatalogRowActionAsync(SchutzKatalogReadDto sel)
