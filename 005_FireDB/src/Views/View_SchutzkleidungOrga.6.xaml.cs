@@ -18,12 +18,12 @@ public partial class View_SchutzkleidungOrga : ContentView
     public sealed class FilterItem { public string Text { get; set; } = string.Empty; }
 
     /// <summary>
-    /// Add mutates the List in place and raises no notification, so bound views may not show the
-    /// new filter.
+    /// Builds a new List with the added filter, so the generated property setter raises change
+    /// notification and bound views show the new filter.
     /// </summary>
     [RelayCommand]
     private void HandleFilterAdd(string hersteller)
-    => FilterMarken.Add(new FilterItem { Text = hersteller });
+    => FilterMarken = new List<FilterItem>(FilterMarken) { new FilterItem { Text = hersteller } };
 
     private void Load()
     {
