@@ -18,7 +18,7 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
         // match is taken.
         var type=types.First(x=>x.Name==typeName);
         var startText=await Prompt("Serie","Startdatum (TT.MM.JJJJ)",current?.StartLocalDate.ToString("dd.MM.yyyy")??CalendarLocal(anchor).Date.ToString("dd.MM.yyyy"));
-        if(!DateOnly.TryParse(startText,CultureInfo.CurrentCulture,DateTimeStyles.None,out var startDate)){await Alert("Serie","Ungültiges Startdatum.");return;}
+        if(!DateOnly.TryParse(startText,CultureInfo.GetCultureInfo("de-DE"),DateTimeStyles.None,out var startDate)){await Alert("Serie","Ungültiges Startdatum.");return;}
         var timeText=await Prompt("Serie","Startzeit (HH:mm)",current?.StartLocalTime.ToString("HH:mm")??"08:00");
         if(!TimeOnly.TryParse(timeText,out var startTime)){await Alert("Serie","Ungültige Startzeit.");return;}
         if(type.DefaultDurationMinutes is not int duration){await Alert("Schichttyp","Für diesen älteren Schichttyp fehlt eine Standarddauer. Bitte den Schichttyp zuerst bearbeiten.");return;}
@@ -45,7 +45,7 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
         if(end=="Enddatum")
         {
             var u=await Prompt("Serie","Enddatum (TT.MM.JJJJ)",current?.UntilLocalDate?.ToString("dd.MM.yyyy")??startDate.AddMonths(3).ToString("dd.MM.yyyy"));
-            if(!DateOnly.TryParse(u,CultureInfo.CurrentCulture,DateTimeStyles.None,out var parsedUntil)||parsedUntil<startDate){await Alert("Serie","Ungültiges Enddatum.");return;}
+            if(!DateOnly.TryParse(u,CultureInfo.GetCultureInfo("de-DE"),DateTimeStyles.None,out var parsedUntil)||parsedUntil<startDate){await Alert("Serie","Ungültiges Enddatum.");return;}
             until=parsedUntil;
         }
         else
@@ -60,14 +60,14 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
         var finiteEnd=(until?.DayNumber-startDate.DayNumber+1)??731;
         // Monday maps to 0 through Sunday to 6 here, matching the weekday map above.
         var preview=Enumerable.Range(0,Math.Min(731,Math.Max(1,finiteEnd)))
-            .Select(startDate.AddDays).Where(d=>selectedRule=="daily"||weekdays.Contains(((int)d.DayOfWeek+6)%7))
+            .Select(startDate.AddDays).Where(d=>selectedRule=="daily"?(d.DayNumber-startDate.DayNumber)%interval.Value==0:weekdays.Contains(((int)d.DayOfWeek+6)%7)&&(d.DayNumber-startDate.DayNumber+((int)startDate.DayOfWeek+6)%7)/7%interval.Value==0)
             .Take(Math.Min(5,count??5))
             .Select(x=>x.ToString("ddd, dd.MM."))
             .ToArray();
         if(!await Confirm("Serienvorschau",string.Join("\n",preview)))return;
         DateOnly? effective=null;
         // Edits only. The effective date must not lie before the series start.
-        if(current is not null){var e=await Prompt("Serie ändern","Änderung wirksam ab (TT.MM.JJJJ)",DateOnly.FromDateTime(DateTime.Today).ToString("dd.MM.yyyy"));if(!DateOnly.TryParse(e,CultureInfo.CurrentCulture,DateTimeStyles.None,out var parsedEffective)||parsedEffective<startDate){await Alert("Serie","Ungültiges Wirksamkeitsdatum.");return;}effective=parsedEffective;}
+        if(current is not null){var e=await Prompt("Serie ändern","Änderung wirksam ab (TT.MM.JJJJ)",DateOnly.FromDateTime(DateTime.Today).ToString("dd.MM.yyyy"));if(!DateOnly.TryParse(e,CultureInfo.GetCultureInfo("de-DE"),DateTimeStyles.None,out var parsedEffective)||parsedEffective<startDate){await Alert("Serie","Ungültiges Wirksamkeitsdatum.");return;}effective=parsedEffective;}
         var write=new ShiftSeriesWrite(type.ShiftTypeId,name.Trim(),startDate,startTime,endTime,span,selectedRule,interval.Value,weekdays,until,count,effective,null);
         var conflict=false;
         try
