@@ -158,7 +158,7 @@ public sealed partial class View_ShiftPlanning:ContentView,IDisposable
  }
  private void DetachRefresh()
  {
-  if(!refreshAttached)return;refreshAttached=false;windowActive=false;
+  if(!refreshAttached){if(disposed){refreshLifetime.Cancel();_=refreshLoop.DisposeAsync();}return;}refreshAttached=false;windowActive=false;
   if(refreshWindow is not null){refreshWindow.Activated-=RefreshActivated;refreshWindow.Deactivated-=RefreshDeactivated;refreshWindow.Stopped-=RefreshDeactivated;}
   ShiftRefreshSession.MutationCompleted-=OwnMutation;notificationButton.Clicked-=OpenNotifications;
   ShiftRefreshSession.Revalidated=false;
