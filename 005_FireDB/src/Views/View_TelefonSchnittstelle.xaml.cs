@@ -553,13 +553,12 @@ public partial class View_TelefonSchnittstelle : ContentView
         foreach (var adapter in _adapters)
             adapterPicker.Items.Add(adapter.adapter_key + " - " + adapter.name);
         // Adapters are matched to device.adapter_key by key, ignoring case. If no key matches, or
-        // the key is null, FindIndex gives -1 and Math.Max shows the first adapter. That default
-        // is only displayed; adapter_key and protokoll are written only when the user changes the
-        // picker.
+        // the key is null, FindIndex gives -1 and the picker stays empty until an adapter is
+        // chosen; adapter_key and protokoll are written only when the user changes the picker.
         var adapterIndex = _adapters.ToList().FindIndex(x => string.Equals(x.adapter_key, device.adapter_key, StringComparison.OrdinalIgnoreCase));
         // SelectedIndex is set before the handler is attached, so this first selection does not
         // overwrite adapter_key on the device.
-        adapterPicker.SelectedIndex = Math.Max(0, adapterIndex);
+        adapterPicker.SelectedIndex = adapterIndex;
         adapterPicker.SelectedIndexChanged += (_, _) =>
         {
             if (adapterPicker.SelectedIndex >= 0 && adapterPicker.SelectedIndex < _adapters.Count)
