@@ -70,8 +70,8 @@ namespace FireDB.Views
                         MitgliedNachname = w.mitgliednachname,
                         CreatedAt = created
                     });
-                    PublishHasItemsStatus();
                 }
+                PublishHasItemsStatus();
             }
             catch (Exception ex)
             {
@@ -117,7 +117,15 @@ namespace FireDB.Views
             if (!ok)
                 return;
 
-            await _hub.Waschmaschine.DeleteByBarcodeAsync(sel.Barcode);
+            try
+            {
+                await _hub.Waschmaschine.DeleteByBarcodeAsync(sel.Barcode);
+            }
+            catch (Exception ex)
+            {
+                await UiHost.DisplayAlertAsync("Fehler", ex.Message, "OK");
+                return;
+            }
             // Other screens are notified after the delete and before this view reloads.
             WeakReferenceMessenger.Default.Send(new WaschmaschineChangedMessage());
             await ReloadAsync(SbMitglied.Text);
