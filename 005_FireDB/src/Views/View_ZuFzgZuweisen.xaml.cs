@@ -20,6 +20,8 @@ public partial class View_ZuFzgZuweisen : ContentView
 
     public ICommand ThumbCommand { get; }
 
+    private int _slideVersion;
+
     private FzgZuweisungVm Vm => (FzgZuweisungVm)base.BindingContext;
 
     public View_ZuFzgZuweisen()
@@ -113,6 +115,7 @@ public partial class View_ZuFzgZuweisen : ContentView
 
         // The new layer starts exactly one host width off-screen on the side given by direction.
         // With direction -1 and width 400 it starts at -400 and slides in from the left.
+        int version = ++_slideVersion;
         NextLayer.TranslationX = direction * width;
         NextLayer.Content = incoming;
         NextLayer.IsVisible = true;
@@ -121,6 +124,9 @@ public partial class View_ZuFzgZuweisen : ContentView
         await Task.WhenAll(
             outgoing.TranslateTo(-direction * width, 0, 280, Easing.CubicOut),
             NextLayer.TranslateTo(0, 0, 280, Easing.CubicOut));
+
+        // A newer slide has taken over the layers; it performs the swap itself.
+        if (version != _slideVersion) return;
 
         // Nach der Animation: tauschen, NextLayer leeren
         var swapped = NextLayer.Content;
