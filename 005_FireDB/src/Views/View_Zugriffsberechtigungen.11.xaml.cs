@@ -13,6 +13,8 @@ namespace FireDB.Views
 
         public View_Personal_Summary PersonalSummary { get; }
 
+        private Task _dairyCardLoad = Task.CompletedTask;
+
         public View_Zugriffsberechtigungen(EinsatzWizardContext context)
         {
             Context = context;
@@ -20,16 +22,21 @@ namespace FireDB.Views
 
             InitializeComponent();
 
-            // Runs in the background without being awaited, so the constructor returns before
-            // DairyCard is loaded; OnContinueClicked reads it to choose between the offline store
+            // Runs in the background, so the constructor returns before DairyCard is loaded;
+            // OnContinueClicked awaits it and reads it to choose between the offline store
             // and the web service.
-            _ = Task.Run(async () =>
+            if (Context.FMHead != null)
             {
-                // Today's UTC date serves as both the start and the end of the range.
-                DateTime limit = DateTime.UtcNow.Date;
-                DairyCard = await FireDB_Helpers.ApiClientProvider.Instance.CurrentHttp
-                    .GetFromJsonAsync<DairyCardModel>($"api/Dairy/open-fm-on-date/{FireDB_Helpers.EncryptString(((int)KVPs.KemType.Feuerwehrmann).ToString())}/{limit:yyyy-MM-dd}/{limit:yyyy-MM-dd}/12/0/{FireDB_Helpers.EncryptString($"{Context.FMHead.FMID}")}");
-            });
+                _dairyCardLoad = Task.Run(LoadDairyCardAsync);
+            }
+        }
+
+        private async Task LoadDairyCardAsync()
+        {
+            // Today's UTC date serves as both the start and the end of the range.
+            DateTime limit = DateTime.UtcNow.Date;
+            DairyCard = await FireDB_Helpers.ApiClientProvider.Instance.CurrentHttp
+                .GetFromJsonAsync<DairyCardModel>($"api/Dairy/open-fm-on-date/{FireDB_Helpers.EncryptString(((int)KVPs.KemType.Feuerwehrmann).ToString())}/{limit:yyyy-MM-dd}/{limit:yyyy-MM-dd}/12/0/{FireDB_Helpers.EncryptString($"{Context.FMHead.FMID}")}");
         }
 
         private async void OnContinueClicked(object sender, EventArgs e)
@@ -39,6 +46,34 @@ namespace FireDB.Views
                 await Application.Current.MainPage.DisplayAlert(
                     "Fehler",
                     "Es wurde noch kein Feuerwehrmann ausgewählt.",
+                    "OK");
+                return;
+            }
+
+            try
+            {
+                await _dairyCardLoad;
+            }
+            catch (Exception)
+            {
+            }
+
+            if (DairyCard == null)
+            {
+                try
+                {
+                    await LoadDairyCardAsync();
+                }
+                catch (Exception)
+                {
+                }
+            }
+
+            if (DairyCard == null)
+            {
+                await Application.Current.MainPage.DisplayAlert(
+                    "Fehler",
+                    "Die Tagebuchkarte konnte nicht geladen werden.",
                     "OK");
                 return;
             }
