@@ -29,6 +29,7 @@ public partial class View_Zugriffsberechtigungen : ContentView
             var index = Array.IndexOf(labels, selected);
             if (index >= 0) _mainPage.OpenMitgliedDetailFromAssistant(new Dictionary<string, object> { ["mitglied_id"] = members[index].MemberId });
         }
+        catch (Exception ex) { await _mainPage.DisplayAlert("Laden nicht möglich", ex.Message, "OK"); }
         finally { RolesList.SelectedItem = null; }
     }
     private void BuildMatrix()
@@ -63,12 +64,23 @@ public partial class View_Zugriffsberechtigungen : ContentView
             await _mainPage.DisplayAlert("Admin", "Admin verwendet den vollständigen Admin-Bereich und besitzt keinen konfigurierbaren Funktionsbereich.", "OK");
             return;
         }
-        var detail = await _service.GetFunctionAreaRoleAsync(role.RoleId);
-        _functionAreaRevision = detail.FunctionAreaRevision;
-        _functionAreaOriginal = detail.Items.OrderBy(x => x.SortOrder).Select(x => x.NavigationId).ToList();
-        // The draft is a separate copy, so cancel can restore the original order.
-        _functionAreaDraft = _functionAreaOriginal.ToList();
-        RefreshFunctionAreaLists();
+        try
+        {
+            var detail = await _service.GetFunctionAreaRoleAsync(role.RoleId);
+            _functionAreaRevision = detail.FunctionAreaRevision;
+            _functionAreaOriginal = detail.Items.OrderBy(x => x.SortOrder).Select(x => x.NavigationId).ToList();
+            // The draft is a separate copy, so cancel can restore the original order.
+            _functionAreaDraft = _functionAreaOriginal.ToList();
+            RefreshFunctionAreaLists();
+        }
+        catch (Exception ex)
+        {
+            _selectedFunctionAreaRole = null;
+            _functionAreaOriginal = [];
+            _functionAreaDraft = [];
+            RefreshFunctionAreaLists();
+            await _mainPage.DisplayAlert("Laden nicht möglich", ex.Message, "OK");
+        }
     }
     private bool RoleHasPermission(string targetId) => _selectedFunctionAreaRole is { } role && _policies.FirstOrDefault(x => x.TargetId == targetId)?.RoleIds.Contains(role.RoleId) == true;
     private FunctionAreaOption Option(FunctionAreaCatalogItemDto x)
