@@ -120,6 +120,7 @@ public partial class View_Zugriffsberechtigungen : ContentView
         if(!role.Active){await _mainPage.DisplayAlert("Rolle inaktiv","Eine inaktive Rolle kann nicht zugewiesen werden.","OK");return;}
         var term=await _mainPage.DisplayPromptAsync("Mitglied suchen","Name oder Suchbegriff:","Suchen","Abbrechen");
         if(string.IsNullOrWhiteSpace(term))return;
+        try{
         var members=await _service.SearchMembersAsync(term);if(members.Count==0){await _mainPage.DisplayAlert("Mitglied suchen","Kein passendes Mitglied gefunden.","OK");return;}
         // The labels carry a running number, so two members with the same display name still give
         // distinct labels. That keeps Array.IndexOf pointing at the right member. Cancelling
@@ -141,6 +142,7 @@ public partial class View_Zugriffsberechtigungen : ContentView
         DateTimeOffset? to=DateTimeOffset.TryParse(toText,out var parsedTo)?parsedTo:null;
         var scopeEntry=scopes[scopeEntryIndex];
         try{await _service.AssignRoleAsync(role.RoleId,new AccessRoleAssignmentCreateDto(members[index].MemberId.ToString("D"),scopeType,scopeEntry.ScopeReference,from,to));await LoadAsync();Show(RolesPanel);}catch(Exception ex){await _mainPage.DisplayAlert("Zuordnung nicht möglich",ex.Message,"OK");}
+        }catch(Exception ex){await _mainPage.DisplayAlert("Zuordnung nicht möglich",ex.Message,"OK");}
     }
 
     private async void PermissionRole_Selected(object sender, SelectionChangedEventArgs e)
@@ -149,7 +151,8 @@ public partial class View_Zugriffsberechtigungen : ContentView
         _permissionRole=role;
         // Grants must be loaded before the scope names, because the names are looked up only for
         // the scope types that appear in the grants.
-        _roleGrants=await _service.GetRolePermissionsAsync(role.RoleId);
+        try{_roleGrants=await _service.GetRolePermissionsAsync(role.RoleId);}
+        catch(Exception ex){await _mainPage.DisplayAlert("Zugriffssteuerung","Berechtigungen konnten nicht geladen werden: "+ex.Message,"OK");return;}
         await LoadScopeDisplayNamesAsync();
         PermissionRoleHint.Text=role.RoleType=="Custom"
             ? $"{role.DisplayName} · ausdrücklich vergebene Berechtigungen: {_roleGrants.Count}"
