@@ -77,7 +77,7 @@ public sealed class BootstrapApiClient
             var root = document.RootElement;
             // Errors may be wrapped in a "detail" object; if present, only that object is
             // searched.
-            if (root.TryGetProperty("detail", out var detail))
+            if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("detail", out var detail))
             {
                 root = detail;
             }
@@ -89,7 +89,7 @@ public sealed class BootstrapApiClient
                 // through to the default.
                 if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty(name, out var code))
                 {
-                    return code.GetString() ?? "BOOTSTRAP_FAILED";
+                    return code.ValueKind == JsonValueKind.String ? code.GetString() ?? "BOOTSTRAP_FAILED" : "BOOTSTRAP_FAILED";
                 }
             }
         }
