@@ -340,9 +340,9 @@ public sealed class AssetCreateViewModel : InventoryViewModelBase
         // Article and owner are required; an empty id returns null without calling the server, as
         // a failed create also does when Result stays unset.
         if (request.ArticleId == Guid.Empty || request.OwnerEntityId == Guid.Empty) return null;
-        // Result keeps the last successful outcome, so a failed later create can return the
-        // previous result; check Error as well.
+        // Result keeps the last successful outcome, so a failed later create returns null rather
+        // than the previous result.
         await RunAsync(async () => Result = await _facade.Assets.CreateAsync(request, ct).ConfigureAwait(false));
-        return Result;
+        return Error is null ? Result : null;
     }
 }
