@@ -38,11 +38,12 @@ namespace FireDB.Client.Procurement.Repositories
             // cache check also passes the current session revision, so an entry stored under an
             // earlier revision is not served through this lookup.
             if (!forceRefresh && !NeverCache.Contains(ResourceKind) && cache.TryGet(key, session.CurrentRevision, out ProcurementResourceDto cached)) return cached;
+            var revision = session.CurrentRevision;
             var fresh = await Api.GetAsync(ResourceKind, id, ct).ConfigureAwait(false);
             // A sealed record is fetched fresh on every read and never stored. The never-cache
             // kinds (bids, documents and regulatory decisions) are also always read from the API.
-            // The entry is stored under the revision current when the response arrives.
-            if (!NeverCache.Contains(ResourceKind) && !fresh.Sealed) cache.Set(key, session.CurrentRevision, fresh);
+            // The entry is stored under the revision current when the request was sent.
+            if (!NeverCache.Contains(ResourceKind) && !fresh.Sealed) cache.Set(key, revision, fresh);
             return fresh;
         });
         /// <summary>
