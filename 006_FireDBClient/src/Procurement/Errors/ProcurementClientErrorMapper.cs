@@ -83,16 +83,15 @@ public static class ProcurementClientErrorMapper
         if (string.IsNullOrWhiteSpace(body)) return null;
         try
         {
-            // Bodies that are not JSON fall into the catch and yield null. GetString can still
-            // throw InvalidOperationException for a non-string reasonCode, and that is not caught
-            // here.
+            // Bodies that are not JSON, a body that is not an object and a reasonCode that is not
+            // a string fall into the catch and yield null.
             using var doc = JsonDocument.Parse(body);
             var root = doc.RootElement;
             // A top-level reasonCode wins over one nested under an object-valued "detail".
             if (root.TryGetProperty("reasonCode", out var code)) return code.GetString();
             if (root.TryGetProperty("detail", out var detail) && detail.ValueKind == JsonValueKind.Object && detail.TryGetProperty("reasonCode", out var nested)) return nested.GetString();
         }
-        catch (JsonException) { }
+        catch (Exception error) when (error is JsonException or InvalidOperationException) { }
         return null;
     }
 }
