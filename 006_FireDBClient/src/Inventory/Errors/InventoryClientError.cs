@@ -151,10 +151,11 @@ namespace FireDB.Client.Inventory.Errors
                     && detail.TryGetProperty("reasonCode", out var nested))
                     return nested.GetString();
             }
-            catch (JsonException)
+            catch (Exception error) when (error is JsonException or InvalidOperationException)
             {
-                // Non-JSON bodies, such as HTML error pages from a proxy, yield no reason code
-                // instead of an exception inside the mapper.
+                // Non-JSON bodies, such as HTML error pages from a proxy, a body that is not an
+                // object and a reasonCode that is not a string yield no reason code instead of an
+                // exception inside the mapper.
                 return null;
             }
             return null;
