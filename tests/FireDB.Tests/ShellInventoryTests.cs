@@ -68,7 +68,8 @@ public class ShellInventoryTests
         Assert.Equal(("Förderverein", "Mitte"), (Json.Text(asset["ownerName"]), Json.Text(asset["ortswehrName"])));
     }
 
-    // Metadata: the section its category names is edited; an empty required field is refused, then both values are saved.
+    // Metadata: the section its category names is edited; an empty required field is refused, then both values are saved;
+    // after a refused save the typed values stay, and a decimal typed with a comma, as a German user writes it, is saved with that value.
     [Fact]
     public async Task AssetMetadataIsEditedInItsCategorysSection()
     {
@@ -80,5 +81,10 @@ public class ShellInventoryTests
         Assert.Contains("Label: Dräger\n", page);
         Assert.Contains("Label: 1.5\n", page);
         Assert.Equal("1.5", Json.Text(Stored(shell, "assets").Single()["metadataRecords"]!["technik/0"]!["data"]!["gewicht"]));
+        page = shell.Run("click Bearbeiten", "type Gewicht (kg) 2,5", "type Hersteller *", "click Speichern");
+        Assert.Contains("(metadata_required)", page);
+        page = shell.Run("type Hersteller * Dräger", "click Speichern");
+        Assert.Contains("Label: 2.5\n", page);
+        Assert.Equal("2.5", Json.Text(Stored(shell, "assets").Single()["metadataRecords"]!["technik/0"]!["data"]!["gewicht"]));
     }
 }
