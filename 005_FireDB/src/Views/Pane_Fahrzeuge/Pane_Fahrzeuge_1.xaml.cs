@@ -85,19 +85,26 @@ public partial class Pane_Fahrzeuge_1 : ContentView
         if (page is null)
             return;
 
-        var all = await ServiceHelper.GetRequiredService<IDataStoreStringId<FahrzeugReadDto, FahrzeugCreateDto, FahrzeugUpdateDto>>().GetAllAsync();
-
-        var popup = new FahrzeugSuchePopup(all);
-        var result = await page.ShowPopupAsync<FahrzeugReadDto?>(popup);
-
-        // A tap outside the popup or a null result leaves the form as it is.
-        if (result is { WasDismissedByTappingOutsideOfPopup: false, Result: { } chosen }
-            && BindingContext is FahrzeugFormVM vm)
+        try
         {
-            vm.LoadFrom(chosen);
-            // Stations are ensured again after loading the chosen vehicle, so the station picker
-            // has items to select from.
-            await vm.EnsureOrtswehrLoadedAsync();
+            var all = await ServiceHelper.GetRequiredService<IDataStoreStringId<FahrzeugReadDto, FahrzeugCreateDto, FahrzeugUpdateDto>>().GetAllAsync();
+
+            var popup = new FahrzeugSuchePopup(all);
+            var result = await page.ShowPopupAsync<FahrzeugReadDto?>(popup);
+
+            // A tap outside the popup or a null result leaves the form as it is.
+            if (result is { WasDismissedByTappingOutsideOfPopup: false, Result: { } chosen }
+                && BindingContext is FahrzeugFormVM vm)
+            {
+                vm.LoadFrom(chosen);
+                // Stations are ensured again after loading the chosen vehicle, so the station picker
+                // has items to select from.
+                await vm.EnsureOrtswehrLoadedAsync();
+            }
+        }
+        catch (Exception ex)
+        {
+            await page.DisplayAlert("Fehler", ex.Message, "OK");
         }
     }
 
