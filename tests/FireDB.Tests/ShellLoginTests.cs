@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Text.Json.Nodes;
 using Xunit;
 
 namespace FireDB.Tests;
@@ -50,5 +51,20 @@ public class ShellLoginTests
         var page = shell.Run("show");
         Assert.Contains("LoginStatusLabel: Willkommen, admin (Admin)!", page);
         Assert.Single(shell.Server.State.Sessions);
+    }
+
+    [Fact]
+    public async Task AMembersRfidCardOpensTheStartPageNotTheAdminView()
+    {
+        await using var shell = await Shell.StartAsync(configured: true);
+        lock (shell.Server.State.Gate)
+            shell.Server.State.Collection("mitglied-quavivel").Add(new JsonObject
+            {
+                ["mitglied_id"] = Guid.NewGuid().ToString("D"), ["APP_USERNAME"] = "max", ["APP_PASSWORT"] = "pw", ["VORNAME"] = "Max", ["RFID_UID"] = "04DD0001",
+            });
+        var page = shell.Run("click Btn_Login", "type rfid_entry 04DD0001", "click Login_Main");
+        Assert.Contains("LoginStatusLabel: Willkommen, Max", page);
+        Assert.Contains("AktuellerEinsatzLabel", page);
+        Assert.DoesNotContain("Admin_AAO_Open", page);
     }
 }
