@@ -67,6 +67,9 @@ public class ShellVehiclesTests
         page = shell.Run("OK", "type EntKmEnde 155", "click Speichern", "OK");
         Assert.Contains("LblJournalStatus: 2 Einträge", page);
         Assert.Equal([20, 35], Held(shell, "fahrtenbuch").Select(e => (int)e["gefahrene_kilometer"]!));
+        // Picking the vehicle again in the search popup reloads its trips once: each shows once.
+        page = shell.Run("click BtnFahrzeug_FelderLeeren", "click BtnFahrzeugSuchePopup", "select CollectionView_FahrzeugSuche 0", "Bearbeiten");
+        Assert.Contains("LblJournalStatus: 2 Einträge", page);
 
         // Cancel the older trip: it leaves the list, and stays on the server as cancelled.
         page = shell.Run("select CvJournal 1", "Stornieren", "Tippfehler");
