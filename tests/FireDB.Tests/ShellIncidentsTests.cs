@@ -195,6 +195,8 @@ public class ShellIncidentsTests
         var page = shell.Run([.. Open("Einsatzdokumentation"), "click Aktualisieren"]);
         Assert.Contains("2 Einträge geladen.", page);
         Assert.Contains("Lage erkundet | GPS: not_required", page);
+        // Both entries came on the first page, so loading more adds none (not the first page again).
+        Assert.Contains("2 Einträge geladen.", shell.Run("click Weitere laden"));
         Assert.Contains("Bitte zuerst einen Eintrag auswählen.", shell.Run("click Eintrag löschen"));
         page = shell.Run("OK", "select List 0");
         Assert.Contains("Label: Lage erkundet", page);
