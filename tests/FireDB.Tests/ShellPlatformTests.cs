@@ -204,6 +204,11 @@ public class ShellPlatformTests
         var opened = Path.Combine(Microsoft.Maui.Storage.FileSystem.CacheDirectory, $"admin-gebaeudeplan-{versions[1]["buildingPlanId"]}.pdf");
         Assert.Equal(File.ReadAllText(pdf), File.ReadAllText(opened));
         Assert.Contains("Label: Archived | Feuerwehrplan | V2", shell.Run("click Archivieren"));
+
+        // The other plan: "Version aktivieren" after an upload activates the version just uploaded.
+        page = shell.Run("select List 1", "click PDF hochladen", pdf, "select List 1", "click PDF hochladen", pdf, "click Version aktivieren");
+        Assert.Contains("Label: Draft | Feuerwehrplan | V2", page);
+        Assert.Equal([false, true, false, true], shell.Server.State.Collection("api/v1/platform/building-plans/versions").Select(v => (bool)v["isCurrent"]!));
     }
 
     // Two telephony devices (sip_uri by default) created and named, the first made the active one, the second deleted
