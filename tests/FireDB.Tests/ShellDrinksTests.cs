@@ -143,6 +143,10 @@ public class ShellDrinksTests
         page = shell.Run("click Journal");
         Assert.Contains("Einträge: 2", page);
         Assert.Contains("Vorkasse", page);
+        // An amount typed with a dot is read as euros and cents.
+        page = shell.Run("click btn_home", "click BtnAdmin", "click Getraenkewart", "click BtnGetraenkekasse",
+            "click Guthaben an Mitglied#1", "pick Picker Ada Admin", "type Betrag 2.50", "click Auszahlen", "Ja");
+        Assert.Contains("12,50 €", page);
     }
 
     /// <summary>The order placed, then its invoice: prefilled from the order, recorded and booked.</summary>
