@@ -476,8 +476,8 @@ public partial class Popup_GetraenkeRechnung : Popup
         var s = (raw ?? "").Trim();
         s = s.Replace("€", "").Trim();
 
-        // 1) deutsches Format: 1.234,56
-        if (decimal.TryParse(
+        // 1) deutsches Format: 1.234,56 (nicht bei Punkt ohne Komma, z.B. "12.50")
+        if (!(s.Contains('.') && !s.Contains(',')) && decimal.TryParse(
                 s,
                 NumberStyles.Number,
                 CultureInfo.GetCultureInfo("de-DE"),
