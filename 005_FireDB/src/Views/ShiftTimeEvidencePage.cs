@@ -108,6 +108,7 @@ public sealed class ShiftTimeEvidencePage : ContentPage
     VerticalStackLayout Form()
     {
         var layout = new VerticalStackLayout { Padding = 20, Spacing = 10 };
+        (connectionState.Parent as Layout)?.Remove(connectionState); (message.Parent as Layout)?.Remove(message);
         layout.Add(connectionState);
         layout.Add(Action("Verbindung erneut prüfen", "RefreshConnection",
             () => { ShiftRefreshSession.Changed(); return Task.CompletedTask; }));
