@@ -90,6 +90,11 @@ public class ShellAlarmRulesTests
         Assert.Matches(@"Label: HLF20\s+Label: 1\. 1-46-1\s+Label: 1/5\s+Label: Keine Mindestqualifikation", page);
         var rule = Held(shell, "aao/rules").Single();
         Assert.Equal(("Replace", "5", "Hauptregel"), (Json.Text(rule["merge_strategy"]), Json.Text(rule["priority"]), Json.Text(rule["description"])));
+        // Cancelling the priority prompt leaves the rule as it is.
+        page = shell.Run("click ▦  Matrix konfigurieren", "Regel bearbeiten", "B1 – Kleinbrand · Ganztags · Standard", "Base", "Cancel");
+        Assert.DoesNotContain("Beschreibung", page);
+        rule = Held(shell, "aao/rules").Single();
+        Assert.Equal(("Replace", "5", "Hauptregel"), (Json.Text(rule["merge_strategy"]), Json.Text(rule["priority"]), Json.Text(rule["description"])));
         page = shell.Run("click ▦  Matrix konfigurieren", "Regel löschen", "B1 – Kleinbrand · Ganztags · Standard", "Löschen");
         Assert.Contains("ENTWURF · Version 1 · 0 Matrixzeilen", page);
         Assert.Empty(Held(shell, "aao/rules"));

@@ -123,6 +123,11 @@ public class ShellDrinksTests
         Assert.Contains("37,50 €", page);
         Assert.Contains("Wechselgeld", page);
         Assert.Contains("Entnahme", page);
+        // An amount written with a dot as decimal separator is read as such.
+        page = shell.Run("click Einzahlung#1", "type EnAmount 2.50", "click Speichern", "ok");
+        Assert.Contains("40,00 €", page);
+        page = shell.Run("click Entnahme#1", "type EnAmount 0.50", "click Speichern", "ok");
+        Assert.Contains("39,50 €", page);
     }
 
     // The member's account: a credit paid in at the cash box shows as its balance and booking; a missing amount is refused.

@@ -159,7 +159,10 @@ public class ShellVehiclesTests
 
         var page = shell.Run("click btn_back", "click Beladung", "select CvFahrzeuge 0", "click Neu anlegen", "click Speichern");
         Assert.Contains("Name ist Pflicht.", page);
-        shell.Run("OK", "type EntName Schlauch B", "type EntAnzahl 4", "pick PickerEntFach G1", "click Speichern");
+        page = shell.Run("OK", "type EntName Schlauch B", "type EntAnzahl 4", "pick PickerEntFach G1", "type EntPruefdatum 05.03.2024", "click Speichern");
+        Assert.Contains("Datum ist ungültig", page);
+        shell.Run("OK", "type EntPruefdatum 2024-03-05", "click Speichern");
+        Assert.StartsWith("2024-03-05", Json.Text(Held(shell, "beladung/items").Single()["beladung_pruefdatum"]));
         page = shell.Run("click Neu anlegen", "type EntName Hohlstrahlrohr", "pick PickerEntFach G2", "click Speichern");
         Assert.Contains("List CvItems: 2 items", page);
         page = shell.Run("pick PickerGeraetefach G2");
