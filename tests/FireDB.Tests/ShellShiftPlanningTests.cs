@@ -464,7 +464,7 @@ public class ShellShiftPlanningTests
         var page = shell.Run($"click ShiftOwn_SelectReplacement_{assignment}", "type ShiftExchange_EndTime 06:00", "click ShiftExchange_Create");
         Assert.Contains("Der Vertretungszeitraum muss positiv sein.", page);
         Assert.Empty(Held(shell, "exchanges"));
-        page = shell.Run("type ShiftExchange_EndTime 15:00", "click ShiftExchange_Create", "Absenden");
+        page = shell.Run("type ShiftExchange_EndTime 15:00", "click ShiftExchange_Create", "Absenden", "click ShiftExchange_Back");
         var request = Held(shell, "exchanges").Single();
         Assert.Contains($"ShiftExchange_Request_{request["request_id"]}: Vertretung · Offen", page);
 
@@ -503,7 +503,7 @@ public class ShellShiftPlanningTests
         Assert.Contains("Bitte ein Zielassignment auswählen.", page);
         Assert.Empty(Held(shell, "exchanges"));
         DateTimeOffset from = DateTimeOffset.Parse(Utc(Monday.AddHours(16))), to = from.AddHours(8);
-        page = shell.Run("click ShiftExchange_Targets", $"pick ShiftExchange_Target Erika Muster · {from:dd.MM.yyyy HH:mm zzz} – {to:dd.MM.yyyy HH:mm zzz}", "click ShiftExchange_Create", "Absenden");
+        page = shell.Run("click ShiftExchange_Targets", $"pick ShiftExchange_Target Erika Muster · {from:dd.MM.yyyy HH:mm zzz} – {to:dd.MM.yyyy HH:mm zzz}", "click ShiftExchange_Create", "Absenden", "click ShiftExchange_Back");
         var request = Held(shell, "exchanges").Single();
         Assert.Contains($"ShiftExchange_Request_{request["request_id"]}: Tausch · Offen", page);
 
