@@ -160,7 +160,7 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
         // The default start for a new shift is 08:00 on the anchor day in the calendar's local
         // time; an existing shift shows its current start converted to calendar local time.
         var startText=await Prompt("Schicht","Start (lokal: TT.MM.JJJJ HH:mm)",(current is not null?CalendarLocal(current.StartsAtUtc):(DateTimeOffset)CalendarLocal(anchor).Date.AddHours(8)).ToString("dd.MM.yyyy HH:mm"));
-        if(!DateTime.TryParse(startText,CultureInfo.CurrentCulture,DateTimeStyles.AssumeLocal,out var start)){await Alert("Eingabe","Ungültiger Start.");return;}
+        if(!DateTime.TryParse(startText,CultureInfo.GetCultureInfo("de-DE"),DateTimeStyles.AssumeLocal,out var start)){await Alert("Eingabe","Ungültiger Start.");return;}
         // The end is never entered directly; it is always start plus the type's default duration,
         // so a type without one cannot be used until it is edited.
         if(selectedType.DefaultDurationMinutes is not {} duration)
@@ -256,7 +256,7 @@ public sealed partial class View_ShiftPlanning : ContentView, IDisposable
             // the series start if nothing has been generated yet.
             var text=await Prompt("Serie erweitern","Neuer Horizont (TT.MM.JJJJ)",(row.GeneratedUntil??row.StartLocalDate).AddMonths(3).ToString("dd.MM.yyyy"));
             // An unparsable horizon cancels silently without calling the server.
-            if(!DateOnly.TryParse(text,CultureInfo.CurrentCulture,DateTimeStyles.None,out var horizon))return;
+            if(!DateOnly.TryParse(text,CultureInfo.GetCultureInfo("de-DE"),DateTimeStyles.None,out var horizon))return;
             // The series version is sent so the extension fails if the series changed after it was
             // read.
             var result=await api.ExtendSeriesAsync(id,new(horizon,null),row.Version,cts?.Token??default);
