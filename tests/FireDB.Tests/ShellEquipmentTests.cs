@@ -213,8 +213,10 @@ public class ShellEquipmentTests
     public async Task LendingLendsAndTakesBackAndTheJournalShowsIt()
     {
         await using var shell = await StartAsAdminAsync("click Materialverleih");
-        shell.Run("click Gegenstand anlegen", "type Bezeichnung * Beamer", "type Anzahl 2", "click Speichern",
+        shell.Run("click Gegenstand anlegen", "type Bezeichnung * Beamer", "type Anzahl 2", "type Anschaffungspreis 12.50", "type Leihgebuehr/Tag 2,50", "click Speichern",
             "click Gegenstand anlegen", "type Bezeichnung * Zelt", "type Anzahl 1", "click Speichern", "select List 0");
+        // A price typed with a point keeps its cents, as one typed with a comma.
+        Assert.Equal(("12.50", "2.50"), Held(shell, "material-verleih/gegenstaende").Select(g => (Field(g, "anschaffungspreis"), Field(g, "leihgebuehr_tag"))).First());
         var page = shell.Run("click Ausleihe planen", "type Ausleiher Jugendfeuerwehr", "type Anzahl 2", "click Planen");
         Assert.Contains("| Anzahl: 2", page);
         Assert.Equal(("Jugendfeuerwehr", "2"), Held(shell, "material-verleih/ausleihen").Select(l => (Field(l, "lend_to"), Field(l, "anzahl_lend"))).Single());

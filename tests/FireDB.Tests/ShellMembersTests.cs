@@ -69,6 +69,10 @@ public class ShellMembersTests
         Assert.Contains("ABTEILUNG: Einsatzabteilung · VON: 2020-01-01", page);
         var member = Assert.Single(Stored(shell, "mitglied-quavivel"));
         Assert.Equal("Einsatzabteilung", Json.Field(member["records"]?["Abteilungen"], "ABTEILUNG"));
+        // A record typed into the form under the list is saved as one more.
+        page = shell.Run("type Bezeichnung der Abteilung Jugendfeuerwehr", "type Eintrittsdatum in die Abteilung 2021-03-01", "click Speichern", "OK");
+        Assert.Contains("ABTEILUNG: Jugendfeuerwehr · VON: 2021-03-01", page);
+        Assert.Equal(["Einsatzabteilung", "Jugendfeuerwehr"], Assert.Single(Stored(shell, "mitglied-quavivel"))["records"]!["Abteilungen"]!.AsArray().Select(r => Json.Field(r, "ABTEILUNG")));
 
         // The vehicles from the vehicle management, Anna briefed on the HLF (kept as the vehicle's Maschinisten); a role to give.
         lock (shell.Server.State.Gate)

@@ -93,7 +93,11 @@ public class ShellShiftPlanningTests
     {
         await using var shell = await OpenAsync();
         shell.Run(WithShift(shell));
-        var page = shell.Run("click ShiftPlanning_Add", "Wiederkehrende Schicht", "Wache", "Tagdienst", $"{Monday:dd.MM.yyyy}", "18:00", "Wöchentlich", "Jeden Woche", "Di,Do", "Nach Anzahl", "4");
+        // Every second week: the preview lists the Tuesdays of every other week; not saved.
+        var page = shell.Run("click ShiftPlanning_Add", "Wiederkehrende Schicht", "Wache", "Tagdienst", $"{Monday:dd.MM.yyyy}", "18:00", "Wöchentlich", "Alle 2 Wochen", "Di", "Nach Anzahl", "3");
+        Assert.Contains(string.Join("\n  ", new[] { 1, 15, 29 }.Select(d => Monday.AddDays(d).ToString("ddd, dd.MM.", De))), page);
+        shell.Run("no");
+        page = shell.Run("click ShiftPlanning_Add", "Wiederkehrende Schicht", "Wache", "Tagdienst", $"{Monday:dd.MM.yyyy}", "18:00", "Wöchentlich", "Jeden Woche", "Di,Do", "Nach Anzahl", "4");
         Assert.Contains(string.Join("\n  ", new[] { 1, 3, 8, 10 }.Select(d => Monday.AddDays(d).ToString("ddd, dd.MM.", De))), page);
         shell.Run("yes");
         page = WeekOfTheShifts(shell);
