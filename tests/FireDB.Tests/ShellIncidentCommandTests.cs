@@ -49,7 +49,8 @@ public class ShellIncidentCommandTests
     }
 
     // Incidents: the list holds both, newest first; opening one creates its FELIS record from the
-    // row, what is typed is saved by itself; completing is refused while a vehicle is bound, then done.
+    // row, what is typed is saved by itself (also when another incident is opened at once); completing
+    // is refused while a vehicle is bound, then done.
     [Fact]
     public async Task IncidentIsListedOpenedAutosavedAndCompleted()
     {
@@ -59,7 +60,8 @@ public class ShellIncidentCommandTests
         Assert.Contains("Label: E-2 00:00 THL", page);
         page = shell.Run("select CvEinsaetze 1");
         Assert.Contains("Label: Einsatz: E-2", page);
-        page = shell.Run("select CvEinsaetze 0");
+        page = shell.Run("type Lage Baum auf Fahrbahn", "select CvEinsaetze 0");
+        Assert.Equal("Baum auf Fahrbahn", (string?)Record(shell, "E-2")["einsatzlage"]);
         Assert.Contains("FELIS geladen: E-1", page);
         Assert.Contains("Entry: \"Brand\" (Schadenart)", page);
         shell.Run("type Einsatzleiter Meier", "type Lage Feuer im EG");
