@@ -273,7 +273,8 @@ public class ShellIncidentCommandTests
     }
 
     // Tactical map: the DV 102 tools are the stored signs with their PNG and no vehicle; the incident's
-    // stored overlays are loaded and cleared; the snapshot is refused with no incident open, then by the
+    // stored overlays are not reported as loaded while no map can show them (no map page runs here) and
+    // are cleared; the snapshot is refused with no incident open, then by the
     // server (no renderer here), each with its reason.
     [Fact]
     public async Task TacticalMapListsTheSignsLoadsAndClearsOverlaysAndShowsTheRefusedSnapshot()
@@ -287,7 +288,7 @@ public class ShellIncidentCommandTests
                 new JsonObject { ["id"] = "o1", ["kind"] = "icon", ["lat"] = 52.52, ["lon"] = 13.40, ["iconKey"] = "/static/taktikzeichen/g.png" },
                 new JsonObject { ["id"] = "o2", ["kind"] = "text", ["lat"] = 52.53, ["lon"] = 13.41, ["text"] = "Wasser" });
         Assert.Contains("List CvMapTools: 1 items\n  [0]\n    Label: Gruppe FW\n", shell.Run("click Karte öffnen", "click DV 102"));
-        Assert.Contains("Label LblOverlayStatus: Overlays geladen 2", shell.Run("click Overlays laden"));
+        Assert.Contains("Label LblOverlayStatus: Karte nicht bereit", shell.Run("click Overlays laden"));
         Assert.Contains("Label LblOverlayStatus: Overlays gelöscht", shell.Run("click Overlays löschen"));
         Assert.Empty(Record(shell, "E-1")["map_overlays"]!.AsArray());
         Assert.Contains("Snapshot-Render fehlgeschlagen: 503 ServiceUnavailable: Kein Karten-Renderer auf diesem Server", shell.Run("click Snapshot"));
