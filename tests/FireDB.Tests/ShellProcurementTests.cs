@@ -214,7 +214,7 @@ public class ShellProcurementTests
     }
 
     // Receipts, issues and corrections change the stock position and its timeline; a quantity that is
-    // no number is refused by the view, an issue beyond the stock by the server.
+    // no number is refused by the view, an issue beyond the stock by the server; a decimal point is read as one.
     [Fact]
     public async Task StockBookingsChangeTheStockLevel()
     {
@@ -236,6 +236,11 @@ public class ShellProcurementTests
         Assert.Contains("Label: Änderung: -1 Stück", page);
         Assert.Equal(12.5m, Quantity(shell));
         lock (shell.Server.State.Gate) Assert.Equal(3, shell.Server.State.Collection("api/v1/inventory/stock-movements").Count);
+
+        // A quantity typed with a decimal point is 2.5 on this German workstation too, not 25.
+        page = shell.Run("click Zugang buchen", "2.5", "Lieferung", "yes");
+        Assert.Contains("Label: 15,0000 Stück", page);
+        Assert.Equal(15m, Quantity(shell));
     }
 
     // An asset is created from an article and owner (without them it is refused) with its serial
