@@ -242,7 +242,8 @@ public partial class View_Brandschutzerziehung
     consume.Clicked += async (_, _) => await AdjustMaterialStock(() => selectedItem, bestandsAnzahl, hersteller, name, typ, bestand, true, allItems, filteredItems);
     refill.Clicked += async (_, _)  => await AdjustMaterialStock(() => selectedItem, bestandsAnzahl, hersteller, name, typ, bestand, false, allItems, filteredItems);
 #else
-    // The list, its handlers and the actions work on the overlay's state (aps, in .6; handlers in .7/.8).
+    // The list, its handlers and the actions work on the overlay's state (aps, in .OverlayState;
+    // handlers in .UnterlagenHandlers/.UnterlagenBewegung).
     var state = new aps
     {
         view = this, search = search, typ = typ, name = name, hersteller = hersteller, bestand = bestand, beschreibung = beschreibung,

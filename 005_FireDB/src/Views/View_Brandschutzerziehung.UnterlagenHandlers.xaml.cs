@@ -4,7 +4,7 @@ namespace FireDB.Views;
 
 public partial class View_Brandschutzerziehung : ContentView
 {
-// The Unterlagen overlay's handlers: they work on that overlay's state (aps, in .6).
+// The Unterlagen overlay's handlers: they work on that overlay's state (aps, in .OverlayState).
 private sealed partial class aps
 {
     internal async void OnCreateOrUpdate(object? sender, EventArgs e)

@@ -256,7 +256,8 @@ public partial class View_Brandschutzerziehung : ContentView
         public Microsoft.Maui.Controls.Entry bestandsAnzahl;
         public System.Func<object> movementTemplate;
 
-        // The view's members and this state's loaders under the names the handlers in .7 and .8 use.
+        // The view's members and this state's loaders under the names the handlers in
+        // .UnterlagenHandlers and .UnterlagenBewegung use.
         private MainPage _mainPage => view._mainPage;
         private FireDB.Services.BrandschutzerziehungStore _store => view._store;
         private System.Threading.Tasks.Task LoadVeranstaltungenAsync() => view.LoadVeranstaltungenAsync();
