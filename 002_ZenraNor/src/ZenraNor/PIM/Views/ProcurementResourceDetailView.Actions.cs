@@ -9,7 +9,7 @@ namespace FireDB.PIM.Views;
 
 public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
 {
-#if SECOND_COPY // a second procedure cancel: the button in RenderProcedureWorkspace (ProcurementResourceDetailView.3.cs) is wired to its own handler
+#if SECOND_COPY // a second procedure cancel: the button in RenderProcedureWorkspace (ProcurementResourceDetailView.Procedure.cs) is wired to its own handler
     private sealed partial class ProcedureCancelAction
     {
         public async void Cancel(object? sender, EventArgs eventArguments)
