@@ -140,7 +140,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
     private static string BidRow(string key, JsonElement row) =>
         !row.TryGetProperty(key, out var v) ? "–" : ProcurementUi.Value(v);
 
-#if SECOND_COPY // second copies of publication evidence and new version: RenderFormalPublicationActions (ZenraNor/PIM/Views/ProcurementResourceDetailView.Solicitation.cs) wires its own handlers
+#if SECOND_COPY // second copies of publication evidence and new version: RenderFormalPublicationActions (ProcurementResourceDetailView.Solicitation.cs) wires its own handlers
     /// <summary>
     /// Records proof of publication in three steps: channel, then a required reference, then an
     /// optional comment. Cancelling the sheet or leaving the reference blank ends the flow without

@@ -100,7 +100,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         }
     }
 
-#if SECOND_COPY // a second OpenResourceDocument (save a copy); its callers open the file: the copy in FireDB/PIM/Views/ProcurementResourceDetailView.Documents.cs is built
+#if SECOND_COPY // a second OpenResourceDocument (save a copy); its callers open the file: the copy in ProcurementResourceDetailView.Documents.cs is built
     private async Task OpenResourceDocument(ProcurementDocumentVersionDto version)
     {
         try
