@@ -242,9 +242,9 @@ public partial class View_Brandschutzerziehung
     consume.Clicked += async (_, _) => await AdjustMaterialStock(() => selectedItem, bestandsAnzahl, hersteller, name, typ, bestand, true, allItems, filteredItems);
     refill.Clicked += async (_, _)  => await AdjustMaterialStock(() => selectedItem, bestandsAnzahl, hersteller, name, typ, bestand, false, allItems, filteredItems);
 #else
-    // The list, its handlers and the actions work on the overlay's state (aps, in .OverlayState;
-    // handlers in .UnterlagenHandlers/.UnterlagenBewegung).
-    var state = new aps
+    // The list, its handlers and the actions work on the overlay's state (UnterlagenOverlayState, in
+    // .OverlayState; handlers in .UnterlagenHandlers/.UnterlagenBewegung).
+    var state = new UnterlagenOverlayState
     {
         view = this, search = search, typ = typ, name = name, hersteller = hersteller, bestand = bestand, beschreibung = beschreibung,
         deleteItem = deleteItem, assign = assign, consume = consume, refill = refill, zuordnungAnzahl = zuordnungAnzahl, bestandsAnzahl = bestandsAnzahl,

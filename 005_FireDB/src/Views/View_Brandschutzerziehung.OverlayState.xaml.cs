@@ -9,10 +9,6 @@ public partial class View_Brandschutzerziehung : ContentView
 {
     private sealed partial class VehicleOverlayState
     {
-        // The view, the input-state update and the list rebuild under the names this part uses.
-        private View_Brandschutzerziehung mbx => owner;
-        private void mby() => UpdateInputState();
-        private void mbz() => ApplyFilter();
 
         /// <summary>
         /// Reloads vehicle conflicts for the chosen window and rebuilds the vehicle list. Several
@@ -41,7 +37,7 @@ public partial class View_Brandschutzerziehung : ContentView
                     vehicleList.SelectedItem = null;
                 }
 
-                mby();
+                UpdateInputState();
                 return;
             }
 
@@ -50,7 +46,7 @@ public partial class View_Brandschutzerziehung : ContentView
             {
                 // The counter check must follow this await. Any picker change made meanwhile
                 // raises the counter.
-                availability = await mbx._store.GetFahrzeugKonflikteAsync(startDate.Date!.Value, startTime.Time!.Value, endDate.Date!.Value, endTime.Time!.Value);
+                availability = await owner._store.GetFahrzeugKonflikteAsync(startDate.Date!.Value, startTime.Time!.Value, endDate.Date!.Value, endTime.Time!.Value);
                 if (version != availabilityVersion)
                 {
                     return;
@@ -82,21 +78,21 @@ public partial class View_Brandschutzerziehung : ContentView
 
                 // The list must be rebuilt before the selection is reassigned, so that the
                 // selected item is an instance from the new list.
-                mbz();
+                ApplyFilter();
                 if (vehicleList is not null)
                 {
                     vehicleList.SelectedItem = selectedVehicle;
                 }
 
-                mby();
+                UpdateInputState();
             }
             catch (System.Exception ex)
             {
-                await mbx._mainPage.DisplayAlert("Fahrzeug", ex.Message, "OK");
+                await owner._mainPage.DisplayAlert("Fahrzeug", ex.Message, "OK");
             }
         }
 
-        internal object CreateVehicleTemplate() => mbx.BuildFahrzeugSelectionCard();
+        internal object CreateVehicleTemplate() => owner.BuildFahrzeugSelectionCard();
 
         internal void OnVehicleSelectionChanged(object a, Microsoft.Maui.Controls.SelectionChangedEventArgs e)
         {
@@ -112,10 +108,10 @@ public partial class View_Brandschutzerziehung : ContentView
             {
                 selectedVehicle = selected;
             }
-            mby();
+            UpdateInputState();
         }
 
-        internal object CreateEventTemplate() => mbx.BuildEventSelectionCard();
+        internal object CreateEventTemplate() => owner.BuildEventSelectionCard();
 
         /// <summary>
         /// Async void because this is an event handler. Exceptions from the refresh are caught
@@ -144,7 +140,7 @@ public partial class View_Brandschutzerziehung : ContentView
             selectedVehicle = null;
             ((Microsoft.Maui.Controls.SelectableItemsView)vehicleList).SelectedItem = null;
             await RefreshAvailabilityAsync();
-            mby();
+            UpdateInputState();
         }
 
         internal async void OnStartDateChanged(object a, Microsoft.Maui.Controls.DateChangedEventArgs _)
@@ -183,13 +179,13 @@ public partial class View_Brandschutzerziehung : ContentView
             // selection.
             if (selectedVehicle?.fahrzeug_id == null)
             {
-                await mbx._mainPage.DisplayAlert("Fahrzeug", "Bitte ein Fahrzeug auswählen.", "OK");
+                await owner._mainPage.DisplayAlert("Fahrzeug", "Bitte ein Fahrzeug auswählen.", "OK");
                 return;
             }
 
             if (selectedEvent == null)
             {
-                await mbx._mainPage.DisplayAlert("Fahrzeug", "Bitte eine Veranstaltung auswählen.", "OK");
+                await owner._mainPage.DisplayAlert("Fahrzeug", "Bitte eine Veranstaltung auswählen.", "OK");
                 return;
             }
 
@@ -197,7 +193,7 @@ public partial class View_Brandschutzerziehung : ContentView
             {
                 // Dates are sent as yyyy-MM-dd and times as hh:mm:ss, for example 2024-05-03 and
                 // 09:30:00. The hh format gives hours 0–23 of a TimeSpan, not a 12-hour clock.
-                await mbx._store.CreateFahrzeugReservierungAsync(new BrandschutzerziehungFahrzeugReservierungCreateDto
+                await owner._store.CreateFahrzeugReservierungAsync(new BrandschutzerziehungFahrzeugReservierungCreateDto
                 {
                     fahrzeug_id = selectedVehicle.fahrzeug_id,
                     veranstaltung_id = selectedEvent.veranstaltung_id,
@@ -208,13 +204,13 @@ public partial class View_Brandschutzerziehung : ContentView
                 });
                 // On success the overlay closes and events are reloaded so the new reservation
                 // shows up.
-                mbx.CloseOverlay();
-                await mbx.LoadVeranstaltungenAsync();
-                await mbx._mainPage.DisplayAlert("Fahrzeug", "Fahrzeug wurde reserviert.", "OK");
+                owner.CloseOverlay();
+                await owner.LoadVeranstaltungenAsync();
+                await owner._mainPage.DisplayAlert("Fahrzeug", "Fahrzeug wurde reserviert.", "OK");
             }
             catch (System.Exception ex)
             {
-                await mbx._mainPage.DisplayAlert("Fahrzeug", ex.Message, "OK");
+                await owner._mainPage.DisplayAlert("Fahrzeug", ex.Message, "OK");
                 // A failed reservation, such as one taken by someone else meanwhile, triggers a
                 // fresh conflict query so the list shows the current bookings.
                 await RefreshAvailabilityAsync();
@@ -223,16 +219,16 @@ public partial class View_Brandschutzerziehung : ContentView
     }
 
     /// <summary>
-    /// Per-row holder of a movement's undo and confirm buttons (see aps.CreateMovementTemplate).
+    /// Per-row holder of a movement's undo and confirm buttons (see UnterlagenOverlayState.CreateMovementTemplate).
     /// </summary>
-    private sealed class aqe
+    private sealed class MovementRowButtons
     {
-        public aps mgy;
+        public UnterlagenOverlayState state;
         public Microsoft.Maui.Controls.Button undo;
         public Microsoft.Maui.Controls.Button confirm;
     }
 
-    private sealed partial class aps
+    private sealed partial class UnterlagenOverlayState
     {
         public FireDB.Models.BrandschutzerziehungUnterlageReadDto selectedItem;
         public Microsoft.Maui.Controls.Entry typ;
@@ -405,8 +401,8 @@ public partial class View_Brandschutzerziehung : ContentView
         /// </summary>
         internal object CreateMovementTemplate()
         {
-            var handlers = new aqe();
-            handlers.mgy = this;
+            var handlers = new MovementRowButtons();
+            handlers.state = this;
             Microsoft.Maui.Controls.Label label = new Microsoft.Maui.Controls.Label()
             {
                 FontSize = 11,
@@ -427,7 +423,7 @@ public partial class View_Brandschutzerziehung : ContentView
                 BackgroundColor = Color.FromArgb("#B91C1C")
             };
 #if SECOND_COPY
-            handlers.undo.Clicked += handlers.mgz;
+            handlers.undo.Clicked += handlers.OnUndoClicked;
 #endif
             handlers.confirm = new Microsoft.Maui.Controls.Button()
             {
@@ -441,7 +437,7 @@ public partial class View_Brandschutzerziehung : ContentView
                 BackgroundColor = Color.FromArgb("#15803D")
             };
 #if SECOND_COPY
-            handlers.confirm.Clicked += handlers.mha;
+            handlers.confirm.Clicked += handlers.OnConfirmClicked;
 #else
             WireUnterlageBewegungButtons(handlers.undo, handlers.confirm);
 #endif

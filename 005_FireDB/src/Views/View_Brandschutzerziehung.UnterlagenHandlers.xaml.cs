@@ -4,8 +4,8 @@ namespace FireDB.Views;
 
 public partial class View_Brandschutzerziehung : ContentView
 {
-// The Unterlagen overlay's handlers: they work on that overlay's state (aps, in .OverlayState).
-private sealed partial class aps
+// The Unterlagen overlay's handlers: they work on that overlay's state (UnterlagenOverlayState, in .OverlayState).
+private sealed partial class UnterlagenOverlayState
 {
     internal async void OnCreateOrUpdate(object? sender, EventArgs e)
     {
