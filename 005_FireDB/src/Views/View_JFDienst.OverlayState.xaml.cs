@@ -11,9 +11,9 @@ namespace FireDB.Views
 {
     public partial class View_JFDienst : ContentView
     {
-        private sealed partial class bec
+        private sealed partial class MaterialBookingState
         {
-            public View_JFDienst qar;
+            public View_JFDienst view;
             public View_JFDienst.JfPlanungsart planungsart;
             public MaterialVerleihGegenstandReadDto selectedItem;
             public View_JFDienst.JfPlanungTermin selectedEvent;
@@ -36,7 +36,7 @@ namespace FireDB.Views
                 // 5 in stock, the values 0, 6 and non-numeric text are all rejected.
                 if (!int.TryParse(this.anzahl.Text, out int count) || count <= 0 || count > this.selectedItem.anzahl)
                 {
-                    await ((Page)this.qar._mainPage).DisplayAlert("Material", $"Bitte eine Anzahl zwischen 1 und {this.selectedItem.anzahl} eingeben.", "OK");
+                    await ((Page)this.view._mainPage).DisplayAlert("Material", $"Bitte eine Anzahl zwischen 1 und {this.selectedItem.anzahl} eingeben.", "OK");
                     return;
                 }
 
@@ -48,7 +48,7 @@ namespace FireDB.Views
                     {
                         // Dates are sent as yyyy-MM-dd and times as hh:mm:ss. For example, 9:30
                         // becomes "09:30:00".
-                        await this.qar._store.CreateDienstMaterialAusleiheAsync(new JfDienstDienstMaterialAusleiheCreateDto
+                        await this.view._store.CreateDienstMaterialAusleiheAsync(new JfDienstDienstMaterialAusleiheCreateDto
                         {
                             gegenstand_id = this.selectedItem.gegenstand_id,
                             dienst_id = this.selectedEvent.id,
@@ -61,7 +61,7 @@ namespace FireDB.Views
                     }
                     else if (this.planungsart == View_JFDienst.JfPlanungsart.Lehrgang)
                     {
-                        await this.qar._store.CreateLehrgangMaterialAusleiheAsync(new JfDienstLehrgangMaterialAusleiheCreateDto
+                        await this.view._store.CreateLehrgangMaterialAusleiheAsync(new JfDienstLehrgangMaterialAusleiheCreateDto
                         {
                             gegenstand_id = this.selectedItem.gegenstand_id,
                             lehrgang_id = this.selectedEvent.id,
@@ -74,7 +74,7 @@ namespace FireDB.Views
                     }
                     else
                     {
-                        await this.qar._store.CreateMaterialAusleiheAsync(new JfDienstMaterialAusleiheCreateDto
+                        await this.view._store.CreateMaterialAusleiheAsync(new JfDienstMaterialAusleiheCreateDto
                         {
                             gegenstand_id = this.selectedItem.gegenstand_id,
                             veranstaltung_id = this.selectedEvent.id,
@@ -88,17 +88,17 @@ namespace FireDB.Views
 
                     // The overlay closes only after the create call succeeds. On failure it stays
                     // open and the error message is shown.
-                    this.qar.CloseOverlay();
-                    await ((Page)this.qar._mainPage).DisplayAlert("Material", "Ausleihe wurde geplant.", "OK");
+                    this.view.CloseOverlay();
+                    await ((Page)this.view._mainPage).DisplayAlert("Material", "Ausleihe wurde geplant.", "OK");
                 }
                 catch (Exception ex)
                 {
-                    await ((Page)this.qar._mainPage).DisplayAlert("Material", ex.Message, "OK");
+                    await ((Page)this.view._mainPage).DisplayAlert("Material", ex.Message, "OK");
                 }
             }
         }
 
-        private sealed partial class bef
+        private sealed partial class VehicleReservationState
         {
             public string selectedTermId;
 

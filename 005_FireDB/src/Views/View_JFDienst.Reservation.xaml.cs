@@ -14,7 +14,7 @@ public partial class View_JFDienst : ContentView
     /// </summary>
     private enum JfPlanungsart { Veranstaltung, Dienst, Lehrgang }
 
-    private sealed partial class bef
+    private sealed partial class VehicleReservationState
     {
     internal async void ConfirmReservation_Clicked(object sender, EventArgs e)
     {

@@ -80,7 +80,7 @@ public partial class View_JFDienst
         anzahl.IsEnabled = false;
         var save = new Button { Text = "Speichern", Style = TryGetStyle(StylePopupPrimary), IsEnabled = false };
         CollectionView? materialList = null;
-        var booking = new bec { qar = this, planungsart = planungsart, anzahl = anzahl, startDate = startDate, startTime = startTime, endDate = endDate, endTime = endTime };
+        var booking = new MaterialBookingState { view = this, planungsart = planungsart, anzahl = anzahl, startDate = startDate, startTime = startTime, endDate = endDate, endTime = endTime };
 
         void ApplyFilter()
         {
@@ -332,7 +332,7 @@ public partial class View_JFDienst
         var endTime = new TimePicker { Time = new TimeSpan(23, 59, 0), Format = "HH:mm", IsEnabled = false };
         var save = new Button { Text = "Speichern", Style = TryGetStyle(StylePopupPrimary), IsEnabled = false };
         CollectionView? vehicleList = null;
-        var reservation = new bef { view = this, planungsart = planungsart, allVehicles = allVehicles, selectedTermId = selectedTermId, vehicleItems = vehicleItems, filteredVehicles = filteredVehicles,
+        var reservation = new VehicleReservationState { view = this, planungsart = planungsart, allVehicles = allVehicles, selectedTermId = selectedTermId, vehicleItems = vehicleItems, filteredVehicles = filteredVehicles,
             search = search, startDate = startDate, startTime = startTime, endDate = endDate, endTime = endTime, save = save };
 
         search.TextChanged += reservation.OnSearchTextChanged;
