@@ -78,7 +78,7 @@ public partial class View_DienstkleidungOrga : ContentView
     /// A null label gives (null, false). Any non-null label gives Ok = true, even when its Text is
     /// empty.
     /// </summary>
-    private static (string Text, bool Ok) mli(Label? a) { 
+    private static (string Text, bool Ok) ReadLabelText(Label? a) { 
       Label? c = a;  
       return c == null ? 
         (default, default) : 
@@ -88,7 +88,7 @@ public partial class View_DienstkleidungOrga : ContentView
     /// <summary>
     /// A null label is ignored, so callers need no null check of their own.
     /// </summary>
-    private static void mlj(Label? a, string b)
+    private static void SetLabelText(Label? a, string b)
     { 
       Label? c = a; 
       if (c == null) 
@@ -96,7 +96,7 @@ public partial class View_DienstkleidungOrga : ContentView
       c.Text = b;
     }
 
-    private static object mlk(Label? a)
+    private static object LabelAsObject(Label? a)
     {
       return a; 
     }
