@@ -4,7 +4,7 @@ namespace FireDB.Views
 {
     public partial class View_DokumenteOrga
     {
-        private sealed partial class atv
+        private sealed partial class MappingRuleAccessors
         {
             /// <summary>
             /// A null rule returns default, so isValue is false and Display is null; callers must
