@@ -101,17 +101,9 @@ public partial class FelisMainPage
             var json = await EvalJsReturnAsync(EinsatzMapWebViewBig, "window.getOverlaysJson && window.getOverlaysJson();");
             json = NormalizeJsJsonArray(json);
 
-            List<FelisEinsatzMapStore.FelisMapOverlayDto> overlays;
-            try
-            {
-                overlays = JsonSerializer.Deserialize<List<FelisEinsatzMapStore.FelisMapOverlayDto>>(json, OverlayJson)
+            // Falls WebView doch mal Müll liefert, wirft das Lesen: nicht speichern, damit vorhandene Overlays erhalten bleiben
+            var overlays = JsonSerializer.Deserialize<List<FelisEinsatzMapStore.FelisMapOverlayDto>>(json, OverlayJson)
                            ?? new List<FelisEinsatzMapStore.FelisMapOverlayDto>();
-            }
-            catch
-            {
-                // Falls WebView doch mal Müll liefert: nicht speichern, damit vorhandene Overlays erhalten bleiben
-                throw;
-            }
 
             NormalizeOverlayListInPlace(overlays);
 
