@@ -68,11 +68,9 @@ public sealed class FireBuddyCrewApiClient
         FireBuddyCrewCreateRequestDto request,
         CancellationToken cancellationToken = default)
     {
-        // CreateJsonContent's result is cast with "as", which yields null if it is not an
-        // HttpContent; PostAsync then sends no body.
         using var response = await httpClient.PostAsync(
             uriResolver.Resolve(BuildBaseRoute(einsatznummer)),
-            JsonDefaults.CreateJsonContent(request) as HttpContent,
+            JsonDefaults.CreateJsonContent(request),
             cancellationToken).ConfigureAwait(false);
 
         return await ReadSingleAsync<FireBuddyCrewAssignmentDto>(response, cancellationToken).ConfigureAwait(false);
@@ -85,7 +83,7 @@ public sealed class FireBuddyCrewApiClient
     {
         using var response = await httpClient.PostAsync(
             uriResolver.Resolve(BuildVehicleBaseRoute(fahrzeugId)),
-            JsonDefaults.CreateJsonContent(request) as HttpContent,
+            JsonDefaults.CreateJsonContent(request),
             cancellationToken).ConfigureAwait(false);
 
         return await ReadSingleAsync<FireBuddyCrewAssignmentDto>(response, cancellationToken).ConfigureAwait(false);
@@ -102,7 +100,7 @@ public sealed class FireBuddyCrewApiClient
         var route = BuildBaseRoute(einsatznummer) + $"/{Uri.EscapeDataString(mitgliedId)}";
         using var response = await httpClient.PutAsync(
             uriResolver.Resolve(route),
-            JsonDefaults.CreateJsonContent(request) as HttpContent,
+            JsonDefaults.CreateJsonContent(request),
             cancellationToken).ConfigureAwait(false);
 
         return await ReadSingleAsync<FireBuddyCrewAssignmentDto>(response, cancellationToken).ConfigureAwait(false);
@@ -117,7 +115,7 @@ public sealed class FireBuddyCrewApiClient
         var route = BuildVehicleBaseRoute(fahrzeugId) + $"/{Uri.EscapeDataString(mitgliedId)}";
         using var response = await httpClient.PutAsync(
             uriResolver.Resolve(route),
-            JsonDefaults.CreateJsonContent(request) as HttpContent,
+            JsonDefaults.CreateJsonContent(request),
             cancellationToken).ConfigureAwait(false);
 
         return await ReadSingleAsync<FireBuddyCrewAssignmentDto>(response, cancellationToken).ConfigureAwait(false);
@@ -165,7 +163,7 @@ public sealed class FireBuddyCrewApiClient
         var route = BuildVehicleBaseRoute(fahrzeugId) + "/release";
         using var response = await httpClient.PostAsync(
             uriResolver.Resolve(route),
-            JsonDefaults.CreateJsonContent(request) as HttpContent,
+            JsonDefaults.CreateJsonContent(request),
             cancellationToken).ConfigureAwait(false);
 
         return await ReadSingleAsync<FireBuddyCrewReleaseResultDto>(response, cancellationToken).ConfigureAwait(false);
