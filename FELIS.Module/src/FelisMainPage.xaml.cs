@@ -429,7 +429,7 @@ public partial class FelisMainPage : ContentPage
         {
             // Uses the window's root page when present, so the dialog attaches to the visible
             // root. Otherwise it uses this page.
-            await (Window?.Page ?? (Page)this).DisplayAlert(title, message, cancel);
+            await (Window?.Page ?? this).DisplayAlert(title, message, cancel);
             return true;
         }
         catch (ArgumentException ex) when (ex.Message.Contains("XamlRoot", StringComparison.OrdinalIgnoreCase))
@@ -448,7 +448,7 @@ public partial class FelisMainPage : ContentPage
 
         try
         {
-            return await (Window?.Page ?? (Page)this).DisplayActionSheet(title, cancel, destruction, buttons);
+            return await (Window?.Page ?? this).DisplayActionSheet(title, cancel, destruction, buttons);
         }
         catch (ArgumentException ex) when (ex.Message.Contains("XamlRoot", StringComparison.OrdinalIgnoreCase))
         {
@@ -463,7 +463,7 @@ public partial class FelisMainPage : ContentPage
 
         try
         {
-            return await (Window?.Page ?? (Page)this).DisplayPromptAsync(title, message, accept, cancel, initialValue: "");
+            return await (Window?.Page ?? this).DisplayPromptAsync(title, message, accept, cancel, initialValue: "");
         }
         catch (ArgumentException ex) when (ex.Message.Contains("XamlRoot", StringComparison.OrdinalIgnoreCase))
         {
