@@ -29,7 +29,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
             // Cancelling or blanking the name aborts before anything is sent.
             if (string.IsNullOrWhiteSpace(name)) return;
             var description = await Owner().DisplayPromptAsync("Beschreibung", "Fachliche Beschreibung:", "Weiter", "Abbrechen", initialValue: d.Description ?? "");
-            var values = d.Values.ToDictionary(x => x.Key, x => (object?)JsonObject(x.Value));
+            var values = d.Values.ToDictionary(x => x.Key, x => JsonObject(x.Value));
             foreach (var field in type.Fields)
             {
                 var current = values.TryGetValue(field.Key, out var v) ? v?.ToString() : null;
@@ -77,7 +77,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
                 // carried over unchanged.
                 if (value is not null) values[field.Key] = value;
             }
-            var scope = d.Scope.ToDictionary(x => x.Key, x => (object?)JsonObject(x.Value));
+            var scope = d.Scope.ToDictionary(x => x.Key, x => JsonObject(x.Value));
 
             var request = new GuidedRegulatoryRuleDto(type.Key, d.StableKey, name, description, d.AuthorityClass, scope, d.EffectiveFrom, d.EffectiveTo, d.Sources.Select(x => x.SourceId.ToString()).ToArray(), values);
             var preview = await regulatoryAdmin.PreviewRuleAsync(request);
