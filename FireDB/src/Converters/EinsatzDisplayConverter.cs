@@ -22,8 +22,8 @@ namespace FireDB.Converters
 
                 // Both fields are read by reflection by name; a missing property yields an empty
                 // string, not an error.
-                var schaden = ((object)e).GetType().GetProperty("einsatzschadenart")?.GetValue(e)?.ToString() ?? string.Empty;
-                var strasse = ((object)e).GetType().GetProperty("einsatzstrasse")?.GetValue(e)?.ToString() ?? string.Empty;
+                var schaden = e.GetType().GetProperty("einsatzschadenart")?.GetValue(e)?.ToString() ?? string.Empty;
+                var strasse = e.GetType().GetProperty("einsatzstrasse")?.GetValue(e)?.ToString() ?? string.Empty;
 
                 schaden = schaden.Trim();
                 strasse = strasse.Trim();
