@@ -108,7 +108,7 @@ public sealed class KIAvatarToolDispatcher
     private AssistantToolCallResult ExecuteListActions(AssistantToolCallRequest request)
     {
         var actions = _actionBus.GetRegisteredActions()
-            .Select(d => (Dictionary<string, object?>)d.ToDictionary())
+            .Select(d => d.ToDictionary())
             .ToList();
 
         var data = new Dictionary<string, object?>
@@ -132,7 +132,7 @@ public sealed class KIAvatarToolDispatcher
     {
         var entries = _automationAuditStore
             .GetRecent()
-            .Select(x => (Dictionary<string, object?>)new Dictionary<string, object?>
+            .Select(x => new Dictionary<string, object?>
             {
                 ["createdAtUtc"] = x.CreatedAtUtc,
                 ["requestId"] = x.RequestId,
