@@ -102,7 +102,7 @@ public partial class View_Brandschutzerziehung : ContentView
             if (selected != null && !selected.IsAvailable)
             {
                 selectedVehicle = null;
-                ((Microsoft.Maui.Controls.SelectableItemsView)vehicleList).SelectedItem = null;
+                vehicleList.SelectedItem = null;
             }
             else
             {
@@ -138,7 +138,7 @@ public partial class View_Brandschutzerziehung : ContentView
 
             // A vehicle picked for the previous event is not carried over to the new one.
             selectedVehicle = null;
-            ((Microsoft.Maui.Controls.SelectableItemsView)vehicleList).SelectedItem = null;
+            vehicleList.SelectedItem = null;
             await RefreshAvailabilityAsync();
             UpdateInputState();
         }
