@@ -36,7 +36,7 @@ namespace FireDB.Views
                 // 5 in stock, the values 0, 6 and non-numeric text are all rejected.
                 if (!int.TryParse(this.anzahl.Text, out int count) || count <= 0 || count > this.selectedItem.anzahl)
                 {
-                    await ((Page)this.view._mainPage).DisplayAlert("Material", $"Bitte eine Anzahl zwischen 1 und {this.selectedItem.anzahl} eingeben.", "OK");
+                    await this.view._mainPage.DisplayAlert("Material", $"Bitte eine Anzahl zwischen 1 und {this.selectedItem.anzahl} eingeben.", "OK");
                     return;
                 }
 
@@ -89,11 +89,11 @@ namespace FireDB.Views
                     // The overlay closes only after the create call succeeds. On failure it stays
                     // open and the error message is shown.
                     this.view.CloseOverlay();
-                    await ((Page)this.view._mainPage).DisplayAlert("Material", "Ausleihe wurde geplant.", "OK");
+                    await this.view._mainPage.DisplayAlert("Material", "Ausleihe wurde geplant.", "OK");
                 }
                 catch (Exception ex)
                 {
-                    await ((Page)this.view._mainPage).DisplayAlert("Material", ex.Message, "OK");
+                    await this.view._mainPage.DisplayAlert("Material", ex.Message, "OK");
                 }
             }
         }
@@ -221,7 +221,7 @@ namespace FireDB.Views
                 }
                 catch (Exception ex)
                 {
-                    await ((Page)this.view._mainPage).DisplayAlert("Fahrzeug", ex.Message, "OK");
+                    await this.view._mainPage.DisplayAlert("Fahrzeug", ex.Message, "OK");
                 }
             }
 
