@@ -32,7 +32,7 @@ public partial class View_KIAvatar : ContentView
             if (!result.Success)
             {
                 LblAutomationAuditSummary.Text = $"Audit konnte nicht geladen werden: {result.Message}";
-                ((ItemsView)CvAutomationAudit).ItemsSource = null;
+                CvAutomationAudit.ItemsSource = null;
                 WriteDiagnostics($"Automation-Audit fehlgeschlagen: {result.Message}");
                 return;
             }
@@ -76,8 +76,8 @@ public partial class View_KIAvatar : ContentView
                     .ToList();
             }
 
-            ((ItemsView)CvAutomationAudit).ItemsSource = null;
-            ((ItemsView)CvAutomationAudit).ItemsSource = items;
+            CvAutomationAudit.ItemsSource = null;
+            CvAutomationAudit.ItemsSource = items;
             // A count of zero or less, including a missing count, shows the "no entries" text.
             LblAutomationAuditSummary.Text = count <= 0
                 ? "Keine Automation-Audit-Einträge vorhanden."
@@ -87,7 +87,7 @@ public partial class View_KIAvatar : ContentView
         catch (Exception ex)
         {
             LblAutomationAuditSummary.Text = $"Audit konnte nicht geladen werden: {ex.Message}";
-            ((ItemsView)CvAutomationAudit).ItemsSource = null;
+            CvAutomationAudit.ItemsSource = null;
             WriteDiagnostics($"Automation-Audit Fehler: {ex}");
         }
     }
