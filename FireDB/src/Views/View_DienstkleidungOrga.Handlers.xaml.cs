@@ -669,7 +669,7 @@ catch (Exception ex)
             _editKatalogId = null;
 
             // Default Typ: erster Eintrag (falls vorhanden)
-            var list = PkKatalogTyp.ItemsSource as System.Collections.IList;
+            var list = PkKatalogTyp.ItemsSource;
             if (list != null && list.Count > 0)
                 PkKatalogTyp.SelectedItem = list[0];
 

@@ -61,7 +61,7 @@ public partial class View_DienstkleidungOrga : ContentView
         CvKatalog.ItemsSource = _katalogView;
         CvKatalog.ItemTemplate = new DataTemplate(new BindingScopeState().LoadDataTemplate);
         PkKatalogTyp.ItemsSource = new[] { "Mütze", "Dienstgrad", "Jacke", "Hemd", "Handschuhe", "Hose", "Schuhe" };
-        var cat = PkKatalogTyp.ItemsSource as System.Collections.IList;
+        var cat = PkKatalogTyp.ItemsSource;
         if (cat != null && cat.Count > 0) PkKatalogTyp.SelectedItem = cat[0];
         // Overrides the -1 set above, so the Dienst picker always starts on its first entry;
         // ResetCreateOverlayUi repeats this default.
