@@ -123,8 +123,8 @@ public static class DutyRoutes
             {
                 var vorlagen = state.Collection("dokumente/vorlagen");
                 var own = vorlagen.Where(v => Json.Text(v["typ"]) == typ).ToList();
-                var version = int.TryParse(form["version"], out var given) ? given : own.Select(v => (int?)v["version"]?.GetValue<int>() ?? 0).DefaultIfEmpty(0).Max() + 1;
-                vorlagen.RemoveAll(v => Json.Text(v["typ"]) == typ && (int?)v["version"]?.GetValue<int>() == version);
+                var version = int.TryParse(form["version"], out var given) ? given : own.Select(v => v["version"]?.GetValue<int>() ?? 0).DefaultIfEmpty(0).Max() + 1;
+                vorlagen.RemoveAll(v => Json.Text(v["typ"]) == typ && v["version"]?.GetValue<int>() == version);
                 foreach (var v in own) v["active"] = false;
                 vorlagen.Add(new JsonObject
                 {
