@@ -48,8 +48,7 @@ public sealed class HttpWireLoggerHandler : DelegatingHandler
 
     try
     {
-      var s = await content.ReadAsStringAsync();
-      return s;
+      return await content.ReadAsStringAsync();
     }
     catch
     {
