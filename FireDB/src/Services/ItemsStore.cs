@@ -47,8 +47,7 @@ public sealed class ItemsStore
         resp.EnsureSuccessStatusCode();
 
         string raw = await resp.Content.ReadAsStringAsync();
-        var list = JsonSerializer.Deserialize<List<ItemDto>>(raw, _json) ?? new List<ItemDto>();
-        return list;
+        return JsonSerializer.Deserialize<List<ItemDto>>(raw, _json) ?? new List<ItemDto>();
     }
 
     public async Task<List<PoolAggregateRowDto>> GetPoolAggregateAsync(string? gruppe = null)
@@ -61,9 +60,8 @@ public sealed class ItemsStore
         resp.EnsureSuccessStatusCode();
 
         string raw = await resp.Content.ReadAsStringAsync();
-        var list = JsonSerializer.Deserialize<List<PoolAggregateRowDto>>(raw, _json)
-                   ?? new List<PoolAggregateRowDto>();
-        return list;
+        return JsonSerializer.Deserialize<List<PoolAggregateRowDto>>(raw, _json)
+               ?? new List<PoolAggregateRowDto>();
     }
 
     public async Task<List<string>> BatchCreateAsync(BatchCreateBody body)
