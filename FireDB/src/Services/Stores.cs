@@ -47,8 +47,7 @@ namespace FireDB.Services
             var path = $"{BasePath}/{Uri.EscapeDataString(id)}";
             try
             {
-                var res = await _api.GetFromJsonAsync<DienstHoseReadDto>(path, _json);
-                return res;
+                return await _api.GetFromJsonAsync<DienstHoseReadDto>(path, _json);
             }
             catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
             {
@@ -156,8 +155,7 @@ namespace FireDB.Services
             var path = $"{BasePath}/{Uri.EscapeDataString(id)}";
             try
             {
-                var res = await _api.GetFromJsonAsync<DienstJackeReadDto>(path, _json);
-                return res;
+                return await _api.GetFromJsonAsync<DienstJackeReadDto>(path, _json);
             }
             catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
             {
@@ -251,8 +249,7 @@ namespace FireDB.Services
             var path = $"{BasePath}/{Uri.EscapeDataString(id)}";
             try
             {
-                var res = await _api.GetFromJsonAsync<DienstMuetzeReadDto>(path, _json);
-                return res;
+                return await _api.GetFromJsonAsync<DienstMuetzeReadDto>(path, _json);
             }
             catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
             {
@@ -345,8 +342,7 @@ namespace FireDB.Services
             var path = $"{BasePath}/{Uri.EscapeDataString(id)}";
             try
             {
-                var res = await _api.GetFromJsonAsync<DienstSchuheReadDto>(path, _json);
-                return res;
+                return await _api.GetFromJsonAsync<DienstSchuheReadDto>(path, _json);
             }
             catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.NotFound)
             {
