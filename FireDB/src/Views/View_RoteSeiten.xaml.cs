@@ -890,8 +890,7 @@ public partial class View_RoteSeiten : ContentView
 
     private static Border Card(View content, double padding)
     {
-        Border border = new() { Style = TryGetStyle(StyleWorkAreaBorder), Padding = padding, Content = content };
-        return border;
+        return new Border { Style = TryGetStyle(StyleWorkAreaBorder), Padding = padding, Content = content };
     }
 
     private static Button CreateActionButton(string text, string styleKey, Func<Task> clickedAsync)
@@ -1024,14 +1023,12 @@ public partial class View_RoteSeiten : ContentView
             actions.Children.Add(button);
         }
 
-        Border footer = new()
+        return new Border
         {
             Style = TryGetStyle(StylePopupFooter),
             Margin = new Thickness(0, 4, 0, 12),
             Content = actions
         };
-
-        return footer;
     }
 
     private static View Wrap(string label, View input)
