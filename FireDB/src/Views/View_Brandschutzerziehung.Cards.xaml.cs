@@ -14,7 +14,7 @@ public partial class View_Brandschutzerziehung : ContentView
     /// Builds a multi-select list of educator cards over _erzieher. Selection is mirrored into
     /// _selectedErzieherIds; selectedIds only seeds the initial selection and is never written to.
     /// </summary>
-    private View BuildSelectableErzieherList(IReadOnlySet<string>? selectedIds = null, double heightRequest = 430)
+    private View BuildSelectableErzieherList(IReadOnlySet<string>? selectedIds = null, double heightRequest = MemberCardListHeight)
     {
         var collectionView = new CollectionView
         {
