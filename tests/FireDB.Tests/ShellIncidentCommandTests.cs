@@ -66,6 +66,8 @@ public class ShellIncidentCommandTests
         Assert.Contains("Entry: \"Brand\" (Schadenart)", page);
         shell.Run("type Einsatzleiter Meier", "type Lage Feuer im EG");
         Assert.Contains("Auto gespeichert: E-1", Until(shell, "Auto gespeichert"));
+        // On a slow machine the first field's save can end before the second is typed; the second's save follows it.
+        for (var until = DateTime.UtcNow.AddSeconds(15); (string?)Record(shell, "E-1")["einsatzlage"] != "Feuer im EG" && DateTime.UtcNow < until; Thread.Sleep(300)) { }
         Assert.Equal("Feuer im EG", (string?)Record(shell, "E-1")["einsatzlage"]);
         Assert.Equal("Meier", (string?)Record(shell, "E-1")["einsatzleiter"]);
 
