@@ -29,10 +29,10 @@ public partial class View_JFMain : ContentView
     /// </summary>
     private void Btn_JFMitglieder_Clicked(object? sender, EventArgs e)
     {
-        _mainPage.PushView(new View_Kassenwart(_mainPage));
+        _mainPage.PushView(new View_JFDienst(_mainPage));
     }
     private void Btn_JFDienstbeteiligung_Clicked(object? sender, EventArgs e)
     {
-        _mainPage.PushView(new View_Kassenwart(_mainPage));
+        _mainPage.PushView(new View_JFDienst(_mainPage));
     }
 }
