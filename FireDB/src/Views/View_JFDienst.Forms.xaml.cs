@@ -254,7 +254,7 @@ public partial class View_JFDienst : ContentView
         ObservableCollection<MaterialVerleihGegenstandReadDto> filteredItems = new(allItems);
 
         Button openAddMaterialPopup = new() { Text = "Ausrüstungsgegenstände anlegen" };
-        openAddMaterialPopup.Clicked += async (_, __) => await ShowMaterialOverlayAsync(planungsart);
+        openAddMaterialPopup.Clicked += (_, __) => _mainPage.PushView(new View_MaterialVerleih(_mainPage));
 
         HorizontalStackLayout searchRow = new() {
             Spacing = 8,
