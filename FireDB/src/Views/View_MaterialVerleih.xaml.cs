@@ -1097,7 +1097,7 @@ public partial class View_MaterialVerleih : ContentView
         }
 
         /// <summary>
-        /// Only the borrower is checked. The count field is not read into the DTO, and the end is
+        /// Only the borrower is checked. A count that does not parse is sent as 1, and the end is
         /// not checked against the start.
         /// </summary>
         private void Save()
