@@ -215,18 +215,19 @@ public class ShellVehiclesTests
         for (var until = DateTime.UtcNow.AddSeconds(20); !page.Contains("Preview-Fehler") && DateTime.UtcNow < until; Thread.Sleep(300)) page = shell.Host.Show();
         Assert.Contains("Bitte einen Namen eingeben.", shell.Run("OK", "click BtnSave"));
 
-        page = shell.Run("OK", "type EntName HLF 1", "type EntZusatztext 1-46-1", "pick PkFahrzeug HLF20  1-46-1", "pick PkGrundzeichen Fahrzeug", "pick PkOrganisation Feuerwehr", "click BtnSave");
+        page = shell.Run("OK", "type EntName HLF 1", "type EntZusatztext 1-46-1", "pick PkFahrzeug HLF20  1-46-1", "pick PkGrundzeichen Fahrzeug", "pick PkOrganisation Feuerwehr", "pick PkVerwaltungsstufe Kreis", "click BtnSave");
         Assert.Contains("Gespeichert.", page);
         page = shell.Run("OK", "click BtnNeu", "type EntName ELW", "click BtnSave", "OK");
         Assert.Contains("List CvSaved: 2 items", page);
         var hlf = Held(shell, "taktikzeichen").Single(z => Json.Text(z["name"]) == "HLF 1");
         Assert.Equal(Json.Text(Held(shell, "fahrzeug").Single()["fahrzeug_id"]), Json.Text(hlf["fahrzeug_id"]));
-        Assert.Contains("\"zusatztext\":\"1-46-1\",\"grundzeichen\":\"fahrzeug\",\"organisation\":\"feuerwehr\"", Json.Text(hlf["state_json"]));
+        Assert.Contains("\"zusatztext\":\"1-46-1\",\"grundzeichen\":\"fahrzeug\",\"organisation\":\"feuerwehr\",\"einheit\":null,\"verwaltungsstufe\":\"kreis\"", Json.Text(hlf["state_json"]));
 
         page = shell.Run("select CvSaved 0", "Öffnen");
         Assert.Contains("Entry EntName: \"HLF 1\"", page);
         Assert.Contains("Picker PkFahrzeug: HLF20  1-46-1", page);
         Assert.Contains("Picker PkGrundzeichen: Fahrzeug  items: Taktische Formation | Befehlsstelle | Fahrzeug", page);
+        Assert.Contains("Picker PkVerwaltungsstufe: Kreis  items: Gemeinde | Kreis | Land | Bund", page);
         page = shell.Run("select CvSaved 1", "Löschen", "yes");
         Assert.Contains("List CvSaved: 1 items", page);
         Assert.Equal("HLF 1", Json.Text(Held(shell, "taktikzeichen").Single()["name"]));

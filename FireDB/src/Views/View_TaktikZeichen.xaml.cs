@@ -248,7 +248,7 @@ public partial class View_TaktikZeichen : ContentView
         _optGrundzeichen = await TryLoadOptionsAsync("taktik/data/grundzeichen.ts");
         _optOrganisation = await TryLoadOptionsAsync("taktik/data/organisationen.ts");
         _optEinheit = await TryLoadOptionsAsync("taktik/data/einheiten.ts");
-        _optVerwaltungsstufe = await TryLoadOptionsAsync("");
+        _optVerwaltungsstufe = await TryLoadOptionsAsync("taktik/data/verwaltungsstufen.ts");
         _optFunktion = await TryLoadOptionsAsync("taktik/data/funktionen.ts");
         _optFachaufgabe = await TryLoadOptionsAsync("taktik/data/fachaufgaben.ts");
 
