@@ -34,35 +34,44 @@ namespace FireDB.Views
             {
                 searchTimer.Stop(); // Stop immediately after first trigger
 
-                string query = txtBusca.Text; // Capture the latest search text
-
-                var empresas = await FELIS_API.SearchKunden(globals.client, query);
-
-                // When nothing matches, the previous suggestions stay visible unchanged.
-                if (empresas.Count == 0)
-                    return;
-
-                MainThread.BeginInvokeOnMainThread(() =>
+                try
                 {
-                    suggestionsList.Clear();
-                    // At most three lookup results are shown, ahead of the fixed entries.
-                    foreach (var item in empresas.Take(3))
+                    string query = txtBusca.Text; // Capture the latest search text
+
+                    var empresas = await FELIS_API.SearchKunden(globals.client, query);
+
+                    // When nothing matches, the previous suggestions stay visible unchanged.
+                    if (empresas.Count == 0)
+                        return;
+
+                    MainThread.BeginInvokeOnMainThread(() =>
                     {
-                        suggestionsList.Add(item);
-                    }
+                        suggestionsList.Clear();
+                        // At most three lookup results are shown, ahead of the fixed entries.
+                        foreach (var item in empresas.Take(3))
+                        {
+                            suggestionsList.Add(item);
+                        }
 
-                    suggestionsList.Add(new Tuple<string, bool>("Beispiel OHG, Beispielstraße 123, 12345 Beispielstadt", true));
+                        suggestionsList.Add(new Tuple<string, bool>("Beispiel OHG, Beispielstraße 123, 12345 Beispielstadt", true));
 
-                    suggestionsList.Add(new Tuple<string, bool>("Test GmbH, Teststraße 456, 67890 Testhausen", true));
+                        suggestionsList.Add(new Tuple<string, bool>("Test GmbH, Teststraße 456, 67890 Testhausen", true));
 
-                    suggestionsList.Add(new Tuple<string, bool>("Mustermann GmbH, Musterweg 789, 54321 Musterselbe", true));
+                        suggestionsList.Add(new Tuple<string, bool>("Mustermann GmbH, Musterweg 789, 54321 Musterselbe", true));
 
-                    // Each row gets 48 units, e.g. 3 results plus 3 fixed entries gives 6 × 48 =
-                    // 288.
-                    suggestionsListView.HeightRequest = suggestionsList.Count() * 48;
+                        // Each row gets 48 units, e.g. 3 results plus 3 fixed entries gives 6 × 48 =
+                        // 288.
+                        suggestionsListView.HeightRequest = suggestionsList.Count() * 48;
 
-                    suggestionsListView.IsVisible = true; // Show suggestions once data is set
-                });
+                        suggestionsListView.IsVisible = true; // Show suggestions once data is set
+                    });
+                }
+                catch (Exception ex)
+                {
+                    // A failed lookup keeps the previous suggestions and shows the error instead of
+                    // escaping this async void handler on the pool thread.
+                    MainThread.BeginInvokeOnMainThread(() => { lblError.Text = ex.Message; lblError.IsVisible = true; });
+                }
             };
 
             _ = LoadData();
