@@ -5,7 +5,8 @@
 // needs, ValueBasedApproval rules ask for a procurement authorization by a role. The evaluation is
 // kept as a snapshot with the hash of its inputs; a confirmed path is checked against the case's row
 // version and a snapshot whose inputs are still the same, and the authorization decision follows it;
-// a decided Rfq or formal path then hands off to the solicitation or procedure it starts with.
+// a decided Rfq or formal path then hands off to the solicitation or procedure it starts with. The
+// case's control inputs (subject type, estimated value, funding) are kept by row version.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -67,6 +68,21 @@ public static class PimPathRoutes
                 stored["updatedAt"] = DateTimeOffset.UtcNow;
                 return Results.Json(decision.DeepClone());
             }
+        });
+        // The case's control inputs (subject type, estimated value, value basis, funding), by row version.
+        api.MapPut($"/{Procurement}/cases/{{id:guid}}/control-inputs", async (Guid id, HttpRequest r) =>
+        {
+            var body = await Json.ReadObjectAsync(r);
+            lock (state.Gate)
+            {
+                if (state.Collection($"{Procurement}/cases").FirstOrDefault(o => Json.Text(o["resourceId"]) == id.ToString("D")) is not JsonObject stored) return Results.NotFound();
+                if (Json.Text(body["expectedRowVersion"]) != Json.Text(stored["rowVersion"])) return Results.Json(new { reasonCode = "row_version_conflict" }, statusCode: 409);
+                foreach (var (key, field) in new[] { ("subjectType", "subject_type"), ("estimatedContractValue", "estimated_gross_value"), ("valueBasis", "value_basis"), ("fundingSources", "funding_sources") })
+                    stored["fields"]![field] = body[key]?.DeepClone();
+                stored["rowVersion"] = stored["rowVersion"]!.GetValue<int>() + 1;
+                stored["updatedAt"] = DateTimeOffset.UtcNow;
+            }
+            return Results.Json(Readiness(state, PimRoutes.Resource(state, "cases", id)!, ShellRoutes.CurrentUser(state, r)));
         });
         api.MapPost($"/{Procurement}/cases/{{id:guid}}/authorization/decide", async (Guid id, HttpRequest r) =>
         {

@@ -385,7 +385,7 @@ public class ShellProcurementTests
 
     // The case's rules are evaluated from its requirements' value; a value changed since then makes the
     // evaluation stale and the path can't be confirmed until it is evaluated anew; the path the rules
-    // now permit (with its minimum bids) is recorded and the procurement is then authorized.
+    // now permit (with its minimum bids) is recorded and the procurement is then authorized; its estimated value typed with a dot is kept as such.
     [Fact]
     public async Task CaseRulesAreEvaluatedAndItsPathAndAuthorizationDecided()
     {
@@ -422,6 +422,8 @@ public class ShellProcurementTests
             Assert.Equal("Rfq", shell.Server.State.Collection("api/v1/procurement/cases").Single()["fields"]!["procurement_path_family"]!.GetValue<string>());
             Assert.Equal("Approved", shell.Server.State.Collection("procurement-authorization-decisions").Single()["decision"]!.GetValue<string>());
         }
+        page = shell.Run("click InventoryTab_Grunddaten", "click Auftragsart, Wert und Finanzierung bearbeiten", "Lieferleistung", "1250.50", "Brutto", "Überspringen", "OK");
+        Assert.Contains("Label: 1.250,50 € · Brutto", page);
     }
 
     private static string Docx(string text)

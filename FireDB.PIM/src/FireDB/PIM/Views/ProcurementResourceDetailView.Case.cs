@@ -103,10 +103,10 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         // A blank or cancelled estimate aborts. Zero is still allowed through, because only the
         // parse is checked.
         if (string.IsNullOrWhiteSpace(estimate)) return;
-        // The current culture is tried first so that "1.234,50" in a German locale reads as
-        // 1234.50; the invariant culture is the fallback, so "1234.50" typed with a dot is still
-        // accepted when the local parse fails.
-        if (!decimal.TryParse(estimate, NumberStyles.Number, CultureInfo.CurrentCulture, out var amount) && !decimal.TryParse(estimate, NumberStyles.Number, CultureInfo.InvariantCulture, out amount))
+        // The current culture is tried first so that "1234,50" in a German locale reads as
+        // 1234.50; no group separators are taken, so the local parse fails on "1234.50" typed
+        // with a dot and the invariant fallback reads it as 1234.50.
+        if (!decimal.TryParse(estimate, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var amount) && !decimal.TryParse(estimate, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out amount))
         {
             await Owner().DisplayAlert("Ungültiger Wert", "Bitte einen gültigen Betrag eingeben.", "OK");
             return;
