@@ -74,7 +74,7 @@ public class ShellProcurementTests
     };
 
     // Cases are found by the procurement search (a result opens its case) and in their list by text;
-    // assets by their status filter; articles and assets by the inventory search, an asset by its serial number or RFID too.
+    // assets by their status filter (and sorted by status); articles and assets by the inventory search, an asset by its serial number or RFID too.
     [Fact]
     public async Task SearchAndListsFindCasesArticlesAndAssets()
     {
@@ -82,7 +82,7 @@ public class ShellProcurementTests
         Store(shell, "api/v1/procurement/cases", Resource("cases", "BA-2026-001", "Atemschutzmasken"), Resource("cases", "BA-2026-002", "Schläuche B", "Active"));
         var mask = Asset("INV-1", "Available", "Atemschutzmaske");
         mask["identifiers"] = JsonNode.Parse("""[{"identifierType":"SerialNumber","value":"SN-4711","active":true},{"identifierType":"Rfid","value":"E2801160","active":true}]""");
-        Store(shell, "api/v1/inventory/assets", mask, Asset("INV-2", "Retired", "Hitzeschutzhaube"));
+        Store(shell, "api/v1/inventory/assets", mask, Asset("INV-2", "Retired", "Hitzeschutzhaube"), Asset("INV-3", "Assigned", "Hitzeschutzhaube"));
         Store(shell, "api/v1/inventory/articles", new JsonObject
         {
             ["articleId"] = Guid.NewGuid().ToString("D"), ["articleNumber"] = "A-1", ["name"] = "Atemschutzmaske", ["categoryId"] = Guid.NewGuid().ToString("D"), ["categoryName"] = "PSA",
@@ -103,6 +103,7 @@ public class ShellProcurementTests
         page = shell.Run("click Assets", "pick Status Retired");
         Assert.Contains("Label: INV-2", page);
         Assert.DoesNotContain("INV-1", page);
+        Assert.Matches(new Regex("INV-3.*INV-1.*INV-2", RegexOptions.Singleline), shell.Run("pick Status Alle", "pick Sortierung Status"));
 
         page = shell.Run("click Suche / Scan", "type Entry maske", "click Entry");
         Assert.Contains("Button: INV-1 | Atemschutzmaske", page);

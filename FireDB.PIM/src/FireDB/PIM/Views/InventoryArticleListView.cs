@@ -151,10 +151,10 @@ public sealed class InventoryAssetListView : InventoryViewBase<AssetListViewMode
     }
     /// <summary>
     /// Status index 0 ("Alle") sends no status filter. Any other index sends the picker text as the
-    /// status. Sort index 2 ("Status") has no case of its own, so it falls back to
-    /// "inventoryNumber" just like index 0. Index 1 ("Artikel") sends "name".
+    /// status. Sort index 2 ("Status") sends "status", index 3 ("Aktualisiert") "updatedAt", and
+    /// index 0 falls back to "inventoryNumber". Index 1 ("Artikel") sends "name".
     /// </summary>
-    protected override Task LoadAsync(CancellationToken ct) => ViewModel.LoadAsync(new(search.Text, categoryId, status.SelectedIndex > 0 ? status.SelectedItem?.ToString() : null, SortBy: sort.SelectedIndex switch { 1 => "name", 3 => "updatedAt", _ => "inventoryNumber" }, Direction: "asc", Offset: offset, Limit: 50), ct);
+    protected override Task LoadAsync(CancellationToken ct) => ViewModel.LoadAsync(new(search.Text, categoryId, status.SelectedIndex > 0 ? status.SelectedItem?.ToString() : null, SortBy: sort.SelectedIndex switch { 1 => "name", 2 => "status", 3 => "updatedAt", _ => "inventoryNumber" }, Direction: "asc", Offset: offset, Limit: 50), ct);
     protected override bool IsEmpty() => ViewModel.Page?.Items is { Count: 0 };
     protected override void Render()
     {
