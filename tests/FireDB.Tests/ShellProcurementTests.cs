@@ -316,7 +316,7 @@ public class ShellProcurementTests
         Assert.Equal("Approved", Json(Held(shell, "api/v1/procurement/document-families"), "latestState"));
     }
 
-    // A draft order is made for a new supplier with two lines (listed, numbered, with their sums) and their gross total; a price that is
+    // A draft order is made for a new supplier with two lines (listed, numbered, with their sums; a price typed with a dot as decimal mark) and their gross total; a price that is
     // no number ends the wizard with its refusal and stores nothing.
     [Fact]
     public async Task OrderIsCreatedForANewSupplier()
@@ -330,7 +330,7 @@ public class ShellProcurementTests
         lock (shell.Server.State.Gate) Assert.Empty(shell.Server.State.Collection("api/v1/procurement/orders"));
 
         page = shell.Run("OK", "click Neue Bestellung", "Weiter", "Stadt Nord", "Schlauchtechnik GmbH", "B-Schlauch 20 m", "4", "89,50", "Stück",
-            "Hinzufügen", "Hinzufügen", "Kupplung B", "8", "12", "Stück", "Weiter", "Entwurf speichern");
+            "Hinzufügen", "Hinzufügen", "Kupplung B", "8", "12.00", "Stück", "Weiter", "Entwurf speichern");
         Assert.Contains("Label: Bestellungen · Entwurf", page);
         Assert.Contains("Label: 454.00", page);
         var order = Held(shell, "api/v1/procurement/orders");
@@ -472,7 +472,7 @@ public class ShellProcurementTests
         page = shell.Run("click Beschaffungsakten", "click BA-2026-004", "click Regelwerk auswerten", "click Beschaffungsweg festlegen", "click ProcurementPathCandidate_direkt-unter-1000", "click ProcurementPathConfirm");
         Assert.Contains("Aktuelle Stufe: Spezifikation · 25%", page);
         Assert.DoesNotContain("Button: Angebotsanfrage / ", page);
-        page = shell.Run("click Bestellung vorbereiten", "Weiter", "Schlauchtechnik GmbH", "89,50", "12", "Weiter", "Entwurf speichern");
+        page = shell.Run("click Bestellung vorbereiten", "Weiter", "Schlauchtechnik GmbH", "89,50", "12.00", "Weiter", "Entwurf speichern");
         Assert.Contains("Label: Bestellungen · Entwurf", page);
         Assert.Contains("Label: 454.00", page);
         Assert.Equal(Json(hoses, "resourceId"), Held(shell, "api/v1/procurement/orders")["fields"]!["caseId"]!.GetValue<string>());
