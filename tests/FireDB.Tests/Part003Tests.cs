@@ -127,6 +127,23 @@ public sealed class Part003Tests
         Assert.Empty(await service.GetOutboxItemsAsync());
     }
 
+    [Fact]
+    public async Task Send_cancelled_by_the_caller_stays_in_the_outbox_for_a_retry()
+    {
+        Essentials.ClearAppData();
+        using var cancel = new CancellationTokenSource();
+        var http = new FakeServer(_ =>
+        {
+            if (cancel.IsCancellationRequested) return """{"messageId":"m1"}""";
+            cancel.Cancel();   // the caller gives up while the first send is under way
+            throw new OperationCanceledException(cancel.Token);
+        });
+        var service = new FelisMessagingService(http.Client);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.SendAsync(new PlatformMessageCreateDto { BodyText = "Lage?" }, cancellationToken: cancel.Token));
+        Assert.Equal(PlatformMessageOutboxState.Pending, Assert.Single(await service.GetOutboxItemsAsync()).State);
+    }
+
     private static (FelisMainViewModel Vm, RecordingHost Host) CreateViewModel(FakeServer http)
     {
         var host = new RecordingHost();

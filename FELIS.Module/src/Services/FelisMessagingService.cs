@@ -424,7 +424,7 @@ public sealed class FelisMessagingService : IFelisMessagingService
                 LastErrorCode = ClassifyErrorCode(ex),
                 LastErrorMessage = FriendlyErrorMessage(ex)
             };
-            await SaveOutboxItemAsync(failedItem, cancellationToken).ConfigureAwait(false);
+            await SaveOutboxItemAsync(failedItem, CancellationToken.None).ConfigureAwait(false);
             throw;
         }
     }
