@@ -142,6 +142,11 @@ public sealed class Part003Tests
 
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.SendAsync(new PlatformMessageCreateDto { BodyText = "Lage?" }, cancellationToken: cancel.Token));
         Assert.Equal(PlatformMessageOutboxState.Pending, Assert.Single(await service.GetOutboxItemsAsync()).State);
+
+        await service.CheckIncomingAsync(cancellationToken: cancel.Token);   // a poll cancelled in turn
+        await service.RetryOutboxAsync();
+        Assert.Equal(2, http.Requests.Count(r => r.Method == "POST"));
+        Assert.Empty(await service.GetOutboxItemsAsync());
     }
 
     private static (FelisMainViewModel Vm, RecordingHost Host) CreateViewModel(FakeServer http)

@@ -443,9 +443,10 @@ public sealed class FelisMessagingService : IFelisMessagingService
 
         _outboxInProgress = true;
         // The timestamp is set before waiting, so CheckIncomingAsync does not start further passes
-        // within 10 seconds, even if this pass is still waiting.
+        // within 10 seconds, even if this pass is still waiting. The wait takes no token: a
+        // cancelled one would throw before the try below and leave the flag set for good.
         _lastOutboxRun = DateTimeOffset.UtcNow;
-        await _outboxSemaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
+        await _outboxSemaphore.WaitAsync().ConfigureAwait(false);
         try
         {
             var items = ReadOutboxItems()
