@@ -149,6 +149,23 @@ public sealed class Part003Tests
         Assert.Empty(await service.GetOutboxItemsAsync());
     }
 
+    [Fact]
+    public async Task Message_left_in_sending_by_an_earlier_run_is_sent_by_the_next_pass()
+    {
+        Essentials.ClearAppData();
+        var folder = Directory.CreateDirectory(Path.Combine(FileSystem.AppDataDirectory, "felis_message_pending")).FullName;
+        File.WriteAllText(Path.Combine(folder, "o1.json"), FireDB.Client.Json.JsonDefaults.Serialize(new PlatformMessageOutboxItemDto
+        {
+            OutboxId = "o1", State = PlatformMessageOutboxState.InProgress, LastAttemptAtUtc = DateTimeOffset.UtcNow.AddDays(-1), Message = new PlatformMessageCreateDto { BodyText = "Lage?" },
+        }));
+        var http = new FakeServer(_ => """{"messageId":"m1"}""");
+        var service = new FelisMessagingService(http.Client);
+
+        await service.RetryOutboxAsync();
+        Assert.Single(http.Requests, r => r.Method == "POST");
+        Assert.Empty(await service.GetOutboxItemsAsync());
+    }
+
     private static (FelisMainViewModel Vm, RecordingHost Host) CreateViewModel(FakeServer http)
     {
         var host = new RecordingHost();

@@ -27,6 +27,7 @@ public sealed class FelisMessagingService : IFelisMessagingService
     private readonly HashSet<string> _announcedAcknowledgements = new(StringComparer.OrdinalIgnoreCase);
     private readonly SemaphoreSlim _outboxSemaphore = new(1, 1);
     private DateTimeOffset _lastOutboxRun = DateTimeOffset.MinValue;
+    private static readonly DateTimeOffset _appStartedAtUtc = System.Diagnostics.Process.GetCurrentProcess().StartTime.ToUniversalTime();
 
     public FelisMessagingService(HttpClient httpClient)
     {
@@ -363,8 +364,9 @@ public sealed class FelisMessagingService : IFelisMessagingService
         CancellationToken cancellationToken)
     {
         // Each attempt is saved as Sending with RetryCount increased before the request goes out.
-        // An item that stays in Sending after a crash is not picked up again by
-        // ProcessOutboxAsync, which selects only Pending, Failed and, when forced, NeedsLogin.
+        // An item that stays in Sending after a crash is picked up again by ProcessOutboxAsync,
+        // which selects Pending, Failed, Sending from before the app started and, when
+        // forced, NeedsLogin.
         var inProgress = item with
         {
             State = PlatformMessageOutboxState.InProgress,
@@ -453,6 +455,7 @@ public sealed class FelisMessagingService : IFelisMessagingService
                 .Where(x => string.IsNullOrWhiteSpace(onlyOutboxId)
                     || x.OutboxId.Equals(onlyOutboxId, StringComparison.OrdinalIgnoreCase))
                 .Where(x => x.State is PlatformMessageOutboxState.Pending or PlatformMessageOutboxState.Failed
+                    || (x.State == PlatformMessageOutboxState.InProgress && x.LastAttemptAtUtc < _appStartedAtUtc)
                     || (force && x.State == PlatformMessageOutboxState.NeedsLogin))
                 .OrderBy(x => x.CreatedAtUtc)
                 .ToList();
