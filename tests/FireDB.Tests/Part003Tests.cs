@@ -166,6 +166,18 @@ public sealed class Part003Tests
         Assert.Empty(await service.GetOutboxItemsAsync());
     }
 
+    [Fact]
+    public async Task Another_felis_instance_is_never_taken_for_this_one()
+    {
+        Essentials.ClearAppData();
+        var http = new FakeServer(_ => """[{"participantId":"felis:elw-2","participantType":"felis","displayName":"ELW 2","isOnline":true}]""");
+        var service = new FelisMessagingService(http.Client);
+        var own = service.OwnParticipantId;
+
+        await service.GetParticipantsAsync("E-1");
+        Assert.Equal(own, service.OwnParticipantId);
+    }
+
     private static (FelisMainViewModel Vm, RecordingHost Host) CreateViewModel(FakeServer http)
     {
         var host = new RecordingHost();

@@ -778,7 +778,8 @@ public sealed class FelisMessagingService : IFelisMessagingService
 
     /// <summary>
     /// The participant whose id matches OwnParticipantId is preferred. Otherwise the first FELIS
-    /// participant is taken if it is online, or any FELIS participant when no id is known yet.
+    /// participant is taken only when no id is known yet; a known id is never replaced by another
+    /// instance's.
     /// </summary>
     private void RememberOwnParticipant(
         IEnumerable<PlatformMessageParticipantDto> participants)
@@ -787,7 +788,7 @@ public sealed class FelisMessagingService : IFelisMessagingService
                 x.ParticipantId.Equals(OwnParticipantId, StringComparison.OrdinalIgnoreCase))
             ?? participants.FirstOrDefault(x =>
                 x.ParticipantType == PlatformParticipantType.FELIS
-                && (x.IsOnline || string.IsNullOrWhiteSpace(OwnParticipantId)));
+                && string.IsNullOrWhiteSpace(OwnParticipantId));
         if (own is null)
         {
             return;
