@@ -170,11 +170,19 @@ public sealed class Part003Tests
     public async Task Another_felis_instance_is_never_taken_for_this_one()
     {
         Essentials.ClearAppData();
-        var http = new FakeServer(_ => """[{"participantId":"felis:elw-2","participantType":"felis","displayName":"ELW 2","isOnline":true}]""");
+        var own = "";
+        var http = new FakeServer(r => r.Path.EndsWith("/participants")
+            ? """[{"participantId":"felis:elw-2","participantType":"felis","displayName":"ELW 2","isOnline":true}]"""
+            : $$"""[{"messageId":"m1","senderParticipantId":"felis:elw-2","senderType":"felis","recipients":[{"recipientParticipantId":"{{own}}"}]}]""");
         var service = new FelisMessagingService(http.Client);
-        var own = service.OwnParticipantId;
+        own = service.OwnParticipantId;
+        var incoming = new List<string>();
+        service.IncomingMessageReceived += (_, m) => incoming.Add(m.MessageId);
 
         await service.GetParticipantsAsync("E-1");
+        Assert.Equal(own, service.OwnParticipantId);
+        await service.CheckIncomingAsync("E-1");   // an unread message from the other instance
+        Assert.Equal(["m1"], incoming);
         Assert.Equal(own, service.OwnParticipantId);
     }
 

@@ -697,8 +697,8 @@ public sealed class FelisMessagingService : IFelisMessagingService
                 // checked and announced.
                 var message = await _apiClient.GetMessageAsync(realtimeEvent.MessageId!, CancellationToken.None)
                     .ConfigureAwait(false);
-                // A FELIS sender in the fetched message can overwrite OwnParticipantId before the
-                // own/incoming check below.
+                // A FELIS sender in the fetched message sets OwnParticipantId before the
+                // own/incoming check below only while no own id is known.
                 RememberOwnParticipant(new[] { message });
                 if (IsIncomingForThisInstance(message)
                     && _announcedIncomingMessages.Add(message.MessageId))
@@ -845,12 +845,13 @@ public sealed class FelisMessagingService : IFelisMessagingService
     }
 
     /// <summary>
-    /// The first message from any FELIS sender is taken as this instance's own. With several FELIS
-    /// instances in the list, this can pick another instance's id.
+    /// Only while no own id is known, the first message from any FELIS sender is taken as this
+    /// instance's own; a known id is never replaced by another instance's.
     /// </summary>
     private void RememberOwnParticipant(IEnumerable<PlatformMessageDto> messages)
     {
-        var own = messages.FirstOrDefault(x => x.SenderType == PlatformParticipantType.FELIS);
+        var own = messages.FirstOrDefault(x =>
+            x.SenderType == PlatformParticipantType.FELIS && string.IsNullOrWhiteSpace(OwnParticipantId));
         if (own is null)
         {
             return;
