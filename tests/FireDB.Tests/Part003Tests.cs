@@ -3,11 +3,14 @@ using System.Reflection;
 using System.Text;
 using FELIS.Module;
 using FELIS.Module.Models;
+using FELIS.Module.Popups;
 using FELIS.Module.Services;
 using FireDB.Client.Api;
 using FireDB.Shared.DTOs.Messaging;
 using FireDB.Shared.Enums;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;
 using Xunit;
@@ -184,6 +187,35 @@ public sealed class Part003Tests
         await service.CheckIncomingAsync("E-1");   // an unread message from the other instance
         Assert.Equal(["m1"], incoming);
         Assert.Equal(own, service.OwnParticipantId);
+    }
+
+    [Fact]
+    public async Task Recording_preview_that_ends_late_stays_with_its_own_row()
+    {
+        Essentials.ClearAppData();
+        Directory.CreateDirectory(FileSystem.CacheDirectory);
+        using var gate = new ManualResetEventSlim();
+        var http = new FakeServer(r => r.Path.EndsWith("/media")
+            ? """[{"mediaId":"a","einsatznummer":"E-1","mediaType":"photo","originalFilename":"a.png"},{"mediaId":"b","einsatznummer":"E-1","mediaType":"photo","originalFilename":"b.png"}]"""
+            : r.Path.Contains("/a/") && gate.Wait(5000) ? "A" : "B");
+        var popup = new FelisAufnahmenOverlayPopup(new MediaApiClient(http.Client), () => "E-1");
+        var all = popup.GetVisualTreeDescendants();
+        ((IButtonController)all.OfType<Button>().Single(b => b.Text == "Neu laden")).SendClicked();
+        var list = all.OfType<CollectionView>().Single();
+        var preview = all.OfType<Image>().First();
+        string? Shown() => (preview.Source as FileImageSource)?.File;
+        async Task Until(Func<bool> done) { for (var i = 0; i < 100 && !done(); i++) await Task.Delay(10); }
+        object Row(string id) => list.ItemsSource.Cast<FelisAufnahmenOverlayPopup.FelisAufnahmeListItem>().Single(x => x.MediaId == id);
+        await Until(() => list.ItemsSource.Cast<object>().Count() == 2);
+
+        var first = Task.Run(() => list.SelectedItem = Row("a"));   // its download hangs
+        await http.WaitForAsync(r => r.Path.Contains("/a/"));
+        list.SelectedItem = Row("b");
+        await Until(() => Shown()?.EndsWith("-b.png") == true);
+        gate.Set();
+        await first;
+        await Until(() => Shown()?.EndsWith("-a.png") == true);
+        Assert.EndsWith("-b.png", Shown());
     }
 
     private static (FelisMainViewModel Vm, RecordingHost Host) CreateViewModel(FakeServer http)
