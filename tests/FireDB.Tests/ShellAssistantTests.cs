@@ -231,9 +231,12 @@ public class ShellAssistantTests
         Assert.Contains("Gespeichert. STT-Engine oder STT-Modell wurde geändert: Bitte lokale Runtime neu starten.", page);
         Assert.Equal(("whisper_cpp", "medium", "en"), ((string?)setting.Assistant.VoiceConfig["stt_engine"], (string?)setting.Assistant.VoiceConfig["stt_model_name"], (string?)setting.Assistant.VoiceConfig["stt_language"]));
 
+        (setting.Assistant.VoiceConfig["preferred_model"], setting.Assistant.VoiceConfig["max_chars"]) = ("llama3.2", 400);   // set on the service, not shown in the form
         page = setting.Run("type EntrySttLanguage de", "click BtnLoad");
         Assert.Contains("Konfiguration geladen: memory", page);
         Assert.Contains("EntrySttLanguage: \"en\"", page);
+        Assert.Contains("Gespeichert.", setting.Run("click BtnSave"));
+        Assert.Equal(("llama3.2", 400), ((string?)setting.Assistant.VoiceConfig["preferred_model"], (int)setting.Assistant.VoiceConfig["max_chars"]!));
     }
 
     // The context a screen publishes can only narrow the global allow-list; an empty one narrows nothing.

@@ -15,6 +15,7 @@ namespace FireDB.Views.Popups
         private string? _loadedSttEngine;
         private string? _loadedSttModelName;
         private bool _isApplyingValues;
+        private VoiceProviderConfigDto _loadedConfig = new();
 
         public Popup_KIAvatarVoiceProviderSettings(string baseUrl)
         {
@@ -96,6 +97,7 @@ namespace FireDB.Views.Popups
                 }
 
                 ApplyConfigToUi(response.config);
+                _loadedConfig = response.config;
                 // The baseline keeps the raw server value even when the picker fell back to a
                 // default. An unknown server engine therefore differs from the shown selection and
                 // reports a restart as required.
@@ -242,11 +244,18 @@ namespace FireDB.Views.Popups
         /// Builds the POST payload. Each numeric field is parsed and clamped to its allowed range,
         /// so out-of-range input is corrected silently, e.g. threads "64" is sent as 32 and beam
         /// size "0" as 1. Text that does not parse falls back to the default before clamping.
+        /// The fields the form does not show are sent back as the last load returned them.
         /// </summary>
         private VoiceProviderConfigDto ReadConfigFromUi()
         {
             return new VoiceProviderConfigDto
             {
+                preferred_model = _loadedConfig.preferred_model,
+                request_timeout_seconds = _loadedConfig.request_timeout_seconds,
+                max_sentences = _loadedConfig.max_sentences,
+                max_chars = _loadedConfig.max_chars,
+                tts_speaking_rate = _loadedConfig.tts_speaking_rate,
+                tts_sentence_pause_ms = _loadedConfig.tts_sentence_pause_ms,
                 stt_engine = PickerSttEngine.SelectedItem?.ToString() ?? "faster_whisper",
                 stt_model_name = PickerSttModel.SelectedItem?.ToString() ?? "small",
                 stt_language = string.IsNullOrWhiteSpace(EntrySttLanguage.Text) ? "de" : EntrySttLanguage.Text.Trim(),
@@ -341,8 +350,8 @@ namespace FireDB.Views.Popups
         /// <summary>
         /// Round-trip DTO for the runtime config. Only the STT and audio fields are bound to the
         /// UI; preferred_model, request_timeout_seconds, max_sentences, max_chars and the tts_*
-        /// fields are never read from the response, so a save always sends these initializer values
-        /// in their place.
+        /// fields are kept from the last load and saved unchanged, or as these initializer values
+        /// when no config has been loaded.
         /// </summary>
         private sealed class VoiceProviderConfigDto
         {
