@@ -156,6 +156,11 @@ public class ShellVehiclesTests
         shell.Run([.. CreateVehicle("HLF20", "1-46-1", "Nord"), "OK", "click Gerätefächer bearbeiten", "click Hinzufügen", "type Name (z. B. G1) G1",
             "click Hinzufügen", "type Name (z. B. G1) G2", "click Speichern", "OK", "click BtnFahrzeug_FelderLeeren", .. CreateVehicle("TLF3000", "1-23-1", "Nord"), "OK"]);
         Assert.Equal("[\"G1\",\"G2\"]", Json.Text(Held(shell, "fahrzeug").First()["geraetefaecher_json"]));
+        // On the TLF: Abbrechen leaves the compartments, and removing all of them and saving clears them on the server.
+        shell.Run("click Gerätefächer bearbeiten", "click Hinzufügen", "type Name (z. B. G1) G9", "click Speichern", "OK", "click Gerätefächer bearbeiten", "click Abbrechen");
+        Assert.Contains("Label: 1 Gerätefach", shell.Run("click Gerätefächer bearbeiten"));
+        shell.Run("click Löschen", "click Speichern", "OK");
+        Assert.Equal("[]", Json.Text(Held(shell, "fahrzeug").Last()["geraetefaecher_json"]));
 
         var page = shell.Run("click btn_back", "click Beladung", "select CvFahrzeuge 0", "click Neu anlegen", "click Speichern");
         Assert.Contains("Name ist Pflicht.", page);

@@ -138,8 +138,8 @@ namespace FireDB.ViewModels
 
         /// <summary>
         /// Names are trimmed and deduplicated without regard to case, keeping the first spelling:
-        /// ["Fach A"," fach a","", "B"] gives ["Fach A","B"]. If nothing remains, null is returned
-        /// instead of "[]".
+        /// ["Fach A"," fach a","", "B"] gives ["Fach A","B"]. If nothing remains, "[]" is returned,
+        /// so that saving an emptied list clears the stored one.
         /// </summary>
         public string? GetGeraetefaecherJsonOrNull()
         {
@@ -158,7 +158,7 @@ namespace FireDB.ViewModels
 
             return values.Count > 0
                 ? JsonSerializer.Serialize(values)
-                : null;
+                : "[]";
         }
 
         public void LoadFrom(FahrzeugReadDto dto)

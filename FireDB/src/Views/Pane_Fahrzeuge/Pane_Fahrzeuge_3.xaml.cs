@@ -83,8 +83,9 @@ namespace FireDB.Views.Pane_Fahrzeuge
             var popup = new GeraetefaecherPopup(list);
             var result = await page.ShowPopupAsync<string>(popup);
 
-            // A tap outside the popup cancels it, so the compartment list stays unchanged.
-            if (result.WasDismissedByTappingOutsideOfPopup) return;
+            // A tap outside the popup or Abbrechen (a null result) cancels it, so the compartment
+            // list stays unchanged.
+            if (result.WasDismissedByTappingOutsideOfPopup || result.Result is null) return;
 
             vm.SetGeraetefaecherFromJson(result.Result);
 

@@ -102,9 +102,8 @@ public partial class GeraetefaecherPopup : Popup<string>
             if (set.Add(name)) result.Add(name);
         }
 
-        // An empty list closes with null, the same result as Cancel, so callers cannot tell
-        // "cleared" from "cancelled".
-        var json = result.Count == 0 ? null : JsonSerializer.Serialize(result);
+        // An empty list closes with "[]", so callers can tell "cleared" from Cancel's null.
+        var json = JsonSerializer.Serialize(result);
         Dispatcher.Dispatch(() => CloseAsync(json));
     }
 }
