@@ -223,9 +223,12 @@ namespace FireDB.Views.Popups
             // _isClosing set; otherwise the guard is released.
             var scheduledClose = false;
 
+            // Checked outside the try, so a tap ignored here does not run the finally block and
+            // release the guard that the first tap still holds.
+            if (_isClosing) return;
+
             try
             {
-                if (_isClosing) return;
                 // The guard is set before any await, so taps made while the action sheet is open
                 // are ignored.
                 _isClosing = true;
