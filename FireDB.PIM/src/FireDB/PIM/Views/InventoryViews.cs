@@ -44,7 +44,7 @@ public sealed class InventoryStockView : InventoryViewBase<StockViewModel>{
  // Receipts and issues need a strictly positive amount, while a correction is a signed delta that
  // may be negative but never zero; a cancelled prompt yields null and fails parsing, so it ends
  // here with the alert.
- string? quantityText=await page.DisplayPromptAsync(title,$"{label} in {stock.Unit}","OK","Cancel",maxLength:30,keyboard:Keyboard.Numeric);if(!TryQuantity(quantityText,out decimal quantity)||operation!="adjust"&&quantity<=0||operation=="adjust"&&quantity==0){await page.DisplayAlert(title,"Bitte geben Sie eine gültige, von 0 verschiedene Menge ein.","OK");return;}
+ string? quantityText=await page.DisplayPromptAsync(title,$"{label} in {stock.Unit}","OK","Cancel",maxLength:30,keyboard:Keyboard.Numeric);if(!ProcurementUi.TryParseDecimal(quantityText,out decimal quantity)||operation!="adjust"&&quantity<=0||operation=="adjust"&&quantity==0){await page.DisplayAlert(title,"Bitte geben Sie eine gültige, von 0 verschiedene Menge ein.","OK");return;}
  // A reason is mandatory only for corrections; for receipts and issues a cancelled or blank prompt
  // continues without one.
  string? reason=await page.DisplayPromptAsync(title,operation=="adjust"?"Grund (Pflichtfeld)":"Grund / Verwendungszweck (optional)","OK","Cancel",maxLength:500);if(operation=="adjust"&&string.IsNullOrWhiteSpace(reason)){await page.DisplayAlert(title,"Für eine Bestandskorrektur ist ein Grund erforderlich.","OK");return;}
@@ -57,11 +57,6 @@ public sealed class InventoryStockView : InventoryViewBase<StockViewModel>{
  // amount and reason.
  foreach(Button b in controls)b.IsEnabled=false;Guid key=Guid.NewGuid();if(operation=="receive")await ViewModel.ReceiveAsync(quantity,reason,key);else if(operation=="issue")await ViewModel.IssueAsync(quantity,reason,key);else await ViewModel.AdjustAsync(quantity,reason,key);Render();
  }
- /// <summary>
- /// Parsing tries the current culture first and falls back to invariant culture, so both "2,5" on a
- /// German device and "2.5" are accepted; thousands separators are not accepted in either culture.
- /// </summary>
- static bool TryQuantity(string? text,out decimal quantity)=>decimal.TryParse(text,System.Globalization.NumberStyles.Number&~System.Globalization.NumberStyles.AllowThousands,System.Globalization.CultureInfo.CurrentCulture,out quantity)||decimal.TryParse(text,System.Globalization.NumberStyles.Number&~System.Globalization.NumberStyles.AllowThousands,System.Globalization.CultureInfo.InvariantCulture,out quantity);
 }
 /// <summary>
 /// Child panels start collapsed and each level indents by 20; the arrow prefix and the toggle

@@ -59,7 +59,7 @@ internal static class ProcurementOperationalWizard
                     var unit = Property(line, "unit") ?? "Stück";
                     var requirementLineId = GuidField(line, "requirementLineId");
                     var priceText = await owner.DisplayPromptAsync("Bestellposition", $"Brutto-Stückpreis für „{description}“ in Euro:", "Übernehmen", "Abbrechen", keyboard: Keyboard.Numeric, initialValue: "");
-                    if (!(decimal.TryParse(priceText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var price) || decimal.TryParse(priceText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out price)) || price < 0) return;
+                    if (!ProcurementUi.TryParseDecimal(priceText, out var price) || price < 0) return;
                     // The quantity from the requirement is taken as is, so unlike manual entry it
                     // is not checked to be above zero.
                     lines.Add(new(null, description, quantity, unit, price, requirementLineId));
@@ -76,8 +76,8 @@ internal static class ProcurementOperationalWizard
                 var priceText = await owner.DisplayPromptAsync("Bestellposition", "Brutto-Stückpreis in Euro:", "Weiter", "Abbrechen", keyboard: Keyboard.Numeric, initialValue: "");
                 // Quantity must be strictly positive while price may be zero; either failure ends
                 // the wizard rather than re-prompting.
-                if (!(decimal.TryParse(quantityText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var quantity) || decimal.TryParse(quantityText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out quantity)) || quantity <= 0 ||
-                    !(decimal.TryParse(priceText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var price) || decimal.TryParse(priceText, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out price)) || price < 0)
+                if (!ProcurementUi.TryParseDecimal(quantityText, out var quantity) || quantity <= 0 ||
+                    !ProcurementUi.TryParseDecimal(priceText, out var price) || price < 0)
                 {
                     await owner.DisplayAlert("Ungültige Position", "Menge und Preis konnten nicht übernommen werden.", "OK");
                     return;

@@ -106,7 +106,7 @@ public sealed partial class ProcurementResourceDetailView : ProcurementViewBase
         // The current culture is tried first so that "1234,50" in a German locale reads as
         // 1234.50; no group separators are taken, so the local parse fails on "1234.50" typed
         // with a dot and the invariant fallback reads it as 1234.50.
-        if (!decimal.TryParse(estimate, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var amount) && !decimal.TryParse(estimate, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out amount))
+        if (!ProcurementUi.TryParseDecimal(estimate, out var amount))
         {
             await Owner().DisplayAlert("Ungültiger Wert", "Bitte einen gültigen Betrag eingeben.", "OK");
             return;

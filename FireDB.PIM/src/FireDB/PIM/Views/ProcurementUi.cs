@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using FireDB.Client.Procurement.Repositories;
 using FireDB.Client.Procurement.ViewModels;
@@ -9,6 +10,14 @@ using Errors = FireDB.Client.Procurement.Errors;
 namespace FireDB.PIM.Views;
 
 internal static class ProcurementUi {
+    /// <summary>
+    /// Parsing tries the current culture first and falls back to invariant culture, so both "2,5" on a
+    /// German device and "2.5" are accepted; thousands separators are not accepted in either culture.
+    /// </summary>
+    public static bool TryParseDecimal(string? text, out decimal value) =>
+        decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value)
+        || decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value);
+
     public static readonly IReadOnlyDictionary<string, string> Labels =
         new Dictionary<string, string> {
             ["cases"] = "Beschaffungsakten",

@@ -349,7 +349,7 @@ internal sealed class RequirementEditorDialog : ContentPage
         if (string.IsNullOrWhiteSpace(lineTitle.Text)) { await DisplayAlert("Bezeichnung fehlt", "Bitte geben Sie eine Bezeichnung für die Position ein.", "OK"); return; }
         // The quantity must parse in the current culture or with a decimal point, without
         // thousands separators, and be greater than zero. Zero and negative values are rejected.
-        if (!(decimal.TryParse(lineQuantity.Text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out var quantity) || decimal.TryParse(lineQuantity.Text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out quantity)) || quantity <= 0) { await DisplayAlert("Ungültige Menge", "Bitte geben Sie eine Menge größer als null ein.", "OK"); return; }
+        if (!ProcurementUi.TryParseDecimal(lineQuantity.Text, out var quantity) || quantity <= 0) { await DisplayAlert("Ungültige Menge", "Bitte geben Sie eine Menge größer als null ein.", "OK"); return; }
         if (string.IsNullOrWhiteSpace(lineUnit.Text)) { await DisplayAlert("Einheit fehlt", "Bitte geben Sie eine Einheit ein.", "OK"); return; }
         // If no line is being edited, a new draft is added. Otherwise the draft picked with
         // "Bearbeiten" is overwritten. An empty description falls back to the title.
