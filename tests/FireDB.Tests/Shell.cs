@@ -43,6 +43,15 @@ public sealed class Shell : IAsyncDisposable
         return page;
     }
 
+    /// <summary>Shows the page until it holds the text (work the view starts after a delay, such as an autosave or a search's debounce).</summary>
+    public string Until(string text)
+    {
+        var page = Host.Show();
+        for (var until = DateTime.UtcNow.AddSeconds(15); !page.Contains(text) && DateTime.UtcNow < until; Thread.Sleep(300))
+            page = Host.Show();
+        return page;
+    }
+
     public async ValueTask DisposeAsync()
     {
         Host.Dispose();

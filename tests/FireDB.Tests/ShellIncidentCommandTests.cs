@@ -39,15 +39,6 @@ public class ShellIncidentCommandTests
             return [.. shell.Server.State.Collection("felis/journal").Where(o => (string?)o["einsatznummer"] == nummer).Select(o => (string)o["message"]!)];
     }
 
-    /// <summary>Shows the page until it holds the text (work the view starts after a delay, such as the autosave).</summary>
-    private static string Until(Shell shell, string text)
-    {
-        var page = shell.Host.Show();
-        for (var until = DateTime.UtcNow.AddSeconds(15); !page.Contains(text) && DateTime.UtcNow < until; Thread.Sleep(300))
-            page = shell.Host.Show();
-        return page;
-    }
-
     // Incidents: the list holds both, newest first; opening one creates its FELIS record from the
     // row, what is typed is saved by itself (also when another incident is opened at once); completing
     // is refused while a vehicle is bound, then done.
@@ -65,7 +56,7 @@ public class ShellIncidentCommandTests
         Assert.Contains("FELIS geladen: E-1", page);
         Assert.Contains("Entry: \"Brand\" (Schadenart)", page);
         shell.Run("type Einsatzleiter Meier", "type Lage Feuer im EG");
-        Assert.Contains("Auto gespeichert: E-1", Until(shell, "Auto gespeichert"));
+        Assert.Contains("Auto gespeichert: E-1", shell.Until("Auto gespeichert"));
         // On a slow machine the first field's save can end before the second is typed; the second's save follows it.
         for (var until = DateTime.UtcNow.AddSeconds(15); (string?)Record(shell, "E-1")["einsatzlage"] != "Feuer im EG" && DateTime.UtcNow < until; Thread.Sleep(300)) { }
         Assert.Equal("Feuer im EG", (string?)Record(shell, "E-1")["einsatzlage"]);

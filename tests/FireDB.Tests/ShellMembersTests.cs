@@ -199,7 +199,9 @@ public class ShellMembersTests
         shell.Run("OK", "click Rolle zuweisen", "Max", "1. Max Meier", "Gesamte Installation", "Global", "Weiter", "Zuweisen");
         Assert.Equal("custom.lagerwart", Json.Text(Assert.Single(Stored(shell, "api/v1/access/role-assignments"))["roleId"]));
         Assert.Contains("[Max Meier (Ready)]", shell.Run("select RolesList 0", "Mitglieder anzeigen"));
-        page = shell.Run("Abbrechen", "click Wirksame Rechte", "type Mitglied suchen... Max", "select DiagnosticMemberSuggestions 0", "click Rechte anzeigen");
+        shell.Run("Abbrechen", "click Wirksame Rechte", "type Mitglied suchen... Max");
+        shell.Until("List DiagnosticMemberSuggestions: 1 items");   // the search starts 300 ms after the typing
+        page = shell.Run("select DiagnosticMemberSuggestions 0", "click Rechte anzeigen");
         Assert.Contains("• Mitglied · Global · aktiv / • Lagerwart · Global · aktiv", page);
         Assert.Contains("• Radio /   Geltungsbereich: Global /   Durch Rolle: Lagerwart", page);
         Assert.Contains("• Home /   Geltungsbereich: Global /   Durch Rolle: Mitglied", page);
